@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Holds no behaviour of its own beyond the base charm.
+/// </summary>
+public class Charm_AttackBuffOnHealthLoss : Charm_Basic
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The behaviour comes entirely from Charm_StatusInstance.
+/// </summary>
+public class Charm_MagmaBead : Charm_StatusInstance
+{
+}

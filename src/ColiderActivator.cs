@@ -1,0 +1,20 @@
+using Mirror;
+using UnityEngine;
+public class ColiderActivator : NetworkBehaviour,IPower
+{
+    public Collider2D colider;
+    public bool reverse;
+    public void SetPowerByLever(bool value)
+    {
+        // Assigns through the Mirror-generated setter so the change is marked dirty and synced.
+        NetworkisActive = value;
+    }
+    [SyncVar]
+    public bool isActive = true;
+    private void Update()
+    {
+        // Runs every frame, so clients mirror the synced state; reverse makes powered mean
+        // collider hidden.
+        colider.gameObject.SetActive(reverse ? !isActive : isActive);
+    }
+}

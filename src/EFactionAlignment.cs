@@ -1,0 +1,9 @@
+/// <summary>
+/// Moral alignment of a faction.
+/// </summary>
+public enum EFactionAlignment
+{
+    Good = 0,
+    Neutral = 1,
+    Evil = 2,
+}

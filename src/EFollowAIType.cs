@@ -1,0 +1,9 @@
+/// <summary>
+/// Where a follower keeps itself relative to its target.
+/// </summary>
+public enum EFollowAIType
+{
+    JustFollow = 0,
+    Front = 1,
+    Rear = 2,
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Gives a status effect the weapon it is based on.
+/// </summary>
+public interface IWeaponBasedStatus
+{
+    void SetWeapon(WeaponControllerSimple weaponController);
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+using Mirror;
+using UnityEngine;
+using static TextHelper;
+
+public class JailRewardBox : AreaProp
+{
+
+
+}

@@ -1,0 +1,721 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Mirror;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// Static lookup tables for keywords, damage ids and tuning constants; every accessor assumes
+/// Initialize has run, and Destroy returns them to the uninitialized state.
+/// </summary>
+public static class KeywordDatabase
+{
+	private struct ConstDisplayOptions
+	{
+		public float scale;
+
+		public float offset;
+
+		public string format;
+
+		public ConstRoundingMode roundingMode;
+
+		public bool hasDisplayOption;
+	}
+
+	private enum ConstRoundingMode
+	{
+		None,
+		Round,
+		Floor,
+		Ceil
+	}
+
+	private static Dictionary<string, DamageIdEntity> damageIdDictionary;
+
+	private static Dictionary<string, KeywordEntity> keywordDictionary;
+
+	private static Dictionary<string, int> constValueDictionary;
+
+	private static Dictionary<string, float> constFloatValueDictionary;
+
+	public static IDictionary<string, int> ConstValueDictionary => constValueDictionary;
+
+	public static IDictionary<string, float> ConstFloatValueDictionary => constFloatValueDictionary;
+
+	/// <summary>
+	/// Rebuilds every table from Resources. Keywords with an empty key or a duplicate key are
+	/// logged and skipped, so the first loaded asset wins; damage ids instead let the last asset
+	/// win. Mod keywords are added last, after the base tables exist.
+	/// </summary>
+	public static void Initialize()
+	{
+		keywordDictionary = new Dictionary<string, KeywordEntity>();
+		KeywordEntity[] array = Resources.LoadAll<KeywordEntity>("Keyword");
+		foreach (KeywordEntity val in array)
+		{
+			if (val.keyword == "")
+			{
+				Debug.LogError((object)$"{val}에 키가 비어있음");
+			}
+			else if (keywordDictionary.ContainsKey(val.keyword))
+			{
+				Debug.LogError((object)$"{val}에 설정된 키 '{val.keyword}'는 이미 쓰이고 있음");
+			}
+			else
+			{
+				keywordDictionary.Add(val.keyword, val);
+			}
+		}
+		damageIdDictionary = new Dictionary<string, DamageIdEntity>();
+		DamageIdEntity[] array2 = Resources.LoadAll<DamageIdEntity>("DamageId");
+		foreach (DamageIdEntity val2 in array2)
+		{
+			damageIdDictionary[val2.id] = val2;
+		}
+		constValueDictionary = new Dictionary<string, int>();
+		constFloatValueDictionary = new Dictionary<string, float>();
+		TextAsset[] array3 = Resources.LoadAll<TextAsset>("Const");
+		foreach (TextAsset obj in array3)
+		{
+			try
+			{
+				foreach (JProperty item in JObject.Parse(obj.text).Properties())
+				{
+					// Const keys are upper-cased here and at every lookup, so lookups ignore case.
+					string text = item.Name.ToUpperInvariant();
+					JToken value = item.Value;
+					// Integers and floats go to separate tables; a later file overwrites an
+					// earlier value with a warning, and any other JSON type is skipped.
+					if (value.Type == JTokenType.Integer)
+					{
+						if (constValueDictionary.ContainsKey(text))
+						{
+							Debug.LogWarning((object)("Const 값 '" + text + "'가 이미 존재합니다. 덮어씁니다."));
+						}
+						constValueDictionary[text] = value.Value<int>();
+					}
+					else if (value.Type == JTokenType.Float)
+					{
+						if (constFloatValueDictionary.ContainsKey(text))
+						{
+							Debug.LogWarning((object)("Const 실수 값 '" + text + "'가 이미 존재합니다. 덮어씁니다."));
+						}
+						constFloatValueDictionary[text] = value.Value<float>();
+					}
+					else
+					{
+						Debug.LogWarning((object)$"Const 값 '{text}'의 타입이 정수 또는 실수가 아닙니다. (타입: {value.Type})");
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				// A file that fails to parse is logged and skipped, but properties read before the
+				// failure stay in the tables.
+				Debug.LogError((object)("Const 파일 '" + ((UnityEngine.Object)obj).name + "' 로드 중 오류 발생: " + ex.Message));
+			}
+		}
+		BratavexModAPI.LoadModKeywordDatabase();
+	}
+
+	public static void Destroy()
+	{
+		keywordDictionary = null;
+		damageIdDictionary = null;
+		constValueDictionary = null;
+		constFloatValueDictionary = null;
+	}
+
+	/// <summary>
+	/// Formats a CONST tag body such as "NAME|div=100|round=floor". The integer table is tried
+	/// before the float table, so a key present in both shows the integer. Example: value 250 with
+	/// div=100 and fmt=0.0 gives 250 * 0.01 + 0 = "2.5".
+	/// </summary>
+	private static bool TryBuildConstReplacement(string rawValue, bool useDungeonManager, out string replacement)
+	{
+		replacement = null;
+		if (string.IsNullOrWhiteSpace(rawValue))
+		{
+			return false;
+		}
+		string[] array = rawValue.Split('|');
+		string text = array[0].Trim().ToUpperInvariant();
+		if (string.IsNullOrEmpty(text))
+		{
+			return false;
+		}
+		bool flag = TryGetConstValue(text, out var constValue, useDungeonManager);
+		float constFloatValue = 0f;
+		bool flag2 = !flag && TryGetConstFloatValue(text, out constFloatValue, useDungeonManager);
+		if (!flag && !flag2)
+		{
+			return false;
+		}
+		float num = (flag ? ((float)constValue) : constFloatValue);
+		ConstDisplayOptions option = ParseConstDisplayOptions(array);
+		float num2 = num * option.scale + option.offset;
+		num2 = ApplyConstRounding(num2, option.roundingMode);
+		// With no option at all, integers print as is and floats with two decimals; any option
+		// switches to "0.##", so 1.5 scaled by 1 prints "1.5", not "1.50".
+		if (string.IsNullOrWhiteSpace(option.format))
+		{
+			if (!option.hasDisplayOption)
+			{
+				replacement = (flag ? constValue.ToString(CultureInfo.InvariantCulture) : constFloatValue.ToString("F2", CultureInfo.InvariantCulture));
+			}
+			else
+			{
+				replacement = num2.ToString("0.##", CultureInfo.InvariantCulture);
+			}
+		}
+		else
+		{
+			replacement = num2.ToString(option.format, CultureInfo.InvariantCulture);
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Token 0 is the key and is skipped. Tokens without '=' or with an unknown name are ignored,
+	/// and a value that does not parse leaves the default unchanged.
+	/// </summary>
+	private static ConstDisplayOptions ParseConstDisplayOptions(string[] tokens)
+	{
+		ConstDisplayOptions result = new ConstDisplayOptions
+		{
+			scale = 1f,
+			offset = 0f,
+			format = null,
+			roundingMode = ConstRoundingMode.None,
+			hasDisplayOption = false
+		};
+		for (int i = 1; i < tokens.Length; i++)
+		{
+			string text = tokens[i].Trim();
+			if (string.IsNullOrEmpty(text))
+			{
+				continue;
+			}
+			string[] array = text.Split(new char[1] { '=' }, 2);
+			if (array.Length != 2)
+			{
+				continue;
+			}
+			string text2 = array[0].Trim().ToUpperInvariant();
+			string optionValue = array[1].Trim();
+			switch (text2)
+			{
+			case "SCALE":
+			case "MUL":
+			case "MULTIPLY":
+			{
+				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var result3))
+				{
+					result.scale = result3;
+					result.hasDisplayOption = true;
+				}
+				break;
+			}
+			case "DIV":
+			case "DIVIDE":
+			{
+				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var result2) && !Mathf.Approximately(result2, 0f))
+				{
+					// Divisors multiply into the current scale, so order matters: "mul=3|div=2"
+					// gives 1.5, while "div=2|mul=3" gives 3 because mul replaces the scale. A
+					// zero divisor is ignored.
+					result.scale /= result2;
+					result.hasDisplayOption = true;
+				}
+				break;
+			}
+			case "OFFSET":
+			case "ADD":
+			{
+				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var result4))
+				{
+					result.offset = result4;
+					result.hasDisplayOption = true;
+				}
+				break;
+			}
+			case "FORMAT":
+			case "FMT":
+			{
+				result.format = optionValue;
+				result.hasDisplayOption = true;
+				break;
+			}
+			case "ROUND":
+			{
+				result.roundingMode = ParseConstRoundingMode(optionValue);
+				result.hasDisplayOption = true;
+				break;
+			}
+			}
+		}
+		return result;
+	}
+
+	private static ConstRoundingMode ParseConstRoundingMode(string optionValue)
+	{
+		switch (optionValue.Trim().ToUpperInvariant())
+		{
+		case "ROUND":
+		case "NEAREST":
+			return ConstRoundingMode.Round;
+		case "FLOOR":
+		case "DOWN":
+			return ConstRoundingMode.Floor;
+		case "CEIL":
+		case "CEILING":
+		case "UP":
+			return ConstRoundingMode.Ceil;
+		default:
+			return ConstRoundingMode.None;
+		}
+	}
+
+	private static float ApplyConstRounding(float value, ConstRoundingMode roundingMode)
+	{
+		return roundingMode switch
+		{
+			ConstRoundingMode.Round => Mathf.Round(value), 
+			ConstRoundingMode.Floor => Mathf.Floor(value), 
+			ConstRoundingMode.Ceil => Mathf.Ceil(value), 
+			_ => value, 
+		};
+	}
+
+	/// <summary>
+	/// Replaces each &lt;tag=...&gt; with its display text. Matching resumes from the start of the
+	/// inserted text, so tags produced by a replacement are expanded too. The loop is capped at 100
+	/// passes so that self-referencing output cannot run forever.
+	/// </summary>
+	public static string Convert(string str, bool useColor = true, bool useSprite = true, bool useDungeonManager = true)
+	{
+		if (string.IsNullOrEmpty(str))
+		{
+			return str;
+		}
+		if (keywordDictionary == null)
+		{
+			return str;
+		}
+		string pattern = "<tag=(.*?)>";
+		string text = str;
+		int num = 0;
+		Regex regex = new Regex(pattern);
+		for (int i = 0; i < 100; i++)
+		{
+			if (num >= text.Length)
+			{
+				break;
+			}
+			Match match = regex.Match(text, num);
+			if (!match.Success)
+			{
+				break;
+			}
+			string text2 = null;
+			// The part after ':' on a keyword tag is a comma list of flags; only "nocolor" and
+			// "noicon" are recognised, in any case.
+			string[] array = match.Groups[1].Value.Split(':');
+			KeywordEntity entity = GetEntity(array[0]);
+			if ((UnityEngine.Object)entity != (UnityEngine.Object)null)
+			{
+				bool useColor2 = useColor;
+				bool useSprite2 = useSprite;
+				if (array.Length == 2)
+				{
+					string[] array2 = array[1].Split(',');
+					foreach (string text3 in array2)
+					{
+						if (text3.ToLowerInvariant() == "nocolor")
+						{
+							useColor2 = false;
+						}
+						else if (text3.ToLowerInvariant() == "noicon")
+						{
+							useSprite2 = false;
+						}
+					}
+				}
+				if (Application.isPlaying && entity.displayDetails)
+				{
+					// The empty link lets the text component find the keyword for its detail
+					// tooltip; it is added only in play mode.
+					text2 = "<link=" + entity.keyword + "></link>" + entity.Convert(useColor2, useSprite2);
+				}
+				else
+				{
+					text2 = entity.Convert(useColor2, useSprite2);
+				}
+			}
+			else
+			{
+				// Tags that are not keywords must have the form PREFIX:value; the prefix
+				// comparison is case sensitive.
+				string[] array3 = match.Groups[1].Value.Split(':');
+				if (array3.Length == 2)
+				{
+					string text4 = array3[0];
+					string text5 = array3[1];
+					if (text4 == "ITEM")
+					{
+						if (int.TryParse(text5, out var result))
+						{
+							ItemEntity itemEntity = ItemDatabase.FindItemById(result);
+							if ((UnityEngine.Object)itemEntity != (UnityEngine.Object)null)
+							{
+								text2 = itemEntity.Name;
+							}
+						}
+					}
+					else if (text4 == "CATEGORY")
+					{
+						ItemCategoryEntity itemCategoryEntity = ItemDatabase.FindItemCategory(text5);
+						if ((UnityEngine.Object)itemCategoryEntity != (UnityEngine.Object)null)
+						{
+							text2 = itemCategoryEntity.categoryName.ToString();
+						}
+						else if (Application.isPlaying)
+						{
+							Debug.LogError((object)("KeywordDatabase.Convert: 카테고리를 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + ">"));
+						}
+					}
+					else if (text4 == "NPC")
+					{
+						SocialIDEntity socialIDEntity = SocialIDDatabase.FindByName(text5);
+						if ((UnityEngine.Object)socialIDEntity != (UnityEngine.Object)null)
+						{
+							text2 = socialIDEntity.aName.ToString();
+						}
+					}
+					else if (text4 == "TEXT")
+					{
+						text2 = Loc._(text5);
+					}
+					else if (text4 == "CONST")
+					{
+						if (TryBuildConstReplacement(text5, useDungeonManager, out var replacement))
+						{
+							text2 = replacement;
+						}
+					}
+					else if (text4 == "WEAPON")
+					{
+						if (int.TryParse(text5, out var result2))
+						{
+							WeaponEntity weaponEntity = WeaponDatabase.FindWeaponById(result2);
+							if ((UnityEngine.Object)weaponEntity != (UnityEngine.Object)null)
+							{
+								text2 = weaponEntity.Name;
+							}
+						}
+						else
+						{
+							Debug.LogError((object)("KeywordDatabase.Convert: WEAPON 값을 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + "> value: " + text5));
+						}
+					}
+					else if (text4 == "COSTUME")
+					{
+						CostumeEntity costumeEntity = CostumeDatabase.FindCostumeByID(text5);
+						if ((UnityEngine.Object)costumeEntity != (UnityEngine.Object)null)
+						{
+							text2 = costumeEntity.aName.ToString();
+						}
+						else
+						{
+							Debug.LogError((object)("KeywordDatabase.Convert: COSTUME 값을 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + "> value: " + text5));
+						}
+					}
+				}
+				else
+				{
+					Debug.LogWarning((object)("KeywordDatabase.Convert: 키워드 엔티티를 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + ">"));
+				}
+			}
+			if (text2 != null)
+			{
+				text = text.Substring(0, match.Index) + text2 + text.Substring(match.Index + match.Length);
+			}
+			else
+			{
+				// An unresolved tag is left in the text, and the search moves past it so the same
+				// tag is not matched again.
+				num = match.Index + match.Length;
+			}
+		}
+		return text;
+	}
+
+	/// <summary>
+	/// Resolves a single tag body to plain text without color or icons. Returns null when the body
+	/// is empty, unknown, or throws.
+	/// </summary>
+	public static string ResolveTagDisplayText(string tagContent)
+	{
+		if (string.IsNullOrEmpty(tagContent))
+		{
+			return null;
+		}
+		try
+		{
+			string[] array = tagContent.Split(':');
+			KeywordEntity entity = GetEntity(array[0]);
+			if ((UnityEngine.Object)entity != (UnityEngine.Object)null)
+			{
+				return entity.GetVisualText();
+			}
+			if (array.Length == 2)
+			{
+				string text = array[0];
+				string text2 = array[1];
+				if (text == "ITEM")
+				{
+					if (int.TryParse(text2, out var result))
+					{
+						ItemEntity itemEntity = ItemDatabase.FindItemById(result);
+						if ((UnityEngine.Object)itemEntity != (UnityEngine.Object)null)
+						{
+							return itemEntity.Name;
+						}
+					}
+				}
+				else if (text == "CATEGORY")
+				{
+					ItemCategoryEntity itemCategoryEntity = ItemDatabase.FindItemCategory(text2);
+					if ((UnityEngine.Object)itemCategoryEntity != (UnityEngine.Object)null)
+					{
+						return itemCategoryEntity.categoryName.ToString();
+					}
+				}
+				else if (text == "NPC")
+				{
+					SocialIDEntity socialIDEntity = SocialIDDatabase.FindByName(text2);
+					if ((UnityEngine.Object)socialIDEntity != (UnityEngine.Object)null)
+					{
+						return socialIDEntity.aName.ToString();
+					}
+				}
+				else
+				{
+					if (text == "TEXT")
+					{
+						return Loc._(text2);
+					}
+					if (text == "CONST")
+					{
+						// Always reads constants from the dungeon's synced tables.
+						if (TryBuildConstReplacement(text2, useDungeonManager: true, out var replacement))
+						{
+							return replacement;
+						}
+					}
+					else if (text == "WEAPON")
+					{
+						if (int.TryParse(text2, out var result2))
+						{
+							WeaponEntity weaponEntity = WeaponDatabase.FindWeaponById(result2);
+							if ((UnityEngine.Object)weaponEntity != (UnityEngine.Object)null)
+							{
+								return weaponEntity.Name;
+							}
+						}
+					}
+					else if (text == "COSTUME")
+					{
+						CostumeEntity costumeEntity = CostumeDatabase.FindCostumeByID(text2);
+						if ((UnityEngine.Object)costumeEntity != (UnityEngine.Object)null)
+						{
+							return costumeEntity.aName.ToString();
+						}
+					}
+				}
+			}
+		}
+		catch (Exception)
+		{
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// When useDungeonManager is true only DungeonManager's synced table is read, with no fallback
+	/// to the loaded table, so lookups fail while no DungeonManager exists.
+	/// </summary>
+	public static bool TryGetConstValue(string key, out int constValue, bool useDungeonManager)
+	{
+		bool result = false;
+		constValue = 0;
+		key = key.ToUpperInvariant();
+		if (useDungeonManager)
+		{
+			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, int>)DungeonManager.Instance.constValueDictionary).TryGetValue(key, out var value))
+			{
+				result = true;
+				constValue = value;
+			}
+		}
+		else if (constValueDictionary != null && constValueDictionary.TryGetValue(key, out var value2))
+		{
+			result = true;
+			constValue = value2;
+		}
+		return result;
+	}
+
+	public static bool TryGetConstFloatValue(string key, out float constFloatValue, bool useDungeonManager)
+	{
+		bool result = false;
+		constFloatValue = 0f;
+		key = key.ToUpperInvariant();
+		if (useDungeonManager)
+		{
+			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, float>)DungeonManager.Instance.constFloatValueDictionary).TryGetValue(key, out var value))
+			{
+				result = true;
+				constFloatValue = value;
+			}
+		}
+		else if (constFloatValueDictionary != null && constFloatValueDictionary.TryGetValue(key, out var value2))
+		{
+			result = true;
+			constFloatValue = value2;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Returns 0 for a missing key, which cannot be told apart from a stored 0; use
+	/// TryGetConstValue when the difference matters.
+	/// </summary>
+	public static int GetConstValue(string key, bool useDungeonManager = true)
+	{
+		key = key.ToUpperInvariant();
+		if (useDungeonManager)
+		{
+			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, int>)DungeonManager.Instance.constValueDictionary).TryGetValue(key, out var value))
+			{
+				return value;
+			}
+		}
+		else if (constValueDictionary != null && constValueDictionary.TryGetValue(key, out var value2))
+		{
+			return value2;
+		}
+		return 0;
+	}
+
+	public static float GetConstFloatValue(string key, bool useDungeonManager = true)
+	{
+		key = key.ToUpperInvariant();
+		if (useDungeonManager)
+		{
+			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, float>)DungeonManager.Instance.constFloatValueDictionary).TryGetValue(key, out var value))
+			{
+				return value;
+			}
+		}
+		else if (constFloatValueDictionary != null && constFloatValueDictionary.TryGetValue(key, out var value2))
+		{
+			return value2;
+		}
+		return 0f;
+	}
+
+	/// <summary>
+	/// Returns the keyword followed by its linked detail entries, or an empty array for an unknown
+	/// keyword. Throws if called before Initialize.
+	/// </summary>
+	public static KeywordEntity[] GetConnecteDetailEntity(string keyword)
+	{
+		List<KeywordEntity> list = new List<KeywordEntity>();
+		if (keywordDictionary.ContainsKey(keyword))
+		{
+			KeywordEntity keywordEntity = keywordDictionary[keyword];
+			list.Add(keywordEntity);
+			list.AddRange(keywordEntity.connectedDetailEntities);
+		}
+		return list.ToArray();
+	}
+
+	public static bool IsInitialized()
+	{
+		return keywordDictionary != null;
+	}
+
+	public static KeywordEntity GetEntity(string keyword)
+	{
+		if (keywordDictionary == null)
+		{
+			return null;
+		}
+		if (keywordDictionary.ContainsKey(keyword))
+		{
+			return keywordDictionary[keyword];
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// Throws if called before Initialize, because the damage id table is still null.
+	/// </summary>
+	public static DamageIdEntity GetDamageIdEntity(string id)
+	{
+		if (!damageIdDictionary.TryGetValue(id, out var value))
+		{
+			return null;
+		}
+		return value;
+	}
+
+	/// <summary>
+	/// Adds a new mod keyword only; an existing key is never replaced here, and Modify must be used
+	/// instead. Throws if called before Initialize.
+	/// </summary>
+	public static void Register(KeywordEntity keyword)
+	{
+		if ((UnityEngine.Object)keyword == (UnityEngine.Object)null)
+		{
+			Debug.LogWarning((object)"[BratavexMod] Keyword Register: keyword is null");
+		}
+		else if (keywordDictionary.ContainsKey(keyword.keyword))
+		{
+			Debug.LogWarning((object)("[BratavexMod] Keyword Register: keyword " + keyword.keyword + " already exists, use Modify()"));
+		}
+		else
+		{
+			keywordDictionary[keyword.keyword] = keyword;
+			Debug.Log((object)("[BratavexMod] Keyword registered: " + keyword.keyword));
+		}
+	}
+
+	/// <summary>
+	/// Changes the registered entity in place, so later Convert calls see the change. An exception
+	/// from the modifier is logged and not rethrown.
+	/// </summary>
+	public static void Modify(string keyword, Action<KeywordEntity> modifier)
+	{
+		if (keywordDictionary.TryGetValue(keyword, out var obj))
+		{
+			try
+			{
+				modifier(obj);
+			}
+			catch (Exception ex)
+			{
+				Debug.LogError((object)$"[{"BratavexMod"}] Keyword Modify {keyword} failed: {ex}");
+			}
+		}
+		else
+		{
+			Debug.LogWarning((object)("[BratavexMod] Keyword Modify: keyword " + keyword + " not found"));
+		}
+	}
+}

@@ -1,0 +1,17 @@
+using UnityEngine;
+
+public class QQBossLineZone : MonoBehaviour
+{
+  /// <summary>
+  /// Diagonal orientation of a line zone, named by its start and end corners.
+  /// </summary>
+  public enum EDirection
+  {
+    TR_BL,
+    TL_BR
+  }
+
+  public BoxCollider2D boxCollider;
+  public Transform headPosition;
+  public EDirection direction;
+}

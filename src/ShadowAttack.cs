@@ -1,0 +1,9 @@
+using Mirror;
+using UnityEngine;
+
+/// <summary>
+/// Has no members, so attaching it adds no behaviour.
+/// </summary>
+public class ShadowAttack : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+using Mirror;
+using UnityEngine;
+
+public class ShopShelf : NetworkBehaviour
+{
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Serializable pair of a status effect id and its power.
+/// </summary>
+[System.Serializable]
+public struct StatusEffectOptions
+{
+    public string id;
+    public float power;
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Inherits all SubWeapon behaviour unchanged.
+/// </summary>
+public class SubWeapon_Shield : SubWeapon
+{
+
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+using UnityEngine.UI;
+using dev.performance;
+/// <summary>
+/// No members of its own; behaviour comes from UIBase.
+/// </summary>
+public class UI_HeartBar : UIBase
+{
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+public class UI_MinimapConnection : UIBase
+{
+
+}

@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class UI_PotionIconInStorage : MonoBehaviour
+{
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}

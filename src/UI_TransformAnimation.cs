@@ -1,0 +1,15 @@
+using UnityEngine;
+
+/// <summary>
+/// This class has empty lifecycle methods and adds no behavior to its object.
+/// </summary>
+public class UI_TransformAnimation : MonoBehaviour
+{
+    void Start()
+    {
+	}
+
+    void Update()
+    {
+	}
+}

@@ -1,0 +1,78 @@
+using UnityEngine;
+
+/// <summary>
+/// Only closes in, never backs away; the Farther case is unreachable from this state machine.
+/// </summary>
+public class UnitAI_Hedgehog_Mercenary : UnitAI_NewBasic
+{
+	public Timer tryAttackTimer = new Timer(3f);
+	private Unit_Hedgehog_Mercenary avatar;
+	private EApproachMovementType currentMovementType;
+
+	protected override void Awake()
+	{
+		base.Awake();
+		avatar = GetComponent<Unit_Hedgehog_Mercenary>();
+		tryAttackTimer.Ratio = Random.Range(0f, 0.75f);
+	}
+
+	protected override void OnAIUpdate_FoundEnemy()
+	{
+		base.OnAIUpdate_FoundEnemy();
+		if (avatar.CurrentState == Unit_Hedgehog_Mercenary.EState.Attack)
+		{
+			return;
+		}
+
+		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
+		float magnitude = vector.magnitude;
+		if (currentMovementType == EApproachMovementType.None)
+		{
+			// Approaches beyond 9 and stops inside 6.5, the same distance that allows an attack.
+			if (magnitude > 9f)
+			{
+				currentMovementType = EApproachMovementType.Closer;
+			}
+		}
+		else if (currentMovementType == EApproachMovementType.Closer && magnitude <= 6.5f)
+		{
+			currentMovementType = EApproachMovementType.None;
+		}
+		float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * num);
+		// Attack needs only distance and timer; there is no line-of-sight check.
+		if ((double)magnitude < 6.5 && tryAttackTimer.Update(0f))
+		{
+			avatar.Attack();
+		}
+
+		switch (currentMovementType)
+		{
+		default:
+			return;
+		case EApproachMovementType.None:
+			Avatar.Stop();
+			return;
+		case EApproachMovementType.Farther:
+			Avatar.Move(-vector);
+			return;
+		case EApproachMovementType.Closer:
+			if (IsPathAvailable)
+			{
+				Vector2 vector2 = CurrentPathNode - transform.position;
+				if (vector2.magnitude < 0.5f)
+				{
+					MoveNextPathNode();
+					return;
+				}
+
+				Avatar.Move(vector2);
+				return;
+
+			}
+			Avatar.Move(vector);
+			return;
+
+		}
+	}
+}

@@ -1,0 +1,72 @@
+using UnityEngine;
+
+/// <summary>
+/// Melee when close, hand stomp at range with line of sight; never moves by itself in this code.
+/// </summary>
+public class UnitAI_HugeSkeleton : UnitAI_NewBasic
+{
+	protected Unit_HugeSkeleton hugeSkeleton;
+
+	[Header("Distance")]
+	public float attackTryDistance = 5f;
+
+	public float attackLimitDistance = 15f;
+
+	private bool canAttack;
+
+	public Timer tryAttackTimer = new Timer(3f);
+
+	public Timer raycastTimer = new Timer(0.166f);
+
+	protected override void Awake()
+	{
+		base.Awake();
+		tryAttackTimer.Ratio = 0.5f;
+		hugeSkeleton = GetComponent<Unit_HugeSkeleton>();
+		// The earlier 0.5 assignment is overwritten here, so the start fill is 0.25 to 0.75.
+		tryAttackTimer.Ratio = Random.Range(0.25f, 0.75f);
+	}
+
+	protected override void OnAIUpdate_FoundEnemy()
+	{
+		base.OnAIUpdate_FoundEnemy();
+		if (hugeSkeleton.currentAction != 0)
+		{
+			return;
+		}
+		float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * num);
+		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
+		float magnitude = vector.magnitude;
+		if (raycastTimer.Update(Time.deltaTime))
+		{
+			if ((bool)Physics2D.Raycast(transform.position, vector.normalized, vector.magnitude, CombatManager.TileLayerMask))
+				canAttack = false;
+			else
+				canAttack = true;
+		}
+		// Beyond attackLimitDistance the stomp is blocked even with line of sight, until the next
+		// raycast refresh recomputes it.
+		if (magnitude > attackLimitDistance)
+		{
+			canAttack = false;
+		}
+		if (!tryAttackTimer.Check())
+		{
+			return;
+		}
+
+		// Melee has no line-of-sight requirement; the timer stays full while neither attack is
+		// possible.
+		if (magnitude < attackTryDistance)
+		{
+			hugeSkeleton.MeleeAttack();
+			tryAttackTimer.Ratio = 0f;
+		}
+		else if (canAttack && !hugeSkeleton.IsHandStompFiring)
+		{
+			hugeSkeleton.HandStomp(CurrentTarget);
+			tryAttackTimer.Ratio = 0f;
+		}
+	}
+}

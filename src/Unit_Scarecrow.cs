@@ -1,0 +1,8 @@
+using Mirror;
+using UnityEngine;
+
+public class Unit_Scarecrow : UnitAvatar
+{
+    public Unit_Scarecrow() { }
+    public override bool Weaved() { return true; }
+}

@@ -1,0 +1,31 @@
+using UnityEngine;
+
+/// <summary>
+/// Sets the dagger's critFury flag while enabled; other weapon types ignore this addon.
+/// </summary>
+public class WeaponAddonDagger_CritFury : WeaponAddon
+{
+    protected override void OnEnableAddon()
+    {
+        base.OnEnableAddon();
+
+        if (parent is WeaponSimple_Dagger)
+        {
+            WeaponSimple_Dagger dagger = (WeaponSimple_Dagger)parent;
+
+            dagger.critFury = true;
+        }
+    }
+
+    protected override void OnDisableAddon()
+    {
+        base.OnDisableAddon();
+
+        if (parent is WeaponSimple_Dagger)
+        {
+            WeaponSimple_Dagger dagger = (WeaponSimple_Dagger)parent;
+
+            dagger.critFury = false;
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using UnityEngine;
+
+/// <summary>
+/// Sets the dagger's enhancedDashAttack flag while enabled; other weapon types ignore this addon.
+/// </summary>
+public class WeaponAddonDagger_EnhancedDashAttack : WeaponAddon
+{
+    protected override void OnEnableAddon()
+    {
+        base.OnEnableAddon();
+
+        if (parent is WeaponSimple_Dagger)
+        {
+            WeaponSimple_Dagger dagger = (WeaponSimple_Dagger)parent;
+
+            dagger.enhancedDashAttack = true;
+        }
+    }
+
+    protected override void OnDisableAddon()
+    {
+        base.OnDisableAddon();
+
+        if (parent is WeaponSimple_Dagger)
+        {
+            WeaponSimple_Dagger dagger = (WeaponSimple_Dagger)parent;
+
+            dagger.enhancedDashAttack = false;
+        }
+    }
+}

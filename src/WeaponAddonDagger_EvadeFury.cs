@@ -1,0 +1,31 @@
+using UnityEngine;
+
+/// <summary>
+/// Applies the inherited status stats and sets the dagger's evadeFury flag while enabled.
+/// </summary>
+public class WeaponAddonDagger_EvadeFury : WeaponAddonCommon_StatusUnsafe
+{
+    protected override void OnEnableAddon()
+    {
+        base.OnEnableAddon();
+
+        if (parent is WeaponSimple_Dagger)
+        {
+            WeaponSimple_Dagger dagger = (WeaponSimple_Dagger)parent;
+
+            dagger.evadeFury = true;
+        }
+    }
+
+    protected override void OnDisableAddon()
+    {
+        base.OnDisableAddon();
+
+        if (parent is WeaponSimple_Dagger)
+        {
+            WeaponSimple_Dagger dagger = (WeaponSimple_Dagger)parent;
+
+            dagger.evadeFury = false;
+        }
+    }
+}

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using Cysharp.Threading.Tasks;
 using Mirror;
-using Unity.VisualScripting;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 using Random = UnityEngine.Random;

@@ -9,7 +9,7 @@ public class ActiveSkill_Smokescreen : ActiveSkill
 {
 	[Header("Smokescreen")]
 	public CharacterBuff smokeBuffPrefab;
-	public Timer smokescreenTimer = new Timer(10f, isAutoReset: false, isAutoStart: false);
+	public Timer smokescreenTimer = new Timer(10f, resetOnTime: false, autoStart: false);
 	public float smokeRadius = 1.5f;
 
 	public SmokescreenParticle particle;

@@ -1,5 +1,4 @@
 using System;
-using ZALVAVIO.AddressableReferenceMap;
 using Mirror;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ZALVAVIO.AddressableReferenceMap;
 using Mirror;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using ZALVAVIO.AddressableReferenceMap;
 using Mirror;
 using TMPro;
 using UnityEngine;

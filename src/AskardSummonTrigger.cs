@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using FMODUnity;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Runs only on the server: damage, homing and destruction happen there, clients only receive the
@@ -12,6 +13,13 @@ public class AskardSummonTrigger : NetworkBehaviour
 {
     [SyncVar]
     public UnitAvatar owner;
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 1uL, null);
+    }
     
     public Timer hitCheckTimer = new Timer(0.2f);
     public float hitCheckRadius = 0.65f;

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Mirror;
 using UnityEngine.Animations;
+using System.Runtime.InteropServices;
 
 public class AskardTentacle : BreakableProp
 {
@@ -23,6 +24,14 @@ public class AskardTentacle : BreakableProp
     
     [SyncVar]
     public bool meleeState = false;
+
+    public bool NetworkmeleeState
+    {
+        get => meleeState;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref meleeState, 16uL, null);
+    }
+
     #endregion
 
     #region Bullet
@@ -30,6 +39,14 @@ public class AskardTentacle : BreakableProp
     public GameObject bulletPrefab;
     [SyncVar]
     public bool bulletState = false;
+
+    public bool NetworkbulletState
+    {
+        get => bulletState;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref bulletState, 32uL, null);
+    }
+
     int bulletStateCounter = 0;
     public int bulletCount = 4;
     public Timer bulletStateTimer = new Timer(3f);

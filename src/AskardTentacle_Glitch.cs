@@ -4,6 +4,7 @@ using FMODUnity;
 using JetBrains.Annotations;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class AskardTentacle_Glitch : BreakableProp
 {
@@ -11,6 +12,13 @@ public class AskardTentacle_Glitch : BreakableProp
 
 	[SyncVar]
 	public UnitAvatar owner;
+
+	public UnitAvatar Networkowner
+	{
+		get => owner;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref owner, 16uL, null);
+	}
 
 	public UnitAI_BossBasic ownerAi;
 
@@ -20,6 +28,13 @@ public class AskardTentacle_Glitch : BreakableProp
 
 	[SyncVar]
 	public bool isHide;
+
+	public bool NetworkisHide
+	{
+		get => isHide;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isHide, 32uL, null);
+	}
 
 	[Header("Bullet")]
 	public GameObject bulletPrefab;
@@ -41,6 +56,13 @@ public class AskardTentacle_Glitch : BreakableProp
 
 	[SyncVar]
 	public bool bulletState;
+
+	public bool NetworkbulletState
+	{
+		get => bulletState;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref bulletState, 64uL, null);
+	}
 
 	[Header("Target Search")]
 	public Timer targetSearchTimer = new Timer(1.5f);

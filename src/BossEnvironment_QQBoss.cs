@@ -567,7 +567,7 @@ public partial class BossEnvironment_QQBoss : BossEnvironment
             if (GameCamera.Instance &&
                 GameCamera.Instance.Observer)
             {
-                Character character = GameCamera.Instance.Observer;
+                PlayerAvatar character = GameCamera.Instance.Observer;
                 PlayerLocalDataStorage localDataStorage = character.localDataStorage;
 
                 if (localDataStorage)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class BossRewardSpawner : NetworkBehaviour, IRandomID
 {
@@ -14,6 +15,14 @@ public class BossRewardSpawner : NetworkBehaviour, IRandomID
     }
 
     [SyncVar] public int randomID = -1;
+
+    public int NetworkrandomID
+    {
+        get => randomID;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref randomID, 1uL, null);
+    }
+
     public List<string> rewardPool = new List<string>();
     const int NumberOfRewards = 4;
     const int NumberOfSelectableRewards = 2;

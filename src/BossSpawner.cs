@@ -1,5 +1,4 @@
 using FMODUnity;
-using Heathen.Steamworks;
 using Mirror;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-side controller for one boss room. It spawns and scales the boss, starts the fight when a
@@ -98,8 +98,24 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 	[Header("아바타")]
 	[SyncVar]
 	public UnitAvatar bossObject;
+
+	public UnitAvatar NetworkbossObject
+	{
+		get => bossObject;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref bossObject, 2uL, null);
+	}
+
 	[SyncVar]
 	public UnitAI_BossBasic bossAI;
+
+	public UnitAI_BossBasic NetworkbossAI
+	{
+		get => bossAI;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref bossAI, 4uL, null);
+	}
+
 	bool isRandomIDInitialized;
 
 	private EBattlePhase battlePhase;
@@ -110,6 +126,14 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 	[Header("Clear Switch")]
 	[SyncVar]
 	public string clearSwitchName = "";
+
+	public string NetworkclearSwitchName
+	{
+		get => clearSwitchName;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref clearSwitchName, 8uL, null);
+	}
+
 	public void ChangeBossStartBattleDetectTypeToCollider()
 	{
 		if (isServer)
@@ -135,6 +159,14 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 	public Vector2 playerPreventArea_rt;
 	[SyncVar]
 	public bool playerPrevent;
+
+	public bool NetworkplayerPrevent
+	{
+		get => playerPrevent;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref playerPrevent, 16uL, null);
+	}
+
 	/// <summary>
 	/// Tracks whether this client applied the movement limit to its own observer. The limit must be
 	/// undone when playerPrevent clears or the spawner is destroyed.

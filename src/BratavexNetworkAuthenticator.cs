@@ -4,7 +4,6 @@ using Steamworks;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using UI.CombatLog.View;
 using UnityEngine;
 using UnityEngine.SocialPlatforms.Impl;
 

@@ -5,6 +5,7 @@ using Mirror;
 using UnityEngine.Rendering;
 using FMOD.Studio;
 using FMODUnity;
+using System.Runtime.InteropServices;
 
 public class BreakableProp : CombatBehaviour, IRandomID
 {
@@ -53,6 +54,14 @@ public class BreakableProp : CombatBehaviour, IRandomID
 
     [SyncVar]
     public EDamageElementalType elementalType;
+
+    public EDamageElementalType NetworkelementalType
+    {
+        get => elementalType;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref elementalType, 2uL, null);
+    }
+
     #endregion
 
     /// <summary>
@@ -78,11 +87,25 @@ public class BreakableProp : CombatBehaviour, IRandomID
     [SyncVar]
     public bool CanBeBroken = true;
 
+    public bool NetworkCanBeBroken
+    {
+        get => CanBeBroken;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref CanBeBroken, 4uL, null);
+    }
+
     /// <summary>
     /// Is this prop broken?
     /// </summary>
     [SyncVar]
     public bool IsBroken;
+
+    public bool NetworkIsBroken
+    {
+        get => IsBroken;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref IsBroken, 8uL, null);
+    }
 
     /// <summary>
     /// Fragment that fly off after breaking

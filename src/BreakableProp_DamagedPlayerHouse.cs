@@ -3,6 +3,7 @@ using FMODUnity;
 using Miniscript;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// House that rises through build steps from delivered wood and takes hits only from the target
@@ -32,6 +33,13 @@ public class BreakableProp_DamagedPlayerHouse : BreakableProp
 
     [SyncVar]
     public int currentStep;
+
+    public int NetworkcurrentStep
+    {
+        get => currentStep;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentStep, 16uL, null);
+    }
 
     Timer delayTimer = new Timer(0.1f);
     Timer hitSwitchDelay = new Timer(1f);

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
-using DBEnum;
 using UnityEngine;
 using System;
 using System.Xml.Linq;
 using Mirror;
-using RPGGame.Fsm;
 
 /// <summary>
 /// A breakable barrier made of up to ten segment objects laid out in a row or column, with

@@ -1,9 +1,9 @@
-using DBEnum;
 using UnityEngine;
 using System;
 using System.Xml.Linq;
 using FMODUnity;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// One side of a linked portal pair; breaking the entrance opens a passage that moves the player to
@@ -16,13 +16,35 @@ public class BreakableProp_HiddenPortal : BreakableProp, IHiddenPortal, IXml
     [SyncVar]
     public HiddenPortalSide passageDir;
 
+    public HiddenPortalSide NetworkpassageDir
+    {
+        get => passageDir;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref passageDir, 16uL, null);
+    }
+
     [SyncVar]
     public Vector2 targetPosition;
+
+    public Vector2 NetworktargetPosition
+    {
+        get => targetPosition;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref targetPosition, 32uL, null);
+    }
 
     public GameObject activePortalFxPrefab;
 
     [SyncVar(hook = nameof(OnIsConnectedChanged))]
     public bool isConnected = false;
+
+    public bool NetworkisConnected
+    {
+        get => isConnected;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isConnected, 64uL, OnIsConnectedChanged);
+    }
+
     private Action onBreak;
 
     public Interactable interactable;

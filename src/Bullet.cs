@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 
 public class Bullet : ProjectileBase
@@ -95,6 +96,13 @@ public class Bullet : ProjectileBase
 	[SyncVar]
 	public float height;
 
+	public float Networkheight
+	{
+		get => height;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref height, 65536uL, null);
+	}
+
 	
 	public float attackSucceededFxAngleError = 20f;
 
@@ -114,6 +122,14 @@ public class Bullet : ProjectileBase
 	
 	[SyncVar]
 	public UnitAvatar Owner;
+
+	public UnitAvatar NetworkOwner
+	{
+		get => Owner;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref Owner, 131072uL, null);
+	}
+
 	public bool canAttackEvenIfOwnerIsNull;
 	
 	[Header("CollisionType")]
@@ -204,6 +220,14 @@ public class Bullet : ProjectileBase
 	[Header("Transparent")]
 	[SyncVar]
 	public bool canBeTransparentOnMultiplayer;
+
+	public bool NetworkcanBeTransparentOnMultiplayer
+	{
+		get => canBeTransparentOnMultiplayer;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref canBeTransparentOnMultiplayer, 262144uL, null);
+	}
+
 	public bool isTransparentRenderMode;
 
 	public List<CombatBehaviour> SharedTarget => sharedTarget;

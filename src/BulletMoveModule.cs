@@ -1,6 +1,7 @@
 using System;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 
 [DisallowMultipleComponent]
@@ -19,6 +20,13 @@ public class BulletMoveModule : NetworkBehaviour
     /// </summary>
     [SyncVar(hook = nameof(OnCanMoveCountChanged))]
     public int canMoveCount;
+
+    public int NetworkcanMoveCount
+    {
+        get => canMoveCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref canMoveCount, 1uL, OnCanMoveCountChanged);
+    }
 
     [Header("Destroy On Time")]
     public Timer destroyTimer = new Timer(3);

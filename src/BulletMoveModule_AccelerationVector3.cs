@@ -1,6 +1,7 @@
 using System;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Straight shot that speeds up from startSpeed to maxSpeed, can home onto a target, bounce off
@@ -37,6 +38,13 @@ public class BulletMoveModule_AccelerationVector3 : BulletMoveModule
     public bool lookAtDirection = true;
     [SyncVar]
     float visualAngle;
+
+    public float NetworkvisualAngle
+    {
+        get => visualAngle;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref visualAngle, 2uL, null);
+    }
 
     public bool ignoreHomingScaleBySpeed = false;
 

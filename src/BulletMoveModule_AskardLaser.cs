@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Laser whose start can be held back by a delay timer; isStart is a SyncVar so clients see when it
@@ -9,6 +10,14 @@ public class BulletMoveModule_AskardLaser : BulletMoveModule_Laser
 {
     [SyncVar]
     public bool isStart;
+
+    public bool NetworkisStart
+    {
+        get => isStart;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isStart, 4uL, null);
+    }
+
     public override int OnMove(RaycastHit2D[] hits)
     {   
         // Flips isStart once when the delay elapses; clearing the checker stops later frames from

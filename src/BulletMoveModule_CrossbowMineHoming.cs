@@ -2,6 +2,7 @@ using System;
 using Mirror;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 
 /// <summary>
@@ -13,11 +14,27 @@ public class BulletMoveModule_CrossbowMineHoming : BulletMoveModule
     [Header("Move")]
     [SyncVar]
 	public int movementPhase;
+
+	public int NetworkmovementPhase
+	{
+		get => movementPhase;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref movementPhase, 2uL, null);
+	}
+
     /// <summary>
     /// Phase and velocity are SyncVars, so changes must go through the Network setters to reach
     /// clients.
     /// </summary>
     [SyncVar] public Vector2 velocity = Vector2.zero;
+
+    public Vector2 Networkvelocity
+    {
+        get => velocity;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref velocity, 4uL, null);
+    }
+
     private Timer phase0Timer = new Timer(0.6f);
     public float moveSpeed = 8;
     public float stopSpeed = 0.5f;

@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// 일정 시간동안 길이가 늘어나는 레이저형 투사체
@@ -11,6 +12,14 @@ public class BulletMoveModule_Laser : BulletMoveModule
 	/// </summary>
 	[Header("Laser"), SyncVar]
 	public float maxLaserDistance = 99.0f;
+
+	public float NetworkmaxLaserDistance
+	{
+		get => maxLaserDistance;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref maxLaserDistance, 2uL, null);
+	}
+
 	public float minLaserDistance;
 	public float headPartSize;
 	public float endPartSize;

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Beam that stays at its origin and stretches toward its angle; length is recomputed on clients
@@ -9,6 +10,14 @@ public class BulletMoveModule_Laser_CustomBody : BulletMoveModule {
 	[Header("Laser")]
 	[SyncVar]
 	public float maxLaserDistance = 99.0f;
+
+	public float NetworkmaxLaserDistance
+	{
+		get => maxLaserDistance;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref maxLaserDistance, 2uL, null);
+	}
+
 	public float minLaserDistance;
 
 	[Tooltip("총구(Head) 구간 길이. Body는 head-local 이 길이에서 시작하고 그만큼 짧게 그려진다. Initialize에서 Body 시작 위치를 이 값으로 강제한다.")]

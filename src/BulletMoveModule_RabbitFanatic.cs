@@ -39,8 +39,8 @@ public class BulletMoveModule_RabbitFanatic : BulletMoveModule {
 				CanMove = true;
 
 				if(Bullet.isHomingTargetEnabled && Bullet.homingPower > 0.0f) {
-					Vector3 dir = Bullet.HomingTargetPos-transform.position;
-					moveAngle = BratavexUtility.GetAngleFromVector(dir) + UnityEngine.Random.Range(-randomErrorRangeRadius, randomErrorRangeRadius);
+					Vector3 targetDir = Bullet.HomingTargetPos-transform.position;
+					moveAngle = BratavexUtility.GetAngleFromVector(targetDir) + UnityEngine.Random.Range(-randomErrorRangeRadius, randomErrorRangeRadius);
 				}
 				else {
 					moveAngle = UnityEngine.Random.Range(0.0f, 360.0f);

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-side hitscan: one ray hits every hitbox along its path, and the drawn length stops at the
@@ -19,6 +20,13 @@ public class BulletMoveModule_RaycastArrow : BulletMoveModule
     private float dist;
     [SyncVar]
     public float rayAngle;
+
+    public float NetworkrayAngle
+    {
+        get => rayAngle;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rayAngle, 2uL, null);
+    }
 
     public override void OnStartClient()
     {

@@ -1,6 +1,7 @@
 using UnityEngine;
 using Mirror;
 using UnityEngine.Rendering.Universal;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// A ring whose collider scale grows each frame; the server casts the ring edge for hits.
@@ -11,6 +12,13 @@ public class BulletMoveModule_RingWave : BulletMoveModule
     public float ringMoveSpeed = 2f;
     [SyncVar]
     public float moveScale = 1f;
+
+    public float NetworkmoveScale
+    {
+        get => moveScale;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref moveScale, 2uL, null);
+    }
 
     private ParticleSystem.ShapeModule shape;
     private ParticleSystem.EmissionModule emission;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Straight shot with optional wait, homing, bounce, and trail effects. The server moves it and
@@ -41,6 +42,13 @@ public class BulletMoveModule_UniformVector2 : BulletMoveModule
 
     [SyncVar]
     public float moveAngle = 0f;
+
+    public float NetworkmoveAngle
+    {
+        get => moveAngle;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref moveAngle, 2uL, null);
+    }
 
     [Header("Homing")]
     public float homingAngleSpeed = 400f;

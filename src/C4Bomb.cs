@@ -5,6 +5,7 @@ using FMODUnity;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Serialization;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Networked bomb stuck to a target; server tracks live bombs and clients each spawn their own
@@ -18,7 +19,22 @@ public class C4Bomb : NetworkBehaviour
     public static List<C4Bomb> activeC4Bombs = new List<C4Bomb>();
 
     [SyncVar] public UnitAvatar target;
+
+    public UnitAvatar Networktarget
+    {
+        get => target;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref target, 1uL, null);
+    }
+
     [SyncVar] public UnitAvatar owner;
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 2uL, null);
+    }
 
     public GameObject bombLocalPrefab;
     private C4BombVisual bombLocalInstance = null;

@@ -1,6 +1,5 @@
 using HeathenEngineering.SteamworksIntegration.API;
 using Mirror;
-using Unity.VisualScripting;
 using UnityEngine;
 
 /// <summary>

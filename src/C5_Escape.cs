@@ -1,6 +1,5 @@
 using FMODUnity;
 using Steamworks;
-using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using FMODUnity;
+using System.Runtime.InteropServices;
 
 public abstract class CharacterBuff : NetworkBehaviour, IKeywordValueConvertible
 {
@@ -34,6 +35,13 @@ public abstract class CharacterBuff : NetworkBehaviour, IKeywordValueConvertible
     public float defaultDuration = 5f;
 
     [SyncVar] public UnitAvatar Target;
+
+    public UnitAvatar NetworkTarget
+    {
+        get => Target;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref Target, 1uL, null);
+    }
 
     Timer buffTimer = new Timer(10f);
     /// <summary>
@@ -324,7 +332,7 @@ public abstract class CharacterBuff : NetworkBehaviour, IKeywordValueConvertible
         ApplyStatus();
     }
 
-    public virtual List<(string keyword, string value)> ConvertValue()
+    public virtual List<(string, string)> ConvertValue()
     {
         return new List<(string, string)>()
         {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Networked timed status on a unit. The server owns the timer, the stacks and when the effect
@@ -38,13 +39,36 @@ public abstract class CharacterDebuff : NetworkBehaviour, IKeywordValueConvertib
 
     [Header("Stack")] 
     [SyncVar] public sbyte CurrentStack;
+
+    public sbyte NetworkCurrentStack
+    {
+        get => CurrentStack;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref CurrentStack, 1uL, null);
+    }
+
     /// <summary>
     /// Base effects do not stack. Subclasses raise this limit.
     /// </summary>
     public virtual int MaxStackCount { get; } = 1;
 
     [SyncVar] public UnitAvatar Target;
+
+    public UnitAvatar NetworkTarget
+    {
+        get => Target;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref Target, 2uL, null);
+    }
+
     [SyncVar] public UnitAvatar Attacker;
+
+    public UnitAvatar NetworkAttacker
+    {
+        get => Attacker;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref Attacker, 4uL, null);
+    }
 
     public float Amplified { get; private set; } = 1f;
 

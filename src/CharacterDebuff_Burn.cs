@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Fire debuff that damages the target every tick, scaled by stacks. Blue-burn attackers can deal
@@ -18,6 +19,13 @@ public class CharacterDebuff_Burn : CharacterDebuff
     
     [SyncVar(hook = nameof(OnIsBlueBurnChanged))]
     public bool isBlueBurn;
+
+    public bool NetworkisBlueBurn
+    {
+        get => isBlueBurn;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isBlueBurn, 8uL, OnIsBlueBurnChanged);
+    }
 
     [Header("Blue Burn")]
     public GameObject blueBurnStartFxPrefab;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Combined burn and shock debuff: ticks fire damage while active and fires an electric burst
@@ -15,6 +16,13 @@ public class CharacterDebuff_Plasma : CharacterDebuff
 
 	[SyncVar(hook = "OnIsBlueBurnChanged")]
 	public bool isBlueBurn;
+
+	public bool NetworkisBlueBurn
+	{
+		get => isBlueBurn;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isBlueBurn, 8uL, OnIsBlueBurnChanged);
+	}
 
 	public GameObject damageFxPrefab;
 

@@ -9,7 +9,7 @@ public class CharacterDebuff_QliphothDeath : CharacterDebuff
 	public string id = "QLIPHOTHDEATH";
 
 	[Header("Damage")]
-	public Timer deathTimer = new Timer(1f, isRepeat: false, isAlwaysRepeat: false);
+	public Timer deathTimer = new Timer(1f, resetOnTime: false, autoStart: false);
 
 	public string damageId = "Debuff_QliphothDeath";
 

@@ -1,6 +1,5 @@
 using Mirror;
 using System.Collections;
-using Tasseled.Artifact;
 using UnityEngine;
 
 /// <summary>

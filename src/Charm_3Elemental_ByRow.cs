@@ -1,4 +1,3 @@
-using Tasseled.Artifact;
 using UnityEngine;
 using Mirror;
 using System.Collections.Generic;

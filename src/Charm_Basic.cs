@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class Charm_Basic : NetworkBehaviour
 {
@@ -18,8 +19,23 @@ public class Charm_Basic : NetworkBehaviour
     [Header("Inventory")]
     [SyncVar]
     public sbyte xIdx;
+
+    public sbyte NetworkxIdx
+    {
+        get => xIdx;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref xIdx, 1uL, null);
+    }
+
     [SyncVar]
     public sbyte yIdx;
+
+    public sbyte NetworkyIdx
+    {
+        get => yIdx;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref yIdx, 2uL, null);
+    }
 
     [Header("Effect")]
     public LocalizedString[] effectsString = new LocalizedString[1]
@@ -32,19 +48,67 @@ public class Charm_Basic : NetworkBehaviour
     public bool isUniqueEffect = false;
     [SyncVar]
     public bool IsEffectEnabled = false;
+
+    public bool NetworkIsEffectEnabled
+    {
+        get => IsEffectEnabled;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref IsEffectEnabled, 4uL, null);
+    }
+
     [SyncVar(hook = nameof(HookEffectEnabledLevel))]
     public int EffectEnabledLevel = 0;
+
+    public int NetworkEffectEnabledLevel
+    {
+        get => EffectEnabledLevel;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref EffectEnabledLevel, 8uL, HookEffectEnabledLevel);
+    }
+
     [HideInInspector, SyncVar]
     public int limitedEffectEnabledLevel = 0;
+
+    public int NetworklimitedEffectEnabledLevel
+    {
+        get => limitedEffectEnabledLevel;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref limitedEffectEnabledLevel, 16uL, null);
+    }
+
     [SyncVar]
     public bool IsPenaltyEnabled = false;
+
+    public bool NetworkIsPenaltyEnabled
+    {
+        get => IsPenaltyEnabled;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref IsPenaltyEnabled, 32uL, null);
+    }
+
     [SyncVar]
     public bool IsUniqueEffectRegistered = false;
+
+    public bool NetworkIsUniqueEffectRegistered
+    {
+        get => IsUniqueEffectRegistered;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref IsUniqueEffectRegistered, 64uL, null);
+    }
+
     private int itemInstanceID;
 
     [Header("Arrangement Bonus")]
     [SyncVar(hook = nameof(HookArrangementBonusKeyChanged))]
     private string arrangementBonusKey = "";
+
+    public string NetworkarrangementBonusKey
+    {
+        get => arrangementBonusKey;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref arrangementBonusKey, 128uL, HookArrangementBonusKeyChanged);
+    }
+
     public readonly List<string> arrangementBonusIDs = new List<string>();
     private const string ArrangementBonusIDSeparator = "\n";
 
@@ -582,6 +646,14 @@ public class Charm_Basic : NetworkBehaviour
 
     [SyncVar]
     public UnitAvatar Avatar;
+
+    public UnitAvatar NetworkAvatar
+    {
+        get => Avatar;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref Avatar, 256uL, null);
+    }
+
     public bool itemUpdateDirtyBit;
 
     #region Weapon & Others

@@ -5,6 +5,7 @@ using FMOD.Studio;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 
 /// <summary>
@@ -17,7 +18,23 @@ public class Charm_FireChakram : Charm_Basic, IAttackableCharm
     #region Angle
     [Header("Angle")]
     [SyncVar] public float angle;
+
+    public float Networkangle
+    {
+        get => angle;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref angle, 512uL, null);
+    }
+
     [SyncVar] public float orbitRadius = 2;
+
+    public float NetworkorbitRadius
+    {
+        get => orbitRadius;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref orbitRadius, 1024uL, null);
+    }
+
     float clientAngle = 0;
     float clientOrbitRadius = 2;
     public float angleSpeed = 300;
@@ -31,6 +48,14 @@ public class Charm_FireChakram : Charm_Basic, IAttackableCharm
     public float charkramAttackRadius = 0.25f;
     [SyncVar(hook = nameof(OnCurrentChakramCountChanged))]
     public int currentChakramCount;
+
+    public int NetworkcurrentChakramCount
+    {
+        get => currentChakramCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentChakramCount, 2048uL, OnCurrentChakramCountChanged);
+    }
+
     public GameObject slashFxPrefab;
     public EventReference slashSoundEvent;
 

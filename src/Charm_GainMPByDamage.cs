@@ -1,4 +1,3 @@
-using pdq = PathologicalGames;
 using FMODUnity;
 using UnityEngine;
 

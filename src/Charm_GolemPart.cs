@@ -1,4 +1,3 @@
-using BratavexFirst;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using FMOD.Studio;
@@ -6,7 +5,6 @@ using FMODUnity;
 using XNode;
 using Cysharp.Threading.Tasks;
 using Mirror;
-using pdq = PathologicalGames;
 
 /// <summary>
 /// Golem that follows its owner at a slot offset reserved from the avatar.

@@ -1,5 +1,4 @@
 using System;
-using BratavexFirst;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using FMOD.Studio;
@@ -7,7 +6,6 @@ using FMODUnity;
 using XNode;
 using Cysharp.Threading.Tasks;
 using Mirror;
-using pdq = PathologicalGames;
 
 /// <summary>
 /// Golem that holds one continuous laser while the attack is held, after a delayTime wind-up.

@@ -1,5 +1,4 @@
 using System;
-using pdq = PathologicalGames;
 using FMODUnity;
 using UnityEngine;
 
@@ -124,8 +123,8 @@ public class Charm_GreenGi : Charm_StatusInstance, IAttackableCharm
 		}
 		// The attack spawns attackCreateRadius units out from the avatar toward the source.
 		Vector2 vector2 = (Vector2)NetworkAvatar.transform.position + normalized.normalized * attackCreateRadius;
-		float damage = Charm_Basic.CalculateDamage(this);
-		fireData[dataIdx].CreateAttack(EDamageFromType.None, damage, damageId, scale: true, NetworkAvatar, vector2, vector2 + Vector2.up * 0.1f);
+		float attackDamage = Charm_Basic.CalculateDamage(this);
+		fireData[dataIdx].CreateAttack(EDamageFromType.None, attackDamage, damageId, scale: true, NetworkAvatar, vector2, vector2 + Vector2.up * 0.1f);
 	}
 
 	public float GetDamage(UnitAvatar avatar)

@@ -1,4 +1,3 @@
-using BratavexFirst;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering.Universal;
@@ -6,7 +5,6 @@ using FMOD.Studio;
 using FMODUnity;
 using Cysharp.Threading.Tasks;
 using Mirror;
-using pdq = PathologicalGames;
 
 /// <summary>
 /// Applies buffPrefab, amplified by level, whenever a guard succeeds, or only on perfect guards

@@ -14,7 +14,6 @@ using Febucci.UI;
 using Mirror;
 using FMODUnity;
 using Febucci.UI.Core;
-using Unity.VisualScripting;
 using Object = UnityEngine.Object;
 
 /// <summary>

@@ -5,6 +5,7 @@ using Mirror;
 using TMPro;
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 public class Charm_IceBow : Charm_Active, IAttackableCharm
 {
     [Header("Bow")]
@@ -21,14 +22,37 @@ public class Charm_IceBow : Charm_Active, IAttackableCharm
 
     [SyncVar]
     public bool arrowFiring = false;
+
+    public bool NetworkarrowFiring
+    {
+        get => arrowFiring;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref arrowFiring, 65536uL, null);
+    }
+
     [SyncVar(hook = nameof(HookReadyArrowCount))]
     public int readyArrowCount = 0;
+
+    public int NetworkreadyArrowCount
+    {
+        get => readyArrowCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref readyArrowCount, 131072uL, HookReadyArrowCount);
+    }
 
     Timer arrowReloadTimer = new Timer(0.5f);
     int previousReadyArrowCount = 0;
     
     [SyncVar]
     public short arrowAimingAngle = 0;
+
+    public short NetworkarrowAimingAngle
+    {
+        get => arrowAimingAngle;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref arrowAimingAngle, 262144uL, null);
+    }
+
     Vector3 arrowAnimingTargetPos = Vector3.zero;
 
     [Header("UI")]

@@ -2,8 +2,8 @@ using System.Collections;
 using System.Collections.Generic;
 using FMODUnity;
 using UnityEngine;
-using Heathen.SteamworksIntegration;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Charm that charges, then throws a hammer or, with the ICEHAMMERSCYTHE stat, a scythe toward the
@@ -23,6 +23,14 @@ public class Charm_IceHammer : Charm_StatusInstance, IAttackableCharm
     /// which weapon model is visible.
     /// </summary>
     [SyncVar(hook = nameof(HookAttackState))] public int attackState; // 0: Idle, 1: ChargeCompleted Wind up, Ready to throw the hammer, 2: Throw the hammer
+
+    public int NetworkattackState
+    {
+        get => attackState;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref attackState, 65536uL, HookAttackState);
+    }
+
     public GameObject hammerBody;
     public StudioEventEmitter throwSound;
 

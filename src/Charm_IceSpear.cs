@@ -4,7 +4,6 @@ using UnityEngine;
 
 using Mirror;
 using FMODUnity;
-using Heathen.SteamworksIntegration;
 
 /// <summary>
 /// Charm that fires spears across the screen at a target's height, or along the weapon aim when

@@ -1,13 +1,10 @@
 using UnityEngine;
-using Heathen.SteamworksIntegration.UI;
 using Steamworks;
 using System.Net.Sockets;
 using System;
 using Mirror;
-using Heathen.SteamworksIntegration;
 using TMPro;
 using Cysharp.Threading.Tasks;
-using Unity.Services.Core;
 using UnityEngine.Rendering.Universal;
 
 /// <summary>

@@ -1,15 +1,12 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Heathen.SteamworksIntegration.UI;
 using Steamworks;
 using System.Net.Sockets;
 using System;
 using Mirror;
-using Heathen.SteamworksIntegration;
 using System.Linq;
 using Cysharp.Threading.Tasks;
-using Unity.Services.Core;
 using UnityEngine.Rendering.Universal;
 
 /// <summary>

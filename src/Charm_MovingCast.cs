@@ -1,9 +1,8 @@
 using UnityEngine;
 
 #region
-using Loc;
+using static Loc;
 using Mirror;
-using SpriteFx;
 #endregion
 
 /// <summary>

@@ -2,9 +2,8 @@ using UnityEngine;
 
 #region
 using FMODUnity;
-using Loc;
+using static Loc;
 using Mirror;
-using SpriteFx;
 #endregion
 
 /// <summary>

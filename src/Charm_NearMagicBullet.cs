@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 #region
-using Loc;
+using static Loc;
 using Mirror;
 #endregion
 

@@ -1,9 +1,7 @@
 using UnityEngine;
 
 #region
-using Loc;
 using Mirror;
-using SpriteFx;
 #endregion
 
 /// <summary>

@@ -2,7 +2,6 @@ using UnityEngine;
 using FMODUnity;
 using Mirror;
 using Color = UnityEngine.Color;
-using SerializedDictionary;
 using Random = UnityEngine.Random;
 
 public class Charm_ReservedMPBonus : Charm_Basic

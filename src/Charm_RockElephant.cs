@@ -4,7 +4,6 @@ using UnityEngine;
 using FMODUnity;
 using Mirror;
 using Color = UnityEngine.Color;
-using SerializedDictionary;
 using Random = UnityEngine.Random;
 
 /// <summary>

@@ -1,4 +1,4 @@
-using Loc;
+using static Loc;
 using Mirror;
 using UnityEngine;
 

@@ -1,6 +1,6 @@
 using Mirror;
 using UnityEngine;
-using Loc;
+using static Loc;
 
 /// <summary>
 /// Spawns an orbiting bat on the server; with the SUPERPLANET stat its fire timer fills faster as

@@ -1,6 +1,6 @@
 using Mirror;
 using UnityEngine;
-using Loc;
+using static Loc;
 /// <summary>
 /// A bat variant whose shots per volley scale with level through countByLevel.
 /// </summary>

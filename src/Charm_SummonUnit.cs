@@ -1,7 +1,6 @@
 using Mirror;
 using UnityEngine;
 using FMODUnity;
-using Loc;
 
 /// <summary>
 /// Keeps one follower unit alive next to the player, summoning it again on a timer after it dies,

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using Mirror;
-using SpriteFx;
+using static SpriteFx;
 using UnityEngine;
 
 public class Charm_ThunderousSteps : Charm_Active

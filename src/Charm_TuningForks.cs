@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
-using SpriteFx;
+using static SpriteFx;
 using UnityEngine;
 
 public class Charm_TuningForks : Charm_Basic, IAttackableCharm

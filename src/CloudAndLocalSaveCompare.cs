@@ -2,13 +2,6 @@ using HeathenEngineering.SteamworksIntegration.API;
 using System.IO;
 using System.Text;
 
-public enum ECloudAndLocalSaveCompare 
-{
-    None,           
-    Cloud,           
-    Local,
-}
-
 public class CloudAndLocalSaveCompare
 {
     public string file;

@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 public class ColiderActivator : NetworkBehaviour,IPower
 {
     public Collider2D colider;
@@ -11,6 +12,14 @@ public class ColiderActivator : NetworkBehaviour,IPower
     }
     [SyncVar]
     public bool isActive = true;
+
+    public bool NetworkisActive
+    {
+        get => isActive;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isActive, 1uL, null);
+    }
+
     private void Update()
     {
         // Runs every frame, so clients mirror the synced state; reverse makes powered mean

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.Assertions;
 using Mirror;
 using XNode;
+using System.Runtime.InteropServices;
 
 
 /// <summary>
@@ -175,6 +176,14 @@ public class ComboEffectBase : NetworkBehaviour
     public bool isPlayerCombo = false;
     [SyncVar]
     public UnitAvatar avatar = null;
+
+    public UnitAvatar Networkavatar
+    {
+        get => avatar;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref avatar, 4uL, null);
+    }
+
     [SyncVar]
     public int comboCount = 0;      // 설정되는 조합갯수 표시용, 실제적인 효과는 변경된 오라의 효과가 lastAppliedComboEffectCount를 넘으면 효과가 활성됨
     [SyncVar]

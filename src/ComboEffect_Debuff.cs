@@ -2,7 +2,6 @@ using FMODUnity;
 using Mirror;
 using System;
 using System.Collections.Generic;
-using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.UI;
 

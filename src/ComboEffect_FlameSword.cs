@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Mirror;
 using TMPro;
 using UnityEngine;
+using Random = UnityEngine.Random;
 
 public class ComboEffect_FlameSword : ComboEffectBase, IKeywordValueConvertible
 {

@@ -1,4 +1,3 @@
-using Heathen.SteamworksIntegration;
 using Mirror;
 using Mirror.RemoteCalls;
 using UnityEngine;

@@ -260,13 +260,13 @@ public class DarkCloudObject : MonoBehaviour
 		switch (roll)
 		{
 		default:
-			attackTrigger.SetValue(isTriggered: true);
+			attackTrigger.SetValue(value: true);
 			break;
 		case 1:
-			attackTrigger2.SetValue(isTriggered: true);
+			attackTrigger2.SetValue(value: true);
 			break;
 		case 2:
-			attackTrigger3.SetValue(isTriggered: true);
+			attackTrigger3.SetValue(value: true);
 			break;
 		}
 		attackSoundEvent.Play();

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// A sealed root door that plays its opening effects and then sends players on to targetStageName;
@@ -22,6 +23,13 @@ public class DeepCaveRootDoor : NetworkBehaviour
     public LocalizedString interactionText_DoorOpened = new LocalizedString("Interaction_Enter");
 
     [SyncVar] public bool isStartMoving;
+
+    public bool NetworkisStartMoving
+    {
+        get => isStartMoving;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isStartMoving, 1uL, null);
+    }
 
     #region Animation
     [Header("Animation")]

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
 using FMODUnity;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-driven thrown crystal: it flies along throwDirection, bounces off tiles, lands, then
@@ -14,6 +15,14 @@ public class DemonLaserCrystal : NetworkBehaviour
     public Animator2D_SpriteRenderer animator;
     [SyncVar]
     public float gravity = 9.81f;
+
+    public float Networkgravity
+    {
+        get => gravity;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref gravity, 1uL, null);
+    }
+
     public float gravityRandomRange = 0.4f;
     public float defaultGroundHeight = 0.5f;
     public float rotationSpeed = 720f;
@@ -42,6 +51,13 @@ public class DemonLaserCrystal : NetworkBehaviour
 
     [SyncVar]
     public bool isGrounded = false;
+
+    public bool NetworkisGrounded
+    {
+        get => isGrounded;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isGrounded, 2uL, null);
+    }
 
     [Header("Laser")]
     public GameObject laserPrefab = null;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Febucci.TextAnimatorForUnity.TypewriterEffect;
 using FMODUnity;
 using Mirror;
 using Steamworks;

@@ -1,5 +1,4 @@
 using System;
-using Febucci.TextAnimatorForUnity.TypewriterEffect;
 using Mirror;
 using UnityEngine;
 

@@ -6,11 +6,13 @@ using FMOD.Studio;
 using FMODUnity;
 using Febucci.UI.Core;
 using HeathenEngineering.SteamworksIntegration;
+using API = HeathenEngineering.SteamworksIntegration.API;
 using Mirror;
 using Newtonsoft.Json;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.Playables;
+using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 
 public class DungeonManager : NetworkBehaviour
@@ -41,7 +43,21 @@ public class DungeonManager : NetworkBehaviour
 
     [SyncVar] public int victoryType;
 
+    public int NetworkvictoryType
+    {
+        get => victoryType;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref victoryType, 16uL, null);
+    }
+
     [SyncVar] public bool isGiveUpRun;
+
+    public bool NetworkisGiveUpRun
+    {
+        get => isGiveUpRun;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isGiveUpRun, 32uL, null);
+    }
 
     [SyncVar] public bool goToEachOtherSessionOnGameOver = false;
 
@@ -145,7 +161,22 @@ public class DungeonManager : NetworkBehaviour
 
     [Header("Lobby")]
     [SyncVar] public int lobbyCreatedPhase;
+
+    public int NetworklobbyCreatedPhase
+    {
+        get => lobbyCreatedPhase;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref lobbyCreatedPhase, 512uL, null);
+    }
+
     [SyncVar] public ulong lobbyCreatedSteamId;
+
+    public ulong NetworklobbyCreatedSteamId
+    {
+        get => lobbyCreatedSteamId;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref lobbyCreatedSteamId, 1024uL, null);
+    }
 
     /// <summary>
     ///     서버에서 발행한 아이템 고유 ID 목록

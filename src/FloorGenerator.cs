@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using System.Runtime.InteropServices;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 using Random = System.Random;
@@ -113,6 +114,13 @@ public abstract class FloorGenerator : NetworkBehaviour
     
     [SyncVar]
     public bool requestGeneration = false;
+
+    public bool NetworkrequestGeneration
+    {
+        get => requestGeneration;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref requestGeneration, 1024uL, null);
+    }
     
     [SyncVar]
     public int pdType;

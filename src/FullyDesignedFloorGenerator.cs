@@ -1,10 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Febucci.UI.Core.Parsing;
 using FMODUnity;
-using SkillSystem;
-using Heathen;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.SceneManagement;

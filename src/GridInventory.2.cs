@@ -316,13 +316,6 @@ public partial class GridInventory : NetworkBehaviour
         }
     }
 
-    // 지정된 위치에 아이템을 추가
-    [Command]
-    void CmdAddItemAtPosition(int instanceID, int entityID, sbyte quantity, ItemPosition pos, int rotation, bool notification, bool isReward)
-    {
-        LocalAddItemAtPosition(instanceID, entityID, quantity, pos, rotation, notification, isReward);
-    }
-
     [Server]
     ItemAdditionCheckResult LocalAddItemAtPosition(int instanceID, int entityID, sbyte quantity, ItemPosition pos, int rotation, bool notification, bool isReward)
     {
@@ -507,25 +500,6 @@ public partial class GridInventory : NetworkBehaviour
 
         return result;
     }
-    
-    // 훈련소 아이템 추가
-    [Command]
-    public void CmdAddItemInTrainingSchool(int entityID, sbyte x, sbyte y)
-    {
-        // 아이템 추가 후 알림
-        LocalAddItemAtPosition(UnitAvatar.NextInstanceID, entityID, 1, new ItemPosition(x, y), 0, false, false);
-    }
-    
-    // 훈련소 아이템 추가
-    [Command]
-    public void CmdAddItemsInTrainingSchool(int[] entityID)
-    {
-        Random rand = new Random(DungeonManager.Instance.SkillSchoolitemDropSeed);
-        using (new Permission(this))
-        {
-            StartCoroutine(LocalAddItemsInTrainingSchoolDelayed(entityID, rand, 0.3f));
-        }
-    }
     #endregion
 
     #region Packet (AddItems)
@@ -546,19 +520,6 @@ public partial class GridInventory : NetworkBehaviour
         else
         {
             CmdAddItemsWithGenerateInstanceID(seed, items, notification, isReward);
-        }
-    }
-
-    [Command]
-    void CmdAddItemsWithGenerateInstanceID(int seed, ItemMetadata[] items, bool notification, bool isReward)
-    {
-        Random rand = new Random(seed);
-        using (new Permission(this))
-        {
-            foreach (var item in items)
-            {
-                LocalAddItem(ItemDatabase.GenerateInstanceID(rand), item.entityID, item.quantity, 0, notification, isReward);
-            }
         }
     }
     
@@ -598,30 +559,6 @@ public partial class GridInventory : NetworkBehaviour
             CmdAddItems(items, notification, isReward);
         }
     }
-
-    [Command]
-    void CmdAddItems(ItemMetadataWithPosition[] items, bool notification, bool isReward)
-    {
-        using (new Permission(this))
-        {
-            foreach (var item in items)
-            {
-                LocalAddItemAtPosition(item.metadata.instanceID, item.metadata.entityID, item.metadata.quantity, item.pos, 0, notification, isReward);
-            }
-        }
-    }
-
-    [Command]
-    void CmdAddItems(ItemMetadata[] items, bool notification, bool isReward)
-    {
-        using (new Permission(this))
-        {
-            foreach (var item in items)
-            {
-                LocalAddItem(item.instanceID, item.entityID, item.quantity, 0, notification, isReward);
-            }
-        }
-    }
     #endregion
     
      #region Packet (AddItem)
@@ -638,16 +575,6 @@ public partial class GridInventory : NetworkBehaviour
         else
         {
             CmdAddItem(item.instanceID, item.entityID, item.quantity, rotation, notification, isReward);
-        }
-    }
-
-    [Command]
-    void CmdAddItem(int instanceID, int entityID, sbyte quantity, int rotation, bool notification, bool isReward)
-    {
-        // 아이템 추가 알림
-        using (new Permission(this))
-        {
-            LocalAddItem(instanceID, entityID, quantity, rotation, notification, isReward);
         }
     }
     #endregion

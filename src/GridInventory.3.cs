@@ -264,67 +264,6 @@ public partial class GridInventory : NetworkBehaviour
         return true;
     }
 
-    [ClientRpc]
-    void RpcUniquePairEnchanted(ItemPosition pos)
-    {
-        onUniquePairEnchanted?.Invoke(Matrix[pos]);
-    }
-
-    [Command]
-    public void CmdMoveToTempStorage(sbyte x, sbyte y, sbyte quantity)
-    {
-        if (quantity <= 0)
-        {
-            Debug.LogError($"{name} 잘못된 수량 {quantity}");
-            return;
-        }
-
-        using (new TempStorage.Permission(tempStorage))
-        {
-            tempStorage.LocalAddItem(EntityID(x, y), x, y, rotationMatrix[new(x, y)], true, false);
-            DecreaseItemQuantity(x, y, quantity);
-        }
-    }
-
-    [ClientRpc]
-    void RpcCannotThrowItem(CannotThrowItemReason reason)
-    {
-        onCannotThrowItem?.Invoke(reason);
-    }
-
-    [Command]
-    public void CmdTempStorageToInventory(int instanceId, sbyte inventoryX, sbyte inventoryY, int rotation)
-    {
-        using (new TempStorage.Permission(tempStorage))
-        {
-            if (!this.EmptyPointCheck(inventoryX, inventoryY))
-            {
-                RpcCannotThrowItem(CannotThrowItemReason.ItemIsNotAvailable);
-                return;
-            }
-
-            this.LocalAddItem(EntityID(instanceId), instanceId, 1, rotation, true, false);
-            tempStorage.DecreaseItemQuantity(tempStorage.GetXIdx(instanceId), 0, 1);
-        }
-    }
-
-    [Command]
-    public void CmdThrowAllTempStorage(Vector3 position)
-    {
-        using (new TempStorage.Permission(tempStorage))
-        {
-            int ii = 0;
-            foreach (var item in tempStorage.inventoryMatrix.Values)
-            {
-                OnItemThrownServerside?.Invoke(item.InstanceID);
-                tempStorage.LocalThrowItem((sbyte)ii, (sbyte)0, position);
-
-                Debug.Log("크하하하핳 아이템을 던져써 ㅋㅋ");
-                ++ii;
-            }
-        }
-    }
-
     public void ThrowItem(sbyte x, sbyte y, Vector3 position)
     {
         if (isServer)
@@ -338,12 +277,6 @@ public partial class GridInventory : NetworkBehaviour
         {
             CmdThrowItem(x, y, position);
         }
-    }
-
-    [Command]
-    void CmdThrowItem(sbyte x, sbyte y, Vector3 position)
-    {
-        LocalThrowItem(x, y, position);
     }
 
     [Server]
@@ -402,12 +335,6 @@ public partial class GridInventory : NetworkBehaviour
         }
     }
 
-    [Command]
-    void CmdEnchant(ItemPosition pos)
-    {
-        LocalEnchant(pos);
-    }
-
     [Server]
     void LocalEnchant(ItemPosition pos)
     {
@@ -446,12 +373,6 @@ public partial class GridInventory : NetworkBehaviour
         {
             CmdDecreaseItemQuantity(x, y, q);
         }
-    }
-
-    [Command]
-    void CmdDecreaseItemQuantity(sbyte x, sbyte y, sbyte q)
-    {
-        LocalDecreaseItemQuantity(x, y, q);
     }
 
     [Server]
@@ -499,12 +420,6 @@ public partial class GridInventory : NetworkBehaviour
         {
             CmdSwap(xLeft, yLeft, xRight, yRight);
         }
-    }
-
-    [Command]
-    public void CmdSwap(sbyte xLeft, sbyte yLeft, sbyte xRight, sbyte yRight)
-    {
-        LocalSwap(xLeft, yLeft, xRight, yRight);
     }
 
     [Server]
@@ -592,23 +507,11 @@ public partial class GridInventory : NetworkBehaviour
         RpcNotifyAddItem(item);
     }
 
-    [ClientRpc]
-    void RpcNotifyAddItem(NewItemOwnInstance item)
-    {
-        OnItemAddedForClient?.Invoke(item);
-    }
-
     [Server]
     void NotifyRemoveItem(ItemPosition pos)
     {
         OnItemRemovedForServer?.Invoke(pos);
         RpcNotifyRemoveItem(pos);
-    }
-
-    [ClientRpc]
-    void RpcNotifyRemoveItem(ItemPosition pos)
-    {
-        OnItemRemovedForClient?.Invoke(pos);
     }
 
     public bool RegisterUniqueEffect(Charm_Basic charmInstance)

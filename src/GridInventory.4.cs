@@ -331,14 +331,6 @@ public partial class GridInventory
 	}
 	#endregion
 
-	#region RPC
-	[ClientRpc]
-	void RpcBroadcastSetEffectChanged(string categoryName, int combo)
-	{
-		BratavexDebug.Log($"Enable Combo Called. Player : {PlayerInput.GetEntityNameRich(this.UnitAvatar.RandomID)}, Name : {categoryName}");
-	}
-	#endregion
-
 	#region 보조가방 관련 함수
 	public void ServerAddSubBagStorage(sbyte x)
 	{

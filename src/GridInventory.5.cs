@@ -1,10 +1,8 @@
-using EnumCollection;
 using FMOD.Studio;
 using FMODUnity;
 using Mirror;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -200,12 +198,6 @@ public partial class GridInventory : NetworkBehaviour
         {
             CmdMixTablet(instanceID1, rotation1, instanceID2, rotation2, overrideName, tabletMix);
         }
-    }
-
-    [Command]
-    void CmdMixTablet(int instanceID1, int rotation1, int instanceID2, int rotation2, string overrideName, TabletMix tabletMix)
-    {
-        ServerMixTablet(instanceID1, rotation1, instanceID2, rotation2, overrideName, tabletMix);
     }
 
     public void ServerMixTablet(int instanceID1, int rotation1, int instanceID2, int rotation2, string overrideName, TabletMix tabletMix)
@@ -512,17 +504,6 @@ public partial class GridInventory : NetworkBehaviour
     {
         RpcSendMessageTabletRotated(tablet, rotation);
     }
-    [ClientRpc]
-    void RpcSendMessageTabletRotated(StoneTablet tablet, int rotation)
-    {
-        string message = tablet.NetworkisRotatable ? "TABLET_ROTATED" : "TABLET_ROTATETRY";
-        var item = FindItem(tablet.xIdx, tablet.yIdx);
-        if (item != null)
-        {
-            OnServerMessageReceived?.Invoke(message, $"[{LocalizationManager.GetLocalizedItemName(item.Entity.itemName)}]");
-        }
-    }
-
     // 인벤토리 자동 배치
     public void RequestAutoArrangeInventoryForBestCharmLevels(int maxIterations = 4, bool allowTabletRotation = true)
     {

@@ -1,20 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ashen.InventorySystem;
-using Ashen.ModifierSystem;
-using Ashen.RecipeSystem;
-using Ashen.StatusSystem;
-using CollapseDependentList;
 using Febucci.UI;
-using GizmoCreator;
 using Mirror;
 using Newtonsoft.Json;
-using OrbCreationExtensions;
-using PathOfTheHero;
-using PathOfTheHero.Interface;
-using ScriptableObjectList;
 using UnityEngine;
+using System.Runtime.InteropServices;
 using Random = System.Random;
 
 public partial class GridInventory : NetworkBehaviour
@@ -22,6 +13,14 @@ public partial class GridInventory : NetworkBehaviour
     public int canBroadcast = 1;
 
     [Header("Storage")] [SyncVar] public short CurrentInventoryStorage = 24;
+
+    public short NetworkCurrentInventoryStorage
+    {
+        get => CurrentInventoryStorage;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref CurrentInventoryStorage, 1uL, null);
+    }
+
     [SyncVar] public byte Width = 6;
 
     #region Matrix
@@ -73,44 +72,6 @@ public partial class GridInventory : NetworkBehaviour
     [Header("Item Drop Bonus")]
     public readonly SyncDictionary<string, int> itemDropBonusByCategory = new();
     public readonly SyncDictionary<string, int> itemDropBonusBySemantic = new();
-
-    #region Storage
-
-    [Command]
-    public void CmdAddStorage(short add)
-    {
-        LocalAddStorage(add);
-    }
-
-    [ClientRpc]
-    public void RpcChangeInventoryHeight(int oldHeight, int newHeight)
-    {
-        OnInventoryHeightChangedClientside?.Invoke(oldHeight, newHeight);
-    }
-
-    [ClientRpc]
-    public void RpcChangeInventoryStorage(int oldStorage, int newStorage)
-    {
-        OnInventoryStorageChangedClientside?.Invoke(oldStorage, newStorage);
-    }
-
-    [Command]
-    public void CmdRemoveDestructibleItems()
-    {
-        LocalRemoveDestructibleItems();
-    }
-
-    [Command]
-    public void CmdAddItemAtPositionWithGenerateInstanceID(int seed, ItemMetadata item, ItemPosition pos, int rotation, bool notification, bool isReward)
-    {
-        var random = new Random(seed);
-        using (new Permission(this))
-        {
-            LocalAddItemAtPosition(ItemDatabase.GenerateInstanceID(random), item.entityID, item.quantity, pos, rotation, notification, isReward);
-        }
-    }
-
-    #endregion
 
     #region Item
 

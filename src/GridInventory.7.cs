@@ -8,16 +8,6 @@ public partial class GridInventory : NetworkBehaviour
     #region Command - Loot, Move, Remove
 
     #region Add
-
-    /// <summary>
-    /// Place using the player from the item drop in the ground.
-    /// </summary>
-    [Command(requiresAuthority = false)]
-    void CmdAddItemAtPositionWithGenerateInstanceID(int instanceID, ItemMetadata itemMetadata, ItemPosition pos, int rotation, bool notification, bool isReward)
-    {
-        using(new Permission(this))
-            LocalAddItemAtPosition(instanceID, itemMetadata.entityID, itemMetadata.quantity, pos, rotation, notification, isReward);
-    }
     
     [Command(requiresAuthority = false)]
     void CmdAddItemAtPosition(int instanceID, int entityID, sbyte quantity, ItemPosition pos, int rotation, bool notification, bool isReward)
@@ -30,7 +20,7 @@ public partial class GridInventory : NetworkBehaviour
     /// Training School에서 생성용 
     /// </summary>
     [Command(requiresAuthority = false)]
-    void CmdAddItemInTrainingSchool(int entityID, sbyte x, sbyte y)
+    public void CmdAddItemInTrainingSchool(int entityID, sbyte x, sbyte y)
     {
         int instanceID = ItemDatabase.GenerateInstanceID(new System.Random());
         DungeonManager.Instance.DestructibleItemOnServer(instanceID);
@@ -41,7 +31,7 @@ public partial class GridInventory : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    void CmdAddItemsInTrainingSchool(int[] entityID)
+    public void CmdAddItemsInTrainingSchool(int[] entityID)
     {
         ItemMetadata[] itemMetadatas = new ItemMetadata[entityID.Length];
         int i = 0;
@@ -100,7 +90,7 @@ public partial class GridInventory : NetworkBehaviour
     }
 
     [Command]
-    void CmdMoveToTempStorage(sbyte x, sbyte y, sbyte quantity)
+    public void CmdMoveToTempStorage(sbyte x, sbyte y, sbyte quantity)
     {
         NewItemOwnInstance itemOwnInstance = FindItem(new ItemPosition(x, y));
 
@@ -152,7 +142,7 @@ public partial class GridInventory : NetworkBehaviour
     }
     
     [Command]
-    void CmdTempStorageToInventory(int instanceId, sbyte inventoryX, sbyte inventoryY, int rotation)
+    public void CmdTempStorageToInventory(int instanceId, sbyte inventoryX, sbyte inventoryY, int rotation)
     {
         ItemMetadata itemMetadata = new ItemMetadata(0,-1 ,-1);
         foreach (var storedItem in temporaryInventory)
@@ -199,7 +189,7 @@ public partial class GridInventory : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    void CmdThrowAllTempStorage(Vector3 position)
+    public void CmdThrowAllTempStorage(Vector3 position)
     {
         List<int> alreadyThrown = new List<int>();
         
@@ -288,15 +278,6 @@ public partial class GridInventory : NetworkBehaviour
     void RpcNotifyRemoveItem(ItemPosition pos)
     {
         OnItemRemovedForClient?.Invoke(pos);
-    }
-    
-    /// <summary>
-    /// privateEvent for client. UI only
-    /// </summary>
-    [ClientRpc]
-    void RpcReleasePermission()
-    {
-        OnCharmEffectRefreshedForClient?.Invoke();
     }
 
     [Command]
@@ -396,11 +377,5 @@ public partial class GridInventory : NetworkBehaviour
         Debug.Log($"RpcBroadcastSetEffectChanged: {categoryName}, {combo}");
         try{OnComboEffectMessageReceivedClientside?.Invoke(categoryName, combo);}
         catch (Exception e){Debug.LogError($"RpcBroadcastSetEffectChanged error: {e}");}
-    }
-    
-    [Command]
-    void CmdSwapSubBagAndInventory(ItemPosition pos, sbyte subBagXPos)
-    {
-        ServerSwapSubBagAndInventory(pos, subBagXPos);
     }
 }

@@ -115,43 +115,6 @@ public partial class GridInventory : NetworkBehaviour
     public delegate void UpdateItemDelegate(NewItemOwnInstance item, ItemPosition pos);
 
     [Command]
-    private void CmdSwapSubBag(sbyte x1, sbyte x2)
-    {
-        ServerSwapSubBag(x1, x2);
-    }
-
-    [Command]
-    private void CmdSubBagToTempStorage(sbyte subBagX, sbyte quantity)
-    {
-        ServerSubBagToTempStorage(subBagX, quantity);
-    }
-
-    [Command]
-    private void CmdTempStorageToSubBag(int instanceID, sbyte subBagX)
-    {
-        ServerTempStorageToSubBag(instanceID, subBagX);
-    }
-
-    [Command]
-    private void CmdDecreaseSubBagItemQuantity(sbyte subBagX, sbyte quantity)
-    {
-        ServerDecreaseSubBagItemQuantity(subBagX, quantity);
-    }
-
-    [Command]
-    private void CmdAddItemToSubBagWithGenerateInstanceID(int seed, ItemMetadata item, sbyte subBagX)
-    {
-        Random random = new Random(seed);
-        ServerAddItemToSubBag(new ItemMetadata(ItemDatabase.GenerateInstanceID(random), item.entityID, item.quantity), subBagX, false, false);
-    }
-
-    [Command]
-    void CmdAddPotionStorage()
-    {
-        pendingPotionStorage++;
-    }
-
-    [Command]
     private void CmdMixTablet(int instanceID1, int rotation1, int instanceID2, int rotation2, string overrideName, TabletMix tabletMix)
     {
         using (new Permission(this))
@@ -164,12 +127,6 @@ public partial class GridInventory : NetworkBehaviour
     private void RpcSendMessageTabletRotated(StoneTablet tablet, int rotation)
     {
         OnTabletRotatedClientside?.Invoke(tablet, rotation);
-    }
-
-    [Command]
-    private void CmdAutoArrangeInventoryForBestCharmLevels(int maxIterations, bool allowTabletRotation)
-    {
-        AutoArrangeInventoryForBestCharmLevels(maxIterations, allowTabletRotation);
     }
 
     [ClientRpc]

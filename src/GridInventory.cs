@@ -7,6 +7,7 @@ using Mirror;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;
+using System.Runtime.InteropServices;
 
 // ReSharper disable Unity.PreferAddressByIdToGraphicsParams
 public partial class GridInventory : NetworkBehaviour
@@ -22,11 +23,26 @@ public partial class GridInventory : NetworkBehaviour
     [Header("Potion Belt")]
     [SyncVar(hook = nameof(HookPotionStorageCount))]
     public int numberOfPotionStorage;
+
+    public int NetworknumberOfPotionStorage
+    {
+        get => numberOfPotionStorage;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref numberOfPotionStorage, 4uL, HookPotionStorageCount);
+    }
     
     int pendingPotionStorage = 0;
     [Header("Sub Bag")]
     [SyncVar(hook = nameof(HookSubBagStorageCount))]
     public int numberOfSubBagStorage;
+
+    public int NetworknumberOfSubBagStorage
+    {
+        get => numberOfSubBagStorage;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref numberOfSubBagStorage, 8uL, HookSubBagStorageCount);
+    }
+
     public const sbyte SUBBAG_NOTIFY_YIDX = -2;
     
 
@@ -48,6 +64,13 @@ public partial class GridInventory : NetworkBehaviour
 
     [SyncVar]
     public int adaptiveItemDropBonus;
+
+    public int NetworkadaptiveItemDropBonus
+    {
+        get => adaptiveItemDropBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref adaptiveItemDropBonus, 128uL, null);
+    }
     
     public static bool ArrangementBonusEnabled()
     {

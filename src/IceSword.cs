@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Animations_DG.Scripts.Animators;
 
 /// <summary>
 /// Sword that orbits its owner and damages hostile units in a circle, or, after ActivateLastMove,

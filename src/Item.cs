@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 
 public class Item : NetworkBehaviour
@@ -24,6 +25,13 @@ public class Item : NetworkBehaviour
 
 	[SyncVar]
 	public bool isBound;
+
+	public bool NetworkisBound
+	{
+		get => isBound;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isBound, 8uL, null);
+	}
 
 	bool hasInstance = false;
 

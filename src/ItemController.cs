@@ -1,6 +1,5 @@
 using System;
 using FMODUnity;
-using FSG;
 using Mirror;
 using UnityEngine;
 

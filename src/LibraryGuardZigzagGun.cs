@@ -1,6 +1,7 @@
 using Mirror;
 using System.Collections;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class LibraryGuardZigzagGun : NetworkBehaviour
 {
@@ -13,6 +14,13 @@ public class LibraryGuardZigzagGun : NetworkBehaviour
 
     [SyncVar]
     public bool isUp;
+
+    public bool NetworkisUp
+    {
+        get => isUp;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isUp, 1uL, null);
+    }
 
     public Animator2D_Basic animator2D;
     public Trigger fireTrigger = new Trigger();

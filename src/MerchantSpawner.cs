@@ -2,6 +2,7 @@ using Mirror;
 
 
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class MerchantSpawner : NetworkBehaviour, IRandomID
 {
@@ -14,6 +15,14 @@ public class MerchantSpawner : NetworkBehaviour, IRandomID
     GameObject emptyMatObject;
 
     [SyncVar(hook = nameof(HookEmptyMatSpawned))] public bool emptyMatSpawned;
+
+    public bool NetworkemptyMatSpawned
+    {
+        get => emptyMatSpawned;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref emptyMatSpawned, 1uL, HookEmptyMatSpawned);
+    }
+
     /// <summary>
     /// Runs on clients when the flag syncs; any existing mat is destroyed first so repeated changes
     /// never leave two mats.

@@ -1,4 +1,3 @@
-using Miniscript.XElement;
 
 using System.Xml.Linq;
 

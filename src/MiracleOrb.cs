@@ -1,6 +1,4 @@
-using Helper;
 
-using Project.Pooling;
 
 using System.Linq;
 

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public partial class MiracleSelector2 : NetworkBehaviour, IRandomID {
     [Header("Interactable")]
@@ -16,6 +17,13 @@ public partial class MiracleSelector2 : NetworkBehaviour, IRandomID {
 
     [SyncVar]
     public int randomID = -1;
+
+    public int NetworkrandomID
+    {
+        get => randomID;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref randomID, 1uL, null);
+    }
 
     public readonly SyncList<string> acquiredHashes = new SyncList<string>();
 

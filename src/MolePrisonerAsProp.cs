@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Febucci.TextAnimatorForUnity.TypewriterEffect;
 using Mirror;
 using UnityEngine;
 using Random = UnityEngine.Random;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.Tilemaps;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Shows this networked prop as a minimap icon on each client and mirrors the synced used flag onto
@@ -10,6 +11,13 @@ public class NetworkAreaProp : NetworkBehaviour
 {
     [SyncVar(hook = "HookMapElementUsed")]
     public bool isMapElementUsed;
+
+    public bool NetworkisMapElementUsed
+    {
+        get => isMapElementUsed;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isMapElementUsed, 1uL, HookMapElementUsed);
+    }
 
     [Header("Minimap Element")]
 

@@ -3,6 +3,7 @@ using Mirror;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Shadow object which performs simplified skills.
@@ -21,6 +22,14 @@ public class PantherRogueKingShadow : NetworkBehaviour
     #region Components
 
     [SyncVar] public Unit_PantherRogueKing owner;
+
+    public Unit_PantherRogueKing Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 1uL, null);
+    }
+
     public Vector3 startPos;
     public Vector3 targetPos;
     float time = 0;

@@ -4,6 +4,7 @@ using System.Linq;
 using Mirror;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using System.Runtime.InteropServices;
 
 public class PlayerLocalDataStorage : NetworkBehaviour
 {
@@ -38,13 +39,44 @@ public class PlayerLocalDataStorage : NetworkBehaviour
     [SyncVar]
     public bool readyToLeave;
 
+    public bool NetworkreadyToLeave
+    {
+        get => readyToLeave;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref readyToLeave, 16uL, null);
+    }
+
     [Header("Default")]
     [SyncVar]
     public int defaultWeapon;
+
+    public int NetworkdefaultWeapon
+    {
+        get => defaultWeapon;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref defaultWeapon, 32uL, null);
+    }
+
     [SyncVar]
     public string defaultCostume = "PinkRabbit";
+
+    public string NetworkdefaultCostume
+    {
+        get => defaultCostume;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref defaultCostume, 64uL, null);
+    }
+
     [SyncVar]
     public string defaultCostumeSkin = "";
+
+    public string NetworkdefaultCostumeSkin
+    {
+        get => defaultCostumeSkin;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref defaultCostumeSkin, 128uL, null);
+    }
+
     /// <summary>
     /// 본격적으로 로컬 데이터를 불러오기 완료했는지에 대한 플래그. 호스트에게 플레이어가 리소스들을 다 불러오고 초기화가 완료되었음을 알리는 용도로 사용
     /// </summary>
@@ -64,11 +96,25 @@ public class PlayerLocalDataStorage : NetworkBehaviour
     
     [SyncVar]
     public short deathCount = 0;
+
+    public short NetworkdeathCount
+    {
+        get => deathCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref deathCount, 1024uL, null);
+    }
     
     public readonly SyncList<GridInventory.ItemDropBonusData> fruitSkewerBonus = new SyncList<GridInventory.ItemDropBonusData>();
     [Header("Fruit Skewer (태그 보너스)")]
     [SyncVar]
     public int adaptiveItemDropBonus = 0;
+
+    public int NetworkadaptiveItemDropBonus
+    {
+        get => adaptiveItemDropBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref adaptiveItemDropBonus, 2048uL, null);
+    }
 
     [Header("Achievement Auto Unlocker")]
     public GameObject achievementAutoUnlockerPrefab;
@@ -76,6 +122,14 @@ public class PlayerLocalDataStorage : NetworkBehaviour
     [Header("Sapphire")]
     [SyncVar]
     public int sapphire;
+
+    public int Networksapphire
+    {
+        get => sapphire;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref sapphire, 4096uL, null);
+    }
+
     public int sapphireUseInRun = 0;
 
     public const string PendingDisconnectSapphirePrefKey = "PendingDisconnectSapphire";
@@ -98,6 +152,14 @@ public class PlayerLocalDataStorage : NetworkBehaviour
     [Header("Input")]
     [SyncVar]
     public bool isInputReceived = false;
+
+    public bool NetworkisInputReceived
+    {
+        get => isInputReceived;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isInputReceived, 32768uL, null);
+    }
+
     [SyncVar]
     public Vector2 currentInput = Vector2.zero;
     private bool isRunningCountingDown = false;
@@ -115,6 +177,13 @@ public class PlayerLocalDataStorage : NetworkBehaviour
 
     [SyncVar]
     public bool randomWeaponOnStart = false;
+
+    public bool NetworkrandomWeaponOnStart
+    {
+        get => randomWeaponOnStart;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref randomWeaponOnStart, 262144uL, null);
+    }
 
     private PlayerSpawner spawner;
     private PlayerAvatar avatar;

@@ -10,6 +10,7 @@ using HeathenEngineering.SteamworksIntegration.API;
 using FMODUnity;
 using TMPro;
 using UnityEngine.InputSystem;
+using System.Runtime.InteropServices;
 
 
 public class PlayerSpawner : NetworkBehaviour
@@ -82,6 +83,13 @@ public class PlayerSpawner : NetworkBehaviour
     [SyncVar(hook = "HookSapphireInRun")]
     public int sapphireInRun = 0;
 
+    public int NetworksapphireInRun
+    {
+        get => sapphireInRun;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref sapphireInRun, 4uL, HookSapphireInRun);
+    }
+
     /// <summary>
     /// 이 세션에서 사파이어 보너스 효과 카테고리 수
     /// </summary>
@@ -105,6 +113,13 @@ public class PlayerSpawner : NetworkBehaviour
 
     [SyncVar]
     public int additionalAdaptiveItemDropBonus;
+
+    public int NetworkadditionalAdaptiveItemDropBonus
+    {
+        get => additionalAdaptiveItemDropBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref additionalAdaptiveItemDropBonus, 8uL, null);
+    }
 
     [SyncVar]
     public bool isHost;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Mirror;
 using Miniscript;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server runs a MiniScript that writes 'currentValue'; the SyncVar hook then toggles the target
@@ -20,6 +21,13 @@ public class PropActivator_MiniScript : NetworkBehaviour
 
 	[SyncVar(hook = nameof(OnSwitchValueChanged))]
 	public bool currentValue = false;
+
+	public bool NetworkcurrentValue
+	{
+		get => currentValue;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref currentValue, 1uL, OnSwitchValueChanged);
+	}
 
 	private Interpreter interpreter;
 	private Coroutine scriptCoroutine;

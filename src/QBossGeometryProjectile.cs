@@ -5,6 +5,7 @@ using UnityEngine;
 using Mirror;
 
 using FMODUnity;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-owned attack whose vertices start on a regular polygon around the target, slide inward
@@ -14,9 +15,40 @@ using FMODUnity;
 public class QBossGeometryProjectile : NetworkBehaviour
 {
     [SyncVar] public Vector2 targetPosition = Vector2.zero;
+
+    public Vector2 NetworktargetPosition
+    {
+        get => targetPosition;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref targetPosition, 1uL, null);
+    }
+
     [SyncVar] public int vertexCount = 4;
+
+    public int NetworkvertexCount
+    {
+        get => vertexCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref vertexCount, 2uL, null);
+    }
+
     [SyncVar] public float angleOffset = 90.0f;
+
+    public float NetworkangleOffset
+    {
+        get => angleOffset;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref angleOffset, 4uL, null);
+    }
+
     [SyncVar] public float radius = 3.0f;
+
+    public float Networkradius
+    {
+        get => radius;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref radius, 8uL, null);
+    }
 
     private UnitAvatar owner;
     private float damage;
@@ -26,6 +58,14 @@ public class QBossGeometryProjectile : NetworkBehaviour
 
     [Header("Movement")]
     [SyncVar] public float moveSpeed = 5.0f;
+
+    public float NetworkmoveSpeed
+    {
+        get => moveSpeed;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref moveSpeed, 16uL, null);
+    }
+
     public float arrivalThreshold = 0.1f;
 
     [Header("Collision")]
@@ -59,6 +99,13 @@ public class QBossGeometryProjectile : NetworkBehaviour
     [Header("Explosion")]
     public float explosionRadius = 1.0f;
     [SyncVar] public bool exploded;
+
+    public bool Networkexploded
+    {
+        get => exploded;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref exploded, 32uL, null);
+    }
 
     [Header("Disappearing")]
     public Timer destroyTimer = new Timer(1.0f);

@@ -6,6 +6,7 @@ using UnityEngine;
 using Mirror;
 
 using FMODUnity;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Lays a powder trail along direction until it hits a tile, and independently plays a delayed
@@ -16,11 +17,26 @@ public class QBossGunpowder : NetworkBehaviour
     [Header("Expand")]
     [SyncVar] public Vector2 direction = Vector2.zero;
 
+    public Vector2 Networkdirection
+    {
+        get => direction;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref direction, 1uL, null);
+    }
+
     [Header("Powder Particle")]
     public ParticleSystem powderParticle;
     public float length;
 
     [SyncVar] public bool isExpanding;
+
+    public bool NetworkisExpanding
+    {
+        get => isExpanding;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isExpanding, 2uL, null);
+    }
+
     public float expandSpeed = 10;
     /// <summary>
     /// A negative skin width makes the wall ray one unit shorter than the trail, so the trail ends

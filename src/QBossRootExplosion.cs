@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-side boss attack: an initial ellipse-shaped hit shortly after spawn, then on the
@@ -22,6 +23,13 @@ public class QBossRootExplosion : NetworkBehaviour
 
 	[SyncVar]
 	public bool animationExplosion;
+
+	public bool NetworkanimationExplosion
+	{
+		get => animationExplosion;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref animationExplosion, 1uL, null);
+	}
 
 	[Header("Collision")]
 	public float collisionRadius = 1.5f;

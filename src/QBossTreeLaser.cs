@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Runs in edit mode so the sprite sizing and gizmos preview the length without entering play mode.
@@ -11,6 +12,13 @@ public class QBossTreeLaser : NetworkBehaviour
 {
 	[SyncVar]
 	public Vector2 direction = Vector2.zero;
+
+	public Vector2 Networkdirection
+	{
+		get => direction;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref direction, 1uL, null);
+	}
 
 	public float length;
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Ground crack: the server damages units inside attackCollider every attackTimer tick once
@@ -28,6 +29,13 @@ public class QQBossAreaCrack : NetworkBehaviour
 
 	[SyncVar]
 	public bool isDestroyed;
+
+	public bool NetworkisDestroyed
+	{
+		get => isDestroyed;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isDestroyed, 1uL, null);
+	}
 
 	private bool attacking;
 

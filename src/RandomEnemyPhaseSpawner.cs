@@ -6,6 +6,7 @@ using Mirror;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
+using System.Runtime.InteropServices;
 using Debug = UnityEngine.Debug;
 
 public class RandomEnemyPhaseSpawner : NetworkAreaProp, IRandomID
@@ -34,6 +35,14 @@ public class RandomEnemyPhaseSpawner : NetworkAreaProp, IRandomID
     /// </summary>
     [SyncVar] public Vector2 detectArea_rt;
     [SyncVar] public bool playerPrevent;
+
+    public bool NetworkplayerPrevent
+    {
+        get => playerPrevent;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref playerPrevent, 8uL, null);
+    }
+
     bool hasPlayerPrevented;
     
     /// <summary>

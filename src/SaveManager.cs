@@ -216,11 +216,13 @@ public static class SaveManager
 
     /// <summary>
     /// Copies the data on the calling thread, runs the OnSaveBegin callbacks, then writes on the
-    /// thread pool. Something must poll IsSaving for SaveComplete and call HandleSaveComplete to
-    /// finish the cycle.
+    /// thread pool. SaveManagerRunner polls IsSaving for SaveComplete and calls HandleSaveComplete to
+    /// finish the cycle. With no arguments only the profile (Current) is written.
     /// </summary>
-    public static void Save(bool saveCurrent, bool saveCurrentRun)
+    public static void Save(bool saveCurrent = true, bool saveCurrentRun = false)
     {
+        SaveManagerRunner.EnsureRunning();
+
         // While a save is running, only the newest request is kept. Each call overwrites the queue
         // with fresh copies, or with null for a part that was not requested.
         if (IsSaving != ESaveState.None)

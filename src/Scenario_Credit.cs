@@ -1,7 +1,5 @@
 using Febucci.UI.Core;
-using Febucci.UI.Core.Parsing;
 using FMODUnity;
-using Heathen.Steamworks;
 using Mirror;
 using Steamworks;
 using System;

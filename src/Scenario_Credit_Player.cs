@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Febucci.UI;
-using QuickScript;
-using QuickScript.Languages;
 using UnityEngine;
 using UnityEngine.Events;
 using Random = UnityEngine.Random;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Febucci.UI;
 using Febucci.UI.Core;
-using Febucci.UI.Effects;
 using FMOD.Studio;
 using FMODUnity;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Febucci.UI;
 using Mirror;
-using QuickScript.Languages;
 using UnityEngine;
 using UnityEngine.Events;
 

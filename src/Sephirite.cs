@@ -1,10 +1,10 @@
-using DunGen;
 using FMODUnity;
 using Mirror;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class Sephirite : NetworkBehaviour
 {
@@ -27,11 +27,32 @@ public class Sephirite : NetworkBehaviour
     [SyncVar(hook = nameof(HookRotation))]
     public int rotation;
 
+    public int Networkrotation
+    {
+        get => rotation;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rotation, 1uL, HookRotation);
+    }
+
     [SyncVar]
     public bool isGenerated;
 
+    public bool NetworkisGenerated
+    {
+        get => isGenerated;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isGenerated, 2uL, null);
+    }
+
     [SyncVar]
     public bool isAcquired;
+
+    public bool NetworkisAcquired
+    {
+        get => isAcquired;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isAcquired, 4uL, null);
+    }
 
     public int CurrentSeed { get; private set; }
 
@@ -40,6 +61,13 @@ public class Sephirite : NetworkBehaviour
 
     [SyncVar(hook = nameof(HookFreeRerollCount))]
     public int freeRerolledCounter;
+
+    public int NetworkfreeRerolledCounter
+    {
+        get => freeRerolledCounter;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref freeRerolledCounter, 8uL, HookFreeRerollCount);
+    }
 
     public event Action<int> OnRotationChangedClientside;
     public event Action<int> OnFreeRerollCountChanged;

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class SkillController : NetworkBehaviour, IAvatarStuckModule,
     ISkillCreatedCallback
@@ -20,6 +21,13 @@ public class SkillController : NetworkBehaviour, IAvatarStuckModule,
 
     [SyncVar]
     public float chargingRatioForUI;
+
+    public float NetworkchargingRatioForUI
+    {
+        get => chargingRatioForUI;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref chargingRatioForUI, 1uL, null);
+    }
 
     public float castHeight = 0.2f;
 

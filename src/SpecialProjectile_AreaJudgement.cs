@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
+using System.Runtime.InteropServices;
 
 public class SpecialProjectile_AreaJudgement : ProjectileBase
 {
@@ -30,6 +31,14 @@ public class SpecialProjectile_AreaJudgement : ProjectileBase
     public string damageId = "Skill_JudgementOfThunder";            // 데미지 ID
     public float damage;                                            // 최종 데이터 수치
     [SyncVar] public UnitAvatar owner;                              // 공격한 캐릭터
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+    }
+
     public Vector3 motionDataBegin = Vector3.zero;    // 기합 시작/종료 벡터
     public Vector3 motionDataEnd = Vector3.zero;      // 기합 방향/각도 벡터
     public long targetTeam;                                   // 공격할 팀
@@ -38,6 +47,14 @@ public class SpecialProjectile_AreaJudgement : ProjectileBase
     public EDamageFromType fromType;                                // 물리 or 마법
     public float height;                                            // 높이
     [SyncVar] public float rangeBonus;                              // 사정거리를 보너스
+
+    public float NetworkrangeBonus
+    {
+        get => rangeBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rangeBonus, 131072uL, null);
+    }
+
     public EDamageElementalType elementalType;
     private Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack;
     public override int HitCount => hitCount;

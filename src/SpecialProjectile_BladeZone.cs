@@ -7,6 +7,7 @@ using Mirror;
 using TMPro;
 using UnityEngine;
 using UnityEngine.U2D;
+using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 public class SpecialProjectile_BladeZone : ProjectileBase
 {
@@ -47,10 +48,26 @@ public class SpecialProjectile_BladeZone : ProjectileBase
     }
     public float damage;
     [SyncVar] public UnitAvatar owner;
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+    }
+
     public long targetTeam;
     public EDamageFromType fromType;
     public float height;
     [SyncVar] public float rangeBonus;
+
+    public float NetworkrangeBonus
+    {
+        get => rangeBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rangeBonus, 131072uL, null);
+    }
+
     public EDamageElementalType elementalType;
     private Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack;
     private List<CombatBehaviour> sharedTarget;

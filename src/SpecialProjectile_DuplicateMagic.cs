@@ -1,5 +1,6 @@
 using UnityEngine;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-side projectile that, after a short delay, re-fires the owner's last used magic once from
@@ -27,6 +28,13 @@ public class SpecialProjectile_DuplicateMagic : ProjectileBase, IMPRelatedProjec
     [SyncVar]
     public UnitAvatar owner;
 
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+    }
+
     public long targetTeam;
 
     public int staggeringLevel = 1;
@@ -40,8 +48,22 @@ public class SpecialProjectile_DuplicateMagic : ProjectileBase, IMPRelatedProjec
     [SyncVar]
     public int usedMP;
 
+    public int NetworkusedMP
+    {
+        get => usedMP;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref usedMP, 131072uL, null);
+    }
+
     [SyncVar]
     public float rangeBonus = 0.0f;
+
+    public float NetworkrangeBonus
+    {
+        get => rangeBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
+    }
 
     public EDamageElementalType elementalType = EDamageElementalType.None;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-driven strike that lands once at motionDataEnd after spawnTimer elapses, then despawns;
@@ -37,8 +38,22 @@ public class SpecialProjectile_FlameSword : ProjectileBase, IMPRelatedProjectile
 	[Mirror.SyncVar]
 	public int usedMP;
 
+	public int NetworkusedMP
+	{
+		get => usedMP;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref usedMP, 131072uL, null);
+	}
+
 	[Mirror.SyncVar]
 	public float rangeBonus;
+
+	public float NetworkrangeBonus
+	{
+		get => rangeBonus;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
+	}
 
 	/// <summary>
 	/// Rolled once in Initialize on the server and synced so clients pick the lucky effect that
@@ -53,6 +68,13 @@ public class SpecialProjectile_FlameSword : ProjectileBase, IMPRelatedProjectile
 
 	[Mirror.SyncVar]
 	public UnitAvatar owner;
+
+	public UnitAvatar Networkowner
+	{
+		get => owner;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref owner, 1048576uL, null);
+	}
 
 	public long targetTeam;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Converts spent MP into a ring of bullets fired around the owner, a few per timer tick, then
@@ -54,8 +55,22 @@ public class SpecialProjectile_FuryMP : ProjectileBase, IMPRelatedProjectile
 	[Mirror.SyncVar]
 	public int usedMP;
 
+	public int NetworkusedMP
+	{
+		get => usedMP;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref usedMP, 65536uL, null);
+	}
+
 	[Mirror.SyncVar]
 	public float rangeBonus;
+
+	public float NetworkrangeBonus
+	{
+		get => rangeBonus;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref rangeBonus, 131072uL, null);
+	}
 
 	public float damage;
 
@@ -63,6 +78,13 @@ public class SpecialProjectile_FuryMP : ProjectileBase, IMPRelatedProjectile
 
 	[Mirror.SyncVar]
 	public UnitAvatar owner;
+
+	public UnitAvatar Networkowner
+	{
+		get => owner;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref owner, 262144uL, null);
+	}
 
 	public long targetTeam;
 

@@ -2,6 +2,7 @@ using FMODUnity;
 using Mirror;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-driven orbiting planets, one per equipped Charm_SummonGreenBat in the "PLANET" category,
@@ -22,11 +23,35 @@ public class SpecialProjectile_PlanetaryZone : ProjectileBase, IMPRelatedProject
     public bool canBeTransparentOnMultiplayer;
     [SyncVar]
     public UnitAvatar owner;
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+    }
+
     public long targetTeam;
     [SyncVar]
     public int usedMP;
+
+    public int NetworkusedMP
+    {
+        get => usedMP;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref usedMP, 131072uL, null);
+    }
+
     [SyncVar]
     public float rangeBonus;
+
+    public float NetworkrangeBonus
+    {
+        get => rangeBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
+    }
+
     public EDamageFromType fromType;
     public float height;
     public EDamageElementalType elementalType;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Casts one randomly chosen loaded bolt spell from the owner's grid inventory and then despawns,
@@ -19,11 +20,35 @@ public class SpecialProjectile_RandomBolt : ProjectileBase, IMPRelatedProjectile
     public bool canBeTransparentOnMultiplayer;
     [Mirror.SyncVar]
     public UnitAvatar owner;
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+    }
+
     public long targetTeam;
     [Mirror.SyncVar]
     public int usedMP;
+
+    public int NetworkusedMP
+    {
+        get => usedMP;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref usedMP, 131072uL, null);
+    }
+
     [Mirror.SyncVar]
     public float rangeBonus;
+
+    public float NetworkrangeBonus
+    {
+        get => rangeBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
+    }
+
     public EDamageFromType fromType;
     public float height;
     public EDamageElementalType elementalType;

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using FMOD.Studio;
 using FMODUnity;
-using Heathen.SteamworksIntegration;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 
 public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
@@ -20,6 +20,13 @@ public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
 
 	[SyncVar]
 	public UnitAvatar owner;
+
+	public UnitAvatar Networkowner
+	{
+		get => owner;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+	}
 
 	public long targetTeam;
 
@@ -38,8 +45,22 @@ public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
 	[SyncVar]
 	public int usedMP;
 
+	public int NetworkusedMP
+	{
+		get => usedMP;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref usedMP, 131072uL, null);
+	}
+
 	[SyncVar]
 	public float rangeBonus;
+
+	public float NetworkrangeBonus
+	{
+		get => rangeBonus;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
+	}
 
 	public EDamageElementalType elementalType;
 

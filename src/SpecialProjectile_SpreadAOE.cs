@@ -3,10 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using FMOD;
 using FMODUnity;
-using Heathen.SteamworksIntegration;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 using Mirror;
+using System.Runtime.InteropServices;
 
 public class SpecialProjectile_SpreadAOE : ProjectileBase
 {
@@ -14,10 +14,26 @@ public class SpecialProjectile_SpreadAOE : ProjectileBase
     public bool returnAfterSpread;
     public float damage;
     [SyncVar] public UnitAvatar owner;
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+    }
+
     public long targetTeam;
     public EDamageFromType fromType;
     public float height;
     [SyncVar] public float rangeBonus;
+
+    public float NetworkrangeBonus
+    {
+        get => rangeBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rangeBonus, 131072uL, null);
+    }
+
     public EDamageElementalType elementalType;
     private Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack;
     private List<CombatBehaviour> sharedTarget;

@@ -2,17 +2,42 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
+using System.Runtime.InteropServices;
 
 public class SpecialProjectile_ThrowCloudBottle : ProjectileBase
 {
     public float damage;
     public bool canBeTransparentOnMultiplayer;
     [SyncVar] public UnitAvatar owner;
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+    }
+
     public long targetTeam;
     public EDamageFromType fromType;
     public float height;
     [SyncVar] public int usedMP;
+
+    public int NetworkusedMP
+    {
+        get => usedMP;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref usedMP, 131072uL, null);
+    }
+
     [SyncVar] public float rangeBonus;
+
+    public float NetworkrangeBonus
+    {
+        get => rangeBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
+    }
+
     public EDamageElementalType elementalType;
     private Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack;
     private List<CombatBehaviour> sharedTarget;

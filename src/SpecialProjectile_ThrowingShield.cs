@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-side emitter that, on its first server update after spawn, fans out shield bullets from
@@ -14,15 +15,39 @@ public class SpecialProjectile_ThrowingShield : ProjectileBase
     public float damage;
     public bool canBeTransparentOnMultiplayer;
     [SyncVar] public UnitAvatar owner;
+
+    public UnitAvatar Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 65536uL, null);
+    }
+
     public long targetTeam;
     public EDamageFromType fromType;
     public float height;
     public Vector3 motionDataBegin = Vector3.zero;
     public Vector3 motionDataEnd = Vector3.zero;
     [SyncVar] public int usedMP;
+
+    public int NetworkusedMP
+    {
+        get => usedMP;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref usedMP, 131072uL, null);
+    }
+
     public int staggeringLevel = 1;
     public float externalForcePower = 2f;
     [SyncVar] public float rangeBonus = 0f;
+
+    public float NetworkrangeBonus
+    {
+        get => rangeBonus;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
+    }
+
     public EDamageElementalType elementalType = EDamageElementalType.Neutral;
     System.Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null;
 

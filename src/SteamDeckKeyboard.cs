@@ -1,5 +1,6 @@
 using System;
 using HeathenEngineering.SteamworksIntegration;
+using API = HeathenEngineering.SteamworksIntegration.API;
 using Steamworks;
 using TMPro;
 using UnityEngine;

@@ -7,7 +7,6 @@ using Steamworks;
 using System.Collections.Generic;
 using UnityEngine.Events;
 using System.Linq;
-using Destiny;
 using UnityEngine.SceneManagement;
 using Newtonsoft.Json.Linq;
 

@@ -20,7 +20,7 @@ public class SteamLobbyUserList : MonoBehaviour
     /// </summary>
     void Awake()
     {
-        var go = SingletonObject.Find(nameof(SteamManager));
+        var go = SingletonObject.Find("SteamManager");
         if (go)
         {
             if (go.TryGetComponent(out networkLobby))

@@ -4,6 +4,7 @@ using System.Text;
 using Mirror;
 using Mirror.RemoteCalls;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class StoneTablet : NetworkBehaviour
 {
@@ -15,6 +16,14 @@ public class StoneTablet : NetworkBehaviour
     /// Quarter turns, 0 to 3. ParseQuery ignores direction keywords for any other value.
     /// </summary>
     [SyncVar] public int rotation; // 0 1 2 3
+
+    public int Networkrotation
+    {
+        get => rotation;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref rotation, 1uL, null);
+    }
+
     [TextArea] public string conditionQuery = "";
     [TextArea] public string query = "";
     public bool includeConditionCriteriaToMinMaxGrid;
@@ -254,11 +263,58 @@ public class StoneTablet : NetworkBehaviour
     
     [Header("Inventory")]
     [SyncVar] public sbyte xIdx;
+
+    public sbyte NetworkxIdx
+    {
+        get => xIdx;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref xIdx, 2uL, null);
+    }
+
     [SyncVar] public sbyte yIdx;
+
+    public sbyte NetworkyIdx
+    {
+        get => yIdx;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref yIdx, 4uL, null);
+    }
+
     [SyncVar] public int entityID;
+
+    public int NetworkentityID
+    {
+        get => entityID;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref entityID, 8uL, null);
+    }
+
     [SyncVar] public int instanceID;
+
+    public int NetworkinstanceID
+    {
+        get => instanceID;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref instanceID, 16uL, null);
+    }
+
     [SyncVar] public GridInventory Inventory;
+
+    public GridInventory NetworkInventory
+    {
+        get => Inventory;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref Inventory, 32uL, null);
+    }
+
     [SyncVar] public bool IsApplied;
+
+    public bool NetworkIsApplied
+    {
+        get => IsApplied;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref IsApplied, 64uL, null);
+    }
 
     public UnitAvatar Avatar => NetworkInventory.UnitAvatar;
 

@@ -1,6 +1,7 @@
 using UnityEngine;
 using Mirror;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// The server polls the switch every half second and pushes it through the SyncVar; clients only
@@ -17,6 +18,13 @@ public class SwitchRelatedProp : NetworkBehaviour
 
     [SyncVar(hook = nameof(HookValue))]
     public bool currentValue;
+
+    public bool NetworkcurrentValue
+    {
+        get => currentValue;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentValue, 1uL, HookValue);
+    }
 
     public Timer switchCheckDelayTimer = new Timer(0.5f);
     public bool isDestinySwitch = true;

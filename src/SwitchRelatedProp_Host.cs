@@ -1,6 +1,7 @@
 using UnityEngine;
 using Mirror;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Runs the switch only when a host player, one that is both owned and server, is connected; on a
@@ -17,6 +18,13 @@ public class SwitchRelatedProp_Host : NetworkBehaviour
 
     [SyncVar(hook = nameof(OnSwitchValueChanged))]
     public bool currentValue;
+
+    public bool NetworkcurrentValue
+    {
+        get => currentValue;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentValue, 1uL, OnSwitchValueChanged);
+    }
 
     public Timer switchCheckDelayTimer = new Timer(0.5f);
     public bool isDestinySwitch = true;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Flies to a target point, warns clients of its area, then spins a blade storm that deals repeated
@@ -24,6 +25,13 @@ public class SwordSphere : NetworkBehaviour
     [SyncVar]
     public int lifePhase;
 
+    public int NetworklifePhase
+    {
+        get => lifePhase;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref lifePhase, 1uL, null);
+    }
+
     public bool useInfinityLife = false;
 
     public Animator2D_SpriteRenderer animator;
@@ -40,6 +48,14 @@ public class SwordSphere : NetworkBehaviour
     /// </summary>
     [SyncVar]
     public int moveDirectionClientSide = 0;
+
+    public int NetworkmoveDirectionClientSide
+    {
+        get => moveDirectionClientSide;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref moveDirectionClientSide, 2uL, null);
+    }
+
     private UnitAvatar owner = null;
 
     [Header("Movement")]
@@ -97,6 +113,14 @@ public class SwordSphere : NetworkBehaviour
 
     [SyncVar]
     public bool isReturning = false;
+
+    public bool NetworkisReturning
+    {
+        get => isReturning;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isReturning, 4uL, null);
+    }
+
     private float slashFxAngle = 0;
 
     private void OnDrawGizmos()

@@ -1,6 +1,5 @@
 using Mirror;
 using Newtonsoft.Json.Linq;
-using Karma.Specialized;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-using DataM;
 using UnityEngine;
 
 public class TownFirstDeathCutSceneTrigger : MonoBehaviour

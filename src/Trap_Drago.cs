@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Xml.Linq;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 // 파괴되지 않는 용머리 함정
 [ExecuteAlways]
@@ -26,6 +27,13 @@ public class Trap_Drago : NetworkBehaviour, IXml, ITrap
 
 	[SyncVar]
 	public bool isAvailable;
+
+	public bool NetworkisAvailable
+	{
+		get => isAvailable;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isAvailable, 2uL, null);
+	}
 
 	[Header("Available On Battle")]
 	[Header("Sprite")]

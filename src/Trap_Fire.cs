@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Networked fire trap: the server detects a living, grounded unit, then every client runs the same
@@ -12,6 +13,13 @@ public class Trap_Fire : NetworkBehaviour, ITrap
 {
     [SyncVar]
     public bool isAvailable;
+
+    public bool NetworkisAvailable
+    {
+        get => isAvailable;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isAvailable, 1uL, null);
+    }
 
     [Header("Spike")]
     public Animator2D_Basic animator;

@@ -4,6 +4,7 @@ using FMODUnity;
 using FMOD.Studio;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Floating trap: while available, the server runs a repeating cycle that warns each blast group in
@@ -13,6 +14,13 @@ public class Trap_QTemple : NetworkBehaviour, ITrap
 {
     [SyncVar(hook = nameof(OnIsAvailableChanged))]
     public bool isAvailable;
+
+    public bool NetworkisAvailable
+    {
+        get => isAvailable;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isAvailable, 1uL, OnIsAvailableChanged);
+    }
 
     public float floatingTargetHeight = 0.25f;
 

@@ -1,4 +1,3 @@
-using Febucci.UI.Core.Parsing;
 using FMOD.Studio;
 using FMODUnity;
 using Mirror;
@@ -6,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Xml.Linq;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-driven sawblade: while available and outside peace mode it rises to floatingTargetHeight,
@@ -15,6 +15,14 @@ public class Trap_Sawblade : NetworkBehaviour, IXml, ITrap
 {
     [SyncVar(hook = "HookValue")]
     public bool isAvailable = false;
+
+    public bool NetworkisAvailable
+    {
+        get => isAvailable;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isAvailable, 1uL, HookValue);
+    }
+
     /// <summary>
     /// Offsets relative to the trap's spawn position, turned into world positions once on the
     /// server.

@@ -7,6 +7,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Floor spike that fires after a grounded player steps on it and hits each grounded target once
@@ -16,6 +17,13 @@ public class Trap_Spike : NetworkBehaviour, ITrap
 {
     [SyncVar]
     public bool isAvailable = false;
+
+    public bool NetworkisAvailable
+    {
+        get => isAvailable;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isAvailable, 1uL, null);
+    }
 
     public List<Animator2D_SpriteRenderer> spikeAnimators = new();
     List<Trigger> spikeTriggers = new();

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.EventSystems;
-using TWLocalizationnow;
 
 /// <summary>
 /// The key glyph is shown only while this choice holds the event system's selection; Start catches

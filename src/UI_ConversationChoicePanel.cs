@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using TMPro;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
-using TWLocalizationnow;
 using XNode;
 
 public class UI_ConversationChoicePanel : UIBase {

@@ -463,11 +463,11 @@ public class UI_FruitSkewerPanel : UIBase, IUIPlayerSettable
 			// value removes that pick instead of adding a new one. Example: pressing -1 on a
 			// category holding +1 removes the +1.
 			int findValue = value * -1;
-			foreach (var data in selectedFruitDataPairList.Keys)
+			foreach (var selectedData in selectedFruitDataPairList.Keys)
 			{
-				if (data.category == category && data.value == findValue)
+				if (selectedData.category == category && selectedData.value == findValue)
 				{
-					RemoveFruit(data, false);
+					RemoveFruit(selectedData, false);
 					isUnselect = true;
 					break;
 				}

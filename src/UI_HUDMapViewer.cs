@@ -63,7 +63,7 @@ public class UI_HUDMapViewer : UIBase, IUIPlayerSettable
 
 	public float battleEndStateAnimationSpeed = 3f;
 
-	public Timer battleEndStateTimer = new Timer(0.5f, autoReduce: false, duplicationCheck: false);
+	public Timer battleEndStateTimer = new Timer(0.5f, resetOnTime: false, autoStart: false);
 
 	private bool isInBattle;
 

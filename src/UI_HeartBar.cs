@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using dev.performance;
 /// <summary>
 /// No members of its own; behaviour comes from UIBase.
 /// </summary>

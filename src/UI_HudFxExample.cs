@@ -1,5 +1,4 @@
 using UnityEngine;
-using dev.performance;
 using UnityEngine.UI;
 
 public class UI_HudFxExample : UIBase

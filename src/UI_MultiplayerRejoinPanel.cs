@@ -1,4 +1,3 @@
-using Febucci.Attributes;
 using HeathenEngineering.SteamworksIntegration;
 using Mirror;
 using TMPro;

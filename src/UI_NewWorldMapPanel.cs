@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Mirror;
 using TMPro;
-using UI;
-using UI.Input;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -110,7 +108,7 @@ public class UI_NewWorldMapPanel : UIBase, IUIPlayerSettable
     private void Update()
     {
         // 우조이스틱 Up/Down 이벤트로 스크롤 지원
-        if (UI.Input.UIInputModule.current)
+        if (UIInputModule.current)
         {
             var val = UIInputModule.current.rightStickScrollAction.action.ReadValue<Vector2>();
 
@@ -134,7 +132,7 @@ public class UI_NewWorldMapPanel : UIBase, IUIPlayerSettable
 
         // The move sound plays once per open, only once the panel is on the control stack;
         // OnOpened resets moveSoundPlayed.
-        if (UI.UIManager.Instance.CurrentControlStack.Contains(this) && moveSoundPlayed == false)
+        if (UIManager.Instance.CurrentControlStack.Contains(this) && moveSoundPlayed == false)
         {
             // A negative index means no move sound for this open.
             if (targetMoveSound >= 0)

@@ -1,6 +1,5 @@
 using UnityEngine;
 using TMPro;
-using UDBase.Controllers.SettingSystem;
 
 public class UI_PixelPerfectFontSizing : MonoBehaviour
 {

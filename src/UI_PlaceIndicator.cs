@@ -1,5 +1,4 @@
 using UnityEngine;
-using UDBase.Controllers.SettingSystem;
 using TMPro;
 
 /// <summary>

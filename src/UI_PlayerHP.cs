@@ -1,5 +1,4 @@
 using Mirror;
-using UDBase.Controllers.SettingSystem;
 using UnityEngine;
 using TMPro;
 

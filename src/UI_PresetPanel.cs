@@ -1,4 +1,3 @@
-using _Game.System.Save;
 using Cysharp.Text;
 using FMODUnity;
 using Mirror;

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using TMPro;
 using UnityEngine.UI;
-using Payload.UI.Presenters.Views;
 
 /// <summary>
 /// Icon for one passive in a preset: shows its point count, which of the level 5, 10 and 20 perks

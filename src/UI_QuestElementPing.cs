@@ -1,4 +1,3 @@
-using Payload.UI.Presenters.Views;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -12,7 +12,6 @@ using UnityEngine.Serialization;
 using TMPro;
 using Febucci.UI.Core;
 using Debug = UnityEngine.Debug;
-using Unity.Services.Core;
 
 /// <summary>
 /// Sephirite Reward : To select reward items

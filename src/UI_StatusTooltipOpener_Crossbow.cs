@@ -1,4 +1,4 @@
-using Loc;
+using static Loc;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using TMPro;
-using UI.Dialogue;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -856,7 +855,7 @@ public class UI_TabletMixPanel : UIBase, IUIPlayerSettable
         // Stored as false to mark the tutorial as seen; the check in OnOpened treats true as
         // "still to show".
         SaveManager.Current.SetBool(TABLET_MIX_TUTORIAL_DONE, false);
-        SaveManager.Save(withProfile: true, immediate: false);
+        SaveManager.Save(saveCurrent: true);
     }
 
     public RectTransform[] tutorialImagePrefabs;

@@ -15,7 +15,7 @@ public class UnitAI_GolemBall : UnitAI_NewBasic
 
 	private Timer raycastTimer = new Timer(0.166f);
 
-	public Timer trackingDelayTimer = new Timer(2f, bPopFull: false, bAutoUpdate: false);
+	public Timer trackingDelayTimer = new Timer(2f, resetOnTime: false, autoStart: false);
 
 	private EApproachMovementType currentMovementType;
 

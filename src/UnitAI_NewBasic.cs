@@ -5,6 +5,7 @@ using Mirror;
 using System;
 using Febucci.UI;
 using System.Linq;
+using System.Runtime.InteropServices;
 public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
 {
     public static List<UnitAI_NewBasic> AllInstances = new List<UnitAI_NewBasic>();
@@ -62,6 +63,14 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
 
     [SyncVar]
     public sbyte canTalkCount = 0;
+
+    public sbyte NetworkcanTalkCount
+    {
+        get => canTalkCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref canTalkCount, 16uL, null);
+    }
+
     private Timer destinyQuestCheckTimer = new Timer(3f);
     EProceduralMerchantType merchantType;
 

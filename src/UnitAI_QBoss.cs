@@ -1,5 +1,4 @@
 using FMODUnity;
-using HSM;
 using Mirror;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Heathen.SteamworksIntegration;
 using Mirror;
 using System.Collections;
 using System.Collections.Generic;

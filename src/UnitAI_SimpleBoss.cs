@@ -2,17 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using System;
 using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Triggers;
-using Cysharp.Threading.Tasks.Linq;
 using System.Threading;
-using DG.Tweening;
-using DG.Tweening.Core;
-using DG.Tweening.Core.Easing;
-using DG.Tweening.Core.Enums;
-using DG.Tweening.Plugins;
-using DG.Tweening.Plugins.Core;
-using DG.Tweening.Plugins.Core.PathCore;
-using DG.Tweening.Plugins.Options;
 
 /// <summary>
 /// Fires one of five bullet patterns every 3 s while the boss is in its peace state.

@@ -1,17 +1,7 @@
 using UnityEngine;
 using System;
 using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Triggers;
-using Cysharp.Threading.Tasks.Linq;
 using System.Threading;
-using DG.Tweening;
-using DG.Tweening.Core;
-using DG.Tweening.Core.Easing;
-using DG.Tweening.Core.Enums;
-using DG.Tweening.Plugins;
-using DG.Tweening.Plugins.Core;
-using DG.Tweening.Plugins.Core.PathCore;
-using DG.Tweening.Plugins.Options;
 
 /// <summary>
 /// Keeps a preferred distance with hysteresis bands, switches to tighter bands once the attack is

@@ -3,16 +3,6 @@ using UnityEngine;
 
 public partial class UnitAvatar : CombatBehaviour, IRandomID
 {
-    #region ProtectionPoint
-
-    [Command]
-    private void CmdSetProtectionPoint(int value)
-    {
-        protectionPoint = value;
-    }
-
-    #endregion
-
     #region Additional Life
 
     [Command(requiresAuthority = false)]
@@ -22,24 +12,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         orphanedStatusInstancesServerside.Add(newStatusEntity);
         newStatusEntity.SetTarget(this);
         newStatusEntity.ApplyStatus(true);
-    }
-
-    #endregion
-
-    #region Falling
-    [Command(requiresAuthority = false)]
-    public void CmdFallingDamage(float fallingDamage)
-    {
-        LocalFallingDamage(fallingDamage);
-    }
-    #endregion
-
-    #region SystemDamage
-
-    [Command(requiresAuthority = false)]
-    public void CmdApplySystemDamage(float damage)
-    {
-        LocalApplySystemDamage(damage);
     }
 
     #endregion

@@ -495,7 +495,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     
     #region SERVER MESSAGE
     [TargetRpc]
-    protected void TargetSendCustomMessage(NetworkConnectionToClient conn, string message)
+    public void TargetSendCustomMessage(NetworkConnectionToClient conn, string message)
     {
         Debug.Log("TargetSendCustomMessage : " + message);
         OnCustomMessageReceivedClientside?.Invoke(message);

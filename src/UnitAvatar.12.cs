@@ -3,12 +3,9 @@ using Mirror;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine.UI;
-using Gpm.Ui;
-using GPUIndicatorOffScreen;
 using UnityEngine.Rendering;
 using Cysharp.Threading.Tasks;
 using FMODUnity;
-using Unity.VisualScripting;
 using UnityEngine.Rendering.Universal;
 
 public partial class UnitAvatar : CombatBehaviour, IRandomID

@@ -2,7 +2,6 @@ using Mirror;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Utils;
 
 public partial class UnitAvatar : CombatBehaviour, IRandomID
 {

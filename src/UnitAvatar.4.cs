@@ -6,21 +6,6 @@ using UnityEngine;
 
 public partial class UnitAvatar : CombatBehaviour, IRandomID
 {
-    [ClientRpc]
-    void RpcDodgeInvincibleFeedback(Vector3 position, float centerYPos)
-    {
-        
-    }
-
-    [ClientRpc]
-    private void RpcGuardFx(Vector3 pos, float angle)
-    {
-    }
-    [ClientRpc]
-    private void RpcPerfectGuardFx(Vector3 pos, float angle)
-    {
-    }
-
     /// <summary>
     /// Death without a damage source: no kill reward, kill event or miniboss count, and every buff
     /// is removed.
@@ -72,22 +57,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         RpcDie();
 
     }
-
-    [ClientRpc]
-    void RpcApplyDamage(DamageData damage)
-    {
-
-    }
-    [ClientRpc(channel = Channels.Unreliable)]
-    protected virtual void RpcShowAllDamageParticles(DamageFeedback[] damageFeedbacks)
-    {
-    }
-
-    [ClientRpc(channel = Channels.Unreliable)]
-    protected virtual void RpcShowDamageParticle(Vector2 position, string msg, Color color, int fontSize, bool isPrivate, UnitAvatar self, UnitAvatar attacker)
-    {
-    }
-
     [Client]
     public void ShowDamageParticle(Vector2 position, string msg, Color color, int fontSize = 0)
     {
@@ -106,27 +75,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
             damageParticle = UIManager.Pool.Spawn<UI_DamageParticle_Player>(position + Random.insideUnitCircle);
         }
         damageParticle.SetDamage(msg, color);
-    }
-
-    [ClientRpc]
-    protected virtual void RpcCreateParryFx(Vector3 pos, float angle)
-    {
-    }
-
-    [ClientRpc]
-    public void RpcCreateSuperArmorBreakFx(Vector3 pos, float ypos)
-    {
-    }
-
-    [ClientRpc]
-    public void RpcCreateAdditionalLifeFx()
-    {
-    }
-
-    [ClientRpc]
-    public void RpcBloodFestivalHealFx()
-    {
-
     }
 
     /// <summary>
@@ -224,18 +172,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         }
     }
 
-    [TargetRpc]
-    void TargetKillUnit(NetworkConnectionToClient conn, UnitKillData damage)
-    {
-
-    }
-
-    [ClientRpc]
-    public void RpcDie()
-    {
-        
-    }
-
     /// <summary>
     /// Local death presentation: greyed corpse, death sound, and removal of any stun effect.
     /// </summary>
@@ -299,17 +235,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         RpcSpawnAsDead();
     }
 
-    [ClientRpc]
-    void RpcSpawnAsDead()
-    {
-
-    }
-
-    [Command]
-    public void CmdRevive(float hpAmount)
-    {
-    }
-
     /// <summary>
     /// Does nothing unless the unit is dead. Hp is set before OnRevive, so listeners see the
     /// restored value.
@@ -329,12 +254,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         TakeRemoteInventory();
 
         RpcRevive();
-    }
-
-    [ClientRpc]
-    void RpcRevive()
-    {
-       
     }
 
     [Server]
@@ -759,11 +678,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
             new FSMTransitionMetadata("AIRBORNE", "IDLE", new FSMTransitionCriteria(()=>{ return !hitStuck; }), false),
             new FSMTransitionMetadata("FALL", "IDLE", new FSMTransitionCriteria(()=>{ return !hitStuck; }), false)
         };
-    }
-
-    [Command]
-    public void CmdStartHitFeedback(int hitLevel, float staggeringScale)
-    {
     }
 
     public virtual void RequestCustomSpriteAnimation(string request)

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Febucci.UI.Core.Parsing;
 using FMODUnity;
 using HeathenEngineering.SteamworksIntegration;
 using Mirror;
 using Steamworks;
-using Tile;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Random = System.Random;
@@ -118,12 +116,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		ResetAttackDash();
 	}
 
-	[ClientRpc]
-	void RpcCancelCurrentAction()
-	{
-		OnRpcCancelCurrentAction();
-	}
-
 	protected virtual void OnRpcCancelCurrentAction()
 	{
 		attackPhase = EMonsterAttackPhase.None;
@@ -231,24 +223,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			else TargetSetPositionForSnare(connectionToClient, position);
 		}
 	}
-
-	[Command]
-	void CmdSetPositionForSnare(Vector3 position)
-	{
-		transform.position = position;
-	}
-
-	[TargetRpc]
-	void TargetSetPositionForSnare(NetworkConnectionToClient conn, Vector3 position)
-	{
-		transform.position = position;
-	}
-	[ClientRpc]
-	void RpcStartSnare(bool showSnareFx)
-	{
-		OnRpcStartSnare(showSnareFx);
-	}
-	
 	[Server]
 	public void StopSnare(bool snareFx = true)
 	{
@@ -481,15 +455,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         }
     }
 
-	[ClientRpc]
-	void RpcSetAttackDash(Vector3 velocity, EAttackDashCurveType curve, float time)
-    {
-		isAttackDashEnabled = true;
-		attackDashTimer.time = time;
-		attackDashVelocity = velocity;
-		attackDashCurveType = curve;
-    }
-
 	public void ResetAttackDash()
     {
 		if (isServer)
@@ -497,12 +462,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			RpcResetAttackDash();
 		}
 	}
-
-	[ClientRpc]
-	void RpcResetAttackDash()
-    {
-		isAttackDashEnabled = false;
-    }
 	
 	public void SetAttackMove(Vector3 velocity)
 	{
@@ -527,12 +486,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			this.currentMoney = m;
 		}
 	}
-	
-	[Command]
-	private void CmdSetMoney(int m)
-	{
-		this.currentMoney = m;
-	}
 
 	public void AddMoney(int m)
 	{
@@ -544,12 +497,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		{
 			this.currentMoney += m;
 		}
-	}
-	
-	[Command]
-	private void CmdAddMoney(int m)
-	{
-		this.currentMoney += m;
 	}
 
 	public bool HasMoney(int m)
@@ -574,17 +521,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			currentMoney -= m;
 		}
 	}
-	
-	[Command]
-	private void CmdSubMoney(int m)
-	{
-		if (m < 0)
-		{
-			Debug.LogError($"SubMoney Is Negative {m}");
-			return;
-		}
-		this.currentMoney -= m;
-	}
 
 	public void GiveMoney(UnitAvatar avatar, int m)
 	{
@@ -597,20 +533,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			this.currentMoney -= m;
 			avatar.currentMoney += m;
 		}
-	}
-
-	[Command]
-	private void CmdGiveMoney(UnitAvatar avatar, int m)
-	{
-		if (!avatar) return;
-		if (m < 0)
-		{
-			Debug.LogError($"GiveMoney Is Negative {m}");
-			return;
-		}
-		if (this.currentMoney < m) return;
-		this.currentMoney -= m;
-		avatar.currentMoney += m;
 	}
 
 	void HandleMoneyChanged(int oldMoney, int newMoney)
@@ -680,12 +602,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		if (this.hp > this.MaxHp) this.hp = this.MaxHp;
 		OnHpChangedServerside?.Invoke(hp);
 	}
-	
-	[Command]
-	public void CmdHeal(float amount)
-	{
-		this.Heal(amount);
-	}
 
 	public void SetHp(float amount)
 	{
@@ -709,12 +625,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		}
         hp = amount;
 		this.OnHpChangedServerside?.Invoke(hp);
-    }
-
-	[Command]
-	public void CmdSetHP(float amount)
-    {
-		LocalSetHP(amount);
     }
 	
 	[Server]

@@ -3,17 +3,10 @@ using XNode;
 using System;
 using System.Linq;
 using UnityEngine;
-using Core.Utils;
-using CameraEffects;
 using System.Collections;
 using System.Collections.Generic;
-using Heathen.SteamworksIntegration;
-using Core;
 using Febucci.UI;
 using Febucci.UI.Core;
-using Febucci.UI.Styles;
-using Unity.VisualScripting;
-using UI;
 
 public partial class UnitAvatar : CombatBehaviour, IRandomID
 {
@@ -149,24 +142,12 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         #endregion
 
         #region Inventory.
-        [Command]
-        public void CmdSellToShopInTempStorage(UnitAvatar shop, GridInventory safe, int instanceId)
-        {
-
-        }
-        
         public void SellToShop(UnitAvatar shop, GridInventory safe, sbyte x, sbyte y)
         {
             if (isServer)
                 ServerSellToShop(shop, safe, x, y);
             else
                 CmdSellToShop(shop, safe, x, y);
-        }
-
-        [Command]
-        void CmdSellToShop(UnitAvatar shop, GridInventory safe, sbyte x, sbyte y)
-        {
-            ServerSellToShop(shop, safe, x, y);
         }
 
         [Server]
@@ -198,12 +179,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
                 CmdSellSubBagItemToShop(shop, safe, subBagX);
         }
 
-        [Command]
-        void CmdSellSubBagItemToShop(UnitAvatar shop, GridInventory safe, sbyte subBagX)
-        {
-            ServerSellSubBagItemToShop(shop, safe, subBagX);
-        }
-
         [Server]
         void ServerSellSubBagItemToShop(UnitAvatar shop, GridInventory safe, sbyte subBagX)
         {
@@ -233,12 +208,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
                 ServerBuyFromShop(shop, safe, x, y, myInventoryX, myInventoryY);
             else
                 CmdBuyFromShop(shop, safe, x, y, myInventoryX, myInventoryY);
-        }
-        
-        [Command]
-        private void CmdBuyFromShop(UnitAvatar shop, GridInventory safe, sbyte x, sbyte y, sbyte myInventoryX, sbyte myInventoryY)
-        {
-            ServerBuyFromShop(shop, safe, x, y, myInventoryX, myInventoryY);
         }
         
         [Server]
@@ -366,12 +335,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
                 CmdBuyFromShopToSubBag(shop, safe, x, y, subBagX);
         }
         
-        [Command]
-        private void CmdBuyFromShopToSubBag(UnitAvatar shop, GridInventory safe, sbyte x, sbyte y, sbyte subBagX)
-        {
-            ServerBuyFromShopToSubBag(shop, safe, x, y, subBagX);
-        }
-        
         [Server]
         private void ServerBuyFromShopToSubBag(UnitAvatar shop, GridInventory safe, sbyte x, sbyte y, sbyte subBagX)
         {
@@ -437,12 +400,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         #endregion
 
         #region 거래 시작
-        
-        [Command]
-        public void CmdTradeBegin(string socialID)
-        {
-            ServerTradeBegin(socialID);
-        }
         
         [Server]
         void ServerTradeBegin(string socialID)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using FMODUnity;
-using Glitched2D.Data;
 using Mirror;
 using UnityEngine;
 
@@ -107,14 +106,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		}
 	}
 
-	[Command]
-	private void CmdStartBattle()
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		SendCommandInternal("System.Void UnitAvatar::CmdStartBattle()", 1556625058, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
-
 	[Server]
 	private void LocalStartBattle()
 	{
@@ -144,14 +135,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		{
 			CmdStopBattle();
 		}
-	}
-
-	[Command]
-	private void CmdStopBattle()
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		SendCommandInternal("System.Void UnitAvatar::CmdStopBattle()", -1165553748, writer, 0);
-		NetworkWriterPool.Return(writer);
 	}
 
 	[Server]
@@ -213,16 +196,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		}
 	}
 
-	[TargetRpc]
-	private void TargetCreateEffectHUD(NetworkConnectionToClient conn, string entityID, string effectName)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteString(entityID);
-		writer.WriteString(effectName);
-		SendTargetRPCInternal(conn, "System.Void UnitAvatar::TargetCreateEffectHUD(Mirror.NetworkConnectionToClient,System.String,System.String)", -1424094008, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
-
 	[Server]
 	public void SetEffectHUDValue(string effectName, string value)
 	{
@@ -241,19 +214,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 				TargetSetEffectHUDValue(base.connectionToClient, effectName, value);
 			}
 		}
-	}
-
-	/// <summary>
-	/// Value and fill updates go on channel 1. Creation, flash and destroy use channel 0.
-	/// </summary>
-	[TargetRpc(channel = 1)]
-	private void TargetSetEffectHUDValue(NetworkConnectionToClient conn, string effectName, string value)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteString(effectName);
-		writer.WriteString(value);
-		SendTargetRPCInternal(conn, "System.Void UnitAvatar::TargetSetEffectHUDValue(Mirror.NetworkConnectionToClient,System.String,System.String)", -18518323, writer, 1);
-		NetworkWriterPool.Return(writer);
 	}
 
 	[Server]
@@ -276,16 +236,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		}
 	}
 
-	[TargetRpc(channel = 1)]
-	private void TargetSetEffectHUDFillAmount(NetworkConnectionToClient conn, string effectName, float fillAmount)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteString(effectName);
-		writer.WriteFloat(fillAmount);
-		SendTargetRPCInternal(conn, "System.Void UnitAvatar::TargetSetEffectHUDFillAmount(Mirror.NetworkConnectionToClient,System.String,System.Single)", -1586041190, writer, 1);
-		NetworkWriterPool.Return(writer);
-	}
-
 	[Server]
 	public void SetEffectHUDFlash(string effectName)
 	{
@@ -306,15 +256,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		}
 	}
 
-	[TargetRpc]
-	private void TargetSetEffectHUDFlash(NetworkConnectionToClient conn, string effectName)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteString(effectName);
-		SendTargetRPCInternal(conn, "System.Void UnitAvatar::TargetSetEffectHUDFlash(Mirror.NetworkConnectionToClient,System.String)", 1704644354, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
-
 	[Server]
 	public void DestroyEffectHUD(string effectName)
 	{
@@ -333,25 +274,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 				TargetDestroyEffectHUD(base.connectionToClient, effectName);
 			}
 		}
-	}
-
-	[TargetRpc]
-	private void TargetDestroyEffectHUD(NetworkConnectionToClient conn, string effectName)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteString(effectName);
-		SendTargetRPCInternal(conn, "System.Void UnitAvatar::TargetDestroyEffectHUD(Mirror.NetworkConnectionToClient,System.String)", 559551530, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
-
-	[Command]
-	public void CmdSetDungeonEnvironment(string id, int value)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteString(id);
-		writer.WriteVarInt(value);
-		SendCommandInternal("System.Void UnitAvatar::CmdSetDungeonEnvironment(System.String,System.Int32)", -1359928826, writer, 0);
-		NetworkWriterPool.Return(writer);
 	}
 
 	public int GetDungeonEnvironment(string id)
@@ -482,15 +404,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		{
 			this.OnDrinkPotion?.Invoke(potion);
 		}
-	}
-
-	[Command]
-	private void CmdReceivePotionDrinkEvent(PotionEffect potion)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteNetworkBehaviour(potion);
-		SendCommandInternal("System.Void UnitAvatar::CmdReceivePotionDrinkEvent(PotionEffect)", -566685762, writer, 0);
-		NetworkWriterPool.Return(writer);
 	}
 
 	public void SetCustomMoveFx(GameObject fxPrefab)
@@ -874,36 +787,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			}
 			break;
 		}
-	}
-
-	[Command]
-	public void CmdAcquireItemFromSafe(Safe safe, sbyte x, sbyte y)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteNetworkBehaviour(safe);
-		writer.WriteSByte(x);
-		writer.WriteSByte(y);
-		SendCommandInternal("System.Void UnitAvatar::CmdAcquireItemFromSafe(Safe,System.SByte,System.SByte)", -1935743443, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
-
-	[Command]
-	public void CmdAcquireAllItemFromSafe(Safe safe)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteNetworkBehaviour(safe);
-		SendCommandInternal("System.Void UnitAvatar::CmdAcquireAllItemFromSafe(Safe)", 985168140, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
-
-	[ClientRpc]
-	private void RpcAcquireItemFromSafe(int errorItemEntityID, ItemAdditionCheckResult errorResult)
-	{
-		NetworkWriterPooled writer = NetworkWriterPool.Get();
-		writer.WriteVarInt(errorItemEntityID);
-		GeneratedNetworkCode._Write_ItemAdditionCheckResult(writer, errorResult);
-		SendRPCInternal("System.Void UnitAvatar::RpcAcquireItemFromSafe(System.Int32,ItemAdditionCheckResult)", 1596966874, writer, 0, includeOwner: true);
-		NetworkWriterPool.Return(writer);
 	}
 
 	public GameObject GetBuffStackUIParentInstance()

@@ -3,13 +3,10 @@ using System.Linq;
 using Cinemachine;
 using Cysharp.Threading.Tasks;
 using FMODUnity;
-using Heathen.SteamworksIntegration.API;
-using Lowscope.Saving;
 using Mirror;
-using SonataLibrary;
-using TopdownEngine;
 using UnityEngine;
 using UnityEngine.Events;
+using System.Runtime.InteropServices;
 using Condition = TopdownEngine.Condition;
 using Random = UnityEngine.Random;
 
@@ -22,24 +19,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 	public int randomID = -1;
 
 	public bool ShowEnemyViewerUI { get; protected set; } = true;
-
-	#region Message Methods
-
-	[TargetRpc]
-	public void TargetSendCustomMessage(NetworkConnectionToClient conn, string message)
-	{
-		// The pooled writer is returned after the send. After that point it must not be used
-		// again.
-		var writer = NetworkWriterPool.Get();
-		writer.WriteString(message);
-		NetworkConnection networkConnection = conn;
-		string functionFullName = "System.Void UnitAvatar::TargetSendCustomMessage(Mirror.NetworkConnectionToClient,System.String)";
-		// The name string and the hash identify this RPC to Mirror on the receiving side, so they
-		// must stay in step with the method's signature.
-		SendTargetRPCInternal(networkConnection, functionFullName, 2100246526, writer, 0);
-		NetworkWriterPool.Return(writer);
-	}
-	#endregion
 
 	#region Elemental Bonus
 
@@ -374,6 +353,13 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 	public Vector2 currentLookingLocalPosition_Client = Vector2.zero;
 
 	[SyncVar] public Vector2 currentLookingLocalPosition = Vector2.zero;
+
+	public Vector2 NetworkcurrentLookingLocalPosition
+	{
+		get => currentLookingLocalPosition;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref currentLookingLocalPosition, 4398046511104uL, null);
+	}
 	
 	[UnityEngine.Header("Attack Waiting Material")]
 	public EMonsterAttackPhase attackPhase = EMonsterAttackPhase.None;

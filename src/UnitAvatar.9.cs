@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using FMODUnity;
-using Heathen.SteamworksIntegration.API;
 using Mirror;
 using Mirror.RemoteCalls;
 using Newtonsoft.Json;
 using TMPro;
-using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
@@ -412,7 +410,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         // This entry reads the DamageFeedback array inline with its reader helper instead of using
         // a separate invoke method; the signature string still has to name the array type as
         // DamageFeedback[].
-        RemoteProcedureCalls.RegisterRpc(typeof(UnitAvatar), "System.Void UnitAvatar::RpcShowAllDamageParticles(DamageFeedback[])", (NetworkBehaviour obj, NetworkReader reader) => ((UnitAvatar)obj).UserCode_RpcShowAllDamageParticles__DamageFeedback_u005B_u005D(GeneratedNetworkCode._Read_DamageFeedback_005B_005D(reader)));
+        RemoteProcedureCalls.RegisterRpc(typeof(UnitAvatar), "System.Void UnitAvatar::RpcShowAllDamageParticles(DamageFeedback[])", (NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection) => ((UnitAvatar)obj).RpcShowAllDamageParticles(GeneratedNetworkCode._Read_DamageFeedback_005B_005D(reader)));
         RemoteProcedureCalls.RegisterRpc(typeof(UnitAvatar), "System.Void UnitAvatar::RpcShowDamageParticle(UnityEngine.Vector2,System.String,UnityEngine.Color,System.Int32,System.Boolean,UnitAvatar,UnitAvatar)", InvokeUserCode_RpcShowDamageParticle__Vector2__String__Color__Int32__Boolean__UnitAvatar__UnitAvatar);
         RemoteProcedureCalls.RegisterRpc(typeof(UnitAvatar), "System.Void UnitAvatar::RpcCreateParryFx(UnityEngine.Vector3,System.Single)", InvokeUserCode_RpcCreateParryFx__Vector3__Single);
         RemoteProcedureCalls.RegisterRpc(typeof(UnitAvatar), "System.Void UnitAvatar::RpcCreateSuperArmorBreakFx(UnityEngine.Vector3,System.Single)", InvokeUserCode_RpcCreateSuperArmorBreakFx__Vector3__Single);

@@ -5,11 +5,10 @@ using System;
 using FMODUnity;
 using Random = UnityEngine.Random;
 using UnityEngine.Rendering;
+using System.Runtime.InteropServices;
 
 public partial class UnitAvatar : CombatBehaviour, IRandomID
 {
-    public delegate void CalculateDurabilityDamage(float damage);
-
     public const int RelationValueCannotAttack = 80;
     private const string PlayerHeartHitFxId = "HeartHitFx-PC";
     private const string HeartHitFxId = "HeartHitFx-NPC";
@@ -481,16 +480,6 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     /// Status 인스턴스에 대상을 자동으로 지정하지 않고<br/>
     /// Status 인스턴스를 수동으로 적용 · 지워줘야 함
     /// </summary>
-    [Command]
-    public void CmdAddOrphanedStatusInstance(string status)
-    {
-        AddOrphanedStatusInstance(GetComponent<UnitSspConverter>().ConvertFrom(status));
-    }
-
-    /// <summary>
-    /// Status 인스턴스에 대상을 자동으로 지정하지 않고<br/>
-    /// Status 인스턴스를 수동으로 적용 · 지워줘야 함
-    /// </summary>
     [Server]
     public void AddOrphanedStatusInstance(StatusInstance instance)
     {
@@ -714,6 +703,14 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     public bool isGuardEnabled;
     [SyncVar] public float guardAngle = 60f;
     [SyncVar] public float guardAngleOffset = 0f;
+
+    public float NetworkguardAngleOffset
+    {
+        get => guardAngleOffset;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref guardAngleOffset, 8796093022208uL, null);
+    }
+
     private UI_ShieldDefenseRange guardAngleUI;
     private bool isPerfectGuardAvailable;
     private bool ignoreExternalPowerOnGuard;
@@ -783,6 +780,13 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [SyncVar(hook = nameof(HookLeaderValue))]
     public UnitAvatar Leader;
 
+    public UnitAvatar NetworkLeader
+    {
+        get => Leader;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref Leader, 17592186044416uL, HookLeaderValue);
+    }
+
     public int FollowersCount => followers.Count;
     public IEnumerable<UnitAvatar> Followers => followers;
 
@@ -808,6 +812,14 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Header("Elemental")]
 
     [SyncVar] public UnitElemental_FlameGround flameGround;
+
+    public UnitElemental_FlameGround NetworkflameGround
+    {
+        get => flameGround;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref flameGround, 35184372088832uL, null);
+    }
+
     private int flameGroundReferenceCount = 0;
 
     public TopdownRigidbody TopdownRigidbody { get; private set; }

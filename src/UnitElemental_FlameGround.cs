@@ -1,10 +1,19 @@
 using System;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class UnitElemental_FlameGround : NetworkBehaviour
 {
     [SyncVar] public UnitAvatar unitAvatar;
+
+    public UnitAvatar NetworkunitAvatar
+    {
+        get => unitAvatar;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref unitAvatar, 1uL, null);
+    }
+
     [SyncVar] public float rangePercent = 100;
     [SyncVar] public float durationPercent = 100;
     [SyncVar] public int damage;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using FSMSystem;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 
 public class Unit_ArmadilloGolem_Hand : UnitAvatar
@@ -84,6 +84,13 @@ public class Unit_ArmadilloGolem_Hand : UnitAvatar
 
     [SyncVar]
     public float handYPos;
+
+    public float NetworkhandYPos
+    {
+        get => handYPos;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref handYPos, 70368744177664uL, null);
+    }
     
     private TopdownActorRenderingMetadata topdownActor;
 

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-driven boss. Pattern coroutines run only on the server, and the matching warnings,
@@ -15,6 +16,13 @@ public class Unit_Askard : UnitAvatar
     [SyncVar][SerializeField] public bool isBattlePhase; //배틀 시작했는지
 
     [SyncVar][SerializeField] public int currentPhase; //현재 애스커드 페이즈
+
+    public int NetworkcurrentPhase
+    {
+        get => currentPhase;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentPhase, 140737488355328uL, null);
+    }
 
     private Vector3 defaultPosition = Vector3.zero;
 
@@ -94,7 +102,22 @@ public class Unit_Askard : UnitAvatar
     Trigger phaseUpTrigger = new Trigger();
 
     [SyncVar] public bool isRuningDarknessAnimation;
+
+    public bool NetworkisRuningDarknessAnimation
+    {
+        get => isRuningDarknessAnimation;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isRuningDarknessAnimation, 562949953421312uL, null);
+    }
+
     [SyncVar] public bool isRuningDyingAnimation;
+
+    public bool NetworkisRuningDyingAnimation
+    {
+        get => isRuningDyingAnimation;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isRuningDyingAnimation, 1125899906842624uL, null);
+    }
 
     /// <summary>
     /// Server-side reset for whichever pattern is running. It stops flight and fast movement,
@@ -425,6 +448,14 @@ public class Unit_Askard : UnitAvatar
     private Vector3 laserTargetPoint = Vector3.zero;
 
     [SyncVar] public bool laserTargetLocked;
+
+    public bool NetworklaserTargetLocked
+    {
+        get => laserTargetLocked;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref laserTargetLocked, 2251799813685248uL, null);
+    }
+
     #endregion
 
     #region [STOMP ATTACK]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 [RequireComponent(typeof(UnitAI_Askard_Chapter2))]
 public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
@@ -42,14 +43,35 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[SyncVar]
 	public int currentPhase;
 
+	public int NetworkcurrentPhase
+	{
+		get => currentPhase;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref currentPhase, 140737488355328uL, null);
+	}
+
 	[Header("Askard")]
 	public Animator2D_Basic redSpriteAnimator;
 
 	[SyncVar]
 	public bool isRuningDarknessAnimation;
 
+	public bool NetworkisRuningDarknessAnimation
+	{
+		get => isRuningDarknessAnimation;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isRuningDarknessAnimation, 281474976710656uL, null);
+	}
+
 	[SyncVar]
 	public bool isRuningDyingAnimation;
+
+	public bool NetworkisRuningDyingAnimation
+	{
+		get => isRuningDyingAnimation;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isRuningDyingAnimation, 562949953421312uL, null);
+	}
 
 	private System.Action onPatternReady;
 
@@ -235,6 +257,13 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 
 	[SyncVar]
 	public bool laserTargetLocked;
+
+	public bool NetworklaserTargetLocked
+	{
+		get => laserTargetLocked;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref laserTargetLocked, 2251799813685248uL, null);
+	}
 
 	private Vector3 laserTargetPoint = Vector3.zero;
 

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 [RequireComponent(typeof(UnitAI_Askard_Chapter3))]
 public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
@@ -2000,6 +2001,13 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
     /// </summary>
     [SyncVar] public bool laserTargetLocked = false; // to Client
 
+    public bool NetworklaserTargetLocked
+    {
+        get => laserTargetLocked;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref laserTargetLocked, 140737488355328uL, null);
+    }
+
     private Vector3 laserTargetPoint = Vector3.zero;    // To Server
 
     public void StartLaser(Transform target)
@@ -2741,8 +2749,24 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
 
     [SyncVar]
     public bool isRuningDarknessAnimation = false;
+
+    public bool NetworkisRuningDarknessAnimation
+    {
+        get => isRuningDarknessAnimation;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isRuningDarknessAnimation, 281474976710656uL, null);
+    }
+
     [SyncVar]
     public bool isRuningDyingAnimation = false;
+
+    public bool NetworkisRuningDyingAnimation
+    {
+        get => isRuningDyingAnimation;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isRuningDyingAnimation, 562949953421312uL, null);
+    }
+
     #endregion
 
     [ClientRpc]

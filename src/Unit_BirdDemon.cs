@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
 using FMODUnity;
+using System.Runtime.InteropServices;
 
 public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 {
@@ -211,6 +212,14 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	[Header("True Die")]
 	[SyncVar(hook = "OnTrueDiePhaseChanged")]
 	public int trueDiePhase;
+
+	public int NetworktrueDiePhase
+	{
+		get => trueDiePhase;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref trueDiePhase, 281474976710656uL, OnTrueDiePhaseChanged);
+	}
+
 	public Unit_LibraryLivingStatue_Fragment[] trueDiePartsObject = new Unit_LibraryLivingStatue_Fragment[0];
 	public GameObject trueDieBigFxPrefab;
 	public StudioEventEmitter trueDieSound;
@@ -1310,7 +1319,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 			component.damage = base.RequestStandardDamage();
 			component.size = size;
 			component.SetSharedTarget(this.patternSharedTarget);
-			NetworkServer.Spawn(gameObject, null);
+			NetworkServer.Spawn(gameObject);
 		}
 	}
 
@@ -1372,20 +1381,20 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	{
 		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.circleBulletPrefab, this.TopdownActor.Position_Center, Quaternion.identity);
 		gameObject.GetComponent<Unit_BirdDemon_CircleBullet>().Initialize(this, 30f, 8f);
-		NetworkServer.Spawn(gameObject, null);
+		NetworkServer.Spawn(gameObject);
 		// First ring, then a second from circleBulletPrefab2 0.75 s later, and in hard mode a
 		// third after another 0.75 s. Each spawns at the body centre at its own time.
 		yield return new WaitForSeconds(0.75f);
 		GameObject spawnTarget = UnityEngine.Object.Instantiate<GameObject>(this.circleBulletPrefab2, this.TopdownActor.Position_Center, Quaternion.identity);
 		spawnTarget.GetComponent<Unit_BirdDemon_CircleBullet>().Initialize(this, 20f, 16f);
-		NetworkServer.Spawn(spawnTarget, null);
+		NetworkServer.Spawn(spawnTarget);
 		bool hardPatternActivated = this.HardPatternActivated;
 		if (hardPatternActivated)
 		{
 			yield return new WaitForSeconds(0.75f);
 			GameObject spawnTarget2 = UnityEngine.Object.Instantiate<GameObject>(this.circleBulletPrefab, this.TopdownActor.Position_Center, Quaternion.identity);
 			spawnTarget2.GetComponent<Unit_BirdDemon_CircleBullet>().Initialize(this, -15f, 9f);
-			NetworkServer.Spawn(spawnTarget2, null);
+			NetworkServer.Spawn(spawnTarget2);
 		}
 		yield return new WaitForSeconds(0.01f);
 		this.currentCircleBulletCoroutine = null;
@@ -1678,7 +1687,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 			// Area attacks deal three quarters of standard damage.
 			component.damage = this.RequestStandardDamage() * 0.75f;
 			component.size = sizes[j];
-			NetworkServer.Spawn(gameObject, null);
+			NetworkServer.Spawn(gameObject);
 		}
 		yield break;
 	}

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Server-driven ring of child bullets that spins, grows along radiusCurve for radiusCurveTimerMax
@@ -11,6 +12,14 @@ public class Unit_BirdDemon_CircleBullet : NetworkBehaviour
   public UnitAvatar owner;
 
   [SyncVar] public float circleBulletAngle = 0f;
+
+  public float NetworkcircleBulletAngle
+  {
+      get => circleBulletAngle;
+      [param: In]
+      set => GeneratedSyncVarSetter(value, ref circleBulletAngle, 1uL, null);
+  }
+
   [SyncVar] private float rotationSpeed;
   [SyncVar] private float maxRadius;
 

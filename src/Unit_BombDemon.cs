@@ -3,6 +3,7 @@ using Febucci.UI.Core;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Bomb enemy that does not die at zero hp; it starts an explosion sequence instead.
@@ -18,6 +19,13 @@ public class Unit_BombDemon : UnitAvatar
   public float explosionWarningTime = 3f;
 
   [SyncVar] public bool isExploding = false;
+
+  public bool NetworkisExploding
+  {
+      get => isExploding;
+      [param: In]
+      set => GeneratedSyncVarSetter(value, ref isExploding, 70368744177664uL, null);
+  }
 
   [Header("Move")]
   public float accelerationSpeed = 3f;

@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Stacked-cube enemy: each lethal hit removes one cube and restores full health until the cube
@@ -18,6 +19,13 @@ public class Unit_DemonCube : Unit_OinkTotem
     /// </summary>
     [SyncVar(hook = "OnCurrentCubeCountChanged")]
     private int currentCubeCount;
+
+    public int NetworkcurrentCubeCount
+    {
+        get => currentCubeCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentCubeCount, 140737488355328uL, OnCurrentCubeCountChanged);
+    }
 
     public GameObject cubeDestroyFxPrefab;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Merchant that picks a random weapon during its attack animation and throws it as a bullet toward
@@ -16,6 +17,13 @@ public class Unit_DuckMerchant : UnitAvatar
     /// </summary>
     [SyncVar(hook = "HookWeaponIndex")]
     public int weaponIndex;
+
+    public int NetworkweaponIndex
+    {
+        get => weaponIndex;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref weaponIndex, 70368744177664uL, HookWeaponIndex);
+    }
 
     public GameObject[] bulletPrefab;
     

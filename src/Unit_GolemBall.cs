@@ -1,11 +1,9 @@
 using FMODUnity;
-using Heathen;
 using Mirror;
-using VallavoGone;
-using VallavoGone.Constant;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 
 /// <summary>
@@ -19,6 +17,13 @@ public class Unit_GolemBall : UnitAvatar
     public NewWeaponFireData chargedFireData;
     public StudioEventEmitter crashSoundEvent;
     [SyncVar] public bool isCharging;
+
+    public bool NetworkisCharging
+    {
+        get => isCharging;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isCharging, 70368744177664uL, null);
+    }
 
     private MeleeCollision currentChargedAttack;
     UI_AOEWarning_MeleeAttackLine attackWarningObject;

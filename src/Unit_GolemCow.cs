@@ -4,6 +4,7 @@ using Febucci.UI.Core;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Boss that winds up, charges along a fixed direction, and on hitting a wall drops a staggered
@@ -12,6 +13,13 @@ using UnityEngine;
 public class Unit_GolemCow : UnitAvatar
 {
 	[SyncVar] public bool isCharging = false;
+
+	public bool NetworkisCharging
+	{
+		get => isCharging;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isCharging, 70368744177664uL, null);
+	}
 
     public List<Unit_LibraryLivingStatue_Fragment> breakFxFragments = new List<Unit_LibraryLivingStatue_Fragment>();
 

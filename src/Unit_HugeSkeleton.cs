@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Boss that alternates a telegraphed melee sweep and a hand stomp; the server drives currentAction
@@ -26,11 +27,32 @@ public class Unit_HugeSkeleton : UnitAvatar
 	[SyncVar]
 	public ECurrentAction currentAction;
 
+	public ECurrentAction NetworkcurrentAction
+	{
+		get => currentAction;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref currentAction, 70368744177664uL, null);
+	}
+
 	[SyncVar]
 	public EAttackAnimationState attackAnimationState;
 
+	public EAttackAnimationState NetworkattackAnimationState
+	{
+		get => attackAnimationState;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref attackAnimationState, 140737488355328uL, null);
+	}
+
 	[SyncVar]
 	public Vector2 attackDir = Vector2.zero;
+
+	public Vector2 NetworkattackDir
+	{
+		get => attackDir;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref attackDir, 281474976710656uL, null);
+	}
 
 	public Animator2D_SpriteRenderer glowBodyAnimator;
 

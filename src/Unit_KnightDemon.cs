@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Demon knight that shows a danger zone, then swings its weapon. Animation events reach it through
@@ -16,6 +17,13 @@ public class Unit_KnightDemon : UnitAvatar
 	[Header("Animation")]
 	[SyncVar]
 	public EState state;
+
+	public EState Networkstate
+	{
+		get => state;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref state, 70368744177664uL, null);
+	}
 
 	public Animator weaponAnimator;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Febucci.UI.Core.Parsing;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class Unit_LibraryGhost_Melee : UnitAvatar
 {
@@ -15,13 +15,45 @@ public class Unit_LibraryGhost_Melee : UnitAvatar
     private LibraryGhostChair curChair;
 
     [SyncVar] public bool isThrow = false;
+
+    public bool NetworkisThrow
+    {
+        get => isThrow;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isThrow, 70368744177664uL, null);
+    }
+
     [SyncVar] public Vector2 chairTargetPos = Vector2.zero;
+
+    public Vector2 NetworkchairTargetPos
+    {
+        get => chairTargetPos;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref chairTargetPos, 140737488355328uL, null);
+    }
+
     [SyncVar] public Vector2 chairPos = Vector2.zero;
+
+    public Vector2 NetworkchairPos
+    {
+        get => chairPos;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref chairPos, 281474976710656uL, null);
+    }
+
     [Header("Charge")]
     public MeleeCollision collisionPrefab;
     private MeleeCollision curCollision;
 
     [SyncVar] public bool isCharging = false;
+
+    public bool NetworkisCharging
+    {
+        get => isCharging;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isCharging, 562949953421312uL, null);
+    }
+
     public float chargingSpeed = 5f;
     public Timer silhouetteFxTimer = new Timer(0.05f);
 

@@ -5,6 +5,7 @@ using System.Linq;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class Unit_LizardDemon : UnitAvatar, IHardPatternUnit
 {
@@ -209,6 +210,13 @@ public class Unit_LizardDemon : UnitAvatar, IHardPatternUnit
     [Header("True Die")]
     [SyncVar(hook = nameof(OnTrueDiePhaseChanged))]
     public int trueDiePhase = 0;
+
+    public int NetworktrueDiePhase
+    {
+        get => trueDiePhase;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref trueDiePhase, 1152921504606846976uL, OnTrueDiePhaseChanged);
+    }
 
     public GameObject trueDieFxPrefab;
     public Unit_LibraryLivingStatue_Fragment[] trueDiePartsObject = new Unit_LibraryLivingStatue_Fragment[0];
@@ -1441,7 +1449,7 @@ public class Unit_LizardDemon : UnitAvatar, IHardPatternUnit
             wideAttack.damage = RequestStandardDamage();
             wideAttack.Networksize = size;
 
-            NetworkServer.Spawn(instance, null);
+            NetworkServer.Spawn(instance);
         }
     }
 

@@ -1,12 +1,11 @@
-using Heathen.SteamworksIntegration;
 using Mirror;
 using Newtonsoft.Json;
-using SOMaster.NSFXMaster;
 using System.Collections;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using System.Runtime.InteropServices;
 
 public class Unit_PantherRogue : UnitAvatar
 {
@@ -15,6 +14,14 @@ public class Unit_PantherRogue : UnitAvatar
 
     [SyncVar]
     public bool isAttacking = false;
+
+    public bool NetworkisAttacking
+    {
+        get => isAttacking;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isAttacking, 70368744177664uL, null);
+    }
+
     public bool IsAttacking
     {
         get { return isAttacking; }
@@ -34,6 +41,14 @@ public class Unit_PantherRogue : UnitAvatar
 
     [SyncVar]
     public int jumpAttackAfterType = -1;
+
+    public int NetworkjumpAttackAfterType
+    {
+        get => jumpAttackAfterType;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref jumpAttackAfterType, 140737488355328uL, null);
+    }
+
     private Trigger jumpAttackAfterTrigger = new Trigger();
 
     private List<UI_AOEWarning_RangeAttackLine> affterAttackWarningInstances = new List<UI_AOEWarning_RangeAttackLine>();
@@ -51,6 +66,13 @@ public class Unit_PantherRogue : UnitAvatar
 
     [SyncVar]
     public Vector2 jumpAttackFirePosition = Vector2.zero;
+
+    public Vector2 NetworkjumpAttackFirePosition
+    {
+        get => jumpAttackFirePosition;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref jumpAttackFirePosition, 281474976710656uL, null);
+    }
 
     [Header("Pattern : Throw Dagger")]
     public GameObject magicThrowDaggerPrefab;
@@ -70,12 +92,26 @@ public class Unit_PantherRogue : UnitAvatar
     [SyncVar]
     public int throwDaggerSecondType = -1;
 
+    public int NetworkthrowDaggerSecondType
+    {
+        get => throwDaggerSecondType;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref throwDaggerSecondType, 562949953421312uL, null);
+    }
+
     private List<SpriteFx> stuckDaggerFxList = new List<SpriteFx>();
     private List<Bullet> throwDaggerList = new List<Bullet>();
     private List<GameObject> daggerDummyList = new List<GameObject>();
 
     [SyncVar]
     public int throwAnimationIndex = 0;
+
+    public int NetworkthrowAnimationIndex
+    {
+        get => throwAnimationIndex;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref throwAnimationIndex, 1125899906842624uL, null);
+    }
 
     private bool isThrowReady = false;
     private Coroutine curThrowDaggerCoroutine;
@@ -103,6 +139,14 @@ public class Unit_PantherRogue : UnitAvatar
 
     [SyncVar]
     public bool isShadowAttack = false;
+
+    public bool NetworkisShadowAttack
+    {
+        get => isShadowAttack;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isShadowAttack, 2251799813685248uL, null);
+    }
+
     public bool IsShadowAttack => isShadowAttack;
 
     [Header("Pattern : Windmill Attack")]

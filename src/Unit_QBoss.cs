@@ -2,6 +2,7 @@ using Mirror;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class Unit_QBoss : UnitAvatar, IHardPatternUnit
 {
@@ -18,6 +19,13 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
     /// </summary>
     [SyncVar]
     public EAnimation currentAction = EAnimation.None;
+
+    public EAnimation NetworkcurrentAction
+    {
+        get => currentAction;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentAction, 70368744177664uL, null);
+    }
 
     public enum EAnimation
     {
@@ -100,18 +108,58 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
     /// </summary>
     [SyncVar]
     public Vector2 bossZoneBottomLeft = Vector2.zero;
+
+    public Vector2 NetworkbossZoneBottomLeft
+    {
+        get => bossZoneBottomLeft;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref bossZoneBottomLeft, 281474976710656uL, null);
+    }
+
     [SyncVar]
     public Vector2 bossZoneTopRight = Vector2.zero;
+
+    public Vector2 NetworkbossZoneTopRight
+    {
+        get => bossZoneTopRight;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref bossZoneTopRight, 562949953421312uL, null);
+    }
+
     [SyncVar]
     public bool bossZoneInitialized;
+
+    public bool NetworkbossZoneInitialized
+    {
+        get => bossZoneInitialized;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref bossZoneInitialized, 1125899906842624uL, null);
+    }
+
     [SyncVar]
     public bool heroActive;
+
+    public bool NetworkheroActive
+    {
+        get => heroActive;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref heroActive, 2251799813685248uL, null);
+    }
+
     #endregion
 
     #region Skill_FastMove
     [Header("Fast Move")]
     [SyncVar]
     public bool fastMoving = false;
+
+    public bool NetworkfastMoving
+    {
+        get => fastMoving;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref fastMoving, 4503599627370496uL, null);
+    }
+
     public UnitAvatar fastMoveTarget;
     Vector2 fastMovePosition = Vector2.zero;
     float fastMoveTimer;
@@ -138,8 +186,24 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
     [Header("Stomp")]
     [SyncVar]
     public EStompJumpPhase stompJumpPhase = EStompJumpPhase.None;
+
+    public EStompJumpPhase NetworkstompJumpPhase
+    {
+        get => stompJumpPhase;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref stompJumpPhase, 9007199254740992uL, null);
+    }
+
     [SyncVar]
     public UnitAvatar stompDownTarget;
+
+    public UnitAvatar NetworkstompDownTarget
+    {
+        get => stompDownTarget;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref stompDownTarget, 18014398509481984uL, null);
+    }
+
     Trigger stompDownAnimationTrigger = new Trigger();
     Trigger stompAnimationTrigger = new Trigger();
     UI_AOEWarning stompWarning;
@@ -176,6 +240,13 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
     [SyncVar]
     public Vector2 stompDownTargetPosition = Vector2.zero;
 
+    public Vector2 NetworkstompDownTargetPosition
+    {
+        get => stompDownTargetPosition;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref stompDownTargetPosition, 36028797018963968uL, null);
+    }
+
     [Header("Stomp Down Gunpowder")]
     public GameObject stompDownGunpowderPrefab;
     #endregion
@@ -184,6 +255,14 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
     [Header("True Die")]
     [SyncVar(hook = nameof(OnTrueDiePhaseChanged))]
     public int trueDiePhase = 0;
+
+    public int NetworktrueDiePhase
+    {
+        get => trueDiePhase;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref trueDiePhase, 72057594037927936uL, OnTrueDiePhaseChanged);
+    }
+
     bool changeDarkColor = false;
     bool endLastSay = false;
     public GameObject darkBlinkFxPrefab;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Serialization;
 
-public class Unit_QQBoss : UnitAvatar, IHardPatternUnit
+public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 {
     #region 함수
     private void EndSatellites(bool force)
@@ -1115,7 +1115,7 @@ public class Unit_QQBoss : UnitAvatar, IHardPatternUnit
         NetworkWriterPooled writer = NetworkWriterPool.Get();
         writer.WriteVarInt(index);
         writer.WriteVector3(headPosition);
-        GeneratedNetworkCode._Write_QQBossLineZone_002FEDirection(writer, direction);
+        GeneratedNetworkCode._Write_QQBossLineZone_002EEDirection(writer, direction);
         writer.WriteVector3(position);
         writer.WriteVector2(size);
         writer.WriteFloat(angle);

@@ -719,11 +719,6 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
             RpcReadyAppear();
     }
 
-    [ClientRpc]
-    public void RpcReadyAppear()
-    {
-    }
-
     public void Appear()
     {
         if (isServer)
@@ -738,11 +733,6 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
             // The RPC goes out before isAppeared becomes true on the server.
             Appear();
         }
-    }
-
-    [ClientRpc]
-    public void RpcSkipAppear()
-    {
     }
 
     public void CreateOpeningTile()

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
-using UI;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -10,12 +9,6 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 {
     Trigger openingShoutTrigger = new Trigger();
     Trigger openingShoutEndTrigger = new Trigger();
-
-    [ClientRpc]
-    public void RpcCreateOpeningTile()
-    {
-
-    }
 
     public void PlayRabbitDive()
     {
@@ -26,12 +19,6 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
         }
     }
 
-    [ClientRpc]
-    public void RpcPlayRabbitDive()
-    {
-
-    }
-
 
     public void CreateOpeningPillarFx()
     {
@@ -39,12 +26,6 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
         {
             RpcCreateOpeningPillarFx();
         }
-    }
-
-    [ClientRpc]
-    public void RpcCreateOpeningPillarFx()
-    {
-
     }
     public void PlayOpeningShout()
     {
@@ -54,24 +35,12 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
         }
     }
 
-    [ClientRpc]
-    public void RpcPlayOpeningShout()
-    {
-
-    }
-
     public void EndOpeningShout()
     {
         if (isServer)
         {
             RpcEndOpeningShout();
         }
-    }
-
-    [ClientRpc]
-    public void RpcEndOpeningShout()
-    {
-
     }
 
     [AnimatorEvent("샤우트 Fx 생성")]

@@ -396,7 +396,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 			Debug.LogError("RPC RpcCreateDiamondExplosionFx called on server.");
 			return;
 		}
-		((Unit_QQBoss)obj).UserCode_RpcCreateDiamondExplosionFx__Vector3Array(GeneratedNetworkCode._ReadVector3Array_None(reader));
+		((Unit_QQBoss)obj).UserCode_RpcCreateDiamondExplosionFx__Vector3Array(GeneratedNetworkCode._Read_UnityEngine_002EVector3_005B_005D(reader));
 	}
 
 	protected void UserCode_RpcCreateDiamondExplosionWarning__Vector3Array__Single(Vector3[] cellPositions, float waitTime)
@@ -419,7 +419,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 			Debug.LogError("RPC RpcCreateDiamondExplosionWarning called on server.");
 			return;
 		}
-		((Unit_QQBoss)obj).UserCode_RpcCreateDiamondExplosionWarning__Vector3Array__Single(GeneratedNetworkCode._ReadVector3Array_None(reader), (float)reader.ReadFloat());
+		((Unit_QQBoss)obj).UserCode_RpcCreateDiamondExplosionWarning__Vector3Array__Single(GeneratedNetworkCode._Read_UnityEngine_002EVector3_005B_005D(reader), (float)reader.ReadFloat());
 	}
 
 	protected void UserCode_RpcTurnOnBlinkDramaticDie()
@@ -474,7 +474,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 			Debug.LogError("RPC RpcCreateLineWatning called on server.");
 			return;
 		}
-		((Unit_QQBoss)obj).UserCode_RpcCreateLineWatning__Int32__Vector3__EDirection__Vector3__Vector2__Single((int)reader.ReadVarInt(), reader.ReadVector3(), GeneratedNetworkCode._ReadEDirection_QQBossLineZone(reader), reader.ReadVector3(), reader.ReadVector2(), (float)reader.ReadFloat());
+		((Unit_QQBoss)obj).UserCode_RpcCreateLineWatning__Int32__Vector3__EDirection__Vector3__Vector2__Single((int)reader.ReadVarInt(), reader.ReadVector3(), GeneratedNetworkCode._Read_QQBossLineZone_002EEDirection(reader), reader.ReadVector3(), reader.ReadVector2(), (float)reader.ReadFloat());
 	}
 
 	protected void UserCode_RpcEndLineWarning__Int32__Boolean(int index, bool force)

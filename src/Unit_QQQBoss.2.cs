@@ -10,25 +10,14 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     public void SetDeadlyState()
     {
         // Summons, obelisks and the fall attack are cleared on the server before the clients are
-        // told to die.
+        // told of the deadly state.
         KillSummonedUnits();
         KillObeliskSummoner();
         EndFallGuysAttack(true);
         StopReceivedDamageIncrease();
 
-        // Death is sent to the clients by RPC, while the cleanup above runs only on the server.
+        // The clients end the last pattern's camera shake by RPC; the cleanup above is server-only.
         RpcSetDeadlyState();
-    }
-
-    [ClientRpc]
-    void RpcSetDeadlyState()
-    {
-        // The host and clients can get this after the boss is already dead; the guard keeps Die
-        // from running a second time.
-        if (IsDead)
-            return;
-
-        Die();
     }
 
     private void EndLastPatternContinuousCameraShaking()

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using FMODUnity;
 using Mirror;
-using SoftVisibility;
-using Topdown.InGame_Only.GamePlay.GameEvent;
 using UnityEngine;
 using Random = UnityEngine.Random;
 
@@ -348,26 +346,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         return echoPositions;
     }
 
-    [ClientRpc]
-    public void RpcPlayCircleAttackExplodeEvent()
-    {
-        FMODUnity.RuntimeManager.PlayOneShotAttached(FSoundEvents.instance.quaquaqua_circleAttackExplode, gameObject);
-    }
-    
-    [ClientRpc]
-    public void RpcCircleAttack(Vector2 start, Vector2 end, Vector2[] echoPositions)
-    {
-        StartCoroutine(CircleAttackWarningCoroutine(start, end, echoPositions));
-    }
-
-    [ClientRpc]
-    public void RpcStartCircleAttackAnimation()
-    {
-        StopCoroutine(circleAttackWarningCoroutine);
-        EndCircleAttackWarning();
-        StartCircleAttackAnimation();
-    }
-
     IEnumerator CircleAttackWarningCoroutine(Vector2 start, Vector2 end, Vector2[] echoPositions)
     {
         var attackCount = circleAttackSizes.Count;
@@ -411,12 +389,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     }
     
     
-    [ClientRpc]
-    public void RpcEndCircleAttack()
-    {
-        EndCircleAttackWarning();
-    }
-    
     void AttackDonut(Vector2 position, float outerRadius)
     {
         var innerRadius = outerRadius * circleAttackInnerRadiusRatio;
@@ -444,17 +416,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
                 EDamageType.Slice, EDamageFromType.DirectAttack, knockback: 25);
             e.ApplyDamage(damage);
         }
-    }
-    
-    [ClientRpc]
-    public void RpcAttackDonutFx(Vector2 position, int index)
-    {
-        var damageArea = DamageAreaFactory.CreateDamageArea(TopdownAddressableFactory.instance.areaPrefab_trigger,
-            this, position, DamageInstance.AttackArea.EAreaType.Circle, GetLayerMask(EDamageFromType.DirectAttack),
-            attackSource: attackSources[curAttackSourceIndex]);
-
-        TopdownCameraController.instance.ProperShake(EHurtReaction.Knockback, 3,
-            position, new Vector2(0f, 0.2f), new Vector3(0, 0, 5), new Vector2(0.05f, 0.2f), true);
     }
 
     public void LaserAttack(Transform target)

@@ -115,13 +115,13 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         float fireAngle;
         Vector2 headPosition;
         this.GetLaserAttackData(targetPosition, sourceAngle, out headPosition, out attackCenter, out attackSize, out boxAngle, out fireAngle);
-        int hitCount = BratavexPhysics2D.OverlapBox(attackCenter, attackSize, boxAngle, this.colliders, CombatManager.Topdown1FLayerMask);
+        int hitCount = BratavexPhysics2D.OverlapBox(attackCenter, attackSize, boxAngle, colliders, CombatManager.Topdown1FLayerMask);
         // A unit with several hitboxes inside the beam is damaged only once per shot.
         HashSet<CombatBehaviour> hitBehaviours = new HashSet<CombatBehaviour>();
         for (int i = 0; i < hitCount; i++)
         {
             Hitbox hitbox;
-            if (this.colliders[i] && this.colliders[i].TryGetComponent<Hitbox>(out hitbox))
+            if (colliders[i] && colliders[i].TryGetComponent<Hitbox>(out hitbox))
             {
                 CombatBehaviour combatBehaviour = hitbox.GetCombatBehaviour();
                 if (combatBehaviour && hitBehaviours.Add(combatBehaviour))
@@ -131,61 +131,13 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
                     // the boss itself.
                     if (!(unitAvatar != null) || (!unitAvatar.IsDead && !(unitAvatar == this)))
                     {
-                        Vector2 hitPoint = this.colliders[i].ClosestPoint(attackCenter);
+                        Vector2 hitPoint = colliders[i].ClosestPoint(attackCenter);
                         Vector2 hitDirection = ((Vector2)combatBehaviour.transform.position - (Vector2)this.transform.position).normalized;
                         DamageInstance damage = DamageInstance.GetDamage(this, "LaserAttack", hitPoint, this.GetHostileFactionLayers(EDamageFromType.DirectAttack), this.RequestStandardDamage() * this.laserAttackDamageRatio, EDamageType.Projectile, EDamageFromType.DirectAttack, hitDirection, 0, 0f);
                         combatBehaviour.ApplyDamage(damage);
                     }
                 }
             }
-        }
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcCreateLaserAttackWarning(Vector2 targetPosition, float sourceAngle, bool isCycleStart)
-    {
-        Vector2 headPosition;
-        Vector2 attackCenter;
-        Vector2 attackSize;
-        float boxAngle;
-        float fireAngle;
-        this.GetLaserAttackData(targetPosition, sourceAngle, out headPosition, out attackCenter, out attackSize, out boxAngle, out fireAngle);
-        if (this.laserAttackWarningPrefab)
-        {
-            UI_AOEWarning_Rectangle warning = UnityEngine.Object.Instantiate<UI_AOEWarning_Rectangle>(this.laserAttackWarningPrefab, attackCenter, Quaternion.identity);
-            warning.Initialize(this.laserAttackWarningTime, attackSize, attackCenter, boxAngle);
-        }
-        if (isCycleStart)
-        {
-            // The shake happens only on the first warning of a cycle, so it does not stack for
-            // every beam.
-            CameraController.Instance.Shake(0.1f, this.laserAttackWarningTime, 0.1f);
-        }
-        RuntimeManager.PlayOneShot(this.eventLaserAttackWarning, attackCenter, default(Transform));
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcCreateLaserAttackFx(Vector2 targetPosition, float sourceAngle)
-    {
-        Vector2 headPosition;
-        Vector2 attackCenter;
-        Vector2 attackSize;
-        float boxAngle;
-        float fireAngle;
-        this.GetLaserAttackData(targetPosition, sourceAngle, out headPosition, out attackCenter, out attackSize, out boxAngle, out fireAngle);
-        if (this.laserAttackHeadFxPrefab)
-        {
-            UnityEngine.Object.Instantiate<UX_TransparentVFX>(this.laserAttackHeadFxPrefab, headPosition, Quaternion.Euler(0f, 0f, fireAngle)).Play();
-        }
-        if (this.laserAttackFxPrefab)
-        {
-            UX_TransparentVFX laserFx = UnityEngine.Object.Instantiate<UX_TransparentVFX>(this.laserAttackFxPrefab, attackCenter, Quaternion.Euler(0f, 0f, fireAngle));
-            laserFx.transform.localScale = new Vector3(attackSize.x, attackSize.y, 1f);
-            laserFx.Play();
-        }
-        if (this.eventLaserAttackFire)
-        {
-            RuntimeManager.PlayOneShot(this.eventLaserAttackFire, attackCenter, default(Transform));
         }
     }
 
@@ -288,15 +240,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         end = start + direction * distance;
     }
 
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcPlayIssenAttackStartSound()
-    {
-        if (this.eventIssenAttackStart)
-        {
-            RuntimeManager.PlayOneShotAttached(this.eventIssenAttackStart, base.gameObject);
-        }
-    }
-
     private IEnumerator IssenDashMoveCoroutine(Vector2 end, float angle)
     {
         float timer = 0f;
@@ -363,11 +306,11 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 
     private void AttackIssenBox(Vector2 center, float angle, Vector2 attackSize, float damageRatio, string damageKey, HashSet<CombatBehaviour> hitBehaviours)
     {
-        int hitCount = BratavexPhysics2D.OverlapBox(center, attackSize, angle, this.colliders, CombatManager.Topdown1FLayerMask);
+        int hitCount = BratavexPhysics2D.OverlapBox(center, attackSize, angle, colliders, CombatManager.Topdown1FLayerMask);
         for (int i = 0; i < hitCount; i++)
         {
             Hitbox hitbox;
-            if (this.colliders[i] && this.colliders[i].TryGetComponent<Hitbox>(out hitbox))
+            if (colliders[i] && colliders[i].TryGetComponent<Hitbox>(out hitbox))
             {
                 CombatBehaviour combatBehaviour = hitbox.GetCombatBehaviour();
                 if (combatBehaviour)
@@ -379,7 +322,7 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
                         // once.
                         if (hitBehaviours.Add(combatBehaviour))
                         {
-                            Vector2 hitPoint = this.colliders[i].ClosestPoint(center);
+                            Vector2 hitPoint = colliders[i].ClosestPoint(center);
                             // The knockback points along the box angle, which is the dash
                             // direction, rather than away from the boss.
                             DamageInstance damage = DamageInstance.GetDamage(this, damageKey, hitPoint, this.GetHostileFactionLayers(EDamageFromType.DirectAttack), this.RequestStandardDamage() * damageRatio, EDamageType.Slice, EDamageFromType.DirectAttack, BratavexUtility.GetVector2FromAngle(angle), 25, 1f);
@@ -454,81 +397,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         foreach (Unit_QQQBoss.IssenExtraAttackData data in this.issenExtraAttackDatas)
         {
             this.AttackIssenBox(data.center, data.angle, data.size, this.issenExtraAttackDamageRatio, "IssenExtraAttack", hitBehaviours);
-        }
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcClearIssenAttack()
-    {
-        this.ClearIssenExtraAttackWarnings();
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcStartIssenAttack()
-    {
-        this.ClearIssenExtraAttackWarnings();
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcCreateIssenAttackWarning(Vector2 startPosition, Vector2 centerPosition, float angle)
-    {
-        if (this.issenAttackWarningPrefab)
-        {
-            UI_AOEWarning_Rectangle instance = UnityEngine.Object.Instantiate<UI_AOEWarning_Rectangle>(this.issenAttackWarningPrefab, centerPosition, Quaternion.identity);
-            instance.Initialize(this.issenAttackReadyTime, this.issenAttackWarningSize, centerPosition, angle);
-        }
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcPlayIssenAttackFx(Vector2 position, float angle)
-    {
-        if (this.issenAttackFxPrefab)
-        {
-            UnityEngine.Object.Instantiate<UX_TransparentVFX>(this.issenAttackFxPrefab, position, Quaternion.Euler(0f, 0f, angle)).Play();
-        }
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcCreateIssenExtraAttackWarnings(Vector2 start, Vector2 end)
-    {
-        this.ClearIssenExtraAttackWarnings();
-        if (!this.issenExtraAttackWarningPrefab)
-        {
-            return;
-        }
-        this.GetIssenExtraAttackDatas(start, end, this.issenExtraAttackWarningSize, this.issenExtraAttackDatas);
-        foreach (Unit_QQQBoss.IssenExtraAttackData data in this.issenExtraAttackDatas)
-        {
-            UI_AOEWarning_Rectangle instance = UnityEngine.Object.Instantiate<UI_AOEWarning_Rectangle>(this.issenExtraAttackWarningPrefab, data.center, Quaternion.identity);
-            // The warning lasts the full delay from warning to damage, matching the two waits in
-            // IssenExtraAttackCoroutine.
-            instance.Initialize(this.issenExtraFxDelayTime + this.issenCheckExtraAttackDelayTime, data.size, data.center, data.angle);
-            this.issenExtraAttackWarnings.Add(instance);
-        }
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcPlayIssenExtraAttackFx(Vector2 start, Vector2 end)
-    {
-        this.ClearIssenExtraAttackWarnings();
-        if (!this.issenExtraAttackFxPrefab)
-        {
-            return;
-        }
-        this.GetIssenExtraAttackDatas(start, end, this.issenExtraAttackSize, this.issenExtraAttackDatas);
-        float vfxScaleY = GetDashRootScaleY(start, end);
-
-        for (int i = 0; i < this.issenExtraAttackDatas.Count; i++)
-        {
-            Unit_QQQBoss.IssenExtraAttackData data = this.issenExtraAttackDatas[i];
-            // The first rib uses the separate super prefab. The others use the normal one.
-            UX_TransparentVFX vfx = i == 0 ? this.issenExtraAttackFxSuperPrefab : this.issenExtraAttackFxPrefab;
-            UX_TransparentVFX instance = UnityEngine.Object.Instantiate<UX_TransparentVFX>(vfx, data.center, Quaternion.Euler(0f, 0f, data.angle));
-
-            // Only the length axis is scaled by the dash-based factor. The width keeps the data
-            // size.
-            instance.transform.localScale = new Vector3(data.size.x, data.size.y * vfxScaleY, 1f);
-            instance.Play();
         }
     }
 
@@ -683,7 +551,7 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         }
         // The object is spawned before Initialize is called, so it is already on the network when
         // it is set up.
-        NetworkServer.Spawn(gameObject, null);
+        NetworkServer.Spawn(gameObject);
         component.Initialize(this);
         this.darknessSpawnedAttacks.Add(component);
     }
@@ -793,11 +661,11 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 
     private void AttackDarknessOuterArea(Vector2 areaCenter)
     {
-        int hitCount = BratavexPhysics2D.OverlapCircle(areaCenter, this.darknessOuterAreaRadius, this.colliders, CombatManager.Topdown1FLayerMask);
+        int hitCount = BratavexPhysics2D.OverlapCircle(areaCenter, this.darknessOuterAreaRadius, colliders, CombatManager.Topdown1FLayerMask);
         for (int i = 0; i < hitCount; i++)
         {
             Hitbox hitbox;
-            if (this.colliders[i] && this.colliders[i].TryGetComponent<Hitbox>(out hitbox))
+            if (colliders[i] && colliders[i].TryGetComponent<Hitbox>(out hitbox))
             {
                 CombatBehaviour combatBehaviour = hitbox.GetCombatBehaviour();
                 if (combatBehaviour)
@@ -810,7 +678,7 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
                         // circle when no darknessArea is set.
                         if (!this.darknessArea || !this.darknessArea.IsInsideDarknessArea(targetPosition))
                         {
-                            Vector2 hitPoint = this.colliders[i].ClosestPoint(areaCenter);
+                            Vector2 hitPoint = colliders[i].ClosestPoint(areaCenter);
                             Vector2 hitDirection = (targetPosition - areaCenter).normalized;
                             DamageInstance damage = DamageInstance.GetDamage(this, "Darkness_Out", hitPoint, this.GetHostileFactionLayers(EDamageFromType.DirectAttack), this.RequestStandardDamage() * this.darknessOuterDamageRatio, EDamageType.Slice, EDamageFromType.DirectAttack, hitDirection, 0, 0f);
                             combatBehaviour.ApplyDamage(damage);
@@ -837,38 +705,5 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
             this.DisablePatternStunImmunity(ref this.darknessStunImmunityApplied);
         }
         this.NetworkcurrentAction = Unit_QQQBoss.EAnimation.None;
-    }
-
-    [ClientRpc(includeOwner = true, channel = Channels.Reliable)]
-    private void RpcPlayDarknessHand(bool isLeft, bool show)
-    {
-        Animator animator;
-        string parameterName;
-        if (isLeft)
-        {
-            animator = this.darknessHandLeftAnimator;
-            parameterName = (show ? "Show" : "Hide");
-        }
-        else
-        {
-            animator = this.darknessHandRightAnimator;
-            parameterName = (show ? "Show" : "Hide");
-        }
-        if (animator)
-        {
-            animator.SetTrigger(parameterName);
-        }
-
-        if (show)
-        {
-            if (isLeft && this.eventDarknessHandAppearLeft)
-            {
-                RuntimeManager.PlayOneShot(this.eventDarknessHandAppearLeft, default(Vector3));
-            }
-            else if(!isLeft && this.eventDarknessHandAppearRight)
-            {
-                RuntimeManager.PlayOneShot(this.eventDarknessHandAppearRight, default(Vector3));
-            }
-        }
     }
 }

@@ -9,13 +9,6 @@ using System;
 public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 {
     [ClientRpc]
-    private void RpcCreateDarknessHandFx(bool isLeft, Vector2 position)
-    {
-        GameObject fxPrefab = isLeft ? darknessHandLeftStartFxPrefab : darknessHandRightStartFxPrefab;
-        if (!fxPrefab) return;
-    }
-
-    [ClientRpc]
     private void RpcEndDarknessAttack()
     {
         StopDarknessSlams();
@@ -501,11 +494,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         }
     }
 
-    [ClientRpc]
-    public void RpcLookTarget(int direction)
-    {
-    }
-
     [AnimatorEvent]
     public void CreateInAndOutAttackFx()
     {
@@ -809,10 +797,5 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         }
 
         return result;
-    }
-
-    [ClientRpc]
-    private void RpcCreateInAndOutInnerWarning(Vector2 center)
-    {
     }
 }

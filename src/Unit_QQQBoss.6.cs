@@ -8,89 +8,6 @@ using UnityEngine;
 
 public partial class Unit_QQQBoss
 {
-	[ClientRpc]
-	private void RpcCreateInAndOutOuterWarning(Vector2 areaCenter, Vector2 safeCenter, EInAndOutAttackType attackType, float warningTime)
-	{
-		if (inAndOutFxSpawnedList == null)
-			inAndOutFxSpawnedList = new HashSet<GameObject>();
-		areaSpawnedFxSet.Clear();
-
-		// 판테온 차지
-		if(BossEnvironment_QQBoss.Current != null)
-			BossEnvironment_QQBoss.Current.AddBossPantheonGauge(gaugeCharging);
-
-		// 경고 fx 소환
-		var areaFxEffectInfo = attackType == EInAndOutAttackType.Target ? inAndOutTargetOuterFxEffectInfo : inAndOutOuterFxEffectInfo;
-		Vector2 areaPosition = areaCenter;
-		// When there is ground below within the ray length, the area is snapped to whole-unit
-		// coordinates. The int cast rounds toward zero, so -2.7 becomes -2.
-		if (areaFxEffectInfo.spawnFxVerticalMode && Physics2D.Raycast(areaCenter, Vector2.down, inAndOutVerticalArea_RaycastLength, CombatManager.BlockCharacterLayerMask))
-			areaPosition = new Vector2((int)areaCenter.x, (int)areaCenter.y);
-
-		GameObject spawnedArea = Instantiate(areaFxEffectInfo.spawnFxPrefab, areaPosition, Quaternion.identity);
-		inAndOutFxSpawnedList.Add(spawnedArea);
-		areaSpawnedFxSet.Add(spawnedArea);
-
-		if (spawnedArea.TryGetComponent(out bossSmashSpawner smashSpawner))
-		{
-			var exceptList = attackType == EInAndOutAttackType.Target ? new List<GameObject>(inAndOutTargetOuterFxExceptList) : new List<GameObject>(inAndOutOuterFxExceptList);
-			if (smashSpawner.randomMode) smashSpawner.exceptKey = exceptList;
-
-			if (areaFxEffectInfo.textSpawnFxHeightCorrection)
-			{
-				Vector3 prefabPosition = spawnedArea.transform.position;
-				// The text is raised by half of the vertical radius so it sits above the center of
-				// the area.
-				var spawnedAreaText = smashSpawner.CreateSmashAtPosition(new Vector2(prefabPosition.x, prefabPosition.y + (areaFxEffectInfo.verticalFxEffectRadius/2)));
-				inAndOutFxSpawnedList.Add(spawnedAreaText);
-				areaSpawnedFxSet.Add(spawnedAreaText);
-			}
-		}
-
-		// The check point is dropped by a random 50–80% of the vertical radius.
-		Vector2 checkXYPosition = areaFxEffectInfo.checkYWhenXSpawnFx ? new Vector2(areaPosition.x, areaPosition.y - areaFxEffectInfo.verticalFxEffectRadius * UnityEngine.Random.Range(0.5f, 0.8f)) : areaPosition;
-		// The ray starts half a horizontal radius to the left and runs one full radius to the
-		// right. A hit shortens howWalls to the distance from the check point to the wall.
-		RaycastHit2D raycast = Physics2D.Raycast(new Vector2(checkXYPosition.x - (areaFxEffectInfo.horizontalFxEffectRadius/2), checkXYPosition.y), Vector2.right, areaFxEffectInfo.horizontalFxEffectRadius, CombatManager.BlockCharacterLayerMask);
-		float howWalls = raycast ? Vector2.Distance(checkXYPosition, raycast.point) : areaFxEffectInfo.horizontalFxEffectRadius;
-
-		// howWalls is never more than one radius, so howSpawned is 0 or 1. The remainder is passed
-		// on as an x correction. Example: a radius of 4 and a wall 3 away gives 0 spawned and 3
-		// left over.
-		int howSpawned = (int)(howWalls / areaFxEffectInfo.horizontalFxEffectRadius);
-		float changeXPosition = howWalls - (howSpawned * areaFxEffectInfo.horizontalFxEffectRadius);
-		if (areaFxEffectInfo.checkYWhenXSpawnFx)
-			StartCoroutine(CheckYPositionAndCreateInAndOutFx(howSpawned, areaFxEffectInfo, checkXYPosition, changeXPosition));
-		else
-			CreateInAndOutFx(howSpawned, areaFxEffectInfo, checkXYPosition, changeXPosition);
-
-		// 경고 사운드 재생
-		SoundManager.PlaySound(warningSound, transform);
-
-		// 마크 fx 소환
-		bool useMark = !(!HardModeManager.Instance.IsHardMode || !DungeonManager.Instance.hardModeEnvironment.TryGetValue("OMENOFTHEBIRDS", out int value)) && value > 0;
-		EInAndOutAttackMarkType applyMarkType = attackType == EInAndOutAttackType.Target && !useMark ? EInAndOutAttackMarkType.Target : EInAndOutAttackMarkType.Area;
-		// If a mark of this type already exists, it is cleared before the new one is added, so
-		// only one set per type stays.
-		if (!inAndOutAttackMark.TryAdd(applyMarkType, new Tuple<HashSet<GameObject>, bool>(new HashSet<GameObject>(), false)))
-			EliminateInAndOutMark(applyMarkType);
-
-		var attackMarkInfo = EInAndOutAttackMarkType.Target == applyMarkType ? inAndOutTargetMarkFxEffectInfo : inAndOutMarkFxEffectInfo;
-		GameObject attackMark = Instantiate(attackMarkInfo.spawnFxPrefab, safeCenter, Quaternion.identity);
-		inAndOutAttackMark[applyMarkType].Item1.Add(attackMark);
-		inAndOutFxSpawnedList.Add(attackMark);
-		if (attackMark.TryGetComponent(out bossSmashSpawner attackMarkSpawner))
-		{
-			Vector3 prefabPosition = attackMark.transform.position;
-			var spawnedMarkText = attackMarkSpawner.CreateSmashAtPosition(new Vector3(prefabPosition.x, prefabPosition.y + (attackMarkInfo.verticalFxEffectRadius / 2) + inAndOutMarkSpawnFxDistanceY), inAndOutMarkSpawnFxDistanceX);
-			inAndOutAttackMark[applyMarkType].Item1.Add(spawnedMarkText);
-			inAndOutFxSpawnedList.Add(spawnedMarkText);
-		}
-
-		// The mark is removed after the warning time.
-		StartCoroutine(EliminatedMarkAfterDealyTime(warningTime, applyMarkType));
-	}
-
 	private Vector2 GetBossZoneCenterPosition()
 	{
 		SearchablePositionProp bossZoneProp = SearchablePositionProp.FindByGuid("BossZoneCenter");
@@ -356,12 +273,6 @@ public partial class Unit_QQQBoss
 		currentAction = EAnimation.None;
 	}
 
-	[ClientRpc]
-	private void RpcStartObeliskSummonerAnimation()
-	{
-		// 소환자 패턴 시작 연출 영역
-	}
-
 	[AnimatorEvent]
 	public void SummonObeliskSummoner()
 	{
@@ -454,17 +365,6 @@ public partial class Unit_QQQBoss
 		// spawning.
 		spawnedAvatar.HealPercent(100f, true, false);
 		currentObeliskSummoners.Add(spawnedAvatar);
-	}
-
-	[ClientRpc]
-	public void RpcCreateObeliskSummonerSpawnFx(Vector2 spawnPosition, float centerY)
-	{
-		// 오벨리스크 소환자 스폰 fx
-		if (obeliskSummonerSpawnFx != null)
-		{
-			Vector3 fxPosition = new Vector3(spawnPosition.x, centerY);
-			Instantiate(obeliskSummonerSpawnFx, fxPosition, Quaternion.identity);
-		}
 	}
 
 	private void HandleObeliskSummonerDie(DamageInstance damageInstance)
@@ -594,27 +494,6 @@ public partial class Unit_QQQBoss
 		lastPatternLaserSpawnCoroutine = null;
 	}
 
-	[ClientRpc]
-	public void RpcCreateLastPatternLaserFx()
-	{
-		// 마지막 패턴 fx(radius)
-		if (inAndOutDarknessFxPrefab != null)
-		{
-			GameObject darknessInAndOutFxobject = Instantiate(inAndOutDarknessFxPrefab);
-			darknessInAndOutFxobject.transform.position = new Vector3(transform.position.x, transform.position.y + inAndOutDarknessFxPos);
-			if(darknessInAndOutFxobject.TryGetComponent(out Heathen.FogOfWar.OrthoBound2DFilter bound2DFilter))
-				bound2DFilter.BoundsRadius = darknessOuterAreaRadius;
-		}
-	}
-
-	[ClientRpc]
-	public void RpcLastPatternContinuousCameraEffect()
-	{
-		// 마지막 패턴 연출
-		if (CameraFollowingCenterOffset.Instance != null)
-			CameraFollowingCenterOffset.Instance.SetEffectShakeCamera((int)Mathf.Ceil(lastPatternExtraTime), 1 / 60f, 2f, 5f);
-	}
-
 	private float DrawLastPatternSpawnAngle()
 	{
 		// A sector count of zero or less is treated as 1, which avoids dividing by zero and allows
@@ -658,35 +537,6 @@ public partial class Unit_QQQBoss
 		// Each sector covers 360 / sectorCount degrees. With 8 sectors, sector 3 gives an angle in
 		// [135, 180).
 		return selectedSector * sectorAngleRange + UnityEngine.Random.Range(0f, sectorAngleRange);
-	}
-
-	[ClientRpc]
-	private void RpcSpawnLastPatternLaserFx(Vector2 position, float angle, bool useCameraShaking)
-	{
-		// 마지막 패턴 타격(laser)
-		if (lastPatternLaserFxPrefab != null)
-		{
-			GameObject laserFx = Instantiate(lastPatternLaserFxPrefab, position, BratavexUtility.GetRotationFromAngle(angle));
-			lastPatternLaserFxSpawnedList.Add(laserFx);
-
-			if (useCameraShaking && CameraFollowingCenterOffset.Instance != null)
-			{
-				float cameraScale = laserFx.transform.localScale.x;
-				// Larger lasers give a shorter shake, going from 1.5 at scale 0 down to 0.5 at
-				// scale 10.
-				float cameraDuration = BratavexUtility.MapFallbackOne(0f, 10f, 1.5f, 0.5f, cameraScale);
-				float distance = Vector2.Distance(CameraFollowingCenterOffset.Instance.position, position);
-				CameraFollowingCenterOffset.Instance.SetDistEffectShakeCamera(cameraDuration,
-					CameraFollowingCenterOffset.NearCam,
-					CameraFollowingCenterOffset.FarCam,
-					0.1f,
-					0.1f,
-					5f,
-					CameraFollowingCenterOffset.Instance.position,
-					position + CameraFollowingCenterOffset.Instance.offset,
-					new Vector2(Mathf.Clamp(distance - 2f, 0f, 5f), Mathf.Clamp(distance + 2f, 0f, 5f)));
-			}
-		}
 	}
 
 	[Server]
@@ -812,44 +662,6 @@ public partial class Unit_QQQBoss
 			Vector2 hitNormal = Vector2.zero;
 			DamageInstance damage = DamageInstance.GetDamage(this, "LastPatternOneShotLaser", hitPoint, GetHostileFactionLayers(EDamageFromType.DirectAttack), this.RequestStandardDamage() * oneShotLaserDamageRatio, EDamageType.Projectile, EDamageFromType.DirectAttack, hitNormal);
 			hitBehaviour.ApplyDamage(damage);
-		}
-	}
-
-	[ClientRpc]
-	private void RpcCreateLastPatternOneShotLaserWarning(Vector2 position, float angle)
-	{
-		// 마지막 패턴 경고 fx(one-shot laser)
-		if (lastPatternLaserWarningFxPrefab != null)
-		{
-			GameObject warningFx = Instantiate(lastPatternLaserWarningFxPrefab, position, BratavexUtility.GetRotationFromAngle(angle));
-			lastPatternLaserWarningFxSpawnedList.Add(warningFx);
-		}
-	}
-
-	[ClientRpc]
-	private void RpcSpawnLastPatternOneShotLaserFx(Vector2 position, float angle)
-	{
-		// 마지막 패턴 타격(one-shot laser)
-		if (lastPatternLaserFxPrefab != null)
-		{
-			GameObject laserFx = Instantiate(lastPatternLaserFxPrefab, position, BratavexUtility.GetRotationFromAngle(angle));
-			lastPatternLaserFxSpawnedList.Add(laserFx);
-
-			if (CameraFollowingCenterOffset.Instance != null)
-			{
-				float cameraScale = laserFx.transform.localScale.x;
-				float cameraDuration = BratavexUtility.MapFallbackOne(0f, 10f, 1.5f, 0.5f, cameraScale);
-				float distance = Vector2.Distance(CameraFollowingCenterOffset.Instance.position, position);
-				CameraFollowingCenterOffset.Instance.SetDistEffectShakeCamera(cameraDuration,
-					CameraFollowingCenterOffset.NearCam,
-					CameraFollowingCenterOffset.FarCam,
-					0.1f,
-					0.1f,
-					5f,
-					CameraFollowingCenterOffset.Instance.position,
-					position + CameraFollowingCenterOffset.Instance.offset,
-					new Vector2(Mathf.Clamp(distance - 2f, 0f, 5f), Mathf.Clamp(distance + 2f, 0f, 5f)));
-			}
 		}
 	}
 

@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 {
@@ -12,6 +13,13 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     /// Synced so clients share the server's last target point for pattern positioning.
     /// </summary>
     [SyncVar] private Vector2 previousPatternTargetPos = Vector2.zero;
+
+    public Vector2 NetworkpreviousPatternTargetPos
+    {
+        get => previousPatternTargetPos;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref previousPatternTargetPos, 70368744177664uL, null);
+    }
 
     #region Darkness
 
@@ -277,6 +285,13 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     /// Synced so every client places the ring around the same random point the server chose.
     /// </summary>
     [SyncVar] public Vector2 inAndOutRandomPos = Vector2.zero;
+
+    public Vector2 NetworkinAndOutRandomPos
+    {
+        get => inAndOutRandomPos;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref inAndOutRandomPos, 140737488355328uL, null);
+    }
 
     #endregion In And Out
 

@@ -158,36 +158,9 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 	}
 
 	[ClientRpc]
-	protected void RpcEndDarknessAttack()
-	{
-		ResetDarknessHands();
-	}
-
-	[ClientRpc]
 	protected void RpcLookTarget(int direction)
 	{
 		TopdownRigidbody.Direction = direction;
-	}
-
-	[ClientRpc]
-	protected void RpcStartInAndOutInnerPillarFx(Vector2 center, int seed)
-	{
-		if ((bool)inAndOutAttackPillarFxPrefab)
-		{
-			// The seed comes from the server so every client generates the same pillar positions.
-			Vector2[] array = CreateInAndOutInnerPillarFxPositions(center, seed);
-			StartCoroutine(InAndOutPillarFxCoroutine(array));
-		}
-	}
-
-	[ClientRpc]
-	protected void RpcStartInAndOutOuterPillarFx(Vector2 areaCenter, Vector2 safeCenter, float safeRadius, int seed)
-	{
-		if ((bool)inAndOutAttackPillarFxPrefab)
-		{
-			Vector2[] array = CreateInAndOutOuterPillarFxPositions(areaCenter, safeCenter, safeRadius, seed);
-			StartCoroutine(InAndOutPillarFxCoroutine(array));
-		}
 	}
 
 	[ClientRpc]

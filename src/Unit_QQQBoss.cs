@@ -4,13 +4,13 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 {
     public bool HardPatternActivated { get; set; }
 
     //==== Body Type Change ====
-    static Collider2D[] colliders;
     [SyncVar] public int dramaticDieState;
     BossEnvironment_QQBoss bossEnvironmentOnServer;
 
@@ -20,6 +20,13 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     }
 
     [SyncVar] public EAnimation currentAction;
+
+    public EAnimation NetworkcurrentAction
+    {
+        get => currentAction;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentAction, 562949953421312uL, null);
+    }
 
     Transform patternTarget;
 
@@ -57,6 +64,14 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     //==== Fast Move ====
     [Header("Fast Move")]
     [SyncVar] public bool fastMoving;
+
+    public bool NetworkfastMoving
+    {
+        get => fastMoving;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref fastMoving, 2251799813685248uL, null);
+    }
+
     bool isLastPatternFastMoving;
     float fastMoveTimer;
     Action onEndFastMove;
@@ -126,6 +141,13 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     QQQBossDarknessArea darknessArea;
     [SyncVar(hook = nameof(HookEnableDarknessArea))] public bool enableDarknessArea;
 
+    public bool NetworkenableDarknessArea
+    {
+        get => enableDarknessArea;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref enableDarknessArea, 4503599627370496uL, HookEnableDarknessArea);
+    }
+
     Coroutine darknessCoroutine;
     Coroutine darknessOuterDamageCoroutine;
     Coroutine darknessMoveCoroutine;
@@ -193,6 +215,14 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     //==== Fall Guys ====
 
     [SyncVar] public int fallGuysAnimationPhase;
+
+    public int NetworkfallGuysAnimationPhase
+    {
+        get => fallGuysAnimationPhase;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref fallGuysAnimationPhase, 9007199254740992uL, null);
+    }
+
     public GameObject fallGuysFxPrefab;
     public GameObject fallGuysTileCrackPrefab;
 
@@ -671,19 +701,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 
     //==== Core Transform ====
 
-    [ClientRpc]
-    void RpcEnterCore(EBodyType type)
-    {
-        // The state is set before the coroutine starts so the ring drops this core in the same
-        // frame.
-        if (!coreMap.TryGetValue(type, out var core)) return;
-
-        core.motion = ECoreMotion.Entering;
-        core.tr.gameObject.SetActive(true);
-
-        StartCoreMotion(type, EnterCoreCoroutine(type));
-    }
-
     IEnumerator EnterCoreCoroutine(EBodyType type)
     {
         CoreRuntime core = coreMap[type];
@@ -716,24 +733,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         core.motion = ECoreMotion.Socketed;
         core.tr.gameObject.SetActive(false);
         coreMotionCoroutines.Remove(type);
-    }
-
-    [ClientRpc]
-    void RpcEnterBlackCore()
-    {
-        // Both Black and Mud must exist. Otherwise neither moves.
-        if (!coreMap.TryGetValue(EBodyType.Black, out var black)) return;
-        if (!coreMap.TryGetValue(EBodyType.Mud, out var mud)) return;
-
-        // Black/Mud 코어만 출발
-        black.motion = ECoreMotion.Entering;
-        mud.motion = ECoreMotion.Entering;
-        black.tr.gameObject.SetActive(true);
-        mud.tr.gameObject.SetActive(true);
-
-        // Both cores are driven by one routine stored under the Black key. That is why RpcExitCore
-        // stops the Black entry as well as Mud.
-        StartCoreMotion(EBodyType.Black, EnterBlackCoreCoroutine());
     }
 
     IEnumerator EnterBlackCoreCoroutine()
@@ -803,24 +802,6 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
         }
     }
 
-    /// <summary>
-    /// Only cores sitting in the socket are thrown. Orbiting and moving cores are left as they are.
-    /// </summary>
-    [ClientRpc]
-    void RpcThrowCores()
-    {
-        // Socketed 상태인 코어만 대상으로 한다
-        for (int i = 0; i < coreList.Count; i++)
-        {
-            CoreRuntime core = coreList[i];
-            if (core.motion != ECoreMotion.Socketed) continue;
-
-            core.motion = ECoreMotion.Thrown;
-            core.tr.gameObject.SetActive(true);
-            StartCoreMotion(core.type, ThrowCoreCoroutine(core));
-        }
-    }
-
     IEnumerator ThrowCoreCoroutine(CoreRuntime core)
     {
         core.motion = ECoreMotion.Thrown;
@@ -839,30 +820,4 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
     }
 
     //==== Core Exit ====
-
-    [ClientRpc]
-    void RpcExitCore(EBodyType previousType)
-    {
-        if (!coreMap.TryGetValue(previousType, out var core)) return;
-
-        // Any unfinished Black entry is stopped first, so an exit during the dive cannot later
-        // mark the cores socketed.
-        if (coreMotionCoroutines.TryGetValue(EBodyType.Black, out var black) && black != null) StopCoroutine(black);
-        if (coreMotionCoroutines.TryGetValue(EBodyType.Mud, out var mud) && mud != null) StopCoroutine(mud);
-        coreMotionCoroutines.Remove(EBodyType.Black);
-        coreMotionCoroutines.Remove(EBodyType.Mud);
-        core.motion = ECoreMotion.Returning;
-        core.tr.gameObject.SetActive(true);
-
-        // Leaving Black returns both Black and Mud, each on its own routine and key.
-        if (previousType == EBodyType.Black)
-        {
-            StartCoreMotion(EBodyType.Black, ExitBlackCoreCoroutine(core, black: true));
-            StartCoreMotion(EBodyType.Mud, ExitBlackCoreCoroutine(coreMap[EBodyType.Mud], black: false));
-        }
-        else
-        {
-            StartCoreMotion(previousType, ExitCoreCoroutine(core));
-        }
-    }
 }

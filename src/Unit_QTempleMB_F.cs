@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Mirror;
 using FMODUnity;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// This is a mini-boss that uses a synced speed multiplier to speed up and slow down, plus two
@@ -178,7 +179,7 @@ public class Unit_QTempleMB_F : UnitAvatar
     protected override void DieClientside()
     {
         base.DieClientside();
-        _ = SpriteFx.Pool.Spawn(dieFxPrefab, transform.position, null).SetBodyYPos(TopdownActor.CenterYPos);
+        SpriteFx.Pool.Spawn(dieFxPrefab, transform.position, null).SetBodyYPos(TopdownActor.CenterYPos);
         TopdownActor.InactiveShadow();
         TopdownActor.bodyRenderer.gameObject.SetActive(false);
     }
@@ -259,6 +260,14 @@ public class Unit_QTempleMB_F : UnitAvatar
     [Header("Attack")]
     public Transform attackPoint;
     [SyncVar] public bool isAttacking;
+
+    public bool NetworkisAttacking
+    {
+        get => isAttacking;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isAttacking, 140737488355328uL, null);
+    }
+
     [SyncVar] public int attackType;
     private bool attackEnhancedOnServer;
     private Transform targetTransform;

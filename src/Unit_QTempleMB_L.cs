@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Cysharp.Threading.Tasks;
 using Mirror;
+using System.Runtime.InteropServices;
 
 public class Unit_QTempleMB_L : UnitAvatar {
 	public enum EAnimation {
@@ -27,6 +28,14 @@ public class Unit_QTempleMB_L : UnitAvatar {
 
 	[SyncVar(hook = nameof(HookAnimationChanged))]
 	public EAnimation currentAnimation;
+
+	public EAnimation NetworkcurrentAnimation
+	{
+		get => currentAnimation;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref currentAnimation, 70368744177664uL, HookAnimationChanged);
+	}
+
 	public Trigger smashAnimationTrigger = new Trigger();
 
 	[Header("Pattern : Smash")]
@@ -47,6 +56,13 @@ public class Unit_QTempleMB_L : UnitAvatar {
 	public Timer jumpAndFallAttackIntervalTimer = new Timer(0.35f);
 	[SyncVar]
 	public bool jumpAndFallAttackAreaActive = false;
+
+	public bool NetworkjumpAndFallAttackAreaActive
+	{
+		get => jumpAndFallAttackAreaActive;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref jumpAndFallAttackAreaActive, 140737488355328uL, null);
+	}
 	
 	public GameObject jumpAndFallAttackFxPrefab;
 		

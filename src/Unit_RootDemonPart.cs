@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 
 public partial class Unit_RootDemonPart : UnitAvatar
@@ -43,10 +44,31 @@ public partial class Unit_RootDemonPart : UnitAvatar
     [SyncVar(hook = nameof(OnTrueDiePhaseChanged))]
     public int trueDiePhase;
 
+    public int NetworktrueDiePhase
+    {
+        get => trueDiePhase;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref trueDiePhase, 140737488355328uL, OnTrueDiePhaseChanged);
+    }
+
     [SyncVar]
     public bool isDestroyed;
 
+    public bool NetworkisDestroyed
+    {
+        get => isDestroyed;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isDestroyed, 281474976710656uL, null);
+    }
+
     [SyncVar] public bool hardPatternActivated;
+
+    public bool NetworkhardPatternActivated
+    {
+        get => hardPatternActivated;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref hardPatternActivated, 562949953421312uL, null);
+    }
 
     #region Eye
     [Header("Eye")]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Turret that hides, shows, draws a warning line, then fires after attackDelayTimer; firing state
@@ -20,6 +21,13 @@ public class Unit_SkelFlower : UnitAvatar
     [SyncVar]
     public int firePointIndex = 0;
 
+    public int NetworkfirePointIndex
+    {
+        get => firePointIndex;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref firePointIndex, 70368744177664uL, null);
+    }
+
     public Timer attackDelayTimer = new Timer(1f);
     private UI_AOEWarning_RangeAttackLine warningInstance;
     /// <summary>
@@ -29,11 +37,34 @@ public class Unit_SkelFlower : UnitAvatar
     public bool IsHide { get; private set; } = true;
     [SyncVar]
     public bool isHiding = true;
+
+    public bool NetworkisHiding
+    {
+        get => isHiding;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isHiding, 140737488355328uL, null);
+    }
+
     public bool IsAttacking { get; private set; } = false;
     [SyncVar]
     public bool isReadyToAttack = false;
+
+    public bool NetworkisReadyToAttack
+    {
+        get => isReadyToAttack;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isReadyToAttack, 281474976710656uL, null);
+    }
+
     [SyncVar]
     public bool isFiring = false;
+
+    public bool NetworkisFiring
+    {
+        get => isFiring;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isFiring, 562949953421312uL, null);
+    }
 
     public bool IsHiding => isHiding;
     public bool IsReadyToAttack => isReadyToAttack;

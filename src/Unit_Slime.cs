@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Contact-damage slime that leaves flames while moving and on death splits into weaker children
@@ -27,6 +28,14 @@ public class Unit_Slime : UnitAvatar
     [Header("Trail Attack")]
     [SyncVar]
     public bool trailAttack = false;
+
+    public bool NetworktrailAttack
+    {
+        get => trailAttack;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref trailAttack, 70368744177664uL, null);
+    }
+
     public SimpleFlame trailPrefab;
     private List<SimpleFlame> trailList = new List<SimpleFlame>();
 

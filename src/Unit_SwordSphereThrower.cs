@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Enemy that throws sword spheres from a pool of floating swords, can recall one at a time, and on
@@ -43,6 +44,13 @@ public class Unit_SwordSphereThrower : UnitAvatar
 
     [SyncVar(hook ="OnCurrentSwordSphereCountChanged")]
     public int currentSwordSphereCount;
+
+    public int NetworkcurrentSwordSphereCount
+    {
+        get => currentSwordSphereCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentSwordSphereCount, 70368744177664uL, OnCurrentSwordSphereCountChanged);
+    }
 
     /// <summary>
     /// The first newValue floating swords are hidden as "thrown"; the rest show. With 3 swords and

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Events;
 using FMODUnity;
-using UI.AOEWarning;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

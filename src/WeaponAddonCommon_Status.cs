@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Loc;
+using static Loc;
 
 /// <summary>
 /// Adds each listed stat while enabled and subtracts the same value on disable, so enable and

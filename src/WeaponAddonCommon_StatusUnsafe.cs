@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Loc;
+using static Loc;
 
 /// <summary>
 /// Same as the status addon, but stats are keyed by name strings through the unsafe stat calls;

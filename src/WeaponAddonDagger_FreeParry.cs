@@ -1,5 +1,5 @@
 using UnityEngine;
-using Loc;
+using static Loc;
 using FMOD;
 using FMODUnity;
 using Mirror;

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using FMODUnity;
 using Steamworks;
+using System.Runtime.InteropServices;
 
 public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICastAnimation {
     public enum EWeaponEquipResult {
@@ -37,7 +38,23 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
 
     [Header("Aim")]
     [SyncVar] public Vector3 attackDirection = Vector3.zero;
+
+    public Vector3 NetworkattackDirection
+    {
+        get => attackDirection;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref attackDirection, 1uL, null);
+    }
+
     [SyncVar] public bool attackDirectionAiming = false;
+
+    public bool NetworkattackDirectionAiming
+    {
+        get => attackDirectionAiming;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref attackDirectionAiming, 2uL, null);
+    }
+
     public Vector3 aimedPositionClientside = Vector3.zero;
 
     [Header("Swing")]
@@ -58,6 +75,13 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
 
     [SyncVar] public bool aimSync = true;
     [SyncVar] public float chargingRatioForUI = 0f;
+
+    public float NetworkchargingRatioForUI
+    {
+        get => chargingRatioForUI;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref chargingRatioForUI, 16uL, null);
+    }
 
     [Header("Attack Dash")]
     public GameObject[] attackDashFxPrefabsByDirection = new GameObject[0];

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Febucci.UI;
 using FMODUnity;
-using Heathen.SteamworksIntegration;
 using Mirror;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Serialization;
+using System.Runtime.InteropServices;
 using Debug = UnityEngine.Debug;
 
 public class WeaponSimple : NetworkBehaviour, ITooltip
@@ -25,6 +25,14 @@ public class WeaponSimple : NetworkBehaviour, ITooltip
     public int entityId = -1;
 
     [SyncVar] public float attackSpeedAmplify;
+
+    public float NetworkattackSpeedAmplify
+    {
+        get => attackSpeedAmplify;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref attackSpeedAmplify, 2uL, null);
+    }
+
     public bool specialAttackIsRelatedToAttackSpeed;
     [Header("Attack Weight")]
     public float attackWeightPerSwing = 0.33f;
@@ -32,6 +40,14 @@ public class WeaponSimple : NetworkBehaviour, ITooltip
     public virtual float AttackWeightPerSwing => attackWeightPerSwing;
     [Header("Owner")]
     [SyncVar(hook = nameof(Initialize))] public WeaponControllerSimple owner;
+
+    public WeaponControllerSimple Networkowner
+    {
+        get => owner;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref owner, 4uL, Initialize);
+    }
+
     public int animatorLayer;
 
     [Header("Addon")]

@@ -1,6 +1,7 @@
 using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Bow weapon: the server tracks draw time and fires on release; clients animate the bow and string
@@ -26,6 +27,14 @@ public class WeaponSimple_Bow : WeaponSimple
     public Timer pullReleaseAnimationTimer = new Timer(0.05f);
     [SyncVar]
     public float pullTriggerRatio = 0;
+
+    public float NetworkpullTriggerRatio
+    {
+        get => pullTriggerRatio;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref pullTriggerRatio, 8uL, null);
+    }
+
     private bool readyToReleaseAnimation = false;
     void Update()
     {

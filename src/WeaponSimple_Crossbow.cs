@@ -4,6 +4,7 @@ using Mirror;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class WeaponSimple_Crossbow : WeaponSimple
 {
@@ -36,19 +37,58 @@ public class WeaponSimple_Crossbow : WeaponSimple
     public int defaultMagazineCapacity = 6;
     [SyncVar(hook = nameof(HookMagazineCapacity))]
     public int currentMagazineCapacity = 6;
+
+    public int NetworkcurrentMagazineCapacity
+    {
+        get => currentMagazineCapacity;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentMagazineCapacity, 8uL, HookMagazineCapacity);
+    }
+
     [Header("Magazine Count")]
     public int defaultMagazineCount = 1;
     [SyncVar(hook = nameof(HookMagazineCount))]
     public int remainingMagazineCount = 1;
+
+    public int NetworkremainingMagazineCount
+    {
+        get => remainingMagazineCount;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref remainingMagazineCount, 16uL, HookMagazineCount);
+    }
+
     [SyncVar(hook = nameof(HookAmmoInCurrentMagazine))]
     public int ammoInCurrentMagazine = 6;
+
+    public int NetworkammoInCurrentMagazine
+    {
+        get => ammoInCurrentMagazine;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref ammoInCurrentMagazine, 32uL, HookAmmoInCurrentMagazine);
+    }
+
     public float reloadTime = 2f;
     [Header("Reload")]
     public GameObject reloadFx;
     [SyncVar]
     public float reloadTimer;
+
+    public float NetworkreloadTimer
+    {
+        get => reloadTimer;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref reloadTimer, 64uL, null);
+    }
+
     [SyncVar(hook = nameof(HookReloading))]
     public bool isReloading;
+
+    public bool NetworkisReloading
+    {
+        get => isReloading;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isReloading, 128uL, HookReloading);
+    }
 
     public FMODUnity.EventReference reloadSound;
     public FMODUnity.EventReference reloadCompleteSound;
@@ -93,13 +133,37 @@ public class WeaponSimple_Crossbow : WeaponSimple
     public NewWeaponFireData[] compressedAmmoAttacks = new NewWeaponFireData[0];
     [SyncVar]
     public bool hasCompressedAmmo;
+
+    public bool NetworkhasCompressedAmmo
+    {
+        get => hasCompressedAmmo;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref hasCompressedAmmo, 256uL, null);
+    }
+
     private int compressedAmmoCount;
 
     [Header("Special Attack : Minigun")]
     [SyncVar]
     public bool isMinigunFiring;
+
+    public bool NetworkisMinigunFiring
+    {
+        get => isMinigunFiring;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isMinigunFiring, 512uL, null);
+    }
+
     [SyncVar]
     public bool isMinigunWarmup;
+
+    public bool NetworkisMinigunWarmup
+    {
+        get => isMinigunWarmup;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isMinigunWarmup, 1024uL, null);
+    }
+
     public Timer minigunFireIntervalTimer = new Timer(0.08f);
     public Timer warmupTimer = new Timer(1f, false, false);
     public StudioEventEmitter minigunFiringSound;
@@ -110,6 +174,13 @@ public class WeaponSimple_Crossbow : WeaponSimple
 
     [SyncVar]
     public bool isFiring;
+
+    public bool NetworkisFiring
+    {
+        get => isFiring;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isFiring, 2048uL, null);
+    }
 
     [Header("Decrease speed while firing")]
     public float decreaseSpeed = 0.6f;

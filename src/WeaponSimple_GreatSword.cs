@@ -1,6 +1,7 @@
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class WeaponSimple_GreatSword : WeaponSimple
 {
@@ -13,6 +14,13 @@ public class WeaponSimple_GreatSword : WeaponSimple
 
 	[SyncVar]
 	public bool isTransformed;
+
+	public bool NetworkisTransformed
+	{
+		get => isTransformed;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref isTransformed, 8uL, null);
+	}
 
 	public bool fasterTransformAttack;
 
@@ -37,6 +45,13 @@ public class WeaponSimple_GreatSword : WeaponSimple
 
 	[SyncVar(hook = "OnSweepSwingChanged")]
 	public bool sweepSwing;
+
+	public bool NetworksweepSwing
+	{
+		get => sweepSwing;
+		[param: In]
+		set => GeneratedSyncVarSetter(value, ref sweepSwing, 16uL, OnSweepSwingChanged);
+	}
 
 	private bool sweepRequest;
 

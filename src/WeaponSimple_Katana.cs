@@ -5,6 +5,7 @@ using Mirror;
 using UnityEngine;
 using Random = UnityEngine.Random;
 using System;
+using System.Runtime.InteropServices;
 
 public class WeaponSimple_Katana : WeaponSimple
 {
@@ -106,6 +107,14 @@ public class WeaponSimple_Katana : WeaponSimple
     const float DefaultDeflectingInvincibleTime = 0.176F;
     [SyncVar] public bool sheathStateEnabled;
     [SyncVar] public bool isBladeSheathed;
+
+    public bool NetworkisBladeSheathed
+    {
+        get => isBladeSheathed;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isBladeSheathed, 32uL, null);
+    }
+
     [SyncVar] public bool isSheathAnimationRunning;
 
     public StudioEventEmitter sheathSoundEvent;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Mirror;
 using UnityEngine;
+using System.Runtime.InteropServices;
 
 public class WeaponSimple_QuartterStaff : WeaponSimple
 {
@@ -45,6 +46,14 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 		public bool isNormalAttackRolling;
 		[SyncVar]
 		public bool isNormalAttackRollingTurnedOn;
+
+		public bool NetworkisNormalAttackRollingTurnedOn
+		{
+			get => isNormalAttackRollingTurnedOn;
+			[param: In]
+			set => GeneratedSyncVarSetter(value, ref isNormalAttackRollingTurnedOn, 8uL, null);
+		}
+
 		private float normalAttackRollingTimeServerside;
 		private float currentRollingRotationSpeedEachClient;
 		public float rollingRotationSpeed = 720f;
@@ -60,11 +69,27 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 		public bool isCrystalExplosion;
 		[SyncVar]
 		public bool canCrystalExplosion;
+
+		public bool NetworkcanCrystalExplosion
+		{
+			get => canCrystalExplosion;
+			[param: In]
+			set => GeneratedSyncVarSetter(value, ref canCrystalExplosion, 16uL, null);
+		}
+
 		private bool crystalExplosionUsed;
 		public NewWeaponFireData crystalExplosionFireData;
 		[Header("Enhanced Dash Attack")]
 		[SyncVar(hook = "OnLastDashCountChanged")]
 		public sbyte lastDashCount;
+
+		public sbyte NetworklastDashCount
+		{
+			get => lastDashCount;
+			[param: In]
+			set => GeneratedSyncVarSetter(value, ref lastDashCount, 32uL, OnLastDashCountChanged);
+		}
+
 		public GameObject[] dashAttackEnhancedObjects = new GameObject[0];
 		public EventReference dashAttackEnhancedSoundEvent;
 		public EventReference dashAttackEnhancedLimitSoundEvent;
@@ -114,14 +139,46 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 		public float currentStaffExtend;
 		[SyncVar]
 		public string changedSpecialAttackParameter = "";
+
+		public string NetworkchangedSpecialAttackParameter
+		{
+			get => changedSpecialAttackParameter;
+			[param: In]
+			set => GeneratedSyncVarSetter(value, ref changedSpecialAttackParameter, 64uL, null);
+		}
+
 		[Header("Change Weapon Action (Special Attack)")]
 		[SyncVar]
 		public WeaponAddon overrideSpecialAttackAddon;
+
+		public WeaponAddon NetworkoverrideSpecialAttackAddon
+		{
+			get => overrideSpecialAttackAddon;
+			[param: In]
+			set => GeneratedSyncVarSetter(value, ref overrideSpecialAttackAddon, 128uL, null);
+		}
+
 		[SyncVar]
 		public string changedDashAttackParameter = "";
+
+		public string NetworkchangedDashAttackParameter
+		{
+			get => changedDashAttackParameter;
+			[param: In]
+			set => GeneratedSyncVarSetter(value, ref changedDashAttackParameter, 256uL, null);
+		}
+
 		[Header("Change Weapon Action (Dash Attack)")]
 		[SyncVar]
 		public WeaponAddon overrideDashAttackAddon;
+
+		public WeaponAddon NetworkoverrideDashAttackAddon
+		{
+			get => overrideDashAttackAddon;
+			[param: In]
+			set => GeneratedSyncVarSetter(value, ref overrideDashAttackAddon, 512uL, null);
+		}
+
 		[Header("Dash Attack Canceling")]
 		public bool canDashAttackCanceling;
 		[Header("Throwing Spear")]
@@ -133,6 +190,14 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 		public bool enableBigThrowingSpear;
 		[SyncVar]
 		public int currentBigThrowingSpearStack;
+
+		public int NetworkcurrentBigThrowingSpearStack
+		{
+			get => currentBigThrowingSpearStack;
+			[param: In]
+			set => GeneratedSyncVarSetter(value, ref currentBigThrowingSpearStack, 1024uL, null);
+		}
+
 		public NewWeaponFireData bigThrowingSpearFireData;
 		public UI_ThrowingSpearBigBar throwingSpearBigBarPrefab;
 		private UI_ThrowingSpearBigBar throwingSpearBigBar;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Mirror;
 using Febucci.UI.Core;
+using System.Runtime.InteropServices;
 
 public class WeaponSimple_SwordAndShield : WeaponSimple
 {
@@ -31,6 +32,14 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
     [Header("Rapier Form")]
     [SyncVar(hook = nameof(HookCurrentWeaponSpriteForm))]
     public int currentWeaponSprite = 0;
+
+    public int NetworkcurrentWeaponSprite
+    {
+        get => currentWeaponSprite;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref currentWeaponSprite, 8uL, HookCurrentWeaponSpriteForm);
+    }
+
     public Sprite rapierFormSprite;
     public Sprite swordFormSprite;
 
@@ -50,6 +59,14 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
     float chargedSweepTimer = 0f;
     [SyncVar(hook = nameof(HookChargingState))]
     public bool isCharging;
+
+    public bool NetworkisCharging
+    {
+        get => isCharging;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isCharging, 16uL, HookChargingState);
+    }
+
     public GameObject chargeFxPrefab;
     public GameObject chargeCompleteFxPrefab;
     public float chargeTime = 1.3f;
@@ -60,6 +77,14 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
     public bool chargedSweep_New = false;
     [SyncVar(hook = nameof(HookChargedSweep_New_Stack))]
     public int chargedSweep_New_Stack = 0;
+
+    public int NetworkchargedSweep_New_Stack
+    {
+        get => chargedSweep_New_Stack;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref chargedSweep_New_Stack, 32uL, HookChargedSweep_New_Stack);
+    }
+
     bool chargedSweep_New_Used = false;
     float chargedSweep_New_Timer = 0f;
     public string chargedSweep_New_HUD_ID = "CHARGEDSWEEP";
@@ -88,6 +113,13 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
 
     [SyncVar(hook = nameof(OnSolisMissioStackChanged))]
     public int solisMissioStack = 0;
+
+    public int NetworksolisMissioStack
+    {
+        get => solisMissioStack;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref solisMissioStack, 64uL, OnSolisMissioStackChanged);
+    }
 
     public string solisMissioHUD_ID = "SOLISMISSIO";
 
@@ -129,6 +161,13 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
     [SyncVar(hook = nameof(OnFlameEaterStackChanged))]
     public int flameEaterStack = 0;
 
+    public int NetworkflameEaterStack
+    {
+        get => flameEaterStack;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref flameEaterStack, 128uL, OnFlameEaterStackChanged);
+    }
+
     bool haetaeStrikeActive = false;
 
     private void OnFlameEaterStackChanged(int oldValue, int newValue)
@@ -153,10 +192,33 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
     [Header("Change Weapon Action")]
     [SyncVar]
     public WeaponAddon overrideSweepAddon;
+
+    public WeaponAddon NetworkoverrideSweepAddon
+    {
+        get => overrideSweepAddon;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref overrideSweepAddon, 256uL, null);
+    }
+
     [SyncVar]
     public string changedSweepParameter = "";
+
+    public string NetworkchangedSweepParameter
+    {
+        get => changedSweepParameter;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref changedSweepParameter, 512uL, null);
+    }
+
     [SyncVar]
     public bool isGuardAnimationTurnedOn = false;
+
+    public bool NetworkisGuardAnimationTurnedOn
+    {
+        get => isGuardAnimationTurnedOn;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref isGuardAnimationTurnedOn, 1024uL, null);
+    }
 
     private WeaponControllerSimple applied;
 

@@ -1388,11 +1388,7 @@ public static class GeneratedNetworkCode
 	/// </summary>
 	public static DamageKey _Read_DamageKey(NetworkReader reader)
 	{
-		return new DamageKey
-		{
-			Id = reader.ReadString(),
-			ElementalType = _Read_EDamageElementalType(reader)
-		};
+		return new DamageKey(reader.ReadString(), _Read_EDamageElementalType(reader));
 	}
 
 	public static void _Write_DamageKey(NetworkWriter writer, DamageKey value)

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+// SHELL G1
+public class ControllerIconSet : ScriptableObject
+{
+}

@@ -1,0 +1,6 @@
+using Mirror;
+using UnityEngine;
+
+public partial class PlayerAvatar : UnitAvatar
+{
+}

@@ -1,0 +1,2 @@
+using Mirror;
+public class TopdownRigidbody : NetworkBehaviour { }

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+// SHELL G1
+public class UI_SkillQuickSlotBar : UIBase
+{
+}

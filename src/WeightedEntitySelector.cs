@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// Picks entries at random with chances proportional to their weights.
+/// </summary>
+public class WeightedEntitySelector<T>
+{
+    public class WeightedObject
+    {
+        public T item;
+        public int weight;
+
+        public WeightedObject(T item, int weight)
+        {
+            this.item = item;
+            this.weight = weight;
+        }
+    }
+
+    private readonly List<WeightedObject> items = new List<WeightedObject>();
+
+    public int Count => items.Count;
+
+    public void AddItem(WeightedObject weightedObject)
+    {
+        items.Add(weightedObject);
+    }
+
+    /// <summary>
+    /// Removes every entry whose item matches.
+    /// </summary>
+    public void RemoveItem(Predicate<T> match)
+    {
+        items.RemoveAll(w => match(w.item));
+    }
+
+    /// <summary>
+    /// Draws one entry; entries with weight 0 or less are never drawn unless all are, in which
+    /// case each is equally likely. Null when empty.
+    /// </summary>
+    public WeightedObject GetRandom(System.Random random)
+    {
+        if (items.Count == 0)
+        {
+            return null;
+        }
+
+        long total = 0;
+        foreach (WeightedObject w in items)
+        {
+            total += Math.Max(0, w.weight);
+        }
+        if (total <= 0)
+        {
+            return items[random.Next(0, items.Count)];
+        }
+
+        long roll = (long)(random.NextDouble() * total);
+        foreach (WeightedObject w in items)
+        {
+            roll -= Math.Max(0, w.weight);
+            if (roll < 0)
+            {
+                return w;
+            }
+        }
+        return items[items.Count - 1];
+    }
+}

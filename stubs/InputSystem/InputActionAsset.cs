@@ -1,0 +1,202 @@
+// Stand-in for Unity's Input System (UnityEngine.InputSystem): InputActionMap, InputActionAsset and
+// InputActionReference, with the setup calls (AddActionMap, AddAction) the start uses to build the game's
+// actions in code, and the binding overrides the options panel saves.
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+using UnityEngine.InputSystem.Utilities;
+
+namespace UnityEngine.InputSystem
+{
+    public sealed class InputActionMap
+    {
+        internal readonly List<InputAction> m_Actions = new List<InputAction>();
+
+        public string name { get; }
+        public InputActionAsset asset { get; internal set; }
+        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(m_Actions.ToArray());
+
+        // Every callback of every action of the map.
+        public event Action<InputAction.CallbackContext> actionTriggered;
+
+        public InputActionMap(string name = null)
+        {
+            this.name = name;
+        }
+
+        public bool enabled => m_Actions.Exists(a => a.enabled);
+
+        public void Enable()
+        {
+            foreach (InputAction action in m_Actions) action.Enable();
+        }
+
+        public void Disable()
+        {
+            foreach (InputAction action in m_Actions) action.Disable();
+        }
+
+        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        {
+            InputAction found = m_Actions.Find(a => string.Equals(a.name, actionNameOrId, StringComparison.OrdinalIgnoreCase) || a.id.ToString() == actionNameOrId);
+            if (found == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "' in map '" + name + "'", nameof(actionNameOrId));
+            return found;
+        }
+
+        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId) ?? throw new KeyNotFoundException("Cannot find action '" + actionNameOrId + "'");
+
+        internal void Notify(InputAction.CallbackContext context)
+        {
+            actionTriggered?.Invoke(context);
+        }
+
+        public override string ToString() => asset != null ? asset.name + ":" + name : name;
+    }
+
+    public class InputActionAsset : ScriptableObject
+    {
+        internal readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
+
+        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(m_Maps.ToArray());
+
+        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
+        {
+            InputActionMap found = m_Maps.Find(m => string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase));
+            if (found == null && throwIfNotFound) throw new ArgumentException("Cannot find action map '" + nameOrId + "' in '" + name + "'", nameof(nameOrId));
+            return found;
+        }
+
+        // "Map/Action" names the map; a bare name is looked up in every map.
+        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        {
+            InputAction found = null;
+            int slash = actionNameOrId.IndexOf('/');
+            if (slash >= 0) found = FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1));
+            else
+            {
+                foreach (InputActionMap map in m_Maps)
+                {
+                    found = map.FindAction(actionNameOrId);
+                    if (found != null) break;
+                }
+            }
+            if (found == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "' in '" + name + "'", nameof(actionNameOrId));
+            return found;
+        }
+
+        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId) ?? throw new KeyNotFoundException("Cannot find action '" + actionNameOrId + "' in '" + name + "'");
+
+        public void Enable()
+        {
+            foreach (InputActionMap map in m_Maps) map.Enable();
+        }
+
+        public void Disable()
+        {
+            foreach (InputActionMap map in m_Maps) map.Disable();
+        }
+
+        // The overridden bindings as Unity writes them: {"bindings":[{"action":"Map/Action","id":..,"path":..,...}]}.
+        public string SaveBindingOverridesAsJson()
+        {
+            JArray bindings = new JArray();
+            foreach (InputActionMap map in m_Maps)
+            {
+                foreach (InputAction action in map.m_Actions)
+                {
+                    foreach (InputBinding binding in action.m_Bindings)
+                    {
+                        if (binding.overridePath == null) continue;
+                        bindings.Add(new JObject
+                        {
+                            ["action"] = map.name + "/" + action.name,
+                            ["id"] = binding.id.ToString(),
+                            ["path"] = binding.overridePath,
+                            ["interactions"] = "",
+                            ["processors"] = ""
+                        });
+                    }
+                }
+            }
+            return new JObject { ["bindings"] = bindings }.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        public void RemoveAllBindingOverrides()
+        {
+            foreach (InputActionMap map in m_Maps)
+            {
+                foreach (InputAction action in map.m_Actions) action.RemoveAllBindingOverrides();
+            }
+        }
+    }
+
+    public class InputActionReference : ScriptableObject
+    {
+        InputAction m_Action;
+
+        public InputAction action => m_Action;
+
+        public InputAction ToInputAction() => m_Action;
+
+        public void Set(InputAction action)
+        {
+            m_Action = action;
+            name = action != null ? action.ToString() : "";
+        }
+
+        public static InputActionReference Create(InputAction action)
+        {
+            InputActionReference reference = CreateInstance<InputActionReference>();
+            reference.Set(action);
+            return reference;
+        }
+
+        public static implicit operator InputAction(InputActionReference reference) => reference?.action;
+    }
+
+    // Unity's setup calls for building actions in code.
+    public static class InputActionSetupExtensions
+    {
+        public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
+        {
+            InputActionMap map = new InputActionMap(name) { asset = asset };
+            asset.m_Maps.Add(map);
+            return map;
+        }
+
+        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null)
+        {
+            InputAction action = new InputAction(name, type, binding) { actionMap = map };
+            map.m_Actions.Add(action);
+            return action;
+        }
+
+        public static void AddBinding(this InputAction action, string path)
+        {
+            action.m_Bindings.Add(new InputBinding(path, action.name));
+            action.BindingsChanged();
+        }
+    }
+
+    public static class InputActionRebindingExtensions
+    {
+        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, string path)
+        {
+            InputBinding binding = action.m_Bindings[bindingIndex];
+            binding.overridePath = path;
+            action.m_Bindings[bindingIndex] = binding;
+            action.BindingsChanged();
+        }
+
+        public static void RemoveAllBindingOverrides(this InputAction action)
+        {
+            for (int i = 0; i < action.m_Bindings.Count; i++)
+            {
+                InputBinding binding = action.m_Bindings[i];
+                binding.overridePath = null;
+                action.m_Bindings[i] = binding;
+            }
+            action.BindingsChanged();
+        }
+    }
+}

@@ -1,0 +1,67 @@
+// Stand-in for Unity's Input System (UnityEngine.InputSystem): PlayerInput, which holds the player's actions and
+// current control scheme and hands on every action callback (onActionTriggered) and scheme change
+// (onControlsChanged), as with Unity's "Invoke C# Events" behaviour. The start wires the game's handlers to
+// the actions and sets defaultControlScheme ("Keyboard&Mouse" on the desktop).
+using System;
+
+namespace UnityEngine.InputSystem
+{
+    public class PlayerInput : MonoBehaviour
+    {
+        [SerializeField] InputActionAsset m_Actions;
+        [SerializeField] string m_DefaultControlScheme;
+        string m_CurrentControlScheme;
+        [NonSerialized] InputActionAsset m_Hooked;
+
+        public event Action<InputAction.CallbackContext> onActionTriggered;
+        public event Action<PlayerInput> onControlsChanged;
+
+        public InputActionAsset actions
+        {
+            get => m_Actions;
+            set
+            {
+                Unhook();
+                m_Actions = value;
+                if (isActiveAndEnabled) Hook();
+            }
+        }
+
+        public string defaultControlScheme
+        {
+            get => m_DefaultControlScheme;
+            set => m_DefaultControlScheme = value;
+        }
+
+        public string currentControlScheme => m_CurrentControlScheme ?? m_DefaultControlScheme;
+
+        // Switches the scheme (as when the player picks up another device) and tells the listeners.
+        public bool SwitchCurrentControlScheme(string controlScheme, params InputDevice[] devices)
+        {
+            if (m_CurrentControlScheme == controlScheme) return true;
+            m_CurrentControlScheme = controlScheme;
+            onControlsChanged?.Invoke(this);
+            return true;
+        }
+
+        void OnEnable() => Hook();
+
+        void OnDisable() => Unhook();
+
+        void Hook()
+        {
+            if (m_Actions == null || m_Hooked == m_Actions) return;
+            m_Hooked = m_Actions;
+            foreach (InputActionMap map in m_Actions.actionMaps) map.actionTriggered += HandOn;
+        }
+
+        void Unhook()
+        {
+            if (m_Hooked == null) return;
+            foreach (InputActionMap map in m_Hooked.actionMaps) map.actionTriggered -= HandOn;
+            m_Hooked = null;
+        }
+
+        void HandOn(InputAction.CallbackContext context) => onActionTriggered?.Invoke(context);
+    }
+}

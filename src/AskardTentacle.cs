@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Mirror;
-using UnityEngine.Animations;
 using System.Runtime.InteropServices;
 
 public class AskardTentacle : BreakableProp

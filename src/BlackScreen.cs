@@ -1,6 +1,10 @@
 using UnityEngine;
+using UnityEngine.UI;
 
-// SHELL G1
+/// <summary>
+/// Black cover in front of the game camera.
+/// </summary>
 public class BlackScreen : MonoBehaviour
 {
+    public Image image;
 }

@@ -983,7 +983,7 @@ public class Bullet : ProjectileBase
 	{
 	}
 
-	public void TurnOnHoming(bool autoDetectTarget, UnitAvatar firstTarget)
+	public void TurnOnHoming(bool autoDetectTarget = true, UnitAvatar firstTarget = null)
     {
         // Homing can be turned on only once per spawn. A repeated call keeps the existing target.
         if (isHomingTargetEnabled)

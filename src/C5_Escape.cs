@@ -49,7 +49,7 @@ public class C5_Escape : MonoBehaviour
                 if (DungeonManager.Instance)
                 {
                     // This records the rescue victory type before the destiny switch is saved.
-                    DungeonManager.Instance.NetworkvictoryType = (int)EDungeonVictoryType.SeatOfCreationRescued;
+                    DungeonManager.Instance.NetworkvictoryType = UI_GameOverLabel.C5_ESCAPE;
                 }
 
                 foreach(var player in PlayerSpawner.MultiplayerList)

@@ -166,7 +166,7 @@ public class CharacterDebuff_Plasma : CharacterDebuff
 			}
 			DamageInstance damage = DamageInstance.GetDamage(NetworkAttacker, damageId, NetworkTarget.transform.position, uint.MaxValue, CurrentStack * Amplified * amplifyRatio);
 			damage.elementalType = elementalType;
-			NetworkTarget.ApplyDamage(in damage);
+			NetworkTarget.ApplyDamage(damage);
 		}
 	}
 
@@ -240,7 +240,7 @@ public class CharacterDebuff_Plasma : CharacterDebuff
 			DamageInstance damage = DamageInstance.GetDamage(NetworkAttacker, electricDamageId, target.transform.position, uint.MaxValue, Amplified * attackDamage);
 			damage.elementalType = EDamageElementalType.Lightning;
 			damage.flag = "DEBUFF_ELECTRIC";
-			target.ApplyDamage(in damage);
+			target.ApplyDamage(damage);
 			Vector3 fxPosition = target.transform.position + new Vector3(0f, target.TopdownActor.size.y * 0.5f);
 			// An RPC cannot be sent before the object is spawned, so the position is stored and
 			// replayed in OnSpawnFinalized.

@@ -50,7 +50,7 @@ public class CharacterDebuff_Poison : CharacterDebuff
 			DamageInstance damageInstance = DamageInstance.GetDamage(NetworkAttacker, damageId, NetworkTarget.transform.position, uint.MaxValue, Amplified * tickDamage * CurrentStack);
 			damageInstance.isSystemDamage = isSystemDamage;
 			damageInstance.SetCustomColor(enable: true, color);
-			NetworkTarget.ApplyDamage(in damageInstance);
+			NetworkTarget.ApplyDamage(damageInstance);
 		}
 	}
 

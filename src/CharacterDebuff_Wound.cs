@@ -44,7 +44,7 @@ public class CharacterDebuff_Wound : CharacterDebuff
 			}
 			DamageInstance damageInstance = DamageInstance.GetDamage(NetworkAttacker, damageId, NetworkTarget.transform.position, uint.MaxValue, Amplified * tickDamage * CurrentStack);
 			damageInstance.SetCustomColor(enable: true, color);
-			NetworkTarget.ApplyDamage(in damageInstance);
+			NetworkTarget.ApplyDamage(damageInstance);
 		}
 	}
 

@@ -249,9 +249,9 @@ public class Charm_FireChakram : Charm_Basic, IAttackableCharm
                         0,
                         0);
                     damageInstance.elementalType = EDamageElementalType.Lightning;
-                    HitResult result = cb.ApplyDamage(damageInstance);
+                    EApplyDamageResult result = cb.ApplyDamage(damageInstance);
 
-                    if (result == HitResult.Hit)
+                    if (result == EApplyDamageResult.Success)
                     {
                         RpcHit(pos, (int)cb.BodyMaterial);
                     }

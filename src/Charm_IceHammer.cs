@@ -286,7 +286,7 @@ public class Charm_IceHammer : Charm_StatusInstance, IAttackableCharm
             }
 
             var bullet = Bullet.Pool.Spawn(prefabToUse, startPos, true, EDamageFromType.None, damageId, realDamage, 25, 2, NetworkAvatar,
-                NetworkAvatar.GetHostileFactionLayers(), 0.5f, startPos, targetPos, null, null, 0, isFameRelic ? EDamageElementalType.FROST : EDamageElementalType.ICE, true);
+                NetworkAvatar.GetHostileFactionLayers(), 0.5f, startPos, targetPos, null, null, 0, isFameRelic ? EDamageElementalType.Fire : EDamageElementalType.Ice, true);
 
             bullet.swingId = "FROSTRELIC";
             activeBullets.Add(bullet);

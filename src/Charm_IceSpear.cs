@@ -290,7 +290,7 @@ public class Charm_IceSpear : Charm_Basic, IAttackableCharm
                 var prefabToUse = isFameRelic ? bulletPrefab_Flame : bulletPrefab;
 
                 var bullet = Bullet.Pool.Spawn(prefabToUse, sp, true, EDamageFromType.None, damageId, realDamage, 25, 2, NetworkAvatar,
-                    NetworkAvatar.GetHostileFactionLayers(), startPos: sp, targetPos: ep, elementalType: isFameRelic ? EDamageElementalType.FROST : EDamageElementalType.ICE, spawnHitEffect: true);
+                    NetworkAvatar.GetHostileFactionLayers(), startPos: sp, targetPos: ep, elementalType: isFameRelic ? EDamageElementalType.Fire : EDamageElementalType.Ice, spawnHitEffect: true);
 
                 bullet.swingId = "FROSTRELIC";
 

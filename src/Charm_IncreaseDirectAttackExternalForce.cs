@@ -27,7 +27,7 @@ public class Charm_IncreaseDirectAttackExternalForce : Charm_Basic
 
 	private void OnAttackUnitBeforeOperation(UnitAvatar target, DamageInstance damage)
 	{
-		if (damage.damageType == EDamageType.Physical && damage.fromType == EDamageFromType.DirectAttack)
+		if (damage.damageType == EDamageType.Slice && damage.fromType == EDamageFromType.DirectAttack)
 		{
 			// This is a multiplier: at 1.5, a force of 4 becomes 6. Each extra subscribed handler
 			// multiplies again.

@@ -224,7 +224,7 @@ public class Charm_SummonGreenBat : Charm_Basic, IAttackableCharm
 		}
 	}
 
-	private void HandleMoveFloor(FloorNode floor)
+	private void HandleMoveFloor(FloorGenerator floor)
 	{
 		if (greenbatObject)
 		{

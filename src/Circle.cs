@@ -1,6 +1,21 @@
 using UnityEngine;
 
-// SHELL G1
+/// <summary>
+/// Round warning of the given radius.
+/// </summary>
 public class Circle : AoeWarningShape
 {
+    public float radius;
+
+    public Circle(float radius)
+    {
+        this.radius = radius;
+    }
+
+    public override Vector2 Size => new Vector2(radius * 2f, radius * 2f);
+
+    public override bool Contains(Vector2 localPoint)
+    {
+        return localPoint.sqrMagnitude <= radius * radius;
+    }
 }

@@ -250,7 +250,7 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		UnityEngine.Object.Destroy(base.gameObject);
 	}
 
-	public void HandleAvatarMovedFloor(FloorNode newFloor)
+	public void HandleAvatarMovedFloor(FloorGenerator newFloor)
 	{
 		// Keeps the visual cloud under the same parent as the avatar when the floor changes.
 		darkCloudObject.transform.SetParent(Networkavatar.transform.parent);

@@ -575,7 +575,7 @@ public class ComboEffect_FlameSword : ComboEffectBase, IKeywordValueConvertible
         MeleeCollision melee = MeleeCollision.Pool.Spawn(attackPrefab, startPos, true, EDamageFromType.None, "Ability_FlameSword", damage, 0, 0f, avatar, avatar.GetHostileFactionLayers(EDamageFromType.None), 0f, (Vector2)startPos, (Vector2)targetPos, null, null, 0f, EDamageElementalType.Physical, true);
         AddBonusToProjectile(avatar, melee);
         bool isFrost = avatar.GetCustomStatUnsafe("FLAMESWORDFROST") > 0;
-        melee.elementalType = isFrost ? EDamageElementalType.Frost : EDamageElementalType.Fire;
+        melee.elementalType = isFrost ? EDamageElementalType.Ice : EDamageElementalType.Fire;
         yield return wait005;
 
         TargetCreatePick(avatar.connectionToClient, (Vector2)motionTo);

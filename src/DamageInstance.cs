@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
@@ -165,9 +164,9 @@ public class DamageInstance
     }
 
     /// <summary>Shows the damage number in the given colour instead of the element's colour.</summary>
-    public void SetCustomColor(bool use, Color customColor)
+    public void SetCustomColor(bool enable, Color customColor)
     {
-        useCustomColor = use;
+        useCustomColor = enable;
         color = customColor;
     }
 

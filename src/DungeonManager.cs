@@ -992,7 +992,7 @@ public class DungeonManager : NetworkBehaviour
         {
             List<string> questNodeList = new List<string>();
             var canEnterDungeon = true;
-            if (CombatManager.Instance.CurrentPlayer.localDataStorage.mainQuestProgress == (int)EMainQuestProgress.DOING_MAIN_QUEST)
+            if (CombatManager.Instance.CurrentPlayer.localDataStorage.mainQuestProgress < 11)
             { //메인 퀘스트 수행중일 경우 
                 var currentMainQuest = CombatManager.Instance.CurrentPlayer.localDataStorage.GetCurrentMainQuestNode(); //현재 진행중인 퀘스트 조회
                 if (currentMainQuest.Count > 0)
@@ -1592,7 +1592,7 @@ public class DungeonManager : NetworkBehaviour
             {
                 //플레이어 수 보정
                 var playerNum = NetworkServer.connections.Count - 1;
-                if (avatar.monsterType == MonsterType.Normal)
+                if (avatar.monsterType == EMonsterType.Normal)
                 {
                     avatar.AddMaxHpPercent(playerNum * KeywordDatabase.GetConstValue("enemyBonusHpByPlayerNumber"));
                     avatar.AddCustomStat(ECustomStat.AllDamageBonus, KeywordDatabase.GetConstValue("enemyBonusDamageByPlayerNumber") * playerNum);    
@@ -3042,7 +3042,7 @@ public class DungeonManager : NetworkBehaviour
                         
                         DamageInstance insZ = DamageInstance.GetDamage(addresser,"FlameGround", comp.transform.position, addresser.GetHostileFactionLayers(EDamageFromType.None), increaseDamage, EDamageType.ElementalEffectDamage);
                         insZ.elementalType = EDamageElementalType.Fire;
-                        if (comp.ApplyDamage(insZ) == EExplicitDamageReply.SUCCESS)
+                        if (comp.ApplyDamage(insZ) == EApplyDamageResult.Success)
                         {
                             if (fg)
                             {

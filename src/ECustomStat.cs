@@ -1,5 +1,5 @@
 /// <summary>
-/// The values run without gaps from 0 to 63, so there are 64. Add new stats at the end with the
+/// The values run without gaps from 0 to 68, so there are 69. Add new stats at the end with the
 /// next number, because renumbering changes any value already stored as an integer. Some names are
 /// in capitals; they are used as written.
 /// </summary>
@@ -69,4 +69,9 @@ public enum ECustomStat
     ElectricStack = 61,
     FollowerAttackSpeed = 62,
     LastBasicAttackDamage = 63,
+    FrostDamage = 64,
+    FrostRelicDamage = 65,
+    FrostRelicFlameDamage = 66,
+    IceBowAddDamagePercent = 67,
+    IceBowFlameAddDamagePercent = 68,
 }

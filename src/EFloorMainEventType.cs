@@ -19,4 +19,8 @@ public enum EFloorMainEventType
     Sapphire = 13,
     MaxHP = 14,
     InventoryStorage = 15,
+    /// <summary>
+    /// No event and no event presets; skipped where event kinds are listed for scripts.
+    /// </summary>
+    Nothing = 16,
 }

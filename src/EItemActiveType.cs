@@ -4,6 +4,8 @@
 public enum EItemActiveType
 {
     Default = 0,
+    // Available in game: the same value as Default.
+    Active = Default,
     Locked = 1,
     Hidden = 2,
     Disabled = 3,

@@ -4,6 +4,8 @@
 public enum EItemIdentificationResult
 {
     Success = 0,
+    // The item was identified: the same value as Success.
+    IsIdentified = Success,
     NotEnoughMoney = 1,
     InventoryFull = 2,
 }

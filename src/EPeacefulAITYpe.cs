@@ -7,4 +7,6 @@ public enum EPeacefulAITYpe
     StayPosition = 1,
     Nothing = 2,
     LookAround = 3,
+    // Short random steps with rests between them: the wandering of Wander.
+    IdleMove = Wander,
 }

@@ -7,4 +7,6 @@ public enum ERelationBehaviour
     Hostile = 0,
     Neutral = 1,
     Friendly = 2,
+    // Another name for Hostile.
+    Enemy = Hostile,
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.Tilemaps;
-using UnityEngine.U2D;
 
 /// <summary>
 /// Asset holding one tile each for floor, road, water and wall.

@@ -7,6 +7,8 @@ public class GrasslandTownEventEntity : ScriptableObject
 	{
 		ClearBattle,
 		GatherQuestProp,
+		// The name the floor quest progress uses for ClearBattle.
+		BattleZoneClear = ClearBattle,
 	}
 
 	public EFloorThreatType threatType;

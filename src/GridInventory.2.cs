@@ -10,7 +10,7 @@ public partial class GridInventory : NetworkBehaviour
 {
     #region Set/Remove
     [Server]
-    public void SetItem(int instanceID, ItemEntity item, sbyte quantity, sbyte x, sbyte y, int rotation)
+    public void SetItem(int instanceID, ItemEntity item, sbyte quantity, sbyte x, sbyte y, int rotation = 0)
     {
         if (!NetworkServer.active)
         {

@@ -6,7 +6,7 @@ using UnityEngine;
 public partial class GridInventory : NetworkBehaviour
 {
     [Server]
-    public bool LocalAddItem(int instanceID, int entityID, sbyte quantity, int rotation, bool notification, bool isReward)
+    public bool LocalAddItem(int instanceID, int entityID, sbyte quantity, int rotation = 0, bool notification = true, bool isReward = false)
     {
         if (!writePermission)
         {

@@ -290,7 +290,7 @@ public partial class GridInventory : NetworkBehaviour
     
     #region Engraving Effect
     [Command]
-    void CmdCreateFixedEngravingFromExternalItem(int entityID, int instanceID, int rotation, sbyte x, sbyte y)
+    public void CmdCreateFixedEngravingFromExternalItem(int entityID, int instanceID, int rotation, sbyte x, sbyte y)
     {
         using (new Permission(this))
             ServerCreateFixedEngravingFromExternalItem(true, false, entityID, instanceID, rotation, x, y);
@@ -300,7 +300,7 @@ public partial class GridInventory : NetworkBehaviour
     /// for map edit scene
     /// </summary>
     [Command]
-    void CmdCreateFixedEngravingFromInventory(StoneTablet tablet)
+    public void CmdCreateFixedEngravingFromInventory(StoneTablet tablet)
     {
         if (!tablet) return;
 

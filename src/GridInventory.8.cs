@@ -101,6 +101,8 @@ public partial class GridInventory : NetworkBehaviour
     {
         MultiZone,
         CannotThrow,
+        // Reported with the multi-zone message: the same value as MultiZone.
+        Quest = MultiZone,
     }
 
     public delegate void ItemAdditionDelegate(ItemAdditionResult result, ItemPosition pos);

@@ -460,7 +460,7 @@ public partial class GridInventory : NetworkBehaviour
     /// <summary>
     /// 카테고리 중 하나의 드랍률 가중치
     /// </summary>
-    public int GetCurrentCategoryItemDropWeight(string category, int defaultAdaptiveWeight, bool bondBonus, bool allBondCategoryAcquired, bool addDefaultWeight)
+    public int GetCurrentCategoryItemDropWeight(string category, int defaultAdaptiveWeight, bool bondBonus = false, bool allBondCategoryAcquired = false, bool addDefaultWeight = true)
     {
         int defaultItemDropWeight = KeywordDatabase.GetConstValue("defaultItemDropWeight", true);
         int seteffectCount = GetSetEffectCount(category);
@@ -845,7 +845,7 @@ public partial class GridInventory : NetworkBehaviour
         }
     }
 
-    public ItemAdditionCheckResult CanAddItem(ItemEntity entity, int quantity)
+    public ItemAdditionCheckResult CanAddItem(ItemEntity entity, int quantity = 1)
     {
         ItemAdditionCheckResult result;
         if (entity.type == EItemType.Charm)

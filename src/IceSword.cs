@@ -220,7 +220,7 @@ public class IceSword : MonoBehaviour
                             var damageInstance = DamageInstance.GetDamage(parentCharm.NetworkAvatar, damageId, transform.position, parentCharm.NetworkAvatar.GetHostileFactionLayers(), damage, EDamageType.Projectile, EDamageFromType.None, hitDirection, staggeringLevel, externalForcePower);
                             damageInstance.elementalType = isFireSword ? EDamageElementalType.Fire : EDamageElementalType.Ice;
                             damageInstance.flag = "FROSTRELIC";
-                            if (behaviour.ApplyDamage(damageInstance) == EResultApplyDamage.DEAD)
+                            if (behaviour.ApplyDamage(damageInstance) == EApplyDamageResult.Success && behaviour is UnitAvatar hitUnit && hitUnit.IsDead)
                             {
                                 // Shatter request only when the hit kills; BodyMaterial picks the
                                 // effect.

@@ -28,7 +28,7 @@ public class IdentifiableItem : MonoBehaviour
 
         if(!entity) return;
 
-        if(Inventory.Identify(Item, entity) == GridInventory.ItemAdditionResult.Success)
+        if(Inventory.Identify(Item, entity) == EItemIdentificationResult.Success)
         {
             if(identiftySoundEvent)
                 identiftySoundEvent.Play();

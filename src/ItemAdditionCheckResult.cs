@@ -6,6 +6,8 @@ public enum ItemAdditionCheckResult
     UnknownError = -1,
     Success = 0,
     Success_Stack = 1,
+    // Added into an empty slot: the same outcome as Success.
+    Success_NewSlot = Success,
     Full = 2,
     LimitQuantity = 3,
     HasSameUnique = 4,

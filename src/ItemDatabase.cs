@@ -257,6 +257,23 @@ public static class ItemDatabase
         return allWitchHatItems;
     }
 
+    /// <summary>
+    /// Every charm item, in the order the items were loaded.
+    /// </summary>
+    public static ItemEntity[] GetAllCharm()
+    {
+        var charms = new List<ItemEntity>();
+        foreach (int id in itemIDList)
+        {
+            ItemEntity item = itemDictionary[id];
+            if (item.type == EItemType.Charm)
+            {
+                charms.Add(item);
+            }
+        }
+        return charms.ToArray();
+    }
+
     public static IEnumerable<ArrangementBonusEntity> GetAllArrangementBonuses()
     {
         if (arrangementBonuses == null)

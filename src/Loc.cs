@@ -37,6 +37,27 @@ public class Loc
     }
 
     /// <summary>
+    /// Keyword names shared by localized texts, written as {NAME} in the text; a number is appended
+    /// for numbered ones, e.g. Key.STAT + 0 is "STAT0".
+    /// </summary>
+    public static class Key
+    {
+        public const string ADD = "ADD";
+        public const string BASE_PER = "BASE_PER";
+        public const string BASE_STAT = "BASE_STAT";
+        public const string BASIC_ATTACK_DAMAGE = "BASIC_ATTACK_DAMAGE";
+        public const string DAMAGE = "DAMAGE";
+        public const string DEFAULT_DMG = "DEFAULT_DMG";
+        public const string ELEMENTAL = "ELEMENTAL";
+        public const string ELEMENTALDAMAGE = "ELEMENTALDAMAGE";
+        public const string ICE_DMG = "ICE_DMG";
+        public const string STAT = "STAT";
+        public const string TIME = "TIME";
+        public const string VAL = "VAL";
+        public const string VALUE = "VALUE";
+    }
+
+    /// <summary>
     /// Translates key with the current language.
     /// </summary>
     public static string _(string key)

@@ -36,7 +36,7 @@ public abstract class MeleeCollision : ProjectileBase
     private Vector3 offsetFromAvatarPosition = Vector3.zero;
     private List<CombatBehaviour> attackedInSwing = new List<CombatBehaviour>();
     public float rangeBonus;
-    public EDamageElementalType elementalType = EDamageElementalType.None;
+    public EDamageElementalType elementalType = EDamageElementalType.Physical;
     public float attackSucceededFxAngleError = 20f;
     
     [Header("다단히트 (기본 = 1)")]

@@ -1,6 +1,30 @@
 using UnityEngine;
 
-// SHELL G1
+/// <summary>
+/// Circle of the radius without its mouth: the wedge of mouthOpeningDeg degrees centred on
+/// mouthDirectionDeg (0 to the right, counter-clockwise).
+/// </summary>
 public class Pacman : AoeWarningShape
 {
+    public float radius;
+    public float mouthDirectionDeg;
+    public float mouthOpeningDeg;
+
+    public Pacman(float radius, float mouthDirectionDeg, float mouthOpeningDeg)
+    {
+        this.radius = radius;
+        this.mouthDirectionDeg = mouthDirectionDeg;
+        this.mouthOpeningDeg = mouthOpeningDeg;
+    }
+
+    public override Vector2 Size => new Vector2(radius * 2f, radius * 2f);
+
+    public override bool Contains(Vector2 localPoint)
+    {
+        if (localPoint.sqrMagnitude > radius * radius) return false;
+        if (localPoint == Vector2.zero) return true;
+
+        float delta = Mathf.Abs(Mathf.DeltaAngle(AngleOf(localPoint), mouthDirectionDeg));
+        return delta > mouthOpeningDeg * 0.5f;
+    }
 }

@@ -334,7 +334,7 @@ public class PlayerInputController : MonoBehaviour
 				for (int i = CombatManager.Instance.AllCreatures.Count - 1; i >= 0; i--)
 				{
 					UnitAvatar unitAvatar = CombatManager.Instance.AllCreatures[i];
-					if ((bool)unitAvatar && !unitAvatar.IsDead && RuntimeFactionManager.Instance.GetRelationBehaviour(unitAvatar.faction, avatar.faction, unitAvatar.attackableTargetSelector) == RuntimeFactionManager.ER_Behaviour.Attackable)
+					if ((bool)unitAvatar && !unitAvatar.IsDead && RuntimeFactionManager.Instance.GetRelationBehaviour(unitAvatar.faction, avatar.faction, unitAvatar.attackableTargetSelector) == ERelationBehaviour.Hostile)
 					{
 						unitAvatar.ApplyDamage(DamageInstance.GetDamage(null, null, unitAvatar.transform.position, 4294967295L, 10000000f, EDamageType.Fall, EDamageFromType.None, Vector2.zero, 5, 1f));
 					}
@@ -346,7 +346,7 @@ public class PlayerInputController : MonoBehaviour
 				for (int i = CombatManager.Instance.AllCreatures.Count - 1; i >= 0; i--)
 				{
 					UnitAvatar unitAvatar2 = CombatManager.Instance.AllCreatures[i];
-					if ((bool)unitAvatar2 && !unitAvatar2.IsDead && RuntimeFactionManager.Instance.GetRelationBehaviour(unitAvatar2.faction, avatar.faction, unitAvatar2.attackableTargetSelector) == RuntimeFactionManager.ER_Behaviour.Attackable)
+					if ((bool)unitAvatar2 && !unitAvatar2.IsDead && RuntimeFactionManager.Instance.GetRelationBehaviour(unitAvatar2.faction, avatar.faction, unitAvatar2.attackableTargetSelector) == ERelationBehaviour.Hostile)
 					{
 						unitAvatar2.StartStun(1f);
 					}

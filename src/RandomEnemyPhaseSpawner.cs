@@ -646,7 +646,7 @@ public class RandomEnemyPhaseSpawner : NetworkAreaProp, IRandomID
                     }
                 }
 
-                if (enemy.monsterType == MonsterType.Animal && DungeonManager.Instance.hardModeEnvironment.TryGetValue("SLYSTEPS", out int slySteps))
+                if (enemy.monsterType == EMonsterType.Animal && DungeonManager.Instance.hardModeEnvironment.TryGetValue("SLYSTEPS", out int slySteps))
                 {
                     enemy.AddCustomStat(ECustomStat.Evasion, slySteps);
                 }

@@ -1,6 +1,23 @@
 using UnityEngine;
 
-// SHELL G1
+/// <summary>
+/// Axis-aligned rectangle warning with its full width and height.
+/// </summary>
 public class Rectangle : AoeWarningShape
 {
+    public float width;
+    public float height;
+
+    public Rectangle(float width, float height)
+    {
+        this.width = width;
+        this.height = height;
+    }
+
+    public override Vector2 Size => new Vector2(width, height);
+
+    public override bool Contains(Vector2 localPoint)
+    {
+        return Mathf.Abs(localPoint.x) <= width * 0.5f && Mathf.Abs(localPoint.y) <= height * 0.5f;
+    }
 }

@@ -217,7 +217,7 @@ public class SpecialProjectile_AreaJudgement : ProjectileBase
 
                 // Feedback, the callback and the hit count only happen when the damage was
                 // actually applied.
-                if ((int)attackedBehaviour.ApplyDamage(damageInstance) == (int)ECollisionResult.OK)
+                if (attackedBehaviour.ApplyDamage(damageInstance) == EApplyDamageResult.Success)
                 {
                     onAttack?.Invoke(attackedBehaviour, damageInstance, this);
 

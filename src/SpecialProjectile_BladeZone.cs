@@ -6,7 +6,6 @@ using FMODUnity;
 using Mirror;
 using TMPro;
 using UnityEngine;
-using UnityEngine.U2D;
 using System.Runtime.InteropServices;
 using Random = UnityEngine.Random;
 public class SpecialProjectile_BladeZone : ProjectileBase
@@ -235,9 +234,9 @@ public class SpecialProjectile_BladeZone : ProjectileBase
                         if (useChaosDamageColor)
                             damageInstance.SetCustomColor(true, chaosDamageColor);
 
-                    ECombatResult result = combatBehaviour.ApplyDamage(damageInstance);
+                    EApplyDamageResult result = combatBehaviour.ApplyDamage(damageInstance);
 
-                    if (result == ECombatResult.Success)
+                    if (result == EApplyDamageResult.Success)
                     {
                         onAttack?.Invoke(combatBehaviour, damageInstance, this);
                         attacked = true;
@@ -289,7 +288,7 @@ public class SpecialProjectile_BladeZone : ProjectileBase
         }
     }
 
-    public override void Initialize(bool canBeTransparentOnMultiplayer, EDamageFromType fromType, string damageId, float damage, int staggeringLevel, float externalForcePower, UnitAvatar owner, long targetTeam, float height, Vector2 motionDataBegin, Vector2 motionDataEnd, List<CombatBehaviour> sharedTarget = null, Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null, float rangeBonus = 0f, EDamageElementalType elementalType = EDamageElementalType.None)
+    public override void Initialize(bool canBeTransparentOnMultiplayer, EDamageFromType fromType, string damageId, float damage, int staggeringLevel, float externalForcePower, UnitAvatar owner, long targetTeam, float height, Vector2 motionDataBegin, Vector2 motionDataEnd, List<CombatBehaviour> sharedTarget = null, Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null, float rangeBonus = 0f, EDamageElementalType elementalType = EDamageElementalType.Physical)
     {
         this.fromType = fromType;
         this.damageId = damageId;

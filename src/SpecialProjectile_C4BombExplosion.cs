@@ -46,7 +46,7 @@ public class SpecialProjectile_C4BombExplosion : ProjectileBase
 
     public float rangeBonus = 0.0f;
 
-    public EDamageElementalType elementalType = EDamageElementalType.None;
+    public EDamageElementalType elementalType = EDamageElementalType.Physical;
 
     public GameObject explosionFxPrefab;
 
@@ -236,7 +236,7 @@ public class SpecialProjectile_C4BombExplosion : ProjectileBase
                 instance.ignoreDebuff = true;
                 // Hit count, the callback and the explosion visuals happen only when the target
                 // actually takes the hit.
-                if (unitAvatar.ApplyDamage(instance) == EDamageResult.Attack)
+                if (unitAvatar.ApplyDamage(instance) == EApplyDamageResult.Success)
                 {
                     onAttack?.Invoke(unitAvatar, instance, this);
 

@@ -65,7 +65,7 @@ public class SpecialProjectile_DuplicateMagic : ProjectileBase, IMPRelatedProjec
         set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
     }
 
-    public EDamageElementalType elementalType = EDamageElementalType.None;
+    public EDamageElementalType elementalType = EDamageElementalType.Physical;
 
     public override int HitCount { get { return hitCount; } }
 

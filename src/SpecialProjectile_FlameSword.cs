@@ -117,7 +117,7 @@ public class SpecialProjectile_FlameSword : ProjectileBase, IMPRelatedProjectile
 		{
 			// Passed as 1 or 0 depending on whether the local camera is watching the owner.
 			int isOwnerObserver = ((GameCamera.Instance.Observer.netId == owner.netId) ? 1 : 0);
-			spriteFx.SetTransparentOnMultiplayer(active: true, isOwnerObserver);
+			spriteFx.SetTransparentOnMultiplayer(true, isOwnerObserver);
 		}
 	}
 

@@ -211,7 +211,7 @@ public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
 				damageInstance.elementalType = elementalType;
 				damageInstance.flag = swingId;
 				damageInstance.damageObject = base.gameObject;
-				if (combatBehaviour.ApplyDamage(damageInstance) == DamageResult.Hit)
+				if (combatBehaviour.ApplyDamage(damageInstance) == EApplyDamageResult.Success)
 				{
 					onAttack?.Invoke(combatBehaviour, damageInstance, this);
 					result = true;

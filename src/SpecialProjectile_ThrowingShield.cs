@@ -48,7 +48,7 @@ public class SpecialProjectile_ThrowingShield : ProjectileBase
         set => GeneratedSyncVarSetter(value, ref rangeBonus, 262144uL, null);
     }
 
-    public EDamageElementalType elementalType = EDamageElementalType.Neutral;
+    public EDamageElementalType elementalType = EDamageElementalType.Physical;
     System.Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null;
 
     List<CombatBehaviour> attackedInSwing = new List<CombatBehaviour>();

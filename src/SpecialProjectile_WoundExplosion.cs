@@ -21,7 +21,7 @@ public class SpecialProjectile_WoundExplosion : ProjectileBase
     public int staggeringLevel = 1;
     public float externalForcePower = 2f;
     public float rangeBonus = 0f;
-    public EDamageElementalType elementalType = EDamageElementalType.Neutral;
+    public EDamageElementalType elementalType = EDamageElementalType.Physical;
     System.Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null;
 
     List<CombatBehaviour> attackedInSwing = new List<CombatBehaviour>();
@@ -180,8 +180,8 @@ public class SpecialProjectile_WoundExplosion : ProjectileBase
         // stacks it just consumed.
         damageInstance.ignoreDebuff = true;
 
-        DamageResultType damageResultType = combatBehaviour.ApplyDamage(damageInstance);
-        if (damageResultType == DamageResultType.Success)
+        EApplyDamageResult damageResultType = combatBehaviour.ApplyDamage(damageInstance);
+        if (damageResultType == EApplyDamageResult.Success)
         {
             onAttack?.Invoke(combatBehaviour, damageInstance, this);
             attackResult = true;

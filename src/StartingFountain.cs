@@ -33,7 +33,7 @@ public class StartingFountain : MonoBehaviour
             if (UIManager.Instance.GetElement<UI_TreeShopPurchasePanel>().IsOpened)
                 return;
 
-            if (ScreenFader.Instance == null || ScreenFader.Instance.IsFading || GameCamera.Instance.Observer.loadingScreenType != LoadingScreenType.None)
+            if (ScreenFader.Instance == null || ScreenFader.Instance.IsFading || GameCamera.Instance.Observer.loadingScreenType != -1)
                 return;
 
             if (CutScenePlayer.Current == null && !UIManager.Instance.GetElement<UI_MessageBox_MultiImageYes>().IsOpened)

@@ -269,7 +269,7 @@ public class Trap_QTemple : NetworkBehaviour, ITrap
                 
                 var damageInstance = DamageInstance.GetDamage(null, null, rigidbodies[i].transform.position, 0xffffffff, damage, EDamageType.Slice, EDamageFromType.Trap, Vector2.zero, staggeringLevel, externalForcePower);
 
-                if (combat.ApplyDamage(damageInstance) == EActionResult.Success)
+                if (combat.ApplyDamage(damageInstance) == EApplyDamageResult.Success)
                 {
                     // The impact sound is sent to clients only when the damage actually lands.
                     RpcCreateAttackSound(combat.transform.position, (int)combat.BodyMaterial);

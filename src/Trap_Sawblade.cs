@@ -181,7 +181,7 @@ public class Trap_Sawblade : NetworkBehaviour, IXml, ITrap
                                     // Read before ApplyDamage so the sound uses the material the
                                     // target had when hit.
                                     var materialNumber = (int)combat.BodyMaterial;
-                                    if (combat.ApplyDamage(damageInstance) == EDamageApplyStatus.Succeeded)
+                                    if (combat.ApplyDamage(damageInstance) == EApplyDamageResult.Success)
                                     {
                                         RpcCreateAttackSound(transform.position, materialNumber);
                                     }

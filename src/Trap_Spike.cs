@@ -205,7 +205,7 @@ public class Trap_Spike : NetworkBehaviour, ITrap
                                     EDamageType.Slice, EDamageFromType.Trap, Vector2.zero, staggeringLevel, externalForcePower);
 
                                     var damageApplyStatus = combat.ApplyDamage(damageInstance);
-                                    if (damageApplyStatus == EDamageApplyStatus.Succeeded)
+                                    if (damageApplyStatus == EApplyDamageResult.Success)
                                     {
                                         RpcCreateAttackSound(combat);
                                     }

@@ -1,6 +1,10 @@
 using UnityEngine;
+using UnityEngine.UI;
 
-// SHELL G1
+/// <summary>
+/// One buff icon of the player's buff HUD.
+/// </summary>
 public class UI_BuffHUD : MonoBehaviour
 {
+    public Image iconImage;
 }

@@ -12,6 +12,15 @@ public class UI_Cursor : MonoBehaviour
 {
     public static UI_Cursor Current { get; private set; }
 
+    /// <summary>
+    /// Normal is the plain image (a panel has control); Golden is the battle image used in play.
+    /// </summary>
+    public enum ECursorType
+    {
+        Normal = 0,
+        Golden = 1,
+    }
+
     private Camera targetCamera;
     private Trigger actionTrigger = new Trigger();
     private int cursorType = -1;
@@ -171,6 +180,11 @@ public class UI_Cursor : MonoBehaviour
     /// Type 0 shows the normal image and 1 the battle image. Any other value changes no image but
     /// is still recorded.
     /// </summary>
+    public void SetCursorType(ECursorType type)
+    {
+        SetCursorType((int)type);
+    }
+
     public void SetCursorType(int type)
     {
         if (image == null || battleImage == null)

@@ -1143,7 +1143,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                     
                     // Free skins are skipped; only purchase flags that are not yet set are written
                     // and counted.
-                    if (skinEntity.unlockType == CostumeSkinEntity.EUnlockType.Free) continue;
+                    if (skinEntity.unlockType == CostumeSkinEntity.ECostumeUnlockType.Free) continue;
                     if (!SaveManager.Current.GetBool("SkinPurchased_" + skinEntity.skinID, false))
                     {
                         SaveManager.Current.SetBool("SkinPurchased_" + skinEntity.skinID, true);
@@ -1425,7 +1425,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                     // Only PassivePoint rewards that are not yet in the list are claimed. Each one
                     // is requested on the server through the Cmd call and also appended locally,
                     // so the rewritten list covers old and new entries.
-                    if (!receivedRewards.Contains(reward.guid) && reward.rewardType == HardModeRewardEntity.ERewardType.PassivePoint)
+                    if (!receivedRewards.Contains(reward.guid) && reward.rewardType == EHardModeRewardType.PassivePoint)
                     {
                         playerUnitAvatar.CmdReceiveHardModeReward(reward.guid);
                         receivedRewards.Add(reward.guid);
@@ -2076,7 +2076,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                     foreach (var skinEntity in Resources.LoadAll<CostumeSkinEntity>("CostumeSkin"))
                     {
                         if (skinEntity == null || string.IsNullOrEmpty(skinEntity.skinID)) continue;
-                        if (skinEntity.unlockType == CostumeSkinEntity.EUnlockType.Free) continue;
+                        if (skinEntity.unlockType == CostumeSkinEntity.ECostumeUnlockType.Free) continue;
                         if (!SaveManager.Current.GetBool("SkinPurchased_" + skinEntity.skinID, false))
                         {
                             SaveManager.Current.SetBool("SkinPurchased_" + skinEntity.skinID, true);
@@ -2244,7 +2244,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                         int allHardCount = 0;
                         foreach (var reward in HardModeDatebase.FindAllReward())
                         {
-                            if (!allReceivedRewards.Contains(reward.guid) && reward.rewardType == HardModeRewardEntity.ERewardType.PassivePoint)
+                            if (!allReceivedRewards.Contains(reward.guid) && reward.rewardType == EHardModeRewardType.PassivePoint)
                             {
                                 playerUnitAvatar.CmdReceiveHardModeReward(reward.guid);
                                 allReceivedRewards.Add(reward.guid);

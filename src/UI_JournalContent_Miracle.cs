@@ -38,7 +38,7 @@ public class UI_JournalContent_Miracle : MonoBehaviour
 
         foreach(var miracle in MiracleDatabase.GetAll())
         {
-            if (miracle.tier == EMiracleTier.Common) 
+            if (miracle.tier == Miracle.ETier.Prologue) 
                 continue;
 
             var icon = GameObject.Instantiate(iconPrefab, contentsContainer);

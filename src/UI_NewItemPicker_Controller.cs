@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using TMPro;
 using FMODUnity;
-using UnityEngine.Animations;
 
 /// <summary>
 /// Carries the icon of whatever is currently picked up and keeps it under the mouse or the selected

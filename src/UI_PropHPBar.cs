@@ -41,7 +41,7 @@ public class UI_PropHPBar : MonoBehaviour
 
 		transform.position = target.transform.position;
 
-		valueImage.color = RuntimeFactionManager.Instance.GetRelationColor(RelationType.FRIEND);
+		valueImage.color = RuntimeFactionManager.Instance.GetRelationColor(ERelationBehaviour.Friendly);
 		float maxValue = target.MaxHP;
 		// Fill is hp over MaxHP, e.g. 30 of 120 gives 0.25; the cast to float avoids integer
 		// division.

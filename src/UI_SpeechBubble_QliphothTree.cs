@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// SHELL G1
+/// <summary>
+/// QliphothTree look of the pooled speech bubble; the behaviour is UI_SpeechBubble's.
+/// </summary>
 public class UI_SpeechBubble_QliphothTree : UI_SpeechBubble
 {
 }

@@ -32,7 +32,7 @@ public class UnitAI_OinkChief : UnitAI_NewBasic
     {
         base.OnAIUpdate_FoundEnemy();
         
-        if (chief.actionState != EOinkChiefAction.Idle)
+        if (chief.actionState != Unit_OinkChief.EActionState.Idle)
             return;
         
         // A bonus attack speed of 50 gives (100 + 50) / 100 = 1.5, so the attack timers fill 1.5

@@ -7,6 +7,19 @@ using UnityEngine;
 
 public class UnitAI_QBoss : UnitAI_BossBasic
 {
+    /// <summary>
+    /// The pattern indices of patternList; the forbidden pair (1, 5) is TreeLaser → GeometryProjectile.
+    /// </summary>
+    public enum EPattern
+    {
+        PatternMelee = 0,
+        TreeLaser = 1,
+        Stomp = 2,
+        MoveAndAttack = 3,
+        RootExplosion = 4,
+        GeometryProjectile = 5,
+    }
+
     [Header("Hello Speech")]
     public LocalizedString[] helloSpeeech = new LocalizedString[]
     {
@@ -120,7 +133,7 @@ public class UnitAI_QBoss : UnitAI_BossBasic
 
         // A new pattern is only picked when no pattern coroutine is running and the boss is idle.
         // The pattern timer does not advance otherwise.
-        if (currentPatternCoroutine == null && qBoss.currentAction == EBossState.Idle)
+        if (currentPatternCoroutine == null && qBoss.currentAction == Unit_QBoss.EAnimation.None)
         {
             if (patternTimer.Update(Time.deltaTime))
             {

@@ -219,7 +219,7 @@ public class UnitAI_QBossAdv : UnitAI_BossBasic
 
 		// 패턴을 사용하고 있지 않을 때, 패턴 사용
 		// UnitAction == None, 패턴 사용 타이머
-		if (currentPatternCoroutine == null && qBoss.currentAction == UnitAction.None && patternTimer.Update(Time.deltaTime))
+		if (currentPatternCoroutine == null && qBoss.currentAction == Unit_QBoss.EAnimation.None && patternTimer.Update(Time.deltaTime))
 		{
 			// 패턴이 완전히 실행될 때까지 패턴 리스트 섞지 않음
 

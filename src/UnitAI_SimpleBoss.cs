@@ -5,7 +5,7 @@ using Cysharp.Threading.Tasks;
 using System.Threading;
 
 /// <summary>
-/// Fires one of five bullet patterns every 3 s while the boss is in its peace state.
+/// Fires one of five bullet patterns every 3 s while the boss is idle (no pattern running).
 /// </summary>
 public class UnitAI_SimpleBoss : UnitAI_BossBasic
 {
@@ -18,7 +18,7 @@ public class UnitAI_SimpleBoss : UnitAI_BossBasic
     {
         base.OnAIUpdate_FoundEnemy();
 
-        if (simpleBoss.state != EState.peace)
+        if (simpleBoss.state != Unit_SimpleBoss.EState.Idle)
             return;
 
         if(tryAttackTimer.Update(Time.deltaTime) == true)

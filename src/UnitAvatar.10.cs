@@ -81,7 +81,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 
         OnDamagedClientside?.Invoke(damage);
 
-        if (damage.damageType == EDamageType.Melee || damage.damageType == EDamageType.Projectile)
+        if (damage.damageType == EDamageType.Slice || damage.damageType == EDamageType.Projectile)
         {
 
             EDamageElementalType e = damage.elementalType;
@@ -101,7 +101,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 
             switch (e)
             {
-                case EDamageElementalType.None:
+                case EDamageElementalType.Physical:
                 break;
                 case EDamageElementalType.Fire:
                 {

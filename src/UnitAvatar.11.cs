@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Steamworks;
 using TMPro;
 using UnityEngine;
-using UnityEngine.TextCore;
 using Object = UnityEngine.Object;
 using System;
 using Febucci.UI;

@@ -500,7 +500,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 
         if (isAttackDashEnabled)
         {
-            if (attackDashCurveType == EAttackDashCurveType.ease)
+            if (attackDashCurveType == EAttackDashCurveType.Deceleration)
             {
                 attackDash = Vector3.Lerp(defaultAttackDash, Vector3.zero, attackDashTimer.Ratio);
             }
@@ -720,7 +720,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdFallingDamage(float fallingDamage)
     {
-        if (IsDead || isInvulnerable)
+        if (IsDead || IsInvulnerable)
             return;
 
         // FallingDamageReduction is clamped to a 0–100 percent; e.g. 25 turns 6 damage into 4.5.

@@ -723,9 +723,9 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		switch (fxOption)
 		{
 		case 1:
-			if ((bool)base.TopdownRigidbody)
+			if ((bool)TopdownRigidbody)
 			{
-				base.TopdownRigidbody.baseAlpha = 0.5f;
+				TopdownRigidbody.baseAlpha = 0.5f;
 			}
 			if ((bool)TopdownActor && (bool)TopdownActor.Shadow)
 			{
@@ -741,9 +741,9 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			}
 			break;
 		case 2:
-			if ((bool)base.TopdownRigidbody)
+			if ((bool)TopdownRigidbody)
 			{
-				base.TopdownRigidbody.baseAlpha = 0.15f;
+				TopdownRigidbody.baseAlpha = 0.15f;
 			}
 			if ((bool)TopdownActor && (bool)TopdownActor.Shadow)
 			{
@@ -757,9 +757,9 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			}
 			break;
 		case 3:
-			if ((bool)base.TopdownRigidbody)
+			if ((bool)TopdownRigidbody)
 			{
-				base.TopdownRigidbody.baseAlpha = 0f;
+				TopdownRigidbody.baseAlpha = 0f;
 			}
 			if ((bool)TopdownActor && (bool)TopdownActor.Shadow)
 			{
@@ -771,9 +771,9 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 			}
 			break;
 		default:
-			if ((bool)base.TopdownRigidbody)
+			if ((bool)TopdownRigidbody)
 			{
-				base.TopdownRigidbody.baseAlpha = 1f;
+				TopdownRigidbody.baseAlpha = 1f;
 			}
 			if ((bool)TopdownActor && (bool)TopdownActor.Shadow)
 			{

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Cinemachine;
 using Cysharp.Threading.Tasks;
 using FMODUnity;
 using Mirror;

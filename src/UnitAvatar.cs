@@ -684,7 +684,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 
     [Header("Attack Dash")]
     private bool isAttackDashEnabled = false;
-    private EAttackDashCurveType attackDashCurveType = EAttackDashCurveType.Flat;
+    private EAttackDashCurveType attackDashCurveType = EAttackDashCurveType.Uniform;
 
     #endregion Attack
 

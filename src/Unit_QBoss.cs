@@ -772,7 +772,7 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
                     NetworkstompJumpPhase = EStompJumpPhase.None;
                     NetworkstompDownTarget = null;
 
-                    stompDownFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), nameof(EMetadataDamageSource.BasicAttack), false, this, transform.position, transform.position, 0f);
+                    stompDownFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, transform.position, transform.position, 0f);
 
                     int count = 10;
                     // A random start angle makes the 10 gunpowder shots fan out 36 degrees apart
@@ -849,7 +849,7 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
                                         }
                                         else
                                         {
-                                            DamageInstance damage = DamageInstance.GetDamage(this, nameof(EMetadataDamageSource.BasicAttack), player.transform.position, GetHostileFactionLayers(EDamageFromType.DirectAttack), damageHp,
+                                            DamageInstance damage = DamageInstance.GetDamage(this, "BasicAttack", player.transform.position, GetHostileFactionLayers(EDamageFromType.DirectAttack), damageHp,
                                                     EDamageType.ElementalEffectDamage, EDamageFromType.DirectAttack, (player.transform.position - transform.position).normalized, 25);
                                             player.ApplyDamage(damage);
                                         }
@@ -1119,7 +1119,7 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
 
         if (isServer)
         {
-            meleeAttackFirstFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), nameof(EMetadataDamageSource.BasicAttack), false, this, transform.position, CurrentLookingPosition, 0.5f);
+            meleeAttackFirstFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, transform.position, CurrentLookingPosition, 0.5f);
         }
 
         if (isClient)
@@ -1149,7 +1149,7 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
         {
             // The second swing also uses the first swing's fire data, so it hits and looks the
             // same as the first; meleeAttackSecondFireData is used only for its warning.
-            meleeAttackFirstFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), nameof(EMetadataDamageSource.BasicAttack), false, this, transform.position, CurrentLookingPosition, 0.5f);
+            meleeAttackFirstFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, transform.position, CurrentLookingPosition, 0.5f);
         }
 
         if (isClient)
@@ -1268,7 +1268,7 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
                         continue;
                     }
 
-                    DamageInstance damage = DamageInstance.GetDamage(this, nameof(EMetadataDamageSource.BasicAttack), combatBehaviour.transform.position, GetHostileFactionLayers(EDamageFromType.DirectAttack), RequestStandardDamage() * outAreaAttackDamageRatio,
+                    DamageInstance damage = DamageInstance.GetDamage(this, "BasicAttack", combatBehaviour.transform.position, GetHostileFactionLayers(EDamageFromType.DirectAttack), RequestStandardDamage() * outAreaAttackDamageRatio,
                         EDamageType.Slice, EDamageFromType.DirectAttack, (combatBehaviour.transform.position - transform.position).normalized, 25);
                     combatBehaviour.ApplyDamage(damage);
                 }
@@ -1323,7 +1323,7 @@ public class Unit_QBoss : UnitAvatar, IHardPatternUnit
 
         if (isServer)
         {
-            crackMeleeAttackFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), nameof(EMetadataDamageSource.BasicAttack), false, this, transform.position, CurrentLookingPosition, 0.5f);
+            crackMeleeAttackFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, transform.position, CurrentLookingPosition, 0.5f);
 
             if(crackMeleeAttackOutArea)
             {

@@ -268,7 +268,7 @@ public class Unit_QQBossTentacle : UnitAvatar
                 DamageInstance instance = DamageInstance.GetDamage(unit: this, skillName: "QQBossTentacleAttack", 
                     worldPoint: closestPoint, hostileLayerMask: GetHostileFactionLayers(EDamageFromType.DirectAttack), 
                     standardDamage: RequestStandardDamage(), physicalType: EDamageType.Slice, 
-                    fromType: EDamageFromType.DirectAttack, dir: attackDirection, exactDamage: 25);
+                    fromType: EDamageFromType.DirectAttack, dir: attackDirection, staggeringLevel: 25);
                 behaviour.ApplyDamage(instance);
             }
         }

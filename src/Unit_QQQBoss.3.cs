@@ -413,7 +413,7 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
             var p = colliders[i].ClosestPoint(position);
             var damage = DamageInstance.GetDamage(this, "CircleAttack", p, 
                 GetHostileFactionLayers(EDamageFromType.DirectAttack), RequestStandardDamage(), 
-                EDamageType.Slice, EDamageFromType.DirectAttack, knockback: 25);
+                EDamageType.Slice, EDamageFromType.DirectAttack, staggeringLevel: 25);
             e.ApplyDamage(damage);
         }
     }

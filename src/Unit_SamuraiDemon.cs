@@ -1177,7 +1177,7 @@ public class Unit_SamuraiDemon : UnitAvatar
                     EDamageType.Projectile,
                     EDamageFromType.DirectAttack,
                     ((Vector2)behaviour.transform.position - position).normalized,
-                    knockbackPower: 25);
+                    staggeringLevel: 25);
                     behaviour.ApplyDamage(dmgInstance);
                 }
             }
@@ -1440,7 +1440,7 @@ public class Unit_SamuraiDemon : UnitAvatar
                     EDamageType.Projectile,
                     EDamageFromType.DirectAttack,
                     ((Vector2)behaviour.transform.position - position).normalized,
-                    knockbackPower: 25);
+                    staggeringLevel: 25);
                     behaviour.ApplyDamage(dmgInstance);
                 }
             }

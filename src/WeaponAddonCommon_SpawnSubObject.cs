@@ -2,7 +2,6 @@ using System;
 using FMODUnity;
 using UnityEngine;
 using UnityEngine.Serialization;
-using UnityEngine.U2D;
 using Random = UnityEngine.Random;
 using Object = UnityEngine.Object;
 

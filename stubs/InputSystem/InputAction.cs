@@ -89,12 +89,8 @@ namespace UnityEngine.InputSystem
 
         public bool enabled => m_Enabled;
 
-        public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(m_Bindings.ToArray());
-
         // The controls the bindings name on the devices that exist now.
         public ReadOnlyArray<InputControl> controls => new ReadOnlyArray<InputControl>(ResolvedControls());
-
-        public InputControl activeControl => m_ActiveControl;
 
         public bool triggered => WasPerformedThisFrame();
 
@@ -124,8 +120,6 @@ namespace UnityEngine.InputSystem
             if (m_Value is TValue value) return value;
             throw new InvalidOperationException("Cannot read value of type '" + typeof(TValue).Name + "' from action '" + name + "' holding a " + m_Value.GetType().Name);
         }
-
-        public object ReadValueAsObject() => m_Enabled ? m_Value : null;
 
         public bool IsPressed() => m_Enabled && Magnitude(m_Value) >= 0.5f;
         public bool WasPressedThisFrame() => m_PressFrame == Time.frameCount;

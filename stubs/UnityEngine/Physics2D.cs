@@ -584,35 +584,50 @@ namespace UnityEngine
             UpdateTriggers();
         }
 
-        static bool Collides(Collider2D a, Collider2D b)
+        sealed class Live
         {
-            if (!a.isTrigger && !b.isTrigger) return false;
-            Rigidbody2D ra = a.attachedRigidbody, rb = b.attachedRigidbody;
-            if (ra == null && rb == null) return false;
-            if (ra != null && ra == rb) return false;
-            if (ra != null && !ra.simulated || rb != null && !rb.simulated) return false;
-            return !s_IgnoredLayers[a.gameObject.layer, b.gameObject.layer];
+            public Collider2D Collider;
+            public Rigidbody2D Body;
+            public List<Shape2D> Shapes;
+            public Vector2 Min, Max;
+        }
+
+        static bool Collides(Live a, Live b)
+        {
+            if (!a.Collider.isTrigger && !b.Collider.isTrigger) return false;
+            if (a.Body == null && b.Body == null) return false;
+            if (a.Body != null && a.Body == b.Body) return false;
+            if (a.Body != null && !a.Body.simulated || b.Body != null && !b.Body.simulated) return false;
+            if (a.Min.x > b.Max.x || b.Min.x > a.Max.x || a.Min.y > b.Max.y || b.Min.y > a.Max.y) return false;
+            return !s_IgnoredLayers[a.Collider.gameObject.layer, b.Collider.gameObject.layer];
         }
 
         static void UpdateTriggers()
         {
-            Collider2D[] live = s_Colliders.FindAll(c => c.IsLive).ToArray();
-            HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
-            Dictionary<Collider2D, List<Shape2D>> shapes = new Dictionary<Collider2D, List<Shape2D>>();
-            List<Shape2D> ShapesOf(Collider2D c)
+            List<Live> live = new List<Live>();
+            foreach (Collider2D c in s_Colliders.ToArray())
             {
-                if (!shapes.TryGetValue(c, out List<Shape2D> s)) shapes[c] = s = c.Shapes();
-                return s;
-            }
-            for (int i = 0; i < live.Length; i++)
-            {
-                if (!live[i].isTrigger) continue;
-                for (int j = 0; j < live.Length; j++)
+                if (!c.IsLive) continue;
+                Live l = new Live { Collider = c, Body = c.attachedRigidbody, Shapes = c.Shapes() };
+                l.Min = new Vector2(float.MaxValue, float.MaxValue);
+                l.Max = new Vector2(float.MinValue, float.MinValue);
+                foreach (Shape2D sh in l.Shapes)
                 {
-                    if (i == j || (live[j].isTrigger && j < i)) continue;
-                    Collider2D a = live[i], b = live[j];
-                    if (!Collides(a, b)) continue;
-                    if (ShapesOverlap(ShapesOf(a), ShapesOf(b))) now.Add(Key(a, b));
+                    Geometry2D.Bounds(sh, out Vector2 mn, out Vector2 mx);
+                    l.Min = Vector2.Min(l.Min, mn);
+                    l.Max = Vector2.Max(l.Max, mx);
+                }
+                live.Add(l);
+            }
+            HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
+            for (int i = 0; i < live.Count; i++)
+            {
+                if (!live[i].Collider.isTrigger) continue;
+                for (int j = 0; j < live.Count; j++)
+                {
+                    if (i == j || (live[j].Collider.isTrigger && j < i)) continue;
+                    if (!Collides(live[i], live[j])) continue;
+                    if (ShapesOverlap(live[i].Shapes, live[j].Shapes)) now.Add(Key(live[i].Collider, live[j].Collider));
                 }
             }
             foreach (var pair in now)

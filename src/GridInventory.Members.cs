@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using Mirror;
+
+public partial class GridInventory
+{
+    /// <summary>
+    /// Every change of the grid (add, stack, swap, removal) is told to the listeners: the server's
+    /// (quick slots and the like) and the clients' UI, with the item now at the slot or null when
+    /// it was emptied.
+    /// </summary>
+    private void HandleInventoryMatrixChanged(SyncIDictionary<ItemPosition, NewItemOwnInstance>.Operation op, ItemPosition pos, NewItemOwnInstance item)
+    {
+        if (isServer)
+        {
+            OnItemUpdatedForServer?.Invoke();
+        }
+
+        OnItemUpdatedForClient?.Invoke(inventoryMatrix.GetValueOrDefault(pos), pos);
+    }
+}

@@ -1,6 +1,0 @@
-using UnityEngine;
-
-// SHELL G1
-public class UX_TransparentVFX : MonoBehaviour
-{
-}

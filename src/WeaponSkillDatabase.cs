@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// The weapon skills (Resources/WeaponSkill) by weapon type.
+/// </summary>
+public static class WeaponSkillDatabase
+{
+    private static Dictionary<EWeaponType, List<WeaponSkillEntity>> skillsByWeapon;
+
+    public static void Initialize()
+    {
+        skillsByWeapon = new Dictionary<EWeaponType, List<WeaponSkillEntity>>();
+        foreach (WeaponSkillEntity skill in Resources.LoadAll<WeaponSkillEntity>("WeaponSkill"))
+        {
+            if (!skill.skillPrefab)
+            {
+                Debug.LogError($"{skill}에 스킬 프리팹이 없음");
+                continue;
+            }
+            if (!skillsByWeapon.TryGetValue(skill.weaponType, out var list))
+            {
+                list = new List<WeaponSkillEntity>();
+                skillsByWeapon.Add(skill.weaponType, list);
+            }
+            list.Add(skill);
+        }
+    }
+
+    public static void Destroy()
+    {
+        skillsByWeapon = null;
+    }
+}

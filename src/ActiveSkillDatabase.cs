@@ -18,13 +18,6 @@ public static class ActiveSkillDatabase
     public static void Initialize()
     {
         skills = new List<ActiveSkillEntity>(Resources.LoadAll<ActiveSkillEntity>("ActiveSkill"));
-        foreach (ActiveSkillEntity skill in skills)
-        {
-            if (!skill.magicPrefab)
-            {
-                Debug.LogError($"{skill}에 마법 프리팹이 없음");
-            }
-        }
 
         magicTypeNames = new Dictionary<EMagicClass, LocalizedString>();
         foreach (EMagicClass magicClass in Enum.GetValues(typeof(EMagicClass)))

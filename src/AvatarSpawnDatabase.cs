@@ -13,9 +13,16 @@ public static class AvatarSpawnDatabase
         spawnDictionary = new Dictionary<string, AvatarSpawnEntity>();
         foreach (AvatarSpawnEntity entity in Resources.LoadAll<AvatarSpawnEntity>("AvatarSpawn"))
         {
-            if (string.IsNullOrEmpty(entity.id) || entity.spawnTargets.Length == 0)
+            if (string.IsNullOrEmpty(entity.id))
             {
-                Debug.LogError($"{entity}에 아이디나 스폰 대상이 없음");
+                Debug.LogError($"{entity}에 아이디가 비어있음");
+                continue;
+            }
+            // Kinds whose unit prefabs are not there are left out, so Find never hands out one
+            // that cannot spawn.
+            if (entity.spawnTargets.Length == 0 || System.Array.Exists(entity.spawnTargets, t => !t))
+            {
+                Debug.LogWarning($"{entity}의 스폰 대상 프리팹이 없어 제외함");
                 continue;
             }
             if (spawnDictionary.ContainsKey(entity.id))

@@ -6,10 +6,10 @@ using UnityEngine;
 /// </summary>
 public class BossEnvironment : MonoBehaviour
 {
-    [Header("Boss Zone")]
     /// <summary>
     /// Corners of the boss zone, relative to this transform.
     /// </summary>
+    [Header("Boss Zone")]
     public Vector2 bossZoneBottomLeftOffset = new Vector2(-8f, -5f);
     public Vector2 bossZoneTopRightOffset = new Vector2(8f, 5f);
     public Color bossZoneGizmoColor = Color.yellow;

@@ -18,7 +18,7 @@ public class BossRewardBubble : MonoBehaviour
 
     public SpriteRenderer iconRenderer;
     public List<RewardIcon> rewardIcons = new List<RewardIcon>();
-    public TextMeshPro remainingText;
+    public TMP_Text remainingText;
     public Interactable interactable;
 
     BossRewardSpawner spawner;

@@ -942,7 +942,7 @@ public class Bullet : ProjectileBase
         DestroySelf(false);
     }
     
-    public override void DestroySelf(bool forceDestroy)
+    public override void DestroySelf(bool forceDestroy = false)
     {
 	    // Destruction is decided only by the server, which keeps the destroy state synchronized. A
 	    // repeated request after the first is ignored.

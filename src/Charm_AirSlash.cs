@@ -151,7 +151,7 @@ public class Charm_AirSlash : Charm_Basic, IAttackableCharm
 
             var bullet = Bullet.Pool.Spawn(prefab, 
                 pos,
-                localPlayer: true,
+                true,
                 EDamageFromType.None,
                 damageId,
                 damage, 

@@ -140,7 +140,7 @@ public class Charm_FlameGround_Meteor : Charm_Basic, IAttackableCharm
 			// The meteor starts 2 units to the left or right of where it lands.
 			float num = ((Random.Range(0, 2) != 0) ? (-2) : 2);
 			float damage = Charm_Basic.CalculateDamage(this);
-			Bullet.Pool.Spawn(bulletPrefab, vector, asClientside: true, EDamageFromType.None, damageId, damage, 25, 3f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), 4.5f, vector + new Vector2(num, 0f), vector, null, HandleAttack, 0f, EDamageElementalType.Fire);
+			Bullet.Pool.Spawn(bulletPrefab, vector, true, EDamageFromType.None, damageId, damage, 25, 3f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), 4.5f, vector + new Vector2(num, 0f), vector, null, HandleAttack, 0f, EDamageElementalType.Fire);
 			// Meteors are spaced 0.2 s apart.
 			yield return new WaitForSeconds(0.2f);
 		}

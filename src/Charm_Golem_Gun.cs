@@ -47,7 +47,7 @@ public class Charm_Golem_Gun : Charm_GolemPart, IAttackableCharm
 				float damage = Charm_Basic.CalculateDamage(this);
 				// The bullet starts at the golem position and aims 20 units along the aim
 				// direction; vector4 is used only for the muzzle effect.
-				Bullet.Pool.Spawn(bulletPrefab, vector2, scale: true, EDamageFromType.None, damageId, damage, 25, 2f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), body.transform.localPosition.y, vector2, vector2 + vector3.normalized * 20f, null, null, 0f, damageElementalType, permanent: true);
+				Bullet.Pool.Spawn(bulletPrefab, vector2, true, EDamageFromType.None, damageId, damage, 25, 2f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), body.transform.localPosition.y, vector2, vector2 + vector3.normalized * 20f, null, null, 0f, damageElementalType, true);
 				RpcCreateBulletFx(vector4, vector3.normalized);
 			}
 		}

@@ -61,7 +61,7 @@ public class Charm_Golem_Laser : Charm_Golem, IAttackableCharm
 			{
 				UnityEngine.Debug.Log("Spawn Laser");
 				float damage = Charm_Basic.CalculateDamage(this);
-				currentLaser = Bullet.Pool.Spawn(laserPrefab, vector, scale: true, EDamageFromType.None, damageId, damage, 25, 2f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), 0f, vector, vector + BratavexUtility.GetVector2FromAngle(currentRotation) * 20f, null, null, 0f, damageElementalType, permanent: true);
+				currentLaser = Bullet.Pool.Spawn(laserPrefab, vector, true, EDamageFromType.None, damageId, damage, 25, 2f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), 0f, vector, vector + BratavexUtility.GetVector2FromAngle(currentRotation) * 20f, null, null, 0f, damageElementalType, true);
 				currentLaserMove = currentLaser.MoveModule as BulletMoveModule_Laser;
 			}
 			else

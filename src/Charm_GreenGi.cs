@@ -124,7 +124,7 @@ public class Charm_GreenGi : Charm_StatusInstance, IAttackableCharm
 		// The attack spawns attackCreateRadius units out from the avatar toward the source.
 		Vector2 vector2 = (Vector2)NetworkAvatar.transform.position + normalized.normalized * attackCreateRadius;
 		float attackDamage = Charm_Basic.CalculateDamage(this);
-		fireData[dataIdx].CreateAttack(EDamageFromType.None, attackDamage, damageId, scale: true, NetworkAvatar, vector2, vector2 + Vector2.up * 0.1f);
+		fireData[dataIdx].CreateAttack(EDamageFromType.None, attackDamage, damageId, true, NetworkAvatar, vector2, vector2 + Vector2.up * 0.1f);
 	}
 
 	public float GetDamage(UnitAvatar avatar)

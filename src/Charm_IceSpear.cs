@@ -290,7 +290,7 @@ public class Charm_IceSpear : Charm_Basic, IAttackableCharm
                 var prefabToUse = isFameRelic ? bulletPrefab_Flame : bulletPrefab;
 
                 var bullet = Bullet.Pool.Spawn(prefabToUse, sp, true, EDamageFromType.None, damageId, realDamage, 25, 2, NetworkAvatar,
-                    NetworkAvatar.GetHostileFactionLayers(), startPos: sp, targetPos: ep, elementalType: isFameRelic ? EDamageElementalType.Fire : EDamageElementalType.Ice, spawnHitEffect: true);
+                    NetworkAvatar.GetHostileFactionLayers(), motionDataBegin: sp, motionDataEnd: ep, elementalType: isFameRelic ? EDamageElementalType.Fire : EDamageElementalType.Ice, showSwingFx: true);
 
                 bullet.swingId = "FROSTRELIC";
 

@@ -195,11 +195,11 @@ public class Charm_RockElephant : Charm_Active, IAttackableCharm
         {
             Vector3 createPos = NetworkAvatar.transform.position + (Vector3)UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(0.4f, stoneBulletCreateRadius);
 
-            var bullet = Bullet.Pool.Spawn(stoneBulletPrefab, createPos, true, destructDamageFrom: EDamageFromType.None, damageId, damage, 1, 1f, owner: NetworkAvatar,
-                hostileFactionLayers: NetworkAvatar.GetHostileFactionLayers(EDamageFromType.None), size: 0.9f,
-                initPos: createPos,
-                targetPos: targetPos,
-                damageElementalType: EDamageElementalType.Physical);
+            var bullet = Bullet.Pool.Spawn(stoneBulletPrefab, createPos, true, EDamageFromType.None, damageId, damage, 1, 1f, owner: NetworkAvatar,
+                targetTeam: NetworkAvatar.GetHostileFactionLayers(EDamageFromType.None), height: 0.9f,
+                motionDataBegin: createPos,
+                motionDataEnd: targetPos,
+                elementalType: EDamageElementalType.Physical);
 
             if (rapidCounter == 0)
             {

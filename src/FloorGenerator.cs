@@ -521,8 +521,8 @@ public abstract class FloorGenerator : NetworkBehaviour
         int randomID, PropEntity prop,
         Vector3 position, Vector3 localScale,
         // optional
-        XElement options,
-        NetworkConnectionToClient owner)
+        XElement options = null,
+        NetworkConnectionToClient owner = null)
     {
         try
         {

@@ -12,7 +12,8 @@ using System.Runtime.InteropServices;
 // ReSharper disable Unity.PreferAddressByIdToGraphicsParams
 public partial class GridInventory : NetworkBehaviour
 {
-    private static readonly Comparison<Charm_Basic> CompareByOrder;
+    // Pre charms first, then Default, then Post.
+    private static readonly Comparison<Charm_Basic> CompareByOrder = (left, right) => left.Order.CompareTo(right.Order);
     public const int MaxSubBagCount = 18;
     public const int MaxWidth = 6;
     public const int MaxHeight = 7;

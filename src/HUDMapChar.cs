@@ -1,6 +1,11 @@
 using UnityEngine;
 
-// SHELL G1
-public class HUDMapChar : object
+/// <summary>
+/// A character shown on the HUD minimap: the world transform and its icon.
+/// </summary>
+[System.Serializable]
+public class HUDMapChar
 {
+    public Transform character;
+    public RectTransform ui;
 }

@@ -22,7 +22,7 @@ public class Interactable : MonoBehaviour
     /// Shown above the interactable while it is highlighted and hideGuide is off.
     /// </summary>
     public GameObject guideObject;
-    public TextMeshPro guideText;
+    public TMP_Text guideText;
     /// <summary>
     /// Height of the interactable when it has no TopdownActorRenderingMetadata.
     /// </summary>

@@ -14,7 +14,16 @@ public static class InternalMod
     public static void Register()
     {
         registered.Clear();
-        foreach (Type type in typeof(InternalMod).Assembly.GetTypes())
+        Type[] types;
+        try
+        {
+            types = typeof(InternalMod).Assembly.GetTypes();
+        }
+        catch (System.Reflection.ReflectionTypeLoadException e)
+        {
+            types = Array.FindAll(e.Types, t => t != null);
+        }
+        foreach (Type type in types)
         {
             if (type.IsAbstract || !typeof(BratavexModBase).IsAssignableFrom(type) || type == typeof(BratavexModBase))
             {

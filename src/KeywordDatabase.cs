@@ -549,7 +549,7 @@ public static class KeywordDatabase
 	/// When useDungeonManager is true only DungeonManager's synced table is read, with no fallback
 	/// to the loaded table, so lookups fail while no DungeonManager exists.
 	/// </summary>
-	public static bool TryGetConstValue(string key, out int constValue, bool useDungeonManager)
+	public static bool TryGetConstValue(string key, out int constValue, bool useDungeonManager = true)
 	{
 		bool result = false;
 		constValue = 0;

@@ -192,4 +192,26 @@ public partial class LevelController : NetworkBehaviour, ITooltip {
     public event Action<int> OnLevelUpForServer;
     public event Action<int> OnLevelUpForClient;
     public event Action OnStatIncreasedForClient;
+
+    /// <summary>
+    /// A level-up reward added to the queue is a level-up on this client: its effect plays on the
+    /// player and listeners get the new level. A reward taken from the queue is a stat raised.
+    /// </summary>
+    void HandleLevelUp(SyncList<Sephirite>.Operation op, int index, Sephirite oldItem, Sephirite newItem) {
+        switch (op) {
+            case SyncList<Sephirite>.Operation.OP_ADD:
+            case SyncList<Sephirite>.Operation.OP_INSERT:
+                if (levelUpFxPrefab && Avatar) {
+                    SpriteFx.Pool.Spawn(levelUpFxPrefab, Avatar.transform.position + Vector3.down * 0.0001f);
+                }
+                if (isOwned && UIManager.Instance) {
+                    UIManager.Instance.GetElement<UI_SystemMessage>().Open(levelUpString.ToString(), 2f, false);
+                }
+                OnLevelUpForClient?.Invoke(currentLevel);
+                break;
+            case SyncList<Sephirite>.Operation.OP_REMOVEAT:
+                OnStatIncreasedForClient?.Invoke();
+                break;
+        }
+    }
 }

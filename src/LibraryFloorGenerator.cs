@@ -306,8 +306,8 @@ public class LibraryFloorGenerator : TileFloorGenerator
             {
                 if (!data.isRevealedOnServer)
                 {
-                    Vector2 anchorLB = transform.position + (Vector3)data.pos;
-                    Vector2 anchorRT = transform.position + (Vector3)data.pos + (Vector3)data.Size;
+                    Vector2 anchorLB = transform.position + (Vector3)(Vector2)data.pos;
+                    Vector2 anchorRT = transform.position + (Vector3)(Vector2)data.pos + (Vector3)(Vector2)data.Size;
                     foreach (PlayerSpawner player in PlayerSpawner.MultiplayerList)
                     {
                         // A player counts as inside when standing within the room bounds, edges

@@ -246,7 +246,7 @@ public abstract class MeleeCollision : ProjectileBase
         }
     }
 
-    public override void DestroySelf(bool forceDestroy)
+    public override void DestroySelf(bool forceDestroy = false)
     {
         Despawn();
     }

@@ -52,7 +52,8 @@ public static class MiniscriptGlobal
         f.code = (context, partialResult) =>
         {
             int value = context.GetLocalInt("default");
-            if (DungeonManager.Instance && DungeonManager.Instance.dungeonEnvironment.TryGetValue(context.GetLocalString("key"), out int found))
+            DungeonManager dungeon = DungeonManager.Instance;
+            if (dungeon != null && dungeon.dungeonEnvironment.TryGetValue(context.GetLocalString("key"), out int found))
             {
                 value = found;
             }

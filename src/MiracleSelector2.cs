@@ -90,6 +90,16 @@ public partial class MiracleSelector2 : NetworkBehaviour, IRandomID {
         randomID = id;
     }
 
+    /// <summary>
+    /// When this client's own hash is added, the miracle is shown as taken here too.
+    /// </summary>
+    private void acquired_Callback(SyncList<string>.Operation op, int index, string oldItem, string newItem) {
+        if ((op == SyncList<string>.Operation.OP_ADD || op == SyncList<string>.Operation.OP_INSERT)
+            && !string.IsNullOrEmpty(newItem) && newItem == MyHash) {
+            ApplyAcquiredVisualLocal();
+        }
+    }
+
     private void ApplyAcquiredVisualLocal() {
         if (interactable) interactable.enabled = false;
         if (fruitObj) fruitObj.SetActive(false);

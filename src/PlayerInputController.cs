@@ -1880,7 +1880,7 @@ public class PlayerInputController : MonoBehaviour
 			}
 			else if (UIManager.Instance.GetElement<UI_StatsPanel>().IsOpened && !UIManager.Instance.GetElement<UI_AbilityPanel>().IsOpened)
 			{
-				element.ControlCombine(UIManager.Instance.GetElement<UI_StatsPanel>(), relatedWithTreasureChest: true);
+				element.ControlCombine(UIManager.Instance.GetElement<UI_StatsPanel>(), lastArray: true);
 				element.Open();
 			}
 			else if (UIManager.Instance.CurrentControlStack == null || (UIManager.Instance.CurrentControlStack.Contains(UIManager.Instance.GetElement<UI_LevelUpPanel>()) && !isDpad))
@@ -1893,7 +1893,7 @@ public class PlayerInputController : MonoBehaviour
 			}
 			else if ((UIManager.Instance.CurrentControlStack == null || (UIManager.Instance.CurrentControlStack.Contains(UIManager.Instance.GetElement<UI_GameOverLabel>()) && !isDpad)) && UIManager.Instance.GetElement<UI_GameOverLabel>().IsReadyStatsPanel)
 			{
-				element.ControlCombine(UIManager.Instance.GetElement<UI_GameOverLabel>(), relatedWithTreasureChest: false);
+				element.ControlCombine(UIManager.Instance.GetElement<UI_GameOverLabel>(), lastArray: false);
 				element.Open();
 			}
 		}

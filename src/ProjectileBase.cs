@@ -79,7 +79,7 @@ public abstract class ProjectileBase : NetworkBehaviour
     /// <summary>
     /// Asks the projectile to end; forceDestroy skips the destroy effects.
     /// </summary>
-    public virtual void DestroySelf(bool forceDestroy)
+    public virtual void DestroySelf(bool forceDestroy = false)
     {
         Despawn();
     }

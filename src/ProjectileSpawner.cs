@@ -35,7 +35,7 @@ public class ProjectileSpawner<T> where T : ProjectileBase
         tPrefabsByName.Clear();
     }
 
-    public T Spawn(GameObject key, Vector3 pos, bool canBeTransparentOnMultiplayer, EDamageFromType fromType, string damageId, float damage, int staggeringLevel, float externalForcePower, UnitAvatar owner, long targetTeam, float height, Vector2 motionDataBegin, Vector2 motionDataEnd, List<CombatBehaviour> sharedTarget = null, Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null, float rangeBonus = 0f, EDamageElementalType elementalType = EDamageElementalType.Physical, bool showSwingFx = true)
+    public T Spawn(GameObject key, Vector3 pos, bool canBeTransparentOnMultiplayer, EDamageFromType fromType, string damageId, float damage, int staggeringLevel, float externalForcePower, UnitAvatar owner, long targetTeam, float height = 0f, Vector2 motionDataBegin = default, Vector2 motionDataEnd = default, List<CombatBehaviour> sharedTarget = null, Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null, float rangeBonus = 0f, EDamageElementalType elementalType = EDamageElementalType.Physical, bool showSwingFx = true)
     {
         if (key == null)
         {

@@ -192,7 +192,7 @@ public class QBossRootExplosion : NetworkBehaviour
 		{
 			Vector2 bulletDirection = BratavexUtility.GetVector2FromAngle(offsetAngle + angleStep * (float)i);
 			// Target is 20 units along the direction; only the direction matters for aiming.
-			Bullet.Pool.Spawn(bulletPrefab, origin, spawnOnClient: false, EDamageFromType.DirectAttack, "RootExplosion", damage, 0, 0f, owner, hostileFactionLayers, 0f, origin, origin + bulletDirection * 20f, null, null, 0f, EDamageElementalType.Physical, true);
+			Bullet.Pool.Spawn(bulletPrefab, origin, false, EDamageFromType.DirectAttack, "RootExplosion", damage, 0, 0f, owner, hostileFactionLayers, 0f, origin, origin + bulletDirection * 20f, null, null, 0f, EDamageElementalType.Physical, true);
 		}
 	}
 

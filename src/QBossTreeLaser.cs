@@ -322,8 +322,8 @@ public class QBossTreeLaser : NetworkBehaviour
 		{
 			Vector2 spawnPosition = (Vector2)base.transform.position + forward * offset;
 			// Each point fires two bullets, one along each perpendicular of the beam.
-			Bullet.Pool.Spawn(pointBulletPrefab, spawnPosition, spawnOnClient: false, EDamageFromType.DirectAttack, "TreeLaser", damage, 0, 0f, owner, hostileFactionLayers, 0f, spawnPosition, spawnPosition + side, null, null, 0f, EDamageElementalType.Physical, true);
-			Bullet.Pool.Spawn(pointBulletPrefab, spawnPosition, spawnOnClient: false, EDamageFromType.DirectAttack, "TreeLaser", damage, 0, 0f, owner, hostileFactionLayers, 0f, spawnPosition, spawnPosition - side, null, null, 0f, EDamageElementalType.Physical, true);
+			Bullet.Pool.Spawn(pointBulletPrefab, spawnPosition, false, EDamageFromType.DirectAttack, "TreeLaser", damage, 0, 0f, owner, hostileFactionLayers, 0f, spawnPosition, spawnPosition + side, null, null, 0f, EDamageElementalType.Physical, true);
+			Bullet.Pool.Spawn(pointBulletPrefab, spawnPosition, false, EDamageFromType.DirectAttack, "TreeLaser", damage, 0, 0f, owner, hostileFactionLayers, 0f, spawnPosition, spawnPosition - side, null, null, 0f, EDamageElementalType.Physical, true);
 		}
 	}
 

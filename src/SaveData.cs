@@ -94,7 +94,7 @@ public class SaveData : ISaveData
         }
     }
 
-    public int GetInt(string key, int fallback)
+    public int GetInt(string key, int fallback = 0)
     {
         if (!TryGet(key, out object v))
         {
@@ -111,7 +111,7 @@ public class SaveData : ISaveData
         return fallback;
     }
 
-    public long GetLong(string key, long fallback)
+    public long GetLong(string key, long fallback = 0)
     {
         if (!TryGet(key, out object v))
         {
@@ -128,7 +128,7 @@ public class SaveData : ISaveData
         return fallback;
     }
 
-    public float GetFloat(string key, float fallback)
+    public float GetFloat(string key, float fallback = 0f)
     {
         if (!TryGet(key, out object v))
         {
@@ -145,7 +145,7 @@ public class SaveData : ISaveData
         return fallback;
     }
 
-    public string GetString(string key, string fallback)
+    public string GetString(string key, string fallback = "")
     {
         if (!TryGet(key, out object v) || v == null)
         {
@@ -154,7 +154,7 @@ public class SaveData : ISaveData
         return v as string ?? ToText(v);
     }
 
-    public bool GetBool(string key, bool fallback)
+    public bool GetBool(string key, bool fallback = false)
     {
         if (!TryGet(key, out object v))
         {

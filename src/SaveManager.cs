@@ -437,7 +437,7 @@ public static class SaveManager
             }
         }
     }
-    public static void DeleteFile(string fileName, bool deleteAllBackups)
+    public static void DeleteFile(string fileName, bool deleteAllBackups = false)
     {
         try
         {

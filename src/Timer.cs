@@ -54,9 +54,10 @@ public class Timer
     }
 
     /// <summary>
-    /// Adds deltaTime and returns true when the timer has run out.
+    /// Adds deltaTime and returns true when the timer has run out; Update() only checks (and
+    /// restarts) a timer that AddTimer fills.
     /// </summary>
-    public bool Update(float deltaTime)
+    public bool Update(float deltaTime = 0f)
     {
         if (resetOnTime && activeCount > 0)
         {

@@ -86,7 +86,7 @@ public class UIBase : MonoBehaviour, IUIBase
         ParentRoot = parent;
     }
 
-    public void ControlCombine(UIBase attachTarget, bool lastArray)
+    public void ControlCombine(UIBase attachTarget, bool lastArray = true)
     {
         CombineTarget = attachTarget;
         CombineAtLastArray = lastArray;

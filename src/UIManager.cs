@@ -42,6 +42,10 @@ public class UIManager : MonoBehaviour
     private readonly HashSet<IUIBase> elements = new HashSet<IUIBase>();
     private int lastRefreshFrame = -1;
     private readonly HashSet<UIRoot> hookedRoots = new HashSet<UIRoot>();
+    // Elements found by type that are plain components (not IUIBase), such as bars inside panels.
+    private readonly Dictionary<Type, Component> foundComponents = new Dictionary<Type, Component>();
+    // Types looked up in vain, with the frame of the last search (searched at most once a frame).
+    private readonly Dictionary<Type, int> missedTypes = new Dictionary<Type, int>();
 
     // Groups of controls; the last group has input control, the others are disabled under it.
     private readonly List<List<UIBase>> controlStack = new List<List<UIBase>>();
@@ -165,8 +169,10 @@ public class UIManager : MonoBehaviour
 
         for (Type type = element.GetType(); type != null && type != typeof(UIBase) && type != typeof(MonoBehaviour); type = type.BaseType)
         {
-            // The exact type wins over a subclass registered earlier under its base type.
-            if (type == element.GetType() || !elementsByType.ContainsKey(type))
+            // The first live element of a type keeps it; an element of exactly the type wins over
+            // a subclass registered earlier under its base type.
+            bool taken = elementsByType.TryGetValue(type, out IUIBase existing) && existing as UnityEngine.Object;
+            if (!taken || (type == element.GetType() && existing.GetType() != type))
             {
                 elementsByType[type] = element;
             }
@@ -203,6 +209,10 @@ public class UIManager : MonoBehaviour
         {
             return element as T;
         }
+        if (foundComponents.TryGetValue(typeof(T), out Component component) && component)
+        {
+            return component as T;
+        }
 
         // Looks again (at most once a frame) for roots and elements made after Awake.
         if (lastRefreshFrame != Time.frameCount)
@@ -213,6 +223,11 @@ public class UIManager : MonoBehaviour
             {
                 return element as T;
             }
+        }
+
+        if (missedTypes.TryGetValue(typeof(T), out int missedFrame) && missedFrame == Time.frameCount)
+        {
+            return null;
         }
 
         // Not an IUIBase, or outside the roots: look it up in the scene.
@@ -230,6 +245,14 @@ public class UIManager : MonoBehaviour
         if (found is IUIBase foundElement)
         {
             Register(foundElement, (found as Component).GetComponentInParent<UIRoot>());
+        }
+        else if (found is Component foundComponent)
+        {
+            foundComponents[typeof(T)] = foundComponent;
+        }
+        else
+        {
+            missedTypes[typeof(T)] = Time.frameCount;
         }
         return found;
     }

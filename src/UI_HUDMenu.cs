@@ -213,7 +213,7 @@ public class UI_HUDMenu : UIBase, IUIPlayerSettable
 			}
 			if (UIManager.Instance.GetElement<UI_SephiriteRewardPanel>().IsOpened)
 			{
-				characterPanel.ControlCombine(UIManager.Instance.GetElement<UI_SephiriteRewardPanel>(), isParent: false);
+				characterPanel.ControlCombine(UIManager.Instance.GetElement<UI_SephiriteRewardPanel>(), lastArray: false);
 				characterPanel.Open();
 				return;
 			}
@@ -235,7 +235,7 @@ public class UI_HUDMenu : UIBase, IUIPlayerSettable
 			}
 			if ((UIManager.Instance.CurrentControlStack == null || UIManager.Instance.CurrentControlStack.Contains(UIManager.Instance.GetElement<UI_GameOverLabel>())) && UIManager.Instance.GetElement<UI_GameOverLabel>().IsReadyStatsPanel)
 			{
-				characterPanel.ControlCombine(UIManager.Instance.GetElement<UI_GameOverLabel>(), isParent: false);
+				characterPanel.ControlCombine(UIManager.Instance.GetElement<UI_GameOverLabel>(), lastArray: false);
 				characterPanel.Open();
 				return;
 			}
@@ -267,7 +267,7 @@ public class UI_HUDMenu : UIBase, IUIPlayerSettable
 			}
 			if (UIManager.Instance.GetElement<UI_SephiriteRewardPanel>().IsOpened)
 			{
-				statsPanel.ControlCombine(UIManager.Instance.GetElement<UI_SephiriteRewardPanel>(), isParent: false);
+				statsPanel.ControlCombine(UIManager.Instance.GetElement<UI_SephiriteRewardPanel>(), lastArray: false);
 				statsPanel.Open();
 				return;
 			}
@@ -289,7 +289,7 @@ public class UI_HUDMenu : UIBase, IUIPlayerSettable
 			}
 			if ((UIManager.Instance.CurrentControlStack == null || UIManager.Instance.CurrentControlStack.Contains(UIManager.Instance.GetElement<UI_GameOverLabel>())) && UIManager.Instance.GetElement<UI_GameOverLabel>().IsReadyStatsPanel)
 			{
-				statsPanel.ControlCombine(UIManager.Instance.GetElement<UI_GameOverLabel>(), isParent: false);
+				statsPanel.ControlCombine(UIManager.Instance.GetElement<UI_GameOverLabel>(), lastArray: false);
 				statsPanel.Open();
 				return;
 			}

@@ -40,15 +40,15 @@ public class UIRoot : MonoBehaviour
         onControlRemoved?.Invoke(control);
     }
     
-    public void MakeVisible(bool visible)
+    public void MakeVisible(bool isVisible)
     {
         Debug.Log("Make Visible", gameObject);
 
-        IsVisible = visible;
+        IsVisible = isVisible;
 
         // Only alpha changes. Without a CanvasGroup, IsVisible still updates but nothing on screen
         // changes.
-        if(group) group.alpha = visible ? 1 : 0;
+        if(group) group.alpha = isVisible ? 1 : 0;
     }
 }
 

@@ -6,7 +6,6 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.Events;
 using System.Runtime.InteropServices;
-using Condition = TopdownEngine.Condition;
 using Random = UnityEngine.Random;
 
 public partial class UnitAvatar : CombatBehaviour, IRandomID

@@ -1,11 +1,64 @@
+using System;
 using Mirror;
 using UnityEngine;
 
 /// <summary>
-/// Short forms of UnitAvatar's calls that callers use without every argument.
+/// The weaver's SyncVar hook delegates of UnitAvatar, and short forms of its calls that callers
+/// use without every argument.
 /// </summary>
 public partial class UnitAvatar : CombatBehaviour, IRandomID
 {
+    #region SyncVar Hooks
+
+    // The weaver's hook delegates the Network<field> setters hand to GeneratedSyncVarSetter.
+    public Action<EMonsterType, EMonsterType> _Mirror_SyncVarHookDelegate_monsterType;
+
+    public Action<int, int> _Mirror_SyncVarHookDelegate_showHPBar;
+
+    public Action<int, int> _Mirror_SyncVarHookDelegate_protectionPoint;
+
+    public Action<int, int> _Mirror_SyncVarHookDelegate_highestElementalBonus;
+
+    public Action<string, string> _Mirror_SyncVarHookDelegate_faction;
+
+    public Action<float, float> _Mirror_SyncVarHookDelegate_InitializedMaxSuperArmor;
+
+    public Action<sbyte, sbyte> _Mirror_SyncVarHookDelegate_isCounterInvincibleApplied;
+
+    public Action<sbyte, sbyte> _Mirror_SyncVarHookDelegate_parryInvincibleApplied;
+
+    public Action<int, int> _Mirror_SyncVarHookDelegate_currentMoney;
+
+    public Action<bool, bool> _Mirror_SyncVarHookDelegate_isInStun;
+
+    public Action<bool, bool> _Mirror_SyncVarHookDelegate_isSnared;
+
+    public Action<bool, bool> _Mirror_SyncVarHookDelegate_isShowingSnaredFx;
+
+    public Action<float, float> _Mirror_SyncVarHookDelegate_moveSpeedMultiplier;
+
+    public Action<bool, bool> _Mirror_SyncVarHookDelegate_isGuardEnabled;
+
+    public UnitAvatar()
+    {
+        _Mirror_SyncVarHookDelegate_monsterType = HookMonsterType;
+        _Mirror_SyncVarHookDelegate_showHPBar = HookUnitHPBarEnabledCount;
+        _Mirror_SyncVarHookDelegate_protectionPoint = HookProtectionPointValue;
+        _Mirror_SyncVarHookDelegate_highestElementalBonus = HookHighestElementalBonusValue;
+        _Mirror_SyncVarHookDelegate_faction = HookFactionValue;
+        _Mirror_SyncVarHookDelegate_InitializedMaxSuperArmor = HookMaxSuperArmorValue;
+        _Mirror_SyncVarHookDelegate_isCounterInvincibleApplied = HookCounterInvincibleValue;
+        _Mirror_SyncVarHookDelegate_parryInvincibleApplied = HookParryInvincibleValue;
+        _Mirror_SyncVarHookDelegate_currentMoney = HandleMoneyChanged;
+        _Mirror_SyncVarHookDelegate_isInStun = HookStunValue;
+        _Mirror_SyncVarHookDelegate_isSnared = HookSnareValue;
+        _Mirror_SyncVarHookDelegate_isShowingSnaredFx = HookShowingSnaredFxValue;
+        _Mirror_SyncVarHookDelegate_moveSpeedMultiplier = HookMoveSpeedMulValue;
+        _Mirror_SyncVarHookDelegate_isGuardEnabled = HookGuardEnabledValue;
+    }
+
+    #endregion
+
     /// <summary>
     /// The side the unit looks to: 1 for right, -1 for left (straight up or down counts as right).
     /// </summary>
@@ -60,6 +113,15 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     public void Die()
     {
         Die(5, null);
+    }
+
+    /// <summary>
+    /// Death with no damage source, with the given hit reaction level.
+    /// </summary>
+    [Server]
+    public void Die(int hitLevel)
+    {
+        Die(hitLevel, null);
     }
 
     /// <summary>

@@ -609,7 +609,7 @@ public class Unit_ArmadilloGolem_Hand : UnitAvatar
             
             Bullet.Pool.Spawn(bullet, createPos, false,
                 EDamageFromType.DirectAttack, "BasicAttack", parent.RequestStandardDamage(), 25, 1.5f,
-                parent, parent.GetHostileFactionLayers(EDamageFromType.DirectAttack), startPosition: createPos, targetPosition: target);
+                parent, parent.GetHostileFactionLayers(EDamageFromType.DirectAttack), motionDataBegin: createPos, motionDataEnd: target);
             
             c++;
         }
@@ -646,13 +646,13 @@ public class Unit_ArmadilloGolem_Hand : UnitAvatar
         {
             currentLaser = Bullet.Pool.Spawn(laserPrefab, createPos, false,
                 EDamageFromType.DirectAttack, "BasicAttack", parent.RequestStandardDamage() * 0.5f, 0, 0f,
-                parent, parent.GetHostileFactionLayers(EDamageFromType.DirectAttack), 1.5f, startPosition: createPos, targetPosition: createPos + Vector3.right * 3f);
+                parent, parent.GetHostileFactionLayers(EDamageFromType.DirectAttack), 1.5f, motionDataBegin: createPos, motionDataEnd: createPos + Vector3.right * 3f);
         }
         else
         {
             currentLaser = Bullet.Pool.Spawn(laserPrefab, createPos, false,
                 EDamageFromType.DirectAttack, "BasicAttack", parent.RequestStandardDamage() * 0.5f, 0, 0f,
-                parent, parent.GetHostileFactionLayers(EDamageFromType.DirectAttack), 1.5f, startPosition: createPos, targetPosition: createPos + Vector3.left * 3f);
+                parent, parent.GetHostileFactionLayers(EDamageFromType.DirectAttack), 1.5f, motionDataBegin: createPos, motionDataEnd: createPos + Vector3.left * 3f);
         }
     }
 

@@ -588,7 +588,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				}
 				else
 				{
-					Bullet bullet = Bullet.Pool.Spawn(tentacleBulletPrefabs[Random.Range(0, tentacleBulletPrefabs.Count)], tentaclePointData.point, useNoPooling: false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * tentacleDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, tentaclePointData.point, tentaclePointData.point);
+					Bullet bullet = Bullet.Pool.Spawn(tentacleBulletPrefabs[Random.Range(0, tentacleBulletPrefabs.Count)], tentaclePointData.point, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * tentacleDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, tentaclePointData.point, tentaclePointData.point);
 					bullet.SetOwner(this);
 				}
 				tentaclePointDataList.RemoveAt(i--);
@@ -693,7 +693,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		tentacleList.Clear();
 		if ((bool)curLaser && curLaser.Bullet.IsSpawned)
 		{
-			curLaser.Bullet.DestroySelf(useUnSpawn: true);
+			curLaser.Bullet.DestroySelf(true);
 		}
 		curLaser = null;
 		foreach (Bullet createdHomingBullet in createdHomingBulletList)
@@ -1134,7 +1134,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			// The center bullet starts one unit outside the chosen edge and travels toward the
 			// inside along -90 * lastDir degrees. That is 0 for bottom, -90 for left, -180 for top
 			// and -270 for right, which matches the inward direction of each edge.
-			Bullet.Pool.Spawn(darknessCenterBulletPrefab, lineCenterPos, useNoPooling: false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * darknessCenterBulletDamage, 75, 8.5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, lineCenterPos, lineCenterPos + BratavexUtility.GetVector3FromAngle(-90f * lastDir) * 5f);
+			Bullet.Pool.Spawn(darknessCenterBulletPrefab, lineCenterPos, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * darknessCenterBulletDamage, 75, 8.5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, lineCenterPos, lineCenterPos + BratavexUtility.GetVector3FromAngle(-90f * lastDir) * 5f);
 		}
 		// The boss snaps back to the teleport point, because the darkness animation may have moved
 		// it.
@@ -2116,8 +2116,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				vector2.y *= 0.75f;
 				Vector3 vector3 = base.transform.position + vector2 * 1.2f;
 				RpcOnCreateBulletFx(vector3);
-				Bullet bullet = Bullet.Pool.Spawn(homingBulletPrefab, vector3 + Vector3.down * 0.01f, useNoPooling: false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, vector3, vector3 + vector2 * 3f);
-				bullet.TurnOnHoming(_b: true, null, 0.75f);
+				Bullet bullet = Bullet.Pool.Spawn(homingBulletPrefab, vector3 + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, vector3, vector3 + vector2 * 3f);
+				bullet.TurnOnHoming(true, null, 0.75f);
 				createdHomingBulletList.Add(bullet);
 			}
 		}
@@ -2137,8 +2137,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			{
 				prefab = homingBulletGlitchPrefab;
 			}
-			Bullet bullet2 = Bullet.Pool.Spawn(prefab, vector5 + Vector3.down * 0.01f, useNoPooling: false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage * (glitch ? 1.25f : 1f), 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, vector5, vector5 + vector4 * 3f);
-			bullet2.TurnOnHoming(_b: true, null, Random.Range(1f, 2f));
+			Bullet bullet2 = Bullet.Pool.Spawn(prefab, vector5 + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage * (glitch ? 1.25f : 1f), 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, vector5, vector5 + vector4 * 3f);
+			bullet2.TurnOnHoming(true, null, Random.Range(1f, 2f));
 			createdHomingBulletList.Add(bullet2);
 			// The five bullets are staggered 0.05 s apart.
 			yield return new WaitForSeconds(0.05f);
@@ -2327,7 +2327,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// speeds up as it sweeps. At the default 200, it is turning 200 deg/s after one second.
 		float turnAngleSpeed = 0f;
 		GameObject laserPrefab = (currentPhase == 0) ? laserBulletPrefab : laserBulletPhase2Prefab;
-		Bullet laserBullet = Bullet.Pool.Spawn(laserPrefab, laserReadyFxPoint.position, useNoPooling: false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * laserBulletDamage, 5, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, laserReadyFxPoint.position, laserReadyFxPoint.position + BratavexUtility.GetVector3FromAngle(curAngle));
+		Bullet laserBullet = Bullet.Pool.Spawn(laserPrefab, laserReadyFxPoint.position, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * laserBulletDamage, 5, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, laserReadyFxPoint.position, laserReadyFxPoint.position + BratavexUtility.GetVector3FromAngle(curAngle));
 		curLaser = laserBullet.GetComponent<BulletMoveModule_Laser>();
 		FireLaserWarning(laserPointIndex);
 		// The loop runs until the sweep reaches its target angle or the bullet despawns by itself.
@@ -2513,7 +2513,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		isHovering = true;
 		stompPhase = 2;
 		TopdownRigidbody.YPosition = 0f;
-		MeleeCollision.Pool.Spawn(stompCollisionPrefab.gameObject, base.transform.position, useNoPooling: false, EDamageFromType.None, null, RequestStandardDamage() * stompDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0f, base.transform.position, base.transform.position);
+		MeleeCollision.Pool.Spawn(stompCollisionPrefab.gameObject, base.transform.position, false, EDamageFromType.None, null, RequestStandardDamage() * stompDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0f, base.transform.position, base.transform.position);
 		RpcStompShakeCamera();
 		// The bullet ring starts half a slot off from a random angle. This gives 8 bullets evenly
 		// spread every 45 degrees by default.
@@ -2523,7 +2523,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			Vector3 vector6 = BratavexUtility.GetVector3FromAngle(num3 + num4);
 			vector6.y *= 0.75f;
-			Bullet.Pool.Spawn(stompBulletPrefab, base.transform.position + vector6 * 1f, useNoPooling: false, EDamageFromType.None, null, RequestStandardDamage() * stompDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0.3f, base.transform.position, base.transform.position + vector6);
+			Bullet.Pool.Spawn(stompBulletPrefab, base.transform.position + vector6 * 1f, false, EDamageFromType.None, null, RequestStandardDamage() * stompDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0.3f, base.transform.position, base.transform.position + vector6);
 			num4 += 360f / (float)stompBulletCount;
 		}
 		yield return new WaitForSeconds(1f);
@@ -2591,7 +2591,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// The bullet is skipped if darkness started during the warning.
 		if (isServer && CurrentAction != Unit_Askard.EAction.Darkness)
 		{
-			Bullet.Pool.Spawn(bloodRainBulletPrefab, pos, useNoPooling: false, EDamageFromType.None, null, RequestStandardDamage() * 4f, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0.3f, pos, pos + new Vector3(xDir, 0f, 0f));
+			Bullet.Pool.Spawn(bloodRainBulletPrefab, pos, false, EDamageFromType.None, null, RequestStandardDamage() * 4f, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0.3f, pos, pos + new Vector3(xDir, 0f, 0f));
 		}
 		bloodyRainCoroutine = null;
 	}
@@ -2964,7 +2964,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			{
 				position = currentTarget.position;
 			}
-			impactFireData.CreateAttack(EDamageFromType.DirectAttack, 0f, null, isAddAttackAim: false, this, base.transform.position, position);
+			impactFireData.CreateAttack(EDamageFromType.DirectAttack, 0f, null, false, this, base.transform.position, position);
 		}
 	}
 

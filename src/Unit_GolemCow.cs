@@ -196,7 +196,7 @@ public class Unit_GolemCow : UnitAvatar
     public void CreateBuildingBullet(float damage, UnitAvatar owner, Vector3 motionFrom, Vector3 motionTo)
     {
         buildingBulletPrefab.CreateAttack(EDamageFromType.DirectAttack, damage, "BasicAttack", false, owner,
-            motionFrom, motionTo, speed : 20);
+            motionFrom, motionTo, height : 20);
 
         // The warning ellipse is sent to every client for each debris attack the server creates.
         RpcHitWarning(motionFrom, motionTo);
@@ -371,7 +371,7 @@ public class Unit_GolemCow : UnitAvatar
 
         chargedFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, 
         transform.position, CurrentLookingPosition,
-            instanciate: (idx, obj) => { 
+            onCreated: (idx, obj) => { 
                 // The projectile is kept so it can be despawned when the charge ends or is
                 // cancelled.
                 currentChargedAttack = obj;

@@ -172,7 +172,7 @@ public class Unit_HugeSkeleton : UnitAvatar
 				Vector3 position = lastHandStompPosition;
 				// Each stomp lands at the stored position, then the next one is placed 1.5 units
 				// further along.
-				Bullet.Pool.Spawn(handStompPrefab, position, flip: false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage(), 0, 0f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, position, position);
+				Bullet.Pool.Spawn(handStompPrefab, position, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage(), 0, 0f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, position, position);
 				if (hasTarget)
 				{
 					float angle = BratavexUtility.GetAngle(handStompTarget.transform.position, lastHandStompPosition);
@@ -322,7 +322,7 @@ public class Unit_HugeSkeleton : UnitAvatar
 		if (base.isServer)
 		{
 			RemoveAttackWarning();
-			meleeFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", flip: true, this, attackPoint.position, attackPoint.position + (Vector3)attackDir, 0.75f);
+			meleeFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", true, this, attackPoint.position, attackPoint.position + (Vector3)attackDir, 0.75f);
 		}
 	}
 
@@ -394,7 +394,7 @@ public class Unit_HugeSkeleton : UnitAvatar
 		}
 		CreateStompExplosion(base.transform.position);
 		CreateStompExplosion(remoteStompPosition);
-		handStompFireData.CreateSwingFx(left: true, base.transform, base.transform.position, Vector3.zero, 1f, -1, 0f);
+		handStompFireData.CreateSwingFx(true, base.transform, base.transform.position, Vector3.zero, 1f, -1, 0f);
 		// Marks the stomp as fired, the same state the melee uses for its firing phase.
 		NetworkattackAnimationState = EAttackAnimationState.Fire;
 	}

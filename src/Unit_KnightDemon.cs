@@ -153,11 +153,11 @@ public class Unit_KnightDemon : UnitAvatar
 		Vector2 swingPosition = swingPoint.position;
 		if (base.isServer)
 		{
-			attackFireData[idx].CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", flip: false, this, swingPosition, swingPosition + aimDirection, 0f);
+			attackFireData[idx].CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, swingPosition, swingPosition + aimDirection, 0f);
 		}
 		if (base.isClient)
 		{
-			attackFireData[idx].CreateSwingFx(left: false, swingPoint, swingPosition, new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(aimDirection)), 1f, -1, 0f);
+			attackFireData[idx].CreateSwingFx(false, swingPoint, swingPosition, new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(aimDirection)), 1f, -1, 0f);
 		}
 	}
 

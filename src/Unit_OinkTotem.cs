@@ -234,19 +234,19 @@ public class Unit_OinkTotem : UnitAvatar
             Vector3 to = firePoint.position + BratavexUtility.GetVector3FromAngle(rotateAngle + offset) * 5f;
 
             Bullet.Pool.Spawn(
-                prefab: bulletPrefab,
-                position: startFrom,
-                needNetworkSpawn: false,
-                damageFromType: EDamageFromType.DirectAttack,
-                damageFromName: "BasicAttack",
-                rawDamage: RequestStandardDamage(),
-                poolSize: 25,
-                lifeTime: 1.0f,
+                key: bulletPrefab,
+                pos: startFrom,
+                canBeTransparentOnMultiplayer: false,
+                fromType: EDamageFromType.DirectAttack,
+                damageId: "BasicAttack",
+                damage: RequestStandardDamage(),
+                staggeringLevel: 25,
+                externalForcePower: 1.0f,
                 owner: this,
-                targetLayer: GetHostileFactionLayers(EDamageFromType.DirectAttack),
-                radius: 0.25f,
-                shootFrom: startFrom,
-                to: to);
+                targetTeam: GetHostileFactionLayers(EDamageFromType.DirectAttack),
+                height: 0.25f,
+                motionDataBegin: startFrom,
+                motionDataEnd: to);
         }
     }
 

@@ -190,17 +190,17 @@ public class Unit_OinkWarrior : UnitAvatar
 
                 fireDatas.SafeRandomAccess(attackCounter, ArrayExtensions.ERandomAccessType.Clamp)
                     .CreateAttack(
-                        damageFromType: EDamageFromType.DirectAttack,
-                        rawDamage: RequestStandardDamage(),
-                        damageFromName: "BasicAttack",
-                        isCritical: false,
-                        owner: this,
-                        from: attackPoint.position,
-                        to: attackPoint.position + attackDir,
-                        sizePercentage: 0,
-                        OnCompleteSpawn: (idx, projectile) => currentSwing = projectile,
-                        hits: hit,
-                        penetration: 1);
+                        EDamageFromType.DirectAttack,
+                        RequestStandardDamage(),
+                        "BasicAttack",
+                        false,
+                        this,
+                        attackPoint.position,
+                        attackPoint.position + attackDir,
+                        0,
+                        (idx, projectile) => currentSwing = projectile,
+                        hit,
+                        1);
             }
 
             // Advances on every instance, so clients pick the same next fire data as the server.

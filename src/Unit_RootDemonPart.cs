@@ -409,7 +409,7 @@ public partial class Unit_RootDemonPart : UnitAvatar
                     this, this.GetHostileFactionLayers(EDamageFromType.DirectAttack),
                     0,
                     startPosition, endPosition,
-                    null, null, 0f, direct: true);
+                    null, null, 0f, showSwingFx: true);
 
                 // The decrement makes up for the removal, so the entry that moves into slot i is
                 // not skipped this frame.
@@ -899,7 +899,7 @@ public partial class Unit_RootDemonPart : UnitAvatar
                     this, this.GetHostileFactionLayers(EDamageFromType.DirectAttack),
                     0,
                     bulletSpawnPosition, bulletSpawnPosition,
-                    null, null, 0f, direct: true);
+                    null, null, 0f, showSwingFx: true);
             }
 
             // The barrage stops early once the target is gone or dead. Otherwise it waits

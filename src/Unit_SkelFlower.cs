@@ -299,7 +299,7 @@ public class Unit_SkelFlower : UnitAvatar
         // Shot runs 5 units from the chosen fire point toward the looking position, so the aim
         // comes from the muzzle.
         var endPosition = startPosition + (Vector3)lookingDir.normalized * 5f;
-        fireData.CreateAttack(EDamageFromType.DirectAttack, damage: RequestStandardDamage(), damageName: "BasicAttack", faceAngle: false, attackFrom: this, _startPosition: startPosition, _endPosition: endPosition, distance: 0.25f);
+        fireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, startPosition, endPosition, 0.25f);
     }
 
 }

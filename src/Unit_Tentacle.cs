@@ -242,8 +242,8 @@ public class Unit_Tentacle : UnitAvatar
         // attack is cancelled.
         currentCollision = MeleeCollision.Pool.Spawn(meleeCollisionPrefab.gameObject, attackPos, false,
             EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage(),
-            25, 5f, this, GetHostileFactionLayers(), attackPos: attackPos,
-            pivotPos: attackPos);
+            25, 5f, this, GetHostileFactionLayers(), motionDataBegin: attackPos,
+            motionDataEnd: attackPos);
     }
 
     public void CreateRangeAttack()

@@ -13,11 +13,6 @@ public static class WeaponSkillDatabase
         skillsByWeapon = new Dictionary<EWeaponType, List<WeaponSkillEntity>>();
         foreach (WeaponSkillEntity skill in Resources.LoadAll<WeaponSkillEntity>("WeaponSkill"))
         {
-            if (!skill.skillPrefab)
-            {
-                Debug.LogError($"{skill}에 스킬 프리팹이 없음");
-                continue;
-            }
             if (!skillsByWeapon.TryGetValue(skill.weaponType, out var list))
             {
                 list = new List<WeaponSkillEntity>();

@@ -205,6 +205,14 @@ namespace Steamworks
         {
             return 0;
         }
+
+        /// <summary>
+        /// No DLC is owned: the stand-in answers unpaid.
+        /// </summary>
+        public static bool BIsDlcInstalled(AppId_t appID)
+        {
+            return false;
+        }
     }
 
     public static class SteamUtils

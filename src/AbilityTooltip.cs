@@ -1,0 +1,5 @@
+public class AbilityTooltip : ITooltip
+{
+    public string Name => "";
+    public string Context => "";
+}

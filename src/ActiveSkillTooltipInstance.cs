@@ -1,0 +1,5 @@
+public class ActiveSkillTooltipInstance : ITooltip
+{
+    public string Name => "";
+    public string Context => "";
+}

@@ -1,0 +1,5 @@
+public class SimpleTooltipObject : ITooltip
+{
+    public string Name => "";
+    public string Context => "";
+}

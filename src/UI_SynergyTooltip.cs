@@ -1,0 +1,5 @@
+using UnityEngine;
+
+public class UI_SynergyTooltip : UI_BaseTooltip
+{
+}

@@ -93,11 +93,11 @@ public class AskardTentacle_Glitch : BreakableProp
 	{
 		return new List<FSMTransitionMetadata>
 		{
-			new FSMTransitionMetadata("IDLE", "HOLD", new FSMTransitionCriteria(() => true), force: true),
+			new FSMTransitionMetadata("IDLE", "HOLD", new FSMTransitionCriteria(() => true), activateOnEnd: true),
 			new FSMTransitionMetadata("IDLE", "BROKEN", new FSMTransitionCriteria(() => IsBroken)),
 			new FSMTransitionMetadata("HOLD", "BROKEN", new FSMTransitionCriteria(() => IsBroken)),
 			new FSMTransitionMetadata("HOLD", "BULLET", new FSMTransitionCriteria(() => bulletState)),
-			new FSMTransitionMetadata("BULLET", "HOLD", new FSMTransitionCriteria(() => true), force: true),
+			new FSMTransitionMetadata("BULLET", "HOLD", new FSMTransitionCriteria(() => true), activateOnEnd: true),
 			new FSMTransitionMetadata("BULLET", "BROKEN", new FSMTransitionCriteria(() => IsBroken)),
 			new FSMTransitionMetadata("HOLD", "HIDE", new FSMTransitionCriteria(() => isHide)),
 			new FSMTransitionMetadata("HIDE", "IDLE", new FSMTransitionCriteria(() => !isHide))

@@ -78,26 +78,26 @@ public class DarkCloudObject : MonoBehaviour
 		}
 		List<FSMTransitionMetadata> transitionList = new List<FSMTransitionMetadata>
 		{
-			new FSMTransitionMetadata("IDLE", "IDLE_BIG", new FSMTransitionCriteria(() => bigCloud), repeatable: false),
-			new FSMTransitionMetadata("IDLE_BIG", "IDLE", new FSMTransitionCriteria(() => !bigCloud), repeatable: false)
+			new FSMTransitionMetadata("IDLE", "IDLE_BIG", new FSMTransitionCriteria(() => bigCloud), activateOnEnd: false),
+			new FSMTransitionMetadata("IDLE_BIG", "IDLE", new FSMTransitionCriteria(() => !bigCloud), activateOnEnd: false)
 		};
 		cloudAnimator.SetTransition(transitionList);
 		List<FSMTransitionMetadata> transitionList2 = new List<FSMTransitionMetadata>
 		{
-			new FSMTransitionMetadata("IDLE", "IDLE_BIG", new FSMTransitionCriteria(() => bigCloud), repeatable: false),
-			new FSMTransitionMetadata("IDLE_BIG", "IDLE", new FSMTransitionCriteria(() => !bigCloud), repeatable: false),
-			new FSMTransitionMetadata("IDLE", "ATTACK", new FSMTransitionCriteria(attackTrigger.IsTriggered), repeatable: false),
-			new FSMTransitionMetadata("ATTACK", "IDLE", new FSMTransitionCriteria(() => true), repeatable: true),
-			new FSMTransitionMetadata("IDLE", "ATTACK2", new FSMTransitionCriteria(attackTrigger2.IsTriggered), repeatable: false),
-			new FSMTransitionMetadata("ATTACK2", "IDLE", new FSMTransitionCriteria(() => true), repeatable: true),
-			new FSMTransitionMetadata("IDLE", "ATTACK3", new FSMTransitionCriteria(attackTrigger3.IsTriggered), repeatable: false),
-			new FSMTransitionMetadata("ATTACK3", "IDLE", new FSMTransitionCriteria(() => true), repeatable: true),
-			new FSMTransitionMetadata("IDLE_BIG", "ATTACK_BIG", new FSMTransitionCriteria(attackTrigger.IsTriggered), repeatable: false),
-			new FSMTransitionMetadata("ATTACK_BIG", "IDLE_BIG", new FSMTransitionCriteria(() => true), repeatable: true),
-			new FSMTransitionMetadata("IDLE_BIG", "ATTACK2_BIG", new FSMTransitionCriteria(attackTrigger2.IsTriggered), repeatable: false),
-			new FSMTransitionMetadata("ATTACK2_BIG", "IDLE_BIG", new FSMTransitionCriteria(() => true), repeatable: true),
-			new FSMTransitionMetadata("IDLE_BIG", "ATTACK3_BIG", new FSMTransitionCriteria(attackTrigger3.IsTriggered), repeatable: false),
-			new FSMTransitionMetadata("ATTACK3_BIG", "IDLE_BIG", new FSMTransitionCriteria(() => true), repeatable: true)
+			new FSMTransitionMetadata("IDLE", "IDLE_BIG", new FSMTransitionCriteria(() => bigCloud), activateOnEnd: false),
+			new FSMTransitionMetadata("IDLE_BIG", "IDLE", new FSMTransitionCriteria(() => !bigCloud), activateOnEnd: false),
+			new FSMTransitionMetadata("IDLE", "ATTACK", new FSMTransitionCriteria(attackTrigger.IsTriggered), activateOnEnd: false),
+			new FSMTransitionMetadata("ATTACK", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true),
+			new FSMTransitionMetadata("IDLE", "ATTACK2", new FSMTransitionCriteria(attackTrigger2.IsTriggered), activateOnEnd: false),
+			new FSMTransitionMetadata("ATTACK2", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true),
+			new FSMTransitionMetadata("IDLE", "ATTACK3", new FSMTransitionCriteria(attackTrigger3.IsTriggered), activateOnEnd: false),
+			new FSMTransitionMetadata("ATTACK3", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true),
+			new FSMTransitionMetadata("IDLE_BIG", "ATTACK_BIG", new FSMTransitionCriteria(attackTrigger.IsTriggered), activateOnEnd: false),
+			new FSMTransitionMetadata("ATTACK_BIG", "IDLE_BIG", new FSMTransitionCriteria(() => true), activateOnEnd: true),
+			new FSMTransitionMetadata("IDLE_BIG", "ATTACK2_BIG", new FSMTransitionCriteria(attackTrigger2.IsTriggered), activateOnEnd: false),
+			new FSMTransitionMetadata("ATTACK2_BIG", "IDLE_BIG", new FSMTransitionCriteria(() => true), activateOnEnd: true),
+			new FSMTransitionMetadata("IDLE_BIG", "ATTACK3_BIG", new FSMTransitionCriteria(attackTrigger3.IsTriggered), activateOnEnd: false),
+			new FSMTransitionMetadata("ATTACK3_BIG", "IDLE_BIG", new FSMTransitionCriteria(() => true), activateOnEnd: true)
 		};
 		cloudLightningAnimator.SetTransition(transitionList2);
 		cloudAlpha = 0f;

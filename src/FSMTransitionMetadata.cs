@@ -11,7 +11,7 @@ public class FSMTransitionMetadata
     public bool transitionOnEnd = false;
     public FSMTransitionCriteria transitionCriteria;
 
-    public FSMTransitionMetadata(string from, string to, FSMTransitionCriteria criteria, bool activateOnEnd)
+    public FSMTransitionMetadata(string from, string to, FSMTransitionCriteria criteria, bool activateOnEnd = false)
     {
         fromState = from;
         toState = to;

@@ -258,7 +258,7 @@ public abstract class MeleeCollision : ProjectileBase
         onAttack = null;
     }
 
-    public virtual Vector2 GetSize(float degree)
+    public virtual Vector2 GetSize(float degree = 0f)
     {
         return Vector2.zero;
     }

@@ -336,7 +336,7 @@ public class PlayerAvatar : UnitAvatar
             aimComponent.owner = this;
 
             // Spawned before it is assigned, so the SyncVar stores its net id.
-            NetworkServer.Spawn(aim, gameObject);
+            NetworkServer.Spawn(aim, connectionToClient);
             NetworkaimObject = aim;
         }
     }
@@ -554,7 +554,7 @@ public class PlayerAvatar : UnitAvatar
             costumeEffectInstanceServerside = Instantiate(costume.networkEffectPrefab, transform.position, Quaternion.identity, transform);
             if (costumeEffectInstanceServerside.GetComponent<NetworkIdentity>())
             {
-                NetworkServer.Spawn(costumeEffectInstanceServerside, gameObject);
+                NetworkServer.Spawn(costumeEffectInstanceServerside, connectionToClient);
             }
         }
     }
@@ -982,7 +982,7 @@ public class PlayerAvatar : UnitAvatar
             dice.AddPhysicalForce(UnityEngine.Random.insideUnitCircle * 5.4f, UnityEngine.Random.Range(6f, 11f));
         }
 
-        NetworkServer.Spawn(go, gameObject);
+        NetworkServer.Spawn(go, connectionToClient);
     }
     #endregion
 
@@ -1334,7 +1334,7 @@ public class PlayerAvatar : UnitAvatar
         GameObject perk = Instantiate(perkPrefab, transform.position, Quaternion.identity, transform);
         if (perk.GetComponent<NetworkIdentity>())
         {
-            NetworkServer.Spawn(perk, gameObject);
+            NetworkServer.Spawn(perk, connectionToClient);
         }
         perks.Add(perk);
     }

@@ -86,9 +86,9 @@ public class QQQBossBlueAttackCircle : NetworkBehaviour
     {
         List<FSMTransitionMetadata> metadata = new List<FSMTransitionMetadata>()
         {
-            new FSMTransitionMetadata("IDLE", "CYCLE", new FSMTransitionCriteria(() => true), is_default:true),
-            new FSMTransitionMetadata("CYCLE", "END", new FSMTransitionCriteria(() => endRequest), is_default:false),
-            new FSMTransitionMetadata("END", "EXIT", new FSMTransitionCriteria(() => true), is_default:true),
+            new FSMTransitionMetadata("IDLE", "CYCLE", new FSMTransitionCriteria(() => true), activateOnEnd: true),
+            new FSMTransitionMetadata("CYCLE", "END", new FSMTransitionCriteria(() => endRequest), activateOnEnd: false),
+            new FSMTransitionMetadata("END", "EXIT", new FSMTransitionCriteria(() => true), activateOnEnd: true),
         };
 
         // Every pillar animator shares the same transitions, so all of them leave CYCLE together

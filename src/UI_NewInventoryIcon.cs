@@ -153,13 +153,13 @@ public class UI_NewInventoryIcon : MonoBehaviour, IPointerDownHandler, IPointerU
         List<FSMTransitionMetadata> conditionImageTransitions = new List<FSMTransitionMetadata>
         {
             // IDLE to UNLOCK by criteria enabled
-            new FSMTransitionMetadata("IDLE", "UNLOCK", new FSMTransitionCriteria(() => { return isConditionForceUnlocked; }), immediate: false),
+            new FSMTransitionMetadata("IDLE", "UNLOCK", new FSMTransitionCriteria(() => { return isConditionForceUnlocked; }), activateOnEnd: false),
             // UNLOCK to UNLOCKED automatic
-            new FSMTransitionMetadata("UNLOCK", "UNLOCKED", new FSMTransitionCriteria(() => { return true; }), immediate: true),
+            new FSMTransitionMetadata("UNLOCK", "UNLOCKED", new FSMTransitionCriteria(() => { return true; }), activateOnEnd: true),
             // UNLOCKED to LOCK by criteria disabled
-            new FSMTransitionMetadata("UNLOCKED", "LOCK", new FSMTransitionCriteria(() => { return !isConditionForceUnlocked; }), immediate: false),
+            new FSMTransitionMetadata("UNLOCKED", "LOCK", new FSMTransitionCriteria(() => { return !isConditionForceUnlocked; }), activateOnEnd: false),
             // LOCK to IDLE automatic
-            new FSMTransitionMetadata("LOCK", "IDLE", new FSMTransitionCriteria(() => { return true; }), immediate: true),
+            new FSMTransitionMetadata("LOCK", "IDLE", new FSMTransitionCriteria(() => { return true; }), activateOnEnd: true),
         };
         conditionImage.SetTransition(conditionImageTransitions);
 
@@ -168,13 +168,13 @@ public class UI_NewInventoryIcon : MonoBehaviour, IPointerDownHandler, IPointerU
         List<FSMTransitionMetadata> chainTiedUpImageTransitions = new List<FSMTransitionMetadata>
         {
             // IDLE to TIE by criteria enabled
-            new FSMTransitionMetadata("IDLE", "TIE", new FSMTransitionCriteria(() => { return isChainTiedUp; }), immediate: false),
+            new FSMTransitionMetadata("IDLE", "TIE", new FSMTransitionCriteria(() => { return isChainTiedUp; }), activateOnEnd: false),
             // TIE to TIEDUP automatic
-            new FSMTransitionMetadata("TIE", "TIEDUP", new FSMTransitionCriteria(() => { return true; }), immediate: true),
+            new FSMTransitionMetadata("TIE", "TIEDUP", new FSMTransitionCriteria(() => { return true; }), activateOnEnd: true),
             // TIEDUP to FREE by criteria disabled
-            new FSMTransitionMetadata("TIEDUP", "FREE", new FSMTransitionCriteria(() => { return !isChainTiedUp; }), immediate: false),
+            new FSMTransitionMetadata("TIEDUP", "FREE", new FSMTransitionCriteria(() => { return !isChainTiedUp; }), activateOnEnd: false),
             // FREE to IDLE automatic
-            new FSMTransitionMetadata("FREE", "IDLE", new FSMTransitionCriteria(() => { return true; }), immediate: true),
+            new FSMTransitionMetadata("FREE", "IDLE", new FSMTransitionCriteria(() => { return true; }), activateOnEnd: true),
         };
         chainTiedUpImage.SetTransition(chainTiedUpImageTransitions);
     }

@@ -208,11 +208,11 @@ public class Unit_HugeSkeleton : UnitAvatar
 		List<FSMTransitionMetadata> list = base.SetAnimationTransition();
 		list.Add(new FSMTransitionMetadata("IDLE", "MELEE_READY", new FSMTransitionCriteria(() => currentAction == ECurrentAction.Melee && attackAnimationState == EAttackAnimationState.Ready)));
 		list.Add(new FSMTransitionMetadata("MELEE_READY", "MELEE", new FSMTransitionCriteria(() => attackAnimationState == EAttackAnimationState.Fire)));
-		list.Add(new FSMTransitionMetadata("MELEE", "IDLE", new FSMTransitionCriteria(() => true), hasExitTime: true));
+		list.Add(new FSMTransitionMetadata("MELEE", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true));
 		// HANDSTOMP has no ready stage. FireHandStompAttack_Animation sets Fire while the clip
 		// plays.
 		list.Add(new FSMTransitionMetadata("IDLE", "HANDSTOMP", new FSMTransitionCriteria(() => currentAction == ECurrentAction.HandStomp && attackAnimationState == EAttackAnimationState.Ready)));
-		list.Add(new FSMTransitionMetadata("HANDSTOMP", "IDLE", new FSMTransitionCriteria(() => true), hasExitTime: true));
+		list.Add(new FSMTransitionMetadata("HANDSTOMP", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true));
 		return list;
 	}
 

@@ -305,13 +305,13 @@ public class WeaponSimple_Crossbow : WeaponSimple
             {
                 new FSMTransitionMetadata("IDLE", "FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)),
                 new FSMTransitionMetadata("FIRE", "FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)),
-                new FSMTransitionMetadata("FIRE", "IDLE", new FSMTransitionCriteria(() => true), canSelfReturn: true)
+                new FSMTransitionMetadata("FIRE", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true)
             };
             if (hasReloadingAnimation)
             {
                 list.Add(new FSMTransitionMetadata("IDLE", "EMPTY", new FSMTransitionCriteria(() => isReloading)));
                 list.Add(new FSMTransitionMetadata("EMPTY", "RELOAD", new FSMTransitionCriteria(() => !isReloading)));
-                list.Add(new FSMTransitionMetadata("RELOAD", "IDLE", new FSMTransitionCriteria(() => true), canSelfReturn: true));
+                list.Add(new FSMTransitionMetadata("RELOAD", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true));
             }
             if (hasIceBuffTransformAnimation)
             {
@@ -319,12 +319,12 @@ public class WeaponSimple_Crossbow : WeaponSimple
                 list.Add(new FSMTransitionMetadata("TRANSFORMED_IDLE", "IDLE", new FSMTransitionCriteria(() => !isIceBuffTransformed)));
                 list.Add(new FSMTransitionMetadata("TRANSFORMED_IDLE", "TRANSFORMED_FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)));
                 list.Add(new FSMTransitionMetadata("TRANSFORMED_FIRE", "TRANSFORMED_FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)));
-                list.Add(new FSMTransitionMetadata("TRANSFORMED_FIRE", "TRANSFORMED_IDLE", new FSMTransitionCriteria(() => true), canSelfReturn: true));
+                list.Add(new FSMTransitionMetadata("TRANSFORMED_FIRE", "TRANSFORMED_IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true));
             }
             if (specialAttackType == ESpecialAttackType.Minigun)
             {
                 list.Add(new FSMTransitionMetadata("IDLE", "WARMUP", new FSMTransitionCriteria(() => isMinigunFiring)));
-                list.Add(new FSMTransitionMetadata("WARMUP", "WARMUP2", new FSMTransitionCriteria(() => true), canSelfReturn: true));
+                list.Add(new FSMTransitionMetadata("WARMUP", "WARMUP2", new FSMTransitionCriteria(() => true), activateOnEnd: true));
                 list.Add(new FSMTransitionMetadata("WARMUP2", "LOOP", new FSMTransitionCriteria(() => !isMinigunWarmup)));
                 list.Add(new FSMTransitionMetadata("LOOP", "LOOP2", new FSMTransitionCriteria(() => minigunFireTimer >= 0.5f)));
                 list.Add(new FSMTransitionMetadata("WARMUP", "IDLE", new FSMTransitionCriteria(() => !isMinigunFiring)));
@@ -340,7 +340,7 @@ public class WeaponSimple_Crossbow : WeaponSimple
             List<FSMTransitionMetadata> list2 = new List<FSMTransitionMetadata>
             {
                 new FSMTransitionMetadata("IDLE", "BEGIN", new FSMTransitionCriteria(() => hasCompressedAmmo)),
-                new FSMTransitionMetadata("BEGIN", "CYCLE", new FSMTransitionCriteria(() => true), canSelfReturn: true),
+                new FSMTransitionMetadata("BEGIN", "CYCLE", new FSMTransitionCriteria(() => true), activateOnEnd: true),
                 new FSMTransitionMetadata("CYCLE", "IDLE", new FSMTransitionCriteria(() => !hasCompressedAmmo))
             };
             ammoCompressionFxAnimator.SetTransition(list2);

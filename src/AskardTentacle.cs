@@ -73,13 +73,13 @@ public class AskardTentacle : BreakableProp
         {
             new FSMTransitionMetadata("IDLE", "HOLD", new FSMTransitionCriteria(()=> {
                 return true;
-            }), stopOnComplete: true),
+            }), activateOnEnd: true),
             new FSMTransitionMetadata("IDLE", "BROKEN", new FSMTransitionCriteria(()=> {
                 return IsBroken;
-            }), stopOnComplete: false),
+            }), activateOnEnd: false),
             new FSMTransitionMetadata("HOLD", "BROKEN", new FSMTransitionCriteria(()=> {
                 return IsBroken;
-            }), stopOnComplete: false),
+            }), activateOnEnd: false),
             new FSMTransitionMetadata("HOLD", "MELEE", new FSMTransitionCriteria(()=> {
                 return meleeState;
             })),
@@ -94,7 +94,7 @@ public class AskardTentacle : BreakableProp
             })),
             new FSMTransitionMetadata("BULLET", "HOLD", new FSMTransitionCriteria(()=> {
                 return true;
-            }), stopOnComplete: true)
+            }), activateOnEnd: true)
         };
     }
 

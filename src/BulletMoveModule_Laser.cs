@@ -119,7 +119,7 @@ public class BulletMoveModule_Laser : BulletMoveModule
 		RpcSetLaserLength();
 	}
 
-	public void SetLaserAngle(float angle, bool reliable)
+	public void SetLaserAngle(float angle, bool reliable = false)
 	{
 		RpcSetBodyAngle(angle);
 		// Reliable sends fit one-off changes; unreliable sends fit frequent re-aiming where a

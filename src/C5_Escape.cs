@@ -57,7 +57,7 @@ public class C5_Escape : MonoBehaviour
                     if (player.PlayerAvatar)
                     {
                         // 필요 시 데미지/VFX 처리
-                        player.PlayerAvatar.StopSnare(forceStop: true);
+                        player.PlayerAvatar.StopSnare(snareFx: true);
                         player.PlayerAvatar.StartHitFeedback(999, 0, Trigger.DefaultKnockbackTime);
                     }
                 }

@@ -190,7 +190,7 @@ public class CharacterDebuff_Plasma : CharacterDebuff
 				// Full opacity only for the observer who owns the attacker; other players see it
 				// with multiplier 0.
 				int multiplier = ((GameCamera.Instance.Observer.netId == ownerNetId) ? 1 : 0);
-				spriteFx.SetTransparentOnMultiplayer(value: true, multiplier);
+				spriteFx.SetTransparentOnMultiplayer(isTransparent: true, multiplier);
 			}
 		}
 		if (!chimDamageEvent.IsNull)

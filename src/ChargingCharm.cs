@@ -131,7 +131,7 @@ public class ChargingCharm : NetworkBehaviour
 
 
     [Server]
-    public void ActivateChargingCharm(float damageMultiplier, bool canRetrigger = true, string parameter = "")
+    public void ActivateChargingCharm(float damageMultiplier = 1f, bool canRetrigger = true, string parameter = "")
     {
         if (!NetworkServer.active)
         {

@@ -84,7 +84,7 @@ public class Charm_BurnWeaponDamage : Charm_Basic
 		}
 
 		int num = 0;
-		UnitAvatar[] allCreatures = CombatManager.Instance.AllCreatures;
+		var allCreatures = CombatManager.Instance.AllCreatures;
 		foreach (UnitAvatar unitAvatar in allCreatures)
 		{
 			if (unitAvatar == null)

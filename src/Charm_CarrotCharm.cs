@@ -26,7 +26,7 @@ public class Charm_CarrotCharm : Charm_Basic
     protected override void OnEnabledEffect()
     {
         base.OnEnabledEffect();
-        NetworkAvatar.AddMaxHp(addHpByLevel[CurrentLevelToIdx()], heal: true);
+        NetworkAvatar.AddMaxHp(addHpByLevel[CurrentLevelToIdx()], keepHpRatio: true);
         NetworkAvatar.AddMaxMp(addMpByLevel[CurrentLevelToIdx()]);
         // The TargetRpc runs only on the owning player's client.
         TargetSetCarrotUI(NetworkAvatar.connectionToClient, value: true);
@@ -37,7 +37,7 @@ public class Charm_CarrotCharm : Charm_Basic
         base.OnDisabledEffect();
         // Undoes using the current level, so it matches OnEnabledEffect only if every level change
         // went through OnUpdatedLevel.
-        NetworkAvatar.AddMaxHp(-addHpByLevel[CurrentLevelToIdx()], heal: true);
+        NetworkAvatar.AddMaxHp(-addHpByLevel[CurrentLevelToIdx()], keepHpRatio: true);
         NetworkAvatar.AddMaxMp(-addMpByLevel[CurrentLevelToIdx()]);
         TargetSetCarrotUI(NetworkAvatar.connectionToClient, value: false);
     }
@@ -47,9 +47,9 @@ public class Charm_CarrotCharm : Charm_Basic
         base.OnUpdatedLevel(oldLevel, newLevel);
         // Remove the old level's amounts, then add the new ones. Example: index 1 to 2 gives -10
         // then +15, a net +5 HP and +5 MP.
-        NetworkAvatar.AddMaxHp(-addHpByLevel[LevelToIdx(oldLevel)], heal: true);
+        NetworkAvatar.AddMaxHp(-addHpByLevel[LevelToIdx(oldLevel)], keepHpRatio: true);
         NetworkAvatar.AddMaxMp(-addMpByLevel[LevelToIdx(oldLevel)]);
-        NetworkAvatar.AddMaxHp(addHpByLevel[LevelToIdx(newLevel)], heal: true);
+        NetworkAvatar.AddMaxHp(addHpByLevel[LevelToIdx(newLevel)], keepHpRatio: true);
         NetworkAvatar.AddMaxMp(addMpByLevel[LevelToIdx(newLevel)]);
     }
 

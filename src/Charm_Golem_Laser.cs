@@ -69,7 +69,7 @@ public class Charm_Golem_Laser : Charm_Golem, IAttackableCharm
 				currentLaser.transform.position = vector;
 				// currentRotation is written in LateUpdate on the client side, so the server aims
 				// with the last rotation it computed.
-				currentLaserMove.SetLaserAngle(currentRotation, applyImmediately: false);
+				currentLaserMove.SetLaserAngle(currentRotation, reliable: false);
 			}
 		}
 		else

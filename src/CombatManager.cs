@@ -288,7 +288,7 @@ public class CombatManager : MonoBehaviour
             }
         }
     }
-    public void RefreshAllUnlockables(bool onClear)
+    public void RefreshAllUnlockables(bool onClear = true)
     {
         foreach (CostumeUnlockEntity element in unlockables)
         {

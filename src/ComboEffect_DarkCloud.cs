@@ -100,8 +100,8 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		return new Loc.KeywordValue[3]
 		{
 			new Loc.KeywordValue("TIME", lightningIntervalSpeed.ToString()),
-			new Loc.KeywordValue("DAMAGE_PERCENT", KeywordDatabase.GetConstValue("darkCloudDamagePercent", gag: true).ToString()),
-			new Loc.KeywordValue("DAMAGE_PERCENT_ICE", KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", gag: true).ToString())
+			new Loc.KeywordValue("DAMAGE_PERCENT", KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true).ToString()),
+			new Loc.KeywordValue("DAMAGE_PERCENT_ICE", KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", useDungeonManager: true).ToString())
 		};
 	}
 
@@ -281,7 +281,7 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		AddCloud(cloud);
 	}
 
-	public void AddCloud(int cloud)
+	public void AddCloud(int cloud = 1)
 	{
 		int num = Networkavatar.GetCustomStat(ECustomStat.MinDarkCloud) * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1) + defaultDarkCloud;
 		if (darkCloud < num)
@@ -403,7 +403,7 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		{
 			Vector3 vector = (target ? target.transform.position : (base.transform.position + (Vector3)UnityEngine.Random.insideUnitCircle));
 			Vector3 vector2 = vector - darkCloudObject.cloudRenderer.transform.position;
-			int constValue = KeywordDatabase.GetConstValue("darkCloudDamagePercent", gag: true);
+			int constValue = KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true);
 			int customStatUnsafe = Networkavatar.GetCustomStatUnsafe("DARKCLOUDLUCK");
 			// DARKCLOUDLUCK is the percent chance of an EX strike, which doubles the elemental
 			// part of the damage.
@@ -413,7 +413,7 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 			EDamageElementalType eDamageElementalType;
 			if (Networkavatar.GetCustomStatUnsafe("DARKCLOUDICE") > 0)
 			{
-				int constValue2 = KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", gag: true);
+				int constValue2 = KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", useDungeonManager: true);
 				isIce = true;
 				eDamageElementalType = EDamageElementalType.IceAndLightning;
 				int customStat = Networkavatar.GetCustomStat(ECustomStat.LightningDamage);
@@ -494,12 +494,12 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 			if ((bool)combatBehaviour)
 			{
 				Vector3 vector = combatBehaviour.transform.position - targetPos;
-				int constValue = KeywordDatabase.GetConstValue("darkCloudDamagePercent", gag: true);
+				int constValue = KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true);
 				float num2 = 0f;
 				EDamageElementalType eDamageElementalType;
 				if (Networkavatar.GetCustomStatUnsafe("DARKCLOUDICE") > 0)
 				{
-					int constValue2 = KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", gag: true);
+					int constValue2 = KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", useDungeonManager: true);
 					eDamageElementalType = EDamageElementalType.IceAndLightning;
 					int customStat = Networkavatar.GetCustomStat(ECustomStat.LightningDamage);
 					int customStat2 = Networkavatar.GetCustomStat(ECustomStat.IceDamage);

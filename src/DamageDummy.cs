@@ -135,7 +135,7 @@ public class DamageDummy : UnitAvatar
 					TargetSendDamage(playerAvatar2.connectionToClient, instance.damageResult);
 				}
 			}
-			HealPercent(100f, ignoreCure: true);
+			HealPercent(100f, ignorePenalty: true);
 		}
 		return result;
 	}

@@ -1112,7 +1112,7 @@ public class DungeonManager : NetworkBehaviour
     #region 던전 이동
 
     [Server]
-    public void MoveTogether(string guid, string spawnPoint, int loadingScreen, bool fromWorldmapPanel, bool randomPosition)
+    public void MoveTogether(string guid, string spawnPoint, int loadingScreen = 0, bool fromWorldmapPanel = false, bool randomPosition = false)
     {
         foreach (var conn in NetworkServer.connections)
         {
@@ -1262,7 +1262,7 @@ public class DungeonManager : NetworkBehaviour
     /// <param name="leaveTrainingSchool">현재 플레이어가 있는 곳이 훈련 시던에 속해 있을경우 퇴장을 시도함</param>
     /// <param name="loadingScreen">로딩 스크린 타입</param>
     
-    public void MoveFloor(PlayerAvatar avatar, string floorGuid, string spawnPoint, int loadingScreen, 
+    public void MoveFloor(PlayerAvatar avatar, string floorGuid, string spawnPoint = "FLOORSTARTING", int loadingScreen = 0, 
         bool recordHistory = true, bool allowSave = true, bool keepPrevFloor = false, 
         bool randomPosition = false, bool leaveTrainingSchool = false, Vector3? overridePosition = null)
     {

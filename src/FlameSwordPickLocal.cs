@@ -136,7 +136,7 @@ public class FlameSwordPickLocal : MonoBehaviour
             }
             if(comboEffect & addsword)
             {
-                comboEffect.AddSword(1, isLocalPick:true); 
+                comboEffect.AddSword(1, invokeCallback:true); 
             }
         }
     }

@@ -145,7 +145,7 @@ public class GameCamera : MonoBehaviour
         cameraAmbientLight.color = color;
     }
 
-    public void SetObserver(PlayerAvatar observer, bool syncPosition)
+    public void SetObserver(PlayerAvatar observer, bool syncPosition = true)
     {
         // Unsubscribes from the previous observer before swapping, so handlers never stack.
         // Passing null only detaches.

@@ -31,4 +31,7 @@ public class GameLogWriter : MonoBehaviour
     {
         OnLogAdded?.Invoke(log, color);
     }
+
+    // A line with no colour is written in white, as plain system lines are.
+    public void WriteLog(string log) => WriteLog(log, Color.white);
 }

@@ -149,7 +149,7 @@ public class Item : NetworkBehaviour
         iconRenderer.transform.localPosition = localPos;
 	}
 
-	public void Initialize(int instanceID, int entityID, sbyte quantity)
+	public void Initialize(int instanceID, int entityID, sbyte quantity = 1)
 	{
 		itemInstanceID = instanceID;
 		itemEntityID = entityID;

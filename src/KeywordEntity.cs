@@ -106,14 +106,14 @@ public class KeywordEntity : ScriptableObject, ITooltip
 	}
 
 	/// <summary>
-	/// Same as the description text, but Loc.Convert runs with parseOnly false instead of true.
+	/// Same as the description text, but Loc.Convert runs with josa false (no Korean particle correction).
 	/// </summary>
 	public string GetRawDescription()
 	{
 		List<Loc.KeywordValue> list = ExtractAllKeywords();
 		if (list.Count > 0)
 		{
-			return Loc.Convert(description.ToString(), list, parseOnly: false);
+			return Loc.Convert(description.ToString(), list, josa: false);
 		}
 		return description.ToString();
 	}
@@ -123,7 +123,7 @@ public class KeywordEntity : ScriptableObject, ITooltip
 		List<Loc.KeywordValue> list = ExtractAllKeywords();
 		if (list.Count > 0)
 		{
-			return Loc.Convert(description.ToString(), list, parseOnly: true);
+			return Loc.Convert(description.ToString(), list, josa: true);
 		}
 		return description.ToString();
 	}
@@ -133,7 +133,7 @@ public class KeywordEntity : ScriptableObject, ITooltip
 		List<Loc.KeywordValue> list = ExtractAllKeywords();
 		if (list.Count > 0)
 		{
-			return Loc.Convert(visualText.ToString(), list, parseOnly: true);
+			return Loc.Convert(visualText.ToString(), list, josa: true);
 		}
 		return visualText.ToString();
 	}

@@ -386,7 +386,7 @@ public class PlayerInputController : MonoBehaviour
 				if ((bool)integratedActionController)
 				{
 					// Any Magic or Active quick slot is enough to show the targeting cursor,
-					// unforced, even outside cast mode.
+					// without auto-aiming, even outside cast mode.
 					for (int i = 0; i < integratedActionController.quickSlotsWeapon.Length; i++)
 					{
 						if (integratedActionController.quickSlotsWeapon[i].Type == QuickSlotType.Magic || integratedActionController.quickSlotsWeapon[i].Type == QuickSlotType.Active)
@@ -406,11 +406,11 @@ public class PlayerInputController : MonoBehaviour
 				}
 				else if (hasCastableQuickSlot)
 				{
-					UIManager.Instance.GetElement<UI_TargetingCursor>().SetVisible(visible: true, force: false);
+					UIManager.Instance.GetElement<UI_TargetingCursor>().SetVisible(visible: true, autoAiming: false);
 				}
 				else
 				{
-					UIManager.Instance.GetElement<UI_TargetingCursor>().SetVisible(visible: false, force: false);
+					UIManager.Instance.GetElement<UI_TargetingCursor>().SetVisible(visible: false, autoAiming: false);
 				}
 				if (isKeyboardAndMouse)
 				{
@@ -1355,7 +1355,7 @@ public class PlayerInputController : MonoBehaviour
 				{
 					if (item is UI_CharacterStatusPanel statusPanel)
 					{
-						statusPanel.BindQuickSkill(0, onQuickSlot: false);
+						statusPanel.BindQuickSkill(0, isMouseClick: false);
 						break;
 					}
 				}
@@ -1394,7 +1394,7 @@ public class PlayerInputController : MonoBehaviour
 				{
 					if (item is UI_CharacterStatusPanel statusPanel)
 					{
-						statusPanel.BindQuickSkill(1, onQuickSlot: false);
+						statusPanel.BindQuickSkill(1, isMouseClick: false);
 						break;
 					}
 				}
@@ -1433,7 +1433,7 @@ public class PlayerInputController : MonoBehaviour
 				{
 					if (item is UI_CharacterStatusPanel statusPanel)
 					{
-						statusPanel.BindQuickSkill(2, onQuickSlot: false);
+						statusPanel.BindQuickSkill(2, isMouseClick: false);
 						break;
 					}
 				}
@@ -1472,7 +1472,7 @@ public class PlayerInputController : MonoBehaviour
 				{
 					if (item is UI_CharacterStatusPanel statusPanel)
 					{
-						statusPanel.BindQuickSkill(3, onQuickSlot: false);
+						statusPanel.BindQuickSkill(3, isMouseClick: false);
 						break;
 					}
 				}
@@ -1511,7 +1511,7 @@ public class PlayerInputController : MonoBehaviour
 				{
 					if (item is UI_CharacterStatusPanel statusPanel)
 					{
-						statusPanel.BindQuickSkill(4, onQuickSlot: false);
+						statusPanel.BindQuickSkill(4, isMouseClick: false);
 						break;
 					}
 				}
@@ -1550,7 +1550,7 @@ public class PlayerInputController : MonoBehaviour
 				{
 					if (item is UI_CharacterStatusPanel statusPanel)
 					{
-						statusPanel.BindQuickSkill(5, onQuickSlot: false);
+						statusPanel.BindQuickSkill(5, isMouseClick: false);
 						break;
 					}
 				}
@@ -1589,7 +1589,7 @@ public class PlayerInputController : MonoBehaviour
 				{
 					if (item is UI_CharacterStatusPanel statusPanel)
 					{
-						statusPanel.BindQuickSkill(6, onQuickSlot: false);
+						statusPanel.BindQuickSkill(6, isMouseClick: false);
 						break;
 					}
 				}
@@ -1628,7 +1628,7 @@ public class PlayerInputController : MonoBehaviour
 				{
 					if (item is UI_CharacterStatusPanel statusPanel)
 					{
-						statusPanel.BindQuickSkill(7, onQuickSlot: false);
+						statusPanel.BindQuickSkill(7, isMouseClick: false);
 						break;
 					}
 				}
@@ -1908,7 +1908,7 @@ public class PlayerInputController : MonoBehaviour
 			// panels that were opened alongside it.
 			if (playerInput.currentControlScheme == "Keyboard&Mouse")
 			{
-				element.Close(playSound: true);
+				element.Close(throwAllTempStorage: true);
 				if (UIManager.Instance.GetElement<UI_SephiriteRewardPanel>().IsOpened)
 				{
 					UIManager.Instance.GetElement<UI_SephiriteRewardPanel>().Close();
@@ -2021,7 +2021,7 @@ public class PlayerInputController : MonoBehaviour
 		}
 		// The preset panel needs the home-rebuild switch, at least one purchase of that shop item,
 		// and the death-check flag before it opens.
-		if (UIManager.Instance.GetElement<UI_MessageBox_InputYesNo>().IsOpened || !SwitchManager.GetDestinySwitch("RebuildHomeClear") || SaveManager.Current.GetInt("TreeShopItem_14_PurchasedCount", 0) <= 0 || !SaveManager.Current.GetBool("PresetSelectorDeathCheck", defaultValue: false))
+		if (UIManager.Instance.GetElement<UI_MessageBox_InputYesNo>().IsOpened || !SwitchManager.GetDestinySwitch("RebuildHomeClear") || SaveManager.Current.GetInt("TreeShopItem_14_PurchasedCount", 0) <= 0 || !SaveManager.Current.GetBool("PresetSelectorDeathCheck", fallback: false))
 		{
 			return;
 		}
@@ -2187,7 +2187,7 @@ public class PlayerInputController : MonoBehaviour
 			// Skips null, the caller's own avatar, untargetable, dead and non-hostile creatures;
 			// hostility is a bitwise AND of the avatar's hostile faction layers with the
 			// creature's layer.
-			if (!creature || !(creature != avatar) || !creature.canBeTarget || creature.IsDead || (avatar.GetHostileFactionLayers(EDamageFromType.None) & RuntimeFactionManager.Instance.FindFactionLayer(creature.faction)) == 0L)
+			if (!creature || !(creature != avatar) || creature.canBeTarget.IsFalse() || creature.IsDead || (avatar.GetHostileFactionLayers(EDamageFromType.None) & RuntimeFactionManager.Instance.FindFactionLayer(creature.faction)) == 0L)
 			{
 				continue;
 			}
@@ -2222,7 +2222,7 @@ public class PlayerInputController : MonoBehaviour
 		float bestDot = -1f;
 		foreach (UnitAvatar creature in CombatManager.Instance.AllCreatures)
 		{
-			if (!(creature == avatar) && (bool)creature && creature.canBeTarget && !creature.IsDead && (avatar.GetHostileFactionLayers(EDamageFromType.None) & RuntimeFactionManager.Instance.FindFactionLayer(creature.faction)) != 0L && !(((Vector2)creature.transform.position - (Vector2)avatar.transform.position).sqrMagnitude > 100f))
+			if (!(creature == avatar) && (bool)creature && !creature.canBeTarget.IsFalse() && !creature.IsDead && (avatar.GetHostileFactionLayers(EDamageFromType.None) & RuntimeFactionManager.Instance.FindFactionLayer(creature.faction)) != 0L && !(((Vector2)creature.transform.position - (Vector2)avatar.transform.position).sqrMagnitude > 100f))
 			{
 				Vector2 normalized = (creature.transform.position - avatar.transform.position).normalized;
 				// input is not normalised, so the dot grows with stick deflection. Since all

@@ -335,7 +335,7 @@ public class QBossGeometryProjectile : NetworkBehaviour
     {
         if (explosionFxPrefab) SpriteFx.Pool.Spawn(explosionFxPrefab, targetPosition);
         if (!explosionSound.IsNull) RuntimeManager.PlayOneShot(explosionSound, targetPosition);
-        if (GameCamera.Instance) GameCamera.Instance.targetTracker.CreateCameraShaking(targetPosition, EShakeCameraType.Impact, Vector2.one * 0.2f, duration: 0.2f, intensity: 1.0f);
+        if (GameCamera.Instance) GameCamera.Instance.targetTracker.CreateCameraShaking(targetPosition, EShakeCameraType.Impact, Vector2.one * 0.2f, time: 0.2f, sensitivity: 1.0f);
     }
 
     private void DisableAllRenderers()

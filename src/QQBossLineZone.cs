@@ -8,7 +8,9 @@ public class QQBossLineZone : MonoBehaviour
   public enum EDirection
   {
     TR_BL,
-    TL_BR
+    TL_BR,
+    // A zone that starts on the right: its head sits at the top right corner.
+    RIGHT = TR_BL
   }
 
   public BoxCollider2D boxCollider;

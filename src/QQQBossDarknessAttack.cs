@@ -20,6 +20,22 @@ public class QQQBossDarknessAttack : NetworkBehaviour
     [SyncVar]
     private bool forcedFinish;
 
+    /// <summary>
+    /// Set on the server when the darkness pattern ends: the strike finishes without dealing
+    /// damage, the same way as ForceDestroy.
+    /// </summary>
+    public bool isClearEnd
+    {
+        get => forcedFinish;
+        set
+        {
+            if (value)
+            {
+                forcedFinish = true;
+            }
+        }
+    }
+
     [Header("Attack")]
     public float attackRadius = 1f;
     public float attackEllipseYScale = 1f;

@@ -394,7 +394,7 @@ public class TargetTracker : MonoBehaviour
         transform.position = CurrentTargetPosition + new Vector3(0, 0, zOffset);
     }
 
-    public void SetTempTarget(Transform target, Vector3 offset, float time, bool immediately = false)
+    public void SetTempTarget(Transform target, Vector3 offset = default, float time = 9999f, bool immediately = false)
     {
         if (tempTargetFollowing == true)
         {
@@ -597,7 +597,7 @@ public class TargetTracker : MonoBehaviour
         turnOnBoundaryRestriction[layer] = false;
     }
 
-    public ShakeCamera CreateCameraShaking(Vector3 position, EShakeCameraType type, Vector2 velocity, float time, float sensitivity = 1.0f)
+    public ShakeCamera CreateCameraShaking(Vector3 position, EShakeCameraType type, Vector2 velocity, float time = 0.2f, float sensitivity = 1.0f)
     {
         if (time < 0.08f)
         {

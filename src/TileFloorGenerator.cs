@@ -114,7 +114,7 @@ public abstract class TileFloorGenerator : FloorGenerator
         }
     }
 
-    protected void SetGroundTile(Vector3Int position, TileBase tile)
+    public void SetGroundTile(Vector3Int position, TileBase tile)
     {
         if (ground)
         {
@@ -122,7 +122,7 @@ public abstract class TileFloorGenerator : FloorGenerator
         }
     }
 
-    protected void SetUpperGroundTile(Vector3Int position, TileBase tile)
+    public void SetUpperGroundTile(Vector3Int position, TileBase tile)
     {
         if (upperGround)
         {
@@ -134,7 +134,7 @@ public abstract class TileFloorGenerator : FloorGenerator
     /// Sets the wall of a cell; clearing it also clears the roof above it, so an opened cell shows
     /// no wall top.
     /// </summary>
-    protected void SetWallTile(Vector3Int position, TileBase tile)
+    public void SetWallTile(Vector3Int position, TileBase tile)
     {
         if (wall)
         {
@@ -146,7 +146,7 @@ public abstract class TileFloorGenerator : FloorGenerator
         }
     }
 
-    protected void SetCliffTile(Vector3Int position, TileBase tile)
+    public void SetCliffTile(Vector3Int position, TileBase tile)
     {
         if (cliff)
         {
@@ -157,7 +157,7 @@ public abstract class TileFloorGenerator : FloorGenerator
     /// <summary>
     /// Blocks (or frees) a cell with an invisible cliff collider.
     /// </summary>
-    protected void SetCliffCollider(Vector3Int position, bool value)
+    public void SetCliffCollider(Vector3Int position, bool value)
     {
         if (cliffCollider)
         {

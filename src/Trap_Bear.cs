@@ -93,7 +93,7 @@ public class Trap_Bear : AreaProp
 				// No attacker and all factions in the mask, so the trap hurts players and enemies
 				// alike.
 				var damage = DamageInstance.GetDamage(null, null, hits[i].transform.position, uint.MaxValue, this.damage, EDamageType.Slice, EDamageFromType.DirectAttack, dir, staggeringLevel, externalForcePower);
-				if (damageable.ApplyDamage(damage) == EResult.SUCCESS)
+				if (damageable.ApplyDamage(damage) == EApplyDamageResult.Success)
 				{
 					if (attackSucceededSoundEvent.IsNull == false)
 					{

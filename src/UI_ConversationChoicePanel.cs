@@ -105,4 +105,10 @@ public class ConversationChoice {
         IsActive = active;
         Node = node;
     }
+
+    /// <summary>
+    /// A choice that leads to no graph node (props asking a plain question).
+    /// </summary>
+    public ConversationChoice(LocalizedString name, bool active) : this(name, active, null) {
+    }
 }

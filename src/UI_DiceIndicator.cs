@@ -79,7 +79,7 @@ public class UI_DiceIndicator : UIBase, IUIPlayerSettable
 		}
 		// The flag is cleared and saved before the box opens, so the tutorial appears at most once
 		// per save.
-		SaveManager.Current.SetBool("RerollDiceTutorial", status: false);
+		SaveManager.Current.SetBool("RerollDiceTutorial", value: false);
 		SaveManager.Save();
 		LocalizedString title = rerollDiceTutorialTitle;
 		UIManager.Instance.GetElement<UI_MessageBoxHolder>().OpenImageYes(title.ToString(), rerollDiceTutorialImagePrefab, rerollDiceTutorialTextPrefab);

@@ -143,7 +143,7 @@ public class UI_DimensionPocketPanel : UIBase
 		yield return new WaitForSeconds(0.4f);
 		LocalizedString title = dimensionPocketTutorialTitle;
 		UIManager.Instance.GetElement<UI_MessageBox_MultiImageYes>().Open(title.ToString(), dimensionPocketTutorialImagePrefab, dimensionPocketTutorialTextPrefab);
-		SaveManager.Current.SetBool("StartingFountainTutorial3", status: false);
+		SaveManager.Current.SetBool("StartingFountainTutorial3", value: false);
 		SaveManager.Save();
 	}
 
@@ -398,7 +398,7 @@ public class UI_DimensionPocketPanel : UIBase
 		}
 		UpdateCapacityText(selectedVaultIcons, cachedDimensionPocketStorage);
 		Debug.Log((object)("selectableItemCount: " + selectableItemCount));
-		if (SaveManager.Current.GetBool("StartingFountainTutorial3", defaultValue: true))
+		if (SaveManager.Current.GetBool("StartingFountainTutorial3", fallback: true))
 		{
 			StartCoroutine(OpenDimensionPocketTutorial());
 		}

@@ -43,7 +43,7 @@ public class UI_MessageBoxHolder : UIBase
         }
     }
 
-    public UI_MessageBox OpenYesNo(string message, System.Action yes, System.Action no, bool negative = false)
+    public UI_MessageBox OpenYesNo(string message, System.Action yes, System.Action no = null, bool negative = false)
     {
         if (!IsOpened)
         {
@@ -62,7 +62,7 @@ public class UI_MessageBoxHolder : UIBase
         return box;
     }
 
-    public UI_MessageBox OpenYes(string message, System.Action yes)
+    public UI_MessageBox OpenYes(string message, System.Action yes = null)
     {
         if (!IsOpened)
         {
@@ -94,7 +94,7 @@ public class UI_MessageBoxHolder : UIBase
         return box;
     }
 
-    public UI_MessageBox OpenImageYes(string title, RectTransform imagePrefab, RectTransform textPrefab, System.Action yes)
+    public UI_MessageBox OpenImageYes(string title, RectTransform imagePrefab, RectTransform textPrefab, System.Action yes = null)
     {
         if (!IsOpened)
         {

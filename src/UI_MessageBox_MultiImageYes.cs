@@ -64,7 +64,7 @@ public class UI_MessageBox_MultiImageYes : UI_MessageBox
         YesAction = null;
     }
 
-    public void Open(string title, RectTransform[] imagePrefabs, RectTransform[] textPrefabs, System.Action yes)
+    public void Open(string title, RectTransform[] imagePrefabs, RectTransform[] textPrefabs, System.Action yes = null)
     {
         Open();
         

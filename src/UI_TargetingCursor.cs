@@ -67,7 +67,7 @@ public class UI_TargetingCursor : UIBase
     /// <summary>
     ///  보여줄지 여부를 설정하고, 오토에임인지 체크합니다.
     /// </summary>
-    public void SetVisible(bool visible, bool autoAiming)
+    public void SetVisible(bool visible, bool autoAiming = true)
     {
         // Only the flags are stored here; the next Update applies them.
         this.visible = visible;

@@ -871,7 +871,7 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
         this.aggressiveGreetings = aggressiveGreetings;
     }
 
-    public void SetSocialID(string socialID, string nameSource, EPersonality personality, EFactionAlignment alignment, string roleName, EProceduralMerchantType merchant, int startingMoney, ItemMetadata[] startingItems)
+    public void SetSocialID(string socialID, string nameSource, EPersonality personality, EFactionAlignment alignment, string roleName = "", EProceduralMerchantType merchant = EProceduralMerchantType.None, int startingMoney = 0, ItemMetadata[] startingItems = null)
     {
         this.socialID = socialID;
         this.personality = personality;

@@ -39,7 +39,7 @@ public class UnitElemental_FlameGround : NetworkBehaviour
     /// Runs only on the server; the dungeon manager creates the ground with the avatar as owner.
     /// </summary>
     [Server]
-    public void CreateFlameGround(Vector2 position, float radius, int tickDuration)
+    public void CreateFlameGround(Vector2 position, float radius, int tickDuration = 3)
     {
         // Any positive FlameGroundDisable stat blocks the ground, so no burning area is made for
         // this owner.

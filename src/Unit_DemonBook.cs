@@ -935,7 +935,7 @@ public class Unit_DemonBook : UnitAvatar
         if (GameCamera.Instance)
         {
             GameCamera.Instance.targetTracker.CreateCameraShaking(transform.position, EShakeCameraType.Impact, Vector2.up * 0.5f,
-                                                                m_Duration: 0.3f);
+                                                                time: 0.3f);
         }
     }
 
@@ -975,7 +975,7 @@ public class Unit_DemonBook : UnitAvatar
         if(GameCamera.Instance)
         {
             GameCamera.Instance.targetTracker.CreateCameraShaking(transform.position, EShakeCameraType.Impact, Vector2.up * 0.15f, 
-                                                                    m_Duration: 0.15f);
+                                                                    time: 0.15f);
         }
     }
 
@@ -1089,7 +1089,7 @@ public class Unit_DemonBook : UnitAvatar
         SpriteFx.Pool.Spawn(pushBulletCreatePrefab, pos);
         // Uses GameCamera.Instance without a null check, unlike the other effect RPCs.
         GameCamera.Instance.targetTracker.CreateCameraShaking(transform.position, EShakeCameraType.Continous, Vector2.down * 0.125f,
-                                                            m_Duration: 0.2f);
+                                                            time: 0.2f);
 
         if (pushAttackSound != null)
         {
@@ -1509,6 +1509,6 @@ public class Unit_DemonBook : UnitAvatar
 
         Vector3 knockBackDir = (Vector3)CurrentLookingPosition - transform.position;
         GameCamera.Instance.targetTracker.CreateCameraShaking(transform.position, EShakeCameraType.Impact, knockBackDir.normalized * 0.5f,
-                                                            m_Duration: 0.4f);
+                                                            time: 0.4f);
     }
 }

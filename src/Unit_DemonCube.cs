@@ -128,4 +128,15 @@ public class Unit_DemonCube : Unit_OinkTotem
             }
         }
     }
+
+    /// <summary>
+    /// Hides the ground shadow once the last cube is gone.
+    /// </summary>
+    private void InactiveShadow()
+    {
+        if (TopdownActor)
+        {
+            TopdownActor.InactiveShadow();
+        }
+    }
 }

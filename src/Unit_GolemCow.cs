@@ -252,12 +252,12 @@ public class Unit_GolemCow : UnitAvatar
         // The wind-up animation plays to its end before switching to the charge loop, even when
         // isCharging is already set.
         baseMetadatas.Add(new FSMTransitionMetadata("ATTACK", "CHARGE",
-            new FSMTransitionCriteria(() => isCharging), transitionAfterAnimationEnd : true));
+            new FSMTransitionCriteria(() => isCharging), activateOnEnd: true));
 
         // The charge loop is left at once when the charge stops, without waiting for the clip to
         // finish.
         baseMetadatas.Add(new FSMTransitionMetadata("CHARGE", "IDLE",
-            new FSMTransitionCriteria(() => !isCharging), transitionAfterAnimationEnd : false));
+            new FSMTransitionCriteria(() => !isCharging), activateOnEnd: false));
 
 
         return baseMetadatas;

@@ -90,7 +90,7 @@ public class Unit_Grenadier : UnitAvatar
 
         baseConditions.Add(new FSMTransitionMetadata("ATTACK", "IDLE", 
             new FSMTransitionCriteria(() => true),
-            transitionAfterAnimationEnd:true));
+            activateOnEnd: true));
 
         // These transitions exist only if canAttackTwice is set when the transitions are built.
         if(canAttackTwice)
@@ -103,7 +103,7 @@ public class Unit_Grenadier : UnitAvatar
 
             baseConditions.Add(new FSMTransitionMetadata("ATTACKTWICE", "IDLE", 
                 new FSMTransitionCriteria(() => true),
-                transitionAfterAnimationEnd:true));
+                activateOnEnd: true));
 
         }
 

@@ -534,8 +534,8 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 
         yield return new WaitForSeconds(diamondExplosionActivationDelay);
 
-        RpcCreateDiamondExplosionWarning(cellPositions, diamondExplosionWarningDuration);
-        yield return new WaitForSeconds(diamondExplosionWarningDuration);
+        RpcCreateDiamondExplosionWarning(cellPositions, diamondExplosionWarningTime);
+        yield return new WaitForSeconds(diamondExplosionWarningTime);
 
         ApplyDiamondExplosionDamage(cellPositions, cellSize);
 

@@ -63,7 +63,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		}
 		NetworkcurrentAction = EAnimation.FoxAttack;
 		KillSummonedTentacles(destroyImmediately: false);
-		ClearMouseOrbPattern(destroyCracks: false);
+		ClearMouseOrbPattern(stopSlashAttack: false);
 		StopDiamondExplosions();
 		// Stun immunity is taken off in EndFoxAttack through the same flag.
 		EnablePatternStunImmunity(ref foxAttackStunImmunityApplied);
@@ -512,7 +512,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		tentacle.NetworkmaxHp = MaxHp * tentacleMaxHpRatio;
 		// Healing runs both before and after Spawn. The max HP is set before the object exists on
 		// clients, and it is filled again once the object is networked.
-		tentacle.HealPercent(100f, revive: true);
+		tentacle.HealPercent(100f);
 
 		// The handler is kept per tentacle so it can be removed exactly. A lambda cannot be
 		// unsubscribed without its reference.
@@ -525,7 +525,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		summonedTentacles.Add(tentacle);
 		summonedTentacleCount++;
 		NetworkServer.Spawn(obj);
-		tentacle.HealPercent(100f, revive: true);
+		tentacle.HealPercent(100f);
 		RpcCreateTentacleSummonFx(tentacle.transform.position);
 		return true;
 	}
@@ -648,7 +648,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		}
 	}
 
-	private void KillSummonedTentacles(bool destroyImmediately, bool destroyAreaCracks = true)
+	private void KillSummonedTentacles(bool destroyImmediately = true, bool destroyAreaCracks = true)
 	{
 		if (!isServer)
 		{
@@ -703,8 +703,8 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		ClearPowerCrystals();
 		NetworkcurrentAction = EAnimation.PowerCrystal;
 		NetworkpowerCrystalState = 0;
-		ClearMouseOrbPattern(destroyCracks: false);
-		StopPerimeterBulletGimmick(destroyCracks: false);
+		ClearMouseOrbPattern(stopSlashAttack: false);
+		StopPerimeterBulletGimmick(clearBullets: false);
 	}
 
 	[Server]
@@ -869,7 +869,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		UnitAvatar component = gameObject.GetComponent<UnitAvatar>();
 		component.NetworkmaxHp = MaxHp * maxHpRatio;
 		// Max HP is set before the heal, so the crystal starts full.
-		component.HealPercent(100f, revive: true);
+		component.HealPercent(100f);
 		QQBossPowerCrystal component2 = gameObject.GetComponent<QQBossPowerCrystal>();
 		component2.Initialize(this);
 		NetworkServer.Spawn(gameObject);

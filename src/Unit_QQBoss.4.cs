@@ -136,6 +136,12 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
     [ClientRpc]
     private void RpcCreatePowerCrystalSuccessWarning(Vector2 position, Vector2 size, float waitTime)
     {
+        NetworkWriterPooled writer = NetworkWriterPool.Get();
+        writer.WriteVector2(position);
+        writer.WriteVector2(size);
+        writer.WriteFloat(waitTime);
+        SendRPCInternal("System.Void Unit_QQBoss::RpcCreatePowerCrystalSuccessWarning(UnityEngine.Vector2,UnityEngine.Vector2,System.Single)", 306678253, writer, 0, true);
+        NetworkWriterPool.Return(writer);
     }
 
     [AnimatorEvent]
@@ -251,6 +257,10 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
     [ClientRpc]
     public void RpcMeleeAttack(int direction)
     {
+        NetworkWriterPooled writer = NetworkWriterPool.Get();
+        writer.WriteVarInt(direction);
+        SendRPCInternal("System.Void Unit_QQBoss::RpcMeleeAttack(System.Int32)", -944829745, writer, 0, true);
+        NetworkWriterPool.Return(writer);
     }
 
     [AnimatorEvent]
@@ -397,6 +407,9 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
     [ClientRpc]
     private void RpcStartMouseSlashAttack()
     {
+        NetworkWriterPooled writer = NetworkWriterPool.Get();
+        SendRPCInternal("System.Void Unit_QQBoss::RpcStartMouseSlashAttack()", -1932270146, writer, 0, true);
+        NetworkWriterPool.Return(writer);
     }
 
     private IEnumerator MouseSlashAttackClientCoroutine()
@@ -445,6 +458,9 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
     [ClientRpc]
     private void RpcDestroyMouseSlashInstance()
     {
+        NetworkWriterPooled writer = NetworkWriterPool.Get();
+        SendRPCInternal("System.Void Unit_QQBoss::RpcDestroyMouseSlashInstance()", -1306406365, writer, 0, true);
+        NetworkWriterPool.Return(writer);
     }
 
     private Vector3 GetMouseSlashSpawnPosition()

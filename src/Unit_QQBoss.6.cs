@@ -708,4 +708,84 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		}
 		GameCamera.Instance.targetTracker.ResetDualTarget();
 	}
+
+	protected static void InvokeUserCode_RpcDestroyMouseSlashInstance(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+	{
+		if (!NetworkClient.active)
+		{
+			Debug.LogError("RPC RpcDestroyMouseSlashInstance called on server.");
+			return;
+		}
+		((Unit_QQBoss)obj).UserCode_RpcDestroyMouseSlashInstance();
+	}
+
+	protected static void InvokeUserCode_RpcReadyAppear(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+	{
+		if (!NetworkClient.active)
+		{
+			Debug.LogError("RPC RpcReadyAppear called on server.");
+			return;
+		}
+		((Unit_QQBoss)obj).RpcReadyAppear();
+	}
+
+	protected static void InvokeUserCode_RpcSkipAppear(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+	{
+		if (!NetworkClient.active)
+		{
+			Debug.LogError("RPC RpcSkipAppear called on server.");
+			return;
+		}
+		((Unit_QQBoss)obj).RpcSkipAppear();
+	}
+
+	protected static void InvokeUserCode_RpcCreateOpeningTile(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+	{
+		if (!NetworkClient.active)
+		{
+			Debug.LogError("RPC RpcCreateOpeningTile called on server.");
+			return;
+		}
+		((Unit_QQBoss)obj).RpcCreateOpeningTile();
+	}
+
+	protected static void InvokeUserCode_RpcPlayRabbitDive(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+	{
+		if (!NetworkClient.active)
+		{
+			Debug.LogError("RPC RpcPlayRabbitDive called on server.");
+			return;
+		}
+		((Unit_QQBoss)obj).RpcPlayRabbitDive();
+	}
+
+	protected static void InvokeUserCode_RpcCreateOpeningPillarFx(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+	{
+		if (!NetworkClient.active)
+		{
+			Debug.LogError("RPC RpcCreateOpeningPillarFx called on server.");
+			return;
+		}
+		((Unit_QQBoss)obj).RpcCreateOpeningPillarFx();
+	}
+
+	protected static void InvokeUserCode_RpcPlayOpeningShout(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+	{
+		if (!NetworkClient.active)
+		{
+			Debug.LogError("RPC RpcPlayOpeningShout called on server.");
+			return;
+		}
+		((Unit_QQBoss)obj).RpcPlayOpeningShout();
+	}
+
+	protected static void InvokeUserCode_RpcEndOpeningShout(NetworkBehaviour obj, NetworkReader reader, NetworkConnectionToClient senderConnection)
+	{
+		if (!NetworkClient.active)
+		{
+			Debug.LogError("RPC RpcEndOpeningShout called on server.");
+			return;
+		}
+		((Unit_QQBoss)obj).RpcEndOpeningShout();
+	}
 }

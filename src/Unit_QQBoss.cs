@@ -655,6 +655,9 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
 
     [ClientRpc]
     void RpcSetDeadlyState() {
+        NetworkWriterPooled writer = NetworkWriterPool.Get();
+        SendRPCInternal("System.Void Unit_QQBoss::RpcSetDeadlyState()", -766287218, writer, 0, true);
+        NetworkWriterPool.Return(writer);
     }
 
     public override void OnStartServer() {

@@ -61,7 +61,9 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 	{
 		Self,
 		Target,
-		RandomPos
+		RandomPos,
+		// Another name for Self: the rings are centred on the boss's own position.
+		PlayerPos = Self
 	}
 
 	private struct IssenExtraAttackData

@@ -176,7 +176,7 @@ public class WeaponSimple_GreatSword : WeaponSimple
 			{
 				new FSMTransitionMetadata("IDLE", "TRANSFORMED", new FSMTransitionCriteria(() => isTransformed)),
 				new FSMTransitionMetadata("TRANSFORMED", "TRANSFORM_TO_IDLE", new FSMTransitionCriteria(() => !isTransformed)),
-				new FSMTransitionMetadata("TRANSFORM_TO_IDLE", "IDLE", new FSMTransitionCriteria(() => true), alwaysBreakWhenSwitchState: true)
+				new FSMTransitionMetadata("TRANSFORM_TO_IDLE", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true)
 			};
 			transformAnimator.SetTransition(list);
 		}

@@ -1,0 +1,42 @@
+using System;
+using System.Reflection;
+
+/// <summary>
+/// Marks methods that a boss's timed sequence (its timeline) may call by name. Register adds the
+/// method to the timeline; Scope says on which side of the network it is meant to run.
+/// </summary>
+public static class Timeline
+{
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
+    public sealed class RegisterAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = true)]
+    public sealed class ScopeAttribute : Attribute
+    {
+        public EScope Scope { get; }
+
+        public ScopeAttribute(EScope scope)
+        {
+            Scope = scope;
+        }
+    }
+
+    /// <summary>
+    /// True when the method is registered on the timeline.
+    /// </summary>
+    public static bool IsRegistered(MethodInfo method)
+    {
+        return method != null && method.IsDefined(typeof(RegisterAttribute), true);
+    }
+
+    /// <summary>
+    /// The side a registered method runs on; a method without a Scope runs on both.
+    /// </summary>
+    public static EScope GetScope(MethodInfo method)
+    {
+        ScopeAttribute scope = method?.GetCustomAttribute<ScopeAttribute>(true);
+        return scope != null ? scope.Scope : EScope.All;
+    }
+}

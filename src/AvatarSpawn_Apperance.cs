@@ -19,6 +19,14 @@ public class AvatarSpawn_Apperance : NetworkBehaviour
     public float appearTime = 1f;
 
     /// <summary>
+    /// How long an appearance holds the enemy; a spawner waits this long before its next group.
+    /// </summary>
+    public float GetApperanceWaitTime()
+    {
+        return appearTime;
+    }
+
+    /// <summary>
     /// Server only, before the enemy is spawned, so clients get it already held.
     /// </summary>
     public void ApperanceInitialize(UnitAI_NewBasic ai)

@@ -16,6 +16,10 @@ public class BossEnvironment_QBossAdv : BossEnvironment
     public QQBossFoxAttackSafeZone fox;
     public SocialAvatarSpawer[] socialAvatarSpawners = new SocialAvatarSpawer[0];
     public CutScenePlayer clearCutScene;
+    /// <summary>
+    /// Turned on when the wipe with the hero ends: the way on to the hard stage.
+    /// </summary>
+    public GameObject nextStage_hard;
 
     void OnEnable()
     {

@@ -576,7 +576,7 @@ public class Charm_Basic : NetworkBehaviour
         return effectsString.Length;
     }
 
-    public virtual string GetEffectString(int idx, int level, int virtualLevelOffset, bool showAllLevel)
+    public virtual string GetEffectString(int idx, int level, int virtualLevelOffset, bool showAllLevel = false)
     {
         return KeywordDatabase.Convert(effectsString[idx].ToString(), false, true, true);
     }

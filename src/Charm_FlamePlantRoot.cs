@@ -58,7 +58,7 @@ public class Charm_FlamePlantRoot : Charm_StatusInstance, IAttackableCharm
 		if (projectile.swingId == "FURY")
 		{
 			float damage = Charm_Basic.CalculateDamage(this);
-			Bullet.Pool.Spawn(bulletPrefab, (Vector2)behaviour.transform.position, asClientside: true, EDamageFromType.None, damageId, damage, 0, 0f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), NetworkAvatar.TopdownActor.CenterYPos, NetworkAvatar.transform.position, WeaponController.aimedPositionClientside, null, null, 0f, EDamageElementalType.Fire);
+			Bullet.Pool.Spawn(bulletPrefab, (Vector2)behaviour.transform.position, canBeTransparentOnMultiplayer: true, EDamageFromType.None, damageId, damage, 0, 0f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), NetworkAvatar.TopdownActor.CenterYPos, NetworkAvatar.transform.position, WeaponController.aimedPositionClientside, null, null, 0f, EDamageElementalType.Fire);
 			isAvailable = false;
 		}
 	}

@@ -466,7 +466,7 @@ public class CombatManager : MonoBehaviour
     public GameObject creditPrefab_Hard;
     private bool creditOpened = false;
 
-    public void OpenCredit(bool normal, bool allowReOpen = false)
+    public void OpenCredit(bool normal = true, bool allowReOpen = false)
     {
         if(!DungeonManager.IsFullReleasePhase) return;
 

@@ -1438,7 +1438,7 @@ public class DungeonManager : NetworkBehaviour
         var floorGen = inst.GetComponent<FloorGenerator>();
 
         floorGen.Connect(data, data.seed, enhanced, pocketDimension, data.randomRoomCount);
-        NetworkServer.Spawn(inst, null);
+        NetworkServer.Spawn(inst);
         BratavexModAPI.NotifyFloorAllocatedServerside(guid, data.name, floorGen);
         
         floorGen.NetworkrequestGeneration = true;
@@ -1565,7 +1565,7 @@ public class DungeonManager : NetworkBehaviour
             var inst = Instantiate(socialID.avatarPrefab,
                 position + Random.insideUnitCircle.normalized,
                 Quaternion.identity);
-            NetworkServer.Spawn(inst, null);
+            NetworkServer.Spawn(inst);
 
             var avatar = inst.GetComponent<UnitAvatar>();
             

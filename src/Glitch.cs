@@ -13,7 +13,7 @@ public class Glitch : MonoBehaviour
     /// <summary>
     /// Type 1 and 2 pick alternate animations; any other value plays the default glitch.
     /// </summary>
-    public void Play(int type)
+    public void Play(int type = 0)
     {
         if (glitchMaterial == null)
         {

@@ -46,7 +46,7 @@ public class ParallaxScrollLayer : MonoBehaviour
         Refresh();
     }
 
-    public void SetBackground(Camera camera, Sprite sprite, Vector2 offset, float ratio, bool repeatX, bool repeatY, Vector2 floorOffset)
+    public void SetBackground(Camera camera, Sprite sprite, Vector2 offset, float ratio, bool repeatX, bool repeatY, Vector2 floorOffset = default)
     {
         // Clears first because GetSprite assigns the sprite, sorting order and material only when
         // it creates a tile.

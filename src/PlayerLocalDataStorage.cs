@@ -1009,7 +1009,7 @@ public class PlayerLocalDataStorage : NetworkBehaviour
         StopRun(false);
     }
 
-    public void StopRun(bool forced)
+    public void StopRun(bool forced = true)
     {
         isRunning = false;
         if (!forced)

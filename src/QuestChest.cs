@@ -66,7 +66,7 @@ public class QuestChest : MonoBehaviour, IRandomID
             // Only item rewards go into the chest; each adds one item with a random item seed.
             if (r.type == QuestRewardType.Item)
             {
-                inventory.AddItem(new ItemMetadata(random.Next(), r.itemValue.id, 1), broadcast: true);
+                inventory.AddItem(new ItemMetadata(random.Next(), r.itemValue.id, 1), notification: true);
             }
         }
     }

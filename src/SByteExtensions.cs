@@ -3,6 +3,11 @@
 /// </summary>
 public static class SByteExtensions
 {
+    public static bool IsTrue(this sbyte value)
+    {
+        return value > 0;
+    }
+
     public static bool IsFalse(this sbyte value)
     {
         return value <= 0;

@@ -288,7 +288,7 @@ public class Scenario_Escape : MonoBehaviour
                 {
                     if (!info.speechBubbleActivated && !string.IsNullOrEmpty(info.speechBubbleKey))
                     {
-                        info.spawner.SpawnedCharacter.CreateSpeechBubble(info.speechBubbleKey, durationAfterStopTalk: 3);
+                        info.spawner.SpawnedCharacter.CreateSpeechBubble(info.speechBubbleKey, time: 3);
                         info.speechBubbleActivated = true;
                     }
                     

@@ -1653,7 +1653,7 @@ public class UI_CharmTooltip : UI_BaseTooltip, IUIPlayerSettable
                 continue;
             }
 
-            keywordViewer.AddKeyword(entity.Convert_Details(newLine: false),
+            keywordViewer.AddKeyword(entity.Convert_Details(),
                 KeywordDatabase.Convert(entity.Context, false, false, true));
         }
 

@@ -993,7 +993,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                     miracleSelector.SetRandomID(Random.Range(int.MinValue, int.MaxValue));
                     // Spawn with a null owner, so the object belongs to the server and no client
                     // has authority over it.
-                    NetworkServer.Spawn(go, null);
+                    NetworkServer.Spawn(go);
                 }
                 break;
             
@@ -1460,7 +1460,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                 if (floorData == null) break;
                 // Moves the player to the prologue floor's start point and treats the move as
                 // taking the stairs.
-                DungeonManager.Instance.MoveFloor(playerUnitAvatar, floorData.guid, "STARTINGPOINT", isStairsMove: true, syncSceneUnits: true);
+                DungeonManager.Instance.MoveFloor(playerUnitAvatar, floorData.guid, "STARTINGPOINT");
                 break;
             
             case "ADDEXP":
@@ -1625,7 +1625,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                     // Items whose buy counter in the save is already above 0 are skipped, so
                     // reruns count only new items.
                     if (SaveManager.Current.GetInt($"PocketDimension_Item_{item.id}_Buy", 0) > 0) continue;
-                    playerLocalDataStorage.PurchasePocketDimensionItem(item.id, notify: false);
+                    playerLocalDataStorage.PurchasePocketDimensionItem(item.id, acquireItem: false);
                     SaveManager.Current.SetInt($"PocketDimension_Item_{item.id}_Buy", 1);
                     unlockedPocketCount++;
                 }
@@ -1871,7 +1871,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                         {
                             randomId.SetRandomID(Random.Range(int.MinValue, int.MaxValue));
                         }
-                        NetworkServer.Spawn(propGo, null);
+                        NetworkServer.Spawn(propGo);
                         GameLogWriter.Instance.WriteLog($"프롭 '{parts[1]}' 생성됨", Color.white);
                     }
                     else
@@ -2208,7 +2208,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                         {
                             if (item == null) continue;
                             if (SaveManager.Current.GetInt($"PocketDimension_Item_{item.id}_Buy", 0) > 0) continue;
-                            playerLocalDataStorage.PurchasePocketDimensionItem(item.id, notify: false);
+                            playerLocalDataStorage.PurchasePocketDimensionItem(item.id, acquireItem: false);
                             SaveManager.Current.SetInt($"PocketDimension_Item_{item.id}_Buy", 1);
                             allPocketCount++;
                         }
@@ -2320,7 +2320,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                 }
 
                 // Spawned as a server-owned networked object after the random ids are assigned.
-                NetworkServer.Spawn(bossRewardSpawnerInstance.gameObject, null);
+                NetworkServer.Spawn(bossRewardSpawnerInstance.gameObject);
                 break;
             
             case "ENEMYHPMULTIPLIER":
@@ -2470,7 +2470,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
 
         // Spawned on the network only after all stats are set, so clients receive the final
         // values.
-        NetworkServer.Spawn(unit.gameObject, null);
+        NetworkServer.Spawn(unit.gameObject);
     }
 
     /// <summary>
@@ -2489,7 +2489,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
         var unit = avatar.Spawn(0, pos, null);
         unit.hideCorpseAfterDead = true;
 
-        NetworkServer.Spawn(unit.gameObject, null);
+        NetworkServer.Spawn(unit.gameObject);
     }
     
     /// <summary>
@@ -2510,7 +2510,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
         // The NPC is created from the entity's avatar prefab at the free spot.
         var spawnedNPC = Instantiate(socialID.avatarPrefab, position, Quaternion.identity);
         
-        NetworkServer.Spawn(spawnedNPC, null);
+        NetworkServer.Spawn(spawnedNPC);
         
         if (socialID)
         {

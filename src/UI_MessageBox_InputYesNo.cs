@@ -43,7 +43,7 @@ public class UI_MessageBox_InputYesNo : UI_MessageBox
         randomButton.gameObject.SetActive(false);
     }
 
-    public void Open(string message, System.Action<string> yes, System.Action<string> no, string defaultInput, string placeHolderText, bool allowEmpty, int limitLength = 0)
+    public void Open(string message, System.Action<string> yes, System.Action<string> no, string defaultInput, string placeHolderText = "", bool allowEmpty = false, int limitLength = 0)
     {
         Open();
         this.allowEmpty = allowEmpty;

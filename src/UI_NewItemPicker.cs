@@ -98,7 +98,7 @@ public class UI_NewItemPicker : UIBase
         }
     }
 
-    public void PickDraggable(UI_DraggableTempItemIcon instance, bool playSound)
+    public void PickDraggable(UI_DraggableTempItemIcon instance, bool playSound = true)
     {
         if (playSound && pickSound)
         {
@@ -166,7 +166,7 @@ public class UI_NewItemPicker : UIBase
         }
     }
 
-    public void PickSubBagIcon(UI_SubBagIcon instance, bool playSound)
+    public void PickSubBagIcon(UI_SubBagIcon instance, bool playSound = true)
     {
         // Picking is refused when the bag's inventory is locked. A null instance still goes
         // through, so a drop is always possible.
@@ -232,7 +232,7 @@ public class UI_NewItemPicker : UIBase
         }
     }
 
-    public void PickItemIcon(UI_NewInventoryIcon instance, bool playSound)
+    public void PickItemIcon(UI_NewInventoryIcon instance, bool playSound = true)
     {
         // A locked inventory refuses the pick without changing the current slot. A null instance
         // always gets through, so a drop still works.
@@ -500,7 +500,7 @@ public class UI_NewItemPicker : UIBase
         iconImage.material = iconImage.defaultMaterial;
     }
 
-    public void PickItemBoxIcon(UI_ItemIconDraggable instance, bool playSound)
+    public void PickItemBoxIcon(UI_ItemIconDraggable instance, bool playSound = true)
     {
         if (playSound && pickSound)
         {

@@ -121,7 +121,7 @@ public class UI_NewItemPicker_Controller : UIBase
     /// Passing null clears the cursor icon: no sprite, zero size, no rotation. The sound plays even
     /// when clearing.
     /// </summary>
-    public void PickDraggable(UI_DraggableTempItemIcon instance, bool playSound)
+    public void PickDraggable(UI_DraggableTempItemIcon instance, bool playSound = true)
     {
         if (playSound && pickSound)
             pickSound.Play();
@@ -184,7 +184,7 @@ public class UI_NewItemPicker_Controller : UIBase
     /// Does nothing, sound included, when the sub bag's inventory is not pickable. A null instance
     /// still falls through and clears the icon.
     /// </summary>
-    public void PickSubBagIcon(UI_SubBagIcon instance, bool playSound)
+    public void PickSubBagIcon(UI_SubBagIcon instance, bool playSound = true)
     {
         if(instance)
         {
@@ -271,7 +271,7 @@ public class UI_NewItemPicker_Controller : UIBase
     /// The sound plays before the pickable check, so it is heard even when the pick is refused and
     /// nothing changes.
     /// </summary>
-    public void PickItemIcon(UI_NewInventoryIcon instance, bool playSound)
+    public void PickItemIcon(UI_NewInventoryIcon instance, bool playSound = true)
     {
         if (playSound && pickSound)
             pickSound.Play();
@@ -496,7 +496,7 @@ public class UI_NewItemPicker_Controller : UIBase
         }
     }
 
-    public void PickItemBoxIcon(UI_ItemIconDraggable instance, bool playSound)
+    public void PickItemBoxIcon(UI_ItemIconDraggable instance, bool playSound = true)
     {
         if (playSound && pickSound)
             pickSound.Play();

@@ -89,7 +89,7 @@ public class UnitAI_OinkChief : UnitAI_NewBasic
             case EApproachMovementType.Closer:
                 if (IsPathAvailable)
                 {
-                    Vector2 nodeDelta = CurrentPathNode - (Vector2)transform.position;
+                    Vector2 nodeDelta = (Vector2)CurrentPathNode - (Vector2)transform.position;
                     // Within 0.5 of a path node, the chief advances to the next node and does not
                     // move on that frame.
                     if (nodeDelta.magnitude < 0.5f)

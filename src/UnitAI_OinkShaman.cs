@@ -98,7 +98,7 @@ public class UnitAI_OinkShaman : UnitAI_NewBasic
             case EApproachMovementType.Closer:
                 if (IsPathAvailable)
                 {
-                    Vector2 nodeDelta = CurrentPathNode - (Vector2)transform.position;
+                    Vector2 nodeDelta = (Vector2)CurrentPathNode - (Vector2)transform.position;
                     if (nodeDelta.magnitude < 0.25f)
                     {
                         MoveNextPathNode();

@@ -189,7 +189,7 @@ public class UnitAI_PantherRogue : UnitAI_NewBasic
             case EApproachMovementType.Closer:
                 if (IsPathAvailable)
                 {
-                    Vector2 nodeDelta = CurrentPathNode - (Vector2)transform.position;
+                    Vector2 nodeDelta = (Vector2)CurrentPathNode - (Vector2)transform.position;
                     if (nodeDelta.magnitude < 0.5f)
                     {
                         MoveNextPathNode();

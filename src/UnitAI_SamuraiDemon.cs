@@ -289,7 +289,7 @@ public class UnitAI_SamuraiDemon : UnitAI_NewBasic
             case EApproachMovementType.Closer:
                 if (IsPathAvailable == true)
                 {
-                    Vector2 dir = CurrentPathNode - (Vector2)transform.position;
+                    Vector2 dir = (Vector2)CurrentPathNode - (Vector2)transform.position;
 
                     // A path node counts as reached within 0.5 units; on that update the demon
                     // advances the node and does not move.

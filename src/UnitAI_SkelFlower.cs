@@ -143,7 +143,7 @@ public class UnitAI_SkelFlower : UnitAI_NewBasic
         {
             if(IsPathAvailable == true)
             {
-                Vector2 dir = CurrentPathNode - (Vector2)transform.position;
+                Vector2 dir = (Vector2)CurrentPathNode - (Vector2)transform.position;
 
                 if (dir.magnitude < 0.5f)
                 {

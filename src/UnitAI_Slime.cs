@@ -13,7 +13,7 @@ public class UnitAI_Slime : UnitAI_NewBasic
         Vector2 dir;
         if (IsPathAvailable == true)
         {
-            dir = CurrentPathNode - (Vector2)transform.position;
+            dir = (Vector2)CurrentPathNode - (Vector2)transform.position;
 
             if (dir.magnitude < 0.5f)
             {

@@ -178,7 +178,7 @@ public class UnitAI_Soldier : UnitAI_NewBasic
             case EApproachMovementType.Closer:
                 if(IsPathAvailable == true)
                 {
-                    Vector2 dir = CurrentPathNode - (Vector2)transform.position;
+                    Vector2 dir = (Vector2)CurrentPathNode - (Vector2)transform.position;
 
                     if(dir.magnitude < 0.5f)
                     {

@@ -67,7 +67,7 @@ public class UnitAI_SwordSphereThrower : UnitAI_NewBasic
             case EApproachMovementType.Closer:
                 if (IsPathAvailable == true)
                 {
-                    Vector2 dir = CurrentPathNode - (Vector2)transform.position;
+                    Vector2 dir = (Vector2)CurrentPathNode - (Vector2)transform.position;
 
                     if (dir.magnitude < 0.5f)
                     {

@@ -857,7 +857,7 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// The camera locks slightly below the teleport point, near the middle height of the locked
 		// box.
 		GameCamera.Instance.targetTracker.LockPosition(darknessTeleportPoint + Vector3.down * 2f);
-		GameCamera.Instance.sunAndMoon.dayCycle.SetCustomLightColor(new Color(0.12f, 0.05f, 0.05f, 1f), isNight: false, 0.75f);
+		GameCamera.Instance.sunAndMoon.dayCycle.SetCustomLightColor(new Color(0.12f, 0.05f, 0.05f, 1f), applySun: false, 0.75f);
 		GameCamera.Instance.SetCameraAmbientLightColor(new Color(1f, 1f, 1f, 0.25f));
 		if ((bool)CombatManager.Instance && (bool)CombatManager.Instance.CurrentPlayer)
 		{

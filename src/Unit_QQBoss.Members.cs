@@ -18,6 +18,15 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
         public const int Succeeded = 3;
     }
 
+    // The hooks of the SyncVars, in the form the weaved setters (Unit_QQBoss.6) pass them.
+    private Action<EAnimation, EAnimation> _Mirror_SyncVarHookDelegate_currentAction => HookCurrentAction;
+    private Action<bool, bool> _Mirror_SyncVarHookDelegate_windmillBulletHellActivatedServer => HookWindmillBulletHellActivatedServer;
+    private Action<int, int> _Mirror_SyncVarHookDelegate_blinkHideStateServer => HookBlinkState;
+    private Action<bool, bool> _Mirror_SyncVarHookDelegate_isFoxAttackSafePositionObjectSpawned => HookFoxAttackSafePositionObjectSpawned;
+    private Action<int, int> _Mirror_SyncVarHookDelegate_powerCrystalState => HookPowerCrystalActivated;
+    private Action<int, int> _Mirror_SyncVarHookDelegate_mouseOrbStack => HookMouseOrbStackChanged;
+    private Action<int, int> _Mirror_SyncVarHookDelegate_sealStageStack => HookSealStageStack;
+
     [Header("Diamond Explosion")]
     [Tooltip("폭발 Fx 생성 후 경고 표시까지 시간")]
     public float diamondExplosionActivationDelay = 0.25f;

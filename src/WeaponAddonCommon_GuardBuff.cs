@@ -41,7 +41,7 @@ public class WeaponAddonCommon_GuardBuff : WeaponAddon
         // buffPercent is on a 0 to 100 scale, so 100 or more always grants the buff.
         if (parent.Networkowner.unitAvatar && Random.Range(0f, 100f) <= buffPercent)
         {
-            parent.Networkowner.unitAvatar.ApplyBuff(buffPrefab, hudFlashWhenBuffed:hudFlashWhenBuffed);
+            parent.Networkowner.unitAvatar.ApplyBuff(buffPrefab, hudFlash: hudFlashWhenBuffed);
         }
     }
 }

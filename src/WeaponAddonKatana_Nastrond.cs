@@ -166,7 +166,7 @@ public class WeaponAddonKatana_Nastrond : WeaponAddonCommon_StatusUnsafe
         SpriteFx fx = SpriteFx.Pool.Spawn(explosionFxPrefab, position);
         // The effect uses the owner's isOwned flag to decide how transparent it looks on each
         // client.
-        fx.SetTransparentOnMultiplayer(true, parent.Networkowner.unitAvatar.isOwned);
+        fx.SetTransparentOnMultiplayer(true, parent.Networkowner.unitAvatar.isOwned ? 1 : 0);
     }
 
     private UnitAvatar SearchTarget(UnitAvatar avatar)

@@ -709,7 +709,7 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
         allowedInputBufferName = bufferName;
     }
 
-    public void CreateBasicAttackSwing(int idx) {
+    public void CreateBasicAttackSwing(int idx = 0) {
         if (currentWeapon) {
             currentWeapon.CreateBasicAttackSwingFx(idx, "");
         }

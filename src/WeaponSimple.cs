@@ -837,7 +837,7 @@ public class WeaponSimple : NetworkBehaviour, ITooltip
         OnCreateBasicAttackServerside(idx, position, aimedDelta);
     }
 
-    [Server] public void CreateBasicAttackProjectileFullyManual(NewWeaponFireData data, int idx, Vector3 position, Vector3 aimedDelta, List<CombatBehaviour> sharedTarget, float attackDashScale, int mpConsumed, float damageMultiplier = 1f)
+    [Server] public void CreateBasicAttackProjectileFullyManual(NewWeaponFireData data, int idx, Vector3 position, Vector3 aimedDelta, List<CombatBehaviour> sharedTarget = null, float attackDashScale = 1f, int mpConsumed = 0, float damageMultiplier = 1f)
     {
         float zValue = owner.shoulder.Position.y;
         NewWeaponFireData fireData = data;
@@ -1008,7 +1008,7 @@ public class WeaponSimple : NetworkBehaviour, ITooltip
     /// Not marked [Server]. A client call silently does nothing because of the isServer check. This
     /// variant also skips GetAdditionalSpecialAttackDamagePercent.
     /// </summary>
-    public void CreateSpecialAttackProjectileFullyManual(NewWeaponFireData data, Vector3 position, Vector3 aimedDelta, List<CombatBehaviour> sharedTarget, float attackDashScale, int bonusDamage, int bonusDamagePercent, int mpConsumed)
+    public void CreateSpecialAttackProjectileFullyManual(NewWeaponFireData data, Vector3 position, Vector3 aimedDelta, List<CombatBehaviour> sharedTarget = null, float attackDashScale = 1f, int bonusDamage = 0, int bonusDamagePercent = 0, int mpConsumed = 0)
     {
         if (isServer)
         {

@@ -44,7 +44,7 @@ public class WeaponSimple_Bow : WeaponSimple
             {
                 // Aim is refreshed every frame while drawing so the shot uses the latest aimed
                 // position, not the one at key down.
-                Networkowner.NetworkattackDirection = Networkowner.aimedPositionClientside - (Vector2)Networkowner.transform.position;
+                Networkowner.NetworkattackDirection = (Vector2)Networkowner.aimedPositionClientside - (Vector2)Networkowner.transform.position;
 
                 pullingTriggerTimer.AddTimer(Time.deltaTime);
             }

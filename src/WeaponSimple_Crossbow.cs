@@ -1105,7 +1105,7 @@ public class WeaponSimple_Crossbow : WeaponSimple
                 {
                     RpcCreateIceBuffFx();
                     Networkowner.unitAvatar.UseMp((int)SpecialAttackCost);
-                    Networkowner.unitAvatar.ApplyBuff(iceBuffPrefab, 1f, null, propagateIfTemp: true);
+                    Networkowner.unitAvatar.ApplyBuff(iceBuffPrefab, 1f, null);
                     isIceBuffTransformed = true;
                     iceBuffCoolDownTimer.Ratio = 0f;
                 }

@@ -417,7 +417,7 @@ public class WeaponSimple_GreatSword : WeaponSimple
 		if (moneyWhirlwind)
 		{
 			moneyWhirlwindUseMoneyRequest = true;
-			FloorGenerator[] floorGenerators = FloorGenerator.FloorGenerators;
+			var floorGenerators = FloorGenerator.FloorGenerators;
 			// On a training floor the player is on, the money whirlwind costs nothing; the flag is
 			// re-evaluated each press.
 			foreach (FloorGenerator floorGenerator in floorGenerators)

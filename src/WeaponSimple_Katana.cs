@@ -767,7 +767,7 @@ public class WeaponSimple_Katana : WeaponSimple
 
                                         if (Networkowner.unitAvatar.GetCustomStatUnsafe("SPEEDSHEATH") > 0)
                                         {
-                                            var currentAttackSpeed = Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED");
+                                            float currentAttackSpeed = Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED");
                                             // At -100 attack speed or below the divisor would be
                                             // zero or negative, so the cooldown is pushed far out
                                             // instead.
@@ -856,7 +856,7 @@ public class WeaponSimple_Katana : WeaponSimple
                                         // the projectile, since the attack is fired here directly
                                         // instead of from animation events.
                                         Networkowner.BeginSpecialAttackAnimationFullyManual(idx);
-                                        CreateSpecialAttackProjectile(idx: idx, position: swingPosition, direction: direction, null, 1F, additionalDamage, evasionValue, actualCost);
+                                        CreateSpecialAttackProjectile(idx: idx, position: swingPosition, aimedDelta: direction, null, 1F, additionalDamage, evasionValue, actualCost);
                                         Networkowner.EndAttackAnimationFullyManual();
 
                                         // fx 만들기

@@ -108,6 +108,11 @@ public abstract class Animator2D_Basic : MonoBehaviour
         {
             EnterState(AnimHashContainer.Instance.GetHash(entryState));
         }
+        else if (!isExited)
+        {
+            // A new set: the state being played starts over with the new set's frames.
+            EnterState(currentStateHash);
+        }
     }
 
     private void BuildStates()

@@ -52,6 +52,11 @@ public class UnitAI_BossBasic : UnitAI_NewBasic
     protected virtual float DeadlyStateHp => 1f;
 
     public bool IsDramaticDieActivated { get; private set; }
+
+    /// <summary>
+    /// True from the deadly state on, and once the boss has died for good by any way; a boss
+    /// counts as beaten when this is set.
+    /// </summary>
     public bool IsDramaticDying { get; private set; }
     public bool IsPhaseChanging { get; private set; }
 
@@ -69,6 +74,7 @@ public class UnitAI_BossBasic : UnitAI_NewBasic
     private Action endPhaseChange;
     private bool dramaticDieCompleted;
     private bool finalDeathRaised;
+    private bool heldInDeadlyState;
     private DamageInstance deadlyDamage;
 
     protected override void Awake()
@@ -102,6 +108,7 @@ public class UnitAI_BossBasic : UnitAI_NewBasic
         }
 
         finalDeathRaised = true;
+        IsDramaticDying = true;
         onFinalDeath?.Invoke();
     }
 
@@ -224,6 +231,7 @@ public class UnitAI_BossBasic : UnitAI_NewBasic
 
         Avatar.hp = DeadlyStateHp;
         Avatar.StartInvulnerable();
+        heldInDeadlyState = true;
         Avatar.canBeTarget--;
         Avatar.CanMove = false;
         Avatar.Stop();
@@ -275,6 +283,7 @@ public class UnitAI_BossBasic : UnitAI_NewBasic
         }
 
         dramaticDieCompleted = true;
+        IsDramaticDying = true;
         endDramaticDie?.Invoke();
     }
 
@@ -288,8 +297,10 @@ public class UnitAI_BossBasic : UnitAI_NewBasic
             return;
         }
 
-        if (IsDramaticDying)
+        // Undoes the invulnerability of the deadly state, so the counter stays balanced.
+        if (heldInDeadlyState)
         {
+            heldInDeadlyState = false;
             Avatar.StopInvulnerable();
         }
 

@@ -45,11 +45,18 @@ public static class Program
         ("UIInputModule", "rightStickScrollAction", "UI/RightStickScroll"),
     };
 
-    // The scenes' buttons and what their onClick calls (the persistent calls Unity keeps in the scene).
+    // The scenes' buttons and what their onClick calls (the persistent calls Unity keeps in the scene). The
+    // title shows the profile button instead of the start button for the Steam app; the profile panel is not
+    // part of this code, so that button starts the selected profile as the start button does.
     static readonly (string button, string type, string method)[] ButtonCalls =
     {
         ("GameStartButton", "UI_TitleLobby", "NetworkHost"),
+        ("ChangeProfileButton", "UI_TitleLobby", "NetworkHost"),
+        ("OptionsButton", "UI_TitleLobby", "OpenOptionsPanel"),
         ("QuitButton", "UI_TitleLobby", "QuitGame"),
+        ("AgreeButton", "UI_DataAgreementPanel", "Agree"),
+        ("DeclineButton", "UI_DataAgreementPanel", "Decline"),
+        ("EAConfirmButton", "UI_EAScreen", "Close"),
     };
 
     static int errors;
@@ -251,12 +258,18 @@ public static class Program
     // As the player does on the title: the start button, then the first-run questions if the game asks them.
     static void StartHost()
     {
-        if (!Click("GameStartButton"))
+        if (!Click("GameStartButton") && !Click("ChangeProfileButton"))
         {
             Console.WriteLine("start: no host: the title's start button is not there (waits for UI_TitleLobby)");
             return;
         }
-        for (int i = 0; i < 600 && NetworkClient.localPlayer == null; i++) Tick(1);
+        for (int i = 0; i < 600 && NetworkClient.localPlayer == null; i++)
+        {
+            // A new profile is asked for the player's name first: the offered name is taken.
+            Component nameBox = FindElement("UI_MessageBox_InputYesNo");
+            if (nameBox != null && nameBox.gameObject.activeSelf) Click("YesButton");
+            Tick(1);
+        }
         if (NetworkClient.localPlayer != null) Console.WriteLine("start: host up, player " + NetworkClient.localPlayer.name + " at " + NetworkClient.localPlayer.transform.position);
         else Console.WriteLine("start: no player yet (server " + (NetworkServer.active ? "up" : "down") + ")");
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Mirror;
 using UnityEngine;
@@ -241,6 +242,26 @@ public class UnitAI_BossBasic : UnitAI_NewBasic
 
         beginDramaticDie?.Invoke();
         BeginDramaticDie();
+
+        // A boss without a death scene of its own falls at once.
+        if (!HasOwnDramaticDie)
+        {
+            DieTruly();
+            DramaticDieCompleted();
+        }
+    }
+
+    /// <summary>
+    /// True when the boss's class plays its own dramatic death (it overrides BeginDramaticDie) and
+    /// so ends it itself with DieTruly and DramaticDieCompleted.
+    /// </summary>
+    private bool HasOwnDramaticDie
+    {
+        get
+        {
+            MethodInfo method = GetType().GetMethod(nameof(BeginDramaticDie), BindingFlags.Instance | BindingFlags.NonPublic);
+            return method != null && method.DeclaringType != typeof(UnitAI_BossBasic);
+        }
     }
 
     /// <summary>

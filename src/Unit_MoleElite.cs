@@ -64,9 +64,9 @@ public class Unit_MoleElite : UnitAvatar
         Vector2 dir = CurrentLookingPosition - (Vector2)transform.position;
         dir = dir.sqrMagnitude > 0f ? dir.normalized : Vector2.right;
 
+        attackCoroutine = StartCoroutine(SwingCoroutine(dir));
         RpcSetAnimationTrigger(true);
         RpcCreateWarning(GetSwingCenter(dir), swingRadius, swingReadyTime);
-        attackCoroutine = StartCoroutine(SwingCoroutine(dir));
     }
 
     private IEnumerator SwingCoroutine(Vector2 dir)
@@ -113,8 +113,8 @@ public class Unit_MoleElite : UnitAvatar
         {
             // The first missile falls right on the target spot, the rest scatter around it.
             Vector2 point = i == 0 ? center : center + Random.insideUnitCircle * missileScatter;
-            RpcCreateWarning(point, missileRadius, missileWarningTime);
             StartCoroutine(MissileImpactCoroutine(point));
+            RpcCreateWarning(point, missileRadius, missileWarningTime);
 
             yield return new WaitForSeconds(missileInterval);
         }

@@ -170,8 +170,8 @@ public class Unit_OinkKing : UnitAvatar
                 break;
             }
 
-            RpcCreateWarning(point, rockFallRadius, rockFallWarningTime);
             StartCoroutine(ImpactCoroutine(point, rockFallRadius, rockFallWarningTime, rockFallDamageRatio, rockFallFxPrefab));
+            RpcCreateWarning(point, rockFallRadius, rockFallWarningTime);
 
             yield return new WaitForSeconds(rockFallInterval);
         }
@@ -347,8 +347,8 @@ public class Unit_OinkKing : UnitAvatar
         for (int i = 0; i < count; i++)
         {
             Vector2 point = (Vector2)target.transform.position + (i == 0 ? Vector2.zero : Random.insideUnitCircle * gravityExplosionScatter);
-            RpcCreateWarning(point, gravityExplosionRadius, gravityExplosionWarningTime);
             StartCoroutine(ImpactCoroutine(point, gravityExplosionRadius, gravityExplosionWarningTime, gravityExplosionDamageRatio, gravityExplosionFxPrefab));
+            RpcCreateWarning(point, gravityExplosionRadius, gravityExplosionWarningTime);
         }
     }
 

@@ -61,10 +61,10 @@ namespace Mirror
         public bool isClientOnly => netIdentity != null && netIdentity.isClientOnly;
         public bool isOwned => netIdentity != null && netIdentity.isOwned;
 
-        /// <summary>On a client: owned and syncing client to server. On the server: syncing server to client.</summary>
-        public bool authority => isClient
-            ? syncDirection == SyncDirection.ClientToServer && isOwned
-            : syncDirection == SyncDirection.ServerToClient;
+        /// <summary>On a client: owned and syncing client to server. On the server (the host too): syncing server
+        /// to client, so the host moves the units it owns.</summary>
+        public bool authority => (isClient && syncDirection == SyncDirection.ClientToServer && isOwned)
+            || (isServer && syncDirection == SyncDirection.ServerToClient);
 
         public uint netId => netIdentity != null ? netIdentity.netId : 0;
 

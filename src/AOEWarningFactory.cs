@@ -64,14 +64,14 @@ public class AOEWarningFactory : MonoBehaviour
         return UIManager.Pool.Spawn<T>(position);
     }
 
-    public static UI_AOEWarning CreateAoe_Circle(Vector3 from, Vector3 to, Color color, float radius, float time)
+    public static UI_AOEWarning CreateAoe_Circle(Vector3 from, Vector3 to, Color color, float radius = 0f, float duration = 0f)
     {
         UI_AOEWarning_Circle warning = Spawn<UI_AOEWarning_Circle>(to);
         warning.SetColor(color);
         warning.SetFromPosition(from);
         warning.SetToPosition(to);
         warning.SetRadius(radius);
-        warning.SetFadeTime(time);
+        warning.SetFadeTime(duration);
         return warning;
     }
 

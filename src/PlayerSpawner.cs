@@ -1680,6 +1680,13 @@ public class PlayerSpawner : NetworkBehaviour
 
     public event System.Action OnGameOverServerside;
 
+    // A client that reaches the end asks the server to end the game for everyone.
+    [Command]
+    public void Cmd_GameOver()
+    {
+        RpcGameOver();
+    }
+
     [ClientRpc]
     public void RpcGameOver()
     {

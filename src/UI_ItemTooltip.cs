@@ -145,11 +145,17 @@ public class UI_ItemTooltip : UI_BaseTooltip
         string quantity = "";
         if (CurrentEntity.showMaxQuantity)
         {
-            quantity = $"{quantityString} {CurrentQuantity}/{ItemDatabase.MaxStackCount(CurrentEntity.type)}";
+            quantity = $"{CurrentQuantity}/{ItemDatabase.MaxStackCount(CurrentEntity.type)}";
         }
         else if (CurrentQuantity > 1)
         {
-            quantity = $"{quantityString} {CurrentQuantity}";
+            quantity = CurrentQuantity.ToString();
+        }
+
+        string quantityLabel = quantityString.ToString();
+        if (quantity != "" && !string.IsNullOrEmpty(quantityLabel))
+        {
+            quantity = $"{quantityLabel} {quantity}";
         }
         SetText(quantityText, quantity);
         if (quantityText)

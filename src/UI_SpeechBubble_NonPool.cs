@@ -29,7 +29,7 @@ public class UI_SpeechBubble_NonPool : MonoBehaviour
     public string SpeechText { get; private set; } = "";
     public bool IsShowing => delay <= 0f && elapsed < showTime;
 
-    public void Initialize(float initialDelay, string _nameText, string _speechText, float _showTime, bool _showFront)
+    public void Initialize(float initialDelay, string _nameText, string _speechText, float _showTime, bool _showFront, bool _typing = false)
     {
         delay = Mathf.Max(0f, initialDelay);
         showTime = _showTime;
@@ -47,6 +47,11 @@ public class UI_SpeechBubble_NonPool : MonoBehaviour
         if (speechText)
         {
             speechText.text = SpeechText;
+            // A typing bubble reveals its text through the typewriter on the text, if it has one.
+            if (_typing && speechText.TryGetComponent(out Febucci.UI.Core.TypewriterCore typewriter))
+            {
+                typewriter.ShowText(SpeechText);
+            }
         }
         if (bubbleRect && speechText)
         {

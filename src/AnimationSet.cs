@@ -15,7 +15,7 @@ public class AnimationSet : ScriptableObject
         public Sprite sprite;
         // Seconds the frame stays shown at speed 1.
         public float duration = 0.1f;
-        // Name of an [AnimatorEvent] method called when the frame is shown; empty for none.
+        // Name of a method called when the frame is shown ([AnimatorEvent] ones first); empty for none.
         public string eventName = "";
     }
 

@@ -428,8 +428,13 @@ public abstract class Animator2D_Basic : MonoBehaviour
 
         if (!eventReceivers.TryGetValue(eventName, out var receivers))
         {
-            Debug.LogWarning($"{name} : [AnimatorEvent] {eventName}을 찾을 수 없습니다.", gameObject);
-            return;
+            receivers = FindPlainReceiver(eventName);
+            if (receivers == null)
+            {
+                Debug.LogWarning($"{name} : [AnimatorEvent] {eventName}을 찾을 수 없습니다.", gameObject);
+                return;
+            }
+            eventReceivers.Add(eventName, receivers);
         }
 
         foreach (var (target, method) in receivers)
@@ -439,6 +444,22 @@ public abstract class Animator2D_Basic : MonoBehaviour
                 method.Invoke(target, null);
             }
         }
+    }
+
+    // As with Unity's animation events, a frame may also name a plain method (a pooled warning's
+    // Despawn, SpriteFx's SetAlpha*): the nearest component that has one, on this object or a parent.
+    private List<(MonoBehaviour, MethodInfo)> FindPlainReceiver(string methodName)
+    {
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        foreach (MonoBehaviour behaviour in GetComponentsInParent<MonoBehaviour>(true))
+        {
+            MethodInfo method = behaviour.GetType().GetMethod(methodName, flags, null, Type.EmptyTypes, null);
+            if (method != null)
+            {
+                return new List<(MonoBehaviour, MethodInfo)> { (behaviour, method) };
+            }
+        }
+        return null;
     }
 
     private void CollectEventReceivers()

@@ -11,6 +11,13 @@ public class PlayerLocalDataStorage : NetworkBehaviour
     [Header("Main Quest Progress")]
     [SyncVar(hook = nameof(HookMainQuestProgress))]
     public int mainQuestProgress;
+
+    public int NetworkmainQuestProgress
+    {
+        get => mainQuestProgress;
+        [param: In]
+        set => GeneratedSyncVarSetter(value, ref mainQuestProgress, 1uL, HookMainQuestProgress);
+    }
     
     [SyncVar]
     public int goToEachOtherSessionOnGameOver_Local = GO_TO_EACH_OTHER_SESSION_ON_GAME_OVER_LOCAL_NONE;
@@ -473,7 +480,7 @@ public class PlayerLocalDataStorage : NetworkBehaviour
             else
                 depth0CaveProgress = 1;
         
-        mainQuestProgress = CalculateMainQuestProgress(
+        NetworkmainQuestProgress = CalculateMainQuestProgress(
             prologueClear: SwitchManager.GetDestinySwitch("PrologueClear", false),
             chapter2Clear: SwitchManager.GetDestinySwitch("Chapter2Clear", false),
             chapter1Clear: SwitchManager.GetDestinySwitch("Chapter1Clear", false),

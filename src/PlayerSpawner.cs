@@ -1657,7 +1657,7 @@ public class PlayerSpawner : NetworkBehaviour
     [Command]
     public void CmdSetSapphireInRun(int amount)
     {
-        sapphireInRun = amount;
+        NetworksapphireInRun = amount;
     }
 
     public event System.Action OnGameRestartedClientSide;

@@ -84,7 +84,7 @@ public class PropActivator_MiniScript : NetworkBehaviour
 				{
 					Debug.Log($"[PropActivator_MiniScript:{gameObject.name}] currentValue: {currentValue} -> {newValue}");
 					// Assigning the SyncVar on the server replicates it and triggers the hook.
-					currentValue = newValue;
+					NetworkcurrentValue = newValue;
 				}
 			}
 
@@ -101,7 +101,7 @@ public class PropActivator_MiniScript : NetworkBehaviour
 				bool newValue = result.BoolValue();
 				if (currentValue != newValue)
 				{
-					currentValue = newValue;
+					NetworkcurrentValue = newValue;
 				}
 			}
 		}

@@ -291,9 +291,9 @@ public static class SaveManager
         // 콜백 호출
         try
         {
-            // If OnSaveBegin has no subscribers, this throws, the outer catch logs it, and the
-            // save still continues.
-            foreach (var d in OnSaveBegin.GetInvocationList())
+            // With no subscribers there is nothing to call (the game over label subscribes once it
+            // has woken).
+            foreach (var d in OnSaveBegin?.GetInvocationList() ?? Array.Empty<Delegate>())
             {
                 // Each subscriber gets its own try, so one failing callback does not stop the
                 // rest.
@@ -361,7 +361,7 @@ public static class SaveManager
     {
         try
         {
-            foreach (var d in OnSaveEnd.GetInvocationList())
+            foreach (var d in OnSaveEnd?.GetInvocationList() ?? Array.Empty<Delegate>())
             {
                 try
                 {

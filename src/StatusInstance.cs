@@ -117,6 +117,19 @@ public class StatusInstance
             case "MAX_MP":
                 unit.AddMaxMp(amount);
                 break;
+            // Inventory orbs and shops sell grid slots; the shrine orb a slot every few levels.
+            case "INVENTORY_SLOT":
+                if (unit.Inventory)
+                {
+                    unit.Inventory.AddStorage((short)amount);
+                }
+                break;
+            case "LEVEL_UP_INVENTORY_SLOT":
+                if (unit.TryGetComponent(out LevelController levelController))
+                {
+                    levelController.inventoryBonus += amount;
+                }
+                break;
             default:
                 unit.AddCustomStat(Entity.CustomStat, amount);
                 break;

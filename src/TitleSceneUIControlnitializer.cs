@@ -334,8 +334,9 @@ public class TitleSceneUIControlnitializer : MonoBehaviour
 
     /// <summary>
     /// Entry point that starts the light fade and particles; Update does nothing until it is
-    /// called.
+    /// called. The tree's grow animation calls it from its frame event.
     /// </summary>
+    [AnimatorEvent]
     public void TreeGrowAnimation()
     {
         treeGrowAnimation = true;

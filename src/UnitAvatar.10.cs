@@ -446,13 +446,13 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSetMoney(int m)
     {
-        currentMoney = m;
+        NetworkcurrentMoney = m;
     }
 
     [Command]
     public void CmdAddMoney(int m)
     {
-        currentMoney += m;
+        NetworkcurrentMoney += m;
     }
 
     #endregion

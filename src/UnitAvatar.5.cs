@@ -483,7 +483,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		}
 		else
 		{
-			this.currentMoney = m;
+			NetworkcurrentMoney = m;
 		}
 	}
 
@@ -495,7 +495,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		}
 		else
 		{
-			this.currentMoney += m;
+			NetworkcurrentMoney += m;
 		}
 	}
 
@@ -518,7 +518,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 				Debug.LogError($"SubMoney Is Negative {m}");
 				return;
 			}
-			currentMoney -= m;
+			NetworkcurrentMoney -= m;
 		}
 	}
 
@@ -530,8 +530,8 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 		}
 		else
 		{
-			this.currentMoney -= m;
-			avatar.currentMoney += m;
+			NetworkcurrentMoney -= m;
+			avatar.NetworkcurrentMoney += m;
 		}
 	}
 

@@ -356,7 +356,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 	{
 		get => currentLookingLocalPosition;
 		[param: In]
-		set => GeneratedSyncVarSetter(value, ref currentLookingLocalPosition, 4398046511104uL, null);
+		set => GeneratedSyncVarSetter(value, ref currentLookingLocalPosition, 8796093022208uL, null);
 	}
 	
 	[UnityEngine.Header("Attack Waiting Material")]

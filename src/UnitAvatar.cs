@@ -708,7 +708,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     {
         get => guardAngleOffset;
         [param: In]
-        set => GeneratedSyncVarSetter(value, ref guardAngleOffset, 8796093022208uL, null);
+        set => GeneratedSyncVarSetter(value, ref guardAngleOffset, 4398046511104uL, null);
     }
 
     private UI_ShieldDefenseRange guardAngleUI;

@@ -1,19 +1,21 @@
 // The start: plays the engine's part and boots the game (README.md, "The start").
 // Unity would load the first scene and run its objects. Here a scene is the folder data/Scenes/<scene>/: each
-// file is one of its root objects (a prefab, made in file-name order), and a folder beside a file holds the
-// objects made under that one. The start makes them, presses the title's start button (a host), then hands
-// each line of standard input to the game's own dev command line; lines that start with ':' are the host's own.
+// file is one of its root objects (a prefab, made in file-name order), and a folder named after a file holds
+// the objects made under that one. The start makes them, answers the title as a player would and presses its
+// start button (a host), then types each line of standard input into the game's own dev command line; lines
+// that start with ':' are the host's own (:help lists them).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Mirror;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -21,56 +23,21 @@ public static class Program
 {
     const float FrameTime = 1f / 60f;
 
-    static readonly Assembly GameAssembly = Assembly.Load("Game");
-    static readonly Type[] KnownTypes = GameAssembly.GetTypes().Concat(typeof(GameObject).Assembly.GetTypes()).ToArray();
-
     // The project's input actions (Unity keeps them in an .inputactions asset; built in code here).
-    static InputActionAsset actions;
-
-    // What the scenes' objects reference in the input actions asset: (component type, field, "Map/Action").
-    static readonly (string type, string field, string action)[] ActionReferences =
-    {
-        ("InputSystemUIInputModule", "m_MoveAction", "UI/Navigate"),
-        ("InputSystemUIInputModule", "m_SubmitAction", "UI/Submit"),
-        ("InputSystemUIInputModule", "m_CancelAction", "UI/Cancel"),
-        ("UIManager", "escapeAction", "UI/Cancel"),
-        ("UIInputModule", "prevTabAction", "UI/PrevTab"),
-        ("UIInputModule", "nextTabAction", "UI/NextTab"),
-        ("UIInputModule", "prevTabUIAction", "UI/PrevTabUI"),
-        ("UIInputModule", "nextTabUIAction", "UI/NextTabUI"),
-        ("UIInputModule", "rotateItemControlAction", "UI/RotateItem"),
-        ("UIInputModule", "throwItemControlAction", "UI/ThrowItem"),
-        ("UIInputModule", "engraveTabletAction", "UI/EngraveTablet"),
-        ("UIInputModule", "showDetailTooltipAction", "UI/ShowDetailTooltip"),
-        ("UIInputModule", "rightStickScrollAction", "UI/RightStickScroll"),
-    };
-
-    // The scenes' buttons and what their onClick calls (the persistent calls Unity keeps in the scene). The
-    // title shows the profile button instead of the start button for the Steam app; the profile panel is not
-    // part of this code, so that button starts the selected profile as the start button does.
-    static readonly (string button, string type, string method)[] ButtonCalls =
-    {
-        ("GameStartButton", "UI_TitleLobby", "NetworkHost"),
-        ("ChangeProfileButton", "UI_TitleLobby", "NetworkHost"),
-        ("OptionsButton", "UI_TitleLobby", "OpenOptionsPanel"),
-        ("QuitButton", "UI_TitleLobby", "QuitGame"),
-        ("AgreeButton", "UI_DataAgreementPanel", "Agree"),
-        ("DeclineButton", "UI_DataAgreementPanel", "Decline"),
-        ("EAConfirmButton", "UI_EAScreen", "Close"),
-    };
+    static readonly InputActionAsset actions = BuildActions();
 
     static int errors;
 
     public static int Main(string[] args)
     {
+        // The engine loads the game's scripts before the first scene (assets name their types).
+        Assembly.Load("Game");
         Application.logMessageReceived += (message, stack, type) =>
         {
             if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) errors++;
         };
-        actions = BuildActions();
         SceneManager.buildScene += BuildScene;
         BuildScene(SceneManager.GetActiveScene());
-        Tick(60);
         StartHost();
 
         string line;
@@ -91,7 +58,7 @@ public static class Program
         }
 
         Application.Quit();
-        Console.WriteLine("start: quit; " + errors + " error(s) logged");
+        Console.WriteLine("start: quit, " + errors + " error(s) logged");
         return 0;
     }
 
@@ -102,92 +69,96 @@ public static class Program
 
     #region Scenes
 
-    // Makes the objects the scene holds (on the first scene and whenever the game loads a scene).
+    // Makes the objects the scene holds (the first scene, and each scene the game loads). As when Unity loads
+    // a scene, every object exists before the first Awake; then they wake in the scene's order.
     static void BuildScene(Scene scene)
     {
-        string folder = Path.Combine(Application.dataPath, "Scenes", scene.name);
-        if (!Directory.Exists(folder))
+        if (!Directory.Exists(Path.Combine(Application.dataPath, "Scenes", scene.name)))
         {
             Console.WriteLine("start: no objects for scene " + scene.name);
             return;
         }
-        MakeObjects("Scenes/" + scene.name, null);
+        List<(GameObject go, bool active)> made = new List<(GameObject, bool)>();
+        MakeObjects("Scenes/" + scene.name, null, made);
+        foreach (var (go, active) in made) go.SetActive(active);
     }
 
-    static void MakeObjects(string path, Transform parent)
+    static void MakeObjects(string path, Transform parent, List<(GameObject go, bool active)> made)
     {
         string folder = Path.Combine(Application.dataPath, path);
         foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
         {
-            string asset = path + "/" + Path.GetFileNameWithoutExtension(file);
-            SortedSet<string> missing = new SortedSet<string>();
-            MissingTypes(asset, new HashSet<string>(), missing);
-            if (missing.Count > 0)
-            {
-                Console.WriteLine("start: " + asset + " waits for " + string.Join(", ", missing) + " (not built yet)");
-                continue;
-            }
-            GameObject prefab = Resources.Load<GameObject>(asset);
+            string name = Path.GetFileNameWithoutExtension(file);
+            GameObject prefab = Resources.Load<GameObject>(path + "/" + name);
             SetInputReferences(prefab);
+            bool active = prefab.activeSelf;
+            prefab.SetActive(false);
             GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
+            prefab.SetActive(active);
             go.name = prefab.name;
-            WireScene(go);
-            string children = Path.Combine(folder, Path.GetFileNameWithoutExtension(file));
-            if (Directory.Exists(children)) MakeObjects(asset, go.transform);
+            made.Add((go, active));
+            WireButtons(go);
+            WireInput(go);
+            if (Directory.Exists(Path.Combine(folder, name))) MakeObjects(path + "/" + name, go.transform, made);
         }
-    }
-
-    // The types an asset names (and the assets it references name) that the game's build lacks.
-    static void MissingTypes(string asset, HashSet<string> seen, SortedSet<string> missing)
-    {
-        if (!seen.Add(asset.ToLowerInvariant())) return;
-        string file = Path.Combine(Application.dataPath, asset + ".json");
-        if (!File.Exists(file)) return;
-        string text = File.ReadAllText(file);
-        foreach (Match m in Regex.Matches(text, "\"\\$type\"\\s*:\\s*\"([^\"]+)\""))
-        {
-            if (FindType(m.Groups[1].Value) == null) missing.Add(m.Groups[1].Value);
-        }
-        foreach (Match m in Regex.Matches(text, "\"@([^\"]+)\"")) MissingTypes(m.Groups[1].Value, seen, missing);
-    }
-
-    static Type FindType(string name)
-    {
-        if (name == "GameObject") return typeof(GameObject);
-        return KnownTypes.FirstOrDefault(t => t.Name == name || t.FullName == name || t.FullName.Replace('+', '.') == name);
     }
 
     // The scene's references into the input actions asset, set on the prefab as the editor keeps them.
     static void SetInputReferences(GameObject prefab)
     {
-        foreach (PlayerInput input in prefab.GetComponentsInChildren<PlayerInput>(true))
+        InputActionReference Ref(string action) => InputActionReference.Create(actions.FindAction(action, true));
+        foreach (PlayerInput input in prefab.GetComponentsInChildren<PlayerInput>(true)) input.actions = actions;
+        foreach (InputSystemUIInputModule module in prefab.GetComponentsInChildren<InputSystemUIInputModule>(true))
         {
-            if (input.actions == null) input.actions = actions;
+            module.move = Ref("UI/Navigate");
+            module.submit = Ref("UI/Submit");
+            module.cancel = Ref("UI/Cancel");
         }
-        foreach (var (type, field, action) in ActionReferences)
+        foreach (UIManager manager in prefab.GetComponentsInChildren<UIManager>(true)) manager.escapeAction = Ref("UI/Cancel");
+        foreach (UIInputModule module in prefab.GetComponentsInChildren<UIInputModule>(true))
         {
-            Type t = FindType(type);
-            if (t == null) continue;
-            foreach (Component c in prefab.GetComponentsInChildren(t, true))
+            module.prevTabAction = Ref("UI/PrevTab");
+            module.nextTabAction = Ref("UI/NextTab");
+            module.prevTabUIAction = Ref("UI/PrevTabUI");
+            module.nextTabUIAction = Ref("UI/NextTabUI");
+            module.rotateItemControlAction = Ref("UI/RotateItem");
+            module.throwItemControlAction = Ref("UI/ThrowItem");
+            module.engraveTabletAction = Ref("UI/EngraveTablet");
+            module.showDetailTooltipAction = Ref("UI/ShowDetailTooltip");
+            module.rightStickScrollAction = Ref("UI/RightStickScroll");
+        }
+    }
+
+    // The scene's buttons and what their onClick calls (the persistent calls Unity keeps in the scene). The
+    // title shows the profile button instead of the start button for the Steam app; the profile panel is not
+    // part of this code, so that button starts the selected profile as the start button does.
+    static void WireButtons(GameObject go)
+    {
+        foreach (Button button in go.GetComponentsInChildren<Button>(true))
+        {
+            UI_TitleLobby title = button.GetComponentInParent<UI_TitleLobby>(true);
+            UI_DataAgreementPanel agreement = button.GetComponentInParent<UI_DataAgreementPanel>(true);
+            UI_CloudSaveComparer comparer = button.GetComponentInParent<UI_CloudSaveComparer>(true);
+            UIBase panel = button.GetComponentInParent<UIBase>(true);
+            switch (button.name)
             {
-                if (Get(c, field) == null) Set(c, field, InputActionReference.Create(actions.FindAction(action, true)));
+                case "GameStartButton":
+                case "ChangeProfileButton": button.onClick.AddListener(title.NetworkHost); break;
+                case "OptionsButton": button.onClick.AddListener(title.OpenOptionsPanel); break;
+                case "QuitButton": button.onClick.AddListener(title.QuitGame); break;
+                case "AgreeButton": button.onClick.AddListener(agreement.Agree); break;
+                case "DeclineButton": button.onClick.AddListener(agreement.Decline); break;
+                case "LocalButton": button.onClick.AddListener(comparer.OnClickLocakButton); break;
+                case "CloudButton": button.onClick.AddListener(comparer.OnClickCloudButton); break;
+                case "CloseButton": button.onClick.AddListener(panel.Close); break;
             }
         }
     }
 
-    // The scene's event wiring: buttons' persistent calls, and PlayerInput's action events to the
-    // Handle<Action>/HandleOn<Action> methods beside it.
-    static void WireScene(GameObject go)
+    // PlayerInput's action events, wired as in the scene to the Handle<Action> / HandleOn<Action> methods of
+    // the behaviours beside it.
+    static void WireInput(GameObject go)
     {
-        foreach (var (button, type, method) in ButtonCalls)
-        {
-            Type t = FindType(type);
-            foreach (Button b in go.GetComponentsInChildren<Button>(true).Where(b => b.name == button))
-            {
-                Component target = t == null ? null : b.GetComponentInParent(t, true);
-                if (target != null) b.onClick.AddListener(() => Call(target, method));
-            }
-        }
         foreach (PlayerInput input in go.GetComponentsInChildren<PlayerInput>(true))
         {
             Dictionary<string, Action<InputAction.CallbackContext>> handlers = new Dictionary<string, Action<InputAction.CallbackContext>>();
@@ -198,7 +169,7 @@ public static class Program
                     ParameterInfo[] p = m.GetParameters();
                     if (!m.Name.StartsWith("Handle") || p.Length != 1 || p[0].ParameterType != typeof(InputAction.CallbackContext)) continue;
                     string action = m.Name.Substring(m.Name.StartsWith("HandleOn") ? 8 : 6);
-                    handlers[action] = (Action<InputAction.CallbackContext>)m.CreateDelegate(typeof(Action<InputAction.CallbackContext>), behaviour);
+                    handlers[action] = m.CreateDelegate<Action<InputAction.CallbackContext>>(behaviour);
                 }
             }
             input.onActionTriggered += context =>
@@ -255,113 +226,140 @@ public static class Program
 
     #region Boot
 
-    // As the player does on the title: the start button, then the first-run questions if the game asks them.
+    // As a player does on the title: answers its questions (a cloud save that differs: the local one is kept;
+    // photosensitivity notice; data collection: declined; language: closed), presses the start button once
+    // the title lets it be pressed, takes the name offered for a new profile; then the run's first floor is
+    // made and the player taken there.
     static void StartHost()
     {
-        if (!Click("GameStartButton") && !Click("ChangeProfileButton"))
+        bool pressed = false;
+        for (int i = 0; i < 1200 && !pressed; i++)
         {
-            Console.WriteLine("start: no host: the title's start button is not there (waits for UI_TitleLobby)");
-            return;
+            Click(ButtonOf<UI_CloudSaveComparer>("LocalButton"));
+            Click(ButtonOf<UI_EAScreen>("CloseButton"));
+            Click(ButtonOf<UI_DataAgreementPanel>("DeclineButton"));
+            Click(ButtonOf<UI_LanguagePanel>("CloseButton"));
+            pressed = Click(FindButton("GameStartButton")) || Click(FindButton("ChangeProfileButton"));
+            if (!pressed) Tick(1);
         }
-        for (int i = 0; i < 600 && NetworkClient.localPlayer == null; i++)
+        for (int i = 0; i < 600 && pressed && NetworkClient.localPlayer == null; i++)
         {
-            // A new profile is asked for the player's name first: the offered name is taken.
-            Component nameBox = FindElement("UI_MessageBox_InputYesNo");
-            if (nameBox != null && nameBox.gameObject.activeSelf) Click("YesButton");
+            Click(UIManager.Instance.GetElement<UI_MessageBox_InputYesNo>()?.yesButton);
             Tick(1);
         }
-        if (NetworkClient.localPlayer != null) Console.WriteLine("start: host up, player " + NetworkClient.localPlayer.name + " at " + NetworkClient.localPlayer.transform.position);
-        else Console.WriteLine("start: no player yet (server " + (NetworkServer.active ? "up" : "down") + ")");
+        if (NetworkClient.localPlayer == null)
+        {
+            Console.WriteLine("start: no player: " + (pressed ? "server " + (NetworkServer.active ? "up" : "down") : "the title's start button could not be pressed"));
+            return;
+        }
+        PlayerAvatar avatar = NetworkClient.localPlayer.GetComponent<PlayerAvatar>();
+        for (int i = 0; i < 1200 && string.IsNullOrEmpty(avatar.currentFloorGuid); i++) Tick(1);
+        FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
+        Console.WriteLine("start: host up, " + avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)"));
     }
 
     #endregion
 
     #region Input lines
 
-    // A line for the game's dev command line: opened with its key as the player does, typed, submitted.
+    // A line for the game's dev command line: opened (the game opens it with its key in test builds only,
+    // ScreenFader.IsTestMode), typed, and submitted as the Enter key does.
     static void TypeCommand(string line)
     {
-        Component panel = FindElement("UI_DevCommandlinePanel");
-        if (panel == null)
+        UI_DevCommandlinePanel panel = UIManager.Instance.GetElement<UI_DevCommandlinePanel>();
+        if (!panel.IsOpened)
         {
-            Console.WriteLine("start: no dev command line (waits for UI_DevCommandlinePanel)");
-            return;
+            panel.Open();
+            Tick(1);
         }
-        if (!panel.gameObject.activeSelf)
-        {
-            Tap(actions.FindAction("Player/OpenDevCommandPanel"));
-        }
-        if (!panel.gameObject.activeSelf)
-        {
-            Console.WriteLine("start: the dev command line did not open");
-            return;
-        }
-        TMP_InputField field = (TMP_InputField)Get(panel, "command");
-        Tick(1);
-        field.text = line;
-        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
+        panel.command.text = line;
+        ExecuteEvents.Execute(panel.command.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
         Tick(2);
     }
 
     static void HostCommand(string[] words)
     {
+        string rest = string.Join(" ", words.Skip(1));
         switch (words.Length > 0 ? words[0].ToLowerInvariant() : "")
         {
             case "tick":
                 Tick(words.Length > 1 ? int.Parse(words[1]) : 1);
                 break;
             case "press":
-                Tap(FindAction(words[1]));
-                break;
-            case "hold":
-                Hold(FindAction(words[1]), words.Length > 2 ? words[2] : null);
-                break;
-            case "release":
-                FindAction(words[1]).Release();
+                InputAction action = actions.FindAction(rest, true);
+                action.Press();
+                Tick(1);
+                action.Release();
                 Tick(1);
                 break;
+            case "hold":
+                Hold(actions.FindAction(words[1], true), words.Length > 2 ? words[2] : null);
+                break;
+            case "release":
+                Release(actions.FindAction(rest, true));
+                break;
             case "click":
-                if (!Click(string.Join(" ", words.Skip(1)))) Console.WriteLine("start: no active button " + string.Join(" ", words.Skip(1)));
+                if (!Click(FindButton(rest))) Console.WriteLine("start: no button " + rest + " to press");
                 break;
             case "print":
-                Print(words.Length > 1 ? string.Join(" ", words.Skip(1)) : "player");
+                Print(rest.Length > 0 ? rest : "player");
                 break;
             case "quit":
                 Application.Quit();
                 break;
             default:
-                Console.WriteLine("start: host commands: :tick [n], :press <action>, :hold <action> [x,y], :release <action>, :click <button>, :print player|money|scene|<panel>, :quit");
+                Console.WriteLine("start: host lines: :tick [frames], :press <action>, :hold <action> [x[,y]], :release <action>, " +
+                    ":click <button>, :print player|money|ui|scene|<object or UI element>, :quit; actions: " +
+                    string.Join(" ", actions.actionMaps.SelectMany(m => m.actions).Select(a => a.ToString())));
                 break;
         }
     }
 
-    static InputAction FindAction(string name) => actions.FindAction(name, true);
-
-    static void Tap(InputAction action)
-    {
-        action.Press();
-        Tick(1);
-        action.Release();
-        Tick(1);
-    }
-
+    // Holds a button, or sets a value action (a stick direction "x,y", a float) until released, when it goes
+    // back to its default.
     static void Hold(InputAction action, string value)
     {
-        if (value == null) action.Press();
+        float[] v = value?.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        if (v == null)
+        {
+            action.Press();
+            releases[action] = () => action.Release();
+        }
+        else if (v.Length == 1)
+        {
+            action.SetValue(v[0]);
+            releases[action] = () => action.SetValue(0f);
+        }
         else
         {
-            float[] v = value.Split(',').Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            if (v.Length == 1) action.SetValue(v[0]);
-            else action.SetValue(new Vector2(v[0], v[1]));
+            action.SetValue(new Vector2(v[0], v[1]));
+            releases[action] = () => action.SetValue(Vector2.zero);
         }
         Tick(1);
     }
 
-    // Clicks the active, interactable button of that name (as the pointer would).
-    static bool Click(string name)
+    static readonly Dictionary<InputAction, Action> releases = new Dictionary<InputAction, Action>();
+
+    static void Release(InputAction action)
     {
-        Button button = UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name == name && b.IsInteractable());
-        if (button == null) return false;
+        if (releases.Remove(action, out Action release)) release();
+        else action.Release();
+        Tick(1);
+    }
+
+    // The button of that name on a shown T.
+    static Button ButtonOf<T>(string name) where T : Component
+    {
+        T shown = UnityEngine.Object.FindObjectOfType<T>();
+        return shown ? shown.GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == name) : null;
+    }
+
+    static Button FindButton(string name) => UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name == name);
+
+    // Clicks a shown, pressable button as the pointer would.
+    static bool Click(Button button)
+    {
+        if (!button || !button.isActiveAndEnabled || !button.IsInteractable()) return false;
         ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
         Tick(1);
         return true;
@@ -369,111 +367,38 @@ public static class Program
 
     static void Print(string what)
     {
-        GameObject player = NetworkClient.localPlayer != null ? NetworkClient.localPlayer.gameObject : null;
-        Component avatar = player != null && FindType("PlayerAvatar") != null ? player.GetComponent(FindType("PlayerAvatar")) : null;
+        PlayerAvatar avatar = NetworkClient.localPlayer ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
         switch (what.ToLowerInvariant())
         {
             case "player":
-                if (avatar == null)
-                {
-                    Console.WriteLine("player: none");
-                    return;
-                }
-                Console.WriteLine("player: " + player.name + " at " + player.transform.position + ", scene " + player.scene.name);
-                foreach (string member in new[] { "Money", "HP", "MaxHP", "Level", "IsDead" })
-                {
-                    if (Has(avatar, member)) Console.WriteLine("  " + member + " = " + Get(avatar, member));
-                }
+                if (!avatar) Console.WriteLine("player: none");
+                else Console.WriteLine("player: " + avatar.name + " at " + avatar.transform.position + ", hp " + avatar.hp + "/" + avatar.MaxHp +
+                    ", mp " + avatar.mp + ", money " + avatar.Money + (avatar.IsDead ? ", dead" : "") +
+                    (GameCamera.Instance && GameCamera.Instance.CurrentSeeingFloor ? ", on " + GameCamera.Instance.CurrentSeeingFloor.name : ""));
                 return;
             case "money":
-                Console.WriteLine("money: " + (avatar != null ? Get(avatar, "Money") : "no player"));
+                Console.WriteLine("money: " + (avatar ? avatar.Money.ToString() : "no player"));
+                return;
+            case "ui":
+                Console.WriteLine("ui: " + string.Join(" | ", UIManager.Instance.AllControlStack.Select(g => string.Join(", ", g.Select(c => c.name)))) +
+                    (UIManager.Instance.CurrentControlStack == null ? "(no panel holds control)" : ""));
                 return;
             case "scene":
                 Console.WriteLine("scene " + SceneManager.GetActiveScene().name + ":");
                 foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects()) Console.WriteLine("  " + root.name + (root.activeSelf ? "" : " (inactive)"));
                 return;
         }
-        Component element = FindElement(what);
-        GameObject target = element != null ? element.gameObject : UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => g.name == what);
-        if (target == null)
+        // An object by name, or a UI element by its type's name; shown with the texts it holds.
+        GameObject target = UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject)
+            .FirstOrDefault(g => g.name == what || g.GetComponents<Component>().Any(c => c && c.GetType().Name == what));
+        if (!target)
         {
             Console.WriteLine("start: nothing called " + what);
             return;
         }
-        Console.WriteLine(target.name + (target.activeInHierarchy ? " (open)" : " (closed)") + ":");
+        Console.WriteLine(target.name + (target.activeInHierarchy ? " (shown)" : " (hidden)") + ":");
         foreach (TMP_Text text in target.GetComponentsInChildren<TMP_Text>()) Console.WriteLine("  " + text.name + ": " + text.text);
         foreach (Text text in target.GetComponentsInChildren<Text>()) Console.WriteLine("  " + text.name + ": " + text.text);
-    }
-
-    // A UI element by its type name, as the game finds it (UIManager.GetElement), else any in the scene.
-    static Component FindElement(string typeName)
-    {
-        Type type = FindType(typeName);
-        if (type == null || !typeof(Component).IsAssignableFrom(type)) return null;
-        Type manager = FindType("UIManager");
-        object instance = manager == null ? null : Get(manager, "Instance");
-        if (instance is UnityEngine.Object o && o)
-        {
-            object found = Invoke(manager.GetMethod("GetElement").MakeGenericMethod(type), instance);
-            if (found is Component c && c) return c;
-        }
-        return (Component)UnityEngine.Object.FindObjectOfType(type, true);
-    }
-
-    #endregion
-
-    #region Reflection (the game's classes are found by name: the start builds before all of them do)
-
-    const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
-
-    static MemberInfo Member(Type type, string name)
-    {
-        for (Type t = type; t != null; t = t.BaseType)
-        {
-            MemberInfo m = (MemberInfo)t.GetField(name, Members) ?? t.GetProperty(name, Members);
-            if (m != null) return m;
-        }
-        return null;
-    }
-
-    static bool Has(object target, string name) => Member(target as Type ?? target.GetType(), name) != null;
-
-    static object Get(object target, string name)
-    {
-        Type type = target as Type ?? target.GetType();
-        object instance = target is Type ? null : target;
-        switch (Member(type, name))
-        {
-            case FieldInfo f: return f.GetValue(instance);
-            case PropertyInfo p: return p.GetValue(instance);
-            default: throw new MissingMemberException(type.Name, name);
-        }
-    }
-
-    static void Set(object target, string name, object value)
-    {
-        switch (Member(target.GetType(), name))
-        {
-            case FieldInfo f: f.SetValue(target, value); break;
-            case PropertyInfo p: p.SetValue(target, value); break;
-            default: throw new MissingMemberException(target.GetType().Name, name);
-        }
-    }
-
-    static object Call(object target, string method) => Invoke(target.GetType().GetMethod(method, Members, null, Type.EmptyTypes, null), target);
-
-    // Calls as the game would, so its exceptions come out as they are.
-    static object Invoke(MethodInfo method, object target, params object[] args)
-    {
-        try
-        {
-            return method.Invoke(target, args);
-        }
-        catch (TargetInvocationException e)
-        {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-            throw;
-        }
     }
 
     #endregion

@@ -45,6 +45,16 @@ namespace UnityEngine.InputSystem.UI
             set => m_MoveRepeatRate = value;
         }
 
+        // As the real module does, the actions it reads are enabled while it is.
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            foreach (InputActionReference reference in new[] { m_MoveAction, m_SubmitAction, m_CancelAction })
+            {
+                if (reference != null && reference.action != null) reference.action.Enable();
+            }
+        }
+
         public override void Process()
         {
             if (eventSystem == null || !eventSystem.sendNavigationEvents) return;

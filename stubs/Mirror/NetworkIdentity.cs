@@ -56,7 +56,15 @@ namespace Mirror
 
         public uint assetId
         {
-            get => _assetId;
+            get
+            {
+                // The editor gives every prefab asset its id; here it comes from the prefab's name.
+                if (_assetId == 0 && gameObject != null && gameObject.m_IsAsset)
+                {
+                    _assetId = (uint)gameObject.name.GetStableHashCode();
+                }
+                return _assetId;
+            }
             internal set => _assetId = value;
         }
 

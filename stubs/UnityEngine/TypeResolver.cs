@@ -16,7 +16,8 @@ namespace UnityEngine
             {
                 if (s_Cache.TryGetValue(name, out Type cached)) return cached;
                 Type found = Search(name) ?? Search(name.Replace('.', '+'));
-                s_Cache[name] = found;
+                // A miss is not kept: an assembly loaded later may hold the type.
+                if (found != null) s_Cache[name] = found;
                 return found;
             }
         }

@@ -1,0 +1,127 @@
+using System;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// A charm in the player's inventory (Charm_IncreaseAllDamage, a Charm_StatusInstance: FINAL_DAMAGE
+/// 0/5/10/15 by level, max level 3) levelled by stone tablets ("RIGHT 1") placed around it.
+/// </summary>
+public class CharmTests : GameTest
+{
+    const int Charm = 300, Tablet = 400;
+
+    readonly string slot = "CHARM" + Guid.NewGuid().ToString("N").Substring(0, 8);
+    PlayerAvatar player;
+    GridInventory inventory;
+
+    public CharmTests()
+    {
+        player = InventoryTests.StartHost(slot);
+        inventory = player.Inventory;
+    }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        SaveManager.Release();
+        SaveManager.DeleteSavedFile(slot, true);
+    }
+
+    int FinalDamage => player.GetCustomStat(ECustomStat.FinalWeaponDamage);
+
+    void Place(int instanceID, int entityID, int x, int y, int rotation = 0)
+    {
+        inventory.AddItemAtPosition(new ItemMetadata(instanceID, entityID, (sbyte)1), new ItemPosition(x, y), rotation);
+    }
+
+    [Fact]
+    public void CharmEffectFollowsItsLevelAndComesOffWhenRemoved()
+    {
+        int before = FinalDamage;
+        Place(11, Charm, 1, 1);
+        var charm = inventory.FindItem(1, 1).Charm;
+        Assert.True(charm.IsEffectEnabled);
+        Assert.Equal(0, charm.DisplayedLevel);
+        Assert.Equal(before, FinalDamage);
+
+        // a tablet on the left points right at the charm: level 1
+        Place(12, Tablet, 0, 1);
+        Assert.Equal(1, charm.DisplayedLevel);
+        Assert.Equal(before + 5, FinalDamage);
+
+        // a second one on the right, turned to point left: level 2
+        Place(13, Tablet, 2, 1, 2);
+        Assert.Equal(2, charm.DisplayedLevel);
+        Assert.Equal(before + 10, FinalDamage);
+
+        // turning the first away: back to level 1
+        inventory.DoClickAction(new ItemPosition(0, 1));
+        Assert.Equal(1, charm.DisplayedLevel);
+        Assert.Equal(before + 5, FinalDamage);
+
+        // moving the charm out of reach: level 0
+        inventory.Swap(1, 1, 5, 3);
+        Assert.Equal(0, charm.DisplayedLevel);
+        Assert.Equal(before, FinalDamage);
+        inventory.Swap(5, 3, 1, 1);
+        Assert.Equal(before + 5, FinalDamage);
+
+        inventory.ThrowItem(1, 1, Vector3.zero);
+        Assert.False(charm.IsEffectEnabled);
+        Assert.Null(charm.NetworkAvatar);
+        Assert.Equal(before, FinalDamage);
+        Assert.Empty(inventory.charms);
+    }
+
+    [Fact]
+    public void LevelAboveMaxGivesTheMaxLevelsValue()
+    {
+        int before = FinalDamage;
+        Place(21, Charm, 1, 1);
+        Place(22, Tablet, 0, 1, 0);   // right
+        Place(23, Tablet, 2, 1, 2);   // left
+        Place(24, Tablet, 1, 0, 3);   // down
+        Place(25, Tablet, 1, 2, 1);   // up
+        var charm = inventory.FindItem(1, 1).Charm;
+
+        Assert.Equal(4, charm.DisplayedLevel);
+        Assert.Equal(4, charm.EffectEnabledLevel);
+        Assert.Equal(3, charm.limitedEffectEnabledLevel);
+        Assert.Equal(before + 15, FinalDamage);
+    }
+
+    [Fact]
+    public void GloballyDisabledCharmsLoseTheirEffectUntilEnabledAgain()
+    {
+        int before = FinalDamage;
+        Place(31, Tablet, 0, 0);
+        Place(32, Charm, 1, 0);
+        var charm = inventory.FindItem(1, 0).Charm;
+        Assert.Equal(before + 5, FinalDamage);
+
+        inventory.GlobalDisable();
+        Assert.False(charm.IsEffectEnabled);
+        Assert.True(charm.IsPenaltyEnabled);
+        Assert.Equal(before, FinalDamage);
+
+        inventory.GlobalEnable();
+        Assert.True(charm.IsEffectEnabled);
+        Assert.False(charm.IsPenaltyEnabled);
+        Assert.Equal(before + 5, FinalDamage);
+    }
+
+    [Fact]
+    public void ASecondCopyOfACharmEnchantsTheFirst()
+    {
+        int before = FinalDamage;
+        Place(41, Charm, 2, 2);
+        var charm = inventory.FindItem(2, 2).Charm;
+
+        inventory.AddItem(new ItemMetadata(42, Charm, (sbyte)1));
+        Assert.Single(inventory.charms);
+        Assert.Null(inventory.FindItemByInstanceID(42));
+        Assert.Equal(1, charm.DisplayedLevel);
+        Assert.Equal(before + 5, FinalDamage);
+    }
+}

@@ -1,0 +1,423 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Tilemaps;
+using Xunit;
+
+/// <summary>
+/// A hosted game for the dungeon, cutscene and quest tests: the title scene's objects made from
+/// data/Scenes/Title as the start makes them, the input actions the scene's PlayerInput holds, and a
+/// host started as the title's start button does (a new profile with a name), with the run's seed set.
+/// </summary>
+public abstract class HostedGameTest : GameTest
+{
+    protected const string Profile = "DUNGEONTEST";
+
+    protected InputActionAsset actions;
+
+    protected DungeonManager Dungeon => DungeonManager.Instance;
+
+    protected PlayerAvatar Player => NetworkClient.localPlayer ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
+
+    /// <summary>
+    /// Builds the title scene and starts a host whose run has this seed; ticks until the player has
+    /// arrived on the run's first floor.
+    /// </summary>
+    protected void StartHost(int seed = 1234)
+    {
+        MakeObjects("Scenes/Title", null);
+        Tick(10);
+        SaveManager.CreateNew(Profile);
+        SaveManager.CreateNewTMP(Profile);
+        SaveManager.Current.SetString("PlayerName", "Tester");
+        SaveManager.CurrentRun.SetInt("Seed", seed);
+        NetworkManager.singleton.StartHost();
+        TickUntil(() => Player && !string.IsNullOrEmpty(Player.currentFloorGuid), 600);
+    }
+
+    protected static void TickUntil(Func<bool> done, int maxFrames)
+    {
+        for (int i = 0; i < maxFrames && !done(); i++)
+        {
+            Tick(1);
+        }
+    }
+
+    protected FloorGenerator FloorOf(string floorName)
+    {
+        FloorData data = Dungeon.FindFloorByName(floorName);
+        return data == null ? null : FloorGenerator.FindByGuid(data.guid);
+    }
+
+    /// <summary>
+    /// Taps an action of the Player map as the player's key would.
+    /// </summary>
+    protected void Press(string action)
+    {
+        InputAction a = actions.FindAction("Player/" + action, true);
+        a.Press();
+        Tick(1);
+        a.Release();
+        Tick(1);
+    }
+
+    void MakeObjects(string path, Transform parent)
+    {
+        string folder = Path.Combine(Application.dataPath, path);
+        foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
+        {
+            string asset = path + "/" + Path.GetFileNameWithoutExtension(file);
+            GameObject prefab = Resources.Load<GameObject>(asset);
+            foreach (PlayerInput input in prefab.GetComponentsInChildren<PlayerInput>(true))
+            {
+                input.actions = actions ??= BuildActions();
+            }
+            GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
+            go.name = prefab.name;
+            WireInput(go);
+            string children = Path.Combine(folder, Path.GetFileNameWithoutExtension(file));
+            if (Directory.Exists(children))
+            {
+                MakeObjects(asset, go.transform);
+            }
+        }
+    }
+
+    // The scene's PlayerInput calls the Handle<Action>/HandleOn<Action> methods beside it.
+    static void WireInput(GameObject go)
+    {
+        foreach (PlayerInput input in go.GetComponentsInChildren<PlayerInput>(true))
+        {
+            var handlers = new Dictionary<string, Action<InputAction.CallbackContext>>();
+            foreach (MonoBehaviour behaviour in input.GetComponents<MonoBehaviour>())
+            {
+                foreach (MethodInfo m in behaviour.GetType().GetMethods())
+                {
+                    ParameterInfo[] p = m.GetParameters();
+                    if (!m.Name.StartsWith("Handle") || p.Length != 1 || p[0].ParameterType != typeof(InputAction.CallbackContext))
+                    {
+                        continue;
+                    }
+                    string action = m.Name.Substring(m.Name.StartsWith("HandleOn") ? 8 : 6);
+                    handlers[action] = (Action<InputAction.CallbackContext>)m.CreateDelegate(typeof(Action<InputAction.CallbackContext>), behaviour);
+                }
+            }
+            input.onActionTriggered += context =>
+            {
+                if (handlers.TryGetValue(context.action.name, out var handler))
+                {
+                    handler(context);
+                }
+            };
+        }
+    }
+
+    // The maps the scene's PlayerInput is given (the project's input actions asset).
+    static InputActionAsset BuildActions()
+    {
+        InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
+        InputActionMap player = asset.AddActionMap("Player");
+        player.AddAction("Move", InputActionType.Value);
+        player.AddAction("Aim", InputActionType.Value, "<Mouse>/position");
+        foreach (string name in new[] { "Dash", "Fire", "SubFire", "Interactive", "UseItem" })
+        {
+            player.AddAction(name, InputActionType.Button);
+        }
+        asset.AddActionMap("Magic_Keyboard");
+        asset.AddActionMap("Magic_Joystick");
+        InputActionMap ui = asset.AddActionMap("UI");
+        ui.AddAction("Navigate", InputActionType.Value);
+        ui.AddAction("Submit", InputActionType.Button);
+        ui.AddAction("Cancel", InputActionType.Button);
+        return asset;
+    }
+}
+
+public class DungeonTests : HostedGameTest
+{
+    static StageEntity_Lobby PrologueStage()
+    {
+        return (StageEntity_Lobby)Resources.Load<RaceEntity>("Race/Race_0_Prologue").lobbyStage;
+    }
+
+    [Fact]
+    public void StageLaysOutItsFloorsFromTheSeed()
+    {
+        StageEntity_Lobby stage = PrologueStage();
+
+        FloorData[] a = stage.GenerateStage(null, 7, 0, true, true, false, "", 0);
+        FloorData[] b = stage.GenerateStage(null, 7, 0, true, true, false, "", 0);
+        FloorData[] c = stage.GenerateStage(null, 8, 2, true, true, false, "", 0);
+
+        Assert.Equal(new[] { "Prologue_Start", "Prologue_Dungeon" }, a.Select(f => f.name));
+        Assert.All(a, f => Assert.Equal(stage.name, f.stageName));
+        Assert.Equal(a.Select(f => f.seed), b.Select(f => f.seed));
+        Assert.NotEqual(a.Select(f => f.seed), c.Select(f => f.seed));
+        Assert.Equal(a.Length * 2, a.Concat(b).Select(f => f.guid).Distinct().Count());
+        // The first floor is the way in; the lobby's other floors are hidden, off the node map.
+        Assert.False(a[0].isHidden);
+        Assert.True(a[1].isHidden);
+        Assert.Equal(-1, a[1].nodeProgress);
+        Assert.Equal(new[] { 2, 2 }, c.Select(f => f.globalY));
+        Assert.Equal(stage.firstFloor.GetComponent<NetworkIdentity>().assetId, a[0].prefabAssetId);
+    }
+
+    [Fact]
+    public void ChoiceStageLaysOutLinkedStepsFromTheSeed()
+    {
+        var stage = (StageEntity_Choice)Resources.Load<RaceEntity>("Race/Race_0_Prologue").stages[0];
+        string Layout(FloorData[] floors) => string.Join(";", floors.Select(f =>
+            f.name + f.nodeProgress + f.threatType + f.mainEventType + f.seed + f.difficulty + f.hasTraveler + f.generateMerchantType + f.hiddenRoomCount));
+
+        FloorData[] a = stage.GenerateStage(null, 11, 1, true, true, false, "", 0);
+        FloorData[] b = stage.GenerateStage(null, 11, 1, true, true, false, "", 0);
+        FloorData[] c = stage.GenerateStage(null, 12, 1, true, true, false, "", 0);
+
+        Assert.Equal(Layout(a), Layout(b));
+        Assert.NotEqual(Layout(a), Layout(c));
+        Assert.Equal("Depths_Entrance", a[0].name);
+        FloorData[] step1 = a.Where(f => f.nodeProgress == 1).ToArray();
+        FloorData[] step2 = a.Where(f => f.nodeProgress == 2).ToArray();
+        Assert.InRange(step1.Length, 2, 3);
+        Assert.InRange(step2.Length, 1, 2);
+        // Every floor of a step leads to every floor of the next; the last step leads nowhere.
+        Assert.Equal(step1.Select(f => f.guid), a[0].connectionToOtherFloors);
+        Assert.All(step1, f => Assert.Equal(step2.Select(n => n.guid), f.connectionToOtherFloors));
+        Assert.All(step2, f => Assert.Empty(f.connectionToOtherFloors));
+        Assert.All(step1.Concat(step2), f => Assert.Equal(EFloorThreatType.Battle, f.threatType));
+        Assert.DoesNotContain(a, f => f.mainEventType == EFloorMainEventType.Unknown);
+        Assert.Single(a, f => f.hasTraveler);
+        Assert.Single(step2, f => f.generateMerchantType == 1);
+        // Difficulty climbs from the first step to the last.
+        Assert.True(step1[0].difficulty < step2[0].difficulty);
+    }
+
+    [Fact]
+    public void EnteringTheDungeonMakesItsStageAndTakesThePlayerToItsFirstFloor()
+    {
+        StartHost();
+        Dungeon.LoadStageAndMove("Prologue_Depths");
+        FloorData head = Dungeon.FindFloorByName("Depths_Entrance");
+        TickUntil(() => Player.currentFloorGuid == head.guid, 900);
+
+        Assert.Equal(new[] { "Prologue", "Prologue_Depths" }, Dungeon.sortedStages);
+        Assert.Equal(head.guid, Player.currentFloorGuid);
+        // Players entering together are spread within a unit around the starting point.
+        Vector3 start = FloorGenerator.FindByGuid(head.guid).FindSpawnPoint("FLOORSTARTING").SpawnPoint;
+        Assert.InRange(Vector3.Distance(start, Player.transform.position), 0f, 1f);
+        Assert.Equal(1, Dungeon.dungeonEnvironment["IsInDungeon"]);
+        Assert.True(Dungeon.isRunStarted);
+        Assert.Equal(1, Dungeon.GetStageProgress("Prologue_Depths"));
+        Assert.All(head.connectionToOtherFloors, guid => Assert.Equal("Depths_Battle", Dungeon.generatedFloors[guid].name));
+
+        // The stage is made once.
+        int floors = Dungeon.generatedFloors.Count;
+        Dungeon.LoadStage("Prologue_Depths");
+        Assert.Equal(floors, Dungeon.generatedFloors.Count);
+    }
+
+    /// <summary>
+    /// Tiles and props of a generated floor, relative to the floor's position.
+    /// </summary>
+    static string Snapshot(TileFloorGenerator floor)
+    {
+        var cells = new List<string>();
+        foreach (Tilemap map in new[] { floor.ground, floor.wall, floor.roof })
+        {
+            map.CompressBounds();
+            BoundsInt b = map.cellBounds;
+            for (int x = b.min.x; x < b.max.x; x++)
+            {
+                for (int y = b.min.y; y < b.max.y; y++)
+                {
+                    TileBase tile = map.GetTile(new Vector3Int(x, y, 0));
+                    if (tile)
+                    {
+                        cells.Add(map.name + x + "," + y + tile.name);
+                    }
+                }
+            }
+        }
+        var props = new List<Component>();
+        props.AddRange(UnityEngine.Object.FindObjectsByType<BreakableProp>(FindObjectsSortMode.None));
+        props.AddRange(UnityEngine.Object.FindObjectsByType<AreaSpawnPointProp>(FindObjectsSortMode.None));
+        props.AddRange(UnityEngine.Object.FindObjectsByType<RoomDoor>(FindObjectsSortMode.None));
+        foreach (Component prop in props)
+        {
+            Vector3 at = prop.transform.position - floor.transform.position;
+            if (Mathf.Abs(at.x) < 250 && Mathf.Abs(at.y) < 250)
+            {
+                cells.Add(prop.name + at);
+            }
+        }
+        cells.Sort(StringComparer.Ordinal);
+        return string.Join(";", cells);
+    }
+
+    [Fact]
+    public void ProceduralFloorIsMadeFromItsSeed()
+    {
+        StartHost();
+        errors.Clear();
+        StageEntity stage = Dungeon.FindStage("Prologue");
+        FloorData original = Dungeon.FindFloorByName("Prologue_Dungeon");
+        // Two more layouts of the stage on rows of their own: one from the run's stage seed again
+        // (LoadDungeon's first draw from the destiny seed), one from another seed.
+        int stageSeed = new System.Random(Dungeon.DestinySeed).Next();
+        FloorData again = stage.GenerateStage(Dungeon, stageSeed, 3, true, true, false, "", 0)[1];
+        FloorData other = stage.GenerateStage(Dungeon, stageSeed + 1, 5, true, true, false, "", 0)[1];
+        Assert.Equal(original.seed, again.seed);
+        Dungeon.generatedFloors.Add(again.guid, again);
+        Dungeon.generatedFloors.Add(other.guid, other);
+
+        var floors = new List<TileFloorGenerator>();
+        foreach (FloorData data in new[] { original, again, other })
+        {
+            Dungeon.FloorAlloc(data.guid);
+            floors.Add((TileFloorGenerator)FloorGenerator.FindByGuid(data.guid));
+        }
+        TickUntil(() => floors.All(f => f.GenerateSuccess), 3000);
+
+        Assert.All(floors, f => Assert.True(f.GenerateSuccess));
+        Assert.Equal(new Vector3(original.globalX * 500f, original.globalY * 500f), floors[0].transform.position);
+        string first = Snapshot(floors[0]);
+        Assert.Contains("Wall", first);
+        Assert.Equal(first, Snapshot(floors[1]));
+        Assert.NotEqual(first, Snapshot(floors[2]));
+        // The entrance room holds the floor's starting point; the entrance, the exit and every
+        // combat preset were placed.
+        Assert.NotNull(floors[0].FindSpawnPoint("FLOORSTARTING"));
+        Assert.Equal(5, floors[0].CreateHUDMapUI().Count());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void PlayerArrivesOnTheStartFloorAndMovesToAnother()
+    {
+        StartHost();
+        FloorGenerator start = FloorOf("Prologue_Start");
+        Assert.Equal(start.guid, Player.currentFloorGuid);
+        Assert.Equal(start.FindSpawnPoint("FLOORSTARTING").SpawnPoint, Player.transform.position);
+
+        FloorData next = Dungeon.FindFloorByName("Prologue_Dungeon");
+        Dungeon.MoveFloor(Player, next.guid);
+        TickUntil(() => Player.currentFloorGuid == next.guid, 600);
+
+        FloorGenerator floor = FloorGenerator.FindByGuid(next.guid);
+        Assert.Equal(next.guid, Player.currentFloorGuid);
+        Assert.Equal(floor.FindSpawnPoint("FLOORSTARTING").SpawnPoint, Player.transform.position);
+        Assert.Equal(next.guid, Dungeon.eachPlayersPosition[Player.netId]);
+        Assert.Equal(next.guid, Player.floorTravelHistory[^1]);
+        // Nobody is left on the start floor, so it was released.
+        Tick(2);
+        Assert.False(start);
+    }
+
+    [Fact]
+    public void PlayerUsesTheStairWithinReachToGoDown()
+    {
+        StartHost();
+        FloorGenerator start = FloorOf("Prologue_Start");
+        Interactable stair = start.GetComponentInChildren<DungeonStairCustom>().GetComponent<Interactable>();
+        string down = Dungeon.FindFloorByName("Prologue_Dungeon").guid;
+
+        // Out of reach the key does nothing.
+        Press("Interactive");
+        Tick(30);
+        Assert.False(stair.IsHighlighted);
+        Assert.Equal(start.guid, Player.currentFloorGuid);
+
+        Player.ReqSetPosition(stair.transform.position + Vector3.down, true);
+        Tick(10);
+        Assert.True(stair.IsHighlighted);
+        Press("Interactive");
+        TickUntil(() => Player.currentFloorGuid == down, 600);
+
+        Assert.Equal(down, Player.currentFloorGuid);
+        Assert.Equal(FloorGenerator.FindByGuid(down).FindSpawnPoint("FLOORSTARTING").SpawnPoint, Player.transform.position);
+    }
+
+    [Fact]
+    public void JarBreaksOnceItsHPIsGoneAndIsTakenAway()
+    {
+        StartHost();
+        FloorGenerator start = FloorOf("Prologue_Start");
+        GameObject made = start.CreateProp(77, PropDatabase.FindPropById("Breakable_Jar"), start.transform.position, Vector3.one);
+        BreakableProp jar = made.GetComponent<BreakableProp>();
+        int broken = 0;
+        jar.OnBreak += p => broken++;
+        DamageInstance Hit(float damage) => DamageInstance.GetDamage(Player, "Test", jar.transform.position, -1L, damage);
+
+        Assert.Equal(EApplyDamageResult.Success, jar.ApplyDamage(Hit(0f)));
+        Assert.Equal(9f, jar.hp);
+        jar.SetCanBeBroken(false);
+        Assert.Equal(EApplyDamageResult.Fail_Absolute, jar.ApplyDamage(Hit(50f)));
+        Assert.False(jar.IsBroken);
+        jar.SetCanBeBroken(true);
+        jar.ApplyDamage(Hit(50f));
+
+        Assert.True(jar.IsBroken);
+        Assert.Equal(EApplyDamageResult.Fail_Absolute, jar.ApplyDamage(Hit(50f)));
+        Assert.Equal(1, broken);
+        Assert.Equal(1, SaveManager.CurrentRun.GetInt("Breakable_Jar_BROKEN", 0));
+        Tick(60);
+        Assert.True(jar);
+        Tick(70);
+        Assert.False(jar);
+    }
+
+    [Fact]
+    public void SpikeTrapHitsThePlayerStandingOnItOnce()
+    {
+        StartHost();
+        FloorGenerator start = FloorOf("Prologue_Start");
+        Vector3 at = start.transform.position + new Vector3(5f, 0f);
+        Trap_Spike trap = start.CreateProp(5, PropDatabase.FindPropById("Trap_Spike"), at, Vector3.one).GetComponent<Trap_Spike>();
+        float hp = Player.hp;
+
+        // Not yet set off: stepping on it does nothing.
+        Player.ReqSetPosition(at, true);
+        Tick(90);
+        Assert.Equal(hp, Player.hp);
+
+        // A battle in the room makes it available.
+        trap.SetAvailable(true);
+        Tick(90);
+
+        Assert.Equal(hp - 30f, Player.hp);
+        // The spikes stay up a while longer but hit each body once a firing.
+        Tick(30);
+        Assert.Equal(hp - 30f, Player.hp);
+    }
+
+    [Fact]
+    public void SignSaysItsLinesOneAfterAnotherWhenRead()
+    {
+        StartHost();
+        SImpleConversationProp sign = FloorOf("Prologue_Start").GetComponentInChildren<SImpleConversationProp>();
+        UI_SpeechBubble Bubble() => UnityEngine.Object.FindObjectsByType<UI_SpeechBubble>(FindObjectsSortMode.None)
+            .SingleOrDefault(b => b.IsSpawned && b.speaker == sign.transform);
+        Player.ReqSetPosition(sign.transform.position + Vector3.down, true);
+        Tick(10);
+
+        Press("Interactive");
+
+        Assert.Same(sign, SImpleConversationProp.CurrentConversationProp);
+        UI_SpeechBubble first = Bubble();
+        Assert.Equal(sign.lines[0].ToString(), first.Context);
+        // Reading it again while it talks starts nothing new.
+        Press("Interactive");
+        Assert.Same(first, Bubble());
+
+        TickUntil(() => Bubble() && Bubble().Context == sign.lines[1].ToString(), 300);
+        Assert.Equal(sign.lines[1].ToString(), Bubble().Context);
+        TickUntil(() => !SImpleConversationProp.CurrentConversationProp, 300);
+        Assert.Null(Bubble());
+        Assert.Null(SImpleConversationProp.CurrentConversationProp);
+    }
+}

@@ -1,0 +1,237 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The HUD as the scene holds it: the player's HP bar, the system message and the game log, the attack
+/// warnings AOEWarningFactory takes from the UI pool, and speech bubbles.
+/// </summary>
+public class HudTests : UITest
+{
+    [Fact]
+    public void HudFollowsTheHostsPlayer()
+    {
+        PlayerAvatar player = StartHostWithPlayer();
+        // the join line in the game log
+        UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
+        Assert.Contains(log.Logs, l => l.text == "Tester joined the game." && l.color == Color.yellow);
+
+        // the HP bar
+        UI_HPBar bar = UIManager.Instance.GetElement<UI_PlayerHP>().hpBar;
+        Tick();
+        Assert.Same(player, bar.Target);
+        float max = player.MaxHp;
+        Assert.True(max > 1 && player.hp == max);
+        Assert.Equal(1f, bar.valueImage.fillAmount, 3);
+        Assert.Equal($"{max}/{max}", bar.valueText.text);
+
+        // a hit as the dev command line's DAMAGE gives it (1 point to player 0)
+        Submit(UIManager.Instance.GetElement<UI_DevCommandlinePanel>(), "DAMAGE 0");
+        Assert.Equal(max - 1, player.hp);
+        Assert.Equal((max - 1) / max, bar.valueImage.fillAmount, 3);
+        Assert.Equal($"{max - 1}/{max}", bar.valueText.text);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void DevCommandLineAddsMoneyToThePlayer()
+    {
+        PlayerAvatar player = StartHostWithPlayer();
+        int money = player.Money;
+        Submit(UIManager.Instance.GetElement<UI_DevCommandlinePanel>(), "ADDMONEY 150");
+        Assert.Equal(money + 150, player.Money);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void SystemMessageShowsTheLineThenFadesAndClosesAndIsLogged()
+    {
+        BuildUI(typeof(GameLogWriter));
+        UI_SystemMessage message = UIManager.Instance.GetElement<UI_SystemMessage>();
+        UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
+
+        message.Open("The door is locked.", 1f);
+        Assert.True(message.IsOpened);
+        Assert.Equal("The door is locked.", message.messageText.text);
+        Assert.Equal(0f, message.canvasGroup.alpha);
+        Tick(10);
+        Assert.Equal(1f, message.canvasGroup.alpha);
+        // it went into the game log as well, in white
+        UI_HUDLogViewer.LogLine line = log.Logs.Single();
+        Assert.Equal("The door is locked.", line.textObject.text);
+        Assert.True(line.textObject.gameObject.activeSelf);
+        Assert.Equal(Color.white, line.textObject.color);
+
+        // a new line replaces the shown one and restarts its time; this one stays out of the log
+        Tick(40);
+        message.Open("Not now.", 1f, false);
+        Assert.Equal("Not now.", message.messageText.text);
+        Tick(50);
+        Assert.True(message.IsOpened);
+        Assert.Equal(1f, message.canvasGroup.alpha);
+        Assert.Single(log.Logs);
+        // after its time it fades out and closes
+        Tick(15);
+        Assert.True(message.IsOpened && message.canvasGroup.alpha < 1f);
+        Tick(20);
+        Assert.False(message.IsOpened);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void GameLogShowsWhatTheGameWritesAndFades()
+    {
+        BuildUI(typeof(GameLogWriter));
+        UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
+        UI_DevCommandlinePanel dev = UIManager.Instance.GetElement<UI_DevCommandlinePanel>();
+
+        // the dev command line writes its usage (yellow) and its errors (red) to the game log
+        Submit(dev, "WARNINGTEST circle");
+        Submit(dev, "WARNINGTEST hexagon 3");
+        Assert.Equal(2, log.Logs.Count);
+        Assert.StartsWith("사용법: WARNINGTEST", log.Logs[0].textObject.text);
+        Assert.Equal(Color.yellow, log.Logs[0].textObject.color);
+        Assert.Equal("알 수 없는 형태: hexagon", log.Logs[1].textObject.text);
+        Assert.Equal(Color.red, log.Logs[1].textObject.color);
+        Assert.All(log.Logs, l => Assert.Same(log.logContent, l.textObject.transform.parent));
+
+        // lines fade out after their time, and all show again while the log is opened (chat)
+        Tick((int)((log.logShowTime + log.logFadeTime) * 60) + 2);
+        Assert.All(log.Logs, l => Assert.Equal(0f, l.textObject.color.a));
+        log.SetTransparency(false);
+        Tick();
+        Assert.All(log.Logs, l => Assert.Equal(1f, l.textObject.color.a));
+        Assert.Equal(1f, log.backgroundGroup.alpha);
+
+        // only the last maxLogCount lines are kept
+        for (int i = 0; i < log.maxLogCount + 5; i++)
+        {
+            GameLogWriter.Instance.WriteLog("line " + i);
+        }
+        Assert.Equal(log.maxLogCount, log.Logs.Count);
+        Assert.Equal("line 5", log.Logs[0].text);
+        Tick();
+        Assert.Equal(log.maxLogCount, log.logContent.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Length);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void AOEWarningShowsOnTheGroundAndEnds()
+    {
+        BuildUI();
+        Vector3 at = new Vector3(4, 2, 0);
+        UI_AOEWarning_Rectangle warning = AOEWarningFactory.CreateAoe_Rectangle(Vector3.zero, at, AOEWarningFactory.HostileWarningColor, new Vector2(2, 1), 0.5f);
+
+        Assert.True(warning.IsSpawned);
+        Assert.Same(Root("GroundWorldRoot").transform, warning.transform.parent);
+        Assert.Equal(at, warning.transform.position);
+        Assert.Equal(new Vector2(32, 16), warning.areaImage.rectTransform.sizeDelta);
+        Assert.Equal(AOEWarningFactory.HostileWarningColor, warning.areaImage.color);
+        Assert.True(warning.Contains(at + new Vector3(0.9f, 0.4f)));
+        Assert.False(warning.Contains(at + new Vector3(0f, 0.6f)));
+
+        // it stays for its time, then goes back to the pool
+        Tick(27);
+        Assert.True(warning.IsSpawned);
+        Tick(5);
+        Assert.False(warning.IsSpawned);
+
+        // the pool hands the same one out again, with its time restarted; turned, the area turns with it
+        UI_AOEWarning_Rectangle again = AOEWarningFactory.CreateAoe_Rectangle(at, at, 90f, Color.yellow, new Vector2(2, 1), 0.5f);
+        Assert.Same(warning, again);
+        Assert.True(again.IsSpawned);
+        Assert.True(again.Contains(at + new Vector3(0.4f, 0.9f)));
+        Assert.False(again.Contains(at + new Vector3(0.9f, 0f)));
+        // ended early by its owner
+        again.forceEnd();
+        Tick();
+        Assert.False(again.IsSpawned);
+
+        // a shape's warning (no pooled prefab of it) is made on the ground and destroyed when it ends
+        UI_AOEWarning_Procedural pacman = (UI_AOEWarning_Procedural)AOEWarningFactory.CreateAoe_Procedural(new Pacman(8f, 0f, 90f), at, AOEWarningFactory.HostileWarningColor, 1, 0.5f);
+        Assert.Same(Root("GroundWorldRoot").transform, pacman.transform.parent);
+        Assert.Equal(new Vector2(256, 256), pacman.areaImage.rectTransform.sizeDelta);
+        Assert.True(pacman.Contains(at + new Vector3(-4, 0)));
+        Assert.False(pacman.Contains(at + new Vector3(4, 0)));
+        Tick(27);
+        Assert.True(pacman && pacman.IsSpawned);
+        Tick(6);
+        Assert.False(pacman);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void CircleWarningPlaysItsSizeAndEndsThroughItsAnimation()
+    {
+        BuildUI();
+        Vector3 at = new Vector3(-3, 1, 0);
+        UI_AOEWarning_Circle circle = (UI_AOEWarning_Circle)AOEWarningFactory.CreateAoe_Circle(Vector3.zero, at, AOEWarningFactory.HostileWarningColor, 2f, 0.5f);
+        Assert.True(circle.IsSpawned);
+        Assert.Equal(at, circle.transform.position);
+        Assert.Equal(new Vector2(64, 64), circle.areaImage.rectTransform.sizeDelta);
+        Tick(2);
+        Assert.Equal("IDLE32", circle.animator.CurrentStateName);
+
+        // after its time the end animation plays, and its last frame takes the warning away
+        Tick(28);
+        Assert.Equal("END32", circle.animator.CurrentStateName);
+        Assert.True(circle.IsSpawned);
+        Tick(10);
+        Assert.False(circle.IsSpawned);
+
+        // the pooled one starts over from IDLE with the size it is given
+        UI_AOEWarning_Circle small = (UI_AOEWarning_Circle)AOEWarningFactory.CreateAoe_Circle(at, at, Color.yellow, 1f, 0.2f);
+        Assert.Equal("IDLE", small.animator.CurrentStateName);
+        Assert.Equal(new Vector2(48, 48), small.areaImage.rectTransform.sizeDelta);
+        Tick(2);
+        Assert.Equal("IDLE24", small.animator.CurrentStateName);
+        Tick(24);
+        Assert.False(small.IsSpawned);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void SpeechBubbleTypesOutFollowsItsSpeakerAndGoes()
+    {
+        BuildUI();
+        Transform speaker = new GameObject("Speaker").transform;
+        speaker.position = new Vector3(3, 4, 0);
+
+        UI_SpeechBubble bubble = UnitAvatar.CreateSpeechBubble(ESpeechBubbleType.Normal, speaker, 1f, "Bob", "Hello there", true, 0.5f);
+        Assert.True(bubble.IsSpawned);
+        Assert.Same(Root("WorldRoot").transform, bubble.transform.parent);
+        Assert.Equal("Bob", bubble.nameText.text);
+        Assert.True(bubble.nameRoot.activeSelf && bubble.pointObject.activeSelf);
+        Assert.Equal("Hello there", bubble.speechText.text);
+        Assert.Equal(0, bubble.speechText.maxVisibleCharacters);
+
+        // the text types out (30 letters a second) while the bubble follows its speaker
+        Tick(10);
+        Assert.Equal(new Vector3(3, 5, 0), bubble.transform.position);
+        Assert.Equal(5, bubble.speechText.maxVisibleCharacters);
+        speaker.position = new Vector3(-2, 0, 0);
+        Tick();
+        Assert.Equal(new Vector3(-2, 1, 0), bubble.transform.position);
+        Assert.False(bubble.IsEOS);
+        Tick(12);
+        Assert.True(bubble.IsEOS);
+        Assert.True(bubble.speechText.maxVisibleCharacters >= "Hello there".Length);
+
+        // it goes its time after the text is out
+        Tick(25);
+        Assert.True(bubble.IsSpawned);
+        Tick(10);
+        Assert.False(bubble.IsSpawned);
+
+        // without a name; a skip shows the text at once; a time of 0 stays until despawned
+        UI_SpeechBubble quiet = UnitAvatar.CreateSpeechBubbleCustomPosition(Vector3.zero, ESpeechBubbleType.Normal, 1f, "Bob", "...", false, 0f, false);
+        Assert.False(quiet.nameRoot.activeSelf || quiet.pointObject.activeSelf);
+        quiet.Skip();
+        Assert.True(quiet.IsEOS);
+        Tick(120);
+        Assert.True(quiet.IsSpawned);
+        quiet.Despawn();
+        Assert.False(quiet.IsSpawned);
+        Assert.Empty(errors);
+    }
+}

@@ -1,0 +1,212 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HeathenEngineering.SteamworksIntegration;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The game's Steam-facing code: the party lobby, achievements, the cloud-save comparison of the title, and the
+/// purchase and DLC checks, against the Steam stand-in (one signed-in user, no purchases).
+/// </summary>
+public class LobbyTests : GameTest
+{
+    #region Lobby
+
+    // The multiplayer panel's listen toggle opens the party: a Steam lobby made through the SteamManager's
+    // LobbyManager, owned by the host, who is its member; the authenticator then admits players. Turning it
+    // off leaves the lobby and closes the room.
+    [Fact]
+    public void ListenToggleMakesAndLeavesThePartyLobby()
+    {
+        TestHost.Start();
+        LobbyManager lobbyManager = SingletonObject.Find("SteamManager").GetComponent<LobbyManager>();
+        UI_MultiplayerAllowListenToggle toggle = new GameObject("AllowListenToggle").AddComponent<UI_MultiplayerAllowListenToggle>();
+        try
+        {
+            toggle.SetListenState(true);
+            Tick();
+            Assert.True(lobbyManager.HasLobby && lobbyManager.IsPlayerOwner);
+            Assert.Equal(new[] { UserData.Me }, lobbyManager.Members.Select(m => m.user));
+            Assert.True(BratavexNetworkAuthenticator.allowConnection);
+
+            toggle.SetListenState(false);
+            Tick();
+            Assert.False(lobbyManager.HasLobby);
+            Assert.False(BratavexNetworkAuthenticator.allowConnection);
+        }
+        finally
+        {
+            BratavexNetworkAuthenticator.allowConnection = true;
+        }
+    }
+
+    // An accepted invite is checked against the invited lobby's data before joining: a lobby of another game
+    // version is refused, and so is any lobby while this player is in the prologue, which blocks multiplayer;
+    // the reason is shown as a system message and the player stays out of the lobby.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void InvitedLobbyIsCheckedByItsDataBeforeJoining(bool sameVersion)
+    {
+        TestHost.Start();
+        GameObject steamManager = SingletonObject.Find("SteamManager");
+        LobbyManager lobbyManager = steamManager.GetComponent<LobbyManager>();
+        // the inviting host's lobby, with the data its multiplayer panel writes
+        LobbyManager inviter = new GameObject("InvitingHost").AddComponent<LobbyManager>();
+        inviter.Create();
+        Tick();
+        LobbyData invited = inviter.Lobby;
+        invited.GameVersion = sameVersion ? Application.version : Application.version + "-other";
+        invited["Chapter"] = "0";
+
+        steamManager.GetComponent<SteamInvitation>().HandleLobbyInviteAccepted(invited, UserData.Me);
+        Tick(3);
+
+        Assert.False(lobbyManager.HasLobby);
+        UI_SystemMessage message = UIManager.Instance.GetElement<UI_SystemMessage>();
+        Assert.True(message.IsOpened);
+        Assert.Equal(sameVersion, message.messageText.text == "Multiplayer is not available during the prologue.");
+    }
+
+    #endregion
+
+    #region Achievements
+
+    // An achievement tied to a destiny switch unlocks on Start only once the save has that switch; one
+    // without a switch unlocks whenever its scene starts.
+    [Theory]
+    [InlineData("", false, true)]
+    [InlineData("Chapter1Clear", false, false)]
+    [InlineData("Chapter1Clear", true, true)]
+    public void AchievementOnStartFollowsItsDestinySwitch(string destinySwitch, bool switchSet, bool unlocked)
+    {
+        SaveManager.CreateNew(TestHost.Profile);
+        SwitchManager.SetDestinySwitch("Chapter1Clear", switchSet);
+        GameObject scene = new GameObject("Ending");
+        scene.SetActive(false);
+        UnlockSteamAchievementOnStart achievement = scene.AddComponent<UnlockSteamAchievementOnStart>();
+        SetSerialized(achievement, "relatedDestinySwitchId", destinySwitch);
+        SetSerialized(achievement, "achievementId", "CHAPTER1_CLEAR");
+        scene.SetActive(true);
+        Tick();
+
+        Assert.Equal(unlocked, AchievementData.Get("CHAPTER1_CLEAR").IsAchieved);
+    }
+
+    // The hard mode achievements go by the best hard mode point over every costume (12 and 20 give 20): the
+    // 1 and 15 tiers unlock, the 30 tier does not.
+    [Fact]
+    public void HardModeAchievementsUnlockByTheBestCostumePoint()
+    {
+        TestHost.MakeObject("GameDataLoader");
+        SaveManager.CreateNew(TestHost.Profile);
+        string[] costumes = CostumeDatabase.GetAll().Select(c => c.id).Take(2).ToArray();
+        Assert.Equal(2, costumes.Length);
+        SaveManager.Current.SetInt("HardModeClearedHighestPoint_Costume_" + costumes[0], 12);
+        SaveManager.Current.SetInt("HardModeClearedHighestPoint_Costume_" + costumes[1], 20);
+
+        new GameObject("HardModeAchievements").AddComponent<UnlockSteamAchievementOnStart_HardMode>();
+        Tick();
+
+        Assert.True(AchievementData.Get("HARD_MODE_1").IsAchieved);
+        Assert.True(AchievementData.Get("HARD_MODE_15").IsAchieved);
+        Assert.False(AchievementData.Get("HARD_MODE_30").IsAchieved);
+    }
+
+    static void SetSerialized(Component component, string field, object value)
+    {
+        component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(component, value);
+    }
+
+    #endregion
+
+    #region Cloud saves
+
+    // The title compares each save in Steam Cloud with the local one; when they differ it asks which to keep.
+    // Keeping the cloud's writes it over the local file, keeping the local one uploads it; the run's TMP save
+    // follows the same side.
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void TitleKeepsTheChosenSideOfADifferingCloudSave(bool keepCloud)
+    {
+        // a Steam Cloud folder holding only this test's files (inside the tests' save folder)
+        string cloudFolder = Path.Combine(SaveData.CommonPath, "cloud-" + Guid.NewGuid().ToString("N"));
+        string previous = Environment.GetEnvironmentVariable("GAME_STEAM_CLOUD_DIR");
+        Environment.SetEnvironmentVariable("GAME_STEAM_CLOUD_DIR", cloudFolder);
+        try
+        {
+            var (localMain, cloudMain) = DivergedSave("NETCLOUD");
+            var (localTmp, cloudTmp) = DivergedSave("NETCLOUDTMP");
+
+            TestHost.MakeObjects("Scenes/Title", null, withTitle: true);
+            UI_CloudSaveComparer comparer = null;
+            for (int i = 0; i < 120 && (comparer == null || !comparer.IsOpened); i++)
+            {
+                Tick();
+                comparer = UnityEngine.Object.FindObjectOfType<UI_CloudSaveComparer>(true);
+            }
+            Assert.True(comparer.IsOpened);
+            if (keepCloud)
+            {
+                comparer.OnClickCloudButton();
+            }
+            else
+            {
+                comparer.OnClickLocakButton();
+            }
+            Tick(30);
+
+            string main = keepCloud ? cloudMain : localMain, tmp = keepCloud ? cloudTmp : localTmp;
+            Assert.Equal(main, File.ReadAllText(Path.Combine(SaveData.CommonPath, "NETCLOUD.sav")));
+            Assert.Equal(main, File.ReadAllText(Path.Combine(cloudFolder, "NETCLOUD.sav")));
+            Assert.Equal(tmp, File.ReadAllText(Path.Combine(SaveData.CommonPath, "NETCLOUDTMP.sav")));
+            Assert.Equal(tmp, File.ReadAllText(Path.Combine(cloudFolder, "NETCLOUDTMP.sav")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GAME_STEAM_CLOUD_DIR", previous);
+        }
+    }
+
+    // A save written to Steam Cloud and then again on this machine only (no SteamManager yet): the two copies
+    // differ in their date and player name.
+    static (string local, string cloud) DivergedSave(string file)
+    {
+        SaveData save = new SaveData(true, ".sav");
+        save.CreateNew(file);
+        save.SetString("PlayerName", "CloudPlayer");
+        save.Save();
+        string cloud = File.ReadAllText(Path.Combine(SaveData.CommonPath, file + ".sav"));
+        HeathenEngineering.SteamworksIntegration.API.RemoteStorage.Client.FileWrite(file + ".sav", cloud, System.Text.Encoding.UTF8);
+        System.Threading.Thread.Sleep(5);
+        save.SetString("PlayerName", "LocalPlayer");
+        save.Save();
+        return (File.ReadAllText(Path.Combine(SaveData.CommonPath, file + ".sav")), cloud);
+    }
+
+    #endregion
+
+    #region Purchases
+
+    // The stand-in account owns no purchase: the host's player is not marked as an early access buyer (its
+    // earliest purchase time is 0), and a DLC costume stays locked until unlocked in game.
+    [Fact]
+    public void PurchaseAndDlcChecksRefuseAnUnpaidAccount()
+    {
+        PlayerAvatar player = TestHost.Start();
+        CostumeEntity dlcCostume = ScriptableObject.CreateInstance<CostumeEntity>();
+        dlcCostume.id = "NetTestDlcCostume";
+        dlcCostume.costumeType = ECostumeUnlockType.Dungreed;
+        dlcCostume.dlcAppId = 2500000;
+        CostumeDatabase.Register(dlcCostume);
+
+        Assert.False(player.GetComponent<PlayerSpawner>().isEAPlayer);
+        Assert.False(CostumeDatabase.IsDungreedDlcOwned());
+        Assert.False(UI_CostumePanel.IsAvailable(dlcCostume));
+    }
+
+    #endregion
+}

@@ -1,0 +1,498 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The game's networking: its message encoding (GeneratedNetworkCode), a host started through its network
+/// manager and authenticator, a second player joining, weaved commands and RPCs, SyncVar hooks.
+/// </summary>
+public class NetworkTests : GameTest
+{
+    #region Encoding
+
+    public static IEnumerable<object[]> GeneratedPairs() =>
+        typeof(GeneratedNetworkCode).GetMethods(BindingFlags.Public | BindingFlags.Static)
+            .Where(m => m.Name.StartsWith("_Write_"))
+            .Select(m => new object[] { m.Name.Substring("_Write_".Length) });
+
+    // Every _Write_X of the game's generated code is read back by its _Read_X to the same value, consuming
+    // exactly what was written; the same holds through the Writer<T>/Reader<T> delegates InitReadWriters sets.
+    [Theory]
+    [MemberData(nameof(GeneratedPairs))]
+    public void GeneratedWriterAndReaderRoundTrip(string name)
+    {
+        MethodInfo write = typeof(GeneratedNetworkCode).GetMethod("_Write_" + name);
+        Type type = write.GetParameters()[1].ParameterType;
+        MethodInfo read = typeof(GeneratedNetworkCode).GetMethod("_Read_" + name)
+            ?? typeof(GeneratedNetworkCode).GetMethods().Single(m => m.Name.StartsWith("_Read_") && m.ReturnType == type);
+        seed = 0;
+        object value = Sample(type);
+
+        NetworkWriter writer = new NetworkWriter();
+        write.Invoke(null, new[] { writer, value });
+        NetworkReader reader = new NetworkReader(writer.ToArray());
+        object back = read.Invoke(null, new object[] { reader });
+        AssertSameValue(value, back, name);
+        Assert.Equal(0, reader.Remaining);
+
+        // as the game's weaved code sends it: writer.Write<T> / reader.Read<T>
+        EngineLoop.Initialize();
+        NetworkWriter viaDelegate = new NetworkWriter();
+        typeof(NetworkWriter).GetMethod("Write").MakeGenericMethod(type).Invoke(viaDelegate, new[] { value });
+        Assert.Equal(writer.ToArray(), viaDelegate.ToArray());
+        NetworkReader delegateReader = new NetworkReader(viaDelegate.ToArray());
+        AssertSameValue(value, typeof(NetworkReader).GetMethod("Read").MakeGenericMethod(type).Invoke(delegateReader, null), name);
+        Assert.Empty(errors);
+    }
+
+    int seed;
+
+    // A value of the type with every serialized field set to something other than its default, each field
+    // of a record to another value (so fields read in the wrong order show).
+    object Sample(Type type)
+    {
+        int k = ++seed;
+        if (type == typeof(bool)) return k % 2 == 1;
+        if (type == typeof(byte)) return (byte)(200 + k);
+        if (type == typeof(sbyte)) return (sbyte)(-7 - k);
+        if (type == typeof(short)) return (short)(-1234 - k);
+        if (type == typeof(ushort)) return (ushort)(54321 + k);
+        if (type == typeof(int)) return -123456 - k;
+        if (type == typeof(uint)) return 3000000000u + (uint)k;
+        if (type == typeof(long)) return -5000000000000L - k;
+        if (type == typeof(ulong)) return 10000000000000000000UL + (ulong)k;
+        if (type == typeof(float)) return 1.25f + k;
+        if (type == typeof(double)) return 2.5 + k;
+        if (type == typeof(string)) return "value" + k;
+        if (type == typeof(Vector2)) return new Vector2(1.5f, -2.5f + k);
+        if (type == typeof(Vector3)) return new Vector3(1.5f, -2.5f, 3.25f + k);
+        if (type == typeof(Quaternion)) return new Quaternion(0.1f, 0.2f, 0.3f, 0.9f);
+        if (type == typeof(Color)) return new Color(0.1f, 0.2f, 0.3f, 0.4f);
+        if (type == typeof(Uri)) return new Uri("kcp://host" + k + ":7777");
+        if (type == typeof(ArraySegment<byte>)) return new ArraySegment<byte>(new byte[] { 9, 8, (byte)k });
+        if (type.IsEnum)
+        {
+            Array values = Enum.GetValues(type);
+            return values.Length > 1 ? values.GetValue(1 + k % (values.Length - 1)) : Activator.CreateInstance(type);
+        }
+        if (type.IsArray)
+        {
+            Array array = Array.CreateInstance(type.GetElementType(), 2);
+            for (int i = 0; i < 2; i++) array.SetValue(Sample(type.GetElementType()), i);
+            return array;
+        }
+        // references to spawned objects travel as ids; none is spawned here
+        if (typeof(UnityEngine.Object).IsAssignableFrom(type)) return null;
+
+        FieldInfo[] fields = SerializedFields(type);
+        if (fields.Any(f => f.IsInitOnly))
+        {
+            ConstructorInfo ctor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            return ctor.Invoke(ctor.GetParameters().Select(p => Sample(p.ParameterType)).ToArray());
+        }
+        object value = type.IsValueType || type.GetConstructor(Type.EmptyTypes) == null
+            ? RuntimeHelpers.GetUninitializedObject(type)
+            : Activator.CreateInstance(type);
+        foreach (FieldInfo field in fields) field.SetValue(value, Sample(field.FieldType));
+        foreach (PropertyInfo property in SerializedProperties(type)) property.SetValue(value, Sample(property.PropertyType));
+        return value;
+    }
+
+    static FieldInfo[] SerializedFields(Type type) =>
+        type.GetFields(BindingFlags.Public | BindingFlags.Instance).Where(f => !f.IsNotSerialized).ToArray();
+
+    // the game's records that keep their values in properties (the generated code sets them by name)
+    static PropertyInfo[] SerializedProperties(Type type) => type.Assembly != typeof(GeneratedNetworkCode).Assembly
+        ? new PropertyInfo[0]
+        : type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            .Where(p => p.GetIndexParameters().Length == 0 && p.GetSetMethod() != null && p.GetGetMethod() != null).ToArray();
+
+    static void AssertSameValue(object expected, object actual, string path)
+    {
+        if (expected == null || actual == null || expected is UnityEngine.Object)
+        {
+            Assert.True(ReferenceEquals(expected, actual) || (expected == null && actual is UnityEngine.Object o && !o), path);
+            return;
+        }
+        Type type = expected.GetType();
+        if (expected is ArraySegment<byte> segment)
+        {
+            Assert.Equal(segment.ToArray(), ((ArraySegment<byte>)actual).ToArray());
+        }
+        else if (type.IsArray)
+        {
+            Array a = (Array)expected, b = (Array)actual;
+            Assert.True(a.Length == b.Length, path + ".Length");
+            for (int i = 0; i < a.Length; i++) AssertSameValue(a.GetValue(i), b.GetValue(i), path + "[" + i + "]");
+        }
+        else if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Uri) || type.Namespace == "UnityEngine"
+            || SerializedFields(type).Length + SerializedProperties(type).Length == 0)
+        {
+            Assert.True(Equals(expected, actual), path + ": " + expected + " != " + actual);
+        }
+        else
+        {
+            foreach (FieldInfo field in SerializedFields(type)) AssertSameValue(field.GetValue(expected), field.GetValue(actual), path + "." + field.Name);
+            foreach (PropertyInfo property in SerializedProperties(type)) AssertSameValue(property.GetValue(expected), property.GetValue(actual), path + "." + property.Name);
+        }
+    }
+
+    #endregion
+
+    #region Host and joining
+
+    // The host's own player comes from the network manager's player prefab through PlayerSpawner, with what
+    // the player's local data sent in CmdSetDefaultPlayerData.
+    [Fact]
+    public void HostSpawnsItsPlayerThroughPlayerSpawner()
+    {
+        PlayerAvatar player = TestHost.Start();
+
+        Assert.NotNull(player);
+        Assert.True(player.isLocalPlayer && player.isServer && player.isOwned);
+        Assert.IsType<BratavexNetworkManager>(NetworkManager.singleton);
+        PlayerSpawner spawner = player.GetComponent<PlayerSpawner>();
+        Assert.Equal(new[] { spawner }, PlayerSpawner.MultiplayerList);
+        Assert.True(NetworkServer.spawned.ContainsKey(player.netId));
+        Assert.True(DungeonManager.Instance && NetworkServer.spawned.ContainsKey(DungeonManager.Instance.netId));
+        Assert.Equal(TestHost.PlayerName, player.playerNameSource);
+        Assert.Equal(BratavexNetworkAuthenticator.GetOrCreateHostSelfGuid(), spawner.playerGuid);
+    }
+
+    // A second player's client sends its version first: the authenticator accepts the host's own version
+    // and answers any other (or a closed room) with a refusal; the manager spawns a player only for an
+    // approved connection and drops the others.
+    [Theory]
+    [InlineData(true, true, "SUCCESS_WELCOME_CLIENT")]
+    [InlineData(false, true, "DIFFERENT_VERSION")]
+    [InlineData(true, false, "LOBBY_NOT_CREATED_OR_RUN_ALREADY_STARTED")]
+    public void SecondClientIsAuthenticatedByVersionAndSpawned(bool sameVersion, bool roomOpen, string answer)
+    {
+        TestHost.Start();
+        BratavexNetworkAuthenticator.allowConnection = roomOpen;
+        try
+        {
+            LocalTransport transport = (LocalTransport)Transport.active;
+            int client = transport.ConnectClient();
+            transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage
+            {
+                version = sameVersion ? Application.version : Application.version + "-other",
+                playerGuid = ""
+            });
+            Tick();
+            BratavexNetworkAuthenticator.VersionResponseMessage response =
+                Assert.Single(transport.ReceivedMessages<BratavexNetworkAuthenticator.VersionResponseMessage>(client));
+            Assert.Equal(answer, response.errorMessage);
+            Assert.Equal(answer == "SUCCESS_WELCOME_CLIENT", response.success);
+            Assert.Equal(response.success, !string.IsNullOrEmpty(response.playerGuid));
+
+            transport.SendFromClient(client, new ReadyMessage());
+            transport.SendFromClient(client, new AddPlayerMessage());
+            Tick(5);
+            if (response.success)
+            {
+                NetworkIdentity joined = NetworkServer.connections[client].identity;
+                Assert.NotNull(joined);
+                Assert.Equal(2, PlayerSpawner.MultiplayerList.Count);
+                Assert.Contains(transport.ReceivedMessages<SpawnMessage>(client),
+                    m => m.netId == joined.netId && (m.spawnFlags & SpawnFlags.isOwner) != 0);
+            }
+            else
+            {
+                Assert.False(NetworkServer.connections.ContainsKey(client));
+                Assert.Single(PlayerSpawner.MultiplayerList);
+            }
+        }
+        finally
+        {
+            BratavexNetworkAuthenticator.allowConnection = true;
+        }
+    }
+
+    // Once the room is closed (the run started), only a player coming back with the guid the host gave it is
+    // let in again, as a rejoin, and spawned; a newcomer is refused.
+    [Fact]
+    public void ClosedRoomTakesBackOnlyARejoiningPlayer()
+    {
+        TestHost.Start();
+        LocalTransport transport = (LocalTransport)Transport.active;
+        int first = transport.ConnectClient();
+        string guid = Handshake(transport, first, "").playerGuid;
+        transport.DisconnectClient(first);
+        Tick();
+        BratavexNetworkAuthenticator.allowConnection = false;
+        try
+        {
+            int newcomer = transport.ConnectClient();
+            Assert.Equal("LOBBY_NOT_CREATED_OR_RUN_ALREADY_STARTED", Handshake(transport, newcomer, "").errorMessage);
+
+            int returning = transport.ConnectClient();
+            BratavexNetworkAuthenticator.VersionResponseMessage answer = Handshake(transport, returning, guid);
+            Assert.True(answer.success);
+            Assert.Equal("SUCCESS_WELCOME_REJOIN", answer.errorMessage);
+            Assert.Equal(guid, answer.playerGuid);
+            transport.SendFromClient(returning, new ReadyMessage());
+            transport.SendFromClient(returning, new AddPlayerMessage());
+            Tick(5);
+            Assert.NotNull(NetworkServer.connections[returning].identity);
+        }
+        finally
+        {
+            BratavexNetworkAuthenticator.allowConnection = true;
+        }
+    }
+
+    static BratavexNetworkAuthenticator.VersionResponseMessage Handshake(LocalTransport transport, int client, string playerGuid)
+    {
+        transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage { version = Application.version, playerGuid = playerGuid });
+        Tick();
+        return Assert.Single(transport.ReceivedMessages<BratavexNetworkAuthenticator.VersionResponseMessage>(client));
+    }
+
+    #endregion
+
+    #region Commands, RPCs and SyncVars
+
+    // UnitAvatar's commands sent by a joined client travel as CommandMessages: the registered invoker reads
+    // the arguments (a number, a reference to another player) and runs the command on the sender's own
+    // player; a command for a player the client does not own is refused.
+    [Fact]
+    public void ClientCommandsReachUnitAvatarThroughTheReader()
+    {
+        PlayerAvatar host = TestHost.Start();
+        LocalTransport transport = (LocalTransport)Transport.active;
+        int client = TestHost.Join(transport);
+        PlayerAvatar guest = NetworkServer.connections[client].identity.GetComponent<PlayerAvatar>();
+        host.SetMoney(0);
+
+        SendCommand(transport, client, guest, "System.Void UnitAvatar::CmdSetMoney(System.Int32)", w => w.WriteVarInt(250));
+        SendCommand(transport, client, guest, "System.Void UnitAvatar::CmdGiveMoney(UnitAvatar,System.Int32)", w =>
+        {
+            w.WriteNetworkBehaviour(host);
+            w.WriteVarInt(40);
+        });
+        SendCommand(transport, client, host, "System.Void UnitAvatar::CmdSetMoney(System.Int32)", w => w.WriteVarInt(999));
+        Tick();
+
+        Assert.Equal(210, guest.Money);
+        Assert.Equal(40, host.Money);
+    }
+
+    // A weaved TargetRpc: the host's server shortens the cooldown of its player's Flame Sword Fall charm (as the
+    // crossbow's last combo hit does); the call is written into an RpcMessage for the owner's connection and
+    // the owner's client reads it back into the charm's user code, where the cooldown timer lives.
+    [Fact]
+    public void WeavedTargetRpcReachesTheOwnersCharm()
+    {
+        PlayerAvatar player = TestHost.Start();
+        player.Inventory.AddItemAtPosition(new ItemMetadata(1, FlameSwordFallItem, 1), new ItemPosition(0, 0));
+        Charm_FlameSwordFall charm = Assert.IsType<Charm_FlameSwordFall>(player.Inventory.FindItem(0, 0).Charm);
+        charm.FireCasting(player.transform.position, null);
+        Assert.Equal(1f, charm.GetCooldownRatio());
+
+        charm.CooldownDecrease(0.5f);
+        Assert.Equal(1f, charm.GetCooldownRatio());
+        Tick();
+
+        Assert.Equal(0.5f, charm.GetCooldownRatio(), 2);
+    }
+
+    const int FlameSwordFallItem = 301;
+
+    static void SendCommand(LocalTransport transport, int client, NetworkBehaviour target, string function, Action<NetworkWriter> arguments)
+    {
+        NetworkWriter writer = new NetworkWriter();
+        arguments(writer);
+        transport.SendFromClient(client, new CommandMessage
+        {
+            netId = target.netId,
+            componentIndex = target.ComponentIndex,
+            functionHash = (ushort)function.GetStableHashCode(),
+            payload = writer.ToArraySegment()
+        });
+    }
+
+    // Setting a UnitAvatar SyncVar marks the dirty bit under which its SerializeSyncVars sends that same
+    // field, so a client's update carries the value that changed and nothing else.
+    [Fact]
+    public void UnitAvatarSyncVarsAreSentUnderTheirOwnDirtyBit()
+    {
+        // the player prefab's unit, off the network (so no hook runs; the server sends the same bytes)
+        PlayerAvatar player = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/Player")).GetComponent<PlayerAvatar>();
+        List<string> wrong = new List<string>();
+        foreach (PropertyInfo property in typeof(UnitAvatar).GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+        {
+            FieldInfo field = SyncVarField(property);
+            if (field == null || typeof(UnityEngine.Object).IsAssignableFrom(property.PropertyType))
+            {
+                continue;
+            }
+            object value = Changed(property.GetValue(player));
+            player.ClearAllDirtyBits();
+            property.SetValue(player, value);
+            NetworkWriter writer = new NetworkWriter();
+            player.SerializeSyncVars(writer, false);
+
+            NetworkReader reader = new NetworkReader(writer.ToArray());
+            ulong mask = reader.ReadVarULong();
+            object sent;
+            try
+            {
+                sent = typeof(NetworkReader).GetMethod("Read").MakeGenericMethod(property.PropertyType).Invoke(reader, null);
+            }
+            catch (TargetInvocationException)
+            {
+                sent = "too few bytes";
+            }
+            if ((mask & (mask - 1)) != 0 || !Equals(sent, value) || reader.Remaining != 0)
+            {
+                wrong.Add($"{field.Name}: set {value}, sent {sent} (mask {mask}, {reader.Remaining} bytes left)");
+            }
+        }
+        Assert.Empty(wrong);
+    }
+
+    static FieldInfo SyncVarField(PropertyInfo property)
+    {
+        if (!property.Name.StartsWith("Network") || property.SetMethod == null)
+        {
+            return null;
+        }
+        FieldInfo field = typeof(UnitAvatar).GetField(property.Name.Substring("Network".Length), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        return field != null && field.IsDefined(typeof(SyncVarAttribute)) ? field : null;
+    }
+
+    static object Changed(object value)
+    {
+        switch (value)
+        {
+            case bool b: return !b;
+            case sbyte sb: return (sbyte)(sb + 3);
+            case int i: return i + 7;
+            case float f: return f + 1.5f;
+            case string s: return s + "x";
+            case Vector2 v: return v + new Vector2(1.5f, -2f);
+            case Enum e:
+                Array values = Enum.GetValues(e.GetType());
+                return values.GetValue((Array.IndexOf(values, e) + 1) % values.Length);
+            default: throw new ArgumentException("no changed value for " + value);
+        }
+    }
+
+    // The hooks of the player's SyncVars run on the host when the game's code changes them: money (the HUD's
+    // money indicator and the shop listen), the run's sapphires and the main quest progress.
+    [Fact]
+    public void SyncVarHooksOfThePlayerFire()
+    {
+        PlayerAvatar player = TestHost.Start();
+        PlayerSpawner spawner = player.GetComponent<PlayerSpawner>();
+        PlayerLocalDataStorage storage = player.GetComponent<PlayerLocalDataStorage>();
+        List<string> heard = new List<string>();
+        player.OnMoneyChanged += money => heard.Add("money " + money);
+        spawner.OnSapphireInRunChangedClientside += sapphire => heard.Add("sapphire " + sapphire);
+        storage.OnMainQuestProgressChangedClientside += progress => heard.Add("progress " + progress);
+
+        player.SetMoney(120);
+        player.AddMoney(30);
+        player.SetMoney(150);
+        spawner.CmdSetSapphireInRun(7);
+        SwitchManager.SetDestinySwitch("PrologueClear", true);
+        storage.UpdateMainQuestProgress();
+
+        Assert.Equal(new[] { "money 120", "money 150", "sapphire 7", "progress " + storage.mainQuestProgress }, heard);
+        Assert.NotEqual(0, storage.mainQuestProgress);
+    }
+
+    #endregion
+}
+
+/// <summary>
+/// A host as the game starts one: the first scene's objects from data/Scenes/Title (the title menu aside, whose
+/// start button is what this does), the network manager its NetworkManagerSelector makes, a new profile with
+/// the player's name, then StartHost; ticks until the host's player has spawned.
+/// </summary>
+static class TestHost
+{
+    public const string Profile = "NETTEST";
+    public const string PlayerName = "Host";
+
+    public static PlayerAvatar Start()
+    {
+        MakeObjects("Scenes/Title", null);
+        EngineLoop.Tick(1, 1f / 60f);
+        OptionsBinding.Instance.Options.SetString("SelectedProfile", Profile);
+        SaveManager.CreateNew(Profile);
+        SaveManager.CreateNewTMP(Profile);
+        SaveManager.Current.SetString("PlayerName", PlayerName);
+        NetworkManager.singleton.StartHost();
+        for (int i = 0; i < 300 && NetworkClient.localPlayer == null; i++)
+        {
+            EngineLoop.Tick(1f / 60f);
+        }
+        EngineLoop.Tick(5, 1f / 60f);
+        return NetworkClient.localPlayer != null ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
+    }
+
+    /// <summary>A second player's client joins through the version handshake and asks for its player.</summary>
+    public static int Join(LocalTransport transport)
+    {
+        int client = transport.ConnectClient();
+        transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage { version = Application.version, playerGuid = "" });
+        EngineLoop.Tick(1f / 60f);
+        transport.SendFromClient(client, new ReadyMessage());
+        transport.SendFromClient(client, new AddPlayerMessage());
+        EngineLoop.Tick(5, 1f / 60f);
+        return client;
+    }
+
+    /// <summary>One of the first scene's root objects, by its name.</summary>
+    public static GameObject MakeObject(string name)
+    {
+        string file = System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.dataPath, "Scenes/Title"), "*_" + name + ".json").Single();
+        return UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Scenes/Title/" + System.IO.Path.GetFileNameWithoutExtension(file)));
+    }
+
+    /// <summary>
+    /// The scene's objects as the start makes them (a file a root object, a folder its children): as when Unity
+    /// loads a scene, every object exists before the first Awake, then they wake in the scene's order.
+    /// </summary>
+    public static void MakeObjects(string path, Transform parent, bool withTitle = false)
+    {
+        List<(GameObject go, bool active)> made = new List<(GameObject, bool)>();
+        Make(path, parent, withTitle, made);
+        foreach (var (go, active) in made)
+        {
+            go.SetActive(active);
+        }
+    }
+
+    static void Make(string path, Transform parent, bool withTitle, List<(GameObject go, bool active)> made)
+    {
+        string folder = System.IO.Path.Combine(Application.dataPath, path);
+        foreach (string file in System.IO.Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
+        {
+            string asset = path + "/" + System.IO.Path.GetFileNameWithoutExtension(file);
+            if (!withTitle && asset.EndsWith("_Title"))
+            {
+                continue;
+            }
+            GameObject prefab = Resources.Load<GameObject>(asset);
+            bool active = prefab.activeSelf;
+            prefab.SetActive(false);
+            GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
+            prefab.SetActive(active);
+            go.name = prefab.name;
+            made.Add((go, active));
+            string children = System.IO.Path.Combine(folder, System.IO.Path.GetFileNameWithoutExtension(file));
+            if (System.IO.Directory.Exists(children))
+            {
+                Make(asset, go.transform, withTitle, made);
+            }
+        }
+    }
+}

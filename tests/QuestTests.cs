@@ -1,0 +1,99 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class QuestTests : HostedGameTest
+{
+    static DestinyQuestEntity Quest(string id)
+    {
+        return QuestDatabase.FindDestinyQuestByNPC("Rylie").Single(q => q.id == id);
+    }
+
+    /// <summary>
+    /// The Prologue dungeon floor, made on the server.
+    /// </summary>
+    FloorGenerator AllocDungeonFloor()
+    {
+        FloorData data = Dungeon.FindFloorByName("Prologue_Dungeon");
+        Dungeon.FloorAlloc(data.guid);
+        FloorGenerator floor = FloorGenerator.FindByGuid(data.guid);
+        TickUntil(() => floor.GenerateSuccess, 3000);
+        return floor;
+    }
+
+    void Hit(BreakableProp prop)
+    {
+        DamageInstance damage = DamageInstance.GetDamage(Player, "QuestTest", prop.transform.position, -1L, 100f);
+        prop.ApplyDamage(damage);
+    }
+
+    [Fact]
+    public void QuestIsClearedByBreakingJarsAndHandsOverToTheNext()
+    {
+        StartHost();
+        QuestController quests = Player.GetComponent<QuestController>();
+        var accepted = new List<(string, bool)>();
+        var cleared = new List<string>();
+        quests.OnQuestAccepted += (q, continued) => accepted.Add((q.ID, continued));
+        quests.OnQuestCleared += q => cleared.Add(q.ID);
+        AllocDungeonFloor();
+        List<BreakableProp> jars = Object.FindObjectsByType<BreakableProp>(FindObjectsSortMode.None).Where(p => p.id == "Breakable_Jar").ToList();
+        Assert.True(jars.Count >= 2);
+
+        quests.AcceptQuest(Quest("Destiny_Rylie_Jars"));
+        Assert.True(quests.IsDoingQuest("Destiny_Rylie_Jars"));
+        QuestCheckMethod objective = quests.GetObjectiveInstances(Quest("Destiny_Rylie_Jars")).Single();
+        Hit(jars[0]);
+        Tick(2);
+
+        Assert.True(jars[0].IsBroken);
+        Assert.False(objective.IsArchived);
+        Assert.Empty(cleared);
+
+        Hit(jars[1]);
+        Tick(2);
+
+        Assert.Equal(new[] { "Destiny_Rylie_Jars" }, cleared);
+        Assert.False(quests.IsDoingQuest("Destiny_Rylie_Jars"));
+        Assert.True(SaveManager.Current.GetBool("DestinyQuest_Destiny_Rylie_Jars_Cleared"));
+        Assert.False(objective);
+        // The next quest of the chain is taken on at once.
+        Assert.Equal(new[] { ("Destiny_Rylie_Jars", false), ("Destiny_Rylie_GoDown", true) }, accepted);
+        Assert.True(quests.IsDoingQuest("Destiny_Rylie_GoDown"));
+
+        // The next one asks for a while spent on the dungeon floor.
+        string down = Dungeon.FindFloorByName("Prologue_Dungeon").guid;
+        Dungeon.MoveFloor(Player, down);
+        TickUntil(() => Player.currentFloorGuid == down, 900);
+        Tick(60);
+        Assert.Single(cleared);
+        Tick(70);
+        Assert.Equal(new[] { "Destiny_Rylie_Jars", "Destiny_Rylie_GoDown" }, cleared);
+        Assert.True(SaveManager.Current.GetBool("DestinyQuest_Destiny_Rylie_GoDown_Cleared"));
+    }
+
+    [Fact]
+    public void QuestFailsWhenAFailCriterionIsMet()
+    {
+        StartHost();
+        QuestController quests = Player.GetComponent<QuestController>();
+        var failed = new List<string>();
+        quests.OnQuestFailed += q => failed.Add(q.ID);
+        DestinyQuestEntity quest = Quest("Destiny_Rylie_GoDown");
+
+        quests.AcceptQuest(quest);
+        quests.AcceptQuest(quest);
+        Assert.Single(quests.GetObjectiveInstances(quest));
+        Tick(5);
+        Assert.Empty(failed);
+
+        Dungeon.dungeonEnvironment["RedMerchant"] = 1;
+        Tick(2);
+
+        Assert.Equal(new[] { "Destiny_Rylie_GoDown" }, failed);
+        Assert.False(quests.IsDoingQuest("Destiny_Rylie_GoDown"));
+        Assert.False(SaveManager.Current.GetBool("DestinyQuest_Destiny_Rylie_GoDown_Cleared"));
+        Assert.Empty(quests.GetComponentsInChildren<QuestCheckMethod>());
+    }
+}

@@ -360,6 +360,14 @@ public class PlayerAvatar : UnitAvatar
     #endregion
 
     #region Aim & Input
+    // The owner's move and run input lives in PlayerLocalDataStorage (PlayerInputController writes it there).
+    public override Vector2 Input => localDataStorage.currentInput;
+    public override bool IsInputReceived => localDataStorage.isInputReceived && GetMoveSpeedMultiplier() > 0;
+    public override bool IsInputReceivedWithoutMoveSpeedMultiplier => localDataStorage.isInputReceived;
+    public override bool IsRunning => localDataStorage.isRunning;
+    protected override Vector3 GetRunningVelocity() => localDataStorage.runningVelocity;
+    public override void SetRunningVelocity(Vector3 velocity) => localDataStorage.runningVelocity = velocity;
+
     [Server]
     public override void ForceAimToPosition(Vector2 position)
     {

@@ -30,6 +30,18 @@ public class HudTests : UITest
         Assert.Equal(max - 1, player.hp);
         Assert.Equal((max - 1) / max, bar.valueImage.fillAmount, 3);
         Assert.Equal($"{max - 1}/{max}", bar.valueText.text);
+
+        // the hit's number floats up on the world UI, then fades and goes
+        UI_DamageParticle number = UnityEngine.Object.FindObjectsOfType<UI_DamageParticle>().Single();
+        TMPro.TextMeshProUGUI numberText = number.GetComponent<TMPro.TextMeshProUGUI>();
+        Assert.Same(Root("WorldRoot").transform, number.transform.parent);
+        Assert.Equal("1", numberText.text);
+        float y = number.transform.position.y;
+        Tick(10);
+        Assert.True(number.transform.position.y > y);
+        Assert.Equal(Color.red, numberText.color with { a = 1 });
+        Tick(120);
+        Assert.False(number.IsSpawned);
         Assert.Empty(errors);
     }
 

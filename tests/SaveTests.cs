@@ -26,9 +26,9 @@ public class SaveTests : GameTest
     {
         SaveManager.OnSaveBegin -= HandleBegin;
         SaveManager.OnSaveEnd -= HandleEnd;
+        base.Dispose();
         SaveManager.Release();
         SaveManager.DeleteSavedFile(slot, true);
-        base.Dispose();
     }
 
     void HandleBegin() => begun++;
@@ -158,7 +158,6 @@ public class SaveTests : GameTest
 
 static class SaveFolder
 {
-    // Every test's saves go to a temporary folder (the engine reads GAME_SAVE_DIR once).
     // Every test's saves and Steam Cloud files go to a temporary folder (the engine reads
     // GAME_SAVE_DIR once), removed when the tests end.
     [ModuleInitializer]

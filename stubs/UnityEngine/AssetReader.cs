@@ -17,6 +17,15 @@ namespace UnityEngine
         public string Where = "";
     }
 
+    /// <summary>
+    /// A type that reads some keys of its asset JSON itself (a persistent call's "arg", xNode's port links);
+    /// read turns a JSON value into a value of a type (references resolved as in the asset).
+    /// </summary>
+    internal interface IAssetKeyReader
+    {
+        bool ReadKey(string key, JToken value, Func<JToken, Type, object> read);
+    }
+
     internal static class AssetReader
     {
         // ---- prefabs ----
@@ -198,9 +207,11 @@ namespace UnityEngine
         public static void ReadInto(object target, JObject json, ReadContext ctx)
         {
             Dictionary<string, Member> members = Members(target.GetType(), ctx.JsonUtility);
+            IAssetKeyReader own = ctx.JsonUtility ? null : target as IAssetKeyReader;
             foreach (JProperty p in json.Properties())
             {
                 if (p.Name == "$type" || p.Name == "enabled" && target is Behaviour) continue;
+                if (own != null && own.ReadKey(p.Name, p.Value, (value, type) => ReadValue(value, type, ctx))) continue;
                 if (members.TryGetValue(p.Name, out Member m))
                 {
                     try

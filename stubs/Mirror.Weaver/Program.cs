@@ -1,0 +1,200 @@
+// Stand-in for Mirror's weaver (the SyncVar write replacement only): every `stfld` of a [SyncVar] field
+// becomes a call of its `Network<field>` setter, so the dirty bit is set and the hook runs, as in Unity.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+
+namespace Mirror.Weaver
+{
+    public static class Program
+    {
+        /// <summary>Mirror.Weaver ASSEMBLY [REFERENCE-DIR…]: weaves ASSEMBLY (and its .pdb) in place.</summary>
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.Error.WriteLine("usage: Mirror.Weaver ASSEMBLY [REFERENCE-DIR...]");
+                return 2;
+            }
+            string path = Path.GetFullPath(args[0]);
+            try
+            {
+                // Another build of the same tree may be writing the files: read again after a moment.
+                for (int attempt = 1; ; attempt++)
+                {
+                    try
+                    {
+                        int woven = WeaveFile(path, args.Skip(1));
+                        Console.WriteLine($"Mirror.Weaver: {Path.GetFileName(path)}: {woven} SyncVar writes woven"
+                            + (woven == 0 ? " (none left to weave)" : ""));
+                        return 0;
+                    }
+                    catch (Exception e) when (attempt < 3 && (e is IOException || e is BadImageFormatException || e is SymbolsNotMatchingException))
+                    {
+                        System.Threading.Thread.Sleep(500);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                // The canonical form, so MSBuild shows it as an error.
+                Console.WriteLine($"Mirror.Weaver : error MW0001: {path}: {e.GetType().Name}: {e.Message}");
+                return 1;
+            }
+        }
+
+        /// <summary>Weaves the assembly at PATH and its .pdb in place; returns how many writes were woven.</summary>
+        private static int WeaveFile(string path, IEnumerable<string> referenceDirs)
+        {
+            string pdbPath = Path.ChangeExtension(path, ".pdb");
+            bool hasPdb = File.Exists(pdbPath);
+
+            using DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
+            resolver.AddSearchDirectory(Path.GetDirectoryName(path));
+            foreach (string dir in referenceDirs.Where(Directory.Exists).Distinct())
+            {
+                resolver.AddSearchDirectory(dir);
+            }
+
+            // Read from memory so the same files can be written back.
+            using MemoryStream dll = new MemoryStream(File.ReadAllBytes(path));
+            using MemoryStream pdb = hasPdb ? new MemoryStream(File.ReadAllBytes(pdbPath)) : null;
+            ReaderParameters readerParameters = new ReaderParameters
+            {
+                AssemblyResolver = resolver,
+                ReadingMode = ReadingMode.Immediate,
+                ReadSymbols = hasPdb,
+                SymbolStream = pdb,
+                SymbolReaderProvider = hasPdb ? new PortablePdbReaderProvider() : null,
+            };
+            using ModuleDefinition module = ModuleDefinition.ReadModule(dll, readerParameters);
+
+            int woven = Weave(module);
+            if (woven == 0)
+            {
+                return 0;
+            }
+            // Write to memory, then beside the originals, then move over them, so no reader sees a half-written file.
+            using MemoryStream dllOut = new MemoryStream();
+            using MemoryStream pdbOut = new MemoryStream();
+            module.Write(dllOut, new WriterParameters
+            {
+                WriteSymbols = hasPdb,
+                SymbolWriterProvider = hasPdb ? new PortablePdbWriterProvider() : null,
+                SymbolStream = hasPdb ? pdbOut : null,
+            });
+            string tmp = $"{path}.weaving{Environment.ProcessId}";
+            try
+            {
+                if (hasPdb)
+                {
+                    File.WriteAllBytes(tmp, pdbOut.ToArray());
+                    File.Move(tmp, pdbPath, true);
+                }
+                File.WriteAllBytes(tmp, dllOut.ToArray());
+                File.Move(tmp, path, true);
+            }
+            finally
+            {
+                File.Delete(tmp);
+            }
+            return woven;
+        }
+
+        /// <summary>Replaces each SyncVar field write by its setter call; returns how many.</summary>
+        private static int Weave(ModuleDefinition module)
+        {
+            Dictionary<FieldDefinition, MethodDefinition> setters = new Dictionary<FieldDefinition, MethodDefinition>();
+            int woven = 0;
+            foreach (TypeDefinition type in module.GetTypes())
+            {
+                foreach (MethodDefinition method in type.Methods)
+                {
+                    if (!method.HasBody)
+                    {
+                        continue;
+                    }
+                    foreach (Instruction instruction in method.Body.Instructions)
+                    {
+                        if (instruction.OpCode.Code != Code.Stfld)
+                        {
+                            continue;
+                        }
+                        FieldReference fieldRef = (FieldReference)instruction.Operand;
+                        FieldDefinition field = Resolve(fieldRef);
+                        if (field == null || !IsSyncVar(field))
+                        {
+                            continue;
+                        }
+                        if (!setters.TryGetValue(field, out MethodDefinition setter))
+                        {
+                            setter = field.DeclaringType.Properties
+                                .FirstOrDefault(p => p.Name == "Network" + field.Name && p.SetMethod != null && !p.SetMethod.IsStatic)?.SetMethod;
+                            setters[field] = setter;
+                        }
+                        if (setter == null)
+                        {
+                            continue;
+                        }
+                        // The declaring type's constructors (field initializers) and the property itself keep the write.
+                        if (method.DeclaringType == field.DeclaringType
+                            && (method.IsConstructor || IsAccessorOf(method, field)))
+                        {
+                            continue;
+                        }
+                        instruction.OpCode = field.DeclaringType.IsValueType ? OpCodes.Call : OpCodes.Callvirt;
+                        instruction.Operand = SetterReference(module, setter, fieldRef);
+                        woven++;
+                    }
+                }
+            }
+            return woven;
+        }
+
+        private static FieldDefinition Resolve(FieldReference fieldRef)
+        {
+            try
+            {
+                return fieldRef.Resolve();
+            }
+            catch (AssemblyResolutionException)
+            {
+                return null;
+            }
+        }
+
+        private static bool IsSyncVar(FieldDefinition field)
+        {
+            return !field.IsStatic && field.CustomAttributes.Any(a => a.AttributeType.FullName == "Mirror.SyncVarAttribute");
+        }
+
+        private static bool IsAccessorOf(MethodDefinition method, FieldDefinition field)
+        {
+            string name = "Network" + field.Name;
+            return field.DeclaringType.Properties.Any(p => p.Name == name && (p.GetMethod == method || p.SetMethod == method));
+        }
+
+        /// <summary>The setter as the write's field names it: imported, and on the same generic instance if any.</summary>
+        private static MethodReference SetterReference(ModuleDefinition module, MethodDefinition setter, FieldReference fieldRef)
+        {
+            if (fieldRef.DeclaringType is GenericInstanceType instance)
+            {
+                MethodReference onInstance = new MethodReference(setter.Name, setter.ReturnType, instance)
+                {
+                    HasThis = setter.HasThis,
+                    ExplicitThis = setter.ExplicitThis,
+                    CallingConvention = setter.CallingConvention,
+                };
+                foreach (ParameterDefinition parameter in setter.Parameters)
+                {
+                    onInstance.Parameters.Add(new ParameterDefinition(parameter.ParameterType));
+                }
+                return module.ImportReference(onInstance);
+            }
+            return module.ImportReference(setter);
+        }
+    }
+}

@@ -55,7 +55,8 @@ public abstract class Animator2D_Basic : MonoBehaviour
     private bool isExited;
     private bool isFrameEventPending;
 
-    // [AnimatorEvent] methods found on this object and its parents, by name.
+    // Frame event receivers by name: [AnimatorEvent] methods on this object and its parents, and the
+    // plain methods looked up for other names.
     private Dictionary<string, List<(MonoBehaviour target, MethodInfo method)>> eventReceivers;
 
     protected virtual void Awake()

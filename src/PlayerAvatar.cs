@@ -309,6 +309,12 @@ public class PlayerAvatar : UnitAvatar
         }
 
         base.Update();
+
+        // The weapon aims where the avatar looks, as Unit_WeaponEquipped does for armed units.
+        if (TryGetComponent(out WeaponControllerSimple weaponController))
+        {
+            weaponController.aimedPositionClientside = CurrentLookingPosition;
+        }
     }
 
     public override void OnStartServer()

@@ -52,7 +52,8 @@ public class UI_MessageBox_List : UI_MessageBox
             {
                 ClickListButton(closingIndex);
             });
-            var newText = newButton.GetComponentInChildren<TextMeshProUGUI>();
+            // The box opens only below, so the new button is still inactive here.
+            var newText = newButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (newText)
             {
                 newText.text = elementName;

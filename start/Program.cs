@@ -97,7 +97,6 @@ public static class Program
             prefab.SetActive(active);
             go.name = prefab.name;
             made.Add((go, active));
-            WireButtons(go);
             WireInput(go);
             if (Directory.Exists(Path.Combine(folder, name))) MakeObjects(path + "/" + name, go.transform, made);
         }
@@ -126,32 +125,6 @@ public static class Program
             module.engraveTabletAction = Ref("UI/EngraveTablet");
             module.showDetailTooltipAction = Ref("UI/ShowDetailTooltip");
             module.rightStickScrollAction = Ref("UI/RightStickScroll");
-        }
-    }
-
-    // The scene's buttons and what their onClick calls (the persistent calls Unity keeps in the scene). The
-    // title shows the profile button instead of the start button for the Steam app; the profile panel is not
-    // part of this code, so that button starts the selected profile as the start button does.
-    static void WireButtons(GameObject go)
-    {
-        foreach (Button button in go.GetComponentsInChildren<Button>(true))
-        {
-            UI_TitleLobby title = button.GetComponentInParent<UI_TitleLobby>(true);
-            UI_DataAgreementPanel agreement = button.GetComponentInParent<UI_DataAgreementPanel>(true);
-            UI_CloudSaveComparer comparer = button.GetComponentInParent<UI_CloudSaveComparer>(true);
-            UIBase panel = button.GetComponentInParent<UIBase>(true);
-            switch (button.name)
-            {
-                case "GameStartButton":
-                case "ChangeProfileButton": button.onClick.AddListener(title.NetworkHost); break;
-                case "OptionsButton": button.onClick.AddListener(title.OpenOptionsPanel); break;
-                case "QuitButton": button.onClick.AddListener(title.QuitGame); break;
-                case "AgreeButton": button.onClick.AddListener(agreement.Agree); break;
-                case "DeclineButton": button.onClick.AddListener(agreement.Decline); break;
-                case "LocalButton": button.onClick.AddListener(comparer.OnClickLocakButton); break;
-                case "CloudButton": button.onClick.AddListener(comparer.OnClickCloudButton); break;
-                case "CloseButton": button.onClick.AddListener(panel.Close); break;
-            }
         }
     }
 
@@ -227,9 +200,11 @@ public static class Program
     #region Boot
 
     // As a player does on the title: answers its questions (a cloud save that differs: the local one is kept;
-    // photosensitivity notice; data collection: declined; language: closed), presses the start button once
+    // photosensitivity notice; data collection: declined; language: the one shown), presses the start button once
     // the title lets it be pressed, takes the name offered for a new profile; then the run's first floor is
-    // made and the player taken there.
+    // made and the player taken there. The buttons call what the scene data sets on their onClick; the title
+    // shows the profile button instead of the start button for the Steam app, and as the profile panel is not
+    // part of this code, the scene has that button start the selected profile as the start button does.
     static void StartHost()
     {
         bool pressed = false;
@@ -238,7 +213,8 @@ public static class Program
             Click(ButtonOf<UI_CloudSaveComparer>("LocalButton"));
             Click(ButtonOf<UI_EAScreen>("CloseButton"));
             Click(ButtonOf<UI_DataAgreementPanel>("DeclineButton"));
-            Click(ButtonOf<UI_LanguagePanel>("CloseButton"));
+            UI_LanguagePanel language = UnityEngine.Object.FindObjectOfType<UI_LanguagePanel>();
+            if (language && language.defaultSelectable) Click(language.defaultSelectable.GetComponent<Button>());
             pressed = Click(FindButton("GameStartButton")) || Click(FindButton("ChangeProfileButton"));
             if (!pressed) Tick(1);
         }

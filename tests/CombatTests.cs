@@ -5,9 +5,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The world the combat, skill and enemy tests share: the title scene's managers (game data, combat,
-/// UI, camera, options), a host through Mirror's network manager, the run's faction relations as a new
-/// game sets them, and units made the way the dev command line's SUMMON_POS makes them.
+/// The world the combat, skill and enemy tests share: the title scene's objects, a host on the game's network
+/// manager whose new game loads the run (its dungeon, its faction relations), and units made the way the dev
+/// command line's SUMMON_POS makes them.
 /// </summary>
 public abstract class CombatTestBase : GameTest
 {
@@ -119,13 +119,13 @@ public class CombatTests : CombatTestBase
 
     // One 10-damage hit on a 30 HP slime under each rule ApplyDamage applies.
     [Theory]
-    [InlineData("plain", EApplyDamageResult.Success, 20f)]
     [InlineData("defense", EApplyDamageResult.Success, 23.085f)]   // 40 defense takes 10 * ln(2) * 0.445
     [InlineData("critical", EApplyDamageResult.Success, 15f)]      // 100% crit adds the default 50%
     [InlineData("toughness", EApplyDamageResult.Success, 29f)]     // reductions never go below 1 damage
     [InlineData("invulnerable", EApplyDamageResult.Fail_Absolute, 30f)]
     [InlineData("evasion", EApplyDamageResult.Fail_Block, 30f)]
     [InlineData("shield", EApplyDamageResult.Success, 26f)]        // a 6 shield takes the first 6
+    [InlineData("stun", EApplyDamageResult.Success, 20f)]          // holds the unit a second
     public void DamageRules(string rule, EApplyDamageResult expected, float hpAfter)
     {
         var (attacker, victim) = TwoSlimes();
@@ -154,6 +154,7 @@ public class CombatTests : CombatTestBase
         }
 
         DamageInstance hit = Hit(attacker, 10);
+        hit.stun = rule == "stun";
         Assert.Equal(expected, victim.ApplyDamage(hit));
         Assert.Equal(hpAfter, victim.hp, 3);
         Assert.False(victim.IsDead);
@@ -161,6 +162,13 @@ public class CombatTests : CombatTestBase
         Assert.Equal(rule == "evasion", evaded);
         switch (rule)
         {
+            case "stun":
+                Assert.True(victim.isInStun);
+                Assert.False(victim.CanMove);
+                Tick(90);
+                Assert.False(victim.isInStun);
+                Assert.True(victim.CanMove);
+                break;
             case "invulnerable":
                 Tick(70);
                 Assert.Equal(EApplyDamageResult.Success, victim.ApplyDamage(Hit(attacker, 10)));
@@ -173,7 +181,7 @@ public class CombatTests : CombatTestBase
     [Theory]
     [InlineData("Player", "Monster", true)]
     [InlineData("Monster", "Player", true)]
-    [InlineData("Player", "Merchant", false)]   // relation 50: friendly enough
+    [InlineData("Player", "Merchant", false)]   // relation 100: an ally
     [InlineData("Player", "Wanderer", true)]    // relation 0: an aggressive unit attacks it
     [InlineData("Monster", "Monster", false)]   // its own faction
     public void FactionDecidesWhoCanHitWhom(string attackerFaction, string victimFaction, bool hits)

@@ -46,16 +46,6 @@ public class HudTests : UITest
     }
 
     [Fact]
-    public void DevCommandLineAddsMoneyToThePlayer()
-    {
-        PlayerAvatar player = StartHostWithPlayer();
-        int money = player.Money;
-        Submit(UIManager.Instance.GetElement<UI_DevCommandlinePanel>(), "ADDMONEY 150");
-        Assert.Equal(money + 150, player.Money);
-        Assert.Empty(errors);
-    }
-
-    [Fact]
     public void SystemMessageShowsTheLineThenFadesAndClosesAndIsLogged()
     {
         BuildUI(typeof(GameLogWriter));
@@ -170,6 +160,26 @@ public class HudTests : UITest
         Tick(6);
         Assert.False(pacman);
         Assert.Empty(errors);
+    }
+
+    // Every pooled UI prefab of data/UIPool is pooled by UIManager on its root, spawns there, runs and goes back.
+    [Fact]
+    public void EveryPooledUIElementSpawnsOnItsRootAndGoesBack()
+    {
+        BuildUI();
+        string[] prefabs = System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.dataPath, UIManager.Instance.poolableResourcePath), "*.json")
+            .Select(System.IO.Path.GetFileNameWithoutExtension).ToArray();
+        Assert.Equal(prefabs.OrderBy(n => n), UIManager.Pool.pooledGameObjects.Keys.Select(t => t.Name).OrderBy(n => n));
+        foreach (System.Type type in UIManager.Pool.pooledGameObjects.Keys)
+        {
+            UI_ObjectPoolable element = (UI_ObjectPoolable)typeof(UIObjectPoolingFactory).GetMethod("Spawn").MakeGenericMethod(type).Invoke(UIManager.Pool, new object[] { new Vector3(1, 2, 0) });
+            Assert.True(element.IsSpawned, type.Name);
+            Assert.Same(UIManager.Instance.GetRootFromType(element.GetParent()).transform, element.transform.parent);
+            Tick(3);
+            element.Despawn();
+            Assert.False(element.IsSpawned, type.Name);
+            Assert.True(errors.Count == 0, type.Name + ": " + string.Join(", ", errors));
+        }
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Mirror;
 using UnityEngine;
 using Xunit;
@@ -71,7 +70,6 @@ public class SkillTests : CombatTestBase
         Tick(40);
         Assert.Equal(25f, first.hp);
         Assert.Equal(25f, second.hp);
-        Assert.Equal(2, bullet ? bullet.HitCount : 2);
         Assert.False(bullet);
         Assert.Empty(errors);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -113,6 +114,17 @@ public class UITests : UITest
     }
 
     [Fact]
+    public void DevCommandLineAddsMoneyToThePlayer()
+    {
+        // the host's player as the title's start button makes it
+        PlayerAvatar player = StartHostWithPlayer();
+        int money = player.Money;
+        Submit(UIManager.Instance.GetElement<UI_DevCommandlinePanel>(), "ADDMONEY 150");
+        Assert.Equal(money + 150, player.Money);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void ItemIconAndTooltipShowTheItem()
     {
         BuildUI(typeof(GameDataLoader), typeof(OptionsBinding), typeof(InitializeLocalization));
@@ -158,13 +170,7 @@ public class UITests : UITest
         Assert.Empty(errors);
     }
 
-    void PressEscape()
-    {
-        Actions.FindAction("UI/Cancel", true).Press();
-        Tick();
-        Actions.FindAction("UI/Cancel", true).Release();
-        Tick();
-    }
+    void PressEscape() => Press("UI/Cancel");
 }
 
 /// <summary>
@@ -226,9 +232,11 @@ public abstract class UITest : GameTest
         }
     }
 
+    // As when Unity loads a scene, every object exists before the first Awake; then they wake in the scene's order.
     void BuildScene(Func<GameObject, bool> include)
     {
         Actions = BuildActions();
+        List<(GameObject go, bool active)> made = new List<(GameObject, bool)>();
         string folder = Path.Combine(Application.dataPath, UIScene);
         foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
         {
@@ -250,25 +258,37 @@ public abstract class UITest : GameTest
             {
                 manager.escapeAction = Reference("UI/Cancel");
             }
-            Make(asset, null);
+            Make(asset, null, made);
+        }
+        foreach (var (go, active) in made)
+        {
+            go.SetActive(active);
         }
         Tick();
     }
 
     InputActionReference Reference(string action) => InputActionReference.Create(Actions.FindAction(action, true));
 
-    protected static GameObject Make(string asset, Transform parent)
+    /// <summary>
+    /// Makes the object of that file under the parent with the objects of the folder beside it; with a list,
+    /// they are made inactive and listed with the active state they are to take.
+    /// </summary>
+    protected static GameObject Make(string asset, Transform parent, List<(GameObject go, bool active)> made = null)
     {
         GameObject prefab = Resources.Load<GameObject>(asset);
         Assert.True(prefab != null, asset);
+        bool active = prefab.activeSelf;
+        if (made != null) prefab.SetActive(false);
         GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
+        prefab.SetActive(active);
         go.name = prefab.name;
+        made?.Add((go, active));
         string folder = Path.Combine(Application.dataPath, asset);
         if (Directory.Exists(folder))
         {
             foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
             {
-                Make(asset + "/" + Path.GetFileNameWithoutExtension(file), go.transform);
+                Make(asset + "/" + Path.GetFileNameWithoutExtension(file), go.transform, made);
             }
         }
         return go;
@@ -285,14 +305,21 @@ public abstract class UITest : GameTest
     protected static UIRoot Root(string name) => UIManager.Instance.roots.Single(r => r && r.name == name);
 
     /// <summary>
-    /// Opens the dev command line, types the line into its field and submits it as the Enter key does.
+    /// Opens the dev command line, types the line into its field and presses Enter.
     /// </summary>
-    protected static void Submit(UI_DevCommandlinePanel dev, string line)
+    protected void Submit(UI_DevCommandlinePanel dev, string line)
     {
         dev.Open();
         Tick();
         dev.command.text = line;
-        ExecuteEvents.Execute(dev.command.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
+        Press("UI/Submit");
+    }
+
+    protected void Press(string action)
+    {
+        Actions.FindAction(action, true).Press();
+        Tick();
+        Actions.FindAction(action, true).Release();
         Tick();
     }
 

@@ -1,11 +1,13 @@
 // Stand-in for Mirror's weaver (the SyncVar write replacement only): every `stfld` of a [SyncVar] field
-// becomes a call of its `Network<field>` setter, so the dirty bit is set and the hook runs, as in Unity.
+// becomes a call of its `Network<field>` setter, or of NetworkBehaviour.GeneratedSyncVarSetter_Field where the
+// class has none, so the dirty bit is set and the hook runs, as in Unity.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
 
 namespace Mirror.Weaver
 {
@@ -27,9 +29,10 @@ namespace Mirror.Weaver
                 {
                     try
                     {
-                        int woven = WeaveFile(path, args.Skip(1));
+                        (int setters, int fieldSetters) = WeaveFile(path, args.Skip(1));
+                        int woven = setters + fieldSetters;
                         Console.WriteLine($"Mirror.Weaver: {Path.GetFileName(path)}: {woven} SyncVar writes woven"
-                            + (woven == 0 ? " (none left to weave)" : ""));
+                            + (woven == 0 ? " (none left to weave)" : $" ({setters} to Network<field> setters, {fieldSetters} to GeneratedSyncVarSetter_Field)"));
                         return 0;
                     }
                     catch (Exception e) when (attempt < 3 && (e is IOException || e is BadImageFormatException || e is SymbolsNotMatchingException))
@@ -46,8 +49,8 @@ namespace Mirror.Weaver
             }
         }
 
-        /// <summary>Weaves the assembly at PATH and its .pdb in place; returns how many writes were woven.</summary>
-        private static int WeaveFile(string path, IEnumerable<string> referenceDirs)
+        /// <summary>Weaves the assembly at PATH and its .pdb in place; returns how many writes were woven (both kinds).</summary>
+        private static (int, int) WeaveFile(string path, IEnumerable<string> referenceDirs)
         {
             string pdbPath = Path.ChangeExtension(path, ".pdb");
             bool hasPdb = File.Exists(pdbPath);
@@ -72,10 +75,10 @@ namespace Mirror.Weaver
             };
             using ModuleDefinition module = ModuleDefinition.ReadModule(dll, readerParameters);
 
-            int woven = Weave(module);
-            if (woven == 0)
+            (int setters, int fieldSetters) woven = Weave(module);
+            if (woven.setters + woven.fieldSetters == 0)
             {
-                return 0;
+                return woven;
             }
             // Write to memory, then beside the originals, then move over them, so no reader sees a half-written file.
             using MemoryStream dllOut = new MemoryStream();
@@ -104,11 +107,17 @@ namespace Mirror.Weaver
             return woven;
         }
 
-        /// <summary>Replaces each SyncVar field write by its setter call; returns how many.</summary>
-        private static int Weave(ModuleDefinition module)
+        /// <summary>
+        /// Replaces each SyncVar field write by its setter call, or where the class has no Network property by
+        /// `ldtoken field; call NetworkBehaviour.GeneratedSyncVarSetter_Field<T>(owner, value, field)`;
+        /// returns how many of each.
+        /// </summary>
+        private static (int, int) Weave(ModuleDefinition module)
         {
             Dictionary<FieldDefinition, MethodDefinition> setters = new Dictionary<FieldDefinition, MethodDefinition>();
+            Dictionary<FieldDefinition, MethodDefinition> fieldSetters = new Dictionary<FieldDefinition, MethodDefinition>();
             int woven = 0;
+            int wovenToField = 0;
             foreach (TypeDefinition type in module.GetTypes())
             {
                 foreach (MethodDefinition method in type.Methods)
@@ -117,6 +126,7 @@ namespace Mirror.Weaver
                     {
                         continue;
                     }
+                    List<(Instruction, MethodReference)> toField = new List<(Instruction, MethodReference)>();
                     foreach (Instruction instruction in method.Body.Instructions)
                     {
                         if (instruction.OpCode.Code != Code.Stfld)
@@ -135,23 +145,75 @@ namespace Mirror.Weaver
                                 .FirstOrDefault(p => p.Name == "Network" + field.Name && p.SetMethod != null && !p.SetMethod.IsStatic)?.SetMethod;
                             setters[field] = setter;
                         }
-                        if (setter == null)
-                        {
-                            continue;
-                        }
                         // The declaring type's constructors (field initializers) and the property itself keep the write.
                         if (method.DeclaringType == field.DeclaringType
                             && (method.IsConstructor || IsAccessorOf(method, field)))
                         {
                             continue;
                         }
-                        instruction.OpCode = field.DeclaringType.IsValueType ? OpCodes.Call : OpCodes.Callvirt;
-                        instruction.Operand = SetterReference(module, setter, fieldRef);
-                        woven++;
+                        if (setter != null)
+                        {
+                            instruction.OpCode = field.DeclaringType.IsValueType ? OpCodes.Call : OpCodes.Callvirt;
+                            instruction.Operand = SetterReference(module, setter, fieldRef);
+                            woven++;
+                            continue;
+                        }
+                        if (!fieldSetters.TryGetValue(field, out MethodDefinition fieldSetter))
+                        {
+                            fieldSetter = field.DeclaringType.HasGenericParameters ? null : FieldSetterOf(field.DeclaringType);
+                            fieldSetters[field] = fieldSetter;
+                        }
+                        if (fieldSetter != null)
+                        {
+                            GenericInstanceMethod call = new GenericInstanceMethod(module.ImportReference(fieldSetter));
+                            call.GenericArguments.Add(module.ImportReference(field.FieldType));
+                            toField.Add((instruction, call));
+                        }
                     }
+                    if (toField.Count == 0)
+                    {
+                        continue;
+                    }
+                    // The stack holds (owner, value): add the field's handle and call the helper. Long branch
+                    // forms while the body grows, short ones again after.
+                    method.Body.SimplifyMacros();
+                    ILProcessor il = method.Body.GetILProcessor();
+                    foreach ((Instruction instruction, MethodReference call) in toField)
+                    {
+                        // The field stays the operand: `stfld field` becomes `ldtoken field`.
+                        instruction.OpCode = OpCodes.Ldtoken;
+                        il.InsertAfter(instruction, il.Create(OpCodes.Call, call));
+                        wovenToField++;
+                    }
+                    method.Body.OptimizeMacros();
                 }
             }
-            return woven;
+            return (woven, wovenToField);
+        }
+
+        /// <summary>Mirror.NetworkBehaviour.GeneratedSyncVarSetter_Field, found among TYPE's bases; null outside a NetworkBehaviour.</summary>
+        private static MethodDefinition FieldSetterOf(TypeDefinition type)
+        {
+            for (TypeDefinition baseType = type; baseType != null; baseType = Resolve(baseType.BaseType))
+            {
+                if (baseType.FullName == "Mirror.NetworkBehaviour")
+                {
+                    return baseType.Methods.FirstOrDefault(m => m.Name == "GeneratedSyncVarSetter_Field" && m.IsStatic);
+                }
+            }
+            return null;
+        }
+
+        private static TypeDefinition Resolve(TypeReference typeRef)
+        {
+            try
+            {
+                return typeRef?.Resolve();
+            }
+            catch (AssemblyResolutionException)
+            {
+                return null;
+            }
         }
 
         private static FieldDefinition Resolve(FieldReference fieldRef)

@@ -319,6 +319,89 @@ namespace Mirror
             }
         }
 
+        /// <summary>What the weaver knows of a [SyncVar] field that has no Network property: its dirty bit and hook.</summary>
+        sealed class SyncVarField
+        {
+            public System.Reflection.FieldInfo Field;
+            public ulong DirtyBit;
+            public System.Reflection.MethodInfo Hook;
+            public bool IsNetworkObject;
+        }
+
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<RuntimeFieldHandle, SyncVarField> syncVarFields
+            = new System.Collections.Concurrent.ConcurrentDictionary<RuntimeFieldHandle, SyncVarField>();
+
+        /// <summary>
+        /// The weaver's setter for a [SyncVar] field written outside its class's constructors that has no
+        /// Network property: stores a changed value, marks its dirty bit and, in host mode, runs the hook, as
+        /// GeneratedSyncVarSetter does. A GameObject/NetworkIdentity/NetworkBehaviour field is left alone while
+        /// its own hook runs, as the _GameObject/_NetworkIdentity/_NetworkBehaviour setters do.
+        /// </summary>
+        public static void GeneratedSyncVarSetter_Field<T>(NetworkBehaviour owner, T value, RuntimeFieldHandle fieldHandle)
+        {
+            SyncVarField syncVar = syncVarFields.GetOrAdd(fieldHandle, FindSyncVarField);
+            if (syncVar.IsNetworkObject && owner.GetSyncVarHookGuard(syncVar.DirtyBit))
+            {
+                return;
+            }
+            T oldValue = (T)syncVar.Field.GetValue(owner);
+            if (SyncVarEqual(value, ref oldValue))
+            {
+                return;
+            }
+            syncVar.Field.SetValue(owner, value);
+            owner.SetSyncVarDirtyBit(syncVar.DirtyBit);
+            if (syncVar.Hook != null && NetworkServer.activeHost && !owner.GetSyncVarHookGuard(syncVar.DirtyBit))
+            {
+                owner.SetSyncVarHookGuard(syncVar.DirtyBit, true);
+                try
+                {
+                    syncVar.Hook.Invoke(owner, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { oldValue, value }, null);
+                }
+                finally
+                {
+                    owner.SetSyncVarHookGuard(syncVar.DirtyBit, false);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The weaver's order: the field's bit is the number of SyncVars in the base classes plus its index among
+        /// its class's SyncVars; the hook is the (old, new) method that [SyncVar(hook)] names.
+        /// </summary>
+        static SyncVarField FindSyncVarField(RuntimeFieldHandle fieldHandle)
+        {
+            const System.Reflection.BindingFlags declared = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
+            System.Reflection.FieldInfo field = System.Reflection.FieldInfo.GetFieldFromHandle(fieldHandle);
+            int index = 0;
+            for (Type type = field.DeclaringType.BaseType; type != null && type != typeof(NetworkBehaviour); type = type.BaseType)
+            {
+                index += Array.FindAll(type.GetFields(declared), f => f.IsDefined(typeof(SyncVarAttribute), false)).Length;
+            }
+            index += Array.FindIndex(Array.FindAll(field.DeclaringType.GetFields(declared), f => f.IsDefined(typeof(SyncVarAttribute), false)),
+                f => f == field);
+            string hookName = ((SyncVarAttribute)Attribute.GetCustomAttribute(field, typeof(SyncVarAttribute))).hook;
+            System.Reflection.MethodInfo hook = null;
+            for (Type type = field.DeclaringType; hook == null && !string.IsNullOrEmpty(hookName) && type != null; type = type.BaseType)
+            {
+                hook = Array.Find(type.GetMethods(declared), m => m.Name == hookName && m.GetParameters().Length == 2
+                    && Array.TrueForAll(m.GetParameters(), p => p.ParameterType.IsAssignableFrom(field.FieldType)));
+            }
+            if (hook == null && !string.IsNullOrEmpty(hookName))
+            {
+                Debug.LogError($"SyncVar {field.DeclaringType.Name}.{field.Name}: no hook method {hookName}({field.FieldType.Name} oldValue, {field.FieldType.Name} newValue)");
+            }
+            return new SyncVarField
+            {
+                Field = field,
+                DirtyBit = 1UL << index,
+                Hook = hook,
+                IsNetworkObject = field.FieldType == typeof(GameObject) || field.FieldType == typeof(NetworkIdentity)
+                    || typeof(NetworkBehaviour).IsAssignableFrom(field.FieldType),
+            };
+        }
+
         public static bool SyncVarGameObjectEqual(GameObject newGameObject, uint netIdField)
         {
             uint newNetId = 0;

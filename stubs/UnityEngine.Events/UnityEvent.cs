@@ -172,7 +172,13 @@ namespace UnityEngine.Events
                     break;
                 default:
                     string text = value.Type == JTokenType.String ? (string)value : null;
-                    if (text != null && text.Length > 0 && (text[0] == '@' || text[0] == '#'))
+                    if (text != null && text.StartsWith("@"))
+                    {
+                        // An asset is loaded as the parameter's type when called (a sprite, a clip, ...).
+                        m_Mode = PersistentListenerMode.Object;
+                        m_Arguments.stringArgument = text.Substring(1);
+                    }
+                    else if (text != null && text.StartsWith("#"))
                     {
                         m_Mode = PersistentListenerMode.Object;
                         m_Arguments.unityObjectArgument = (Object)read(value, typeof(Object));
@@ -314,6 +320,12 @@ namespace UnityEngine.Events
                         if (!typeof(Object).IsAssignableFrom(type) && !type.IsInterface)
                         {
                             return false;
+                        }
+                        if (o == null && !string.IsNullOrEmpty(m_Arguments.stringArgument))
+                        {
+                            o = DataAssets.Reference(m_Arguments.stringArgument, typeof(Object).IsAssignableFrom(type) ? type : typeof(Object));
+                            value = o;
+                            return o != null;
                         }
                         value = o == null || type.IsInstanceOfType(o) ? o : TargetOfType(o, type);
                         return o == null || value != null;

@@ -15,6 +15,10 @@ namespace UnityEngine
         public GameObject PrefabRoot;
         public bool JsonUtility;
         public string Where = "";
+        // In a ScriptableObject asset: the objects written inline with a name in its lists, by "list/name"
+        // ("#nodes/Hello"), made before the fields are read so that any of them can be referenced.
+        public Dictionary<string, Object> Named;
+        public Dictionary<JObject, Object> Made;
     }
 
     /// <summary>
@@ -127,15 +131,20 @@ namespace UnityEngine
 
         // ---- ScriptableObjects and other engine objects ----
 
-        public static Object ReadObject(Type type, JObject json, string name, Action<Object> onCreated)
+        public static Object ReadObject(Type type, JObject json, string name, Action<Object> onCreated, ReadContext outer = null)
         {
-            ReadContext ctx = new ReadContext { Where = name };
+            // An embedded object sees the names of the asset around it, and its own names stay inside it.
+            ReadContext ctx = outer == null
+                ? new ReadContext { Where = name }
+                : new ReadContext { Where = outer.Where, PrefabRoot = outer.PrefabRoot, Made = outer.Made,
+                    Named = outer.Named == null ? null : new Dictionary<string, Object>(outer.Named) };
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
                 ScriptableObject so = ScriptableObject.CreateUninitialized(type);
                 if (so == null) return null;
                 so.m_Name = name;
                 onCreated?.Invoke(so);
+                MakeNamed(json, ctx);
                 ReadInto(so, json, ctx);
                 so.Wake();
                 return so;
@@ -145,6 +154,27 @@ namespace UnityEngine
             onCreated?.Invoke(o);
             ReadInto(o, json, ctx);
             return o;
+        }
+
+        // The ScriptableObjects written inline with a "name" in the asset's lists (a graph's nodes), made up front.
+        static void MakeNamed(JObject json, ReadContext ctx)
+        {
+            foreach (JProperty p in json.Properties())
+            {
+                if (!(p.Value is JArray list)) continue;
+                foreach (JToken item in list)
+                {
+                    if (!(item is JObject o) || o["name"] == null || o["$type"] == null) continue;
+                    Type type = TypeResolver.Find((string)o["$type"]);
+                    if (type == null || type.IsAbstract || !typeof(ScriptableObject).IsAssignableFrom(type)) continue;
+                    ScriptableObject made = ScriptableObject.CreateUninitialized(type);
+                    made.m_Name = (string)o["name"];
+                    ctx.Named ??= new Dictionary<string, Object>();
+                    ctx.Made ??= new Dictionary<JObject, Object>(ReferenceEqualityComparer.Instance);
+                    ctx.Named[p.Name + "/" + made.m_Name] = made;
+                    ctx.Made[o] = made;
+                }
+            }
         }
 
         // ---- members ----
@@ -211,7 +241,18 @@ namespace UnityEngine
             foreach (JProperty p in json.Properties())
             {
                 if (p.Name == "$type" || p.Name == "enabled" && target is Behaviour) continue;
-                if (own != null && own.ReadKey(p.Name, p.Value, (value, type) => ReadValue(value, type, ctx))) continue;
+                if (own != null)
+                {
+                    try
+                    {
+                        if (own.ReadKey(p.Name, p.Value, (value, type) => ReadValue(value, type, ctx))) continue;
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogError("Asset " + ctx.Where + ": key '" + p.Name + "' of " + target.GetType().Name + ": " + e.Message);
+                        continue;
+                    }
+                }
                 if (members.TryGetValue(p.Name, out Member m))
                 {
                     try
@@ -368,7 +409,12 @@ namespace UnityEngine
                 if (s[0] == '@') return DataAssets.Reference(s.Substring(1), type);
                 if (s[0] == '#')
                 {
-                    if (ctx?.PrefabRoot == null) return null;
+                    if (ctx?.PrefabRoot == null)
+                    {
+                        if (ctx?.Named != null && ctx.Named.TryGetValue(s.Substring(1), out Object named) && type.IsInstanceOfType(named)) return named;
+                        if (ctx != null) Debug.LogWarning("Asset " + ctx.Where + ": nothing called '" + s + "' in the asset.");
+                        return null;
+                    }
                     Transform t = s.Length == 1 ? ctx.PrefabRoot.m_Transform : ctx.PrefabRoot.m_Transform.Find(s.Substring(1));
                     if (t == null)
                     {
@@ -383,9 +429,15 @@ namespace UnityEngine
             if (token is JObject o && o["$type"] != null && !(ctx?.JsonUtility ?? false))
             {
                 Type named = TypeResolver.Find((string)o["$type"]);
+                if (ctx?.Made != null && ctx.Made.TryGetValue(o, out Object made) && type.IsInstanceOfType(made))
+                {
+                    ReadInto(made, o, ctx);
+                    ((ScriptableObject)made).Wake();
+                    return made;
+                }
                 if (named != null && type.IsAssignableFrom(named) && !typeof(Component).IsAssignableFrom(named) && named != typeof(GameObject))
                 {
-                    return ReadObject(named, o, (string)o["name"] ?? named.Name, null);
+                    return ReadObject(named, o, (string)o["name"] ?? named.Name, null, ctx);
                 }
             }
             return null;

@@ -1,14 +1,15 @@
 // Stand-in for xNode (XNode): Node, a ScriptableObject whose ports are made from its [Input] and
-// [Output] fields by reflection and keep their connections.
+// [Output] fields by reflection and keep their connections (in an asset: links, /work/tools/ASSETS.md).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace XNode
 {
     [Serializable]
-    public abstract class Node : ScriptableObject
+    public abstract class Node : ScriptableObject, IAssetKeyReader
     {
         public enum ShowBackingValue
         {
@@ -180,6 +181,35 @@ namespace XNode
             }
             copied.Built = true;
             ports = copied;
+        }
+
+        /// <summary>
+        /// In an asset, a port's field name with a link {"node": "#nodes/Other", "field": "from"} (or a
+        /// list of links) connects that port to the named port of another node of the same asset.
+        /// </summary>
+        bool IAssetKeyReader.ReadKey(string key, JToken value, Func<JToken, Type, object> read)
+        {
+            static bool IsLink(JToken t) => t is JObject o && o["node"] != null;
+            JToken[] links = value is JArray list ? list.ToArray() : new[] { value };
+            if (links.Length == 0 || !links.All(IsLink) || GetPort(key) == null)
+            {
+                return false;
+            }
+            NodePort port = GetPort(key);
+            foreach (JToken link in links)
+            {
+                Node other = read(link["node"], typeof(Node)) as Node;
+                NodePort otherPort = other != null ? other.GetPort((string)link["field"]) : null;
+                if (otherPort == null)
+                {
+                    Debug.LogWarning("Node " + name + ": port '" + key + "' links to no port '" + link["field"] + "' of " + link["node"] + ".");
+                }
+                else if (!port.IsConnectedTo(otherPort))
+                {
+                    port.Connect(otherPort);
+                }
+            }
+            return true;
         }
 
         [AttributeUsage(AttributeTargets.Field)]

@@ -1,5 +1,5 @@
-// Stand-in for xNode (XNode): NodeGraph, a ScriptableObject holding nodes; Copy makes a copy of
-// the graph whose nodes and connections are copies too.
+// Stand-in for xNode (XNode): NodeGraph, a ScriptableObject holding nodes (in an asset: written inline,
+// /work/tools/ASSETS.md); Copy makes a copy of the graph whose nodes and connections are copies too.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -7,10 +7,28 @@ using UnityEngine;
 namespace XNode
 {
     [Serializable]
-    public abstract class NodeGraph : ScriptableObject
+    public abstract class NodeGraph : ScriptableObject, ISerializationCallbackReceiver
     {
         [SerializeField]
         public List<Node> nodes = new List<Node>();
+
+        void ISerializationCallbackReceiver.OnBeforeSerialize()
+        {
+        }
+
+        /// <summary>
+        /// Nodes read with the graph from an asset belong to it (a copy's nodes are set by Copy).
+        /// </summary>
+        void ISerializationCallbackReceiver.OnAfterDeserialize()
+        {
+            foreach (Node node in nodes)
+            {
+                if (node != null && node.graph == null)
+                {
+                    node.graph = this;
+                }
+            }
+        }
 
         public T AddNode<T>() where T : Node
         {

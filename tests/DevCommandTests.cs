@@ -1,0 +1,237 @@
+using System;
+using System.IO;
+using System.Linq;
+using Mirror;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// The dev command line's commands as a player types them into UI_DevCommandlinePanel (its input field
+/// submitted, as the start does) on a hosted game: what each group changes on the player, what it spawns,
+/// the panels it opens and what it keeps in the save.
+/// </summary>
+public class DevCommandTests : HostedGameTest
+{
+    static void Type(string line) => DataTests.TypeDevCommand(line);
+
+    static void Click(string buttonName)
+    {
+        Button button = UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.name == buttonName && b.IsInteractable());
+        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        Tick();
+    }
+
+    [Fact]
+    public void ProgressCommandsRaiseThePlayersLevelPointsAndPurse()
+    {
+        StartHost();
+        errors.Clear();
+        LevelController level = Player.GetComponent<LevelController>();
+        PlayerLocalDataStorage local = Player.GetComponent<PlayerLocalDataStorage>();
+
+        Type("ADDEXP 900");
+        Type("ADDSAPPHIRE 5");
+        Type("ADDMAXDICE 2");
+        Type("ADDPASSIVEPOINT 2");
+        Type("SETCUSTOMSTAT TEST 3");
+
+        // 800 experience makes level 2, whose reward waits as a sephirite in the level-up queue.
+        Assert.Equal((2, 900), (level.currentLevel, level.currentExp));
+        Assert.Single(level.levelUpQueue);
+        Assert.Equal(5, local.sapphire);
+        Assert.Equal(5, SaveManager.Current.GetInt("Sapphire", 0));
+        Assert.Equal((2, 2), (Player.maxRerollDice, Player.rerollDice));
+        Assert.Equal(2, Player.maxPassivePoint);
+        Assert.Equal(3, Player.GetCustomStatUnsafe("TEST"));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void InventoryCommandsAddItemsStorageAndKeys()
+    {
+        StartHost();
+        errors.Clear();
+        GridInventory inventory = Player.Inventory;
+        int storage = inventory.CurrentInventoryStorage;
+
+        Type("ADDITEM 0 2");
+        Type("ADDPOTIONSTORAGE");
+        Type("ADDINVENTORYSTORAGE 2");
+        Type("ADDKEY GateKey");
+
+        Assert.Equal((0, 2), inventory.inventoryMatrix.Values.Select(i => (i.EntityID, (int)i.Quantity)).Single());
+        Assert.Equal(1, inventory.numberOfPotionStorage);
+        Assert.Equal(storage + 2, inventory.CurrentInventoryStorage);
+        Assert.True(Player.GetComponent<KeyStorage>().HasKey("GateKey"));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void CombatStateCommandsStunSnareBurnAndShieldThePlayer()
+    {
+        StartHost();
+        errors.Clear();
+
+        Type("TGM");
+        Assert.True(Player.IsLifeInvincibleApplied);
+        Type("TGM");
+        Assert.False(Player.IsLifeInvincibleApplied);
+        Type("STUN");
+        Assert.True(Player.isInStun);
+        Type("SNARE_START");
+        Assert.True(Player.isSnared);
+        Assert.NotNull(Player.transform.Find("Snare(Clone)"));
+        Type("SNARE_STOP");
+        Assert.False(Player.isSnared);
+        Assert.Null(Player.transform.Find("Snare(Clone)"));
+        Type("DEBUFFTEST");
+        Assert.Equal("BURN", Player.Debuffs.Single().ID);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void SpawnCommandsPutUnitsAndPropsIntoTheFloor()
+    {
+        StartHost();
+        errors.Clear();
+
+        Type("SUMMON Slime 2");
+        Type("PROPSPAWN MoneyChest");
+        Tick(10);
+
+        Unit_Slime[] slimes = UnityEngine.Object.FindObjectsOfType<Unit_Slime>();
+        Assert.Equal(2, slimes.Length);
+        // Each finds a free spot on the ring two units around the player.
+        Assert.All(slimes, s => Assert.InRange(Vector2.Distance(s.transform.position, Player.transform.position), 1.5f, 2.5f));
+        Assert.Contains(NetworkServer.spawned.Values, i => i.name.StartsWith("MoneyChest"));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void MiracleSelectorOffersMiraclesAndGrantsTheChosenOne()
+    {
+        StartHost();
+        errors.Clear();
+        float maxHp = Player.MaxHp;
+
+        Type("MIRACLE");
+        Tick(10);
+        Press("Interactive");
+        UI_MiraclePanel panel = UIManager.Instance.GetElement<UI_MiraclePanel>();
+        Assert.True(panel.IsOpened);
+        UI_MiracleElement[] offered = panel.GetComponentsInChildren<UI_MiracleElement>();
+        Assert.Equal(3, offered.Length);
+        UI_MiracleElement vitality = offered.Single(e => e.titleText.text == "Miracle of Vitality");
+        ExecuteEvents.Execute(vitality.button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        Tick();
+        Click("YesButton");
+
+        MiracleController miracles = Player.GetComponent<MiracleController>();
+        Assert.Equal("Vitality", miracles.miracles.Single().id);
+        Assert.Equal(maxHp + 20, Player.MaxHp);
+        Assert.False(panel.IsOpened);
+        // The selector's fruit is taken; pressing again offers nothing.
+        Assert.False(UnityEngine.Object.FindObjectOfType<MiracleSelector2>().fruitObj.activeSelf);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void PassiveCommandsGivePointsThatThePanelSpends()
+    {
+        StartHost();
+        errors.Clear();
+        // The scene's UI input module reads the project's UI actions (the tutorial box listens to its submit).
+        InputAction submit = actions.FindAction("UI/Submit", true);
+        PlayerInputController.Instance.uiInputModule.submit = InputActionReference.Create(submit);
+        submit.Enable();
+        float maxHp = Player.MaxHp;
+
+        Type("ADDPASSIVEPOINT 2");
+        Type("PASSIVE");
+        Tick(30);
+        // The first time, a tutorial box comes up over the panel; holding submit confirms it.
+        UI_MessageBoxHolder box = UIManager.Instance.GetElement<UI_MessageBoxHolder>();
+        Assert.True(box.IsOpened);
+        submit.Press();
+        Tick(70);
+        submit.Release();
+        Tick();
+        Assert.False(box.IsOpened);
+        UI_PassivePanel panel = UIManager.Instance.GetElement<UI_PassivePanel>();
+        Click("add1ButtonImage");
+        Tick(2);
+
+        Assert.True(panel.IsOpened);
+        Assert.Equal(maxHp + 5, Player.MaxHp);
+        Assert.Equal("1", panel.pointText.text);
+        Assert.False(SaveManager.Current.GetBool("TalentTutorial2", true));
+        Assert.Empty(errors);
+    }
+
+    [Theory]
+    [InlineData("TELEPORT", typeof(UI_TeleportPanel))]
+    [InlineData("COSTUME", typeof(UI_CostumePanel))]
+    [InlineData("TREESHOP", typeof(UI_TreeShopPanel))]
+    [InlineData("WEAPONENHANCEMENT", typeof(UI_WeaponEnhancementPanel))]
+    [InlineData("DESTINYBOOK", typeof(UI_DestinyBookPanel))]
+    [InlineData("CHAPTER", typeof(UI_MessageBox_List))]
+    [InlineData("RESETALLACHIEVEMENT", typeof(UI_MessageBoxHolder))]
+    public void PanelCommandsOpenTheirPanel(string command, Type panelType)
+    {
+        StartHost();
+        errors.Clear();
+
+        Type(command);
+        Tick(30);
+
+        UIBase panel = (UIBase)UnityEngine.Object.FindObjectsOfType(panelType, true).Single();
+        Assert.True(panel.IsOpened);
+        Assert.Contains(UIManager.Instance.AllControlStack, stack => stack.Contains(panel));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void ChapterCommandListsTheChaptersAndRestartsInTheChosenOne()
+    {
+        StartHost();
+        errors.Clear();
+
+        Type("CHAPTER");
+        UI_MessageBox_List list = UIManager.Instance.GetElement<UI_MessageBox_List>();
+        string[] shown = list.GetComponentsInChildren<Button>().Select(b => b.GetComponentInChildren<TMPro.TMP_Text>().text).ToArray();
+        Assert.Equal(new[] { "0 : Race_0_Prologue", "6 : Race_6_Chapter1" }, shown);
+        string firstRun = Player.currentFloorGuid;
+        Click("ListButton(Clone)");
+        TickUntil(() => Player && !string.IsNullOrEmpty(Player.currentFloorGuid) && Player.currentFloorGuid != firstRun, 600);
+
+        // The run starts over with the same player, back on the first floor.
+        Assert.NotNull(Player);
+        Assert.Equal("Prologue_Start", GameCamera.Instance.CurrentSeeingFloor.name.Replace("(Clone)", ""));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void SaveCommandsKeepSwitchesAndBackUpTheSave()
+    {
+        StartHost();
+        errors.Clear();
+
+        Type("SETSWITCH DevSwitch true");
+        Type("SETDESTINYSWITCH DevDestiny true");
+        Type("UNLOCKALLWEAPON");
+        Type("SAVE");
+        TickUntil(() => SaveManager.IsSaving == SaveManager.ESaveState.None, 600);
+        Type("SAVEBACKUP");
+
+        Assert.True(SwitchManager.GetSwitch("DevSwitch", false));
+        Assert.True(SwitchManager.GetDestinySwitch("DevDestiny", false));
+        Assert.True(SwitchManager.GetDestinySwitch("KatanaUnlocked", false));
+        string[] backups = Directory.GetFiles(SaveData.CommonPath, Profile + "*_DEVCOMMAND.sav");
+        Array.ForEach(backups, File.Delete);
+        Assert.Equal(2, backups.Length);
+        Assert.Empty(errors);
+    }
+}

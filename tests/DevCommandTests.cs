@@ -168,6 +168,10 @@ public class DevCommandTests : HostedGameTest
         Assert.Equal(maxHp + 5, Player.MaxHp);
         Assert.Equal("1", panel.pointText.text);
         Assert.False(SaveManager.Current.GetBool("TalentTutorial2", true));
+        // Closing the panel keeps the points in the profile.
+        panel.Close();
+        TickUntil(() => SaveManager.IsSaving == SaveManager.ESaveState.None, 600);
+        Assert.Equal(1, SaveManager.Current.GetInt("PassivePoint_" + PassiveDatabase.GetAll().First(p => Player.GetPassiveStat(p.id) == 1).id, 0));
         Assert.Empty(errors);
     }
 

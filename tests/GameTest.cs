@@ -22,13 +22,25 @@ public abstract class GameTest : IDisposable
     public virtual void Dispose()
     {
         Application.logMessageReceived -= OnLog;
-        // A save still writing finishes first, or the next test would find it pending forever.
+        // A save still writing finishes first, or the next test would find it pending forever; so does a
+        // save that a panel closing at the reset starts.
+        SettleSaves();
+        EngineLoop.Reset();
+        if (SaveManager.IsSaving != SaveManager.ESaveState.None)
+        {
+            SettleSaves();
+            EngineLoop.Reset();
+        }
+    }
+
+    static void SettleSaves()
+    {
         for (int i = 0; i < 600 && SaveManager.IsSaving != SaveManager.ESaveState.None; i++)
         {
+            SaveManagerRunner.EnsureRunning();
             System.Threading.Thread.Sleep(1);
             Tick();
         }
-        EngineLoop.Reset();
     }
 
     void OnLog(string condition, string stackTrace, LogType type)

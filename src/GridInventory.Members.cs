@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Mirror;
 
@@ -16,5 +17,31 @@ public partial class GridInventory
         }
 
         OnItemUpdatedForClient?.Invoke(inventoryMatrix.GetValueOrDefault(pos), pos);
+    }
+
+    /// <summary>
+    /// Runs a change that takes the write permission itself (Identify, through DecreaseItemQuantity)
+    /// from inside a held permission scope (a click action): the held permission is released first
+    /// (effects rebuilt) and taken again afterwards for the rest of the scope.
+    /// </summary>
+    internal void RunOutsidePermission(Action action)
+    {
+        bool held = writePermission;
+        if (held)
+        {
+            ReleasePermission();
+        }
+
+        try
+        {
+            action();
+        }
+        finally
+        {
+            if (held)
+            {
+                GetPermission();
+            }
+        }
     }
 }

@@ -86,7 +86,8 @@ public class NewItemOwnInstance : IItemEntity, IItemInstance, ITooltip
         }
 
         identifiable.Connect(this, inventory.UnitAvatar, inventory);
-        identifiable.Identify();
+        // Identify takes the write permission itself.
+        inventory.RunOutsidePermission(identifiable.Identify);
         identifiable.Disconnect();
     }
 

@@ -103,6 +103,9 @@ public class SkillController : NetworkBehaviour, IAvatarStuckModule,
         }
 
         syncAutoAim = GetComponent<SyncAutoAim>();
+
+        // The cast animation runs on the avatar's own ICastAnimation (the player's WeaponControllerSimple).
+        castBehaviour = GetComponent<ICastAnimation>();
     }
 
     protected virtual void OnDestroy()

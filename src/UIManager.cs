@@ -460,7 +460,8 @@ public class UIManager : MonoBehaviour
 
     /// <summary>
     /// Hands the local player to every player-settable element under the roots. Children of a
-    /// UI_PlayerSetterContauner get it from their container.
+    /// UI_PlayerSetterContauner get it from their container, the game over label's HUD menu from
+    /// the label.
     /// </summary>
     public void ConnectPlayerObject(GameObject playerObject)
     {
@@ -492,6 +493,9 @@ public class UIManager : MonoBehaviour
             {
                 Transform parent = (settable as Component).transform.parent;
                 if (parent && parent.GetComponent<UI_PlayerSetterContauner>()) continue;
+                // The game over label hands the player on to its own HUD menu.
+                UI_GameOverLabel gameOver = (settable as Component).GetComponentInParent<UI_GameOverLabel>(true);
+                if (gameOver && ReferenceEquals(gameOver.hudButtons, settable)) continue;
                 if (!result.Contains(settable)) result.Add(settable);
             }
         }

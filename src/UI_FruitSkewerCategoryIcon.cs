@@ -84,6 +84,7 @@ public class UI_FruitSkewerCategoryIcon : MonoBehaviour, ISelectHandler, IDesele
         if (panel)
         {
             panel.AddFruit(Category, 1);
+            panel.UpdateEffectInfo();
         }
     }
 
@@ -92,6 +93,7 @@ public class UI_FruitSkewerCategoryIcon : MonoBehaviour, ISelectHandler, IDesele
         if (panel)
         {
             panel.AddFruit(Category, -1);
+            panel.UpdateEffectInfo();
         }
     }
 

@@ -72,6 +72,7 @@ public class UI_FruitSkewerSelectedIcon : MonoBehaviour
         if (panel && Data != null)
         {
             panel.RemoveFruit(Data, true);
+            panel.UpdateEffectInfo();
         }
     }
 }

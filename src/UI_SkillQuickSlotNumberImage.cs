@@ -34,7 +34,8 @@ public class UI_SkillQuickSlotNumberImage : MonoBehaviour
     /// </summary>
     public void SetParent(Transform parent)
     {
-        if (homeParent == null && parent != null)
+        // Home is where it sat before its first move (also when that comes before its Awake).
+        if (homeParent == null)
         {
             homeParent = transform.parent;
         }

@@ -182,8 +182,9 @@ public class UI_TabletMixPanel : UIBase, IUIPlayerSettable
                 {
                     // The fee is charged here, on the success message, rather than when the button
                     // is pressed; MixTablet only checks that the player can afford it. A zero or
-                    // negative mixCost charges nothing.
-                    if (connectedTabletMix.mixCost > 0)
+                    // negative mixCost charges nothing, nor does a mix with no table (the dev
+                    // command's).
+                    if (connectedTabletMix && connectedTabletMix.mixCost > 0)
                     {
                         if (!playerAvatar.HasMoney(connectedTabletMix.mixCost))
                         {

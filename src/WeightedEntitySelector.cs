@@ -41,30 +41,38 @@ public class WeightedEntitySelector<T>
     /// </summary>
     public WeightedObject GetRandom(System.Random random)
     {
-        if (items.Count == 0)
+        return PickWeighted(items, w => w.weight, random);
+    }
+
+    /// <summary>
+    /// The draw of GetRandom over any list of weighted entries (WeightedItemSelector's too).
+    /// </summary>
+    internal static TEntry PickWeighted<TEntry>(List<TEntry> entries, Func<TEntry, int> weightOf, System.Random random) where TEntry : class
+    {
+        if (entries.Count == 0)
         {
             return null;
         }
 
         long total = 0;
-        foreach (WeightedObject w in items)
+        foreach (TEntry w in entries)
         {
-            total += Math.Max(0, w.weight);
+            total += Math.Max(0, weightOf(w));
         }
         if (total <= 0)
         {
-            return items[random.Next(0, items.Count)];
+            return entries[random.Next(0, entries.Count)];
         }
 
         long roll = (long)(random.NextDouble() * total);
-        foreach (WeightedObject w in items)
+        foreach (TEntry w in entries)
         {
-            roll -= Math.Max(0, w.weight);
+            roll -= Math.Max(0, weightOf(w));
             if (roll < 0)
             {
                 return w;
             }
         }
-        return items[items.Count - 1];
+        return entries[entries.Count - 1];
     }
 }

@@ -34,30 +34,6 @@ public class WeightedItemSelector
     /// </summary>
     public WeightedItem GetRandom(System.Random random)
     {
-        if (items.Count == 0)
-        {
-            return null;
-        }
-
-        long total = 0;
-        foreach (WeightedItem w in items)
-        {
-            total += Math.Max(0, w.weight);
-        }
-        if (total <= 0)
-        {
-            return items[random.Next(0, items.Count)];
-        }
-
-        long roll = (long)(random.NextDouble() * total);
-        foreach (WeightedItem w in items)
-        {
-            roll -= Math.Max(0, w.weight);
-            if (roll < 0)
-            {
-                return w;
-            }
-        }
-        return items[items.Count - 1];
+        return WeightedEntitySelector<ItemEntity>.PickWeighted(items, w => w.weight, random);
     }
 }

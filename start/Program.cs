@@ -114,6 +114,7 @@ public static class Program
             module.cancel = Ref("UI/Cancel");
         }
         foreach (UIManager manager in prefab.GetComponentsInChildren<UIManager>(true)) manager.escapeAction = Ref("UI/Cancel");
+        foreach (UI_OptionsPanel options in prefab.GetComponentsInChildren<UI_OptionsPanel>(true)) options.actions = actions;
         foreach (UIInputModule module in prefab.GetComponentsInChildren<UIInputModule>(true))
         {
             module.prevTabAction = Ref("UI/PrevTab");

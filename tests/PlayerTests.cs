@@ -80,4 +80,94 @@ public class PlayerTests : HostedGameTest
         Assert.Equal(slime.MaxHp - player.GetCustomStatUnsafe("PHYSICALDAMAGE"), slime.hp);
         Assert.Empty(errors);
     }
+
+    // Held, Fire swings again as each swing ends (the sword's controller plays a swing whose events begin it, strike
+    // and end it): the avatar stands while it swings, and the slime (30 HP) takes a hit (20) from each and dies on the
+    // second.
+    [Fact]
+    public void HeldFireSwingsAgainAsEachSwingEnds()
+    {
+        StartHost();
+        PlayerAvatar player = Player;
+        WeaponControllerSimple weapons = player.GetComponent<WeaponControllerSimple>();
+        weapons.EquipWeapon(false, 1);
+        UnitAvatar slime = RootedSlime(player.transform.position + new Vector3(1.2f, 0));
+        AimAt(slime, 10);
+        errors.Clear();
+
+        Action("Fire").Press();
+        AimAt(slime, 2);
+        Assert.NotEqual(-1, weapons.currentWeaponSwing);
+        float y = player.transform.position.y;
+        Action("Move").SetValue(new Vector2(0, 1));
+        AimAt(slime, 10);
+        Assert.Equal(y, player.transform.position.y, 3);
+        Assert.Equal(slime.MaxHp - player.GetCustomStatUnsafe("PHYSICALDAMAGE"), slime.hp);
+
+        Action("Move").SetValue(Vector2.zero);
+        AimAt(slime, 30);
+        Assert.True(slime.IsDead);
+        Action("Fire").Release();
+        Tick(30);
+        Assert.Equal(-1, weapons.currentWeaponSwing);
+        Assert.Equal(0, player.blockMoveByInput);
+        Assert.Empty(errors);
+    }
+
+    // A magic charm in the inventory takes a cast slot and charges over its magic's cooldown (the fire ball's 3 s);
+    // its key then casts it at what the mouse aims at through the controller's cast and fire states: the avatar
+    // stands while casting, the fire ball costs its 20 MP and hits the slime for 16, and the cast ends.
+    [Fact]
+    public void QuickCastKeyCastsTheMagicCharmAtTheSlimeAimedAt()
+    {
+        StartHost();
+        PlayerAvatar player = Player;
+        // A player who has seen the magic tutorial (its message box would take the keys).
+        SaveManager.Current.SetBool("MagicTutorial_New", false);
+        // The project's quick cast key 1 (the start's input actions hold it).
+        InputAction quickCast = actions.FindActionMap("Magic_Keyboard").AddAction("QuickCast1", InputActionType.Button, "<Keyboard>/1");
+        quickCast.Enable();
+        WeaponControllerSimple weapons = player.GetComponent<WeaponControllerSimple>();
+        weapons.EquipWeapon(false, 1);
+        player.Inventory.AddItem(new ItemMetadata(ItemDatabase.GenerateInstanceID(new System.Random(1)), 302, (sbyte)1));
+        UnitAvatar slime = RootedSlime(player.transform.position + new Vector3(3f, 0));
+        Tick(190);
+        Assert.Equal(QuickSlotType.Magic, player.GetComponent<IntegratedActionController>().quickSlots[0].Type);
+        AimAt(slime, 10);
+        errors.Clear();
+
+        quickCast.Press();
+        Tick(10);
+        Assert.True(weapons.IsCastAnimationRunning);
+        Assert.Equal(1, player.blockMoveByInput);
+        Assert.Equal(player.MaxMp, player.MP);
+        quickCast.Release();
+        Tick(10);
+        Assert.Equal(player.MaxMp - 20, player.MP);
+        Tick(20);
+        Assert.Equal(slime.MaxHp - 16f, slime.hp);
+        Assert.False(weapons.IsCastAnimationRunning);
+        Assert.Equal(0, player.blockMoveByInput);
+        Assert.Empty(errors);
+    }
+
+    // A slime held where it stands, as a root holds it, so it does not walk into the player.
+    UnitAvatar RootedSlime(Vector3 position)
+    {
+        UnitAvatar slime = AvatarSpawnDatabase.Find("Slime").Spawn(0, position, null);
+        NetworkServer.Spawn(slime.gameObject);
+        slime.CanMove = false;
+        Tick(2);
+        return slime;
+    }
+
+    // The mouse stays on the unit for the frames given, as the avatar and the camera move.
+    void AimAt(UnitAvatar unit, int frames)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            Action("Aim").SetValue((Vector2)GameCamera.Instance.Camera.WorldToScreenPoint(unit.transform.position));
+            Tick(1);
+        }
+    }
 }

@@ -36,7 +36,7 @@ public class UITests : UITest
         Assert.Same(bar, UIManager.Instance.GetElement<UI_HPBar>());
         // the same element each time; an element the scene lacks is null
         Assert.Same(dev, UIManager.Instance.GetElement<UI_DevCommandlinePanel>());
-        Assert.Null(UIManager.Instance.GetElement<UI_PausePanel>());
+        Assert.Null(UIManager.Instance.GetElement<UI_WorldMapPanel>());
 
         // a panel made under a root after UIManager woke is found too
         UI_ItemTooltip tooltip = UIManager.Instance.GetElement<UI_ItemTooltip>();

@@ -53,6 +53,8 @@ namespace UnityEngine.InputSystem
             if (m_Actions == null || m_Hooked == m_Actions) return;
             m_Hooked = m_Actions;
             foreach (InputActionMap map in m_Actions.actionMaps) map.actionTriggered += HandOn;
+            // Activating input with no default action map set enables every action, as Unity's PlayerInput does.
+            m_Actions.Enable();
         }
 
         void Unhook()

@@ -241,17 +241,23 @@ namespace Mirror
             {
                 T oldValue = field;
                 SetSyncVar(value, ref field, dirtyBit);
-                if (OnChanged != null && NetworkServer.activeHost && !GetSyncVarHookGuard(dirtyBit))
+                InvokeSyncVarHook(OnChanged, oldValue, value, dirtyBit);
+            }
+        }
+
+        /// <summary>In host mode, runs a changed SyncVar's hook, guarded so a hook that sets the same SyncVar doesn't recurse.</summary>
+        void InvokeSyncVarHook<T>(Action<T, T> OnChanged, T oldValue, T value, ulong dirtyBit)
+        {
+            if (OnChanged != null && NetworkServer.activeHost && !GetSyncVarHookGuard(dirtyBit))
+            {
+                SetSyncVarHookGuard(dirtyBit, true);
+                try
                 {
-                    SetSyncVarHookGuard(dirtyBit, true);
-                    try
-                    {
-                        OnChanged(oldValue, value);
-                    }
-                    finally
-                    {
-                        SetSyncVarHookGuard(dirtyBit, false);
-                    }
+                    OnChanged(oldValue, value);
+                }
+                finally
+                {
+                    SetSyncVarHookGuard(dirtyBit, false);
                 }
             }
         }
@@ -262,18 +268,7 @@ namespace Mirror
             {
                 GameObject oldValue = field;
                 SetSyncVarGameObject(value, ref field, dirtyBit, ref netIdField);
-                if (OnChanged != null && NetworkServer.activeHost && !GetSyncVarHookGuard(dirtyBit))
-                {
-                    SetSyncVarHookGuard(dirtyBit, true);
-                    try
-                    {
-                        OnChanged(oldValue, value);
-                    }
-                    finally
-                    {
-                        SetSyncVarHookGuard(dirtyBit, false);
-                    }
-                }
+                InvokeSyncVarHook(OnChanged, oldValue, value, dirtyBit);
             }
         }
 
@@ -283,18 +278,7 @@ namespace Mirror
             {
                 NetworkIdentity oldValue = field;
                 SetSyncVarNetworkIdentity(value, ref field, dirtyBit, ref netIdField);
-                if (OnChanged != null && NetworkServer.activeHost && !GetSyncVarHookGuard(dirtyBit))
-                {
-                    SetSyncVarHookGuard(dirtyBit, true);
-                    try
-                    {
-                        OnChanged(oldValue, value);
-                    }
-                    finally
-                    {
-                        SetSyncVarHookGuard(dirtyBit, false);
-                    }
-                }
+                InvokeSyncVarHook(OnChanged, oldValue, value, dirtyBit);
             }
         }
 
@@ -304,18 +288,7 @@ namespace Mirror
             {
                 T oldValue = field;
                 SetSyncVarNetworkBehaviour(value, ref field, dirtyBit, ref netIdField);
-                if (OnChanged != null && NetworkServer.activeHost && !GetSyncVarHookGuard(dirtyBit))
-                {
-                    SetSyncVarHookGuard(dirtyBit, true);
-                    try
-                    {
-                        OnChanged(oldValue, value);
-                    }
-                    finally
-                    {
-                        SetSyncVarHookGuard(dirtyBit, false);
-                    }
-                }
+                InvokeSyncVarHook(OnChanged, oldValue, value, dirtyBit);
             }
         }
 

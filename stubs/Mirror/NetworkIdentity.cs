@@ -247,33 +247,12 @@ namespace Mirror
             {
                 isClient = true;
             }
-            foreach (NetworkBehaviour comp in NetworkBehaviours)
-            {
-                comp.InitSyncObjects();
-                try
-                {
-                    comp.OnStartServer();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, comp);
-                }
-            }
+            CallEach(comp => comp.OnStartServer(), true);
         }
 
         internal void OnStopServer()
         {
-            foreach (NetworkBehaviour comp in NetworkBehaviours)
-            {
-                try
-                {
-                    comp.OnStopServer();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, comp);
-                }
-            }
+            CallEach(comp => comp.OnStopServer());
         }
 
         internal void OnStartClient()
@@ -284,18 +263,7 @@ namespace Mirror
             }
             clientStarted = true;
             isClient = true;
-            foreach (NetworkBehaviour comp in NetworkBehaviours)
-            {
-                comp.InitSyncObjects();
-                try
-                {
-                    comp.OnStartClient();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, comp);
-                }
-            }
+            CallEach(comp => comp.OnStartClient(), true);
         }
 
         internal void OnStopClient()
@@ -304,17 +272,7 @@ namespace Mirror
             {
                 return;
             }
-            foreach (NetworkBehaviour comp in NetworkBehaviours)
-            {
-                try
-                {
-                    comp.OnStopClient();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, comp);
-                }
-            }
+            CallEach(comp => comp.OnStopClient());
         }
 
         internal static NetworkIdentity previousLocalPlayer;
@@ -326,32 +284,12 @@ namespace Mirror
                 return;
             }
             previousLocalPlayer = this;
-            foreach (NetworkBehaviour comp in NetworkBehaviours)
-            {
-                try
-                {
-                    comp.OnStartLocalPlayer();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, comp);
-                }
-            }
+            CallEach(comp => comp.OnStartLocalPlayer());
         }
 
         internal void OnStopLocalPlayer()
         {
-            foreach (NetworkBehaviour comp in NetworkBehaviours)
-            {
-                try
-                {
-                    comp.OnStopLocalPlayer();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, comp);
-                }
-            }
+            CallEach(comp => comp.OnStopLocalPlayer());
         }
 
         /// <summary>Calls OnStartAuthority/OnStopAuthority when isOwned changed since the last call.</summary>
@@ -370,26 +308,26 @@ namespace Mirror
 
         void OnStartAuthority()
         {
-            foreach (NetworkBehaviour comp in NetworkBehaviours)
-            {
-                try
-                {
-                    comp.OnStartAuthority();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, comp);
-                }
-            }
+            CallEach(comp => comp.OnStartAuthority());
         }
 
         void OnStopAuthority()
         {
+            CallEach(comp => comp.OnStopAuthority());
+        }
+
+        /// <summary>Calls a callback on each component (after readying its sync objects if asked); one that throws is logged and the others still run.</summary>
+        void CallEach(Action<NetworkBehaviour> callback, bool initSyncObjects = false)
+        {
             foreach (NetworkBehaviour comp in NetworkBehaviours)
             {
+                if (initSyncObjects)
+                {
+                    comp.InitSyncObjects();
+                }
                 try
                 {
-                    comp.OnStopAuthority();
+                    callback(comp);
                 }
                 catch (Exception e)
                 {

@@ -196,11 +196,7 @@ namespace Mirror
             writer.WriteFloat(value.y);
         }
 
-        public static void WriteVector2Nullable(this NetworkWriter writer, Vector2? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteVector2(value.Value);
-        }
+        public static void WriteVector2Nullable(this NetworkWriter writer, Vector2? value) => WriteNullable(writer, value, WriteVector2);
 
         public static void WriteVector3(this NetworkWriter writer, Vector3 value)
         {
@@ -209,11 +205,7 @@ namespace Mirror
             writer.WriteFloat(value.z);
         }
 
-        public static void WriteVector3Nullable(this NetworkWriter writer, Vector3? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteVector3(value.Value);
-        }
+        public static void WriteVector3Nullable(this NetworkWriter writer, Vector3? value) => WriteNullable(writer, value, WriteVector3);
 
         public static void WriteVector4(this NetworkWriter writer, Vector4 value)
         {
@@ -223,11 +215,7 @@ namespace Mirror
             writer.WriteFloat(value.w);
         }
 
-        public static void WriteVector4Nullable(this NetworkWriter writer, Vector4? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteVector4(value.Value);
-        }
+        public static void WriteVector4Nullable(this NetworkWriter writer, Vector4? value) => WriteNullable(writer, value, WriteVector4);
 
         public static void WriteVector2Int(this NetworkWriter writer, Vector2Int value)
         {
@@ -235,11 +223,7 @@ namespace Mirror
             writer.WriteInt(value.y);
         }
 
-        public static void WriteVector2IntNullable(this NetworkWriter writer, Vector2Int? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteVector2Int(value.Value);
-        }
+        public static void WriteVector2IntNullable(this NetworkWriter writer, Vector2Int? value) => WriteNullable(writer, value, WriteVector2Int);
 
         public static void WriteVector3Int(this NetworkWriter writer, Vector3Int value)
         {
@@ -248,11 +232,7 @@ namespace Mirror
             writer.WriteInt(value.z);
         }
 
-        public static void WriteVector3IntNullable(this NetworkWriter writer, Vector3Int? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteVector3Int(value.Value);
-        }
+        public static void WriteVector3IntNullable(this NetworkWriter writer, Vector3Int? value) => WriteNullable(writer, value, WriteVector3Int);
 
         public static void WriteColor(this NetworkWriter writer, Color value)
         {
@@ -262,11 +242,7 @@ namespace Mirror
             writer.WriteFloat(value.a);
         }
 
-        public static void WriteColorNullable(this NetworkWriter writer, Color? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteColor(value.Value);
-        }
+        public static void WriteColorNullable(this NetworkWriter writer, Color? value) => WriteNullable(writer, value, WriteColor);
 
         public static void WriteColor32(this NetworkWriter writer, Color32 value)
         {
@@ -276,11 +252,7 @@ namespace Mirror
             writer.WriteByte(value.a);
         }
 
-        public static void WriteColor32Nullable(this NetworkWriter writer, Color32? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteColor32(value.Value);
-        }
+        public static void WriteColor32Nullable(this NetworkWriter writer, Color32? value) => WriteNullable(writer, value, WriteColor32);
 
         public static void WriteQuaternion(this NetworkWriter writer, Quaternion value)
         {
@@ -290,11 +262,7 @@ namespace Mirror
             writer.WriteFloat(value.w);
         }
 
-        public static void WriteQuaternionNullable(this NetworkWriter writer, Quaternion? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteQuaternion(value.Value);
-        }
+        public static void WriteQuaternionNullable(this NetworkWriter writer, Quaternion? value) => WriteNullable(writer, value, WriteQuaternion);
 
         public static void WriteRect(this NetworkWriter writer, Rect value)
         {
@@ -304,11 +272,7 @@ namespace Mirror
             writer.WriteFloat(value.height);
         }
 
-        public static void WriteRectNullable(this NetworkWriter writer, Rect? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteRect(value.Value);
-        }
+        public static void WriteRectNullable(this NetworkWriter writer, Rect? value) => WriteNullable(writer, value, WriteRect);
 
         public static void WritePlane(this NetworkWriter writer, Plane value)
         {
@@ -316,11 +280,7 @@ namespace Mirror
             writer.WriteFloat(value.distance);
         }
 
-        public static void WritePlaneNullable(this NetworkWriter writer, Plane? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WritePlane(value.Value);
-        }
+        public static void WritePlaneNullable(this NetworkWriter writer, Plane? value) => WriteNullable(writer, value, WritePlane);
 
         public static void WriteRay(this NetworkWriter writer, Ray value)
         {
@@ -328,22 +288,14 @@ namespace Mirror
             writer.WriteVector3(value.direction);
         }
 
-        public static void WriteRayNullable(this NetworkWriter writer, Ray? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteRay(value.Value);
-        }
+        public static void WriteRayNullable(this NetworkWriter writer, Ray? value) => WriteNullable(writer, value, WriteRay);
 
         public static void WriteLayerMask(this NetworkWriter writer, LayerMask layerMask)
         {
             writer.WriteVarInt(layerMask.value);
         }
 
-        public static void WriteLayerMaskNullable(this NetworkWriter writer, LayerMask? layerMask)
-        {
-            writer.WriteBool(layerMask.HasValue);
-            if (layerMask.HasValue) writer.WriteLayerMask(layerMask.Value);
-        }
+        public static void WriteLayerMaskNullable(this NetworkWriter writer, LayerMask? layerMask) => WriteNullable(writer, layerMask, WriteLayerMask);
 
         public static void WriteMatrix4x4(this NetworkWriter writer, Matrix4x4 value)
         {
@@ -353,11 +305,7 @@ namespace Mirror
             }
         }
 
-        public static void WriteMatrix4x4Nullable(this NetworkWriter writer, Matrix4x4? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteMatrix4x4(value.Value);
-        }
+        public static void WriteMatrix4x4Nullable(this NetworkWriter writer, Matrix4x4? value) => WriteNullable(writer, value, WriteMatrix4x4);
 
         public static void WriteGuid(this NetworkWriter writer, Guid value)
         {
@@ -365,11 +313,7 @@ namespace Mirror
             writer.WriteBytes(data, 0, data.Length);
         }
 
-        public static void WriteGuidNullable(this NetworkWriter writer, Guid? value)
-        {
-            writer.WriteBool(value.HasValue);
-            if (value.HasValue) writer.WriteGuid(value.Value);
-        }
+        public static void WriteGuidNullable(this NetworkWriter writer, Guid? value) => WriteNullable(writer, value, WriteGuid);
 
         /// <summary>An identity travels as its netId; 0 stands for null.</summary>
         public static void WriteNetworkIdentity(this NetworkWriter writer, NetworkIdentity value)
@@ -478,10 +422,13 @@ namespace Mirror
             writer.WriteDouble(dateTime.ToOADate());
         }
 
-        public static void WriteDateTimeNullable(this NetworkWriter writer, DateTime? dateTime)
+        public static void WriteDateTimeNullable(this NetworkWriter writer, DateTime? dateTime) => WriteNullable(writer, dateTime, WriteDateTime);
+
+        /// <summary>A has-value bool, then the value through its writer.</summary>
+        static void WriteNullable<T>(NetworkWriter writer, T? value, Action<NetworkWriter, T> write) where T : struct
         {
-            writer.WriteBool(dateTime.HasValue);
-            if (dateTime.HasValue) writer.WriteDouble(dateTime.Value.ToOADate());
+            writer.WriteBool(value.HasValue);
+            if (value.HasValue) write(writer, value.Value);
         }
 
         public static void WriteArray<T>(this NetworkWriter writer, T[] array)

@@ -214,6 +214,11 @@ namespace UnityEngine
         {
             if (m_Bound == m_Controller && (m_Layers != null || m_Controller == null)) return;
             m_Bound = m_Controller;
+            // Play heads of the old binding stop where they are (an event that rebinds ends the step).
+            if (m_Layers != null)
+            {
+                foreach (LayerState old in m_Layers) old.Version++;
+            }
             m_Layers = null;
             m_Triggers.Clear();
             if (m_Controller == null) return;
@@ -258,11 +263,12 @@ namespace UnityEngine
         {
             Bind();
             m_Consumed.Clear();
-            foreach (LayerState l in m_Layers)
+            LayerState[] layers = m_Layers;
+            foreach (LayerState l in layers)
             {
                 if (l.State == null) continue;
                 StepLayer(l, dt);
-                if (m_Destroyed || !isActiveAndEnabled || m_Bound != m_Controller) break;
+                if (m_Destroyed || !isActiveAndEnabled || m_Layers != layers) break;
             }
             m_Consumed.Clear();
         }
@@ -287,11 +293,11 @@ namespace UnityEngine
             }
             if (exit == null)
             {
-                Advance(l, to - from);
+                Advance(l, to);
                 return;
             }
             int version = l.Version;
-            Advance(l, at - from);
+            Advance(l, at);
             if (l.Version != version || m_Destroyed || !isActiveAndEnabled) return;
             if (Take(l, exit) && speed > 0f) Advance(l, (to - at) / speed * Speed(l.State));
         }
@@ -360,11 +366,11 @@ namespace UnityEngine
             return true;
         }
 
-        // Moves the layer's time on by delta seconds of clip, calling the clip's events passed on the way (those at the
-        // start too when the state was just entered). An event that changes the state ends the step.
-        void Advance(LayerState l, float delta)
+        // Moves the layer's time on to the given time of its clip, calling the clip's events passed on the way (those at
+        // the start too when the state was just entered). An event that changes the state ends the step.
+        void Advance(LayerState l, float to)
         {
-            float from = l.Time, to = from + delta;
+            float from = l.Time, delta = to - from;
             bool fresh = l.Fresh;
             l.Time = to;
             l.Fresh = false;

@@ -68,11 +68,7 @@ namespace UnityEngine
         public float length => m_Length;
         public bool isLooping => m_Loop;
 
-        public AnimationEvent[] events
-        {
-            get => m_Events;
-            set => m_Events = value ?? new AnimationEvent[0];
-        }
+        public AnimationEvent[] events => m_Events;
     }
 }
 

@@ -184,6 +184,12 @@ public abstract class CharacterBuff : NetworkBehaviour, IKeywordValueConvertible
         // Starts elapsed time at zero; Initialize has already set the length.
         buffTimer.SetTimer(0f);
         ApplyStatus();
+
+        // The target's owner gets the buff's icon on its effect HUD.
+        if (!string.IsNullOrEmpty(HUD_ID))
+        {
+            CreateEffectHUD();
+        }
     }
 
     public override void OnStartClient()
@@ -240,6 +246,10 @@ public abstract class CharacterBuff : NetworkBehaviour, IKeywordValueConvertible
         IsEndBuff = true;
         RemoveStatus();
         DestroyInner();
+        if (!string.IsNullOrEmpty(HUD_ID) && Target)
+        {
+            RemoveEffectHUD();
+        }
         onDestroy?.Invoke(this);
         // The delay gives clients time to see IsEndBuff and move the loop effect away before the
         // object is destroyed.

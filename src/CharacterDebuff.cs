@@ -222,6 +222,12 @@ public abstract class CharacterDebuff : NetworkBehaviour, IKeywordValueConvertib
                 
         // NetworkServer.Spawn calls this, so the status is applied before OnSpawnFinalized runs.
         ApplyStatus();
+
+        // The target's owner gets the debuff's icon on its effect HUD.
+        if (!string.IsNullOrEmpty(HUD_ID))
+        {
+            CreateEffectHUD();
+        }
     }
 
     public override void OnStartClient()
@@ -359,6 +365,11 @@ public abstract class CharacterDebuff : NetworkBehaviour, IKeywordValueConvertib
         
         RemoveStatus();
         DestroyInner();
+
+        if (!string.IsNullOrEmpty(HUD_ID) && NetworkTarget)
+        {
+            RemoveEffectHUD();
+        }
         
         onDestroy?.Invoke(this);
         

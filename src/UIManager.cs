@@ -10,6 +10,11 @@ using UnityEngine.InputSystem;
 /// </summary>
 public class UIManager : MonoBehaviour
 {
+    /// <summary>
+    /// The scene's manager. It stays set once the manager is destroyed, as a destroyed object compares equal to
+    /// null: a scene is torn down in no set order, and the objects that go after the manager still ask it for
+    /// their elements (PlayerInputController.OnDisable), finding none.
+    /// </summary>
     public static UIManager Instance { get; private set; }
 
     /// <summary>
@@ -85,14 +90,6 @@ public class UIManager : MonoBehaviour
         UIRoot hudRoot = GetRootFromType(EUIObjectPoolingParent.HUD);
         Pool_FX_HUD = new ObjectPoolingFactory<UIHudFx>();
         Pool_FX_HUD.Initialize(hudRoot ? hudRoot.transform : null, CollectPrefabs(hudFxPrefabs, hudFxResourcePath), "");
-    }
-
-    private void OnDestroy()
-    {
-        if (Instance == this)
-        {
-            Instance = null;
-        }
     }
 
     private void Update()

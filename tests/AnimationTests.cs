@@ -10,7 +10,7 @@ using Xunit;
 /// transitions its owner sets and calls the owner's [AnimatorEvent] methods from frames; a SpriteFx from its pool
 /// plays once and goes back.
 /// </summary>
-public class AnimationTests : UITest
+public class AnimationTests : GameTest
 {
     // The spear charge indicator's states, 0.1 s a frame (6 loop frames at 60 fps); the last SHOOT frame
     // destroys it through its frame event.
@@ -133,7 +133,8 @@ public class AnimationTests : UITest
     [Fact]
     public void SpriteFxFromItsPoolPlaysOnceAndGoesBack()
     {
-        BuildUI(typeof(GameDataLoader), typeof(OptionsBinding), typeof(InitializeLocalization));
+        BuildScene();
+        Tick();
         Vector3 at = new Vector3(2, 3, 0);
         SpriteFx fx = SpriteFx.Pool.Spawn("CommonHitFx", at);
         SpriteRenderer body = fx.animator2D.GetComponent<SpriteRenderer>();

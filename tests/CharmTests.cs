@@ -1,5 +1,3 @@
-using System;
-using Mirror;
 using UnityEngine;
 using Xunit;
 
@@ -11,21 +9,13 @@ public class CharmTests : GameTest
 {
     const int Charm = 300, Tablet = 400;
 
-    readonly string slot = "CHARM" + Guid.NewGuid().ToString("N").Substring(0, 8);
     PlayerAvatar player;
     GridInventory inventory;
 
     public CharmTests()
     {
-        player = InventoryTests.StartHost(slot);
+        player = StartHost(InventoryTests.PastTheFirstTutorials);
         inventory = player.Inventory;
-    }
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        SaveManager.Release();
-        SaveManager.DeleteSavedFile(slot, true);
     }
 
     int FinalDamage => player.GetCustomStat(ECustomStat.FinalWeaponDamage);

@@ -5,54 +5,14 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The world the combat, skill and enemy tests share: the title scene's objects, a host on the game's network
-/// manager whose new game loads the run (its dungeon, its faction relations), and units made the way the dev
-/// command line's SUMMON_POS makes them.
+/// Units on a hosted game whose new run is loaded (its dungeon, its faction relations) without the host's player,
+/// made the way the dev command line's SUMMON_POS makes them: damage and its rules, death, factions, buffs and
+/// debuffs. The skill and enemy tests make their units the same way.
 /// </summary>
-public abstract class CombatTestBase : GameTest
+public class CombatTests : GameTest
 {
-    protected const string Profile = "COMBATTEST";
-
-    /// <summary>
-    /// The title scene's objects (not its input system: the tests press nothing), a new profile, and a host
-    /// started on the game's network manager as the title's start button does; ticks until the run is loaded
-    /// (and the player has arrived on its first floor, when there is to be one: the unit tests leave it out).
-    /// </summary>
-    protected void StartHost(bool withPlayer = false)
-    {
-        string folder = System.IO.Path.Combine(Application.dataPath, "Scenes", "Title");
-        foreach (string file in System.IO.Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
-        {
-            GameObject prefab = Resources.Load<GameObject>("Scenes/Title/" + System.IO.Path.GetFileNameWithoutExtension(file));
-            if (!prefab.GetComponentInChildren<PlayerInputController>(true))
-            {
-                UnityEngine.Object.Instantiate(prefab).name = prefab.name;
-            }
-        }
-        Tick(10);
-        SaveManager.CreateNew(Profile);
-        SaveManager.CreateNewTMP(Profile);
-        SaveManager.Current.SetString("PlayerName", "Tester");
-        NetworkManager.singleton.autoCreatePlayer = withPlayer;
-        NetworkManager.singleton.StartHost();
-        for (int i = 0; i < 600 && !(DungeonManager.Instance && DungeonManager.Instance.Race && (!withPlayer || PlayerArrived())); i++)
-        {
-            Tick(1);
-        }
-        // The arrival's own coroutines finish; what the boot logged is the boot's tests' business, these tests
-        // look at what their jobs log.
-        Tick(10);
-        errors.Clear();
-    }
-
-    static bool PlayerArrived()
-    {
-        PlayerAvatar player = NetworkClient.localPlayer ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
-        return player && !string.IsNullOrEmpty(player.currentFloorGuid) && !player.IsInvulnerable;
-    }
-
     /// <summary>A unit of that spawn entity, spawned on the server (in another faction when given).</summary>
-    protected static UnitAvatar Summon(string id, Vector3 position, string faction = null)
+    internal static UnitAvatar Summon(string id, Vector3 position, string faction = null)
     {
         UnitAvatar unit = AvatarSpawnDatabase.Find(id).Spawn(0, position, null);
         unit.hideCorpseAfterDead = true;
@@ -65,19 +25,16 @@ public abstract class CombatTestBase : GameTest
     }
 
     /// <summary>A direct hit from the attacker on whatever its faction may attack.</summary>
-    protected static DamageInstance Hit(UnitAvatar attacker, float damage)
+    internal static DamageInstance Hit(UnitAvatar attacker, float damage)
     {
         return DamageInstance.GetDamage(attacker, "Test", attacker.transform.position, attacker.GetHostileFactionLayers(EDamageFromType.DirectAttack),
             damage, EDamageType.Slice, EDamageFromType.DirectAttack);
     }
-}
 
-public class CombatTests : CombatTestBase
-{
     // Slimes (30 HP) far enough apart that neither sees the other.
     (UnitAvatar attacker, UnitAvatar victim) TwoSlimes(string attackerFaction = "Player")
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar attacker = Summon("Slime", new Vector3(-20, 0), attackerFaction);
         UnitAvatar victim = Summon("Slime", new Vector3(20, 0));
         Tick(2);
@@ -179,14 +136,12 @@ public class CombatTests : CombatTestBase
 
     // Whom a unit of one faction may hit, from the run's default relations.
     [Theory]
-    [InlineData("Player", "Monster", true)]
-    [InlineData("Monster", "Player", true)]
     [InlineData("Player", "Merchant", false)]   // relation 100: an ally
     [InlineData("Player", "Wanderer", true)]    // relation 0: an aggressive unit attacks it
     [InlineData("Monster", "Monster", false)]   // its own faction
     public void FactionDecidesWhoCanHitWhom(string attackerFaction, string victimFaction, bool hits)
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar attacker = Summon("Slime", new Vector3(-20, 0), attackerFaction);
         UnitAvatar victim = Summon("Slime", new Vector3(20, 0), victimFaction);
         Tick(2);

@@ -11,16 +11,13 @@ using Xunit;
 /// conversation panel runs the graph: a line, a choice of answers (icons made at run time whose buttons
 /// call them), the line the answer leads to, then the talk ends.
 /// </summary>
-public class ConversationTests : HostedGameTest
+public class ConversationTests : GameTest
 {
     [Fact]
     public void PlayerTalksToAnNpcPicksAnAnswerAndTheTalkEnds()
     {
         StartHost();
-        // Building the scene object by object, HostedGameTest wakes the title before the UI manager can see its
-        // root (the start makes them all first); that error is not this job's.
-        errors.Clear();
-        DataTests.TypeDevCommand("SUMMONNPC Kenney");
+        Type("SUMMONNPC Kenney");
         TickUntil(() => UnitAI_NewBasic.FindByName("Kenney"), 60);
         UnitAI_NewBasic kenney = UnitAI_NewBasic.FindByName("Kenney");
         UI_ConversationPanel panel = UIManager.Instance.GetElement<UI_ConversationPanel>();

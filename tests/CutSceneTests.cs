@@ -2,7 +2,7 @@ using UnityEngine;
 using Xunit;
 using XNode;
 
-public class CutSceneTests : HostedGameTest
+public class CutSceneTests : GameTest
 {
     /// <summary>
     /// A node of a graph as the graph editor adds it.
@@ -34,7 +34,7 @@ public class CutSceneTests : HostedGameTest
     /// <summary>
     /// A scene object playing one graph, as cutscenes sit in the floors.
     /// </summary>
-    static CutScenePlayer Player(CutSceneGraph graph)
+    static CutScenePlayer CutScene(CutSceneGraph graph)
     {
         var go = new GameObject("CutScene");
         var clip = go.AddComponent<CutSceneClip_Basic>();
@@ -53,7 +53,7 @@ public class CutSceneTests : HostedGameTest
         var set = SetSwitch(graph, "CutSceneSeen");
         var wait = Wait(graph, 1f);
         Link(wait, set);
-        CutScenePlayer cutScene = Player(graph);
+        CutScenePlayer cutScene = CutScene(graph);
         int ended = 0;
         cutScene.onEndCutscene += () => ended++;
 
@@ -84,8 +84,8 @@ public class CutSceneTests : HostedGameTest
         Wait(first, 0.5f);
         var second = ScriptableObject.CreateInstance<CutSceneGraph>();
         SetSwitch(second, "SecondSeen");
-        CutScenePlayer a = Player(first);
-        CutScenePlayer b = Player(second);
+        CutScenePlayer a = CutScene(first);
+        CutScenePlayer b = CutScene(second);
         int ended = 0;
         a.onEndCutscene += () => ended++;
 
@@ -119,7 +119,7 @@ public class CutSceneTests : HostedGameTest
         var subWait = Wait(graph, 1.5f);
         sub.GetOutputPort("to").Connect(subWait.GetInputPort("from"));
         Link(subWait, SetSwitch(graph, "SubDone"));
-        CutScenePlayer cutScene = Player(graph);
+        CutScenePlayer cutScene = CutScene(graph);
 
         cutScene.PlayCutScene();
         Tick(60);

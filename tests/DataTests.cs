@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 /// <summary>
@@ -13,68 +11,10 @@ using Xunit;
 /// </summary>
 public class DataTests : GameTest
 {
-    // The title scene's objects whose file names end with one of these (all of them with none), made as the
-    // start makes them: in file-name order, a folder beside a file holding the objects under it.
-    internal static void MakeSceneObjects(params string[] names) => MakeObjects("Scenes/Title", null, names);
-
-    static void MakeObjects(string path, Transform parent, string[] names)
-    {
-        string folder = Path.Combine(Application.dataPath, path);
-        foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
-        {
-            string name = Path.GetFileNameWithoutExtension(file);
-            if (names != null && names.Length > 0 && !names.Any(n => name.EndsWith("_" + n, StringComparison.Ordinal))) continue;
-            GameObject prefab = Resources.Load<GameObject>(path + "/" + name);
-            GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
-            go.name = prefab.name;
-            if (Directory.Exists(Path.Combine(folder, name))) MakeObjects(path + "/" + name, go.transform, null);
-        }
-    }
-
-    // The options, the texts (in the language the options hold) and the game's data.
-    internal static void MakeDataObjects(string language = LocalizationManager.English)
-    {
-        MakeSceneObjects("OptionsBinding");
-        OptionsBinding.Instance.Options.SetString("GamePlayLanguage", language);
-        MakeSceneObjects("LocalizationManager", "GameDataLoader");
-    }
-
-    // A line typed into the game's dev command line and submitted (the scene's PanelRoot and UIManager made).
-    internal static void TypeDevCommand(string line)
-    {
-        if (EventSystem.current == null)
-        {
-            // The scene's event system also carries the player's input, which the start wires; the field needs only this.
-            new GameObject("EventSystem").AddComponent<EventSystem>();
-        }
-        UI_DevCommandlinePanel panel = UIManager.Instance.GetElement<UI_DevCommandlinePanel>();
-        panel.Open();
-        Tick();
-        panel.command.text = line;
-        ExecuteEvents.Execute(panel.command.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
-        Tick();
-    }
-
-    // The whole title scene, a new profile and run in the slot, then the host as the title starts it, up to its
-    // first floor.
-    internal static void StartHost(string slot)
-    {
-        MakeSceneObjects();
-        Tick(2);
-        SaveManager.CreateNew(slot);
-        SaveManager.CreateNewTMP(slot);
-        SaveManager.Current.SetString("PlayerName", "Tester");
-        Mirror.NetworkManager.singleton.StartHost();
-        for (int i = 0; i < 600 && FloorGenerator.FloorGenerators.Count == 0; i++)
-        {
-            Tick();
-        }
-    }
-
     [Fact]
     public void GameDataLoaderLoadsEveryDatabaseAndTearsThemDown()
     {
-        MakeDataObjects();
+        BuildScene();
         Assert.Empty(errors);
 
         Assert.Equal("Potion", ItemDatabase.FindItemById(0).Name);
@@ -126,7 +66,7 @@ public class DataTests : GameTest
             heard.Add("Texts");
         };
 
-        MakeDataObjects();
+        BuildScene();
 
         Assert.Equal(new[] { "Keyword", "Item", "Ready Potion", "Ready after the broken one", "Texts" }, heard);
         Assert.Single(errors);
@@ -137,14 +77,14 @@ public class DataTests : GameTest
         // The loader's end ends the mod session: a new loader no longer calls the old subscribers.
         UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<GameDataLoader>().gameObject);
         Tick();
-        MakeSceneObjects("GameDataLoader");
+        UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Scenes/Title/02a_GameDataLoader"));
         Assert.Equal(5, heard.Count);
     }
 
     [Fact]
     public void KeywordTextsShowTheValuesOfTheirBuffs()
     {
-        MakeDataObjects();
+        BuildScene();
 
         // The debuff and buff prefabs the keywords name give the numbers (CharacterDebuff_Burn, CharacterBuff).
         Assert.Equal("Takes 18% of the attacker's attack as <tag=FireDamage> every second for 5 seconds. Stacks up to 2 times.",
@@ -165,7 +105,7 @@ public class DataTests : GameTest
     [InlineData("<tag=Nothing> <tag=FireDamage:nocolor>", "<tag=Nothing> Fire Damage")]
     public void KeywordTagsBecomeTheirTexts(string text, string shown)
     {
-        MakeDataObjects();
+        BuildScene();
 
         Assert.Equal(shown, KeywordDatabase.Convert(text, useDungeonManager: false));
     }
@@ -174,25 +114,16 @@ public class DataTests : GameTest
     [Fact]
     public void ConstTagsReadTheDungeonsConstants()
     {
-        string slot = "DATATEST_CONST";
-        try
-        {
-            StartHost(slot);
-            Assert.Equal("2.5", KeywordDatabase.Convert("<tag=CONST:helloWorld|div=100|fmt=0.0>"));
-            Assert.Equal("1.50", KeywordDatabase.Convert("<tag=CONST:helloWorldRatio>"));
-        }
-        finally
-        {
-            SaveManager.Release();
-            SaveManager.DeleteSavedFile(slot, true);
-        }
+        StartHost();
+        Assert.Equal("2.5", KeywordDatabase.Convert("<tag=CONST:helloWorld|div=100|fmt=0.0>"));
+        Assert.Equal("1.50", KeywordDatabase.Convert("<tag=CONST:helloWorldRatio>"));
     }
 
     [Fact]
     public void SwitchesKeepTheirStateThroughTheSave()
     {
         const string slot = "DATATEST_SWITCH";
-        MakeDataObjects();
+        BuildScene();
         SaveManager.CreateNew(slot);
         SaveManager.CreateNewTMP(slot);
         bool saved = false;
@@ -223,8 +154,6 @@ public class DataTests : GameTest
         finally
         {
             SaveManager.OnSaveEnd -= ended;
-            SaveManager.Release();
-            SaveManager.DeleteSavedFile(slot, true);
         }
     }
 }

@@ -13,10 +13,8 @@ using Xunit;
 /// submitted, as the start does) on a hosted game: what each group changes on the player, what it spawns,
 /// the panels it opens and what it keeps in the save.
 /// </summary>
-public class DevCommandTests : HostedGameTest
+public class DevCommandTests : GameTest
 {
-    static void Type(string line) => DataTests.TypeDevCommand(line);
-
     static void Click(string buttonName)
     {
         Button button = UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.name == buttonName && b.IsInteractable());
@@ -28,7 +26,6 @@ public class DevCommandTests : HostedGameTest
     public void ProgressCommandsRaiseThePlayersLevelPointsAndPurse()
     {
         StartHost();
-        errors.Clear();
         LevelController level = Player.GetComponent<LevelController>();
         PlayerLocalDataStorage local = Player.GetComponent<PlayerLocalDataStorage>();
 
@@ -53,7 +50,6 @@ public class DevCommandTests : HostedGameTest
     public void InventoryCommandsAddItemsStorageAndKeys()
     {
         StartHost();
-        errors.Clear();
         GridInventory inventory = Player.Inventory;
         int storage = inventory.CurrentInventoryStorage;
 
@@ -73,7 +69,6 @@ public class DevCommandTests : HostedGameTest
     public void CombatStateCommandsStunSnareBurnAndShieldThePlayer()
     {
         StartHost();
-        errors.Clear();
 
         Type("TGM");
         Assert.True(Player.IsLifeInvincibleApplied);
@@ -96,7 +91,6 @@ public class DevCommandTests : HostedGameTest
     public void SpawnCommandsPutUnitsAndPropsIntoTheFloor()
     {
         StartHost();
-        errors.Clear();
 
         Type("SUMMON Slime 2");
         Type("PROPSPAWN MoneyChest");
@@ -114,7 +108,6 @@ public class DevCommandTests : HostedGameTest
     public void MiracleSelectorOffersMiraclesAndGrantsTheChosenOne()
     {
         StartHost();
-        errors.Clear();
         float maxHp = Player.MaxHp;
 
         Type("MIRACLE");
@@ -142,11 +135,8 @@ public class DevCommandTests : HostedGameTest
     public void PassiveCommandsGivePointsThatThePanelSpends()
     {
         StartHost();
-        errors.Clear();
-        // The scene's UI input module reads the project's UI actions (the tutorial box listens to its submit).
-        InputAction submit = actions.FindAction("UI/Submit", true);
-        PlayerInputController.Instance.uiInputModule.submit = InputActionReference.Create(submit);
-        submit.Enable();
+        // The tutorial box listens to the submit of the scene's UI input module.
+        InputAction submit = Actions.FindAction("UI/Submit", true);
         float maxHp = Player.MaxHp;
 
         Type("ADDPASSIVEPOINT 2");
@@ -181,12 +171,10 @@ public class DevCommandTests : HostedGameTest
     [InlineData("TREESHOP", typeof(UI_TreeShopPanel))]
     [InlineData("WEAPONENHANCEMENT", typeof(UI_WeaponEnhancementPanel))]
     [InlineData("DESTINYBOOK", typeof(UI_DestinyBookPanel))]
-    [InlineData("CHAPTER", typeof(UI_MessageBox_List))]
     [InlineData("RESETALLACHIEVEMENT", typeof(UI_MessageBoxHolder))]
     public void PanelCommandsOpenTheirPanel(string command, Type panelType)
     {
         StartHost();
-        errors.Clear();
 
         Type(command);
         Tick(30);
@@ -201,7 +189,6 @@ public class DevCommandTests : HostedGameTest
     public void ChapterCommandListsTheChaptersAndRestartsInTheChosenOne()
     {
         StartHost();
-        errors.Clear();
 
         Type("CHAPTER");
         UI_MessageBox_List list = UIManager.Instance.GetElement<UI_MessageBox_List>();
@@ -221,7 +208,6 @@ public class DevCommandTests : HostedGameTest
     public void SaveCommandsKeepSwitchesAndBackUpTheSave()
     {
         StartHost();
-        errors.Clear();
 
         Type("SETSWITCH DevSwitch true");
         Type("SETDESTINYSWITCH DevDestiny true");
@@ -233,7 +219,7 @@ public class DevCommandTests : HostedGameTest
         Assert.True(SwitchManager.GetSwitch("DevSwitch", false));
         Assert.True(SwitchManager.GetDestinySwitch("DevDestiny", false));
         Assert.True(SwitchManager.GetDestinySwitch("KatanaUnlocked", false));
-        string[] backups = Directory.GetFiles(SaveData.CommonPath, Profile + "*_DEVCOMMAND.sav");
+        string[] backups = Directory.GetFiles(SaveData.CommonPath, SaveManager.Binded + "*_DEVCOMMAND.sav");
         Array.ForEach(backups, File.Delete);
         Assert.Equal(2, backups.Length);
         Assert.Empty(errors);

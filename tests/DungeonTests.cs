@@ -1,145 +1,25 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using Mirror;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.Tilemaps;
 using Xunit;
 
 /// <summary>
-/// A hosted game for the dungeon, cutscene and quest tests: the title scene's objects made from
-/// data/Scenes/Title as the start makes them, the input actions the scene's PlayerInput holds, and a
-/// host started as the title's start button does (a new profile with a name), with the run's seed set.
+/// The run's stages laid out from their seeds, and their floors on a hosted game: made, entered, left, and what
+/// stands on them (stairs, jars, traps, signs).
 /// </summary>
-public abstract class HostedGameTest : GameTest
+public class DungeonTests : GameTest
 {
-    protected const string Profile = "DUNGEONTEST";
+    static DungeonManager Dungeon => DungeonManager.Instance;
 
-    protected InputActionAsset actions;
-
-    protected DungeonManager Dungeon => DungeonManager.Instance;
-
-    protected PlayerAvatar Player => NetworkClient.localPlayer ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
-
-    /// <summary>
-    /// Builds the title scene and starts a host whose run has this seed; ticks until the player has
-    /// arrived on the run's first floor.
-    /// </summary>
-    protected void StartHost(int seed = 1234)
+    internal static FloorGenerator FloorOf(string floorName)
     {
-        MakeObjects("Scenes/Title", null);
-        Tick(10);
-        SaveManager.CreateNew(Profile);
-        SaveManager.CreateNewTMP(Profile);
-        SaveManager.Current.SetString("PlayerName", "Tester");
-        SaveManager.CurrentRun.SetInt("Seed", seed);
-        NetworkManager.singleton.StartHost();
-        TickUntil(() => Player && !string.IsNullOrEmpty(Player.currentFloorGuid), 600);
-    }
-
-    protected static void TickUntil(Func<bool> done, int maxFrames)
-    {
-        for (int i = 0; i < maxFrames && !done(); i++)
-        {
-            Tick(1);
-        }
-    }
-
-    protected FloorGenerator FloorOf(string floorName)
-    {
-        FloorData data = Dungeon.FindFloorByName(floorName);
+        FloorData data = DungeonManager.Instance.FindFloorByName(floorName);
         return data == null ? null : FloorGenerator.FindByGuid(data.guid);
     }
 
-    /// <summary>
-    /// Taps an action of the Player map as the player's key would.
-    /// </summary>
-    protected void Press(string action)
-    {
-        InputAction a = actions.FindAction("Player/" + action, true);
-        a.Press();
-        Tick(1);
-        a.Release();
-        Tick(1);
-    }
-
-    void MakeObjects(string path, Transform parent)
-    {
-        string folder = Path.Combine(Application.dataPath, path);
-        foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
-        {
-            string asset = path + "/" + Path.GetFileNameWithoutExtension(file);
-            GameObject prefab = Resources.Load<GameObject>(asset);
-            foreach (PlayerInput input in prefab.GetComponentsInChildren<PlayerInput>(true))
-            {
-                input.actions = actions ??= BuildActions();
-            }
-            GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
-            go.name = prefab.name;
-            WireInput(go);
-            string children = Path.Combine(folder, Path.GetFileNameWithoutExtension(file));
-            if (Directory.Exists(children))
-            {
-                MakeObjects(asset, go.transform);
-            }
-        }
-    }
-
-    // The scene's PlayerInput calls the Handle<Action>/HandleOn<Action> methods beside it.
-    static void WireInput(GameObject go)
-    {
-        foreach (PlayerInput input in go.GetComponentsInChildren<PlayerInput>(true))
-        {
-            var handlers = new Dictionary<string, Action<InputAction.CallbackContext>>();
-            foreach (MonoBehaviour behaviour in input.GetComponents<MonoBehaviour>())
-            {
-                foreach (MethodInfo m in behaviour.GetType().GetMethods())
-                {
-                    ParameterInfo[] p = m.GetParameters();
-                    if (!m.Name.StartsWith("Handle") || p.Length != 1 || p[0].ParameterType != typeof(InputAction.CallbackContext))
-                    {
-                        continue;
-                    }
-                    string action = m.Name.Substring(m.Name.StartsWith("HandleOn") ? 8 : 6);
-                    handlers[action] = (Action<InputAction.CallbackContext>)m.CreateDelegate(typeof(Action<InputAction.CallbackContext>), behaviour);
-                }
-            }
-            input.onActionTriggered += context =>
-            {
-                if (handlers.TryGetValue(context.action.name, out var handler))
-                {
-                    handler(context);
-                }
-            };
-        }
-    }
-
-    // The maps the scene's PlayerInput is given (the project's input actions asset).
-    static InputActionAsset BuildActions()
-    {
-        InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
-        InputActionMap player = asset.AddActionMap("Player");
-        player.AddAction("Move", InputActionType.Value);
-        player.AddAction("Aim", InputActionType.Value, "<Mouse>/position");
-        foreach (string name in new[] { "Dash", "Fire", "SubFire", "Interactive", "UseItem" })
-        {
-            player.AddAction(name, InputActionType.Button);
-        }
-        asset.AddActionMap("Magic_Keyboard");
-        asset.AddActionMap("Magic_Joystick");
-        InputActionMap ui = asset.AddActionMap("UI");
-        ui.AddAction("Navigate", InputActionType.Value);
-        ui.AddAction("Submit", InputActionType.Button);
-        ui.AddAction("Cancel", InputActionType.Button);
-        return asset;
-    }
-}
-
-public class DungeonTests : HostedGameTest
-{
     static StageEntity_Lobby PrologueStage()
     {
         return (StageEntity_Lobby)Resources.Load<RaceEntity>("Race/Race_0_Prologue").lobbyStage;
@@ -263,7 +143,6 @@ public class DungeonTests : HostedGameTest
     public void ProceduralFloorIsMadeFromItsSeed()
     {
         StartHost();
-        errors.Clear();
         StageEntity stage = Dungeon.FindStage("Prologue");
         FloorData original = Dungeon.FindFloorByName("Prologue_Dungeon");
         // Two more layouts of the stage on rows of their own: one from the run's stage seed again

@@ -1,27 +1,18 @@
 using System;
-using Mirror;
 using UnityEngine;
 using Xunit;
+using static CombatTests;
 
 /// <summary>
 /// An enemy made from its AI and unit classes (the Slime spawn entity: Unit_Slime driven by UnitAI_Slime)
 /// on a hosted game with the player in it.
 /// </summary>
-public class EnemyTests : CombatTestBase
+public class EnemyTests : GameTest
 {
-    static void TickUntil(Func<bool> done, int maxFrames)
-    {
-        for (int i = 0; i < maxFrames && !done(); i++)
-        {
-            Tick(1);
-        }
-    }
-
     [Fact]
     public void SlimeFindsThePlayerAttacksAndIsKilled()
     {
-        StartHost(withPlayer: true);
-        PlayerAvatar player = NetworkClient.localPlayer.GetComponent<PlayerAvatar>();
+        PlayerAvatar player = StartHost();
         float playerHp = player.hp;
         UnitAvatar slime = Summon("Slime", player.transform.position + new Vector3(4, 0));
         UnitAI_NewBasic ai = slime.GetComponent<UnitAI_NewBasic>();
@@ -49,8 +40,7 @@ public class EnemyTests : CombatTestBase
     [Fact]
     public void PlayerEvadesTheTouchAndModsHearOfIt()
     {
-        StartHost(withPlayer: true);
-        PlayerAvatar player = NetworkClient.localPlayer.GetComponent<PlayerAvatar>();
+        PlayerAvatar player = StartHost();
         player.AddCustomStat("ABSOLUTEEVASION", 100);
         int evades = 0;
         Action<PlayerAvatar, DamageInstance> onEvade = (p, d) => { if (p == player) evades++; };

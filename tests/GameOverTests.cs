@@ -9,10 +9,8 @@ using Xunit;
 /// drops the run's save; a first death restarts the run by itself, a later one counts up the run (place,
 /// level, sapphire), offers its damage statistics and leaves through the button to a new run.
 /// </summary>
-public class GameOverTests : HostedGameTest
+public class GameOverTests : GameTest
 {
-    static void Type(string line) => DataTests.TypeDevCommand(line);
-
     static void Click(string buttonName)
     {
         Button button = Object.FindObjectsOfType<Button>().Single(b => b.name == buttonName && b.IsInteractable());
@@ -22,14 +20,10 @@ public class GameOverTests : HostedGameTest
 
     UI_GameOverLabel Label => UIManager.Instance.GetElement<UI_GameOverLabel>();
 
-    // The inventory panel is not in the scene yet; the game over's reset of its weapon toggle logs its absence.
-    int MissingPanelErrors => UIManager.Instance.GetElement<UI_CharacterStatusPanel>() ? 0 : 1;
-
     [Fact]
     public void FirstDeathShowsTheLabelThenRestartsTheRun()
     {
         StartHost();
-        errors.Clear();
 
         Type("SUICIDE");
 
@@ -50,7 +44,7 @@ public class GameOverTests : HostedGameTest
         Assert.Equal(Player.MaxHp, Player.hp);
         Assert.False(CombatManager.Instance.PeaceMode);
         Assert.True(SaveManager.Current.GetBool("FirstDeathCutScene", false));
-        Assert.Equal(MissingPanelErrors, errors.Count);
+        Assert.Empty(errors);
     }
 
     [Fact]
@@ -61,7 +55,6 @@ public class GameOverTests : HostedGameTest
         Type("ADDEXP 900");
         Type("ADDSAPPHIRE 5");
         TickUntil(() => SaveManager.IsSaving == SaveManager.ESaveState.None, 600);
-        errors.Clear();
 
         Type("SUICIDE");
         TickUntil(() => Label.button.gameObject.activeSelf, 900);
@@ -94,6 +87,6 @@ public class GameOverTests : HostedGameTest
         Assert.False(Label.IsOpened);
         Assert.False(Player.IsDead);
         Assert.Equal(1, Player.GetComponent<LevelController>().currentLevel);
-        Assert.Equal(MissingPanelErrors, errors.Count);
+        Assert.Empty(errors);
     }
 }

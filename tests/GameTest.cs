@@ -1,21 +1,36 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Mirror;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 // The engine's state is static: tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Each test starts from an empty engine and leaves one behind; errors the game logs are collected.
+/// Each test starts from an empty engine and an empty save folder and leaves them so; errors the game logs are
+/// collected. The scene and the host are made by the start's own code (GameStart): the first scene's objects as
+/// Unity loads a scene, and a host started from the title as a player starts it.
 /// </summary>
 public abstract class GameTest : IDisposable
 {
     protected readonly List<string> errors = new List<string>();
 
+    /// <summary>The name a new profile is given on the title.</summary>
+    protected const string PlayerName = "Tester";
+
+    /// <summary>The seed of a new profile's run, so every test plays the same run.</summary>
+    protected const int RunSeed = 1234;
+
     protected GameTest()
     {
         EngineLoop.Reset();
+        SaveManager.Release();
+        SaveFolder.Clear();
         Application.logMessageReceived += OnLog;
     }
 
@@ -31,6 +46,9 @@ public abstract class GameTest : IDisposable
             SettleSaves();
             EngineLoop.Reset();
         }
+        // The test's profile, run and options go, so the next test starts as a first start does.
+        SaveManager.Release();
+        SaveFolder.Clear();
     }
 
     static void SettleSaves()
@@ -54,5 +72,118 @@ public abstract class GameTest : IDisposable
     protected static void Tick(int frames = 1)
     {
         EngineLoop.Tick(frames, 1f / 60f);
+    }
+
+    protected static void TickUntil(Func<bool> done, int maxFrames)
+    {
+        for (int i = 0; i < maxFrames && !done(); i++)
+        {
+            Tick();
+        }
+    }
+
+    /// <summary>
+    /// The first scene's objects (data/Scenes/Title), made as the start makes them: all of them first, then they
+    /// wake in the scene's order.
+    /// </summary>
+    protected static void BuildScene()
+    {
+        GameStart.BuildScene(SceneManager.GetActiveScene());
+    }
+
+    /// <summary>
+    /// The first scene, then the host as a player starts it: the title answered and its start button pressed, a
+    /// new profile named <see cref="PlayerName"/> whose run has the seed <see cref="RunSeed"/> (newProfile sees the
+    /// fresh profile and run before the host starts); ticks until the host's player has arrived on the run's first floor. Without the player (units
+    /// tested on their own) the network manager spawns none, and it ticks until the run is loaded.
+    /// </summary>
+    protected static PlayerAvatar StartHost(Action newProfile = null, bool withPlayer = true)
+    {
+        BuildScene();
+        if (!withPlayer)
+        {
+            // The network manager that NetworkManagerSelector makes at its Start spawns no player.
+            Tick();
+            NetworkManager.singleton.autoCreatePlayer = false;
+        }
+        Action profile = () =>
+        {
+            SaveManager.CurrentRun.SetInt("Seed", RunSeed);
+            newProfile?.Invoke();
+        };
+        Assert.True(GameStart.PressStart(PlayerName, profile), "the title's start button could not be pressed");
+        if (!withPlayer)
+        {
+            TickUntil(() => DungeonManager.Instance && DungeonManager.Instance.Race, 600);
+            Assert.True(DungeonManager.Instance && DungeonManager.Instance.Race, "no run");
+            return null;
+        }
+        PlayerAvatar player = GameStart.WaitForPlayer();
+        Assert.True(player && !string.IsNullOrEmpty(player.currentFloorGuid), "no player arrived");
+        return player;
+    }
+
+    /// <summary>The host's own player.</summary>
+    protected static PlayerAvatar Player => NetworkClient.localPlayer ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
+
+    /// <summary>The project's input actions, which the scene's objects hold.</summary>
+    protected static InputActionAsset Actions => GameStart.Actions;
+
+    /// <summary>Taps an action ("Map/Action", or an action's name) as its key would.</summary>
+    protected static void Press(string action)
+    {
+        GameStart.Press(action);
+    }
+
+    /// <summary>A line typed into the game's dev command line and submitted, as the start types it.</summary>
+    protected static void Type(string line)
+    {
+        GameStart.TypeCommand(line);
+    }
+}
+
+static class SaveFolder
+{
+    static string folder;
+
+    // Every test's saves and Steam Cloud files go to a temporary folder (the engine reads GAME_SAVE_DIR once),
+    // removed when the tests end.
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GAME_SAVE_DIR")))
+        {
+            return;
+        }
+        folder = Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
+        Environment.SetEnvironmentVariable("GAME_SAVE_DIR", folder);
+        Environment.SetEnvironmentVariable("GAME_STEAM_CLOUD_DIR", Path.Combine(folder, "steamcloud"));
+        AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
+        {
+            try
+            {
+                Directory.Delete(folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        };
+    }
+
+    // Empties the temporary folder (a folder given through GAME_SAVE_DIR is left as it is).
+    internal static void Clear()
+    {
+        if (folder == null || !Directory.Exists(folder))
+        {
+            return;
+        }
+        foreach (string file in Directory.GetFiles(folder))
+        {
+            File.Delete(file);
+        }
+        foreach (string sub in Directory.GetDirectories(folder))
+        {
+            Directory.Delete(sub, true);
+        }
     }
 }

@@ -6,12 +6,12 @@ using Xunit;
 /// The HUD as the scene holds it: the player's HP bar, the system message and the game log, the attack
 /// warnings AOEWarningFactory takes from the UI pool, and speech bubbles.
 /// </summary>
-public class HudTests : UITest
+public class HudTests : GameTest
 {
     [Fact]
     public void HudFollowsTheHostsPlayer()
     {
-        PlayerAvatar player = StartHostWithPlayer();
+        PlayerAvatar player = StartHost();
         // the join line in the game log
         UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
         Assert.Contains(log.Logs, l => l.text == "Tester joined the game." && l.color == Color.yellow);
@@ -26,7 +26,7 @@ public class HudTests : UITest
         Assert.Equal($"{max}/{max}", bar.valueText.text);
 
         // a hit as the dev command line's DAMAGE gives it (1 point to player 0)
-        Submit(UIManager.Instance.GetElement<UI_DevCommandlinePanel>(), "DAMAGE 0");
+        Type("DAMAGE 0");
         Assert.Equal(max - 1, player.hp);
         Assert.Equal((max - 1) / max, bar.valueImage.fillAmount, 3);
         Assert.Equal($"{max - 1}/{max}", bar.valueText.text);
@@ -48,7 +48,8 @@ public class HudTests : UITest
     [Fact]
     public void SystemMessageShowsTheLineThenFadesAndClosesAndIsLogged()
     {
-        BuildUI(typeof(GameLogWriter));
+        BuildScene();
+        Tick();
         UI_SystemMessage message = UIManager.Instance.GetElement<UI_SystemMessage>();
         UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
 
@@ -83,13 +84,13 @@ public class HudTests : UITest
     [Fact]
     public void GameLogShowsWhatTheGameWritesAndFades()
     {
-        BuildUI(typeof(GameLogWriter));
+        BuildScene();
+        Tick();
         UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
-        UI_DevCommandlinePanel dev = UIManager.Instance.GetElement<UI_DevCommandlinePanel>();
 
         // the dev command line writes its usage (yellow) and its errors (red) to the game log
-        Submit(dev, "WARNINGTEST circle");
-        Submit(dev, "WARNINGTEST hexagon 3");
+        Type("WARNINGTEST circle");
+        Type("WARNINGTEST hexagon 3");
         Assert.Equal(2, log.Logs.Count);
         Assert.StartsWith("사용법: WARNINGTEST", log.Logs[0].textObject.text);
         Assert.Equal(Color.yellow, log.Logs[0].textObject.color);
@@ -120,7 +121,8 @@ public class HudTests : UITest
     [Fact]
     public void AOEWarningShowsOnTheGroundAndEnds()
     {
-        BuildUI();
+        BuildScene();
+        Tick();
         Vector3 at = new Vector3(4, 2, 0);
         UI_AOEWarning_Rectangle warning = AOEWarningFactory.CreateAoe_Rectangle(Vector3.zero, at, AOEWarningFactory.HostileWarningColor, new Vector2(2, 1), 0.5f);
 
@@ -166,7 +168,8 @@ public class HudTests : UITest
     [Fact]
     public void EveryPooledUIElementSpawnsOnItsRootAndGoesBack()
     {
-        BuildUI();
+        BuildScene();
+        Tick();
         string[] prefabs = System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.dataPath, UIManager.Instance.poolableResourcePath), "*.json")
             .Select(System.IO.Path.GetFileNameWithoutExtension).ToArray();
         Assert.Equal(prefabs.OrderBy(n => n), UIManager.Pool.pooledGameObjects.Keys.Select(t => t.Name).OrderBy(n => n));
@@ -185,7 +188,8 @@ public class HudTests : UITest
     [Fact]
     public void CircleWarningPlaysItsSizeAndEndsThroughItsAnimation()
     {
-        BuildUI();
+        BuildScene();
+        Tick();
         Vector3 at = new Vector3(-3, 1, 0);
         UI_AOEWarning_Circle circle = (UI_AOEWarning_Circle)AOEWarningFactory.CreateAoe_Circle(Vector3.zero, at, AOEWarningFactory.HostileWarningColor, 2f, 0.5f);
         Assert.True(circle.IsSpawned);
@@ -215,7 +219,8 @@ public class HudTests : UITest
     [Fact]
     public void SpeechBubbleTypesOutFollowsItsSpeakerAndGoes()
     {
-        BuildUI();
+        BuildScene();
+        Tick();
         Transform speaker = new GameObject("Speaker").transform;
         speaker.position = new Vector3(3, 4, 0);
 
@@ -256,4 +261,6 @@ public class HudTests : UITest
         Assert.False(quiet.IsSpawned);
         Assert.Empty(errors);
     }
+
+    static UIRoot Root(string name) => UIManager.Instance.roots.Single(r => r && r.name == name);
 }

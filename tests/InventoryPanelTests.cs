@@ -1,49 +1,29 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using Mirror;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// The inventory panel (UI_CharacterStatusPanel) and the item panels, on a host started as the start does it:
-/// the title scene's objects from data/Scenes/Title with the input actions wired, keys pressed as the player
-/// presses them, panels opened by the key or the dev command line, their icons and buttons clicked.
+/// The inventory panel (UI_CharacterStatusPanel) and the item panels, on a host started as the start does it
+/// (a profile past the first tutorials): keys pressed as the player presses them, panels opened by the key or the dev command line, their icons and buttons clicked.
 /// </summary>
 public class InventoryPanelTests : GameTest
 {
     const int Potion = 0, Gem = 200, Charm = 300, Tablet = 400, UnknownCharm = 600;
 
-    readonly string slot = "INVP" + Guid.NewGuid().ToString("N").Substring(0, 8);
-    InputActionAsset actions;
-
-    PlayerAvatar Player => NetworkClient.localPlayer ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
-
     GridInventory Inventory => Player.Inventory;
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        SaveManager.Release();
-        SaveManager.DeleteSavedFile(slot, true);
-    }
 
     [Fact]
     public void TheInventoryKeyOpensThePanelShowingTheItemsThePlayerHolds()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         Type("ADDPOTIONSTORAGE");
         Type("ADDITEM 300 1");
         Type("ADDITEM 400 1");
         Type("ADDITEM 200 3");
         Type("ADDITEM 0 1");
-        errors.Clear();
 
         Press("Player/OpenCharacterStatusPanel");
 
@@ -72,12 +52,11 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void AnItemPickedUpIsPutDownWhereThePlayerClicksOrDropsIt()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         Type("ADDITEM 300 1");
         Type("ADDITEM 200 3");
         Inventory.ServerAddSubBagStorage(6);
         SaveManager.Current.SetBool("SubBagTutorial", false);
-        errors.Clear();
         Press("Player/OpenCharacterStatusPanel");
         UI_CharacterStatusPanel panel = Panel();
         UI_NewInventoryIcon charm = IconOf(panel, Charm);
@@ -115,9 +94,8 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void TheRotateKeyTurnsTheSelectedTablet()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         Type("ADDITEM 400 1");
-        errors.Clear();
         Press("Player/OpenCharacterStatusPanel");
         UI_NewInventoryIcon tablet = IconOf(Panel(), Tablet);
         Select(tablet.gameObject);
@@ -133,10 +111,9 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void ThrownItemsWaitInTheTempStorageAndFallToTheGroundWhenThePanelCloses()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         Type("ADDITEM 300 1");
         Type("ADDITEM 200 3");
-        errors.Clear();
         Press("Player/OpenCharacterStatusPanel");
         UI_CharacterStatusPanel panel = Panel();
         UI_NewInventoryIcon charm = IconOf(panel, Charm);
@@ -173,8 +150,7 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void TheItemBoxGivesItsItemsAndTakesTheTrainingItemsBack()
     {
-        StartHost();
-        errors.Clear();
+        StartHost(InventoryTests.PastTheFirstTutorials);
 
         Type("ITEMBOX");
         UI_ItemBoxPanel box = UIManager.Instance.GetElement<UI_ItemBoxPanel>();
@@ -197,11 +173,10 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void TheAltarOfIdentifyOpensTheIdentificationWhereTheClickedUnknownItemBecomesACharm()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         Type("ADDITEM 600 1");
         Type("PROPSPAWN AltarOfIdentify");
         Tick(10);
-        errors.Clear();
 
         Press("Player/Interactive");
         UI_CharacterStatusPanel panel = Panel();
@@ -225,11 +200,10 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void TheAltarOfEnchantRaisesTheConfirmedCharmOneLevelOnce()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         Type("ADDITEM 300 1");
         Type("PROPSPAWN AltarOfEnchant");
         Tick(10);
-        errors.Clear();
 
         Press("Player/Interactive");
         UI_CharacterStatusPanel panel = Panel();
@@ -255,10 +229,9 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void TwoTabletsPutOnTheMixTableBecomeOneTabletWithBothEffects()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         Type("ADDITEM 400 1");
         Type("ADDITEM 400 1");
-        errors.Clear();
 
         Type("TABLETMIX");
         UI_TabletMixPanel mix = UIManager.Instance.GetElement<UI_TabletMixPanel>();
@@ -290,10 +263,9 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void CharmsPickedInTheDimensionPocketAreKeptInTheProfile()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         // The pocket's room (a tree shop upgrade): a charm costs 3 to 6 by rarity.
         Inventory.dimensionPocket = 5;
-        errors.Clear();
 
         Type("DIMENSIONPOCKET");
         UI_DimensionPocketPanel pocket = UIManager.Instance.GetElement<UI_DimensionPocketPanel>();
@@ -322,10 +294,9 @@ public class InventoryPanelTests : GameTest
     [Fact]
     public void TheMultiplayerInventoryViewShowsAPlayersItems()
     {
-        StartHost();
+        StartHost(InventoryTests.PastTheFirstTutorials);
         Type("ADDITEM 300 1");
         Type("ADDITEM 200 3");
-        errors.Clear();
 
         // The command line asks for a player id; the view shows the local player.
         Type("MULTIINVENTORY 0");
@@ -340,38 +311,7 @@ public class InventoryPanelTests : GameTest
         Assert.Empty(errors);
     }
 
-    #region Host
-
-    // The title scene as the start makes it, then a host as the title's start button starts it, up to the
-    // run's first floor.
-    void StartHost()
-    {
-        actions = BuildActions();
-        List<(GameObject go, bool active)> made = new List<(GameObject, bool)>();
-        MakeObjects("Scenes/Title", null, made);
-        foreach (var (go, active) in made) go.SetActive(active);
-        Tick(10);
-        SaveManager.CreateNew(slot);
-        SaveManager.CreateNewTMP(slot);
-        SaveManager.Current.SetString("PlayerName", "Tester");
-        SaveManager.Current.SetBool("StoneTableTutorial", false);
-        SaveManager.Current.SetBool("MagicTutorial_New", false);
-        NetworkManager.singleton.StartHost();
-        for (int i = 0; i < 600 && !(Player && !string.IsNullOrEmpty(Player.currentFloorGuid)); i++) Tick();
-        Tick(5);
-    }
-
-    static void Type(string line) => DataTests.TypeDevCommand(line);
-
-    // Taps an action ("Map/Action") as its key would.
-    void Press(string action)
-    {
-        InputAction a = actions.FindAction(action, true);
-        a.Press();
-        Tick();
-        a.Release();
-        Tick();
-    }
+    #region Helpers
 
     static UI_CharacterStatusPanel Panel() => UIManager.Instance.GetElement<UI_CharacterStatusPanel>();
 
@@ -403,95 +343,6 @@ public class InventoryPanelTests : GameTest
     {
         ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
         Tick();
-    }
-
-    void MakeObjects(string path, Transform parent, List<(GameObject go, bool active)> made)
-    {
-        string folder = Path.Combine(Application.dataPath, path);
-        foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
-        {
-            string name = Path.GetFileNameWithoutExtension(file);
-            GameObject prefab = Resources.Load<GameObject>(path + "/" + name);
-            SetInputReferences(prefab);
-            bool active = prefab.activeSelf;
-            prefab.SetActive(false);
-            GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
-            prefab.SetActive(active);
-            go.name = prefab.name;
-            made.Add((go, active));
-            WireInput(go);
-            if (Directory.Exists(Path.Combine(folder, name))) MakeObjects(path + "/" + name, go.transform, made);
-        }
-    }
-
-    void SetInputReferences(GameObject prefab)
-    {
-        InputActionReference Ref(string action) => InputActionReference.Create(actions.FindAction(action, true));
-        foreach (PlayerInput input in prefab.GetComponentsInChildren<PlayerInput>(true)) input.actions = actions;
-        foreach (InputSystemUIInputModule module in prefab.GetComponentsInChildren<InputSystemUIInputModule>(true))
-        {
-            module.move = Ref("UI/Navigate");
-            module.submit = Ref("UI/Submit");
-            module.cancel = Ref("UI/Cancel");
-        }
-        foreach (UIManager manager in prefab.GetComponentsInChildren<UIManager>(true)) manager.escapeAction = Ref("UI/Cancel");
-        foreach (UIInputModule module in prefab.GetComponentsInChildren<UIInputModule>(true))
-        {
-            module.prevTabAction = Ref("UI/PrevTab");
-            module.nextTabAction = Ref("UI/NextTab");
-            module.prevTabUIAction = Ref("UI/PrevTabUI");
-            module.nextTabUIAction = Ref("UI/NextTabUI");
-            module.rotateItemControlAction = Ref("UI/RotateItem");
-            module.throwItemControlAction = Ref("UI/ThrowItem");
-            module.engraveTabletAction = Ref("UI/EngraveTablet");
-            module.showDetailTooltipAction = Ref("UI/ShowDetailTooltip");
-            module.rightStickScrollAction = Ref("UI/RightStickScroll");
-        }
-    }
-
-    static void WireInput(GameObject go)
-    {
-        foreach (PlayerInput input in go.GetComponentsInChildren<PlayerInput>(true))
-        {
-            var handlers = new Dictionary<string, Action<InputAction.CallbackContext>>();
-            foreach (MonoBehaviour behaviour in input.GetComponents<MonoBehaviour>())
-            {
-                foreach (MethodInfo m in behaviour.GetType().GetMethods())
-                {
-                    ParameterInfo[] p = m.GetParameters();
-                    if (!m.Name.StartsWith("Handle") || p.Length != 1 || p[0].ParameterType != typeof(InputAction.CallbackContext)) continue;
-                    string action = m.Name.Substring(m.Name.StartsWith("HandleOn") ? 8 : 6);
-                    handlers[action] = m.CreateDelegate<Action<InputAction.CallbackContext>>(behaviour);
-                }
-            }
-            input.onActionTriggered += context =>
-            {
-                if (handlers.TryGetValue(context.action.name, out var handler)) handler(context);
-            };
-        }
-    }
-
-    static InputActionAsset BuildActions()
-    {
-        InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
-        InputActionMap player = asset.AddActionMap("Player");
-        player.AddAction("Move", InputActionType.Value);
-        player.AddAction("Aim", InputActionType.Value, "<Mouse>/position");
-        foreach (string name in new[] { "Dash", "Fire", "SubFire", "Interactive", "UseItem", "OpenCharacterStatusPanel", "OpenDevCommandPanel" })
-        {
-            player.AddAction(name, InputActionType.Button, "<Keyboard>/" + name);
-        }
-        asset.AddActionMap("Magic_Keyboard");
-        asset.AddActionMap("Magic_Joystick");
-        InputActionMap ui = asset.AddActionMap("UI");
-        ui.AddAction("Navigate", InputActionType.Value);
-        ui.AddAction("Point", InputActionType.Value, "<Mouse>/position");
-        foreach (string name in new[] { "Submit", "Cancel", "Click", "PrevTab", "NextTab", "PrevTabUI", "NextTabUI", "RotateItem", "ThrowItem", "EngraveTablet", "ShowDetailTooltip" })
-        {
-            ui.AddAction(name, InputActionType.Button, "<Keyboard>/" + name);
-        }
-        ui.AddAction("RightStickScroll", InputActionType.Value);
-        return asset;
     }
 
     #endregion

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using Mirror;
 using UnityEngine;
 using Xunit;
 
@@ -15,59 +13,20 @@ public class InventoryTests : GameTest
 {
     const int Potion = 0, Gem = 200, Charm = 300, Tablet = 400;
 
-    readonly string slot = "INV" + Guid.NewGuid().ToString("N").Substring(0, 8);
     PlayerAvatar player;
     GridInventory inventory;
 
     public InventoryTests()
     {
-        player = StartHost(slot);
+        player = StartHost(PastTheFirstTutorials);
         inventory = player.Inventory;
     }
 
-    public override void Dispose()
+    // A profile past the first tablet and magic tutorials (their message boxes would take the keys).
+    internal static void PastTheFirstTutorials()
     {
-        base.Dispose();
-        SaveManager.Release();
-        SaveManager.DeleteSavedFile(slot, true);
-    }
-
-    // The title's scene, a new profile and run as the title makes them (a profile past the first
-    // tablet and magic tutorials), then the host. With no slot the loaded profile and run are used.
-    internal static PlayerAvatar StartHost(string slot)
-    {
-        MakeObjects("Scenes/Title", null);
-        Tick(2);
-        if (slot != null)
-        {
-            SaveManager.CreateNew(slot);
-            SaveManager.CreateNewTMP(slot);
-            SaveManager.Current.SetString("PlayerName", "Tester");
-            SaveManager.Current.SetBool("StoneTableTutorial", false);
-            SaveManager.Current.SetBool("MagicTutorial_New", false);
-        }
-        NetworkManager.singleton.StartHost();
-        for (int i = 0; i < 300 && NetworkClient.localPlayer == null; i++)
-        {
-            Tick();
-        }
-        Tick(5);
-        return NetworkClient.localPlayer.GetComponent<PlayerAvatar>();
-    }
-
-    static void MakeObjects(string path, Transform parent)
-    {
-        string folder = Path.Combine(Application.dataPath, path);
-        foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
-        {
-            string asset = path + "/" + Path.GetFileNameWithoutExtension(file);
-            GameObject go = UnityEngine.Object.Instantiate(Resources.Load<GameObject>(asset), parent);
-            string children = Path.Combine(folder, Path.GetFileNameWithoutExtension(file));
-            if (Directory.Exists(children))
-            {
-                MakeObjects(asset, go.transform);
-            }
-        }
+        SaveManager.Current.SetBool("StoneTableTutorial", false);
+        SaveManager.Current.SetBool("MagicTutorial_New", false);
     }
 
     static ItemMetadata Meta(int instanceID, int entityID, int quantity = 1) => new ItemMetadata(instanceID, entityID, (sbyte)quantity);
@@ -85,7 +44,6 @@ public class InventoryTests : GameTest
         var told = new List<NewItemOwnInstance>();
         inventory.OnItemAddedForClient += told.Add;
 
-        errors.Clear();
         inventory.AddItemAtPosition(Meta(501, Gem, 3), new ItemPosition(2, 1));
         Assert.Empty(errors);
         Assert.Equal("200x3", At(2, 1));
@@ -97,7 +55,6 @@ public class InventoryTests : GameTest
         Assert.Equal("200x3", At(4, 3));
         Assert.Equal(new ItemPosition(4, 3), inventory.FindItemByInstanceID(501).Position);
 
-        errors.Clear();
         inventory.ThrowItem(4, 3, new Vector3(3f, 1f, 0f));
         Assert.Empty(errors);
         Assert.Null(At(4, 3));
@@ -216,7 +173,6 @@ public class InventoryTests : GameTest
     {
         inventory.AddItemAtPosition(Meta(1001, Gem, 2), new ItemPosition(0, 0));
 
-        errors.Clear();
         inventory.ForceRemoveItem(0, 0);
         Assert.False(inventory.LocalAddItem(1002, Tablet, 1));
         Assert.Equal(2, errors.Count);

@@ -20,7 +20,7 @@ public class LobbyTests : GameTest
     [Fact]
     public void ListenToggleMakesAndLeavesThePartyLobby()
     {
-        TestHost.Start();
+        StartHost();
         LobbyManager lobbyManager = SingletonObject.Find("SteamManager").GetComponent<LobbyManager>();
         UI_MultiplayerAllowListenToggle toggle = new GameObject("AllowListenToggle").AddComponent<UI_MultiplayerAllowListenToggle>();
         try
@@ -50,7 +50,7 @@ public class LobbyTests : GameTest
     [InlineData(true)]
     public void InvitedLobbyIsCheckedByItsDataBeforeJoining(bool sameVersion)
     {
-        TestHost.Start();
+        StartHost();
         GameObject steamManager = SingletonObject.Find("SteamManager");
         LobbyManager lobbyManager = steamManager.GetComponent<LobbyManager>();
         // the inviting host's lobby, with the data its multiplayer panel writes
@@ -82,7 +82,7 @@ public class LobbyTests : GameTest
     [InlineData("Chapter1Clear", true, true)]
     public void AchievementOnStartFollowsItsDestinySwitch(string destinySwitch, bool switchSet, bool unlocked)
     {
-        SaveManager.CreateNew(TestHost.Profile);
+        SaveManager.CreateNew(SaveManager.defaultSlotName);
         SwitchManager.SetDestinySwitch("Chapter1Clear", switchSet);
         GameObject scene = new GameObject("Ending");
         scene.SetActive(false);
@@ -100,8 +100,8 @@ public class LobbyTests : GameTest
     [Fact]
     public void HardModeAchievementsUnlockByTheBestCostumePoint()
     {
-        TestHost.MakeObject("GameDataLoader");
-        SaveManager.CreateNew(TestHost.Profile);
+        BuildScene();
+        SaveManager.CreateNew(SaveManager.defaultSlotName);
         string[] costumes = CostumeDatabase.GetAll().Select(c => c.id).Take(2).ToArray();
         Assert.Equal(2, costumes.Length);
         SaveManager.Current.SetInt("HardModeClearedHighestPoint_Costume_" + costumes[0], 12);
@@ -141,7 +141,7 @@ public class LobbyTests : GameTest
             var (localMain, cloudMain) = DivergedSave("NETCLOUD");
             var (localTmp, cloudTmp) = DivergedSave("NETCLOUDTMP");
 
-            TestHost.MakeObjects("Scenes/Title", null, withTitle: true);
+            BuildScene();
             UI_CloudSaveComparer comparer = null;
             for (int i = 0; i < 120 && (comparer == null || !comparer.IsOpened); i++)
             {
@@ -196,7 +196,7 @@ public class LobbyTests : GameTest
     [Fact]
     public void PurchaseAndDlcChecksRefuseAnUnpaidAccount()
     {
-        PlayerAvatar player = TestHost.Start();
+        PlayerAvatar player = StartHost();
         CostumeEntity dlcCostume = ScriptableObject.CreateInstance<CostumeEntity>();
         dlcCostume.id = "NetTestDlcCostume";
         dlcCostume.costumeType = ECostumeUnlockType.Dungreed;

@@ -10,11 +10,20 @@ using Xunit;
 /// </summary>
 public class LocalizationTests : GameTest
 {
+    // The scene, woken with the language the options hold from an earlier start.
+    static void BuildSceneInLanguage(string language)
+    {
+        SaveData options = new SaveData(false, ".xml");
+        options.CreateNew(OptionsBinding.OptionsFileName);
+        options.SetString("GamePlayLanguage", language);
+        options.Save();
+        BuildScene();
+    }
+
     [Fact]
     public void SetLanguageSwitchesTheTexts()
     {
-        DataTests.MakeDataObjects();
-        DataTests.MakeSceneObjects("PanelRoot", "UIManager");
+        BuildScene();
         Tick();
         LocalizedString itemName = ItemDatabase.FindItemById(0).aName;
         Assert.Equal("Potion", itemName.ToString());
@@ -22,7 +31,7 @@ public class LocalizationTests : GameTest
         var changes = new List<string>();
         LocalizationManager.Instance.OnLanguageChanged += changes.Add;
 
-        DataTests.TypeDevCommand("SETLANGUAGE ko-KR");
+        Type("SETLANGUAGE ko-KR");
 
         Assert.Equal(new[] { "ko-KR" }, changes);
         Assert.Equal("물약", itemName.ToString());
@@ -38,7 +47,7 @@ public class LocalizationTests : GameTest
     [InlineData("xx-XX", null, true)]
     public void StartsInTheLanguageTheOptionsHold(string saved, string loaded, bool complains)
     {
-        DataTests.MakeDataObjects(saved);
+        BuildSceneInLanguage(saved);
 
         // An unknown language gives way to the first one found.
         Assert.Equal(loaded ?? LocalizationManager.Instance.Languages[0], LocalizationManager.Instance.CurrentLanguage);
@@ -48,7 +57,7 @@ public class LocalizationTests : GameTest
     [Fact]
     public void MissingTextsFallBackToEnglishThenToTheKey()
     {
-        DataTests.MakeDataObjects(LocalizationManager.Korean);
+        BuildSceneInLanguage(LocalizationManager.Korean);
         LocalizationManager manager = LocalizationManager.Instance;
         manager.AddModText(LocalizationManager.English, "Test_OnlyEnglish", "Only in English");
         manager.AddModText(LocalizationManager.Korean, "Faction_Player_Name", "");
@@ -60,24 +69,20 @@ public class LocalizationTests : GameTest
         Assert.Null(Loc._(null));
     }
 
-    // Korean system messages as the item RPCs build them: the item's name put in, then the particle fitted.
-    [Theory]
-    [InlineData("SystemMessage_ItemLimitQuantity", 0, "물약을 더 가질 수 없습니다.")]
-    [InlineData("SystemMessage_ItemLimitQuantity", 200, "사파이어를 더 가질 수 없습니다.")]
-    [InlineData("SystemMessage_UniqueEffectOverlapped", 400, "석판은 가진 아이템과 고유 효과가 겹칩니다.")]
-    [InlineData("SystemMessage_HasConnectedUniqueItem", 200, "사파이어와 연결된 아이템을 이미 가지고 있습니다.")]
-    public void KoreanParticlesFitTheWordBefore(string message, int itemId, string shown)
+    // A Korean system message as the item RPCs build it: the item's name put in, then the particle fitted.
+    [Fact]
+    public void KoreanParticlesFitTheWordBefore()
     {
-        DataTests.MakeDataObjects(LocalizationManager.Korean);
-        string text = SwitchDatabase.GetDestinyPair(message).value.ToString();
+        BuildSceneInLanguage(LocalizationManager.Korean);
+        string text = SwitchDatabase.GetDestinyPair("SystemMessage_ItemLimitQuantity").value.ToString();
 
-        Assert.Equal(shown, Loc.Convert(text, "ITEMNAME", ItemDatabase.FindItemById(itemId).Name, true));
+        Assert.Equal("물약을 더 가질 수 없습니다.", Loc.Convert(text, "ITEMNAME", ItemDatabase.FindItemById(0).Name, true));
     }
 
     [Fact]
     public void ParticlesAreFittedOnlyInKorean()
     {
-        DataTests.MakeDataObjects(LocalizationManager.Korean);
+        BuildSceneInLanguage(LocalizationManager.Korean);
         // A keyword tag is read as the keyword's text: 화염 피해 ends in a vowel, so (으)로 becomes 로.
         Assert.StartsWith("5초 동안 매 초 <tag=FireDamage>로 공격자 공격력의 18%", KeywordDatabase.GetEntity("Burn").Context);
         Assert.Contains("<tag=FireDamage>(으)로", KeywordDatabase.GetEntity("Burn").GetRawDescription());

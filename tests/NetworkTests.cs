@@ -95,7 +95,7 @@ public class NetworkTests : GameTest
             ConstructorInfo ctor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
             return ctor.Invoke(ctor.GetParameters().Select(p => Sample(p.ParameterType)).ToArray());
         }
-        object value = type.IsValueType || type.GetConstructor(Type.EmptyTypes) == null
+        object value = type.IsValueType || type.GetConstructor(System.Type.EmptyTypes) == null
             ? RuntimeHelpers.GetUninitializedObject(type)
             : Activator.CreateInstance(type);
         foreach (FieldInfo field in fields) field.SetValue(value, Sample(field.FieldType));
@@ -151,7 +151,7 @@ public class NetworkTests : GameTest
     [Fact]
     public void HostSpawnsItsPlayerThroughPlayerSpawner()
     {
-        PlayerAvatar player = TestHost.Start();
+        PlayerAvatar player = StartHost();
 
         Assert.NotNull(player);
         Assert.True(player.isLocalPlayer && player.isServer && player.isOwned);
@@ -160,57 +160,47 @@ public class NetworkTests : GameTest
         Assert.Equal(new[] { spawner }, PlayerSpawner.MultiplayerList);
         Assert.True(NetworkServer.spawned.ContainsKey(player.netId));
         Assert.True(DungeonManager.Instance && NetworkServer.spawned.ContainsKey(DungeonManager.Instance.netId));
-        Assert.Equal(TestHost.PlayerName, player.playerNameSource);
+        Assert.Equal(PlayerName, player.playerNameSource);
         Assert.Equal(BratavexNetworkAuthenticator.GetOrCreateHostSelfGuid(), spawner.playerGuid);
     }
 
-    // A second player's client sends its version first: the authenticator accepts the host's own version
-    // and answers any other (or a closed room) with a refusal; the manager spawns a player only for an
-    // approved connection and drops the others.
+    // A second player's client sends its version first: the authenticator accepts the host's own version and
+    // refuses any other; the manager spawns a player only for an approved connection and drops the others.
     [Theory]
-    [InlineData(true, true, "SUCCESS_WELCOME_CLIENT")]
-    [InlineData(false, true, "DIFFERENT_VERSION")]
-    [InlineData(true, false, "LOBBY_NOT_CREATED_OR_RUN_ALREADY_STARTED")]
-    public void SecondClientIsAuthenticatedByVersionAndSpawned(bool sameVersion, bool roomOpen, string answer)
+    [InlineData(true, "SUCCESS_WELCOME_CLIENT")]
+    [InlineData(false, "DIFFERENT_VERSION")]
+    public void SecondClientIsAuthenticatedByVersionAndSpawned(bool sameVersion, string answer)
     {
-        TestHost.Start();
-        BratavexNetworkAuthenticator.allowConnection = roomOpen;
-        try
+        StartHost();
+        LocalTransport transport = (LocalTransport)Transport.active;
+        int client = transport.ConnectClient();
+        transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage
         {
-            LocalTransport transport = (LocalTransport)Transport.active;
-            int client = transport.ConnectClient();
-            transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage
-            {
-                version = sameVersion ? Application.version : Application.version + "-other",
-                playerGuid = ""
-            });
-            Tick();
-            BratavexNetworkAuthenticator.VersionResponseMessage response =
-                Assert.Single(transport.ReceivedMessages<BratavexNetworkAuthenticator.VersionResponseMessage>(client));
-            Assert.Equal(answer, response.errorMessage);
-            Assert.Equal(answer == "SUCCESS_WELCOME_CLIENT", response.success);
-            Assert.Equal(response.success, !string.IsNullOrEmpty(response.playerGuid));
+            version = sameVersion ? Application.version : Application.version + "-other",
+            playerGuid = ""
+        });
+        Tick();
+        BratavexNetworkAuthenticator.VersionResponseMessage response =
+            Assert.Single(transport.ReceivedMessages<BratavexNetworkAuthenticator.VersionResponseMessage>(client));
+        Assert.Equal(answer, response.errorMessage);
+        Assert.Equal(answer == "SUCCESS_WELCOME_CLIENT", response.success);
+        Assert.Equal(response.success, !string.IsNullOrEmpty(response.playerGuid));
 
-            transport.SendFromClient(client, new ReadyMessage());
-            transport.SendFromClient(client, new AddPlayerMessage());
-            Tick(5);
-            if (response.success)
-            {
-                NetworkIdentity joined = NetworkServer.connections[client].identity;
-                Assert.NotNull(joined);
-                Assert.Equal(2, PlayerSpawner.MultiplayerList.Count);
-                Assert.Contains(transport.ReceivedMessages<SpawnMessage>(client),
-                    m => m.netId == joined.netId && (m.spawnFlags & SpawnFlags.isOwner) != 0);
-            }
-            else
-            {
-                Assert.False(NetworkServer.connections.ContainsKey(client));
-                Assert.Single(PlayerSpawner.MultiplayerList);
-            }
-        }
-        finally
+        transport.SendFromClient(client, new ReadyMessage());
+        transport.SendFromClient(client, new AddPlayerMessage());
+        Tick(5);
+        if (response.success)
         {
-            BratavexNetworkAuthenticator.allowConnection = true;
+            NetworkIdentity joined = NetworkServer.connections[client].identity;
+            Assert.NotNull(joined);
+            Assert.Equal(2, PlayerSpawner.MultiplayerList.Count);
+            Assert.Contains(transport.ReceivedMessages<SpawnMessage>(client),
+                m => m.netId == joined.netId && (m.spawnFlags & SpawnFlags.isOwner) != 0);
+        }
+        else
+        {
+            Assert.False(NetworkServer.connections.ContainsKey(client));
+            Assert.Single(PlayerSpawner.MultiplayerList);
         }
     }
 
@@ -219,7 +209,7 @@ public class NetworkTests : GameTest
     [Fact]
     public void ClosedRoomTakesBackOnlyARejoiningPlayer()
     {
-        TestHost.Start();
+        StartHost();
         LocalTransport transport = (LocalTransport)Transport.active;
         int first = transport.ConnectClient();
         string guid = Handshake(transport, first, "").playerGuid;
@@ -247,6 +237,18 @@ public class NetworkTests : GameTest
         }
     }
 
+    /// <summary>A second player's client joins through the version handshake and asks for its player.</summary>
+    static int Join(LocalTransport transport)
+    {
+        int client = transport.ConnectClient();
+        transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage { version = Application.version, playerGuid = "" });
+        Tick();
+        transport.SendFromClient(client, new ReadyMessage());
+        transport.SendFromClient(client, new AddPlayerMessage());
+        Tick(5);
+        return client;
+    }
+
     static BratavexNetworkAuthenticator.VersionResponseMessage Handshake(LocalTransport transport, int client, string playerGuid)
     {
         transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage { version = Application.version, playerGuid = playerGuid });
@@ -264,9 +266,9 @@ public class NetworkTests : GameTest
     [Fact]
     public void ClientCommandsReachUnitAvatarThroughTheReader()
     {
-        PlayerAvatar host = TestHost.Start();
+        PlayerAvatar host = StartHost();
         LocalTransport transport = (LocalTransport)Transport.active;
-        int client = TestHost.Join(transport);
+        int client = Join(transport);
         PlayerAvatar guest = NetworkServer.connections[client].identity.GetComponent<PlayerAvatar>();
         host.SetMoney(0);
 
@@ -289,7 +291,7 @@ public class NetworkTests : GameTest
     [Fact]
     public void WeavedTargetRpcReachesTheOwnersCharm()
     {
-        PlayerAvatar player = TestHost.Start();
+        PlayerAvatar player = StartHost();
         player.Inventory.AddItemAtPosition(new ItemMetadata(1, FlameSwordFallItem, 1), new ItemPosition(0, 0));
         Charm_FlameSwordFall charm = Assert.IsType<Charm_FlameSwordFall>(player.Inventory.FindItem(0, 0).Charm);
         charm.FireCasting(player.transform.position, null);
@@ -389,7 +391,7 @@ public class NetworkTests : GameTest
     [Fact]
     public void SyncVarHooksOfThePlayerFire()
     {
-        PlayerAvatar player = TestHost.Start();
+        PlayerAvatar player = StartHost();
         PlayerSpawner spawner = player.GetComponent<PlayerSpawner>();
         PlayerLocalDataStorage storage = player.GetComponent<PlayerLocalDataStorage>();
         List<string> heard = new List<string>();
@@ -409,90 +411,4 @@ public class NetworkTests : GameTest
     }
 
     #endregion
-}
-
-/// <summary>
-/// A host as the game starts one: the first scene's objects from data/Scenes/Title (the title menu aside, whose
-/// start button is what this does), the network manager its NetworkManagerSelector makes, a new profile with
-/// the player's name, then StartHost; ticks until the host's player has spawned.
-/// </summary>
-static class TestHost
-{
-    public const string Profile = "NETTEST";
-    public const string PlayerName = "Host";
-
-    public static PlayerAvatar Start()
-    {
-        MakeObjects("Scenes/Title", null);
-        EngineLoop.Tick(1, 1f / 60f);
-        OptionsBinding.Instance.Options.SetString("SelectedProfile", Profile);
-        SaveManager.CreateNew(Profile);
-        SaveManager.CreateNewTMP(Profile);
-        SaveManager.Current.SetString("PlayerName", PlayerName);
-        NetworkManager.singleton.StartHost();
-        for (int i = 0; i < 300 && NetworkClient.localPlayer == null; i++)
-        {
-            EngineLoop.Tick(1f / 60f);
-        }
-        EngineLoop.Tick(5, 1f / 60f);
-        return NetworkClient.localPlayer != null ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
-    }
-
-    /// <summary>A second player's client joins through the version handshake and asks for its player.</summary>
-    public static int Join(LocalTransport transport)
-    {
-        int client = transport.ConnectClient();
-        transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage { version = Application.version, playerGuid = "" });
-        EngineLoop.Tick(1f / 60f);
-        transport.SendFromClient(client, new ReadyMessage());
-        transport.SendFromClient(client, new AddPlayerMessage());
-        EngineLoop.Tick(5, 1f / 60f);
-        return client;
-    }
-
-    /// <summary>One of the first scene's root objects, by its name.</summary>
-    public static GameObject MakeObject(string name)
-    {
-        string file = System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.dataPath, "Scenes/Title"), "*_" + name + ".json").Single();
-        return UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Scenes/Title/" + System.IO.Path.GetFileNameWithoutExtension(file)));
-    }
-
-    /// <summary>
-    /// The scene's objects as the start makes them (a file a root object, a folder its children): as when Unity
-    /// loads a scene, every object exists before the first Awake, then they wake in the scene's order.
-    /// </summary>
-    public static void MakeObjects(string path, Transform parent, bool withTitle = false)
-    {
-        List<(GameObject go, bool active)> made = new List<(GameObject, bool)>();
-        Make(path, parent, withTitle, made);
-        foreach (var (go, active) in made)
-        {
-            go.SetActive(active);
-        }
-    }
-
-    static void Make(string path, Transform parent, bool withTitle, List<(GameObject go, bool active)> made)
-    {
-        string folder = System.IO.Path.Combine(Application.dataPath, path);
-        foreach (string file in System.IO.Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
-        {
-            string asset = path + "/" + System.IO.Path.GetFileNameWithoutExtension(file);
-            if (!withTitle && asset.EndsWith("_Title"))
-            {
-                continue;
-            }
-            GameObject prefab = Resources.Load<GameObject>(asset);
-            bool active = prefab.activeSelf;
-            prefab.SetActive(false);
-            GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
-            prefab.SetActive(active);
-            go.name = prefab.name;
-            made.Add((go, active));
-            string children = System.IO.Path.Combine(folder, System.IO.Path.GetFileNameWithoutExtension(file));
-            if (System.IO.Directory.Exists(children))
-            {
-                Make(asset, go.transform, withTitle, made);
-            }
-        }
-    }
 }

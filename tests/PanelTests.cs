@@ -4,7 +4,6 @@ using Mirror;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 
@@ -13,26 +12,14 @@ using Xunit;
 /// flow (Escape for the pause panel), their buttons clicked as the pointer does, and what the game's
 /// code then does with the player, the save, the dungeon and the Steam lobby.
 /// </summary>
-public class PanelTests : UITest
+public class PanelTests : GameTest
 {
     PlayerAvatar player;
 
-    // The scene and a host with its player; the scene's UI module also gets the tab actions it reads.
     void Host()
     {
-        player = StartHostWithPlayer();
-        InputActionMap ui = Actions.FindActionMap("UI", true);
-        UIInputModule module = UIInputModule.current;
-        module.prevTabUIAction = InputActionReference.Create(ui.FindAction("PrevTabUI") ?? ui.AddAction("PrevTabUI", InputActionType.Button));
-        module.nextTabUIAction = InputActionReference.Create(ui.FindAction("NextTabUI") ?? ui.AddAction("NextTabUI", InputActionType.Button));
-        foreach (UI_OptionsPanel options in Object.FindObjectsOfType<UI_OptionsPanel>(true))
-        {
-            options.actions = Actions;
-        }
-        errors.Clear();
+        player = StartHost();
     }
-
-    void Type(string line) => Submit(UIManager.Instance.GetElement<UI_DevCommandlinePanel>(), line);
 
     static T Panel<T>() where T : class => UIManager.Instance.GetElement<T>();
 
@@ -100,7 +87,6 @@ public class PanelTests : UITest
     {
         Host();
         StartChapterOne();
-        errors.Clear();
         Type("MULTI");
         UI_MultiplayerPanel panel = Panel<UI_MultiplayerPanel>();
         Assert.True(panel.searchLobbyGroup.activeSelf);
@@ -307,21 +293,18 @@ public class PanelTests : UITest
 /// The world map as the dungeon's stair opens it (the player's interaction key, wired as the scene wires it):
 /// the next floors of the stage to choose from, and the move to the one clicked.
 /// </summary>
-public class WorldMapPanelTests : HostedGameTest
+public class WorldMapPanelTests : GameTest
 {
     [Fact]
     public void StairOpensTheWorldMapAndTheChosenFloorIsWhereThePlayerGoes()
     {
         StartHost();
-        Dungeon.LoadStageAndMove("Prologue_Depths");
-        FloorData entrance = Dungeon.FindFloorByName("Depths_Entrance");
+        DungeonManager dungeon = DungeonManager.Instance;
+        dungeon.LoadStageAndMove("Prologue_Depths");
+        FloorData entrance = dungeon.FindFloorByName("Depths_Entrance");
         TickUntil(() => Player.currentFloorGuid == entrance.guid, 900);
-        // The map scrolls with the right stick, which the scene's UI module holds.
-        UIInputModule.current.rightStickScrollAction = InputActionReference.Create(
-            actions.FindActionMap("UI", true).AddAction("RightStickScroll", InputActionType.Value));
-        errors.Clear();
 
-        DungeonStair stair = FloorOf("Depths_Entrance").GetComponentInChildren<DungeonStair>();
+        DungeonStair stair = DungeonTests.FloorOf("Depths_Entrance").GetComponentInChildren<DungeonStair>();
         Player.ReqSetPosition(stair.transform.position + Vector3.down, true);
         Tick(10);
         Press("Interactive");
@@ -330,7 +313,7 @@ public class WorldMapPanelTests : HostedGameTest
 
         // Every floor the stage shows has its node; only the floors the entrance leads to can be chosen.
         UI_WorldMapStageElement[] nodes = panel.GetComponentsInChildren<UI_WorldMapStageElement>();
-        Assert.Equal(Dungeon.generatedFloors.Values.Count(f => !f.isHidden), nodes.Length);
+        Assert.Equal(dungeon.generatedFloors.Values.Count(f => !f.isHidden), nodes.Length);
         UI_WorldMapStageElement here = nodes.Single(n => n.floor.guid == entrance.guid);
         Assert.True(here.currentMark.activeSelf);
         Assert.Equal(entrance.connectionToOtherFloors.OrderBy(g => g),

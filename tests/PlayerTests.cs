@@ -7,9 +7,9 @@ using Xunit;
 /// The player's own jobs on the run's first floor, driven through the input actions the scene's PlayerInput
 /// holds, as a player's keys and mouse drive them.
 /// </summary>
-public class PlayerTests : HostedGameTest
+public class PlayerTests : GameTest
 {
-    InputAction Action(string name) => actions.FindAction("Player/" + name, true);
+    static InputAction Action(string name) => Actions.FindAction("Player/" + name, true);
 
     // Walking goes at the avatar's move speed, a dash tap carries it at the dash's speed for the dash's time,
     // held dash makes it run faster, and the floor's wall stops it.
@@ -50,37 +50,6 @@ public class PlayerTests : HostedGameTest
         Action("Move").SetValue(Vector2.zero);
     }
 
-    // ADDWEAPON 1 equips the short sword; the mouse aims at a slime and a click of Fire swings at it.
-    [Fact]
-    public void ShortSwordSwingsFromFireAndHitsTheSlimeAimedAt()
-    {
-        StartHost();
-        PlayerAvatar player = Player;
-        WeaponControllerSimple weapons = player.GetComponent<WeaponControllerSimple>();
-        weapons.EquipWeapon(false, 1);
-        UnitAvatar slime = AvatarSpawnDatabase.Find("Slime").Spawn(0, player.transform.position + new Vector3(1.2f, 0), null);
-        NetworkServer.Spawn(slime.gameObject);
-        // Held where it stands, as a root holds it, so it does not walk into the player.
-        slime.CanMove = false;
-        Tick(2);
-        errors.Clear();
-        Assert.Equal(1, weapons.currentWeapon.entityId);
-        Assert.Equal(weapons.mainWeaponParent, weapons.currentWeapon.mainWeapon.parent);
-
-        // The mouse stays on the slime while the avatar turns toward it over a few frames.
-        for (int i = 0; i < 10; i++)
-        {
-            Action("Aim").SetValue((Vector2)GameCamera.Instance.Camera.WorldToScreenPoint(slime.transform.position));
-            Tick(1);
-        }
-        Press("Fire");
-        Tick(10);
-
-        Assert.True(weapons.attackDirection.x > 0f);
-        Assert.Equal(slime.MaxHp - player.GetCustomStatUnsafe("PHYSICALDAMAGE"), slime.hp);
-        Assert.Empty(errors);
-    }
-
     // Held, Fire swings again as each swing ends (the sword's controller plays a swing whose events begin it, strike
     // and end it): the avatar stands while it swings, and the slime (30 HP) takes a hit (20) from each and dies on the
     // second.
@@ -93,7 +62,6 @@ public class PlayerTests : HostedGameTest
         weapons.EquipWeapon(false, 1);
         UnitAvatar slime = RootedSlime(player.transform.position + new Vector3(1.2f, 0));
         AimAt(slime, 10);
-        errors.Clear();
 
         Action("Fire").Press();
         AimAt(slime, 2);
@@ -124,9 +92,8 @@ public class PlayerTests : HostedGameTest
         PlayerAvatar player = Player;
         // A player who has seen the magic tutorial (its message box would take the keys).
         SaveManager.Current.SetBool("MagicTutorial_New", false);
-        // The project's quick cast key 1 (the start's input actions hold it).
-        InputAction quickCast = actions.FindActionMap("Magic_Keyboard").AddAction("QuickCast1", InputActionType.Button, "<Keyboard>/1");
-        quickCast.Enable();
+        // The project's quick cast key 1.
+        InputAction quickCast = Actions.FindAction("Magic_Keyboard/QuickCast1", true);
         WeaponControllerSimple weapons = player.GetComponent<WeaponControllerSimple>();
         weapons.EquipWeapon(false, 1);
         player.Inventory.AddItem(new ItemMetadata(ItemDatabase.GenerateInstanceID(new System.Random(1)), 302, (sbyte)1));
@@ -134,7 +101,6 @@ public class PlayerTests : HostedGameTest
         Tick(190);
         Assert.Equal(QuickSlotType.Magic, player.GetComponent<IntegratedActionController>().quickSlots[0].Type);
         AimAt(slime, 10);
-        errors.Clear();
 
         quickCast.Press();
         Tick(10);

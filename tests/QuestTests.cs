@@ -3,8 +3,10 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class QuestTests : HostedGameTest
+public class QuestTests : GameTest
 {
+    static DungeonManager Dungeon => DungeonManager.Instance;
+
     static DestinyQuestEntity Quest(string id)
     {
         return QuestDatabase.FindDestinyQuestByNPC("Rylie").Single(q => q.id == id);

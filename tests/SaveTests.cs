@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
 using Xunit;
@@ -27,8 +26,6 @@ public class SaveTests : GameTest
         SaveManager.OnSaveBegin -= HandleBegin;
         SaveManager.OnSaveEnd -= HandleEnd;
         base.Dispose();
-        SaveManager.Release();
-        SaveManager.DeleteSavedFile(slot, true);
     }
 
     void HandleBegin() => begun++;
@@ -120,7 +117,7 @@ public class SaveTests : GameTest
     [Fact]
     public void PlayersRunSavedMidwayLoadsBackInTheNextSession()
     {
-        PlayerAvatar player = InventoryTests.StartHost(slot);
+        PlayerAvatar player = StartHost(InventoryTests.PastTheFirstTutorials);
         GridInventory inventory = player.Inventory;
         player.AddMoney(345 - player.Money);
         inventory.AddItemAtPosition(new ItemMetadata(41, 200, (sbyte)7), new ItemPosition(2, 1));
@@ -134,15 +131,16 @@ public class SaveTests : GameTest
         player.GetComponent<PlayerSpawner>().SaveCurrentSessionData();
         SaveManager.Save(true, true);
         TickUntilSaved(1);
+        string profile = SaveManager.Binded;
         NetworkManager.singleton.StopHost();
         Tick();
         EngineLoop.Reset();
         SaveManager.Release();
 
         // the next session, as the title's start button loads an existing profile
-        Assert.True(SaveManager.Load(slot));
-        Assert.True(SaveManager.LoadTMP(slot));
-        player = InventoryTests.StartHost(null);
+        Assert.True(SaveManager.Load(profile));
+        Assert.True(SaveManager.LoadTMP(profile));
+        player = StartHost();
         inventory = player.Inventory;
 
         Assert.Equal(345, player.Money);
@@ -153,32 +151,5 @@ public class SaveTests : GameTest
         Assert.Equal(7, inventory.FindItem(2, 1).Quantity);
         Assert.Equal(3, inventory.FindItem(3, 0).StoneTablet.rotation);
         Assert.Equal(1, inventory.FindItem(3, 1).Charm.DisplayedLevel);
-    }
-}
-
-static class SaveFolder
-{
-    // Every test's saves and Steam Cloud files go to a temporary folder (the engine reads
-    // GAME_SAVE_DIR once), removed when the tests end.
-    [ModuleInitializer]
-    internal static void Initialize()
-    {
-        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GAME_SAVE_DIR")))
-        {
-            return;
-        }
-        string folder = Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
-        Environment.SetEnvironmentVariable("GAME_SAVE_DIR", folder);
-        Environment.SetEnvironmentVariable("GAME_STEAM_CLOUD_DIR", Path.Combine(folder, "steamcloud"));
-        AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
-        {
-            try
-            {
-                Directory.Delete(folder, true);
-            }
-            catch (IOException)
-            {
-            }
-        };
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Xml.Linq;
 using Miniscript;
@@ -12,25 +11,18 @@ using Xunit;
 /// </summary>
 public class ScriptTests : GameTest
 {
-    readonly string slot = "SCRIPT" + Guid.NewGuid().ToString("N").Substring(0, 8);
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        SaveManager.Release();
-        SaveManager.DeleteSavedFile(slot, true);
-    }
+    const string slot = "SCRIPTTEST";
 
     [Fact]
     public void ScriptsReadAndSetTheGameState()
     {
-        DataTests.MakeDataObjects();
-        DataTests.MakeSceneObjects("GameLogWriter", "PanelRoot", "UIManager");
+        BuildScene();
+        Tick();
         SaveManager.CreateNew(slot);
         SaveManager.CreateNewTMP(slot);
         SaveManager.Current.SetInt("Gold", 42);
 
-        DataTests.TypeDevCommand("MS setSwitch \"GateOpen\"; setDestinySwitch \"Chapter1Clear\", 1, 0");
+        Type("MS setSwitch \"GateOpen\"; setDestinySwitch \"Chapter1Clear\", 1, 0");
         Assert.True(SwitchManager.GetSwitch("GateOpen"));
         Assert.True(SwitchManager.GetDestinySwitch("Chapter1Clear"));
 
@@ -57,7 +49,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void ScriptsShareTheDungeonEnvironmentOnTheHost()
     {
-        DataTests.StartHost(slot);
+        StartHost();
         MiniscriptUtility.RunScript("setEnv \"GatesOpened\", 2");
         Assert.Equal(2, DungeonManager.Instance.dungeonEnvironment["GatesOpened"]);
 
@@ -68,7 +60,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void ScriptedPropFollowsTheSwitchOnTheHost()
     {
-        DataTests.StartHost(slot);
+        StartHost();
         FloorGenerator floor = FloorGenerator.FloorGenerators.First();
         PropEntity gate = PropDatabase.FindPropById("SwitchGate");
         const string condition = "mustSpawn = getSwitch(\"GateBuilt\")";

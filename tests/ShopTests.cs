@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Mirror;
 using UnityEngine;
@@ -14,14 +13,13 @@ public class ShopTests : GameTest
 {
     const int Gem = 200, Charm = 300, Tablet = 400;
 
-    readonly string slot = "SHOP" + Guid.NewGuid().ToString("N").Substring(0, 8);
     PlayerAvatar player;
     UnitAvatar merchant;
     GridInventory safe;
 
     public ShopTests()
     {
-        player = InventoryTests.StartHost(slot);
+        player = StartHost(InventoryTests.PastTheFirstTutorials);
 
         GameObject merchantObject = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Unit/Merchant"), player.transform.position + Vector3.right * 2f, Quaternion.identity);
         NetworkServer.Spawn(merchantObject);
@@ -38,13 +36,6 @@ public class ShopTests : GameTest
         });
         merchant.AddMoney(500);
         player.AddMoney(300 - player.Money);
-    }
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        SaveManager.Release();
-        SaveManager.DeleteSavedFile(slot, true);
     }
 
     NewItemOwnInstance Stock(int entityID) => safe.inventoryMatrix.Values.SingleOrDefault(i => i.EntityID == entityID);
@@ -95,7 +86,6 @@ public class ShopTests : GameTest
         player.Inventory.AddItemAtPosition(new ItemMetadata(82, Charm, (sbyte)1), new ItemPosition(1, 0));
 
         var tablet = Stock(Tablet);
-        errors.Clear();
         player.BuyFromShop(merchant, safe, tablet.XIdx, tablet.YIdx, 1, 1);
         Assert.Single(errors);
         Assert.Equal(300, player.Money);

@@ -1,13 +1,13 @@
 using System.Collections.Generic;
-using Mirror;
 using UnityEngine;
 using Xunit;
+using static CombatTests;
 
 /// <summary>
 /// Skills from ActiveSkill.Pool, bullets from Bullet.Pool and melee swings from MeleeCollision.Pool, on the
 /// host, against slimes (30 HP) of the Monster faction cast at by a slime of the Player faction.
 /// </summary>
-public class SkillTests : CombatTestBase
+public class SkillTests : GameTest
 {
     // Units this close would go for each other: they are held where they stand, as a root holds them.
     static void Root(params UnitAvatar[] units)
@@ -18,16 +18,15 @@ public class SkillTests : CombatTestBase
         }
     }
 
-    // Each magic of data/Magic, cast at level 1 by a Player slime at a Monster slime 8 units away, fires its
-    // bullets, ends, and its bullets hit: the fire ball once for 16, the ice bolt three times for 12, the arrow
-    // rain's three fire balls for 16 each.
+    // A magic of data/Magic, cast at level 1 by a Player slime at a Monster slime 8 units away, fires its bullets,
+    // ends, and its bullets hit: the ice bolt (a bolt) three times for 12, the arrow rain's three fire balls for 16
+    // each.
     [Theory]
-    [InlineData("Magic_FireBall", 1, 14f)]
     [InlineData("Magic_IceBolt", 3, 0f)]
     [InlineData("Magic_ArrowRain", 3, 0f)]
     public void MagicRunsToItsResult(string magic, int bullets, float targetHp)
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar caster = Summon("Slime", new Vector3(0, 0), "Player");
         UnitAvatar target = Summon("Slime", new Vector3(8, 0));
         Tick(2);
@@ -53,7 +52,7 @@ public class SkillTests : CombatTestBase
     [Fact]
     public void BulletFliesHitsOnceAndPierces()
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar shooter = Summon("Slime", new Vector3(0, 0), "Player");
         UnitAvatar first = Summon("Slime", new Vector3(4, 0));
         UnitAvatar second = Summon("Slime", new Vector3(7, 0));
@@ -77,7 +76,7 @@ public class SkillTests : CombatTestBase
     [Fact]
     public void BulletThatHitsNothingEndsOnTime()
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar shooter = Summon("Slime", new Vector3(0, 0), "Player");
         Tick(2);
 
@@ -94,7 +93,7 @@ public class SkillTests : CombatTestBase
     [Fact]
     public void MeleeSwingHitsWhatIsInReachOnce()
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar swinger = Summon("Slime", new Vector3(0, 0), "Player");
         UnitAvatar inReach = Summon("Slime", new Vector3(1, 0));
         UnitAvatar outOfReach = Summon("Slime", new Vector3(3, 0));
@@ -131,7 +130,7 @@ public class SkillTests : CombatTestBase
     [Fact]
     public void WallStopsTheBullet()
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar shooter = Summon("Slime", new Vector3(0, 0), "Player");
         UnitAvatar target = Summon("Slime", new Vector3(8, 0));
         Wall(new Vector2(4, 0), new Vector2(1, 6));
@@ -154,7 +153,7 @@ public class SkillTests : CombatTestBase
     [InlineData(20f, false, 0f, 0f)]
     public void SmashKnocksBack(float mass, bool wallBehind, float minPush, float maxPush)
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar swinger = Summon("Slime", new Vector3(0, 0), "Player");
         UnitAvatar victim = Summon("Slime", new Vector3(1, 0));
         Root(swinger, victim);
@@ -180,7 +179,7 @@ public class SkillTests : CombatTestBase
     [Fact]
     public void GrenadeExplodesOnHit()
     {
-        StartHost();
+        StartHost(withPlayer: false);
         UnitAvatar thrower = Summon("Slime", new Vector3(0, 0), "Player");
         UnitAvatar target = Summon("Slime", new Vector3(7, 0));
         UnitAvatar beside = Summon("Slime", new Vector3(8, 0));

@@ -3,7 +3,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 using Xunit;
 
@@ -12,10 +11,8 @@ using Xunit;
 /// magic charm opens (UI_MessageBox_MultiImageYes, from PlayerSpawner.ShowItemAddition), the tutorial list of
 /// TUTORIALSHOW, and the tooltips an item's icon opens (charm, tablet) and a weapon's icon opens.
 /// </summary>
-public class TutorialTests : HostedGameTest
+public class TutorialTests : GameTest
 {
-    static void Type(string line) => DataTests.TypeDevCommand(line);
-
     static void Click(string buttonName)
     {
         Button button = Object.FindObjectsOfType<Button>().First(b => b.name == buttonName && b.IsInteractable());
@@ -25,38 +22,19 @@ public class TutorialTests : HostedGameTest
 
     UI_MessageBox_MultiImageYes Box => UIManager.Instance.GetElement<UI_MessageBox_MultiImageYes>();
 
-    // The host with the UI actions the scene's input modules hold (page turning, confirming, tabs).
-    void StartHostWithUIActions()
-    {
-        StartHost();
-        InputActionMap ui = actions.FindActionMap("UI", true);
-        foreach (string name in new[] { "PrevTab", "NextTab", "PrevTabUI", "NextTabUI", "ShowDetailTooltip" })
-        {
-            ui.AddAction(name, InputActionType.Button);
-        }
-        InputActionReference Ref(string name) => InputActionReference.Create(ui.FindAction(name, true));
-        InputSystemUIInputModule module = PlayerInputController.Instance.uiInputModule;
-        (module.move, module.submit, module.cancel) = (Ref("Navigate"), Ref("Submit"), Ref("Cancel"));
-        UIInputModule custom = UIInputModule.current;
-        (custom.prevTabAction, custom.nextTabAction, custom.prevTabUIAction, custom.nextTabUIAction, custom.showDetailTooltipAction) =
-            (Ref("PrevTab"), Ref("NextTab"), Ref("PrevTabUI"), Ref("NextTabUI"), Ref("ShowDetailTooltip"));
-        ui.Enable();
-        errors.Clear();
-    }
-
     string Page => Box.GetComponentsInChildren<TMP_Text>().Single(t => t.name.StartsWith("TutorialText_")).text;
 
     // Turns to the last page, where the confirm button shows, and holds it down until it confirms.
     void ReadToTheEndAndConfirm()
     {
-        InputAction navigate = actions.FindAction("UI/Navigate", true);
+        InputAction navigate = Actions.FindAction("UI/Navigate", true);
         navigate.SetValue(new Vector2(1, 0));
         Tick();
         navigate.SetValue(Vector2.zero);
         Tick();
         Assert.Equal("2 / 2", Box.progressText.text);
         Assert.True(Box.confirmButton.gameObject.activeSelf);
-        InputAction submit = actions.FindAction("UI/Submit", true);
+        InputAction submit = Actions.FindAction("UI/Submit", true);
         submit.Press();
         Tick(70);
         submit.Release();
@@ -66,7 +44,7 @@ public class TutorialTests : HostedGameTest
     [Fact]
     public void FirstTabletAndMagicCharmShowTheirTutorialOnce()
     {
-        StartHostWithUIActions();
+        StartHost();
 
         Type("ADDITEM 400 1");
         Assert.True(Box.IsOpened);
@@ -97,7 +75,7 @@ public class TutorialTests : HostedGameTest
     [Fact]
     public void TutorialListOpensTheChosenTutorialAndComesBackAfterIt()
     {
-        StartHostWithUIActions();
+        StartHost();
 
         Type("TUTORIALSHOW");
         UI_MessageBox_List list = UIManager.Instance.GetElement<UI_MessageBox_List>();
@@ -117,7 +95,7 @@ public class TutorialTests : HostedGameTest
     [Fact]
     public void ItemIconsOpenTheCharmAndTabletTooltips()
     {
-        StartHostWithUIActions();
+        StartHost();
         Transform panels = UIManager.Instance.GetElement<UI_DevCommandlinePanel>().transform.parent;
         UI_ItemIcon icon = Object.Instantiate(Resources.Load<UI_ItemIcon>("UI/ItemIcon"), panels);
 

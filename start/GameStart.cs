@@ -1,0 +1,274 @@
+// The start's part of the engine and of the player, shared with the tests: a scene's objects made as Unity loads a
+// scene (data/Scenes/<scene>/: each file one of its root objects, a prefab made in file-name order; a folder named
+// after a file holds the objects made under that one), the project's input actions, the title answered and its
+// start button pressed (a host), and a line typed into the game's dev command line.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Mirror;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.UI;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+public static class GameStart
+{
+    public const float FrameTime = 1f / 60f;
+
+    /// <summary>
+    /// The project's input actions (Unity keeps them in an .inputactions asset; built in code here), made with the
+    /// first scene and kept for the scenes loaded after it.
+    /// </summary>
+    public static InputActionAsset Actions { get; private set; }
+
+    public static void Tick(int frames)
+    {
+        for (int i = 0; i < frames && !Application.quitRequested; i++) EngineLoop.Tick(FrameTime);
+    }
+
+    #region Scenes
+
+    /// <summary>
+    /// Makes the objects the scene holds (the first scene, and each scene the game loads). As when Unity loads a
+    /// scene, every object exists before the first Awake; then they wake in the scene's order.
+    /// </summary>
+    public static void BuildScene(Scene scene)
+    {
+        if (!Directory.Exists(Path.Combine(Application.dataPath, "Scenes", scene.name)))
+        {
+            Console.WriteLine("start: no objects for scene " + scene.name);
+            return;
+        }
+        if (!Actions) Actions = BuildActions();
+        List<(GameObject go, bool active)> made = new List<(GameObject, bool)>();
+        MakeObjects("Scenes/" + scene.name, null, made);
+        foreach (var (go, active) in made) go.SetActive(active);
+    }
+
+    static void MakeObjects(string path, Transform parent, List<(GameObject go, bool active)> made)
+    {
+        string folder = Path.Combine(Application.dataPath, path);
+        foreach (string file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
+        {
+            string name = Path.GetFileNameWithoutExtension(file);
+            GameObject prefab = Resources.Load<GameObject>(path + "/" + name);
+            SetInputReferences(prefab);
+            bool active = prefab.activeSelf;
+            prefab.SetActive(false);
+            GameObject go = UnityEngine.Object.Instantiate(prefab, parent);
+            prefab.SetActive(active);
+            go.name = prefab.name;
+            made.Add((go, active));
+            WireInput(go);
+            if (Directory.Exists(Path.Combine(folder, name))) MakeObjects(path + "/" + name, go.transform, made);
+        }
+    }
+
+    // The scene's references into the input actions asset, set on the prefab as the editor keeps them.
+    static void SetInputReferences(GameObject prefab)
+    {
+        InputActionReference Ref(string action) => InputActionReference.Create(Actions.FindAction(action, true));
+        foreach (PlayerInput input in prefab.GetComponentsInChildren<PlayerInput>(true)) input.actions = Actions;
+        foreach (InputSystemUIInputModule module in prefab.GetComponentsInChildren<InputSystemUIInputModule>(true))
+        {
+            module.move = Ref("UI/Navigate");
+            module.submit = Ref("UI/Submit");
+            module.cancel = Ref("UI/Cancel");
+        }
+        foreach (UIManager manager in prefab.GetComponentsInChildren<UIManager>(true)) manager.escapeAction = Ref("UI/Cancel");
+        foreach (UI_OptionsPanel options in prefab.GetComponentsInChildren<UI_OptionsPanel>(true)) options.actions = Actions;
+        foreach (UIInputModule module in prefab.GetComponentsInChildren<UIInputModule>(true))
+        {
+            module.prevTabAction = Ref("UI/PrevTab");
+            module.nextTabAction = Ref("UI/NextTab");
+            module.prevTabUIAction = Ref("UI/PrevTabUI");
+            module.nextTabUIAction = Ref("UI/NextTabUI");
+            module.rotateItemControlAction = Ref("UI/RotateItem");
+            module.throwItemControlAction = Ref("UI/ThrowItem");
+            module.engraveTabletAction = Ref("UI/EngraveTablet");
+            module.showDetailTooltipAction = Ref("UI/ShowDetailTooltip");
+            module.rightStickScrollAction = Ref("UI/RightStickScroll");
+        }
+    }
+
+    // PlayerInput's action events, wired as in the scene to the Handle<Action> / HandleOn<Action> methods of
+    // the behaviours beside it.
+    static void WireInput(GameObject go)
+    {
+        foreach (PlayerInput input in go.GetComponentsInChildren<PlayerInput>(true))
+        {
+            Dictionary<string, Action<InputAction.CallbackContext>> handlers = new Dictionary<string, Action<InputAction.CallbackContext>>();
+            foreach (MonoBehaviour behaviour in input.GetComponents<MonoBehaviour>())
+            {
+                foreach (MethodInfo m in behaviour.GetType().GetMethods())
+                {
+                    ParameterInfo[] p = m.GetParameters();
+                    if (!m.Name.StartsWith("Handle") || p.Length != 1 || p[0].ParameterType != typeof(InputAction.CallbackContext)) continue;
+                    string action = m.Name.Substring(m.Name.StartsWith("HandleOn") ? 8 : 6);
+                    handlers[action] = m.CreateDelegate<Action<InputAction.CallbackContext>>(behaviour);
+                }
+            }
+            input.onActionTriggered += context =>
+            {
+                if (handlers.TryGetValue(context.action.name, out var handler)) handler(context);
+            };
+        }
+    }
+
+    static InputActionAsset BuildActions()
+    {
+        InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
+        asset.name = "PlayerControls";
+        InputActionMap player = asset.AddActionMap("Player");
+        player.AddAction("Move", InputActionType.Value);
+        player.AddAction("Aim", InputActionType.Value, "<Mouse>/position");
+        foreach (var (name, binding) in new[]
+        {
+            ("Dash", "<Keyboard>/space"), ("Fire", "<Mouse>/leftButton"), ("SubFire", "<Mouse>/rightButton"),
+            ("Ping", "<Mouse>/middleButton"), ("Reload", "<Keyboard>/r"), ("ActivateCastMode", "<Keyboard>/leftShift"),
+            ("UseItem", "<Keyboard>/q"), ("SelectNextQuickSlotItem", "<Keyboard>/e"), ("Interactive", "<Keyboard>/f"),
+            ("Chat", "<Keyboard>/t"), ("OpenCharacterStatusPanel", "<Keyboard>/tab"), ("OpenStatsPanel", "<Keyboard>/c"),
+            ("OpenPassivePanel", "<Keyboard>/p"), ("OpenPresetPanel", "<Keyboard>/o"), ("OpenLevelUpPanel", "<Keyboard>/l"),
+            ("OpenDevCommandPanel", "<Keyboard>/backquote"), ("OpenMapPanel", "<Keyboard>/m"),
+        })
+        {
+            player.AddAction(name, InputActionType.Button, binding);
+        }
+        InputActionMap magicKeyboard = asset.AddActionMap("Magic_Keyboard");
+        InputActionMap magicJoystick = asset.AddActionMap("Magic_Joystick");
+        for (int i = 1; i <= 8; i++)
+        {
+            magicKeyboard.AddAction("QuickCast" + i, InputActionType.Button, "<Keyboard>/" + i);
+            magicJoystick.AddAction("QuickCast" + i + "J", InputActionType.Button);
+        }
+        InputActionMap ui = asset.AddActionMap("UI");
+        ui.AddAction("Navigate", InputActionType.Value);
+        ui.AddAction("Point", InputActionType.Value, "<Mouse>/position");
+        foreach (var (name, binding) in new[]
+        {
+            ("Submit", "<Keyboard>/enter"), ("Cancel", "<Keyboard>/escape"), ("Click", "<Mouse>/leftButton"),
+            ("PrevTab", "<Keyboard>/q"), ("NextTab", "<Keyboard>/e"), ("PrevTabUI", "<Keyboard>/z"), ("NextTabUI", "<Keyboard>/x"),
+            ("RotateItem", "<Keyboard>/r"), ("ThrowItem", "<Keyboard>/g"), ("EngraveTablet", "<Keyboard>/v"),
+            ("ShowDetailTooltip", "<Keyboard>/leftAlt"),
+        })
+        {
+            ui.AddAction(name, InputActionType.Button, binding);
+        }
+        ui.AddAction("RightStickScroll", InputActionType.Value);
+        return asset;
+    }
+
+    #endregion
+
+    #region Boot
+
+    /// <summary>
+    /// As a player does on the title: answers its questions (a cloud save that differs: the local one is kept;
+    /// photosensitivity notice; data collection: declined; language: the one shown) and presses the start button
+    /// once the title lets it be pressed. A new profile then asks for the player's name: the one given is typed
+    /// (else the one offered is kept) and confirmed, after newProfile has had the fresh profile and run. The
+    /// buttons call what the scene data sets on their onClick; the title shows the profile button instead of the
+    /// start button for the Steam app, and as the profile panel is not part of this code, the scene has that
+    /// button start the selected profile as the start button does. True once the start button was pressed.
+    /// </summary>
+    public static bool PressStart(string playerName = null, Action newProfile = null)
+    {
+        bool pressed = false;
+        for (int i = 0; i < 1200 && !pressed; i++)
+        {
+            Click(ButtonOf<UI_CloudSaveComparer>("LocalButton"));
+            Click(ButtonOf<UI_EAScreen>("CloseButton"));
+            Click(ButtonOf<UI_DataAgreementPanel>("DeclineButton"));
+            UI_LanguagePanel language = UnityEngine.Object.FindObjectOfType<UI_LanguagePanel>();
+            if (language && language.defaultSelectable) Click(language.defaultSelectable.GetComponent<Button>());
+            pressed = Click(FindButton("GameStartButton")) || Click(FindButton("ChangeProfileButton"));
+            if (!pressed) Tick(1);
+        }
+        bool named = false;
+        for (int i = 0; i < 600 && pressed && !NetworkServer.active; i++)
+        {
+            UI_MessageBox_InputYesNo nameBox = UIManager.Instance.GetElement<UI_MessageBox_InputYesNo>();
+            if (!named && nameBox && nameBox.IsOpened)
+            {
+                named = true;
+                newProfile?.Invoke();
+                if (playerName != null) nameBox.input.text = playerName;
+            }
+            if (!Click(nameBox ? nameBox.yesButton : null)) Tick(1);
+        }
+        return pressed;
+    }
+
+    /// <summary>
+    /// Ticks until the host's player has spawned and arrived on the run's first floor, and the camera shows that
+    /// floor finished; null if no player spawned.
+    /// </summary>
+    public static PlayerAvatar WaitForPlayer()
+    {
+        for (int i = 0; i < 600 && NetworkClient.localPlayer == null; i++) Tick(1);
+        if (NetworkClient.localPlayer == null) return null;
+        PlayerAvatar avatar = NetworkClient.localPlayer.GetComponent<PlayerAvatar>();
+        bool Shown()
+        {
+            FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
+            return floor && !string.IsNullOrEmpty(avatar.currentFloorGuid) && floor.guid == avatar.currentFloorGuid && floor.IsFloorFinalized;
+        }
+        for (int i = 0; i < 1200 && !Shown(); i++) Tick(1);
+        return avatar;
+    }
+
+    #endregion
+
+    #region Input
+
+    /// <summary>
+    /// A line for the game's dev command line: opened (the game opens it with its key in test builds only,
+    /// ScreenFader.IsTestMode), typed, and submitted as the Enter key does.
+    /// </summary>
+    public static void TypeCommand(string line)
+    {
+        UI_DevCommandlinePanel panel = UIManager.Instance.GetElement<UI_DevCommandlinePanel>();
+        if (!panel.IsOpened)
+        {
+            panel.Open();
+            Tick(1);
+        }
+        panel.command.text = line;
+        ExecuteEvents.Execute(panel.command.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
+        Tick(2);
+    }
+
+    /// <summary>Taps an action ("Map/Action", or an action's name) as its key would.</summary>
+    public static void Press(string action)
+    {
+        InputAction pressed = Actions.FindAction(action, true);
+        pressed.Press();
+        Tick(1);
+        pressed.Release();
+        Tick(1);
+    }
+
+    /// <summary>The button of that name on a shown T.</summary>
+    public static Button ButtonOf<T>(string name) where T : Component
+    {
+        T shown = UnityEngine.Object.FindObjectOfType<T>();
+        return shown ? shown.GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == name) : null;
+    }
+
+    public static Button FindButton(string name) => UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name == name);
+
+    /// <summary>Clicks a shown, pressable button as the pointer would; false if there is none.</summary>
+    public static bool Click(Button button)
+    {
+        if (!button || !button.isActiveAndEnabled || !button.IsInteractable()) return false;
+        ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
+        Tick(1);
+        return true;
+    }
+
+    #endregion
+}

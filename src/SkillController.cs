@@ -144,6 +144,19 @@ public class SkillController : NetworkBehaviour, IAvatarStuckModule,
         {
             IsInGlobalCooldown = false;
         }
+
+        // A charged magic gains a tier each time the charging timer runs out while its button is held, up to one
+        // tier for each of its charging FX.
+        if (isServer && isCasting && isChannelingButtonDown && currentUsingMagicServerside &&
+            currentUsingMagicServerside.ContainedMagic.castingType == ECastingType.Charge)
+        {
+            int maxTier = currentUsingMagicServerside.ContainedMagic.chagingFxByTier.Length;
+            if (ChargingTier < maxTier && chargingTimer.Update(Time.deltaTime * CastingSpeed))
+            {
+                ChargingTier++;
+            }
+            NetworkchargingRatioForUI = ChargingTier >= maxTier ? 1f : chargingTimer.Ratio;
+        }
     }
 
     public override void OnStartAuthority()
@@ -435,6 +448,9 @@ public class SkillController : NetworkBehaviour, IAvatarStuckModule,
         IsInGlobalCooldown = true;
 
         isCasting = true;
+        // Each cast charges from the first tier.
+        ChargingTier = 0;
+        chargingTimer.SetTimer(0f);
 
         if (currentUsingMagicServerside)
         {
@@ -626,6 +642,7 @@ public class SkillController : NetworkBehaviour, IAvatarStuckModule,
 
         currentUsingMagicServerside = null;
         isCasting = false;
+        NetworkchargingRatioForUI = 0f;
         // Releases only the move block this controller added, so blocks from other sources stay in
         // place.
         if (moveBlockedFromServer)

@@ -17,6 +17,12 @@ public class UI_FlashScreen : UIBase
 
     public Color CurrentColor => flashImage ? flashImage.color : Color.clear;
 
+    /// <summary>
+    /// A panel's own flash (inside another panel, such as the sephirite reward's) is that panel's;
+    /// looking the flash screen up by type gives the screen's one.
+    /// </summary>
+    public override bool CanBeSearchedByTypeHash => !(transform.parent && transform.parent.GetComponentInParent<UIBase>(true));
+
     public void Flash(Color color, float time, EFlashScreenTImeType type = EFlashScreenTImeType.SCALED)
     {
         flashColor = color;

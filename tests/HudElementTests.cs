@@ -16,7 +16,6 @@ public class HudElementTests : GameTest
     public void MoneyAndExperienceShowWhatTheDevCommandsGive()
     {
         StartHost();
-        errors.Clear();
         UI_MoneyIndicator money = Hud<UI_MoneyIndicator>();
         UI_ExpBar exp = Hud<UI_ExpBar>();
         LevelController level = Player.GetComponent<LevelController>();
@@ -51,7 +50,6 @@ public class HudElementTests : GameTest
         UI_SkillQuickSlotBar slots = Hud<UI_SkillQuickSlotBar>();
         Assert.Equal($"{player.MaxMp}/{player.MaxMp}", bar.valueText.text);
         Assert.Equal(0f, mini.group.alpha);
-        errors.Clear();
 
         quickCast.Press();
         Tick(10);
@@ -91,7 +89,6 @@ public class HudElementTests : GameTest
         Assert.True(max >= 1);
         Assert.Equal(11f * max, world.rectTransform.sizeDelta.x);
         Assert.Equal(11f * Mathf.Min(max, bar.countPerSplit), bar.image.rectTransform.sizeDelta.x);
-        errors.Clear();
 
         Actions.FindAction("Player/Move", true).SetValue(new Vector2(1, 0));
         Tick(5);
@@ -114,7 +111,6 @@ public class HudElementTests : GameTest
     public void BuffsAndDebuffsShowTheirIconsUntilTheyEnd()
     {
         StartHost();
-        errors.Clear();
         UI_PlayerEffectHUD effects = Hud<UI_PlayerEffectHUD>();
         Assert.False(effects.boonZone.gameObject.activeSelf || effects.conditionZone.gameObject.activeSelf);
 
@@ -147,7 +143,6 @@ public class HudElementTests : GameTest
     public void KeysShowAsIconsUntilUsed()
     {
         StartHost();
-        errors.Clear();
         UI_EffectIconsZone zone = Hud<UI_EffectIconsZone>();
 
         Type("ADDKEY GoldKey");
@@ -166,7 +161,6 @@ public class HudElementTests : GameTest
     public void HitWarningFlashesOnAHitAndFades()
     {
         StartHost();
-        errors.Clear();
         UI_HitWarning warning = Hud<UI_HitWarning>();
         Assert.False(warning.IsOpened);
 
@@ -183,7 +177,6 @@ public class HudElementTests : GameTest
     public void AcceptedQuestIsAnnouncedThenListedWithItsObjective()
     {
         StartHost();
-        errors.Clear();
         QuestController quests = Player.GetComponent<QuestController>();
         DestinyQuestEntity quest = QuestDatabase.FindDestinyQuestByNPC("Rylie").Single(q => q.id == "Destiny_Rylie_Jars");
         UI_QuestAcceptNotification banner = Hud<UI_QuestAcceptNotification>();
@@ -216,7 +209,6 @@ public class HudElementTests : GameTest
     public void DestinySwitchChangePopsUpItsTextOnce()
     {
         StartHost();
-        errors.Clear();
         UI_DestinyChangeHUD hud = Hud<UI_DestinyChangeHUD>();
 
         Type("SETDESTINYSWITCH PrologueClear true");
@@ -240,7 +232,6 @@ public class HudElementTests : GameTest
     public void MainQuestStepClearedIsAnnouncedAndTheNextShown()
     {
         StartHost();
-        errors.Clear();
         PlayerLocalDataStorage local = Player.GetComponent<PlayerLocalDataStorage>();
         UI_MainQuestClearNoti noti = Hud<UI_MainQuestClearNoti>();
         UI_HUDQuestViewer viewer = Hud<UI_HUDQuestViewer>();
@@ -266,7 +257,6 @@ public class HudElementTests : GameTest
     public void RerollDiceShowTheirCountAndTheTutorialOnce()
     {
         StartHost();
-        errors.Clear();
         UI_DiceIndicator dice = Hud<UI_DiceIndicator>();
         CanvasGroup group = dice.GetComponent<CanvasGroup>();
         Assert.Equal(0f, group.alpha);
@@ -285,7 +275,6 @@ public class HudElementTests : GameTest
     public void QuickSlotShowsTheSelectedItemAndItsCount()
     {
         StartHost();
-        errors.Clear();
         UI_CurrentQuickSlotHUD slot = Hud<UI_CurrentQuickSlotHUD>();
         Assert.False(slot.iconImage.gameObject.activeSelf);
 
@@ -309,7 +298,6 @@ public class HudElementTests : GameTest
     public void EnemyOffScreenGetsACursorAtTheScreenEdge()
     {
         StartHost();
-        errors.Clear();
         Vector3 at = Player.transform.position;
 
         // one beside the player, one beyond the screen's right edge
@@ -334,7 +322,6 @@ public class HudElementTests : GameTest
     public void FollowerShowsItsHpBarWhileItFollows()
     {
         StartHost();
-        errors.Clear();
         UI_PlayerFollowersHUD followers = Hud<UI_PlayerFollowersHUD>();
         Type($"SUMMON_POS Slime {Player.transform.position.x + 2} {Player.transform.position.y}");
         Tick(10);
@@ -357,7 +344,6 @@ public class HudElementTests : GameTest
     public void JoinedPlayerGetsItsBarOnTheMultiplayerHud()
     {
         StartHost();
-        errors.Clear();
         LocalTransport transport = (LocalTransport)Transport.active;
         int client = transport.ConnectClient();
         transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage { version = Application.version, playerGuid = "" });

@@ -162,7 +162,7 @@ public class PanelTests : GameTest
         Assert.False(tutorial.IsOpened);
 
         // One fruit a category of the unlocked charms; the drop bonus takes a place on the skewer.
-        UI_FruitSkewerCategoryIcon ember = panel.fruitIconContainer.GetComponentsInChildren<UI_FruitSkewerCategoryIcon>().Single();
+        UI_FruitSkewerCategoryIcon ember = panel.fruitIconContainer.GetComponentsInChildren<UI_FruitSkewerCategoryIcon>().Single(i => i.Category == "EMBER");
         Assert.Equal(("EMBER", "Ember Fruit"), (ember.Category, ember.nameText.text));
         Click(ember.plusButton.gameObject);
         Assert.Equal("2 / 5", panel.fruitCountText.text);

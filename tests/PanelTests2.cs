@@ -55,7 +55,6 @@ public class PanelTests2 : GameTest
         StartHost();
         Type("PROPSPAWN TownMural");
         DialogProp mural = Object.FindObjectsOfType<DialogProp>().Single(p => p.loreEntity.key == "TownMural");
-        errors.Clear();
 
         InteractWith(mural);
         UI_LorePanel panel = Panel<UI_LorePanel>();
@@ -79,7 +78,6 @@ public class PanelTests2 : GameTest
         Type("SUMMONNPC Kenney");
         TickUntil(() => UnitAI_NewBasic.FindByName("Kenney"), 60);
         UnitAI_NewBasic kenney = UnitAI_NewBasic.FindByName("Kenney");
-        errors.Clear();
 
         InteractWith(kenney);
         UI_QuestAcceptPanel panel = Panel<UI_QuestAcceptPanel>();
@@ -118,7 +116,6 @@ public class PanelTests2 : GameTest
             if (language && language.defaultSelectable) GameStart.Click(language.defaultSelectable.GetComponent<Button>());
             Tick();
         }
-        errors.Clear();
 
         Click("OptionsButton", lobby);
         UI_OptionsPanel options = lobby.optionsPanel;

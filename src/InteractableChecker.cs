@@ -38,6 +38,13 @@ public class InteractableChecker : MonoBehaviour
 
     private void Update()
     {
+        // A panel the interaction opened takes the key's release (the input controller hands it to the
+        // panel), so the press ends when control is taken.
+        if (!canDoInteractive)
+        {
+            interacting = null;
+        }
+
         searchTimer -= Time.deltaTime;
         if (searchTimer <= 0f)
         {

@@ -23,7 +23,7 @@ public class UnitAI_OinkKing : UnitAI_BossBasic
     private bool summonCasting = false;
 
     private Unit_OinkKing oinkKing = null;
-    private SkillController skillController = null;
+    private SkillController_NPC skillController = null;
 
     private bool isPatternDoing = false;
     private Coroutine currentPatternCoroutine = null;
@@ -33,7 +33,7 @@ public class UnitAI_OinkKing : UnitAI_BossBasic
         base.Awake();
 
         oinkKing = GetComponent<Unit_OinkKing>();
-        skillController = GetComponent<SkillController>();
+        skillController = GetComponent<SkillController_NPC>();
     }
 
     protected override void OnAIUpdate_FoundEnemy()

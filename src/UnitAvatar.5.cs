@@ -780,7 +780,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 	{
 		var mpRegenMulPercent = 100 + GetCustomStatUnsafe("MPREGENMULTIPLE");
 		this.mpStack += p * mpRegenMulPercent / 100f;
-		if (mpStack > 1f)
+		if (mpStack >= 1f)
 		{
 			mp += (int)mpStack;
 			mpStack -= (int)mpStack;

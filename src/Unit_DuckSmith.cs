@@ -286,8 +286,8 @@ public class Unit_DuckSmith : UnitAvatar
         if(!isServer)
             return;
 
-        // Fires only from phase None, so a second fire event in the same attack does nothing.
-        if(attackPhase == EMonsterAttackPhase.None)
+        // Fires only from phase Ready (set by StartAttack), so a second fire event in the same attack does nothing.
+        if(attackPhase == EMonsterAttackPhase.Ready)
         {
             attackPhase = EMonsterAttackPhase.Fire;
             switch(curAttackIndex)

@@ -18,7 +18,7 @@ public class Unit_OinkTotem : UnitAvatar
     public int bulletFireCount = 1;
     public Timer bulletFireInterval = new(0.2f);
     public Transform firePoint;
-    private Timer bulletFireTimer = new(0.5f);
+    private Timer bulletFireTimer = new(0.5f, false);
     public GameObject bulletPrefab;
     private int bulletFireCounter;
     public bool useRotationFiring;

@@ -166,6 +166,105 @@ public class WeaponTests : GameTest
         Assert.Empty(errors);
     }
 
+    // Held fire draws the bow (its string shows the draw frames); released before the 0.8 s draw is full it shoots
+    // nothing; released full, an arrow hits the slime for 12.
+    [Fact]
+    public void BowShootsOnlyWhenFullyDrawn()
+    {
+        WeaponControllerSimple weapons = Equip(7, out PlayerAvatar player);
+        WeaponSimple_Bow bow = Assert.IsType<WeaponSimple_Bow>(weapons.currentWeapon);
+        UnitAvatar slime = RootedSlime(player.transform.position + new Vector3(3f, 0));
+        AimAt(slime, 5);
+
+        Action("Fire").Press();
+        AimAt(slime, 24);
+        Assert.InRange(bow.pullTriggerRatio, 0.4f, 0.6f);
+        Assert.Same(bow.pullTriggerSprite[1], bow.stringRenderer.sprite);
+        Action("Fire").Release();
+        AimAt(slime, 40);
+        Assert.Equal(slime.MaxHp, slime.hp);
+
+        Action("Fire").Press();
+        AimAt(slime, 55);
+        Assert.Equal(1f, bow.pullTriggerRatio);
+        Action("Fire").Release();
+        AimAt(slime, 40);
+        Assert.Equal(slime.MaxHp - 12f, slime.hp);
+        Assert.Empty(errors);
+    }
+
+    // Held fire swings the staff again as each swing ends (12 a swing). Sub fire spends 5 MP on the smash, whose
+    // swing guards a 200 degree arc towards the aim: the slime's touch then is blocked, not taken.
+    [Fact]
+    public void QuarterStaffRepeatsItsSwingAndGuardsWhileSmashing()
+    {
+        WeaponControllerSimple weapons = Equip(6, out PlayerAvatar player);
+        Assert.IsType<WeaponSimple_QuartterStaff>(weapons.currentWeapon);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(1f, 0));
+        TickUntil(() => player.hp < player.MaxHp, 120);
+        float hp = player.hp;
+
+        Press("SubFire");
+        AimAt(slime, 2);
+        Assert.Equal(player.MaxMp - 5, player.MP);
+        Assert.True(player.isGuardEnabled);
+        AimAt(slime, 26);
+        Assert.False(player.isGuardEnabled);
+        Assert.Equal(hp, player.hp);
+        Assert.True(player.MP < player.MaxMp - 5, "the guard took the touch");
+        Assert.Equal(slime.MaxHp - 12f, slime.hp);
+
+        Action("Fire").Press();
+        AimAt(slime, 40);
+        Action("Fire").Release();
+        AimAt(slime, 30);
+        Assert.True(slime.IsDead, "two swings of 12 took the slime's last 18");
+        Assert.Equal(-1, weapons.currentWeaponSwing);
+        Assert.Empty(errors);
+    }
+
+    // Held sub fire raises the short sword's shield (its guard clip starts the guard). The slime's touch right after
+    // the shield goes up is a perfect guard (5 MP, the perfect guard buff); a later one a plain guard (10 MP, the
+    // guard buff); neither costs hp. Released, the guard ends and the next touch hurts.
+    [Fact]
+    public void ShortSwordGuardsWhileSubFireIsHeld()
+    {
+        WeaponControllerSimple weapons = Equip(1, out PlayerAvatar player);
+        WeaponSimple_SwordAndShield sword = Assert.IsType<WeaponSimple_SwordAndShield>(weapons.currentWeapon);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(1f, 0));
+        TickUntil(() => player.hp < player.MaxHp, 120);
+        float hp = player.hp;
+        // (The slime touches again 18 frames later.)
+        AimAt(slime, 14);
+
+        Action("SubFire").Press();
+        AimAt(slime, 2);
+        Assert.True(player.isGuardEnabled);
+        for (int i = 0; i < 120 && player.MP == player.MaxMp; i++)
+        {
+            AimAt(slime, 1);
+        }
+        Assert.Equal(player.MaxMp - 5, player.MP);
+        Assert.True(player.GetBuffInstanceByPrefab(sword.perfectGuardBuffPrefab));
+        float mp = player.MP;
+        for (int i = 0; i < 120 && !player.GetBuffInstanceByPrefab(sword.buffPrefab); i++)
+        {
+            mp = player.MP;
+            AimAt(slime, 1);
+        }
+        Assert.True(player.GetBuffInstanceByPrefab(sword.buffPrefab));
+        // (MP comes back meanwhile.)
+        Assert.InRange(player.MP, mp - 10, mp - 9);
+        Assert.Equal(hp, player.hp);
+
+        Action("SubFire").Release();
+        AimAt(slime, 10);
+        Assert.False(player.isGuardEnabled);
+        TickUntil(() => player.hp < hp, 120);
+        Assert.True(player.hp < hp, "the slime's touch hurt");
+        Assert.Empty(errors);
+    }
+
     // The weapon given by id through the dev command line, on the host's player.
     WeaponControllerSimple Equip(int weaponId, out PlayerAvatar player)
     {

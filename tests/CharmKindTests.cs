@@ -1,0 +1,345 @@
+using System.Linq;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The charm kinds of data/Item 320+, each placed in the host's player's bag as the inventory places items and
+/// doing its job when its trigger happens.
+/// </summary>
+public class CharmKindTests : GameTest
+{
+    const int Tablet = 400, FireBallMagic = 302, GainMPByDamage = 343, GoldIsDamage = 344, HealthyHeart = 345, TooClose = 346,
+        MinHPKill = 347, ManaDrum = 351, GuardBuff = 360, BlockingGauntlet = 361, FrozenMemory = 364, AutoMagic = 366, MpHeal = 429,
+        Chintamani = 348, BalanceScale = 382, IceBow = 412, IceSpear = 414,
+        VenomSpores = 422, MiniBallista = 416, GreenBat = 418, RedPlanet = 419, FlagOfCheer = 426, ThunderousSteps = 427, MpShield = 428;
+
+    PlayerAvatar player;
+    GridInventory inventory;
+
+    public CharmKindTests()
+    {
+        player = StartHost(InventoryTests.PastTheFirstTutorials);
+        inventory = player.Inventory;
+    }
+
+    Charm_Basic Place(int instanceID, int entityID, int x, int y, int rotation = 0)
+    {
+        inventory.AddItemAtPosition(new ItemMetadata(instanceID, entityID, (sbyte)1), new ItemPosition(x, y), rotation);
+        return inventory.FindItem((sbyte)x, (sbyte)y).Charm;
+    }
+
+    public static TheoryData<int> AllKinds()
+    {
+        var data = new TheoryData<int>();
+        for (int id = 320; id < 600; id++)
+        {
+            if (id != Tablet && System.IO.Directory.GetFiles(DataDir("Item"), $"Item_{id}_*.json").Length > 0)
+            {
+                data.Add(id);
+            }
+        }
+        return data;
+    }
+
+    static string DataDir(string sub)
+    {
+        var dir = new System.IO.DirectoryInfo(System.AppContext.BaseDirectory);
+        while (dir != null && !System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, "Game.sln")))
+        {
+            dir = dir.Parent;
+        }
+        return System.IO.Path.Combine(dir.FullName, "data", sub);
+    }
+
+    // Every kind goes into the bag, levels up beside a tablet, shows its effect text and comes out again.
+    [Theory]
+    [MemberData(nameof(AllKinds))]
+    public void EveryKindGoesInLevelsAndComesOut(int id)
+    {
+        Charm_Basic charm = Place(11, id, 1, 1);
+        Assert.True(charm.IsEffectEnabled);
+        Place(12, Tablet, 0, 1);
+        Assert.Equal(1, charm.EffectEnabledLevel);
+        Tick(30);
+        Assert.NotEmpty(charm.BuildEffectString(player, "", "", 1, 0, false, false));
+        inventory.ThrowItem(1, 1, Vector3.zero);
+        Tick(2);
+        Assert.False(charm.IsEffectEnabled);
+        Assert.Empty(errors);
+    }
+
+    int Stat(ECustomStat stat) => player.GetCustomStat(stat);
+
+    // A slime far from the player's other foes, held where it stands.
+    static UnitAvatar Slime(Vector3 position)
+    {
+        UnitAvatar slime = CombatTests.Summon("Slime", position);
+        slime.CanMove = false;
+        return slime;
+    }
+
+    static DamageInstance Blow(UnitAvatar target, float damage) =>
+        DamageInstance.GetDamage(null, "Test", target.transform.position, -1, damage, EDamageType.Slice, EDamageFromType.None);
+
+    // Conditional stat charms: the heart adds 10% to all damage while health is at 75% or more (and shows the blue
+    // ring), the gilded fist 1% for each 1000 gold held; each follows its condition as it changes.
+    [Fact]
+    public void ConditionalStatCharmsFollowTheirCondition()
+    {
+        int damage = Stat(ECustomStat.AllDamageBonus);
+        UI_BlueRingEffect ring = UIManager.Instance.GetElement<UI_BlueRingEffect>();
+        Place(11, HealthyHeart, 1, 1);
+        Assert.Equal(damage + 10, Stat(ECustomStat.AllDamageBonus));
+        Assert.True(ring.gameObject.activeSelf);
+
+        player.ApplyDamage(Blow(player, player.MaxHp * 0.5f));
+        Tick();
+        Assert.Equal(damage, Stat(ECustomStat.AllDamageBonus));
+        Assert.False(ring.gameObject.activeSelf);
+
+        Place(12, GoldIsDamage, 3, 1);
+        player.AddMoney(2500 - player.Money);
+        Assert.Equal(damage + 2, Stat(ECustomStat.AllDamageBonus));
+        player.AddMoney(600);
+        Assert.Equal(damage + 3, Stat(ECustomStat.AllDamageBonus));
+        Assert.Empty(errors);
+    }
+
+    // On-hit charms change the player's hits: close quarters adds 10% to a hit on a foe within 1 unit (not one
+    // farther), the executioner's mark kills a foe the hit would leave at 4% health or less.
+    [Fact]
+    public void OnHitCharmsChangeThePlayersHits()
+    {
+        Place(11, TooClose, 1, 1);
+        UnitAvatar near = Slime(player.transform.position + new Vector3(0.5f, 0));
+        UnitAvatar far = Slime(player.transform.position + new Vector3(3f, 0));
+        Tick(2);
+        near.ApplyDamage(CombatTests.Hit(player, 10));
+        far.ApplyDamage(CombatTests.Hit(player, 10));
+        Assert.Equal((19f, 20f), (near.hp, far.hp));
+
+        inventory.ThrowItem(1, 1, Vector3.zero);
+        Place(12, MinHPKill, 1, 1);
+        far.ApplyDamage(CombatTests.Hit(player, 10));
+        Assert.Equal(10f, far.hp);
+        far.ApplyDamage(CombatTests.Hit(player, 9.5f));
+        Assert.True(far.IsDead);
+        Assert.Empty(errors);
+    }
+
+    // MP charms: each 200 damage the player deals gives back 1 MP (a frame later); spending 20 MP in battle gives
+    // the mana drum's buff (AP +1, amplified x2), and none out of battle.
+    [Fact]
+    public void MpCharmsTurnDamageAndSpentMpIntoTheirGain()
+    {
+        Place(11, GainMPByDamage, 1, 1);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(3f, 0));
+        player.UseMp(10);
+        int mp = player.MP;
+        slime.ApplyDamage(CombatTests.Hit(player, 250));
+        Tick(2);
+        Assert.Equal(mp + 1, player.MP);
+
+        int ap = Stat(ECustomStat.AP);
+        Place(12, ManaDrum, 3, 1);
+        player.UseMp(20);
+        Assert.Equal(ap, Stat(ECustomStat.AP));
+        player.StartBattle();
+        player.UseMp(20);
+        Assert.Equal(ap + 2, Stat(ECustomStat.AP));
+        Assert.NotNull(player.GetBuffInstanceByPrefab(UnitDatabase.GetBuff("MANA_DRUM")));
+        Assert.Empty(errors);
+    }
+
+    // Guard charms: a blow the player's guard blocks gives the charm's buff at its level's amplification.
+    [Theory]
+    [InlineData(GuardBuff, "GUARD_BUFF", ECustomStat.FinalWeaponDamage, 4)]
+    [InlineData(BlockingGauntlet, "BLOCKING_STRIKE", ECustomStat.BasicAttackDamageBonus, 10)]
+    public void GuardCharmsBuffTheGuardOnABlock(int id, string buff, ECustomStat stat, int value)
+    {
+        int before = Stat(stat);
+        Place(11, id, 1, 1);
+        player.ApplyDamage(Blow(player, 5));
+        Assert.Null(player.GetBuffInstanceByPrefab(UnitDatabase.GetBuff(buff)));
+        Assert.Equal(before, Stat(stat));
+
+        player.ActivateGuard();
+        float hp = player.hp;
+        player.ApplyDamage(Blow(player, 5));
+        Assert.Equal(hp, player.hp);
+        Assert.NotNull(player.GetBuffInstanceByPrefab(UnitDatabase.GetBuff(buff)));
+        Assert.Equal(before + value, Stat(stat));
+        Assert.Empty(errors);
+    }
+
+    // Frostbite the player puts on a foe gives the player a frost touch stack, capped at the charm's level (5).
+    [Fact]
+    public void DebuffCharmGivesABuffForEachFrostbite()
+    {
+        Place(11, FrozenMemory, 1, 1);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(3f, 0));
+        CharacterBuff touch = UnitDatabase.GetBuff("FROST_TOUCH");
+        slime.ApplyDebuff(UnitDatabase.GetDebuff("BURN"), player);
+        Assert.Null(player.GetBuffInstanceByPrefab(touch));
+
+        for (int i = 0; i < 7; i++)
+        {
+            slime.ApplyDebuff(UnitDatabase.GetDebuff("FROSTBITE"), player);
+            Tick(300);
+        }
+        Assert.Equal(5, player.GetBuffInstanceByPrefab(touch).CurrentStack);
+        Assert.Empty(errors);
+    }
+
+    // The self-casting tome casts the bolt magic of the charm below it at the nearest foe every 5 s; without a
+    // bolt below it casts nothing.
+    [Fact]
+    public void AutoMagicCharmCastsTheBoltBelowIt()
+    {
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(4f, 0));
+        Place(11, AutoMagic, 1, 1);
+        Tick(400);
+        Assert.Equal(30f, slime.hp);
+
+        Place(12, FireBallMagic, 1, 2);
+        TickUntil(() => slime.hp < 30f, 400);
+        Assert.True(slime.hp < 30f);
+        Assert.Empty(errors);
+    }
+
+    // The mana spring, an active charm, restores half the max MP when cast, then not again within its cooldown.
+    [Fact]
+    public void ActiveCharmRestoresMpOnceInItsCooldown()
+    {
+        var charm = (Charm_Active)Place(11, MpHeal, 1, 1);
+        player.UseMp(player.MP);
+        charm.FireCasting(player.transform.position, null);
+        Assert.Equal(player.MaxMp / 2, player.MP);
+        player.UseMp(player.MP);
+        charm.FireCasting(player.transform.position, null);
+        Assert.Equal(0, player.MP);
+        Assert.Empty(errors);
+    }
+
+    // The chintamani takes a lethal blow for the player: back at half health, the charm gone from the bag.
+    [Fact]
+    public void DeathSavingCharmRevivesThePlayerAndIsUsedUp()
+    {
+        Place(11, Chintamani, 1, 1);
+        player.ApplyDamage(Blow(player, player.MaxHp * 3));
+        Assert.False(player.IsDead);
+        Assert.Equal(player.MaxHp / 2, player.hp);
+        Assert.Null(inventory.FindItem(1, 1));
+        Assert.Empty(inventory.charms);
+        Assert.Empty(errors);
+    }
+
+    // The balance scale adds AP +1 for each 1000 evasion, rechecked each second.
+    [Fact]
+    public void StatByStatCharmFollowsTheBaseStat()
+    {
+        int ap = Stat(ECustomStat.AP);
+        Place(11, BalanceScale, 1, 1);
+        Assert.Equal(ap, Stat(ECustomStat.AP));
+        player.AddCustomStat(ECustomStat.Evasion, 2500);
+        Tick(70);
+        Assert.Equal(ap + 2, Stat(ECustomStat.AP));
+        player.AddCustomStat(ECustomStat.Evasion, -1000);
+        Tick(70);
+        Assert.Equal(ap + 1, Stat(ECustomStat.AP));
+        Assert.Empty(errors);
+    }
+
+    // Charging charms that fire on their own trigger once charged (5 s): the ice spear by itself in battle, the
+    // ice bow when cast; each hits the nearest foe, and nothing fires before the charge is full.
+    [Theory]
+    [InlineData(IceSpear)]
+    [InlineData(IceBow)]
+    public void ChargedCharmsFireAtTheNearestFoe(int id)
+    {
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(3f, 0));
+        Charm_Basic charm = Place(11, id, 1, 1);
+        player.StartBattle();
+        void Trigger()
+        {
+            if (charm is Charm_Active active)
+            {
+                active.FireCasting(slime.transform.position, slime);
+            }
+            Tick(60);
+        }
+
+        Trigger();
+        Assert.Equal(30f, slime.hp);
+        Tick(300);
+        Trigger();
+        TickUntil(() => slime.hp < 30f, 120);
+        Assert.True(slime.hp < 30f);
+        Assert.Empty(errors);
+    }
+
+    // A blow parried by the player poisons its striker back for 20 + 30% of the player's best damage stat.
+    [Fact]
+    public void ParryCharmStrikesTheParriedFoeBack()
+    {
+        Place(11, VenomSpores, 1, 1);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(1f, 0));
+        float reflect = 20 + player.GetCustomStat(ECustomStat.PhysicalDamage) * 0.3f;
+        player.ApplyDamage(CombatTests.Hit(slime, 2));
+        Assert.Equal(30f, slime.hp);
+
+        player.StartDodgeInvincible(EDodgeInvincibleType.Parry);
+        player.ApplyDamage(CombatTests.Hit(slime, 2));
+        Assert.Equal(30f - reflect, slime.hp);
+        Assert.Empty(errors);
+    }
+
+    // Summon charms make a helper beside the player that shoots the foes near it: the mini ballista (a follower
+    // on the player's side), the green bat and red planet (orbiting the player).
+    [Theory]
+    [InlineData(MiniBallista)]
+    [InlineData(GreenBat)]
+    [InlineData(RedPlanet)]
+    public void SummonCharmsMakeAHelperThatShootsFoes(int id)
+    {
+        player.StartBattle();
+        Place(11, id, 1, 1);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(2.5f, 0));
+        TickUntil(() => slime.hp < 30f, 600);
+        Assert.True(slime.hp < 30f);
+        Assert.Empty(errors);
+    }
+
+    // Active charms cast by the player, once in their cooldown: the mana shield takes blows on MP for 4 s; the flag
+    // of cheer speeds up the players near it (+10%) for its 15 s; thunderous steps slow the foes on the aimed path.
+    [Fact]
+    public void ActiveCharmsCastTheirEffect()
+    {
+        var shield = (Charm_Active)Place(11, MpShield, 1, 1);
+        shield.FireCasting(player.transform.position, null);
+        float hp = player.hp;
+        int mp = player.MP;
+        player.ApplyDamage(Blow(player, 5));
+        Assert.Equal(hp, player.hp);
+        Assert.True(player.MP < mp);
+        Tick(250);
+        player.ApplyDamage(Blow(player, 5));
+        Assert.True(player.hp < hp);
+
+        float speed = player.localMoveSpeedMultiplier;
+        var flag = (Charm_Active)Place(12, FlagOfCheer, 3, 1);
+        flag.FireCasting(player.transform.position, null);
+        Tick(2);
+        Assert.Equal(speed + 0.1f, player.localMoveSpeedMultiplier, 3);
+        Tick(60 * 16);
+        Assert.Equal(speed, player.localMoveSpeedMultiplier, 3);
+
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(1.2f, 0));
+        var steps = (Charm_Active)Place(13, ThunderousSteps, 5, 1);
+        steps.FireCasting(slime.transform.position, slime);
+        TickUntil(() => slime.Debuffs.Any(d => d.CompareID("THUNDEROUS_STEPS")), 120);
+        Assert.Contains(slime.Debuffs, d => d.CompareID("THUNDEROUS_STEPS"));
+        Assert.Empty(errors);
+    }
+}

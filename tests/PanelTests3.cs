@@ -1,0 +1,238 @@
+using System.Linq;
+using Mirror;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Panels and HUD parts a player opens that the title scene held no data for: opened the way the game opens them
+/// (another panel's button, a key, a prop, a dev command) and what they show and do.
+/// </summary>
+public class PanelTests3 : GameTest
+{
+    static T Panel<T>() where T : class => UIManager.Instance.GetElement<T>();
+
+    // Clicks the shown, pressable button of that name (under the given object, if any) as the pointer does.
+    static void Click(string name, Component under = null)
+    {
+        Button button = (under ? under.GetComponentsInChildren<Button>() : Object.FindObjectsOfType<Button>())
+            .First(b => b.name == name && b.isActiveAndEnabled && b.IsInteractable());
+        Click(button.gameObject);
+    }
+
+    // A click of that button of the pointer: pressed and let go.
+    static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+    {
+        var data = new PointerEventData(EventSystem.current) { button = button };
+        ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+        ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
+        Tick();
+    }
+
+    // The journal as a player opens it out of the dungeon: a preset's favourites edited.
+    static UI_PresetPanel OpenJournal()
+    {
+        Type("PRESET");
+        UI_PresetPanel preset = Panel<UI_PresetPanel>();
+        Click("CreateCurrentSetupButton", preset);
+        Click("EditModeOnButton", preset);
+        Tick(15);
+        Click(preset.favoriteEditButton.gameObject);
+        return preset;
+    }
+
+    [Fact]
+    public void JournalOpenedFromAPresetMarksAFavouriteCharmThatThePresetTakesOnClose()
+    {
+        StartHost();
+        UI_PresetPanel preset = OpenJournal();
+        UI_JournalPanel journal = Panel<UI_JournalPanel>();
+        Assert.True(journal.IsOpened);
+        // The charm tab lists every shown charm; a middle click marks one as a favourite.
+        UI_ItemIcon[] icons = journal.itemContent.contentsContainer.GetComponentsInChildren<UI_ItemIcon>();
+        Assert.NotEmpty(icons);
+        Assert.All(icons, i => Assert.Equal(EItemType.Charm, ItemDatabase.FindItemById(i.Item.entityID).type));
+        int id = icons[0].Item.entityID;
+        Click(icons[0].gameObject, PointerEventData.InputButton.Middle);
+        Assert.True(SaveManager.Current.GetBool($"Item_Favorite_{id}"));
+
+        // Its weapon tab shows the great sword unknown until it is unlocked.
+        Click("WeaponTabButton", journal);
+        UI_WeaponIcon[] weapons = journal.weaponContent.contentsContainer.GetComponentsInChildren<UI_WeaponIcon>();
+        Assert.Equal(new[] { 0, 1 }, weapons.Where(w => w.Entity).Select(w => w.Entity.id));
+        Assert.Equal(3, weapons.Length);
+
+        // The combo tab lists the sets; a set selected shows its synergy's tiers.
+        Click("ItemTabButton", journal);
+        Click("ComboTab", journal);
+        UI_JournalSetEffectIcon ember = journal.itemContent.contentsContainer_Combo.GetComponentsInChildren<UI_JournalSetEffectIcon>().Single(i => i.Category == "EMBER");
+        EventSystem.current.SetSelectedGameObject(ember.gameObject);
+        UI_SynergyTooltip synergy = Panel<UI_SynergyTooltip>();
+        Assert.True(synergy.IsOpened);
+        Assert.Equal(ItemDatabase.FindItemCategory("EMBER").categoryName.ToString(), synergy.nameText.text);
+        Assert.NotEqual("", synergy.effectText.text);
+
+        Press("UI/Cancel");
+        Assert.False(journal.IsOpened);
+        Assert.True(SaveManager.Current.GetBool($"Preset_0_Item_Favorite_{id}"));
+        Assert.Single(preset.favoriteContentsZone.GetComponentsInChildren<UI_ItemIcon>());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void EnemyHpBarShowsOverItOnceHitWithItsHpLeftAndGoesWithIt()
+    {
+        StartHost();
+        Vector3 at = Player.transform.position;
+        Type($"SUMMON_POS Slime {at.x + 1.2f} {at.y}");
+        Tick(2);
+        Unit_Slime slime = Object.FindObjectOfType<Unit_Slime>();
+        slime.CanMove = false;
+        UI_UnitHPBar bar = slime.HPBar;
+        Assert.False(bar.IsShown);
+
+        // The player's sword hits it.
+        Player.GetComponent<WeaponControllerSimple>().EquipWeapon(false, 1);
+        Tick(10);
+        for (int i = 0; i < 20 && slime.hp >= slime.MaxHp; i++)
+        {
+            Actions.FindAction("Player/Aim", true).SetValue((Vector2)GameCamera.Instance.Camera.WorldToScreenPoint(slime.transform.position));
+            Actions.FindAction("Player/Fire", true).Press();
+            Tick();
+            Actions.FindAction("Player/Fire", true).Release();
+        }
+        Tick();
+        Assert.True(slime.hp < slime.MaxHp);
+        Assert.True(bar.IsShown);
+        Assert.Equal(slime.hp / slime.MaxHp, bar.valueImage.fillAmount, 3);
+        Assert.True(Vector3.Distance(slime.transform.position + bar.offset, bar.transform.position) < 0.01f);
+
+        NetworkServer.Destroy(slime.gameObject);
+        Tick(2);
+        Assert.False(bar);
+        Assert.Empty(errors);
+    }
+
+    // The player walks up to the object and presses the interaction key.
+    static void InteractWith(Component target)
+    {
+        Player.ReqSetPosition(target.transform.position + Vector3.down * 0.5f, true);
+        Tick(10);
+        Press("Player/Interactive");
+    }
+
+    [Fact]
+    public void TimeStationAfterTheSixthChapterTeachesItselfOnceAndSetsTheHourThatIsSaved()
+    {
+        StartHost();
+        Type("PROPSPAWN TimeControlStation");
+        TimeControlProp station = Object.FindObjectOfType<TimeControlProp>();
+        InteractWith(station);
+        Assert.False(Panel<UI_TimeControlPanel>().IsOpened);
+
+        // Once the sixth chapter is won (and the early access's last word read) its tutorial comes up after three
+        // free seconds.
+        Type("SETDESTINYSWITCH Chapter6_Victory true");
+        TickUntil(() => Panel<UI_MessageBoxHolder>().IsOpened, 200);
+        Click("ConfirmButton", Panel<UI_MessageBoxHolder>());
+        UI_MessageBox_MultiImageYes tutorial = Panel<UI_MessageBox_MultiImageYes>();
+        TickUntil(() => tutorial.IsOpened, 400);
+        Assert.Equal(Loc._("TimeControl_TutorialTitle"), tutorial.titleText.text);
+        // Its button is held until it fills.
+        var hold = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+        ExecuteEvents.Execute(tutorial.confirmButton.gameObject, hold, ExecuteEvents.pointerDownHandler);
+        Tick(75);
+        ExecuteEvents.Execute(tutorial.confirmButton.gameObject, hold, ExecuteEvents.pointerUpHandler);
+        Tick();
+        Assert.False(tutorial.IsOpened);
+        Assert.False(SaveManager.Current.GetBool("TimeControlTutorial", true));
+
+        InteractWith(station);
+        UI_TimeControlPanel panel = Panel<UI_TimeControlPanel>();
+        Assert.True(panel.IsOpened);
+        Assert.Equal(DungeonManager.Instance.timeInWorld, panel.timeSlider.value);
+        // The dial turned to the evening sets the world's hour at once; closing keeps it in the save.
+        panel.timeSlider.value = 0.25f;
+        Assert.Equal(0.25f, DungeonManager.Instance.timeInWorld);
+        Press("UI/Cancel");
+        Assert.False(panel.IsOpened);
+        Assert.Equal(0.25f, SaveManager.Current.GetFloat(UI_TimeControlPanel.SaveKey, 0.5f));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void MirrorListsTheCostumesSkinsAndWearsABoughtOne()
+    {
+        StartHost();
+        Type("PROPSPAWN CharacterMirror");
+        InteractWith(Object.FindObjectOfType<ChatarcerCustomizer>());
+        UI_CharacterCustomizationPanel panel = Panel<UI_CharacterCustomizationPanel>();
+        Assert.True(panel.IsOpened);
+        // The rabbit's free skin is worn; its blue one is not bought yet.
+        Button Skin(string icon) => panel.listZone.GetComponentsInChildren<Button>().Single(b => b.transform.Find("Icon").GetComponent<Image>().sprite.name == icon);
+        Assert.Equal(2, panel.listZone.childCount);
+        Assert.True(Skin("Costume_PinkRabbit").transform.Find("Equipped").gameObject.activeSelf);
+        Assert.False(Skin("Costume_PinkRabbit_Blue").IsInteractable());
+
+        Press("UI/Cancel");
+        Assert.False(panel.IsOpened);
+        Assert.Null(UIManager.Instance.CurrentControlStack);
+        Type("UNLOCKCOSTUMESKINALL");
+        Tick(60);
+        InteractWith(Object.FindObjectOfType<ChatarcerCustomizer>());
+        Assert.True(panel.IsOpened);
+        Click(Skin("Costume_PinkRabbit_Blue").gameObject);
+        Assert.Equal("PinkRabbit_Blue", SaveManager.Current.GetString("PlayerCostume_CurrentSkin_PinkRabbit", ""));
+        Assert.Equal("PinkRabbit_Blue", Player.currentCostumeSkin);
+        Assert.True(Skin("Costume_PinkRabbit_Blue").transform.Find("Equipped").gameObject.activeSelf);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void ChatKeyOpensTheChatWhoseLineGoesToTheLogAndOverThePlayer()
+    {
+        StartHost();
+        Press("Player/Chat");
+        UI_ChatInput chat = Panel<UI_ChatInput>();
+        Assert.True(chat.IsOpened);
+        Assert.Equal(1f, chat.logViewer.backgroundGroup.alpha);
+
+        chat.inputField.text = "  hello there  ";
+        ExecuteEvents.Execute(chat.inputField.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
+        Tick(2);
+        Assert.False(chat.IsOpened);
+        Assert.Equal(0f, chat.logViewer.backgroundGroup.alpha);
+        Assert.Contains(chat.logViewer.logContent.GetComponentsInChildren<TMP_Text>(), t => t.text.Contains(PlayerName + " : hello there"));
+        Assert.Contains(Object.FindObjectsOfType<TMP_Text>(), t => t.text == "hello there" && t.transform.parent != chat.logViewer.logContent);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void JournalLoreTabListsTheLoreSeenUnderItsPlaceAndReadsIt()
+    {
+        StartHost();
+        Type("PROPSPAWN TownMural");
+        InteractWith(Object.FindObjectOfType<DialogProp>());
+        Click("CloseButton", Panel<UI_LorePanel>());
+
+        OpenJournal();
+        UI_JournalPanel journal = Panel<UI_JournalPanel>();
+        Click("LoreTabButton", journal);
+        UI_JournalContent_Lore lore = journal.loreContent;
+        // The places with lore seen (the town is always there), the town's chosen; its mural, not read yet.
+        Assert.Equal(new[] { Loc._("LoreCategory_Town") },
+            lore.locationIconContainer.GetComponentsInChildren<UI_JournalPanel_SearchOptionButton>().Select(b => b.text.text));
+        UI_JournalPanel_LoreIcon mural = lore.loreIconContainer.GetComponentsInChildren<UI_JournalPanel_LoreIcon>().Single();
+        Assert.Equal(Loc._("Lore_TownMural_Title"), mural.text.text);
+        Assert.True(mural.transform.Find("RedDot").gameObject.activeSelf);
+
+        Click(mural.gameObject);
+        Assert.True(lore.loreInfo.activeSelf);
+        Assert.Equal(Loc._("Lore_TownMural_Description"), lore.loreInfo_Description.text);
+        Assert.False(mural.transform.Find("RedDot").gameObject.activeSelf);
+        Assert.True(SaveManager.Current.GetBool("DialogProp_TownMural_Read"));
+        Assert.Empty(errors);
+    }
+}

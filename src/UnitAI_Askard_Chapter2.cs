@@ -69,8 +69,9 @@ public class UnitAI_Askard_Chapter2 : UnitAI_BossBasic
             return;
         }
 
-        // The arena's named children give the boss its points: "LaserPoint..." for the lasers and
-        // "TentacleLine..." for the tentacle lines; the boss zone bounds where tentacles may stay.
+        // The arena's named children give the boss its points: "LaserPoint..." for the lasers,
+        // "TentacleLine..." for the sets of tentacle lines, "DarknessPoint" for the darkness; the
+        // boss zone bounds where tentacles may stay.
         List<Transform> laserPoints = new List<Transform>();
         List<Transform> tentacleLines = new List<Transform>();
         foreach (Transform child in environment.transform)
@@ -83,6 +84,10 @@ public class UnitAI_Askard_Chapter2 : UnitAI_BossBasic
             {
                 tentacleLines.Add(child);
             }
+            else if (child.name.Contains("DarknessPoint"))
+            {
+                askard.darknessTeleportPoint = child.position;
+            }
         }
 
         if (laserPoints.Count > 0)
@@ -90,9 +95,16 @@ public class UnitAI_Askard_Chapter2 : UnitAI_BossBasic
             askard.SetLaserPoints(laserPoints.ToArray());
         }
 
-        if (tentacleLines.Count > 0)
+        // Each "TentacleLine..." child is one direction set whose children are the lines: the
+        // vertical columns first, then the horizontal rows (the order SetTentacleLine reads).
+        foreach (Transform lineSet in tentacleLines)
         {
-            askard.SetTentacleLine(tentacleLines.ToArray());
+            List<Transform> lines = new List<Transform>();
+            foreach (Transform line in lineSet)
+            {
+                lines.Add(line);
+            }
+            askard.SetTentacleLine(lines.ToArray());
         }
 
         askard.SetTentacleRemainArea(environment.BossZoneBottomLeft, environment.BossZoneTopRight);

@@ -443,10 +443,10 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
             }), false),
             new FSMTransitionMetadata ("OPENING_HIDE", "OPENING_SHOW", new FSMTransitionCriteria(() => {
                 return isAppeared;
-            })),
+            }), true),
             new FSMTransitionMetadata("OPENING_SHOW", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
 
 
             new FSMTransitionMetadata("IDLE", "DRAMATIC_DIE_LOCKED", new FSMTransitionCriteria(() => {
@@ -459,7 +459,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
             
             new FSMTransitionMetadata("DRAMATIC_DIE_DAMAGED", "DRAMATIC_DIE_DAMAGED_LOOP", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             
             new FSMTransitionMetadata("DRAMATIC_DIE_DAMAGED_LOOP", "DRAMATIC_DIE_HIDE", new FSMTransitionCriteria(() => {
                 return dramaticDieHideTrigger.IsTriggered();
@@ -470,13 +470,13 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
             }), false),
             new FSMTransitionMetadata("SHOUT", "SHOUT_LOOP", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             new FSMTransitionMetadata("SHOUT_LOOP", "SHOUT_END", new FSMTransitionCriteria(() => {
                 return openingShoutEndTrigger.IsTriggered();
             }), false),
             new FSMTransitionMetadata("SHOUT_END", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             new FSMTransitionMetadata("SHOUT", "SHOUT_END", new FSMTransitionCriteria(() => {
                 return isOpeningSkipped;
             }), false),
@@ -486,14 +486,14 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
             new FSMTransitionMetadata("IDLE", "SATELLITE_ATTACK", new FSMTransitionCriteria(satelliteAttackAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("SATELLITE_ATTACK", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             
             new FSMTransitionMetadata("IDLE", "WINDMILL_BULLET_HELL", new FSMTransitionCriteria(() => {
                 return windmillBulletHellStateInClient == 1;
             }), false),
             new FSMTransitionMetadata("WINDMILL_BULLET_HELL", "WINDMILL_BULLET_HELL_LOOP", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             new FSMTransitionMetadata("WINDMILL_BULLET_HELL_LOOP", "WINDMILL_BULLET_HELL_END", new FSMTransitionCriteria(() => {
                 // The client-side windmill state, not the SyncVar, drives the animation.
                 // OnRpcCancelCurrentAction sets it to 0 to leave the loop.
@@ -501,40 +501,40 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
             }), false),
             new FSMTransitionMetadata("WINDMILL_BULLET_HELL_END", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             
             new FSMTransitionMetadata("IDLE", "BLINK_HIDE", new FSMTransitionCriteria(blinkHideAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("BLINK_HIDE", "BLINK_SHOW", new FSMTransitionCriteria(blinkShowAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("BLINK_SHOW", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
 
             new FSMTransitionMetadata("IDLE", "FOX_ATTACK", new FSMTransitionCriteria(foxAttackAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("FOX_ATTACK", "FOX_ATTACK_LOOP", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             new FSMTransitionMetadata("FOX_ATTACK_LOOP", "FOX_ATTACK_END", new FSMTransitionCriteria(foxAttackEndAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("FOX_ATTACK_END", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
 
             new FSMTransitionMetadata("IDLE", "POWER_CRYSTAL_START", new FSMTransitionCriteria(powerCrystalAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("POWER_CRYSTAL_START", "POWER_CRYSTAL_LOOP", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             new FSMTransitionMetadata("POWER_CRYSTAL_LOOP", "POWER_CRYSTAL_SUCCESS", new FSMTransitionCriteria(powerCrystalSuccessAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("POWER_CRYSTAL_LOOP", "POWER_CRYSTAL_FAIL", new FSMTransitionCriteria(powerCrystalFailAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("POWER_CRYSTAL_SUCCESS", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             new FSMTransitionMetadata("POWER_CRYSTAL_FAIL", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
             
             new FSMTransitionMetadata("IDLE", "MELEE_ATTACK", new FSMTransitionCriteria(meleeAttackAnimationTrigger.IsTriggered), false),
             new FSMTransitionMetadata("MELEE_ATTACK", "IDLE", new FSMTransitionCriteria(() => {
                 return true;
-            })),
+            }), true),
         };
     }
 

@@ -65,11 +65,16 @@ public class BossTests : GameTest
         TickUntil(() => player.hp < playerHp, 1800);
         Assert.True(player.hp < playerHp, "the boss hurt the player");
         boss.ApplyDamage(Hit(player, boss.hp * 0.5f));
-        Tick(60);
+        // (The player is healed as it goes, so it lives to deal the lethal blow.)
+        for (int i = 0; i < 60; i++)
+        {
+            player.Networkhp = player.MaxHp;
+            Tick();
+        }
         Assert.InRange(hpBar.valueImage.fillAmount, 0.4f, 0.6f);
 
         // Lethal damage: the dramatic death, the reward before the reward position, and the fight is over.
-        System.IO.File.WriteAllText("/tmp/boss/kill.txt", player.hp + " " + player.IsDead + " " + boss.hp + " " + boss.ApplyDamage(Hit(player, boss.MaxHp)));
+        boss.ApplyDamage(Hit(player, boss.MaxHp));
         Tick(5);
         Assert.True(boss.IsDead);
         Assert.True(ai.IsDramaticDying);

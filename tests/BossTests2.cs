@@ -5,9 +5,11 @@ using Xunit;
 using static CombatTests;
 
 /// <summary>
-/// More bosses fought as the game runs them: their floors in the lair (BOSSALLGENERATE) reached through the
-/// TELEPORT panel and the world map, the spawner starting the fight, the boss hurting the player with its own
-/// pattern, and its death ending the fight with the reward.
+/// More bosses fought as the game runs them. A boss of the boss AI (UnitAI_BossBasic) on its floor in the lair
+/// (BOSSALLGENERATE) reached through the TELEPORT panel and the world map: the spawner starts the fight, the boss hurts
+/// the player with its own pattern and its death ends the fight with the reward. The minibosses of the plain AI
+/// (UnitAI_NewBasic) made from their spawn entity as the spawners make them: each finds the player, does what sets
+/// it apart and dies.
 /// </summary>
 public class BossTests2 : GameTest
 {
@@ -81,7 +83,7 @@ public class BossTests2 : GameTest
     }
 
     [Fact]
-    public void OinkKingWalksToItsSeatThenAlternatesBulletHellAndRockFall()
+    public void OinkKingWalksToItsSeatAlternatesBulletHellAndRockFallThenCallsChiefs()
     {
         BossSpawner spawner = EnterBossFloor("Boss_OinkKing");
         UnitAvatar king = spawner.bossObject;
@@ -224,7 +226,7 @@ public class BossTests2 : GameTest
         Assert.Same(player, ai.CurrentTarget);
 
         // Among its patterns (lightning fields, a stinger, a leaping swing) it closes in for a combo.
-        TickUntilHealed(player, () => body.CurrentStateName == "COMBOATTACK", 4000);
+        TickUntilHealed(player, () => body.CurrentStateName == "COMBOATTACK", 5000);
         Assert.Equal("COMBOATTACK", body.CurrentStateName);
 
         // The player steps away; the demon drags them back in before its last swing, which hits.

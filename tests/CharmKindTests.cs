@@ -12,7 +12,8 @@ public class CharmKindTests : GameTest
     const int Tablet = 400, FireBallMagic = 302, GainMPByDamage = 343, GoldIsDamage = 344, HealthyHeart = 345, TooClose = 346,
         MinHPKill = 347, ManaDrum = 351, GuardBuff = 360, BlockingGauntlet = 361, FrozenMemory = 364, AutoMagic = 366, MpHeal = 429,
         Chintamani = 348, BalanceScale = 382, IceBow = 412, IceSpear = 414,
-        VenomSpores = 422, MiniBallista = 416, GreenBat = 418, RedPlanet = 419, FlagOfCheer = 426, ThunderousSteps = 427, MpShield = 428;
+        VenomSpores = 422, MiniBallista = 416, GreenBat = 418, RedPlanet = 419, FlagOfCheer = 426, ThunderousSteps = 427, MpShield = 428,
+        FrostiumRing = 407, TyphoonSheet = 420, CharmPolish = 367, EmberEdge = 352, RockElephant = 430, WarmGlove = 333, ChampionBelt = 355;
 
     PlayerAvatar player;
     GridInventory inventory;
@@ -312,7 +313,8 @@ public class CharmKindTests : GameTest
     }
 
     // Active charms cast by the player, once in their cooldown: the mana shield takes blows on MP for 4 s; the flag
-    // of cheer speeds up the players near it (+10%) for its 15 s; thunderous steps slow the foes on the aimed path.
+    // of cheer speeds up the players near it (+10%) for its 15 s; thunderous steps slow the foes on the aimed path;
+    // the rock elephant throws stones at the nearest foe.
     [Fact]
     public void ActiveCharmsCastTheirEffect()
     {
@@ -340,6 +342,108 @@ public class CharmKindTests : GameTest
         steps.FireCasting(slime.transform.position, slime);
         TickUntil(() => slime.Debuffs.Any(d => d.CompareID("THUNDEROUS_STEPS")), 120);
         Assert.Contains(slime.Debuffs, d => d.CompareID("THUNDEROUS_STEPS"));
+
+        var rock = (Charm_Active)Place(14, RockElephant, 1, 3);
+        rock.FireCasting(slime.transform.position, slime);
+        TickUntil(() => slime.hp < 30f, 120);
+        Assert.True(slime.hp < 30f);
+        Assert.Empty(errors);
+    }
+
+    // Extra-hit charms strike a foe again when the player's direct attack lands, for their own damage (the extra
+    // hit itself never chains): the frostium ring once in its cooldown (0.33 s), the typhoon sheet music every hit.
+    [Theory]
+    [InlineData(FrostiumRing, false)]
+    [InlineData(TyphoonSheet, true)]
+    public void ExtraHitCharmsStrikeAgainOnThePlayersHits(int id, bool everyHit)
+    {
+        Charm_Basic charm = Place(11, id, 1, 1);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(2.5f, 0));
+        float extra = Charm_Basic.CalculateDamage(charm);
+        Assert.True(extra > 0);
+
+        slime.ApplyDamage(CombatTests.Hit(player, 1));
+        Assert.Equal(29f - extra, slime.hp);
+        slime.ApplyDamage(CombatTests.Hit(player, 1));
+        Assert.Equal(28f - extra - (everyHit ? extra : 0), slime.hp);
+        Assert.Empty(errors);
+    }
+
+    // The charm polish raises the damage of the attacking charm it points at (the slot above) by 5%, and of no other.
+    [Fact]
+    public void CharmDamageCharmRaisesTheCharmItPointsAt()
+    {
+        Charm_Basic ring = Place(11, FrostiumRing, 1, 1);
+        float damage = Charm_Basic.CalculateDamage(ring);
+        Place(12, CharmPolish, 2, 2);
+        Assert.Equal(damage, Charm_Basic.CalculateDamage(ring));
+        inventory.ThrowItem(2, 2, Vector3.zero);
+        Place(13, CharmPolish, 1, 2);
+        Assert.Equal(damage * 1.05f, Charm_Basic.CalculateDamage(ring), 3);
+        Assert.Empty(errors);
+    }
+
+    // Each debuff stack the player keeps on foes (a burn each here) adds 2 to weapon damage, counted every 0.2 s.
+    [Fact]
+    public void DebuffCountingCharmAddsWeaponDamageByStacks()
+    {
+        int damage = Stat(ECustomStat.FinalWeaponDamage);
+        Place(11, EmberEdge, 1, 1);
+        UnitAvatar one = Slime(player.transform.position + new Vector3(3f, 0));
+        UnitAvatar two = Slime(player.transform.position + new Vector3(0, 3f));
+        one.ApplyDebuff(UnitDatabase.GetDebuff("BURN"), player);
+        Tick(15);
+        Assert.Equal(damage + 2, Stat(ECustomStat.FinalWeaponDamage));
+        two.ApplyDebuff(UnitDatabase.GetDebuff("BURN"), player);
+        Tick(15);
+        Assert.Equal(damage + 4, Stat(ECustomStat.FinalWeaponDamage));
+        Assert.Empty(errors);
+    }
+
+    // The warm glove adds 10% to the player's ice hits on a frostbitten foe; other hits and foes are unchanged.
+    [Fact]
+    public void ElementCharmRaisesIceHitsOnFrostbittenFoes()
+    {
+        Place(11, WarmGlove, 1, 1);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(3f, 0));
+        DamageInstance Ice(float damage)
+        {
+            DamageInstance hit = CombatTests.Hit(player, damage);
+            hit.elementalType = EDamageElementalType.Ice;
+            return hit;
+        }
+
+        slime.ApplyDamage(Ice(5));
+        Assert.Equal(25f, slime.hp);
+        slime.ApplyDebuff(UnitDatabase.GetDebuff("FROSTBITE"), player);
+        slime.ApplyDamage(CombatTests.Hit(player, 5));
+        Assert.Equal(20f, slime.hp);
+        slime.ApplyDamage(Ice(10));
+        Assert.Equal(9f, slime.hp);
+        Assert.Empty(errors);
+    }
+
+    // The champion belt: the player takes 20% more from minibosses, and deals 5% more for each miniboss killed on
+    // the run (counted each second from the dungeon's record).
+    [Fact]
+    public void MinibossCharmTradesDamageTakenForKills()
+    {
+        int damage = Stat(ECustomStat.AllDamageBonus);
+        Place(11, ChampionBelt, 1, 1);
+        UnitAvatar boss = Slime(player.transform.position + new Vector3(3f, 0));
+        boss.monsterType = EMonsterType.Miniboss;
+        UnitAvatar plain = Slime(player.transform.position + new Vector3(0, 3f));
+
+        float hp = player.hp;
+        player.ApplyDamage(CombatTests.Hit(plain, 5));
+        Assert.Equal(hp - 5, player.hp);
+        Tick(120);
+        player.ApplyDamage(CombatTests.Hit(boss, 5));
+        Assert.Equal(hp - 11, player.hp);
+
+        DungeonManager.Instance.dungeonEnvironment["MiniBossKillCount"] = 2;
+        Tick(70);
+        Assert.Equal(damage + 10, Stat(ECustomStat.AllDamageBonus));
         Assert.Empty(errors);
     }
 }

@@ -1,12 +1,16 @@
 using System.Linq;
 using Mirror;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
 /// The duck and doctor units of a run, made as the dev command line's SUMMON_POS makes them (their spawn
 /// entities under data/AvatarSpawn), doing what their server entry points start, through the clip events of their
-/// animation sets: the duck merchant throws one of its weapons; the duck smith dashes in with a hammer swing or a spin; the doctor heals the wounded of its own faction (a doctor on the player's side heals the player).
+/// animation sets: the duck merchant throws one of its weapons; the duck smith dashes in with a hammer swing or a spin; a unit given a weapon swings it; the doctor heals the wounded of its own faction (a doctor on the player's side heals the player). The
+/// town's merchant spawner (data/Floor/Town) sets out a traveling merchant whose stall the player trades at.
 /// </summary>
 public class NpcTests : GameTest
 {
@@ -76,7 +80,7 @@ public class NpcTests : GameTest
         Assert.True(smith.IsAttacking);
         // Only the spin swings the hammer about.
         Assert.Equal(attack == 1, hammerFx.activeSelf);
-        for (int i = 0; i < 80; i++) { Tick(); System.Console.WriteLine("DBG " + smith.transform.position + " " + smith.TopdownActor.animator.CurrentStateName + " ph " + smith.attackPhase + " look " + smith.CurrentLookingPosition+" hp "+player.hp + " ms " + smith.moveSpeed + " " + string.Join(",", Object.FindObjectsByType<ProjectileBase>(FindObjectsSortMode.None).Select(p => p.name + p.transform.position))); }
+        TickUntil(() => player.hp < hp, 120);
 
         Assert.True(player.hp < hp);
         Assert.InRange(Vector2.Distance(smith.transform.position, player.transform.position), 0f, 3f);
@@ -86,6 +90,122 @@ public class NpcTests : GameTest
         Assert.Equal(speed, smith.moveSpeed);
         Assert.True(smith.CanMove);
         Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void WeaponEquippedUnitSwingsTheWeaponItWasGiven()
+    {
+        PlayerAvatar player = StartHost();
+        var unit = (Unit_WeaponEquipped)SummonNear(player, "WeaponEquipped", 1.5f);
+        unit.EquipWeapon(WeaponDatabase.FindWeaponById(1));
+        TickUntil(() => Vector2.Distance(unit.CurrentLookingPosition, player.transform.position) < 0.1f, 120);
+        Assert.Equal(1, unit.weaponController.currentWeapon.entityId);
+        float hp = player.hp;
+
+        unit.StartAttack(0.5f);
+        Tick();
+        Assert.Contains(Object.FindObjectsByType<UI_AOEWarning_MeleeAttackLine>(FindObjectsSortMode.None), w => w.IsSpawned);
+        TickUntil(() => player.hp < hp, 120);
+        unit.StopAttack();
+
+        Assert.True(player.hp < hp);
+        Assert.Equal(EMonsterAttackPhase.None, unit.attackPhase);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void TownMerchantSpawnerSetsOutAStallThePlayerBuysFrom()
+    {
+        StartHost();
+        StartChapterOne();
+        UnitAI_NewBasic merchant = Object.FindObjectsByType<MerchantSpawner>(FindObjectsSortMode.None).Single().spawner.SpawnedCharacter;
+        Assert.Equal("TravelingMerchant", merchant.socialID);
+        Assert.Equal("Merchant", merchant.Avatar.faction);
+        Safe stall = merchant.MySafe;
+        // A merchant-union vendor's stock: a potion, charms and tablets.
+        Assert.Contains(stall.Inventory.inventoryMatrix.Values, i => i.EntityID == 0);
+        Assert.True(stall.Inventory.inventoryMatrix.Count > 1);
+
+        Player.ReqSetPosition(stall.transform.position + Vector3.down * 0.5f, true);
+        Tick(10);
+        Press("Player/Interactive");
+        UI_ShopPanel shop = UIManager.Instance.GetElement<UI_ShopPanel>();
+        Assert.True(shop.IsOpened);
+        Assert.Same(merchant.Avatar, shop.ShopCharacter);
+        Assert.Same(stall.Inventory, shop.Shop);
+
+        // The goods lie in the panel's cells with their prices; a right click on one buys it.
+        NewItemOwnInstance potion = stall.Inventory.inventoryMatrix.Values.First(i => i.EntityID == 0);
+        UI_NewInventoryIcon cell = shop.shopInventoryIconList.Single(c => c.gameObject.activeSelf && c.X == potion.XIdx && c.Y == potion.YIdx);
+        int price = int.Parse(shop.shopPriceTextList[shop.shopInventoryIconList.IndexOf(cell)].text);
+        Player.AddMoney(500 - Player.Money);
+        int merchantMoney = merchant.Avatar.Money;
+        Click(cell.gameObject, PointerEventData.InputButton.Right);
+        Assert.Equal(500, Player.Money);
+        Click(UIManager.Instance.GetElement<UI_MessageBoxHolder>().GetComponentsInChildren<Button>().First(b => b.name == "YesButton").gameObject);
+
+        Assert.Equal(500 - price, Player.Money);
+        Assert.Equal(Player.Money.ToString(), shop.buyerGoldText.text);
+        Assert.Equal(merchantMoney + price, merchant.Avatar.Money);
+        Assert.Contains(Player.Inventory.inventoryMatrix.Values, i => i.EntityID == 0);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void KenneyInTownGreetsThePlayerWhoComesNear()
+    {
+        StartHost();
+        StartChapterOne();
+        var talker = Object.FindObjectsByType<Grasstown_KenneyRewardTalker>(FindObjectsSortMode.None).Single();
+        UnitAI_NewBasic kenney = talker.spawnedNPC;
+        Assert.Equal("Kenney", kenney.socialID);
+        UI_ConversationPanel panel = UIManager.Instance.GetElement<UI_ConversationPanel>();
+        Tick(30);
+        Assert.False(panel.IsOpened);
+
+        Player.ReqSetPosition(kenney.transform.position + Vector3.right * 3f, true);
+        TickUntil(() => panel.IsOpened, 30);
+
+        Assert.True(panel.IsOpened);
+        Assert.Same(Player, kenney.CurrentTalkingAvatar);
+        Assert.True(SwitchManager.GetDestinySwitch("Grasstown_KenneyReward"));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void TownWeaponStandArmsThePlayerAndKeepsItAsTheStartingWeapon()
+    {
+        StartHost();
+        StartChapterOne();
+        TownWeaponStand stand = Object.FindObjectsByType<TownWeaponStand>(FindObjectsSortMode.None).Single();
+
+        Player.ReqSetPosition(stand.transform.position + Vector3.down * 0.5f, true);
+        Tick(10);
+        Press("Player/Interactive");
+        Tick(2);
+
+        Assert.Equal(2, Player.GetComponent<WeaponControllerSimple>().currentWeapon.entityId);
+        Assert.Equal(2, Player.GetComponent<PlayerLocalDataStorage>().defaultWeapon);
+        Assert.Equal(2, SaveManager.Current.GetInt("StartingWeaponID", -1));
+        Assert.Empty(errors);
+    }
+
+    // The run restarted in the first chapter as its dev command does; it begins in the town.
+    static void StartChapterOne()
+    {
+        Type("CHAPTER");
+        Button six = UIManager.Instance.GetElement<UI_MessageBox_List>().GetComponentsInChildren<Button>()
+            .First(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith("6 "));
+        Click(six.gameObject);
+        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("Town")?.guid == Player.currentFloorGuid, 600);
+        Assert.Equal(DungeonManager.Instance.FindFloorByName("Town").guid, Player.currentFloorGuid);
+    }
+
+    // A click of that button of the pointer.
+    static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+    {
+        ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
+        Tick(2);
     }
 
     /// <summary>A unit summoned at that distance to the player's right, once its AI has the player as its target.</summary>

@@ -235,4 +235,164 @@ public class PanelTests3 : GameTest
         Assert.True(SaveManager.Current.GetBool("DialogProp_TownMural_Read"));
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public void SignShowsItsMessageOverItWhileThePlayerStandsByIt()
+    {
+        StartHost();
+        Type("PROPSPAWN TownSign");
+        Sign sign = Object.FindObjectOfType<Sign>();
+        UI_SignMessage message = Panel<UI_SignMessage>();
+        Player.ReqSetPosition(sign.transform.position + Vector3.down * 0.5f, true);
+        Tick(10);
+        Assert.True(message.IsOpened);
+        Assert.Same(sign.transform, message.Target);
+        Assert.Equal(Loc._("Sign_Town_Message").Replace("{PLAYER_NAME}", PlayerName), message.Message);
+        Assert.True(message.transform.position.y > sign.transform.position.y + 1f);
+
+        Player.ReqSetPosition(sign.transform.position + Vector3.down * 6f, true);
+        Tick(10);
+        Assert.False(message.IsOpened);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void CrossbowBarUnderThePlayerCountsItsAmmoAndFillsAsItReloads()
+    {
+        StartHost();
+        WeaponControllerSimple weapons = Player.GetComponent<WeaponControllerSimple>();
+        weapons.EquipWeapon(false, 4);
+        Tick(10);
+        WeaponSimple_Crossbow crossbow = Assert.IsType<WeaponSimple_Crossbow>(weapons.currentWeapon);
+        UI_ReloadBar bar = crossbow.GetComponentInChildren<UI_ReloadBar>();
+        Assert.Equal(crossbow.ammoInCurrentMagazine.ToString(), bar.ammoText.text);
+        Assert.False(bar.reloadRoot.activeSelf);
+
+        // Fired empty, it reloads: the bar fills under the player.
+        Actions.FindAction("Player/Fire", true).Press();
+        TickUntil(() => crossbow.isReloading, 120);
+        Actions.FindAction("Player/Fire", true).Release();
+        Tick(30);
+        Assert.Equal("0", bar.ammoText.text);
+        Assert.True(bar.reloadRoot.activeSelf);
+        Assert.InRange(bar.reloadImage.fillAmount, 0.01f, 0.99f);
+        Assert.True(Vector3.Distance(Player.transform.position + new Vector3(0f, -0.46875f), bar.transform.position) < 0.01f);
+
+        TickUntil(() => !crossbow.isReloading, 240);
+        Tick();
+        Assert.Equal(crossbow.ammoInCurrentMagazine.ToString(), bar.ammoText.text);
+        Assert.False(bar.reloadRoot.activeSelf);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void ShopRestockedWithSapphireOffersCharmsThePlayerBuysWithARightClick()
+    {
+        StartHost();
+        // The run restarted in the first chapter begins in the town, where a merchant sets out a stall.
+        Type("CHAPTER");
+        Click(Panel<UI_MessageBox_List>().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith("6 ")).gameObject);
+        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("Town")?.guid == Player.currentFloorGuid, 600);
+        Type("SETCUSTOMSTAT REPLENISHMENT 1");
+        Type("ADDSAPPHIRE 10");
+        Type("UNLOCKALL");
+        UnitAI_NewBasic merchant = Object.FindObjectsByType<MerchantSpawner>(FindObjectsSortMode.None).Single().spawner.SpawnedCharacter;
+        Player.AddMoney(2000 - Player.Money);
+        InteractWith(merchant.MySafe);
+        UI_ShopPanel shop = Panel<UI_ShopPanel>();
+        Assert.True(shop.IsOpened);
+        Assert.True(shop.replenishmentButton.activeSelf);
+
+        // The first time, the restock is taught.
+        UI_MessageBox_MultiImageYes tutorial = Panel<UI_MessageBox_MultiImageYes>();
+        TickUntil(() => tutorial.IsOpened, 60);
+        Assert.Equal(Loc._("TutorialMessageBoxTitle_Replenishment"), tutorial.titleText.text);
+        var hold = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+        ExecuteEvents.Execute(tutorial.confirmButton.gameObject, hold, ExecuteEvents.pointerDownHandler);
+        Tick(75);
+        ExecuteEvents.Execute(tutorial.confirmButton.gameObject, hold, ExecuteEvents.pointerUpHandler);
+        Tick();
+
+        // A restock costs 2 sapphires (the next 4) and lays out what the player has unlocked; a right click buys one.
+        Click(shop.replenishmentButton);
+        Assert.Equal(8, Player.GetComponent<PlayerLocalDataStorage>().GetSapphire());
+        UI_ReplenishmentIcon[] icons = shop.replenishmentZone.GetComponentsInChildren<UI_ReplenishmentIcon>();
+        Assert.Equal(merchant.replenishments.Count, icons.Length);
+        Assert.NotEmpty(icons);
+        Assert.Equal("4", shop.replenishmentCostText.text);
+        int money = Player.Money;
+        int bought = icons[0].Entity.id;
+        Click(icons[0].gameObject, PointerEventData.InputButton.Right);
+        Click("YesButton", Panel<UI_MessageBoxHolder>());
+        Tick(2);
+        Assert.True(merchant.replenishments[0].purchased);
+        Assert.True(shop.replenishmentZone.GetComponentsInChildren<UI_ReplenishmentIcon>()[0].soldOutMark.activeSelf);
+        Assert.True(Player.Money < money);
+        Assert.Contains(Player.Inventory.inventoryMatrix.Values, i => i.EntityID == bought);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void StatsPanelShowsTheCrossbowsOwnStatsWhileItIsHeld()
+    {
+        StartHost();
+        Press("Player/OpenStatsPanel");
+        UI_StatsPanel panel = Panel<UI_StatsPanel>();
+        Assert.True(panel.IsOpened);
+        UI_StatsWeaponCategory crossbowStats = panel.weaponCategories.Single();
+        Assert.False(crossbowStats.gameObject.activeSelf);
+        Press("UI/Cancel");
+
+        Player.GetComponent<WeaponControllerSimple>().EquipWeapon(false, 4);
+        Tick(10);
+        Type("SETCUSTOMSTAT CROSSBOWAMMO 2");
+        Press("Player/OpenStatsPanel");
+        Assert.True(crossbowStats.gameObject.activeSelf);
+        // Its magazine (6 and the 2 more), spare magazines, and shots a second (one each 0.08 s).
+        Assert.Equal(new[] { "8", "1", "12.5", "100%" }, crossbowStats.childs.Select(c => c.statusValueText.text));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void StatsPanelShowsASynergysStatsWhileItsComboIsOn()
+    {
+        StartHost();
+        // Two ember charms (Fury, Cinder) picked up into the bag make the ember combo.
+        Player.Inventory.AddItemAtPosition(new ItemMetadata(11, 300, (sbyte)1), new ItemPosition(1, 1));
+        Player.Inventory.AddItemAtPosition(new ItemMetadata(12, 312, (sbyte)1), new ItemPosition(3, 1));
+        Tick();
+        Press("Player/OpenStatsPanel");
+        UI_StatsCategory ember = Panel<UI_StatsPanel>().categories.Single();
+        Assert.True(ember.gameObject.activeSelf);
+        // Its +5 final damage.
+        Assert.Equal("5", ember.childs.Single().statusValueText.text.TrimStart('+'));
+        Press("UI/Cancel");
+
+        Player.Inventory.ThrowItem(3, 1, Vector3.zero);
+        Tick();
+        Press("Player/OpenStatsPanel");
+        Assert.False(ember.gameObject.activeSelf);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void SecondChapterCompleteTeachesHardModeOnceOutsideTheDungeon()
+    {
+        StartHost();
+        Type("SETDESTINYSWITCH Chapter2Complete true");
+        UI_MessageBox_MultiImageYes tutorial = Panel<UI_MessageBox_MultiImageYes>();
+        TickUntil(() => tutorial.IsOpened, 400);
+        Assert.Equal(Loc._("TutorialMessageBoxTitle_HardMode"), tutorial.titleText.text);
+        Assert.Contains(tutorial.panelZone.GetComponentsInChildren<TMP_Text>(), t => t.text == Loc._("Tutorial_HardMode_01"));
+        var hold = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+        ExecuteEvents.Execute(tutorial.confirmButton.gameObject, hold, ExecuteEvents.pointerDownHandler);
+        Tick(75);
+        ExecuteEvents.Execute(tutorial.confirmButton.gameObject, hold, ExecuteEvents.pointerUpHandler);
+        Tick();
+        Assert.False(tutorial.IsOpened);
+        Assert.True(SaveManager.Current.GetBool("HardModeUnlockTutorial"));
+        Tick(400);
+        Assert.False(tutorial.IsOpened);
+        Assert.Empty(errors);
+    }
 }

@@ -96,7 +96,11 @@ public class BulletDestroyModule_Explode : BulletDestroyModule
             damageInstance.damage += damageInstance.damage * Bullet.additionalDamagePercent / 100f;
             damageInstance.damageObject = Bullet.gameObject;
 
-            unit.ApplyDamage(damageInstance);
+            // A unit the blast hurts is reported to the bullet's owner, as a direct hit is.
+            if (unit.ApplyDamage(damageInstance) == EApplyDamageResult.Success)
+            {
+                Bullet.CallOnAttack(unit, damageInstance, Bullet);
+            }
         }
     }
 

@@ -39,6 +39,10 @@ public class Interactable : MonoBehaviour
     /// Replaces the guide text; the last handler's text is shown.
     /// </summary>
     public event Func<string> InteractionString;
+    /// <summary>
+    /// Calls set on the prefab, given the actor (an altar's choices, a quest board).
+    /// </summary>
+    public UnityEngine.Events.UnityEvent<GameObject> onInteraction = new UnityEngine.Events.UnityEvent<GameObject>();
 
     TopdownActorRenderingMetadata topdownActor;
 
@@ -125,6 +129,7 @@ public class Interactable : MonoBehaviour
     public virtual void Interactive(GameObject actor)
     {
         OnInteraction?.Invoke(actor);
+        onInteraction.Invoke(actor);
     }
 
     public virtual void InteractionHighlighted()

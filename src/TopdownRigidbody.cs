@@ -459,6 +459,14 @@ public class TopdownRigidbody : NetworkBehaviour
 
     private void UpdateHeight(float deltaTime)
     {
+        // The game lifts a body by its transform's z (a boss placed in the air to fall or hover):
+        // that z is its height.
+        if (transform.position.z > 0f)
+        {
+            yPosition = transform.position.z;
+            transform.position = new Vector3(transform.position.x, transform.position.y, 0f);
+        }
+
         if (IsFlying)
         {
             float speed = FlySpeed * flySpeedMultiplier * deltaTime;

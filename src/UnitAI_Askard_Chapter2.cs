@@ -287,7 +287,9 @@ public class UnitAI_Askard_Chapter2 : UnitAI_BossBasic
             CreateSpeechBubble(phaseChangeSpeech.key, false, 2.5f);
         }
 
+        // It summons its staff, then the phase-up animation reports its end.
         bool phaseUpEnded = false;
+        askard.SummonStaff();
         askard.StartPhaseUp(() => phaseUpEnded = true);
         askard.CreatePhaseChangeFx();
 

@@ -9,11 +9,14 @@ using Xunit;
 /// </summary>
 public class CharmKindTests : GameTest
 {
-    const int Tablet = 400, FireBallMagic = 302, GainMPByDamage = 343, GoldIsDamage = 344, HealthyHeart = 345, TooClose = 346,
-        MinHPKill = 347, ManaDrum = 351, GuardBuff = 360, BlockingGauntlet = 361, FrozenMemory = 364, AutoMagic = 366, MpHeal = 429,
-        Chintamani = 348, BalanceScale = 382, IceBow = 412, IceSpear = 414,
-        VenomSpores = 422, MiniBallista = 416, GreenBat = 418, RedPlanet = 419, FlagOfCheer = 426, ThunderousSteps = 427, MpShield = 428,
-        FrostiumRing = 407, TyphoonSheet = 420, CharmPolish = 367, EmberEdge = 352, RockElephant = 430, WarmGlove = 333, ChampionBelt = 355;
+    const int Tablet = 400, FireBallMagic = 302, Handbell = 314,
+        ScholarsQuill = 328, SealedFlask = 329, WarmGlove = 333, GainMPByDamage = 343, GoldIsDamage = 344, HealthyHeart = 345,
+        TooClose = 346, MinHPKill = 347, Chintamani = 348, MagicLetter = 350, ManaDrum = 351, EmberEdge = 352, ChampionBelt = 355,
+        GuardBuff = 360, BlockingGauntlet = 361, SmiteShield = 362, FrozenMemory = 364, AutoMagic = 366, CharmPolish = 367,
+        TriPrism = 381, BalanceScale = 382, WarDrum = 388, MerchantSeal = 398, MeteorSeed = 404, FrostiumRing = 407,
+        IceBow = 412, IceHammer = 413, IceSpear = 414, IceSwords = 415, MiniBallista = 416, GreenBat = 418, RedPlanet = 419,
+        TyphoonSheet = 420, VenomSpores = 422, FlagOfCheer = 426, ThunderousSteps = 427, MpShield = 428, MpHeal = 429,
+        RockElephant = 430;
 
     PlayerAvatar player;
     GridInventory inventory;
@@ -53,7 +56,8 @@ public class CharmKindTests : GameTest
         return System.IO.Path.Combine(dir.FullName, "data", sub);
     }
 
-    // Every kind goes into the bag, levels up beside a tablet, shows its effect text and comes out again.
+    // Every kind goes into the bag, levels up beside a tablet, shows its effect text (every keyword filled) and comes
+    // out again.
     [Theory]
     [MemberData(nameof(AllKinds))]
     public void EveryKindGoesInLevelsAndComesOut(int id)
@@ -63,7 +67,9 @@ public class CharmKindTests : GameTest
         Place(12, Tablet, 0, 1);
         Assert.Equal(1, charm.EffectEnabledLevel);
         Tick(30);
-        Assert.NotEmpty(charm.BuildEffectString(player, "", "", 1, 0, false, false));
+        string effect = charm.BuildEffectString(player, "", "", 1, 0, false, false);
+        Assert.NotEmpty(effect);
+        Assert.DoesNotContain("{", effect);
         inventory.ThrowItem(1, 1, Vector3.zero);
         Tick(2);
         Assert.False(charm.IsEffectEnabled);
@@ -253,10 +259,11 @@ public class CharmKindTests : GameTest
     }
 
     // Charging charms that fire on their own trigger once charged (5 s): the ice spear by itself in battle, the
-    // ice bow when cast; each hits the nearest foe, and nothing fires before the charge is full.
+    // ice bow when cast, the ice hammer thrown on a dash; each hits the foe, and nothing fires before the charge is full.
     [Theory]
     [InlineData(IceSpear)]
     [InlineData(IceBow)]
+    [InlineData(IceHammer)]
     public void ChargedCharmsFireAtTheNearestFoe(int id)
     {
         UnitAvatar slime = Slime(player.transform.position + new Vector3(3f, 0));
@@ -267,6 +274,13 @@ public class CharmKindTests : GameTest
             if (charm is Charm_Active active)
             {
                 active.FireCasting(slime.transform.position, slime);
+            }
+            if (charm is Charm_IceHammer)
+            {
+                Actions.FindAction("Player/Move", true).SetValue(new Vector2(1, 0));
+                Press("Dash");
+                Tick(2);
+                Actions.FindAction("Player/Move", true).SetValue(Vector2.zero);
             }
             Tick(60);
         }
@@ -318,6 +332,12 @@ public class CharmKindTests : GameTest
     [Fact]
     public void ActiveCharmsCastTheirEffect()
     {
+        UnitAvatar below = Slime(player.transform.position + new Vector3(0, -2f));
+        var rock = (Charm_Active)Place(14, RockElephant, 1, 3);
+        rock.FireCasting(below.transform.position, below);
+        TickUntil(() => below.hp < 30f, 120);
+        Assert.True(below.hp < 30f);
+
         var shield = (Charm_Active)Place(11, MpShield, 1, 1);
         shield.FireCasting(player.transform.position, null);
         float hp = player.hp;
@@ -343,10 +363,6 @@ public class CharmKindTests : GameTest
         TickUntil(() => slime.Debuffs.Any(d => d.CompareID("THUNDEROUS_STEPS")), 120);
         Assert.Contains(slime.Debuffs, d => d.CompareID("THUNDEROUS_STEPS"));
 
-        var rock = (Charm_Active)Place(14, RockElephant, 1, 3);
-        rock.FireCasting(slime.transform.position, slime);
-        TickUntil(() => slime.hp < 30f, 120);
-        Assert.True(slime.hp < 30f);
         Assert.Empty(errors);
     }
 
@@ -444,6 +460,145 @@ public class CharmKindTests : GameTest
         DungeonManager.Instance.dungeonEnvironment["MiniBossKillCount"] = 2;
         Tick(70);
         Assert.Equal(damage + 10, Stat(ECustomStat.AllDamageBonus));
+        Assert.Empty(errors);
+    }
+
+    // The merchant seal pays 100 gold the first time the player trades with each merchant.
+    [Fact]
+    public void TradeCharmPaysOnceAMerchant()
+    {
+        Place(11, MerchantSeal, 1, 1);
+        int money = player.Money;
+        player.CmdTradeBegin("Kenney");
+        Assert.Equal(money + 100, player.Money);
+        player.CmdTradeBegin("Kenney");
+        Assert.Equal(money + 100, player.Money);
+        player.CmdTradeBegin("Doctor");
+        Assert.Equal(money + 200, player.Money);
+        Assert.Empty(errors);
+    }
+
+    // The tri-element prism adds 2 to the element of its bag row (rows cycle fire, ice, lightning), and follows the
+    // charm when it moves to another row.
+    [Theory]
+    [InlineData(0, ECustomStat.FireDamage, ECustomStat.IceDamage)]
+    [InlineData(1, ECustomStat.IceDamage, ECustomStat.LightningDamage)]
+    [InlineData(2, ECustomStat.LightningDamage, ECustomStat.FireDamage)]
+    public void RowCharmAddsTheElementOfItsRow(int row, ECustomStat stat, ECustomStat nextRowStat)
+    {
+        int before = Stat(stat), nextBefore = Stat(nextRowStat);
+        Place(11, TriPrism, 1, row);
+        Assert.Equal((before + 2, nextBefore), (Stat(stat), Stat(nextRowStat)));
+        inventory.Swap(1, (sbyte)row, 1, (sbyte)(row + 1));
+        Assert.Equal((before, nextBefore + 2), (Stat(stat), Stat(nextRowStat)));
+        Assert.Empty(errors);
+    }
+
+    // The magic letter: each 50 MP spent in battle gives a shield of 5 for 20 s, which takes the next blows.
+    [Fact]
+    public void MpSpendingCharmGivesAShield()
+    {
+        Place(11, MagicLetter, 1, 1);
+        player.StartBattle();
+        player.UseMp(30);
+        Tick();
+        float hp = player.hp;
+        player.ApplyDamage(Blow(player, 3));
+        Assert.Equal(hp - 3, player.hp);
+
+        player.UseMp(20);
+        Tick();
+        hp = player.hp;
+        player.ApplyDamage(Blow(player, 3));
+        Assert.Equal(hp, player.hp);
+        player.ApplyDamage(Blow(player, 3));
+        Assert.Equal(hp - 1, player.hp);
+        Assert.Empty(errors);
+    }
+
+    // The meteor seed: in battle, once its 7 s cooldown is over, a meteor falls on a foe within 8 of the aim, hurts
+    // it (20% of fire damage) and sets it burning; out of battle none falls.
+    [Fact]
+    public void MeteorCharmDropsAMeteorOnAFoeInBattle()
+    {
+        player.AddCustomStat(ECustomStat.FireDamage, 50);
+        Place(11, MeteorSeed, 1, 1);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(3f, 0));
+        Tick(60 * 9);
+        Assert.Empty(slime.Debuffs);
+
+        player.StartBattle();
+        TickUntil(() => slime.Debuffs.Any(), 60 * 9);
+        Assert.True(slime.hp < 30f);
+        Assert.Contains(slime.Debuffs, d => d.CompareID("BURN"));
+        Assert.Empty(errors);
+    }
+
+    // The war drum gives each of the player's followers +20% attack speed, those there before it and those that come
+    // after, and takes it back when it is taken out.
+    [Fact]
+    public void FollowerCharmSpeedsUpThePlayersFollowers()
+    {
+        Place(11, WarDrum, 1, 1);
+        Place(12, Handbell, 3, 1);
+        UnitAvatar follower = Object.FindObjectsOfType<UnitAvatar>().Single(u => u != player && u.NetworkLeader == player);
+        Assert.Equal(20, follower.GetCustomStat(ECustomStat.AttackSpeed));
+
+        inventory.ThrowItem(1, 1, Vector3.zero);
+        Assert.Equal(0, follower.GetCustomStat(ECustomStat.AttackSpeed));
+        Place(13, WarDrum, 1, 1);
+        Assert.Equal(20, follower.GetCustomStat(ECustomStat.AttackSpeed));
+        Assert.Empty(errors);
+    }
+
+    // The ice swords: when the player's charging charm (the ice spear, in battle) fires, 4 MP buys an ice sword that
+    // circles the player.
+    [Fact]
+    public void FrostRelicCharmMakesASwordWhenAChargingCharmFires()
+    {
+        Place(11, IceSwords, 1, 1);
+        player.StartBattle();
+        Tick(60);
+        Assert.Null(Object.FindObjectOfType<IceSword>());
+
+        int mp = player.MP;
+        Place(12, IceSpear, 3, 1);
+        Slime(player.transform.position + new Vector3(3f, 0));
+        TickUntil(() => Object.FindObjectOfType<IceSword>() != null, 400);
+        Assert.NotNull(Object.FindObjectOfType<IceSword>());
+        Assert.Equal(mp - 4, player.MP);
+        Assert.Empty(errors);
+    }
+
+    // The smite shield: a blocked blow readies a smite (weapon damage +10) that the player's next hit spends.
+    [Fact]
+    public void GuardSmiteCharmEmpowersTheNextHitAfterABlock()
+    {
+        int damage = Stat(ECustomStat.WeaponDamageBonus);
+        Place(11, SmiteShield, 1, 1);
+        UnitAvatar slime = Slime(player.transform.position + new Vector3(3f, 0));
+        player.ActivateGuard();
+        player.ApplyDamage(Blow(player, 5));
+        Assert.Equal(damage + 10, Stat(ECustomStat.WeaponDamageBonus));
+
+        slime.ApplyDamage(CombatTests.Hit(player, 1));
+        Assert.Equal(damage, Stat(ECustomStat.WeaponDamageBonus));
+        Assert.Empty(errors);
+    }
+
+    // Trading charms: the sealed flask reserves 20 MP for +5 magic damage; the scholar's quill moves 10 from weapon
+    // damage to magic damage. Both give it all back when taken out.
+    [Theory]
+    [InlineData(SealedFlask, 20, 0, 5)]
+    [InlineData(ScholarsQuill, 0, -10, 10)]
+    public void TradingCharmsPayForTheirBonus(int id, int reserved, int weapon, int magic)
+    {
+        (int, int, int) Now() => (player.reservedMp, Stat(ECustomStat.WeaponDamageBonus), Stat(ECustomStat.MagicDamageBonus));
+        var (r, w, m) = Now();
+        Place(11, id, 1, 1);
+        Assert.Equal((r + reserved, w + weapon, m + magic), Now());
+        inventory.ThrowItem(1, 1, Vector3.zero);
+        Assert.Equal((r, w, m), Now());
         Assert.Empty(errors);
     }
 }

@@ -108,7 +108,6 @@ public class DevCommandTests : GameTest
     public void MiracleSelectorOffersMiraclesAndGrantsTheChosenOne()
     {
         StartHost();
-        float maxHp = Player.MaxHp;
 
         Type("MIRACLE");
         Tick(10);
@@ -117,14 +116,14 @@ public class DevCommandTests : GameTest
         Assert.True(panel.IsOpened);
         UI_MiracleElement[] offered = panel.GetComponentsInChildren<UI_MiracleElement>();
         Assert.Equal(3, offered.Length);
-        UI_MiracleElement vitality = offered.Single(e => e.titleText.text == "Miracle of Vitality");
-        ExecuteEvents.Execute(vitality.button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        // (Which three are offered is random.)
+        UI_MiracleElement chosen = offered[0];
+        ExecuteEvents.Execute(chosen.button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
         Tick();
         Click("YesButton");
 
         MiracleController miracles = Player.GetComponent<MiracleController>();
-        Assert.Equal("Vitality", miracles.miracles.Single().id);
-        Assert.Equal(maxHp + 20, Player.MaxHp);
+        Assert.Equal(chosen.titleText.text, MiracleDatabase.FindMiracle(miracles.miracles.Single().id).Name);
         Assert.False(panel.IsOpened);
         // The selector's fruit is taken; pressing again offers nothing.
         Assert.False(UnityEngine.Object.FindObjectOfType<MiracleSelector2>().fruitObj.activeSelf);

@@ -29,6 +29,8 @@ public abstract class GameTest : IDisposable
     protected GameTest()
     {
         EngineLoop.Reset();
+        // The engine's random numbers start from the same seed too, so a test plays the same way whatever ran before.
+        UnityEngine.Random.InitState(RunSeed);
         SaveManager.Release();
         SaveFolder.Clear();
         Application.logMessageReceived += OnLog;

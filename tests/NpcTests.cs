@@ -1,5 +1,4 @@
 using System.Linq;
-using Mirror;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -7,10 +6,12 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// The duck and doctor units of a run, made as the dev command line's SUMMON_POS makes them (their spawn
-/// entities under data/AvatarSpawn), doing what their server entry points start, through the clip events of their
-/// animation sets: the duck merchant throws one of its weapons; the duck smith dashes in with a hammer swing or a spin; a unit given a weapon swings it; the doctor heals the wounded of its own faction (a doctor on the player's side heals the player). The
-/// town's merchant spawner (data/Floor/Town) sets out a traveling merchant whose stall the player trades at.
+/// The duck, doctor and armed units of a run, made as the dev command line's SUMMON_POS makes them (their spawn
+/// entities under data/AvatarSpawn), doing what their server entry points start through the clip events of their
+/// animation sets: the doctor heals the wounded of its own faction, the duck merchant throws one of its weapons,
+/// the duck smith dashes in with a hammer swing or a spin, a unit given a weapon swings it. And the town's
+/// characters (data/Floor/Town), met when the run restarts in the first chapter: the merchant spawner's traveling
+/// merchant whose stall the player trades at, Kenney who greets the player coming near, the weapon stand.
 /// </summary>
 public class NpcTests : GameTest
 {
@@ -178,6 +179,7 @@ public class NpcTests : GameTest
         StartHost();
         StartChapterOne();
         TownWeaponStand stand = Object.FindObjectsByType<TownWeaponStand>(FindObjectsSortMode.None).Single();
+        Assert.NotEqual(2, Player.GetComponent<PlayerLocalDataStorage>().defaultWeapon);
 
         Player.ReqSetPosition(stand.transform.position + Vector3.down * 0.5f, true);
         Tick(10);

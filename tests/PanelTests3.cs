@@ -395,4 +395,55 @@ public class PanelTests3 : GameTest
         Assert.False(tutorial.IsOpened);
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public void BurnStacksTheAttackerLaidShowOverTheTargetUntilTheBurnEnds()
+    {
+        StartHost();
+        Type($"SUMMON_POS Slime {Player.transform.position.x + 3} {Player.transform.position.y}");
+        Tick(2);
+        Unit_Slime slime = Object.FindObjectOfType<Unit_Slime>();
+        slime.CanMove = false;
+        // The player's fire sets it burning, twice (a burn stacks to two).
+        slime.ApplyDebuff(UnitDatabase.GetDebuff("BURN"), Player);
+        Tick();
+        UI_BuffStack stack = Object.FindObjectsOfType<UI_BuffStack>().Single();
+        Assert.Equal("1", stack.stackText.text);
+        slime.ApplyDebuff(UnitDatabase.GetDebuff("BURN"), Player);
+        Tick();
+        Assert.Equal("2", stack.stackText.text);
+        Assert.True(Vector2.Distance(slime.transform.position, stack.transform.parent.position) < 0.01f);
+
+        TickUntil(() => !stack, 60 * 20);
+        Assert.False(stack);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void JournalLoreTabKeepsTheTutorialsSeenToReadAgainPageByPage()
+    {
+        StartHost();
+        // The magic tutorial was seen (closing it records that).
+        SaveManager.Current.SetBool("MagicTutorial_New", false);
+        OpenJournal();
+        UI_JournalPanel journal = Panel<UI_JournalPanel>();
+        Click("LoreTabButton", journal);
+        UI_JournalContent_Lore lore = journal.loreContent;
+        // The tutorials come first among the places; chosen, they list the ones seen.
+        UI_JournalPanel_SearchOptionButton tutorials = lore.locationIconContainer.GetComponentsInChildren<UI_JournalPanel_SearchOptionButton>().First();
+        Assert.Equal(Loc._("UI_JournalLore_TutorialCategory"), tutorials.text.text);
+        Click(tutorials.gameObject);
+        UI_JournalPanel_TutorialIcon magic = lore.loreIconContainer.GetComponentsInChildren<UI_JournalPanel_TutorialIcon>().Single();
+        Assert.True(magic.transform.Find("RedDot").gameObject.activeSelf);
+
+        Click(magic.gameObject);
+        UI_TutorialViewer viewer = lore.GetComponentInChildren<UI_TutorialViewer>();
+        Assert.Equal(Loc._("TutorialMessageBoxTitle_Magic"), viewer.titleText.text);
+        Assert.Equal("1/2", viewer.pageText.text);
+        Assert.False(magic.transform.Find("RedDot").gameObject.activeSelf);
+        Click(viewer.nextButton.gameObject);
+        Assert.Equal("2/2", viewer.pageText.text);
+        Assert.Equal(Loc._("Tutorial_Magic_02"), viewer.textZone.GetComponentInChildren<TMP_Text>().text);
+        Assert.Empty(errors);
+    }
 }

@@ -579,4 +579,75 @@ public class PropTests : GameTest
         Tick();
         Assert.False(altar);
     }
+
+    // The altar of luck offers more max HP or more defense; the player takes one, and then neither is offered.
+    [Fact]
+    public void AltarOfLuckGivesTheChosenBonusOnce()
+    {
+        StartHost();
+        var altar = Place("AltarOfLuck", new Vector3(4f, 0f)).GetComponent<AltarOfLuck>();
+        float maxHp = Player.MaxHp;
+        int defense = Player.GetCustomStatUnsafe("DEFENSE");
+
+        InteractWith(altar.maxHpInteractable);
+        Tick();
+        Assert.Equal(maxHp + 10f, Player.MaxHp);
+        Assert.False(altar.maxHpSprite.enabled);
+        Assert.False(altar.defenseInteractable.IsInteractable(Player.gameObject));
+
+        altar.SelectDefense(Player.gameObject);
+        Tick();
+        Assert.Equal(defense, Player.GetCustomStatUnsafe("DEFENSE"));
+        Assert.Empty(errors);
+    }
+
+    // A pile of resources on a floor is gathered by a player once: it empties and can no longer be used.
+    [Fact]
+    public void ResourcePileIsGatheredOnce()
+    {
+        StartHost();
+        var pile = Place("QuestBoardProp_GatherResources", new Vector3(4f, 0f)).GetComponent<QuestBoardProp_GatherResources>();
+        Tick();
+        Assert.Same(Floor, pile.floorGenerator);
+        Assert.True(pile.transform.Find("Resources").gameObject.activeSelf);
+
+        InteractWith(pile);
+        Assert.True(pile.isGathered);
+        Assert.Equal("GatherPile_Empty", pile.GetComponent<SpriteRenderer>().sprite.name);
+        Assert.False(pile.transform.Find("Resources").gameObject.activeSelf);
+        Assert.False(pile.interactable.IsInteractable(Player.gameObject));
+        Assert.False(pile.guideObject.activeSelf);
+        Assert.Empty(errors);
+    }
+
+    // A lever that sets out jars: pulled again, it sets out a group anew only once all of that group is broken.
+    [Fact]
+    public void JarLeverSetsOutJarsAgainOnlyOnceTheyAreAllBroken()
+    {
+        StartHost();
+        var lever = Place("PropSpawner_JarLever", new Vector3(4f, 0f)).GetComponent<PropSpawner>();
+        void Pull()
+        {
+            InteractWith(lever);
+            Tick();
+        }
+
+        Pull();
+        Assert.Equal(2, lever.spawnedProps.Count);
+        Assert.Equal(lever.transform.position + new Vector3(2f, 1f), lever.spawnedProps[0].transform.position);
+        Assert.True(lever.spawnedProps[0].GetComponent<NetworkIdentity>().isServer);
+        var first = lever.spawnedProps.ToList();
+
+        // One jar still whole: the jars stay as they are.
+        first[0].GetComponent<BreakableProp>().ApplyDamage(Hit(first[0].transform, 50f));
+        Pull();
+        Assert.Equal(first, lever.spawnedProps);
+
+        first[1].GetComponent<BreakableProp>().ApplyDamage(Hit(first[1].transform, 50f));
+        Pull();
+        Assert.Equal(2, lever.spawnedProps.Count);
+        Assert.Empty(lever.spawnedProps.Intersect(first));
+        Tick();
+        Assert.All(first, jar => Assert.False(jar));
+    }
 }

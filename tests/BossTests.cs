@@ -10,9 +10,10 @@ using static CombatTests;
 /// </summary>
 public class BossTests : GameTest
 {
-    static BossSpawner EnterBossFloor(string floorName)
+    internal static BossSpawner EnterBossFloor(string floorName, System.Action before = null)
     {
         StartHost();
+        before?.Invoke();
         Type("BOSSALLGENERATE");
         Type("TELEPORT");
         Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Lair").OnClick();
@@ -27,6 +28,19 @@ public class BossTests : GameTest
         // The spawner leaves the fight alone while the loading screen still shows.
         TickUntil(() => ScreenFader.Instance.loadingScreenImage.alpha <= 0.01f, 600);
         return FloorGenerator.FindByGuid(bossFloor.guid).GetComponentInChildren<BossSpawner>();
+    }
+
+    // The boss floor entered, then the player walks in: the entrance plays and the fight starts.
+    internal static BossSpawner EnterBossFight(string floorName, System.Action before = null)
+    {
+        BossSpawner spawner = EnterBossFloor(floorName, before);
+        Player.ReqSetPosition(spawner.transform.position + Vector3.down * 3, true);
+        Tick(5);
+        Assert.True(spawner.IsBossBattleInProgress);
+        TickUntil(() => spawner.bossAI.enabled, 1800);
+        Tick();
+        Assert.False(spawner.bossObject.IsInvulnerable);
+        return spawner;
     }
 
     static void WalkIn(BossSpawner spawner)

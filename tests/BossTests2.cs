@@ -13,24 +13,6 @@ using static CombatTests;
 /// </summary>
 public class BossTests2 : GameTest
 {
-    static BossSpawner EnterBossFloor(string floorName)
-    {
-        StartHost();
-        Type("BOSSALLGENERATE");
-        Type("TELEPORT");
-        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Lair").OnClick();
-        FloorData lair = DungeonManager.Instance.FindFloorByName("Lair_Entrance");
-        TickUntil(() => Player.currentFloorGuid == lair.guid, 900);
-        FloorData bossFloor = DungeonManager.Instance.FindFloorByName(floorName);
-        Assert.Contains(bossFloor.guid, lair.connectionToOtherFloors);
-
-        Player.MoveFloorViaWorldmap(bossFloor.guid, false, "FLOORSTARTING");
-        TickUntil(() => Player.currentFloorGuid == bossFloor.guid, 900);
-        Assert.Equal(bossFloor.guid, Player.currentFloorGuid);
-        TickUntil(() => ScreenFader.Instance.loadingScreenImage.alpha <= 0.01f, 600);
-        return FloorGenerator.FindByGuid(bossFloor.guid).GetComponentInChildren<BossSpawner>();
-    }
-
     /// <summary>A hit the player took, noted when it landed (damage instances are pooled and reused).</summary>
     record Taken(CombatBehaviour origin, string projectile, EDamageType damageType, float damage);
 
@@ -47,7 +29,7 @@ public class BossTests2 : GameTest
     [InlineData("Boss_OinkKing", "Bullet_MonsterShot")]
     public void BossFightStartsHurtsThePlayerWithItsPatternAndEndsWithTheReward(string floorName, string patternObject)
     {
-        BossSpawner spawner = EnterBossFloor(floorName);
+        BossSpawner spawner = BossTests.EnterBossFloor(floorName);
         PlayerAvatar player = Player;
         UnitAvatar boss = spawner.bossObject;
         UnitAI_BossBasic ai = spawner.bossAI;
@@ -85,7 +67,7 @@ public class BossTests2 : GameTest
     [Fact]
     public void OinkKingWalksToItsSeatAlternatesBulletHellAndRockFallThenCallsChiefs()
     {
-        BossSpawner spawner = EnterBossFloor("Boss_OinkKing");
+        BossSpawner spawner = BossTests.EnterBossFloor("Boss_OinkKing");
         UnitAvatar king = spawner.bossObject;
         List<Taken> hits = LogHits(Player);
         Player.ReqSetPosition(spawner.transform.position + Vector3.down * 3, true);

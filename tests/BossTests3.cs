@@ -11,31 +11,6 @@ using static CombatTests;
 /// </summary>
 public class BossTests3 : GameTest
 {
-    static BossSpawner EnterBossFloor(string floorName, System.Action before = null)
-    {
-        StartHost();
-        before?.Invoke();
-        Type("BOSSALLGENERATE");
-        Type("TELEPORT");
-        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Lair").OnClick();
-        FloorData lair = DungeonManager.Instance.FindFloorByName("Lair_Entrance");
-        TickUntil(() => Player.currentFloorGuid == lair.guid, 900);
-        FloorData bossFloor = DungeonManager.Instance.FindFloorByName(floorName);
-        Player.MoveFloorViaWorldmap(bossFloor.guid, false, "FLOORSTARTING");
-        TickUntil(() => Player.currentFloorGuid == bossFloor.guid, 900);
-        TickUntil(() => ScreenFader.Instance.loadingScreenImage.alpha <= 0.01f, 600);
-        BossSpawner spawner = FloorGenerator.FindByGuid(bossFloor.guid).GetComponentInChildren<BossSpawner>();
-
-        // The player walks in; the entrance plays and the fight starts.
-        Player.ReqSetPosition(spawner.transform.position + Vector3.down * 3, true);
-        Tick(5);
-        Assert.True(spawner.IsBossBattleInProgress);
-        TickUntil(() => spawner.bossAI.enabled, 1800);
-        Tick();
-        Assert.False(spawner.bossObject.IsInvulnerable);
-        return spawner;
-    }
-
     static readonly string[] QBossAttacks = { "BasicAttack", "Crack", "Gunpowder", "TreeLaser", "RootExplosion", "GeometryProjectile", "GeometryExplosion" };
 
     /// <summary>The ids of the hits the boss lands on the player from now on.</summary>
@@ -65,7 +40,7 @@ public class BossTests3 : GameTest
     [Fact]
     public void QBossRunsItsPatternsAndItsStagedDeathEndsWithTheReward()
     {
-        BossSpawner spawner = EnterBossFloor("Boss_QBoss");
+        BossSpawner spawner = BossTests.EnterBossFight("Boss_QBoss");
         PlayerAvatar player = Player;
         Unit_QBoss boss = (Unit_QBoss)spawner.bossObject;
 
@@ -94,7 +69,7 @@ public class BossTests3 : GameTest
     public void QBossAdvCountsItsQuartersAndItsWipeSparesThePartyOnceTheHeroIsRescued()
     {
         // The heroes were rescued in an earlier fight: the short clear event, and the hero shields the party.
-        BossSpawner spawner = EnterBossFloor("Boss_QBossAdv", () => SwitchManager.SetDestinySwitch("Chapter5_HeroRescued", true));
+        BossSpawner spawner = BossTests.EnterBossFight("Boss_QBossAdv", () => SwitchManager.SetDestinySwitch("Chapter5_HeroRescued", true));
         PlayerAvatar player = Player;
         Unit_QBoss boss = (Unit_QBoss)spawner.bossObject;
         var environment = (BossEnvironment_QBossAdv)spawner.BossEnvironment;

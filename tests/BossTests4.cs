@@ -12,34 +12,10 @@ using static CombatTests;
 /// </summary>
 public class BossTests4 : GameTest
 {
-    static BossSpawner EnterBossFloor(string floorName)
-    {
-        StartHost();
-        Type("BOSSALLGENERATE");
-        Type("TELEPORT");
-        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Lair").OnClick();
-        FloorData lair = DungeonManager.Instance.FindFloorByName("Lair_Entrance");
-        TickUntil(() => Player.currentFloorGuid == lair.guid, 900);
-        FloorData bossFloor = DungeonManager.Instance.FindFloorByName(floorName);
-        Player.MoveFloorViaWorldmap(bossFloor.guid, false, "FLOORSTARTING");
-        TickUntil(() => Player.currentFloorGuid == bossFloor.guid, 900);
-        TickUntil(() => ScreenFader.Instance.loadingScreenImage.alpha <= 0.01f, 600);
-        BossSpawner spawner = FloorGenerator.FindByGuid(bossFloor.guid).GetComponentInChildren<BossSpawner>();
-
-        // The player walks in; the entrance plays and the fight starts.
-        Player.ReqSetPosition(spawner.transform.position + Vector3.down * 3, true);
-        Tick(5);
-        Assert.True(spawner.IsBossBattleInProgress);
-        TickUntil(() => spawner.bossAI.enabled, 1800);
-        Tick();
-        Assert.False(spawner.bossObject.IsInvulnerable);
-        return spawner;
-    }
-
     [Fact]
     public void AskardChapter2HurtsThePlayerChangesPhaseAtHalfHpAndItsDeathEndsTheFight()
     {
-        BossSpawner spawner = EnterBossFloor("Boss_Askard_Chapter2");
+        BossSpawner spawner = BossTests.EnterBossFight("Boss_Askard_Chapter2");
         PlayerAvatar player = Player;
         var boss = (Unit_Askard_Chapter2)spawner.bossObject;
         UnitAI_BossBasic ai = spawner.bossAI;
@@ -100,7 +76,7 @@ public class BossTests4 : GameTest
     [Fact]
     public void AskardChapter3RunsItsDarknessAmongItsPatternsAndItsDeathEndsTheFight()
     {
-        BossSpawner spawner = EnterBossFloor("Boss_Askard_Chapter3");
+        BossSpawner spawner = BossTests.EnterBossFight("Boss_Askard_Chapter3");
         PlayerAvatar player = Player;
         var boss = (Unit_Askard_Chapter3)spawner.bossObject;
         UnitAI_BossBasic ai = spawner.bossAI;

@@ -11,29 +11,12 @@ using static CombatTests;
 /// </summary>
 public class BossTests5 : GameTest
 {
-    static BossSpawner EnterBossFloor(string floorName, System.Action before = null)
-    {
-        StartHost();
-        before?.Invoke();
-        Type("BOSSALLGENERATE");
-        Type("TELEPORT");
-        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Lair").OnClick();
-        FloorData lair = DungeonManager.Instance.FindFloorByName("Lair_Entrance");
-        TickUntil(() => Player.currentFloorGuid == lair.guid, 900);
-        FloorData bossFloor = DungeonManager.Instance.FindFloorByName(floorName);
-        Assert.Contains(bossFloor.guid, lair.connectionToOtherFloors);
-        Player.MoveFloorViaWorldmap(bossFloor.guid, false, "FLOORSTARTING");
-        TickUntil(() => Player.currentFloorGuid == bossFloor.guid, 900);
-        TickUntil(() => ScreenFader.Instance.loadingScreenImage.alpha <= 0.01f, 600);
-        return FloorGenerator.FindByGuid(bossFloor.guid).GetComponentsInChildren<BossSpawner>().First();
-    }
-
     static readonly string[] QQBossAttacks = { "MeleeAttack", "BlinkAttack", "BulletHell", "SatelliteAttack", "AreaCrack", "LineGroundAreaAttack", "DiamondExplosion", "PowerCrystalSuccessAttack" };
 
     [Fact]
     public void QQBossRunsItsPatternsRaisesTentaclesAndItsSealingHandsTheFightToQQQBoss()
     {
-        BossSpawner spawner = EnterBossFloor("Boss_QQBoss");
+        BossSpawner spawner = BossTests.EnterBossFloor("Boss_QQBoss");
         PlayerAvatar player = Player;
         var boss = (Unit_QQBoss)spawner.bossObject;
         Assert.True(boss.IsInvulnerable);

@@ -243,8 +243,8 @@ public class UI_MultiplayerPanel : UIBase, IUIPlayerSettable
 
         versionText.text = Loc.Convert(versionString.ToString(), "VERSION", Application.version);
 
-        // Entering MultiZone is hidden during a run and while the player is already on the
-        // MultiZone floor.
+        // Entering MultiZone is hidden during a run, while the player is already on the MultiZone
+        // floor and where the run has no MultiZone (the prologue).
         var isEnterMultiZonePossible = true;
 
         if (DungeonManager.Instance.isRunStarted)
@@ -254,7 +254,7 @@ public class UI_MultiplayerPanel : UIBase, IUIPlayerSettable
         else
         {
             var floorData = DungeonManager.Instance.FindFloorByName("MultiZone");
-            if (playerAvatar.currentFloorGuid == floorData.guid)
+            if (floorData == null || playerAvatar.currentFloorGuid == floorData.guid)
             {
                 isEnterMultiZonePossible = false;
             }

@@ -34,7 +34,7 @@ public class DungeonTests : GameTest
         FloorData[] b = stage.GenerateStage(null, 7, 0, true, true, false, "", 0);
         FloorData[] c = stage.GenerateStage(null, 8, 2, true, true, false, "", 0);
 
-        Assert.Equal(new[] { "Prologue_Start", "Prologue_Dungeon" }, a.Select(f => f.name));
+        Assert.Equal(new[] { "Prologue_Start", "Prologue_Dungeon", "TheRabbittownPrologue2" }, a.Select(f => f.name));
         Assert.All(a, f => Assert.Equal(stage.name, f.stageName));
         Assert.Equal(a.Select(f => f.seed), b.Select(f => f.seed));
         Assert.NotEqual(a.Select(f => f.seed), c.Select(f => f.seed));
@@ -43,7 +43,7 @@ public class DungeonTests : GameTest
         Assert.False(a[0].isHidden);
         Assert.True(a[1].isHidden);
         Assert.Equal(-1, a[1].nodeProgress);
-        Assert.Equal(new[] { 2, 2 }, c.Select(f => f.globalY));
+        Assert.Equal(new[] { 2, 2, 2 }, c.Select(f => f.globalY));
         Assert.Equal(stage.firstFloor.GetComponent<NetworkIdentity>().assetId, a[0].prefabAssetId);
     }
 

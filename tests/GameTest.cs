@@ -31,6 +31,10 @@ public abstract class GameTest : IDisposable
         EngineLoop.Reset();
         // The engine's random numbers start from the same seed too, so a test plays the same way whatever ran before.
         UnityEngine.Random.InitState(RunSeed);
+        // So the boss clears that a test's run applies (their ids come from those numbers) are new to it, as to a new
+        // process.
+        ((HashSet<int>)typeof(BossSpawner).GetField("clientAppliedClearRandomIDs",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         SaveManager.Release();
         SaveFolder.Clear();
         Application.logMessageReceived += OnLog;

@@ -139,7 +139,8 @@ namespace UnityEngine
         internal override void OnAttached()
         {
             base.OnAttached();
-            if (!s_Canvases.Contains(this))
+            // An asset's canvas is no screen's: only the scene's canvases are kept, so dropped assets don't stay.
+            if (!gameObject.m_IsAsset && !s_Canvases.Contains(this))
             {
                 s_Canvases.Add(this);
             }

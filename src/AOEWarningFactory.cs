@@ -37,9 +37,6 @@ public class AOEWarningFactory : MonoBehaviour
     private bool isGenericWarning;
     private SpriteFx startFx;
 
-    public float Elapsed => elapsed;
-    public bool IsEnded => ended;
-
     private void Awake()
     {
         // The scene's factory object; generic warnings made by CreateAOEWarning don't replace it.

@@ -125,10 +125,6 @@ public class ActiveSkill : NetworkBehaviour
 
     public ActiveSkillEntity Entity { get; private set; }
 
-    public bool IsStarted => isStarted;
-
-    public bool IsDespawned => isDespawned;
-
     #region Tooltip
 
     /// <summary>
@@ -199,15 +195,6 @@ public class ActiveSkill : NetworkBehaviour
     public virtual bool HasSequenceAction => false;
 
     public virtual Sprite SequenceActionIcon => null;
-
-    public void StartSequenceAction()
-    {
-        if (!HasSequenceAction || !isStarted || isDespawned)
-        {
-            return;
-        }
-        OnStartSequenceAction();
-    }
 
     protected virtual void OnStartSequenceAction()
     {

@@ -8,9 +8,4 @@ public class BoxArea : MonoBehaviour
     public Vector2 offset = Vector2.zero;
     public Vector2 size = Vector2.one;
 
-    private void OnDrawGizmos()
-    {
-        Gizmos.color = Color.cyan;
-        Gizmos.DrawWireCube(transform.position + (Vector3)offset, size);
-    }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Steamworks;
 using UnityEngine;
 using HeathenEngineering.SteamworksIntegration.API;
@@ -146,59 +147,17 @@ public static class CostumeDatabase
     }
 
     /// <summary>
-    /// Whether Steam reports the Dungreed costume DLC (the dlcAppId of the Dungreed costumes)
-    /// installed for this account; false without Steam.
+    /// Whether Steam reports the DLC of a costume of the DLC type installed for this account: the costume asked
+    /// about, or the first costume of that type with an app id; false without Steam.
     /// </summary>
-    public static bool IsDungreedDlcOwned()
+    public static bool IsDungreedDlcOwned(CostumeEntity costume = null)
     {
         if (!App.Initialized)
         {
             return false;
         }
-        foreach (CostumeEntity costume in costumeDictionary.Values)
-        {
-            if (costume.costumeType == ECostumeUnlockType.Dungreed && costume.dlcAppId != 0)
-            {
-                return SteamApps.BIsDlcInstalled(new AppId_t(costume.dlcAppId));
-            }
-        }
-        return false;
+        costume ??= costumeDictionary.Values.FirstOrDefault(c => c.costumeType == ECostumeUnlockType.Dungreed && c.dlcAppId != 0);
+        return costume && costume.dlcAppId != 0 && SteamApps.BIsDlcInstalled(new AppId_t(costume.dlcAppId));
     }
 
-    // 모드 등에서 코스튬을 등록합니다. 이미 존재하는 ID가 있으면 경고 후 무시합니다.
-    public static void Register(CostumeEntity costume)
-    {
-        if (costume == null)
-        {
-            Debug.LogWarning("[BratavexMod] Costume Register: costume is null");
-            return;
-        }
-        if (costumeDictionary.ContainsKey(costume.id))
-        {
-            Debug.LogWarning($"[BratavexMod] Costume Register: id {costume.id} already exists, use Modify()");
-            return;
-        }
-        costumeDictionary[costume.id] = costume;
-        Debug.Log($"[BratavexMod] Costume registered: {costume.id}");
-    }
-
-    // 기존 코스튬의 필드를 수정합니다.
-    public static void Modify(string id, Action<CostumeEntity> modifier)
-    {
-        if (costumeDictionary.TryGetValue(id, out CostumeEntity costume))
-        {
-            try
-            {
-                modifier.Invoke(costume);
-            }
-            catch (Exception e)
-            {
-                Debug.LogError($"[BratavexMod] Costume Modify {id} failed: {e}");
-            }
-        }
-        else
-        {
-            Debug.LogWarning($"[BratavexMod] Costume Modify: id {id} not found");
-        }
-    }
 }

@@ -13,7 +13,7 @@ public class CostumeEntity : ScriptableObject
 
     [Header("Unlock")]
     public ECostumeUnlockType costumeType = ECostumeUnlockType.Locked;
-    // Steam app id of the DLC that unlocks a Dungreed costume.
+    // Steam app id of the DLC that unlocks a costume of the DLC type.
     public uint dlcAppId;
 
     [Header("Start")]

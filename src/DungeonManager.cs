@@ -992,7 +992,7 @@ public class DungeonManager : NetworkBehaviour
         {
             List<string> questNodeList = new List<string>();
             var canEnterDungeon = true;
-            if (CombatManager.Instance.CurrentPlayer.localDataStorage.mainQuestProgress < 11)
+            if (CombatManager.Instance.CurrentPlayer.localDataStorage.mainQuestProgress == (int)EMainQuestProgress.DOING_MAIN_QUEST)
             { //메인 퀘스트 수행중일 경우 
                 var currentMainQuest = CombatManager.Instance.CurrentPlayer.localDataStorage.GetCurrentMainQuestNode(); //현재 진행중인 퀘스트 조회
                 if (currentMainQuest.Count > 0)
@@ -1261,11 +1261,25 @@ public class DungeonManager : NetworkBehaviour
     /// <param name="randomPosition">각 플레이어의 스폰 좌표를 약간 다르게 함</param>
     /// <param name="leaveTrainingSchool">현재 플레이어가 있는 곳이 훈련 시던에 속해 있을경우 퇴장을 시도함</param>
     /// <param name="loadingScreen">로딩 스크린 타입</param>
+    /// <param name="isStairsMove">taken as the stairs take it: every player goes to the floor together (MoveTogether)</param>
+    /// <param name="syncSceneUnits">the units of the scene start over with the players on the new floor: temporary enemy
+    /// relations and the wanderers' warning are reset, as MoveTogether does</param>
     
     public void MoveFloor(PlayerAvatar avatar, string floorGuid, string spawnPoint = "FLOORSTARTING", int loadingScreen = 0, 
         bool recordHistory = true, bool allowSave = true, bool keepPrevFloor = false, 
-        bool randomPosition = false, bool leaveTrainingSchool = false, Vector3? overridePosition = null)
+        bool randomPosition = false, bool leaveTrainingSchool = false, Vector3? overridePosition = null,
+        bool isStairsMove = false, bool syncSceneUnits = false)
     {
+        if (isServer && isStairsMove)
+        {
+            MoveTogether(floorGuid, spawnPoint, loadingScreen, randomPosition: randomPosition);
+            return;
+        }
+        if (isServer && syncSceneUnits)
+        {
+            RuntimeFactionManager.Instance.ResetTempEnemyRelation();
+            wanderersHostileNotified = false;
+        }
         if (isServer) //서버일 경우(호스트 or 싱글플레이) 서버는 바로 호출
         {
             LocalMoveFloor(avatar, floorGuid, spawnPoint,

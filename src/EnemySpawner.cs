@@ -209,11 +209,4 @@ public class EnemySpawner : NetworkBehaviour
         OnClear?.Invoke();
     }
 
-    private void OnDrawGizmosSelected()
-    {
-        Gizmos.color = Color.yellow;
-        Vector2 lb = (Vector2)transform.position + detectArea_lb;
-        Vector2 rt = (Vector2)transform.position + detectArea_rt;
-        Gizmos.DrawWireCube((lb + rt) * 0.5f, rt - lb);
-    }
 }

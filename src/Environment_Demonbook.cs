@@ -48,15 +48,6 @@ public class Environment_Demonbook : NetworkBehaviour
         ApplyVisuals();
     }
 
-    private void OnDrawGizmos()
-    {
-        Gizmos.color = Color.magenta;
-        foreach (var zone in zones)
-        {
-            Gizmos.DrawWireCube(transform.position + (Vector3)((zone.bottomLeft + zone.topRight) * 0.5f), zone.topRight - zone.bottomLeft);
-        }
-    }
-
     [Server]
     public void ActivateZoneOnServer(UnitAvatar boss, float damage)
     {

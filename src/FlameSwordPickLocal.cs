@@ -156,7 +156,7 @@ public class FlameSwordPickLocal : MonoBehaviour
         if (comboEffect && comboEffect.Networkavatar)
         {
             targetPosition = startPosition;
-            if(comboEffect.Networkavatar.GetCustomStatUnsafe("FLAMESWORDRETURN") > 0)
+            if(comboEffect.Networkavatar.GetCustomStatUnsafe(CAttacher.Stat_FlameSwordReturn) > 0)
             {
                 returnMagnetic = true;
             }

@@ -184,9 +184,9 @@ public class KeywordEntity : ScriptableObject, ITooltip
 		return stringBuilder.ToString();
 	}
 
-	public string Convert_Details(bool useColor = true, bool useSprite = true)
+	public string Convert_Details(bool useColor = true, bool useSprite = true, bool newLine = false)
 	{
-		return Convert(useColor, useSprite, isDetails: true);
+		return Convert(useColor, useSprite, isDetails: true) + (newLine ? "\n" : "");
 	}
 
 	public string GetIcon()

@@ -11,11 +11,6 @@ public class NewWeapon : MonoBehaviour
 
     public WeaponController Owner { get; private set; }
 
-    public void SetOwner(WeaponController owner)
-    {
-        Owner = owner;
-    }
-
     public void Fire(int fireId)
     {
         onFire?.Invoke(fireId);

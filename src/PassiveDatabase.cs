@@ -62,37 +62,4 @@ public static class PassiveDatabase
         return new List<PassiveEntity>(passiveList);
     }
 
-    // 모드 등에서 패시브를 등록합니다. 이미 존재하는 ID가 있으면 경고 후 무시합니다.
-    public static void Register(PassiveEntity passive)
-    {
-        if (passive == null)
-        {
-            Debug.LogWarning("[BratavexMod] Passive Register: passive is null");
-            return;
-        }
-        if (Add(passive, true))
-        {
-            Debug.Log($"[BratavexMod] Passive registered: {passive.id}");
-        }
-    }
-
-    // 기존 패시브의 필드를 수정합니다.
-    public static void Modify(ulong id, Action<PassiveEntity> modifier)
-    {
-        if (passiveDictionary.TryGetValue(id, out PassiveEntity passive))
-        {
-            try
-            {
-                modifier.Invoke(passive);
-            }
-            catch (Exception e)
-            {
-                Debug.LogError($"[BratavexMod] Passive Modify {id} failed: {e}");
-            }
-        }
-        else
-        {
-            Debug.LogWarning($"[BratavexMod] Passive Modify: id {id} not found");
-        }
-    }
 }

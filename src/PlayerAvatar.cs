@@ -451,21 +451,6 @@ public class PlayerAvatar : UnitAvatar
         Revive(MaxHp);
     }
 
-    /// <summary>
-    /// Revival by another player: every client is told who revived whom.
-    /// </summary>
-    [Server]
-    public void ReviveFromOtherPlayer(PlayerAvatar doctor, float hpAmount)
-    {
-        if (!IsDead)
-        {
-            return;
-        }
-
-        Revive(hpAmount);
-        RpcReviveFromOtherPlayer(doctor);
-    }
-
     [ClientRpc]
     private void RpcReviveFromOtherPlayer(PlayerAvatar doctor)
     {

@@ -42,8 +42,6 @@ public abstract class ProjectileBase : NetworkBehaviour
 
     private bool isDespawned;
 
-    public bool IsDespawned => isDespawned;
-
     /// <summary>
     /// How many targets the projectile has hit since it was spawned.
     /// </summary>

@@ -35,8 +35,13 @@ public class ProjectileSpawner<T> where T : ProjectileBase
         tPrefabsByName.Clear();
     }
 
-    public T Spawn(GameObject key, Vector3 pos, bool canBeTransparentOnMultiplayer, EDamageFromType fromType, string damageId, float damage, int staggeringLevel, float externalForcePower, UnitAvatar owner, long targetTeam, float height = 0f, Vector2 motionDataBegin = default, Vector2 motionDataEnd = default, List<CombatBehaviour> sharedTarget = null, Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null, float rangeBonus = 0f, EDamageElementalType elementalType = EDamageElementalType.Physical, bool showSwingFx = true)
+    public T Spawn(GameObject key, Vector3 pos, bool canBeTransparentOnMultiplayer, EDamageFromType fromType, string damageId, float damage, int staggeringLevel, float externalForcePower, UnitAvatar owner, long targetTeam, float height = 0f, Vector2 motionDataBegin = default, Vector2 motionDataEnd = default, List<CombatBehaviour> sharedTarget = null, Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack = null, float rangeBonus = 0f, EDamageElementalType elementalType = EDamageElementalType.Physical, bool showSwingFx = true,
+        bool needNetworkSpawn = true, int poolSize = 0, float lifeTime = 0f, float radius = 0f)
     {
+        // Every projectile here is spawned on the network (its server decides its hits and its end) and none is
+        // pooled, so needNetworkSpawn and poolSize change nothing; lifeTime and radius, where given, replace the
+        // bullet's own.
+
         if (key == null)
         {
             Debug.LogError("키는 Null이 될 수 없습니다.");
@@ -50,6 +55,11 @@ public class ProjectileSpawner<T> where T : ProjectileBase
         tInstance.OnSpawn();
         tInstance.Initialize(canBeTransparentOnMultiplayer, fromType, damageId, damage, staggeringLevel,externalForcePower, owner, targetTeam, height, motionDataBegin, motionDataEnd, sharedTarget, onAttack, rangeBonus, elementalType);
         tInstance.showSwingFx = showSwingFx;
+        if (tInstance is Bullet bullet)
+        {
+            if (lifeTime > 0f && bullet.MoveModule) bullet.MoveModule.destroyTimer.time = lifeTime;
+            if (radius > 0f && bullet.attackingCollider is CircleCollider2D circle) circle.radius = radius;
+        }
 
         NetworkServer.Spawn(instance);
         tInstance.OnSpawnFinalized();

@@ -93,37 +93,4 @@ public static class PropDatabase
         return null;
     }
 
-    // 모드 등에서 프롭을 등록합니다. 이미 존재하는 ID가 있으면 경고 후 무시합니다.
-    public static void Register(PropEntity prop)
-    {
-        if (prop == null)
-        {
-            Debug.LogWarning("[BratavexMod] Prop Register: prop is null");
-            return;
-        }
-        if (Add(prop, true))
-        {
-            Debug.Log($"[BratavexMod] Prop registered: {prop.id}");
-        }
-    }
-
-    // 기존 프롭의 필드를 수정합니다. 종류(type)는 바꾸지 않습니다.
-    public static void Modify(string id, Action<PropEntity> modifier)
-    {
-        if (propDictionary.TryGetValue(id, out PropEntity prop))
-        {
-            try
-            {
-                modifier.Invoke(prop);
-            }
-            catch (Exception e)
-            {
-                Debug.LogError($"[BratavexMod] Prop Modify {id} failed: {e}");
-            }
-        }
-        else
-        {
-            Debug.LogWarning($"[BratavexMod] Prop Modify: id {id} not found");
-        }
-    }
 }

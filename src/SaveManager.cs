@@ -217,9 +217,10 @@ public static class SaveManager
     /// <summary>
     /// Copies the data on the calling thread, runs the OnSaveBegin callbacks, then writes on the
     /// thread pool. SaveManagerRunner polls IsSaving for SaveComplete and calls HandleSaveComplete to
-    /// finish the cycle. With no arguments only the profile (Current) is written.
+    /// finish the cycle. With no arguments only the profile (Current) is written. Without useAsync the
+    /// files are written on the calling thread before it returns.
     /// </summary>
-    public static void Save(bool saveCurrent = true, bool saveCurrentRun = false)
+    public static void Save(bool saveCurrent = true, bool saveCurrentRun = false, bool useAsync = true)
     {
         SaveManagerRunner.EnsureRunning();
 
@@ -291,8 +292,6 @@ public static class SaveManager
         // 콜백 호출
         try
         {
-            // With no subscribers there is nothing to call (the game over label subscribes once it
-            // has woken).
             foreach (var d in OnSaveBegin?.GetInvocationList() ?? Array.Empty<Delegate>())
             {
                 // Each subscriber gets its own try, so one failing callback does not stop the
@@ -317,7 +316,7 @@ public static class SaveManager
 
         // Set only after the copies exist. Requests made from here on are queued, not started.
         IsSaving = ESaveState.Saving;
-        UniTask.RunOnThreadPool(async () =>
+        Func<UniTask> write = async () =>
         {
             Debug.Log("저장중..");
             try
@@ -354,7 +353,9 @@ public static class SaveManager
             await UniTask.SwitchToMainThread();
             // Set even when the write failed, so the queue never stalls.
             IsSaving = ESaveState.SaveComplete;
-        }).Forget();
+        };
+        if (useAsync) UniTask.RunOnThreadPool(write).Forget();
+        else write().Forget();
     }
 
     public static void HandleSaveComplete()

@@ -113,7 +113,7 @@ public class ScenarioProp : MonoBehaviour
 
             // No cutscene starts while a game over label is open or a loading screen is showing;
             // the switch stays unplayed and is tried again on the next tick.
-            if (CombatManager.Instance.CurrentPlayer && CombatManager.Instance.CurrentPlayer.loadingScreenType != -1)
+            if (CombatManager.Instance.CurrentPlayer && CombatManager.Instance.CurrentPlayer.loadingScreenType != Loadingscreen.Type.None)
             {
                 valid = false;
             }

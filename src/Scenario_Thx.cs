@@ -74,7 +74,7 @@ public class Scenario_Thx : MonoBehaviour
         try
         {
             SwitchManager.SetDestinySwitch(victoryDestinySwitchNamge, targetState: true, highlight: false);
-            SaveManager.Save();
+            SaveManager.Save(useAsync: true);
         }
         catch (Exception exception)
         {

@@ -60,16 +60,6 @@ public abstract class StageEntity : ScriptableObject
     /// </summary>
     public abstract FloorData[] GenerateStage(DungeonManager dungeon, int seed, int stageOrder, bool createMiracle, bool createAnvil, bool enhancedDisturbance, string bossGenerateParameter, int hardModeAllBoss);
 
-    /// <summary>
-    /// Every prefab the stage can place (for spawning registration and preloading).
-    /// </summary>
-    public HashSet<GameObject> GetAllPrefabs()
-    {
-        var list = new HashSet<GameObject>();
-        GetAllPrefabsInner(list);
-        return list;
-    }
-
     protected virtual void GetAllPrefabsInner(HashSet<GameObject> list)
     {
         if (firstFloor)

@@ -33,7 +33,7 @@ public class StartingFountain : MonoBehaviour
             if (UIManager.Instance.GetElement<UI_TreeShopPurchasePanel>().IsOpened)
                 return;
 
-            if (ScreenFader.Instance == null || ScreenFader.Instance.IsFading || GameCamera.Instance.Observer.loadingScreenType != -1)
+            if (ScreenFader.Instance == null || ScreenFader.Instance.IsFading || GameCamera.Instance.Observer.loadingScreenType != Loadingscreen.Type.None)
                 return;
 
             if (CutScenePlayer.Current == null && !UIManager.Instance.GetElement<UI_MessageBox_MultiImageYes>().IsOpened)

@@ -85,40 +85,4 @@ public static class StatusDatabase
         return new StatusInstance(entity, value);
     }
 
-    // 모드 등에서 스테이터스를 등록합니다. 이미 존재하는 ID가 있으면 경고 후 무시합니다.
-    public static void Register(StatusEntity entity)
-    {
-        if (entity == null)
-        {
-            Debug.LogWarning("[BratavexMod] Status Register: entity is null");
-            return;
-        }
-        if (statusDictionary.ContainsKey(entity.id))
-        {
-            Debug.LogWarning($"[BratavexMod] Status Register: id {entity.id} already exists, use Modify()");
-            return;
-        }
-        statusDictionary[entity.id] = entity;
-        Debug.Log($"[BratavexMod] Status registered: {entity.id}");
-    }
-
-    // 기존 스테이터스의 필드를 수정합니다.
-    public static void Modify(string id, Action<StatusEntity> modifier)
-    {
-        if (statusDictionary.TryGetValue(id, out StatusEntity entity))
-        {
-            try
-            {
-                modifier.Invoke(entity);
-            }
-            catch (Exception e)
-            {
-                Debug.LogError($"[BratavexMod] Status Modify {id} failed: {e}");
-            }
-        }
-        else
-        {
-            Debug.LogWarning($"[BratavexMod] Status Modify: id {id} not found");
-        }
-    }
 }

@@ -54,7 +54,7 @@ public class TimeControlProp : MonoBehaviour
 			if (UIManager.Instance.GetElement<UI_TreeShopPurchasePanel>().IsOpened) return;
 			if (ScreenFader.Instance == null) return;
 			if (ScreenFader.Instance.IsFading) return;
-			if (GameCamera.Instance.Observer.loadingScreenType != -1) return;
+			if (GameCamera.Instance.Observer.loadingScreenType != Loadingscreen.Type.None) return;
 			if (CutScenePlayer.Current != null) return;
 			if (UIManager.Instance.GetElement<UI_MessageBox_MultiImageYes>().IsOpened) return;
 

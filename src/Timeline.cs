@@ -23,20 +23,4 @@ public static class Timeline
         }
     }
 
-    /// <summary>
-    /// True when the method is registered on the timeline.
-    /// </summary>
-    public static bool IsRegistered(MethodInfo method)
-    {
-        return method != null && method.IsDefined(typeof(RegisterAttribute), true);
-    }
-
-    /// <summary>
-    /// The side a registered method runs on; a method without a Scope runs on both.
-    /// </summary>
-    public static EScope GetScope(MethodInfo method)
-    {
-        ScopeAttribute scope = method?.GetCustomAttribute<ScopeAttribute>(true);
-        return scope != null ? scope.Scope : EScope.All;
-    }
 }

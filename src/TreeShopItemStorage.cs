@@ -84,11 +84,6 @@ public class TreeShopItemStorage : NetworkBehaviour
         }
     }
 
-    public int GetPurchasedCount(int id)
-    {
-        return loadedPurchases.TryGetValue(id, out var count) ? count : 0;
-    }
-
     /// <summary>
     /// The money a new run starts with: the default plus what the loaded purchases add.
     /// </summary>

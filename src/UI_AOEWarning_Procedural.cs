@@ -43,14 +43,6 @@ public class UI_AOEWarning_Procedural : UI_AOEWarning
         transform.position = to;
     }
 
-    /// <summary>
-    /// Whether a world point is inside the warned area.
-    /// </summary>
-    public bool Contains(Vector3 worldPoint)
-    {
-        return Shape != null && Shape.Contains(worldPoint - transform.position);
-    }
-
     public override void OnDespawn()
     {
         base.OnDespawn();

@@ -41,12 +41,4 @@ public class UI_AOEWarning_Rectangle : UI_AOEWarning
         transform.rotation = Quaternion.Euler(0f, 0f, angle);
     }
 
-    /// <summary>
-    /// Whether a world point is inside the rectangle.
-    /// </summary>
-    public bool Contains(Vector3 worldPoint)
-    {
-        Vector2 local = Quaternion.Euler(0f, 0f, -Angle) * (worldPoint - transform.position);
-        return Mathf.Abs(local.x) <= Size.x * 0.5f && Mathf.Abs(local.y) <= Size.y * 0.5f;
-    }
 }

@@ -21,7 +21,6 @@ public class UI_BossHPBar : UIBase
     bool hiding;
 
     public UnitAvatar Boss => boss;
-    public UnitAI_BossBasic BossAI => bossAI;
 
     public override void OnOpened()
     {

@@ -1653,7 +1653,7 @@ public class UI_CharmTooltip : UI_BaseTooltip, IUIPlayerSettable
                 continue;
             }
 
-            keywordViewer.AddKeyword(entity.Convert_Details(),
+            keywordViewer.AddKeyword(entity.Convert_Details(newLine: false),
                 KeywordDatabase.Convert(entity.Context, false, false, true));
         }
 

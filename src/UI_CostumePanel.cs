@@ -64,7 +64,7 @@ public class UI_CostumePanel : UIBase, IUIPlayerSettable
             case ECostumeUnlockType.Default:
                 return true;
             case ECostumeUnlockType.Dungreed:
-                return CostumeDatabase.IsDungreedDlcOwned() || CostumeDatabase.IsUnlocked(costume.id);
+                return CostumeDatabase.IsDungreedDlcOwned(costume);
             default:
                 return CostumeDatabase.IsUnlocked(costume.id);
         }

@@ -1460,7 +1460,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
                 if (floorData == null) break;
                 // Moves the player to the prologue floor's start point and treats the move as
                 // taking the stairs.
-                DungeonManager.Instance.MoveFloor(playerUnitAvatar, floorData.guid, "STARTINGPOINT");
+                DungeonManager.Instance.MoveFloor(playerUnitAvatar, floorData.guid, "STARTINGPOINT", isStairsMove: true, syncSceneUnits: true);
                 break;
             
             case "ADDEXP":

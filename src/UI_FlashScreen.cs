@@ -15,8 +15,6 @@ public class UI_FlashScreen : UIBase
     private float waitTime;
     private EFlashScreenTImeType timeType = EFlashScreenTImeType.SCALED;
 
-    public Color CurrentColor => flashImage ? flashImage.color : Color.clear;
-
     /// <summary>
     /// A panel's own flash (inside another panel, such as the sephirite reward's) is that panel's;
     /// looking the flash screen up by type gives the screen's one.

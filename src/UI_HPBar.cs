@@ -23,7 +23,6 @@ public class UI_HPBar : MonoBehaviour
     int lastMaxHp = int.MinValue;
     int lastShield = int.MinValue;
 
-    public UnitAvatar Target => target;
     public bool IsCarrotHeartShown { get; private set; }
 
     void LateUpdate()

@@ -28,9 +28,6 @@ public class UI_HUDLogViewer : UIBase
     private GameLogWriter subscribedWriter;
     private bool transparent = true;
 
-    public IReadOnlyList<LogLine> Logs => logs;
-    public bool IsTransparent => transparent;
-
     private void OnDestroy()
     {
         if (subscribedWriter)

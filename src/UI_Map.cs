@@ -49,13 +49,6 @@ public class UI_Map : MonoBehaviour
     private bool hasBounds;
     private Rect worldBounds;
 
-    public IReadOnlyList<IRoom> Rooms => rooms;
-
-    /// <summary>
-    /// The world area the rooms cover.
-    /// </summary>
-    public Rect WorldBounds => worldBounds;
-
     protected virtual void Awake()
     {
         if (!contentsChild)

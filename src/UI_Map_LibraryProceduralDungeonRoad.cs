@@ -12,7 +12,7 @@ public class UI_Map_LibraryProceduralDungeonRoad : MonoBehaviour, UI_Map.IRoom
     public LibraryFloorGenerator.PassageData Passage { get; private set; }
     public Rect WorldRect { get; private set; }
     // Decides by itself from its two rooms, so it is not revealed by touching a room.
-    public bool IsRoad => false;
+    public bool IsRoad => true;
 
     // World position of the floor's origin (the parent room's corner minus its tile position).
     private Vector2 floorOrigin;

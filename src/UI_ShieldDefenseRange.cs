@@ -12,8 +12,6 @@ public class UI_ShieldDefenseRange : UI_ObjectPoolable
 
     private UnitAvatar owner;
 
-    public UnitAvatar Owner => owner;
-
     public override EUIObjectPoolingParent GetParent() => EUIObjectPoolingParent.GroundWorld;
 
     public void Initialize(UnitAvatar owner)

@@ -14,7 +14,6 @@ public class UI_SignMessage : UIBase
     Transform target;
     float height;
 
-    public Transform Target => target;
     public string Message => messageText ? messageText.text : "";
 
     public void Open(Transform target, string message, Sprite sprite, float height)

@@ -27,7 +27,6 @@ public class UI_SpeechBubble_NonPool : MonoBehaviour
     private float height;
 
     public string SpeechText { get; private set; } = "";
-    public bool IsShowing => delay <= 0f && elapsed < showTime;
 
     public void Initialize(float initialDelay, string _nameText, string _speechText, float _showTime, bool _showFront, bool _typing = false)
     {

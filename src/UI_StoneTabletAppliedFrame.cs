@@ -13,10 +13,6 @@ public class UI_StoneTabletAppliedFrame : MonoBehaviour
     public Image placedImage;
     public GameObject charmFrame;
 
-    public bool IsLVUp => lvUpObject && lvUpObject.activeSelf;
-    public bool IsLVDown => lvDownObject && lvDownObject.activeSelf;
-    public bool IsPlaced => placedImage && placedImage.gameObject.activeSelf;
-
     public void HideAll()
     {
         LVUpSetActive(false);

@@ -21,7 +21,6 @@ public class UI_TutorialViewer : MonoBehaviour
     private readonly List<GameObject> shown = new List<GameObject>();
 
     public int CurrentPage { get; private set; }
-    public int PageCount => Mathf.Max(texts.Length, images.Length);
 
     private void Awake()
     {

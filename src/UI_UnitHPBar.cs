@@ -21,9 +21,6 @@ public class UI_UnitHPBar : MonoBehaviour
     UnitAvatar target;
     bool hiding;
 
-    public UnitAvatar Target => target;
-    public bool IsShown => gameObject.activeSelf && !hiding;
-
     void LateUpdate()
     {
         if (!target)

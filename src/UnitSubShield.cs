@@ -24,9 +24,6 @@ public class UnitSubShield : MonoBehaviour
     private UnitAvatar owner;
     private bool isGuardAvailable = true;
 
-    public UnitAvatar Owner => owner;
-    public bool IsGuardAvailable => isGuardAvailable;
-
     /// <summary>
     /// Direction from the unit to the shield; the side the shield guards.
     /// </summary>

@@ -236,17 +236,20 @@ public class Unit_OinkTotem : UnitAvatar
             Bullet.Pool.Spawn(
                 key: bulletPrefab,
                 pos: startFrom,
-                canBeTransparentOnMultiplayer: false,
+                needNetworkSpawn: false,
                 fromType: EDamageFromType.DirectAttack,
                 damageId: "BasicAttack",
                 damage: RequestStandardDamage(),
-                staggeringLevel: 25,
-                externalForcePower: 1.0f,
+                poolSize: 25,
+                lifeTime: 1.0f,
                 owner: this,
                 targetTeam: GetHostileFactionLayers(EDamageFromType.DirectAttack),
-                height: 0.25f,
+                radius: 0.25f,
                 motionDataBegin: startFrom,
-                motionDataEnd: to);
+                motionDataEnd: to,
+                canBeTransparentOnMultiplayer: false,
+                staggeringLevel: 1,
+                externalForcePower: 1f);
         }
     }
 

@@ -16,14 +16,6 @@ public class WeaponBasic : MonoBehaviour
 
     public float MaximumDamage => maximumDamage + additionalMaximumDamage;
 
-    /// <summary>
-    /// A random damage between the minimum and the raised maximum.
-    /// </summary>
-    public float GetDamage()
-    {
-        return Random.Range(minimumDamage, Mathf.Max(minimumDamage, MaximumDamage));
-    }
-
     public virtual void OnEquipped(WeaponController owner)
     {
         Owner = owner;

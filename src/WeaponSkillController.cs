@@ -41,16 +41,6 @@ public class WeaponSkillController : MonoBehaviour
         equippedSkills.Remove(equipped);
     }
 
-    /// <summary>
-    /// Uses the skill in the slot: it must be off cooldown and its cost affordable.
-    /// </summary>
-    public ECanUseSkillResult UseSkill(int index)
-    {
-        ECanUseSkillResult result = TryUseSkill(index);
-        OnUsedSkill?.Invoke(result);
-        return result;
-    }
-
     private ECanUseSkillResult TryUseSkill(int index)
     {
         if (index < 0 || index >= equippedSkills.Count || !unitAvatar)

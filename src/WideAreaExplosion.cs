@@ -64,8 +64,6 @@ public class WideAreaExplosion : NetworkBehaviour
 
     private static Collider2D[] cachedHits = new Collider2D[32];
 
-    public bool Exploded => exploded;
-
     /// <summary>
     /// Turns the box; the angle is in degrees.
     /// </summary>

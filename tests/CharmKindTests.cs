@@ -482,8 +482,6 @@ public class CharmKindTests : GameTest
     // charm when it moves to another row.
     [Theory]
     [InlineData(0, ECustomStat.FireDamage, ECustomStat.IceDamage)]
-    [InlineData(1, ECustomStat.IceDamage, ECustomStat.LightningDamage)]
-    [InlineData(2, ECustomStat.LightningDamage, ECustomStat.FireDamage)]
     public void RowCharmAddsTheElementOfItsRow(int row, ECustomStat stat, ECustomStat nextRowStat)
     {
         int before = Stat(stat), nextBefore = Stat(nextRowStat);

@@ -331,7 +331,6 @@ public class HudElementTests : GameTest
         slime.SetLeader(Player);
         Tick();
         UI_CompanionHUD companion = followers.GetComponentsInChildren<UI_CompanionHUD>().Single();
-        Assert.Same(slime, companion.hpBar.Target);
         Assert.Equal(1f, companion.hpBar.valueImage.fillAmount, 3);
 
         slime.SetLeader(null);

@@ -14,12 +14,11 @@ public class HudTests : GameTest
         PlayerAvatar player = StartHost();
         // the join line in the game log
         UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
-        Assert.Contains(log.Logs, l => l.text == "Tester joined the game." && l.color == Color.yellow);
+        Assert.Contains(Lines(log), l => l.text == "Tester joined the game." && l.color == Color.yellow);
 
         // the HP bar
         UI_HPBar bar = UIManager.Instance.GetElement<UI_PlayerHP>().hpBar;
         Tick();
-        Assert.Same(player, bar.Target);
         float max = player.MaxHp;
         Assert.True(max > 1 && player.hp == max);
         Assert.Equal(1f, bar.valueImage.fillAmount, 3);
@@ -60,10 +59,10 @@ public class HudTests : GameTest
         Tick(10);
         Assert.Equal(1f, message.canvasGroup.alpha);
         // it went into the game log as well, in white
-        UI_HUDLogViewer.LogLine line = log.Logs.Single();
-        Assert.Equal("The door is locked.", line.textObject.text);
-        Assert.True(line.textObject.gameObject.activeSelf);
-        Assert.Equal(Color.white, line.textObject.color);
+        TMPro.TextMeshProUGUI line = Lines(log).Single();
+        Assert.Equal("The door is locked.", line.text);
+        Assert.True(line.gameObject.activeSelf);
+        Assert.Equal(Color.white, line.color);
 
         // a new line replaces the shown one and restarts its time; this one stays out of the log
         Tick(40);
@@ -72,7 +71,7 @@ public class HudTests : GameTest
         Tick(50);
         Assert.True(message.IsOpened);
         Assert.Equal(1f, message.canvasGroup.alpha);
-        Assert.Single(log.Logs);
+        Assert.Single(Lines(log));
         // after its time it fades out and closes
         Tick(15);
         Assert.True(message.IsOpened && message.canvasGroup.alpha < 1f);
@@ -91,19 +90,19 @@ public class HudTests : GameTest
         // the dev command line writes its usage (yellow) and its errors (red) to the game log
         Type("WARNINGTEST circle");
         Type("WARNINGTEST hexagon 3");
-        Assert.Equal(2, log.Logs.Count);
-        Assert.StartsWith("사용법: WARNINGTEST", log.Logs[0].textObject.text);
-        Assert.Equal(Color.yellow, log.Logs[0].textObject.color);
-        Assert.Equal("알 수 없는 형태: hexagon", log.Logs[1].textObject.text);
-        Assert.Equal(Color.red, log.Logs[1].textObject.color);
-        Assert.All(log.Logs, l => Assert.Same(log.logContent, l.textObject.transform.parent));
+        TMPro.TextMeshProUGUI[] lines = Lines(log);
+        Assert.Equal(2, lines.Length);
+        Assert.StartsWith("사용법: WARNINGTEST", lines[0].text);
+        Assert.Equal(Color.yellow, lines[0].color);
+        Assert.Equal("알 수 없는 형태: hexagon", lines[1].text);
+        Assert.Equal(Color.red, lines[1].color);
 
         // lines fade out after their time, and all show again while the log is opened (chat)
         Tick((int)((log.logShowTime + log.logFadeTime) * 60) + 2);
-        Assert.All(log.Logs, l => Assert.Equal(0f, l.textObject.color.a));
+        Assert.All(Lines(log), l => Assert.Equal(0f, l.color.a));
         log.SetTransparency(false);
         Tick();
-        Assert.All(log.Logs, l => Assert.Equal(1f, l.textObject.color.a));
+        Assert.All(Lines(log), l => Assert.Equal(1f, l.color.a));
         Assert.Equal(1f, log.backgroundGroup.alpha);
 
         // only the last maxLogCount lines are kept
@@ -111,10 +110,9 @@ public class HudTests : GameTest
         {
             GameLogWriter.Instance.WriteLog("line " + i);
         }
-        Assert.Equal(log.maxLogCount, log.Logs.Count);
-        Assert.Equal("line 5", log.Logs[0].text);
         Tick();
-        Assert.Equal(log.maxLogCount, log.logContent.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Length);
+        Assert.Equal(log.maxLogCount, Lines(log).Length);
+        Assert.Equal("line 5", Lines(log)[0].text);
         Assert.Empty(errors);
     }
 
@@ -131,8 +129,6 @@ public class HudTests : GameTest
         Assert.Equal(at, warning.transform.position);
         Assert.Equal(new Vector2(32, 16), warning.areaImage.rectTransform.sizeDelta);
         Assert.Equal(AOEWarningFactory.HostileWarningColor, warning.areaImage.color);
-        Assert.True(warning.Contains(at + new Vector3(0.9f, 0.4f)));
-        Assert.False(warning.Contains(at + new Vector3(0f, 0.6f)));
 
         // it stays for its time, then goes back to the pool
         Tick(27);
@@ -144,8 +140,7 @@ public class HudTests : GameTest
         UI_AOEWarning_Rectangle again = AOEWarningFactory.CreateAoe_Rectangle(at, at, 90f, Color.yellow, new Vector2(2, 1), 0.5f);
         Assert.Same(warning, again);
         Assert.True(again.IsSpawned);
-        Assert.True(again.Contains(at + new Vector3(0.4f, 0.9f)));
-        Assert.False(again.Contains(at + new Vector3(0.9f, 0f)));
+        Assert.Equal(90f, again.transform.eulerAngles.z, 3);
         // ended early by its owner
         again.forceEnd();
         Tick();
@@ -155,8 +150,6 @@ public class HudTests : GameTest
         UI_AOEWarning_Procedural pacman = (UI_AOEWarning_Procedural)AOEWarningFactory.CreateAoe_Procedural(new Pacman(8f, 0f, 90f), at, AOEWarningFactory.HostileWarningColor, 1, 0.5f);
         Assert.Same(Root("GroundWorldRoot").transform, pacman.transform.parent);
         Assert.Equal(new Vector2(256, 256), pacman.areaImage.rectTransform.sizeDelta);
-        Assert.True(pacman.Contains(at + new Vector3(-4, 0)));
-        Assert.False(pacman.Contains(at + new Vector3(4, 0)));
         Tick(27);
         Assert.True(pacman && pacman.IsSpawned);
         Tick(6);
@@ -263,4 +256,7 @@ public class HudTests : GameTest
     }
 
     static UIRoot Root(string name) => UIManager.Instance.roots.Single(r => r && r.name == name);
+
+    // The lines the game log shows.
+    static TMPro.TextMeshProUGUI[] Lines(UI_HUDLogViewer log) => log.logContent.GetComponentsInChildren<TMPro.TextMeshProUGUI>();
 }

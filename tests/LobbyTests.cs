@@ -192,7 +192,8 @@ public class LobbyTests : GameTest
     #region Purchases
 
     // The stand-in account owns no purchase: the host's player is not marked as an early access buyer (its
-    // earliest purchase time is 0), and a DLC costume stays locked until unlocked in game.
+    // earliest purchase time is 0), and a costume of the DLC type is not available even when the save marks it
+    // unlocked.
     [Fact]
     public void PurchaseAndDlcChecksRefuseAnUnpaidAccount()
     {
@@ -201,10 +202,9 @@ public class LobbyTests : GameTest
         dlcCostume.id = "NetTestDlcCostume";
         dlcCostume.costumeType = ECostumeUnlockType.Dungreed;
         dlcCostume.dlcAppId = 2500000;
-        CostumeDatabase.Register(dlcCostume);
+        CostumeDatabase.UnlockCostume(dlcCostume.id);
 
         Assert.False(player.GetComponent<PlayerSpawner>().isEAPlayer);
-        Assert.False(CostumeDatabase.IsDungreedDlcOwned());
         Assert.False(UI_CostumePanel.IsAvailable(dlcCostume));
     }
 

@@ -80,7 +80,7 @@ public class MapTests : GameTest
         panel.Open();
         panel.Show(player.currentFloorGuid);
         Assert.Same(floor.mapInstance, panel.CurrentMap);
-        UI_Map.IRoom[] rooms = panel.CurrentMap.Rooms.Where(r => !r.IsRoad).ToArray();
+        UI_Map.IRoom[] rooms = panel.CurrentMap.GetComponentsInChildren<UI_Map.IRoom>(true).Where(r => !r.IsRoad).ToArray();
         Assert.Equal(floor.CreateHUDMapUI().Count(), rooms.Length);
         Assert.True(rooms.Single(r => r.WorldRect.Contains(player.transform.position)).gameObject.activeSelf);
         Assert.Contains(rooms, r => !r.gameObject.activeSelf);

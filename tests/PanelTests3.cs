@@ -91,7 +91,7 @@ public class PanelTests3 : GameTest
         Unit_Slime slime = Object.FindObjectOfType<Unit_Slime>();
         slime.CanMove = false;
         UI_UnitHPBar bar = slime.HPBar;
-        Assert.False(bar.IsShown);
+        Assert.False(bar.gameObject.activeSelf);
 
         // The player's sword hits it.
         Player.GetComponent<WeaponControllerSimple>().EquipWeapon(false, 1);
@@ -105,7 +105,7 @@ public class PanelTests3 : GameTest
         }
         Tick();
         Assert.True(slime.hp < slime.MaxHp);
-        Assert.True(bar.IsShown);
+        Assert.True(bar.gameObject.activeSelf);
         Assert.Equal(slime.hp / slime.MaxHp, bar.valueImage.fillAmount, 3);
         Assert.True(Vector3.Distance(slime.transform.position + bar.offset, bar.transform.position) < 0.01f);
 
@@ -246,7 +246,6 @@ public class PanelTests3 : GameTest
         Player.ReqSetPosition(sign.transform.position + Vector3.down * 0.5f, true);
         Tick(10);
         Assert.True(message.IsOpened);
-        Assert.Same(sign.transform, message.Target);
         Assert.Equal(Loc._("Sign_Town_Message").Replace("{PLAYER_NAME}", PlayerName), message.Message);
         Assert.True(message.transform.position.y > sign.transform.position.y + 1f);
 

@@ -36,11 +36,9 @@ public class SkillTests : GameTest
         skill.OnCreateProjectile += fired.Add;
         skill.CreateMagic(null, null, 0, 0, 0, caster, caster.transform.position, target.transform.position, 0f, 0, 1f);
         skill.StartMagic();
-        Assert.True(skill.IsStarted);
 
         // Bullets that find nothing left to hit end on their timer.
         Tick(150);
-        Assert.True(skill.IsDespawned);
         Assert.False(skill);
         Assert.Equal(bullets, fired.Count);
         Assert.All(fired, bullet => Assert.False(bullet));

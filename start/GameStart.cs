@@ -159,6 +159,25 @@ public static class GameStart
             ui.AddAction(name, InputActionType.Button, binding);
         }
         ui.AddAction("RightStickScroll", InputActionType.Value);
+        // The gamepad's bindings beside the keyboard's and mouse's, and the two control schemes.
+        foreach (var (name, binding) in new[]
+        {
+            ("Player/Move", "<Gamepad>/leftStick"), ("Player/Aim", "<Gamepad>/rightStick"), ("Player/Fire", "<Gamepad>/rightTrigger"),
+            ("Player/SubFire", "<Gamepad>/leftTrigger"), ("Player/Dash", "<Gamepad>/buttonSouth"), ("Player/Interactive", "<Gamepad>/buttonWest"),
+            ("Player/Reload", "<Gamepad>/buttonNorth"), ("Player/UseItem", "<Gamepad>/buttonEast"), ("Player/Ping", "<Gamepad>/rightStickPress"),
+            ("Player/ActivateCastMode", "<Gamepad>/leftShoulder"), ("Player/SelectNextQuickSlotItem", "<Gamepad>/rightShoulder"),
+            ("Player/OpenCharacterStatusPanel", "<Gamepad>/dpad/up"), ("Player/OpenStatsPanel", "<Gamepad>/dpad/left"),
+            ("Player/OpenPassivePanel", "<Gamepad>/dpad/right"), ("Player/OpenMapPanel", "<Gamepad>/dpad/down"), ("Player/OpenPresetPanel", "<Gamepad>/select"),
+            ("UI/Navigate", "<Gamepad>/leftStick"), ("UI/Submit", "<Gamepad>/buttonSouth"), ("UI/Cancel", "<Gamepad>/buttonEast"),
+            ("UI/PrevTab", "<Gamepad>/leftShoulder"), ("UI/NextTab", "<Gamepad>/rightShoulder"), ("UI/PrevTabUI", "<Gamepad>/leftTrigger"),
+            ("UI/NextTabUI", "<Gamepad>/rightTrigger"), ("UI/RotateItem", "<Gamepad>/buttonNorth"), ("UI/ThrowItem", "<Gamepad>/buttonWest"),
+            ("UI/EngraveTablet", "<Gamepad>/rightStickPress"), ("UI/ShowDetailTooltip", "<Gamepad>/leftStickPress"), ("UI/RightStickScroll", "<Gamepad>/rightStick"),
+        })
+        {
+            asset.FindAction(name, true).AddBinding(binding);
+        }
+        asset.AddControlScheme("Keyboard&Mouse").WithRequiredDevice("<Keyboard>").WithRequiredDevice("<Mouse>");
+        asset.AddControlScheme("Gamepad").WithRequiredDevice("<Gamepad>");
         return asset;
     }
 
@@ -260,6 +279,107 @@ public static class GameStart
     }
 
     public static Button FindButton(string name) => UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name == name);
+
+    /// <summary>
+    /// A shown UI element: "Name" the first of that name, "Name[n]" the n-th (from 1, in the order of the
+    /// hierarchy), "Name[x,y]" the inventory icon of that cell, "Name[text]" the one that shows that text.
+    /// </summary>
+    public static GameObject FindElement(string element)
+    {
+        int open = element.IndexOf('[');
+        string name = open < 0 ? element : element.Substring(0, open);
+        string which = open < 0 ? null : element.Substring(open + 1).TrimEnd(']');
+        List<GameObject> named = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == name).ToList();
+        List<int> Order(Transform t) => t.parent ? Order(t.parent).Append(t.GetSiblingIndex()).ToList() : new List<int> { t.GetSiblingIndex() };
+        int Compare(List<int> a, List<int> b) => a.Zip(b, (x, y) => x.CompareTo(y)).FirstOrDefault(c => c != 0) is int c && c != 0 ? c : a.Count.CompareTo(b.Count);
+        named.Sort((a, b) => Compare(Order(a.transform), Order(b.transform)));
+        string[] cell = which?.Split(',');
+        if (which == null) return named.FirstOrDefault();
+        if (int.TryParse(which, out int n)) return named.ElementAtOrDefault(n - 1);
+        if (cell.Length == 2 && int.TryParse(cell[0], out int x) && int.TryParse(cell[1], out int y))
+        {
+            return named.FirstOrDefault(g => g.GetComponent<UI_NewInventoryIcon>() is UI_NewInventoryIcon icon && icon && icon.X == x && icon.Y == y);
+        }
+        return named.FirstOrDefault(g => g.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text != null && t.text.Contains(which, StringComparison.OrdinalIgnoreCase)) ||
+            g.GetComponentsInChildren<Text>().Any(t => t.text != null && t.text.Contains(which, StringComparison.OrdinalIgnoreCase)));
+    }
+
+    /// <summary>
+    /// Clicks an element as the pointer would: a button as Click(Button) does; else pointer down, up and click go
+    /// to the first of it or its parents that handles each. False if it is not shown.
+    /// </summary>
+    public static bool Click(GameObject element)
+    {
+        if (!element || !element.activeInHierarchy) return false;
+        if (element.GetComponent<Button>() is Button button && button) return Click(button);
+        PointerEventData pointer = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+        pointer.pointerPress = ExecuteEvents.ExecuteHierarchy(element, pointer, ExecuteEvents.pointerDownHandler);
+        ExecuteEvents.ExecuteHierarchy(element, pointer, ExecuteEvents.pointerUpHandler);
+        ExecuteEvents.ExecuteHierarchy(element, pointer, ExecuteEvents.pointerClickHandler);
+        Tick(1);
+        return true;
+    }
+
+    /// <summary>
+    /// Drags one element onto another with the left button as the event system hands it on: pointer down and
+    /// begin drag on what is dragged, drag, then on release pointer up, drop on the target (or the first of its
+    /// parents that takes a drop) and end drag. False if nothing there can be dragged.
+    /// </summary>
+    public static bool Drag(GameObject from, GameObject to)
+    {
+        GameObject dragged = from && from.activeInHierarchy ? ExecuteEvents.GetEventHandler<IDragHandler>(from) : null;
+        if (!dragged || !to || !to.activeInHierarchy) return false;
+        PointerEventData pointer = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, pointerDrag = dragged };
+        pointer.pointerPress = ExecuteEvents.ExecuteHierarchy(from, pointer, ExecuteEvents.pointerDownHandler);
+        ExecuteEvents.Execute(dragged, pointer, ExecuteEvents.initializePotentialDrag);
+        Tick(1);
+        pointer.dragging = true;
+        ExecuteEvents.Execute(dragged, pointer, ExecuteEvents.beginDragHandler);
+        ExecuteEvents.Execute(dragged, pointer, ExecuteEvents.dragHandler);
+        Tick(1);
+        pointer.pointerEnter = to;
+        ExecuteEvents.Execute(pointer.pointerPress, pointer, ExecuteEvents.pointerUpHandler);
+        ExecuteEvents.ExecuteHierarchy(to, pointer, ExecuteEvents.dropHandler);
+        pointer.dragging = false;
+        ExecuteEvents.Execute(dragged, pointer, ExecuteEvents.endDragHandler);
+        Tick(1);
+        return true;
+    }
+
+    /// <summary>Selects an element in the event system (deselect and select events), as navigation does.</summary>
+    public static bool Select(GameObject element)
+    {
+        if (!element || !element.activeInHierarchy) return false;
+        EventSystem.current.SetSelectedGameObject(element);
+        Tick(1);
+        return true;
+    }
+
+    /// <summary>
+    /// Types a text into the focused input field and submits it as the Enter key does; false if no field has the
+    /// focus.
+    /// </summary>
+    public static bool Type(string text)
+    {
+        TMPro.TMP_InputField field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().FirstOrDefault(f => f.isFocused);
+        if (!field) return false;
+        field.text = text;
+        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
+        Tick(2);
+        return true;
+    }
+
+    /// <summary>
+    /// The control that drives an action from the gamepad (one is plugged in on first use), or from the keyboard
+    /// and mouse (the keyboard itself for an action with no key of its own, as the keys of a composite); null if
+    /// the gamepad has no binding for it.
+    /// </summary>
+    public static InputControl ControlOf(InputAction action, bool pad)
+    {
+        if (pad && Gamepad.current == null) InputSystem.AddDevice<Gamepad>();
+        if (pad) return action.controls.FirstOrDefault(c => c.device is Gamepad);
+        return action.controls.FirstOrDefault(c => c.device is Keyboard || c.device is Mouse) ?? Keyboard.current;
+    }
 
     /// <summary>Clicks a shown, pressable button as the pointer would; false if there is none.</summary>
     public static bool Click(Button button)

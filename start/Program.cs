@@ -3,7 +3,9 @@
 // file is one of its root objects (a prefab, made in file-name order), and a folder named after a file holds
 // the objects made under that one. The start makes them, answers the title as a player would and presses its
 // start button (a host), then types each line of standard input into the game's own dev command line; lines
-// that start with ':' are the host's own (:help lists them). GameStart holds the part the tests share.
+// that start with ':' are the host's own (:help lists them). With --title it stops at the title and the input
+// lines answer it, until the player exists. Each new line of the game's log is written out. GameStart holds the
+// part the tests share.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,8 +31,10 @@ public static class Program
             if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) errors++;
         };
         SceneManager.buildScene += GameStart.BuildScene;
+        EngineLoop.EndOfFrame += PrintGameLog;
         GameStart.BuildScene(SceneManager.GetActiveScene());
-        StartHost();
+        bool atTitle = args.Contains("--title");
+        if (!atTitle) StartHost();
 
         string line;
         while (!Application.quitRequested && (line = Console.ReadLine()) != null)
@@ -47,6 +51,11 @@ public static class Program
             {
                 Debug.LogException(e);
             }
+            if (atTitle && NetworkClient.localPlayer != null)
+            {
+                atTitle = false;
+                HostUp(true);
+            }
         }
 
         Application.Quit();
@@ -60,9 +69,10 @@ public static class Program
 
     // The title answered as a player does and its start button pressed (GameStart.PressStart); then the run's
     // first floor is made and the player taken there.
-    static void StartHost()
+    static void StartHost() => HostUp(GameStart.PressStart());
+
+    static void HostUp(bool pressed)
     {
-        bool pressed = GameStart.PressStart();
         PlayerAvatar avatar = pressed ? GameStart.WaitForPlayer() : null;
         if (avatar == null)
         {
@@ -73,6 +83,22 @@ public static class Program
         Console.WriteLine("start: host up, " + avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)"));
     }
 
+    static UI_HUDLogViewer logViewer;
+    static UI_HUDLogViewer.LogLine lastLog;
+
+    // The game's log (the HUD's log viewer): its new lines at the end of each frame. Lines leave it only from the
+    // front, so those after the last one written are new.
+    static void PrintGameLog()
+    {
+        UI_HUDLogViewer viewer = UIManager.Instance ? UIManager.Instance.GetElement<UI_HUDLogViewer>() : null;
+        if (!viewer) return;
+        if (viewer != logViewer) lastLog = null;
+        logViewer = viewer;
+        List<UI_HUDLogViewer.LogLine> logs = viewer.Logs.ToList();
+        for (int i = logs.IndexOf(lastLog) + 1; i < logs.Count; i++) Console.WriteLine("log: " + logs[i].text);
+        if (logs.Count > 0) lastLog = logs[logs.Count - 1];
+    }
+
     #endregion
 
     #region Input lines
@@ -80,22 +106,32 @@ public static class Program
     static void HostCommand(string[] words)
     {
         string rest = string.Join(" ", words.Skip(1));
+        bool pad = words.Length > 2 && words[words.Length - 1] == "pad";
         switch (words.Length > 0 ? words[0].ToLowerInvariant() : "")
         {
             case "tick":
                 Tick(words.Length > 1 ? int.Parse(words[1]) : 1);
                 break;
             case "press":
-                GameStart.Press(rest);
+                Press(GameStart.Actions.FindAction(words[1], true), pad);
                 break;
             case "hold":
-                Hold(GameStart.Actions.FindAction(words[1], true), words.Length > 2 ? words[2] : null);
+                Hold(GameStart.Actions.FindAction(words[1], true), words.Length > 2 && words[2] != "pad" ? words[2] : null, pad);
                 break;
             case "release":
-                Release(GameStart.Actions.FindAction(rest, true));
+                Release(GameStart.Actions.FindAction(words[1], true));
                 break;
             case "click":
-                if (!GameStart.Click(GameStart.FindButton(rest))) Console.WriteLine("start: no button " + rest + " to press");
+                if (!GameStart.Click(GameStart.FindElement(rest))) Console.WriteLine("start: no " + rest + " to press");
+                break;
+            case "drag":
+                if (!GameStart.Drag(GameStart.FindElement(words[1]), GameStart.FindElement(words[2]))) Console.WriteLine("start: can't drag " + rest);
+                break;
+            case "select":
+                if (!GameStart.Select(GameStart.FindElement(rest))) Console.WriteLine("start: no " + rest + " to select");
+                break;
+            case "type":
+                if (!GameStart.Type(rest)) Console.WriteLine("start: no input field has the focus");
                 break;
             case "print":
                 Print(rest.Length > 0 ? rest : "player");
@@ -104,32 +140,54 @@ public static class Program
                 Application.Quit();
                 break;
             default:
-                Console.WriteLine("start: host lines: :tick [frames], :press <action>, :hold <action> [x[,y]], :release <action>, " +
-                    ":click <button>, :print player|money|ui|scene|<object or UI element>, :quit; actions: " +
+                Console.WriteLine("start: host lines: :tick [frames], :press <action> [pad], :hold <action> [x[,y]] [pad], :release <action>, " +
+                    ":click <element>, :drag <element> <element>, :select <element>, :type <text>, " +
+                    ":print player|money|ui|scene|scheme|<object or UI element>, :quit; an element is Name, Name[n], Name[x,y] or Name[text]; actions: " +
                     string.Join(" ", GameStart.Actions.actionMaps.SelectMany(m => m.actions).Select(a => a.ToString())));
                 break;
         }
     }
 
+    // Taps an action as its key (or the gamepad's button) would.
+    static void Press(InputAction action, bool pad)
+    {
+        InputControl control = GameStart.ControlOf(action, pad);
+        if (control == null)
+        {
+            Console.WriteLine("start: the gamepad has no binding for " + action);
+            return;
+        }
+        action.Press(control);
+        Tick(1);
+        action.Release(control);
+        Tick(1);
+    }
+
     // Holds a button, or sets a value action (a stick direction "x,y", a float) until released, when it goes
-    // back to its default.
-    static void Hold(InputAction action, string value)
+    // back to its default; from the keyboard and mouse, or the gamepad.
+    static void Hold(InputAction action, string value, bool pad)
     {
         float[] v = value?.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        InputControl control = GameStart.ControlOf(action, pad);
+        if (control == null)
+        {
+            Console.WriteLine("start: the gamepad has no binding for " + action);
+            return;
+        }
         if (v == null)
         {
-            action.Press();
-            releases[action] = () => action.Release();
+            action.Press(control);
+            releases[action] = () => action.Release(control);
         }
         else if (v.Length == 1)
         {
-            action.SetValue(v[0]);
-            releases[action] = () => action.SetValue(0f);
+            action.SetValue(v[0], control);
+            releases[action] = () => action.SetValue(0f, control);
         }
         else
         {
-            action.SetValue(new Vector2(v[0], v[1]));
-            releases[action] = () => action.SetValue(Vector2.zero);
+            action.SetValue(new Vector2(v[0], v[1]), control);
+            releases[action] = () => action.SetValue(Vector2.zero, control);
         }
         Tick(1);
     }
@@ -160,6 +218,9 @@ public static class Program
             case "ui":
                 Console.WriteLine("ui: " + string.Join(" | ", UIManager.Instance.AllControlStack.Select(g => string.Join(", ", g.Select(c => c.name)))) +
                     (UIManager.Instance.CurrentControlStack == null ? "(no panel holds control)" : ""));
+                return;
+            case "scheme":
+                Console.WriteLine("scheme: " + (ControlsChangeHandler.Current ? ControlsChangeHandler.Current.CurrentControlScheme : "none"));
                 return;
             case "scene":
                 Console.WriteLine("scene " + SceneManager.GetActiveScene().name + ":");

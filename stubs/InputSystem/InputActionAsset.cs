@@ -1,6 +1,6 @@
-// Stand-in for Unity's Input System (UnityEngine.InputSystem): InputActionMap, InputActionAsset and
-// InputActionReference, with the setup calls (AddActionMap, AddAction) the start uses to build the game's
-// actions in code, and the binding overrides the options panel saves.
+// Stand-in for Unity's Input System (UnityEngine.InputSystem): InputActionMap, InputActionAsset, its control
+// schemes and InputActionReference, with the setup calls (AddActionMap, AddAction, AddControlScheme) the start uses
+// to build the game's actions in code, and the binding overrides the options panel saves.
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
@@ -56,8 +56,17 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
+        internal readonly List<InputControlScheme> m_ControlSchemes = new List<InputControlScheme>();
 
         public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(m_Maps.ToArray());
+
+        public ReadOnlyArray<InputControlScheme> controlSchemes => new ReadOnlyArray<InputControlScheme>(m_ControlSchemes.ToArray());
+
+        public InputControlScheme? FindControlScheme(string name)
+        {
+            int index = m_ControlSchemes.FindIndex(s => string.Equals(s.name, name, StringComparison.OrdinalIgnoreCase));
+            return index >= 0 ? m_ControlSchemes[index] : (InputControlScheme?)null;
+        }
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
@@ -130,6 +139,32 @@ namespace UnityEngine.InputSystem
         }
     }
 
+    // A control scheme: the devices it plays with ("<Keyboard>", "<Mouse>"; "<Gamepad>").
+    public struct InputControlScheme
+    {
+        internal string[] m_DevicePaths;
+
+        public string name { get; internal set; }
+
+        public bool SupportsDevice(InputDevice device)
+        {
+            foreach (string path in m_DevicePaths ?? new string[0])
+            {
+                if (InputSystem.IsFirstLayoutBasedOnSecond(device.layout, path.Trim('<', '>'))) return true;
+            }
+            return false;
+        }
+
+        public static InputControlScheme? FindControlSchemeForDevice<TSchemes>(InputDevice device, TSchemes schemes) where TSchemes : IEnumerable<InputControlScheme>
+        {
+            foreach (InputControlScheme scheme in schemes)
+            {
+                if (scheme.SupportsDevice(device)) return scheme;
+            }
+            return null;
+        }
+    }
+
     public class InputActionReference : ScriptableObject
     {
         InputAction m_Action;
@@ -175,6 +210,35 @@ namespace UnityEngine.InputSystem
         {
             action.m_Bindings.Add(new InputBinding(path, action.name));
             action.BindingsChanged();
+        }
+
+        public static ControlSchemeSyntax AddControlScheme(this InputActionAsset asset, string name)
+        {
+            asset.m_ControlSchemes.Add(new InputControlScheme { name = name, m_DevicePaths = new string[0] });
+            return new ControlSchemeSyntax(asset, asset.m_ControlSchemes.Count - 1);
+        }
+
+        public readonly struct ControlSchemeSyntax
+        {
+            readonly InputActionAsset m_Asset;
+            readonly int m_Index;
+
+            internal ControlSchemeSyntax(InputActionAsset asset, int index)
+            {
+                m_Asset = asset;
+                m_Index = index;
+            }
+
+            public ControlSchemeSyntax WithRequiredDevice(string controlPath)
+            {
+                InputControlScheme scheme = m_Asset.m_ControlSchemes[m_Index];
+                List<string> paths = new List<string>(scheme.m_DevicePaths) { controlPath };
+                scheme.m_DevicePaths = paths.ToArray();
+                m_Asset.m_ControlSchemes[m_Index] = scheme;
+                return this;
+            }
+
+            public InputControlScheme Done() => m_Asset.m_ControlSchemes[m_Index];
         }
     }
 

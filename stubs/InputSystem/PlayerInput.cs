@@ -1,7 +1,9 @@
 // Stand-in for Unity's Input System (UnityEngine.InputSystem): PlayerInput, which holds the player's actions and
 // current control scheme and hands on every action callback (onActionTriggered) and scheme change
 // (onControlsChanged), as with Unity's "Invoke C# Events" behaviour. The start wires the game's handlers to
-// the actions and sets defaultControlScheme ("Keyboard&Mouse" on the desktop).
+// the actions and sets defaultControlScheme ("Keyboard&Mouse" on the desktop). As with Unity's automatic scheme
+// switching, an action driven by a device the current scheme does not play with (a gamepad's button while on
+// "Keyboard&Mouse") switches to the asset's scheme for that device first.
 using System;
 
 namespace UnityEngine.InputSystem
@@ -64,6 +66,16 @@ namespace UnityEngine.InputSystem
             m_Hooked = null;
         }
 
-        void HandOn(InputAction.CallbackContext context) => onActionTriggered?.Invoke(context);
+        void HandOn(InputAction.CallbackContext context)
+        {
+            InputDevice device = context.control?.device;
+            InputControlScheme? current = device != null ? m_Actions.FindControlScheme(currentControlScheme) : null;
+            if (device != null && (current == null || !current.Value.SupportsDevice(device)))
+            {
+                InputControlScheme? scheme = InputControlScheme.FindControlSchemeForDevice(device, m_Actions.controlSchemes);
+                if (scheme != null) SwitchCurrentControlScheme(scheme.Value.name, device);
+            }
+            onActionTriggered?.Invoke(context);
+        }
     }
 }

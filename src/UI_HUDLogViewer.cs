@@ -28,6 +28,9 @@ public class UI_HUDLogViewer : UIBase
     private GameLogWriter subscribedWriter;
     private bool transparent = true;
 
+    // The lines shown, oldest first (the start prints the new ones).
+    public IReadOnlyList<LogLine> Logs => logs;
+
     private void OnDestroy()
     {
         if (subscribedWriter)

@@ -14,7 +14,7 @@ public class DevCommandTests2 : GameTest
 {
     static string FloorName => GameCamera.Instance.CurrentSeeingFloor.name.Replace("(Clone)", "");
 
-    static void StartInTown()
+    internal static void StartInTown()
     {
         StartHost();
         Type("CHAPTER");

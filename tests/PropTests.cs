@@ -80,7 +80,7 @@ public class PropTests : GameTest
     }
 
     // The mouse held on the target a few frames, so the weapon turns to it.
-    static void AimAt(Component target)
+    internal static void AimAt(Component target)
     {
         for (int i = 0; i < 5; i++)
         {
@@ -142,7 +142,7 @@ public class PropTests : GameTest
     }
 
     // The player walks up to the object and presses the interaction key.
-    static void InteractWith(Component target)
+    internal static void InteractWith(Component target)
     {
         Player.ReqSetPosition(target.transform.position + Vector3.down * 0.5f, true);
         Tick(10);

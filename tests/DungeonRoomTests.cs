@@ -1,0 +1,221 @@
+using System.Linq;
+using HeathenEngineering.SteamworksIntegration;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// What the dungeon's data sets out on a hosted game: generated floors with their hidden, combat and library
+/// rooms, jars and chests with their drops, a jail key and its door, a portal and a door, and the town's
+/// achievements.
+/// </summary>
+public class DungeonRoomTests : GameTest
+{
+    static DungeonManager Dungeon => DungeonManager.Instance;
+
+    static FloorGenerator Start => DungeonTests.FloorOf("Prologue_Start");
+
+    static GameObject Place(string id, Vector3 offset, int randomID = 1)
+    {
+        return Start.CreateProp(randomID, PropDatabase.FindPropById(id), Player.transform.position + offset, Vector3.one);
+    }
+
+    /// <summary>
+    /// The player taken to the first floor of the stage that <paramref name="pick"/> takes, once it is generated.
+    /// </summary>
+    static TileFloorGenerator EnterFloorOfStage(string stage, System.Func<FloorData, bool> pick)
+    {
+        Dungeon.LoadStage(stage);
+        FloorData data = Dungeon.generatedFloors.Values.First(f => f.stageName == stage && pick(f));
+        Dungeon.MoveFloor(Player, data.guid);
+        TickUntil(() => Player.currentFloorGuid == data.guid && ((TileFloorGenerator)FloorGenerator.FindByGuid(data.guid)).GenerateSuccess, 3000);
+        return (TileFloorGenerator)FloorGenerator.FindByGuid(data.guid);
+    }
+
+    static void SwingAt(Component target)
+    {
+        for (int swing = 0; swing < 4 && target; swing++)
+        {
+            PropTests.AimAt(target);
+            Press("Player/Fire");
+            Tick(40);
+        }
+    }
+
+    [Fact]
+    public void HiddenRoomOfAGeneratedFloorIsBrokenOpenByAWeaponWithItsMessageAndReward()
+    {
+        StartHost();
+        TileFloorGenerator floor = EnterFloorOfStage("Prologue_Depths", f => f.hiddenRoomCount > 0);
+        HiddenRoomTriggerCollider trigger = Object.FindObjectOfType<HiddenRoomTriggerCollider>();
+        HiddenRoomRewardSpawner reward = Object.FindObjectOfType<HiddenRoomRewardSpawner>();
+        Assert.NotNull(trigger);
+        Assert.NotNull(reward);
+        // The way in is walled where the dug corridor ends.
+        Vector3Int cell = floor.wall.WorldToCell(trigger.transform.position) + Vector3Int.down;
+        Assert.NotNull(floor.wall.GetTile(cell));
+
+        Type("ADDWEAPON 2");
+        Player.ReqSetPosition(trigger.transform.position + Vector3.up, true);
+        Tick(2);
+        SwingAt(trigger);
+
+        Assert.False(trigger);
+        Assert.Null(floor.wall.GetTile(cell));
+        Assert.Equal("You found a hidden room!", UIManager.Instance.GetElement<UI_SystemMessage>().messageText.text);
+        Assert.True(AchievementData.Get("FOUND_HIDDEN_ROOM").IsAchieved);
+        // The room's reward stands where its spawner is.
+        Assert.Contains(Object.FindObjectsOfType<BreakableProp>(), p => Vector3.Distance(p.transform.position, reward.transform.position) < 4f);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void LibraryFloorIsGeneratedWhenThePlayerEntersItsStage()
+    {
+        StartHost();
+        Dungeon.LoadStageAndMove("Prologue_Library");
+        FloorData data = Dungeon.FindFloorByName("Library_Stacks");
+        TickUntil(() => Player.currentFloorGuid == data.guid, 900);
+
+        var floor = (LibraryFloorGenerator)FloorGenerator.FindByGuid(data.guid);
+        TickUntil(() => floor.GenerateSuccess, 900);
+        Assert.True(floor.GenerateSuccess);
+        Assert.InRange(Vector3.Distance(floor.FindSpawnPoint("FLOORSTARTING").SpawnPoint, Player.transform.position), 0f, 1f);
+        // Its two combat rooms each hold a wave spawner.
+        Assert.Equal(2, Object.FindObjectsOfType<RandomEnemyPhaseSpawner>().Length);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void CombatRoomStartsItsWavesLocksItsDoorsAndArmsItsTrapUntilCleared()
+    {
+        StartHost();
+        EnterFloorOfStage("Prologue_Depths", f => f.name == "Depths_Battle" && f.hiddenRoomCount == 0);
+        Trap_Spike trap = Object.FindObjectOfType<Trap_Spike>();
+        RandomEnemyPhaseSpawner spawner = Object.FindObjectsOfType<RandomEnemyPhaseSpawner>()
+            .Single(s => Inside(s, trap.transform.position));
+        RoomDoor[] doors = Object.FindObjectsOfType<RoomDoor>();
+        Assert.False(spawner.isSpawned);
+        Assert.All(doors, d => Assert.False(d.isClosed));
+        float hp = Player.hp;
+
+        // Stepping into the room onto its trap.
+        Player.ReqSetPosition(trap.transform.position, true);
+        TickUntil(() => trap.isAvailable, 300);
+        Assert.True(spawner.isSpawned);
+        Assert.Contains(doors, d => d.isClosed);
+        Assert.True(trap.isAvailable);
+        TickUntil(() => Player.hp <= hp - 30f, 300);
+        Assert.True(Player.hp <= hp - 30f);
+
+        // Each wave is slain until none is left.
+        for (int i = 0; i < 20 && !spawner.isCleared; i++)
+        {
+            foreach (UnitAvatar unit in Object.FindObjectsOfType<UnitAvatar>().Where(u => !(u is PlayerAvatar) && !u.IsDead))
+            {
+                unit.ApplyDamage(DamageInstance.GetDamage(Player, "Test", unit.transform.position, -1L, 100000f));
+            }
+            Tick(30);
+        }
+        Tick(5);
+        Assert.True(spawner.isCleared);
+        Assert.All(doors, d => Assert.False(d.isClosed));
+        Assert.False(trap.isAvailable);
+    }
+
+    static bool Inside(RandomEnemyPhaseSpawner s, Vector3 p)
+    {
+        return p.x >= s.detectArea_lb.x && p.y >= s.detectArea_lb.y && p.x <= s.detectArea_rt.x && p.y <= s.detectArea_rt.y;
+    }
+
+    [Fact]
+    public void GoldJarBrokenByAWeaponDropsExperienceThePlayerPicksUpAndItsLoot()
+    {
+        StartHost();
+        LevelController level = Player.GetComponent<LevelController>();
+        PlayerSpawner spawner = Player.spawner;
+        int exp = level.currentExp;
+        int sapphire = spawner.sapphireInRun;
+        Type("ADDWEAPON 2");
+        BreakableProp jar = Place("Breakable_GoldJar", new Vector3(1.2f, 0f)).GetComponent<BreakableProp>();
+
+        SwingAt(jar);
+        Assert.True(jar.IsBroken);
+        Tick(180);
+
+        Assert.Equal(exp + 50, level.currentExp);
+        Assert.Equal(sapphire + 1, spawner.sapphireInRun);
+        Assert.Equal(2, Object.FindObjectsOfType<Item>().Count(i => i.itemEntityID == 200));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void MoneyChestBrokenOpenSpillsItsLoot()
+    {
+        StartHost();
+        BreakableProp chest = Place("MoneyChest", new Vector3(2f, 0f)).GetComponent<BreakableProp>();
+
+        chest.ApplyDamage(DamageInstance.GetDamage(Player, "Test", chest.transform.position, -1L, 50f));
+
+        Assert.True(chest.IsBroken);
+        Assert.Equal(3, Object.FindObjectsOfType<Item>().Count(i => i.itemEntityID == 200));
+        Assert.NotEmpty(Object.FindObjectsOfType<Exp>());
+    }
+
+    [Fact]
+    public void JailDoorStaysLockedUntilItsKeyIsTaken()
+    {
+        StartHost();
+        GoatGate gate = Place("JailDoor", new Vector3(4f, 0f)).GetComponent<GoatGate>();
+        JailKey key = Place("JailKey", new Vector3(-4f, 0f)).GetComponent<JailKey>();
+        Tick(2);
+
+        PropTests.InteractWith(gate);
+        Tick(10);
+        Assert.False(gate.isOpened);
+        Assert.Equal("It is locked.", UIManager.Instance.GetElement<UI_SystemMessage>().messageText.text);
+
+        PropTests.InteractWith(key);
+        Tick(30);
+        Assert.True(SwitchManager.GetSwitch("JailKey_Acquired"));
+        Assert.False(key.interactable.enabled);
+
+        PropTests.InteractWith(gate);
+        Tick(10);
+        Assert.True(gate.isOpened);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void PortalAndDoorTakeThePlayerWhereTheyLead()
+    {
+        StartHost();
+        TeleportTogether portal = Place("TeleportTogether", new Vector3(3f, 0f)).GetComponent<TeleportTogether>();
+        Tick(2);
+        PropTests.InteractWith(portal);
+        Tick(5);
+        Assert.Equal(portal.transform.position + portal.offset, Player.transform.position);
+
+        DeepCaveRootDoor door = Place("DeepCaveRootDoor", new Vector3(0f, 2f)).GetComponent<DeepCaveRootDoor>();
+        Tick(2);
+        PropTests.InteractWith(door);
+        Tick(2);
+        Assert.True(door.isStartMoving);
+        FloorData entrance = null;
+        TickUntil(() => (entrance = Dungeon.FindFloorByName("Depths_Entrance")) != null && Player.currentFloorGuid == entrance.guid, 900);
+        Assert.Equal(entrance.guid, Player.currentFloorGuid);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void TownUnlocksTheAchievementOfASetSwitchOnArrival()
+    {
+        StartHost();
+        SwitchManager.SetDestinySwitch("AchievementCleared_NoFruitSkewer", true);
+        Assert.False(AchievementData.Get("NO_FRUIT_SKEWER").IsAchieved);
+
+        DevCommandTests2.StartInTown();
+
+        Assert.True(AchievementData.Get("NO_FRUIT_SKEWER").IsAchieved);
+        Assert.False(AchievementData.Get("NO_DIMENSION_POCKET").IsAchieved);
+    }
+}

@@ -200,9 +200,9 @@ public class DungeonRoomTests : GameTest
         PropTests.InteractWith(door);
         Tick(2);
         Assert.True(door.isStartMoving);
-        FloorData entrance = null;
-        TickUntil(() => (entrance = Dungeon.FindFloorByName("Depths_Entrance")) != null && Player.currentFloorGuid == entrance.guid, 900);
-        Assert.Equal(entrance.guid, Player.currentFloorGuid);
+        FloorData library = null;
+        TickUntil(() => (library = Dungeon.FindFloorByName("Library_Stacks")) != null && Player.currentFloorGuid == library.guid, 900);
+        Assert.Equal(library.guid, Player.currentFloorGuid);
         Assert.Empty(errors);
     }
 

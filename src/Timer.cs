@@ -97,10 +97,12 @@ public class Timer
     }
 
     /// <summary>
-    /// Adds to the elapsed time without going past the duration.
+    /// Adds to the elapsed time without going past the duration; a timer with resetOnTime that ran out
+    /// (on an earlier frame's Update) starts again from zero first.
     /// </summary>
     public void AddTimer(float deltaTime)
     {
+        RestartIfRanOut();
         timer = Mathf.Min(timer + deltaTime, time);
     }
 
@@ -109,7 +111,17 @@ public class Timer
     /// </summary>
     public void AddTimerNoLimit(float deltaTime)
     {
+        RestartIfRanOut();
         timer += deltaTime;
+    }
+
+    private void RestartIfRanOut()
+    {
+        if (resetOnTime && activeCount > 0)
+        {
+            timer = 0f;
+            activeCount = 0;
+        }
     }
 
     /// <summary>

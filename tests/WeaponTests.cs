@@ -108,9 +108,9 @@ public class WeaponTests : GameTest
         Assert.False(crossbow.isReloading);
         Assert.Equal(6, crossbow.ammoInCurrentMagazine);
 
-        // A shot after a pause waits out one fire interval (0.08 s).
+        // A tap after a pause shoots at once (the fire interval, 0.08 s, has long passed).
         Action("Fire").Press();
-        AimAt(slime, 8);
+        AimAt(slime, 1);
         Action("Fire").Release();
         AimAt(slime, 10);
         Assert.Equal(5, crossbow.ammoInCurrentMagazine);
@@ -162,6 +162,40 @@ public class WeaponTests : GameTest
         Assert.Equal(0, weapons.currentWeaponSwing);
         AimAt(slime, 16);
         Assert.Equal(-1, weapons.currentWeaponSwing);
+        Assert.Equal(slime.MaxHp - 18f, slime.hp);
+        Assert.Empty(errors);
+    }
+
+    // Sub fire sheathes the katana (its sheath clip tells the weapon the sheath began, then that the blade is in);
+    // fire while sheathed draws the sheath attack (6 MP, 2 x 6) once its 0.75 s has passed, not a swing; sub fire
+    // again draws the blade, and fire swings (6).
+    [Fact]
+    public void KatanaSheathesAndDrawsTheSheathAttack()
+    {
+        WeaponControllerSimple weapons = Equip(5, out PlayerAvatar player);
+        WeaponSimple_Katana katana = Assert.IsType<WeaponSimple_Katana>(weapons.currentWeapon);
+        UnitAvatar slime = RootedSlime(player.transform.position + new Vector3(1.2f, 0));
+        AimAt(slime, 50);
+
+        Press("SubFire");
+        AimAt(slime, 20);
+        Assert.True(katana.sheathStateEnabled);
+        Assert.True(katana.isBladeSheathed);
+        Assert.False(katana.isSheathAnimationRunning);
+
+        Press("Fire");
+        AimAt(slime, 2);
+        Assert.Equal(player.MaxMp - 6, player.MP);
+        AimAt(slime, 20);
+        Assert.Equal(slime.MaxHp - 12f, slime.hp);
+        Assert.Equal(-1, weapons.currentWeaponSwing);
+
+        Press("SubFire");
+        AimAt(slime, 20);
+        Assert.False(katana.sheathStateEnabled);
+        Assert.False(katana.isBladeSheathed);
+        Press("Fire");
+        AimAt(slime, 30);
         Assert.Equal(slime.MaxHp - 18f, slime.hp);
         Assert.Empty(errors);
     }

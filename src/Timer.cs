@@ -2,8 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// Counts elapsed time up to <see cref="time"/>. Update adds the frame's time and answers whether the
-/// timer has run out; a timer with resetOnTime starts counting again from zero on the Update after the
-/// one that ran out, so Check and Ratio still read "full" for the rest of that frame. Without
+/// timer has run out; a timer with resetOnTime starts counting again from zero on the next Update or
+/// AddTimer after the one that ran out, so Check and Ratio still read "full" for the rest of that frame. Without
 /// resetOnTime it stays full (Update keeps answering true) until SetTimer or Ratio restarts it.
 /// </summary>
 [System.Serializable]

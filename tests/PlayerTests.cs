@@ -1,5 +1,7 @@
+using System.Linq;
 using Mirror;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -115,6 +117,86 @@ public class PlayerTests : GameTest
         Assert.False(weapons.IsCastAnimationRunning);
         Assert.Equal(0, player.blockMoveByInput);
         Assert.Empty(errors);
+    }
+
+    // A level-up (ADDEXP) heals 5% and, with the shrine orb's status (a row every second level), adds an inventory
+    // row; the level-up panel's button opens the level's sephirite. A reroll spends a die and changes the offer;
+    // a right-click takes a reward into the inventory, which uses the level's reward up and closes the panel.
+    [Fact]
+    public void LevelUpRewardIsRerolledAndTakenIntoTheInventory()
+    {
+        StartHost(SeenRewardTutorials);
+        PlayerAvatar player = Player;
+        LevelController level = player.GetComponent<LevelController>();
+        StatusInstance shrineOrb = StatusDatabase.CreateStatusEntity("LEVEL_UP_INVENTORY_SLOT/3");
+        shrineOrb.SetTarget(player);
+        shrineOrb.ApplyStatus(true);
+        int storage = player.Inventory.CurrentInventoryStorage;
+        player.Networkhp = 50;
+
+        Type("ADDEXP 900");
+        Assert.Equal(55f, player.hp);
+        Assert.Equal(storage + 1, player.Inventory.CurrentInventoryStorage);
+        UI_LevelUpPanel levelUp = UIManager.Instance.GetElement<UI_LevelUpPanel>();
+        Assert.True(GameStart.Click(levelUp.openRewardButton));
+        UI_SephiriteRewardPanel panel = OpenedRewards();
+
+        Type("ADDDICE 1");
+        int[] offer = panel.sephirite.Rewards.Select(r => r.entityID).ToArray();
+        Assert.True(GameStart.Click(GameStart.ButtonOf<UI_SephiriteRewardPanel>("RerollButton")));
+        Tick(2);
+        Assert.Equal(0, player.rerollDice);
+        Assert.NotEqual(offer, panel.sephirite.Rewards.Select(r => r.entityID).ToArray());
+        Assert.Equal(panel.sephirite.Rewards.Count, panel.GetComponentsInChildren<UI_SephiriteRewardElement>().Length);
+
+        ItemEntity taken = ItemDatabase.FindItemById(panel.sephirite.Rewards[0].entityID);
+        ExecuteEvents.Execute(panel.GetComponentsInChildren<UI_SephiriteRewardElement>()[0].gameObject,
+            new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right }, ExecuteEvents.pointerClickHandler);
+        Tick(2);
+        Assert.False(panel.IsOpened);
+        Assert.Empty(level.levelUpQueue);
+        Assert.True(player.Inventory.HasItem(taken, out _, out _, out _));
+        Assert.Empty(errors);
+    }
+
+    // Once the level-up panel has gone, the use-item key opens the waiting reward out of battle; skipping it (and
+    // saying yes) takes nothing and closes the panel.
+    [Fact]
+    public void UseItemKeyOpensTheWaitingRewardWhichCanBeSkipped()
+    {
+        StartHost(SeenRewardTutorials);
+        LevelController level = Player.GetComponent<LevelController>();
+        Type("ADDEXP 900");
+        TickUntil(() => !UIManager.Instance.GetElement<UI_LevelUpPanel>().IsOpened, 300);
+
+        Press("Player/UseItem");
+        UI_SephiriteRewardPanel panel = OpenedRewards();
+        Assert.True(GameStart.Click(GameStart.ButtonOf<UI_SephiriteRewardPanel>("SkipSelectButton")));
+        Assert.True(GameStart.Click(GameStart.ButtonOf<UI_MessageBoxHolder>("YesButton")));
+        Tick(2);
+        Assert.False(panel.IsOpened);
+        Assert.Empty(level.levelUpQueue);
+        Assert.Empty(Player.Inventory.inventoryMatrix.Values.Where(item => item != null));
+        Assert.Empty(errors);
+    }
+
+    // A profile that has seen the first sephirite's and the first die's tutorials (their message boxes would take
+    // the keys).
+    static void SeenRewardTutorials()
+    {
+        SaveManager.Current.SetBool("SephiriteOpenVeryFirst", false);
+        SaveManager.Current.SetBool("RerollDiceTutorial", false);
+    }
+
+    // The sephirite reward panel once its opening has played and its rewards can be taken.
+    static UI_SephiriteRewardPanel OpenedRewards()
+    {
+        UI_SephiriteRewardPanel panel = UIManager.Instance.GetElement<UI_SephiriteRewardPanel>();
+        Assert.True(panel.IsOpened);
+        TickUntil(() => panel.rewardsGroupInteractable, 600);
+        Assert.True(panel.rewardsGroupInteractable);
+        Assert.Equal(panel.sephirite.Rewards.Count, panel.GetComponentsInChildren<UI_SephiriteRewardElement>().Length);
+        return panel;
     }
 
     // A slime held where it stands, as a root holds it, so it does not walk into the player.

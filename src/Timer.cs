@@ -2,8 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// Counts elapsed time up to <see cref="time"/>. Update adds the frame's time and answers whether the
-/// timer has run out; a timer with resetOnTime starts counting again from zero on the Update after the
-/// one that ran out, so Check and Ratio still read "full" for the rest of that frame. Without
+/// timer has run out; a timer with resetOnTime starts counting again from zero on the next Update or
+/// AddTimer after the one that ran out, so Check and Ratio still read "full" for the rest of that frame. Without
 /// resetOnTime it stays full (Update keeps answering true) until SetTimer or Ratio restarts it.
 /// </summary>
 [System.Serializable]
@@ -97,10 +97,12 @@ public class Timer
     }
 
     /// <summary>
-    /// Adds to the elapsed time without going past the duration.
+    /// Adds to the elapsed time without going past the duration; a timer with resetOnTime that ran out
+    /// (on an earlier frame's Update) starts again from zero first.
     /// </summary>
     public void AddTimer(float deltaTime)
     {
+        RestartIfRanOut();
         timer = Mathf.Min(timer + deltaTime, time);
     }
 
@@ -109,7 +111,17 @@ public class Timer
     /// </summary>
     public void AddTimerNoLimit(float deltaTime)
     {
+        RestartIfRanOut();
         timer += deltaTime;
+    }
+
+    private void RestartIfRanOut()
+    {
+        if (resetOnTime && activeCount > 0)
+        {
+            timer = 0f;
+            activeCount = 0;
+        }
     }
 
     /// <summary>

@@ -104,8 +104,8 @@ namespace Steamworks
         }
 
         /// <summary>
-        /// Steam Cloud's files for this user and app: GAME_STEAM_CLOUD_DIR, else
-        /// &lt;repo&gt;/saves/steamcloud.
+        /// Steam Cloud's files for this user and app: GAME_STEAM_CLOUD_DIR, else the folder steamcloud in
+        /// GAME_SAVE_DIR, else &lt;repo&gt;/saves/steamcloud.
         /// </summary>
         public static string CloudFolder
         {
@@ -115,6 +115,11 @@ namespace Steamworks
                 if (!string.IsNullOrEmpty(env))
                 {
                     return env;
+                }
+                string saves = Environment.GetEnvironmentVariable("GAME_SAVE_DIR");
+                if (!string.IsNullOrEmpty(saves))
+                {
+                    return Path.Combine(saves, "steamcloud");
                 }
                 string root = RepoRoot() ?? Directory.GetCurrentDirectory();
                 return Path.Combine(root, "saves", "steamcloud");

@@ -35,6 +35,7 @@ public class OptionsBinding : MonoBehaviour
         }
         Instance = this;
         DontDestroyOnLoad(gameObject);
+        DisplayManager.Initialize();
         LoadOptions();
     }
 
@@ -95,8 +96,8 @@ public class OptionsBinding : MonoBehaviour
 
     private void ApplyDeviceOptions()
     {
-        // LimitFPS holds the frame limit itself; 0 or none means unlimited.
-        int limit = DeviceOptions.GetInt("LimitFPS", 0);
-        Application.targetFrameRate = limit > 0 ? limit : -1;
+        // LimitFPS holds the index of the frame limit in DisplayManager.limitFPSValues (the options
+        // panel's frame-limit box stores it); 0 means unlimited.
+        DisplayManager.SetVSyncAndLimitFPS(QualitySettings.vSyncCount, DeviceOptions.GetInt("LimitFPS", 0));
     }
 }

@@ -13,8 +13,8 @@ public class UI_OptionBox_LimitFPS : MonoBehaviour
 	private void OnEnable()
 	{
 		box.OnValueChanged += HandleValueChanged;
-		// LimitFPS is read back as a box index, but HandleValueChanged writes valueLimits[idx].
-		// The two only agree where the limit value equals its index.
+		// LimitFPS is read back as a box index, and HandleValueChanged writes valueLimits[idx]: the
+		// box's values are the indices of DisplayManager.limitFPSValues.
 		int @int = OptionsBinding.Instance.DeviceOptions.GetInt("LimitFPS", 0);
 		box.ChangeValueWithoutNotify(@int);
 		valueText.UpdateKey(valueDescriptions[@int].key);
@@ -28,7 +28,7 @@ public class UI_OptionBox_LimitFPS : MonoBehaviour
 	private void HandleValueChanged(int idx)
 	{
 		valueText.UpdateKey(valueDescriptions[idx].key);
-		// The stored value is the frame limit itself, not the selection index.
+		// The stored value is the frame limit's index in DisplayManager.limitFPSValues.
 		OptionsBinding.Instance.DeviceOptions["LimitFPS"] = valueLimits[idx];
 	}
 }

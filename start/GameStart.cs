@@ -119,13 +119,16 @@ public static class GameStart
         }
     }
 
+    // Each binding is in its control scheme's group (PlayerInput binds the current scheme's only).
+    const string KeyboardAndMouse = "Keyboard&Mouse";
+
     static InputActionAsset BuildActions()
     {
         InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
         asset.name = "PlayerControls";
         InputActionMap player = asset.AddActionMap("Player");
         player.AddAction("Move", InputActionType.Value);
-        player.AddAction("Aim", InputActionType.Value, "<Mouse>/position");
+        player.AddAction("Aim", InputActionType.Value, "<Mouse>/position", KeyboardAndMouse);
         foreach (var (name, binding) in new[]
         {
             ("Dash", "<Keyboard>/space"), ("Fire", "<Mouse>/leftButton"), ("SubFire", "<Mouse>/rightButton"),
@@ -136,18 +139,18 @@ public static class GameStart
             ("OpenDevCommandPanel", "<Keyboard>/backquote"), ("OpenMapPanel", "<Keyboard>/m"),
         })
         {
-            player.AddAction(name, InputActionType.Button, binding);
+            player.AddAction(name, InputActionType.Button, binding, KeyboardAndMouse);
         }
         InputActionMap magicKeyboard = asset.AddActionMap("Magic_Keyboard");
         InputActionMap magicJoystick = asset.AddActionMap("Magic_Joystick");
         for (int i = 1; i <= 8; i++)
         {
-            magicKeyboard.AddAction("QuickCast" + i, InputActionType.Button, "<Keyboard>/" + i);
+            magicKeyboard.AddAction("QuickCast" + i, InputActionType.Button, "<Keyboard>/" + i, KeyboardAndMouse);
             magicJoystick.AddAction("QuickCast" + i + "J", InputActionType.Button);
         }
         InputActionMap ui = asset.AddActionMap("UI");
         ui.AddAction("Navigate", InputActionType.Value);
-        ui.AddAction("Point", InputActionType.Value, "<Mouse>/position");
+        ui.AddAction("Point", InputActionType.Value, "<Mouse>/position", KeyboardAndMouse);
         foreach (var (name, binding) in new[]
         {
             ("Submit", "<Keyboard>/enter"), ("Cancel", "<Keyboard>/escape"), ("Click", "<Mouse>/leftButton"),
@@ -156,7 +159,12 @@ public static class GameStart
             ("ShowDetailTooltip", "<Keyboard>/leftAlt"),
         })
         {
-            ui.AddAction(name, InputActionType.Button, binding);
+            ui.AddAction(name, InputActionType.Button, binding, KeyboardAndMouse);
+        }
+        // A gamepad's buttons for what the game shows a button glyph of.
+        foreach (var (name, binding) in new[] { ("Player/UseItem", "buttonNorth"), ("UI/Submit", "buttonSouth"), ("UI/Cancel", "buttonEast") })
+        {
+            asset.FindAction(name, true).AddBinding("<Gamepad>/" + binding, "Gamepad");
         }
         ui.AddAction("RightStickScroll", InputActionType.Value);
         return asset;

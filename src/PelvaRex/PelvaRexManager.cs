@@ -9,7 +9,8 @@ namespace PelvaRex
 {
     /// <summary>
     /// Records the analytics events of the game: each event becomes one JSON line, tagged with its
-    /// log_type, appended to PelvaRex/analytics.jsonl in the persistent data folder. Callers fire and
+    /// log_type, appended to PelvaRex/analytics.jsonl in the persistent data folder, and only while
+    /// the player agreed to data collection (the DataCollectionAgreement option). Callers fire and
     /// forget (UniTaskVoid); recording never throws into the game, a failure is logged as a warning.
     /// </summary>
     public static class PelvaRexManager
@@ -61,6 +62,11 @@ namespace PelvaRex
 
         private static UniTaskVoid Record(string line)
         {
+            if (!OptionsBinding.Instance || !OptionsBinding.Instance.Options.GetBool("DataCollectionAgreement", false))
+            {
+                return default;
+            }
+
             try
             {
                 lock (fileLock)

@@ -54,6 +54,24 @@ namespace UnityEngine.InputSystem
         }
 
         public string effectivePath => !string.IsNullOrEmpty(overridePath) ? overridePath : path;
+
+        // A mask that lets the bindings of one group (a control scheme) through.
+        public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
+
+        // Whether this binding is in one of the mask's groups (groups are separated by ';').
+        internal bool MatchesGroups(InputBinding mask)
+        {
+            if (string.IsNullOrEmpty(mask.groups)) return true;
+            if (string.IsNullOrEmpty(groups)) return false;
+            foreach (string g in groups.Split(';'))
+            {
+                foreach (string m in mask.groups.Split(';'))
+                {
+                    if (string.Equals(g.Trim(), m.Trim(), StringComparison.OrdinalIgnoreCase)) return true;
+                }
+            }
+            return false;
+        }
     }
 
     public sealed class InputAction
@@ -89,7 +107,7 @@ namespace UnityEngine.InputSystem
 
         public bool enabled => m_Enabled;
 
-        // The controls the bindings name on the devices that exist now.
+        // The controls the bindings name on the devices that exist now (those of the asset's binding mask).
         public ReadOnlyArray<InputControl> controls => new ReadOnlyArray<InputControl>(ResolvedControls());
 
         public bool triggered => WasPerformedThisFrame();
@@ -156,8 +174,10 @@ namespace UnityEngine.InputSystem
             if (m_Controls == null || m_ControlsAt != s_ControlsVersion)
             {
                 List<InputControl> found = new List<InputControl>();
+                InputBinding? mask = actionMap != null && actionMap.asset != null ? actionMap.asset.bindingMask : null;
                 foreach (InputBinding binding in m_Bindings)
                 {
+                    if (mask.HasValue && !binding.MatchesGroups(mask.Value)) continue;
                     foreach (InputControl c in InputSystem.FindControls(binding.effectivePath))
                     {
                         if (!found.Contains(c)) found.Add(c);

@@ -57,7 +57,21 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
 
+        InputBinding? m_BindingMask;
+
         public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(m_Maps.ToArray());
+
+        // Only the bindings of the mask's group count (PlayerInput sets its control scheme's); a binding in no
+        // group matches no group mask, as in Unity.
+        public InputBinding? bindingMask
+        {
+            get => m_BindingMask;
+            set
+            {
+                m_BindingMask = value;
+                InputAction.ControlsChanged();
+            }
+        }
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
@@ -130,13 +144,31 @@ namespace UnityEngine.InputSystem
         }
     }
 
+    // Unity's reference names the asset and the action's id; the project's asset is built in code here, so a
+    // reference kept in data/ names the action by its path ("Map/Action", m_ActionPath) and finds it in the
+    // actions asset that exists.
     public class InputActionReference : ScriptableObject
     {
         InputAction m_Action;
+        [SerializeField] string m_ActionPath;
 
-        public InputAction action => m_Action;
+        public InputAction action
+        {
+            get
+            {
+                if (m_Action == null && !string.IsNullOrEmpty(m_ActionPath))
+                {
+                    foreach (InputActionAsset asset in FindObjectsOfType<InputActionAsset>())
+                    {
+                        m_Action = asset.FindAction(m_ActionPath);
+                        if (m_Action != null) break;
+                    }
+                }
+                return m_Action;
+            }
+        }
 
-        public InputAction ToInputAction() => m_Action;
+        public InputAction ToInputAction() => action;
 
         public void Set(InputAction action)
         {
@@ -164,16 +196,17 @@ namespace UnityEngine.InputSystem
             return map;
         }
 
-        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null)
+        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null, string groups = null)
         {
-            InputAction action = new InputAction(name, type, binding) { actionMap = map };
+            InputAction action = new InputAction(name, type) { actionMap = map };
+            if (!string.IsNullOrEmpty(binding)) action.m_Bindings.Add(new InputBinding(binding, name, groups));
             map.m_Actions.Add(action);
             return action;
         }
 
-        public static void AddBinding(this InputAction action, string path)
+        public static void AddBinding(this InputAction action, string path, string groups = null)
         {
-            action.m_Bindings.Add(new InputBinding(path, action.name));
+            action.m_Bindings.Add(new InputBinding(path, action.name, groups));
             action.BindingsChanged();
         }
     }

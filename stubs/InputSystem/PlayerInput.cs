@@ -35,11 +35,13 @@ namespace UnityEngine.InputSystem
 
         public string currentControlScheme => m_CurrentControlScheme ?? m_DefaultControlScheme;
 
-        // Switches the scheme (as when the player picks up another device) and tells the listeners.
+        // Switches the scheme (as when the player picks up another device): as in Unity, the actions then bind
+        // only the scheme's controls (the binding mask of its group); and tells the listeners.
         public bool SwitchCurrentControlScheme(string controlScheme, params InputDevice[] devices)
         {
             if (m_CurrentControlScheme == controlScheme) return true;
             m_CurrentControlScheme = controlScheme;
+            if (m_Actions != null) m_Actions.bindingMask = InputBinding.MaskByGroup(controlScheme);
             onControlsChanged?.Invoke(this);
             return true;
         }

@@ -1,6 +1,7 @@
 // Stand-in for Steam (Heathen's Steamworks integration, the API namespace): the app's sign-in state,
-// lobby data events, the overlay, the Steam Deck keyboard, Steam Cloud files (a local folder) and
-// the reset of stats and achievements, over the local Steam stand-in.
+// lobby data events, the overlay, the Steam Deck keyboard (shown on a Deck or in Big Picture, closed
+// with DismissVirtualKeyboard), Steam Cloud files (a local folder) and the reset of stats and
+// achievements, over the local Steam stand-in.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,7 +40,8 @@ namespace HeathenEngineering.SteamworksIntegration.API
     }
 
     /// <summary>
-    /// The overlay is never injected into this process: a request is logged and shows nothing.
+    /// The overlay draws nothing here: a request is logged, as shown where Steam has its overlay (on
+    /// a Deck or in Big Picture), else as not available.
     /// </summary>
     public static class Overlay
     {
@@ -47,12 +49,12 @@ namespace HeathenEngineering.SteamworksIntegration.API
         {
             public static void Activate(OverlayDialog dialog)
             {
-                Debug.Log($"Steam overlay is not available: {dialog} not shown");
+                Debug.Log(SteamUtils.IsOverlayEnabled() ? $"Steam overlay: {dialog} shown" : $"Steam overlay is not available: {dialog} not shown");
             }
 
             public static void ActivateWebPage(string url)
             {
-                Debug.Log($"Steam overlay is not available: {url} not shown");
+                Debug.Log(SteamUtils.IsOverlayEnabled() ? $"Steam overlay: {url} shown" : $"Steam overlay is not available: {url} not shown");
             }
         }
     }
@@ -62,7 +64,7 @@ namespace HeathenEngineering.SteamworksIntegration.API
         public static class Client
         {
             /// <summary>
-            /// Raised when Steam's floating keyboard is dismissed.
+            /// Raised when Steam's floating keyboard is dismissed (FloatingGamepadTextInputDismissed).
             /// </summary>
             public static UnityEvent EventKeyboardClosed = new UnityEvent();
 
@@ -74,12 +76,45 @@ namespace HeathenEngineering.SteamworksIntegration.API
             public static bool IsSteamInBigPictureMode => Environment.GetEnvironmentVariable("SteamTenfoot") == "1";
 
             /// <summary>
-            /// Steam draws the floating keyboard through its overlay, which is never there: the
-            /// keyboard is not shown, as Steam answers then.
+            /// Whether the floating keyboard is up, and the last request made for it (stand-in only: what
+            /// the player would see).
+            /// </summary>
+            public static bool IsVirtualKeyboardShown => LocalSteam.KeyboardShown;
+            public static EFloatingGamepadTextInputMode VirtualKeyboardMode => LocalSteam.KeyboardMode;
+            public static RectTransform VirtualKeyboardTextField => LocalSteam.KeyboardField;
+
+            /// <summary>
+            /// Steam draws the floating keyboard through its overlay: on a Deck or in Big Picture the
+            /// request is recorded and the keyboard is up; without the overlay it is not shown, as Steam
+            /// answers then.
             /// </summary>
             public static bool ShowVirtualKeyboard(EFloatingGamepadTextInputMode mode, RectTransform textField, Canvas canvas)
             {
-                return SteamUtils.IsOverlayEnabled() && (IsSteamRunningOnSteamDeck || IsSteamInBigPictureMode);
+                if (!SteamUtils.IsOverlayEnabled() || !(IsSteamRunningOnSteamDeck || IsSteamInBigPictureMode))
+                {
+                    return false;
+                }
+                LocalSteam.KeyboardShown = true;
+                LocalSteam.KeyboardMode = mode;
+                LocalSteam.KeyboardField = textField;
+                Debug.Log($"Steam: floating keyboard shown ({mode}) for {(textField ? textField.name : "a field")}");
+                return true;
+            }
+
+            /// <summary>
+            /// Stand-in only: the player closes the floating keyboard. As Steam does, the dismissal
+            /// reaches the game with the next callbacks (SteamAPI.RunCallbacks).
+            /// </summary>
+            public static void DismissVirtualKeyboard()
+            {
+                if (!IsVirtualKeyboardShown)
+                {
+                    return;
+                }
+                LocalSteam.KeyboardShown = false;
+                LocalSteam.KeyboardField = null;
+                Debug.Log("Steam: floating keyboard dismissed");
+                LocalSteam.Queue(() => EventKeyboardClosed.Invoke());
             }
         }
     }
@@ -243,7 +278,7 @@ namespace HeathenEngineering.SteamworksIntegration
     }
 
     /// <summary>
-    /// An achievement by its API name, recorded in the local Steam stand-in's memory.
+    /// An achievement by its API name, kept by the local Steam stand-in.
     /// </summary>
     [Serializable]
     public struct AchievementData

@@ -1,5 +1,6 @@
 // Stand-in for Steam (the Steam client behind Steamworks.NET): one signed-in local user, lobbies and
-// their data held in memory, achievements recorded in memory, cloud files in a local folder. Results
+// their data held in memory, achievements kept beside the user's cloud folder (each unlock logged),
+// cloud files in a local folder. Results
 // that Steam hands back later (lobby created/entered, data updates, search results) are queued and
 // delivered by SteamAPI.RunCallbacks, which the engine loop calls once a frame.
 using System;
@@ -39,6 +40,12 @@ namespace Steamworks
         private static readonly Dictionary<ulong, LobbyRecord> lobbies = new Dictionary<ulong, LobbyRecord>();
         private static readonly List<Action> pending = new List<Action>();
         private static readonly HashSet<string> achieved = new HashSet<string>();
+        private static bool achievedLoaded;
+
+        // The floating keyboard (Steam Deck, Big Picture): whether it is up and what it was asked for.
+        public static bool KeyboardShown;
+        public static EFloatingGamepadTextInputMode KeyboardMode;
+        public static UnityEngine.RectTransform KeyboardField;
         private static uint nextLobbyAccount = 1;
         private static AppId_t? appId;
 
@@ -150,14 +157,17 @@ namespace Steamworks
         }
 
         /// <summary>
-        /// EngineLoop.Reset starts a fresh run: no lobbies, no results on the way, no achievements.
-        /// Cloud files stay on disk.
+        /// EngineLoop.Reset starts a fresh run: no lobbies, no results on the way; achievements are
+        /// read again from disk when next asked. Cloud files stay on disk.
         /// </summary>
         private static void Reset()
         {
             pending.Clear();
             lobbies.Clear();
             achieved.Clear();
+            achievedLoaded = false;
+            KeyboardShown = false;
+            KeyboardField = null;
             nextLobbyAccount = 1;
         }
 
@@ -404,18 +414,69 @@ namespace Steamworks
 
         #region Achievements
 
+        /// <summary>
+        /// The user's unlocked achievements, one API name a line, beside the cloud folder (Steam keeps
+        /// them with the account, so they outlast the game's own saves).
+        /// </summary>
+        public static string AchievementsFile
+        {
+            get
+            {
+                string cloud = Path.GetFullPath(CloudFolder);
+                return Path.Combine(Path.GetDirectoryName(cloud.TrimEnd(Path.DirectorySeparatorChar)) ?? cloud, "steam_achievements.txt");
+            }
+        }
+
+        private static void LoadAchievements()
+        {
+            if (achievedLoaded)
+            {
+                return;
+            }
+            achievedLoaded = true;
+            string file = AchievementsFile;
+            if (File.Exists(file))
+            {
+                foreach (string line in File.ReadAllLines(file))
+                {
+                    if (line.Trim().Length > 0)
+                    {
+                        achieved.Add(line.Trim());
+                    }
+                }
+            }
+        }
+
+        private static void SaveAchievements()
+        {
+            string file = AchievementsFile;
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var names = new List<string>(achieved);
+            names.Sort(StringComparer.Ordinal);
+            File.WriteAllLines(file, names);
+        }
+
         public static bool IsAchieved(string name)
         {
+            LoadAchievements();
             return name != null && achieved.Contains(name);
         }
 
+        /// <summary>
+        /// Unlocks and keeps it; Steam shows a new unlock to the player, here it is logged.
+        /// </summary>
         public static bool SetAchievement(string name)
         {
             if (string.IsNullOrEmpty(name))
             {
                 return false;
             }
-            achieved.Add(name);
+            LoadAchievements();
+            if (achieved.Add(name))
+            {
+                SaveAchievements();
+                UnityEngine.Debug.Log("Steam: achievement unlocked: " + name);
+            }
             return true;
         }
 
@@ -423,7 +484,9 @@ namespace Steamworks
         {
             if (achievementsToo)
             {
+                LoadAchievements();
                 achieved.Clear();
+                SaveAchievements();
             }
         }
 

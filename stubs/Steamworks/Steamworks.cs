@@ -1,5 +1,6 @@
 // Stand-in for Steam (Steamworks.NET): the ids, enums and static calls the game makes, answered by
-// the local sign-in stand-in (LocalSteam): one local user, no overlay, unpaid purchase state.
+// the local sign-in stand-in (LocalSteam): one local user, the overlay only on a Deck or in Big Picture,
+// unpaid purchase state.
 using System;
 
 namespace Steamworks
@@ -223,11 +224,12 @@ namespace Steamworks
         }
 
         /// <summary>
-        /// The overlay is never injected into this process.
+        /// Steam injects its overlay into games it starts on a Steam Deck or from Big Picture (the
+        /// stand-in's settings: SteamDeck=1, SteamTenfoot=1); a desktop start has none.
         /// </summary>
         public static bool IsOverlayEnabled()
         {
-            return false;
+            return IsSteamRunningOnSteamDeck() || Environment.GetEnvironmentVariable("SteamTenfoot") == "1";
         }
 
         /// <summary>

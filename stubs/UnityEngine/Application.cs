@@ -121,7 +121,9 @@ namespace UnityEngine
         // No browser here: the address is only written to the log.
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
 
-        // Unity ends the player; here the scripts get OnApplicationQuit, PlayerPrefs are saved and quitRequested is set.
+        // Unity ends the player; here the scripts get OnApplicationQuit, then every object is destroyed (OnDisable,
+        // OnDestroy) as Unity does on the way out (at the end of the frame when called inside one), PlayerPrefs are
+        // saved and quitRequested is set.
         public static void Quit() => Quit(0);
 
         public static void Quit(int exitCode)
@@ -137,6 +139,7 @@ namespace UnityEngine
                 Debug.LogException(e);
             }
             Lifecycle.ApplicationQuit();
+            EngineLoop.DestroyOnQuit();
             PlayerPrefs.Save();
         }
 

@@ -66,11 +66,25 @@ namespace UnityEngine
                 s_Phase = Phase.Destroy;
                 Lifecycle.ProcessDestroyQueue();
                 SceneManagement.SceneManager.ProcessPendingLoads();
+                if (s_DestroyOnQuit)
+                {
+                    s_DestroyOnQuit = false;
+                    Lifecycle.DestroyObjects();
+                }
             }
             finally
             {
                 s_Phase = Phase.Outside;
             }
+        }
+
+        static bool s_DestroyOnQuit;
+
+        // Application.Quit: every object goes, now or, inside a frame, at its end.
+        internal static void DestroyOnQuit()
+        {
+            if (IsTicking) s_DestroyOnQuit = true;
+            else Lifecycle.DestroyObjects();
         }
 
         public static void Tick(int frames, float dt)
@@ -144,6 +158,7 @@ namespace UnityEngine
             Time.Reset();
             Coroutines.s_FixedStep = 0;
             Application.s_QuitRequested = false;
+            s_DestroyOnQuit = false;
         }
 
         // ---- [RuntimeInitializeOnLoadMethod] ----

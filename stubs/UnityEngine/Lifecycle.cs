@@ -420,11 +420,17 @@ namespace UnityEngine
             }
         }
 
-        // Destroys every object (EngineLoop.Reset).
-        public static void DestroyAll()
+        // Destroys every GameObject (Application.Quit), each tree from its root.
+        public static void DestroyObjects()
         {
             foreach (GameObject go in s_Roots.ToArray()) DestroyNow(go);
             foreach (GameObject go in s_Objects.ToArray()) DestroyNow(go);
+        }
+
+        // Destroys every object (EngineLoop.Reset).
+        public static void DestroyAll()
+        {
+            DestroyObjects();
             foreach (ScriptableObject so in s_ScriptableObjects.ToArray()) DestroyNow(so);
             s_Objects.Clear();
             s_Roots.Clear();

@@ -270,4 +270,18 @@ public class PlatformTests : GameTest
         }
         Assert.Empty(errors);
     }
+
+    // Steam keeps what the player unlocked with the account: a new start still has it.
+    [Fact]
+    public void AnUnlockedAchievementIsStillUnlockedAfterARestart()
+    {
+        BuildScene();
+        AchievementManager.UnlockAchievement("FOUND_HIDDEN_ROOM");
+
+        EngineLoop.Reset();
+        BuildScene();
+        Assert.True(HeathenEngineering.SteamworksIntegration.AchievementData.Get("FOUND_HIDDEN_ROOM").IsAchieved);
+        Assert.False(HeathenEngineering.SteamworksIntegration.AchievementData.Get("SEAL").IsAchieved);
+        Assert.Empty(errors);
+    }
 }

@@ -26,6 +26,12 @@ public abstract class GameTest : IDisposable
     /// <summary>The seed of a new profile's run, so every test plays the same run.</summary>
     protected const int RunSeed = 1234;
 
+    // Each scene the game loads is made as the start makes it (the run's online scene, the title again).
+    static GameTest()
+    {
+        SceneManager.buildScene += GameStart.BuildScene;
+    }
+
     protected GameTest()
     {
         EngineLoop.Reset();
@@ -35,6 +41,9 @@ public abstract class GameTest : IDisposable
         // process.
         ((HashSet<int>)typeof(BossSpawner).GetField("clientAppliedClearRandomIDs",
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        // A title transition cut short by the last test's reset leaves no wait for a connection behind, as in a
+        // new process.
+        SteamInvitation.waitForExternalConnect = false;
         SaveManager.Release();
         SaveFolder.Clear();
         Application.logMessageReceived += OnLog;
@@ -95,6 +104,17 @@ public abstract class GameTest : IDisposable
     protected static void BuildScene()
     {
         GameStart.BuildScene(SceneManager.GetActiveScene());
+    }
+
+    /// <summary>
+    /// The first scene, then the run's own scene (the network manager's online scene: the run's panels, HUD and
+    /// world roots) loaded as the game loads it when a host starts, without a host.
+    /// </summary>
+    protected static void BuildOnlineScene()
+    {
+        BuildScene();
+        SceneManager.LoadScene(Resources.Load<NetworkManager>("Prefabs/NetworkManager").onlineScene);
+        Tick();
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 
 /// <summary>
-/// The HUD elements of the title scene (data/Scenes/Title/21_HUDRoot, 23_WorldRoot) on a hosted game: UIManager
+/// The HUD elements of the run's scene (data/Scenes/Game/21_HUDRoot, 23_WorldRoot) on a hosted game: UIManager
 /// hands them the host's player when it spawns, and each shows what the game's code then puts in it.
 /// </summary>
 public class HudElementTests : GameTest

@@ -48,7 +48,7 @@ public class HudTests : GameTest
     [Fact]
     public void SystemMessageShowsTheLineThenFadesAndClosesAndIsLogged()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         UI_SystemMessage message = UIManager.Instance.GetElement<UI_SystemMessage>();
         UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
@@ -84,7 +84,7 @@ public class HudTests : GameTest
     [Fact]
     public void GameLogShowsWhatTheGameWritesAndFades()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         UI_HUDLogViewer log = UIManager.Instance.GetElement<UI_HUDLogViewer>();
 
@@ -121,7 +121,7 @@ public class HudTests : GameTest
     [Fact]
     public void AOEWarningShowsOnTheGroundAndEnds()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         Vector3 at = new Vector3(4, 2, 0);
         UI_AOEWarning_Rectangle warning = AOEWarningFactory.CreateAoe_Rectangle(Vector3.zero, at, AOEWarningFactory.HostileWarningColor, new Vector2(2, 1), 0.5f);
@@ -168,7 +168,7 @@ public class HudTests : GameTest
     [Fact]
     public void EveryPooledUIElementSpawnsOnItsRootAndGoesBack()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         string[] prefabs = System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.dataPath, UIManager.Instance.poolableResourcePath), "*.json")
             .Select(System.IO.Path.GetFileNameWithoutExtension).ToArray();
@@ -188,7 +188,7 @@ public class HudTests : GameTest
     [Fact]
     public void CircleWarningPlaysItsSizeAndEndsThroughItsAnimation()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         Vector3 at = new Vector3(-3, 1, 0);
         UI_AOEWarning_Circle circle = (UI_AOEWarning_Circle)AOEWarningFactory.CreateAoe_Circle(Vector3.zero, at, AOEWarningFactory.HostileWarningColor, 2f, 0.5f);
@@ -219,7 +219,7 @@ public class HudTests : GameTest
     [Fact]
     public void SpeechBubbleTypesOutFollowsItsSpeakerAndGoes()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         Transform speaker = new GameObject("Speaker").transform;
         speaker.position = new Vector3(3, 4, 0);

@@ -23,7 +23,7 @@ public class LocalizationTests : GameTest
     [Fact]
     public void SetLanguageSwitchesTheTexts()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         LocalizedString itemName = ItemDatabase.FindItemById(0).aName;
         Assert.Equal("Potion", itemName.ToString());

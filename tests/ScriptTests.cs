@@ -16,7 +16,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void ScriptsReadAndSetTheGameState()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         SaveManager.CreateNew(slot);
         SaveManager.CreateNewTMP(slot);

@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 using Xunit;
 
 /// <summary>
-/// The UI as the scene holds it (data/Scenes/Title: the roots with their panels and HUD, UIManager, the event
+/// The UI as the scene holds it (data/Scenes/Game: the roots with their panels and HUD, UIManager, the event
 /// system): panels open and close on UIManager's control stack and Escape closes the top one, the dev command line
 /// runs a typed line, an item's icon and tooltip show the item.
 /// </summary>
@@ -58,7 +58,7 @@ public class UITests : GameTest
     [Fact]
     public void DevCommandLineRunsTheSubmittedLine()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         UI_DevCommandlinePanel dev = UIManager.Instance.GetElement<UI_DevCommandlinePanel>();
 
@@ -92,7 +92,7 @@ public class UITests : GameTest
     [Fact]
     public void ItemIconAndTooltipShowTheItem()
     {
-        BuildScene();
+        BuildOnlineScene();
         Tick();
         ItemEntity potion = ItemDatabase.FindItemById(0);
         ItemEntity gem = ItemDatabase.FindItemById(200);

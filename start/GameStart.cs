@@ -259,10 +259,11 @@ public static class GameStart
         return shown ? shown.GetComponentsInChildren<Button>().FirstOrDefault(b => b.name == name) : null;
     }
 
-    public static Button FindButton(string name) => UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name == name);
+    /// <summary>The shown button (or toggle) of that name.</summary>
+    public static Selectable FindButton(string name) => UnityEngine.Object.FindObjectsOfType<Selectable>().FirstOrDefault(b => b.name == name && (b is Button || b is Toggle));
 
-    /// <summary>Clicks a shown, pressable button as the pointer would; false if there is none.</summary>
-    public static bool Click(Button button)
+    /// <summary>Clicks a shown, pressable button (or toggle) as the pointer would; false if there is none.</summary>
+    public static bool Click(Selectable button)
     {
         if (!button || !button.isActiveAndEnabled || !button.IsInteractable()) return false;
         ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);

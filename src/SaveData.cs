@@ -310,11 +310,16 @@ public class SaveData : ISaveData
             return;
         }
 
-        string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", CultureInfo.InvariantCulture);
-        File.Copy(FilePath, Path.Combine(CommonPath, BindedFileName + "backup_" + stamp + extension), true);
+        DateTime now = DateTime.Now;
+        string stamp = now.ToString("yyyyMMdd_HHmmss_fff", CultureInfo.InvariantCulture);
+        string backupPath = Path.Combine(CommonPath, BindedFileName + "backup_" + stamp + extension);
+        File.Copy(FilePath, backupPath, true);
+        // The copy takes the time it was made, and backups are kept newest first by that time (by name, a
+        // "_DEVCOMMAND" backup of the same second would rank above this one).
+        File.SetLastWriteTime(backupPath, now);
 
         var backups = new DirectoryInfo(CommonPath).GetFiles(BindedFileName + "backup_*" + extension)
-            .OrderByDescending(f => f.Name)
+            .OrderByDescending(f => f.LastWriteTime)
             .ToList();
         for (int i = maxBackups; i < backups.Count; i++)
         {

@@ -95,6 +95,31 @@ public class SaveTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The run keeps one backup: the one the save has just made, though a dev command's backup (SAVEBACKUP,
+    // "_DEVCOMMAND" after its time stamp) made before it sorts after it by name.
+    [Fact]
+    public void RunKeepsItsNewestBackupWhateverTheNamesOfTheOlderOnes()
+    {
+        SaveManager.CreateNew(slot);
+        SaveManager.CreateNewTMP(slot);
+        SaveManager.Save(true, true);
+        TickUntilSaved(1);
+        string devBackup = PathOf(slot + "TMPbackup_99991231_235959_DEVCOMMAND.sav");
+        File.Copy(PathOf(slot + "TMP.sav"), devBackup);
+        File.SetLastWriteTime(devBackup, DateTime.Now.AddMinutes(-1));
+
+        SaveManager.CurrentRun.SetInt("Seed", 7);
+        SaveManager.Save(true, true);
+        TickUntilSaved(2);
+
+        string kept = Assert.Single(Directory.GetFiles(SaveData.CommonPath, slot + "TMPbackup_*.sav"));
+        Assert.NotEqual(devBackup, kept);
+        var backup = new SaveData(true, ".sav");
+        Assert.True(backup.Load(Path.GetFileNameWithoutExtension(kept)));
+        Assert.Equal(7, backup.GetInt("Seed", 0));
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void TamperedSaveFailsItsChecksumAndLoadsNothing()
     {

@@ -192,7 +192,8 @@ public class DevCommandTests : GameTest
         Type("CHAPTER");
         UI_MessageBox_List list = UIManager.Instance.GetElement<UI_MessageBox_List>();
         string[] shown = list.GetComponentsInChildren<Button>().Select(b => b.GetComponentInChildren<TMPro.TMP_Text>().text).ToArray();
-        Assert.Equal(new[] { "0 : Race_0_Prologue", "6 : Race_6_Chapter1" }, shown);
+        Assert.Equal(new[] { "0 : Race_0_Prologue", "6 : Race_6_Chapter1", "7 : Race_7_Chapter1_AfterFirstDeath", "9 : Race_9_Chapter2",
+            "12 : Race_12_Chapter3_Ending", "13 : Race_13_Chapter3" }, shown);
         string firstRun = Player.currentFloorGuid;
         Click("ListButton(Clone)");
         TickUntil(() => Player && !string.IsNullOrEmpty(Player.currentFloorGuid) && Player.currentFloorGuid != firstRun, 600);

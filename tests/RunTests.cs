@@ -1,0 +1,76 @@
+using Mirror;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>
+/// A run from the title and back: the host plays the run in the network manager's online scene, going to the
+/// title loads the title again and its start button starts a new run; a new run begins the chapter the story's
+/// switches give (BratavexNetworkManager.NewGame), with the chapter's begin cutscene.
+/// </summary>
+public class RunTests : GameTest
+{
+    static BratavexNetworkManager Manager => (BratavexNetworkManager)NetworkManager.singleton;
+
+    static string SceneName => SceneManager.GetActiveScene().name;
+
+    [Fact]
+    public void GoToTitleShowsTheTitleWhoseStartButtonStartsANewRun()
+    {
+        StartHost();
+        Assert.Equal(Manager.onlineScene, SceneName);
+
+        Press("UI/Cancel");
+        Assert.True(GameStart.Click(GameStart.ButtonOf<UI_PausePanel>("TitleButton")));
+        Assert.True(GameStart.Click(GameStart.ButtonOf<UI_MessageBox_YesNo>("YesButton")));
+        TickUntil(() => SceneName == Manager.titleSceneName, 300);
+
+        Assert.Equal(Manager.titleSceneName, SceneName);
+        Assert.False(NetworkServer.active || NetworkClient.active);
+        Assert.Null(Object.FindObjectOfType<UI_PausePanel>(true));
+        Assert.NotNull(Object.FindObjectOfType<UI_TitleLobby>(true));
+
+        Assert.True(GameStart.PressStart());
+        PlayerAvatar player = GameStart.WaitForPlayer();
+        Assert.True(player && !player.IsDead);
+        Assert.Equal(Manager.onlineScene, SceneName);
+        Assert.Equal(0, DungeonManager.Instance.raceId);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void FirstDeathAfterThePrologueRestartsChapter1WithoutItsBoss()
+    {
+        StartHost(() => SwitchManager.SetDestinySwitch("PrologueClear", true));
+        Assert.Equal(6, DungeonManager.Instance.raceId);
+
+        Type("SUICIDE");
+        TickUntil(() => DungeonManager.Instance.raceId == 7 && Player && !Player.IsDead, 900);
+
+        Assert.Equal(7, DungeonManager.Instance.raceId);
+        Assert.False(Player.IsDead);
+        Assert.Equal(Player.MaxHp, Player.hp);
+        Assert.True(SaveManager.Current.GetBool("FirstDeathCutScene", false));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void Chapter1ClearedBeginsChapter2WithItsCutSceneOnce()
+    {
+        StartHost(() =>
+        {
+            SwitchManager.SetDestinySwitch("PrologueClear", true);
+            SwitchManager.SetDestinySwitch("Chapter1Clear", true);
+        });
+
+        Assert.Equal(9, DungeonManager.Instance.raceId);
+        CutScenePlayer cutScene = GameObject.Find("Chapter2BeginCutScene(Clone)").GetComponent<CutScenePlayer>();
+        TickUntil(() => !cutScene.IsPlayable, 120);
+        Assert.Same(cutScene, CutScenePlayer.Current);
+        TickUntil(() => !cutScene.IsPlaying, 300);
+
+        // Seen, and saved so: the next run of chapter 2 begins without it.
+        Assert.False(SaveManager.Current.GetBool("Chapter2BeginCutSceneEvent", true));
+        Assert.Empty(errors);
+    }
+}

@@ -209,11 +209,11 @@ public class DungeonRoomTests : GameTest
     [Fact]
     public void TownUnlocksTheAchievementOfASetSwitchOnArrival()
     {
-        StartHost();
-        SwitchManager.SetDestinySwitch("AchievementCleared_NoFruitSkewer", true);
-        Assert.False(AchievementData.Get("NO_FRUIT_SKEWER").IsAchieved);
-
-        DevCommandTests2.StartInTown();
+        DevCommandTests2.StartInTown(() =>
+        {
+            SwitchManager.SetDestinySwitch("AchievementCleared_NoFruitSkewer", true);
+            Assert.False(AchievementData.Get("NO_FRUIT_SKEWER").IsAchieved);
+        });
 
         Assert.True(AchievementData.Get("NO_FRUIT_SKEWER").IsAchieved);
         Assert.False(AchievementData.Get("NO_DIMENSION_POCKET").IsAchieved);

@@ -73,5 +73,16 @@ public class QuestChest : MonoBehaviour, IRandomID
 
     void OpenChest(GameObject actor)
     {
+        // The rewards go to the player who opens the chest; the emptied chest then removes itself.
+        var avatar = actor.GetComponent<UnitAvatar>();
+        if (!avatar || !avatar.Inventory || !inventory.isServer)
+        {
+            return;
+        }
+        foreach (var item in new System.Collections.Generic.List<NewItemOwnInstance>(inventory.inventoryMatrix.Values))
+        {
+            inventory.DecreaseItemQuantity(item.XIdx, item.YIdx, item.Quantity);
+            avatar.Inventory.AddItem(new ItemMetadata(item.InstanceID, item.EntityID, item.Quantity));
+        }
     }
 }

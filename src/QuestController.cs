@@ -246,6 +246,7 @@ public class QuestController : MonoBehaviour
         }
 
         var chest = Instantiate(questChestPrefab, transform.position + questChestOffset, Quaternion.identity);
+        Mirror.NetworkServer.Spawn(chest.gameObject);
         chest.SetRewards(this, rewards);
     }
 }

@@ -3,7 +3,7 @@ using UnityEngine;
 
 /// <summary>
 /// NPC identities (Resources/SocialID), role conversations (Resources/RoleGraph) and cutscene
-/// graphs (Resources/CutSceneGraph), each by asset name.
+/// graphs (Resources/CutScene), each by asset name.
 /// </summary>
 public static class SocialIDDatabase
 {
@@ -15,7 +15,7 @@ public static class SocialIDDatabase
     {
         socialIDs = LoadByName<SocialIDEntity>("SocialID");
         roles = LoadByName<RoleGraph>("RoleGraph");
-        cutSceneGraphs = LoadByName<CutSceneGraph>("CutSceneGraph");
+        cutSceneGraphs = LoadByName<CutSceneGraph>("CutScene");
     }
 
     private static Dictionary<string, T> LoadByName<T>(string path) where T : Object

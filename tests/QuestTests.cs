@@ -7,9 +7,11 @@ public class QuestTests : GameTest
 {
     static DungeonManager Dungeon => DungeonManager.Instance;
 
+    // Rylie gives the jars quest; the one that follows it in the chain has no giver of its own.
     static DestinyQuestEntity Quest(string id)
     {
-        return QuestDatabase.FindDestinyQuestByNPC("Rylie").Single(q => q.id == id);
+        DestinyQuestEntity jars = QuestDatabase.FindDestinyQuestByNPC("Rylie").Single();
+        return id == jars.id ? jars : jars.nextQuest;
     }
 
     /// <summary>

@@ -1,14 +1,12 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
 /// <summary>
 /// Destiny quests (Resources/DestinyQuest) by giver, and the main quest nodes (Resources/MainQuest)
 /// in stream and order. A main quest node is cleared when its clearCriteria holds for the profile
-/// save. Criteria are conditions joined by "&amp;&amp;": "Key" (the save's bool or int Key is set),
-/// "!Key" (it is not), or "Key &gt;= 2" with one of &gt;= &lt;= == != &gt; &lt; against a number;
-/// e.g. "DestinySwitch_Chapter1Clear &amp;&amp; Chapter4ClearCount &gt;= 1".
+/// save (MainQuestCriteriaEvaluator: e.g. "DestinySwitch_Chapter1Clear &amp;&amp;
+/// [INT/Chapter1ClearCount&gt;=1]").
 /// </summary>
 public static class QuestDatabase
 {
@@ -116,7 +114,7 @@ public static class QuestDatabase
         {
             return false;
         }
-        return EvaluateCriteria(save, node.clearCriteria);
+        return MainQuestCriteriaEvaluator.Evaluate(node.clearCriteria, save);
     }
 
     public static bool TryGetCurrentMainQuestChapter(SaveData save, out int chapterNum, out int chapterDetail)
@@ -146,59 +144,5 @@ public static class QuestDatabase
             }
         }
         return false;
-    }
-
-    private static readonly string[] Operators = { ">=", "<=", "==", "!=", ">", "<" };
-
-    private static bool EvaluateCriteria(SaveData save, string criteria)
-    {
-        foreach (string rawCondition in criteria.Split(new[] { "&&" }, System.StringSplitOptions.None))
-        {
-            string condition = rawCondition.Trim();
-            if (condition.Length == 0)
-            {
-                continue;
-            }
-            if (!EvaluateCondition(save, condition))
-            {
-                return false;
-            }
-        }
-        return true;
-    }
-
-    private static bool EvaluateCondition(SaveData save, string condition)
-    {
-        foreach (string op in Operators)
-        {
-            int at = condition.IndexOf(op, System.StringComparison.Ordinal);
-            if (at <= 0)
-            {
-                continue;
-            }
-            string key = condition.Substring(0, at).Trim();
-            string number = condition.Substring(at + op.Length).Trim();
-            if (!float.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out float right))
-            {
-                Debug.LogError("메인 퀘스트 조건식 오류 : " + condition);
-                return false;
-            }
-            float left = save.GetFloat(key, 0f);
-            switch (op)
-            {
-                case ">=": return left >= right;
-                case "<=": return left <= right;
-                case "==": return Mathf.Approximately(left, right);
-                case "!=": return !Mathf.Approximately(left, right);
-                case ">": return left > right;
-                default: return left < right;
-            }
-        }
-
-        if (condition.StartsWith("!"))
-        {
-            return !save.GetBool(condition.Substring(1).Trim(), false);
-        }
-        return save.GetBool(condition, false);
     }
 }

@@ -115,6 +115,9 @@ public abstract class GameTest : IDisposable
         Action profile = () =>
         {
             SaveManager.CurrentRun.SetInt("Seed", RunSeed);
+            // The prologue's opening cutscene, which holds the player who steps out of the start, counts as seen
+            // (CutSceneTests plays it).
+            SwitchManager.SetSwitch("ScenarioCutScenePlayed_PrologueOpening", true);
             newProfile?.Invoke();
         };
         Assert.True(GameStart.PressStart(PlayerName, profile), "the title's start button could not be pressed");

@@ -1,12 +1,13 @@
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
 /// Slider laid on an arc: the value (0..1) fills the arc and puts the handle on it between the
 /// start and end angles. Setting value tells onValueChanged; SetValueWithoutNotify does not.
 /// </summary>
-public class UI_ArcSlider : MonoBehaviour
+public class UI_ArcSlider : MonoBehaviour, IMoveHandler
 {
     [System.Serializable]
     public class ArcSliderEvent : UnityEvent<float>
@@ -54,6 +55,17 @@ public class UI_ArcSlider : MonoBehaviour
     public void Step(int direction)
     {
         value = m_Value + step * direction;
+    }
+
+    /// <summary>
+    /// Left and right while the slider is selected (a pad's stick, the arrow keys) step the value.
+    /// </summary>
+    public void OnMove(AxisEventData eventData)
+    {
+        if (eventData.moveDir == MoveDirection.Left || eventData.moveDir == MoveDirection.Right)
+        {
+            Step(eventData.moveDir == MoveDirection.Right ? 1 : -1);
+        }
     }
 
     private void Refresh()

@@ -236,6 +236,12 @@ public class ItemController : NetworkBehaviour, IAvatarStuckModule
         // state is 0.
         potionDrinkState = 0;
       }
+      else if (itemOwnInstance.Entity.type == EItemType.Scroll)
+      {
+        // The scroll is read out by its clip's UseScrollAnimation event.
+        BeginActionAnimation();
+        animator.SetTrigger(AnimHashContainer.Instance.UseScrollHash);
+      }
     }
   }
 

@@ -25,7 +25,8 @@ public class ItemController : NetworkBehaviour, IAvatarStuckModule
   [Header("Shoulder")]
   public WeaponShoulder shoulder;
 
-  public Vector2 AimedPosition { get; private set; }
+  // Where the avatar aims (the server follows its aim object); a scroll is used there.
+  public Vector2 AimedPosition => Avatar.AimedPosition;
   public Vector3 CenterPosition => transform.position + new Vector3(0, shoulder.Position.y);
   public bool IsAttacking => isActionAnimationRunning.IsTrue() || isThrowAnimationRunning.IsTrue();
   public bool CanSelect => !IsAttacking && Avatar.CanMove;

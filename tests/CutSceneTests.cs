@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using XNode;
@@ -132,5 +134,86 @@ public class CutSceneTests : GameTest
 
         Assert.True(SwitchManager.GetSwitch("SubDone"));
         Assert.False(cutScene.IsPlaying);
+    }
+
+    static string SaidBy(Transform speaker) => UnityEngine.Object.FindObjectsByType<UI_SpeechBubble>(FindObjectsSortMode.None)
+        .SingleOrDefault(b => b.IsSpawned && b.speaker == speaker)?.Context;
+
+    // The prologue's opening plays once a new run's player steps out of the start (the tests' profiles count it as seen;
+    // this one's does not): the letterbox closes in and input stops, the player says its lines, which the interaction
+    // key skips, the camera looks at the stair and zooms in, and at the end the player is taken in front of the stair.
+    [Fact]
+    public void PrologueOpeningPlaysWithSpeechCameraAndLetterboxAndIsSkipped()
+    {
+        StartHost(() => SwitchManager.SetSwitch("ScenarioCutScenePlayed_PrologueOpening", false));
+        UI_EventLetterBox letterBox = UIManager.Instance.GetElement<UI_EventLetterBox>();
+        TargetTracker camera = GameCamera.Instance.targetTracker;
+        FloorGenerator start = FloorGenerator.FindByGuid(Player.currentFloorGuid);
+        Transform stair = start.transform.Find("StairToDungeon");
+        void SkipUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 40 && !done(); i++)
+            {
+                Press("Interactive");
+                Tick(10);
+            }
+        }
+        Tick(30);
+        Assert.False(letterBox.IsOpened);
+
+        Actions.FindAction("Player/Move", true).SetValue(new Vector2(0f, 1f));
+        TickUntil(() => letterBox.IsOpened, 60);
+        Actions.FindAction("Player/Move", true).SetValue(Vector2.zero);
+        Assert.True(letterBox.IsOpened);
+        Assert.True(PlayerInputController.Instance.BlockAvatarInput);
+        TickUntil(() => SaidBy(Player.transform) != null, 60);
+        Assert.Equal(Loc._("CutScene_PrologueOpening_Line0"), SaidBy(Player.transform));
+        // The line stays until it is skipped.
+        Tick(120);
+        Assert.Equal(Loc._("CutScene_PrologueOpening_Line0"), SaidBy(Player.transform));
+
+        SkipUntil(() => camera.Target == stair);
+        Assert.Same(stair, camera.Target);
+        Assert.Equal(4f, camera.ZoomTo);
+        SkipUntil(() => SaidBy(Player.transform) == Loc._("CutScene_PrologueOpening_Line1"));
+        Assert.Equal(Loc._("CutScene_PrologueOpening_Line1"), SaidBy(Player.transform));
+        SkipUntil(() => !letterBox.IsOpened);
+
+        Assert.False(letterBox.IsOpened);
+        Assert.False(PlayerInputController.Instance.BlockAvatarInput);
+        Assert.Same(Player.transform, camera.Target);
+        Vector3 beforeStair = start.FindSpawnPoint("BEFORESTAIR").SpawnPoint;
+        TickUntil(() => Player.transform.position == beforeStair, 600);
+        Assert.Equal(beforeStair, Player.transform.position);
+        Assert.True(SwitchManager.GetSwitch("ScenarioCutScenePlayed_PrologueOpening"));
+        Assert.Empty(errors);
+    }
+
+    // The prologue's town plays its arrival cutscene when the player walks into its trigger: the player stops and
+    // says its line, then goes on; the cutscene does not play again.
+    [Fact]
+    public void TriggerColliderPlaysTheTownsArrivalCutSceneOnce()
+    {
+        StartHost();
+        Type("SKIPPROLOGUE");
+        TickUntil(() => Player && FloorGenerator.FindByGuid(Player.currentFloorGuid) && FloorGenerator.FindByGuid(Player.currentFloorGuid).name.StartsWith("TheRabbittownPrologue2")
+            && GameCamera.Instance.CurrentSeeingFloor == FloorGenerator.FindByGuid(Player.currentFloorGuid), 600);
+        CutScenePlayer arrival = GameCamera.Instance.CurrentSeeingFloor.GetComponentInChildren<CutScenePlayer>();
+        Tick(30);
+        Assert.True(arrival.IsPlayable);
+
+        Player.ReqSetPosition(arrival.transform.position, true);
+        TickUntil(() => arrival.IsPlaying, 30);
+        Assert.True(arrival.IsPlaying);
+        Assert.True(PlayerInputController.Instance.BlockAvatarInput);
+        TickUntil(() => SaidBy(Player.transform) != null, 60);
+        Assert.Equal(Loc._("CutScene_RabbittownArrival_Line0"), SaidBy(Player.transform));
+        TickUntil(() => !arrival.IsPlaying, 600);
+
+        Assert.False(arrival.IsPlaying);
+        Assert.False(PlayerInputController.Instance.BlockAvatarInput);
+        Assert.True(SwitchManager.GetSwitch("RabbittownArrivalSeen"));
+        Assert.False(arrival.IsPlayable);
+        Assert.Empty(errors);
     }
 }

@@ -193,7 +193,7 @@ public class NpcTests : GameTest
     }
 
     // The run restarted in the first chapter as its dev command does; it begins in the town.
-    static void StartChapterOne()
+    internal static void StartChapterOne()
     {
         Type("CHAPTER");
         Button six = UIManager.Instance.GetElement<UI_MessageBox_List>().GetComponentsInChildren<Button>()

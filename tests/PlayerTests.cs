@@ -1,3 +1,4 @@
+using System.Linq;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -135,5 +136,39 @@ public class PlayerTests : GameTest
             Action("Aim").SetValue((Vector2)GameCamera.Instance.Camera.WorldToScreenPoint(unit.transform.position));
             Tick(1);
         }
+    }
+
+    // A scroll in the quick slot is read with the use key: the player's scroll clip reads it out and one is used up;
+    // the scroll of insight sets a jar where the player aims, whose breaking gives experience.
+    [Fact]
+    public void ScrollInTheQuickSlotIsReadOutAndUsedUp()
+    {
+        StartHost();
+        // Armed, the player aims where the pointer is.
+        Type("ADDWEAPON 1");
+        Type("ADDITEM 100 2");
+        LevelController level = Player.GetComponent<LevelController>();
+        int exp = level.currentExp;
+        UI_CurrentQuickSlotHUD slot = UIManager.Instance.GetElement<UI_CurrentQuickSlotHUD>();
+        Assert.Equal("2", slot.quantityText.text);
+        Vector3 aimed = Player.transform.position + new Vector3(2f, 0f);
+        for (int i = 0; i < 10; i++)
+        {
+            Action("Aim").SetValue((Vector2)GameCamera.Instance.Camera.WorldToScreenPoint(aimed));
+            Tick(1);
+        }
+
+        Press("UseItem");
+        Tick(60);
+
+        Assert.Equal("1", slot.quantityText.text);
+        Assert.Null(Player.GetComponentInChildren<WieldingScroll>());
+        BreakableProp jar = Object.FindObjectsByType<BreakableProp>(FindObjectsSortMode.None).Single(p => p.name.StartsWith("InsightJar"));
+        // Where the pointer is (the camera still settling a little).
+        Assert.InRange(Vector3.Distance(aimed, jar.transform.position), 0f, 0.5f);
+        jar.ApplyDamage(DamageInstance.GetDamage(Player, "PlayerTest", jar.transform.position, -1L, 100f));
+        TickUntil(() => level.currentExp > exp, 600);
+        Assert.Equal(exp + 100, level.currentExp);
+        Assert.Empty(errors);
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
@@ -67,6 +68,84 @@ public class QuestTests2 : GameTest
         }
         Assert.Equal(new[] { "Destiny_Kenney_Guard" }, cleared);
         Assert.False(quests.IsDoingQuest("Destiny_Kenney_Guard"));
+    }
+
+    // Rylie, in the first chapter's town, offers her quest when talked to; once taken on, breaking her jars clears it
+    // and leaves a chest with its reward, which the player opens and takes.
+    [Fact]
+    public void NpcOffersAQuestThatItsEventClearsWithARewardChest()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        UnitAI_NewBasic rylie = UnitAI_NewBasic.FindByName("Rylie");
+        UI_QuestAcceptPanel offer = UIManager.Instance.GetElement<UI_QuestAcceptPanel>();
+        QuestController quests = Player.GetComponent<QuestController>();
+        var cleared = new List<string>();
+        quests.OnQuestCleared += q => cleared.Add(q.ID);
+
+        Player.ReqSetPosition(rylie.transform.position + Vector3.left, true);
+        Tick(10);
+        Press("Interactive");
+        for (int i = 0; i < 20 && !offer.IsOpened; i++)
+        {
+            Press("Interactive");
+            Tick(5);
+        }
+        Assert.True(offer.IsOpened);
+        Assert.Equal(Loc._("DestinyQuest_Rylie_Jars_Name"), offer.questNameText.text);
+        Assert.NotEqual("DestinyQuest_Rylie_Jars_Name", offer.questNameText.text);
+        Assert.True(GameStart.Click(offer.GetComponentsInChildren<Button>().Single(b => b.name == "AcceptButton")));
+        Assert.True(quests.IsDoingQuest("Destiny_Rylie_Jars"));
+
+        FloorGenerator town = FloorGenerator.FindByGuid(Player.currentFloorGuid);
+        foreach (BreakableProp jar in town.GetComponentsInChildren<BreakableProp>().Where(p => p.id == "Breakable_Jar"))
+        {
+            jar.ApplyDamage(DamageInstance.GetDamage(Player, "QuestTest", jar.transform.position, -1L, 100f));
+            Tick(2);
+        }
+
+        Assert.Equal(new[] { "Destiny_Rylie_Jars" }, cleared);
+        QuestChest chest = Object.FindObjectOfType<QuestChest>();
+        Assert.NotNull(chest);
+        Assert.Equal(310, chest.inventory.inventoryMatrix.Values.Single().EntityID);
+        Player.ReqSetPosition(chest.transform.position + Vector3.down * 0.5f, true);
+        Tick(10);
+        Press("Interactive");
+        Tick(90);
+        Assert.False(chest);
+        Assert.Contains(Player.Inventory.inventoryMatrix.Values, item => item.EntityID == 310);
+        Assert.Empty(errors);
+    }
+
+    // The quest viewer shows the current main quest node's objective once the story is past the fourth chapter's
+    // start; a node is cleared by its criteria (typed comparisons included) and the next one shows.
+    [Fact]
+    public void MainQuestObjectiveShowsOnTheHudUntilItsCriteriaClearIt()
+    {
+        StartHost();
+        PlayerLocalDataStorage local = Player.GetComponent<PlayerLocalDataStorage>();
+        UI_HUDQuestViewer viewer = UIManager.Instance.GetElement<UI_HUDQuestViewer>();
+        foreach (string destiny in new[] { "PrologueClear", "DeepCave_Hero_Meet_3", "DeepCave_Hero_Meet_3_TreeTalk" })
+        {
+            SwitchManager.SetDestinySwitch(destiny, true, false);
+        }
+
+        local.UpdateMainQuestProgress();
+        Tick(2);
+        Assert.Equal(11, local.mainQuestProgress);
+        Assert.True(viewer.mainQuestElement.gameObject.activeSelf);
+        Assert.Equal(Loc._("MainQuest_Chapter1_Title"), viewer.mainQuestTitleText.text);
+        Assert.Equal(Loc._("MainQuest_Chapter1_Objective0"), viewer.mainQuestDescriptionText.text);
+
+        // The first chapter's node wants its clear counted too.
+        SwitchManager.SetDestinySwitch("Chapter1Clear", true, false);
+        local.UpdateMainQuestProgress();
+        Assert.Equal(Loc._("MainQuest_Chapter1_Objective0"), viewer.mainQuestDescriptionText.text);
+        SaveManager.Current.SetInt("Chapter1ClearCount", 1);
+        local.UpdateMainQuestProgress();
+        Assert.Equal(Loc._("MainQuest_Chapter4_Title"), viewer.mainQuestTitleText.text);
+        Assert.Equal(Loc._("MainQuest_Chapter4_Objective0"), viewer.mainQuestDescriptionText.text);
+        Assert.Empty(errors);
     }
 
     void AimAt(UnitAvatar unit, int frames)

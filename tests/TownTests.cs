@@ -1,0 +1,106 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// The first chapter's town (data/Floor/Town): its training school door with the practice floors behind it, and its
+/// time-control station.
+/// </summary>
+public class TownTests : GameTest
+{
+    static T Panel<T>() where T : class => UIManager.Instance.GetElement<T>();
+
+    // The player walks up to the object and presses the interaction key.
+    static void InteractWith(Component target)
+    {
+        Player.ReqSetPosition(target.transform.position + Vector3.down * 0.5f, true);
+        Tick(10);
+        Press("Player/Interactive");
+    }
+
+    static FloorGenerator Floor => FloorGenerator.FindByGuid(Player.currentFloorGuid);
+
+    // The door offers no area until a weapon is unlocked; then the school and that weapon's practice floor. There the
+    // dummy reports each hit's damage, and the leave door takes the player back beside the school's door.
+    [Fact]
+    public void TrainingSchoolDoorLeadsToAPracticeFloorWhoseDummyReportsDamage()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        FloorGenerator town = Floor;
+        TrainingSchoolDoor door = town.GetComponentInChildren<TrainingSchoolDoor>();
+        UI_MessageBox_List list = Panel<UI_MessageBox_List>();
+
+        InteractWith(door);
+        Assert.False(list.IsOpened);
+        Assert.True(Panel<UI_SystemMessage>().IsOpened);
+
+        Type("SETDESTINYSWITCH GreatswordUnlocked true");
+        Tick(30);
+        InteractWith(door);
+        Assert.True(list.IsOpened);
+        Button[] areas = list.content.GetComponentsInChildren<Button>();
+        Assert.Equal(new[] { "<color=green>" + Loc._("Floor_TrainingSchool_Name") + "</color>", Loc._("Floor_TrainingSchool_GreatSword_Name"), Loc._("UI_MessageBox_Cancel") },
+            areas.Select(b => b.GetComponentInChildren<TMPro.TMP_Text>().text));
+        Assert.True(GameStart.Click(areas[1]));
+        TickUntil(() => Floor && Floor.name.StartsWith("TrainingSchool_GreatSword") && GameCamera.Instance.CurrentSeeingFloor == Floor, 600);
+        FloorGenerator practice = Floor;
+        Assert.True(practice.isTrainingFloor);
+        Assert.Equal(practice.FindSpawnPoint("FLOORSTARTING").SpawnPoint, Player.transform.position);
+
+        DamageDummy dummy = practice.GetComponentInChildren<DamageDummy>();
+        Player.ReqSetPosition(dummy.transform.position + Vector3.down * 1.2f, true);
+        Tick(10);
+        for (int i = 0; i < 30; i++)
+        {
+            Actions.FindAction("Player/Aim", true).SetValue((Vector2)GameCamera.Instance.Camera.WorldToScreenPoint(dummy.transform.position));
+            Tick(1);
+        }
+        Press("Player/Fire");
+        UI_DamageInfo info = null;
+        TickUntil(() => (info = Object.FindObjectsByType<UI_DamageInfo>(FindObjectsSortMode.None).SingleOrDefault(i => i.IsSpawned)) != null, 60);
+        Assert.NotNull(info);
+        int hit = int.Parse(info.damageText.text);
+        Assert.True(hit > 0);
+        Assert.Equal(hit.ToString(), info.totalDamageText.text);
+        // The dummy takes every hit and stays up.
+        Assert.Equal(dummy.MaxHp, dummy.hp);
+
+        InteractWith(practice.GetComponentInChildren<TrainingSchoolLeaveDoor>());
+        TickUntil(() => Floor && Floor.name.StartsWith("Town") && GameCamera.Instance.CurrentSeeingFloor == Floor, 600);
+        Assert.Equal(Floor.FindSpawnPoint("TRAINING_SCHOOL").SpawnPoint, Player.transform.position);
+        Assert.Empty(errors);
+    }
+
+    // The town's time-control station opens its panel; while its dial is selected (as a pad selects it), left and
+    // right turn the world's hour a step, which closing the panel keeps.
+    [Fact]
+    public void TimeStationsDialStepsTheHourWithLeftAndRight()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        SaveManager.Current.SetBool("TimeControlTutorial", false);
+        SwitchManager.SetDestinySwitch("Chapter6_Victory", true, false);
+        TimeControlProp station = Floor.GetComponentInChildren<TimeControlProp>();
+        UI_TimeControlPanel panel = Panel<UI_TimeControlPanel>();
+
+        InteractWith(station);
+        Assert.True(panel.IsOpened);
+        float hour = DungeonManager.Instance.timeInWorld;
+        EventSystem.current.SetSelectedGameObject(panel.timeSlider.gameObject);
+        var navigate = Actions.FindAction("UI/Navigate", true);
+        navigate.SetValue(new Vector2(-1f, 0f));
+        Tick(2);
+        navigate.SetValue(Vector2.zero);
+        Tick(2);
+
+        Assert.Equal(hour - panel.timeSlider.step, DungeonManager.Instance.timeInWorld, 4);
+        Assert.Equal(DungeonManager.Instance.timeInWorld, panel.timeSlider.value);
+        Press("UI/Cancel");
+        Assert.False(panel.IsOpened);
+        Assert.Equal(hour - panel.timeSlider.step, SaveManager.Current.GetFloat(UI_TimeControlPanel.SaveKey, 0.5f), 4);
+        Assert.Empty(errors);
+    }
+}

@@ -33,4 +33,30 @@ public class TitleTests : GameTest
         Assert.Equal(LocalizationManager.Korean, OptionsBinding.Instance.Options.GetString("GamePlayLanguage", ""));
         Assert.Empty(errors);
     }
+
+    // The title's buttons and the panels a first start opens (the notice, the data agreement) show their texts in the
+    // game's language, not their keys.
+    [Fact]
+    public void TitleAndItsFirstStartPanelsShowTheirTexts()
+    {
+        BuildScene();
+        string Shown(string panel, string child) => UnityEngine.Object.FindObjectsOfType<UIBase>(true).Single(p => p.name == panel)
+            .transform.Find(child).GetComponentInChildren<TMPro.TMP_Text>(true).text;
+        UIBase notice = UnityEngine.Object.FindObjectsOfType<UI_EAScreen>(true).Single();
+        UIBase agreement = UnityEngine.Object.FindObjectsOfType<UI_DataAgreementPanel>(true).Single();
+        TickUntil(() => notice.IsOpened || agreement.IsOpened, 120);
+
+        Assert.Equal(Loc._("UI_Title_GameStart"), Shown("UI_TitleLobby", "GameStartButton"));
+        Assert.Equal(Loc._("UI_Title_Quit"), Shown("UI_TitleLobby", "QuitButton"));
+        Assert.NotEqual("UI_Title_GameStart", Loc._("UI_Title_GameStart"));
+        // The notice comes first, then the agreement.
+        Assert.True(notice.IsOpened);
+        Assert.Equal(Loc._("UI_EAScreen_Text"), Shown("UI_EAScreen", "Text"));
+        GameStart.Click(notice.GetComponentsInChildren<Button>().Single(b => b.name == "CloseButton"));
+        TickUntil(() => agreement.IsOpened, 120);
+        Assert.True(agreement.IsOpened);
+        Assert.Equal(Loc._("UI_DataAgreement_Text"), Shown("UI_DataAgreementPanel", "Text"));
+        Assert.Equal(Loc._("UI_DataAgreement_Agree"), Shown("UI_DataAgreementPanel", "AgreeButton"));
+        Assert.Empty(errors);
+    }
 }

@@ -94,7 +94,7 @@ public class Safe : NetworkBehaviour
 
     /// <summary>
     /// The stall's interaction. With a living merchant the local player trades with it (the shop
-    /// panel over this safe); without one the player takes what fits in the inventory.
+    /// panel over this safe, beside the inventory); without one the player takes what fits in the inventory.
     /// </summary>
     public void Trade(GameObject actor)
     {
@@ -106,8 +106,10 @@ public class Safe : NetworkBehaviour
         if (MerchantAlive)
         {
             var merchant = connectedMerchant;
-            UIManager.Instance.GetElement<UI_ShopPanel>().Open(avatar.name, avatar, avatar.Inventory,
-                merchant.roleName, merchant.Avatar, Inventory, ETradeType.BuyAndSell, merchant.socialID);
+            UIManager.Instance.GetElement<UI_ShopPanel>().Open(avatar.Name, avatar, avatar.Inventory,
+                merchant.Avatar.Name, merchant.Avatar, Inventory, ETradeType.BuyAndSell, merchant.socialID);
+            // The inventory opens beside the shop: items are bought into and sold from its grid.
+            UIManager.Instance.GetElement<UI_CharacterStatusPanel>().Open();
             return;
         }
 

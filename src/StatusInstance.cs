@@ -124,6 +124,19 @@ public class StatusInstance
                     unit.Inventory.AddStorage((short)amount);
                 }
                 break;
+            // A costume or passive that carries a sub bag, or lets tablets be engraved.
+            case "SUB_BAG":
+                if (unit.Inventory)
+                {
+                    unit.Inventory.ServerAddSubBagStorage((sbyte)amount);
+                }
+                break;
+            case "TABLET_ENGRAVING":
+                if (unit.Inventory)
+                {
+                    unit.Inventory.tabletEngravingCount += amount;
+                }
+                break;
             case "LEVEL_UP_INVENTORY_SLOT":
                 if (unit.TryGetComponent(out LevelController levelController))
                 {

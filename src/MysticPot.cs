@@ -59,6 +59,8 @@ public class MysticPot : NetworkAreaProp
         inventoryPanel.MysticPotBinding = this;
         inventoryPanel.Open();
         inventoryPanel.SetInventoryMode(UI_CharacterStatusPanel.EInventoryMode.MysticPot);
+        // The pot panel shares the inventory's control, so charms can still be picked in it.
+        UIManager.Instance.GetElement<UI_MysticPotPanel>().ControlCombine(inventoryPanel);
         UIManager.Instance.GetElement<UI_MysticPotPanel>().Open(this);
     }
 

@@ -106,10 +106,14 @@ public class Safe : NetworkBehaviour
         if (MerchantAlive)
         {
             var merchant = connectedMerchant;
-            UIManager.Instance.GetElement<UI_ShopPanel>().Open(avatar.Name, avatar, avatar.Inventory,
+            var shopPanel = UIManager.Instance.GetElement<UI_ShopPanel>();
+            shopPanel.Open(avatar.Name, avatar, avatar.Inventory,
                 merchant.Avatar.Name, merchant.Avatar, Inventory, ETradeType.BuyAndSell, merchant.socialID);
-            // The inventory opens beside the shop: items are bought into and sold from its grid.
-            UIManager.Instance.GetElement<UI_CharacterStatusPanel>().Open();
+            // The inventory opens beside the shop, sharing its control: items are bought into and
+            // sold from its grid.
+            var statusPanel = UIManager.Instance.GetElement<UI_CharacterStatusPanel>();
+            statusPanel.ControlCombine(shopPanel);
+            statusPanel.Open();
             return;
         }
 

@@ -313,16 +313,16 @@ public class InventoryPanelTests : GameTest
 
     #region Helpers
 
-    static UI_CharacterStatusPanel Panel() => UIManager.Instance.GetElement<UI_CharacterStatusPanel>();
+    internal static UI_CharacterStatusPanel Panel() => UIManager.Instance.GetElement<UI_CharacterStatusPanel>();
 
     // The cells of the grid (the potion belt's slots are in row 100).
-    static IEnumerable<UI_NewInventoryIcon> GridIcons(UI_CharacterStatusPanel panel) =>
+    internal static IEnumerable<UI_NewInventoryIcon> GridIcons(UI_CharacterStatusPanel panel) =>
         panel.inventoryZone.GetComponentsInChildren<UI_NewInventoryIcon>();
 
-    static UI_NewInventoryIcon IconOf(UI_CharacterStatusPanel panel, int entityID) =>
+    internal static UI_NewInventoryIcon IconOf(UI_CharacterStatusPanel panel, int entityID) =>
         GridIcons(panel).Single(i => i.Item != null && i.Item.EntityID == entityID);
 
-    static void Select(GameObject target)
+    internal static void Select(GameObject target)
     {
         EventSystem.current.SetSelectedGameObject(target);
         Tick();
@@ -339,7 +339,7 @@ public class InventoryPanelTests : GameTest
         Tick();
     }
 
-    static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+    internal static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
     {
         ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
         Tick();

@@ -187,6 +187,8 @@ public class PanelTests : GameTest
     public void PresetSlotTakesTheEditedWeaponAndCostumeAndAppliesThemToThePlayer()
     {
         Host();
+        // Past the tutorial that Muscle's tablet engraving shows when it is put on in the costume panel.
+        SaveManager.Current.SetBool("TabletEngravingTutorial", false);
         Type("UNLOCKCOSTUME Muscle");
         Type("PRESET");
         UI_PresetPanel panel = Panel<UI_PresetPanel>();

@@ -13,7 +13,7 @@ public class PropTests : GameTest
 {
     static FloorGenerator Floor => DungeonTests.FloorOf("Prologue_Start");
 
-    static GameObject Place(string id, Vector3 offset, int randomID = 1, XElement options = null)
+    internal static GameObject Place(string id, Vector3 offset, int randomID = 1, XElement options = null)
     {
         return Floor.CreateProp(randomID, PropDatabase.FindPropById(id), Floor.transform.position + offset, Vector3.one, options);
     }
@@ -142,7 +142,7 @@ public class PropTests : GameTest
     }
 
     // The player walks up to the object and presses the interaction key.
-    static void InteractWith(Component target)
+    internal static void InteractWith(Component target)
     {
         Player.ReqSetPosition(target.transform.position + Vector3.down * 0.5f, true);
         Tick(10);

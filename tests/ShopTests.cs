@@ -1,6 +1,7 @@
 using System.Linq;
 using Mirror;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 /// <summary>
@@ -97,5 +98,57 @@ public class ShopTests : GameTest
         player.BuyFromShop(merchant, safe, gems.XIdx, gems.YIdx, 1, 1);
         Assert.Equal(280, player.Money);
         Assert.Equal(2, player.Inventory.FindItem(0, 0).Quantity);
+    }
+
+    // At the stall of a merchant who keeps the safe, the shop opens with the inventory beside it: a right click on
+    // the shop's item and a yes buy it into the grid, a right click on the grid's item and a yes sell it; without
+    // the money a purchase is refused.
+    [Fact]
+    public void TradingAtTheStallBuysIntoAndSellsFromTheInventoryBesideTheShop()
+    {
+        Type("SUMMONNPC TravelingMerchant");
+        UnitAI_NewBasic trader = null;
+        TickUntil(() => trader = Object.FindObjectsOfType<UnitAI_NewBasic>().FirstOrDefault(ai => ai.socialID == "TravelingMerchant"), 60);
+        Safe stall = safe.GetComponent<Safe>();
+        Assert.Same(trader, stall.connectedMerchant);
+
+        PropTests.InteractWith(stall);
+        UI_ShopPanel shop = UIManager.Instance.GetElement<UI_ShopPanel>();
+        UI_CharacterStatusPanel inventory = InventoryPanelTests.Panel();
+        Assert.True(shop.IsOpened && inventory.IsOpened);
+        Assert.True(shop.IsControlEnabled && inventory.IsControlEnabled);
+        Assert.Equal(trader.Avatar.Name + "'s gold", shop.shopGoldNameText.text);
+        Assert.Equal(player.Name + "'s gold", shop.buyerGoldNameText.text);
+        int traderMoney = trader.Avatar.Money;
+
+        UI_NewInventoryIcon ShopIcon(int entityID) => shop.shopInventoryIconList.First(i => i.gameObject.activeSelf && i.Item != null && i.Item.EntityID == entityID);
+        int price = int.Parse(shop.shopPriceTextList[shop.shopInventoryIconList.IndexOf(ShopIcon(Gem))].text);
+        InventoryPanelTests.Click(ShopIcon(Gem).gameObject, PointerEventData.InputButton.Right);
+        Yes();
+        Assert.Equal(300 - price, player.Money);
+        Assert.Equal(traderMoney + price, trader.Avatar.Money);
+        UI_NewInventoryIcon bought = InventoryPanelTests.IconOf(inventory, Gem);
+
+        InventoryPanelTests.Click(bought.gameObject, PointerEventData.InputButton.Right);
+        Yes();
+        Assert.Null(player.Inventory.FindItem(bought.X, bought.Y));
+        int sold = player.Money - (300 - price);
+        Assert.InRange(sold, 1, price);
+        Assert.Equal(traderMoney + price - sold, trader.Avatar.Money);
+
+        player.SetMoney(0);
+        InventoryPanelTests.Click(ShopIcon(Charm).gameObject, PointerEventData.InputButton.Right);
+        Assert.Empty(Object.FindObjectsOfType<UI_MessageBox_YesNo>());
+        Assert.Equal("Not enough money.", UIManager.Instance.GetElement<UI_SystemMessage>().Message);
+        Assert.NotNull(Stock(Charm));
+        Assert.Empty(player.Inventory.inventoryMatrix);
+        Assert.Empty(errors);
+    }
+
+    static void Yes()
+    {
+        UI_MessageBox_YesNo box = Object.FindObjectsOfType<UI_MessageBox_YesNo>().Single();
+        InventoryPanelTests.Click(box.yesButton.gameObject);
+        Tick(2);
     }
 }

@@ -1,8 +1,5 @@
 using System.Linq;
-using Mirror;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 
 /// <summary>

@@ -13,7 +13,7 @@ public class PropTests : GameTest
 {
     static FloorGenerator Floor => DungeonTests.FloorOf("Prologue_Start");
 
-    static GameObject Place(string id, Vector3 offset, int randomID = 1, XElement options = null)
+    internal static GameObject Place(string id, Vector3 offset, int randomID = 1, XElement options = null)
     {
         return Floor.CreateProp(randomID, PropDatabase.FindPropById(id), Floor.transform.position + offset, Vector3.one, options);
     }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 using Mirror;
 using UnityEngine;
@@ -141,6 +143,33 @@ public class ItemChest : NetworkAreaProp, IRandomID, IXml
     [Server]
     private void LocalCreateItem(UnitAvatar avatar)
     {
+        // A charm and a stone tablet that the opener has unlocked, picked by the chest's random id.
+        isItemGenerated = true;
+        var rand = new System.Random(RandomID);
+        var spawner = avatar.GetComponent<PlayerSpawner>();
+        var items = new List<ItemMetadata>();
+
+        if (spawner && containsCharm)
+        {
+            AddRandomItem(items, spawner.unlockedCharms, rand);
+        }
+
+        if (spawner && containsStoneTablet)
+        {
+            AddRandomItem(items, spawner.unlockedStoneTablets, rand);
+        }
+
+        inventory.AddItemsWithGenerateInstanceID(rand.Next(), items.ToArray(), false);
+    }
+
+    private static void AddRandomItem(List<ItemMetadata> items, IList<int> unlocked, System.Random rand)
+    {
+        var candidates = unlocked.Where(id => ItemDatabase.FindItemById(id) && !ItemDatabase.FindItemById(id).cannotBeReward).ToList();
+
+        if (candidates.Count > 0)
+        {
+            items.Add(new ItemMetadata(-1, candidates[rand.Next(candidates.Count)], 1));
+        }
     }
 
     [TargetRpc]

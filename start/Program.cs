@@ -209,7 +209,8 @@ public static class Program
             case "player":
                 if (!avatar) Console.WriteLine("player: none");
                 else Console.WriteLine("player: " + avatar.name + " at " + avatar.transform.position + ", hp " + avatar.hp + "/" + avatar.MaxHp +
-                    ", mp " + avatar.mp + ", money " + avatar.Money + (avatar.IsDead ? ", dead" : "") +
+                    ", mp " + avatar.mp + ", money " + avatar.Money +
+                    (avatar.TryGetComponent(out LevelController level) ? ", level " + level.currentLevel + ", exp " + level.currentExp : "") + (avatar.IsDead ? ", dead" : "") +
                     (GameCamera.Instance && GameCamera.Instance.CurrentSeeingFloor ? ", on " + GameCamera.Instance.CurrentSeeingFloor.name : ""));
                 return;
             case "money":
@@ -235,7 +236,9 @@ public static class Program
             Console.WriteLine("start: nothing called " + what);
             return;
         }
-        Console.WriteLine(target.name + (target.activeInHierarchy ? " (shown)" : " (hidden)") + ":");
+        // An object of the world shows where it stands.
+        Console.WriteLine(target.name + (target.activeInHierarchy ? " (shown)" : " (hidden)") +
+            (target.GetComponent<RectTransform>() ? "" : " at " + target.transform.position) + ":");
         foreach (TMP_Text text in target.GetComponentsInChildren<TMP_Text>()) Console.WriteLine("  " + text.name + ": " + text.text);
         foreach (Text text in target.GetComponentsInChildren<Text>()) Console.WriteLine("  " + text.name + ": " + text.text);
     }

@@ -162,6 +162,106 @@ public class DungeonRoomTests : GameTest
     }
 
     [Fact]
+    public void ItemChestOpenedGivesACharmAndAStoneTabletTheOpenerHasUnlocked()
+    {
+        StartHost();
+        ItemChest chest = Place("ItemChest", new Vector3(0f, 2f)).GetComponent<ItemChest>();
+        Tick(2);
+
+        PropTests.InteractWith(chest);
+        Tick(5);
+
+        var types = Player.Inventory.inventoryMatrix.Values.Select(i => ItemDatabase.FindItemById(i.EntityID).type).ToList();
+        Assert.Contains(EItemType.Charm, types);
+        Assert.Contains(EItemType.StoneTablet, types);
+        Assert.True(chest.inventory.IsEmpty());
+        Assert.True(chest.isOpened);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void TreasureBoxOpenedSpillsItsLootOnce()
+    {
+        StartHost();
+        TreasureBox box = Place("TreasureBox", new Vector3(0f, 2f)).GetComponent<TreasureBox>();
+        Tick(2);
+
+        PropTests.InteractWith(box);
+        Tick(5);
+        PropTests.InteractWith(box);
+        Tick(5);
+
+        Assert.True(box.GetComponent<BreakableProp>().IsBroken);
+        Assert.InRange(Object.FindObjectsOfType<Item>().Length, 1, 2);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void DispensersHealOnceAndRaiseMaxHp()
+    {
+        StartHost();
+        Player.ApplyDamage(DamageInstance.GetDamage(null, null, Vector3.zero, uint.MaxValue, 50f, EDamageType.Slice, EDamageFromType.None));
+        Assert.Equal(50f, Player.hp);
+        HPDispenser heal = Place("HPDispenser", new Vector3(0f, 2f)).GetComponent<HPDispenser>();
+        Tick(2);
+
+        PropTests.InteractWith(heal);
+        Tick(5);
+        Assert.Equal(100f, Player.hp);
+        Player.ApplyDamage(DamageInstance.GetDamage(null, null, Vector3.zero, uint.MaxValue, 50f, EDamageType.Slice, EDamageFromType.None));
+        PropTests.InteractWith(heal);
+        Tick(5);
+        Assert.Equal(50f, Player.hp);
+
+        MaxHPDispenser max = Place("MaxHPDispenser", new Vector3(3f, 2f)).GetComponent<MaxHPDispenser>();
+        Tick(2);
+        PropTests.InteractWith(max);
+        Tick(5);
+        Assert.Equal(120f, Player.MaxHp);
+        Assert.Equal(70f, Player.hp);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void MagicFountainRewardsADrinkAndSpillsHealingOrbsWhenBroken()
+    {
+        StartHost();
+        MagicFountain fountain = Place("MagicFountain", new Vector3(0f, 3f)).GetComponent<MagicFountain>();
+        Tick(2);
+
+        PropTests.InteractWith(fountain);
+        TickUntil(() => fountain.rewardWaitPhase == 2, 120);
+        Assert.Equal(2, fountain.rewardWaitPhase);
+        Assert.False(fountain.interactable.IsInteractable(Player.gameObject));
+
+        // Broken before anyone drinks, a fountain spills an orb that heals each player.
+        MagicFountain broken = Place("MagicFountain", new Vector3(-4f, 3f)).GetComponent<MagicFountain>();
+        Tick(2);
+        Player.ApplyDamage(DamageInstance.GetDamage(null, null, Vector3.zero, uint.MaxValue, 50f, EDamageType.Slice, EDamageFromType.None));
+        broken.breakableProp.ApplyDamage(DamageInstance.GetDamage(Player, "Test", broken.transform.position, -1L, 100f));
+        TickUntil(() => Player.hp > 50f, 300);
+        Assert.Equal(65f, Player.hp);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void DiceSpawnerGivesItsDiceOnce()
+    {
+        StartHost();
+        int dice = Player.rerollDice;
+        DiceSpawner spawner = Place("DiceSpawner", new Vector3(0f, 2f)).GetComponent<DiceSpawner>();
+        Tick(2);
+
+        PropTests.InteractWith(spawner);
+        TickUntil(() => Player.rerollDice > dice, 300);
+        PropTests.InteractWith(spawner);
+        Tick(120);
+
+        Assert.Equal(dice + 2, Player.rerollDice);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void JailDoorStaysLockedUntilItsKeyIsTaken()
     {
         StartHost();

@@ -137,7 +137,13 @@ public class InteractableChecker : MonoBehaviour
             return;
         }
         interacting = target;
-        target.Interactive(actorBody ? actorBody : gameObject);
+        GameObject actor = actorBody ? actorBody : gameObject;
+        target.Interactive(actor);
+        // An item lying on the ground goes into the actor's inventory.
+        if (target.TryGetComponent(out Item item) && actor.TryGetComponent(out UnitAvatar unit))
+        {
+            item.Acquire(unit.Inventory);
+        }
     }
 
     /// <summary>

@@ -144,7 +144,14 @@ public class DungeonRoomTests : GameTest
 
         Assert.Equal(exp + 50, level.currentExp);
         Assert.Equal(sapphire + 1, spawner.sapphireInRun);
-        Assert.Equal(2, Object.FindObjectsOfType<Item>().Count(i => i.itemEntityID == 200));
+        Item[] gems = Object.FindObjectsOfType<Item>().Where(i => i.itemEntityID == 200).ToArray();
+        Assert.Equal(2, gems.Length);
+
+        // Loot on the ground is picked up by interacting with it.
+        PropTests.InteractWith(gems[0]);
+        Tick(2);
+        Assert.False(gems[0]);
+        Assert.True(Player.Inventory.HasItem(ItemDatabase.FindItemById(200), out _, out _, out _));
         Assert.Empty(errors);
     }
 

@@ -34,6 +34,8 @@ public class BossTests3 : GameTest
         Assert.False(spawner.playerPrevent);
         Sephirite reward = Object.FindObjectsOfType<Sephirite>().Single();
         Assert.InRange(Vector2.Distance(reward.transform.position, spawner.transform.position + (Vector3)spawner.bossRewardPosition), 0f, 3f);
+        // the clear is recorded by an RPC, on the host's client the next frame
+        Tick();
         Assert.Equal(1, SaveManager.Current.GetInt("BossCleared_" + spawner.bossSocialID.name, 0));
     }
 
@@ -95,6 +97,8 @@ public class BossTests3 : GameTest
         Assert.False(player.IsDead);
         Assert.False(spawner.IsBossBattleInProgress);
         Assert.Single(Object.FindObjectsOfType<Sephirite>());
+        // the clear is recorded by an RPC, on the host's client the next frame
+        Tick();
         Assert.Equal(1, SaveManager.Current.GetInt("BossCleared_" + spawner.bossSocialID.name, 0));
         Assert.Empty(errors);
     }

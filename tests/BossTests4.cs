@@ -69,6 +69,8 @@ public class BossTests4 : GameTest
         Assert.False(spawner.playerPrevent);
         Sephirite reward = Object.FindObjectsOfType<Sephirite>().Single();
         Assert.InRange(Vector2.Distance(reward.transform.position, spawner.transform.position + (Vector3)spawner.bossRewardPosition), 0f, 3f);
+        // the clear is recorded by an RPC, on the host's client the next frame
+        Tick();
         Assert.Equal(1, SaveManager.Current.GetInt("BossCleared_" + spawner.bossSocialID.name, 0));
         Assert.Empty(errors);
     }
@@ -112,6 +114,8 @@ public class BossTests4 : GameTest
         TickUntil(() => !spawner.IsBossBattleInProgress, 60 * 10);
         Assert.True(boss.IsDead);
         Assert.Single(Object.FindObjectsOfType<Sephirite>());
+        // the clear is recorded by an RPC, on the host's client the next frame
+        Tick();
         Assert.Equal(1, SaveManager.Current.GetInt("BossCleared_" + spawner.bossSocialID.name, 0));
         Assert.Empty(errors);
     }

@@ -104,6 +104,8 @@ public class BossTests6 : GameTest
         Assert.True(boss.IsInvulnerable);
         TickUntil(() => !spawner.IsBossBattleInProgress, 60 * 90);
         Assert.True(boss.IsDead);
+        // the clear is recorded by an RPC, on the host's client the next frame
+        Tick();
         Assert.Equal(1, SaveManager.Current.GetInt("BossCleared_" + spawner.bossSocialID.name, 0));
         Assert.Empty(errors);
     }

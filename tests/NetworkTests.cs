@@ -346,6 +346,8 @@ public class NetworkTests : GameTest
             try
             {
                 sent = typeof(NetworkReader).GetMethod("Read").MakeGenericMethod(property.PropertyType).Invoke(reader, null);
+                // PlayerAvatar's own SyncVars follow under the same mask, none of them set
+                Assert.Equal(mask, reader.ReadVarULong());
             }
             catch (TargetInvocationException)
             {

@@ -87,6 +87,8 @@ public class NpcTests : GameTest
         Assert.InRange(Vector2.Distance(smith.transform.position, player.transform.position), 0f, 3f);
         TickUntil(() => !smith.IsAttacking, 60);
         Assert.False(smith.IsAttacking);
+        // the hammer is put away by an RPC, which reaches the host's client on the next frame
+        Tick();
         Assert.False(hammerFx.activeSelf);
         Assert.Equal(speed, smith.moveSpeed);
         Assert.True(smith.CanMove);

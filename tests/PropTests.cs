@@ -68,6 +68,8 @@ public class PropTests : GameTest
         // One hit of the player's breaks the entrance open.
         Assert.Equal(EApplyDamageResult.Success, entrance.ApplyDamage(Hit(entrance, 0.5f)));
         Assert.True(entrance.IsBroken);
+        // the break reaches the host's client as an RPC, on the next frame
+        Tick();
         Assert.True(opened);
         Assert.True(entrance.interactable.gameObject.activeSelf);
 
@@ -232,6 +234,7 @@ public class PropTests : GameTest
         Tick(2);
         house.ApplyDamage(Hit(house, 25f));
         Assert.True(house.IsBroken);
+        Tick();
         Assert.True(SwitchManager.GetSwitch("RebuildDone"));
         Assert.True(SwitchManager.GetDestinySwitch("PlayerHouseRebuilt"));
         Tick(100);

@@ -1,6 +1,6 @@
-// Stand-in for Mirror's weaver (the SyncVar write replacement only): every `stfld` of a [SyncVar] field
-// becomes a call of its `Network<field>` setter, or of NetworkBehaviour.GeneratedSyncVarSetter_Field where the
-// class has none, so the dirty bit is set and the hook runs, as in Unity.
+// Stand-in for Mirror's weaver. Every `stfld` of a [SyncVar] field becomes a call of its `Network<field>` setter,
+// or of NetworkBehaviour.GeneratedSyncVarSetter_Field where the class has none, so the dirty bit is set and the hook
+// runs, as in Unity; then the remote calls (RemoteCalls.cs) and the SyncVars' serialization (SyncVars.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,10 +29,11 @@ namespace Mirror.Weaver
                 {
                     try
                     {
-                        (int setters, int fieldSetters) = WeaveFile(path, args.Skip(1));
+                        (int setters, int fieldSetters, int calls, int serialized) = WeaveFile(path, args.Skip(1));
                         int woven = setters + fieldSetters;
                         Console.WriteLine($"Mirror.Weaver: {Path.GetFileName(path)}: {woven} SyncVar writes woven"
-                            + (woven == 0 ? " (none left to weave)" : $" ({setters} to Network<field> setters, {fieldSetters} to GeneratedSyncVarSetter_Field)"));
+                            + (woven == 0 ? " (none left to weave)" : $" ({setters} to Network<field> setters, {fieldSetters} to GeneratedSyncVarSetter_Field)")
+                            + $", {calls} commands and RPCs, SyncVar serialization for {serialized} classes");
                         return 0;
                     }
                     catch (Exception e) when (attempt < 3 && (e is IOException || e is BadImageFormatException || e is SymbolsNotMatchingException))
@@ -49,8 +50,9 @@ namespace Mirror.Weaver
             }
         }
 
-        /// <summary>Weaves the assembly at PATH and its .pdb in place; returns how many writes were woven (both kinds).</summary>
-        private static (int, int) WeaveFile(string path, IEnumerable<string> referenceDirs)
+        /// <summary>Weaves the assembly at PATH and its .pdb in place; returns how many writes were woven (both kinds),
+        /// how many remote calls and how many classes' SyncVar serialization.</summary>
+        private static (int, int, int, int) WeaveFile(string path, IEnumerable<string> referenceDirs)
         {
             string pdbPath = Path.ChangeExtension(path, ".pdb");
             bool hasPdb = File.Exists(pdbPath);
@@ -75,8 +77,9 @@ namespace Mirror.Weaver
             };
             using ModuleDefinition module = ModuleDefinition.ReadModule(dll, readerParameters);
 
-            (int setters, int fieldSetters) woven = Weave(module);
-            if (woven.setters + woven.fieldSetters == 0)
+            (int setters, int fieldSetters) writes = Weave(module);
+            (int, int, int, int) woven = (writes.setters, writes.fieldSetters, RemoteCalls.Weave(module), SyncVars.Weave(module));
+            if (woven.Item1 + woven.Item2 + woven.Item3 + woven.Item4 == 0)
             {
                 return woven;
             }
@@ -204,7 +207,7 @@ namespace Mirror.Weaver
             return null;
         }
 
-        private static TypeDefinition Resolve(TypeReference typeRef)
+        internal static TypeDefinition Resolve(TypeReference typeRef)
         {
             try
             {
@@ -213,6 +216,36 @@ namespace Mirror.Weaver
             catch (AssemblyResolutionException)
             {
                 return null;
+            }
+        }
+
+        /// <summary>Mirror.NetworkBehaviour among TYPE's bases (TYPE itself excluded); null if none.</summary>
+        internal static TypeDefinition NetworkBehaviourOf(TypeDefinition type)
+        {
+            for (TypeDefinition baseType = Resolve(type.BaseType); baseType != null; baseType = Resolve(baseType.BaseType))
+            {
+                if (baseType.FullName == "Mirror.NetworkBehaviour")
+                {
+                    return baseType;
+                }
+            }
+            return null;
+        }
+
+        internal static bool IsNetworkBehaviour(TypeDefinition type) => NetworkBehaviourOf(type) != null;
+
+        /// <summary>Mirror's 32-bit FNV-1a of the text's low bytes (Extensions.GetStableHashCode).</summary>
+        internal static int GetStableHashCode(string text)
+        {
+            unchecked
+            {
+                uint hash = 0x811c9dc5;
+                for (int i = 0; i < text.Length; ++i)
+                {
+                    hash ^= (byte)text[i];
+                    hash *= 0x1000193;
+                }
+                return (int)hash;
             }
         }
 
@@ -228,7 +261,7 @@ namespace Mirror.Weaver
             }
         }
 
-        private static bool IsSyncVar(FieldDefinition field)
+        internal static bool IsSyncVar(FieldDefinition field)
         {
             return !field.IsStatic && field.CustomAttributes.Any(a => a.AttributeType.FullName == "Mirror.SyncVarAttribute");
         }

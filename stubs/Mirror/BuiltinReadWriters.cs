@@ -131,6 +131,33 @@ namespace Mirror
             }, r => new ServerResponse { uri = r.ReadUri(), serverId = r.ReadVarLong() });
         }
 
+        /// <summary>
+        /// What Mirror's weaver generates for a type of a SyncVar or remote call that the game's generated code has
+        /// no writer for: a NetworkBehaviour goes as its netId and component index, an enum as its underlying number.
+        /// False for any other type.
+        /// </summary>
+        internal static bool Generate<T>()
+        {
+            Type type = typeof(T);
+            if (typeof(NetworkBehaviour).IsAssignableFrom(type))
+            {
+                Set<T>((w, v) => w.WriteNetworkBehaviour(v as NetworkBehaviour), r => r.ReadNetworkBehaviour() is T behaviour ? behaviour : default);
+                return true;
+            }
+            if (type.IsEnum)
+            {
+                typeof(BuiltinReadWriters).GetMethod(nameof(SetEnum), BindingFlags.NonPublic | BindingFlags.Static)
+                    .MakeGenericMethod(type, Enum.GetUnderlyingType(type)).Invoke(null, null);
+                return true;
+            }
+            return false;
+        }
+
+        static void SetEnum<T, U>()
+        {
+            Set<T>((w, v) => w.Write((U)(object)v), r => (T)(object)r.Read<U>());
+        }
+
         static void Set<T>(Action<NetworkWriter, T> write, Func<NetworkReader, T> read)
         {
             if (Writer<T>.write == null)

@@ -375,6 +375,21 @@ namespace Mirror
             };
         }
 
+        /// <summary>
+        /// The weaver's deserialize step for a [SyncVar] field of a class the weaver stand-in serializes: stores the
+        /// received value and runs the field's hook if it changed, as GeneratedSyncVarDeserialize does.
+        /// </summary>
+        public static void GeneratedSyncVarDeserialize_Field<T>(NetworkBehaviour owner, T value, RuntimeFieldHandle fieldHandle)
+        {
+            SyncVarField syncVar = syncVarFields.GetOrAdd(fieldHandle, FindSyncVarField);
+            T previous = (T)syncVar.Field.GetValue(owner);
+            syncVar.Field.SetValue(owner, value);
+            if (syncVar.Hook != null && !SyncVarEqual(previous, ref value))
+            {
+                syncVar.Hook.Invoke(owner, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { previous, value }, null);
+            }
+        }
+
         public static bool SyncVarGameObjectEqual(GameObject newGameObject, uint netIdField)
         {
             uint newNetId = 0;

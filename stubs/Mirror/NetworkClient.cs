@@ -46,6 +46,12 @@ namespace Mirror
 
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
 
+        /// <summary>The scene's networked objects not spawned yet, by scene id (collected when a spawn batch starts).</summary>
+        internal static readonly Dictionary<ulong, NetworkIdentity> spawnableObjects = new Dictionary<ulong, NetworkIdentity>();
+
+        /// <summary>False while the server's first batch of spawns arrives: their start callbacks wait for its end.</summary>
+        internal static bool isSpawnFinished = true;
+
         public static Action OnConnectedEvent;
         public static Action OnDisconnectedEvent;
         public static Action<TransportError, string> OnErrorEvent;
@@ -189,7 +195,7 @@ namespace Mirror
                 RegisterHandler<ObjectHideMessage>(OnObjectHide);
                 RegisterHandler<NetworkPongMessage>(_ => { }, false);
                 RegisterHandler<SpawnMessage>(OnSpawn);
-                RegisterHandler<ObjectSpawnStartedMessage>(_ => { });
+                RegisterHandler<ObjectSpawnStartedMessage>(OnObjectSpawnStarted);
                 RegisterHandler<ObjectSpawnFinishedMessage>(OnObjectSpawnFinished);
                 RegisterHandler<EntityStateMessage>(OnEntityStateMessage);
             }
@@ -390,23 +396,51 @@ namespace Mirror
 
         // remote client handlers /////////////////////////////////////////
 
+        /// <summary>A spawned object of the server: an object of this client's scene (by scene id) or an instance of
+        /// a registered prefab (by asset id), given the server's state; its start callbacks run once the first batch
+        /// of spawns has arrived.</summary>
         static void OnSpawn(SpawnMessage message)
         {
-            if (!prefabs.TryGetValue(message.assetId, out GameObject prefab))
+            if (!spawned.TryGetValue(message.netId, out NetworkIdentity identity) || identity == null)
             {
-                Debug.LogError($"Failed to spawn server object, did you forget to add it to the NetworkManager? assetId={message.assetId} netId={message.netId}");
-                return;
+                if (message.sceneId != 0)
+                {
+                    if (!spawnableObjects.Remove(message.sceneId, out identity) || identity == null)
+                    {
+                        Debug.LogError($"Spawn scene object not found for {message.sceneId:X}. Make sure that client and server use exactly the same project. This only happens if the hierarchy gets out of sync.");
+                        return;
+                    }
+                }
+                else if (prefabs.TryGetValue(message.assetId, out GameObject prefab))
+                {
+                    identity = UnityEngine.Object.Instantiate(prefab, message.position, message.rotation).GetComponent<NetworkIdentity>();
+                }
+                else
+                {
+                    Debug.LogError($"Failed to spawn server object, did you forget to add it to the NetworkManager? assetId={message.assetId} netId={message.netId}");
+                    return;
+                }
             }
-            GameObject obj = UnityEngine.Object.Instantiate(prefab, message.position, message.rotation);
-            NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
+            if (!identity.gameObject.activeSelf)
+            {
+                identity.gameObject.SetActive(true);
+            }
+            Transform transform = identity.transform;
+            transform.localPosition = message.position;
+            transform.localRotation = message.rotation;
+            transform.localScale = message.scale;
             identity.netId = message.netId;
-            identity.transform.localScale = message.scale;
-            spawned[message.netId] = identity;
+            identity.isClient = true;
+            identity.isOwned = message.isOwner;
             if (message.isLocalPlayer)
             {
                 InternalAddPlayer(identity);
             }
-            identity.isOwned = message.isOwner;
+            spawned[message.netId] = identity;
+            if (identity.isOwned)
+            {
+                connection?.owned.Add(identity);
+            }
             if (message.payload.Count > 0)
             {
                 using (NetworkReaderPooled payloadReader = NetworkReaderPool.Get(message.payload))
@@ -418,13 +452,46 @@ namespace Mirror
                     }
                 }
             }
+            if (isSpawnFinished)
+            {
+                InvokeIdentityCallbacks(identity);
+            }
+        }
+
+        static void InvokeIdentityCallbacks(NetworkIdentity identity)
+        {
             identity.NotifyAuthority();
             identity.OnStartClient();
             CheckForLocalPlayer(identity);
         }
 
+        /// <summary>The server starts sending what this client sees: the scene's networked objects wait for their ids.</summary>
+        static void OnObjectSpawnStarted(ObjectSpawnStartedMessage _)
+        {
+            spawnableObjects.Clear();
+            foreach (NetworkIdentity identity in UnityEngine.Object.FindObjectsOfType<NetworkIdentity>(true))
+            {
+                if (identity.sceneId != 0 && identity.netId == 0 && !identity.gameObject.activeSelf)
+                {
+                    spawnableObjects[identity.sceneId] = identity;
+                }
+            }
+            isSpawnFinished = false;
+        }
+
+        /// <summary>All of the first batch arrived: their start callbacks run, in the order of their ids.</summary>
         static void OnObjectSpawnFinished(ObjectSpawnFinishedMessage _)
         {
+            List<NetworkIdentity> identities = new List<NetworkIdentity>(spawned.Values);
+            identities.Sort((a, b) => a.netId.CompareTo(b.netId));
+            foreach (NetworkIdentity identity in identities)
+            {
+                if (identity != null)
+                {
+                    InvokeIdentityCallbacks(identity);
+                }
+            }
+            isSpawnFinished = true;
         }
 
         static void OnObjectDestroy(ObjectDestroyMessage message)
@@ -470,6 +537,38 @@ namespace Mirror
             {
                 localConnection.Update();
             }
+            else if (connection != null)
+            {
+                Transport.active?.ClientEarlyUpdate();
+            }
+        }
+
+        /// <summary>A remote client sends the changed state of what it owns and syncs client to server.</summary>
+        internal static void NetworkLateUpdate()
+        {
+            if (!isConnected || activeHost || !ready)
+            {
+                return;
+            }
+            foreach (NetworkIdentity identity in new List<NetworkIdentity>(spawned.Values))
+            {
+                if (identity == null || !identity.isOwned)
+                {
+                    continue;
+                }
+                using (NetworkWriterPooled writer = NetworkWriterPool.Get())
+                {
+                    if (identity.SerializeDirty(writer, SyncDirection.ClientToServer))
+                    {
+                        Send(new EntityStateMessage
+                        {
+                            netId = identity.netId,
+                            payload = writer.ToArraySegment()
+                        });
+                    }
+                }
+                identity.ClearAllComponentsDirtyBits();
+            }
         }
 
         /// <summary>Stops every spawned object on the client and forgets the connection.</summary>
@@ -487,6 +586,8 @@ namespace Mirror
                 }
             }
             spawned.Clear();
+            spawnableObjects.Clear();
+            isSpawnFinished = true;
             handlers.Clear();
             connectState = ConnectState.None;
             connection = null;

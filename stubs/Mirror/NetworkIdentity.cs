@@ -367,14 +367,15 @@ namespace Mirror
             }
         }
 
-        /// <summary>Writes the dirty components (a mask, then each) for a state update; false when none is dirty.</summary>
-        internal bool SerializeDirty(NetworkWriter writer)
+        /// <summary>Writes the dirty components (a mask, then each) for a state update, only those syncing in the
+        /// given direction if one is given; false when none is dirty.</summary>
+        internal bool SerializeDirty(NetworkWriter writer, SyncDirection? direction = null)
         {
             NetworkBehaviour[] components = NetworkBehaviours;
             ulong mask = 0;
             for (int i = 0; i < components.Length && i < 64; ++i)
             {
-                if (components[i].IsDirty())
+                if (components[i].IsDirty() && (direction == null || components[i].syncDirection == direction))
                 {
                     mask |= 1UL << i;
                 }

@@ -110,6 +110,10 @@ namespace Mirror
                 GeneratedCodeLoader.EnsureLoaded();
                 readerDelegate = Reader<T>.read;
             }
+            if (readerDelegate == null && BuiltinReadWriters.Generate<T>())
+            {
+                readerDelegate = Reader<T>.read;
+            }
             if (readerDelegate == null)
             {
                 Debug.LogError($"No reader found for {typeof(T)}. Use a type supported by Mirror or define a custom reader extension for {typeof(T)}.");

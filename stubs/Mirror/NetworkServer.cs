@@ -575,7 +575,8 @@ namespace Mirror
                 }
                 return;
             }
-            bool requiresAuthority = RemoteProcedureCalls.CommandRequiresAuthority(msg.functionHash);
+            bool requiresAuthority = RemoteProcedureCalls.CommandRequiresAuthority(msg.functionHash,
+                msg.componentIndex < identity.NetworkBehaviours.Length ? identity.NetworkBehaviours[msg.componentIndex] : null);
             if (requiresAuthority && identity.connectionToClient != conn)
             {
                 if (msg.componentIndex < identity.NetworkBehaviours.Length && RemoteProcedureCalls.GetFunctionMethodName(msg.functionHash, out string methodName))
@@ -889,6 +890,15 @@ namespace Mirror
 
         // update //////////////////////////////////////////////////////////
 
+        /// <summary>Takes in what the remote clients sent.</summary>
+        internal static void NetworkEarlyUpdate()
+        {
+            if (active)
+            {
+                Transport.active?.ServerEarlyUpdate();
+            }
+        }
+
         /// <summary>
         /// Sends each dirty object's changes to its remote observers, then clears the dirty bits (the host
         /// client shares the server's objects and needs no copy).
@@ -919,21 +929,26 @@ namespace Mirror
                 }
                 if (hasRemote)
                 {
+                    // the owner sent what it syncs client to server itself
                     using (NetworkWriterPooled writer = NetworkWriterPool.Get())
+                    using (NetworkWriterPooled ownerWriter = NetworkWriterPool.Get())
                     {
-                        if (identity.SerializeDirty(writer))
+                        bool dirty = identity.SerializeDirty(writer);
+                        bool ownerDirty = identity.SerializeDirty(ownerWriter, SyncDirection.ServerToClient);
+                        foreach (NetworkConnectionToClient conn in new List<NetworkConnectionToClient>(identity.observers.Values))
                         {
-                            EntityStateMessage message = new EntityStateMessage
+                            if (conn is LocalConnectionToClient || !conn.isReady)
                             {
-                                netId = identity.netId,
-                                payload = writer.ToArraySegment()
-                            };
-                            foreach (NetworkConnectionToClient conn in new List<NetworkConnectionToClient>(identity.observers.Values))
+                                continue;
+                            }
+                            bool isOwner = conn == identity.connectionToClient;
+                            if (isOwner ? ownerDirty : dirty)
                             {
-                                if (!(conn is LocalConnectionToClient) && conn.isReady)
+                                conn.Send(new EntityStateMessage
                                 {
-                                    conn.Send(message, Channels.Reliable);
-                                }
+                                    netId = identity.netId,
+                                    payload = (isOwner ? ownerWriter : writer).ToArraySegment()
+                                }, Channels.Reliable);
                             }
                         }
                     }

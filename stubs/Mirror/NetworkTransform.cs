@@ -1,5 +1,6 @@
-// Stand-in for Mirror: NetworkTransformReliable. In one process the host moves the real Transform; remote
-// observers get position, rotation and scale in the component's state.
+// Stand-in for Mirror: NetworkTransformReliable. The host moves the real Transform; remote observers get position,
+// rotation and scale in the component's state whenever it moved (the owner sends its own when it syncs client to
+// server).
 using UnityEngine;
 
 namespace Mirror
@@ -13,11 +14,38 @@ namespace Mirror
         public bool syncRotation = true;
         public bool syncScale;
 
+        [System.NonSerialized]
+        Vector3 lastPosition;
+
+        [System.NonSerialized]
+        Quaternion lastRotation;
+
+        [System.NonSerialized]
+        Vector3 lastScale;
+
         protected virtual void Awake()
         {
             if (target == null)
             {
                 target = transform;
+            }
+        }
+
+        /// <summary>The side that sends this transform (the server, or the owner syncing client to server) marks it
+        /// changed when it moved, so the network loop sends it at the end of the frame.</summary>
+        protected virtual void LateUpdate()
+        {
+            if (!isServer && !(isClient && authority))
+            {
+                return;
+            }
+            Transform t = target != null ? target : transform;
+            if (t.localPosition != lastPosition || t.localRotation != lastRotation || t.localScale != lastScale)
+            {
+                lastPosition = t.localPosition;
+                lastRotation = t.localRotation;
+                lastScale = t.localScale;
+                SetSyncVarDirtyBit(1UL);
             }
         }
 

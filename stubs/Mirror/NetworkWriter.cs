@@ -100,6 +100,10 @@ namespace Mirror
                 GeneratedCodeLoader.EnsureLoaded();
                 writeDelegate = Writer<T>.write;
             }
+            if (writeDelegate == null && BuiltinReadWriters.Generate<T>())
+            {
+                writeDelegate = Writer<T>.write;
+            }
             if (writeDelegate == null)
             {
                 Debug.LogError($"No Writer found for {typeof(T)}. Use a type supported by Mirror or define a custom Writer");

@@ -27,23 +27,32 @@ namespace Mirror.RemoteCalls
         }
     }
 
-    /// <summary>Registered by the weaved classes' static constructors; keyed by the 16-bit hash of the full name.</summary>
+    /// <summary>
+    /// Registered by the weaved classes' static constructors; keyed by the 16-bit hash of the full name. Two calls
+    /// whose names share a hash are told apart by their kind and the component they run on (the receiver knows both).
+    /// </summary>
     public static class RemoteProcedureCalls
     {
         public const string InvokeRpcPrefix = "InvokeUserCode_";
 
-        static readonly Dictionary<ushort, Invoker> remoteCallDelegates = new Dictionary<ushort, Invoker>();
+        static readonly Dictionary<ushort, List<Invoker>> remoteCallDelegates = new Dictionary<ushort, List<Invoker>>();
 
         static bool CheckIfDelegateExists(Type componentType, RemoteCallType remoteCallType, RemoteCallDelegate func, ushort functionHash)
         {
-            if (remoteCallDelegates.ContainsKey(functionHash))
+            if (remoteCallDelegates.TryGetValue(functionHash, out List<Invoker> invokers))
             {
-                Invoker oldInvoker = remoteCallDelegates[functionHash];
-                if (oldInvoker.AreEqual(componentType, remoteCallType, func))
+                foreach (Invoker oldInvoker in invokers)
                 {
-                    return true;
+                    if (oldInvoker.AreEqual(componentType, remoteCallType, func))
+                    {
+                        return true;
+                    }
+                    if (oldInvoker.callType == remoteCallType && (oldInvoker.componentType.IsAssignableFrom(componentType) || componentType.IsAssignableFrom(oldInvoker.componentType)))
+                    {
+                        Debug.LogError($"Function {oldInvoker.componentType}.{oldInvoker.function.Method.Name} and {componentType}.{func.Method.Name} have the same hash. Please rename one of them. To save bandwidth, we only use 2 bytes for the hash, which has a small chance of collisions.");
+                        return true;
+                    }
                 }
-                Debug.LogError($"Function {oldInvoker.componentType}.{oldInvoker.function.Method.Name} and {componentType}.{func.Method.Name} have the same hash. Please rename one of them. To save bandwidth, we only use 2 bytes for the hash, which has a small chance of collisions.");
             }
             return false;
         }
@@ -55,13 +64,17 @@ namespace Mirror.RemoteCalls
             {
                 return hash;
             }
-            remoteCallDelegates[hash] = new Invoker
+            if (!remoteCallDelegates.TryGetValue(hash, out List<Invoker> invokers))
+            {
+                invokers = remoteCallDelegates[hash] = new List<Invoker>();
+            }
+            invokers.Add(new Invoker
             {
                 callType = remoteCallType,
                 componentType = componentType,
                 function = func,
                 cmdRequiresAuthority = cmdRequiresAuthority
-            };
+            });
             return hash;
         }
 
@@ -77,28 +90,29 @@ namespace Mirror.RemoteCalls
 
         internal static bool GetFunctionMethodName(ushort functionHash, out string methodName)
         {
-            if (remoteCallDelegates.TryGetValue(functionHash, out Invoker invoker))
+            if (remoteCallDelegates.TryGetValue(functionHash, out List<Invoker> invokers))
             {
-                methodName = invoker.function.Method.Name.Replace(InvokeRpcPrefix, "");
+                methodName = invokers[0].function.Method.Name.Replace(InvokeRpcPrefix, "");
                 return true;
             }
             methodName = "";
             return false;
         }
 
-        static bool GetInvokerForHash(ushort functionHash, RemoteCallType remoteCallType, out Invoker invoker)
+        static bool GetInvokerForHash(ushort functionHash, RemoteCallType remoteCallType, NetworkBehaviour component, out Invoker invoker)
         {
-            if (remoteCallDelegates.TryGetValue(functionHash, out invoker) && invoker != null && invoker.callType == remoteCallType)
+            invoker = null;
+            if (remoteCallDelegates.TryGetValue(functionHash, out List<Invoker> invokers))
             {
-                return true;
+                invoker = invokers.Find(i => i.callType == remoteCallType && (component == null || i.componentType.IsInstanceOfType(component)));
             }
-            return false;
+            return invoker != null;
         }
 
         /// <summary>Runs the registered invoker for the hash on the component; false when none fits.</summary>
         internal static bool Invoke(ushort functionHash, RemoteCallType remoteCallType, NetworkReader reader, NetworkBehaviour component, NetworkConnectionToClient senderConnection = null)
         {
-            if (GetInvokerForHash(functionHash, remoteCallType, out Invoker invoker) && invoker.componentType.IsInstanceOfType(component))
+            if (GetInvokerForHash(functionHash, remoteCallType, component, out Invoker invoker))
             {
                 invoker.function(component, reader, senderConnection);
                 return true;
@@ -106,9 +120,9 @@ namespace Mirror.RemoteCalls
             return false;
         }
 
-        internal static bool CommandRequiresAuthority(ushort cmdHash)
+        internal static bool CommandRequiresAuthority(ushort cmdHash, NetworkBehaviour component = null)
         {
-            return GetInvokerForHash(cmdHash, RemoteCallType.Command, out Invoker invoker) && invoker.cmdRequiresAuthority;
+            return GetInvokerForHash(cmdHash, RemoteCallType.Command, component, out Invoker invoker) && invoker.cmdRequiresAuthority;
         }
 
     }

@@ -1,7 +1,7 @@
 // The start's part of the engine and of the player, shared with the tests: a scene's objects made as Unity loads a
 // scene (data/Scenes/<scene>/: each file one of its root objects, a prefab made in file-name order; a folder named
 // after a file holds the objects made under that one), the project's input actions, the title answered and its
-// start button pressed (a host), and a line typed into the game's dev command line.
+// start button pressed (a host) or its Join button (a client), and a line typed into the game's dev command line.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -180,11 +180,7 @@ public static class GameStart
         bool pressed = false;
         for (int i = 0; i < 1200 && !pressed; i++)
         {
-            Click(ButtonOf<UI_CloudSaveComparer>("LocalButton"));
-            Click(ButtonOf<UI_EAScreen>("CloseButton"));
-            Click(ButtonOf<UI_DataAgreementPanel>("DeclineButton"));
-            UI_LanguagePanel language = UnityEngine.Object.FindObjectOfType<UI_LanguagePanel>();
-            if (language && language.defaultSelectable) Click(language.defaultSelectable.GetComponent<Button>());
+            AnswerTitle();
             pressed = Click(FindButton("GameStartButton")) || Click(FindButton("ChangeProfileButton"));
             if (!pressed) Tick(1);
         }
@@ -203,13 +199,47 @@ public static class GameStart
         return pressed;
     }
 
+    // The title's questions answered as a player answers them (see PressStart).
+    static void AnswerTitle()
+    {
+        Click(ButtonOf<UI_CloudSaveComparer>("LocalButton"));
+        Click(ButtonOf<UI_EAScreen>("CloseButton"));
+        Click(ButtonOf<UI_DataAgreementPanel>("DeclineButton"));
+        UI_LanguagePanel language = UnityEngine.Object.FindObjectOfType<UI_LanguagePanel>();
+        if (language && language.defaultSelectable) Click(language.defaultSelectable.GetComponent<Button>());
+    }
+
+    /// <summary>
+    /// As a player joins another's game from the title: answers its questions as PressStart does, types the host's
+    /// address into the IP field and presses Join once the title lets it be pressed. Join plays the selected
+    /// profile, so it needs a saved one. True once the client started connecting.
+    /// </summary>
+    public static bool PressJoin(string address)
+    {
+        for (int i = 0; i < 1200 && !NetworkClient.active; i++)
+        {
+            AnswerTitle();
+            UI_TitleLobby title = UnityEngine.Object.FindObjectOfType<UI_TitleLobby>();
+            if (title) title.ipField.text = address;
+            if (!Click(FindButton("JoinButton"))) Tick(1);
+        }
+        return NetworkClient.active;
+    }
+
     /// <summary>
     /// Ticks until the host's player has spawned and arrived on the run's first floor, and the camera shows that
-    /// floor finished; null if no player spawned.
+    /// floor finished; null if no player spawned. A joining client (paced) waits on another process: its frames
+    /// take the engine's time, and it stops waiting when its connection ends.
     /// </summary>
-    public static PlayerAvatar WaitForPlayer()
+    public static PlayerAvatar WaitForPlayer(bool paced = false)
     {
-        for (int i = 0; i < 600 && NetworkClient.localPlayer == null; i++) Tick(1);
+        void Frame()
+        {
+            Tick(1);
+            if (paced) System.Threading.Thread.Sleep((int)(FrameTime * 1000));
+        }
+        int frames = paced ? 60 * 60 : 600;
+        for (int i = 0; i < frames && NetworkClient.localPlayer == null && NetworkClient.active; i++) Frame();
         if (NetworkClient.localPlayer == null) return null;
         PlayerAvatar avatar = NetworkClient.localPlayer.GetComponent<PlayerAvatar>();
         bool Shown()
@@ -217,7 +247,7 @@ public static class GameStart
             FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
             return floor && !string.IsNullOrEmpty(avatar.currentFloorGuid) && floor.guid == avatar.currentFloorGuid && floor.IsFloorFinalized;
         }
-        for (int i = 0; i < 1200 && !Shown(); i++) Tick(1);
+        for (int i = 0; i < (paced ? 60 * 60 : 1200) && !Shown() && NetworkClient.active; i++) Frame();
         return avatar;
     }
 

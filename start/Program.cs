@@ -2,8 +2,9 @@
 // Unity would load the first scene and run its objects. Here a scene is the folder data/Scenes/<scene>/: each
 // file is one of its root objects (a prefab, made in file-name order), and a folder named after a file holds
 // the objects made under that one. The start makes them, answers the title as a player would and presses its
-// start button (a host), then types each line of standard input into the game's own dev command line; lines
-// that start with ':' are the host's own (:help lists them). GameStart holds the part the tests share.
+// start button (a host; with "-join <address>" its Join button, a client), then types each line of standard input
+// into the game's own dev command line; lines that start with ':' are the host's own (:help lists them). GameStart
+// holds the part the tests share.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -30,7 +31,9 @@ public static class Program
         };
         SceneManager.buildScene += GameStart.BuildScene;
         GameStart.BuildScene(SceneManager.GetActiveScene());
-        StartHost();
+        int join = Array.IndexOf(args, "-join");
+        if (join >= 0 && join + 1 < args.Length) Join(args[join + 1]);
+        else StartHost();
 
         string line;
         while (!Application.quitRequested && (line = Console.ReadLine()) != null)
@@ -71,6 +74,28 @@ public static class Program
         }
         FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
         Console.WriteLine("start: host up, " + avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)"));
+    }
+
+    // "-join <address>": the title answered, the host's address typed and its Join button pressed (GameStart.PressJoin);
+    // then the host (another process, which must tick meanwhile) admits the client and its player arrives on the
+    // host's floor.
+    static void Join(string address)
+    {
+        string profile = OptionsBinding.Instance ? OptionsBinding.Instance.Options.GetString("SelectedProfile", SaveManager.defaultSlotName) : SaveManager.defaultSlotName;
+        if (!GameStart.PressJoin(address))
+        {
+            Console.WriteLine("start: could not join " + address + (SaveData.Exists(profile) ? ": the title's Join button could not be pressed"
+                : ": Join plays a saved profile and " + profile + " has none (start once without -join first)"));
+            return;
+        }
+        PlayerAvatar avatar = GameStart.WaitForPlayer(true);
+        if (avatar == null)
+        {
+            Console.WriteLine("start: not joined " + address + ": " + (NetworkClient.active ? "no player from the host yet" : "the connection ended"));
+            return;
+        }
+        FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
+        Console.WriteLine("start: joined " + address + ", " + avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)"));
     }
 
     #endregion

@@ -27,14 +27,29 @@ namespace Mirror.Weaver
                     continue;
                 }
                 List<FieldDefinition> fields = type.Fields.Where(Program.IsSyncVar).ToList();
-                if (fields.Count == 0 || type.Methods.Any(m => m.Name == "SerializeSyncVars"))
+                MethodDefinition serialize = type.Methods.FirstOrDefault(m => m.Name == "SerializeSyncVars");
+                bool deserialize = type.Methods.Any(m => m.Name == "DeserializeSyncVars");
+                if (fields.Count == 0 || (serialize != null && deserialize))
                 {
                     continue;
                 }
                 TypeDefinition networkBehaviour = Program.NetworkBehaviourOf(type);
+                List<FieldDefinition> all = fields;
                 List<ulong> bits = Bits(type, fields);
-                GenerateSerialize(module, type, networkBehaviour, fields, bits);
-                GenerateDeserialize(module, type, networkBehaviour, fields, bits);
+                List<FieldDefinition> dirty = fields;
+                if (serialize == null)
+                {
+                    GenerateSerialize(module, type, networkBehaviour, fields, bits);
+                }
+                else
+                {
+                    // a woven class whose source lacks the reading side: read in the order and under the bits it writes
+                    (all, dirty, bits) = Written(type, serialize, fields);
+                }
+                if (!deserialize)
+                {
+                    GenerateDeserialize(module, type, networkBehaviour, all, dirty, bits);
+                }
                 woven++;
             }
             // A woven class compiled base.SerializeSyncVars() against the nearest class that declared it then; a
@@ -147,7 +162,8 @@ namespace Mirror.Weaver
             il.Emit(OpCodes.Ret);
         }
 
-        static void GenerateDeserialize(ModuleDefinition module, TypeDefinition type, TypeDefinition networkBehaviour, List<FieldDefinition> fields, List<ulong> bits)
+        static void GenerateDeserialize(ModuleDefinition module, TypeDefinition type, TypeDefinition networkBehaviour, List<FieldDefinition> all,
+            List<FieldDefinition> fields, List<ulong> bits)
         {
             ModuleDefinition stubs = networkBehaviour.Module;
             MethodDefinition read = stubs.GetType("Mirror.NetworkReader").Methods.First(m => m.Name == "Read" && m.HasGenericParameters);
@@ -179,7 +195,7 @@ namespace Mirror.Weaver
             Instruction dirty = il.Create(OpCodes.Nop);
             il.Emit(OpCodes.Ldarg_2);
             il.Emit(OpCodes.Brfalse, dirty);
-            fields.ForEach(ReadField);
+            all.ForEach(ReadField);
             il.Emit(OpCodes.Ret);
             il.Append(dirty);
             il.Emit(OpCodes.Ldarg_1);
@@ -198,6 +214,58 @@ namespace Mirror.Weaver
             il.Emit(OpCodes.Ret);
         }
 
+        /// <summary>
+        /// What a woven SerializeSyncVars writes: the fields of its full write in order, and those of its dirty write
+        /// with the bit each is written under (a field is loaded directly or through its Network&lt;field&gt; getter).
+        /// </summary>
+        static (List<FieldDefinition>, List<FieldDefinition>, List<ulong>) Written(TypeDefinition type, MethodDefinition serialize, List<FieldDefinition> fields)
+        {
+            List<FieldDefinition> all = new List<FieldDefinition>();
+            List<FieldDefinition> dirty = new List<FieldDefinition>();
+            List<ulong> bits = new List<ulong>();
+            bool maskWritten = false;
+            ulong bit = 0;
+            foreach (Instruction instruction in serialize.Body.Instructions)
+            {
+                ulong? constant = Constant(instruction);
+                if (constant != null && constant != 0)
+                {
+                    bit = constant.Value;
+                    continue;
+                }
+                FieldDefinition field = null;
+                if (instruction.OpCode.Code == Code.Ldfld && instruction.Operand is FieldReference fieldRef)
+                {
+                    field = fields.FirstOrDefault(f => f.Name == fieldRef.Name);
+                }
+                else if (instruction.OpCode.Code == Code.Call && instruction.Operand is MethodReference called)
+                {
+                    if (called.Name == "WriteVarULong" || called.Name == "WriteULong")
+                    {
+                        maskWritten = true;
+                    }
+                    else if (called.Name.StartsWith("get_Network"))
+                    {
+                        field = fields.FirstOrDefault(f => f.Name == called.Name.Substring("get_Network".Length));
+                    }
+                }
+                if (field == null)
+                {
+                    continue;
+                }
+                if (!maskWritten)
+                {
+                    all.Add(field);
+                }
+                else
+                {
+                    dirty.Add(field);
+                    bits.Add(bit);
+                }
+            }
+            return (all, dirty, bits);
+        }
+
         /// <summary>Each field's dirty bit: its Network&lt;field&gt; setter's where the source holds one, else the weaver's.</summary>
         static List<ulong> Bits(TypeDefinition type, List<FieldDefinition> fields)
         {
@@ -214,28 +282,32 @@ namespace Mirror.Weaver
         /// <summary>The first 64-bit constant of the setter (ldc.i8, or a 32-bit one widened to 64).</summary>
         static ulong? BitOf(MethodDefinition setter)
         {
-            foreach (Instruction instruction in setter.Body.Instructions)
+            return setter.Body.Instructions.Select(Constant).FirstOrDefault(c => c != null && c != 0);
+        }
+
+        /// <summary>The 64-bit constant an instruction loads (ldc.i8, or a 32-bit one widened to 64); null for others.</summary>
+        static ulong? Constant(Instruction instruction)
+        {
+            if (instruction.OpCode.Code == Code.Ldc_I8)
             {
-                if (instruction.OpCode.Code == Code.Ldc_I8)
+                return (ulong)(long)instruction.Operand;
+            }
+            if (instruction.Next != null && (instruction.Next.OpCode.Code == Code.Conv_I8 || instruction.Next.OpCode.Code == Code.Conv_U8))
+            {
+                int? value = instruction.OpCode.Code switch
                 {
-                    return (ulong)(long)instruction.Operand;
-                }
-                if (instruction.Next != null && (instruction.Next.OpCode.Code == Code.Conv_I8 || instruction.Next.OpCode.Code == Code.Conv_U8))
+                    Code.Ldc_I4 => (int)instruction.Operand,
+                    Code.Ldc_I4_S => (sbyte)instruction.Operand,
+                    Code.Ldc_I4_0 => 0,
+                    Code.Ldc_I4_1 => 1,
+                    Code.Ldc_I4_2 => 2,
+                    Code.Ldc_I4_4 => 4,
+                    Code.Ldc_I4_8 => 8,
+                    _ => null,
+                };
+                if (value != null)
                 {
-                    int? value = instruction.OpCode.Code switch
-                    {
-                        Code.Ldc_I4 => (int)instruction.Operand,
-                        Code.Ldc_I4_S => (sbyte)instruction.Operand,
-                        Code.Ldc_I4_1 => 1,
-                        Code.Ldc_I4_2 => 2,
-                        Code.Ldc_I4_4 => 4,
-                        Code.Ldc_I4_8 => 8,
-                        _ => null,
-                    };
-                    if (value != null)
-                    {
-                        return instruction.Next.OpCode.Code == Code.Conv_U8 ? (uint)value.Value : (ulong)(long)value.Value;
-                    }
+                    return instruction.Next.OpCode.Code == Code.Conv_U8 ? (uint)value.Value : (ulong)(long)value.Value;
                 }
             }
             return null;

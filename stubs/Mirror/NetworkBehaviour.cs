@@ -299,6 +299,7 @@ namespace Mirror
             public ulong DirtyBit;
             public System.Reflection.MethodInfo Hook;
             public bool IsNetworkObject;
+            public System.Reflection.FieldInfo NetIdField;
         }
 
         static readonly System.Collections.Concurrent.ConcurrentDictionary<RuntimeFieldHandle, SyncVarField> syncVarFields
@@ -372,18 +373,27 @@ namespace Mirror
                 Hook = hook,
                 IsNetworkObject = field.FieldType == typeof(GameObject) || field.FieldType == typeof(NetworkIdentity)
                     || typeof(NetworkBehaviour).IsAssignableFrom(field.FieldType),
+                NetIdField = field.FieldType == typeof(GameObject) || field.FieldType == typeof(NetworkIdentity)
+                    ? Array.Find(field.DeclaringType.GetFields(declared), f => f.Name == "___" + field.Name + "NetId" && f.FieldType == typeof(uint))
+                    : null,
             };
         }
 
         /// <summary>
         /// The weaver's deserialize step for a [SyncVar] field of a class the weaver stand-in serializes: stores the
-        /// received value and runs the field's hook if it changed, as GeneratedSyncVarDeserialize does.
+        /// received value and runs the field's hook if it changed, as GeneratedSyncVarDeserialize does. A networked
+        /// object's field with a ___&lt;field&gt;NetId beside it (read by its Network&lt;field&gt; getter) gets its id too.
         /// </summary>
         public static void GeneratedSyncVarDeserialize_Field<T>(NetworkBehaviour owner, T value, RuntimeFieldHandle fieldHandle)
         {
             SyncVarField syncVar = syncVarFields.GetOrAdd(fieldHandle, FindSyncVarField);
             T previous = (T)syncVar.Field.GetValue(owner);
             syncVar.Field.SetValue(owner, value);
+            if (syncVar.NetIdField != null)
+            {
+                NetworkIdentity identity = value is GameObject go && go != null ? go.GetComponent<NetworkIdentity>() : value as NetworkIdentity;
+                syncVar.NetIdField.SetValue(owner, identity != null ? identity.netId : 0u);
+            }
             if (syncVar.Hook != null && !SyncVarEqual(previous, ref value))
             {
                 syncVar.Hook.Invoke(owner, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { previous, value }, null);

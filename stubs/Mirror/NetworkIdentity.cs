@@ -13,7 +13,7 @@ namespace Mirror
     }
 
     /// <summary>Gives a GameObject its netId; the NetworkBehaviours on it and its children act through it.</summary>
-    public sealed class NetworkIdentity : MonoBehaviour
+    public sealed class NetworkIdentity : MonoBehaviour, ISerializationCallbackReceiver
     {
         [NonSerialized]
         bool _isClient;
@@ -66,6 +66,16 @@ namespace Mirror
                 return _assetId;
             }
             internal set => _assetId = value;
+        }
+
+        /// <summary>A prefab's id is known before it is copied, so its instances carry it.</summary>
+        public void OnBeforeSerialize()
+        {
+            _ = assetId;
+        }
+
+        public void OnAfterDeserialize()
+        {
         }
 
         /// <summary>The connections that see this object, keyed by connection id (server only).</summary>

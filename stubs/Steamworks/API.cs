@@ -86,7 +86,7 @@ namespace HeathenEngineering.SteamworksIntegration.API
 
     /// <summary>
     /// Steam Cloud: each file is a file of the same name in the cloud folder
-    /// (GAME_STEAM_CLOUD_DIR, else &lt;repo&gt;/saves/steamcloud).
+    /// (LocalSteam.CloudFolder).
     /// </summary>
     public static class RemoteStorage
     {

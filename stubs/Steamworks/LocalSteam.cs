@@ -104,7 +104,8 @@ namespace Steamworks
         }
 
         /// <summary>
-        /// Steam Cloud's files for this user and app: GAME_STEAM_CLOUD_DIR, else
+        /// Steam Cloud's files for this user and app: GAME_STEAM_CLOUD_DIR, else the save folder's steamcloud when
+        /// GAME_SAVE_DIR names one (each save folder is a user of its own, so two players can share a machine), else
         /// &lt;repo&gt;/saves/steamcloud.
         /// </summary>
         public static string CloudFolder
@@ -115,6 +116,11 @@ namespace Steamworks
                 if (!string.IsNullOrEmpty(env))
                 {
                     return env;
+                }
+                string saves = Environment.GetEnvironmentVariable("GAME_SAVE_DIR");
+                if (!string.IsNullOrEmpty(saves))
+                {
+                    return Path.Combine(saves, "steamcloud");
                 }
                 string root = RepoRoot() ?? Directory.GetCurrentDirectory();
                 return Path.Combine(root, "saves", "steamcloud");

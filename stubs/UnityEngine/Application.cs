@@ -63,7 +63,21 @@ namespace UnityEngine
         public static bool isConsolePlatform => false;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static string version { get; set; } = "1.0.0";
+        static string s_Version;
+
+        /// <summary>The project's version: Unity keeps it in the player settings, here data/ProjectSettings.json ("bundleVersion").</summary>
+        public static string version
+        {
+            get
+            {
+                if (s_Version == null)
+                {
+                    string file = System.IO.Path.Combine(dataPath, "ProjectSettings.json");
+                    s_Version = File.Exists(file) ? (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["bundleVersion"] ?? "" : "";
+                }
+                return s_Version;
+            }
+        }
         public static string productName => "Game";
         public static string companyName => "Game";
         public static string identifier => "com.game.game";

@@ -28,8 +28,8 @@ public class UI_HUDLogViewer : UIBase
     private GameLogWriter subscribedWriter;
     private bool transparent = true;
 
+    // The lines shown, oldest first (the start prints the new ones).
     public IReadOnlyList<LogLine> Logs => logs;
-    public bool IsTransparent => transparent;
 
     private void OnDestroy()
     {

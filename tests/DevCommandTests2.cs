@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Mirror;
 using UnityEngine;
@@ -14,9 +15,10 @@ public class DevCommandTests2 : GameTest
 {
     static string FloorName => GameCamera.Instance.CurrentSeeingFloor.name.Replace("(Clone)", "");
 
-    static void StartInTown()
+    internal static void StartInTown(Action beforeRestart = null)
     {
         StartHost();
+        beforeRestart?.Invoke();
         Type("CHAPTER");
         Button chapter1 = UIManager.Instance.GetElement<UI_MessageBox_List>().GetComponentsInChildren<Button>()
             .Single(b => b.GetComponentInChildren<TMPro.TMP_Text>().text == "6 : Race_6_Chapter1");

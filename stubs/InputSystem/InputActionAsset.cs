@@ -1,6 +1,6 @@
-// Stand-in for Unity's Input System (UnityEngine.InputSystem): InputActionMap, InputActionAsset and
-// InputActionReference, with the setup calls (AddActionMap, AddAction) the start uses to build the game's
-// actions in code, and the binding overrides the options panel saves.
+// Stand-in for Unity's Input System (UnityEngine.InputSystem): InputActionMap, InputActionAsset, its control
+// schemes and InputActionReference, with the setup calls (AddActionMap, AddAction, AddControlScheme) the start uses
+// to build the game's actions in code, and the binding overrides the options panel saves.
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
@@ -56,8 +56,31 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
+        internal readonly List<InputControlScheme> m_ControlSchemes = new List<InputControlScheme>();
+
+        InputBinding? m_BindingMask;
 
         public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(m_Maps.ToArray());
+
+        public ReadOnlyArray<InputControlScheme> controlSchemes => new ReadOnlyArray<InputControlScheme>(m_ControlSchemes.ToArray());
+
+        public InputControlScheme? FindControlScheme(string name)
+        {
+            int index = m_ControlSchemes.FindIndex(s => string.Equals(s.name, name, StringComparison.OrdinalIgnoreCase));
+            return index >= 0 ? m_ControlSchemes[index] : (InputControlScheme?)null;
+        }
+
+        // Only the bindings of the mask's group count (PlayerInput sets its control scheme's); a binding in no
+        // group matches no group mask, as in Unity.
+        public InputBinding? bindingMask
+        {
+            get => m_BindingMask;
+            set
+            {
+                m_BindingMask = value;
+                InputAction.ControlsChanged();
+            }
+        }
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
@@ -130,13 +153,57 @@ namespace UnityEngine.InputSystem
         }
     }
 
+    // A control scheme: the devices it plays with ("<Keyboard>", "<Mouse>"; "<Gamepad>").
+    public struct InputControlScheme
+    {
+        internal string[] m_DevicePaths;
+
+        public string name { get; internal set; }
+
+        public bool SupportsDevice(InputDevice device)
+        {
+            foreach (string path in m_DevicePaths ?? new string[0])
+            {
+                if (InputSystem.IsFirstLayoutBasedOnSecond(device.layout, path.Trim('<', '>'))) return true;
+            }
+            return false;
+        }
+
+        public static InputControlScheme? FindControlSchemeForDevice<TSchemes>(InputDevice device, TSchemes schemes) where TSchemes : IEnumerable<InputControlScheme>
+        {
+            foreach (InputControlScheme scheme in schemes)
+            {
+                if (scheme.SupportsDevice(device)) return scheme;
+            }
+            return null;
+        }
+    }
+
+    // Unity's reference names the asset and the action's id; the project's asset is built in code here, so a
+    // reference kept in data/ names the action by its path ("Map/Action", m_ActionPath) and finds it in the
+    // actions asset that exists.
     public class InputActionReference : ScriptableObject
     {
         InputAction m_Action;
+        [SerializeField] string m_ActionPath;
 
-        public InputAction action => m_Action;
+        public InputAction action
+        {
+            get
+            {
+                if (m_Action == null && !string.IsNullOrEmpty(m_ActionPath))
+                {
+                    foreach (InputActionAsset asset in FindObjectsOfType<InputActionAsset>())
+                    {
+                        m_Action = asset.FindAction(m_ActionPath);
+                        if (m_Action != null) break;
+                    }
+                }
+                return m_Action;
+            }
+        }
 
-        public InputAction ToInputAction() => m_Action;
+        public InputAction ToInputAction() => action;
 
         public void Set(InputAction action)
         {
@@ -164,17 +231,47 @@ namespace UnityEngine.InputSystem
             return map;
         }
 
-        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null)
+        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null, string groups = null)
         {
-            InputAction action = new InputAction(name, type, binding) { actionMap = map };
+            InputAction action = new InputAction(name, type) { actionMap = map };
+            if (!string.IsNullOrEmpty(binding)) action.m_Bindings.Add(new InputBinding(binding, name, groups));
             map.m_Actions.Add(action);
             return action;
         }
 
-        public static void AddBinding(this InputAction action, string path)
+        public static void AddBinding(this InputAction action, string path, string groups = null)
         {
-            action.m_Bindings.Add(new InputBinding(path, action.name));
+            action.m_Bindings.Add(new InputBinding(path, action.name, groups));
             action.BindingsChanged();
+        }
+
+        public static ControlSchemeSyntax AddControlScheme(this InputActionAsset asset, string name)
+        {
+            asset.m_ControlSchemes.Add(new InputControlScheme { name = name, m_DevicePaths = new string[0] });
+            return new ControlSchemeSyntax(asset, asset.m_ControlSchemes.Count - 1);
+        }
+
+        public readonly struct ControlSchemeSyntax
+        {
+            readonly InputActionAsset m_Asset;
+            readonly int m_Index;
+
+            internal ControlSchemeSyntax(InputActionAsset asset, int index)
+            {
+                m_Asset = asset;
+                m_Index = index;
+            }
+
+            public ControlSchemeSyntax WithRequiredDevice(string controlPath)
+            {
+                InputControlScheme scheme = m_Asset.m_ControlSchemes[m_Index];
+                List<string> paths = new List<string>(scheme.m_DevicePaths) { controlPath };
+                scheme.m_DevicePaths = paths.ToArray();
+                m_Asset.m_ControlSchemes[m_Index] = scheme;
+                return this;
+            }
+
+            public InputControlScheme Done() => m_Asset.m_ControlSchemes[m_Index];
         }
     }
 

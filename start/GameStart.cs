@@ -261,7 +261,7 @@ public static class GameStart
             if (paced) System.Threading.Thread.Sleep((int)(FrameTime * 1000));
         }
         int frames = paced ? 60 * 60 : 600;
-        for (int i = 0; i < frames && NetworkClient.localPlayer == null && NetworkClient.active; i++) Frame();
+        for (int i = 0; i < frames && NetworkClient.localPlayer == null && (!paced || NetworkClient.active); i++) Frame();
         if (NetworkClient.localPlayer == null) return null;
         PlayerAvatar avatar = NetworkClient.localPlayer.GetComponent<PlayerAvatar>();
         bool Shown()
@@ -269,7 +269,7 @@ public static class GameStart
             FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
             return floor && !string.IsNullOrEmpty(avatar.currentFloorGuid) && floor.guid == avatar.currentFloorGuid && floor.IsFloorFinalized;
         }
-        for (int i = 0; i < (paced ? 60 * 60 : 1200) && !Shown() && NetworkClient.active; i++) Frame();
+        for (int i = 0; i < (paced ? 60 * 60 : 1200) && !Shown() && (!paced || NetworkClient.active); i++) Frame();
         return avatar;
     }
 

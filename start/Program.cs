@@ -260,9 +260,10 @@ public static class Program
             Console.WriteLine("start: nothing called " + what);
             return;
         }
-        // An object of the world shows where it stands.
+        // An object of the world shows where it stands (and a unit its HP).
         Console.WriteLine(target.name + (target.activeInHierarchy ? " (shown)" : " (hidden)") +
-            (target.GetComponent<RectTransform>() ? "" : " at " + target.transform.position) + ":");
+            (target.GetComponent<RectTransform>() ? "" : " at " + target.transform.position) +
+            (target.GetComponent<UnitAvatar>() is UnitAvatar unit && unit ? ", hp " + unit.hp + "/" + unit.MaxHp : "") + ":");
         foreach (TMP_Text text in target.GetComponentsInChildren<TMP_Text>()) Console.WriteLine("  " + text.name + ": " + text.text);
         foreach (Text text in target.GetComponentsInChildren<Text>()) Console.WriteLine("  " + text.name + ": " + text.text);
     }

@@ -180,6 +180,8 @@ static class SaveFolder
     [ModuleInitializer]
     internal static void Initialize()
     {
+        // A test's host listens on any free port, never on the one a game on this machine uses.
+        Environment.SetEnvironmentVariable("GAME_PORT", "0");
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GAME_SAVE_DIR")))
         {
             return;

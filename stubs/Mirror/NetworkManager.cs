@@ -381,6 +381,11 @@ namespace Mirror
                 serverSceneLoading = false;
                 FinishLoadScene();
             }
+            // a remote client's load of the server's scene
+            else if (mode == NetworkManagerMode.ClientOnly && NetworkClient.isLoadingScene && IsSceneActive(networkSceneName))
+            {
+                FinishLoadScene();
+            }
         }
 
         void FinishLoadScene()
@@ -540,7 +545,8 @@ namespace Mirror
         void OnClientAuthenticated()
         {
             NetworkClient.connection.isAuthenticated = true;
-            clientLoadedScene = !(string.IsNullOrWhiteSpace(onlineScene) || onlineScene == offlineScene || IsSceneActive(onlineScene));
+            // a scene the server sent still loading (here it is active at once) is waited for as in Mirror
+            clientLoadedScene = NetworkClient.isLoadingScene || !(string.IsNullOrWhiteSpace(onlineScene) || onlineScene == offlineScene || IsSceneActive(onlineScene));
             OnClientConnect();
         }
 

@@ -86,8 +86,11 @@ namespace Mirror
     /// </summary>
     public class LocalTransport : Transport
     {
-        /// <summary>The port the server listens on and a client dials (0: the server takes any free one).</summary>
+        /// <summary>The port the server listens on and a client dials (0: the server takes any free one); the
+        /// setting GAME_PORT, where set, stands in for it (the tests' hosts take any free one).</summary>
         public ushort port = 7777;
+
+        ushort Port => ushort.TryParse(Environment.GetEnvironmentVariable("GAME_PORT"), out ushort setting) ? setting : port;
 
         bool serverActive;
         int nextConnectionId = 1;
@@ -116,7 +119,7 @@ namespace Mirror
         public override void ClientConnect(string address)
         {
             string host = address;
-            int dialPort = port;
+            int dialPort = Port;
             int colon = address.LastIndexOf(':');
             if (colon > 0 && int.TryParse(address.Substring(colon + 1), out int given))
             {
@@ -207,13 +210,13 @@ namespace Mirror
             serverActive = true;
             try
             {
-                listener = new TcpListener(IPAddress.Any, port);
+                listener = new TcpListener(IPAddress.Any, Port);
                 listener.Start();
             }
             catch (SocketException e)
             {
                 listener = null;
-                Debug.LogWarning($"LocalTransport: cannot listen on port {port} ({e.Message}): only clients in this process can join");
+                Debug.LogWarning($"LocalTransport: cannot listen on port {Port} ({e.Message}): only clients in this process can join");
                 return;
             }
             TcpListener listening = listener;

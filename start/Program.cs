@@ -236,6 +236,16 @@ public static class Program
                     ", mp " + avatar.mp + ", money " + avatar.Money +
                     (avatar.TryGetComponent(out LevelController level) ? ", level " + level.currentLevel + ", exp " + level.currentExp : "") + (avatar.IsDead ? ", dead" : "") +
                     (GameCamera.Instance && GameCamera.Instance.CurrentSeeingFloor ? ", on " + GameCamera.Instance.CurrentSeeingFloor.name : ""));
+                // the others who joined, with what their own profiles gave them
+                foreach (PlayerSpawner other in PlayerSpawner.MultiplayerList)
+                {
+                    PlayerAvatar o = other ? other.PlayerAvatar : null;
+                    if (!o || o == avatar) continue;
+                    FloorGenerator floor = FloorGenerator.FloorGenerators.FirstOrDefault(f => f && f.guid == o.currentFloorGuid);
+                    Console.WriteLine("other player: " + o.Name + " at " + o.transform.position + ", hp " + o.hp + "/" + o.MaxHp +
+                        ", costume " + o.currentCostume + ", weapon " + (o.TryGetComponent(out WeaponControllerSimple weapon) && weapon.currentWeapon != null ? weapon.currentWeapon.entityId.ToString() : "none") +
+                        (floor ? ", on " + floor.name : ""));
+                }
                 return;
             case "money":
                 Console.WriteLine("money: " + (avatar ? avatar.Money.ToString() : "no player"));

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.RegularExpressions;
 using Mirror;
 using UnityEngine;
 using Xunit;
@@ -237,6 +241,75 @@ public class NetworkTests : GameTest
         }
     }
 
+    // A second start of the game on this machine joins the host by address (--join): it connects over the transport
+    // to the port the host listens on, passes the version handshake and gets its player, with the name of its own
+    // profile, on the host's meeting floor; it sees the host's player there too.
+    [Fact]
+    public void SecondStartJoinsTheHostByAddress()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        int port = ((LocalTransport)Transport.active).ListeningPort;
+        string folder = Path.Combine(Environment.GetEnvironmentVariable("GAME_SAVE_DIR"), "second-player");
+        // the second player's own profile, made by a start of its own
+        string profile = RunStart(folder, 0, "", ":quit\n").StandardOutput.ReadToEnd();
+        string name = Regex.Match(profile, "플레이어 기본 정보 받아옴 : ([^,]+),").Groups[1].Value;
+        Assert.NotEqual("", name);
+
+        using Process second = RunStart(folder, port, "--join 127.0.0.1", null);
+        StringBuilder output = new StringBuilder();
+        second.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
+        second.BeginOutputReadLine();
+        string Output() { lock (output) return output.ToString(); }
+        PlayerAvatar guest = null;
+        // the host runs its frames while the second start joins (each start ticks on its own)
+        for (int i = 0; i < 60 * 60 && !Output().Contains("start: ") && !second.HasExited; i++)
+        {
+            Tick();
+            System.Threading.Thread.Sleep(16);
+            guest = guest ?? PlayerSpawner.MultiplayerList.FirstOrDefault(p => p && !p.isOwned)?.PlayerAvatar;
+        }
+        second.StandardInput.WriteLine(":print player");
+        for (int i = 0; i < 60 * 5 && !Output().Contains("other player: "); i++)
+        {
+            Tick();
+            System.Threading.Thread.Sleep(16);
+        }
+        second.StandardInput.WriteLine(":quit");
+        second.WaitForExit(30000);
+        Tick(5);
+
+        Assert.Contains("start: joined 127.0.0.1", Output());
+        Assert.Contains("other player: " + Player.Name, Output());
+        Assert.NotNull(guest);
+        Assert.Equal(name, guest.Name);
+        Assert.Equal(DungeonManager.Instance.FindFloorByName("MultiZone").guid, guest.currentFloorGuid);
+        // it left when its start quit
+        Assert.Single(PlayerSpawner.MultiplayerList);
+        Assert.Empty(errors);
+    }
+
+    /// <summary>The start as a process of its own, with its own save folder and the port it listens on or dials.</summary>
+    static Process RunStart(string folder, int port, string arguments, string input)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + typeof(GameStart).Assembly.Location + "\" " + arguments)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            UseShellExecute = false,
+        };
+        start.Environment["GAME_SAVE_DIR"] = folder;
+        start.Environment["GAME_STEAM_CLOUD_DIR"] = Path.Combine(folder, "steamcloud");
+        start.Environment["GAME_PORT"] = port.ToString();
+        Process process = Process.Start(start);
+        if (input != null)
+        {
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+        }
+        return process;
+    }
+
     /// <summary>A second player's client joins through the version handshake and asks for its player.</summary>
     static int Join(LocalTransport transport)
     {
@@ -302,6 +375,115 @@ public class NetworkTests : GameTest
         Tick();
 
         Assert.Equal(0.5f, charm.GetCooldownRatio(), 2);
+    }
+
+    // A command of the plain source, woven as Mirror's weaver does: a joined client's chat line arrives as
+    // DungeonManager's CmdChat with its arguments written by the call (the speaker, its name, the line); the server
+    // reads them back and runs the command's body, which hands the line to everyone.
+    [Fact]
+    public void JoinedClientsChatLineIsACommandTheServerRuns()
+    {
+        StartHost();
+        LocalTransport transport = (LocalTransport)Transport.active;
+        int client = Join(transport);
+        PlayerAvatar guest = NetworkServer.connections[client].identity.GetComponent<PlayerAvatar>();
+
+        List<string> heard = Heard(_ =>
+        {
+            SendCommand(transport, client, DungeonManager.Instance, "System.Void DungeonManager::CmdChat(PlayerAvatar,System.String,System.String)", w =>
+            {
+                w.Write(guest);
+                w.Write("Guest");
+                w.Write("hello from the guest");
+            });
+            Tick(2);
+        });
+
+        Assert.Contains("Guest : hello from the guest", heard);
+        (PlayerAvatar speaker, string name, string line) = ChatSent(transport, client).Last();
+        Assert.Equal((guest, "Guest", "hello from the guest"), (speaker, name, line));
+        Assert.Empty(errors);
+    }
+
+    // A client RPC of the plain source, woven: the host's chat line is written into an RpcMessage for every client;
+    // the joined client gets the speaker, name and line, and the host's own client runs the body when the message
+    // reaches it through its local connection, on the next frame.
+    [Fact]
+    public void HostsChatLineReachesEveryClientAsAnRpc()
+    {
+        PlayerAvatar host = StartHost();
+        LocalTransport transport = (LocalTransport)Transport.active;
+        int client = Join(transport);
+
+        List<string> heard = Heard(heardSoFar =>
+        {
+            DungeonManager.Instance.Chat(host, host.Name, "hello from the host");
+            Assert.Equal((host, host.Name, "hello from the host"), ChatSent(transport, client).Single());
+            Assert.DoesNotContain(host.Name + " : hello from the host", heardSoFar);
+            Tick();
+        });
+
+        Assert.Contains(host.Name + " : hello from the host", heard);
+        Assert.Empty(errors);
+    }
+
+    // A target RPC of the plain source, woven: the server sends a player a message of its own; the joined client gets
+    // it without the connection argument while the host's client does not run it, and runs it once it is the target.
+    [Fact]
+    public void TargetRpcReachesOnlyItsConnection()
+    {
+        PlayerAvatar host = StartHost();
+        LocalTransport transport = (LocalTransport)Transport.active;
+        int client = Join(transport);
+        ushort hash = (ushort)"System.Void UnitAvatar::TargetSendCustomMessage(Mirror.NetworkConnectionToClient,System.String)".GetStableHashCode();
+
+        List<string> heard = Heard(_ =>
+        {
+            host.TargetSendCustomMessage(NetworkServer.connections[client], "for the guest");
+            Tick();
+        });
+        NetworkReader reader = new NetworkReader(transport.ReceivedMessages<RpcMessage>(client).Single(m => m.functionHash == hash).payload);
+        Assert.Equal("for the guest", reader.Read<string>());
+        Assert.Equal(0, reader.Remaining);
+        Assert.DoesNotContain("TargetSendCustomMessage : for the guest", heard);
+
+        heard = Heard(heardSoFar =>
+        {
+            host.TargetSendCustomMessage(host.connectionToClient, "for the host");
+            Assert.DoesNotContain("TargetSendCustomMessage : for the host", heardSoFar);
+            Tick();
+        });
+        Assert.Contains("TargetSendCustomMessage : for the host", heard);
+        Assert.Single(transport.ReceivedMessages<RpcMessage>(client), m => m.functionHash == hash);
+        Assert.Empty(errors);
+    }
+
+    /// <summary>What the game logs while the action runs (the action sees it so far).</summary>
+    static List<string> Heard(Action<List<string>> act)
+    {
+        List<string> heard = new List<string>();
+        Application.LogCallback listen = (condition, stackTrace, type) => heard.Add(condition);
+        Application.logMessageReceived += listen;
+        try
+        {
+            act(heard);
+        }
+        finally
+        {
+            Application.logMessageReceived -= listen;
+        }
+        return heard;
+    }
+
+    /// <summary>The chat lines the server sent a joined client, read back from their RpcChat messages.</summary>
+    static List<(PlayerAvatar speaker, string name, string line)> ChatSent(LocalTransport transport, int client)
+    {
+        ushort hash = (ushort)"System.Void DungeonManager::RpcChat(PlayerAvatar,System.String,System.String)".GetStableHashCode();
+        return transport.ReceivedMessages<RpcMessage>(client).Where(m => m.functionHash == hash).Select(m =>
+        {
+            NetworkReader reader = new NetworkReader(m.payload);
+            return (reader.Read<PlayerAvatar>(), reader.Read<string>(), reader.Read<string>());
+        }).ToList();
     }
 
     const int FlameSwordFallItem = 301;

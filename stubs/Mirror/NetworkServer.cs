@@ -322,14 +322,17 @@ namespace Mirror
                 }
                 catch (Exception exception)
                 {
+                    // as Mirror logs it: the line the disconnect reports look for, then the exception itself
                     if (exceptionsDisconnect)
                     {
-                        Debug.LogError($"Disconnecting connection: {conn} because reading a message of type {typeof(T)} caused an Exception. This can happen if the other side accidentally (or an attacker intentionally) sent invalid data. Reason: {exception}");
+                        Debug.Log($"Disconnecting connection: {conn} because reading a message of type {typeof(T)} caused an Exception. This can happen if the other side accidentally (or an attacker intentionally) sent invalid data. Reason: {exception.Message}");
+                        Debug.LogException(exception);
                         conn.Disconnect();
                     }
                     else
                     {
-                        Debug.LogError($"Caught an Exception when reading a message from: {conn} of type {typeof(T)}. Reason: {exception}");
+                        Debug.Log($"Caught an Exception when reading a message from: {conn} of type {typeof(T)}. Reason: {exception.Message}");
+                        Debug.LogException(exception);
                     }
                     return;
                 }
@@ -346,12 +349,14 @@ namespace Mirror
                 {
                     if (exceptionsDisconnect)
                     {
-                        Debug.LogError($"Disconnecting connection: {conn} because handling a message of type {typeof(T)} caused an Exception. This can happen if the other side accidentally (or an attacker intentionally) sent invalid data. Reason: {exception}");
+                        Debug.Log($"Disconnecting connection: {conn} because handling a message of type {typeof(T)} caused an Exception. This can happen if the other side accidentally (or an attacker intentionally) sent invalid data. Reason: {exception.Message}");
+                        Debug.LogException(exception);
                         conn.Disconnect();
                     }
                     else
                     {
-                        Debug.LogError($"Caught an Exception when handling a message from: {conn} of type {typeof(T)}. Reason: {exception}");
+                        Debug.Log($"Caught an Exception when handling a message from: {conn} of type {typeof(T)}. Reason: {exception.Message}");
+                        Debug.LogException(exception);
                     }
                 }
             };

@@ -2,10 +2,10 @@
 // Unity would load the first scene and run its objects. Here a scene is the folder data/Scenes/<scene>/: each
 // file is one of its root objects (a prefab, made in file-name order), and a folder named after a file holds
 // the objects made under that one. The start makes them, answers the title as a player would and presses its
-// start button (a host), then types each line of standard input into the game's own dev command line; lines
-// that start with ':' are the host's own (:help lists them). With --title it stops at the title and the input
-// lines answer it, until the player exists. Each new line of the game's log is written out. GameStart holds the
-// part the tests share.
+// start button (a host; with "--join <address>" its Join button, a client), then types each line of standard input
+// into the game's own dev command line; lines that start with ':' are the host's own (:help lists them). With
+// --title it stops at the title and the input lines answer it, until the player exists. Each new line of the game's
+// log is written out. GameStart holds the part the tests share.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,7 +34,9 @@ public static class Program
         EngineLoop.EndOfFrame += PrintGameLog;
         GameStart.BuildScene(SceneManager.GetActiveScene());
         bool atTitle = args.Contains("--title");
-        if (!atTitle) StartHost();
+        int join = Array.IndexOf(args, "--join");
+        if (join >= 0 && join + 1 < args.Length) Join(args[join + 1]);
+        else if (!atTitle) StartHost();
 
         string line;
         while (!Application.quitRequested && (line = Console.ReadLine()) != null)
@@ -81,6 +83,28 @@ public static class Program
         }
         FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
         Console.WriteLine("start: host up, " + avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)"));
+    }
+
+    // "--join <address>": the title answered, the host's address typed and its Join button pressed (GameStart.PressJoin);
+    // then the host (another process, which must tick meanwhile) admits the client and its player arrives on the
+    // host's floor.
+    static void Join(string address)
+    {
+        string profile = OptionsBinding.Instance ? OptionsBinding.Instance.Options.GetString("SelectedProfile", SaveManager.defaultSlotName) : SaveManager.defaultSlotName;
+        if (!GameStart.PressJoin(address))
+        {
+            Console.WriteLine("start: could not join " + address + (SaveData.Exists(profile) ? ": the title's Join button could not be pressed"
+                : ": Join plays a saved profile and " + profile + " has none (start once without --join first)"));
+            return;
+        }
+        PlayerAvatar avatar = GameStart.WaitForPlayer(true);
+        if (avatar == null)
+        {
+            Console.WriteLine("start: not joined " + address + ": " + (NetworkClient.active ? "no player from the host yet" : "the connection ended"));
+            return;
+        }
+        FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
+        Console.WriteLine("start: joined " + address + ", " + avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)"));
     }
 
     static UI_HUDLogViewer logViewer;
@@ -212,6 +236,16 @@ public static class Program
                     ", mp " + avatar.mp + ", money " + avatar.Money +
                     (avatar.TryGetComponent(out LevelController level) ? ", level " + level.currentLevel + ", exp " + level.currentExp : "") + (avatar.IsDead ? ", dead" : "") +
                     (GameCamera.Instance && GameCamera.Instance.CurrentSeeingFloor ? ", on " + GameCamera.Instance.CurrentSeeingFloor.name : ""));
+                // the others who joined, with what their own profiles gave them
+                foreach (PlayerSpawner other in PlayerSpawner.MultiplayerList)
+                {
+                    PlayerAvatar o = other ? other.PlayerAvatar : null;
+                    if (!o || o == avatar) continue;
+                    FloorGenerator floor = FloorGenerator.FloorGenerators.FirstOrDefault(f => f && f.guid == o.currentFloorGuid);
+                    Console.WriteLine("other player: " + o.Name + " at " + o.transform.position + ", hp " + o.hp + "/" + o.MaxHp +
+                        ", costume " + o.currentCostume + ", weapon " + (o.TryGetComponent(out WeaponControllerSimple weapon) && weapon.currentWeapon != null ? weapon.currentWeapon.entityId.ToString() : "none") +
+                        (floor ? ", on " + floor.name : ""));
+                }
                 return;
             case "money":
                 Console.WriteLine("money: " + (avatar ? avatar.Money.ToString() : "no player"));
@@ -236,9 +270,10 @@ public static class Program
             Console.WriteLine("start: nothing called " + what);
             return;
         }
-        // An object of the world shows where it stands.
+        // An object of the world shows where it stands (and a unit its HP).
         Console.WriteLine(target.name + (target.activeInHierarchy ? " (shown)" : " (hidden)") +
-            (target.GetComponent<RectTransform>() ? "" : " at " + target.transform.position) + ":");
+            (target.GetComponent<RectTransform>() ? "" : " at " + target.transform.position) +
+            (target.GetComponent<UnitAvatar>() is UnitAvatar unit && unit ? ", hp " + unit.hp + "/" + unit.MaxHp : "") + ":");
         foreach (TMP_Text text in target.GetComponentsInChildren<TMP_Text>()) Console.WriteLine("  " + text.name + ": " + text.text);
         foreach (Text text in target.GetComponentsInChildren<Text>()) Console.WriteLine("  " + text.name + ": " + text.text);
     }

@@ -13,7 +13,7 @@ namespace Mirror
     }
 
     /// <summary>Gives a GameObject its netId; the NetworkBehaviours on it and its children act through it.</summary>
-    public sealed class NetworkIdentity : MonoBehaviour
+    public sealed class NetworkIdentity : MonoBehaviour, ISerializationCallbackReceiver
     {
         [NonSerialized]
         bool _isClient;
@@ -66,6 +66,16 @@ namespace Mirror
                 return _assetId;
             }
             internal set => _assetId = value;
+        }
+
+        /// <summary>A prefab's id is known before it is copied, so its instances carry it.</summary>
+        public void OnBeforeSerialize()
+        {
+            _ = assetId;
+        }
+
+        public void OnAfterDeserialize()
+        {
         }
 
         /// <summary>The connections that see this object, keyed by connection id (server only).</summary>
@@ -367,14 +377,15 @@ namespace Mirror
             }
         }
 
-        /// <summary>Writes the dirty components (a mask, then each) for a state update; false when none is dirty.</summary>
-        internal bool SerializeDirty(NetworkWriter writer)
+        /// <summary>Writes the dirty components (a mask, then each) for a state update, only those syncing in the
+        /// given direction if one is given; false when none is dirty.</summary>
+        internal bool SerializeDirty(NetworkWriter writer, SyncDirection? direction = null)
         {
             NetworkBehaviour[] components = NetworkBehaviours;
             ulong mask = 0;
             for (int i = 0; i < components.Length && i < 64; ++i)
             {
-                if (components[i].IsDirty())
+                if (components[i].IsDirty() && (direction == null || components[i].syncDirection == direction))
                 {
                     mask |= 1UL << i;
                 }

@@ -160,12 +160,17 @@ public static class Program
             case "print":
                 Print(rest.Length > 0 ? rest : "player");
                 break;
+            case "closekeyboard":
+                // The player closes Steam's floating keyboard (on a Deck or in Big Picture).
+                HeathenEngineering.SteamworksIntegration.API.Utilities.Client.DismissVirtualKeyboard();
+                Tick(2);
+                break;
             case "quit":
                 Application.Quit();
                 break;
             default:
                 Console.WriteLine("start: host lines: :tick [frames], :press <action> [pad], :hold <action> [x[,y]] [pad], :release <action>, " +
-                    ":click <element>, :drag <element> <element>, :select <element>, :type <text>, " +
+                    ":click <element>, :drag <element> <element>, :select <element>, :type <text>, :closekeyboard, " +
                     ":print player|money|ui|scene|scheme|<object or UI element>, :quit; an element is Name, Name[n], Name[x,y] or Name[text]; actions: " +
                     string.Join(" ", GameStart.Actions.actionMaps.SelectMany(m => m.actions).Select(a => a.ToString())));
                 break;

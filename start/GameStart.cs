@@ -316,14 +316,25 @@ public static class GameStart
 
     /// <summary>
     /// A shown UI element: "Name" the first of that name, "Name[n]" the n-th (from 1, in the order of the
-    /// hierarchy), "Name[x,y]" the inventory icon of that cell, "Name[text]" the one that shows that text.
+    /// hierarchy), "Name[x,y]" the inventory icon of that cell, "Name[text]" the one that shows that text; each may
+    /// start with "Panel/" to look only in that panel.
     /// </summary>
     public static GameObject FindElement(string element)
+    {
+        // "Panel/Name…" looks only under an object of that name, or with a component of that type.
+        int open = element.IndexOf('['), slash = element.IndexOf('/');
+        string scope = slash >= 0 && (open < 0 || slash < open) ? element.Substring(0, slash) : null;
+        if (scope != null) return FindElement(element.Substring(slash + 1), scope);
+        return FindElement(element, (string)null);
+    }
+
+    static GameObject FindElement(string element, string scope)
     {
         int open = element.IndexOf('[');
         string name = open < 0 ? element : element.Substring(0, open);
         string which = open < 0 ? null : element.Substring(open + 1).TrimEnd(']');
-        List<GameObject> named = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == name).ToList();
+        List<GameObject> named = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == name &&
+            (scope == null || g.GetComponentsInParent<Component>(true).Any(c => c.name == scope || c.GetType().Name == scope))).ToList();
         List<int> Order(Transform t) => t.parent ? Order(t.parent).Append(t.GetSiblingIndex()).ToList() : new List<int> { t.GetSiblingIndex() };
         int Compare(List<int> a, List<int> b) => a.Zip(b, (x, y) => x.CompareTo(y)).FirstOrDefault(c => c != 0) is int c && c != 0 ? c : a.Count.CompareTo(b.Count);
         named.Sort((a, b) => Compare(Order(a.transform), Order(b.transform)));

@@ -171,7 +171,7 @@ public static class Program
             default:
                 Console.WriteLine("start: host lines: :tick [frames], :press <action> [pad], :hold <action> [x[,y]] [pad], :release <action>, " +
                     ":click <element>, :drag <element> <element>, :select <element>, :type <text>, :closekeyboard, " +
-                    ":print player|money|ui|scene|scheme|<object or UI element>, :quit; an element is Name, Name[n], Name[x,y] or Name[text]; actions: " +
+                    ":print player|money|ui|scene|scheme|<object or UI element>, :quit; an element is Name, Name[n], Name[x,y] or Name[text], each may start with Panel/; actions: " +
                     string.Join(" ", GameStart.Actions.actionMaps.SelectMany(m => m.actions).Select(a => a.ToString())));
                 break;
         }

@@ -13,9 +13,4 @@ public class Circle : AoeWarningShape
     }
 
     public override Vector2 Size => new Vector2(radius * 2f, radius * 2f);
-
-    public override bool Contains(Vector2 localPoint)
-    {
-        return localPoint.sqrMagnitude <= radius * radius;
-    }
 }

@@ -15,14 +15,5 @@ public class Donut : AoeWarningShape
         this.innerRatio = Mathf.Clamp01(innerRatio);
     }
 
-    public float InnerRadius => radius * innerRatio;
-
     public override Vector2 Size => new Vector2(radius * 2f, radius * 2f);
-
-    public override bool Contains(Vector2 localPoint)
-    {
-        float sqr = localPoint.sqrMagnitude;
-        float inner = InnerRadius;
-        return sqr <= radius * radius && sqr >= inner * inner;
-    }
 }

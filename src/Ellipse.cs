@@ -16,15 +16,4 @@ public class Ellipse : AoeWarningShape
     }
 
     public override Vector2 Size => new Vector2(width, height);
-
-    public override bool Contains(Vector2 localPoint)
-    {
-        float rx = width * 0.5f;
-        float ry = height * 0.5f;
-        if (rx <= 0f || ry <= 0f) return false;
-
-        float x = localPoint.x / rx;
-        float y = localPoint.y / ry;
-        return x * x + y * y <= 1f;
-    }
 }

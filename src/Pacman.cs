@@ -18,13 +18,4 @@ public class Pacman : AoeWarningShape
     }
 
     public override Vector2 Size => new Vector2(radius * 2f, radius * 2f);
-
-    public override bool Contains(Vector2 localPoint)
-    {
-        if (localPoint.sqrMagnitude > radius * radius) return false;
-        if (localPoint == Vector2.zero) return true;
-
-        float delta = Mathf.Abs(Mathf.DeltaAngle(AngleOf(localPoint), mouthDirectionDeg));
-        return delta > mouthOpeningDeg * 0.5f;
-    }
 }

@@ -451,11 +451,6 @@ public class PlayerAvatar : UnitAvatar
         Revive(MaxHp);
     }
 
-    [ClientRpc]
-    private void RpcReviveFromOtherPlayer(PlayerAvatar doctor)
-    {
-        OnReviveFromOtherPlayerClientside?.Invoke(doctor, this);
-    }
     #endregion
 
     #region Name, Chat & Log

@@ -15,9 +15,4 @@ public class Rectangle : AoeWarningShape
     }
 
     public override Vector2 Size => new Vector2(width, height);
-
-    public override bool Contains(Vector2 localPoint)
-    {
-        return Mathf.Abs(localPoint.x) <= width * 0.5f && Mathf.Abs(localPoint.y) <= height * 0.5f;
-    }
 }

@@ -14,8 +14,6 @@ public class WeaponBasic : MonoBehaviour
 
     public WeaponController Owner { get; private set; }
 
-    public float MaximumDamage => maximumDamage + additionalMaximumDamage;
-
     public virtual void OnEquipped(WeaponController owner)
     {
         Owner = owner;

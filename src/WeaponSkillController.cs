@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// The weapon skills a player has equipped through weapon skill charms. Using one spends its mana,
-/// starts its cooldown and runs its sub action; every use reports its result to OnUsedSkill.
+/// The weapon skills a player has equipped through weapon skill charms, with their cooldowns; OnUsedSkill
+/// reports a use's result (PlayerSpawner shows it).
 /// </summary>
 public class WeaponSkillController : MonoBehaviour
 {
@@ -39,42 +39,5 @@ public class WeaponSkillController : MonoBehaviour
     public void UnequipSkill(EquippedWeaponSkillInstance equipped)
     {
         equippedSkills.Remove(equipped);
-    }
-
-    private ECanUseSkillResult TryUseSkill(int index)
-    {
-        if (index < 0 || index >= equippedSkills.Count || !unitAvatar)
-        {
-            return ECanUseSkillResult.Failed_Common;
-        }
-
-        var skill = equippedSkills[index];
-        if (!skill.charm || !skill.charm.IsEffectEnabled)
-        {
-            return ECanUseSkillResult.Failed_Common;
-        }
-        if (skill.cooldownRemaining > 0f)
-        {
-            return ECanUseSkillResult.Failed_NotYet;
-        }
-
-        int cost = skill.charm.CurrentCost;
-        if (cost > 0 && unitAvatar.MP < cost)
-        {
-            return ECanUseSkillResult.Failed_NotEnoughMana;
-        }
-
-        var subAction = skill.charm.GetSkillSubActionObject();
-        if (!subAction)
-        {
-            return ECanUseSkillResult.Failed_Common;
-        }
-
-        if (cost > 0)
-        {
-            unitAvatar.UseMp(cost);
-        }
-        skill.cooldownRemaining = skill.charm.CurrentCoolDownTime;
-        return ECanUseSkillResult.Succeeded;
     }
 }

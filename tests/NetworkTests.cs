@@ -377,6 +377,31 @@ public class NetworkTests : GameTest
         Assert.Equal(0.5f, charm.GetCooldownRatio(), 2);
     }
 
+    // A joined client's command that throws on the server (a weapon this host does not have) is caught as Mirror
+    // catches it and the connection kept; with the player's consent the line it logs becomes a disconnect report.
+    [Fact]
+    public void ConnectionsExceptionWritesADisconnectReport()
+    {
+        StartHost();
+        OptionsBinding.Instance.ChangeDataCollectionAgreementState(true);
+        LocalTransport transport = (LocalTransport)Transport.active;
+        int client = Join(transport);
+        WeaponControllerSimple weapons = NetworkServer.connections[client].identity.GetComponent<WeaponControllerSimple>();
+
+        SendCommand(transport, client, weapons, "System.Void WeaponControllerSimple::CmdEquipWeapon(System.Boolean,System.Int32,System.Boolean)", w =>
+        {
+            w.Write(false);
+            w.Write(999999);
+            w.Write(false);
+        });
+        Tick();
+
+        string report = Assert.Single(File.ReadAllLines(PelvaRex.PelvaRexManager.FilePath));
+        Assert.Contains("\"log_source\":\"server\",\"error_kind\":\"handle\",\"log_type\":\"network_error\"", report);
+        Assert.StartsWith("{\"message\":\"Caught an Exception when handling a message from: connection(" + client + ")", report);
+        Assert.True(NetworkServer.connections.ContainsKey(client));
+    }
+
     // A command of the plain source, woven as Mirror's weaver does: a joined client's chat line arrives as
     // DungeonManager's CmdChat with its arguments written by the call (the speaker, its name, the line); the server
     // reads them back and runs the command's body, which hands the line to everyone.

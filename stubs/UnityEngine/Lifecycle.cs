@@ -423,6 +423,16 @@ namespace UnityEngine
         // Destroys every GameObject (Application.Quit), each tree from its root.
         public static void DestroyObjects()
         {
+            // As when Unity unloads a scene: every object is disabled first, then each is destroyed.
+            List<GameObject> all = new List<GameObject>();
+            foreach (GameObject go in s_Roots.ToArray()) CollectTree(go, all);
+            foreach (GameObject go in all)
+            {
+                foreach (Component c in go.m_Components.ToArray())
+                {
+                    if (c is MonoBehaviour mb && !mb.m_Destroyed) Disable(mb);
+                }
+            }
             foreach (GameObject go in s_Roots.ToArray()) DestroyNow(go);
             foreach (GameObject go in s_Objects.ToArray()) DestroyNow(go);
         }

@@ -164,7 +164,7 @@ public class ItemChest : NetworkAreaProp, IRandomID, IXml
 
     private static void AddRandomItem(List<ItemMetadata> items, IList<int> unlocked, System.Random rand)
     {
-        var candidates = unlocked.Where(id => ItemDatabase.FindItemById(id) && !ItemDatabase.FindItemById(id).cannotBeReward).ToList();
+        var candidates = unlocked.Where(id => ItemDatabase.FindItemById(id) is ItemEntity entity && !entity.cannotBeReward).ToList();
 
         if (candidates.Count > 0)
         {

@@ -289,19 +289,31 @@ public static class GameStart
             panel.Open();
             Tick(1);
         }
-        panel.command.text = line;
-        ExecuteEvents.Execute(panel.command.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
+        Submit(panel.command, line);
+    }
+
+    // A text put into an input field and submitted as the Enter key does.
+    static void Submit(TMPro.TMP_InputField field, string text)
+    {
+        field.text = text;
+        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
         Tick(2);
     }
 
-    /// <summary>Taps an action ("Map/Action", or an action's name) as its key would.</summary>
-    public static void Press(string action)
+    /// <summary>
+    /// Taps an action ("Map/Action", or an action's name) as its key would, or the gamepad's button; false if the
+    /// gamepad has no binding for it.
+    /// </summary>
+    public static bool Press(string action, bool pad = false)
     {
         InputAction pressed = Actions.FindAction(action, true);
-        pressed.Press();
+        InputControl control = ControlOf(pressed, pad);
+        if (control == null) return false;
+        pressed.Press(control);
         Tick(1);
-        pressed.Release();
+        pressed.Release(control);
         Tick(1);
+        return true;
     }
 
     /// <summary>The button of that name on a shown T.</summary>
@@ -324,13 +336,11 @@ public static class GameStart
         // "Panel/Name…" looks only under an object of that name, or with a component of that type.
         int open = element.IndexOf('['), slash = element.IndexOf('/');
         string scope = slash >= 0 && (open < 0 || slash < open) ? element.Substring(0, slash) : null;
-        if (scope != null) return FindElement(element.Substring(slash + 1), scope);
-        return FindElement(element, (string)null);
-    }
-
-    static GameObject FindElement(string element, string scope)
-    {
-        int open = element.IndexOf('[');
+        if (scope != null)
+        {
+            element = element.Substring(slash + 1);
+            open = element.IndexOf('[');
+        }
         string name = open < 0 ? element : element.Substring(0, open);
         string which = open < 0 ? null : element.Substring(open + 1).TrimEnd(']');
         List<GameObject> named = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == name &&
@@ -408,9 +418,7 @@ public static class GameStart
     {
         TMPro.TMP_InputField field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().FirstOrDefault(f => f.isFocused);
         if (!field) return false;
-        field.text = text;
-        ExecuteEvents.Execute(field.gameObject, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler);
-        Tick(2);
+        Submit(field, text);
         return true;
     }
 

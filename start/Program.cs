@@ -81,8 +81,14 @@ public static class Program
             Console.WriteLine("start: no player: " + (pressed ? "server " + (NetworkServer.active ? "up" : "down") : "the title's start button could not be pressed"));
             return;
         }
+        Console.WriteLine("start: host up, " + Where(avatar));
+    }
+
+    // The player, where it stands and the floor the camera shows.
+    static string Where(PlayerAvatar avatar)
+    {
         FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
-        Console.WriteLine("start: host up, " + avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)"));
+        return avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)");
     }
 
     // "--join <address>": the title answered, the host's address typed and its Join button pressed (GameStart.PressJoin);
@@ -103,8 +109,7 @@ public static class Program
             Console.WriteLine("start: not joined " + address + ": " + (NetworkClient.active ? "no player from the host yet" : "the connection ended"));
             return;
         }
-        FloorGenerator floor = GameCamera.Instance ? GameCamera.Instance.CurrentSeeingFloor : null;
-        Console.WriteLine("start: joined " + address + ", " + avatar.name + " at " + avatar.transform.position + (floor ? " on " + floor.name : " (no floor yet)"));
+        Console.WriteLine("start: joined " + address + ", " + Where(avatar));
     }
 
     static UI_HUDLogViewer logViewer;
@@ -137,7 +142,7 @@ public static class Program
                 Tick(words.Length > 1 ? int.Parse(words[1]) : 1);
                 break;
             case "press":
-                Press(GameStart.Actions.FindAction(words[1], true), pad);
+                if (!GameStart.Press(words[1], pad)) Console.WriteLine("start: the gamepad has no binding for " + words[1]);
                 break;
             case "hold":
                 Hold(GameStart.Actions.FindAction(words[1], true), words.Length > 2 && words[2] != "pad" ? words[2] : null, pad);
@@ -175,21 +180,6 @@ public static class Program
                     string.Join(" ", GameStart.Actions.actionMaps.SelectMany(m => m.actions).Select(a => a.ToString())));
                 break;
         }
-    }
-
-    // Taps an action as its key (or the gamepad's button) would.
-    static void Press(InputAction action, bool pad)
-    {
-        InputControl control = GameStart.ControlOf(action, pad);
-        if (control == null)
-        {
-            Console.WriteLine("start: the gamepad has no binding for " + action);
-            return;
-        }
-        action.Press(control);
-        Tick(1);
-        action.Release(control);
-        Tick(1);
     }
 
     // Holds a button, or sets a value action (a stick direction "x,y", a float) until released, when it goes

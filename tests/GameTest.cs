@@ -188,7 +188,6 @@ static class SaveFolder
         }
         folder = Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
         Environment.SetEnvironmentVariable("GAME_SAVE_DIR", folder);
-        Environment.SetEnvironmentVariable("GAME_STEAM_CLOUD_DIR", Path.Combine(folder, "steamcloud"));
         AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
         {
             try

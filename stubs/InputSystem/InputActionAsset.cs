@@ -270,8 +270,6 @@ namespace UnityEngine.InputSystem
                 m_Asset.m_ControlSchemes[m_Index] = scheme;
                 return this;
             }
-
-            public InputControlScheme Done() => m_Asset.m_ControlSchemes[m_Index];
         }
     }
 

@@ -234,6 +234,17 @@ namespace Mirror.Weaver
 
         internal static bool IsNetworkBehaviour(TypeDefinition type) => NetworkBehaviourOf(type) != null;
 
+        /// <summary>How many base classes TYPE has (so base classes are woven first).</summary>
+        internal static int Depth(TypeDefinition type)
+        {
+            int depth = 0;
+            for (TypeDefinition t = Resolve(type.BaseType); t != null; t = Resolve(t.BaseType))
+            {
+                depth++;
+            }
+            return depth;
+        }
+
         /// <summary>Mirror's 32-bit FNV-1a of the text's low bytes (Extensions.GetStableHashCode).</summary>
         internal static int GetStableHashCode(string text)
         {

@@ -53,7 +53,7 @@ namespace Mirror.Weaver
             Mirror mirror = null;
             int woven = 0;
             // base classes first, so a derived body's base.Rpc() call finds the base's UserCode_ method
-            foreach (TypeDefinition type in module.GetTypes().OrderBy(Depth).ToList())
+            foreach (TypeDefinition type in module.GetTypes().OrderBy(Program.Depth).ToList())
             {
                 if (type.HasGenericParameters || !Program.IsNetworkBehaviour(type))
                 {
@@ -92,16 +92,6 @@ namespace Mirror.Weaver
                 }
             }
             return woven;
-        }
-
-        static int Depth(TypeDefinition type)
-        {
-            int depth = 0;
-            for (TypeDefinition t = Program.Resolve(type.BaseType); t != null; t = Program.Resolve(t.BaseType))
-            {
-                depth++;
-            }
-            return depth;
         }
 
         /// <summary>Mirror's names: prefix + name + "__" + each argument type's name ([] as Array).</summary>

@@ -20,7 +20,7 @@ namespace Mirror.Weaver
         internal static int Weave(ModuleDefinition module)
         {
             int woven = 0;
-            foreach (TypeDefinition type in module.GetTypes().OrderBy(Depth).ToList())
+            foreach (TypeDefinition type in module.GetTypes().OrderBy(Program.Depth).ToList())
             {
                 if (type.HasGenericParameters || !Program.IsNetworkBehaviour(type))
                 {
@@ -70,16 +70,6 @@ namespace Mirror.Weaver
                 }
             }
             return woven;
-        }
-
-        static int Depth(TypeDefinition type)
-        {
-            int depth = 0;
-            for (TypeDefinition t = Program.Resolve(type.BaseType); t != null; t = Program.Resolve(t.BaseType))
-            {
-                depth++;
-            }
-            return depth;
         }
 
         /// <summary>The SyncVars of the base classes below NetworkBehaviour.</summary>

@@ -148,13 +148,17 @@ namespace Mirror
 
         public override void ClientSend(ArraySegment<byte> segment, int channelId = Channels.Reliable)
         {
-            if (clientConnected && !WriteFrame(client, segment, channelId))
+            if (!clientConnected)
             {
-                ClientDisconnect();
+                return;
             }
-            else if (clientConnected)
+            if (WriteFrame(client, segment, channelId))
             {
                 OnClientDataSent?.Invoke(segment, channelId);
+            }
+            else
+            {
+                ClientDisconnect();
             }
         }
 
@@ -296,16 +300,16 @@ namespace Mirror
 
         public override void ServerDisconnect(int connectionId)
         {
-            if (Received.Remove(connectionId) || sockets.TryRemove(connectionId, out TcpClient socket) && Close(socket))
+            bool known = Received.Remove(connectionId);
+            if (sockets.TryRemove(connectionId, out TcpClient socket))
+            {
+                socket.Close();
+                known = true;
+            }
+            if (known)
             {
                 OnServerDisconnected?.Invoke(connectionId);
             }
-        }
-
-        static bool Close(TcpClient socket)
-        {
-            socket.Close();
-            return true;
         }
 
         public override string ServerGetClientAddress(int connectionId) =>

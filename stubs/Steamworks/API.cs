@@ -70,10 +70,7 @@ namespace HeathenEngineering.SteamworksIntegration.API
 
             public static bool IsSteamRunningOnSteamDeck => SteamUtils.IsSteamRunningOnSteamDeck();
 
-            /// <summary>
-            /// Steam sets SteamTenfoot=1 for games it starts from Big Picture.
-            /// </summary>
-            public static bool IsSteamInBigPictureMode => Environment.GetEnvironmentVariable("SteamTenfoot") == "1";
+            public static bool IsSteamInBigPictureMode => SteamUtils.IsSteamInBigPictureMode();
 
             /// <summary>
             /// Whether the floating keyboard is up, and the last request made for it (stand-in only: what
@@ -90,7 +87,7 @@ namespace HeathenEngineering.SteamworksIntegration.API
             /// </summary>
             public static bool ShowVirtualKeyboard(EFloatingGamepadTextInputMode mode, RectTransform textField, Canvas canvas)
             {
-                if (!SteamUtils.IsOverlayEnabled() || !(IsSteamRunningOnSteamDeck || IsSteamInBigPictureMode))
+                if (!SteamUtils.IsOverlayEnabled())
                 {
                     return false;
                 }

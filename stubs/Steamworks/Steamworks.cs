@@ -229,7 +229,15 @@ namespace Steamworks
         /// </summary>
         public static bool IsOverlayEnabled()
         {
-            return IsSteamRunningOnSteamDeck() || Environment.GetEnvironmentVariable("SteamTenfoot") == "1";
+            return IsSteamRunningOnSteamDeck() || IsSteamInBigPictureMode();
+        }
+
+        /// <summary>
+        /// Steam sets SteamTenfoot=1 for games it starts from Big Picture.
+        /// </summary>
+        public static bool IsSteamInBigPictureMode()
+        {
+            return Environment.GetEnvironmentVariable("SteamTenfoot") == "1";
         }
 
         /// <summary>

@@ -389,18 +389,22 @@ public class UIManager : MonoBehaviour
     }
 
     /// <summary>
-    /// The escape key: closes the panel on top of the stack when it allows it, or opens the pause
-    /// panel when no panel holds control.
+    /// The escape key: closes the panels of the top group (opened together), the last first, each
+    /// that allows it, or opens the pause panel when no panel holds control.
     /// </summary>
     public void Escape()
     {
         List<UIBase> top = CurrentControlStack;
         if (top != null)
         {
-            UIBase control = top[top.Count - 1];
-            if (control.canCloseControlWithESC && control.IsControlEnabled)
+            UIBase[] group = top.ToArray();
+            for (int i = group.Length - 1; i >= 0; i--)
             {
-                control.CloseFromEsc();
+                UIBase control = group[i];
+                if (top.Contains(control) && control.canCloseControlWithESC && control.IsControlEnabled)
+                {
+                    control.CloseFromEsc();
+                }
             }
             return;
         }

@@ -133,7 +133,7 @@ public class UI_ItemTooltip : UI_BaseTooltip
             nameText.color = ItemDatabase.GetColorViaItemRarity(CurrentEntity.rarity);
         }
 
-        SetText(typeText, $"[{ItemDatabase.GetItemRarityName(CurrentEntity.rarity)} {ItemDatabase.GetItemTypeName(CurrentEntity.type)}]");
+        SetText(typeText, $"[{ItemDatabase.GetItemRarityName(CurrentEntity.rarity)} {ItemDatabase.GetItemTypeString(CurrentEntity.type)}]");
 
         if (iconImage)
         {

@@ -103,6 +103,31 @@ public class BossTests : GameTest
         Assert.Empty(errors);
     }
 
+    // A boss whose clear is a game clear shows, after the clear panels, what the worn costume's clear unlocks.
+    [Fact]
+    public void AGameClearShowsTheWornCostumesClearUnlocks()
+    {
+        BossSpawner spawner = EnterBossFight("Boss_MoleElite");
+        spawner.gameClearType = 1;
+        CostumeEntity costume = CostumeDatabase.FindCostumeByID(Player.currentCostume);
+        ItemEntity[] unlocks = costume.clearUnlocks;
+        costume.clearUnlocks = new[] { ItemDatabase.FindItemById(300) };
+        try
+        {
+            spawner.bossObject.ApplyDamage(CombatTests.Hit(Player, spawner.bossObject.MaxHp));
+            UI_UnlockItemPanel panel = UIManager.Instance.GetElement<UI_UnlockItemPanel>();
+            TickUntil(() => panel.IsOpened, 600);
+
+            Assert.True(panel.IsOpened);
+            Assert.Equal(new[] { 300 }, panel.contentsZone.GetComponentsInChildren<UI_ItemIcon>().Select(i => i.Item.entityID));
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            costume.clearUnlocks = unlocks;
+        }
+    }
+
     [Fact]
     public void BossMetBeforeLetsThePlayerSkipItsEntrance()
     {

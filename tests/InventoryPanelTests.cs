@@ -197,6 +197,25 @@ public class InventoryPanelTests : GameTest
         Assert.Empty(errors);
     }
 
+    // At the altar the selected unknown item shows its tooltip: its type and what identifying it costs.
+    [Fact]
+    public void TheAltarOfIdentifyShowsTheSelectedUnknownItemsTooltipWithItsCost()
+    {
+        StartHost(InventoryTests.PastTheFirstTutorials);
+        Type("ADDITEM 600 1");
+        Type("PROPSPAWN AltarOfIdentify");
+        Tick(10);
+        Press("Player/Interactive");
+
+        Select(IconOf(Panel(), UnknownCharm).gameObject);
+        UI_ItemTooltip tooltip = UIManager.Instance.GetElement<UI_ItemTooltip>();
+        Assert.True(tooltip.IsOpened);
+        Assert.Equal("[Common Unidentified]", tooltip.typeText.text);
+        Assert.True(tooltip.identifyCostWrapper.gameObject.activeSelf);
+        Assert.Equal(ItemDatabase.GetIdentifyCost(ItemDatabase.FindItemById(UnknownCharm)).ToString(), tooltip.identifyCostText.text);
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void TheAltarOfEnchantRaisesTheConfirmedCharmOneLevelOnce()
     {

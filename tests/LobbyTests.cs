@@ -42,6 +42,28 @@ public class LobbyTests : GameTest
         }
     }
 
+    // A lobby made in the multiplayer panel shows on the HUD: the room viewer names it, its host and its chapter,
+    // and the in-game member list holds its member.
+    [Fact]
+    public void TheHudsRoomViewerShowsTheLobbyMadeInTheMultiplayerPanel()
+    {
+        StartHost();
+        Type("MULTI");
+        UI_MultiplayerPanel panel = UIManager.Instance.GetElement<UI_MultiplayerPanel>();
+        panel.OnCreateButton();
+        panel.lobbyNameInput.text = "Rabbit Hole";
+        panel.OnConfirmCreateButton();
+        InventoryPanelTests.Click(UIManager.Instance.GetElement<UI_MessageBoxHolder>().GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "YesButton").gameObject);
+        Tick(2);
+
+        UI_HUDMultiplayerRoomViewer viewer = UIManager.Instance.GetElement<UI_HUDMultiplayerRoomViewer>();
+        Assert.True(viewer.IsOpened);
+        Assert.Equal(new[] { "Room: Rabbit Hole", "Host: " + UserData.Me.Name, "Chapter: 0" }, viewer.infoText.text.Split('\n'));
+        UI_SteamListInAppUI members = UnityEngine.Object.FindObjectOfType<UI_SteamListInAppUI>();
+        Assert.Equal(UserData.Me, members.contentZone.GetComponentInChildren<HeathenEngineering.SteamworksIntegration.UI.FriendProfile>().UserData);
+        Assert.Empty(errors);
+    }
+
     // An accepted invite is checked against the invited lobby's data before joining: a lobby of another game
     // version is refused, and so is any lobby while this player is in the prologue, which blocks multiplayer;
     // the reason is shown as a system message and the player stays out of the lobby.

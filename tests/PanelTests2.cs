@@ -49,6 +49,21 @@ public class PanelTests2 : GameTest
         Assert.Equal(DungeonManager.Instance.FindFloorByName("Town").guid, Player.currentFloorGuid);
     }
 
+    // An extra life takes the lethal blow: the player lives on and the revive effect plays over the screen.
+    [Fact]
+    public void AnExtraLifeRevivesThePlayerWithItsEffect()
+    {
+        PlayerAvatar player = StartHost();
+        player.NetworkadditionalLife = 1;
+
+        player.ApplyDamage(DamageInstance.GetDamage(null, null, Vector3.zero, uint.MaxValue, player.MaxHp * 2, EDamageType.Slice, EDamageFromType.None));
+        Tick(2);
+        Assert.False(player.IsDead);
+        Assert.Equal(1, player.additionalLifeUsed);
+        Assert.True(Panel<UI_ReviveEffect>().IsOpened);
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void LoreMuralShowsItsPictureUntilClosedAndIsMarkedViewed()
     {

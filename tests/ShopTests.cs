@@ -145,6 +145,22 @@ public class ShopTests : GameTest
         Assert.Empty(errors);
     }
 
+    // One Escape at the stall closes the shop and the inventory opened beside it.
+    [Fact]
+    public void OneEscapeClosesTheShopAndTheInventoryBesideIt()
+    {
+        Type("SUMMONNPC TravelingMerchant");
+        TickUntil(() => safe.GetComponent<Safe>().connectedMerchant, 60);
+        PropTests.InteractWith(safe.GetComponent<Safe>());
+        UI_ShopPanel shop = UIManager.Instance.GetElement<UI_ShopPanel>();
+        Assert.True(shop.IsOpened && InventoryPanelTests.Panel().IsOpened);
+
+        UIManager.Instance.Escape();
+        Assert.False(shop.IsOpened || InventoryPanelTests.Panel().IsOpened);
+        Assert.Null(UIManager.Instance.CurrentControlStack);
+        Assert.Empty(errors);
+    }
+
     static void Yes()
     {
         UI_MessageBox_YesNo box = Object.FindObjectsOfType<UI_MessageBox_YesNo>().Single();

@@ -1,3 +1,4 @@
+using System.Linq;
 using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -6,7 +7,8 @@ using Xunit;
 /// <summary>
 /// A run from the title and back: the host plays the run in the network manager's online scene, going to the
 /// title loads the title again and its start button starts a new run; a new run begins the chapter the story's
-/// switches give (BratavexNetworkManager.NewGame), with the chapter's begin cutscene.
+/// switches give (BratavexNetworkManager.NewGame), with the chapter's begin cutscene; a chapter's run ends at the
+/// exit after its last stage's boss (DungeonStair_Chapter3End).
 /// </summary>
 public class RunTests : GameTest
 {
@@ -71,6 +73,38 @@ public class RunTests : GameTest
 
         // Seen, and saved so: the next run of chapter 2 begins without it.
         Assert.False(SaveManager.Current.GetBool("Chapter2BeginCutSceneEvent", true));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void Chapter1EndsAtTheExitAfterItsLastStagesBossAndItsMainQuestIsCleared()
+    {
+        StartHost(() => SwitchManager.SetDestinySwitch("PrologueClear", true));
+        Assert.Equal(6, DungeonManager.Instance.raceId);
+        Type("TELEPORT");
+        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Chapter1_Lair").OnClick();
+        FloorData lair = DungeonManager.Instance.FindFloorByName("Lair_Entrance");
+        TickUntil(() => Player.currentFloorGuid == lair.guid, 900);
+
+        // The boss's floor leads on to the chapter's end.
+        FloorData end = DungeonManager.Instance.FindFloorByName("Chapter1_End");
+        FloorData boss = DungeonManager.Instance.generatedFloors[lair.connectionToOtherFloors.Single()];
+        Assert.Equal(EFloorThreatType.Boss, boss.threatType);
+        Assert.Contains(end.guid, boss.connectionToOtherFloors);
+        Player.MoveFloorViaWorldmap(end.guid, false, "FLOORSTARTING");
+        TickUntil(() => Player.currentFloorGuid == end.guid, 900);
+
+        DungeonStair_Chapter3End exit = FloorGenerator.FindByGuid(end.guid).GetComponentInChildren<DungeonStair_Chapter3End>();
+        Player.ReqSetPosition(exit.transform.position + Vector3.down, true);
+        Tick(5);
+        Press("Player/Interactive");
+        Assert.True(GameStart.Click(GameStart.ButtonOf<UI_MessageBoxHolder>("YesButton")));
+        Tick(5);
+
+        Assert.Equal(1, SaveManager.Current.GetInt("Chapter1ClearCount", 0));
+        Assert.True(SwitchManager.GetDestinySwitch("Chapter1Clear"));
+        Assert.True(UIManager.Instance.GetElement<UI_GameOverLabel>().IsOpened);
+        Assert.DoesNotContain(QuestDatabase.GetCurrentMainQuestNode(SaveManager.Current), n => n.nodeID == "Chapter1");
         Assert.Empty(errors);
     }
 }

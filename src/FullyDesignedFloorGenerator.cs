@@ -94,6 +94,27 @@ public class FullyDesignedFloorGenerator : FloorGenerator
             new Vector3(topRight.x, bottomLeft.y) + transform.position);
     }
 
+    /// <summary>
+    /// A boss spawner spawns its boss in its own OnStartServer, which runs right after this one and
+    /// before GenerateInner, so the server hands it the id GenerateInner draws for it here.
+    /// </summary>
+    public override void OnStartServer()
+    {
+        base.OnStartServer();
+        var rand = new System.Random(seed);
+        foreach (var prop in props)
+        {
+            foreach (var component in prop.GetComponents<IRandomID>())
+            {
+                var id = rand.Next();
+                if (component is BossSpawner)
+                {
+                    component.SetRandomID(id);
+                }
+            }
+        }
+    }
+
     protected override IEnumerator GenerateInner()
     {
         // Same seed, separate streams: rand2 feeds only the reward spawners, so reward rolls do

@@ -2,10 +2,17 @@ using UnityEngine;
 
 /// <summary>
 /// Each player has an instance, and only the owner sees it, collides with it or gets the minimap
-/// icon.
+/// icon. PropSpawnerEachPlayer hands it its player's random id.
 /// </summary>
-public class TabletMix_Personal : TabletMix
+public class TabletMix_Personal : TabletMix, IRandomID
 {
+    public int RandomID { get; private set; }
+
+    public void SetRandomID(int id)
+    {
+        RandomID = id;
+    }
+
     public override void OnStartClient()
     {
         base.OnStartClient();

@@ -103,6 +103,14 @@ public class BossTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The boss spawns with the id its floor's seed gives the spawner, not a fallback one.
+    [Fact]
+    public void BossOfAWorldMapFloorTakesItsSpawnersSeededId()
+    {
+        BossSpawner spawner = EnterBossFloor("Boss_SimpleBoss");
+        Assert.Equal(spawner.RandomID, spawner.bossObject.RandomID);
+    }
+
     [Fact]
     public void BossMetBeforeLetsThePlayerSkipItsEntrance()
     {

@@ -7,7 +7,7 @@ using Xunit;
 /// </summary>
 public class CharmTests : GameTest
 {
-    const int Charm = 300, Tablet = 400;
+    const int Charm = 300, Tablet = 400, CrackTablet = 2106, SealTablet = 2107, EchoTablet = 2108, Vigor = 310;
 
     PlayerAvatar player;
     GridInventory inventory;
@@ -79,6 +79,32 @@ public class CharmTests : GameTest
         Assert.Equal(4, charm.EffectEnabledLevel);
         Assert.Equal(3, charm.limitedEffectEnabledLevel);
         Assert.Equal(before + 15, FinalDamage);
+    }
+
+    [Fact]
+    public void TabletsLowerAndDisableTheCharmTheyPointAtAndAConditionalOneActsOnlyUnderItsCondition()
+    {
+        int before = FinalDamage;
+        Place(41, Charm, 1, 1);
+        Place(42, Tablet, 1, 0, 3);   // down
+        Place(43, Tablet, 1, 2, 1);   // up
+        var charm = inventory.FindItem(1, 1).Charm;
+        Assert.Equal(2, charm.DisplayedLevel);
+
+        // LEFT -1 from the right lowers it a level; RIGHT X from the left disables it.
+        Place(44, CrackTablet, 2, 1);
+        Assert.Equal(1, charm.DisplayedLevel);
+        Assert.Equal(before + 5, FinalDamage);
+        Place(45, SealTablet, 0, 1);
+        Assert.False(charm.IsEffectEnabled);
+        Assert.Equal(before, FinalDamage);
+
+        // DOWN CHARM: the echo tablet acts once a charm lies below it.
+        Place(46, EchoTablet, 5, 1);
+        StoneTablet echo = inventory.FindItem(5, 1).StoneTablet;
+        Assert.False(echo.IsApplied);
+        Place(47, Vigor, 5, 2);
+        Assert.True(echo.IsApplied);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Mirror;
 using System.Linq;
 using HeathenEngineering.SteamworksIntegration;
 using UnityEngine;
@@ -64,7 +65,8 @@ public class DungeonRoomTests : GameTest
         Assert.Equal("You found a hidden room!", UIManager.Instance.GetElement<UI_SystemMessage>().messageText.text);
         Assert.True(AchievementData.Get("FOUND_HIDDEN_ROOM").IsAchieved);
         // The room's reward stands where its spawner is.
-        Assert.Contains(Object.FindObjectsOfType<BreakableProp>(), p => Vector3.Distance(p.transform.position, reward.transform.position) < 4f);
+        Assert.Contains(Object.FindObjectsOfType<NetworkIdentity>(), p => p.gameObject != reward.gameObject && p.gameObject != Player.gameObject
+            && Vector3.Distance(p.transform.position, reward.transform.position) < 4f);
         Assert.Empty(errors);
     }
 
@@ -82,6 +84,34 @@ public class DungeonRoomTests : GameTest
         Assert.InRange(Vector3.Distance(floor.FindSpawnPoint("FLOORSTARTING").SpawnPoint, Player.transform.position), 0f, 1f);
         // Its two combat rooms each hold a wave spawner.
         Assert.Equal(2, Object.FindObjectsOfType<RandomEnemyPhaseSpawner>().Length);
+        // The hidden portal of a combat room leads to the one of the exit room.
+        var portals = Object.FindObjectsOfType<BreakableProp_HiddenPortal>();
+        var exit = portals.Single(p => p.PassageDir == HiddenPortalSide.Exit);
+        var entrance = portals.Single(p => p.PassageDir == HiddenPortalSide.Entrance);
+        Assert.True(entrance.isConnected);
+        Assert.Equal(exit.GetExitPosition(), entrance.targetPosition);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void DepthsFloorsHoldAJailAnIdentifyAltarTabletMixesAMerchantStallAndAnAnvil()
+    {
+        StartHost();
+        EnterFloorOfStage("Prologue_Depths", f => f.generateMerchantType > 0);
+        Assert.NotNull(Object.FindObjectOfType<JailDoor>());
+        Assert.NotNull(Object.FindObjectOfType<JailKey>());
+        Assert.NotNull(Object.FindObjectOfType<AltarOfIdentify>());
+        Assert.NotNull(Object.FindObjectOfType<TabletMix_Shared>());
+        // The personal station is set out for the player, as its own.
+        TabletMix_Personal personal = Object.FindObjectOfType<TabletMix_Personal>();
+        Assert.Equal(Player.RandomID, personal.RandomID);
+        Assert.True(personal.isOwned);
+        Assert.NotNull(Object.FindObjectOfType<StallTable>());
+
+        FloorData anvilFloor = Dungeon.generatedFloors.Values.First(f => f.mainEventType == EFloorMainEventType.Anvil);
+        Dungeon.MoveFloor(Player, anvilFloor.guid);
+        TickUntil(() => Player.currentFloorGuid == anvilFloor.guid && FloorGenerator.FindByGuid(anvilFloor.guid).GenerateSuccess, 3000);
+        Assert.NotNull(Object.FindObjectOfType<Anvil>());
         Assert.Empty(errors);
     }
 
@@ -181,6 +211,8 @@ public class DungeonRoomTests : GameTest
         var types = Player.Inventory.inventoryMatrix.Values.Select(i => ItemDatabase.FindItemById(i.EntityID).type).ToList();
         Assert.Contains(EItemType.Charm, types);
         Assert.Contains(EItemType.StoneTablet, types);
+        // The Custom Tablet, made only by mixing, is never one of them.
+        Assert.DoesNotContain(2101, Player.spawner.unlockedStoneTablets);
         Assert.True(chest.inventory.IsEmpty());
         Assert.True(chest.isOpened);
         Assert.Empty(errors);

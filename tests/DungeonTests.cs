@@ -168,10 +168,10 @@ public class DungeonTests : GameTest
         Assert.Contains("Wall", first);
         Assert.Equal(first, Snapshot(floors[1]));
         Assert.NotEqual(first, Snapshot(floors[2]));
-        // The entrance room holds the floor's starting point; the entrance, the exit and every
-        // combat preset were placed.
+        // The entrance room holds the floor's starting point; the entrance, the exit, every
+        // combat preset and the two essential rooms were placed.
         Assert.NotNull(floors[0].FindSpawnPoint("FLOORSTARTING"));
-        Assert.Equal(5, floors[0].CreateHUDMapUI().Count());
+        Assert.Equal(7, floors[0].CreateHUDMapUI().Count());
         Assert.Empty(errors);
     }
 

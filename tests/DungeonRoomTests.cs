@@ -122,6 +122,44 @@ public class DungeonRoomTests : GameTest
         Assert.False(trap.isAvailable);
     }
 
+    [Fact]
+    public void PrologueDungeonCombatRoomSpawnsItsWavesWhenEntered()
+    {
+        StartHost();
+        FloorData data = Dungeon.FindFloorByName("Prologue_Dungeon");
+        Dungeon.MoveFloor(Player, data.guid);
+        TickUntil(() => Player.currentFloorGuid == data.guid && ((TileFloorGenerator)FloorGenerator.FindByGuid(data.guid)).GenerateSuccess, 3000);
+        RandomEnemyPhaseSpawner spawner = Object.FindObjectsOfType<RandomEnemyPhaseSpawner>().First(s => s.spawnPhases.ambush);
+        Assert.False(spawner.isSpawned);
+
+        Player.ReqSetPosition((spawner.detectArea_lb + spawner.detectArea_rt) / 2f, true);
+        TickUntil(() => Object.FindObjectsOfType<UnitAvatar>().Any(u => !(u is PlayerAvatar) && Inside(spawner, u.transform.position)), 300);
+        Assert.True(spawner.isSpawned);
+        Assert.Contains(Object.FindObjectsOfType<UnitAvatar>(), u => !(u is PlayerAvatar) && Inside(spawner, u.transform.position));
+    }
+
+    [Fact]
+    public void EnemiesSlainInACombatRoomDropExperienceAndCoinsThePlayerPicksUp()
+    {
+        StartHost();
+        EnterFloorOfStage("Prologue_Depths", f => f.name == "Depths_Battle" && f.hiddenRoomCount == 0);
+        LevelController level = Player.GetComponent<LevelController>();
+        Player.ReqSetPosition(Object.FindObjectOfType<Trap_Spike>().transform.position, true);
+        TickUntil(() => Object.FindObjectsOfType<UnitAvatar>().Any(u => !(u is PlayerAvatar)), 300);
+
+        // The first wave is slain where it stands, the player beside each enemy.
+        foreach (UnitAvatar unit in Object.FindObjectsOfType<UnitAvatar>().Where(u => !(u is PlayerAvatar) && !u.IsDead))
+        {
+            Player.ReqSetPosition(unit.transform.position, true);
+            unit.ApplyDamage(DamageInstance.GetDamage(Player, "Test", unit.transform.position, -1L, 100000f));
+            Tick(60);
+        }
+        TickUntil(() => Player.Money > 0, 300);
+
+        Assert.True(level.currentExp > 0 || level.currentLevel > 1, "the slain enemies' experience reached the player");
+        Assert.True(Player.Money > 0, "their coins were picked up");
+    }
+
     static bool Inside(RandomEnemyPhaseSpawner s, Vector3 p)
     {
         return p.x >= s.detectArea_lb.x && p.y >= s.detectArea_lb.y && p.x <= s.detectArea_rt.x && p.y <= s.detectArea_rt.y;

@@ -306,6 +306,32 @@ public class DungeonRoomTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The player holds a direction for a number of frames.
+    static void Walk(Vector2 direction, int frames)
+    {
+        Actions.FindAction("Player/Move", true).SetValue(direction);
+        Tick(frames);
+        Actions.FindAction("Player/Move", true).SetValue(Vector2.zero);
+    }
+
+    [Fact]
+    public void ClosedRoomDoorStopsThePlayerUntilOpened()
+    {
+        StartHost();
+        RoomDoor door = Object.Instantiate(Resources.Load<GameObject>("Prefabs/Doors/RoomDoor_V"), Player.transform.position + new Vector3(3f, 0f), Quaternion.identity).GetComponent<RoomDoor>();
+        Mirror.NetworkServer.Spawn(door.gameObject);
+        door.Close();
+        Tick(2);
+
+        Walk(Vector2.right, 90);
+        Assert.InRange(Player.transform.position.x, door.transform.position.x - 1f, door.transform.position.x - 0.5f);
+
+        door.Open();
+        Tick(2);
+        Walk(Vector2.right, 60);
+        Assert.True(Player.transform.position.x > door.transform.position.x + 0.5f);
+    }
+
     [Fact]
     public void JailDoorStaysLockedUntilItsKeyIsTaken()
     {
@@ -313,6 +339,10 @@ public class DungeonRoomTests : GameTest
         GoatGate gate = Place("JailDoor", new Vector3(4f, 0f)).GetComponent<GoatGate>();
         JailKey key = Place("JailKey", new Vector3(-4f, 0f)).GetComponent<JailKey>();
         Tick(2);
+
+        // Locked, it stops the player who walks into it.
+        Walk(Vector2.right, 90);
+        Assert.InRange(Player.transform.position.x, gate.transform.position.x - 2f, gate.transform.position.x - 1f);
 
         PropTests.InteractWith(gate);
         Tick(10);
@@ -327,6 +357,9 @@ public class DungeonRoomTests : GameTest
         PropTests.InteractWith(gate);
         Tick(10);
         Assert.True(gate.isOpened);
+        // Open, it lets the player through.
+        Walk(Vector2.up, 60);
+        Assert.True(Player.transform.position.y > gate.transform.position.y + 1f);
         Assert.Empty(errors);
     }
 

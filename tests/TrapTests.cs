@@ -42,6 +42,16 @@ public class TrapTests : GameTest
     }
 
     [Fact]
+    public void BearTrapSpawnedFromTheDevCommandLineIsOnTheNetwork()
+    {
+        StartHost();
+        Type("PROPSPAWN Trap_Bear");
+        Tick(2);
+        Assert.NotEqual(0u, Object.FindObjectOfType<Trap_Bear>().GetComponent<NetworkIdentity>().netId);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void DragoHeadFiresItsBurstsOnlyWhileAvailable()
     {
         StartHost();

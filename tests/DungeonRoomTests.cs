@@ -307,7 +307,7 @@ public class DungeonRoomTests : GameTest
     }
 
     // The player holds a direction for a number of frames.
-    static void Walk(Vector2 direction, int frames)
+    internal static void Walk(Vector2 direction, int frames)
     {
         Actions.FindAction("Player/Move", true).SetValue(direction);
         Tick(frames);

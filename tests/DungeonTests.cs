@@ -101,6 +101,18 @@ public class DungeonTests : GameTest
         Assert.Equal(floors, Dungeon.generatedFloors.Count);
     }
 
+    [Fact]
+    public void PlayerWalkingWestOnTheDepthsEntranceStopsAtItsWall()
+    {
+        StartHost();
+        Dungeon.LoadStageAndMove("Prologue_Depths");
+        FloorData head = Dungeon.FindFloorByName("Depths_Entrance");
+        TickUntil(() => Player.currentFloorGuid == head.guid, 900);
+
+        DungeonRoomTests.Walk(Vector2.left, 400);
+        Assert.InRange(Player.transform.position.x - FloorGenerator.FindByGuid(head.guid).transform.position.x, -12f, -11f);
+    }
+
     /// <summary>
     /// Tiles and props of a generated floor, relative to the floor's position.
     /// </summary>

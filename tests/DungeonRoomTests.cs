@@ -152,6 +152,44 @@ public class DungeonRoomTests : GameTest
         Assert.False(trap.isAvailable);
     }
 
+    [Fact]
+    public void PrologueDungeonCombatRoomSpawnsItsWavesWhenEntered()
+    {
+        StartHost();
+        FloorData data = Dungeon.FindFloorByName("Prologue_Dungeon");
+        Dungeon.MoveFloor(Player, data.guid);
+        TickUntil(() => Player.currentFloorGuid == data.guid && ((TileFloorGenerator)FloorGenerator.FindByGuid(data.guid)).GenerateSuccess, 3000);
+        RandomEnemyPhaseSpawner spawner = Object.FindObjectsOfType<RandomEnemyPhaseSpawner>().First(s => s.spawnPhases.ambush);
+        Assert.False(spawner.isSpawned);
+
+        Player.ReqSetPosition((spawner.detectArea_lb + spawner.detectArea_rt) / 2f, true);
+        TickUntil(() => Object.FindObjectsOfType<UnitAvatar>().Any(u => !(u is PlayerAvatar) && Inside(spawner, u.transform.position)), 300);
+        Assert.True(spawner.isSpawned);
+        Assert.Contains(Object.FindObjectsOfType<UnitAvatar>(), u => !(u is PlayerAvatar) && Inside(spawner, u.transform.position));
+    }
+
+    [Fact]
+    public void EnemiesSlainInACombatRoomDropExperienceAndCoinsThePlayerPicksUp()
+    {
+        StartHost();
+        EnterFloorOfStage("Prologue_Depths", f => f.name == "Depths_Battle" && f.hiddenRoomCount == 0);
+        LevelController level = Player.GetComponent<LevelController>();
+        Player.ReqSetPosition(Object.FindObjectOfType<Trap_Spike>().transform.position, true);
+        TickUntil(() => Object.FindObjectsOfType<UnitAvatar>().Any(u => !(u is PlayerAvatar)), 300);
+
+        // The first wave is slain where it stands, the player beside each enemy.
+        foreach (UnitAvatar unit in Object.FindObjectsOfType<UnitAvatar>().Where(u => !(u is PlayerAvatar) && !u.IsDead))
+        {
+            Player.ReqSetPosition(unit.transform.position, true);
+            unit.ApplyDamage(DamageInstance.GetDamage(Player, "Test", unit.transform.position, -1L, 100000f));
+            Tick(60);
+        }
+        TickUntil(() => Player.Money > 0, 300);
+
+        Assert.True(level.currentExp > 0 || level.currentLevel > 1, "the slain enemies' experience reached the player");
+        Assert.True(Player.Money > 0, "their coins were picked up");
+    }
+
     static bool Inside(RandomEnemyPhaseSpawner s, Vector3 p)
     {
         return p.x >= s.detectArea_lb.x && p.y >= s.detectArea_lb.y && p.x <= s.detectArea_rt.x && p.y <= s.detectArea_rt.y;
@@ -300,6 +338,32 @@ public class DungeonRoomTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The player holds a direction for a number of frames.
+    internal static void Walk(Vector2 direction, int frames)
+    {
+        Actions.FindAction("Player/Move", true).SetValue(direction);
+        Tick(frames);
+        Actions.FindAction("Player/Move", true).SetValue(Vector2.zero);
+    }
+
+    [Fact]
+    public void ClosedRoomDoorStopsThePlayerUntilOpened()
+    {
+        StartHost();
+        RoomDoor door = Object.Instantiate(Resources.Load<GameObject>("Prefabs/Doors/RoomDoor_V"), Player.transform.position + new Vector3(3f, 0f), Quaternion.identity).GetComponent<RoomDoor>();
+        Mirror.NetworkServer.Spawn(door.gameObject);
+        door.Close();
+        Tick(2);
+
+        Walk(Vector2.right, 90);
+        Assert.InRange(Player.transform.position.x, door.transform.position.x - 1f, door.transform.position.x - 0.5f);
+
+        door.Open();
+        Tick(2);
+        Walk(Vector2.right, 60);
+        Assert.True(Player.transform.position.x > door.transform.position.x + 0.5f);
+    }
+
     [Fact]
     public void JailDoorStaysLockedUntilItsKeyIsTaken()
     {
@@ -307,6 +371,10 @@ public class DungeonRoomTests : GameTest
         GoatGate gate = Place("JailDoor", new Vector3(4f, 0f)).GetComponent<GoatGate>();
         JailKey key = Place("JailKey", new Vector3(-4f, 0f)).GetComponent<JailKey>();
         Tick(2);
+
+        // Locked, it stops the player who walks into it.
+        Walk(Vector2.right, 90);
+        Assert.InRange(Player.transform.position.x, gate.transform.position.x - 2f, gate.transform.position.x - 1f);
 
         PropTests.InteractWith(gate);
         Tick(10);
@@ -321,6 +389,9 @@ public class DungeonRoomTests : GameTest
         PropTests.InteractWith(gate);
         Tick(10);
         Assert.True(gate.isOpened);
+        // Open, it lets the player through.
+        Walk(Vector2.up, 60);
+        Assert.True(Player.transform.position.y > gate.transform.position.y + 1f);
         Assert.Empty(errors);
     }
 

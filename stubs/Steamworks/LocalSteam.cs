@@ -420,17 +420,10 @@ namespace Steamworks
         #region Achievements
 
         /// <summary>
-        /// The user's unlocked achievements, one API name a line, beside the cloud folder (Steam keeps
-        /// them with the account, so they outlast the game's own saves).
+        /// The user's unlocked achievements, one API name a line, beside the user's cloud folder and named
+        /// after it (Steam keeps them with the account, so they outlast the game's own saves).
         /// </summary>
-        public static string AchievementsFile
-        {
-            get
-            {
-                string cloud = Path.GetFullPath(CloudFolder);
-                return Path.Combine(Path.GetDirectoryName(cloud.TrimEnd(Path.DirectorySeparatorChar)) ?? cloud, "steam_achievements.txt");
-            }
-        }
+        public static string AchievementsFile => Path.GetFullPath(CloudFolder).TrimEnd(Path.DirectorySeparatorChar) + ".achievements.txt";
 
         private static void LoadAchievements()
         {

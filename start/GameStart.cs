@@ -309,9 +309,9 @@ public static class GameStart
         InputAction pressed = Actions.FindAction(action, true);
         InputControl control = ControlOf(pressed, pad);
         if (control == null) return false;
-        pressed.Press(control);
+        Drive(pressed, control, 1f);
         Tick(1);
-        pressed.Release(control);
+        Drive(pressed, control, 0f);
         Tick(1);
         return true;
     }
@@ -424,14 +424,26 @@ public static class GameStart
 
     /// <summary>
     /// The control that drives an action from the gamepad (one is plugged in on first use), or from the keyboard
-    /// and mouse (the keyboard itself for an action with no key of its own, as the keys of a composite); null if
-    /// the gamepad has no binding for it.
+    /// and mouse (the keyboard itself for an action with no key of its own, as the keys of a composite), whichever
+    /// scheme is current; null if the gamepad has no binding for it.
     /// </summary>
     public static InputControl ControlOf(InputAction action, bool pad)
     {
         if (pad && Gamepad.current == null) InputSystem.AddDevice<Gamepad>();
-        if (pad) return action.controls.FirstOrDefault(c => c.device is Gamepad);
-        return action.controls.FirstOrDefault(c => c.device is Keyboard || c.device is Mouse) ?? Keyboard.current;
+        InputDevice[] devices = pad ? new InputDevice[] { Gamepad.current } : new InputDevice[] { Keyboard.current, Mouse.current };
+        InputControl control = action.bindings.SelectMany(b => devices.Select(d => InputControlPath.TryFindControl(d, b.effectivePath))).FirstOrDefault(c => c != null);
+        return control ?? (pad ? null : Keyboard.current);
+    }
+
+    /// <summary>
+    /// Sets an action's value as its control gives it: a bound button or stick is pressed or moved on its device
+    /// (so code that reads the key sees it too); the keyboard, for an action with no key of its own, sets the
+    /// action.
+    /// </summary>
+    public static void Drive<TValue>(InputAction action, InputControl control, TValue value) where TValue : struct
+    {
+        if (control is InputControl<TValue> bound) bound.SetValue(value);
+        else action.SetValue(value, control);
     }
 
     /// <summary>Clicks a shown, pressable button (or toggle) as the pointer would; false if there is none.</summary>

@@ -183,7 +183,7 @@ public static class Program
     }
 
     // Holds a button, or sets a value action (a stick direction "x,y", a float) until released, when it goes
-    // back to its default; from the keyboard and mouse, or the gamepad.
+    // back to its default; from the keyboard and mouse, or the gamepad, on the action's bound control.
     static void Hold(InputAction action, string value, bool pad)
     {
         float[] v = value?.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
@@ -193,30 +193,25 @@ public static class Program
             Console.WriteLine("start: the gamepad has no binding for " + action);
             return;
         }
-        if (v == null)
+        if (v == null || v.Length == 1)
         {
-            action.Press(control);
-            releases[action] = () => action.Release(control);
-        }
-        else if (v.Length == 1)
-        {
-            action.SetValue(v[0], control);
-            releases[action] = () => action.SetValue(0f, control);
+            GameStart.Drive(action, control, v == null ? 1f : v[0]);
+            releases[action] = () => GameStart.Drive(action, control, 0f);
         }
         else
         {
-            action.SetValue(new Vector2(v[0], v[1]), control);
-            releases[action] = () => action.SetValue(Vector2.zero, control);
+            GameStart.Drive(action, control, new Vector2(v[0], v[1]));
+            releases[action] = () => GameStart.Drive(action, control, Vector2.zero);
         }
         Tick(1);
     }
 
     static readonly Dictionary<InputAction, Action> releases = new Dictionary<InputAction, Action>();
 
+    // Lets go of what :hold holds; an action not held has nothing to let go of.
     static void Release(InputAction action)
     {
         if (releases.Remove(action, out Action release)) release();
-        else action.Release();
         Tick(1);
     }
 

@@ -107,6 +107,8 @@ namespace UnityEngine.InputSystem
 
         public bool enabled => m_Enabled;
 
+        public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(m_Bindings.ToArray());
+
         // The controls the bindings name on the devices that exist now (those of the asset's binding mask).
         public ReadOnlyArray<InputControl> controls => new ReadOnlyArray<InputControl>(ResolvedControls());
 
@@ -145,13 +147,20 @@ namespace UnityEngine.InputSystem
         public bool WasPerformedThisFrame() => m_PerformFrame == Time.frameCount;
 
         // Stand-in only: presses a button action (or any action, with the value 1) as its control would.
-        public void Press(InputControl control = null) => InputSystem.QueueEvent(() => Apply(1f, control));
+        public void Press(InputControl control = null) => InputSystem.QueueEvent(() => Drive(1f, control));
 
         // Stand-in only: releases what Press pressed.
-        public void Release(InputControl control = null) => InputSystem.QueueEvent(() => Apply(0f, control));
+        public void Release(InputControl control = null) => InputSystem.QueueEvent(() => Drive(0f, control));
 
         // Stand-in only: sets the action's value as its control would.
-        public void SetValue<TValue>(TValue value, InputControl control = null) where TValue : struct => InputSystem.QueueEvent(() => Apply(value, control));
+        public void SetValue<TValue>(TValue value, InputControl control = null) where TValue : struct => InputSystem.QueueEvent(() => Drive(value, control));
+
+        // The value given as the control gives it: a value that actuates it uses its device.
+        void Drive(object value, InputControl control)
+        {
+            if (Magnitude(value) > 0f) InputSystem.DeviceUsed(control);
+            Apply(value, control);
+        }
 
         internal void ResetState()
         {

@@ -173,9 +173,20 @@ namespace UnityEngine.InputSystem
             if (enabled) s_EnabledActions.Add(action);
         }
 
-        // A control changed: the enabled actions bound to it follow, as in the Input System's update.
+        // A device was used (a control of it actuated): PlayerInput switches to its scheme if the current one
+        // does not play with it.
+        internal static event Action<InputDevice> onDeviceUsed;
+
+        internal static void DeviceUsed(InputControl control)
+        {
+            if (control?.device != null) onDeviceUsed?.Invoke(control.device);
+        }
+
+        // A control changed: its device counts as used, then the enabled actions bound to it follow, as in the
+        // Input System's update.
         internal static void ControlChanged(InputControl control)
         {
+            if (control.IsActuated) DeviceUsed(control);
             foreach (InputAction action in s_EnabledActions.ToArray())
             {
                 if (action.enabled && action.IsBoundTo(control)) action.Apply(control.ValueAsObject, control);
@@ -192,6 +203,9 @@ namespace UnityEngine.InputSystem
             OmitDevice = 2,
             UseShortNames = 4
         }
+
+        // The control a binding path names on that device, or null.
+        public static InputControl TryFindControl(InputControl control, string path) => InputSystem.FindControls(path).Find(c => c.device == control.device);
 
         // "<Gamepad>/dpad/up" or "/Gamepad/dpad/up" gives "D-Pad/Up [Gamepad]"-style names: each part in
         // words ("leftButton" is "Left Button"), the device last unless omitted.

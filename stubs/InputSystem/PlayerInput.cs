@@ -2,8 +2,8 @@
 // current control scheme and hands on every action callback (onActionTriggered) and scheme change
 // (onControlsChanged), as with Unity's "Invoke C# Events" behaviour. The start wires the game's handlers to
 // the actions and sets defaultControlScheme ("Keyboard&Mouse" on the desktop). As with Unity's automatic scheme
-// switching, an action driven by a device the current scheme does not play with (a gamepad's button while on
-// "Keyboard&Mouse") switches to the asset's scheme for that device first.
+// switching, the activity of a device the current scheme does not play with (a gamepad's button while on
+// "Keyboard&Mouse") switches to the asset's scheme for that device first, before its bindings act.
 using System;
 
 namespace UnityEngine.InputSystem
@@ -48,9 +48,17 @@ namespace UnityEngine.InputSystem
             return true;
         }
 
-        void OnEnable() => Hook();
+        void OnEnable()
+        {
+            Hook();
+            InputSystem.onDeviceUsed += SwitchToDevice;
+        }
 
-        void OnDisable() => Unhook();
+        void OnDisable()
+        {
+            Unhook();
+            InputSystem.onDeviceUsed -= SwitchToDevice;
+        }
 
         void Hook()
         {
@@ -68,16 +76,16 @@ namespace UnityEngine.InputSystem
             m_Hooked = null;
         }
 
-        void HandOn(InputAction.CallbackContext context)
+        void HandOn(InputAction.CallbackContext context) => onActionTriggered?.Invoke(context);
+
+        // A device was used: one the current scheme does not play with switches to the asset's scheme for it.
+        void SwitchToDevice(InputDevice device)
         {
-            InputDevice device = context.control?.device;
-            InputControlScheme? current = device != null ? m_Actions.FindControlScheme(currentControlScheme) : null;
-            if (device != null && (current == null || !current.Value.SupportsDevice(device)))
-            {
-                InputControlScheme? scheme = InputControlScheme.FindControlSchemeForDevice(device, m_Actions.controlSchemes);
-                if (scheme != null) SwitchCurrentControlScheme(scheme.Value.name, device);
-            }
-            onActionTriggered?.Invoke(context);
+            if (m_Actions == null) return;
+            InputControlScheme? current = m_Actions.FindControlScheme(currentControlScheme);
+            if (current != null && current.Value.SupportsDevice(device)) return;
+            InputControlScheme? scheme = InputControlScheme.FindControlSchemeForDevice(device, m_Actions.controlSchemes);
+            if (scheme != null) SwitchCurrentControlScheme(scheme.Value.name, device);
         }
     }
 }

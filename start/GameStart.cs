@@ -133,7 +133,7 @@ public static class GameStart
         {
             ("Dash", "<Keyboard>/space"), ("Fire", "<Mouse>/leftButton"), ("SubFire", "<Mouse>/rightButton"),
             ("Ping", "<Mouse>/middleButton"), ("Reload", "<Keyboard>/r"), ("ActivateCastMode", "<Keyboard>/leftShift"),
-            ("UseItem", "<Keyboard>/q"), ("SelectNextQuickSlotItem", "<Keyboard>/e"), ("Interactive", "<Keyboard>/f"),
+            ("UseItem", "<Keyboard>/q"), ("Interactive", "<Keyboard>/f"),
             ("Chat", "<Keyboard>/t"), ("OpenCharacterStatusPanel", "<Keyboard>/tab"), ("OpenStatsPanel", "<Keyboard>/c"),
             ("OpenPassivePanel", "<Keyboard>/p"), ("OpenPresetPanel", "<Keyboard>/o"), ("OpenLevelUpPanel", "<Keyboard>/l"),
             ("OpenDevCommandPanel", "<Keyboard>/backquote"), ("OpenMapPanel", "<Keyboard>/m"),
@@ -141,6 +141,8 @@ public static class GameStart
         {
             player.AddAction(name, InputActionType.Button, binding, KeyboardAndMouse);
         }
+        // Read as a scroll: each change steps once, by its sign.
+        player.AddAction("SelectNextQuickSlotItem", InputActionType.PassThrough, "<Keyboard>/e", KeyboardAndMouse);
         InputActionMap magicKeyboard = asset.AddActionMap("Magic_Keyboard");
         InputActionMap magicJoystick = asset.AddActionMap("Magic_Joystick");
         for (int i = 1; i <= 8; i++)

@@ -95,6 +95,27 @@ public class LobbyTests : GameTest
         Assert.Equal(unlocked, AchievementData.Get("CHAPTER1_CLEAR").IsAchieved);
     }
 
+    // Each Steam user (a cloud folder of its own) keeps its own achievements: one user's unlock is not another's,
+    // though their cloud folders lie side by side.
+    [Fact]
+    public void AchievementsStayWithTheSteamUserWhoUnlockedThem()
+    {
+        string users = Path.Combine(SaveData.CommonPath, "users-" + Guid.NewGuid().ToString("N"));
+        string previous = Environment.GetEnvironmentVariable("GAME_STEAM_CLOUD_DIR");
+        try
+        {
+            Environment.SetEnvironmentVariable("GAME_STEAM_CLOUD_DIR", Path.Combine(users, "first"));
+            AchievementOnStartFollowsItsDestinySwitch("", false, true);
+            EngineLoop.Reset();
+            Environment.SetEnvironmentVariable("GAME_STEAM_CLOUD_DIR", Path.Combine(users, "second"));
+            Assert.False(AchievementData.Get("CHAPTER1_CLEAR").IsAchieved);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GAME_STEAM_CLOUD_DIR", previous);
+        }
+    }
+
     // The hard mode achievements go by the best hard mode point over every costume (12 and 20 give 20): the
     // 1 and 15 tiers unlock, the 30 tier does not.
     [Fact]

@@ -149,6 +149,26 @@ public class PlatformTests : GameTest
         Assert.Empty(errors);
     }
 
+    // Any key at the credits fast-forwards them: the list scrolls twice as fast.
+    [Fact]
+    public void AKeyFastForwardsTheCredits()
+    {
+        UI_TitleLobby lobby = ShowTitle();
+        Click("CreditsButton", lobby);
+        RectTransform list = Scenario_Credit.Current.creditList;
+        float startY = list.anchoredPosition.y;
+        TickUntil(() => list.anchoredPosition.y > startY, 1200);
+        Tick(150);
+        float y = list.anchoredPosition.y;
+        Tick(30);
+        float normal = list.anchoredPosition.y - y;
+        Press("Player/Reload");
+        y = list.anchoredPosition.y;
+        Tick(30);
+        Assert.InRange(list.anchoredPosition.y - y, normal * 1.9f, normal * 2.1f);
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void ButtonGlyphsFollowTheControlScheme()
     {

@@ -252,4 +252,31 @@ public class PlayerTests : GameTest
         Assert.Equal(exp + 100, level.currentExp);
         Assert.Empty(errors);
     }
+
+    // The pad drives the player again after the keyboard did: each device's use switches to its own scheme.
+    [Fact]
+    public void PadDrivesThePlayerAgainAfterTheKeyboard()
+    {
+        StartHost();
+        Assert.True(GameStart.Press("Player/Dash", true));
+        Press("Player/Reload");
+        Assert.True(ControlsChangeHandler.Current.IsUsingKeyboardAndMouse);
+        Assert.True(GameStart.Press("Player/Dash", true));
+        Assert.Equal("Gamepad", ControlsChangeHandler.Current.CurrentControlScheme);
+        Assert.Empty(errors);
+    }
+
+    // One press of the next-quick-slot key steps one slot, from the potion to the scroll, which the use key reads.
+    [Fact]
+    public void NextQuickSlotKeyStepsToTheScrollThatTheUseKeyReads()
+    {
+        StartHost();
+        Type("ADDITEM 0 1");
+        Type("ADDITEM 100 1");
+        Press("Player/SelectNextQuickSlotItem");
+        Press("Player/UseItem");
+        Tick(60);
+        Assert.Single(Object.FindObjectsByType<BreakableProp>(FindObjectsSortMode.None), p => p.name.StartsWith("InsightJar"));
+        Assert.Empty(errors);
+    }
 }

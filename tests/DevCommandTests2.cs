@@ -23,7 +23,7 @@ public class DevCommandTests2 : GameTest
         Button chapter1 = UIManager.Instance.GetElement<UI_MessageBox_List>().GetComponentsInChildren<Button>()
             .Single(b => b.GetComponentInChildren<TMPro.TMP_Text>().text == "6 : Race_6_Chapter1");
         ExecuteEvents.Execute(chapter1.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-        TickUntil(() => Player && GameCamera.Instance.CurrentSeeingFloor && FloorName == "Town", 600);
+        TickUntil(() => Player && GameCamera.Instance.CurrentSeeingFloor && FloorName == "TheRabbittown", 600);
     }
 
     [Fact]
@@ -149,10 +149,10 @@ public class DevCommandTests2 : GameTest
         Tick();
         Button yes = UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.name == "YesButton" && b.IsInteractable());
         ExecuteEvents.Execute(yes.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-        TickUntil(() => FloorName == "Town", 600);
+        TickUntil(() => FloorName == "TheRabbittown", 600);
 
         Assert.True(SwitchManager.GetDestinySwitch("Chapter6_Escaped"));
-        Assert.Equal(DungeonManager.Instance.FindFloorByName("Town").guid, Player.currentFloorGuid);
+        Assert.Equal(DungeonManager.Instance.FindFloorByName("TheRabbittown").guid, Player.currentFloorGuid);
         Assert.Empty(errors);
     }
 

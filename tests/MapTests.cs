@@ -42,7 +42,7 @@ public class MapTests : GameTest
         Type("CHAPTER");
         GameStart.Click(Object.FindObjectOfType<UI_MessageBox_List>().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMPro.TMP_Text>().text.StartsWith("6 ")));
         FloorData town = null;
-        TickUntil(() => Player && (town = DungeonManager.Instance.FindFloorByName("Town")) != null && Player.currentFloorGuid == town.guid
+        TickUntil(() => Player && (town = DungeonManager.Instance.FindFloorByName("TheRabbittown")) != null && Player.currentFloorGuid == town.guid
             && FloorGenerator.FindByGuid(town.guid) && FloorGenerator.FindByGuid(town.guid).GenerateSuccess, 600);
         PlayerAvatar player = Player;
         FloorGenerator floor = FloorGenerator.FindByGuid(town.guid);

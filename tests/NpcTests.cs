@@ -10,7 +10,7 @@ using Xunit;
 /// entities under data/AvatarSpawn), doing what their server entry points start through the clip events of their
 /// animation sets: the doctor heals the wounded of its own faction, the duck merchant throws one of its weapons,
 /// the duck smith dashes in with a hammer swing or a spin, a unit given a weapon swings it. And the town's
-/// characters (data/Floor/Town), met when the run restarts in the first chapter: the merchant spawner's traveling
+/// characters (data/Floor/TheRabbittown), met when the run restarts in the first chapter: the merchant spawner's traveling
 /// merchant whose stall the player trades at, Kenney who greets the player coming near, the weapon stand.
 /// </summary>
 public class NpcTests : GameTest
@@ -201,8 +201,8 @@ public class NpcTests : GameTest
         Button six = UIManager.Instance.GetElement<UI_MessageBox_List>().GetComponentsInChildren<Button>()
             .First(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith("6 "));
         Click(six.gameObject);
-        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("Town")?.guid == Player.currentFloorGuid, 600);
-        Assert.Equal(DungeonManager.Instance.FindFloorByName("Town").guid, Player.currentFloorGuid);
+        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("TheRabbittown")?.guid == Player.currentFloorGuid, 600);
+        Assert.Equal(DungeonManager.Instance.FindFloorByName("TheRabbittown").guid, Player.currentFloorGuid);
     }
 
     // A click of that button of the pointer.

@@ -74,12 +74,12 @@ public class PanelTests : GameTest
     {
         Type("CHAPTER");
         Click(Panel<UI_MessageBox_List>().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith("6 ")).gameObject);
-        for (int i = 0; i < 600 && (!player || DungeonManager.Instance.raceId != 6 || DungeonManager.Instance.FindFloorByName("Town")?.guid != player.currentFloorGuid); i++)
+        for (int i = 0; i < 600 && (!player || DungeonManager.Instance.raceId != 6 || DungeonManager.Instance.FindFloorByName("TheRabbittown")?.guid != player.currentFloorGuid); i++)
         {
             Tick();
             player = NetworkClient.localPlayer ? NetworkClient.localPlayer.GetComponent<PlayerAvatar>() : null;
         }
-        Assert.Equal(DungeonManager.Instance.FindFloorByName("Town").guid, player.currentFloorGuid);
+        Assert.Equal(DungeonManager.Instance.FindFloorByName("TheRabbittown").guid, player.currentFloorGuid);
     }
 
     [Fact]
@@ -134,6 +134,13 @@ public class PanelTests : GameTest
         Assert.False(lobbies.HasLobby);
         Assert.True(panel.searchLobbyGroup.activeSelf);
         Assert.Empty(panel.contentRoot.GetComponentsInChildren<UI_MultiplayerUserIcon>());
+        // Leaving takes the host back to the town.
+        FloorData town = DungeonManager.Instance.FindFloorByName("TheRabbittown");
+        for (int i = 0; i < 600 && player.currentFloorGuid != town.guid; i++)
+        {
+            Tick();
+        }
+        Assert.Equal(town.guid, player.currentFloorGuid);
         Assert.Empty(errors);
     }
 

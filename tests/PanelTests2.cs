@@ -45,8 +45,8 @@ public class PanelTests2 : GameTest
     {
         Type("CHAPTER");
         Click(Panel<UI_MessageBox_List>().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith("6 ")).gameObject);
-        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("Town")?.guid == Player.currentFloorGuid, 600);
-        Assert.Equal(DungeonManager.Instance.FindFloorByName("Town").guid, Player.currentFloorGuid);
+        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("TheRabbittown")?.guid == Player.currentFloorGuid, 600);
+        Assert.Equal(DungeonManager.Instance.FindFloorByName("TheRabbittown").guid, Player.currentFloorGuid);
     }
 
     [Fact]

@@ -291,7 +291,7 @@ public class PanelTests3 : GameTest
         // The run restarted in the first chapter begins in the town, where a merchant sets out a stall.
         Type("CHAPTER");
         Click(Panel<UI_MessageBox_List>().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith("6 ")).gameObject);
-        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("Town")?.guid == Player.currentFloorGuid, 600);
+        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("TheRabbittown")?.guid == Player.currentFloorGuid, 600);
         Type("SETCUSTOMSTAT REPLENISHMENT 1");
         Type("ADDSAPPHIRE 10");
         Type("UNLOCKALL");

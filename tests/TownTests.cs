@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// The first chapter's town (data/Floor/Town): its training school door with the practice floors behind it, and its
+/// The first chapter's town (data/Floor/TheRabbittown): its training school door with the practice floors behind it, and its
 /// time-control station.
 /// </summary>
 public class TownTests : GameTest
@@ -69,7 +69,7 @@ public class TownTests : GameTest
         Assert.Equal(dummy.MaxHp, dummy.hp);
 
         InteractWith(practice.GetComponentInChildren<TrainingSchoolLeaveDoor>());
-        TickUntil(() => Floor && Floor.name.StartsWith("Town") && GameCamera.Instance.CurrentSeeingFloor == Floor, 600);
+        TickUntil(() => Floor && Floor.name.StartsWith("TheRabbittown") && GameCamera.Instance.CurrentSeeingFloor == Floor, 600);
         Assert.Equal(Floor.FindSpawnPoint("TRAINING_SCHOOL").SpawnPoint, Player.transform.position);
         Assert.Empty(errors);
     }

@@ -41,8 +41,9 @@ public class RunTests : GameTest
     [Fact]
     public void FirstDeathAfterThePrologueRestartsChapter1WithoutItsBoss()
     {
-        StartHost(() => SwitchManager.SetDestinySwitch("PrologueClear", true));
-        Assert.Equal(6, DungeonManager.Instance.raceId);
+        // The prologue is cleared, and its player dies before leaving it.
+        StartHost();
+        SwitchManager.SetDestinySwitch("PrologueClear", true);
 
         Type("SUICIDE");
         TickUntil(() => DungeonManager.Instance.raceId == 7 && Player && !Player.IsDead, 900);
@@ -50,7 +51,21 @@ public class RunTests : GameTest
         Assert.Equal(7, DungeonManager.Instance.raceId);
         Assert.False(Player.IsDead);
         Assert.Equal(Player.MaxHp, Player.hp);
-        Assert.True(SaveManager.Current.GetBool("FirstDeathCutScene", false));
+
+        // The town's first-death cutscene plays once; the run after the next death is chapter 1 from its start.
+        CutScenePlayer cutScene = Object.FindObjectOfType<TownFirstDeathCutSceneTrigger>().cutSceneObject.GetComponent<CutScenePlayer>();
+        TickUntil(() => CutScenePlayer.Current == cutScene, 300);
+        Assert.Same(cutScene, CutScenePlayer.Current);
+        Assert.False(SaveManager.Current.GetBool("FirstDeathCutScene", false));
+        TickUntil(() => !cutScene.IsPlaying, 300);
+        // The town's fountain and costume tutorials seen.
+        SaveManager.Current.SetBool("StartingFountain", false);
+        SaveManager.Current.SetBool("CostumeTutorial", false);
+        Type("SUICIDE");
+        UI_GameOverLabel label = UIManager.Instance.GetElement<UI_GameOverLabel>();
+        TickUntil(() => GameStart.Click(label.button), 900);
+        TickUntil(() => DungeonManager.Instance.raceId == 6 && Player && !Player.IsDead, 900);
+        Assert.Equal(6, DungeonManager.Instance.raceId);
         Assert.Empty(errors);
     }
 

@@ -106,4 +106,12 @@ public class Grasstown_KenneyRewardTalker : NetworkBehaviour
 			spawnedNPC = specialAI;
 		}
 	}
+
+	public override void OnStopServer()
+	{
+		base.OnStopServer();
+		// The NPC goes with its floor.
+		if (spawnedNPC)
+			NetworkServer.Destroy(spawnedNPC.gameObject);
+	}
 }

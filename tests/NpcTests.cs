@@ -175,6 +175,24 @@ public class NpcTests : GameTest
         Assert.Empty(errors);
     }
 
+    // Once the player teleports into the depths and the town is released, the Kenney its talker spawned goes with it.
+    [Fact]
+    public void KenneyOfTheTownGoesWithTheTownFloor()
+    {
+        StartHost();
+        StartChapterOne();
+        UnitAI_NewBasic kenney = Object.FindObjectsByType<Grasstown_KenneyRewardTalker>(FindObjectsSortMode.None).Single().spawnedNPC;
+        FloorGenerator town = FloorGenerator.FindByGuid(Player.currentFloorGuid);
+
+        Type("TELEPORT");
+        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Depths").OnClick();
+        TickUntil(() => !town, 900);
+
+        Assert.False(town);
+        Assert.False(kenney);
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void TownWeaponStandArmsThePlayerAndKeepsItAsTheStartingWeapon()
     {

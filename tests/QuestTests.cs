@@ -66,10 +66,10 @@ public class QuestTests : GameTest
         Assert.Equal(new[] { ("Destiny_Rylie_Jars", false), ("Destiny_Rylie_GoDown", true) }, accepted);
         Assert.True(quests.IsDoingQuest("Destiny_Rylie_GoDown"));
 
-        // The next one asks for a while spent on the dungeon floor.
-        string down = Dungeon.FindFloorByName("Prologue_Dungeon").guid;
-        Dungeon.MoveFloor(Player, down);
-        TickUntil(() => Player.currentFloorGuid == down, 900);
+        // The next one asks for a while spent on the depths' first floor, which every run from the town reaches.
+        Type("TELEPORT");
+        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Depths").OnClick();
+        TickUntil(() => Dungeon.FindFloorByName("Depths_Entrance")?.guid == Player.currentFloorGuid, 900);
         Tick(60);
         Assert.Single(cleared);
         Tick(70);

@@ -53,6 +53,10 @@ public class PanelTests2 : GameTest
     public void LoreMuralShowsItsPictureUntilClosedAndIsMarkedViewed()
     {
         StartHost();
+        // "Lore updated" shows only once new lore is seen.
+        UI_LoreUpdateIndicator updated = Panel<UI_LoreUpdateIndicator>();
+        Tick(150);
+        Assert.False(updated.IsOpened);
         Type("PROPSPAWN TownMural");
         DialogProp mural = Object.FindObjectsOfType<DialogProp>().Single(p => p.loreEntity.key == "TownMural");
 
@@ -65,6 +69,8 @@ public class PanelTests2 : GameTest
         Assert.False(panel.IsOpened);
         Assert.Empty(panel.imageZone.GetComponentsInChildren<Image>());
         Assert.Null(UIManager.Instance.CurrentControlStack);
+        TickUntil(() => updated.IsOpened, 150);
+        Assert.True(updated.IsOpened);
         Assert.Empty(errors);
     }
 

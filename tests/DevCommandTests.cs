@@ -161,6 +161,13 @@ public class DevCommandTests : GameTest
         panel.Close();
         TickUntil(() => SaveManager.IsSaving == SaveManager.ESaveState.None, 600);
         Assert.Equal(1, SaveManager.Current.GetInt("PassivePoint_" + PassiveDatabase.GetAll().First(p => Player.GetPassiveStat(p.id) == 1).id, 0));
+
+        // The panel's reset button gives the spent point back.
+        Type("PASSIVE");
+        Click("ResetButton");
+        Tick(2);
+        Assert.Equal(maxHp, Player.MaxHp);
+        Assert.Equal("2", panel.pointText.text);
         Assert.Empty(errors);
     }
 

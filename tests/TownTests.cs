@@ -6,7 +6,7 @@ using Xunit;
 
 /// <summary>
 /// The first chapter's town (data/Floor/TheRabbittown): its training school door with the practice floors behind it, and its
-/// time-control station.
+/// time-control station, its starting fountain, costume and preset selectors.
 /// </summary>
 public class TownTests : GameTest
 {
@@ -71,6 +71,34 @@ public class TownTests : GameTest
         InteractWith(practice.GetComponentInChildren<TrainingSchoolLeaveDoor>());
         TickUntil(() => Floor && Floor.name.StartsWith("TheRabbittown") && GameCamera.Instance.CurrentSeeingFloor == Floor, 600);
         Assert.Equal(Floor.FindSpawnPoint("TRAINING_SCHOOL").SpawnPoint, Player.transform.position);
+        Assert.Empty(errors);
+    }
+
+    // The town's starting fountain, costume selector and preset selector (once the home is rebuilt, the preset item
+    // bought and a death seen) open their panels when walked up to; the fountain's pocket offers the unlocked charms
+    // that fit the pocket's capacity.
+    [Fact]
+    public void TownSelectorsOpenTheFountainsPocketTheCostumesAndThePresets()
+    {
+        StartHost();
+        SwitchManager.SetDestinySwitch("RebuildHomeClear", true, false);
+        SaveManager.Current.SetInt("TreeShopItem_14_PurchasedCount", 1);
+        SaveManager.Current.SetBool("PresetSelectorDeathCheck", true);
+        NpcTests.StartChapterOne();
+
+        InteractWith(Floor.GetComponentInChildren<StartingFountain>());
+        UI_DimensionPocketPanel pocket = Panel<UI_DimensionPocketPanel>();
+        Assert.True(pocket.IsOpened);
+        Assert.Equal(12, Player.Inventory.dimensionPocket);
+        Assert.NotEmpty(pocket.contentsZone.GetComponentsInChildren<UI_DimensionVaultItemIcon>());
+        pocket.Close();
+
+        InteractWith(Floor.GetComponentInChildren<CostumeSelector>());
+        Assert.True(Panel<UI_CostumePanel>().IsOpened);
+        Panel<UI_CostumePanel>().Close();
+
+        InteractWith(Floor.GetComponentInChildren<PresetSelector>());
+        Assert.True(Panel<UI_PresetPanel>().IsOpened);
         Assert.Empty(errors);
     }
 

@@ -45,8 +45,8 @@ public class PanelTests2 : GameTest
     {
         Type("CHAPTER");
         Click(Panel<UI_MessageBox_List>().GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith("6 ")).gameObject);
-        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("Town")?.guid == Player.currentFloorGuid, 600);
-        Assert.Equal(DungeonManager.Instance.FindFloorByName("Town").guid, Player.currentFloorGuid);
+        TickUntil(() => Player && DungeonManager.Instance.raceId == 6 && DungeonManager.Instance.FindFloorByName("TheRabbittown")?.guid == Player.currentFloorGuid, 600);
+        Assert.Equal(DungeonManager.Instance.FindFloorByName("TheRabbittown").guid, Player.currentFloorGuid);
     }
 
     // An extra life takes the lethal blow: the player lives on and the revive effect plays over the screen.
@@ -68,6 +68,10 @@ public class PanelTests2 : GameTest
     public void LoreMuralShowsItsPictureUntilClosedAndIsMarkedViewed()
     {
         StartHost();
+        // "Lore updated" shows only once new lore is seen.
+        UI_LoreUpdateIndicator updated = Panel<UI_LoreUpdateIndicator>();
+        Tick(150);
+        Assert.False(updated.IsOpened);
         Type("PROPSPAWN TownMural");
         DialogProp mural = Object.FindObjectsOfType<DialogProp>().Single(p => p.loreEntity.key == "TownMural");
 
@@ -80,6 +84,8 @@ public class PanelTests2 : GameTest
         Assert.False(panel.IsOpened);
         Assert.Empty(panel.imageZone.GetComponentsInChildren<Image>());
         Assert.Null(UIManager.Instance.CurrentControlStack);
+        TickUntil(() => updated.IsOpened, 150);
+        Assert.True(updated.IsOpened);
         Assert.Empty(errors);
     }
 

@@ -103,6 +103,33 @@ public class PlatformTests : GameTest
     }
 
     [Fact]
+    public void ThePadMovesDownThePauseMenuToTheOptionsAndBetweenTheirRows()
+    {
+        StartHost();
+        InputAction navigate = Actions.FindAction("UI/Navigate");
+        InputControl stick = GameStart.ControlOf(navigate, true);
+        void Move(float x, float y)
+        {
+            navigate.SetValue(new Vector2(x, y), stick);
+            Tick();
+            navigate.SetValue(Vector2.zero, stick);
+            Tick();
+        }
+        GameStart.Press("UI/Cancel", true);
+        Move(0f, -1f);
+        GameStart.Press("UI/Submit", true);
+        Assert.True(UIManager.Instance.GetElement<UI_OptionsPanel>().IsOpened);
+        // Down to the camera shake, one step weaker; back up to the party damage, switched on.
+        Move(0f, -1f);
+        Move(-1f, 0f);
+        Assert.Equal(2, OptionsBinding.Instance.Options.GetInt("CameraShake", 3));
+        Move(0f, 1f);
+        Move(1f, 0f);
+        Assert.True(OptionsBinding.Instance.Options.GetBool("PartyMemberDamage", false));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void TitleButtonsExportTheFanKitOpenTheWorkshopPlayTheCreditsAndOpenThePages()
     {
         UI_TitleLobby lobby = ShowTitle();

@@ -42,6 +42,8 @@ namespace UnityEngine
             ctx.PrefabRoot = root;
             onCreated?.Invoke(root);
             foreach (var (target, j) in fills) ReadInto(target, j, ctx);
+            // A RectTransform stands where its anchoredPosition puts it in its parent's rect (parents come first).
+            foreach (var (target, _) in fills) (target as RectTransform)?.ForceUpdateRectTransforms();
             return root;
         }
 

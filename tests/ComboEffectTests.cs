@@ -56,6 +56,16 @@ public class ComboEffectTests : GameTest
     // ComboEffect_FlameSword: with two flame sword charms the player carries four flame swords, and each direct hit
     // drops one on what it hit (150% of fire damage); with one charm left the swords are gone.
     [Fact]
+    public void FlameSwordComboAnnouncesTheSwordsItGives()
+    {
+        Place(21, FlameSwordFall, 1, 1);
+        Place(22, EmberSheath, 3, 1);
+        Tick();
+        Assert.Equal("Carry 4 flame swords.", UIManager.Instance.GetElement<UI_ComboEffectNoti>().GetComponentsInChildren<TMPro.TMP_Text>().First(t => t.name == "Effect").text);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void FlameSwordComboDropsSwordsOnWhatThePlayerHits()
     {
         player.AddCustomStat(ECustomStat.FireDamage, 10);

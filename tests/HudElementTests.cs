@@ -140,6 +140,22 @@ public class HudElementTests : GameTest
     }
 
     [Fact]
+    public void IceBowAndManaShieldShowTheirIcons()
+    {
+        StartHost(InventoryTests.PastTheFirstTutorials);
+        UI_PlayerEffectHUD effects = Hud<UI_PlayerEffectHUD>();
+        Type("ADDITEM 412 1");
+        Type("ADDITEM 428 1");
+        Tick();
+        // The bow took quick slot 1, the shield slot 2, which casts it.
+        Press("Magic_Keyboard/QuickCast2");
+        Tick();
+        Assert.Equal(new[] { "Effect_IceBow", "Effect_MPShield" },
+            effects.boonZone.GetComponentsInChildren<UI_EffectHUD_Basic>().Select(h => h.iconImage.sprite.name).OrderBy(n => n));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void KeysShowAsIconsUntilUsed()
     {
         StartHost();

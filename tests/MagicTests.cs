@@ -86,6 +86,18 @@ public class MagicTests : GameTest
     }
 
     [Fact]
+    public void ACastBeforeTheChargeIsBackSaysItIsNotReady()
+    {
+        var (player, charm) = PlayerWithCharm(302);
+        Vector3 at = player.transform.position + new Vector3(3, 0);
+        Assert.NotNull(Cast(player, at));
+        Tick(30);
+        Assert.Null(Cast(player, at));
+        Assert.Equal("Not ready yet.", UIManager.Instance.GetElement<UI_SystemMessage>().messageText.text);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void HealHealsTheCasterAndHoldsBackItsCost()
     {
         var (player, charm) = PlayerWithCharm(3301);

@@ -136,6 +136,29 @@ public class UITests : GameTest
         Assert.Empty(errors);
     }
 
+    [Fact]
+    public void CharmTooltipsShowTheirValuesNotTheirKeys()
+    {
+        StartHost();
+        UI_ItemIcon icon = UnityEngine.Object.Instantiate(Resources.Load<UI_ItemIcon>("UI/ItemIcon"), Root("PanelRoot").transform);
+        UI_CharmTooltip tooltip = UIManager.Instance.GetElement<UI_CharmTooltip>();
+        string Shown(int id, string part)
+        {
+            icon.SetItem(new ItemMetadata(id, id, 1));
+            EventSystem.current.SetSelectedGameObject(null);
+            EventSystem.current.SetSelectedGameObject(icon.gameObject);
+            Tick();
+            return tooltip.GetComponentsInChildren<TMPro.TMP_Text>().First(t => t.name == part).text;
+        }
+        // A charm without flavour shows none; a magic charm names its magic; the guillotine and the
+        // chintamani show their values.
+        Assert.Equal("", Shown(320, "Flavor"));
+        Assert.Contains("Fire Ball</color> Lv", Shown(302, "Effect"));
+        Assert.Contains("4 blades for <color=#00FF00FF>150</color>% of Ice Damage, every 6 s", Shown(410, "Effect"));
+        Assert.Contains("Heals <color=#00FF00FF>50%</color>, level", Shown(348, "Effect"));
+        Assert.Empty(errors);
+    }
+
     void PressEscape() => Press("UI/Cancel");
 
     static UIRoot Root(string name) => UIManager.Instance.roots.Single(r => r && r.name == name);

@@ -470,9 +470,6 @@ public class IntegratedActionController : MonoBehaviour
                     int dashAttack = avatar.CurrentDashModule && avatar.CurrentDashModule.IsDashing ? 1 : 0;
                     weaponController.AttackButtonDown(direction, dashAttack);
                 }
-                // The golem charms attack while the attack button is held.
-                foreach (Charm_Basic charm in inventory.charms.Values)
-                    (charm as Charm_Golem)?.AttackButtonDownServer();
                 break;
             case QuickSlotType.Weapon_Special:
                 if (weaponController)
@@ -517,8 +514,6 @@ public class IntegratedActionController : MonoBehaviour
                 {
                     weaponController.AttackButtonUp();
                 }
-                foreach (Charm_Basic charm in inventory.charms.Values)
-                    (charm as Charm_Golem)?.AttackButtonUpServer();
                 break;
             case QuickSlotType.Weapon_Special:
                 if (weaponController)

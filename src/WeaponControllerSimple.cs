@@ -406,6 +406,7 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
             else {
                 this.attackDirection = attackDirection;
             }
+            GolemCharmsAttack(true);
         }
         else {
             CmdAttackButtonDown(attackDirection, dashAttack);
@@ -423,6 +424,7 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
         else {
             this.attackDirection = attackDirection;
         }
+        GolemCharmsAttack(true);
     }
 
     public void AttackButtonUp() {
@@ -430,6 +432,7 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
             if (currentWeapon) {
                 currentWeapon.AttackButtonUp();
             }
+            GolemCharmsAttack(false);
         }
         else {
             CmdAttackButtonUp();
@@ -440,6 +443,18 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
     private void CmdAttackButtonUp() {
         if (currentWeapon) {
             currentWeapon.AttackButtonUp();
+        }
+        GolemCharmsAttack(false);
+    }
+
+    // The golem charms attack while the attack button is held, on the server.
+    private void GolemCharmsAttack(bool held) {
+        if (!unitAvatar.Inventory) return;
+        foreach (Charm_Basic charm in unitAvatar.Inventory.charms.Values) {
+            if (charm is Charm_Golem golem) {
+                if (held) golem.AttackButtonDownServer();
+                else golem.AttackButtonUpServer();
+            }
         }
     }
 

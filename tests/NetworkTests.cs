@@ -402,6 +402,41 @@ public class NetworkTests : GameTest
         Assert.True(NetworkServer.connections.ContainsKey(client));
     }
 
+    // A joined client's attack reaches the server as its weapon controller's command (its input runs on the client):
+    // there its golem gun starts attacking and fires at the client's aim, hitting the enemy, until the button is let go.
+    [Fact]
+    public void JoinedClientsAttackCommandMakesItsGolemGunFire()
+    {
+        StartHost(InventoryTests.PastTheFirstTutorials);
+        LocalTransport transport = (LocalTransport)Transport.active;
+        int client = Join(transport);
+        PlayerAvatar guest = NetworkServer.connections[client].identity.GetComponent<PlayerAvatar>();
+        WeaponControllerSimple weapons = guest.GetComponent<WeaponControllerSimple>();
+        guest.Inventory.AddItemAtPosition(new ItemMetadata(11, GolemGunItem, 1), new ItemPosition(1, 1));
+        Charm_Golem gun = (Charm_Golem)guest.Inventory.FindItem(1, 1).Charm;
+        guest.AddCustomStat(ECustomStat.PhysicalDamage, 10);
+        UnitAvatar slime = CombatTests.Summon("Slime", guest.transform.position + new Vector3(4f, 0));
+        slime.CanMove = false;
+        slime.NetworkmaxHp = 300;
+        slime.Networkhp = 300;
+        guest.NetworkaimObject.transform.position = slime.transform.position;
+        Tick(30);
+
+        SendCommand(transport, client, weapons, "System.Void WeaponControllerSimple::CmdAttackButtonDown(UnityEngine.Vector2,System.Int32)", w =>
+        {
+            w.Write(Vector2.right);
+            w.Write(0);
+        });
+        TickUntil(() => slime.hp < 300f, 90);
+        Assert.True(gun.IsAttackingOnServer);
+        Assert.True(slime.hp < 300f);
+
+        SendCommand(transport, client, weapons, "System.Void WeaponControllerSimple::CmdAttackButtonUp()", w => { });
+        Tick();
+        Assert.False(gun.IsAttackingOnServer);
+        Assert.Empty(errors);
+    }
+
     // A command of the plain source, woven as Mirror's weaver does: a joined client's chat line arrives as
     // DungeonManager's CmdChat with its arguments written by the call (the speaker, its name, the line); the server
     // reads them back and runs the command's body, which hands the line to everyone.
@@ -511,7 +546,7 @@ public class NetworkTests : GameTest
         }).ToList();
     }
 
-    const int FlameSwordFallItem = 301;
+    const int FlameSwordFallItem = 301, GolemGunItem = 424;
 
     static void SendCommand(LocalTransport transport, int client, NetworkBehaviour target, string function, Action<NetworkWriter> arguments)
     {

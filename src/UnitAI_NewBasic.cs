@@ -943,6 +943,10 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
                     transform.position, 
                     Quaternion.identity);
                 NetworkServer.Spawn(safeObj);
+                // The spawned safe goes with the floor the merchant stands on.
+                foreach (var floor in FloorGenerator.FloorGenerators)
+                    if (floor && Mathf.Abs(floor.transform.position.x - transform.position.x) <= 250f && Mathf.Abs(floor.transform.position.y - transform.position.y) <= 250f)
+                        floor.floorRelatedNetworkObjects.Add(safeObj);
 
                 MySafe = safeObj.GetComponent<Safe>();
             }

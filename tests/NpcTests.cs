@@ -175,13 +175,15 @@ public class NpcTests : GameTest
         Assert.Empty(errors);
     }
 
-    // Once the player teleports into the depths and the town is released, the Kenney its talker spawned goes with it.
+    // Once the player teleports into the depths and the town is released, the Kenney its talker spawned and the safe
+    // the town's merchant spawned for its stall go with it.
     [Fact]
     public void KenneyOfTheTownGoesWithTheTownFloor()
     {
         StartHost();
         StartChapterOne();
         UnitAI_NewBasic kenney = Object.FindObjectsByType<Grasstown_KenneyRewardTalker>(FindObjectsSortMode.None).Single().spawnedNPC;
+        Safe safe = Object.FindObjectsByType<MerchantSpawner>(FindObjectsSortMode.None).Single().spawner.SpawnedCharacter.MySafe;
         FloorGenerator town = FloorGenerator.FindByGuid(Player.currentFloorGuid);
 
         Type("TELEPORT");
@@ -190,6 +192,7 @@ public class NpcTests : GameTest
 
         Assert.False(town);
         Assert.False(kenney);
+        Assert.False(safe);
         Assert.Empty(errors);
     }
 
@@ -224,7 +227,7 @@ public class NpcTests : GameTest
     }
 
     // A click of that button of the pointer.
-    static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+    internal static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
     {
         ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
         Tick(2);

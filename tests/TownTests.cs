@@ -102,6 +102,51 @@ public class TownTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The charms picked at the fountain, as many as fit the pocket, are in the bag when a run starts from the town.
+    [Fact]
+    public void FountainsPocketCharmsAreInTheBagWhenTheRunStarts()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        InteractWith(Floor.GetComponentInChildren<StartingFountain>());
+        UI_DimensionPocketPanel pocket = Panel<UI_DimensionPocketPanel>();
+        foreach (UI_DimensionVaultItemIcon icon in pocket.contentsZone.GetComponentsInChildren<UI_DimensionVaultItemIcon>().Take(5))
+        {
+            NpcTests.Click(icon.gameObject);
+        }
+        pocket.Close();
+        int[] picked = Player.localDataStorage.dimensionPocketItem.OrderBy(id => id).ToArray();
+        Assert.NotEmpty(picked);
+
+        Type("TELEPORT");
+        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Depths").OnClick();
+        TickUntil(() => Floor && Floor.name.StartsWith("Depths_Entrance"), 900);
+
+        Assert.Equal(picked, Player.Inventory.inventoryMatrix.Values.Select(i => i.EntityID).Where(picked.Contains).OrderBy(id => id));
+        Assert.Empty(errors);
+    }
+
+    // Item 14 of the tree shop (the presets) is for sale; once it is bought with the home rebuilt, a death counts for
+    // the preset selector.
+    [Fact]
+    public void PresetsBoughtAtTheTreeShopAndADeathMeetThePresetSelectorsConditions()
+    {
+        StartHost();
+        SwitchManager.SetDestinySwitch("RebuildHomeClear", true, false);
+        Type("ADDSAPPHIRE 100");
+        Type("TREESHOP");
+        UI_TreeShopPanel shop = Panel<UI_TreeShopPanel>();
+        shop.Select(TreeShopItemDatabase.FindById(14));
+        NpcTests.Click(shop.buyButton.gameObject);
+        Assert.Equal(1, SaveManager.Current.GetInt("TreeShopItem_14_PurchasedCount", 0));
+        shop.Close();
+
+        Type("SUICIDE");
+
+        Assert.True(SaveManager.Current.GetBool("PresetSelectorDeathCheck", false));
+        Assert.Empty(errors);
+    }
+
     // The town's time-control station opens its panel; while its dial is selected (as a pad selects it), left and
     // right turn the world's hour a step, which closing the panel keeps.
     [Fact]

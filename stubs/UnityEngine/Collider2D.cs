@@ -57,6 +57,27 @@ namespace UnityEngine
         // The collider's pieces in world space.
         internal abstract List<Shape2D> Shapes();
 
+        // The pieces that may meet the world area min..max: all of them, but a collider of many pieces (a tilemap's)
+        // gives only those over the area, so a query looks up no more than its shape covers.
+        internal virtual List<Shape2D> Shapes(Vector2 min, Vector2 max) => Shapes();
+
+        internal virtual bool HasManyShapes => false;
+
+        // The corners of the world box around the collider.
+        internal virtual void WorldBounds(out Vector2 min, out Vector2 max) => WorldBounds(Shapes(), out min, out max);
+
+        internal static void WorldBounds(List<Shape2D> shapes, out Vector2 min, out Vector2 max)
+        {
+            min = new Vector2(float.MaxValue, float.MaxValue);
+            max = new Vector2(float.MinValue, float.MinValue);
+            foreach (Shape2D s in shapes)
+            {
+                Geometry2D.Bounds(s, out Vector2 mn, out Vector2 mx);
+                min = Vector2.Min(min, mn);
+                max = Vector2.Max(max, mx);
+            }
+        }
+
         internal Vector2 WorldPoint(Vector2 local) => transform.TransformPoint(local + m_Offset);
 
         internal float ScaleOf(float r)
@@ -69,15 +90,7 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 min = new Vector2(float.MaxValue, float.MaxValue), max = new Vector2(float.MinValue, float.MinValue);
-                foreach (Shape2D s in Shapes())
-                {
-                    foreach (Vector2 p in s.Points)
-                    {
-                        min = Vector2.Min(min, p - new Vector2(s.Radius, s.Radius));
-                        max = Vector2.Max(max, p + new Vector2(s.Radius, s.Radius));
-                    }
-                }
+                WorldBounds(out Vector2 min, out Vector2 max);
                 if (min.x > max.x) return new Bounds(transform.position, Vector3.zero);
                 Bounds b = new Bounds();
                 b.SetMinMax(new Vector3(min.x, min.y, transform.position.z), new Vector3(max.x, max.y, transform.position.z));
@@ -95,11 +108,13 @@ namespace UnityEngine
         }
 
         // The point on the collider nearest to position (position itself when inside).
-        public Vector2 ClosestPoint(Vector2 position)
+        public Vector2 ClosestPoint(Vector2 position) => ClosestPoint(Shapes(), position);
+
+        internal static Vector2 ClosestPoint(List<Shape2D> shapes, Vector2 position)
         {
             Vector2 best = position;
             float bestDist = float.MaxValue;
-            foreach (Shape2D s in Shapes())
+            foreach (Shape2D s in shapes)
             {
                 Vector2 p = Geometry2D.ClosestPoint(s, position, out float d);
                 if (d <= 0f) return position;

@@ -156,9 +156,10 @@ namespace UnityEngine
         static List<Collider2D> OverlapShape(Shape2D shape, ContactFilter2D filter)
         {
             List<Collider2D> found = new List<Collider2D>();
+            Geometry2D.Bounds(shape, out Vector2 min, out Vector2 max);
             foreach (Collider2D c in Candidates(filter))
             {
-                foreach (Shape2D s in c.Shapes())
+                foreach (Shape2D s in c.Shapes(min, max))
                 {
                     if (Geometry2D.Overlaps(shape, s))
                     {
@@ -287,11 +288,12 @@ namespace UnityEngine
             List<Collider2D> found = new List<Collider2D>();
             if (!collider.IsLive) return found;
             List<Shape2D> mine = collider.Shapes();
+            Collider2D.WorldBounds(mine, out Vector2 min, out Vector2 max);
             Rigidbody2D body = collider.attachedRigidbody;
             foreach (Collider2D c in Candidates(filter))
             {
                 if (c == collider || (body != null && c.attachedRigidbody == body)) continue;
-                if (ShapesOverlap(mine, c.Shapes())) found.Add(c);
+                if (ShapesOverlap(mine, c.Shapes(min, max))) found.Add(c);
             }
             return found;
         }
@@ -351,11 +353,14 @@ namespace UnityEngine
             bool still = direction.sqrMagnitude < 1E-12f;
             Vector2 dir = still ? Vector2.zero : direction.normalized;
             float maxT = still ? 0f : (float.IsInfinity(distance) ? 1E+6f : Math.Max(0f, distance));
+            Vector2 end = origin + dir * maxT;
+            Vector2 min = Vector2.Min(origin, end) - new Vector2(radius, radius), max = Vector2.Max(origin, end) + new Vector2(radius, radius);
             foreach (Collider2D c in Candidates(filter))
             {
                 float bestT = float.MaxValue;
                 Vector2 bestNormal = Vector2.zero;
-                foreach (Shape2D s in c.Shapes())
+                List<Shape2D> shapes = c.Shapes(min, max);
+                foreach (Shape2D s in shapes)
                 {
                     bool hit;
                     float t;
@@ -379,7 +384,7 @@ namespace UnityEngine
                 if (bestT == float.MaxValue) continue;
                 if (bestT == 0f && !queriesStartInColliders) continue;
                 Vector2 centroid = origin + dir * bestT;
-                Vector2 point = radius > 0f || bestT == 0f ? c.ClosestPoint(centroid) : centroid;
+                Vector2 point = radius > 0f || bestT == 0f ? Collider2D.ClosestPoint(shapes, centroid) : centroid;
                 if (bestT == 0f && bestNormal == Vector2.zero) bestNormal = still ? Vector2.zero : -dir;
                 hits.Add(new RaycastHit2D
                 {
@@ -402,9 +407,12 @@ namespace UnityEngine
             bool still = direction.sqrMagnitude < 1E-12f;
             Vector2 dir = still ? Vector2.zero : direction.normalized;
             float maxT = still ? 0f : (float.IsInfinity(distance) ? 1E+6f : Math.Max(0f, distance));
+            Geometry2D.Bounds(shape, out Vector2 min, out Vector2 max);
+            min = Vector2.Min(min, min + dir * maxT);
+            max = Vector2.Max(max, max + dir * maxT);
             foreach (Collider2D c in Candidates(filter))
             {
-                List<Shape2D> targets = c.Shapes();
+                List<Shape2D> targets = c.Shapes(min, max);
                 float t = 0f;
                 bool hit = false;
                 for (int iter = 0; iter < 200 && t <= maxT; iter++)
@@ -422,7 +430,7 @@ namespace UnityEngine
                 }
                 if (!hit || t > maxT) continue;
                 Vector2 centroid = shape.Points.Length > 0 ? Centroid(shape) + dir * t : Vector2.zero;
-                Vector2 point = c.ClosestPoint(centroid);
+                Vector2 point = Collider2D.ClosestPoint(targets, centroid);
                 Vector2 normal = (centroid - point).sqrMagnitude > 1E-12f ? (centroid - point).normalized : -dir;
                 hits.Add(new RaycastHit2D { collider = c, centroid = centroid, point = point, normal = normal, distance = t, fraction = maxT > 0f ? t / maxT : 0f });
             }
@@ -608,15 +616,10 @@ namespace UnityEngine
             foreach (Collider2D c in s_Colliders.ToArray())
             {
                 if (!c.IsLive) continue;
-                Live l = new Live { Collider = c, Body = c.attachedRigidbody, Shapes = c.Shapes() };
-                l.Min = new Vector2(float.MaxValue, float.MaxValue);
-                l.Max = new Vector2(float.MinValue, float.MinValue);
-                foreach (Shape2D sh in l.Shapes)
-                {
-                    Geometry2D.Bounds(sh, out Vector2 mn, out Vector2 mx);
-                    l.Min = Vector2.Min(l.Min, mn);
-                    l.Max = Vector2.Max(l.Max, mx);
-                }
+                // A collider of many pieces gives those near the other collider of each pair (ShapesNear).
+                Live l = new Live { Collider = c, Body = c.attachedRigidbody, Shapes = c.HasManyShapes ? null : c.Shapes() };
+                if (l.Shapes == null) c.WorldBounds(out l.Min, out l.Max);
+                else Collider2D.WorldBounds(l.Shapes, out l.Min, out l.Max);
                 live.Add(l);
             }
             HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
@@ -627,7 +630,7 @@ namespace UnityEngine
                 {
                     if (i == j || (live[j].Collider.isTrigger && j < i)) continue;
                     if (!Collides(live[i], live[j])) continue;
-                    if (ShapesOverlap(live[i].Shapes, live[j].Shapes)) now.Add(Key(live[i].Collider, live[j].Collider));
+                    if (ShapesOverlap(ShapesNear(live[i], live[j]), ShapesNear(live[j], live[i]))) now.Add(Key(live[i].Collider, live[j].Collider));
                 }
             }
             foreach (var pair in now)
@@ -644,6 +647,8 @@ namespace UnityEngine
             s_Touching.Clear();
             foreach (var pair in now) s_Touching.Add(pair);
         }
+
+        static List<Shape2D> ShapesNear(Live a, Live b) => a.Shapes ?? a.Collider.Shapes(b.Min, b.Max);
 
         static (Collider2D, Collider2D) Key(Collider2D a, Collider2D b) => a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
 

@@ -23,7 +23,7 @@ public class DungeonRoomTests : GameTest
     /// <summary>
     /// The player taken to the first floor of the stage that <paramref name="pick"/> takes, once it is generated.
     /// </summary>
-    static TileFloorGenerator EnterFloorOfStage(string stage, System.Func<FloorData, bool> pick)
+    internal static TileFloorGenerator EnterFloorOfStage(string stage, System.Func<FloorData, bool> pick)
     {
         Dungeon.LoadStage(stage);
         FloorData data = Dungeon.generatedFloors.Values.First(f => f.stageName == stage && pick(f));

@@ -113,6 +113,18 @@ public class DungeonTests : GameTest
         Assert.InRange(Player.transform.position.x - FloorGenerator.FindByGuid(head.guid).transform.position.x, -12f, -11f);
     }
 
+    [Fact]
+    public void PlayerWalkingNorthOnADepthsBattleFloorStopsAtItsWall()
+    {
+        StartHost();
+        TileFloorGenerator floor = DungeonRoomTests.EnterFloorOfStage("Prologue_Depths", f => f.name == "Depths_Battle");
+
+        DungeonRoomTests.Walk(Vector2.up, 240);
+        Vector3 at = Player.transform.position;
+        Assert.False(floor.wall.HasTile(floor.wall.WorldToCell(at)));
+        Assert.True(floor.wall.HasTile(floor.wall.WorldToCell(at + Vector3.up * 0.5f)));
+    }
+
     /// <summary>
     /// Tiles and props of a generated floor, relative to the floor's position.
     /// </summary>

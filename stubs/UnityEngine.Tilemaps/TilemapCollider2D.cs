@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.Tilemaps): TilemapCollider2D, the collider of the Tilemap on its
 // GameObject. Its shape is the tilemap's occupied cells, each a box of one cell, read from the tilemap as it is now
 // (a cleared cell no longer blocks); a Physics2D query looks up only the cells under its own area.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Tilemaps
@@ -12,44 +13,67 @@ namespace UnityEngine.Tilemaps
         internal override List<Shape2D> Shapes()
         {
             Tilemap tilemap = GetComponent<Tilemap>();
-            return tilemap != null ? CellShapes(tilemap, tilemap.cellBounds.min, tilemap.cellBounds.max) : new List<Shape2D>();
+            if (tilemap == null) return new List<Shape2D>();
+            Frame(tilemap, out Vector2 origin, out Vector2 stepX, out Vector2 stepY);
+            return CellShapes(tilemap, tilemap.cellBounds.min, tilemap.cellBounds.max, origin, stepX, stepY);
         }
 
         internal override List<Shape2D> Shapes(Vector2 min, Vector2 max)
         {
             Tilemap tilemap = GetComponent<Tilemap>();
             if (tilemap == null) return new List<Shape2D>();
-            Vector3Int a = tilemap.LocalToCell(transform.InverseTransformPoint(min) - (Vector3)offset);
-            Vector3Int b = tilemap.LocalToCell(transform.InverseTransformPoint(max) - (Vector3)offset);
+            Frame(tilemap, out Vector2 origin, out Vector2 stepX, out Vector2 stepY);
+            // The cells under the area's corners, one cell more on each side for the cells that just touch it.
+            float det = stepX.x * stepY.y - stepX.y * stepY.x;
+            if (det == 0f) return new List<Shape2D>();
+            float uMin = float.MaxValue, uMax = float.MinValue, vMin = float.MaxValue, vMax = float.MinValue;
+            foreach (Vector2 corner in new[] { min, max, new Vector2(min.x, max.y), new Vector2(max.x, min.y) })
+            {
+                Vector2 d = corner - origin;
+                float u = (d.x * stepY.y - d.y * stepY.x) / det, v = (stepX.x * d.y - stepX.y * d.x) / det;
+                uMin = Math.Min(uMin, u);
+                uMax = Math.Max(uMax, u);
+                vMin = Math.Min(vMin, v);
+                vMax = Math.Max(vMax, v);
+            }
             BoundsInt cells = tilemap.cellBounds;
-            // One cell more on each side, for the cells that just touch the area.
-            Vector3Int from = Vector3Int.Max(Vector3Int.Min(a, b) - Vector3Int.one, cells.min);
-            Vector3Int to = Vector3Int.Min(Vector3Int.Max(a, b) + Vector3Int.one * 2, cells.max);
-            return CellShapes(tilemap, from, to);
+            Vector3Int from = new Vector3Int(Math.Max(cells.min.x, Mathf.FloorToInt(uMin) - 1), Math.Max(cells.min.y, Mathf.FloorToInt(vMin) - 1), 0);
+            Vector3Int to = new Vector3Int(Math.Min(cells.max.x, Mathf.FloorToInt(uMax) + 2), Math.Min(cells.max.y, Mathf.FloorToInt(vMax) + 2), 0);
+            return CellShapes(tilemap, from, to, origin, stepX, stepY);
         }
 
         internal override void WorldBounds(out Vector2 min, out Vector2 max)
         {
+            min = new Vector2(float.MaxValue, float.MaxValue);
+            max = new Vector2(float.MinValue, float.MinValue);
             Tilemap tilemap = GetComponent<Tilemap>();
-            BoundsInt cells = tilemap != null ? tilemap.cellBounds : default;
-            if (tilemap == null || cells.size.x <= 0 || cells.size.y <= 0)
+            if (tilemap == null) return;
+            BoundsInt cells = tilemap.cellBounds;
+            if (cells.size.x <= 0 || cells.size.y <= 0) return;
+            Frame(tilemap, out Vector2 origin, out Vector2 stepX, out Vector2 stepY);
+            foreach (Vector2Int c in new[] { new Vector2Int(cells.min.x, cells.min.y), new Vector2Int(cells.max.x, cells.max.y), new Vector2Int(cells.min.x, cells.max.y), new Vector2Int(cells.max.x, cells.min.y) })
             {
-                min = new Vector2(float.MaxValue, float.MaxValue);
-                max = new Vector2(float.MinValue, float.MinValue);
-                return;
+                Vector2 p = origin + stepX * c.x + stepY * c.y;
+                min = Vector2.Min(min, p);
+                max = Vector2.Max(max, p);
             }
-            Vector2 p = WorldPoint(tilemap.CellToLocal(cells.min)), q = WorldPoint(tilemap.CellToLocal(cells.max));
-            min = Vector2.Min(p, q);
-            max = Vector2.Max(p, q);
+        }
+
+        // The world corner of cell (0, 0) and the world steps of one cell along x and along y.
+        void Frame(Tilemap tilemap, out Vector2 origin, out Vector2 stepX, out Vector2 stepY)
+        {
+            Vector3 size = tilemap.cellSize;
+            Vector3 position = transform.position, scale = transform.lossyScale;
+            Quaternion rotation = transform.rotation;
+            origin = position + rotation * Vector3.Scale(scale, offset);
+            stepX = rotation * Vector3.Scale(scale, new Vector3(size.x, 0f, 0f));
+            stepY = rotation * Vector3.Scale(scale, new Vector3(0f, size.y, 0f));
         }
 
         // A box for each cell from..to (to excluded) that holds a tile.
-        List<Shape2D> CellShapes(Tilemap tilemap, Vector3Int from, Vector3Int to)
+        static List<Shape2D> CellShapes(Tilemap tilemap, Vector3Int from, Vector3Int to, Vector2 origin, Vector2 stepX, Vector2 stepY)
         {
             List<Shape2D> list = new List<Shape2D>();
-            Vector2 origin = WorldPoint(tilemap.CellToLocal(Vector3Int.zero));
-            Vector2 stepX = WorldPoint(tilemap.CellToLocal(new Vector3Int(1, 0, 0))) - origin;
-            Vector2 stepY = WorldPoint(tilemap.CellToLocal(new Vector3Int(0, 1, 0))) - origin;
             for (int y = from.y; y < to.y; y++)
             {
                 for (int x = from.x; x < to.x; x++)

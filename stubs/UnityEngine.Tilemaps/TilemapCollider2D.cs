@@ -23,22 +23,27 @@ namespace UnityEngine.Tilemaps
             Tilemap tilemap = GetComponent<Tilemap>();
             if (tilemap == null) return new List<Shape2D>();
             Frame(tilemap, out Vector2 origin, out Vector2 stepX, out Vector2 stepY);
-            // The cells under the area's corners, one cell more on each side for the cells that just touch it.
+            // The cells under the area's corners, and those that just touch it.
             float det = stepX.x * stepY.y - stepX.y * stepY.x;
             if (det == 0f) return new List<Shape2D>();
             float uMin = float.MaxValue, uMax = float.MinValue, vMin = float.MaxValue, vMax = float.MinValue;
-            foreach (Vector2 corner in new[] { min, max, new Vector2(min.x, max.y), new Vector2(max.x, min.y) })
+            void Corner(float x, float y)
             {
-                Vector2 d = corner - origin;
-                float u = (d.x * stepY.y - d.y * stepY.x) / det, v = (stepX.x * d.y - stepX.y * d.x) / det;
+                float dx = x - origin.x, dy = y - origin.y;
+                float u = (dx * stepY.y - dy * stepY.x) / det, v = (stepX.x * dy - stepX.y * dx) / det;
                 uMin = Math.Min(uMin, u);
                 uMax = Math.Max(uMax, u);
                 vMin = Math.Min(vMin, v);
                 vMax = Math.Max(vMax, v);
             }
+            Corner(min.x, min.y);
+            Corner(max.x, max.y);
+            Corner(min.x, max.y);
+            Corner(max.x, min.y);
+            const float touch = 0.001f;
             BoundsInt cells = tilemap.cellBounds;
-            Vector3Int from = new Vector3Int(Math.Max(cells.min.x, Mathf.FloorToInt(uMin) - 1), Math.Max(cells.min.y, Mathf.FloorToInt(vMin) - 1), 0);
-            Vector3Int to = new Vector3Int(Math.Min(cells.max.x, Mathf.FloorToInt(uMax) + 2), Math.Min(cells.max.y, Mathf.FloorToInt(vMax) + 2), 0);
+            Vector3Int from = new Vector3Int(Math.Max(cells.min.x, Mathf.FloorToInt(uMin - touch)), Math.Max(cells.min.y, Mathf.FloorToInt(vMin - touch)), 0);
+            Vector3Int to = new Vector3Int(Math.Min(cells.max.x, Mathf.FloorToInt(uMax + touch) + 1), Math.Min(cells.max.y, Mathf.FloorToInt(vMax + touch) + 1), 0);
             return CellShapes(tilemap, from, to, origin, stepX, stepY);
         }
 

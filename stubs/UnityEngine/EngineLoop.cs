@@ -41,6 +41,9 @@ namespace UnityEngine
             EnsureInitialized();
             try
             {
+                // What the start or a test destroyed between frames goes before this frame, as Unity's
+                // end-of-frame pass would have taken it; it gets no further Update.
+                Lifecycle.ProcessDestroyQueue();
                 s_Phase = Phase.Early;
                 AdvanceTime(deltaTime);
                 Raise(EarlyUpdate);

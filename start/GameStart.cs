@@ -174,8 +174,8 @@ public static class GameStart
             ("Player/OpenCharacterStatusPanel", "<Gamepad>/dpad/up"), ("Player/OpenStatsPanel", "<Gamepad>/dpad/left"),
             ("Player/OpenPassivePanel", "<Gamepad>/dpad/right"), ("Player/OpenMapPanel", "<Gamepad>/dpad/down"), ("Player/OpenPresetPanel", "<Gamepad>/select"),
             ("UI/Navigate", "<Gamepad>/leftStick"), ("UI/Submit", "<Gamepad>/buttonSouth"), ("UI/Cancel", "<Gamepad>/buttonEast"),
-            ("UI/PrevTab", "<Gamepad>/leftShoulder"), ("UI/NextTab", "<Gamepad>/rightShoulder"), ("UI/PrevTabUI", "<Gamepad>/leftTrigger"),
-            ("UI/NextTabUI", "<Gamepad>/rightTrigger"), ("UI/RotateItem", "<Gamepad>/buttonNorth"), ("UI/ThrowItem", "<Gamepad>/buttonWest"),
+            ("UI/PrevTab", "<Gamepad>/leftShoulder"), ("UI/NextTab", "<Gamepad>/rightShoulder"), ("UI/PrevTabUI", "<Gamepad>/leftShoulder"),
+            ("UI/NextTabUI", "<Gamepad>/rightShoulder"), ("UI/RotateItem", "<Gamepad>/buttonNorth"), ("UI/ThrowItem", "<Gamepad>/buttonWest"),
             ("UI/EngraveTablet", "<Gamepad>/rightStickPress"), ("UI/ShowDetailTooltip", "<Gamepad>/leftStickPress"), ("UI/RightStickScroll", "<Gamepad>/rightStick"),
         })
         {

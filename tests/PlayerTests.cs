@@ -261,8 +261,16 @@ public class PlayerTests : GameTest
         Assert.True(GameStart.Press("Player/Dash", true));
         Press("Player/Reload");
         Assert.True(ControlsChangeHandler.Current.IsUsingKeyboardAndMouse);
-        Assert.True(GameStart.Press("Player/Dash", true));
+        // The pad's next-tab button, the first pad input since the key, steps a charm tooltip's level preview.
+        UI_ItemIcon icon = Object.Instantiate(Resources.Load<UI_ItemIcon>("UI/ItemIcon"), UIManager.Instance.roots.Single(r => r && r.name == "PanelRoot").transform);
+        icon.SetItem(new ItemMetadata(302, 302, 1));
+        EventSystem.current.SetSelectedGameObject(icon.gameObject);
+        Tick();
+        TMPro.TMP_Text cost = UIManager.Instance.GetElement<UI_CharmTooltip>().GetComponentsInChildren<TMPro.TMP_Text>().First(t => t.name == "MpCost");
+        string before = cost.text;
+        Assert.True(GameStart.Press("UI/NextTab", true));
         Assert.Equal("Gamepad", ControlsChangeHandler.Current.CurrentControlScheme);
+        Assert.NotEqual(before, cost.text);
         Assert.Empty(errors);
     }
 

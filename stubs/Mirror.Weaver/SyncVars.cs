@@ -124,32 +124,19 @@ namespace Mirror.Weaver
                 il.Emit(OpCodes.Callvirt, call);
             }
 
-            il.Emit(OpCodes.Ldarg_0);
-            il.Emit(OpCodes.Ldarg_1);
-            il.Emit(OpCodes.Ldarg_2);
-            il.Emit(OpCodes.Call, module.ImportReference(NearestBase(type, "SerializeSyncVars")));
-            Instruction dirty = il.Create(OpCodes.Nop);
-            il.Emit(OpCodes.Ldarg_2);
-            il.Emit(OpCodes.Brfalse, dirty);
-            fields.ForEach(WriteField);
-            il.Emit(OpCodes.Ret);
-            il.Append(dirty);
-            il.Emit(OpCodes.Ldarg_1);
-            il.Emit(OpCodes.Ldarg_0);
-            il.Emit(OpCodes.Call, dirtyBits);
-            il.Emit(OpCodes.Call, writeVarULong);
-            for (int i = 0; i < fields.Count; i++)
-            {
-                Instruction skip = il.Create(OpCodes.Nop);
-                il.Emit(OpCodes.Ldarg_0);
-                il.Emit(OpCodes.Call, dirtyBits);
-                il.Emit(OpCodes.Ldc_I8, (long)bits[i]);
-                il.Emit(OpCodes.And);
-                il.Emit(OpCodes.Brfalse, skip);
-                WriteField(fields[i]);
-                il.Append(skip);
-            }
-            il.Emit(OpCodes.Ret);
+            FullOrDirty(il, module.ImportReference(NearestBase(type, "SerializeSyncVars")), fields, fields, bits, WriteField,
+                () =>
+                {
+                    il.Emit(OpCodes.Ldarg_1);
+                    il.Emit(OpCodes.Ldarg_0);
+                    il.Emit(OpCodes.Call, dirtyBits);
+                    il.Emit(OpCodes.Call, writeVarULong);
+                },
+                () =>
+                {
+                    il.Emit(OpCodes.Ldarg_0);
+                    il.Emit(OpCodes.Call, dirtyBits);
+                });
         }
 
         static void GenerateDeserialize(ModuleDefinition module, TypeDefinition type, TypeDefinition networkBehaviour, List<FieldDefinition> all,
@@ -178,27 +165,43 @@ namespace Mirror.Weaver
                 il.Emit(OpCodes.Call, storeCall);
             }
 
+            FullOrDirty(il, module.ImportReference(NearestBase(type, "DeserializeSyncVars")), all, fields, bits, ReadField,
+                () =>
+                {
+                    il.Emit(OpCodes.Ldarg_1);
+                    il.Emit(OpCodes.Call, readVarULong);
+                    il.Emit(OpCodes.Stloc, mask);
+                },
+                () => il.Emit(OpCodes.Ldloc, mask));
+        }
+
+        /// <summary>
+        /// The body both woven methods share: the base method's call; with the second argument (forceAll,
+        /// initialState) every field of all; else the mask's start (written or read), then each field whose bit the
+        /// mask holds.
+        /// </summary>
+        static void FullOrDirty(ILProcessor il, MethodReference baseMethod, List<FieldDefinition> all, List<FieldDefinition> fields,
+            List<ulong> bits, Action<FieldDefinition> each, Action startMask, Action loadMask)
+        {
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldarg_1);
             il.Emit(OpCodes.Ldarg_2);
-            il.Emit(OpCodes.Call, module.ImportReference(NearestBase(type, "DeserializeSyncVars")));
+            il.Emit(OpCodes.Call, baseMethod);
             Instruction dirty = il.Create(OpCodes.Nop);
             il.Emit(OpCodes.Ldarg_2);
             il.Emit(OpCodes.Brfalse, dirty);
-            all.ForEach(ReadField);
+            all.ForEach(each);
             il.Emit(OpCodes.Ret);
             il.Append(dirty);
-            il.Emit(OpCodes.Ldarg_1);
-            il.Emit(OpCodes.Call, readVarULong);
-            il.Emit(OpCodes.Stloc, mask);
+            startMask();
             for (int i = 0; i < fields.Count; i++)
             {
                 Instruction skip = il.Create(OpCodes.Nop);
-                il.Emit(OpCodes.Ldloc, mask);
+                loadMask();
                 il.Emit(OpCodes.Ldc_I8, (long)bits[i]);
                 il.Emit(OpCodes.And);
                 il.Emit(OpCodes.Brfalse, skip);
-                ReadField(fields[i]);
+                each(fields[i]);
                 il.Append(skip);
             }
             il.Emit(OpCodes.Ret);

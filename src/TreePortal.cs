@@ -1,5 +1,6 @@
 using Mirror;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -22,6 +23,8 @@ public class TreePortal : MonoBehaviour
 
     public GameObject[] lightObjs;
     public GameObject colliderObject;
+
+    public LocalizedString onlyCanUseHost = new LocalizedString("SystemMessage_OnlyCanUseHost");
 
     private void OnDrawGizmos()
     {
@@ -90,5 +93,36 @@ public class TreePortal : MonoBehaviour
         {
             colliderObject.SetActive(true);
         }
+    }
+
+    /// <summary>
+    /// The Interactable's call: the host asks every player whether a main quest keeps them in town;
+    /// when none does, everyone moves into the race's first stage, else each such quest's message shows.
+    /// </summary>
+    public void Enter(GameObject actor)
+    {
+        if (NetworkServer.active == false)
+        {
+            UIManager.Instance.GetElement<UI_SystemMessage>().Open(onlyCanUseHost.ToString());
+            return;
+        }
+
+        DungeonManager dungeon = DungeonManager.Instance;
+        dungeon.CanEnterDungeon((canEnter, questNodes) =>
+        {
+            if (canEnter)
+            {
+                dungeon.LoadStageAndMove(dungeon.Race.stages[0].name);
+                return;
+            }
+
+            foreach (MainQuestNodeEntity node in QuestDatabase.GetAllMainQuestNodes())
+            {
+                if (node.mustBeCompletedInTown && questNodes.Values.Any(ids => ids.Contains(node.nodeID)))
+                {
+                    UIManager.Instance.GetElement<UI_SystemMessage>().Open(node.incompleteMessageInTown.ToString());
+                }
+            }
+        });
     }
 }

@@ -531,6 +531,8 @@ public class PropTests : GameTest
     {
         StartHost();
         GameObject towntree = Place("TowntreePortal", new Vector3(8f, 0f));
+        // The town's own has no switch; this one is given the first-death switch, the activator's default.
+        towntree.GetComponent<TowntreePortalActovator>().key = "EnableTowntreePortal";
         TreePortal portal = towntree.GetComponentInChildren<TreePortal>(true);
         Tick(40);
         Assert.False(portal.gameObject.activeSelf);

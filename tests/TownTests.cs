@@ -6,7 +6,7 @@ using Xunit;
 
 /// <summary>
 /// The first chapter's town (data/Floor/TheRabbittown): its training school door with the practice floors behind it, and its
-/// time-control station, its starting fountain, costume and preset selectors.
+/// time-control station, its starting fountain, costume and preset selectors and its tree portal into the run.
 /// </summary>
 public class TownTests : GameTest
 {
@@ -174,6 +174,64 @@ public class TownTests : GameTest
         Press("UI/Cancel");
         Assert.False(panel.IsOpened);
         Assert.Equal(hour - panel.timeSlider.step, SaveManager.Current.GetFloat(UI_TimeControlPanel.SaveKey, 0.5f), 4);
+        Assert.Empty(errors);
+    }
+
+    // The town's tree portal stands in a chapter race's town before the first death too (race 6, the town portal's switch
+    // unset); it lets the player through once it has opened beside them, and takes the run into the race's first stage.
+    [Fact]
+    public void TreePortalTakesTheRunIntoTheRacesFirstStage()
+    {
+        StartHost(() => SwitchManager.SetDestinySwitch("PrologueClear", true, false));
+        Assert.Equal(6, DungeonManager.Instance.raceId);
+        Assert.False(SwitchManager.GetDestinySwitch("EnableTowntreePortal"));
+        TreePortal portal = Object.FindObjectsByType<TreePortal>(FindObjectsSortMode.None).Single();
+        Assert.False(portal.interactable.IsInteractable(Player.gameObject));
+
+        // It opens as the player comes near, and lets them through once it is lit.
+        Player.ReqSetPosition(portal.transform.position + Vector3.down, true);
+        TickUntil(() => portal.interactable.IsInteractable(Player.gameObject), 120);
+        InteractWith(portal);
+        TickUntil(() => Floor && Floor.name.StartsWith("Depths_Entrance"), 900);
+
+        Assert.StartsWith(DungeonManager.Instance.Race.stages[0].firstFloor.name, Floor.name);
+        Assert.True(DungeonManager.Instance.isRunStarted);
+        Assert.Empty(errors);
+    }
+
+    // While a player does a main quest that must be finished in town, the portal keeps everyone there and shows the
+    // quest's message.
+    [Fact]
+    public void TreePortalKeepsTheRunInTownWhileAMainQuestMustBeFinishedThere()
+    {
+        StartHost(() =>
+        {
+            SwitchManager.SetDestinySwitch("PrologueClear", true, false);
+            SwitchManager.SetDestinySwitch("DeepCave_Hero_Meet_3", true, false);
+            SwitchManager.SetDestinySwitch("DeepCave_Hero_Meet_3_TreeTalk", true, false);
+        });
+        // The deep cave's last meeting puts the player on a main quest; no quest of the data must be finished in town, so
+        // the current one is made one here, with a message.
+        MainQuestNodeEntity quest = Player.localDataStorage.GetCurrentMainQuestNode()[0];
+        quest.mustBeCompletedInTown = true;
+        quest.incompleteMessageInTown = new LocalizedString("MainQuest_Chapter1_Objective0");
+        try
+        {
+            TreePortal portal = Object.FindObjectsByType<TreePortal>(FindObjectsSortMode.None).Single();
+            Player.ReqSetPosition(portal.transform.position + Vector3.down, true);
+            TickUntil(() => portal.interactable.IsInteractable(Player.gameObject), 120);
+            InteractWith(portal);
+            Tick(60);
+
+            Assert.Equal(Loc._("MainQuest_Chapter1_Objective0"), Panel<UI_SystemMessage>().messageText.text);
+            Assert.StartsWith("TheRabbittown", Floor.name);
+            Assert.False(DungeonManager.Instance.isRunStarted);
+        }
+        finally
+        {
+            quest.mustBeCompletedInTown = false;
+            quest.incompleteMessageInTown = new LocalizedString();
+        }
         Assert.Empty(errors);
     }
 }

@@ -6,7 +6,7 @@ using Xunit;
 
 /// <summary>
 /// The first chapter's town (data/Floor/TheRabbittown): its training school door with the practice floors behind it, and its
-/// time-control station, its starting fountain, costume and preset selectors and its tree portal into the run.
+/// time-control station, its starting fountain, costume and preset selectors, its tree portal into the run and its edges.
 /// </summary>
 public class TownTests : GameTest
 {
@@ -231,6 +231,29 @@ public class TownTests : GameTest
         {
             quest.mustBeCompletedInTown = false;
             quest.incompleteMessageInTown = new LocalizedString();
+        }
+        Assert.Empty(errors);
+    }
+
+    // The town's edges hold a player who walks west, south, east and north (the fountain's popup and Kenney's greeting
+    // seen).
+    [Fact]
+    public void TownsEdgesHoldAWalkingPlayer()
+    {
+        StartHost(() =>
+        {
+            SwitchManager.SetDestinySwitch("PrologueClear", true, false);
+            SaveManager.Current.SetBool("StartingFountain", false);
+            SwitchManager.SetDestinySwitch("Grasstown_KenneyReward", true, false);
+        });
+        var move = Actions.FindAction("Player/Move", true);
+        foreach (Vector2 direction in new[] { Vector2.left, Vector2.down, Vector2.right, Vector2.up })
+        {
+            move.SetValue(direction);
+            Tick(400);
+            move.SetValue(Vector2.zero);
+            float edge = direction.x != 0 ? 12f : 9f;
+            Assert.InRange(Vector2.Dot(Player.transform.position - Floor.transform.position, direction), edge - 1f, edge);
         }
         Assert.Empty(errors);
     }

@@ -88,6 +88,9 @@ public class RunTests : GameTest
 
         // Seen, and saved so: the next run of chapter 2 begins without it.
         Assert.False(SaveManager.Current.GetBool("Chapter2BeginCutSceneEvent", true));
+        // Chapter 2 has begun: the town's HUD shows its main quest.
+        TickUntil(() => Player.localDataStorage.mainQuestProgress == 3, 300);
+        Assert.Equal(Loc._("UI_Quest_Main_Chapter2_Title"), UIManager.Instance.GetElement<UI_HUDQuestViewer>().mainQuestTitleText.text);
         Assert.Empty(errors);
     }
 

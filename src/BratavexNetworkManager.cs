@@ -917,6 +917,13 @@ public class BratavexNetworkManager : NetworkManager
             }
             else if (SwitchManager.GetDestinySwitch(nameof(SwitchNames.Chapter2Clear)))
             {
+                // Chapter 3's begin cutscene, until its graph marks it seen (its trigger waits for the flag).
+                if (SaveManager.Current.GetBool("Chapter3BeginCutScene", true))
+                {
+                    SaveManager.Current.SetBool("Chapter3BeginCutScene", true);
+                    Instantiate(chapter3BeginCutScenePrefab, new Vector3(-1000f, -1000f), Quaternion.identity);
+                }
+
                 startChapterIndex = 13; // 3챕터로 이동
             }
             else if (SwitchManager.GetDestinySwitch(nameof(SwitchNames.Chapter1Clear)))

@@ -95,6 +95,30 @@ public class RunTests : GameTest
     }
 
     [Fact]
+    public void Chapter2ClearedBeginsChapter3WithItsCutSceneOnceAndItsMainQuest()
+    {
+        StartHost(() =>
+        {
+            SwitchManager.SetDestinySwitch("PrologueClear", true);
+            SwitchManager.SetDestinySwitch("Chapter1Clear", true);
+            SwitchManager.SetDestinySwitch("Chapter1Complete", true);
+            SwitchManager.SetDestinySwitch("Chapter2Clear", true);
+        });
+
+        Assert.Equal(13, DungeonManager.Instance.raceId);
+        GameObject cutSceneObject = GameObject.Find("Chapter3BeginCutScene(Clone)").GetComponent<Chapter3BeginCutSceneTrigger>().cutSceneObject;
+        TickUntil(() => cutSceneObject.activeSelf && !cutSceneObject.GetComponent<CutScenePlayer>().IsPlayable, 120);
+        Assert.Same(cutSceneObject.GetComponent<CutScenePlayer>(), CutScenePlayer.Current);
+        TickUntil(() => CutScenePlayer.Current == null, 300);
+
+        // Seen, and saved so; chapter 3 has begun: the town's HUD shows its main quest.
+        Assert.False(SaveManager.Current.GetBool("Chapter3BeginCutScene", true));
+        TickUntil(() => Player.localDataStorage.mainQuestProgress == 5, 300);
+        Assert.Equal(Loc._("UI_Quest_Main_Chapter3_Title"), UIManager.Instance.GetElement<UI_HUDQuestViewer>().mainQuestTitleText.text);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void Chapter1EndsAtTheExitAfterItsLastStagesBossAndItsMainQuestIsCleared()
     {
         StartHost(() => SwitchManager.SetDestinySwitch("PrologueClear", true));

@@ -6,7 +6,7 @@ using Xunit;
 
 /// <summary>
 /// The first chapter's town (data/Floor/TheRabbittown): its training school door with the practice floors behind it, and its
-/// time-control station, its starting fountain, costume and preset selectors.
+/// time-control station, its starting fountain, costume and preset selectors, its multiplayer object.
 /// </summary>
 public class TownTests : GameTest
 {
@@ -99,6 +99,28 @@ public class TownTests : GameTest
 
         InteractWith(Floor.GetComponentInChildren<PresetSelector>());
         Assert.True(Panel<UI_PresetPanel>().IsOpened);
+        Assert.Empty(errors);
+    }
+
+    // The town's multiplayer object opens the multiplayer panel, with its way into the MultiZone; a lobby made there
+    // (create, confirm, yes) takes the host to the MultiZone.
+    [Fact]
+    public void TownsMultiplayerObjectOpensThePanelWhoseLobbyTakesTheHostToTheMultiZone()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        UI_MultiplayerPanel panel = Panel<UI_MultiplayerPanel>();
+
+        InteractWith(Floor.GetComponentInChildren<MultiplayerOpenObject>());
+        Assert.True(panel.IsOpened);
+        Assert.True(panel.enterMultiZoneButton.gameObject.activeSelf);
+        foreach (string button in new[] { "CreateButton", "ConfirmCreateButton", "YesButton" })
+        {
+            Assert.True(GameStart.Click(GameStart.FindElement(button)));
+            Tick(2);
+        }
+        TickUntil(() => Floor && Floor.name.StartsWith("MultiZone"), 600);
+        Assert.Equal(DungeonManager.Instance.FindFloorByName("MultiZone").guid, Player.currentFloorGuid);
         Assert.Empty(errors);
     }
 

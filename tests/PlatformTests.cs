@@ -129,6 +129,17 @@ public class PlatformTests : GameTest
         Assert.Empty(errors);
     }
 
+    // A pad press on the title leaves the shared actions bound to the pad; the run's own PlayerInput binds its
+    // keyboard scheme again, so the bag's key opens the bag.
+    [Fact]
+    public void AfterAPadPressOnTheTitleTheRunsKeysWork()
+    {
+        StartHost(() => GameStart.Press("Player/Dash", true));
+        Press("Player/OpenCharacterStatusPanel");
+        Assert.True(UIManager.Instance.GetElement<UI_CharacterStatusPanel>().IsOpened);
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void TitleButtonsExportTheFanKitOpenTheWorkshopPlayTheCreditsAndOpenThePages()
     {

@@ -65,6 +65,9 @@ namespace UnityEngine.InputSystem
             if (m_Actions == null || m_Hooked == m_Actions) return;
             m_Hooked = m_Actions;
             foreach (InputActionMap map in m_Actions.actionMaps) map.actionTriggered += HandOn;
+            // As Unity's PlayerInput on enabling, the actions (shared with the other scenes) bind only the current
+            // scheme's controls, at first the default scheme's.
+            m_Actions.bindingMask = InputBinding.MaskByGroup(currentControlScheme);
             // Activating input with no default action map set enables every action, as Unity's PlayerInput does.
             m_Actions.Enable();
         }

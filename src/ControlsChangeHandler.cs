@@ -80,6 +80,14 @@ public class ControlsChangeHandler : MonoBehaviour
         }
 
         CurrentControlScheme = scheme;
+        // With the pad, the panels that hold control select their default selectable, as when they get control.
+        if (UseDefaultSelectable && UIManager.Instance && UIManager.Instance.CurrentControlStack != null)
+        {
+            foreach (UIBase control in UIManager.Instance.CurrentControlStack)
+            {
+                control.DoControlSelection(control.defaultSelectable);
+            }
+        }
         OnControlsChanged?.Invoke(input);
     }
 

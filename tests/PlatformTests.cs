@@ -129,6 +129,23 @@ public class PlatformTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The pad's first move on the title, after the keyboard and mouse, focuses the lobby's shown entry button and
+    // steps on to the options, which its submit opens.
+    [Fact]
+    public void ThePadAloneMovesDownTheTitleToTheOptions()
+    {
+        ShowTitle();
+        InputAction navigate = Actions.FindAction("UI/Navigate");
+        InputControl stick = GameStart.ControlOf(navigate, true);
+        navigate.SetValue(new Vector2(0f, -1f), stick);
+        Tick();
+        navigate.SetValue(Vector2.zero, stick);
+        Tick();
+        GameStart.Press("UI/Submit", true);
+        Assert.True(UIManager.Instance.GetElement<UI_OptionsPanel>().IsOpened);
+        Assert.Empty(errors);
+    }
+
     // A pad press on the title leaves the shared actions bound to the pad; the run's own PlayerInput binds its
     // keyboard scheme again, so the bag's key opens the bag.
     [Fact]

@@ -192,7 +192,9 @@ public class ConversationNode : Node
         }
 
         var role = Role;
-        if (questToOffer && role && role.Panel && UIManager.Instance)
+        // A destiny quest already cleared is not offered again.
+        if (questToOffer && role && role.Panel && UIManager.Instance &&
+            !SaveManager.Current.GetBool($"DestinyQuest_{questToOffer.id}_Cleared", false))
         {
             var questPanel = UIManager.Instance.GetElement<UI_QuestAcceptPanel>();
             questPanel.SetQuest(questToOffer, null);

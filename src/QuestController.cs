@@ -74,7 +74,9 @@ public class QuestController : MonoBehaviour
 
     void AcceptQuest(IQuest quest, bool continued)
     {
-        if (quest == null || IsDoingQuest(quest.ID))
+        // A destiny quest is done once: a cleared one is not taken on again.
+        if (quest == null || IsDoingQuest(quest.ID) ||
+            (quest.IsDestinyQuest && SaveManager.Current != null && SaveManager.Current.GetBool($"DestinyQuest_{quest.ID}_Cleared", false)))
         {
             return;
         }

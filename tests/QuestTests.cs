@@ -77,6 +77,40 @@ public class QuestTests : GameTest
         Assert.True(SaveManager.Current.GetBool("DestinyQuest_Destiny_Rylie_GoDown_Cleared"));
     }
 
+    // Once Rylie's jars quest is cleared, talking to her while the next quest of her chain is open offers it no
+    // more, and taking it on again does nothing: no second reward chest.
+    [Fact]
+    public void ClearedQuestIsNeitherOfferedNorTakenOnAgain()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        QuestController quests = Player.GetComponent<QuestController>();
+        quests.AcceptQuest(Quest("Destiny_Rylie_Jars"));
+        foreach (BreakableProp jar in FloorGenerator.FindByGuid(Player.currentFloorGuid).GetComponentsInChildren<BreakableProp>().Where(p => p.id == "Breakable_Jar"))
+        {
+            Hit(jar);
+            Tick(2);
+        }
+        Assert.True(quests.IsDoingQuest("Destiny_Rylie_GoDown"));
+        Assert.Single(Object.FindObjectsOfType<QuestChest>());
+
+        UI_QuestAcceptPanel offer = UIManager.Instance.GetElement<UI_QuestAcceptPanel>();
+        Player.ReqSetPosition(UnitAI_NewBasic.FindByName("Rylie").transform.position + Vector3.left, true);
+        Tick(10);
+        for (int i = 0; i < 20 && !offer.IsOpened; i++)
+        {
+            Press("Interactive");
+            Tick(5);
+        }
+        Assert.False(offer.IsOpened);
+
+        quests.AcceptQuest(Quest("Destiny_Rylie_Jars"));
+        Tick(2);
+        Assert.False(quests.IsDoingQuest("Destiny_Rylie_Jars"));
+        Assert.Single(Object.FindObjectsOfType<QuestChest>());
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void QuestFailsWhenAFailCriterionIsMet()
     {

@@ -7,7 +7,7 @@ using Xunit;
 /// </summary>
 public class CharmTests : GameTest
 {
-    const int Charm = 300, Tablet = 400, CrackTablet = 2106, SealTablet = 2107, EchoTablet = 2108, Vigor = 310;
+    const int Charm = 300, Tablet = 400, CrackTablet = 2106, SealTablet = 2107, EchoTablet = 2108, Vigor = 310, FlameSwordFall = 301;
 
     PlayerAvatar player;
     GridInventory inventory;
@@ -125,6 +125,19 @@ public class CharmTests : GameTest
         Assert.True(charm.IsEffectEnabled);
         Assert.False(charm.IsPenaltyEnabled);
         Assert.Equal(before + 5, FinalDamage);
+    }
+
+    // Flame Sword Fall's effect line (the tooltip's and the fan kit's) is its own text at every level.
+    [Fact]
+    public void FlameSwordFallShowsItsEffectText()
+    {
+        Place(51, FlameSwordFall, 1, 1);
+        var charm = inventory.FindItem(1, 1).Charm;
+        for (int level = 0; level <= charm.maxLevel; level++)
+        {
+            Assert.Equal(Loc._("Charm_FlameSwordFall_Effect"), charm.GetEffectString(0, level, 0));
+        }
+        Assert.NotEqual("Charm_FlameSwordFall_Effect", Loc._("Charm_FlameSwordFall_Effect"));
     }
 
     [Fact]

@@ -623,6 +623,16 @@ public class PropTests : GameTest
         Assert.Empty(errors);
     }
 
+    [Fact]
+    public void JarLeverSpawnedFromTheDevCommandLineIsOnTheNetwork()
+    {
+        StartHost();
+        Type("PROPSPAWN PropSpawner_JarLever");
+        Tick(2);
+        Assert.NotEqual(0u, Object.FindObjectsOfType<PropSpawner>().Single(p => p.name.StartsWith("PropSpawner_JarLever")).GetComponent<NetworkIdentity>().netId);
+        Assert.Empty(errors);
+    }
+
     // A lever that sets out jars: pulled again, it sets out a group anew only once all of that group is broken.
     [Fact]
     public void JarLeverSetsOutJarsAgainOnlyOnceTheyAreAllBroken()

@@ -153,6 +153,30 @@ public class DungeonRoomTests : GameTest
     }
 
     [Fact]
+    public void PlayerWalkingDownIntoACombatRoomMovesInItAndIsHeldThere()
+    {
+        StartHost();
+        EnterFloorOfStage("Prologue_Depths", f => f.name == "Depths_Battle" && f.hiddenRoomCount == 0);
+        // An ambush room's top door, on the room's top row of tiles.
+        var (spawner, door) = Object.FindObjectsOfType<RandomEnemyPhaseSpawner>().Where(s => s.spawnPhases.ambush)
+            .SelectMany(s => Object.FindObjectsOfType<RoomDoor>().Where(d => Inside(s, d.transform.position) && d.transform.position.y == s.detectArea_rt.y - 1f).Select(d => (s, d)))
+            .First();
+        Player.ReqSetPosition(door.transform.position + Vector3.up * 3f, true);
+        Tick(2);
+
+        // The player steps onto the door's row and stops there as the battle begins.
+        Walk(Vector2.down, 40);
+        TickUntil(() => door.isClosed, 300);
+        Assert.True(door.isClosed);
+        // Clamped in at the door, it walks on into the room.
+        Walk(Vector2.down, 60);
+        Assert.True(Player.transform.position.y < spawner.detectArea_rt.y - 3f);
+        // Walking back up, it is held in the room.
+        Walk(Vector2.up, 120);
+        Assert.InRange(Player.transform.position.y, spawner.detectArea_rt.y - 2f, spawner.detectArea_rt.y - 1f);
+    }
+
+    [Fact]
     public void PrologueDungeonCombatRoomSpawnsItsWavesWhenEntered()
     {
         StartHost();
@@ -350,7 +374,7 @@ public class DungeonRoomTests : GameTest
     public void ClosedRoomDoorStopsThePlayerUntilOpened()
     {
         StartHost();
-        RoomDoor door = Object.Instantiate(Resources.Load<GameObject>("Prefabs/Doors/RoomDoor_V"), Player.transform.position + new Vector3(3f, 0f), Quaternion.identity).GetComponent<RoomDoor>();
+        RoomDoor door = Object.Instantiate(Resources.Load<GameObject>("Prefabs/Doors/RoomDoor_V_Library"), Player.transform.position + new Vector3(3f, 0f), Quaternion.identity).GetComponent<RoomDoor>();
         Mirror.NetworkServer.Spawn(door.gameObject);
         door.Close();
         Tick(2);

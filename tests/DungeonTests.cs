@@ -245,6 +245,26 @@ public class DungeonTests : GameTest
         Assert.Equal(FloorGenerator.FindByGuid(down).FindSpawnPoint("FLOORSTARTING").SpawnPoint, Player.transform.position);
     }
 
+    static IEnumerable<string> Choices() => UIManager.Instance.GetElement<UI_NewWorldMapPanel>().GetComponentsInChildren<UI_WorldMapStageElement>()
+        .Where(n => n.buttonBase.IsInteractable()).Select(n => n.floor.guid).OrderBy(g => g);
+
+    // A generated floor's exit room holds the stair down (the room names the prop by its prefab's name): it opens
+    // the world map with the next step's floors to choose from.
+    [Fact]
+    public void ExitRoomOfAGeneratedFloorHoldsTheStairDown()
+    {
+        StartHost();
+        TileFloorGenerator floor = DungeonRoomTests.EnterFloorOfStage("Prologue_Depths", f => f.nodeProgress == 1);
+        DungeonStair stair = floor.GetComponentInChildren<DungeonStair>();
+        Assert.Equal(EStairDir.Down, stair.stairDir);
+
+        PropTests.InteractWith(stair);
+
+        Assert.True(UIManager.Instance.GetElement<UI_NewWorldMapPanel>().IsOpened);
+        Assert.Equal(Dungeon.generatedFloors[floor.guid].connectionToOtherFloors.OrderBy(g => g), Choices());
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void JarBreaksOnceItsHPIsGoneAndIsTakenAway()
     {

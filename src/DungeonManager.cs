@@ -1181,6 +1181,20 @@ public class DungeonManager : NetworkBehaviour
         return Race.sideStages.FirstOrDefault(dict => dict.name == name);
     }
 
+    /// <summary>
+    /// Where a floor ends its stage (it leads to no floor), the race's stage it leads on to: the
+    /// lobby's floors to the race's first stage, a stage's to the one after it; null at the race's end.
+    /// </summary>
+    public StageEntity FindNextStage(FloorData floor)
+    {
+        int next = Race.stages.FindIndex(stage => stage.name == floor.stageName) + 1;
+        if (floor.connectionToOtherFloors.Length > 0 || (next == 0 && floor.stageName != Race.lobbyStage.name) || next >= Race.stages.Count)
+        {
+            return null;
+        }
+        return Race.stages[next];
+    }
+
     public int GetStageProgress(string name)
     {
         if (stageProgress.TryGetValue(name, out int value))

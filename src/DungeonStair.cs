@@ -103,6 +103,14 @@ public class DungeonStair : AreaSpawnPointProp, IXml
             return;
         }
 
+        // Where this floor ends its stage, the race's next stage is made first (a client asks for it
+        // by command), so that the world map offers its first floor.
+        if (DungeonManager.Instance.generatedFloors.TryGetValue(avatar.currentFloorGuid, out FloorData floor) &&
+            DungeonManager.Instance.FindNextStage(floor) is StageEntity nextStage)
+        {
+            DungeonManager.Instance.LoadStage(nextStage.name);
+        }
+
         avatar.RequestWorldMap(this.transform.position, moveSoundIdx, false);
     }
     

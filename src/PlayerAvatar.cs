@@ -730,6 +730,14 @@ public class PlayerAvatar : UnitAvatar
         }
 
         RpcMovementPing(floorGuid);
+        // A stage's first floor is entered as its stage is (LoadStageAndMove), so a run leaving its
+        // lobby starts in the dungeon there.
+        if (DungeonManager.Instance.generatedFloors.TryGetValue(floorGuid, out FloorData floor) &&
+            SaveManager.CurrentRun.GetString($"StageHead_{floor.stageName}", "") == floorGuid)
+        {
+            DungeonManager.Instance.LoadStageAndMove(floor.stageName);
+            return;
+        }
         DungeonManager.Instance.MoveTogether(floorGuid, spawnPoint, 1, fromWorldmapPanel, true);
     }
 

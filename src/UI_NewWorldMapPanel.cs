@@ -438,7 +438,11 @@ public class UI_NewWorldMapPanel : UIBase, IUIPlayerSettable
                     }
 
 
-                    foreach (var guid in floorData.connectionToOtherFloors)
+                    // Where the floor ends its stage, the choice is the first floor of the race's next
+                    // stage (the stair made it).
+                    var nextStage = DungeonManager.Instance.FindNextStage(floorData);
+                    var nextFloors = nextStage ? DungeonManager.Instance.GetAllFloorInStage(nextStage.name).Take(1).Select(f => f.guid) : floorData.connectionToOtherFloors;
+                    foreach (var guid in nextFloors)
                     {
                         // Indexing this way expects every connected floor to be generated and
                         // shown; a hidden or missing one throws, and the catch below logs it.

@@ -248,6 +248,14 @@ public class DungeonTests : GameTest
     static IEnumerable<string> Choices() => UIManager.Instance.GetElement<UI_NewWorldMapPanel>().GetComponentsInChildren<UI_WorldMapStageElement>()
         .Where(n => n.buttonBase.IsInteractable()).Select(n => n.floor.guid).OrderBy(g => g);
 
+    static void Choose(FloorData floor)
+    {
+        UI_WorldMapStageElement node = UIManager.Instance.GetElement<UI_NewWorldMapPanel>().GetComponentsInChildren<UI_WorldMapStageElement>()
+            .Single(n => n.floor.guid == floor.guid);
+        Assert.True(GameStart.Click(node.buttonBase));
+        TickUntil(() => Player.currentFloorGuid == floor.guid, 900);
+    }
+
     // A generated floor's exit room holds the stair down (the room names the prop by its prefab's name): it opens
     // the world map with the next step's floors to choose from.
     [Fact]
@@ -262,6 +270,45 @@ public class DungeonTests : GameTest
 
         Assert.True(UIManager.Instance.GetElement<UI_NewWorldMapPanel>().IsOpened);
         Assert.Equal(Dungeon.generatedFloors[floor.guid].connectionToOtherFloors.OrderBy(g => g), Choices());
+        Assert.Empty(errors);
+    }
+
+    // Where a stage ends, its stair makes the race's next stage and the world map offers that stage's first floor:
+    // the depths, which the prologue and the chapters share, lead a chapter's run into its own lair.
+    [Fact]
+    public void StairWhereAStageEndsLeadsIntoTheRacesNextStage()
+    {
+        StartHost(() => SwitchManager.SetDestinySwitch("PrologueClear", true));
+        TileFloorGenerator floor = DungeonRoomTests.EnterFloorOfStage("Prologue_Depths", f => f.nodeProgress == 2);
+
+        PropTests.InteractWith(floor.GetComponentInChildren<DungeonStair>());
+
+        FloorData lair = Dungeon.FindFloorByName("Lair_Entrance");
+        Assert.Equal(new[] { "Town", "Prologue_Depths", "Chapter1_Lair" }, Dungeon.sortedStages);
+        Assert.Equal("Chapter1_Lair", lair.stageName);
+        Assert.Equal(new[] { lair.guid }, Choices());
+        Choose(lair);
+        Assert.Equal(lair.guid, Player.currentFloorGuid);
+        Assert.Empty(errors);
+    }
+
+    // The prologue's dungeon floor, a floor of its lobby, leads by its stair into the race's first stage, which the
+    // player enters as a stage: the run starts in the dungeon there.
+    [Fact]
+    public void PrologueDungeonLeadsIntoTheFirstStageWhereTheRunStarts()
+    {
+        StartHost();
+        TileFloorGenerator floor = DungeonRoomTests.EnterFloorOfStage("Prologue", f => f.name == "Prologue_Dungeon");
+        Assert.False(Dungeon.isRunStarted);
+
+        PropTests.InteractWith(floor.GetComponentInChildren<DungeonStair>());
+
+        FloorData head = Dungeon.FindFloorByName("Depths_Entrance");
+        Assert.Equal(new[] { head.guid }, Choices());
+        Choose(head);
+        Assert.Equal(head.guid, Player.currentFloorGuid);
+        Assert.True(Dungeon.isRunStarted);
+        Assert.Equal(1, Dungeon.dungeonEnvironment["IsInDungeon"]);
         Assert.Empty(errors);
     }
 

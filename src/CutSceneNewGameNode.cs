@@ -25,7 +25,7 @@ public class CutSceneNewGameNode : CutSceneNode
 
         (BratavexNetworkManager.singleton as BratavexNetworkManager).RestartGame(false);
 
-        while (ScreenFader.Instance.FadingState != ScreenFader.EFadingState.FadeEnd || ScreenFader.Instance.FadingState != ScreenFader.EFadingState.None)
+        while (ScreenFader.Instance.FadingState != ScreenFader.EFadingState.FadeEnd && ScreenFader.Instance.FadingState != ScreenFader.EFadingState.None)
         {
             yield return null;
         }

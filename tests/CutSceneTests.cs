@@ -190,7 +190,7 @@ public class CutSceneTests : GameTest
     }
 
     // The prologue's town plays its arrival cutscene when the player walks into its trigger: the player stops and
-    // says its line, then goes on; the cutscene does not play again.
+    // says its line, then it is seen and does not play again (its end, the prologue's, is RunTests').
     [Fact]
     public void TriggerColliderPlaysTheTownsArrivalCutSceneOnce()
     {
@@ -208,10 +208,8 @@ public class CutSceneTests : GameTest
         Assert.True(PlayerInputController.Instance.BlockAvatarInput);
         TickUntil(() => SaidBy(Player.transform) != null, 60);
         Assert.Equal(Loc._("CutScene_RabbittownArrival_Line0"), SaidBy(Player.transform));
-        TickUntil(() => !arrival.IsPlaying, 600);
+        TickUntil(() => SwitchManager.GetSwitch("RabbittownArrivalSeen"), 600);
 
-        Assert.False(arrival.IsPlaying);
-        Assert.False(PlayerInputController.Instance.BlockAvatarInput);
         Assert.True(SwitchManager.GetSwitch("RabbittownArrivalSeen"));
         Assert.False(arrival.IsPlayable);
         Assert.Empty(errors);

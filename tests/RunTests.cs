@@ -40,6 +40,41 @@ public class RunTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The prologue ends in the rabbits' town, where the library's stair down takes the player: the town's arrival
+    // clears the prologue, saved so, and the new game after it is chapter 1's, the player free to walk its town.
+    [Fact]
+    public void PrologueEndsInTheRabbitTownAndTheNextNewGameIsChapter1()
+    {
+        StartHost();
+        DungeonManager.Instance.LoadStageAndMove("Prologue_Library");
+        FloorData library = DungeonManager.Instance.FindFloorByName("Library_Stacks");
+        TickUntil(() => Player.currentFloorGuid == library.guid && ((TileFloorGenerator)FloorGenerator.FindByGuid(library.guid)).GenerateSuccess, 900);
+        PropTests.InteractWith(FloorGenerator.FindByGuid(library.guid).GetComponentInChildren<DungeonStairCustom>());
+        FloorData town = DungeonManager.Instance.FindFloorByName("TheRabbittownPrologue2");
+        TickUntil(() => Player.currentFloorGuid == town.guid && GameCamera.Instance.CurrentSeeingFloor == FloorGenerator.FindByGuid(town.guid), 900);
+        Assert.False(SwitchManager.GetDestinySwitch("PrologueClear"));
+
+        DungeonRoomTests.Walk(Vector2.up, 60);
+        TickUntil(() => DungeonManager.Instance.raceId == 6 && Player && DungeonManager.Instance.FindFloorByName("TheRabbittown") is FloorData home
+            && Player.currentFloorGuid == home.guid, 1200);
+
+        Assert.Equal(6, DungeonManager.Instance.raceId);
+        Assert.True(SwitchManager.GetDestinySwitch("PrologueClear"));
+        var saved = new SaveData(true, ".sav");
+        Assert.True(saved.Load(SaveManager.Current.BindedFileName));
+        Assert.True(saved.GetBool("DestinySwitch_PrologueClear", false));
+        // The town's first tutorials closed, the player walks.
+        for (int i = 0; i < 4 && UIManager.Instance.CurrentControlStack != null; i++)
+        {
+            TickUntil(() => GameStart.Click(GameStart.ButtonOf<UI_MessageBox_MultiImageYes>("ConfirmButton")), 300);
+            Tick(30);
+        }
+        Vector3 at = Player.transform.position;
+        DungeonRoomTests.Walk(Vector2.left, 30);
+        Assert.NotEqual(at, Player.transform.position);
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void FirstDeathAfterThePrologueRestartsChapter1WithoutItsBoss()
     {

@@ -274,11 +274,13 @@ public class DungeonTests : GameTest
     }
 
     // Where a stage ends, its stair makes the race's next stage and the world map offers that stage's first floor:
-    // the depths, which the prologue and the chapters share, lead a chapter's run into its own lair.
+    // the depths, which the prologue and the chapters share, lead a chapter's run into its own lair; the host's pick
+    // takes the joined player along.
     [Fact]
     public void StairWhereAStageEndsLeadsIntoTheRacesNextStage()
     {
         StartHost(() => SwitchManager.SetDestinySwitch("PrologueClear", true));
+        PlayerAvatar guest = NetworkServer.connections[NetworkTests.Join((LocalTransport)Transport.active)].identity.GetComponent<PlayerAvatar>();
         TileFloorGenerator floor = DungeonRoomTests.EnterFloorOfStage("Prologue_Depths", f => f.nodeProgress == 2);
 
         PropTests.InteractWith(floor.GetComponentInChildren<DungeonStair>());
@@ -288,7 +290,9 @@ public class DungeonTests : GameTest
         Assert.Equal("Chapter1_Lair", lair.stageName);
         Assert.Equal(new[] { lair.guid }, Choices());
         Choose(lair);
+        TickUntil(() => guest.currentFloorGuid == lair.guid, 900);
         Assert.Equal(lair.guid, Player.currentFloorGuid);
+        Assert.Equal(lair.guid, guest.currentFloorGuid);
         Assert.Empty(errors);
     }
 

@@ -311,7 +311,7 @@ public class NetworkTests : GameTest
     }
 
     /// <summary>A second player's client joins through the version handshake and asks for its player.</summary>
-    static int Join(LocalTransport transport)
+    internal static int Join(LocalTransport transport)
     {
         int client = transport.ConnectClient();
         transport.SendFromClient(client, new BratavexNetworkAuthenticator.VersionMessage { version = Application.version, playerGuid = "" });

@@ -47,6 +47,20 @@ public class DungeonTests : GameTest
         Assert.Equal(stage.firstFloor.GetComponent<NetworkIdentity>().assetId, a[0].prefabAssetId);
     }
 
+    // A race's lairs draw their boss among fights whose end opens the way on: chapter 5's QBossAdv, whose first clear wipes
+    // the party and ends the run, is in none of them.
+    [Fact]
+    public void NoRacesLairDrawsTheBossWhoseClearEndsTheRun()
+    {
+        foreach (RaceEntity race in Resources.LoadAll<RaceEntity>("Race"))
+        {
+            foreach (StageEntity_Choice stage in race.stages.OfType<StageEntity_Choice>())
+            {
+                Assert.DoesNotContain(stage.fixedEventFloorPrefabs, floor => floor.GetComponentInChildren<BossEnvironment_QBossAdv>(true));
+            }
+        }
+    }
+
     [Fact]
     public void ChoiceStageLaysOutLinkedStepsFromTheSeed()
     {

@@ -102,19 +102,21 @@ public class PlatformTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The pad's stick pushed one way, then let go.
+    static void Move(float x, float y)
+    {
+        InputAction navigate = Actions.FindAction("UI/Navigate");
+        InputControl stick = GameStart.ControlOf(navigate, true);
+        navigate.SetValue(new Vector2(x, y), stick);
+        Tick();
+        navigate.SetValue(Vector2.zero, stick);
+        Tick();
+    }
+
     [Fact]
     public void ThePadMovesDownThePauseMenuToTheOptionsAndBetweenTheirRows()
     {
         StartHost();
-        InputAction navigate = Actions.FindAction("UI/Navigate");
-        InputControl stick = GameStart.ControlOf(navigate, true);
-        void Move(float x, float y)
-        {
-            navigate.SetValue(new Vector2(x, y), stick);
-            Tick();
-            navigate.SetValue(Vector2.zero, stick);
-            Tick();
-        }
         GameStart.Press("UI/Cancel", true);
         Move(0f, -1f);
         GameStart.Press("UI/Submit", true);
@@ -135,12 +137,7 @@ public class PlatformTests : GameTest
     public void ThePadAloneMovesDownTheTitleToTheOptions()
     {
         ShowTitle();
-        InputAction navigate = Actions.FindAction("UI/Navigate");
-        InputControl stick = GameStart.ControlOf(navigate, true);
-        navigate.SetValue(new Vector2(0f, -1f), stick);
-        Tick();
-        navigate.SetValue(Vector2.zero, stick);
-        Tick();
+        Move(0f, -1f);
         GameStart.Press("UI/Submit", true);
         Assert.True(UIManager.Instance.GetElement<UI_OptionsPanel>().IsOpened);
         Assert.Empty(errors);

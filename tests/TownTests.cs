@@ -200,6 +200,17 @@ public class TownTests : GameTest
         Assert.Empty(errors);
     }
 
+    static TreePortal TownPortal => Object.FindObjectsByType<TreePortal>(FindObjectsSortMode.None).Single();
+
+    // The player walks up to the town's tree portal, which opens beside them, and enters it once it is lit.
+    static void EnterTreePortal()
+    {
+        TreePortal portal = TownPortal;
+        Player.ReqSetPosition(portal.transform.position + Vector3.down, true);
+        TickUntil(() => portal.interactable.IsInteractable(Player.gameObject), 120);
+        InteractWith(portal);
+    }
+
     // The town's tree portal stands in a chapter race's town before the first death too (race 6, the town portal's switch
     // unset); it lets the player through once it has opened beside them, and takes the run into the race's first stage.
     [Fact]
@@ -208,13 +219,10 @@ public class TownTests : GameTest
         StartHost(() => SwitchManager.SetDestinySwitch("PrologueClear", true, false));
         Assert.Equal(6, DungeonManager.Instance.raceId);
         Assert.False(SwitchManager.GetDestinySwitch("EnableTowntreePortal"));
-        TreePortal portal = Object.FindObjectsByType<TreePortal>(FindObjectsSortMode.None).Single();
-        Assert.False(portal.interactable.IsInteractable(Player.gameObject));
+        Assert.False(TownPortal.interactable.IsInteractable(Player.gameObject));
 
         // It opens as the player comes near, and lets them through once it is lit.
-        Player.ReqSetPosition(portal.transform.position + Vector3.down, true);
-        TickUntil(() => portal.interactable.IsInteractable(Player.gameObject), 120);
-        InteractWith(portal);
+        EnterTreePortal();
         TickUntil(() => Floor && Floor.name.StartsWith("Depths_Entrance"), 900);
 
         Assert.StartsWith(DungeonManager.Instance.Race.stages[0].firstFloor.name, Floor.name);
@@ -240,10 +248,7 @@ public class TownTests : GameTest
         quest.incompleteMessageInTown = new LocalizedString("MainQuest_Chapter1_Objective0");
         try
         {
-            TreePortal portal = Object.FindObjectsByType<TreePortal>(FindObjectsSortMode.None).Single();
-            Player.ReqSetPosition(portal.transform.position + Vector3.down, true);
-            TickUntil(() => portal.interactable.IsInteractable(Player.gameObject), 120);
-            InteractWith(portal);
+            EnterTreePortal();
             Tick(60);
 
             Assert.Equal(Loc._("MainQuest_Chapter1_Objective0"), Panel<UI_SystemMessage>().messageText.text);

@@ -143,6 +143,30 @@ public class PlatformTests : GameTest
         Assert.Empty(errors);
     }
 
+    // A first start with the pad alone: its Submit answers the first-run panels (the language, the data agreement,
+    // the notice) and the lobby's entry button; in the name box the stick goes from the random name's button up to the
+    // name field and down to Yes, which starts the game under the name drawn.
+    [Fact]
+    public void ThePadAloneAnswersAFirstStartAndTakesTheRandomName()
+    {
+        BuildScene();
+        UI_MessageBox_InputYesNo nameBox = UnityEngine.Object.FindObjectsOfType<UI_MessageBox_InputYesNo>(true).Single();
+        for (int i = 0; i < 60 && !nameBox.IsOpened; i++)
+        {
+            GameStart.Press("UI/Submit", true);
+            Tick(10);
+        }
+        string drawn = nameBox.input.text;
+        Move(0f, 1f);
+        Assert.Same(nameBox.input.gameObject, EventSystem.current.currentSelectedGameObject);
+        Move(0f, -1f);
+        GameStart.Press("UI/Submit", true);
+        TickUntil(() => NetworkServer.active, 60);
+        Assert.True(NetworkServer.active);
+        Assert.Equal(drawn, SaveManager.Current.GetString("PlayerName", ""));
+        Assert.Empty(errors);
+    }
+
     // A pad press on the title leaves the shared actions bound to the pad; the run's own PlayerInput binds its
     // keyboard scheme again, so the bag's key opens the bag.
     [Fact]

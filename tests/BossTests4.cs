@@ -59,6 +59,13 @@ public class BossTests4 : GameTest
         Assert.True(darkened);
         Assert.True(boss.HasGlitchTentacle);
 
+        // A hit on the glitched tentacle shows its hit effects on the host's own client and breaks it.
+        var tentacle = Object.FindObjectsOfType<AskardTentacle_Glitch>().Single();
+        Assert.Equal(EApplyDamageResult.Success, tentacle.ApplyDamage(Hit(player, tentacle.hp)));
+        TickUntil(() => !boss.HasGlitchTentacle, 60 * 3);
+        Assert.False(boss.HasGlitchTentacle);
+        Assert.Empty(errors);
+
         // Lethal damage: its dying animation plays, then it dies and the fight ends with the reward.
         boss.ApplyDamage(Hit(player, boss.MaxHp));
         Tick(5);

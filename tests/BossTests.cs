@@ -16,7 +16,18 @@ public class BossTests : GameTest
         before?.Invoke();
         Type("BOSSALLGENERATE");
         Type("TELEPORT");
-        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Lair").OnClick();
+        // A floor in no race's lair (QBossAdv, QQBoss) is laid in the prologue's lair for its own fight.
+        var stage = Resources.Load<StageEntity_Choice>("Stage/Prologue_Lair");
+        GameObject[] pool = stage.fixedEventFloorPrefabs;
+        stage.fixedEventFloorPrefabs = pool.Union(new[] { Resources.Load<GameObject>("Floor/" + floorName) }).ToArray();
+        try
+        {
+            Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Lair").OnClick();
+        }
+        finally
+        {
+            stage.fixedEventFloorPrefabs = pool;
+        }
         FloorData lair = DungeonManager.Instance.FindFloorByName("Lair_Entrance");
         TickUntil(() => Player.currentFloorGuid == lair.guid, 900);
         FloorData bossFloor = DungeonManager.Instance.FindFloorByName(floorName);

@@ -70,20 +70,8 @@ public class BossTests3 : GameTest
     [Fact]
     public void QBossAdvCountsItsQuartersAndItsWipeSparesThePartyOnceTheHeroIsRescued()
     {
-        // The heroes were rescued in an earlier fight: the short clear event, and the hero shields the party. The floor is
-        // in no race's lair (its first clear ends the run), so the prologue's lair holds it for this fight.
-        var lair = Resources.Load<StageEntity_Choice>("Stage/Prologue_Lair");
-        GameObject[] pool = lair.fixedEventFloorPrefabs;
-        lair.fixedEventFloorPrefabs = pool.Append(Resources.Load<GameObject>("Floor/Boss_QBossAdv")).ToArray();
-        BossSpawner spawner;
-        try
-        {
-            spawner = BossTests.EnterBossFight("Boss_QBossAdv", () => SwitchManager.SetDestinySwitch("Chapter5_HeroRescued", true));
-        }
-        finally
-        {
-            lair.fixedEventFloorPrefabs = pool;
-        }
+        // The heroes were rescued in an earlier fight: the short clear event, and the hero shields the party.
+        BossSpawner spawner = BossTests.EnterBossFight("Boss_QBossAdv", () => SwitchManager.SetDestinySwitch("Chapter5_HeroRescued", true));
         PlayerAvatar player = Player;
         Unit_QBoss boss = (Unit_QBoss)spawner.bossObject;
         var environment = (BossEnvironment_QBossAdv)spawner.BossEnvironment;

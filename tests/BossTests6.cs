@@ -14,17 +14,7 @@ public class BossTests6 : GameTest
     public void QQQBossTakesOverFromQQBossRunsItsPatternsRaisesSummonersAndItsDeathEndsTheFight()
     {
         // The QQ boss's fight, cut short as BossTests5 plays it: it appears, takes a lethal blow and is sealed.
-        StartHost();
-        Type("BOSSALLGENERATE");
-        Type("TELEPORT");
-        Object.FindObjectsOfType<UI_TeleportButton>().Single(b => b.stage.name == "Prologue_Lair").OnClick();
-        FloorData lair = DungeonManager.Instance.FindFloorByName("Lair_Entrance");
-        TickUntil(() => Player.currentFloorGuid == lair.guid, 900);
-        FloorData bossFloor = DungeonManager.Instance.FindFloorByName("Boss_QQBoss");
-        Player.MoveFloorViaWorldmap(bossFloor.guid, false, "FLOORSTARTING");
-        TickUntil(() => Player.currentFloorGuid == bossFloor.guid, 900);
-        TickUntil(() => ScreenFader.Instance.loadingScreenImage.alpha <= 0.01f, 600);
-        BossSpawner qqSpawner = FloorGenerator.FindByGuid(bossFloor.guid).GetComponentsInChildren<BossSpawner>().First();
+        BossSpawner qqSpawner = BossTests.EnterBossFloor("Boss_QQBoss");
         PlayerAvatar player = Player;
         var qqBoss = (Unit_QQBoss)qqSpawner.bossObject;
         player.ReqSetPosition(qqSpawner.transform.position + Vector3.down * 3, true);

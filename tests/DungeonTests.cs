@@ -48,15 +48,17 @@ public class DungeonTests : GameTest
     }
 
     // A race's lairs draw their boss among fights whose end opens the way on: chapter 5's QBossAdv, whose first clear wipes
-    // the party and ends the run, is in none of them.
+    // the party and ends the run, is in none of them, nor the last boss QQBoss, whose defeat sets chapter 6's
+    // Chapter6_DefeatBoss.
     [Fact]
-    public void NoRacesLairDrawsTheBossWhoseClearEndsTheRun()
+    public void NoRacesLairDrawsTheBossWhoseClearEndsTheRunOrALaterChaptersStory()
     {
         foreach (RaceEntity race in Resources.LoadAll<RaceEntity>("Race"))
         {
             foreach (StageEntity_Choice stage in race.stages.OfType<StageEntity_Choice>())
             {
-                Assert.DoesNotContain(stage.fixedEventFloorPrefabs, floor => floor.GetComponentInChildren<BossEnvironment_QBossAdv>(true));
+                Assert.DoesNotContain(stage.fixedEventFloorPrefabs, floor => floor.GetComponentInChildren<BossEnvironment_QBossAdv>(true)
+                    || floor.GetComponentInChildren<BossEnvironment_QQBoss>(true));
             }
         }
     }

@@ -49,6 +49,18 @@ public class InventoryPanelTests : GameTest
         Assert.Empty(errors);
     }
 
+    // In a battle the key opens nothing and says why.
+    [Fact]
+    public void TheInventoryKeyInABattleSaysItCannotBeOpened()
+    {
+        StartHost(InventoryTests.PastTheFirstTutorials);
+        Player.StartBattle();
+        Press("Player/OpenCharacterStatusPanel");
+
+        Assert.False(Panel().IsOpened);
+        Assert.Equal("You can't do that during a battle.", UIManager.Instance.GetElement<UI_SystemMessage>().messageText.text);
+    }
+
     [Fact]
     public void AnItemPickedUpIsPutDownWhereThePlayerClicksOrDropsIt()
     {

@@ -144,6 +144,26 @@ public class PanelTests : GameTest
         Assert.Empty(errors);
     }
 
+    // Joining by a well-formed code of no lobby: Steam answers the data request with a failed update, so the join
+    // goes on to the version check, which shows the game's message; the panel then takes another code.
+    [Fact]
+    public void JoiningByTheCodeOfNoLobbyShowsTheMessageAndCanJoinAgain()
+    {
+        Host();
+        StartChapterOne();
+        Type("MULTI");
+        UI_MultiplayerPanel panel = Panel<UI_MultiplayerPanel>();
+        UI_MessageBox_InputYesNo box = Panel<UI_MessageBox_InputYesNo>();
+        Click("JoinByCodeButton", panel);
+        box.input.text = "ABC123";
+        Click("YesButton", box);
+        Tick(2);
+
+        Assert.StartsWith("The room runs another version", Panel<UI_SystemMessage>().messageText.text);
+        Click("JoinByCodeButton", panel);
+        Assert.True(box.IsOpened);
+    }
+
     // Holds a hold-to-confirm button down until it acts.
     static void Hold(GameObject button)
     {

@@ -379,14 +379,19 @@ namespace Steamworks
         }
 
         /// <summary>
-        /// Steam answers a data request with a data update once the data arrives; a lobby that
-        /// does not exist never answers.
+        /// Steam answers a data request with a data update once the data arrives; for a lobby that
+        /// does not exist, with a data update that failed (its data stays empty).
         /// </summary>
         public static bool RequestLobbyData(ulong id)
         {
             if (!IsLobbyId(id))
             {
                 return false;
+            }
+            if (!lobbies.ContainsKey(id))
+            {
+                Queue(() => LobbyDataUpdated?.Invoke(id, id));
+                return true;
             }
             RaiseDataUpdate(id, id);
             return true;

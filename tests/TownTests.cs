@@ -7,7 +7,7 @@ using Xunit;
 /// <summary>
 /// The first chapter's town (data/Floor/TheRabbittown): its training school door with the practice floors behind it, and its
 /// time-control station, its starting fountain, costume and preset selectors, its multiplayer object, its tree portal into the run
-/// and its edges.
+/// and its edges (as the chapters' end floors have them).
 /// </summary>
 public class TownTests : GameTest
 {
@@ -249,7 +249,7 @@ public class TownTests : GameTest
         try
         {
             EnterTreePortal();
-            Tick(60);
+            Tick(60); // a second in the town before leaving it, as the restart settles there
 
             Assert.Equal(Loc._("MainQuest_Chapter1_Objective0"), Panel<UI_SystemMessage>().messageText.text);
             Assert.StartsWith("TheRabbittown", Floor.name);
@@ -274,6 +274,13 @@ public class TownTests : GameTest
             SaveManager.Current.SetBool("StartingFountain", false);
             SwitchManager.SetDestinySwitch("Grasstown_KenneyReward", true, false);
         });
+        WalkToTheEdges();
+        Assert.Empty(errors);
+    }
+
+    // The player walks west, south, east and north, and stops within a unit of the floor's edges (±12, ±9).
+    static void WalkToTheEdges()
+    {
         var move = Actions.FindAction("Player/Move", true);
         foreach (Vector2 direction in new[] { Vector2.left, Vector2.down, Vector2.right, Vector2.up })
         {
@@ -282,6 +289,24 @@ public class TownTests : GameTest
             move.SetValue(Vector2.zero);
             float edge = direction.x != 0 ? 12f : 9f;
             Assert.InRange(Vector2.Dot(Player.transform.position - Floor.transform.position, direction), edge - 1f, edge);
+        }
+    }
+
+    // Each chapter's end floor, reached from its lair's entrance, holds the walking player at its edges too.
+    [Fact]
+    public void ChapterEndFloorsEdgesHoldAWalkingPlayer()
+    {
+        StartHost();
+        foreach ((int race, int chapter) in new[] { (6, 1), (9, 2), (13, 3) })
+        {
+            ((BratavexNetworkManager)Mirror.NetworkManager.singleton).RestartGame(false, race);
+            TickUntil(() => DungeonManager.Instance.raceId == race && Player && Floor && Floor.name.StartsWith("TheRabbittown") && GameCamera.Instance.CurrentSeeingFloor == Floor, 900);
+            Tick(60); // a second in the town before leaving it, as the restart settles there
+            DungeonManager.Instance.LoadStageAndMove($"Chapter{chapter}_Lair");
+            TickUntil(() => Floor && Floor.name.StartsWith("Lair_Entrance"), 900);
+            Player.MoveFloorViaWorldmap(DungeonManager.Instance.FindFloorByName($"Chapter{chapter}_End").guid, false, "FLOORSTARTING");
+            TickUntil(() => Floor && Floor.name.StartsWith($"Chapter{chapter}_End"), 900);
+            WalkToTheEdges();
         }
         Assert.Empty(errors);
     }

@@ -6,8 +6,8 @@ using Xunit;
 
 /// <summary>
 /// The first chapter's town (data/Floor/TheRabbittown): its training school door with the practice floors behind it, and its
-/// time-control station, its starting fountain, costume and preset selectors, its multiplayer object, its tree portal into the run
-/// and its edges (as the chapters' end floors have them).
+/// time-control station, its starting fountain, costume and preset selectors, its multiplayer object (the MultiZone has one
+/// too), its tree portal into the run and its edges (as the chapters' end floors have them).
 /// </summary>
 public class TownTests : GameTest
 {
@@ -104,9 +104,10 @@ public class TownTests : GameTest
     }
 
     // The town's multiplayer object opens the multiplayer panel, with its way into the MultiZone; a lobby made there
-    // (create, confirm, yes) takes the host to the MultiZone.
+    // (create, confirm, yes) takes the host to the MultiZone, whose own object opens the panel without that way, and
+    // its Leave takes the host back to the town.
     [Fact]
-    public void TownsMultiplayerObjectOpensThePanelWhoseLobbyTakesTheHostToTheMultiZone()
+    public void MultiplayerObjectsOpenThePanelWhoseLobbyTakesTheHostToTheMultiZoneAndBack()
     {
         StartHost();
         NpcTests.StartChapterOne();
@@ -122,6 +123,14 @@ public class TownTests : GameTest
         }
         TickUntil(() => Floor && Floor.name.StartsWith("MultiZone"), 600);
         Assert.Equal(DungeonManager.Instance.FindFloorByName("MultiZone").guid, Player.currentFloorGuid);
+
+        InteractWith(Floor.GetComponentInChildren<MultiplayerOpenObject>());
+        Assert.True(panel.IsOpened);
+        Assert.False(panel.enterMultiZoneButton.gameObject.activeSelf);
+        Assert.True(GameStart.Click(GameStart.FindElement("LeaveLobbyButton")));
+        Assert.True(GameStart.Click(GameStart.FindElement("YesButton")));
+        TickUntil(() => Floor && Floor.name.StartsWith("TheRabbittown"), 600);
+        Assert.StartsWith("TheRabbittown", Floor.name);
         Assert.Empty(errors);
     }
 

@@ -265,6 +265,11 @@ public class TopdownRigidbody : NetworkBehaviour
         {
             Simulate(Time.deltaTime);
         }
+        else if (isServer)
+        {
+            // A client-moved body the server lifts (a hit's knock-up) lands on the server too, which waits for it.
+            UpdateHeight(Time.deltaTime);
+        }
 
         requestedMove = Vector2.zero;
         TopdownSpatialHash.UpdateBody(this);

@@ -518,6 +518,31 @@ public class NetworkTests : GameTest
         Assert.Empty(errors);
     }
 
+    // A strong hit or a death knocks a joined client's player up (the hit reaction lifts the server's copy of a body its
+    // own client moves): that copy lands, so the reaction ends and it moves again, alive or once the host revives it
+    // (REVIVE <index>).
+    [Fact]
+    public void JoinedPlayerKnockedUpOrRevivedMovesAgain()
+    {
+        StartHost();
+        int client = Join((LocalTransport)Transport.active);
+        PlayerAvatar guest = NetworkServer.connections[client].identity.GetComponent<PlayerAvatar>();
+        guest.ApplyDamage(DamageInstance.GetDamage(null, null, Vector3.zero, uint.MaxValue, 1f, staggeringLevel: 120));
+        Assert.False(guest.CanMove);
+        Tick(90);
+        Assert.True(guest.CanMove);
+
+        guest.ApplyDamage(DamageInstance.GetDamage(null, null, Vector3.zero, uint.MaxValue, 10000f, EDamageType.Slice, EDamageFromType.None));
+        Assert.True(guest.IsDead);
+        Tick(60);
+
+        Type("REVIVE " + guest.GetComponent<PlayerSpawner>().currentPlayerIdx);
+        Tick(60);
+
+        Assert.False(guest.IsDead);
+        Assert.True(guest.CanMove);
+    }
+
     /// <summary>What the game logs while the action runs (the action sees it so far).</summary>
     static List<string> Heard(Action<List<string>> act)
     {

@@ -1644,6 +1644,7 @@ public class PlayerSpawner : NetworkBehaviour
 
             SaveManager.DeleteFile(name + "TMP");
             SaveManager.CreateNewTMP(name);
+            SaveManager.CurrentRun.SetInt("SaveVersion", SaveManager.SaveVersion);
         }
 
         if (LocalDataStorage != null)

@@ -938,6 +938,7 @@ public class SteamInvitation : MonoBehaviour
                 {
                     bratavexManager.ShowConnectingScreen();
                 }
+                SaveManager.CurrentRun.SetInt("SaveVersion", SaveManager.SaveVersion);
                 NetworkManager.singleton.networkAddress = address;
                 NetworkManager.singleton.StartClient();
             }

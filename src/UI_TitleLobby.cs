@@ -248,6 +248,7 @@ public class UI_TitleLobby : UIBase
             // A joining client always starts with a new temporary save, unlike host, which keeps a
             // loaded one.
             SaveManager.CreateNewTMP(profileName);
+            SaveManager.CurrentRun.SetInt("SaveVersion", SaveManager.SaveVersion);
             SaveManager.ApplyPostLoadSaveFixes();
 		    
             NetworkManager.singleton.networkAddress = ipField.text;

@@ -289,6 +289,44 @@ public class NetworkTests : GameTest
         Assert.Empty(errors);
     }
 
+    // A joined start makes its new run save with the save version (the host's own gets it from the host's save on
+    // arriving at a floor): when the host takes the run into a dungeon stage, the joined start reaches the floor with
+    // no "another version" box.
+    [Fact]
+    public void JoinedStartReachesADungeonFloorWithNoOtherVersionBox()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        string folder = Path.Combine(Environment.GetEnvironmentVariable("GAME_SAVE_DIR"), "second-player");
+        RunStart(folder, 0, "", ":quit\n").WaitForExit(60000);
+        using Process second = RunStart(folder, ((LocalTransport)Transport.active).ListeningPort, "--join 127.0.0.1", null);
+        StringBuilder output = new StringBuilder();
+        second.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
+        second.BeginOutputReadLine();
+        string Output() { lock (output) return output.ToString(); }
+        PlayerAvatar guest = null;
+        for (int i = 0; i < 60 * 60 && string.IsNullOrEmpty(guest?.currentFloorGuid) && !second.HasExited; i++, System.Threading.Thread.Sleep(16))
+        {
+            Tick();
+            guest = PlayerSpawner.MultiplayerList.FirstOrDefault(p => p && !p.isOwned)?.PlayerAvatar;
+        }
+        string multiZone = guest.currentFloorGuid;
+
+        DungeonManager.Instance.LoadStageAndMove("Chapter1_Lair");
+        for (int i = 0; i < 60 * 60 && (guest.currentFloorGuid == multiZone || !Output().Contains("OnFloorRenderFinalized : " + guest.currentFloorGuid)); i++, System.Threading.Thread.Sleep(16))
+        {
+            second.StandardInput.WriteLine(":tick 2");
+            Tick(2);
+        }
+        second.StandardInput.WriteLine(":print ui");
+        second.StandardInput.WriteLine(":quit");
+        second.WaitForExit(30000);
+
+        Assert.Contains("OnFloorRenderFinalized : " + guest.currentFloorGuid, Output());
+        Assert.Contains("ui: (no panel holds control)", Output());
+        Assert.Empty(errors);
+    }
+
     /// <summary>The start as a process of its own, with its own save folder and the port it listens on or dials.</summary>
     static Process RunStart(string folder, int port, string arguments, string input)
     {

@@ -249,26 +249,14 @@ public class NetworkTests : GameTest
     {
         StartHost();
         NpcTests.StartChapterOne();
-        int port = ((LocalTransport)Transport.active).ListeningPort;
         string folder = Path.Combine(Environment.GetEnvironmentVariable("GAME_SAVE_DIR"), "second-player");
         // the second player's own profile, made by a start of its own
         string profile = RunStart(folder, 0, "", ":quit\n").StandardOutput.ReadToEnd();
         string name = Regex.Match(profile, "플레이어 기본 정보 받아옴 : ([^,]+),").Groups[1].Value;
         Assert.NotEqual("", name);
 
-        using Process second = RunStart(folder, port, "--join 127.0.0.1", null);
-        StringBuilder output = new StringBuilder();
-        second.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
-        second.BeginOutputReadLine();
-        string Output() { lock (output) return output.ToString(); }
-        PlayerAvatar guest = null;
-        // the host runs its frames while the second start joins (each start ticks on its own)
-        for (int i = 0; i < 60 * 60 && !Output().Contains("start: ") && !second.HasExited; i++)
-        {
-            Tick();
-            System.Threading.Thread.Sleep(16);
-            guest = guest ?? PlayerSpawner.MultiplayerList.FirstOrDefault(p => p && !p.isOwned)?.PlayerAvatar;
-        }
+        (Process joined, Func<string> Output, PlayerAvatar guest) = JoinByAddress(folder);
+        using Process second = joined;
         second.StandardInput.WriteLine(":print player");
         for (int i = 0; i < 60 * 5 && !Output().Contains("other player: "); i++)
         {
@@ -299,17 +287,8 @@ public class NetworkTests : GameTest
         NpcTests.StartChapterOne();
         string folder = Path.Combine(Environment.GetEnvironmentVariable("GAME_SAVE_DIR"), "second-player");
         RunStart(folder, 0, "", ":quit\n").WaitForExit(60000);
-        using Process second = RunStart(folder, ((LocalTransport)Transport.active).ListeningPort, "--join 127.0.0.1", null);
-        StringBuilder output = new StringBuilder();
-        second.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
-        second.BeginOutputReadLine();
-        string Output() { lock (output) return output.ToString(); }
-        PlayerAvatar guest = null;
-        for (int i = 0; i < 60 * 60 && string.IsNullOrEmpty(guest?.currentFloorGuid) && !second.HasExited; i++, System.Threading.Thread.Sleep(16))
-        {
-            Tick();
-            guest = PlayerSpawner.MultiplayerList.FirstOrDefault(p => p && !p.isOwned)?.PlayerAvatar;
-        }
+        (Process joined, Func<string> Output, PlayerAvatar guest) = JoinByAddress(folder);
+        using Process second = joined;
         string multiZone = guest.currentFloorGuid;
 
         DungeonManager.Instance.LoadStageAndMove("Chapter1_Lair");
@@ -325,6 +304,25 @@ public class NetworkTests : GameTest
         Assert.Contains("OnFloorRenderFinalized : " + guest.currentFloorGuid, Output());
         Assert.Contains("ui: (no panel holds control)", Output());
         Assert.Empty(errors);
+    }
+
+    /// <summary>A second start (its profile in the folder) joins the host by address, while the host runs its frames (each
+    /// start ticks on its own) until it has joined and its player stands on a floor; output gives what it wrote so far.</summary>
+    static (Process second, Func<string> output, PlayerAvatar guest) JoinByAddress(string folder)
+    {
+        Process second = RunStart(folder, ((LocalTransport)Transport.active).ListeningPort, "--join 127.0.0.1", null);
+        StringBuilder output = new StringBuilder();
+        second.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
+        second.BeginOutputReadLine();
+        string Output() { lock (output) return output.ToString(); }
+        PlayerAvatar guest = null;
+        for (int i = 0; i < 60 * 60 && !(Output().Contains("start: ") && !string.IsNullOrEmpty(guest?.currentFloorGuid)) && !second.HasExited; i++)
+        {
+            Tick();
+            System.Threading.Thread.Sleep(16);
+            guest = guest ?? PlayerSpawner.MultiplayerList.FirstOrDefault(p => p && !p.isOwned)?.PlayerAvatar;
+        }
+        return (second, Output, guest);
     }
 
     /// <summary>The start as a process of its own, with its own save folder and the port it listens on or dials.</summary>

@@ -258,7 +258,7 @@ public class TownTests : GameTest
         try
         {
             EnterTreePortal();
-            Tick(60); // a second in the town before leaving it, as the restart settles there
+            Tick(60);
 
             Assert.Equal(Loc._("MainQuest_Chapter1_Objective0"), Panel<UI_SystemMessage>().messageText.text);
             Assert.StartsWith("TheRabbittown", Floor.name);

@@ -380,7 +380,7 @@ namespace Steamworks
 
         /// <summary>
         /// Steam answers a data request with a data update once the data arrives; for a lobby that
-        /// does not exist, with a data update that failed (its data stays empty).
+        /// does not exist (or no longer does), with a data update that failed (its data stays empty).
         /// </summary>
         public static bool RequestLobbyData(ulong id)
         {
@@ -388,12 +388,7 @@ namespace Steamworks
             {
                 return false;
             }
-            if (!lobbies.ContainsKey(id))
-            {
-                Queue(() => LobbyDataUpdated?.Invoke(id, id));
-                return true;
-            }
-            RaiseDataUpdate(id, id);
+            Queue(() => LobbyDataUpdated?.Invoke(id, id));
             return true;
         }
 

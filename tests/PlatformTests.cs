@@ -143,13 +143,20 @@ public class PlatformTests : GameTest
         Assert.Empty(errors);
     }
 
-    // A first start with the pad alone: its Submit answers the first-run panels (the language, the data agreement,
-    // the notice) and the lobby's entry button; in the name box the stick goes from the random name's button up to the
-    // name field and down to Yes, which starts the game under the name drawn.
+    // A first start with the pad alone: its stick goes down to the second language, left to Agree and up to the
+    // notice's "never show again", and its Submit takes them, the notice's Close (down) and the lobby's entry button;
+    // in the name box the stick goes from the random name's button up to the name field and down to Yes, which starts
+    // the game under the name drawn. The options keep the panels' answers.
     [Fact]
     public void ThePadAloneAnswersAFirstStartAndTakesTheRandomName()
     {
         BuildScene();
+        TickUntil(() => UnityEngine.Object.FindObjectOfType<UI_LanguagePanel>(), 600);
+        foreach (Vector2 move in new[] { Vector2.down, Vector2.left, Vector2.up, Vector2.down })
+        {
+            Move(move.x, move.y);
+            GameStart.Press("UI/Submit", true);
+        }
         UI_MessageBox_InputYesNo nameBox = UnityEngine.Object.FindObjectsOfType<UI_MessageBox_InputYesNo>(true).Single();
         for (int i = 0; i < 60 && !nameBox.IsOpened; i++)
         {
@@ -164,6 +171,10 @@ public class PlatformTests : GameTest
         TickUntil(() => NetworkServer.active, 60);
         Assert.True(NetworkServer.active);
         Assert.Equal(drawn, SaveManager.Current.GetString("PlayerName", ""));
+        string options = File.ReadAllText(Path.Combine(Application.persistentDataPath, "Options.xml"));
+        Assert.Contains("k=\"GamePlayLanguage\">ko-KR<", options);
+        Assert.Contains("k=\"DataCollectionAgreement\">True<", options);
+        Assert.Contains("k=\"Photosensitive_NeverShowAgain\">True<", options);
         Assert.Empty(errors);
     }
 

@@ -83,19 +83,19 @@ public class GameDataLoader : MonoBehaviour
 
         TopdownRigidbody.Initialize();
 
-        // 딱히 트렌스포옴을 및에다가 둘필요는 잖아?
+        // The pools' instances sit under this kept loader, so they live across scene loads as long as it does.
         GameObject silhouetteFxOrigin = Resources.Load<GameObject>("FXSilhouette/SilhouetteFx");
         SilhouetteFx.Pool = new SingleObjectPoolingFactory<SilhouetteFx>();
-        // Single-prefab pools take one origin; the null argument is passed unchanged from here.
-        SilhouetteFx.Pool.Initialize(null, silhouetteFxOrigin);
+        // Single-prefab pools take one origin.
+        SilhouetteFx.Pool.Initialize(transform, silhouetteFxOrigin);
 
         GameObject fanaticFlameOrigin = Resources.Load<GameObject>("FanaticFlame/FanaticFlame");
         FanaticFlame.Pool = new SingleObjectPoolingFactory<FanaticFlame>();
-        FanaticFlame.Pool.Initialize(null, fanaticFlameOrigin);
+        FanaticFlame.Pool.Initialize(transform, fanaticFlameOrigin);
 
         GameObject scrollOrigin = Resources.Load<GameObject>("Scroll");
         Scroll.Pool = new SingleObjectPoolingFactory<Scroll>();
-        Scroll.Pool.Initialize(null, scrollOrigin);
+        Scroll.Pool.Initialize(transform, scrollOrigin);
 
         // Every prefab in the Magic resources folder becomes a spawnable skill.
         GameObject[] magicOrigins = Resources.LoadAll<GameObject>("Magic");
@@ -114,15 +114,15 @@ public class GameDataLoader : MonoBehaviour
         SpriteFx.Pool = new ObjectPoolingFactory<SpriteFx>();
         // "EmptyFx" is passed with the FX prefabs, while FireSpark and ParticleFx pass an empty
         // string.
-        SpriteFx.Pool.Initialize(null, spriteFxOrigins, "EmptyFx");
+        SpriteFx.Pool.Initialize(transform, spriteFxOrigins, "EmptyFx");
 
         GameObject[] fireSparkOrigins = Resources.LoadAll<GameObject>("FireSpark");
         FireSpark.Pool = new ObjectPoolingFactory<FireSpark>();
-        FireSpark.Pool.Initialize(null, fireSparkOrigins, "");
+        FireSpark.Pool.Initialize(transform, fireSparkOrigins, "");
 
         GameObject[] particleOrigins = Resources.LoadAll<GameObject>("FXParticle");
         ParticleFx.Pool = new ObjectPoolingFactory<ParticleFx>();
-        ParticleFx.Pool.Initialize(null, particleOrigins, "");
+        ParticleFx.Pool.Initialize(transform, particleOrigins, "");
 
         try
         {

@@ -151,6 +151,31 @@ public class CombatTests : GameTest
         Assert.Empty(errors);
     }
 
+    // The pools' instances live on under the kept game data loader through the run's scene and the title's again: the
+    // first hit of a run and of the next shows its blood, and the hit effect QQ's diamond explosion takes is there.
+    [Fact]
+    public void FirstHitOfEachRunShowsItsPooledEffects()
+    {
+        StartHost();
+        for (int run = 0; run < 2; run++)
+        {
+            if (run > 0)
+            {
+                Press("UI/Cancel");
+                Assert.True(GameStart.Click(GameStart.ButtonOf<UI_PausePanel>("TitleButton")));
+                Assert.True(GameStart.Click(GameStart.ButtonOf<UI_MessageBox_YesNo>("YesButton")));
+                Assert.True(GameStart.PressStart());
+                Assert.NotNull(GameStart.WaitForPlayer());
+            }
+            UnitAvatar victim = Summon("Slime", Player.transform.position + new Vector3(20, 0));
+            Tick(2);
+            Assert.Equal(EApplyDamageResult.Success, victim.ApplyDamage(Hit(Player, 10)));
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<ParticleFx>(), fx => fx.name == "Blood(Clone)");
+            Assert.NotNull(CombatManager.Instance.CreateBehaviourFx(Resources.Load<GameObject>("FX/CommonHitFx"), victim.transform.position, 0f));
+        }
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void TemporaryEnemiesAndDummiesCanBeHit()
     {

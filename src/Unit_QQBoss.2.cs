@@ -547,20 +547,10 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
     [ClientRpc]
     private void RpcCreateDiamondExplosionFx(Vector3[] cellPositions)
     {
-        if (diamondExplosionFxPrefab == null || cellPositions == null)
-            return;
-
-        foreach (Vector3 cellPosition in cellPositions)
-        {
-            float randomAngle = UnityEngine.Random.Range(0f, 360f);
-            GameObject fxObject = CombatManager.Instance.CreateBehaviourFx(
-                diamondExplosionFxPrefab,
-                cellPosition,
-                randomAngle
-            );
-            fxObject.transform.localScale = Vector3.one
-                * Mathf.Max(0f, diamondExplosionFxScale);
-        }
+        NetworkWriterPooled writer = NetworkWriterPool.Get();
+        GeneratedNetworkCode._Write_UnityEngine_002EVector3_005B_005D(writer, cellPositions);
+        SendRPCInternal("System.Void Unit_QQBoss::RpcCreateDiamondExplosionFx(UnityEngine.Vector3[])", -305886274, writer, 0, true);
+        NetworkWriterPool.Return(writer);
     }
 
     [ClientRpc]
@@ -569,37 +559,11 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
         float waitTime
     )
     {
-        if (AOEWarningFactory.instance == null || cellPositions == null)
-            return;
-
-        Vector2 areaSize = new Vector2(
-            diamondExplosionTileSystemScale.x * 32f,
-            diamondExplosionTileSystemScale.y * 32f
-        );
-
-        foreach (Vector3 cellPosition in cellPositions)
-        {
-            AOEWarningFactory warning = AOEWarningFactory.CreateAOEWarning(
-                cellPosition,
-                Color.red,
-                30f,
-                waitTime,
-                "P_Warning_Circle_Unseen",
-                "",
-                "P_Warning_Circle_Emerging",
-                "",
-                new Vector3(0.5f, 0.5f, 1),
-                1f,
-                areaSize,
-                Vector2.zero,
-                null
-            );
-            warning.OnWarningEnd_.AddListener(() =>
-            {
-                warning.CreateEndFx(areaSize);
-                warning.Die();
-            });
-        }
+        NetworkWriterPooled writer = NetworkWriterPool.Get();
+        GeneratedNetworkCode._Write_UnityEngine_002EVector3_005B_005D(writer, cellPositions);
+        writer.WriteFloat(waitTime);
+        SendRPCInternal("System.Void Unit_QQBoss::RpcCreateDiamondExplosionWarning(UnityEngine.Vector3[],System.Single)", -926816789, writer, 0, true);
+        NetworkWriterPool.Return(writer);
     }
 
     [Server]

@@ -30,10 +30,6 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
     [Header("Diamond Explosion")]
     [Tooltip("폭발 Fx 생성 후 경고 표시까지 시간")]
     public float diamondExplosionActivationDelay = 0.25f;
-    [Tooltip("폭발 Fx 크기 배율")]
-    public float diamondExplosionFxScale = 1f;
-    [Tooltip("셀 하나의 경고 크기(타일 단위, 32px = 1)")]
-    public Vector2 diamondExplosionTileSystemScale = new Vector2(1.5f, 0.75f);
 
     [Header("Power Crystal Success Attack")]
     [Tooltip("성공 공격 한 발의 타원 크기(가로, 세로 지름)")]

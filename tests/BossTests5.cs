@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Mirror;
 using UnityEngine;
 using Xunit;
 using static CombatTests;
@@ -88,6 +89,27 @@ public class BossTests5 : GameTest
         Assert.True(qqqSpawner.IsBossBattleInProgress);
         Assert.True(qqqSpawner.playerPrevent);
         Assert.IsType<Unit_QQQBoss>(qqqSpawner.bossObject);
+        Assert.Empty(errors);
+    }
+
+    // The diamond explosion's effects and warning tiles go out as remote calls (the player healed after each hit, so
+    // it lasts until the pattern comes): a joined client is sent both, and the host's own client draws the tiles once
+    // they reach it.
+    [Fact]
+    public void QQBossDiamondExplosionReachesEveryClient()
+    {
+        LocalTransport transport = null;
+        int client = 0;
+        BossTests.EnterBossFight("Boss_QQBoss", () => client = NetworkTests.Join(transport = (LocalTransport)Transport.active));
+        Player.OnDamagedServerside += _ => Player.HealPercent(100);
+        TickUntil(() => Object.FindObjectsByType<UI_AOEWarning_QTempleTile>(FindObjectsSortMode.None).Length > 0, 60 * 30);
+
+        Assert.NotEmpty(Object.FindObjectsByType<UI_AOEWarning_QTempleTile>(FindObjectsSortMode.None));
+        foreach (string call in new[] { "RpcCreateDiamondExplosionFx(UnityEngine.Vector3[])", "RpcCreateDiamondExplosionWarning(UnityEngine.Vector3[],System.Single)" })
+        {
+            ushort hash = (ushort)("System.Void Unit_QQBoss::" + call).GetStableHashCode();
+            Assert.Contains(transport.ReceivedMessages<RpcMessage>(client), m => m.functionHash == hash);
+        }
         Assert.Empty(errors);
     }
 }

@@ -1,58 +1,16 @@
-using System.Collections.Generic;
-using FMODUnity;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 /// <summary>
 /// Makes the attack warnings on the ground. The static CreateAoe_* calls take a warning of the
 /// right kind from the UI pool and set it up; positions and sizes are in world units (16 pixels a
-/// unit on the ground UI). An instance is also a self-timed generic warning (CreateAOEWarning):
-/// it plays its start effect, counts down and raises OnWarningEnd_.
+/// unit on the ground UI).
 /// </summary>
 public class AOEWarningFactory : MonoBehaviour
 {
     public const float PixelsPerUnit = 16f;
 
-    public static AOEWarningFactory instance;
-
     public static Color HostileWarningColor = new Color(1f, 0.1f, 0.1f, 0.5f);
-
-    [Header("Generic Warning")]
-    public UnityEvent OnWarningEnd_ = new UnityEvent();
-    public Color color = Color.red;
-    public float angle;
-    public float duration;
-    public string startFxName = "";
-    public string startSound = "";
-    public string endFxName = "";
-    public string endSound = "";
-    public Vector3 fxScale = Vector3.one;
-    public float fxSpeed = 1f;
-    public Vector2 areaSize;
-    public Vector2 offset;
-
-    private float elapsed;
-    private bool ended;
-    private bool isGenericWarning;
-    private SpriteFx startFx;
-
-    private void Awake()
-    {
-        // The scene's factory object; generic warnings made by CreateAOEWarning don't replace it.
-        if (!instance && !isGenericWarning)
-        {
-            instance = this;
-        }
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
 
     #region Pooled warnings
 
@@ -216,123 +174,6 @@ public class AOEWarningFactory : MonoBehaviour
         go.transform.position = position;
         warning.OnSpawn();
         return warning;
-    }
-
-    #endregion
-
-    #region Generic warning
-
-    /// <summary>
-    /// A self-timed warning at a point: plays its start effect and sound, and after the duration
-    /// raises OnWarningEnd_ (the caller then usually calls CreateEndFx and Die).
-    /// </summary>
-    public static AOEWarningFactory CreateAOEWarning(Vector3 position, Color color, float angle, float duration, string startFxName, string startSound, string endFxName, string endSound, Vector3 fxScale, float fxSpeed, Vector2 areaSize, Vector2 offset, Transform parent)
-    {
-        GameObject go = new GameObject("AOEWarning");
-        go.SetActive(false);
-
-        if (parent)
-        {
-            go.transform.SetParent(parent, false);
-        }
-        go.transform.position = position + (Vector3)offset;
-
-        // The scene's factory stays the instance, whenever this one's Awake runs.
-        AOEWarningFactory sceneFactory = instance;
-        AOEWarningFactory warning = go.AddComponent<AOEWarningFactory>();
-        warning.isGenericWarning = true;
-        instance = sceneFactory;
-        warning.color = color;
-        warning.angle = angle;
-        warning.duration = duration;
-        warning.startFxName = startFxName ?? "";
-        warning.startSound = startSound ?? "";
-        warning.endFxName = endFxName ?? "";
-        warning.endSound = endSound ?? "";
-        warning.fxScale = fxScale;
-        warning.fxSpeed = fxSpeed;
-        warning.areaSize = areaSize;
-        warning.offset = offset;
-
-        go.SetActive(true);
-        warning.Begin();
-        return warning;
-    }
-
-    private void Begin()
-    {
-        elapsed = 0f;
-        ended = false;
-
-        startFx = SpawnFx(startFxName);
-        if (!string.IsNullOrEmpty(startSound))
-        {
-            RuntimeManager.PlayOneShot(startSound, transform.position);
-        }
-    }
-
-    private void Update()
-    {
-        if (!isGenericWarning || ended)
-        {
-            return;
-        }
-
-        elapsed += Time.deltaTime;
-        if (elapsed >= duration)
-        {
-            ended = true;
-            OnWarningEnd_?.Invoke();
-        }
-    }
-
-    private SpriteFx SpawnFx(string fxName)
-    {
-        if (string.IsNullOrEmpty(fxName) || SpriteFx.Pool == null)
-        {
-            return null;
-        }
-
-        SpriteFx fx = SpriteFx.Pool.Spawn(fxName, transform.position, gameObject);
-        if (fx)
-        {
-            fx.SetScale(fxScale);
-            fx.SetRotation(new Vector3(0f, 0f, angle));
-            fx.animationSpeed = fxSpeed;
-        }
-        return fx;
-    }
-
-    /// <summary>
-    /// Plays the end effect and sound, scaled to the area when one is given (area in pixels of
-    /// the 32-pixel tile grid).
-    /// </summary>
-    public void CreateEndFx(Vector2 area)
-    {
-        SpriteFx fx = SpawnFx(endFxName);
-        if (fx && area.x > 0f && area.y > 0f)
-        {
-            fx.SetScale(new Vector3(fxScale.x * area.x / 32f, fxScale.y * area.y / 32f, fxScale.z));
-        }
-        if (!string.IsNullOrEmpty(endSound))
-        {
-            RuntimeManager.PlayOneShot(endSound, transform.position);
-        }
-    }
-
-    /// <summary>
-    /// Ends the warning: its start effect goes and the object is destroyed.
-    /// </summary>
-    public void Die()
-    {
-        if (startFx && startFx.IsSpawned)
-        {
-            startFx.Despawn();
-        }
-        startFx = null;
-        ended = true;
-        OnWarningEnd_.RemoveAllListeners();
-        Destroy(gameObject);
     }
 
     #endregion

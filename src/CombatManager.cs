@@ -314,22 +314,6 @@ public class CombatManager : MonoBehaviour
         return Color.white;
     }
 
-    /// <summary>
-    /// Spawns a pooled sprite effect at the position, turned by angle degrees, and returns its
-    /// object so the caller can scale it.
-    /// </summary>
-    public GameObject CreateBehaviourFx(GameObject fxPrefab, Vector3 position, float angle)
-    {
-        SpriteFx fx = SpriteFx.Pool.Spawn(fxPrefab, position, null);
-        if (!fx)
-        {
-            return null;
-        }
-
-        fx.SetRotation(new Vector3(0f, 0f, angle));
-        return fx.gameObject;
-    }
-
     public bool CheckAttackWarningVisible(UnitAvatar avatar)
     {
         return ContainsAttackableFaction(avatar.GetHostileFactionLayers(EDamageFromType.None), CurrentPlayer.faction);

@@ -171,7 +171,7 @@ public class CombatTests : GameTest
             Tick(2);
             Assert.Equal(EApplyDamageResult.Success, victim.ApplyDamage(Hit(Player, 10)));
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<ParticleFx>(), fx => fx.name == "Blood(Clone)");
-            Assert.NotNull(CombatManager.Instance.CreateBehaviourFx(Resources.Load<GameObject>("FX/CommonHitFx"), victim.transform.position, 0f));
+            Assert.True(SpriteFx.Pool.Spawn("CommonHitFx", victim.transform.position));
         }
         Assert.Empty(errors);
     }

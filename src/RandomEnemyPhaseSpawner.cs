@@ -399,11 +399,12 @@ public class RandomEnemyPhaseSpawner : NetworkAreaProp, IRandomID
                 if(observer)
                 {
                     // The client clamps the observer once on entering the area and releases it
-                    // when the prevent flag drops or the observer dies.
-                    if (playerPrevent && !observer.IsDead)
+                    // when the prevent flag drops, the observer dies or a move the game makes (a
+                    // travel, a teleport) takes it out of the area: walking out is what the clamp stops.
+                    Vector3 pos = observer.transform.position;
+                    if (playerPrevent && !observer.IsDead && pos.x >= detectArea_lb.x && pos.y >= detectArea_lb.y && pos.x <= detectArea_rt.x && pos.y <= detectArea_rt.y)
                     {
-                        Vector3 pos = observer.transform.position;
-                        if (pos.x >= detectArea_lb.x && pos.y >= detectArea_lb.y && pos.x <= detectArea_rt.x && pos.y <= detectArea_rt.y && !hasPlayerPrevented)
+                        if (!hasPlayerPrevented)
                         {
                             observer.TopdownRigidbody.PreventPosition(1, detectArea_lb + new Vector2(1.125f, 1.125f), detectArea_rt - new Vector2(1.125f, 1.125f));
                             hasPlayerPrevented = true;

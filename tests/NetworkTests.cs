@@ -306,6 +306,47 @@ public class NetworkTests : GameTest
         Assert.Empty(errors);
     }
 
+    // A combat room's fight holds a joined player from walking out, not from the game's own move: the host's pick of
+    // the next floor on the world map takes the held player along, and the old floor is released.
+    [Fact]
+    public void JoinedPlayerHeldInACombatRoomIsTakenAlongToTheNextFloor()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        string folder = Path.Combine(Environment.GetEnvironmentVariable("GAME_SAVE_DIR"), "second-player");
+        RunStart(folder, 0, "", ":quit\n").WaitForExit(60000);
+        (Process joined, Func<string> Output, PlayerAvatar guest) = JoinByAddress(folder);
+        using Process second = joined;
+        void TickBothUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 60 * 60 && !done(); i++, System.Threading.Thread.Sleep(16))
+            {
+                second.StandardInput.WriteLine(":tick 2");
+                Tick(2);
+            }
+        }
+        DungeonManager.Instance.LoadStageAndMove("Prologue_Depths");
+        FloorData[] battles = DungeonManager.Instance.generatedFloors.Values.Where(f => f.name == "Depths_Battle").ToArray();
+        TickBothUntil(() => guest.currentFloorGuid == Player.currentFloorGuid && Output().Contains("OnFloorRenderFinalized : " + guest.currentFloorGuid));
+        Player.MoveFloorViaWorldmap(battles[0].guid, true, "FLOORSTARTING");
+        TickBothUntil(() => guest.currentFloorGuid == battles[0].guid && Output().Contains("OnFloorRenderFinalized : " + battles[0].guid));
+        FloorGenerator held = FloorGenerator.FindByGuid(battles[0].guid);
+        RandomEnemyPhaseSpawner room = UnityEngine.Object.FindObjectsOfType<RandomEnemyPhaseSpawner>().First(s => s.spawnPhases.ambush);
+        guest.ReqSetPosition((room.detectArea_lb + room.detectArea_rt) / 2f, true);
+        TickBothUntil(() => guest.IsInBattle);
+
+        Player.MoveFloorViaWorldmap(battles[1].guid, true, "FLOORSTARTING");
+        TickBothUntil(() => guest.currentFloorGuid == battles[1].guid && !held);
+        Vector3 start = FloorGenerator.FindByGuid(battles[1].guid).FindSpawnPoint("FLOORSTARTING").SpawnPoint;
+        // the joined start's own position reaches the host
+        TickBothUntil(() => Vector3.Distance(start, guest.transform.position) < 2f);
+        second.StandardInput.WriteLine(":quit");
+        second.WaitForExit(30000);
+
+        Assert.False(held);
+        Assert.InRange(Vector3.Distance(start, guest.transform.position), 0f, 2f);
+    }
+
     /// <summary>A second start (its profile in the folder) joins the host by address, while the host runs its frames (each
     /// start ticks on its own) until it has joined and its player stands on a floor; output gives what it wrote so far.</summary>
     static (Process second, Func<string> output, PlayerAvatar guest) JoinByAddress(string folder)

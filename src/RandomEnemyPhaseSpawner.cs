@@ -144,6 +144,12 @@ public class RandomEnemyPhaseSpawner : NetworkAreaProp, IRandomID
             if(observer)
                 observer.TopdownRigidbody.ResetPreventPosition(1);
         }
+
+        // Challengers still in the fight when its floor is released (the host took everyone on) leave it too.
+        if (NetworkServer.active)
+            foreach (var challenger in challengers)
+                if (challenger)
+                    challenger.StopBattle();
         
         // Drops subscribers so they are not kept alive by this object.
         OnClear = null;

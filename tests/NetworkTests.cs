@@ -307,7 +307,7 @@ public class NetworkTests : GameTest
     }
 
     // A combat room's fight holds a joined player from walking out, not from the game's own move: the host's pick of
-    // the next floor on the world map takes the held player along, and the old floor is released.
+    // the next floor on the world map takes the held player along, out of the fight, and the old floor is released.
     [Fact]
     public void JoinedPlayerHeldInACombatRoomIsTakenAlongToTheNextFloor()
     {
@@ -345,6 +345,7 @@ public class NetworkTests : GameTest
 
         Assert.False(held);
         Assert.InRange(Vector3.Distance(start, guest.transform.position), 0f, 2f);
+        Assert.False(guest.IsInBattle);
     }
 
     /// <summary>A second start (its profile in the folder) joins the host by address, while the host runs its frames (each

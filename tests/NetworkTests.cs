@@ -283,20 +283,12 @@ public class NetworkTests : GameTest
     [Fact]
     public void JoinedStartReachesADungeonFloorWithNoOtherVersionBox()
     {
-        StartHost();
-        NpcTests.StartChapterOne();
-        string folder = Path.Combine(Environment.GetEnvironmentVariable("GAME_SAVE_DIR"), "second-player");
-        RunStart(folder, 0, "", ":quit\n").WaitForExit(60000);
-        (Process joined, Func<string> Output, PlayerAvatar guest) = JoinByAddress(folder);
+        (Process joined, Func<string> Output, PlayerAvatar guest) = JoinedInChapterOne();
         using Process second = joined;
         string multiZone = guest.currentFloorGuid;
 
         DungeonManager.Instance.LoadStageAndMove("Chapter1_Lair");
-        for (int i = 0; i < 60 * 60 && (guest.currentFloorGuid == multiZone || !Output().Contains("OnFloorRenderFinalized : " + guest.currentFloorGuid)); i++, System.Threading.Thread.Sleep(16))
-        {
-            second.StandardInput.WriteLine(":tick 2");
-            Tick(2);
-        }
+        TickBothUntil(second, () => guest.currentFloorGuid != multiZone && Output().Contains("OnFloorRenderFinalized : " + guest.currentFloorGuid));
         second.StandardInput.WriteLine(":print ui");
         second.StandardInput.WriteLine(":quit");
         second.WaitForExit(30000);
@@ -311,41 +303,49 @@ public class NetworkTests : GameTest
     [Fact]
     public void JoinedPlayerHeldInACombatRoomIsTakenAlongToTheNextFloor()
     {
-        StartHost();
-        NpcTests.StartChapterOne();
-        string folder = Path.Combine(Environment.GetEnvironmentVariable("GAME_SAVE_DIR"), "second-player");
-        RunStart(folder, 0, "", ":quit\n").WaitForExit(60000);
-        (Process joined, Func<string> Output, PlayerAvatar guest) = JoinByAddress(folder);
+        (Process joined, Func<string> Output, PlayerAvatar guest) = JoinedInChapterOne();
         using Process second = joined;
-        void TickBothUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 60 * 60 && !done(); i++, System.Threading.Thread.Sleep(16))
-            {
-                second.StandardInput.WriteLine(":tick 2");
-                Tick(2);
-            }
-        }
         DungeonManager.Instance.LoadStageAndMove("Prologue_Depths");
         FloorData[] battles = DungeonManager.Instance.generatedFloors.Values.Where(f => f.name == "Depths_Battle").ToArray();
-        TickBothUntil(() => guest.currentFloorGuid == Player.currentFloorGuid && Output().Contains("OnFloorRenderFinalized : " + guest.currentFloorGuid));
+        TickBothUntil(second, () => guest.currentFloorGuid == Player.currentFloorGuid && Output().Contains("OnFloorRenderFinalized : " + guest.currentFloorGuid));
         Player.MoveFloorViaWorldmap(battles[0].guid, true, "FLOORSTARTING");
-        TickBothUntil(() => guest.currentFloorGuid == battles[0].guid && Output().Contains("OnFloorRenderFinalized : " + battles[0].guid));
+        TickBothUntil(second, () => guest.currentFloorGuid == battles[0].guid && Output().Contains("OnFloorRenderFinalized : " + battles[0].guid));
         FloorGenerator held = FloorGenerator.FindByGuid(battles[0].guid);
         RandomEnemyPhaseSpawner room = UnityEngine.Object.FindObjectsOfType<RandomEnemyPhaseSpawner>().First(s => s.spawnPhases.ambush);
         guest.ReqSetPosition((room.detectArea_lb + room.detectArea_rt) / 2f, true);
-        TickBothUntil(() => guest.IsInBattle);
+        TickBothUntil(second, () => guest.IsInBattle);
 
         Player.MoveFloorViaWorldmap(battles[1].guid, true, "FLOORSTARTING");
-        TickBothUntil(() => guest.currentFloorGuid == battles[1].guid && !held);
+        TickBothUntil(second, () => guest.currentFloorGuid == battles[1].guid && !held);
         Vector3 start = FloorGenerator.FindByGuid(battles[1].guid).FindSpawnPoint("FLOORSTARTING").SpawnPoint;
         // the joined start's own position reaches the host
-        TickBothUntil(() => Vector3.Distance(start, guest.transform.position) < 2f);
+        TickBothUntil(second, () => Vector3.Distance(start, guest.transform.position) < 2f);
         second.StandardInput.WriteLine(":quit");
         second.WaitForExit(30000);
 
         Assert.False(held);
         Assert.InRange(Vector3.Distance(start, guest.transform.position), 0f, 2f);
         Assert.False(guest.IsInBattle);
+    }
+
+    /// <summary>The host in the first chapter, and a second start, its profile made first, joined by address.</summary>
+    static (Process second, Func<string> output, PlayerAvatar guest) JoinedInChapterOne()
+    {
+        StartHost();
+        NpcTests.StartChapterOne();
+        string folder = Path.Combine(Environment.GetEnvironmentVariable("GAME_SAVE_DIR"), "second-player");
+        RunStart(folder, 0, "", ":quit\n").WaitForExit(60000);
+        return JoinByAddress(folder);
+    }
+
+    /// <summary>Both starts run their frames (each ticks on its own) until done holds, for a minute at most.</summary>
+    static void TickBothUntil(Process second, Func<bool> done)
+    {
+        for (int i = 0; i < 60 * 60 && !done(); i++, System.Threading.Thread.Sleep(16))
+        {
+            second.StandardInput.WriteLine(":tick 2");
+            Tick(2);
+        }
     }
 
     /// <summary>A second start (its profile in the folder) joins the host by address, while the host runs its frames (each

@@ -455,6 +455,20 @@ public class NetworkTests : GameTest
         Assert.Equal(0.5f, charm.GetCooldownRatio(), 2);
     }
 
+    // Where no server runs (as on a joined client) the weaved [ServerCallback]/[Server] checks keep the server's
+    // logic from running: the QQ boss's mouse orb, with no owner there, is not ended by the client itself (no
+    // RPC sent without a server), it stays shown until the server destroys it.
+    [Fact]
+    public void QQBossMouseOrbRunsNoServerLogicWithoutAServer()
+    {
+        BuildOnlineScene();
+        QQBossMouseOrb orb = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("QQBoss/QQBossMouseOrb")).GetComponent<QQBossMouseOrb>();
+        Tick(5);
+
+        Assert.True(orb.spriteRenderer.enabled);
+        Assert.Empty(errors);
+    }
+
     // A joined client's command that throws on the server (a weapon this host does not have) is caught as Mirror
     // catches it and the connection kept; with the player's consent the line it logs becomes a disconnect report.
     [Fact]

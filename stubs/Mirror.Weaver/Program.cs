@@ -1,6 +1,7 @@
 // Stand-in for Mirror's weaver. Every `stfld` of a [SyncVar] field becomes a call of its `Network<field>` setter,
 // or of NetworkBehaviour.GeneratedSyncVarSetter_Field where the class has none, so the dirty bit is set and the hook
-// runs, as in Unity; then the remote calls (RemoteCalls.cs) and the SyncVars' serialization (SyncVars.cs).
+// runs, as in Unity; then the remote calls (RemoteCalls.cs), the SyncVars' serialization (SyncVars.cs) and the
+// [Server]/[Client] checks (Guards.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,11 +30,11 @@ namespace Mirror.Weaver
                 {
                     try
                     {
-                        (int setters, int fieldSetters, int calls, int serialized) = WeaveFile(path, args.Skip(1));
+                        (int setters, int fieldSetters, int calls, int serialized, int guards) = WeaveFile(path, args.Skip(1));
                         int woven = setters + fieldSetters;
                         Console.WriteLine($"Mirror.Weaver: {Path.GetFileName(path)}: {woven} SyncVar writes woven"
                             + (woven == 0 ? " (none left to weave)" : $" ({setters} to Network<field> setters, {fieldSetters} to GeneratedSyncVarSetter_Field)")
-                            + $", {calls} commands and RPCs, SyncVar serialization for {serialized} classes");
+                            + $", {calls} commands and RPCs, SyncVar serialization for {serialized} classes, {guards} [Server]/[Client] checks");
                         return 0;
                     }
                     catch (Exception e) when (attempt < 3 && (e is IOException || e is BadImageFormatException || e is SymbolsNotMatchingException))
@@ -51,8 +52,8 @@ namespace Mirror.Weaver
         }
 
         /// <summary>Weaves the assembly at PATH and its .pdb in place; returns how many writes were woven (both kinds),
-        /// how many remote calls and how many classes' SyncVar serialization.</summary>
-        private static (int, int, int, int) WeaveFile(string path, IEnumerable<string> referenceDirs)
+        /// how many remote calls, how many classes' SyncVar serialization and how many [Server]/[Client] checks.</summary>
+        private static (int, int, int, int, int) WeaveFile(string path, IEnumerable<string> referenceDirs)
         {
             string pdbPath = Path.ChangeExtension(path, ".pdb");
             bool hasPdb = File.Exists(pdbPath);
@@ -78,8 +79,8 @@ namespace Mirror.Weaver
             using ModuleDefinition module = ModuleDefinition.ReadModule(dll, readerParameters);
 
             (int setters, int fieldSetters) writes = Weave(module);
-            (int, int, int, int) woven = (writes.setters, writes.fieldSetters, RemoteCalls.Weave(module), SyncVars.Weave(module));
-            if (woven.Item1 + woven.Item2 + woven.Item3 + woven.Item4 == 0)
+            (int, int, int, int, int) woven = (writes.setters, writes.fieldSetters, RemoteCalls.Weave(module), SyncVars.Weave(module), Guards.Weave(module));
+            if (woven.Item1 + woven.Item2 + woven.Item3 + woven.Item4 + woven.Item5 == 0)
             {
                 return woven;
             }

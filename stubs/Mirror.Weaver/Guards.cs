@@ -14,7 +14,7 @@ namespace Mirror.Weaver
         /// <summary>Weaves the check into every method of the module that has one of the attributes; returns how many.</summary>
         internal static int Weave(ModuleDefinition module)
         {
-            MethodReference serverActive = null, clientActive = null, logWarning = null;
+            RemoteCalls.Mirror mirror = null;
             int woven = 0;
             foreach (TypeDefinition type in module.GetTypes())
             {
@@ -26,17 +26,10 @@ namespace Mirror.Weaver
                     {
                         continue;
                     }
-                    if (logWarning == null)
-                    {
-                        ModuleDefinition stubs = Program.Resolve(method.CustomAttributes.First(a => a.AttributeType.FullName == name).AttributeType).Module;
-                        MethodReference Active(string typeName) => module.ImportReference(stubs.GetType(typeName).Properties.First(p => p.Name == "active").GetMethod);
-                        serverActive = Active("Mirror.NetworkServer");
-                        clientActive = Active("Mirror.NetworkClient");
-                        logWarning = module.ImportReference(stubs.GetType("UnityEngine.Debug").Methods.First(m => m.Name == "LogWarning"
-                            && m.Parameters.Count == 1 && m.Parameters[0].ParameterType.FullName == "System.Object"));
-                    }
+                    mirror = mirror ?? RemoteCalls.Import(module, Program.Resolve(method.CustomAttributes.First(a => a.AttributeType.FullName == name)
+                        .AttributeType).Module.GetType("Mirror.NetworkBehaviour"));
                     bool server = name.StartsWith("Mirror.Server");
-                    MethodReference active = server ? serverActive : clientActive;
+                    MethodReference active = server ? mirror.serverActive : mirror.clientActive;
                     Instruction run = method.Body.Instructions[0];
                     if (run.Operand is MethodReference called && called.FullName == active.FullName && run.Next?.OpCode.FlowControl == FlowControl.Cond_Branch)
                     {
@@ -50,7 +43,7 @@ namespace Mirror.Weaver
                     {
                         string side = server ? "Server" : "Client";
                         il.InsertBefore(run, il.Create(OpCodes.Ldstr, $"[{side}] function '{method.FullName}' called when {side.ToLower()} was not active"));
-                        il.InsertBefore(run, il.Create(OpCodes.Call, logWarning));
+                        il.InsertBefore(run, il.Create(OpCodes.Call, mirror.logWarning));
                     }
                     if (method.ReturnType.FullName != "System.Void")
                     {

@@ -22,7 +22,7 @@ namespace Mirror.Weaver
         }
 
         /// <summary>The stand-in's types and methods the woven code calls, imported into the module.</summary>
-        sealed class Mirror
+        internal sealed class Mirror
         {
             public ModuleDefinition module;
             public TypeDefinition networkBehaviour;
@@ -37,6 +37,7 @@ namespace Mirror.Weaver
             public MethodReference serverActive;
             public MethodReference clientActive;
             public MethodReference logError;
+            public MethodReference logWarning;
             public MethodReference registerCommand;
             public MethodReference registerRpc;
             public MethodReference delegateCtor;
@@ -380,7 +381,7 @@ namespace Mirror.Weaver
             return fallback;
         }
 
-        static Mirror Import(ModuleDefinition module, TypeDefinition networkBehaviour)
+        internal static Mirror Import(ModuleDefinition module, TypeDefinition networkBehaviour)
         {
             ModuleDefinition stubs = networkBehaviour.Module;
             TypeDefinition Type(string name) => stubs.GetType(name) ?? throw new System.InvalidOperationException("no " + name + " in " + stubs.Name);
@@ -407,6 +408,8 @@ namespace Mirror.Weaver
                 serverActive = module.ImportReference(Type("Mirror.NetworkServer").Properties.First(p => p.Name == "active").GetMethod),
                 clientActive = module.ImportReference(Type("Mirror.NetworkClient").Properties.First(p => p.Name == "active").GetMethod),
                 logError = module.ImportReference(Type("UnityEngine.Debug").Methods.First(m => m.Name == "LogError" && m.Parameters.Count == 1
+                    && m.Parameters[0].ParameterType.FullName == "System.Object")),
+                logWarning = module.ImportReference(Type("UnityEngine.Debug").Methods.First(m => m.Name == "LogWarning" && m.Parameters.Count == 1
                     && m.Parameters[0].ParameterType.FullName == "System.Object")),
                 registerCommand = module.ImportReference(Method("Mirror.RemoteCalls.RemoteProcedureCalls", "RegisterCommand", 4)),
                 registerRpc = module.ImportReference(Method("Mirror.RemoteCalls.RemoteProcedureCalls", "RegisterRpc", 3)),

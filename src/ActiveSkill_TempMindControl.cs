@@ -22,7 +22,7 @@ public class ActiveSkill_TempMindControl : ActiveSkill
 			{
 				var unit = hitResult.transform.GetComponent<UnitAvatar>();
 				// Same-faction units are skipped, and the search stops at the first hostile one.
-				if (unit.faction != NetworkCaster.faction)
+				if (unit != null && unit.faction != NetworkCaster.faction)
 				{
 					unit.ApplyBuff(mindControlBuffPrefab);
 					break; // only one unit can be mind-controlled

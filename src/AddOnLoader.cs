@@ -202,8 +202,18 @@ public static class AddOnLoader
             Debug.LogWarning($"[AddOnLoader] '{metadata.modName}' — entryClass '{metadata.entryClass}' 없음. 자동 탐색.");
         }
 
-        // GetTypes can throw if some types in the assembly cannot load; nothing here catches that.
-        return assembly.GetTypes().FirstOrDefault(t => t.IsSubclassOf(typeof(BratavexModBase)) && !t.IsAbstract);
+        // GetTypes can throw if some types in the assembly cannot load; the types that did load are
+        // still searched.
+        System.Type[] types;
+        try
+        {
+            types = assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException e)
+        {
+            types = e.Types.Where(t => t != null).ToArray();
+        }
+        return types.FirstOrDefault(t => t.IsSubclassOf(typeof(BratavexModBase)) && !t.IsAbstract);
     }
 
     private static BratavexModBase CreateAndLoad(System.Type modType, AddOnMetadata metadata)

@@ -132,11 +132,12 @@ public class Anvil :
 
     EnhancementMetadata GetRandomEnhancement(System.Random random, WeaponEntity weapon, System.Collections.Generic.IEnumerable<WeaponEntity> alreadyList)
     {
-        // The database entries are only read when the pool is empty, and the exclusion list only
-        // applies on that refill.
+        // Entries that do not belong to this weapon are dropped first; the pool is only refilled
+        // when it is empty, and the exclusion list only applies on that refill.
+        List<EnhancementMetadata> list = WeaponDatabase.GetWeaponEnhancements(weapon.id);
+        candidates.RemoveAll(c => list == null || !list.Contains(c));
         if (candidates.Count == 0)
         {
-            List<EnhancementMetadata> list = WeaponDatabase.GetWeaponEnhancements(weapon.id);
             if (list != null)
             {
                 foreach (var roll in list)

@@ -84,6 +84,7 @@ public class AskardSummonTrigger : NetworkBehaviour
         this.damage = damage;
         this.target = target;
         this.moveAngle = startAngle;
+        this.curHomingAngleSpeed = homingAngleSpeed;
 
         RpcTriggerSummonPlayCreateSound();
     }

@@ -123,7 +123,15 @@ public class BossRewardSpawner : NetworkBehaviour, IRandomID
             return;
         }
 
-        reward.isSelected = true;
+        int rewardListIndex = generatedRewards.IndexOf(reward);
+        reward = new GeneratedRewardInfo()
+        {
+            id = reward.id,
+            rewardName = reward.rewardName,
+            playerIndex = reward.playerIndex,
+            isSelected = true,
+        };
+        generatedRewards[rewardListIndex] = reward;
 
         if (!acquiredRewardEachPlayer.ContainsKey(playerIndex))
         {

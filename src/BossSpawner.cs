@@ -1505,6 +1505,7 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 	[Server]
 	void ServerEndPhaseChange()
 	{
+		isCheckingSkipOnBossPhaseChange = false;
 		RpcPhaseChangeEnd();
 	}
 

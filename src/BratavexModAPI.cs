@@ -196,7 +196,7 @@ public static class BratavexModAPI
 
     internal static void ClearAll()
     {
-        // OnLoadPropDatabase and OnGetDebuff are not reset here, so their subscribers survive
+        // Every event is reset here, so no subscriber survives
         // ClearAll.
         OnLoadMiracleDatabase   = null;
         OnLoadWeaponDatabase    = null;
@@ -205,10 +205,12 @@ public static class BratavexModAPI
         OnLoadKeywordDatabase   = null;
         OnLoadPassiveDatabase   = null;
         OnLoadCostumeDatabase   = null;
+        OnLoadPropDatabase      = null;
         OnAllDatabasesReady     = null;
         OnLocalizationReady     = null;
         OnFloorAllocatedServerside = null;
         OnFloorAllocatedClientside = null;
         OnPlayerEvade           = null;
+        OnGetDebuff             = null;
     }
 }

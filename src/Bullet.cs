@@ -313,7 +313,7 @@ public class Bullet : ProjectileBase
                         }
 
                         // 적 팩션이 아니라면 무시한다.
-                        if(!CombatManager.ContainsAttackableFaction(NetworkOwner.GetHostileFactionLayers(EDamageFromType.None), target.faction))
+                        if(!NetworkOwner || !CombatManager.ContainsAttackableFaction(NetworkOwner.GetHostileFactionLayers(EDamageFromType.None), target.faction))
                         {
                             continue;
                         }
@@ -399,7 +399,7 @@ public class Bullet : ProjectileBase
 					
 					for (int i = 0; i < hitNum; i++)
 					{
-						if (MoveModule.ValidateCollision(cachedColliders[i]))
+						if (!MoveModule || MoveModule.ValidateCollision(cachedColliders[i]))
 						{
 							hited |= AttackOnServer(cachedColliders[i].transform);
 						}

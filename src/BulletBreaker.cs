@@ -32,7 +32,7 @@ public class BulletBreaker : NetworkBehaviour
         {
             if (hits[i] == null || hits[i].transform == transform)
             {
-                break;
+                continue;
             }
 
             Bullet bullet = hits[i].GetComponent<Bullet>();

@@ -68,8 +68,9 @@ public class BulletMoveModule_AccelerationVector3 : BulletMoveModule
             {
                 float homingAngle = BratavexUtility.GetAngleFromVector(Bullet.HomingTargetPos - transform.position);
                 // Homing turn speed grows with how far the acceleration has come: 0 at start
-                // speed, 1 at max speed. If start and max are equal this divides zero by zero.
-                float homingSpeedScale = Mathf.Abs((curSpeed - curStartSpeed) / (curMaxSpeed - curStartSpeed));
+                // speed, 1 at max speed. If start and max are equal the scale is 1.
+                float speedRange = curMaxSpeed - curStartSpeed;
+                float homingSpeedScale = speedRange != 0 ? Mathf.Abs((curSpeed - curStartSpeed) / speedRange) : 1;
                 if (ignoreHomingScaleBySpeed)
                 {
                     homingSpeedScale = 1;
@@ -114,7 +115,7 @@ public class BulletMoveModule_AccelerationVector3 : BulletMoveModule
             {
                 moveSpeedSet = true;
                 // Height speed is chosen so that, without slowing, the current height would reach
-                // zero within destroyTimer.time. It is set once per component.
+                // zero within destroyTimer.time. It is set once per shot.
                 moveHeightSpeed = Mathf.Abs(Bullet.TopdownActor.YPos / destroyTimer.time);
             }
             if (Bullet.TopdownActor)
@@ -160,6 +161,7 @@ public class BulletMoveModule_AccelerationVector3 : BulletMoveModule
         base.SetMotionData(begin, end);
 
         CanMove = true;
+        moveSpeedSet = false;
         // The speed error is the total spread: an error of 2 gives plus or minus 1.
         curStartSpeed = curSpeed = startSpeed + UnityEngine.Random.Range(-startSpeedError / 2, startSpeedError / 2);
         curMaxSpeed = maxSpeed + UnityEngine.Random.Range(-maxSpeedError / 2, maxSpeedError / 2);

@@ -134,10 +134,11 @@ public class BulletMoveModule_AskardDarkness : BulletMoveModule
             return;
         }
 
-        // moveAngle takes the surface normal, not the reflected direction. The next OnMove
-        // rebuilds velocity from this angle, so after a bounce the shot moves along the normal.
-        moveAngle = BratavexUtility.GetAngleFromVector(hit.normal);
-        moveVelocity = (forwardDirection - 2 * normalDot * hit.normal) * curSpeed;
+        // moveAngle takes the reflected direction. The next OnMove rebuilds velocity from this
+        // angle, so after a bounce the shot keeps moving along the reflection.
+        var reflectedDirection = forwardDirection - 2 * normalDot * hit.normal;
+        moveAngle = BratavexUtility.GetAngleFromVector(reflectedDirection);
+        moveVelocity = reflectedDirection * curSpeed;
 
         var angle = BratavexUtility.GetAngleFromVector(moveVelocity);
         Bullet.TopdownActor.body.eulerAngles = new Vector3(0, 0, angle);

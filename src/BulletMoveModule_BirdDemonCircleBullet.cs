@@ -145,8 +145,8 @@ public class BulletMoveModule_BirdDemonCircleBullet : BulletMoveModule
 
         // A bounce jumps straight to maxSpeed and mirrors the direction about the normal.
         curSpeed = maxSpeed;
-        moveAngle = BratavexUtility.GetAngleFromVector(hit.normal);
         moveVelocity = (direction - 2 * Vector2.Dot(direction, hit.normal) * hit.normal) * curSpeed;
+        moveAngle = BratavexUtility.GetAngleFromVector(moveVelocity);
     }
 
     [Serializable]

@@ -41,7 +41,10 @@ public class BulletMoveModule_Laser : BulletMoveModule
 	public void SetDelayActiveTime(float time)
 	{
 		if (isServer)
+		{
+			delayActivateTimer.time = time;
 			RpcSetDelayActivateTimer(time);
+		}
 	}
 
 	[ClientRpc]

@@ -3,8 +3,8 @@ using Mirror;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Server-side hitscan: one ray hits every hitbox along its path, and the drawn length stops at the
-/// nearest tile.
+/// Server-side hitscan: one ray hits every hitbox along its path up to the nearest tile, and the
+/// drawn length stops at that tile.
 /// </summary>
 public class BulletMoveModule_RaycastArrow : BulletMoveModule
 {
@@ -16,6 +16,7 @@ public class BulletMoveModule_RaycastArrow : BulletMoveModule
     /// </summary>
     private RaycastHit2D[] cachedHits = new RaycastHit2D[30];
     private Transform[] hitBoxes = new Transform[10];
+    private float[] hitBoxDistances = new float[10];
     
     private float dist;
     [SyncVar]
@@ -72,13 +73,18 @@ public class BulletMoveModule_RaycastArrow : BulletMoveModule
             else
             {
                 if(hitBoxCount < hitBoxes.Length)
+                {
+                    hitBoxDistances[hitBoxCount] = cachedHits[i].distance;
                     hitBoxes[hitBoxCount++] = cachedHits[i].transform;
+                }
             }
         }
 
-        // Every hitbox found is attacked, including those behind the nearest tile.
+        // Every hitbox found is attacked, except those behind the nearest tile.
         for (int i = 0; i < hitBoxCount; i++)
         {
+            if (contactToTile != null && hitBoxDistances[i] > contactToTile.Value.distance)
+                continue;
             if (Bullet.AttackOnServer(hitBoxes[i].transform) && hitFxPrefab)
             {
                 SpriteFx.Pool.Spawn(hitFxPrefab, hitBoxes[i].transform.position);

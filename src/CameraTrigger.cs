@@ -27,6 +27,12 @@ public class CameraTrigger : MonoBehaviour, IXml
     /// </summary>
     private bool triggered;
 
+    /// <summary>
+    /// The trigger that last set the lock and the slot 2 boundary, so that only it releases them.
+    /// </summary>
+    private static CameraTrigger lockOwner;
+    private static CameraTrigger boundaryOwner;
+
     private Collider2D currentCollider2D;
 
     private void Awake()
@@ -98,6 +104,7 @@ public class CameraTrigger : MonoBehaviour, IXml
             if (lockPosition)
             {
                 GameCamera.Instance.targetTracker.LockPosition(transform.position + lockOffset);
+                lockOwner = this;
             }
 
             if (limitBoundary)
@@ -105,19 +112,22 @@ public class CameraTrigger : MonoBehaviour, IXml
                 // Uses restriction slot 2, the same index cleared on exit. GameCamera puts the
                 // floor-wide boundary in slot 0.
                 GameCamera.Instance.targetTracker.SetBoundaryRestriction(2, transform.position + new Vector3(zoneLeftSide - 3, zoneDownSide - 3), transform.position + new Vector3(zoneRightSide + 3f, zoneUpSide + 3f));
+                boundaryOwner = this;
             }
         }
         else if(!value && triggered)
         {
             triggered = false;
-            if (lockPosition)
+            if (lockPosition && lockOwner == this)
             {
                 GameCamera.Instance.targetTracker.UnlockPosition();
+                lockOwner = null;
             }
 
-            if (limitBoundary)
+            if (limitBoundary && boundaryOwner == this)
             {
                 GameCamera.Instance.targetTracker.ResetBoundaryRestriction(2);
+                boundaryOwner = null;
             }
         }
     }

@@ -10,18 +10,41 @@ public class CharacterBuff_TurnOnTwinMode : CharacterBuff
     public override string ID => "GREATSWORD_TURN_ON_TWINMODE";
     
     private WeaponController weaponController;
+
+    [SyncVar]
+    private bool twinModeActive;
     
     protected override void ApplyStatusInner()
     {
         base.ApplyStatusInner();
         Debug.Log("RPC APPLY STATUSINNER");
+        twinModeActive = true;
         RpcActivateTwinWeapon();
+    }
+
+    public override void OnStartClient()
+    {
+        base.OnStartClient();
+        if (!twinModeActive || NetworkTarget == null)
+            return;
+
+        weaponController = NetworkTarget.GetComponent<WeaponController>();
+        if (weaponController != null)
+        {
+            Weapon_GreatSword_Switching sword = weaponController.GetWeapon() as Weapon_GreatSword_Switching;
+            if (sword != null)
+            {
+                this.greatSword = sword;
+                this.greatSword.ActivateTwinWeapon();
+            }
+        }
     }
 
     protected override void RemoveStatusInner()
     {
         base.RemoveStatusInner();
         Debug.Log("RPC REMOVE STATUSINNER");
+        twinModeActive = false;
         RpcDeactivateTwinWeapon();
     }
 

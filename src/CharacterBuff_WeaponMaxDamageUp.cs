@@ -47,13 +47,16 @@ public class CharacterBuff_WeaponMaxDamageUp : CharacterBuff
         
         NetworkTarget.NetworkreservedMp = NetworkTarget.reservedMp - mana;
         
-        weaponController.OnWeaponEquippedForClient -= OnWeaponEquipped;
-        weaponController.OnWeaponUnequipped -= OnWeaponUnequipped;
-        
-        WeaponBasic weapon = weaponController.GetWeapon();
-        if (weapon != null)
+        if (weaponController)
         {
-            weapon.additionalMaximumDamage -= additionalDamage;
+            weaponController.OnWeaponEquippedForClient -= OnWeaponEquipped;
+            weaponController.OnWeaponUnequipped -= OnWeaponUnequipped;
+
+            WeaponBasic weapon = weaponController.GetWeapon();
+            if (weapon != null)
+            {
+                weapon.additionalMaximumDamage -= additionalDamage;
+            }
         }
     }
     

@@ -142,15 +142,15 @@ public class CharmActivateCriteria_Inside : CharmActivateCriteria
     {
         bool result = true;
 
-        // The exact complement of Outlined: idx + 7 > storage - 1 is the same as idx >= storage -
-        // 6 - 1 + 1... so it excludes the same last six slots.
+        // The exact complement of Outlined: idx + 6 > storage - 1 is the same as idx >= storage -
+        // 6, so it excludes the same last six slots.
         if (charm.Item.XIdx <= 0 || charm.Item.YIdx <= 0 || charm.Item.XIdx >= charm.Inventory.Width - 1)
         {
             result = false;
         }
         else
         {
-            if (charm.Inventory.PosToIdx(charm.Item.XIdx, charm.Item.YIdx) + 7 > charm.Inventory.CurrentInventoryStorage - 1)
+            if (charm.Inventory.PosToIdx(charm.Item.XIdx, charm.Item.YIdx) + 6 > charm.Inventory.CurrentInventoryStorage - 1)
             {
                 return false;
             }
@@ -169,7 +169,7 @@ public class CharmActivateCriteria_Inside : CharmActivateCriteria
         }
         else
         {
-            if (inventory.PosToIdx(pos.x, pos.y) + 7 > inventory.CurrentInventoryStorage - 1)
+            if (inventory.PosToIdx(pos.x, pos.y) + 6 > inventory.CurrentInventoryStorage - 1)
             {
                 return false;
             }

@@ -759,12 +759,11 @@ public class Charm_Basic : NetworkBehaviour
         if (arrangementBonusKey == key)
             return;
 
-        string previousKey = arrangementBonusKey;
-        // The previous key is captured first, because the callbacks diff it against the new key.
-        // Applying the diff here as well covers the server, where the hook may not fire for its
-        // own change.
+        // The callbacks diff the set already applied against the new key. Applying that diff here
+        // covers the server, where the hook may not fire for its own change; when it did fire, the
+        // applied set already matches and nothing is repeated.
         NetworkarrangementBonusKey = key;
-        SetArrangementBonusesFromKey(previousKey, arrangementBonusKey);
+        SetArrangementBonusesFromKey(BuildArrangementBonusKey(arrangementBonusIDs), arrangementBonusKey);
     }
 
     private static string BuildArrangementBonusKey(IEnumerable<string> activeBonusIDs)

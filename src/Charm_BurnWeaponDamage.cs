@@ -74,11 +74,11 @@ public class Charm_BurnWeaponDamage : Charm_Basic
 			{
 				NetworkAvatar.AddCustomStat(ECustomStat.FinalWeaponDamage, -added);
 				added = 0;
-				durationTimer = 0f;
+				durationTimer = defaultDuration;
 			}
 		}
 
-		if (!checkTimer.Update(Time.deltaTime) || !NetworkAvatar || !IsEffectEnabled)
+		if (!checkTimer.Update(Time.deltaTime) || !NetworkAvatar || !IsEffectEnabled || durationTimer >= defaultDuration)
 		{
 			return;
 		}

@@ -173,7 +173,7 @@ public class Charm_FireChakram : Charm_Basic, IAttackableCharm
             NetworkorbitRadius = orbitRadius + distance * Time.deltaTime * 5;
         }
 
-        long factionLayer = RuntimeFactionManager.Instance.FindFactionLayer(NetworkAvatar.faction);
+        long factionLayer = NetworkAvatar ? RuntimeFactionManager.Instance.FindFactionLayer(NetworkAvatar.faction) : 0;
 
         if (NetworkAvatar && !NetworkAvatar.IsDead && IsEffectEnabled)
         {
@@ -387,10 +387,10 @@ public class Charm_FireChakram : Charm_Basic, IAttackableCharm
             }
             else
             {
-                // Unlike the single-level branch, this product is not divided by 100, so a stat of
-                // 20 with a 50 percent entry shows 1000.
-                int minBulletCount = avatar.GetCustomStat(ECustomStat.LightningDamage) * damagePercentByLevel.SafeRandomAccess(0, ArrayExtensions.ERandomAccessType.Clamp);
-                int maxBulletCount = avatar.GetCustomStat(ECustomStat.LightningDamage) * damagePercentByLevel.SafeRandomAccess(maxLevel, ArrayExtensions.ERandomAccessType.Clamp);
+                // Like the single-level branch, this product is divided by 100, so a stat of
+                // 20 with a 50 percent entry shows 10.
+                int minBulletCount = avatar.GetCustomStat(ECustomStat.LightningDamage) * damagePercentByLevel.SafeRandomAccess(0, ArrayExtensions.ERandomAccessType.Clamp) / 100;
+                int maxBulletCount = avatar.GetCustomStat(ECustomStat.LightningDamage) * damagePercentByLevel.SafeRandomAccess(maxLevel, ArrayExtensions.ERandomAccessType.Clamp) / 100;
                 int currentCount = bulletCountByLevel.SafeRandomAccess(maxLevel, ArrayExtensions.ERandomAccessType.Clamp);
                 damageStr = minBulletCount.ToString() + "→" + maxBulletCount.ToString();
                 if (currentCount > 1)
@@ -415,8 +415,8 @@ public class Charm_FireChakram : Charm_Basic, IAttackableCharm
             }
             else
             {
-                int minBulletCount = 20 * damagePercentByLevel.SafeRandomAccess(0, ArrayExtensions.ERandomAccessType.Clamp);
-                int maxBulletCount = 20 * damagePercentByLevel.SafeRandomAccess(maxLevel, ArrayExtensions.ERandomAccessType.Clamp);
+                int minBulletCount = 20 * damagePercentByLevel.SafeRandomAccess(0, ArrayExtensions.ERandomAccessType.Clamp) / 100;
+                int maxBulletCount = 20 * damagePercentByLevel.SafeRandomAccess(maxLevel, ArrayExtensions.ERandomAccessType.Clamp) / 100;
                 int currentCount = bulletCountByLevel.SafeRandomAccess(maxLevel, ArrayExtensions.ERandomAccessType.Clamp);
                 damageStr = minBulletCount.ToString() + "→" + maxBulletCount.ToString();
                 if (currentCount > 1)

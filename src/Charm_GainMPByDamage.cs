@@ -35,10 +35,10 @@ public class Charm_GainMPByDamage : Charm_Basic
 		// Strictly greater, so with a cut of 200 a counter of exactly 200 waits for more damage.
 		// At most one point is granted per frame; a large hit, such as 650 damage, drains over
 		// four frames.
-		if (mpGainByDamageCounter > (float)damageCutByLevel[num])
+		if (mpGainByDamageCounter > (float)damageCutByLevel.SafeRandomAccess(num))
 		{
 			NetworkAvatar.HealMp(1);
-			mpGainByDamageCounter -= (float)damageCutByLevel[num];
+			mpGainByDamageCounter -= (float)damageCutByLevel.SafeRandomAccess(num);
 			NetworkAvatar.SetEffectHUDValue(GetCharmHUDID(), $"{(int)mpGainByDamageCounter}/{damageCutByLevel.SafeRandomAccess(CurrentLevelToIdx())}");
 			NetworkAvatar.SetEffectHUDFlash(GetCharmHUDID());
 		}

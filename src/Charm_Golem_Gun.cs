@@ -14,7 +14,7 @@ public class Charm_Golem_Gun : Charm_GolemPart, IAttackableCharm
 	[Header("Damage")]
 	public string damageId = "Charm_GolemGun_";
 
-	public float[] damagePercentByLevel = new float[5] { 80f, 900f, 100f, 115f, 130f };
+	public float[] damagePercentByLevel = new float[5] { 80f, 90f, 100f, 115f, 130f };
 
 	public string relatedStat = "PHYSICALDAMAGE";
 

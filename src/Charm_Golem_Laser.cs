@@ -17,7 +17,7 @@ public class Charm_Golem_Laser : Charm_Golem, IAttackableCharm
 	[Header("Damage")]
 	public string damageId = "Charm_GolemGun_";
 
-	public float[] damagePercentByLevel = new float[5] { 80f, 900f, 100f, 115f, 130f };
+	public float[] damagePercentByLevel = new float[5] { 80f, 90f, 100f, 115f, 130f };
 
 	public string relatedStat = "PHYSICALDAMAGE";
 

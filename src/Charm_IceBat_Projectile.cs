@@ -101,7 +101,7 @@ public class Charm_IceBat_Projectile : MonoBehaviour
         actorRender.body.localRotation = Quaternion.Euler(
             0f,
             0f,
-            BratavexUtility.GetAngleFromVector(delta));
+            BratavexUtility.GetAngleFromVector(delta) - spriteForwardAngle);
     }
 
     private void ApplyDamageOnServer()

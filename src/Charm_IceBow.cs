@@ -277,9 +277,9 @@ public class Charm_IceBow : Charm_Active, IAttackableCharm
 
                 FireArrow(fireCount, damageMultiplier, mpBonus, mpDamage_MaxMP, targetPos);
                 chargingCharm.ResetTimer();
-                // Decrements per arrow even when the count is already low, so readyArrowCount can
-                // go negative here; no clamp is applied on this path.
-                NetworkreadyArrowCount = readyArrowCount - 1;
+                // Decrements per arrow but never below zero, since the count may already have
+                // been reset when the burst ended.
+                NetworkreadyArrowCount = Mathf.Max(0, readyArrowCount - 1);
                 arrowCount++;
             }
         }

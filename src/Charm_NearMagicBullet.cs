@@ -136,11 +136,11 @@ public class Charm_NearMagicBullet : Charm_Basic, IAttackableCharm
 					}
 				} else {
 					elementalType = EDamageElementalType.Physical;
-					multiple = 1;
+					multiple = 100;
 				}
 
 				// The elemental stat is used as a percentage; charms with no contained magic use a
-				// multiplier of 1, which is 1% of the damage.
+				// multiplier of 100, which is the full damage.
 				damage = damage * multiple / 100f;
 
 				// A random point within 3 units that the homing shot first flies toward before

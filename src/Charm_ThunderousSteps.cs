@@ -109,6 +109,7 @@ public class Charm_ThunderousSteps : Charm_Active
 			StartCoroutine(CreateAttack(NetworkAvatar.transform.position, aimedPosition));
 		// The charge is spent even when there is no avatar to start the wave from.
 		chance = false;
+		estimatedRestoreChanceTime = (float)(NetworkTime.time + coolDownTimer.time);
 	}
 	/// <summary>
 	/// This builds a widening wedge of rows toward the aim point. Row i sits i × 1.2 ahead and has

@@ -136,8 +136,12 @@ public class CostChoiceGate : NetworkBehaviour
     }
 
     [Command(requiresAuthority = false)]
-    void CmdHandleGoldDoorInteraction(PlayerAvatar player)
+    void CmdHandleGoldDoorInteraction(PlayerAvatar player, NetworkConnectionToClient sender = null)
     {
+        if(!player || player.connectionToClient != sender)
+        {
+            return;
+        }
         ServerHandleGoldDoorInteraction(player);
     }
 

@@ -16,6 +16,7 @@ public class CutSceneTreeSayNode : CutSceneNode
     public float waitTime = 0.666f;
     public bool waitUntilDespawn = true;
     public bool onDespawnGuide = true;
+    [Input(ShowBackingValue.Unconnected, ConnectionType.Multiple, typeConstraint = Node.TypeConstraint.Strict)]
     public Loc.KeywordValue keywords;
 
     [Input(ShowBackingValue.Unconnected, ConnectionType.Multiple, typeConstraint = Node.TypeConstraint.Strict)]
@@ -63,7 +64,7 @@ public class CutSceneTreeSayNode : CutSceneNode
         waitingState = 0;
 
         var val = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
-        var keyword = GetInputValues<Loc.KeywordValue>("keywords");
+        var keyword = GetInputValues<Loc.KeywordValue>("keywords", keywords);
 
         despawnSkip = false;
 

@@ -88,7 +88,7 @@ public class DamageDummy : UnitAvatar
 		{
 			// Moving farther than playerDistanceThreshold from the observer forces the reset timer
 			// to finish, closing the panel on the next update.
-			if (Vector3.Distance(base.transform.position, GameCamera.Instance.Observer.transform.position) > playerDistanceThreshold)
+			if (GameCamera.Instance != null && GameCamera.Instance.Observer != null && Vector3.Distance(base.transform.position, GameCamera.Instance.Observer.transform.position) > playerDistanceThreshold)
 			{
 				damageInfoResetTimer.Ratio = 1f;
 			}

@@ -125,15 +125,21 @@ public class DeepCaveRootDoor : NetworkBehaviour
         if (actor.TryGetComponent(out p))
         {
             int totalClosePlayer = 0;
+            int totalPlayer = isServer ? NetworkServer.connections.Count : 0;
+            IEnumerable<NetworkIdentity> identities = isServer
+                ? NetworkServer.connections.Values.Select(c => c.identity)
+                : (IEnumerable<NetworkIdentity>)NetworkClient.spawned.Values;
             // 檢查周圍玩家數量是否太少
-            foreach (var item in NetworkServer.connections)
+            foreach (var identity in identities)
             {
-                if (item.Value.identity)
+                if (identity)
                 {
-                    PlayerAvatar ava = item.Value.identity.GetComponent<PlayerAvatar>();
+                    PlayerAvatar ava = identity.GetComponent<PlayerAvatar>();
 
                     if (ava)
                     {
+                        if (!isServer)
+                            totalPlayer++;
                         // The distance is measured in 3D from the door, so a Z difference also
                         // counts.
                         if ((transform.position - ava.transform.position).magnitude <= moveTogetherDistance)
@@ -145,7 +151,7 @@ public class DeepCaveRootDoor : NetworkBehaviour
             }
 
             // 如果週遭玩家小於總玩家數則直接各自開啟
-            if(totalClosePlayer < NetworkServer.connections.Count)
+            if(totalClosePlayer < totalPlayer)
             {
                 p.RequestMoveStage(targetStageName);
             }

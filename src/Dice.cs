@@ -98,6 +98,7 @@ public class Dice : NetworkBehaviour
                 }
 
                 RpcHide();
+                topdownActor.bodyRenderer.enabled = false;
             }
             else
             {

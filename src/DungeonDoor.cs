@@ -42,13 +42,14 @@ public class DungeonDoor : MonoBehaviour
     }
     public void TurnOffCollider()
     {
+        Bounds bounds = Collider.bounds;
         Collider.enabled = false;
         PathGrid grid = PathGrid.Current;
         if (grid != null)
         {
             // Only the collider's bounds are refreshed, and this runs after the enabled flag
             // changes so the grid sees the new state.
-            grid.UpdateRegion(Collider.bounds);
+            grid.UpdateRegion(bounds);
         }
     }
     public void TurnOnCollider()

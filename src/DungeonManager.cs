@@ -2594,12 +2594,12 @@ public class DungeonManager : NetworkBehaviour
     public void GiveItem(UnitAvatar give, UnitAvatar receive, int entityID, sbyte quantity)
     {
         var itemEntity = ItemDatabase.FindItemById(entityID);
-        if (!give || !receive || !itemEntity)
+        if (!give || !receive || !itemEntity || quantity <= 0)
         {
             return;
         }
 
-        if (give.Inventory.HasItem(itemEntity, out var containerIndex, out var slotIndex, out var ownedCount))
+        if (give.Inventory.HasItem(itemEntity, out var containerIndex, out var slotIndex, out var ownedCount) && quantity <= ownedCount)
         {
             var instanceID =
                 give.Inventory.FindItem(containerIndex, slotIndex);
@@ -3068,7 +3068,7 @@ public class DungeonManager : NetworkBehaviour
                             increaseDamage += 2f + addresser.GetCustomStat(ECustomStat.FireDamage) * 0.5f;
                         }
                         
-                        DamageInstance insZ = DamageInstance.GetDamage(addresser,"FlameGround", comp.transform.position, addresser.GetHostileFactionLayers(EDamageFromType.None), increaseDamage, EDamageType.ElementalEffectDamage);
+                        DamageInstance insZ = DamageInstance.GetDamage(addresser,"FlameGround", comp.transform.position, addresser ? addresser.GetHostileFactionLayers(EDamageFromType.None) : 4294967295L, increaseDamage, EDamageType.ElementalEffectDamage);
                         insZ.elementalType = EDamageElementalType.Fire;
                         if (comp.ApplyDamage(insZ) == EApplyDamageResult.Success)
                         {

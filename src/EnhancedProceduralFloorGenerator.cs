@@ -107,8 +107,8 @@ public class EnhancedProceduralFloorGenerator : TileFloorGenerator
     private List<int> hiddenRoomPassageIndexs = new List<int>();
     private List<int> hiddenRoomConnectPassageIndexs = new List<int>();
     /// <summary>
-    /// This list is filled only when an entrance tile is found. A hidden room whose entrance failed
-    /// adds nothing here, which shifts the index for any later hidden rooms.
+    /// This list holds the chosen entrance tile for each hidden room. A hidden room whose entrance
+    /// failed adds -1 here, so the index stays aligned with the other hidden-room lists.
     /// </summary>
     private List<int> hiddenRoomDiggingIndexs = new List<int>();
 
@@ -1135,6 +1135,7 @@ public class EnhancedProceduralFloorGenerator : TileFloorGenerator
             else
             {
                 Debug.LogError($"!!!비밀방 입구 설치 실패!!!");
+                hiddenRoomDiggingIndexs.Add(-1);
             }
         }
 

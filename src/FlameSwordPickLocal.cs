@@ -177,7 +177,7 @@ public class FlameSwordPickLocal : MonoBehaviour
                             rigidbody.calculatedPreventTopRight.y);
                     }
                 }
-                var direction = randomPlace - comboEffect.Networkavatar.transform.position;
+                var direction = comboEffect.Networkavatar.transform.position - randomPlace;
                 if (Physics2D.Raycast(randomPlace, direction.normalized, direction.magnitude,
                         CombatManager.BlockCharacterLayerMask))
                 {

@@ -164,6 +164,8 @@ public class GameDataLoader : MonoBehaviour
 
             SpriteFx.Pool.Clear();
             SpriteFx.Pool = null;
+            FireSpark.Pool.Clear();
+            FireSpark.Pool = null;
             ParticleFx.Pool.Clear();
             ParticleFx.Pool = null;
 

@@ -94,7 +94,6 @@ public class GoatGate : NetworkBehaviour, IPower, IXml
 		var state_element = new XElement("gate");
 
 		// Export Gate State
-		if (isOpenedDefault == true)
 		{
 			XElement open_element = new XElement("state", isOpenedDefault);
 			state_element.Add(open_element);

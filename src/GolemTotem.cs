@@ -74,8 +74,15 @@ public class GolemTotem : BreakableProp
             if (base.isServer)
             {
                 RpcCreateBreakFx();
-                // Because the enclosing block runs once, this fires at most one ring per firing
-                // even when bulletFireCount is greater than 1.
+            }
+        }
+
+        // Once the wait has ended this runs every frame, so every ring up to bulletFireCount fires.
+        if (isFiringEnd)
+        {
+            if (base.isServer)
+            {
+                // One ring goes out each time the delay timer is ready.
                 if (bulletFireCounter < bulletFireCount && bulletFireDelayTimer.Update(Time.deltaTime))
                 {
                     // Ring spacing: with 8 bullets each is 45 degrees apart, and each later ring

@@ -746,14 +746,15 @@ public partial class GridInventory
 			bool canStack = existingItem.entityID == itemMetadata.entityID
 				&& maxStack1 > 1
 				&& (UnlimitedStackCount || totalAmount <= maxStack1)
+				&& totalAmount <= sbyte.MaxValue
 				&& IsSameDestructibility(itemMetadata.instanceID, existingItem.instanceID);
 			if (!canStack)
 			{
 				return false;
 			}
 
-			// The sum is cast to sbyte, so with UnlimitedStackCount a total above 127 wraps to a
-			// negative value.
+			// The sum is cast to sbyte, so a total above 127 is refused above even with
+			// UnlimitedStackCount.
 			subBagMatrix[subBagX] = new ItemMetadata(existingItem.instanceID, existingItem.entityID, (sbyte)totalAmount);
 			return true;
 		}

@@ -73,7 +73,7 @@ public partial class GridInventory : NetworkBehaviour
                     LocalAddItem(item.instanceID, item.entityID, item.quantity, rotation: 0, notification, isReward);
     }
     
-    [Command(requiresAuthority = false)]
+    [Command]
     void CmdAddItem(int instanceID, int entityID, sbyte quantity, int rotation, bool notification, bool isReward)
     {
         using(new Permission(this))

@@ -104,6 +104,7 @@ public class HPOrb : NetworkBehaviour
           TargetAcquire(target.connectionToClient);
         }
         RpcHide(target.transform.position);
+        topdownActor.bodyRenderer.enabled = false;
       }
       else
       {

@@ -116,7 +116,10 @@ public class HowitzerProjectile : MonoBehaviour
                 }
             }
 
-            howitzer.RemoveProjectile(this);
+            if (howitzer != null)
+            {
+                howitzer.RemoveProjectile(this);
+            }
             Destroy(gameObject);
         }
     }

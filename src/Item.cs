@@ -172,6 +172,9 @@ public class Item : NetworkBehaviour
 	[Command(requiresAuthority = false)]
 	void CmdAcquire(GridInventory inventory)
 	{
+		if (isBound && (inventory == null || inventory.connectionToClient != connectionToClient))
+			return;
+
         LocalAcquire(inventory);
 	}
 

@@ -34,6 +34,7 @@ public static class ItemDatabase
 
         itemCategories = new Dictionary<string, ItemCategoryEntity>();
         allPocketDimensionItems = new List<ItemEntity>();
+        allWitchHatItems = new List<ItemEntity>();
         arrangementBonuses = new Dictionary<int, ArrangementBonusEntity>();
 
         var allItems = Resources.LoadAll<ItemEntity>("Item");

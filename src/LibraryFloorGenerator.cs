@@ -1185,11 +1185,14 @@ public class LibraryFloorGenerator : TileFloorGenerator
             List<LibraryFloorRoomInstance> tempRooms = new List<LibraryFloorRoomInstance>(roomList);
             // Weak combat rooms are drawn only from rooms whose metadata spawns monsters. Each
             // room is drawn at most once.
-            for (int i = 0; i < weakCombatRoomCount;)
+            for (int i = 0; i < weakCombatRoomCount && tempRooms.Count > 0;)
             {
                 int rand = monsterRand.Next(0, tempRooms.Count);
                 if (!tempRooms[rand].Metadata.spawnMonster)
+                {
+                    tempRooms.RemoveAt(rand);
                     continue;
+                }
 
                 monsterRooms.Add(tempRooms[rand]);
                 tempRooms.RemoveAt(rand);
@@ -2505,7 +2508,7 @@ public class LibraryFloorGenerator : TileFloorGenerator
                     if (passageLength > 7)
                     {
                         int random = rand.Next(6, passageLength);
-                        Vector2Int passageStart = startPoint - (fromParentVector * random);
+                        Vector2Int passageStart = startPoint - (fromParentVector * (passageLength - random));
                         // 이 부분은, 줄인 폭에 따라서 검사를 다시 해야 하므로, 2중 검사 형태로 코딩함.
                         if(!CheckRoomArea(passageStart, roomData) || !CheckPassageArea(passagePoint.GetParentRoomPos() + passagePoint.position, passageEndVector - fromParentVector * (passageLength - random), passagePoint.dir, passagePoint.parentRoom))
                         {

@@ -93,18 +93,19 @@ public class LightningBread : NetworkBehaviour
                             // pickup stays for other units.
                             if(darkCloud.AddCloudByBread() == true)
                             {
-                                // Host plays the sound directly; otherwise it is sent to
-                                // NetworkPlayer.Self's connection.
-                                if(isServer)
+                                // The host's own unit plays the sound here, as a message
+                                // queued for the host client would arrive after the destroy
+                                // below; another client's unit gets it sent to its connection.
+                                if(unitAvatar.connectionToClient is LocalConnectionToClient)
                                 {
                                     if (acquireSoundEvent)
                                     {
                                         acquireSoundEvent.Play();
                                     }
                                 }
-                                else
+                                else if (unitAvatar.connectionToClient != null)
                                 {
-                                    TargetAcquire(NetworkPlayer.Self.connectionToClient);
+                                    TargetAcquire(unitAvatar.connectionToClient);
                                 }
                                 // Effect is shown on all clients before the object is removed.
                                 RpcAcquire();

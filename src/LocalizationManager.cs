@@ -347,8 +347,8 @@ public class LocalizationManager
 
    /// <summary>
    /// Workshop files merge key by key into existing tables, so a later mod overrides earlier text.
-   /// Unlike the local loader, a parse failure here throws out of the whole loop and a null result
-   /// throws on merge.
+   /// As in the local loader, a file that fails to parse or deserializes to null is logged or
+   /// skipped and the remaining files still load.
    /// </summary>
    public void LoadLanguageFromWorkshop(List<WorkshopItem> loadedModList)
    {
@@ -370,31 +370,37 @@ public class LocalizationManager
             
             Debug.Log("모드 내 언어 파일 발견 : " + lang);
 
-            // The language is listed before its file is read, so a failing file can leave a listed
-            // language with no table.
-            if (!Languages.Contains(lang))
+            // The language is listed only after its file has been read into a table.
+            try
             {
-               Languages.Add(lang);
-            }
-            
-            using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
-            {
-               using (var sr = new StreamReader(fs))
+               using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                {
-                  var json = sr.ReadToEnd();
-                  var modText = JsonConvert.DeserializeObject<SortedDictionary<string, string>>(json);
-                  if (!textTable.ContainsKey(lang))
+                  using (var sr = new StreamReader(fs))
                   {
-                     textTable[lang] = modText;
-                  }
-                  else
-                  {
-                     foreach (var kv in modText)
+                     var json = sr.ReadToEnd();
+                     var modText = JsonConvert.DeserializeObject<SortedDictionary<string, string>>(json);
+                     if (modText == null) continue;
+                     if (!Languages.Contains(lang))
                      {
-                        textTable[lang][kv.Key] = kv.Value;
+                        Languages.Add(lang);
+                     }
+                     if (!textTable.ContainsKey(lang))
+                     {
+                        textTable[lang] = modText;
+                     }
+                     else
+                     {
+                        foreach (var kv in modText)
+                        {
+                           textTable[lang][kv.Key] = kv.Value;
+                        }
                      }
                   }
                }
+            }
+            catch (Exception e)
+            {
+               Debug.LogError($"모드 언어 파일 로딩 실패 ({filePath}): {e.Message}");
             }
          }
       }

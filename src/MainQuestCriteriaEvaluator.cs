@@ -46,7 +46,7 @@ public class MainQuestCriteriaEvaluator
         expr = expr.Trim();
 
         // NOT 연산자 처리 (!)
-        if (expr.StartsWith("!"))
+        if (expr.StartsWith("!") && !expr.Contains("&&") && !expr.Contains("||"))
         {
             var innerExpr = expr.Substring(1).Trim();
             return !EvaluateExpression(innerExpr, saveData);
@@ -57,6 +57,7 @@ public class MainQuestCriteriaEvaluator
         {
             int openCount = 0;
             int openIndex = -1;
+            bool replaced = false;
             
             // 괄호 쌍 찾기
             for (int i = 0; i < expr.Length; i++)
@@ -81,9 +82,14 @@ public class MainQuestCriteriaEvaluator
                         // 결과로 교체
                         expr = expr.Remove(openIndex, i - openIndex + 1)
                                  .Insert(openIndex, innerResult ? "TRUE" : "FALSE");
+                        replaced = true;
                         break;
                     }
                 }
+            }
+            if (!replaced)
+            {
+                throw new FormatException($"Unbalanced parentheses in criteria: {expr}");
             }
         }
 

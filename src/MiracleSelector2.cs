@@ -174,7 +174,8 @@ public partial class MiracleSelector2 : NetworkBehaviour, IRandomID {
     }
 
     [Command(requiresAuthority = false)]
-    private void CmdRequestReroll(MiracleController miracleController) {
+    private void CmdRequestReroll(MiracleController miracleController, NetworkConnectionToClient sender = null) {
+        if (miracleController.connectionToClient != sender) return;
         if (acquiredHashes.Contains(GuidHashFor(miracleController))) return;
         Debug.Log("Reroll");
         PlayerAvatar avatar = miracleController.GetComponent<PlayerAvatar>();

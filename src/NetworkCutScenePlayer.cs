@@ -197,10 +197,13 @@ public class NetworkCutScenePlayer : NetworkBehaviour, IXml
     IEnumerator StartCutSceneCoroutineServer(string graphName)
     {
         CutSceneGraph graph = SocialIDDatabase.FindCutSceneGraphByName(graphName);
-        // An unknown graph ends the coroutine here, which leaves isPlaying true and the cutscene
-        // locked.
+        // An unknown graph ends the coroutine here and releases the play state.
         if(graph == null)
+        {
+            isPlaying = false;
+            CurrentPlayingServerside = null;
             yield break;
+        }
 
         currentNode = graph.GetCutSceneBeginNode();
         while(currentNode != null)

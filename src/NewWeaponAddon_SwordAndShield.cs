@@ -135,6 +135,7 @@ public class WeaponAddon_OppositeAttackGuard : WeaponAddon
 
 		parent.Networkowner.OnBeginAttackAnimation -= StartOppositeGuard;
 		parent.Networkowner.OnEndAttackAnimation -= StopOppositeGuard;
+		StopOppositeGuard();
 	}
 
 	private void StartOppositeGuard(int obj)

@@ -17,7 +17,8 @@ public class PortalFxAnimation : MonoBehaviour
 
 		for (int i = 0; i < fx.Length; ++i)
 		{
-			float yPos = fx[i].transform.position.y;
+			Vector3 localPos = fx[i].transform.localPosition;
+			float yPos = localPos.y;
 			yPos += Time.deltaTime * speed;
 
 			// Wraps around, e.g. with maxHeight 0.75, y 0.8 becomes 0.05.
@@ -26,9 +27,9 @@ public class PortalFxAnimation : MonoBehaviour
 				yPos -= maxHeight;
 			}
 
-			// Writes a world position with x and z set to 0, so the sprites stay on the world
-			// vertical axis.
-			fx[i].transform.position = new Vector3(0f, yPos);
+			// Writes a local position keeping x and z, so the sprites scroll vertically relative
+			// to the portal.
+			fx[i].transform.localPosition = new Vector3(localPos.x, yPos, localPos.z);
 		}
 	}
 }

@@ -129,6 +129,7 @@ public class QBossTreeLaser : NetworkBehaviour
 		this.owner = owner;
 		Networkdirection = direction;
 		this.damage = damage;
+		this.isHardMode = isHardMode;
 	}
 
 	public override void OnStartClient()
@@ -299,7 +300,7 @@ public class QBossTreeLaser : NetworkBehaviour
 		{
 			return;
 		}
-		if (!(bool)pointBulletPrefab || !owner)
+		if (!isHardMode || !(bool)pointBulletPrefab || !owner)
 		{
 			return;
 		}

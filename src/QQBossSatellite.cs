@@ -296,7 +296,7 @@ public class QQBossSatellite : NetworkBehaviour
     {
         // Placed at the parent's position; FollowTarget, when present, keeps it there afterwards.
         var obj = Instantiate(satelliteLaserPrefab, satelliteLaserParent.position, Quaternion.identity);
-        obj.transform.localPosition = new Vector3(0, 0, 0);
+        obj.transform.position = satelliteLaserParent.position;
         Debug.Log("CreateSatelliteLaser", obj);
 
         satelliteLaserInstance = obj.GetComponent<AnimatorLoopLifecycle>();

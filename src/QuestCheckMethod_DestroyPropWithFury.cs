@@ -13,6 +13,8 @@ public class QuestCheckMethod_DestroyPropWithFury : QuestCheckMethod
 
     WeaponController weaponController;
 
+    WeaponSkillSubAction furySubAction;
+
     public override void Connect(QuestController controller, IQuest quest)
     {
         base.Connect(controller, quest);
@@ -35,6 +37,12 @@ public class QuestCheckMethod_DestroyPropWithFury : QuestCheckMethod
         {
             weaponController.OnBeginSubAction -= HandleBeginSubAction;
             weaponController.OnEndSubAction -= HandleEndSubAction;
+        }
+
+        if (furySubAction != null)
+        {
+            furySubAction.onAttack -= HandleSubActionAttack;
+            furySubAction = null;
         }
 
         weaponController = null;
@@ -72,6 +80,7 @@ public class QuestCheckMethod_DestroyPropWithFury : QuestCheckMethod
             // The attack handler is attached only for the duration of a Fury sub-action and
             // removed when any sub-action ends.
             subAction.onAttack += HandleSubActionAttack;
+            furySubAction = subAction;
         }
     }
 

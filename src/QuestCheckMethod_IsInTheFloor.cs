@@ -15,7 +15,8 @@ public class QuestCheckMethod_IsInTheFloor : QuestCheckMethod
     {
         base.OnUpdate();
 
-        if (DungeonManager.Instance.eachPlayersPosition.TryGetValue(Controller.Avatar.netIdentity.netId, out var floorName)
+        if (DungeonManager.Instance != null
+            && DungeonManager.Instance.eachPlayersPosition.TryGetValue(Controller.Avatar.netIdentity.netId, out var floorName)
             && DungeonManager.Instance.generatedFloors.TryGetValue(floorName, out var floorData)
             && allowedFloorNames.Contains(floorData.name)
             && floorTimer.Update(Time.deltaTime))

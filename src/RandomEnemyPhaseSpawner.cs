@@ -315,7 +315,8 @@ public class RandomEnemyPhaseSpawner : NetworkAreaProp, IRandomID
                             {
                                 // Each player standing in the area gets the ambush alert.
                                 TargetAmbush(avatar.connectionToClient);
-                                StartSpawn();
+                                if (!isSpawned)
+                                    StartSpawn();
                             }
                         }
                     }

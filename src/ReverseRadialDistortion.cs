@@ -52,7 +52,7 @@ public class ReverseRadialDistortion : MonoBehaviour
             }
             distortionMaterial.SetFloat("_Intensity", 7);
             var intensity = 7f;
-            // The loop can end on a small negative value, which is then left on the material.
+            // The loop can end on a small negative value, so zero is written once it finishes.
             while (0 < intensity)
             {
                 var viewportPoint = Camera.main.WorldToViewportPoint(target.position);
@@ -63,6 +63,7 @@ public class ReverseRadialDistortion : MonoBehaviour
                 intensity -= Time.deltaTime * 7 * 6;
                 yield return null;
             }
+            distortionMaterial.SetFloat("_Intensity", 0);
         }
     }
 
@@ -90,7 +91,7 @@ public class ReverseRadialDistortion : MonoBehaviour
                 yield return null;
             }
 
-            // Unlike the fade in PlayReverse, this one ends at exactly zero.
+            // Like the fade in PlayReverse, this one ends at exactly zero.
             distortionMaterial.SetFloat("_Intensity", 0);
         }
     }

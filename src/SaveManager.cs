@@ -225,17 +225,14 @@ public static class SaveManager
         SaveManagerRunner.EnsureRunning();
 
         // While a save is running, only the newest request is kept. Each call overwrites the queue
-        // with fresh copies, or with null for a part that was not requested.
+        // with fresh copies of the parts it requests. An earlier queued main-slot copy is kept, and
+        // the run part is set to null when it was not requested.
         if (IsSaving != ESaveState.None)
         {
             Debug.LogWarning("이미 저장이 진행되고 있으므로 세이브 대기열 생성");
             if (saveCurrent)
             {
                 saveQueueCurrent = Current.Copy();
-            }
-            else
-            {
-                saveQueueCurrent = null;
             }
 
 
@@ -271,9 +268,8 @@ public static class SaveManager
             {
                 Debug.Log("저장 대기열 없음. 기존 세이브 할 내용 카피");
                 copiedCurrent = Current.Copy();
-                // The run copy is taken even when saveCurrentRun is false. If CurrentRun is null,
-                // this throws and the whole save is abandoned.
-                copiedCurrentRun = CurrentRun.Copy();
+                // The run copy is taken only when saveCurrentRun is true.
+                copiedCurrentRun = saveCurrentRun ? CurrentRun.Copy() : null;
             }
             else
             {
@@ -405,10 +401,10 @@ public static class SaveManager
     /// </summary>
     public static void DeleteSavedFile(string fileName, bool includeBackup)
     {
-        // This DeleteFile call already removes fileName + "backup_*.sav". The first loop below
-        // finds only what is left.
-        DeleteFile(fileName, true);
-        DeleteFile(fileName + "TMP", true);
+        // With includeBackup, this DeleteFile call already removes fileName + "backup_*.sav". The
+        // first loop below finds only what is left.
+        DeleteFile(fileName, includeBackup);
+        DeleteFile(fileName + "TMP", includeBackup);
 
         if (includeBackup == true)
         {

@@ -308,6 +308,10 @@ public class ScenarioProp : MonoBehaviour
                                     moveVelocity = nodeDiff.normalized * moveSpeed;
                                 }
                             }
+                            else if (!IsUsingPathfinding)
+                            {
+                                moveVelocity = diff.normalized * moveSpeed;
+                            }
                             else
                             {
                                 moveVelocity = Vector3.zero;

@@ -422,6 +422,7 @@ public class Sephirite : NetworkBehaviour
 
         for (int i = 0; i < rewardCount; ++i)
         {
+            if (!rewardidicts.Values.Any(d => d.HasItems())) break;
             int appearLimit = this.appearLimit;
             EItemRarity rarity;
             //get random rarity with luck by actor
@@ -435,6 +436,7 @@ public class Sephirite : NetworkBehaviour
                         rarity = EItemRarity.Common; // common
                     else
                         rarity = EItemRarity.Uncommon; // uncommon
+                    if (!rewardidicts.ContainsKey(rarity) || rewardidicts[rarity].HasItems() == false) break;
                 }
                 else
                 {

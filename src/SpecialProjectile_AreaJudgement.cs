@@ -70,6 +70,7 @@ public class SpecialProjectile_AreaJudgement : ProjectileBase
 
     [Header("Blade Zone")]                                                 
     public int attackCount = 10;                                // 판정 딜레이 횟수
+    private int? defaultAttackCount;                            // 풀 재사용 시 복원할 판정 횟수
     public Timer bladeZoneAttackTimer = new Timer(0.12f);      // 판정 딜레이
     public Timer destroyTimer = new Timer(1.2f);     // 소멸 타이머
 
@@ -294,6 +295,8 @@ public class SpecialProjectile_AreaJudgement : ProjectileBase
     {
         // This object is pooled, so per-spawn state is reset here.
         attackedInSwing.Clear();
+        if (defaultAttackCount == null) { defaultAttackCount = attackCount; }
+        attackCount = defaultAttackCount.Value;
         bladeZoneAttackTimer.SetTimer(0f);
     }
 

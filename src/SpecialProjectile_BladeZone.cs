@@ -71,6 +71,7 @@ public class SpecialProjectile_BladeZone : ProjectileBase
     private Action<CombatBehaviour, DamageInstance, ProjectileBase> onAttack;
     private List<CombatBehaviour> sharedTarget;
     private int attackedCount;
+    private int baseBladeZoneAttackCount = -1;
 
     [Header("Blade Zone FX")]
     public GameObject bladeZoneFxPrefab;
@@ -112,7 +113,7 @@ public class SpecialProjectile_BladeZone : ProjectileBase
                     // Value passed on: 1 when the owning player, or its network leader, is the
                     // local player; 0 for another player; -1 when no player matches.
                     foreach (PlayerSpawner playerSpawner in PlayerSpawner.MultiplayerList)
-                        if (playerSpawner)
+                        if (playerSpawner && owner)
                             if (owner.gameObject == playerSpawner.gameObject || (owner.NetworkLeader && owner.NetworkLeader.gameObject == playerSpawner.gameObject))
                             {
                                 infoForTransparentOnMultiplayer = playerSpawner.isOwned ? 1 : 0;
@@ -126,6 +127,9 @@ public class SpecialProjectile_BladeZone : ProjectileBase
                     bladeZoneFxSpawnTimer.Ratio = Random.Range(0f, bladeZoneFxOnCycleRandomRatio);
                 }
             }
+
+            if (bladeZoneFxSlashPrefab && bladeZoneFxSlashSpawnTimer.Update(Time.deltaTime))
+                CreateSlashFx();
         }
     }
 
@@ -144,7 +148,7 @@ public class SpecialProjectile_BladeZone : ProjectileBase
 
         int infoForTransparentOnMultiplayer = -1;
         foreach (PlayerSpawner playerSpawner in PlayerSpawner.MultiplayerList)
-            if (playerSpawner)
+            if (playerSpawner && owner)
                 if (owner.gameObject == playerSpawner.gameObject || (owner.NetworkLeader && owner.NetworkLeader.gameObject == playerSpawner.gameObject))
                 {
                     infoForTransparentOnMultiplayer = playerSpawner.isOwned ? 1 : 0;
@@ -308,12 +312,16 @@ public class SpecialProjectile_BladeZone : ProjectileBase
         transform.position = motionDataBegin;
         transform.eulerAngles = new Vector3(0, 0, BratavexUtility.GetAngle(motionDataEnd, motionDataBegin));
 
+        if (baseBladeZoneAttackCount < 0)
+            baseBladeZoneAttackCount = bladeZoneAttackCount;
+        this.bladeZoneAttackCount = baseBladeZoneAttackCount;
+
         if (owner)
             if (owner.GetCustomStat(ECustomStat.AttackSpeed) > 0 && addAttackCountPerAttackSpeed > 0)
             {
                 // Integer division: with 15 per strike, an attack speed of 44 adds 2 strikes and
-                // 14 adds none. Adds to the inspector value, so a pooled instance that is reused
-                // keeps this raised count unless it is reset elsewhere.
+                // 14 adds none. Adds to the inspector value, which is restored on each
+                // initialization of a pooled instance.
                 this.bladeZoneAttackCount += owner.GetCustomStat(ECustomStat.AttackSpeed) / addAttackCountPerAttackSpeed;
                 Debug.Log($"Blade Zone Attack Count: {bladeZoneAttackCount}");
             }
@@ -341,6 +349,7 @@ public class SpecialProjectile_BladeZone : ProjectileBase
         // Reset on despawn because this object is pooled and the count would otherwise carry over
         // to the next spawn.
         this.hitCount = 0;
+        attackedCount = 0;
         onAttack = null;
     }
 

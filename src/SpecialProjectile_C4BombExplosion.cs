@@ -163,6 +163,7 @@ public class SpecialProjectile_C4BombExplosion : ProjectileBase
     {
         // Resets the timer so a pooled instance starts a fresh lifetime on every spawn.
         durationTimer.SetTimer(0.0f);
+        explode = false;
     }
 
     public override void OnSpawnFinalized()

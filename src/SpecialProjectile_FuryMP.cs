@@ -147,6 +147,11 @@ public class SpecialProjectile_FuryMP : ProjectileBase, IMPRelatedProjectile
 		{
 			return;
 		}
+		if (!(bool)owner)
+		{
+			Despawn();
+			return;
+		}
 		// Stops mid-tick once every bullet is out, so the last tick may fire fewer than
 		// bulletSpawnCountPerTick.
 		for (int i = 0; i < bulletSpawnCountPerTick && spawnedBulletCount < bulletCount; i++)
@@ -241,6 +246,7 @@ public class SpecialProjectile_FuryMP : ProjectileBase, IMPRelatedProjectile
 	public override void OnDespawn()
 	{
 		hitCount = 0;
+		spawnedBulletCount = 0;
 		onAttack = null;
 	}
 }

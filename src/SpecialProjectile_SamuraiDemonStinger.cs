@@ -296,6 +296,7 @@ public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
 	public override void OnSpawn()
 	{
 		attackedInSwing.Clear();
+		isDestroyed = false;
 	}
 
 	public override void OnSpawnFinalized()

@@ -65,6 +65,7 @@ public class SpecialProjectile_SpreadAOE : ProjectileBase
     public int staggeringLevel = 1;
     public float externalForcePower = 2f;
     private List<CombatBehaviour> attackedInSwing = new List<CombatBehaviour>();
+    private HashSet<CombatBehaviour> hitByThisProjectile = new HashSet<CombatBehaviour>();
 
     #endregion
 
@@ -200,13 +201,14 @@ public class SpecialProjectile_SpreadAOE : ProjectileBase
         {
             // A target already struck by another projectile sharing this list is skipped, and it
             // is not added to this swing's list either.
-            if (sharedTarget != null && sharedTarget.Contains(hitCombatBehaviour))
+            if (sharedTarget != null && sharedTarget.Contains(hitCombatBehaviour) && !hitByThisProjectile.Contains(hitCombatBehaviour))
             {
                 return false;
             }
 
             attackedInSwing.Add(hitCombatBehaviour);
-            sharedTarget?.Add(hitCombatBehaviour);
+            if (hitByThisProjectile.Add(hitCombatBehaviour))
+                sharedTarget?.Add(hitCombatBehaviour);
 
 
             // Damage is built on the server only, since Attack(Vector2) runs only when isServer.
@@ -474,6 +476,7 @@ public class SpecialProjectile_SpreadAOE : ProjectileBase
     public override void OnSpawn()
     {
         attackedInSwing.Clear();
+        hitByThisProjectile.Clear();
     }
 
     private void Attack(Vector2 position)
@@ -487,7 +490,7 @@ public class SpecialProjectile_SpreadAOE : ProjectileBase
             CombatManager.Topdown1FLayerMask);
         for (int i = 0; i < count; i++)
         {
-            if (hits[i].transform == null || hits[i].transform == Networkowner.transform)
+            if (hits[i].transform == null || (Networkowner && hits[i].transform == Networkowner.transform))
                 continue;
 
             Vector2 pointPos = hits[i].transform.position;

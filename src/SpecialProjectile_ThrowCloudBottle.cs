@@ -187,6 +187,7 @@ public class SpecialProjectile_ThrowCloudBottle : ProjectileBase
     public override void OnSpawn()
     {
         attackedInSwing.Clear();
+        spawnedBulletCount = 0;
     }
 
     public override void OnSpawnFinalized()

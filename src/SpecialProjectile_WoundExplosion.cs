@@ -106,8 +106,9 @@ public class SpecialProjectile_WoundExplosion : ProjectileBase
     public override void OnSpawn()
     {
         attackedInSwing.Clear();
-        // Pooled reuse: the timer is reset on spawn. The explode flag is not reset here.
+        // Pooled reuse: the timer and the explode flag are reset on spawn.
         durationTimer.SetTimer(0);
+        explode = false;
     }
     public override void OnSpawnFinalized() { }
     public override void DestroySelf(bool forceDestroy) { Despawn(); }

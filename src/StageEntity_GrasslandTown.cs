@@ -446,14 +446,14 @@ public class StageEntity_GrasslandTown : StageEntity
             seed = rndEvent.Next(),
             globalY = stageOrder, // stageOrder를 받아서 globalY에 저장
             globalX = globalX++,
-            nodeProgress = nodeProgress,
+            nodeProgress = floorCount,
             prefabAssetId = bossGenerator.GetComponent<NetworkIdentity>().assetId,
             hasTraveler = false,
             difficulty = this.lastDifficulty,
             mainEventType = bossGenerator.floorMainEventType,
             threatType = bossGenerator.floorThreatType,
             nodeAnchoredPositionX = 0,
-            nodeAnchoredPositionY = nodeProgress * (-distanceBetweenNodes) + posRnd.Next(-15, 15),
+            nodeAnchoredPositionY = floorCount * (-distanceBetweenNodes) + posRnd.Next(-15, 15),
             disturbance = ""
         };
         floors.Add(bossFloorData);

@@ -343,11 +343,12 @@ public class StageEntity_Infinity : StageEntity
                     selected = randomEventFloorPrefabDic[threat].GetRandom(ran);
                 }
 
-                // When the pool for this threat or event is empty the slot is drawn again, and
-                // this repeats only while nodes remain to draw. A forced EXP/Battle fallback with
-                // an empty pool would keep going round this loop.
+                // When the pool for this threat or event is empty the slot is drawn again. Once no
+                // nodes remain and the EXP/Battle fallback pool is empty too, the step stops here.
                 if (selected == null)
                 {
+                    if (essentialNodes.Count + randomNodes.Count == 0 && randomEventFloorPrefabDic[enhancedDisturbance ? EFloorThreatType.HardBattle : EFloorThreatType.Battle].Count == 0)
+                        break;
                     i--;
                     continue;
                 }

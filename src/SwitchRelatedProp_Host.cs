@@ -56,8 +56,8 @@ public class SwitchRelatedProp_Host : NetworkBehaviour
             }
         }
 
-        // isHost is set only in OnStartServer, so pure clients never poll and rely on the SyncVar
-        // hook alone.
+        // isHost is set only on the server (here or later in Update), so pure clients never poll
+        // and rely on the SyncVar hook alone.
         if (!isHost)
         {
             SetActive(false);
@@ -77,7 +77,11 @@ public class SwitchRelatedProp_Host : NetworkBehaviour
     {
         // 如果不是主机，不执行任何操作
         if (!isHost)
-            return;
+        {
+            if (!isServer || !HasHostPlayer())
+                return;
+            isHost = true;
+        }
 
         if (switchCheckDelayTimer.Update(Time.deltaTime))
         {
@@ -94,6 +98,20 @@ public class SwitchRelatedProp_Host : NetworkBehaviour
                 NetworkcurrentValue = switchValue;
             }
         }
+    }
+
+    private bool HasHostPlayer()
+    {
+        foreach (var conn in NetworkServer.connections.Values)
+        {
+            if (conn.identity)
+            {
+                PlayerAvatar player = conn.identity.GetComponent<PlayerAvatar>();
+                if (player.isOwned && player.isServer)
+                    return true;
+            }
+        }
+        return false;
     }
 
     void SetActive(bool newValue)

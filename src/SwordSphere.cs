@@ -361,6 +361,12 @@ public class SwordSphere : NetworkBehaviour
                         }
                         else
                         {
+                            // A host already advances the delay timer in the client branch above.
+                            if (!isClient && !damageAreaDelayTimer.Check())
+                            {
+                                damageAreaDelayTimer.Update(Time.deltaTime);
+                            }
+
                             if (damageAreaDelayTimer.Check() && damageAreaCheckTimer.Update(Time.deltaTime))
                             {
                                 Vector2 overlap = (Vector2)transform.position + damageAreaOffset;

@@ -555,6 +555,9 @@ public class TargetTracker : MonoBehaviour
 
     public void ClearBlendCamera(float time)
     {
+        if (blendTarget == null)
+            return;
+
         cameraBlendingType = ECameraBlendingType.Reset;
         blensStartZoom = cam.orthographicSize;
 

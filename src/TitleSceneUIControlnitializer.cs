@@ -283,7 +283,7 @@ public class TitleSceneUIControlnitializer : MonoBehaviour
         // lets the scene proceed at once.
         while (!SteamInvitation.waitForExternalConnect &&
                (languagePanel.IsOpened || dataPanel.IsOpened || cloudSaveComparePanel.IsOpened ||
-                photosensitiveScreen.IsOpened))
+                (photosensitiveScreen && photosensitiveScreen.IsOpened)))
         {
             await UniTask.Delay(100);
         }

@@ -78,7 +78,7 @@ public class Trap_Drago : NetworkBehaviour, IXml, ITrap
 			// Picks the sprite nearest the angle: with 5 sprites each covers 72 degrees, and 350
 			// gives 7.45, rounded down to 7, which wraps to 0.
 			float offset = 360f / sprites.Length;
-			int spriteIdx = Mathf.FloorToInt(((fireAngle % 360) + (offset * 0.5f)) / offset);
+			int spriteIdx = Mathf.FloorToInt((Mathf.Repeat(fireAngle, 360f) + (offset * 0.5f)) / offset);
 			if (spriteIdx >= sprites.Length) spriteIdx = 0;
 
 			spriteRenderer.sprite = sprites[spriteIdx];

@@ -209,6 +209,7 @@ public class Trap_Fire : NetworkBehaviour, ITrap
 
                         if (!unitAvatar.IsDead)
                         {
+                            attackDelayTimer.Ratio = 0;
                             RpcActive();
                             return;
                         }

@@ -249,6 +249,7 @@ public class Trap_Spike : NetworkBehaviour, ITrap
     void RpcActive()
     {
         isActive = true;
+        spikeActiveDelayTimer.Ratio = 0.0f;
 
         if(activeSoundEvent)
             activeSoundEvent.Play();

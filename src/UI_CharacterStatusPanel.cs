@@ -236,7 +236,7 @@ public partial class UI_CharacterStatusPanel : UIBase, IUIPlayerSettable
     {
         if (beltUiTrigger.IsTriggered())
         {
-            if (playerAvatar && !NetworkClient.active)
+            if (playerAvatar)
             {
                 // 해당 커스텀 스탯 값을 벨트 ui 오픈으로 확인한다.
                 beltImage.gameObject.SetActive(playerAvatar.GetCustomStat("BeltUi") > 0);

@@ -1601,7 +1601,7 @@ public class UI_CharmTooltip : UI_BaseTooltip, IUIPlayerSettable
 
             // Categories are filled before the effect links so their keywords go into usedKeywords
             // first. The HashSet then stops duplicates when links add the same id.
-            categoryViewer.Initialize(currentEntity, currentPlayerAvatar.Inventory,
+            categoryViewer.Initialize(currentEntity, currentPlayerAvatar ? currentPlayerAvatar.Inventory : null,
                 showCategoryWithExpectAddition, useCount, usedKeywords);
         }
 

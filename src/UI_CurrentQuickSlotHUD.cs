@@ -114,7 +114,7 @@ public class UI_CurrentQuickSlotHUD : UIBase, IUIPlayerSettable
         if (playerAvatar.HpRatio <= 0.3f)//체력이 30% 이하면
         {
             // At low HP, selecting a heal potion swaps the general hint for the use hint.
-            if (item.resourcePrefab.GetComponent<PotionEffect>().IsHealEffectPotion)
+            if (item.type == EItemType.Potion && item.resourcePrefab.GetComponent<PotionEffect>().IsHealEffectPotion)
             {
                 tutorialBox_UsePostion.Open((int)0); //#2
 
@@ -211,7 +211,7 @@ public class UI_CurrentQuickSlotHUD : UIBase, IUIPlayerSettable
     {
         bool isCorrect = false;
 
-        if (currentItemEntity != null)
+        if (currentItemEntity != null && currentItemEntity.type == EItemType.Potion)
         {
             if (currentItemEntity.resourcePrefab.GetComponent<PotionEffect>().IsHealEffectPotion)
             {

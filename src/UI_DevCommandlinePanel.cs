@@ -92,7 +92,7 @@ public class UI_DevCommandlinePanel : UIBase, IUIPlayerSettable
     {
         if (string.IsNullOrEmpty(input)) return input;
        
-        var result = new char[input.Length * 3];
+        var result = new char[input.Length * 5];
         int resultIndex = 0;
        
         foreach (char c in input)

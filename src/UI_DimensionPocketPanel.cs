@@ -369,6 +369,7 @@ public class UI_DimensionPocketPanel : UIBase
 					}
 					num += capacity;
 					selectedVaultIcons.Add(uI_DimensionVaultItemIcon);
+					break;
 				}
 				if (itemEntity.resourcePrefab.TryGetComponent<Charm_Basic>(out var component))
 				{

@@ -47,8 +47,11 @@ public class UI_EffectIconsZone : UIBase, IUIPlayerSettable
     }
     private void HandleUseKey(KeyStorage.Key key)
     {
-        // Indexer throws if the key was never added through HandleAddKey.
-        Destroy(keyIcons[key].gameObject);
-        keyIcons.Remove(key);
+        // Keys that were never added through HandleAddKey have no icon to remove.
+        if (keyIcons.TryGetValue(key, out UI_EffectIcon_Key icon))
+        {
+            Destroy(icon.gameObject);
+            keyIcons.Remove(key);
+        }
     }
 }

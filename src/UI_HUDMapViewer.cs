@@ -178,8 +178,7 @@ public class UI_HUDMapViewer : UIBase, IUIPlayerSettable
 						{
 							roomInfoForDebug.text = "";
 						}
-						// Only shows characters inside the new room and never hides those outside
-						// it; AddCharacter is the only place that hides one.
+						// Shows characters inside the new room and hides those outside it.
 						foreach (HUDMapChar character in characters)
 						{
 							Vector2 characterPosition = character.character.position;
@@ -187,11 +186,14 @@ public class UI_HUDMapViewer : UIBase, IUIPlayerSettable
 							{
 								character.ui.gameObject.SetActive(value: true);
 							}
+							else
+							{
+								character.ui.gameObject.SetActive(value: false);
+							}
 						}
-						// Stops at the first room that changed; while currentData stays the same
-						// the loop goes on, and a later overlapping room can take over.
-						break;
 					}
+					// Stops at the first room that contains the player.
+					break;
 				}
 			}
 			// Clearing here makes IsVisible false, which fades the minimap out.

@@ -114,6 +114,12 @@ public class UI_HUDMultiplayerRoomViewer : MonoBehaviour, IUIBase, IUIPlayerSett
     /// </summary>
     private void OnDestroy()
     {
+        if (playerAvatar != null)
+        {
+            playerAvatar.OnChangedIsInDungeonClientside -= HandleIsInDungeonChanged;
+            playerAvatar = null;
+        }
+
         if (networkLobby != null)
         {
             networkLobby.evtEnterSuccess.RemoveListener(HandleEnterSuccess);

@@ -104,23 +104,24 @@ public class UI_ItemCategoryViewer : MonoBehaviour
                 }
 
                 // The count stays 0 when the category has no current set-effect entry.
-                if (inventory.currentSetEffectCount.TryGetValue(categories[i], out int result))
+                if (inventory && inventory.currentSetEffectCount.TryGetValue(categories[i], out int result))
                     count = result;
 
                 if (expectAddition && uniquePairIds.Contains(targetItem.id))
                     expectAddition = false;
 
                 // 현재 적용된 콤보 이펙트
-                ComboEffectBase appliedPrefab = inventory.lastAppliedComboEffects.TryGetValue(categories[i], out ComboEffectBase effect) ?
+                ComboEffectBase appliedPrefab = inventory && inventory.lastAppliedComboEffects.TryGetValue(categories[i], out ComboEffectBase effect) ?
                     (effect) : (null);
 
                 // 첫 pass (메인 컬럼)
                 pool[i].gameObject.SetActive(true);
-                pool[i].Initialize(categories[i], inventory.UnitAvatar, appliedPrefab, count, expectAddition, containedDetailKeywords);
+                UnitAvatar avatar = inventory ? inventory.UnitAvatar : default(UnitAvatar);
+                pool[i].Initialize(categories[i], avatar, appliedPrefab, count, expectAddition, containedDetailKeywords);
 
                 appliedCategories.Add(new AppliedCategory {
                     category = categories[i],
-                    avatar = inventory.UnitAvatar,
+                    avatar = avatar,
                     instance = appliedPrefab,
                     count = count,
                     expectAddition = expectAddition

@@ -93,7 +93,8 @@ public class UI_MessageBox_Number : UI_MessageBox
         {
             // Example: typing 250 with maxValue 100 sets the value and the text to 100.
             currentValue = Mathf.Clamp(value, minValue, maxValue);
-            input.text = currentValue.ToString();
+            if (value > maxValue)
+                input.text = currentValue.ToString();
         }
     }
 }

@@ -46,7 +46,6 @@ public class UI_MultiplayerHUD : UIBase, IUIPlayerSettable
                     {
                         ClearSteamUsers();
                     }
-                    return;
                 }
             }
             else noLobbyTicks = 0;

@@ -1085,7 +1085,8 @@ public class UI_MultiplayerPanel : UIBase, IUIPlayerSettable
         RefreshDefaultSelectable();
         DoControlSelection(defaultSelectable);
         
-        roomCodeText.text = arg0.ToString();
+        roomCode = arg0.ToString();
+        UpdateRoomCode(isRoomCodeHide);
         roomNameText.text = arg0.Name;
 
         ClearLobbyMemberIcons();

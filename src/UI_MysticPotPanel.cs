@@ -326,8 +326,6 @@ public class UI_MysticPotPanel : UIBase, IUIPlayerSettable
                 UIManager.Instance.GetElement<UI_SystemMessage>().Open(notEnoughMoneyString.ToString(), 2.75f);
                 return;
             }
-            
-            playerSpawner.PlayerAvatar.SubMoney(cost);
         }
 
         if (mixCostText)
@@ -340,7 +338,6 @@ public class UI_MysticPotPanel : UIBase, IUIPlayerSettable
 
         for (int i = 0; i < items.Count; i++)
         {
-            UIManager.Instance.GetElement<UI_CharacterStatusPanel>().ActivateSelectedItem(items[i].InstanceID, false);
             // The seed is the sum of instance IDs, so the same items give the same roll; the sum
             // can wrap past int range.
             existDataKey += items[i].InstanceID;
@@ -350,11 +347,21 @@ public class UI_MysticPotPanel : UIBase, IUIPlayerSettable
 
         var selectedItem = playerSpawner.GetMysticPotItem(targetRarity, rand);
 
-        // This return comes after the money is taken and the items are released.
+        // This return comes before the money is taken and the items are released.
         if (selectedItem == null)
         {
             Debug.LogError("Mystic Pot 아이템 랜덤 선택 실패");
             return;
+        }
+
+        if (cost > 0)
+        {
+            playerSpawner.PlayerAvatar.SubMoney(cost);
+        }
+
+        for (int i = 0; i < items.Count; i++)
+        {
+            UIManager.Instance.GetElement<UI_CharacterStatusPanel>().ActivateSelectedItem(items[i].InstanceID, false);
         }
 
         foreach(var item in items)

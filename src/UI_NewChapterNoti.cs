@@ -9,7 +9,7 @@ public class UI_NewChapterNoti : MonoBehaviour, IUIBase, IUIPlayerSettable
     public Timer openWaitTimer = new Timer(4f);
     public Timer closeWaitTimer = new Timer(4f);
     /// <summary>
-    /// Phase 0 is idle; Close sets 4, which no branch handles, so the alpha stays frozen.
+    /// Phase 0 is idle; Close moves a showing banner to the closing phase.
     /// </summary>
     int openedPhase = 0; // 1. opened phase(alpha to 1, wait) 2. background phase(bg alpha to 1, wait) 3. closing phase(alpha to 0)
     float openedAlpha = 0f;
@@ -118,7 +118,7 @@ public class UI_NewChapterNoti : MonoBehaviour, IUIBase, IUIPlayerSettable
 
     public void Close()
     {
-        openedPhase = 4;
+        if (openedPhase > 0) openedPhase = 3;
     }
 
     public void Connect(GameObject playerObject)

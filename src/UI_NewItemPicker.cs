@@ -58,7 +58,10 @@ public class UI_NewItemPicker : UIBase
         else if (CurrentSephiriteReward != null)
         {
             hasPickedUpItem = true;
-            UpdateStoneTabletRotation(CurrentSephiriteReward.rotation);
+            ItemEntity rewardEntity = ItemDatabase.FindItemById(CurrentSephiriteReward.reward.entityID);
+            bool rewardRotatable = rewardEntity && rewardEntity.type == EItemType.StoneTablet &&
+                DungeonManager.IsTabletRotatable(CurrentSephiriteReward.reward.instanceID, rewardEntity.resourcePrefab.GetComponent<StoneTablet>().isRotatable);
+            UpdateStoneTabletRotation(rewardRotatable ? CurrentSephiriteReward.rotation : 0);
         }
         else if (CurrentDraggable != null)
         {
@@ -68,7 +71,10 @@ public class UI_NewItemPicker : UIBase
         else if (CurrentReplenishment != null)
         {
             hasPickedUpItem = true;
-            UpdateStoneTabletRotation(CurrentReplenishment.rotation);
+            ItemEntity replenishmentEntity = CurrentReplenishment.Entity;
+            bool replenishmentRotatable = replenishmentEntity && replenishmentEntity.type == EItemType.StoneTablet &&
+                replenishmentEntity.resourcePrefab.GetComponent<StoneTablet>().isRotatable;
+            UpdateStoneTabletRotation(replenishmentRotatable ? CurrentReplenishment.rotation : 0);
         }
         else if (CurrentSubBag != null)
         {

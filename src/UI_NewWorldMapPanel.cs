@@ -444,10 +444,11 @@ public class UI_NewWorldMapPanel : UIBase, IUIPlayerSettable
                     var nextFloors = nextStage ? DungeonManager.Instance.GetAllFloorInStage(nextStage.name).Take(1).Select(f => f.guid) : floorData.connectionToOtherFloors;
                     foreach (var guid in nextFloors)
                     {
-                        // Indexing this way expects every connected floor to be generated and
-                        // shown; a hidden or missing one throws, and the catch below logs it.
+                        // Indexing this way expects every connected floor to be generated; a
+                        // missing one throws, and the catch below logs it.
                         var floor = DungeonManager.Instance.generatedFloors[guid];
-                        floorElements[guid].SetInteractable(true);
+                        if (floorElements.TryGetValue(guid, out var connectedNode))
+                            connectedNode.SetInteractable(true);
 
                         if (floorElements.TryGetValue(currentFloorGuid, out var fromNode) &&
                             floorElements.TryGetValue(guid, out var toNode))
@@ -676,7 +677,7 @@ public class UI_NewWorldMapPanel : UIBase, IUIPlayerSettable
                             break;
                         }
                     }
-                    if (find == false)
+                    if (find == false && floorData.stageName == stage)
                     {
                         maxY = Mathf.Max(maxY , floorData.nodeAnchoredPositionY);
                         toFind.Add(floorData);
@@ -684,7 +685,7 @@ public class UI_NewWorldMapPanel : UIBase, IUIPlayerSettable
                     
                     foreach (var floorGuid in floorData.connectionToOtherFloors)
                     {
-                        if(DungeonManager.Instance.generatedFloors.TryGetValue(floorGuid , out var floorChildData) && floorChildData.isHidden == false)
+                        if(DungeonManager.Instance.generatedFloors.TryGetValue(floorGuid , out var floorChildData) && floorChildData.isHidden == false && floorChildData.stageName == stage)
                         {
                             bool found = false;
                             foreach (var floodData in toFind)

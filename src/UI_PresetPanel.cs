@@ -1223,10 +1223,11 @@ public class UI_PresetPanel : UIBase, IUIPlayerSettable
         if (hasCorrection)
         {
             costumeID = "PinkRabbit";
+            skinID = "";
         }
 
         // The skin is checked on its own, not against the costume it belongs to. After a costume
-        // fallback, the old skin id can stay if it passes these checks.
+        // fallback, the skin is cleared so the default costume uses its default skin.
         if (!string.IsNullOrWhiteSpace(skinID))
         {
             CostumeSkinEntity costumeSkin = CostumeDatabase.GetCostumeSkinByID(skinID);

@@ -411,8 +411,9 @@ public partial class UI_SephiriteRewardPanel : UIBase, IUIPlayerSettable
         UIManager.Instance.GetElement<UI_NewItemPicker>().PickSephiriteReward(null);
         UIManager.Instance.GetElement<UI_NewItemPicker_Controller>().PickSephiriteReward(null);
 
-        // Captured because OnClosed nulls openedAvatar before the confirm callback may run.
+        // Captured because OnClosed nulls openedAvatar and sephirite before the confirm callback may run.
         var localOpenedAvatar = openedAvatar;
+        var localSephirite = sephirite;
         UIManager.Instance.GetElement<UI_MessageBoxHolder>().OpenYesNo(convertRerollDicePopupString.ToString(),
             () =>
             {
@@ -422,7 +423,7 @@ public partial class UI_SephiriteRewardPanel : UIBase, IUIPlayerSettable
                     ClearRewardIcon();
                     // Declines the reward the same way as SkipSelect, then grants one die in its
                     // place.
-                    localOpenedAvatar.SelectSephiriteReward(sephirite, -1, new ItemPosition(-1, -1));
+                    localOpenedAvatar.SelectSephiriteReward(localSephirite, -1, new ItemPosition(-1, -1));
                     if (convertRerollDiceSound != null)
                     {
                         convertRerollDiceSound.Play();

@@ -51,9 +51,9 @@ public class UI_SpeechBubble_Qliphoth_NonPool : UI_SpeechBubble_NonPool {
             // almost stops once nearly transparent.
             shadow.rectTransform.anchoredPosition += createdShadowMovements[shadow] * Time.deltaTime * shadowMovementSpeed * alpha;
 
-            // Removal waits for alpha to reach zero; because the decay is exponential, a shadow
-            // lingers, nearly invisible, until float precision rounds it to zero.
-            if (color.a <= 0) {
+            // Removal waits for alpha to round to zero at 8-bit colour precision, because the
+            // exponential decay never brings the float value itself to zero.
+            if (((Color32)color).a == 0) {
                 createdShadowImages.Remove(shadow);
                 createdShadowMovements.Remove(shadow);
                 Destroy(shadow.gameObject);

@@ -139,8 +139,8 @@ public class UI_StoneTabletTooltipSlotElement : UIBase
     }
 
     /// <summary>
-    /// With all four sides set, only the top-left and bottom-right pieces are shown, unlike the
-    /// per-side path below; corners otherwise need both adjacent sides.
+    /// With all four sides set, every piece is shown, matching the per-side path below; corners
+    /// otherwise need both adjacent sides.
     /// </summary>
     public void SetBorder(bool top, bool right, bool bottom, bool left)
     {
@@ -160,10 +160,11 @@ public class UI_StoneTabletTooltipSlotElement : UIBase
 
         if(top && right && bottom && left)
         {
-            if(borderImages[BorderTL] != null)
-                borderImages[BorderTL].gameObject.SetActive(true);
-            if(borderImages[BorderBR] != null)
-                borderImages[BorderBR].gameObject.SetActive(true);
+            foreach (Image v in borderImages)
+            {
+                if (v != null)
+                    v.gameObject.SetActive(true);
+            }
             return;
         }
 

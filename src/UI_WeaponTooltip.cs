@@ -189,6 +189,7 @@ public class UI_WeaponTooltip : UI_BaseTooltip, IUIPlayerSettable {
 
 			foreach (var textBox in upgradeTextBoxes) {
 				textBox.gameObject.SetActive(false);
+				textBox.SetText("");
 			}
 
 			// Writing happens before the bounds check, so an empty upgradeTextBoxes array would
@@ -396,6 +397,8 @@ public class UI_WeaponTooltip : UI_BaseTooltip, IUIPlayerSettable {
 		yield return wfs;
 
 		foreach (var text in upgradeTextBoxes) {
+			if (!text.gameObject.activeSelf) continue;
+
 			// A set so a keyword linked more than once, or reached both directly and through
 			// another description, is listed once.
 			HashSet<string> linkInfos = new HashSet<string>();

@@ -28,8 +28,8 @@ public class UnitAI_Hedgehog_Mercenary : UnitAI_NewBasic
 		float magnitude = vector.magnitude;
 		if (currentMovementType == EApproachMovementType.None)
 		{
-			// Approaches beyond 9 and stops inside 6.5, the same distance that allows an attack.
-			if (magnitude > 9f)
+			// Approaches from 6.5 onward and stops inside 6.5, the same distance that allows an attack.
+			if (magnitude >= 6.5f)
 			{
 				currentMovementType = EApproachMovementType.Closer;
 			}

@@ -1121,9 +1121,9 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
                 itemList.Add(new ItemMetadata(ItemDatabase.GenerateInstanceID(itemSeed), item.entityID, item.quantity));
             }
 
-            // The startingItems array itself is added. itemList is built with fresh instance ids
-            // but is not passed on.
-            Avatar.Inventory.AddItems(startingItems);
+            // itemList, built with fresh instance ids, is added in place of the startingItems
+            // array.
+            Avatar.Inventory.AddItems(itemList.ToArray());
         }
 
         OnSetSocialID();
@@ -1336,9 +1336,9 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
                     var search = 10000;
                     // Random picks are retried until one matches the rolled rarity, with up to
                     // 10000 attempts. If none matches, this slot adds nothing.
-                    while (search > 0)
+                    while (search > 0 && tabletCandidates.Count > 0)
                     {
-                        // An empty candidate set still reaches GetElementAt, through Next(0, 0).
+                        // An empty candidate set ends the search and leaves this slot empty.
                         var itemId = tabletCandidates.GetElementAt(itemSeed.Next(0, tabletCandidates.Count));
                         var itemEntity = ItemDatabase.FindItemById(itemId);
                         if (itemEntity.rarity == randomRarity)
@@ -1433,7 +1433,7 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
                 ItemEntity randomizedItemEntity = null;
 
                 var search = 10000;
-                while (search > 0)
+                while (search > 0 && randomCandidates.Count > 0)
                 {
                     var itemId = randomCandidates.GetElementAt(itemSeed.Next(0, randomCandidates.Count));
                     var itemEntity = ItemDatabase.FindItemById(itemId);
@@ -1499,7 +1499,7 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
                     ItemEntity randomizedItemEntity = null;
 
                     var search = 10000;
-                    while (search > 0)
+                    while (search > 0 && tabletCandidates.Count > 0)
                     {
                         var itemId = tabletCandidates.GetElementAt(itemSeed.Next(0, tabletCandidates.Count));
                         var itemEntity = ItemDatabase.FindItemById(itemId);
@@ -1577,6 +1577,7 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
         // are not run-once repeat every 0.4 seconds until they are stopped.
         do
         {
+            node = (ConversationNode)roleNode;
             while (node)
             {
                 yield return node.DoSomething();

@@ -164,11 +164,15 @@ public class UnitAI_OinkKing : UnitAI_BossBasic
 
         if (isPatternDoing == true)
         {
-            // Stopping the coroutine skips its cleanup, so the limit timers and check flags stay
-            // as they were.
+            // Stopping the coroutine skips its cleanup, so the limit timers and check flags are
+            // reset here.
             StopCoroutine(currentPatternCoroutine);
             currentPatternCoroutine = null;
             isPatternDoing = false;
+            pattern0LimitTimer.SetTimer(0f);
+            pattern1LimitTimer.SetTimer(0f);
+            checkPattern0 = false;
+            checkPattern1 = false;
         }
 
         summonCasting = false;

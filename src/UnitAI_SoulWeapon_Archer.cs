@@ -86,9 +86,9 @@ public class UnitAI_SoulWeapon_Archer : UnitAI_NewBasic
                 Avatar.Stop();
             }
 
-            // The archer checks line of sight before firing but not distance, so it can shoot from
-            // beyond its maximum range.
-            if (canAttack == true && tryAttackIntervalTimer.Update(0f) == true)
+            // The archer checks line of sight and distance before firing, so it only shoots from
+            // within its maximum range.
+            if (canAttack == true && toTarget.magnitude <= tryAttackMaxDistance && tryAttackIntervalTimer.Update(0f) == true)
             {
                 isAttacking = true;
                 archer.StartAttack();

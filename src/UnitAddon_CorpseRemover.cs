@@ -16,7 +16,7 @@ public class UnitAddon_CorpseRemover : MonoBehaviour
             return;
 
         unit.OnDieClientside += CreateDestroyFx;
-        if (!unit.isServer)
+        if (!NetworkServer.active)
             return;
 
         unit.OnDie += OnDie;

@@ -161,7 +161,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
                             }
 
                             if (!isLocalTarget)
-                                return;
+                                continue;
                         }
                     }
                 }

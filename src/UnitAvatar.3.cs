@@ -13,6 +13,8 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
 {
     #region << 공격 >>
 
+        private static bool isReflectingThorns;
+
         /// <summary>
         /// 서버측에서만 호출되는 함수입니다.
         /// </summary>
@@ -1295,9 +1297,9 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
                 if (finalDamage > 0 || damageToHp > 0 || damageToMp > 0)
                 {
                     // Thorns hit back with defense × Thorns% as Slice damage from this unit. That
-                    // damage runs back through the attacker's ApplyDamage, so the attacker's own
-                    // thorns can bounce it again.
-                    if (!IsDead && bOwner)
+                    // damage runs back through the attacker's ApplyDamage, but the attacker's own
+                    // thorns do not answer a thorns hit.
+                    if (!IsDead && bOwner && !isReflectingThorns)
                     {
                         float thornDamage = GetCustomStat(ECustomStat.DamageReduction) * GetCustomStat(ECustomStat.Thorns) / 100f;
 
@@ -1305,7 +1307,15 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
                         {
                             DamageInstance true_damage = DamageInstance.GetDamage(this, "Ability_Thorns", this.transform.position, uint.MaxValue, thornDamage, EDamageType.Slice, EDamageFromType.None, default(Vector2), 0, 0f);
 
-                            bOwner.ApplyDamage(true_damage);
+                            isReflectingThorns = true;
+                            try
+                            {
+                                bOwner.ApplyDamage(true_damage);
+                            }
+                            finally
+                            {
+                                isReflectingThorns = false;
+                            }
                         }
                     }
                 }

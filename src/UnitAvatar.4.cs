@@ -571,14 +571,14 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
             component.NetworkunitAvatar = this;
 
             // A unit owned by a client gives that client ownership of the effect; otherwise the
-            // effect takes this object's owner.
+            // effect is spawned without an owner.
             if (connectionToClient != null)
             {
                 NetworkServer.Spawn(go, connectionToClient);
             }
             else
             {
-                NetworkServer.Spawn(go, gameObject);
+                NetworkServer.Spawn(go);
             }
 
             NetworkflameGround = component;

@@ -2297,11 +2297,11 @@ public class Unit_Askard : UnitAvatar
 			var desiredAngle = BratavexUtility.GetAngle(laserStartDelta) + laserStartAngle * moveDir;
 			// The turn speed starts at 0 and grows by laserMoveSpeedAngle each second, so the
 			// sweep accelerates.
-			curAngle = Mathf.MoveTowardsAngle(curAngle, desiredAngle, turnAngleSpeed * Time.deltaTime);
+			curAngle = Mathf.MoveTowards(curAngle, desiredAngle, turnAngleSpeed * Time.deltaTime);
             curLaser.SetLaserAngle(curAngle);
 
             turnAngleSpeed += laserMoveSpeedAngle * Time.deltaTime;
-            // MoveTowardsAngle lands exactly on the target once the step covers the gap, and then
+            // MoveTowards lands exactly on the target once the step covers the gap, and then
             // the laser is destroyed.
             if (Mathf.Abs(curAngle - desiredAngle) <= Mathf.Epsilon)
             {

@@ -374,6 +374,24 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
         {
             StopCoroutine(curDarknessCoroutine);
             curDarknessCoroutine = null;
+
+            if (darknessStage >= 2)
+            {
+                StopInvulnerable();
+                RpcOnEndDarkness();
+            }
+            if (darknessStage >= 1)
+            {
+                NetworkcanBeTarget = (sbyte)(canBeTarget + 1);
+            }
+            darknessStage = 0;
+
+            if (isRuningDarknessAnimation)
+            {
+                RpcSetShadow(true);
+                NetworkisRuningDarknessAnimation = false;
+                isHovering = true;
+            }
         }
 
         if (bloodyRainCoroutine != null)
@@ -658,6 +676,10 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
 
     private bool darknessPlayerPrevent = false;
     /// <summary>
+    /// 0 none, 1 targetable counter lowered, 2 also invulnerable with client darkness started.
+    /// </summary>
+    private int darknessStage = 0;
+    /// <summary>
     /// Server coroutine. Move, confine players, line volleys aimed at each player, a closing volley
     /// from one edge, then release. The boss stays invulnerable throughout.
     /// </summary>
@@ -690,6 +712,7 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
 
         // Ready
         NetworkcanBeTarget = (sbyte)(canBeTarget - 1);
+        darknessStage = 1;
 
         Vector2 delta = CurrentLookingPosition - (Vector2)transform.position;
         RpcSetDir(Mathf.Sign(delta.x));
@@ -718,6 +741,7 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
 
         // Start
         StartInvulnerable();
+        darknessStage = 2;
         // Clients switch the camera and lighting half a second before the tentacles and bullets
         // are cleared.
         RpcStartDarkness();
@@ -922,6 +946,7 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
         // Undoes the canBeTarget decrement made right after the opening move. It is a counter, so
         // each decrement needs exactly one matching increment.
         NetworkcanBeTarget = (sbyte)(canBeTarget + 1);
+        darknessStage = 0;
         RpcSetShadow(true);
         NetworkisRuningDarknessAnimation = false;
         isHovering = true;

@@ -109,7 +109,7 @@ public class Unit_BirdDemon_CircleBullet : NetworkBehaviour
       }
     }
 
-    if (isClient)
+    if (isClient || isServer)
     {
       transform.eulerAngles = new Vector3(0, 0, circleBulletAngle);
       // radiusCurve is sampled with raw seconds, so with the default 0-to-1 curve the radius

@@ -137,9 +137,9 @@ public class Unit_GolemBall : UnitAvatar
                     Vector3 diff = transform.position - prevPos;
                     float diffDist = diff.magnitude;
                     // Movement is measured against prevPos, which is set right after the last move
-                    // request. The stuck timer only counts down on frames with less than 1 unit of
-                    // movement and is reset on any frame that moves further.
-                    if (forceChangeAnim || (diffDist < 1f && stopCheckTimer.Update(Time.deltaTime)))
+                    // request. The stuck timer only counts down on frames moving slower than 1 unit
+                    // per second and is reset on any frame that moves faster.
+                    if (forceChangeAnim || (diffDist < Time.deltaTime && stopCheckTimer.Update(Time.deltaTime)))
                     {
                         isCharging = false;
                         EndAttackAnimation();
@@ -151,7 +151,7 @@ public class Unit_GolemBall : UnitAvatar
                             currentChargedAttack = default;
                         }
                     }
-                    else
+                    else if (diffDist >= Time.deltaTime)
                     {
                         stopCheckTimer.SetTimer(0f);
                     }
@@ -289,6 +289,7 @@ public class Unit_GolemBall : UnitAvatar
 
         IsAttacking = false;
         RpcSetSteeringSpeed(1f);
+        RpcSetLookAtAimedDir(true);
     }
 
     public void ChargeAttack()

@@ -309,7 +309,7 @@ public class Unit_HugeSkeleton : UnitAvatar
 			// Resetting the ratio restarts the wind-up; Update fires when it completes.
 			meleeAttackDelayTimer.Ratio = 0f;
 			lookAtAimedDir = false;
-			steeringSpeed = 0f;
+			steeringSpeed = 1f;
 			NetworkattackDir = (CurrentLookingPosition - (Vector2)base.transform.position).normalized;
 		}
 	}

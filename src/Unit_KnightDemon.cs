@@ -163,7 +163,7 @@ public class Unit_KnightDemon : UnitAvatar
 
 	public void EndAtkAni()
 	{
-		if (base.isServer)
+		if (base.isServer && state == EState.Attack)
 		{
 			Networkstate = EState.Idle;
 			// Pairs with the increment in StartAttack.

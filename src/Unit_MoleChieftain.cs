@@ -273,6 +273,8 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
                 {
                     isHandStompFiring = false;
                     handStompCounter = 0;
+                    handStompCounter2 = 0;
+                    handStompCounter3 = 0;
                     return;
                 }
 

@@ -100,6 +100,9 @@ public class Unit_OinkTotem : UnitAvatar
         base.CancelCurrentAction();
 
         DespawnAllBullet();
+        IsAttacking = false;
+
+        RpcDespawnAllWarningLine();
     }
 
     protected override void OnRpcCancelCurrentAction()

@@ -269,6 +269,7 @@ public class Unit_QQQBossObeliskSummoner : UnitAvatar
 
         hasPendingInstallPosition = false;
         installCoroutine = null;
+        RpcChangeState(EState.Idle);
     }
 
     private void StopInstallWork()
@@ -285,6 +286,7 @@ public class Unit_QQQBossObeliskSummoner : UnitAvatar
         hasPendingInstallPosition = false;
 
         RpcClearInstallAttackWarning();
+        RpcChangeState(EState.Idle);
     }
 
     private void AttackInstallArea(Vector2 attackPosition)

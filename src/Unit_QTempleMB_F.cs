@@ -398,12 +398,15 @@ public class Unit_QTempleMB_F : UnitAvatar
                 {
                     yield return new WaitForEndOfFrame();
                 }
+                laserBullet = null;
+                laserBulletMoveModule = null;
                 break;
         }
         // A short tail delay before isAttacking is cleared lets the ATTACK animation state finish
         // before returning to IDLE.
         yield return new WaitForSeconds(0.25f);
         isAttacking = false;
+        attackCoroutine = null;
         OnPatternEnd?.Invoke();
     }
 

@@ -169,6 +169,9 @@ public class Unit_QliphothTempleArcher : UnitAvatar
                 // Idle shows the first draw frame, so the bow rests at the start of the pull.
                 bowSpriteRenderer.sprite = pullTriggerSprite[0];
                 bowStencilSpriteRenderer.sprite = pullTriggerSprite[0];
+                pullTriggerSpriteIndex = 0;
+                pullLoopSpriteIndex = 0;
+                pullReleaseSpriteIndex = 0;
                 break;
             case 1:
                 // 시위 재기 애니메이션을 진행시킴

@@ -195,7 +195,7 @@ public class Unit_SwordSphereThrower : UnitAvatar
 
             for (int i = 0; i < floatingSwordObjectList.Count; i++)
             {
-                if (!floatingSwordObjectList[i].activeSelf)
+                if (!floatingSwordObjectList[i] || !floatingSwordObjectList[i].activeSelf)
                 {
                     continue;
                 }
@@ -224,7 +224,7 @@ public class Unit_SwordSphereThrower : UnitAvatar
                 }
             }
 
-            RpcActivateFragment(fragmentPositionList);
+            RpcActivateFragment(fragmentPositionList.ToArray());
 
             // Stopped so CoWaitReturnArrival does not fire its completion callback after the
             // spheres are gone.
@@ -257,9 +257,10 @@ public class Unit_SwordSphereThrower : UnitAvatar
     /// whatever sword each sphere left from. Fragments are unparented first so hiding the swords
     /// below leaves them visible.
     /// </summary>
-    public void RpcActivateFragment(List<Vector2> fragmentPositions)
+    [ClientRpc]
+    public void RpcActivateFragment(Vector2[] fragmentPositions)
     {
-        for (int i = 0; i < fragmentPositions.Count; i++)
+        for (int i = 0; i < fragmentPositions.Length; i++)
         {
             if (floatingSwordFragmentDict.ContainsKey(i))
             {

@@ -386,10 +386,12 @@ public class Unit_WeaponEquipped : UnitAvatar
                     // The warning uses meleeWarningTime, not expectedReleaseTriggerTime. Only the
                     // range warning follows the release time.
                     meleeWarning = AOEWarningFactory.CreateAoe_MeleeAttackLine(transform.position, meleeWarningArea, BratavexUtility.GetAngle(setPosition), meleeWarningTime, 0.5f, AOEWarningFactory.HostileWarningColor);
+                    warningInstance = meleeWarning;
                     break;
     
                 case AttackType.Range:
                     rangeWarning = AOEWarningFactory.CreateAoe_RangeAttackLine(transform.position, transform.position + setPosition.normalized * 3, AOEWarningFactory.HostileWarningColor, expectedReleaseTriggerTime);
+                    warningInstance = rangeWarning;
                     break;
             }
         }

@@ -5,6 +5,7 @@ using Mirror;
 /// </summary>
 public class WeaponAddonCommon_ChangeWeaponAction_More : WeaponAddonCommon_StatusUnsafe
 {
+    [System.Serializable]
     public class ChangeWeaponActionInfo
     {
         public string changeWeaponActionName = "FURY";

@@ -948,7 +948,7 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
         }
 
         var parameters = param.Trim().Split('/');
-        if (parameters.Length != 2) {
+        if (parameters.Length < 2) {
             return;
         }
 
@@ -961,7 +961,7 @@ public class WeaponControllerSimple : NetworkBehaviour, IAvatarStuckModule, ICas
         unitAvatar.SetAttackDash(velocity, EAttackDashCurveType.Deceleration, time);
 
         if (parameters.Length >= 3) {
-            if (parameters[3] == "dash") {
+            if (parameters[2] == "dash") {
                 if (attackDashFxPrefabsByDirection.Length > 0) {
                     var angle = BratavexUtility.GetAngleFromVector(velocity);
                     var anglePerIdx = 360f / attackDashFxPrefabsByDirection.Length;

@@ -148,8 +148,15 @@ public static class WeaponDatabase
     {
         // 강화 버전으로 존재하는 무기 ID들을 먼저 수집
         HashSet<int> enhancedWeaponIds = new HashSet<int>();
+        HashSet<int> enhanceSourceIds = new HashSet<int>();
         foreach (WeaponEntity weapon in weaponDictionary.Values)
         {
+            if (weapon.enhanceFromId != -1)
+            {
+                enhancedWeaponIds.Add(weapon.id);
+                enhanceSourceIds.Add(weapon.enhanceFromId);
+            }
+
             if (weapon.standardEnhancements != null)
             {
                 foreach (EnhancementMetadata enhancement in weapon.standardEnhancements)
@@ -169,7 +176,7 @@ public static class WeaponDatabase
             // 강화 버전으로 존재하지 않고, 비활성화되지 않은 무기만 포함
             bool isNotEnhancedVersion = !enhancedWeaponIds.Contains(weapon.id);
             bool isEnabled = weapon.enabled;
-            bool hasEnhancements = false;
+            bool hasEnhancements = enhanceSourceIds.Contains(weapon.id);
 
             if (weapon.standardEnhancements != null && weapon.standardEnhancements.Count > 0)
             {
@@ -184,8 +191,8 @@ public static class WeaponDatabase
                 }
             }
 
-            // A weapon qualifies only if no weapon lists it as a standard enhancement, it is
-            // enabled and it has at least one usable enhancement.
+            // A weapon qualifies only if no weapon lists it as a standard enhancement and it has
+            // no source id, it is enabled and it has at least one usable enhancement.
             if (isNotEnhancedVersion && isEnabled && hasEnhancements)
             {
                 baseWeapons.Add(weapon);

@@ -301,6 +301,7 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
                 Networkowner.unitAvatar.DestroyEffectHUD(GetWeaponHUDID() + "_GUARDSWEEP");
             }
 
+            _guardSweepEnabled = value;
             RpcSetGuardSweep(value);
         }
     }
@@ -1239,8 +1240,8 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
             guardSweepVisualAlpha = 0f;
         }
 
-        // The client's copy of the flag is set only through this RPC. On a host, this is what
-        // makes the getter report the new value.
+        // The client's copy of the flag is set only through this RPC. On a host, the setter has
+        // already stored the same value.
         _guardSweepEnabled = value;
     }
     

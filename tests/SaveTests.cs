@@ -177,4 +177,22 @@ public class SaveTests : GameTest
         Assert.Equal(3, inventory.FindItem(3, 0).StoneTablet.rotation);
         Assert.Equal(1, inventory.FindItem(3, 1).Charm.DisplayedLevel);
     }
+
+    // Only the profile is asked for, so it is written though no run file is loaded.
+    [Fact]
+    public void ProfileIsSavedWhileNoRunIsLoaded()
+    {
+        SaveManager.Release();
+        SaveManager.CreateNew(slot);
+        SaveManager.Current.SetInt("Sapphire", 3);
+        SaveManager.Save();
+
+        TickUntilSaved(1);
+
+        Assert.Equal(1, ended);
+        var loaded = new SaveData(true, ".sav");
+        Assert.True(loaded.Load(slot));
+        Assert.Equal(3, loaded.GetInt("Sapphire", 0));
+        Assert.Empty(errors);
+    }
 }

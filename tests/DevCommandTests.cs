@@ -231,4 +231,14 @@ public class DevCommandTests : GameTest
         Assert.Equal(2, backups.Length);
         Assert.Empty(errors);
     }
+
+    // A Hangul syllable with a compound final consonant is four keys of a Korean keyboard; the command line reads
+    // them for its suggestions as it does any other text.
+    [Fact]
+    public void HangulSyllableWithACompoundFinalIsTypedIntoTheCommandLine()
+    {
+        StartHost();
+        Type("닭");
+        Assert.Empty(errors);
+    }
 }

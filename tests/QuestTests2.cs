@@ -156,4 +156,17 @@ public class QuestTests2 : GameTest
             Tick(1);
         }
     }
+
+    // A negated first term is negated alone: the rest of the criteria still has to hold.
+    [Fact]
+    public void MainQuestCriteriaNegateOnlyTheirFirstTerm()
+    {
+        StartHost();
+        SaveData save = SaveManager.Current;
+
+        Assert.False(MainQuestCriteriaEvaluator.Evaluate("!DestinySwitch_Chapter1Clear && [INT/Chapter1ClearCount>=1]", save));
+        save.SetInt("Chapter1ClearCount", 1);
+        Assert.True(MainQuestCriteriaEvaluator.Evaluate("!DestinySwitch_Chapter1Clear && [INT/Chapter1ClearCount>=1]", save));
+        Assert.Empty(errors);
+    }
 }

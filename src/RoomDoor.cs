@@ -62,10 +62,12 @@ public class RoomDoor : NetworkBehaviour
     {
         if (doorCollider)
         {
+            // A disabled collider reports empty bounds, so they are read before it is turned off.
+            Bounds bounds = doorCollider.bounds;
             doorCollider.enabled = isClosed;
             if (PathGrid.Current != null)
             {
-                PathGrid.Current.UpdateRegion(doorCollider.bounds);
+                PathGrid.Current.UpdateRegion(isClosed ? doorCollider.bounds : bounds);
             }
         }
 

@@ -146,4 +146,16 @@ public class TrapTests : GameTest
         Assert.Equal(hp - 2f, Player.hp);
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public void DragoHeadTurnedToANegativeAngleShowsTheSpriteOfThatAngle()
+    {
+        StartHost();
+        Trap_Drago drago = Place<Trap_Drago>("Trap_Drago", new Vector3(5f, 0f), out Vector3 at);
+        // -90 is 270 degrees round: with 5 sprites, the one for 288.
+        drago.fireAngle = -90f;
+        Tick(5);
+        Assert.Same(drago.sprites[4], drago.spriteRenderer.sprite);
+        Assert.Empty(errors);
+    }
 }

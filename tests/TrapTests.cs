@@ -158,4 +158,23 @@ public class TrapTests : GameTest
         Assert.Same(drago.sprites[4], drago.spriteRenderer.sprite);
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public void FireTrapSteppedOnAgainWaitsItsWholeDelayBeforeBurning()
+    {
+        StartHost();
+        Trap_Fire fire = Place<Trap_Fire>("Trap_Fire", new Vector3(5f, 0f), out Vector3 at);
+        Player.ReqSetPosition(at, true);
+        float hp = Player.hp;
+        fire.SetAvailable(true);
+        // The first firing burns twice and dies down 0.4 s after its flames (at 2.5 s); still stood on, it is
+        // set off again 0.2 s later and burns 0.6 s + 0.3 s after that, at 3.6 s.
+        Tick(100);
+        Assert.Equal(hp - 60f, Player.hp);
+        Tick(110);
+        Assert.Equal(hp - 60f, Player.hp);
+        Tick(12);
+        Assert.Equal(hp - 90f, Player.hp);
+        Assert.Empty(errors);
+    }
 }

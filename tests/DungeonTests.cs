@@ -410,4 +410,26 @@ public class DungeonTests : GameTest
         Assert.Null(Bubble());
         Assert.Null(SImpleConversationProp.CurrentConversationProp);
     }
+
+    [Fact]
+    public void SpikeTrapSteppedOnAgainWaitsItsWholeDelayBeforeRising()
+    {
+        StartHost();
+        FloorGenerator start = FloorOf("Prologue_Start");
+        Vector3 at = start.transform.position + new Vector3(5f, 0f);
+        Trap_Spike trap = start.CreateProp(5, PropDatabase.FindPropById("Trap_Spike"), at, Vector3.one).GetComponent<Trap_Spike>();
+        Player.ReqSetPosition(at, true);
+        float hp = Player.hp;
+        trap.SetAvailable(true);
+
+        // The first firing hits at 1.2 s, its spikes go down 1.2 s later and it is set again 0.4 s after that (2.8 s).
+        // Still stood on, it is set off 0.2 s on, and its spikes rise 0.6 s + 0.4 s later, at 4 s.
+        Tick(90);
+        Assert.Equal(hp - 30f, Player.hp);
+        Tick(140);
+        Assert.Equal(hp - 30f, Player.hp);
+        Tick(20);
+        Assert.Equal(hp - 60f, Player.hp);
+        Assert.Empty(errors);
+    }
 }

@@ -66,7 +66,10 @@ public class UI_NewItemPicker_Controller : UIBase
         }
         else if (CurrentSephiriteReward != null) {
             setRotation = true;
-            UpdateStoneTabletRotation(CurrentSephiriteReward.rotation);
+            ItemEntity rewardEntity = ItemDatabase.FindItemById(CurrentSephiriteReward.reward.entityID);
+            bool rewardRotatable = rewardEntity && rewardEntity.type == EItemType.StoneTablet &&
+                DungeonManager.IsTabletRotatable(CurrentSephiriteReward.reward.instanceID, rewardEntity.resourcePrefab.GetComponent<StoneTablet>().isRotatable);
+            UpdateStoneTabletRotation(rewardRotatable ? CurrentSephiriteReward.rotation : 0);
 
         }
         else if (CurrentDraggable != null)
@@ -82,7 +85,10 @@ public class UI_NewItemPicker_Controller : UIBase
         else if(CurrentReplenishment != null)
         {
             setRotation = true;
-            UpdateStoneTabletRotation(CurrentReplenishment.rotation);
+            ItemEntity replenishmentEntity = CurrentReplenishment.Entity;
+            bool replenishmentRotatable = replenishmentEntity && replenishmentEntity.type == EItemType.StoneTablet &&
+                replenishmentEntity.resourcePrefab.GetComponent<StoneTablet>().isRotatable;
+            UpdateStoneTabletRotation(replenishmentRotatable ? CurrentReplenishment.rotation : 0);
         }
         else if(CurrentItemBoxIcon != null)
         {
@@ -379,8 +385,7 @@ public class UI_NewItemPicker_Controller : UIBase
             {
                 StoneTablet stoneTablet = entity.resourcePrefab.GetComponent<StoneTablet>();
                 // Whether the tablet can rotate depends on this reward instance as well as the
-                // prefab flag. When it cannot, the icon shows at rotation 0 even though Update
-                // later applies the element's own rotation.
+                // prefab flag. When it cannot, the icon shows at rotation 0, as Update keeps it.
                 bool isRotatable = DungeonManager.IsTabletRotatable(reward.instanceID, stoneTablet.isRotatable);
                 if (isRotatable)
                 {
@@ -454,8 +459,7 @@ public class UI_NewItemPicker_Controller : UIBase
             if (entity.type == EItemType.StoneTablet)
             {
                 StoneTablet stoneTablet = entity.resourcePrefab.GetComponent<StoneTablet>();
-                // A non-rotatable tablet is shown at 0 here, but Update later applies
-                // CurrentReplenishment.rotation anyway.
+                // A non-rotatable tablet is shown at 0 here and in Update.
                 if (stoneTablet.isRotatable)
                 {
                     rotation = instance.rotation;

@@ -386,4 +386,19 @@ public class HudElementTests : GameTest
         Assert.Single(hud.contentsZone.GetComponentsInChildren<UI_MultiplayerHPBar>());
         Assert.Empty(errors);
     }
+
+    // at low HP the quick slot takes a scroll in as it does a potion
+    [Fact]
+    public void QuickSlotTakesAScrollInAtLowHp()
+    {
+        StartHost();
+        UI_CurrentQuickSlotHUD slot = Hud<UI_CurrentQuickSlotHUD>();
+        Player.SetHp(Player.MaxHp * 0.2f);
+        Tick();
+
+        Type("ADDITEM 100 2");
+        Assert.True(slot.iconImage.gameObject.activeSelf);
+        Assert.Equal("2", slot.quantityText.text);
+        Assert.Empty(errors);
+    }
 }

@@ -87,4 +87,22 @@ public class MapTests : GameTest
         Assert.True(panel.playerCursor.gameObject.activeSelf);
         Assert.Empty(errors);
     }
+
+    // Where two rooms overlap, the minimap keeps to the first of them instead of switching every frame.
+    [Fact]
+    public void HudMinimapKeepsOneRoomWhereTwoOverlap()
+    {
+        StartHost();
+        var viewer = UIManager.Instance.GetElement<UI_HUDMapViewer>();
+        HUDMapData room = DungeonTests.FloorOf("Prologue_Start").CreateHUDMapUI().Single();
+        TickUntil(() => viewer.canvasGroup.alpha >= 1f, 300);
+        viewer.AddRoom(new[] { new HUDMapData { name = "Overlapping", bottomLeft = room.bottomLeft, topRight = room.topRight, sprite = new Texture2D(8, 8) } });
+
+        for (int i = 0; i < 3; i++)
+        {
+            Tick();
+            Assert.Same(room.sprite, viewer.hudMapImage.texture);
+        }
+        Assert.Empty(errors);
+    }
 }

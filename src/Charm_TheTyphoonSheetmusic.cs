@@ -63,7 +63,7 @@ public class Charm_TheTyphoonSheetmusic : Charm_StatusInstance, IAttackableCharm
         int lvIdx = CurrentLevelToIdx();
         // The same stat is subtracted on disable using the current level index, so enable and
         // disable cancel out.
-        NetworkAvatar.AddCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS", cloudAttackSpeedByLevel[lvIdx]);
+        NetworkAvatar.AddCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS", cloudAttackSpeedByLevel.SafeRandomAccess<int>(lvIdx, ArrayExtensions.ERandomAccessType.Clamp));
     }
 
     protected override void OnDisabledEffect()
@@ -71,7 +71,7 @@ public class Charm_TheTyphoonSheetmusic : Charm_StatusInstance, IAttackableCharm
         base.OnDisabledEffect();
 
         int lvIdx = CurrentLevelToIdx();
-        NetworkAvatar.AddCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS", -cloudAttackSpeedByLevel[lvIdx]);
+        NetworkAvatar.AddCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS", -cloudAttackSpeedByLevel.SafeRandomAccess<int>(lvIdx, ArrayExtensions.ERandomAccessType.Clamp));
     }
 
     protected override void OnUpdatedLevel(int oldLevel, int newLevel)
@@ -80,9 +80,9 @@ public class Charm_TheTyphoonSheetmusic : Charm_StatusInstance, IAttackableCharm
         // The old level's bonus is swapped for the new one, so the stat carries only one level's
         // value.
         int oldIdx = LevelToIdx(oldLevel);
-        NetworkAvatar.AddCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS", -cloudAttackSpeedByLevel[oldIdx]);
+        NetworkAvatar.AddCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS", -cloudAttackSpeedByLevel.SafeRandomAccess<int>(oldIdx, ArrayExtensions.ERandomAccessType.Clamp));
         int lvIdx = LevelToIdx(newLevel);
-        NetworkAvatar.AddCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS", cloudAttackSpeedByLevel[lvIdx]);
+        NetworkAvatar.AddCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS", cloudAttackSpeedByLevel.SafeRandomAccess<int>(lvIdx, ArrayExtensions.ERandomAccessType.Clamp));
     }
 
     void HandleAttackUnit(UnitAvatar target, DamageInstance damageInstance)

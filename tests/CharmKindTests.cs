@@ -599,4 +599,21 @@ public class CharmKindTests : GameTest
         Assert.Equal((r, w, m), Now());
         Assert.Empty(errors);
     }
+
+    // The typhoon sheet music raised to its top level (3, three tablets pointing at it) gives its last dark cloud
+    // attack-speed bonus, 100, and takes it back out again.
+    [Fact]
+    public void TyphoonSheetAtItsTopLevelGivesItsLastCloudSpeedBonus()
+    {
+        int speed = player.GetCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS");
+        Charm_Basic charm = Place(11, TyphoonSheet, 1, 1);
+        Place(12, Tablet, 0, 1, 0);
+        Place(13, Tablet, 2, 1, 2);
+        Place(14, Tablet, 1, 0, 3);
+        Assert.Equal(3, charm.limitedEffectEnabledLevel);
+        Assert.Equal(speed + 100, player.GetCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS"));
+        inventory.ThrowItem(1, 1, Vector3.zero);
+        Assert.Equal(speed, player.GetCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS"));
+        Assert.Empty(errors);
+    }
 }

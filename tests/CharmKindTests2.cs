@@ -493,4 +493,21 @@ public class CharmKindTests2 : GameTest
         Assert.True(hp - slime.hp > whirl + 1.9f, "at least one tick of the flame ground");
         Assert.Empty(errors);
     }
+
+    // The golem gun and laser deal a share of physical damage that rises with their level: 80% at level 0, 90% at
+    // level 1 (a tablet pointing at them).
+    [Theory]
+    [InlineData(GolemGun)]
+    [InlineData(425)]
+    public void GolemWeaponDamageRisesWithTheLevel(int id)
+    {
+        const int Tablet = 400;
+        player.AddCustomStat(ECustomStat.PhysicalDamage, 50 - player.GetCustomStat(ECustomStat.PhysicalDamage));
+        Charm_Basic weapon = Place(11, id, 1, 1);
+        Assert.Equal(40f, Charm_Basic.CalculateDamage(weapon), 3);
+        Place(12, Tablet, 0, 1);
+        Assert.Equal(1, weapon.EffectEnabledLevel);
+        Assert.Equal(45f, Charm_Basic.CalculateDamage(weapon), 3);
+        Assert.Empty(errors);
+    }
 }

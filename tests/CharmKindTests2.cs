@@ -510,4 +510,19 @@ public class CharmKindTests2 : GameTest
         Assert.Equal(45f, Charm_Basic.CalculateDamage(weapon), 3);
         Assert.Empty(errors);
     }
+
+    // The fire chakram's text over all levels shows the damage its blades deal, 50% to 80% of lightning damage (20
+    // here): 10→16 for three blades at the top level, as the one level's text shows 10; with no player it assumes 20.
+    [Fact]
+    public void ChakramTextShowsTheDamageOfAllLevels()
+    {
+        player.AddCustomStat(ECustomStat.LightningDamage, 20 - player.GetCustomStat(ECustomStat.LightningDamage));
+        Charm_Basic charm = Place(11, FireChakram, 1, 1);
+        string Damage(UnitAvatar avatar, bool allLevels) =>
+            charm.BuildKeywords(avatar, 0, 0, allLevels, false).Single(k => k.keyword == "DAMAGE").value;
+        Assert.Equal("10x2", Damage(player, false));
+        Assert.Equal("10→16x3", Damage(player, true));
+        Assert.Equal("10→16x3", Damage(null, true));
+        Assert.Empty(errors);
+    }
 }

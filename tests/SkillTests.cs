@@ -196,4 +196,22 @@ public class SkillTests : GameTest
         Assert.Equal(30f, friend.hp);
         Assert.Empty(errors);
     }
+
+    // A homing bullet with no owner finds no target to turn to: it flies on and ends on time.
+    [Fact]
+    public void HomingBulletWithoutOwnerFliesOnAndEndsOnTime()
+    {
+        StartHost(withPlayer: false);
+        UnitAvatar target = Summon("Slime", new Vector3(8, 0));
+        Tick(2);
+
+        Bullet bullet = Bullet.Pool.Spawn(Bullet.Pool.GetPrefab("Bullet_FireBall").gameObject, Vector3.zero, false, EDamageFromType.Magic,
+            "Test", 5f, 1, 0f, null, target.GetHostileFactionLayers(EDamageFromType.Magic), 0f, Vector3.zero, new Vector3(0, 20));
+        bullet.TurnOnHoming(true);
+        Tick(80);
+        Assert.InRange(bullet.transform.position.y, 15f, 17f);
+        Tick(20);
+        Assert.False(bullet);
+        Assert.Empty(errors);
+    }
 }

@@ -192,7 +192,11 @@ public class BulletMoveModule : NetworkBehaviour
 
     public void SetDestroyTime(float time)
     {
-        if (isServer) RpcSetDestroyTimer(time);
+        if (isServer)
+        {
+            destroyTimer.time = time;
+            RpcSetDestroyTimer(time);
+        }
     }
 
 

@@ -36,8 +36,10 @@ public class BulletMoveModule_Laser_CustomBody : BulletMoveModule {
 	float bodyAngle;
 
 	public void SetDelayActiveTime(float time) {
-		if(isServer)
+		if(isServer) {
+			delayActivateTimer.time = time;
 			RpcSetDelayActivateTimer(time);
+		}
 	} 
 
 	/// <summary>

@@ -229,4 +229,20 @@ public class MagicTests : GameTest
         Assert.True(slime.hp <= 260f);
         Assert.Empty(errors);
     }
+
+    // A summoned ally that dies burns away: its body leaves the floor a moment later.
+    [Fact]
+    public void SummonedAllysBodyBurnsAwayWhenItDies()
+    {
+        var (player, charm) = PlayerWithCharm(3303);
+        UnitAvatar enemy = Summon("Slime", player.transform.position + new Vector3(-7, 0));
+        ActiveSkill_Summon magic = Assert.IsType<ActiveSkill_Summon>(Cast(player, player.transform.position + new Vector3(2, 0)));
+        UnitAvatar ally = Assert.Single(magic.instantiated);
+
+        ally.ApplyDamage(Hit(enemy, ally.MaxHp));
+        Assert.True(ally.IsDead);
+        Tick(30);
+        Assert.False(ally);
+        Assert.Empty(errors);
+    }
 }

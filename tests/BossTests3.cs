@@ -102,4 +102,28 @@ public class BossTests3 : GameTest
         Assert.Equal(1, SaveManager.Current.GetInt("BossCleared_" + spawner.bossSocialID.name, 0));
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public void QBossTreeLaserFiresItsPointBulletsOnlyInTheHardPattern()
+    {
+        BossSpawner spawner = BossTests.EnterBossFight("Boss_QBoss");
+        Unit_QBoss boss = (Unit_QBoss)spawner.bossObject;
+        spawner.bossAI.enabled = false;
+
+        // As it fades, a tree laser of the normal pattern leaves nothing behind; one of the hard pattern fires
+        // bullets to both sides along its body.
+        foreach (bool hard in new[] { false, true })
+        {
+            boss.HardPatternActivated = hard;
+            boss.CreateTreeLaser(boss.transform.position, Vector3.down);
+            int bullets = 0;
+            TickUntil(() =>
+            {
+                bullets = Mathf.Max(bullets, Object.FindObjectsOfType<Bullet>().Count(b => b.IsSpawned && b.damageId == "TreeLaser"));
+                return !Object.FindObjectOfType<QBossTreeLaser>();
+            }, 60 * 12);
+            Assert.Equal(hard, bullets > 0);
+        }
+        Assert.Empty(errors);
+    }
 }

@@ -110,6 +110,7 @@ public class Exp : NetworkBehaviour
                     }
 
                     RpcHide();
+                    topdownActor.bodyRenderer.enabled = false;
                 }
                 else
                 {

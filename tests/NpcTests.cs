@@ -242,4 +242,21 @@ public class NpcTests : GameTest
         Assert.Same(player, ai.CurrentTarget);
         return unit;
     }
+
+    [Fact]
+    public void WeaponEquippedUnitsCancelledAttackLeavesNoWarning()
+    {
+        PlayerAvatar player = StartHost();
+        var unit = (Unit_WeaponEquipped)SummonNear(player, "WeaponEquipped", 1.5f);
+        unit.EquipWeapon(WeaponDatabase.FindWeaponById(1));
+        TickUntil(() => Vector2.Distance(unit.CurrentLookingPosition, player.transform.position) < 0.1f, 120);
+
+        unit.StartAttack(0.5f);
+        Tick();
+        Assert.Contains(Object.FindObjectsByType<UI_AOEWarning_MeleeAttackLine>(FindObjectsSortMode.None), w => w.IsSpawned);
+        unit.CancelCurrentAction();
+
+        Assert.DoesNotContain(Object.FindObjectsByType<UI_AOEWarning_MeleeAttackLine>(FindObjectsSortMode.None), w => w.IsSpawned);
+        Assert.Empty(errors);
+    }
 }

@@ -402,4 +402,16 @@ public class EnemyKindTests3 : GameTest
         Assert.False(ballista);
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public void HedgehogMercenaryFromAfarClosesInAndFires()
+    {
+        PlayerAvatar player = StartHost();
+        var hedgehog = (Unit_Hedgehog_Mercenary)SummonNear(player, "Hedgehog_Mercenary", 8);
+        TickUntil(() => hedgehog.CurrentState == Unit_Hedgehog_Mercenary.EState.Attack, 900);
+
+        Assert.Equal(Unit_Hedgehog_Mercenary.EState.Attack, hedgehog.CurrentState);
+        Assert.InRange(Vector2.Distance(hedgehog.transform.position, player.transform.position), 0f, 6.5f);
+        Assert.Empty(errors);
+    }
 }

@@ -38,7 +38,7 @@ public class Charm_GoldIsDamage : Charm_Basic
 		curGoldPower = NetworkAvatar.Money / perGold;
 		// The exact amount added here must be subtracted on disable, so curGoldPower and the level
 		// index must match what was added.
-		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel[idx]);
+		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel.SafeRandomAccess(idx));
 		NetworkAvatar.OnMoneyChanged += OnMoneyChanged;
 	}
 
@@ -46,7 +46,7 @@ public class Charm_GoldIsDamage : Charm_Basic
 	{
 		base.OnDisabledEffect();
 		int idx = CurrentLevelToIdx();
-		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel[idx]);
+		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel.SafeRandomAccess(idx));
 		NetworkAvatar.OnMoneyChanged -= OnMoneyChanged;
 	}
 
@@ -56,9 +56,9 @@ public class Charm_GoldIsDamage : Charm_Basic
 		// Removes the bonus at the old level's percent before adding it at the new level, keeping
 		// the stat balanced.
 		int idx = LevelToIdx(oldLevel);
-		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel[idx]);
+		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel.SafeRandomAccess(idx));
 		int idx2 = LevelToIdx(newLevel);
-		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel[idx2]);
+		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel.SafeRandomAccess(idx2));
 	}
 
 	private void OnMoneyChanged(int money)
@@ -68,9 +68,9 @@ public class Charm_GoldIsDamage : Charm_Basic
 		if (curGoldPower != num)
 		{
 			int idx = CurrentLevelToIdx();
-			NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel[idx]);
+			NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel.SafeRandomAccess(idx));
 			curGoldPower = num;
-			NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel[idx]);
+			NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel.SafeRandomAccess(idx));
 		}
 	}
 }

@@ -111,8 +111,8 @@ public class Charm_IncreaseLastAttackDamage_SwordAndShield : Charm_Basic
 		{
 			crownObject.CreateCriticalSwing();
 		}
-		// Direct indexing: a level index past the table throws.
-		float percent = damagePercentByLevel[CurrentLevelToIdx()];
+		// A level index past the table reads its last entry.
+		float percent = damagePercentByLevel.SafeRandomAccess(CurrentLevelToIdx());
 		projectile.additionalDamagePercent += percent;
 	}
 

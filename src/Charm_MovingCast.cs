@@ -49,7 +49,7 @@ public class Charm_MovingCast : Charm_Basic
         // same condition so adds and removes stay paired.
         if (skillController) {
             int idx = CurrentLevelToIdx();
-            NetworkAvatar.AddCustomStat(ECustomStat.MovingCastSpeed, speedByLevel[idx]);
+            NetworkAvatar.AddCustomStat(ECustomStat.MovingCastSpeed, speedByLevel.SafeRandomAccess(idx));
         }
     }
 
@@ -58,7 +58,7 @@ public class Charm_MovingCast : Charm_Basic
 
         if (skillController) {
             int idx = CurrentLevelToIdx();
-            NetworkAvatar.AddCustomStat(ECustomStat.MovingCastSpeed, -speedByLevel[idx]);
+            NetworkAvatar.AddCustomStat(ECustomStat.MovingCastSpeed, -speedByLevel.SafeRandomAccess(idx));
         }
     }
 
@@ -69,10 +69,10 @@ public class Charm_MovingCast : Charm_Basic
         // Swaps the old level's value for the new level's value so the stat holds only the current
         // level's amount.
         int idxOld = LevelToIdx(oldLevel);
-        NetworkAvatar.AddCustomStat(ECustomStat.MovingCastSpeed, -speedByLevel[idxOld]);
+        NetworkAvatar.AddCustomStat(ECustomStat.MovingCastSpeed, -speedByLevel.SafeRandomAccess(idxOld));
 
         int idxNew = LevelToIdx(newLevel);
-        NetworkAvatar.AddCustomStat(ECustomStat.MovingCastSpeed, speedByLevel[idxNew]);
+        NetworkAvatar.AddCustomStat(ECustomStat.MovingCastSpeed, speedByLevel.SafeRandomAccess(idxNew));
     }
 
 }

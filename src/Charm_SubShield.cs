@@ -76,9 +76,8 @@ public class Charm_SubShield : Charm_Basic
 			// restoreGuardTimer is read, changed and written back, because editing a copied struct
 			// in place would not reach the shield.
 			var data = curShield.restoreGuardTimer;
-			// Plain indexing here throws if the level index runs past restoreTimerByLevel, unlike
-			// the clamped tooltip lookup.
-			data.time = restoreTimerByLevel[newIdx];
+			// Clamped as the tooltip lookup: a level index past restoreTimerByLevel reads its last entry.
+			data.time = restoreTimerByLevel.SafeRandomAccess(newIdx);
 			curShield.restoreGuardTimer = data;
 		}
 	}
@@ -98,7 +97,7 @@ public class Charm_SubShield : Charm_Basic
 
 			var idx = CurrentLevelToIdx();
 			var data = curShield.restoreGuardTimer;
-			data.time = restoreTimerByLevel[idx];
+			data.time = restoreTimerByLevel.SafeRandomAccess(idx);
 			curShield.restoreGuardTimer = data;
 		}
 	}

@@ -64,7 +64,7 @@ public class Charm_WarmGlove : Charm_Basic
             }
 
             if (hasFrostbite)
-                damageInstance.damage += damageInstance.damage * damageBonusByLevel[CurrentLevelToIdx()] / 100.0f;
+                damageInstance.damage += damageInstance.damage * damageBonusByLevel.SafeRandomAccess(CurrentLevelToIdx()) / 100.0f;
         }
     }
 
@@ -89,7 +89,7 @@ public class Charm_WarmGlove : Charm_Basic
             }
 
             if (hasFrostbite)
-                damageInstance.damage += damageInstance.damage * damageBonusByLevel[CurrentLevelToIdx()] / 100.0f;
+                damageInstance.damage += damageInstance.damage * damageBonusByLevel.SafeRandomAccess(CurrentLevelToIdx()) / 100.0f;
         }
     }
 }

@@ -493,4 +493,36 @@ public class CharmKindTests2 : GameTest
         Assert.True(hp - slime.hp > whirl + 1.9f, "at least one tick of the flame ground");
         Assert.Empty(errors);
     }
+
+    // The golem gun and laser deal a share of physical damage that rises with their level: 80% at level 0, 90% at
+    // level 1 (a tablet pointing at them).
+    [Theory]
+    [InlineData(GolemGun)]
+    [InlineData(425)]
+    public void GolemWeaponDamageRisesWithTheLevel(int id)
+    {
+        const int Tablet = 400;
+        player.AddCustomStat(ECustomStat.PhysicalDamage, 50 - player.GetCustomStat(ECustomStat.PhysicalDamage));
+        Charm_Basic weapon = Place(11, id, 1, 1);
+        Assert.Equal(40f, Charm_Basic.CalculateDamage(weapon), 3);
+        Place(12, Tablet, 0, 1);
+        Assert.Equal(1, weapon.EffectEnabledLevel);
+        Assert.Equal(45f, Charm_Basic.CalculateDamage(weapon), 3);
+        Assert.Empty(errors);
+    }
+
+    // The fire chakram's text over all levels shows the damage its blades deal, 50% to 80% of lightning damage (20
+    // here): 10→16 for three blades at the top level, as the one level's text shows 10; with no player it assumes 20.
+    [Fact]
+    public void ChakramTextShowsTheDamageOfAllLevels()
+    {
+        player.AddCustomStat(ECustomStat.LightningDamage, 20 - player.GetCustomStat(ECustomStat.LightningDamage));
+        Charm_Basic charm = Place(11, FireChakram, 1, 1);
+        string Damage(UnitAvatar avatar, bool allLevels) =>
+            charm.BuildKeywords(avatar, 0, 0, allLevels, false).Single(k => k.keyword == "DAMAGE").value;
+        Assert.Equal("10x2", Damage(player, false));
+        Assert.Equal("10→16x3", Damage(player, true));
+        Assert.Equal("10→16x3", Damage(null, true));
+        Assert.Empty(errors);
+    }
 }

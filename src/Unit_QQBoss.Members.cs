@@ -18,7 +18,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
         public const int Succeeded = 3;
     }
 
-    // The hooks of the SyncVars, in the form the weaved setters (Unit_QQBoss.6) pass them.
+    // The hooks of the SyncVars, in the form the weaved setters (Unit_QQBoss.NetworkCode) pass them.
     private Action<EAnimation, EAnimation> _Mirror_SyncVarHookDelegate_currentAction => HookCurrentAction;
     private Action<bool, bool> _Mirror_SyncVarHookDelegate_windmillBulletHellActivatedServer => HookWindmillBulletHellActivatedServer;
     private Action<int, int> _Mirror_SyncVarHookDelegate_blinkHideStateServer => HookBlinkState;

@@ -162,13 +162,13 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 			{
 				// Out of battle, charge rises by a flat 4 every 0.1 s tick. It is clamped to the
 				// cap afterwards, so with a cap of 40 and charge at 38 the result is 40, not 42.
-				int num = Networkavatar.GetCustomStat(ECustomStat.MinDarkCloud) * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1) + defaultDarkCloud;
-				if (darkCloud < num)
+				int maxDarkCloud = Networkavatar.GetCustomStat(ECustomStat.MinDarkCloud) * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1) + defaultDarkCloud;
+				if (darkCloud < maxDarkCloud)
 				{
 					NetworkdarkCloud = darkCloud + 4;
-					if (darkCloud > num)
+					if (darkCloud > maxDarkCloud)
 					{
-						NetworkdarkCloud = num;
+						NetworkdarkCloud = maxDarkCloud;
 					}
 				}
 			}
@@ -178,24 +178,24 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 			// DARKCLOUDRESTOREDURINGBATTLE speeds up the 5 s timer by that percent. For example, a
 			// value of 50 makes time pass 1.5 times as fast, so one restore lands every 3.33 s or
 			// so.
-			float num2 = 1f + Networkavatar.GetCustomStatUnsafe("DARKCLOUDRESTOREDURINGBATTLE") / 100f;
-			if (darkCloudGainDuringCombat.Update(Time.deltaTime * num2))
+			float restoreTimeScale = 1f + Networkavatar.GetCustomStatUnsafe("DARKCLOUDRESTOREDURINGBATTLE") / 100f;
+			if (darkCloudGainDuringCombat.Update(Time.deltaTime * restoreTimeScale))
 			{
-				int num3 = Networkavatar.GetCustomStat(ECustomStat.MinDarkCloud) * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1) + defaultDarkCloud;
-				if (darkCloud < num3)
+				int maxDarkCloud = Networkavatar.GetCustomStat(ECustomStat.MinDarkCloud) * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1) + defaultDarkCloud;
+				if (darkCloud < maxDarkCloud)
 				{
 					// The in-battle restore is defaultRestorePercent of the cap, rounded down,
 					// with a minimum of 1. For example, a cap of 40 gives 40 × 5 / 100 = 2 per
 					// restore, and a cap of 10 gives 0.5, which is raised to 1.
-					int num4 = (int)((float)(num3 * defaultRestorePercent) / 100f);
-					if (num4 < 1)
+					int restoreAmount = (int)((float)(maxDarkCloud * defaultRestorePercent) / 100f);
+					if (restoreAmount < 1)
 					{
-						num4 = 1;
+						restoreAmount = 1;
 					}
-					NetworkdarkCloud = darkCloud + num4;
-					if (darkCloud > num3)
+					NetworkdarkCloud = darkCloud + restoreAmount;
+					if (darkCloud > maxDarkCloud)
 					{
-						NetworkdarkCloud = num3;
+						NetworkdarkCloud = maxDarkCloud;
 					}
 				}
 			}
@@ -205,18 +205,18 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 			{
 				return;
 			}
-			float num5 = Networkavatar.GetCustomStatUnsafe("DARKCLOUDSPEED") / 100f;
-			float num6 = 0f;
+			float speedBonus = Networkavatar.GetCustomStatUnsafe("DARKCLOUDSPEED") / 100f;
+			float attackSpeedBonus = 0f;
 			if (Networkavatar.GetCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS") > 0)
 			{
 				// The attack speed bonus is AttackSpeed × bonus / 10000. For example, AttackSpeed
 				// 120 with a bonus of 50 adds 0.6.
-				num6 = Networkavatar.GetCustomStat(ECustomStat.AttackSpeed) * Networkavatar.GetCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS") / 100f / 100f;
+				attackSpeedBonus = Networkavatar.GetCustomStat(ECustomStat.AttackSpeed) * Networkavatar.GetCustomStatUnsafe("DARKCLOUDATKSPEEDBONUS") / 100f / 100f;
 			}
 			// Strike rate is the base speed times (1 + speed% + atk-speed part). For example, base
 			// 1 with DARKCLOUDSPEED 50 gives 1.5, so the 2 s cloudTimer fires about every 1.33 s.
-			float num7 = lightningIntervalSpeed * (1f + num5 + num6);
-			if (cloudTimer.Update(Time.deltaTime * num7))
+			float strikeTimeScale = lightningIntervalSpeed * (1f + speedBonus + attackSpeedBonus);
+			if (cloudTimer.Update(Time.deltaTime * strikeTimeScale))
 			{
 				UseCloud(needCloudValue: true);
 			}
@@ -283,18 +283,18 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 
 	public void AddCloud(int cloud = 1)
 	{
-		int num = Networkavatar.GetCustomStat(ECustomStat.MinDarkCloud) * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1) + defaultDarkCloud;
-		if (darkCloud < num)
+		int maxDarkCloud = Networkavatar.GetCustomStat(ECustomStat.MinDarkCloud) * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1) + defaultDarkCloud;
+		if (darkCloud < maxDarkCloud)
 		{
 			// The amount added is multiplied by (DarkCloudScale + 1), just as the cap is. For
 			// example, adding 5 with a scale of 1 gives 10. The result is clamped to the cap, and
 			// nothing is added if charge is already at or above the cap.
-			int num2 = cloud * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1);
-			Debug.Log($"AddCloud: {num2}");
-			NetworkdarkCloud = darkCloud + num2;
-			if (darkCloud > num)
+			int addedCloud = cloud * (Networkavatar.GetCustomStat(ECustomStat.DarkCloudScale) + 1);
+			Debug.Log($"AddCloud: {addedCloud}");
+			NetworkdarkCloud = darkCloud + addedCloud;
+			if (darkCloud > maxDarkCloud)
 			{
-				NetworkdarkCloud = num;
+				NetworkdarkCloud = maxDarkCloud;
 			}
 		}
 	}

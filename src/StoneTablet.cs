@@ -565,30 +565,30 @@ public class StoneTablet : NetworkBehaviour
         // Unix line endings, or blank lines, parse the same way.
         foreach (string line in query.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
         {
-            string[] array = line.Split(' ');
+            string[] words = line.Split(' ');
 
-            string command = array[0];
+            string command = words[0];
             int i;
             int j;
             switch (command)
             {
                 case "O":
-                    metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y), array[1]));
-                    humanReadable.Add(new HumanReadableAddition("O", array[1]));
+                    metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y), words[1]));
+                    humanReadable.Add(new HumanReadableAddition("O", words[1]));
                     break;
                 case "IDX":
-                    ItemPosition itemPos = GridInventory.IdxToPos(int.Parse(array[1]), width);
-                    metaData.Add(new AdditionMetadata(new ItemPosition(itemPos.x, itemPos.y), array[2]));
-                    humanReadable.Add(new HumanReadableAddition($"IDX/{itemPos.x},{itemPos.y}", array[2]));
+                    ItemPosition itemPos = GridInventory.IdxToPos(int.Parse(words[1]), width);
+                    metaData.Add(new AdditionMetadata(new ItemPosition(itemPos.x, itemPos.y), words[2]));
+                    humanReadable.Add(new HumanReadableAddition($"IDX/{itemPos.x},{itemPos.y}", words[2]));
                     break;
 
 
                 case "RIDX":
                     // RIDX counts back from the last usable slot. With storage 10, "RIDX 0"
                     // targets index 9 and "RIDX 2" targets index 7.
-                    ItemPosition itemPosReverse = GridInventory.IdxToPos(storage - 1 - int.Parse(array[1]), width );
-                    metaData.Add(new AdditionMetadata(new ItemPosition(itemPosReverse.x, itemPosReverse.y), array[2]));
-                    humanReadable.Add(new HumanReadableAddition($"IDX/{itemPosReverse.x},{itemPosReverse.y}", array[2]));
+                    ItemPosition itemPosReverse = GridInventory.IdxToPos(storage - 1 - int.Parse(words[1]), width );
+                    metaData.Add(new AdditionMetadata(new ItemPosition(itemPosReverse.x, itemPosReverse.y), words[2]));
+                    humanReadable.Add(new HumanReadableAddition($"IDX/{itemPosReverse.x},{itemPosReverse.y}", words[2]));
                     break;
                 case "LEFT":
                     // Rotation 1 maps LEFT to one slot down (y + 1), 2 to the right and 3 up.
@@ -597,20 +597,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWN", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UP", words[1]));
                             break;
                     }
                     break;
@@ -618,20 +618,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWN", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUP", words[1]));
                             break;
                     }
                     break;
@@ -639,20 +639,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 3, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 3, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 3), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 3), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWN", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 3, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 3, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 3), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 3), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUPUP", words[1]));
                             break;
                     }
                     break;
@@ -660,20 +660,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 4, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 4, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 4), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 4), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWNDOWN", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 4, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 4, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHTRIGHT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 4), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUPUPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 4), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUPUPUP", words[1]));
                             break;
                     }
                     break;
@@ -681,20 +681,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UP", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWN", words[1]));
                             break;
                     }
                     break;
@@ -702,20 +702,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUP", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWN", words[1]));
                             break;
                     }
                     break;
@@ -723,20 +723,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 3, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 3, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 3), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 3), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUPUP", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 3, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 3, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 3), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 3), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWN", words[1]));
                             break;
                     }
                     break;
@@ -744,20 +744,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 4, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 4, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 4), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUPUPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 4), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUPUPUP", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 4, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 4, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFTLEFT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 4), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 4), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWNDOWN", words[1]));
                             break;
                     }
                     break;
@@ -765,20 +765,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWN", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT", words[1]));
                             break;
                     }
                     break;
@@ -786,20 +786,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWN", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHT", words[1]));
                             break;
                     }
                     break;
@@ -807,20 +807,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 3), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 3), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 3, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 3, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 3), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 3), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWN", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 3, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 3, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHT", words[1]));
                             break;
                     }
                     break;
@@ -828,20 +828,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 4), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 4), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 4, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 4, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFTLEFT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 4), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWNDOWN", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 4), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DOWNDOWNDOWNDOWN", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 4, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 4, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHTRIGHT", words[1]));
                             break;
                     }
                     break;
@@ -849,20 +849,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UP", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT", words[1]));
                             break;
                     }
                     break;
@@ -870,20 +870,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUP", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFT", words[1]));
                             break;
                     }
                     break;
@@ -891,20 +891,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 3), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 3), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 3, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 3, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 3), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 3), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUPUP", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 3, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 3, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFT", words[1]));
                             break;
                     }
                     break;
@@ -912,20 +912,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 4), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y + 4), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 4, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHTRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 4, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTRIGHTRIGHTRIGHT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 4), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("UPUPUPUP", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x, originPos.y - 4), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("UPUPUPUP", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 4, originPos.y), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFTLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 4, originPos.y), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTLEFTLEFTLEFT", words[1]));
                             break;
                     }
                     break;
@@ -941,7 +941,7 @@ public class StoneTablet : NetworkBehaviour
                             {
                                 if (!(originPos.x == i))
                                 {
-                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                     if (i == 0)
                                     {
                                         addedMeta.borderLeft = true;
@@ -955,7 +955,7 @@ public class StoneTablet : NetworkBehaviour
                                     metaData.Add(addedMeta);
                                 }
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                         case 3:
@@ -963,7 +963,7 @@ public class StoneTablet : NetworkBehaviour
                             {
                                 if (!(originPos.y == i))
                                 {
-                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                     if (i == 0)
                                     {
                                         addedMeta.borderTop = true;
@@ -976,7 +976,7 @@ public class StoneTablet : NetworkBehaviour
                                     metaData.Add(addedMeta);
                                 }
                             }
-                            humanReadable.Add(new HumanReadableAddition("VERTICAL", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("VERTICAL", words[1]));
                             break;
                     }
                     break;
@@ -989,7 +989,7 @@ public class StoneTablet : NetworkBehaviour
                             {
                                 if (!(originPos.y == i))
                                 {
-                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]); 
+                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]); 
                                     if (i == 0)
                                     {
                                         addedMeta.borderTop = true;
@@ -1002,7 +1002,7 @@ public class StoneTablet : NetworkBehaviour
                                     metaData.Add(addedMeta);
                                 }
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                         case 3:
@@ -1010,7 +1010,7 @@ public class StoneTablet : NetworkBehaviour
                             {
                                 if (!(originPos.x == i))
                                 {
-                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                     if (i == 0)
                                     {
                                         addedMeta.borderLeft = true;
@@ -1023,7 +1023,7 @@ public class StoneTablet : NetworkBehaviour
                                     metaData.Add(addedMeta);
                                 }
                             }
-                            humanReadable.Add(new HumanReadableAddition("HORIZONTAL", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("HORIZONTAL", words[1]));
                             break;
                     }
                     break;
@@ -1036,52 +1036,52 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = originPos.x + 1; i < width; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
                                 }
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = 0; i < originPos.y; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderTop = true;
                                 }
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("Y_MINUS",  array[1]));
+                            humanReadable.Add(new HumanReadableAddition("Y_MINUS",  words[1]));
                             break;
                         case 2:
                             for (i = 0; i < originPos.x; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
                                 }
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("X_MINUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("X_MINUS", words[1]));
                             break;
                         case 3:
                             // This loop starts at the origin row, so the origin slot is part of
                             // the targets.
                             for (i = originPos.y; i < height; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                 if (i == height - 1)
                                 {
                                     addedMeta.borderBottom = true;
                                 }
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("Y_PLUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("Y_PLUS", words[1]));
                             break;
                     }
                     break;
@@ -1091,7 +1091,7 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = 0; i < originPos.x; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1099,24 +1099,24 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = originPos.y; i < height; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                 if (i == height - 1)
                                 {
                                     addedMeta.borderBottom = true;
                                 }
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("Y_PLUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("Y_PLUS", words[1]));
                             break;
                         case 2:
                             for (i = originPos.x + 1; i < width; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1124,12 +1124,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("X_PLUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("X_PLUS", words[1]));
                             break;
                         case 3:
                             for (i = 0; i < originPos.y; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderTop = true;
@@ -1137,7 +1137,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("Y_MINUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("Y_MINUS", words[1]));
                             break;
                     }
                     break;
@@ -1147,7 +1147,7 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = originPos.y; i < height; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                 if (i == height - 1)
                                 {
                                     addedMeta.borderBottom = true;
@@ -1155,12 +1155,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = originPos.x + 1; i < width; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1168,12 +1168,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("X_PLUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("X_PLUS", words[1]));
                             break;
                         case 2:
                             for (i = 0; i < originPos.y; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderTop = true;
@@ -1181,12 +1181,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("Y_MINUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("Y_MINUS", words[1]));
                             break;
                         case 3:
                             for (i = 0; i < originPos.x; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1194,7 +1194,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("X_MINUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("X_MINUS", words[1]));
                             break;
                     }
                     break;
@@ -1204,7 +1204,7 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = 0; i < originPos.y; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderTop = true;
@@ -1212,12 +1212,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = 0; i < originPos.x; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1225,12 +1225,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("X_MINUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("X_MINUS", words[1]));
                             break;
                         case 2:
                             for (i = originPos.y; i < height; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(originPos.x, i), words[1]);
                                 if (i == height - 1)
                                 {
                                     addedMeta.borderBottom = true;
@@ -1238,12 +1238,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("Y_PLUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("Y_PLUS", words[1]));
                             break;
                         case 3:
                             for (i = originPos.x + 1; i < width; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, originPos.y), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1251,7 +1251,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("X_PLUS", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("X_PLUS", words[1]));
                             break;
                     }
                     break;
@@ -1263,7 +1263,7 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = 0; i < width; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, 0), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, 0), words[1]);
                                 addedMeta.isYWorldPosition = true;
                                 addedMeta.borderTop = true;
                                 if (i == 0)
@@ -1277,12 +1277,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = 0; i < height; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(0, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(0, i), words[1]);
                                 addedMeta.isXWorldPosition = true;
                                 addedMeta.borderLeft = true;
                                 if (i == 0)
@@ -1296,7 +1296,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFTEND", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTEND", words[1]));
                             break;
                         case 2:
                             for (i = 0; i < width; ++i)
@@ -1305,7 +1305,7 @@ public class StoneTablet : NetworkBehaviour
                                 // counted back from storage - 1. If the last row is only partly
                                 // filled, this can reach into the row above.
                                 ItemPosition idxPos = GridInventory.IdxToPos(storage - i - 1, width); 
-                                AdditionMetadata addedMeta = new AdditionMetadata(idxPos, array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(idxPos, words[1]);
                                 addedMeta.isYWorldPosition = true;
                                 addedMeta.borderBottom = true;
                                 if (idxPos.x == 0)
@@ -1319,7 +1319,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("BOTTOM", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("BOTTOM", words[1]));
                             break;
                         case 3:
                             for (i = 0; i < height; ++i)
@@ -1329,7 +1329,7 @@ public class StoneTablet : NetworkBehaviour
                                 // exists, not only on the last grid row.
                                 if (GridInventory.PosToIdx(width - 1, i, width) <= storage - 1)
                                 {
-                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(width - 1, i), array[1]);
+                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(width - 1, i), words[1]);
                                     addedMeta.isXWorldPosition = true;
                                     addedMeta.borderRight = true;
                                     if (i == 0)
@@ -1345,7 +1345,7 @@ public class StoneTablet : NetworkBehaviour
                                     metaData.Add(addedMeta);
                                 }
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHTEND", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTEND", words[1]));
                             break;
                     }
                     break;
@@ -1356,7 +1356,7 @@ public class StoneTablet : NetworkBehaviour
                             for (i = 0; i < width; ++i)
                             {
                                 ItemPosition idxPos = GridInventory.IdxToPos(storage - i - 1, width); 
-                                AdditionMetadata addedMeta = new AdditionMetadata(idxPos, array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(idxPos, words[1]);
                                 addedMeta.isYWorldPosition = true;
                                 addedMeta.borderBottom = true;
                                 if (idxPos.x == 0)
@@ -1370,14 +1370,14 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = 0; i < height; ++i)
                             {
                                 if (GridInventory.PosToIdx(width - 1, i, width) <= storage - 1)
                                 {
-                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(width - 1, i), array[1]);
+                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(width - 1, i), words[1]);
                                     addedMeta.isXWorldPosition = true;
                                     addedMeta.borderRight = true;
                                     if (i == 0)
@@ -1393,12 +1393,12 @@ public class StoneTablet : NetworkBehaviour
                                     metaData.Add(addedMeta);
                                 }
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHTEND", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTEND", words[1]));
                             break;
                         case 2:
                             for (i = 0; i < width; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, 0), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, 0), words[1]);
                                 addedMeta.isYWorldPosition = true;
                                 addedMeta.borderTop = true;
                                 if (i == 0)
@@ -1412,12 +1412,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("TOP", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("TOP", words[1]));
                             break;
                         case 3:
                             for (i = 0; i < height; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(0, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(0, i), words[1]);
                                 addedMeta.isXWorldPosition = true;
                                 addedMeta.borderLeft = true;
                                 if (i == 0)
@@ -1431,7 +1431,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFTEND", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTEND", words[1]));
                             break;
                     }
                     break;
@@ -1441,7 +1441,7 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = 0; i < height; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(0, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(0, i), words[1]);
                                 addedMeta.isXWorldPosition = true;
                                 addedMeta.borderLeft = true;
                                 if (i == 0)
@@ -1455,13 +1455,13 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = 0; i < width; ++i)
                             {
                                 ItemPosition idxPos = GridInventory.IdxToPos(storage - i - 1, width); 
-                                AdditionMetadata addedMeta = new AdditionMetadata(idxPos, array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(idxPos, words[1]);
                                 addedMeta.isYWorldPosition = true;
                                 addedMeta.borderBottom = true;
                                 if (idxPos.x == 0)
@@ -1475,14 +1475,14 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("BOTTOM", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("BOTTOM", words[1]));
                             break;
                         case 2:
                             for (i = 0; i < height; ++i)
                             {
                                 if (GridInventory.PosToIdx(width - 1, i, width) <= storage - 1)
                                 {
-                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(width - 1, i), array[1]);
+                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(width - 1, i), words[1]);
                                     addedMeta.isXWorldPosition = true;
                                     addedMeta.borderRight = true;
                                     if (i == 0)
@@ -1498,12 +1498,12 @@ public class StoneTablet : NetworkBehaviour
                                     metaData.Add(addedMeta);
                                 }
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHTEND", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHTEND", words[1]));
                             break;
                         case 3:
                             for (i = 0; i < width; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, 0), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, 0), words[1]);
                                 addedMeta.isYWorldPosition = true;
                                 addedMeta.borderTop = true;
                                 if (i == 0)
@@ -1517,7 +1517,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("TOP", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("TOP", words[1]));
                             break;
                     }
                     break;
@@ -1529,7 +1529,7 @@ public class StoneTablet : NetworkBehaviour
                             {
                                 if (GridInventory.PosToIdx(width - 1, i, width) <= storage - 1)
                                 {
-                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(width - 1, i), array[1]);
+                                    AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(width - 1, i), words[1]);
                                     addedMeta.isXWorldPosition = true;
                                     addedMeta.borderRight = true;
                                     if (i == 0)
@@ -1545,12 +1545,12 @@ public class StoneTablet : NetworkBehaviour
                                     metaData.Add(addedMeta);
                                 }
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = 0; i < width; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, 0), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, 0), words[1]);
                                 addedMeta.isYWorldPosition = true;
                                 addedMeta.borderTop = true;
                                 if (i == 0)
@@ -1564,12 +1564,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("TOP", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("TOP", words[1]));
                             break;
                         case 2:
                             for (i = 0; i < height; ++i)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(0, i), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(0, i), words[1]);
                                 addedMeta.isXWorldPosition = true;
                                 addedMeta.borderLeft = true;
                                 if (i == 0)
@@ -1583,13 +1583,13 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFTEND", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFTEND", words[1]));
                             break;
                         case 3:
                             for (i = 0; i < width; ++i)
                             {
                                 ItemPosition idxPos = GridInventory.IdxToPos(storage - i - 1, width); 
-                                AdditionMetadata addedMeta = new AdditionMetadata(idxPos, array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(idxPos, words[1]);
                                 addedMeta.isYWorldPosition = true;
                                 addedMeta.borderBottom = true;
                                 if (idxPos.x == 0)
@@ -1603,7 +1603,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("BOTTOM", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("BOTTOM", words[1]));
                             break;
                     }
                     break;
@@ -1617,7 +1617,7 @@ public class StoneTablet : NetworkBehaviour
                             // (1,3) on a 4x4 grid this yields (2,2) and (3,1).
                             for (i = originPos.x + 1, j = originPos.y - 1; i < width && j >= 0; ++i, --j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1629,12 +1629,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = originPos.x - 1, j = originPos.y - 1; i >= 0 && j >= 0; --i, --j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1646,12 +1646,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFT_RISING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT_RISING", words[1]));
                             break;
                         case 2:
                             for (i = originPos.x - 1, j = originPos.y + 1; i >= 0 && j < height; --i, ++j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1663,12 +1663,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFT_FALLING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT_FALLING", words[1]));
                             break;
                         case 3:
                             for (i = originPos.x + 1, j = originPos.y + 1; i < width && j < height; ++i, ++j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1680,7 +1680,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHT_FALLING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT_FALLING", words[1]));
                             break;
                     }
                     break;
@@ -1690,7 +1690,7 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = originPos.x + 1, j = originPos.y + 1; i < width && j < height; ++i, ++j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1702,12 +1702,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = originPos.x + 1, j = originPos.y - 1; i < width && j >= 0; ++i, --j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1719,12 +1719,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHT_RISING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT_RISING", words[1]));
                             break;
                         case 2:
                             for (i = originPos.x - 1, j = originPos.y - 1; i >= 0 && j >= 0; --i, --j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1736,12 +1736,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFT_RISING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT_RISING", words[1]));
                             break;
                         case 3:
                             for (i = originPos.x - 1, j = originPos.y + 1; i >= 0 && j < height; --i, ++j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1753,7 +1753,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFT_FALLING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT_FALLING", words[1]));
                             break;
                     }
                     break;
@@ -1763,7 +1763,7 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = originPos.x - 1, j = originPos.y - 1; i >= 0 && j >= 0; --i, --j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1775,12 +1775,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = originPos.x - 1, j = originPos.y + 1; i >= 0 && j < height; --i, ++j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1792,12 +1792,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFT_FALLING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT_FALLING", words[1]));
                             break;
                         case 2:
                             for (i = originPos.x + 1, j = originPos.y + 1; i < width && j < height; ++i, ++j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1809,12 +1809,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHT_FALLING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT_FALLING", words[1]));
                             break;
                         case 3:
                             for (i = originPos.x + 1, j = originPos.y - 1; i < width && j >= 0; ++i, --j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1826,7 +1826,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHT_RISING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT_RISING", words[1]));
                             break;
                     }
                     break;
@@ -1836,7 +1836,7 @@ public class StoneTablet : NetworkBehaviour
                         case 0:
                             for (i = originPos.x - 1, j = originPos.y + 1; i >= 0 && j < height; --i, ++j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1848,12 +1848,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
                             for (i = originPos.x + 1, j = originPos.y + 1; i < width && j < height; ++i, ++j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1865,12 +1865,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHT_FALLING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT_FALLING", words[1]));
                             break;
                         case 2:
                             for (i = originPos.x + 1, j = originPos.y - 1; i < width && j >= 0; ++i, --j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == width - 1)
                                 {
                                     addedMeta.borderRight = true;
@@ -1882,12 +1882,12 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("RIGHT_RISING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("RIGHT_RISING", words[1]));
                             break;
                         case 3:
                             for (i = originPos.x - 1, j = originPos.y - 1; i >= 0 && j >= 0; --i, --j)
                             {
-                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), array[1]);
+                                AdditionMetadata addedMeta = new AdditionMetadata(new ItemPosition(i, j), words[1]);
                                 if (i == 0)
                                 {
                                     addedMeta.borderLeft = true;
@@ -1899,7 +1899,7 @@ public class StoneTablet : NetworkBehaviour
                                 
                                 metaData.Add(addedMeta);
                             }
-                            humanReadable.Add(new HumanReadableAddition("LEFT_RISING", array[1]));
+                            humanReadable.Add(new HumanReadableAddition("LEFT_RISING", words[1]));
                             break;
                     }
                     break;
@@ -1909,20 +1909,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT", words[1]));
                             break;
                     }
                     break;
@@ -1930,20 +1930,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT", words[1]));
                             break;
                     }
                     break;
@@ -1951,20 +1951,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT", words[1]));
                             break;
                     }
                     break;
@@ -1972,20 +1972,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT", words[1]));
                             break;
                     }
                     break;
@@ -1993,20 +1993,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT_INVERT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT_INVERT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT_INVERT", words[1]));
                             break;
                     }
                     break;
@@ -2014,20 +2014,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT_INVERT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT_INVERT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT_INVERT", words[1]));
                             break;
                     }
                     break;
@@ -2035,20 +2035,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPRIGHT_INVERT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT_INVERT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT_INVERT", words[1]));
                             break;
                     }
                     break;
@@ -2056,20 +2056,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 2, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTUPLEFT_INVERT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 2), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 2), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNLEFT_INVERT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT_INVERT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 2, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("KNIGHTDOWNRIGHT_INVERT", words[1]));
                             break;
                     }
                     break;
@@ -2077,20 +2077,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIADOWNLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIADOWNLEFT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIADOWNRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIADOWNRIGHT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIAUPRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIAUPRIGHT", words[1]));
                             break;
                     }
                     break;
@@ -2098,20 +2098,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIAUPLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIAUPLEFT", words[1]));
                             break;
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIADOWNLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIADOWNLEFT", words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIADOWNRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIADOWNRIGHT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIAUPRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIAUPRIGHT", words[1]));
                             break;
                     }
                     break;
@@ -2119,20 +2119,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIAUPLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIAUPLEFT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIADOWNLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIADOWNLEFT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIADOWNRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIADOWNRIGHT", words[1]));
                             break;
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIAUPRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIAUPRIGHT", words[1]));
                             break;
                     }
                     break;
@@ -2140,20 +2140,20 @@ public class StoneTablet : NetworkBehaviour
                     switch (rotation)
                     {
                         case 0:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             break;
                         case 1:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIAUPRIGHT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x + 1, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIAUPRIGHT", words[1]));
                             break;
                         case 2:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIAUPLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y - 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIAUPLEFT", words[1]));
                             break;
                         case 3:
-                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 1), array[1]));
-                            humanReadable.Add(new HumanReadableAddition("DIADOWNLEFT", array[1]));
+                            metaData.Add(new AdditionMetadata(new ItemPosition(originPos.x - 1, originPos.y + 1), words[1]));
+                            humanReadable.Add(new HumanReadableAddition("DIADOWNLEFT", words[1]));
                             break;
                     }
                     break;
@@ -2180,8 +2180,8 @@ public class StoneTablet : NetworkBehaviour
 
                             if ((i + j + originPos.x + originPos.y) % 2 == 0)
                             {
-                                metaData.Add(new AdditionMetadata(new ItemPosition(i, j), array[1]));
-                                humanReadable.Add(new HumanReadableAddition(command, array[1]));
+                                metaData.Add(new AdditionMetadata(new ItemPosition(i, j), words[1]));
+                                humanReadable.Add(new HumanReadableAddition(command, words[1]));
                             }
                             
                         }
@@ -2206,8 +2206,8 @@ public class StoneTablet : NetworkBehaviour
                             // CHECKERBOARD name.
                             if ((i + j + originPos.x + originPos.y) % 2 == 1)
                             {
-                                metaData.Add(new AdditionMetadata(new ItemPosition(i, j), array[1]));
-                                humanReadable.Add(new HumanReadableAddition("CHECKERBOARD", array[1]));
+                                metaData.Add(new AdditionMetadata(new ItemPosition(i, j), words[1]));
+                                humanReadable.Add(new HumanReadableAddition("CHECKERBOARD", words[1]));
                             }
                             
                         }

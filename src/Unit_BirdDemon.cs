@@ -244,17 +244,14 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		base.Update();
 		if (this.isMoveStopFxActive && this.moveStopFxPrefab != null)
 		{
-			bool flag = this.moveStopFxIntervalTimer.Update(Time.deltaTime);
-			if (flag)
+			if (this.moveStopFxIntervalTimer.Update(Time.deltaTime))
 			{
 				SpriteFx.Pool.Spawn(this.moveStopFxPrefab, base.transform.position, null);
 			}
 		}
-		bool flag2 = this.tornadoFeatherFxIntervalTimer.Update(Time.deltaTime);
-		if (flag2)
+		if (this.tornadoFeatherFxIntervalTimer.Update(Time.deltaTime))
 		{
-			bool flag3 = this.tornadoFeatherPointList.Count > 0;
-			if (flag3)
+			if (this.tornadoFeatherPointList.Count > 0)
 			{
 				// tornadoFeatherFxAngleList must hold at least as many entries as
 				// tornadoFeatherPointList, because it is indexed by the same i. The hard lists
@@ -267,48 +264,44 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 						// 1.25 = 0.625, spaced 360 / tornadoFeatherCount apart and raised 0.08.
 						// Each spawned feather advances the stored angle by tornadoFeatherAngle.
 						// With defaults of 3 and 45, the ring turns 135 degrees per tick.
-						Vector2 vector = BratavexUtility.GetVector2FromAngle(this.tornadoFeatherFxAngleList[i] + 360f / this.tornadoFeatherCount * j);
-						Vector2 vector2 = new Vector2(vector.x * 1.75f, vector.y * 0.5f) * 1.25f;
-						Vector2 vector3 = this.tornadoFeatherPointList[i] + vector2 + Vector2.up * 0.08f;
-						SpriteFx spriteFx = SpriteFx.Pool.Spawn(this.tornadoFeatherFxPrefab, vector3, null);
-						spriteFx.SetScale(new Vector3((float)BratavexUtility.GetRandomSign(0), 1f, 1f));
+						Vector2 featherDirection = BratavexUtility.GetVector2FromAngle(this.tornadoFeatherFxAngleList[i] + 360f / this.tornadoFeatherCount * j);
+						Vector2 featherOffset = new Vector2(featherDirection.x * 1.75f, featherDirection.y * 0.5f) * 1.25f;
+						Vector2 featherPosition = this.tornadoFeatherPointList[i] + featherOffset + Vector2.up * 0.08f;
+						SpriteFx featherFx = SpriteFx.Pool.Spawn(this.tornadoFeatherFxPrefab, featherPosition, null);
+						featherFx.SetScale(new Vector3((float)BratavexUtility.GetRandomSign(0), 1f, 1f));
 						this.tornadoFeatherFxAngleList[i] += this.tornadoFeatherAngle;
 					}
 				}
 			}
-			bool flag4 = this.tornadoFeatherPointList_Hard.Count > 0;
-			if (flag4)
+			if (this.tornadoFeatherPointList_Hard.Count > 0)
 			{
 				for (int k = 0; k < this.tornadoFeatherPointList_Hard.Count; k++)
 				{
 					for (int l = 0; l < this.tornadoFeatherCount; l++)
 					{
-						Vector2 vector4 = BratavexUtility.GetVector2FromAngle(this.tornadoFeatherFxAngleList_Hard[k] + 360f / this.tornadoFeatherCount * l);
-						Vector2 vector5 = new Vector2(vector4.x * 1.75f, vector4.y * 0.5f) * 1.25f;
-						Vector2 vector6 = this.tornadoFeatherPointList_Hard[k] + vector5 + Vector2.up * 0.08f;
-						SpriteFx spriteFx2 = SpriteFx.Pool.Spawn(this.tornadoFeatherFxPrefab, vector6, null);
-						spriteFx2.SetScale(new Vector3((float)BratavexUtility.GetRandomSign(0), 1f, 1f));
+						Vector2 hardFeatherDirection = BratavexUtility.GetVector2FromAngle(this.tornadoFeatherFxAngleList_Hard[k] + 360f / this.tornadoFeatherCount * l);
+						Vector2 hardFeatherOffset = new Vector2(hardFeatherDirection.x * 1.75f, hardFeatherDirection.y * 0.5f) * 1.25f;
+						Vector2 hardFeatherPosition = this.tornadoFeatherPointList_Hard[k] + hardFeatherOffset + Vector2.up * 0.08f;
+						SpriteFx hardFeatherFx = SpriteFx.Pool.Spawn(this.tornadoFeatherFxPrefab, hardFeatherPosition, null);
+						hardFeatherFx.SetScale(new Vector3((float)BratavexUtility.GetRandomSign(0), 1f, 1f));
 						this.tornadoFeatherFxAngleList_Hard[k] += this.tornadoFeatherAngle;
 					}
 				}
 			}
 		}
-		bool isClient = base.isClient;
-		if (isClient)
+		if (base.isClient)
 		{
-			bool flag5 = this.rapidAttackWarningInstance != null;
-			if (flag5)
+			if (this.rapidAttackWarningInstance != null)
 			{
-				bool isSpawned = this.rapidAttackWarningInstance.IsSpawned;
-				if (isSpawned)
+				if (this.rapidAttackWarningInstance.IsSpawned)
 				{
 					// Same 4 × 9 box as RpcRapidAttack, re-placed every frame so the warning turns
 					// with the boss. Its centre sits 2 (half of 4) along the looking direction.
-					Vector2 vector7 = new Vector2(4f, 9f);
-					Vector2 vector8 = (this.CurrentLookingPosition - (Vector2)base.transform.position).normalized * vector7.x * 0.5f;
-					float angleFromVector = BratavexUtility.GetAngleFromVector((Vector2)((Vector3)this.CurrentLookingPosition - base.transform.position).normalized);
-					this.rapidAttackWarningInstance.transform.position = base.transform.position + (Vector3)vector8;
-					this.rapidAttackWarningInstance.SetMatrix(vector7, angleFromVector);
+					Vector2 warningSize = new Vector2(4f, 9f);
+					Vector2 warningOffset = (this.CurrentLookingPosition - (Vector2)base.transform.position).normalized * warningSize.x * 0.5f;
+					float warningAngle = BratavexUtility.GetAngleFromVector((Vector2)((Vector3)this.CurrentLookingPosition - base.transform.position).normalized);
+					this.rapidAttackWarningInstance.transform.position = base.transform.position + (Vector3)warningOffset;
+					this.rapidAttackWarningInstance.SetMatrix(warningSize, warningAngle);
 				}
 				else
 				{
@@ -317,33 +310,27 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 			}
 			// The outer tornado visuals follow the synced patternState, so every client shows and
 			// hides them without an extra RPC.
-			bool flag6 = this.patternState == Unit_BirdDemon.EPatternState.OuterTornado;
-			if (flag6)
+			if (this.patternState == Unit_BirdDemon.EPatternState.OuterTornado)
 			{
-				bool flag7 = !this.outerTornadoObject.activeSelf;
-				if (flag7)
+				if (!this.outerTornadoObject.activeSelf)
 				{
 					this.outerTornadoObject.SetActive(true);
 				}
-				bool flag8 = this.outerTornadoDistortionTimer.Update(Time.deltaTime);
-				if (flag8)
+				if (this.outerTornadoDistortionTimer.Update(Time.deltaTime))
 				{
 					GameCamera.Instance.radialDistortion.Play(base.transform.position, RadialDistortion.Type.Weak);
 				}
 			}
 			else
 			{
-				bool activeSelf = this.outerTornadoObject.activeSelf;
-				if (activeSelf)
+				if (this.outerTornadoObject.activeSelf)
 				{
 					this.outerTornadoObject.SetActive(false);
 				}
 			}
-			bool flag9 = this.circlePatternImageSpriteRenderer;
-			if (flag9)
+			if (this.circlePatternImageSpriteRenderer)
 			{
-				bool flag10 = this.circlePatternImageActive;
-				if (flag10)
+				if (this.circlePatternImageActive)
 				{
 					// While the pattern is charging, alpha rises by 2 per second and reaches 1
 					// after 0.5 s. It drops straight to 0 when the image is switched off.
@@ -358,100 +345,89 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 			}
 			// The shield image stays hidden while flying even if a shield exists, matching the
 			// off/on effects in Fly and EndFly.
-			bool flag11 = base.Shield > 0f && !this.isFly;
-			if (flag11)
+			if (base.Shield > 0f && !this.isFly)
 			{
-				bool flag12 = this.shieldImage && !this.shieldImage.activeSelf;
-				if (flag12)
+				if (this.shieldImage && !this.shieldImage.activeSelf)
 				{
 					this.shieldImage.SetActive(true);
 				}
 			}
 			else
 			{
-				bool flag13 = this.shieldImage && this.shieldImage.activeSelf;
-				if (flag13)
+				if (this.shieldImage && this.shieldImage.activeSelf)
 				{
 					this.shieldImage.SetActive(false);
 				}
 			}
 		}
-		bool isServer = base.isServer;
-		if (isServer)
+		if (base.isServer)
 		{
 			// The shield timer only advances while a shield exists. When it fires, the
 			// circle-bullet shield is removed. The off effect is skipped while flying because Fly
 			// already played it.
-			bool flag14 = base.Shield > 0f && this.circleBulletShieldTimer.Update(Time.deltaTime);
-			if (flag14)
+			if (base.Shield > 0f && this.circleBulletShieldTimer.Update(Time.deltaTime))
 			{
 				base.RemoveShield("CIRCLE_BULLET_SHIELD");
-				bool flag15 = !this.isFly;
-				if (flag15)
+				if (!this.isFly)
 				{
 					this.RpcCreateShieldOffFx();
 				}
 			}
-			bool flag16 = this.patternState == Unit_BirdDemon.EPatternState.OuterTornado;
-			if (flag16)
+			if (this.patternState == Unit_BirdDemon.EPatternState.OuterTornado)
 			{
 				// Bullets spawn on the server's create timer (0.1 s by default) until
 				// outerTornadoTimer runs out (8 s by default).
-				bool flag17 = this.outerTornadoCreateTimer.Update(Time.deltaTime);
-				if (flag17)
+				if (this.outerTornadoCreateTimer.Update(Time.deltaTime))
 				{
 					GameCamera.Instance.targetTracker.CreateCameraShaking(base.transform.position, EShakeCameraType.Continous, Vector2.one * 0.0235f, 0.22f, 1f);
-					Vector2 vector9 = (this.outLB + this.outRT) / 2f;
-					Vector2 normalized = UnityEngine.Random.insideUnitCircle.normalized;
-					Vector2 vector10 = this.outLB;
-					Vector2 vector11 = this.outRT;
-					Vector2 vector12 = new Vector2(vector10.x, vector11.y);
-					Vector2 vector13 = new Vector2(vector11.x, vector10.y);
-					Vector2[] array = new Vector2[] { vector10, vector12, vector11, vector13 };
-					// If outLB equals outRT, every side has zero length, num4 is 0 for all four,
+					Vector2 boxCenter = (this.outLB + this.outRT) / 2f;
+					Vector2 randomDirection = UnityEngine.Random.insideUnitCircle.normalized;
+					Vector2 bottomLeft = this.outLB;
+					Vector2 topRight = this.outRT;
+					Vector2 topLeft = new Vector2(bottomLeft.x, topRight.y);
+					Vector2 bottomRight = new Vector2(topRight.x, bottomLeft.y);
+					Vector2[] corners = new Vector2[] { bottomLeft, topLeft, topRight, bottomRight };
+					// If outLB equals outRT, every side has zero length, cross is 0 for all four,
 					// and the bullet spawns at the box centre.
-					Vector2 vector14 = vector9;
-					float num3 = 0f;
+					Vector2 edgePoint = boxCenter;
+					float farthestSqrDistance = 0f;
 					// Finds where a ray from the centre of the outer box, in a random direction,
-					// leaves the box. Each side is tested as a segment: num4 is the 2D cross
-					// product of the ray and the side, and near-parallel sides (|num4| < 1e-6) are
-					// skipped. num5 is the distance along the ray and num6 the position along the
-					// side, which must lie in 0..1. The farthest hit wins, which resolves corner
-					// hits. Example: with outLB (-10,-5), outRT (10,5) and direction (1,0), only
-					// the right side gives num5 > 0 and num6 in range, so the point is (10,0).
+					// leaves the box. Each side is tested as a segment: cross is the 2D cross
+					// product of the ray and the side, and near-parallel sides (|cross| < 1e-6) are
+					// skipped. rayDistance is the distance along the ray and sidePosition the
+					// position along the side, which must lie in 0..1. The farthest hit wins, which
+					// resolves corner hits. Example: with outLB (-10,-5), outRT (10,5) and direction
+					// (1,0), only the right side gives rayDistance > 0 and sidePosition in range, so
+					// the point is (10,0).
 					for (int m = 0; m < 4; m++)
 					{
-						Vector2 vector15 = array[m];
-						Vector2 vector16 = array[(m + 1) % 4];
-						Vector2 vector17 = normalized;
-						float num4 = vector17.x * (vector15.y - vector16.y) - vector17.y * (vector15.x - vector16.x);
-						bool flag18 = Mathf.Abs(num4) >= 1E-06f;
-						if (flag18)
+						Vector2 sideStart = corners[m];
+						Vector2 sideEnd = corners[(m + 1) % 4];
+						Vector2 rayDirection = randomDirection;
+						float cross = rayDirection.x * (sideStart.y - sideEnd.y) - rayDirection.y * (sideStart.x - sideEnd.x);
+						if (Mathf.Abs(cross) >= 1E-06f)
 						{
-							float num5 = ((vector9.x - vector15.x) * (vector15.y - vector16.y) - (vector9.y - vector15.y) * (vector15.x - vector16.x)) / num4;
-							float num6 = ((vector9.x - vector15.x) * vector17.y - (vector9.y - vector15.y) * vector17.x) / num4;
-							bool flag19 = num5 > 0f && num6 >= 0f && num6 <= 1f;
-							if (flag19)
+							float rayDistance = ((boxCenter.x - sideStart.x) * (sideStart.y - sideEnd.y) - (boxCenter.y - sideStart.y) * (sideStart.x - sideEnd.x)) / cross;
+							float sidePosition = ((boxCenter.x - sideStart.x) * rayDirection.y - (boxCenter.y - sideStart.y) * rayDirection.x) / cross;
+							if (rayDistance > 0f && sidePosition >= 0f && sidePosition <= 1f)
 							{
-								Vector2 vector20 = vector9 + vector17 * num5;
-								float sqrMagnitude = (vector20 - vector9).sqrMagnitude;
-								bool flag20 = sqrMagnitude > num3;
-								if (flag20)
+								Vector2 hitPoint = boxCenter + rayDirection * rayDistance;
+								float hitSqrDistance = (hitPoint - boxCenter).sqrMagnitude;
+								if (hitSqrDistance > farthestSqrDistance)
 								{
-									vector14 = vector20;
-									num3 = sqrMagnitude;
+									edgePoint = hitPoint;
+									farthestSqrDistance = hitSqrDistance;
 								}
 							}
 						}
 					}
-					Vector2 vector21 = vector14;
-					Vector2 vector22 = base.transform.position;
+					Vector2 spawnPosition = edgePoint;
+					Vector2 bossPosition = base.transform.position;
 					// The bullet starts at the box edge and aims at the boss's position at spawn
 					// time, so the tornado closes in from outside.
-					Bullet.Pool.Spawn(this.outerTornadoBulletPrefab, vector21, false, EDamageFromType.DirectAttack, "BasicAttack", base.RequestStandardDamage() * this.tornadoBulletDamage, 0, 0f, this, base.GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, vector21, vector22, null, null, 0f, EDamageElementalType.Physical, true);
+					Bullet.Pool.Spawn(this.outerTornadoBulletPrefab, spawnPosition, false, EDamageFromType.DirectAttack, "BasicAttack", base.RequestStandardDamage() * this.tornadoBulletDamage, 0, 0f, this, base.GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, spawnPosition, bossPosition, null, null, 0f, EDamageElementalType.Physical, true);
 				}
-				bool flag21 = this.outerTornadoTimer.Update(Time.deltaTime);
-				if (flag21)
+				if (this.outerTornadoTimer.Update(Time.deltaTime))
 				{
 					this.patternState = Unit_BirdDemon.EPatternState.Idle;
 				}
@@ -459,32 +435,27 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 			// Movement waits for StartFastMove and stops once within fastMoveStopDistance.
 			// RpcFastMoveEnd then moves the animation to MOVE_STOP. isFastMoving stays true until
 			// EndFastMove.
-			bool flag22 = this.IsFastMoving && this.startFastMove;
-			if (flag22)
+			if (this.IsFastMoving && this.startFastMove)
 			{
 				this.Aim(this.moveTargetPosition);
-				Vector2 vector23 = this.moveTargetPosition - base.transform.position;
-				this.TopdownRigidbody.RequestMove(this.fastMoveSpeed * Time.deltaTime * vector23.normalized);
-				bool flag24 = vector23.magnitude < this.fastMoveStopDistance;
-				if (flag24)
+				Vector2 toMoveTarget = this.moveTargetPosition - base.transform.position;
+				this.TopdownRigidbody.RequestMove(this.fastMoveSpeed * Time.deltaTime * toMoveTarget.normalized);
+				if (toMoveTarget.magnitude < this.fastMoveStopDistance)
 				{
 					this.startFastMove = false;
 					this.RpcFastMoveEnd();
 				}
 			}
-			bool flag25 = this.fallingBulletDataList.Count > 0;
-			if (flag25)
+			if (this.fallingBulletDataList.Count > 0)
 			{
 				// RemoveAt(n--) keeps the index on the element that slid into the removed slot. A
 				// destroyed target fails the Unity null check and the stored fallback position is
 				// used instead.
 				for (int n = 0; n < this.fallingBulletDataList.Count; n++)
 				{
-					bool flag26 = this.fallingBulletDataList[n].timer.Update(Time.deltaTime);
-					if (flag26)
+					if (this.fallingBulletDataList[n].timer.Update(Time.deltaTime))
 					{
-						bool flag27 = this.fallingBulletDataList[n].attackTarget;
-						if (flag27)
+						if (this.fallingBulletDataList[n].attackTarget)
 						{
 							this.CreateFallBullet(this.fallingBulletDataList[n].attackTarget.position, this.fallingBulletDataList[n].allowRandomOffset);
 						}
@@ -501,49 +472,49 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public override List<FSMTransitionMetadata> SetAnimationTransition()
 	{
-		List<FSMTransitionMetadata> list = base.SetAnimationTransition();
-		list.Add(new FSMTransitionMetadata("IDLE", "APPEAR", new FSMTransitionCriteria(() => this.appearTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("APPEAR", "IDLE", new FSMTransitionCriteria(() => this.IsAppeared), false));
-		list.Add(new FSMTransitionMetadata("APPEAR", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "MOVE_READY", new FSMTransitionCriteria(() => this.fastMoveTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("MOVE_READY", "MOVE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("MOVE_READY", "IDLE", new FSMTransitionCriteria(() => this.fastMoveEndTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("MOVE", "MOVE_STOP", new FSMTransitionCriteria(() => this.fastMoveEndTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("MOVE_STOP", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "DOUBLE_ATTACK", new FSMTransitionCriteria(() => this.doubleAttackTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("DOUBLE_ATTACK", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "RAPID_ATTACK", new FSMTransitionCriteria(() => this.rapidAttackTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("RAPID_ATTACK", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "MELEE_ATTACK", new FSMTransitionCriteria(() => this.meleeAttackTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("MELEE_ATTACK", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "CIRCLE_BULLET", new FSMTransitionCriteria(() => this.circleBulletTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("CIRCLE_BULLET", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "RANGE_ATTACK", new FSMTransitionCriteria(() => this.rangeAttackTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("RANGE_ATTACK", "RANGE_ATTACK_FIRE", new FSMTransitionCriteria(() => this.rangeAttackFireTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("RANGE_ATTACK_FIRE", "RANGE_ATTACK", new FSMTransitionCriteria(() => true), true));
+		List<FSMTransitionMetadata> transitions = base.SetAnimationTransition();
+		transitions.Add(new FSMTransitionMetadata("IDLE", "APPEAR", new FSMTransitionCriteria(() => this.appearTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("APPEAR", "IDLE", new FSMTransitionCriteria(() => this.IsAppeared), false));
+		transitions.Add(new FSMTransitionMetadata("APPEAR", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "MOVE_READY", new FSMTransitionCriteria(() => this.fastMoveTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("MOVE_READY", "MOVE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("MOVE_READY", "IDLE", new FSMTransitionCriteria(() => this.fastMoveEndTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("MOVE", "MOVE_STOP", new FSMTransitionCriteria(() => this.fastMoveEndTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("MOVE_STOP", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "DOUBLE_ATTACK", new FSMTransitionCriteria(() => this.doubleAttackTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("DOUBLE_ATTACK", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "RAPID_ATTACK", new FSMTransitionCriteria(() => this.rapidAttackTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("RAPID_ATTACK", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "MELEE_ATTACK", new FSMTransitionCriteria(() => this.meleeAttackTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("MELEE_ATTACK", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "CIRCLE_BULLET", new FSMTransitionCriteria(() => this.circleBulletTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("CIRCLE_BULLET", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "RANGE_ATTACK", new FSMTransitionCriteria(() => this.rangeAttackTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("RANGE_ATTACK", "RANGE_ATTACK_FIRE", new FSMTransitionCriteria(() => this.rangeAttackFireTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("RANGE_ATTACK_FIRE", "RANGE_ATTACK", new FSMTransitionCriteria(() => true), true));
 		// RANGE_ATTACK bounces through RANGE_ATTACK_FIRE once per volley. It leaves only when the
 		// synced patternState is no longer RangeAttack.
-		list.Add(new FSMTransitionMetadata("RANGE_ATTACK", "RANGE_ATTACK_END", new FSMTransitionCriteria(() => this.patternState != Unit_BirdDemon.EPatternState.RangeAttack), false));
-		list.Add(new FSMTransitionMetadata("RANGE_ATTACK_END", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "FLY", new FSMTransitionCriteria(() => this.flyTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("FLY", "FLY_DOWN", new FSMTransitionCriteria(() => this.flyEndTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("FLY_DOWN", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "STOMP", new FSMTransitionCriteria(() => this.stompTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("STOMP", "IDLE", new FSMTransitionCriteria(() => true), true));
-		list.Add(new FSMTransitionMetadata("IDLE", "OUTER_TORNADO", new FSMTransitionCriteria(() => this.outerTornadoTrigger.IsTriggered()), false));
-		list.Add(new FSMTransitionMetadata("OUTER_TORNADO", "OUTER_TORNADO_LOOP", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("RANGE_ATTACK", "RANGE_ATTACK_END", new FSMTransitionCriteria(() => this.patternState != Unit_BirdDemon.EPatternState.RangeAttack), false));
+		transitions.Add(new FSMTransitionMetadata("RANGE_ATTACK_END", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "FLY", new FSMTransitionCriteria(() => this.flyTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("FLY", "FLY_DOWN", new FSMTransitionCriteria(() => this.flyEndTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("FLY_DOWN", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "STOMP", new FSMTransitionCriteria(() => this.stompTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("STOMP", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("IDLE", "OUTER_TORNADO", new FSMTransitionCriteria(() => this.outerTornadoTrigger.IsTriggered()), false));
+		transitions.Add(new FSMTransitionMetadata("OUTER_TORNADO", "OUTER_TORNADO_LOOP", new FSMTransitionCriteria(() => true), true));
 		// The loop ends when the server's outer tornado timer sets patternState back to Idle.
-		list.Add(new FSMTransitionMetadata("OUTER_TORNADO_LOOP", "OUTER_TORNADO_END", new FSMTransitionCriteria(() => this.patternState != Unit_BirdDemon.EPatternState.OuterTornado), false));
-		list.Add(new FSMTransitionMetadata("OUTER_TORNADO_END", "IDLE", new FSMTransitionCriteria(() => true), true));
+		transitions.Add(new FSMTransitionMetadata("OUTER_TORNADO_LOOP", "OUTER_TORNADO_END", new FSMTransitionCriteria(() => this.patternState != Unit_BirdDemon.EPatternState.OuterTornado), false));
+		transitions.Add(new FSMTransitionMetadata("OUTER_TORNADO_END", "IDLE", new FSMTransitionCriteria(() => true), true));
 		// TRUE_DIE can start from idle or any airborne or falling state once trueDiePhase is above
 		// 0.
-		list.Add(new FSMTransitionMetadata("IDLE", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
-		list.Add(new FSMTransitionMetadata("AIRBORNE", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
-		list.Add(new FSMTransitionMetadata("DEADAIRBORNE", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
-		list.Add(new FSMTransitionMetadata("FALL", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
-		list.Add(new FSMTransitionMetadata("DEADFALL", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
-		list.Add(new FSMTransitionMetadata("TRUE_DIE", "TRUE_DIE2", new FSMTransitionCriteria(() => true), true));
-		return list;
+		transitions.Add(new FSMTransitionMetadata("IDLE", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
+		transitions.Add(new FSMTransitionMetadata("AIRBORNE", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
+		transitions.Add(new FSMTransitionMetadata("DEADAIRBORNE", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
+		transitions.Add(new FSMTransitionMetadata("FALL", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
+		transitions.Add(new FSMTransitionMetadata("DEADFALL", "TRUE_DIE", new FSMTransitionCriteria(() => this.trueDiePhase > 0), false));
+		transitions.Add(new FSMTransitionMetadata("TRUE_DIE", "TRUE_DIE2", new FSMTransitionCriteria(() => true), true));
+		return transitions;
 	}
 
 	/// <summary>
@@ -561,26 +532,22 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		this.steeringSpeed = 1f;
 		this.rangeAttackFireAngle = 0f;
 		this.fallingBulletDataList.Clear();
-		bool flag = this.currentCircleBulletCoroutine != null;
-		if (flag)
+		if (this.currentCircleBulletCoroutine != null)
 		{
 			base.StopCoroutine(this.currentCircleBulletCoroutine);
 			this.currentCircleBulletCoroutine = null;
 		}
-		bool flag2 = this.rangeAttackCoroutine != null;
-		if (flag2)
+		if (this.rangeAttackCoroutine != null)
 		{
 			base.StopCoroutine(this.rangeAttackCoroutine);
 			this.rangeAttackCoroutine = null;
 		}
-		bool flag3 = this.tornadoCoroutine != null;
-		if (flag3)
+		if (this.tornadoCoroutine != null)
 		{
 			base.StopCoroutine(this.tornadoCoroutine);
 			this.tornadoCoroutine = null;
 		}
-		bool flag4 = this.rapidAttackCoroutine != null;
-		if (flag4)
+		if (this.rapidAttackCoroutine != null)
 		{
 			base.StopCoroutine(this.rapidAttackCoroutine);
 			this.rapidAttackCoroutine = null;
@@ -588,8 +555,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		this.tornadoFeatherPointList.Clear();
 		// This stops a Fly animation event that arrives after a cancel from lifting the boss.
 		this.readyToFly = false;
-		bool isFly = this.isFly;
-		if (isFly)
+		if (this.isFly)
 		{
 			this.EndFly(base.transform.position);
 		}
@@ -616,42 +582,37 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		this.flyTrigger.SetValue(false);
 		this.flyEndTrigger.SetValue(false);
 		this.circlePatternImageActive = false;
-		foreach (UI_AOEWarning_MeleeAttackLine ui_AOEWarning_MeleeAttackLine in this.firstAttackWarningInstance)
+		foreach (UI_AOEWarning_MeleeAttackLine firstAttackWarning in this.firstAttackWarningInstance)
 		{
-			bool flag = ui_AOEWarning_MeleeAttackLine != null;
-			if (flag)
+			if (firstAttackWarning != null)
 			{
-				ui_AOEWarning_MeleeAttackLine.Despawn();
+				firstAttackWarning.Despawn();
 			}
 		}
 		this.firstAttackWarningInstance.Clear();
-		bool flag2 = this.rapidAttackWarningInstance != null;
-		if (flag2)
+		if (this.rapidAttackWarningInstance != null)
 		{
 			this.rapidAttackWarningInstance.Despawn();
 			this.rapidAttackWarningInstance = null;
 		}
-		foreach (UI_AOEWarning_RangeAttackLine ui_AOEWarning_RangeAttackLine in this.circleBulletWarningInstances)
+		foreach (UI_AOEWarning_RangeAttackLine circleBulletWarning in this.circleBulletWarningInstances)
 		{
-			bool flag3 = ui_AOEWarning_RangeAttackLine != null;
-			if (flag3)
+			if (circleBulletWarning != null)
 			{
-				ui_AOEWarning_RangeAttackLine.Despawn();
+				circleBulletWarning.Despawn();
 			}
 		}
-		foreach (UI_AOEWarning_RangeAttackLine ui_AOEWarning_RangeAttackLine2 in this.rangeAttackWarningInstances)
+		foreach (UI_AOEWarning_RangeAttackLine rangeAttackWarning in this.rangeAttackWarningInstances)
 		{
-			bool flag4 = ui_AOEWarning_RangeAttackLine2 != null;
-			if (flag4)
+			if (rangeAttackWarning != null)
 			{
-				ui_AOEWarning_RangeAttackLine2.Despawn();
+				rangeAttackWarning.Despawn();
 			}
 		}
 		this.circleBulletWarningInstances.Clear();
 		this.rangeAttackWarningInstances.Clear();
 		// The shadow comes back unless dead, which covers a cancel during ReadyAppear or flight.
-		bool flag5 = !base.IsDead;
-		if (flag5)
+		if (!base.IsDead)
 		{
 			this.TopdownActor.SetActiveShadow(true);
 		}
@@ -663,8 +624,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void BeginAttackAnimation()
 	{
-		bool flag = !this.isServer;
-		if (!flag)
+		if (this.isServer)
 		{
 			this.lookAtAimedDir = false;
 		}
@@ -676,26 +636,24 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void EndAttackAnimation()
 	{
-		Unit_BirdDemon.EPatternState ePatternState = this.patternState;
-		switch (ePatternState)
+		switch (this.patternState)
 		{
 		case Unit_BirdDemon.EPatternState.CircleBullet:
-			foreach (UI_AOEWarning_RangeAttackLine ui_AOEWarning_RangeAttackLine in this.circleBulletWarningInstances)
+			foreach (UI_AOEWarning_RangeAttackLine circleBulletWarning in this.circleBulletWarningInstances)
 			{
-				ui_AOEWarning_RangeAttackLine.Despawn();
+				circleBulletWarning.Despawn();
 			}
 			this.circleBulletWarningInstances.Clear();
 			break;
 		case Unit_BirdDemon.EPatternState.RangeAttack:
-			foreach (UI_AOEWarning_RangeAttackLine ui_AOEWarning_RangeAttackLine2 in this.rangeAttackWarningInstances)
+			foreach (UI_AOEWarning_RangeAttackLine rangeAttackWarning in this.rangeAttackWarningInstances)
 			{
-				ui_AOEWarning_RangeAttackLine2.Despawn();
+				rangeAttackWarning.Despawn();
 			}
 			this.rangeAttackWarningInstances.Clear();
 			break;
 		}
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
 			this.patternState = Unit_BirdDemon.EPatternState.Idle;
 			this.steeringSpeed = 1f;
@@ -715,8 +673,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void ReadyAppear()
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
 			this.TopdownRigidbody.SetGravityScale(0f);
 			this.TopdownRigidbody.YPosition = 20f;
@@ -726,8 +683,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void Appear()
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
 			this.RpcAppearTrigger();
 		}
@@ -735,8 +691,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void SetGround()
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
 			this.TopdownRigidbody.SetGravityScale(1f);
 			this.TopdownRigidbody.YPosition = 0f;
@@ -778,19 +733,16 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void FastMove(Vector2 targetPosition, Action onMoveEnd = null, float stopDistance = 1f)
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
-			bool flag2 = this.isFastMoving;
-			if (!flag2)
+			if (!this.isFastMoving)
 			{
 				this.moveTargetPosition = targetPosition;
 				this.Aim(targetPosition);
 				this.isFastMoving = true;
 				this.steeringSpeed = 0f;
 				this.startFastMove = false;
-				bool flag3 = onMoveEnd != null;
-				if (flag3)
+				if (onMoveEnd != null)
 				{
 					this.onFastMoveEnd = onMoveEnd;
 				}
@@ -805,11 +757,9 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void ForceStopFastMove()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
-			bool flag2 = !this.isFastMoving;
-			if (!flag2)
+			if (this.isFastMoving)
 			{
 				this.onFastMoveEnd = null;
 				this.EndFastMove();
@@ -836,16 +786,13 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void EndFastMove()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
-			bool flag2 = !this.isFastMoving;
-			if (!flag2)
+			if (this.isFastMoving)
 			{
 				this.isFastMoving = false;
 				this.steeringSpeed = 1f;
-				bool flag3 = this.onFastMoveEnd != null;
-				if (flag3)
+				if (this.onFastMoveEnd != null)
 				{
 					this.onFastMoveEnd();
 				}
@@ -856,11 +803,9 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void StartFastMove()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
-			bool flag2 = !this.isFastMoving;
-			if (!flag2)
+			if (this.isFastMoving)
 			{
 				this.startFastMove = true;
 			}
@@ -879,8 +824,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void RapidAttack()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.steeringSpeed = 0.33f;
 			this.patternState = Unit_BirdDemon.EPatternState.RapidAttack;
@@ -892,26 +836,23 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	public void RpcRapidAttack()
 	{
 		this.rapidAttackTrigger.SetValue(true);
-		bool flag = !CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this);
-		if (flag)
+		if (!CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this))
 		{
-			bool flag2 = this.rapidAttackWarningInstance != null;
-			if (flag2)
+			if (this.rapidAttackWarningInstance != null)
 			{
 				this.rapidAttackWarningInstance.Despawn();
 			}
-			Vector2 normalized = (this.CurrentLookingPosition - (Vector2)base.transform.position).normalized;
-			float angleFromVector = BratavexUtility.GetAngleFromVector(normalized);
-			Vector2 vector = new Vector2(4f, 9f);
-			Vector2 vector2 = normalized * vector.x * 0.5f;
-			this.rapidAttackWarningInstance = AOEWarningFactory.CreateAoe_MeleeAttackLine((Vector2)base.transform.position + vector2, vector, angleFromVector, 0.75f, 0.001f, AOEWarningFactory.HostileWarningColor);
+			Vector2 lookDirection = (this.CurrentLookingPosition - (Vector2)base.transform.position).normalized;
+			float warningAngle = BratavexUtility.GetAngleFromVector(lookDirection);
+			Vector2 warningSize = new Vector2(4f, 9f);
+			Vector2 warningOffset = lookDirection * warningSize.x * 0.5f;
+			this.rapidAttackWarningInstance = AOEWarningFactory.CreateAoe_MeleeAttackLine((Vector2)base.transform.position + warningOffset, warningSize, warningAngle, 0.75f, 0.001f, AOEWarningFactory.HostileWarningColor);
 		}
 	}
 
 	public void CreateRapidAttack()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.rapidAttackCoroutine = base.StartCoroutine(this.RapidAttackCoroutine());
 		}
@@ -926,8 +867,8 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	{
 		for (int i = 0; i < 6; i++)
 		{
-			Vector2 vector = this.CurrentLookingPosition - (Vector2)base.transform.position;
-			this.rapidSlashFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage() * this.doubleAttack_FirstAttackDamage, "BasicAttack", false, this, base.transform.position, (Vector2)base.transform.position + vector.normalized * 10f, 0f, null, this.patternSharedTarget, 1f, null, false, 0f, 1f, 0, null);
+			Vector2 lookOffset = this.CurrentLookingPosition - (Vector2)base.transform.position;
+			this.rapidSlashFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage() * this.doubleAttack_FirstAttackDamage, "BasicAttack", false, this, base.transform.position, (Vector2)base.transform.position + lookOffset.normalized * 10f, 0f, null, this.patternSharedTarget, 1f, null, false, 0f, 1f, 0, null);
 			yield return new WaitForSeconds(0.15f);
 		}
 		this.rapidAttackCoroutine = null;
@@ -936,18 +877,16 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void DoubleAttack(Transform target)
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.steeringSpeed = 1f;
-			bool flag2 = target != null;
-			if (flag2)
+			if (target != null)
 			{
 				this.Aim(target.position);
 			}
 			// With no target, the slashes go toward the current looking point.
-			Vector2 vector = (target ? (Vector2)target.position : this.CurrentLookingPosition);
-			this.firstAttackDirection = vector - (Vector2)base.transform.position;
+			Vector2 targetPosition = (target ? (Vector2)target.position : this.CurrentLookingPosition);
+			this.firstAttackDirection = targetPosition - (Vector2)base.transform.position;
 			this.patternState = Unit_BirdDemon.EPatternState.DoubleAttack;
 			// This is the only place patternSharedTarget is cleared. Rapid, melee and the double
 			// attack all pass this same list.
@@ -964,13 +903,12 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void CreateFirstAttackWarning()
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
-			Vector2 vector = new Vector2(4f, 9f);
+			Vector2 areaSize = new Vector2(4f, 9f);
 			// The area is 4 wide and 9 long. The client offsets each warning by half the width
 			// along its angle, so it starts at the boss.
-			this.RpcCreateFirstAttackWarning(this.firstAttackDirection, vector);
+			this.RpcCreateFirstAttackWarning(this.firstAttackDirection, areaSize);
 		}
 	}
 
@@ -978,44 +916,40 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	private void RpcCreateFirstAttackWarning(Vector2 attackDirection, Vector2 areaSize)
 	{
 		GameCamera.Instance.targetTracker.CreateCameraShaking(base.transform.position, EShakeCameraType.Continous, Vector2.one * 0.04375f, 0.2f, 1f);
-		bool flag = !CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this);
-		if (flag)
+		if (!CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this))
 		{
-			foreach (UI_AOEWarning_MeleeAttackLine ui_AOEWarning_MeleeAttackLine in this.firstAttackWarningInstance)
+			foreach (UI_AOEWarning_MeleeAttackLine firstAttackWarning in this.firstAttackWarningInstance)
 			{
-				bool flag2 = ui_AOEWarning_MeleeAttackLine != null;
-				if (flag2)
+				if (firstAttackWarning != null)
 				{
-					ui_AOEWarning_MeleeAttackLine.Despawn();
+					firstAttackWarning.Despawn();
 				}
 			}
 			this.firstAttackWarningInstance.Clear();
-			float num = BratavexUtility.GetAngle(base.transform.position, base.transform.position + (Vector3)attackDirection);
+			float baseAngle = BratavexUtility.GetAngle(base.transform.position, base.transform.position + (Vector3)attackDirection);
 			// 360 / 7: seven slashes evenly around the boss, starting from the attack direction.
-			float num2 = 51.42857f;
+			float angleStep = 51.42857f;
 			for (int i = 0; i < 7; i++)
 			{
-				float num3 = num + num2 * (float)i;
-				Vector2 vector = BratavexUtility.GetVector2FromAngle(num3) * areaSize.x * 0.5f;
-				this.firstAttackWarningInstance.Add(AOEWarningFactory.CreateAoe_MeleeAttackLine((Vector2)base.transform.position + vector, areaSize, num3, 0.6f, 0.001f, AOEWarningFactory.HostileWarningColor));
+				float slashAngle = baseAngle + angleStep * (float)i;
+				Vector2 warningOffset = BratavexUtility.GetVector2FromAngle(slashAngle) * areaSize.x * 0.5f;
+				this.firstAttackWarningInstance.Add(AOEWarningFactory.CreateAoe_MeleeAttackLine((Vector2)base.transform.position + warningOffset, areaSize, slashAngle, 0.6f, 0.001f, AOEWarningFactory.HostileWarningColor));
 			}
 		}
 	}
 
 	public void CreateFirstAttack()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
-			float num = BratavexUtility.GetAngle(base.transform.position, base.transform.position + (Vector3)this.firstAttackDirection);
-			float num2 = 51.42857f;
+			float baseAngle = BratavexUtility.GetAngle(base.transform.position, base.transform.position + (Vector3)this.firstAttackDirection);
+			float angleStep = 51.42857f;
 			for (int i = 0; i < 7; i++)
 			{
-				float num3 = num + num2 * (float)i;
-				this.firstSlashFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage() * this.doubleAttack_FirstAttackDamage, "BasicAttack", false, this, base.transform.position, (Vector2)base.transform.position + BratavexUtility.GetVector2FromAngle(num3) * 10f, 0f, null, this.patternSharedTarget, 1f, null, false, 0f, 1f, 0, null);
+				float slashAngle = baseAngle + angleStep * (float)i;
+				this.firstSlashFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage() * this.doubleAttack_FirstAttackDamage, "BasicAttack", false, this, base.transform.position, (Vector2)base.transform.position + BratavexUtility.GetVector2FromAngle(slashAngle) * 10f, 0f, null, this.patternSharedTarget, 1f, null, false, 0f, 1f, 0, null);
 			}
-			bool hardPatternActivated = this.HardPatternActivated;
-			if (hardPatternActivated)
+			if (this.HardPatternActivated)
 			{
 				this.CreateFallingBulletData(this.attackTarget, this.CurrentLookingPosition, this.fallingBulletWaitTime, this.fallingBulletCount, this.fallingBulletInterval, true);
 			}
@@ -1028,27 +962,25 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	{
 		// The x offset and sprite scale are multiplied by Direction, so the effect is mirrored
 		// with the facing side.
-		Vector3 vector = new Vector3(this.firstAttackFxOffset.x * (float)this.TopdownRigidbody.Direction, this.firstAttackFxOffset.y, this.firstAttackFxOffset.z);
-		SpriteFx spriteFx = SpriteFx.Pool.Spawn(this.firstAttackFxPrefab, base.transform.position + vector, null);
-		spriteFx.SetScale(new Vector3((float)this.TopdownRigidbody.Direction, 1f, 1f));
+		Vector3 fxOffset = new Vector3(this.firstAttackFxOffset.x * (float)this.TopdownRigidbody.Direction, this.firstAttackFxOffset.y, this.firstAttackFxOffset.z);
+		SpriteFx attackFx = SpriteFx.Pool.Spawn(this.firstAttackFxPrefab, base.transform.position + fxOffset, null);
+		attackFx.SetScale(new Vector3((float)this.TopdownRigidbody.Direction, 1f, 1f));
 	}
 
 	public void CreateSecondAttack()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
-			float num = BratavexUtility.GetAngle(base.transform.position, base.transform.position + (Vector3)this.firstAttackDirection);
-			float num2 = 51.42857f;
+			float baseAngle = BratavexUtility.GetAngle(base.transform.position, base.transform.position + (Vector3)this.firstAttackDirection);
+			float angleStep = 51.42857f;
 			for (int i = 0; i < 7; i++)
 			{
 				// The second wave is turned 30 degrees, so it falls between first-wave lines.
 				// Example: 0, 51.4, 102.9, … become 30, 81.4, 132.9, ….
-				float num3 = num + num2 * (float)i + 30f;
-				this.secondSlashFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage() * this.doubleAttack_SecondAttackDamage, "BasicAttack", false, this, base.transform.position, (Vector2)base.transform.position + BratavexUtility.GetVector2FromAngle(num3) * 10f, 0f, null, this.patternSharedTarget, 1f, null, false, 0f, 1f, 0, null);
+				float slashAngle = baseAngle + angleStep * (float)i + 30f;
+				this.secondSlashFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage() * this.doubleAttack_SecondAttackDamage, "BasicAttack", false, this, base.transform.position, (Vector2)base.transform.position + BratavexUtility.GetVector2FromAngle(slashAngle) * 10f, 0f, null, this.patternSharedTarget, 1f, null, false, 0f, 1f, 0, null);
 			}
-			bool hardPatternActivated = this.HardPatternActivated;
-			if (hardPatternActivated)
+			if (this.HardPatternActivated)
 			{
 				this.CreateFallingBulletData(this.attackTarget, this.CurrentLookingPosition, this.fallingBulletWaitTime, this.fallingBulletCount, this.fallingBulletInterval, true);
 			}
@@ -1059,9 +991,9 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcCreateSecondAttackFx()
 	{
-		Vector3 vector = new Vector3(this.secondAttackFxOffset.x * (float)this.TopdownRigidbody.Direction, this.secondAttackFxOffset.y, this.secondAttackFxOffset.z);
-		SpriteFx spriteFx = SpriteFx.Pool.Spawn(this.secondAttackFxPrefab, base.transform.position + vector, null);
-		spriteFx.SetScale(new Vector3((float)this.TopdownRigidbody.Direction, 1f, 1f));
+		Vector3 fxOffset = new Vector3(this.secondAttackFxOffset.x * (float)this.TopdownRigidbody.Direction, this.secondAttackFxOffset.y, this.secondAttackFxOffset.z);
+		SpriteFx attackFx = SpriteFx.Pool.Spawn(this.secondAttackFxPrefab, base.transform.position + fxOffset, null);
+		attackFx.SetScale(new Vector3((float)this.TopdownRigidbody.Direction, 1f, 1f));
 	}
 
 	/// <summary>
@@ -1084,26 +1016,23 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	private void CreateFallBullet(Vector2 position, bool allowRandomOffset)
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
-			Vector2 vector = position;
-			bool flag2 = allowRandomOffset;
-			if (flag2)
+			Vector2 fallPosition = position;
+			if (allowRandomOffset)
 			{
 				// The random offset lands anywhere within radius 2 of the given point.
-				vector += UnityEngine.Random.insideUnitCircle * 2f;
+				fallPosition += UnityEngine.Random.insideUnitCircle * 2f;
 			}
-			this.fallingBulletFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage() * this.doubleAttack_FallingBulletDamage, "BasicAttack", false, this, base.transform.position, vector, this.fallingBulletStart, null, null, 1f, null, false, 0f, 1f, 0, null);
-			this.RpcFallingWarning(base.transform.position, vector);
+			this.fallingBulletFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage() * this.doubleAttack_FallingBulletDamage, "BasicAttack", false, this, base.transform.position, fallPosition, this.fallingBulletStart, null, null, 1f, null, false, 0f, 1f, 0, null);
+			this.RpcFallingWarning(base.transform.position, fallPosition);
 		}
 	}
 
 	[ClientRpc]
 	public void RpcFallingWarning(Vector3 motionFrom, Vector3 motionTo)
 	{
-		bool flag = !CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this);
-		if (flag)
+		if (!CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this))
 		{
 			AOEWarningFactory.CreateAoe_Ellipse(motionFrom, motionTo, AOEWarningFactory.HostileWarningColor, this.fallingBulletWarningRadius, this.fallingBulletWarningTime);
 		}
@@ -1111,8 +1040,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void MeleeAttack(Vector2 bosszoneBottomLeft, Vector2 bosszoneTopRight)
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.steeringSpeed = 0f;
 			this.patternState = Unit_BirdDemon.EPatternState.MeleeAttack;
@@ -1131,52 +1059,47 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void CreateMeleeAttackWarning()
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
 			// Vertical mode builds a strip at the boss's x, centred on the zone's y and as tall as
 			// the zone; horizontal mode is the reverse. Example: zone (-10,-6) to (10,6), vertical
 			// → centre (bossX, 0), size (1, 12), 7 steps offset ±1.25·i, reaching ±7.5. Horizontal
 			// → centre (0, bossY), size (20, 1), 4 steps reaching ±3.75.
-			Vector3 vector = base.transform.position;
-			bool flag = this.meleeAttackDirectionVertical;
-			if (flag)
+			Vector3 center = base.transform.position;
+			if (this.meleeAttackDirectionVertical)
 			{
-				vector.y = (this.meleeAttackZoneBottomLeft.y + this.meleeAttackZoneTopRight.y) / 2f;
+				center.y = (this.meleeAttackZoneBottomLeft.y + this.meleeAttackZoneTopRight.y) / 2f;
 			}
 			else
 			{
-				vector.x = (this.meleeAttackZoneBottomLeft.x + this.meleeAttackZoneTopRight.x) / 2f;
+				center.x = (this.meleeAttackZoneBottomLeft.x + this.meleeAttackZoneTopRight.x) / 2f;
 			}
-			Vector2 vector2 = new Vector2(1f, 1f);
-			bool flag2 = this.meleeAttackDirectionVertical;
-			if (flag2)
+			Vector2 size = new Vector2(1f, 1f);
+			if (this.meleeAttackDirectionVertical)
 			{
-				vector2.y = this.meleeAttackZoneTopRight.y - this.meleeAttackZoneBottomLeft.y;
+				size.y = this.meleeAttackZoneTopRight.y - this.meleeAttackZoneBottomLeft.y;
 			}
 			else
 			{
-				vector2.x = this.meleeAttackZoneTopRight.x - this.meleeAttackZoneBottomLeft.x;
+				size.x = this.meleeAttackZoneTopRight.x - this.meleeAttackZoneBottomLeft.x;
 			}
 			// The count (4, or 7 when vertical) and step delays (0.125 s hard, 0.2 s normal) must
 			// match MeleeAttackCoroutine, so each warning lines up with its strike.
-			int num = 4;
-			bool flag3 = this.meleeAttackDirectionVertical;
-			if (flag3)
+			int stepCount = 4;
+			if (this.meleeAttackDirectionVertical)
 			{
-				num += 3;
+				stepCount += 3;
 			}
-			Vector2 vector3;
-			bool flag4 = this.meleeAttackDirectionVertical;
-			if (flag4)
+			Vector2 stepOffset;
+			if (this.meleeAttackDirectionVertical)
 			{
-				vector3 = new Vector2(1.25f, 0f);
+				stepOffset = new Vector2(1.25f, 0f);
 			}
 			else
 			{
-				vector3 = new Vector2(0f, 1.25f);
+				stepOffset = new Vector2(0f, 1.25f);
 			}
-			this.RpcCreateMeleeAttackWarning(this.HardPatternActivated, vector, vector2, vector3, num);
+			this.RpcCreateMeleeAttackWarning(this.HardPatternActivated, center, size, stepOffset, stepCount);
 		}
 	}
 
@@ -1189,18 +1112,15 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	private IEnumerator MeleeAttackWarningCoroutine(bool hard, Vector2 position, Vector2 size, Vector2 offset, int count)
 	{
-		bool flag = !CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this);
-		if (flag)
+		if (!CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this))
 		{
 			// Step 0 places one rectangle at the centre. Each later step places a pair at
 			// ±offset·i after the delay.
 			for (int i = 0; i < count; i++)
 			{
-				bool flag2 = i > 0;
-				if (flag2)
+				if (i > 0)
 				{
-					bool flag3 = hard;
-					if (flag3)
+					if (hard)
 					{
 						yield return new WaitForSeconds(0.125f);
 					}
@@ -1209,8 +1129,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 						yield return new WaitForSeconds(0.2f);
 					}
 				}
-				bool flag4 = i == 0;
-				if (flag4)
+				if (i == 0)
 				{
 					AOEWarningFactory.CreateAoe_Rectangle(position, position, AOEWarningFactory.HostileWarningColor, size, 0.8f);
 				}
@@ -1226,8 +1145,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void CreateMeleeAttack()
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
 			base.StartCoroutine(this.MeleeAttackCoroutine());
 		}
@@ -1236,19 +1154,16 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	private IEnumerator MeleeAttackCoroutine()
 	{
 		int count = 4;
-		bool flag = this.meleeAttackDirectionVertical;
-		if (flag)
+		if (this.meleeAttackDirectionVertical)
 		{
 			count += 3;
 		}
 		int i = 0;
 		while (i < count)
 		{
-			bool flag2 = i > 0;
-			if (flag2)
+			if (i > 0)
 			{
-				bool hardPatternActivated = this.HardPatternActivated;
-				if (hardPatternActivated)
+				if (this.HardPatternActivated)
 				{
 					yield return new WaitForSeconds(0.125f);
 				}
@@ -1259,82 +1174,74 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 			}
 			// Centre and size are recomputed every step from the boss's current position, so
 			// strikes follow it if it moves after the warning was sent.
-			Vector2 vector = base.transform.position;
-			bool flag3 = this.meleeAttackDirectionVertical;
-			if (flag3)
+			Vector2 center = base.transform.position;
+			if (this.meleeAttackDirectionVertical)
 			{
-				vector.y = (this.meleeAttackZoneBottomLeft.y + this.meleeAttackZoneTopRight.y) / 2f;
+				center.y = (this.meleeAttackZoneBottomLeft.y + this.meleeAttackZoneTopRight.y) / 2f;
 			}
 			else
 			{
-				vector.x = (this.meleeAttackZoneBottomLeft.x + this.meleeAttackZoneTopRight.x) / 2f;
+				center.x = (this.meleeAttackZoneBottomLeft.x + this.meleeAttackZoneTopRight.x) / 2f;
 			}
-			Vector2 vector2 = new Vector2(1f, 1f);
-			bool flag4 = this.meleeAttackDirectionVertical;
-			if (flag4)
+			Vector2 size = new Vector2(1f, 1f);
+			if (this.meleeAttackDirectionVertical)
 			{
-				vector2.y = this.meleeAttackZoneTopRight.y - this.meleeAttackZoneBottomLeft.y;
+				size.y = this.meleeAttackZoneTopRight.y - this.meleeAttackZoneBottomLeft.y;
 			}
 			else
 			{
-				vector2.x = this.meleeAttackZoneTopRight.x - this.meleeAttackZoneBottomLeft.x;
+				size.x = this.meleeAttackZoneTopRight.x - this.meleeAttackZoneBottomLeft.x;
 			}
-			Vector2 vector3;
-			bool flag5 = this.meleeAttackDirectionVertical;
-			if (flag5)
+			Vector2 stepOffset;
+			if (this.meleeAttackDirectionVertical)
 			{
-				vector3 = new Vector2(1.25f, 0f);
+				stepOffset = new Vector2(1.25f, 0f);
 			}
 			else
 			{
-				vector3 = new Vector2(0f, 1.25f);
+				stepOffset = new Vector2(0f, 1.25f);
 			}
-			bool flag6 = i == 0;
-			if (flag6)
+			if (i == 0)
 			{
-				this.CreateMeleeAttack(vector, vector2);
+				this.CreateMeleeAttack(center, size);
 			}
 			else
 			{
-				this.CreateMeleeAttack(vector + vector3 * (float)i, vector2);
-				this.CreateMeleeAttack(vector - vector3 * (float)i, vector2);
+				this.CreateMeleeAttack(center + stepOffset * (float)i, size);
+				this.CreateMeleeAttack(center - stepOffset * (float)i, size);
 			}
-			int num = i;
-			i = num + 1;
+			i = i + 1;
 		}
 		yield break;
 	}
 
 	private void CreateMeleeAttack(Vector2 position, Vector2 size)
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
 			// Each strip is a separate network object. All share patternSharedTarget with the
 			// other attacks of the pattern.
-			GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.meleeAttackPrefab, position, Quaternion.identity);
-			WideAreaExplosion component = gameObject.GetComponent<WideAreaExplosion>();
-			component.owner = this;
-			component.attackFaction = base.GetHostileFactionLayers(EDamageFromType.DirectAttack);
-			component.damage = base.RequestStandardDamage();
-			component.size = size;
-			component.SetSharedTarget(this.patternSharedTarget);
-			NetworkServer.Spawn(gameObject);
+			GameObject explosionObject = UnityEngine.Object.Instantiate<GameObject>(this.meleeAttackPrefab, position, Quaternion.identity);
+			WideAreaExplosion explosion = explosionObject.GetComponent<WideAreaExplosion>();
+			explosion.owner = this;
+			explosion.attackFaction = base.GetHostileFactionLayers(EDamageFromType.DirectAttack);
+			explosion.damage = base.RequestStandardDamage();
+			explosion.size = size;
+			explosion.SetSharedTarget(this.patternSharedTarget);
+			NetworkServer.Spawn(explosionObject);
 		}
 	}
 
 	[Server]
 	public void CircleBullet()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.patternState = Unit_BirdDemon.EPatternState.CircleBullet;
 			this.RpcCircleBullet();
 			// The shield is only granted when none is up. Example: MaxHp 1000 with
 			// circleBulletShield 0.15 gives 150. Ratio = 0 restarts the 8 s countdown.
-			bool flag2 = base.Shield == 0f;
-			if (flag2)
+			if (base.Shield == 0f)
 			{
 				base.AddShield(this.MaxHp * this.circleBulletShield, "CIRCLE_BULLET_SHIELD");
 				this.circleBulletShieldTimer.Ratio = 0f;
@@ -1364,14 +1271,12 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void FireCircleBullet()
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
 			// Called on every peer: the server fires the rings and clients end the build-up image.
 			this.currentCircleBulletCoroutine = base.StartCoroutine(this.CircleBulletCoroutine());
 		}
-		bool isClient = base.isClient;
-		if (isClient)
+		if (base.isClient)
 		{
 			this.circlePatternImageActive = false;
 		}
@@ -1379,17 +1284,16 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	private IEnumerator CircleBulletCoroutine()
 	{
-		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.circleBulletPrefab, this.TopdownActor.Position_Center, Quaternion.identity);
-		gameObject.GetComponent<Unit_BirdDemon_CircleBullet>().Initialize(this, 30f, 8f);
-		NetworkServer.Spawn(gameObject);
+		GameObject firstRing = UnityEngine.Object.Instantiate<GameObject>(this.circleBulletPrefab, this.TopdownActor.Position_Center, Quaternion.identity);
+		firstRing.GetComponent<Unit_BirdDemon_CircleBullet>().Initialize(this, 30f, 8f);
+		NetworkServer.Spawn(firstRing);
 		// First ring, then a second from circleBulletPrefab2 0.75 s later, and in hard mode a
 		// third after another 0.75 s. Each spawns at the body centre at its own time.
 		yield return new WaitForSeconds(0.75f);
 		GameObject spawnTarget = UnityEngine.Object.Instantiate<GameObject>(this.circleBulletPrefab2, this.TopdownActor.Position_Center, Quaternion.identity);
 		spawnTarget.GetComponent<Unit_BirdDemon_CircleBullet>().Initialize(this, 20f, 16f);
 		NetworkServer.Spawn(spawnTarget);
-		bool hardPatternActivated = this.HardPatternActivated;
-		if (hardPatternActivated)
+		if (this.HardPatternActivated)
 		{
 			yield return new WaitForSeconds(0.75f);
 			GameObject spawnTarget2 = UnityEngine.Object.Instantiate<GameObject>(this.circleBulletPrefab, this.TopdownActor.Position_Center, Quaternion.identity);
@@ -1410,12 +1314,10 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	[Server]
 	public void RangeAttack(Transform target)
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.steeringSpeed = 1f;
-			bool flag2 = target != null;
-			if (flag2)
+			if (target != null)
 			{
 				this.Aim(target.position);
 			}
@@ -1423,8 +1325,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 			this.attackTarget = target;
 			this.patternState = Unit_BirdDemon.EPatternState.RangeAttack;
 			// Restarting replaces a sequence still running from an earlier call.
-			bool flag3 = this.rangeAttackCoroutine != null;
-			if (flag3)
+			if (this.rangeAttackCoroutine != null)
 			{
 				base.StopCoroutine(this.rangeAttackCoroutine);
 			}
@@ -1470,60 +1371,55 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	private void RpcCreateRangeAttackWarning(float fireAngle)
 	{
-		bool flag = this.rangeAttackWarningInstances.Count > 0;
-		if (flag)
+		if (this.rangeAttackWarningInstances.Count > 0)
 		{
-			foreach (UI_AOEWarning_RangeAttackLine ui_AOEWarning_RangeAttackLine in this.rangeAttackWarningInstances)
+			foreach (UI_AOEWarning_RangeAttackLine rangeAttackWarning in this.rangeAttackWarningInstances)
 			{
-				ui_AOEWarning_RangeAttackLine.Despawn();
+				rangeAttackWarning.Despawn();
 			}
 			this.rangeAttackWarningInstances.Clear();
 		}
-		bool flag2 = !CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this);
-		if (flag2)
+		if (!CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this))
 		{
 			for (int i = 0; i < this.rangeAttackCount; i++)
 			{
 				// Lines are spread evenly from a random start angle. With five bullets they are 72
 				// degrees apart. Warnings span 0.5 to 2 from the boss, and bullets aim from 0.5 to
 				// 5 along the same directions.
-				Vector2 vector = BratavexUtility.GetVector2FromAngle(i * 360f / this.rangeAttackCount + fireAngle);
-				Vector2 vector2 = (Vector2)base.transform.position + vector * 0.5f;
-				Vector2 vector3 = (Vector2)base.transform.position + vector * 2f;
-				this.rangeAttackWarningInstances.Add(AOEWarningFactory.CreateAoe_RangeAttackLine(vector2, vector3, AOEWarningFactory.HostileWarningColor, this.rangeAttackWarningTime));
+				Vector2 direction = BratavexUtility.GetVector2FromAngle(i * 360f / this.rangeAttackCount + fireAngle);
+				Vector2 lineStart = (Vector2)base.transform.position + direction * 0.5f;
+				Vector2 lineEnd = (Vector2)base.transform.position + direction * 2f;
+				this.rangeAttackWarningInstances.Add(AOEWarningFactory.CreateAoe_RangeAttackLine(lineStart, lineEnd, AOEWarningFactory.HostileWarningColor, this.rangeAttackWarningTime));
 			}
 		}
 	}
 
 	private void FireRangeAttackBullet(float fireAngle)
 	{
-		bool isServer = this.isServer;
-		if (isServer)
+		if (this.isServer)
 		{
-			UnitAvatar unitAvatar;
+			UnitAvatar homingTarget;
 			// Homing target fallback order: the stored attackTarget if alive, else the nearest
 			// unit within 5 of the looking point, else within 10 of the boss. With none, homing
 			// power is set to 0 and bullets fly straight.
-			if (!(this.attackTarget != null && this.attackTarget.TryGetComponent<UnitAvatar>(out unitAvatar) && !unitAvatar.IsDead))
+			if (!(this.attackTarget != null && this.attackTarget.TryGetComponent<UnitAvatar>(out homingTarget) && !homingTarget.IsDead))
 			{
-				unitAvatar = PlayerInputController.SearchTargetNearestPoint(this, this.CurrentLookingPosition, 5f);
-				bool flag2 = unitAvatar == null;
-				if (flag2)
+				homingTarget = PlayerInputController.SearchTargetNearestPoint(this, this.CurrentLookingPosition, 5f);
+				if (homingTarget == null)
 				{
-					unitAvatar = PlayerInputController.SearchTargetNearestPoint(this, base.transform.position, 10f);
+					homingTarget = PlayerInputController.SearchTargetNearestPoint(this, base.transform.position, 10f);
 				}
 			}
-			GameObject gameObject = this.rangeAttackBulletPrefab;
+			GameObject bulletPrefab = this.rangeAttackBulletPrefab;
 			for (int i = 0; i < this.rangeAttackCount; i++)
 			{
-				Vector2 vector = BratavexUtility.GetVector2FromAngle(i * 360f / this.rangeAttackCount + fireAngle);
-				Vector2 vector2 = (Vector2)base.transform.position + vector * 0.5f;
-				Vector2 vector3 = (Vector2)base.transform.position + vector * 5f;
-				Bullet bullet = Bullet.Pool.Spawn(gameObject, vector2, false, EDamageFromType.DirectAttack, "BasicAttack", base.RequestStandardDamage() * this.rangeAttackDamage, 0, 0f, this, base.GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, vector2, vector3, null, null, 0f, EDamageElementalType.Physical, true);
-				bool flag3 = unitAvatar != null;
-				if (flag3)
+				Vector2 direction = BratavexUtility.GetVector2FromAngle(i * 360f / this.rangeAttackCount + fireAngle);
+				Vector2 firePosition = (Vector2)base.transform.position + direction * 0.5f;
+				Vector2 aimPosition = (Vector2)base.transform.position + direction * 5f;
+				Bullet bullet = Bullet.Pool.Spawn(bulletPrefab, firePosition, false, EDamageFromType.DirectAttack, "BasicAttack", base.RequestStandardDamage() * this.rangeAttackDamage, 0, 0f, this, base.GetHostileFactionLayers(EDamageFromType.DirectAttack), 0f, firePosition, aimPosition, null, null, 0f, EDamageElementalType.Physical, true);
+				if (homingTarget != null)
 				{
-					bullet.SetHomingTarget(unitAvatar);
+					bullet.SetHomingTarget(homingTarget);
 				}
 				else
 				{
@@ -1542,8 +1438,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void Stomp()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.patternState = Unit_BirdDemon.EPatternState.Stomp;
 			this.RpcStomp();
@@ -1561,8 +1456,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		// The camera shake runs on any peer that calls this, while the damage is created only on
 		// the server.
 		GameCamera.Instance.targetTracker.CreateCameraShaking(base.transform.position, EShakeCameraType.Impact, Vector2.up * 0.2f, 0.25f, 1f);
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.stompAttackFireData.CreateAttack(EDamageFromType.DirectAttack, base.RequestStandardDamage(), "BasicAttack", false, this, base.transform.position, base.transform.position, 0f, null, null, 1f, null, false, 0f, 1f, 0, null);
 		}
@@ -1570,8 +1464,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void Tornado(List<GameObject> patterns, UnitAvatar endTarget, Vector3 fallbackPosition)
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.patternState = Unit_BirdDemon.EPatternState.Tornado;
 			this.tornadoCoroutine = base.StartCoroutine(this.TornadoCoroutine(patterns, endTarget, fallbackPosition));
@@ -1612,8 +1505,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		patternList.RemoveAt(random4);
 		BoxCollider2D[] colliders4 = pattern3.GetComponentsInChildren<BoxCollider2D>();
 		yield return this.CreateAreaAttack(colliders4, 0.625f);
-		bool flag = hard;
-		if (flag)
+		if (hard)
 		{
 			yield return new WaitForSeconds(0.4f);
 			int random5 = UnityEngine.Random.Range(0, patternList.Count);
@@ -1623,12 +1515,10 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 			yield return this.CreateAreaAttack(colliders5, 0.625f);
 		}
 		Vector2 endPosition;
-		bool hardPatternActivated = this.HardPatternActivated;
-		if (hardPatternActivated)
+		if (this.HardPatternActivated)
 		{
 			yield return new WaitForSeconds(0.25f);
-			bool flag2 = endTarget == null;
-			if (flag2)
+			if (endTarget == null)
 			{
 				endPosition = fallbackPosition;
 			}
@@ -1646,15 +1536,14 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		// fallback.
 		endPosition.x = Mathf.Clamp(endPosition.x, this.outLB.x, this.outRT.x);
 		endPosition.y = Mathf.Clamp(endPosition.y, this.outLB.y, this.outRT.y);
-		bool hardPatternActivated2 = this.HardPatternActivated;
-		if (hardPatternActivated2)
+		if (this.HardPatternActivated)
 		{
 			// Each offset is doubled, so the pattern reaches (±6, ±4.5) around the landing point.
 			// Each point gets up to 0.5 of its own jitter and one falling bullet after 0.5 s, with
 			// no further random offset. The boss lands 1.5 s later.
-			foreach (Vector2 vector in this.tornadoEndHardPosition)
+			foreach (Vector2 offset in this.tornadoEndHardPosition)
 			{
-				this.CreateFallingBulletData(null, endPosition + vector * 2f + UnityEngine.Random.insideUnitCircle * 0.5f, 0.5f, 1, 0f, false);
+				this.CreateFallingBulletData(null, endPosition + offset * 2f + UnityEngine.Random.insideUnitCircle * 0.5f, 0.5f, 1, 0f, false);
 			}
 			yield return new WaitForSeconds(1.5f);
 		}
@@ -1680,14 +1569,14 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		yield return new WaitForSeconds(time);
 		for (int j = 0; j < colliders.Length; j++)
 		{
-			GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.areaAttackPrefab, positions[j], Quaternion.identity);
-			WideAreaExplosion component = gameObject.GetComponent<WideAreaExplosion>();
-			component.owner = this;
-			component.attackFaction = this.GetHostileFactionLayers(EDamageFromType.DirectAttack);
+			GameObject explosionObject = UnityEngine.Object.Instantiate<GameObject>(this.areaAttackPrefab, positions[j], Quaternion.identity);
+			WideAreaExplosion explosion = explosionObject.GetComponent<WideAreaExplosion>();
+			explosion.owner = this;
+			explosion.attackFaction = this.GetHostileFactionLayers(EDamageFromType.DirectAttack);
 			// Area attacks deal three quarters of standard damage.
-			component.damage = this.RequestStandardDamage() * 0.75f;
-			component.size = sizes[j];
-			NetworkServer.Spawn(gameObject);
+			explosion.damage = this.RequestStandardDamage() * 0.75f;
+			explosion.size = sizes[j];
+			NetworkServer.Spawn(explosionObject);
 		}
 		yield break;
 	}
@@ -1700,9 +1589,9 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		{
 			for (int i = 0; i < positions.Length; i++)
 			{
-				Vector3 vector = positions[i];
-				Vector2 vector2 = sizes[i];
-				AOEWarningFactory.CreateAoe_Rectangle(vector, vector, AOEWarningFactory.HostileWarningColor, vector2, time);
+				Vector3 position = positions[i];
+				Vector2 size = sizes[i];
+				AOEWarningFactory.CreateAoe_Rectangle(position, position, AOEWarningFactory.HostileWarningColor, size, time);
 			}
 		}
 		catch (Exception ex)
@@ -1722,11 +1611,9 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void Fly()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
-			bool flag2 = !this.readyToFly;
-			if (!flag2)
+			if (this.readyToFly)
 			{
 				this.readyToFly = false;
 				this.isFly = true;
@@ -1735,8 +1622,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 				// increment in EndFly, either at the end of the tornado or via
 				// CancelCurrentAction.
 				this.canBeTarget -= 1;
-				bool flag3 = base.Shield > 0f;
-				if (flag3)
+				if (base.Shield > 0f)
 				{
 					this.RpcCreateShieldOffFx();
 				}
@@ -1746,8 +1632,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void CreateFlyFx()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.RpcCreateFlyFx();
 		}
@@ -1767,8 +1652,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 		this.StopInvulnerable();
 		this.canBeTarget += 1;
 		this.RpcEndFly(endPosition);
-		bool flag = base.Shield > 0f;
-		if (flag)
+		if (base.Shield > 0f)
 		{
 			this.RpcCreateShieldOnFx();
 		}
@@ -1785,8 +1669,7 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 
 	public void OuterTornado()
 	{
-		bool flag = !base.isServer;
-		if (!flag)
+		if (base.isServer)
 		{
 			this.patternState = Unit_BirdDemon.EPatternState.OuterTornado;
 			this.RpcOuterTornado();
@@ -1805,43 +1688,36 @@ public partial class Unit_BirdDemon : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	private void OnTrueDiePhaseChanged(int oldValue, int newValue)
 	{
-		bool flag = newValue == 2;
-		if (flag)
+		if (newValue == 2)
 		{
-			bool flag2 = this.TopdownActor.bodyRenderer;
-			if (flag2)
+			if (this.TopdownActor.bodyRenderer)
 			{
 				this.TopdownActor.bodyRenderer.enabled = false;
 			}
-			bool flag3 = this.TopdownActor.Shadow;
-			if (flag3)
+			if (this.TopdownActor.Shadow)
 			{
 				this.TopdownActor.Shadow.gameObject.SetActive(false);
 			}
-			bool flag4 = this.TopdownRigidbody;
-			if (flag4)
+			if (this.TopdownRigidbody)
 			{
 				this.TopdownRigidbody.enabled = false;
 			}
-			bool flag5 = this.trueDieBigFxPrefab;
-			if (flag5)
+			if (this.trueDieBigFxPrefab)
 			{
-				SpriteFx spriteFx = SpriteFx.Pool.Spawn(this.trueDieBigFxPrefab, base.transform.position, null);
-				spriteFx.SetBodyYPos(0.5f);
+				SpriteFx bigFx = SpriteFx.Pool.Spawn(this.trueDieBigFxPrefab, base.transform.position, null);
+				bigFx.SetBodyYPos(0.5f);
 			}
-			bool flag6 = this.trueDieSound;
-			if (flag6)
+			if (this.trueDieSound)
 			{
 				this.trueDieSound.Play();
 			}
 			GameCamera.Instance.targetTracker.CreateCameraShaking(base.transform.position, EShakeCameraType.Continous, new Vector2(0.0625f, 0.0625f), 0.2f, 1f);
-			foreach (Unit_LibraryLivingStatue_Fragment unit_LibraryLivingStatue_Fragment in this.trueDiePartsObject)
+			foreach (Unit_LibraryLivingStatue_Fragment fragment in this.trueDiePartsObject)
 			{
-				bool flag7 = unit_LibraryLivingStatue_Fragment;
-				if (flag7)
+				if (fragment)
 				{
-					unit_LibraryLivingStatue_Fragment.gameObject.SetActive(true);
-					unit_LibraryLivingStatue_Fragment.transform.SetParent(null);
+					fragment.gameObject.SetActive(true);
+					fragment.transform.SetParent(null);
 				}
 			}
 		}

@@ -149,23 +149,23 @@ public class ComboEffect_Alchemy : ComboEffectBase
     }
     protected override int OnEnableEffect(int comboCount, int oldComboCount)
     {
-        var e = base.OnEnableEffect(comboCount, oldComboCount);
+        var reachedTier = base.OnEnableEffect(comboCount, oldComboCount);
 
         // Returns the highest tier reached so Enable can detect a newly crossed tier. With first
         // 2, second 4 and comboCount 3, this returns 2.
-        if (comboCount >= this.first && e < first)
+        if (comboCount >= this.first && reachedTier < first)
         {
-            e = this.first;
+            reachedTier = this.first;
         }
         if (this.activeSecond == true)
         {
-            if (comboCount >= this.second && e < second)
+            if (comboCount >= this.second && reachedTier < second)
             {
-                e = this.second;
+                reachedTier = this.second;
             }
         }
 
-        return e;
+        return reachedTier;
     }
 
     protected override void OnDisableEffect()

@@ -79,9 +79,9 @@ public class LibraryChapter4Dorm_Core : NetworkBehaviour
 
 	private void OnDestroy()
 	{
-		foreach (var v in laserList)
+		foreach (var laser in laserList)
 		{
-			Destroy(v.gameObject);
+			Destroy(laser.gameObject);
 		}
 		laserList.Clear();
 
@@ -102,9 +102,9 @@ public class LibraryChapter4Dorm_Core : NetworkBehaviour
 			// Fades at 10 alpha per second, which is about 0.1 s from off to fully on.
 			targetColor.a = Mathf.MoveTowards(targetColor.a, 1f, Time.deltaTime * 10f);
 
-			foreach (var v in brokenGateLightSpriteRenderers)
+			foreach (var lightRenderer in brokenGateLightSpriteRenderers)
 			{
-				v.color = targetColor;
+				lightRenderer.color = targetColor;
 			}
 		}
 		else
@@ -112,9 +112,9 @@ public class LibraryChapter4Dorm_Core : NetworkBehaviour
 			Color targetColor = brokenGateLightSpriteRenderers[0].color;
 			targetColor.a = Mathf.MoveTowards(targetColor.a, 0.0f, Time.deltaTime * 10f);
 
-			foreach (var v in brokenGateLightSpriteRenderers)
+			foreach (var lightRenderer in brokenGateLightSpriteRenderers)
 			{
-				v.color = targetColor;
+				lightRenderer.color = targetColor;
 			}
 		}
 
@@ -200,16 +200,16 @@ public class LibraryChapter4Dorm_Core : NetworkBehaviour
 			{
 				gateOpenSwitchDone = true;
 
-				foreach (var v in gatePositions)
+				foreach (var gate in gatePositions)
 				{
-					var power = v.GetComponent<IPower>();
+					var power = gate.GetComponent<IPower>();
 					if (power != null)
 					{
 						power.SetPowerByLever(true);
  
 					}
 
-					LibraryFloorPassageDoor libraryFloorPassageDoor = v.GetComponent<LibraryFloorPassageDoor>();
+					LibraryFloorPassageDoor libraryFloorPassageDoor = gate.GetComponent<LibraryFloorPassageDoor>();
 					if (libraryFloorPassageDoor != null)
 					{
 						libraryFloorPassageDoor.LightOff();
@@ -227,16 +227,16 @@ public class LibraryChapter4Dorm_Core : NetworkBehaviour
                 {
 					gateCloseSwitchDone = true;
 
-					foreach (var v in gatePositions)
+					foreach (var gate in gatePositions)
 					{
-						var power = v.GetComponent<IPower>();
+						var power = gate.GetComponent<IPower>();
 						if (power != null)
 						{
 							power.SetPowerByLever(false);
 
 						}
 
-						LibraryFloorPassageDoor libraryFloorPassageDoor = v.GetComponent<LibraryFloorPassageDoor>();
+						LibraryFloorPassageDoor libraryFloorPassageDoor = gate.GetComponent<LibraryFloorPassageDoor>();
 						if (libraryFloorPassageDoor != null)
 						{
 							libraryFloorPassageDoor.LightOn();

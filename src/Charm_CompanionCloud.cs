@@ -32,19 +32,19 @@ public class Charm_CompanionCloud : Charm_StatusInstance
 			value = cloudCountByLevel.SafeRandomAccess(0).ToString() + "→" + cloudCountByLevel.SafeRandomAccess(maxLevel);
 		}
 
-		List<Loc.KeywordValue> list = new List<Loc.KeywordValue>
+		List<Loc.KeywordValue> keywords = new List<Loc.KeywordValue>
 		{
 			new Loc.KeywordValue("ELEMENTAL", string.Format("<tag=Elemental_{0}>", elementalType)),
 			new Loc.KeywordValue("CLOUD", value),
 			new Loc.KeywordValue("COOLDOWN", minCooldown.ToString("0.#"))
 		};
-		Loc.KeywordValue[] array = base.BuildKeywords(avatar, level, virtualLevelOffset, showAllLevel, ignoreAvatarStatus);
-		if (array != null)
+		Loc.KeywordValue[] baseKeywords = base.BuildKeywords(avatar, level, virtualLevelOffset, showAllLevel, ignoreAvatarStatus);
+		if (baseKeywords != null)
 		{
-			list.AddRange(array);
+			keywords.AddRange(baseKeywords);
 		}
 
-		return list.ToArray();
+		return keywords.ToArray();
 	}
 
 	protected override void OnUpdate()
@@ -56,19 +56,19 @@ public class Charm_CompanionCloud : Charm_StatusInstance
 		}
 
 		keysToRemove.Clear();
-		foreach (KeyValuePair<UnitAvatar, float> item in timerByUnitId)
+		foreach (KeyValuePair<UnitAvatar, float> entry in timerByUnitId)
 		{
 			// An entry whose remaining time fits within this frame expires now instead of going
 			// negative.
-			if (item.Value <= Time.deltaTime)
+			if (entry.Value <= Time.deltaTime)
 			{
-				keysToRemove.Add(item.Key);
+				keysToRemove.Add(entry.Key);
 			}
 		}
 
-		foreach (UnitAvatar item2 in keysToRemove)
+		foreach (UnitAvatar expiredUnit in keysToRemove)
 		{
-			timerByUnitId.Remove(item2);
+			timerByUnitId.Remove(expiredUnit);
 		}
 
 		if (keysToRemove.Count >= timerByUnitId.Count)
@@ -78,10 +78,10 @@ public class Charm_CompanionCloud : Charm_StatusInstance
 
 		// Copy the keys, because writing values while enumerating the dictionary would invalidate
 		// its enumerator.
-		List<UnitAvatar> list = new List<UnitAvatar>(timerByUnitId.Keys);
-		foreach (UnitAvatar item3 in list)
+		List<UnitAvatar> units = new List<UnitAvatar>(timerByUnitId.Keys);
+		foreach (UnitAvatar unit in units)
 		{
-			timerByUnitId[item3] -= Time.deltaTime;
+			timerByUnitId[unit] -= Time.deltaTime;
 		}
 	}
 
@@ -122,8 +122,8 @@ public class Charm_CompanionCloud : Charm_StatusInstance
 		ComboEffect_DarkCloud darkCloud = NetworkAvatar.Inventory.FindComboEffect("DARKCLOUD") as ComboEffect_DarkCloud;
 		if (!(darkCloud == null) && darkCloud.isEnabled)
 		{
-			int num = cloudCountByLevel.SafeRandomAccess(CurrentLevelToIdx());
-			for (int i = 0; i < num; i++)
+			int cloudCount = cloudCountByLevel.SafeRandomAccess(CurrentLevelToIdx());
+			for (int i = 0; i < cloudCount; i++)
 			{
 				darkCloud.UseCloud(true);
 			}

@@ -55,21 +55,21 @@ public class Charm_GoldIsDamage : Charm_Basic
 		base.OnUpdatedLevel(oldLevel, newLevel);
 		// Removes the bonus at the old level's percent before adding it at the new level, keeping
 		// the stat balanced.
-		int idx = LevelToIdx(oldLevel);
-		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel.SafeRandomAccess(idx));
-		int idx2 = LevelToIdx(newLevel);
-		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel.SafeRandomAccess(idx2));
+		int oldIdx = LevelToIdx(oldLevel);
+		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel.SafeRandomAccess(oldIdx));
+		int newIdx = LevelToIdx(newLevel);
+		NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel.SafeRandomAccess(newIdx));
 	}
 
 	private void OnMoneyChanged(int money)
 	{
 		// Integer division means changes within the same perGold bracket leave the stat untouched.
-		int num = money / perGold;
-		if (curGoldPower != num)
+		int goldPower = money / perGold;
+		if (curGoldPower != goldPower)
 		{
 			int idx = CurrentLevelToIdx();
 			NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, -curGoldPower * damagePercentByLevel.SafeRandomAccess(idx));
-			curGoldPower = num;
+			curGoldPower = goldPower;
 			NetworkAvatar.AddCustomStat(ECustomStat.AllDamageBonus, curGoldPower * damagePercentByLevel.SafeRandomAccess(idx));
 		}
 	}

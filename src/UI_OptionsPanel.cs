@@ -26,15 +26,13 @@ public class UI_OptionsPanel : UIBase
 		{
 			return;
 		}
-		string[] array = commandLineArgs;
-		foreach (string text in array)
+		foreach (string arg in commandLineArgs)
 		{
-			if (text.ToLower() == "-worldwide")
+			if (arg.ToLower() == "-worldwide")
 			{
-				GameObject[] array2 = worldwideModeObjects;
-				foreach (GameObject gameObject in array2)
+				foreach (GameObject worldwideObject in worldwideModeObjects)
 				{
-					gameObject.SetActive(true);
+					worldwideObject.SetActive(true);
 				}
 			}
 		}

@@ -36,15 +36,15 @@ public class UnitAI_GolemBall : UnitAI_NewBasic
 		}
 		// Attack speed bonus is a percentage: a bonus of 50 gives a 1.5x rate, so the 3 s attack
 		// timer fills in 2 s.
-		float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
-		tryAttackTimer.AddTimer(Time.deltaTime * num);
-		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
-		float magnitude = vector.magnitude;
+		float attackSpeedScale = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * attackSpeedScale);
+		Vector2 toTarget = CurrentTarget.transform.position - base.transform.position;
+		float distanceToTarget = toTarget.magnitude;
 		// Line of sight is rechecked only about six times a second, so canAttack can lag behind
 		// the target by up to 0.166 s.
 		if (raycastTimer.Update(Time.deltaTime))
 		{
-			if((bool)Physics2D.Raycast(transform.position, vector.normalized, vector.magnitude, CombatManager.TileLayerMask))
+			if((bool)Physics2D.Raycast(transform.position, toTarget.normalized, toTarget.magnitude, CombatManager.TileLayerMask))
 				canAttack = false;
 			else
 				canAttack = true;
@@ -58,23 +58,23 @@ public class UnitAI_GolemBall : UnitAI_NewBasic
 				// inside 6 or beyond 5, so the unit does not jitter at one boundary.
 				if (currentMovementType == EApproachMovementType.None)
 				{
-					if (magnitude < 2f)
+					if (distanceToTarget < 2f)
 					{
 						currentMovementType = EApproachMovementType.Farther;
 					}
-					else if (magnitude > 7f)
+					else if (distanceToTarget > 7f)
 					{
 						currentMovementType = EApproachMovementType.Closer;
 					}
 				}
 				else if (currentMovementType == EApproachMovementType.Closer)
 				{
-					if (magnitude <= 6f)
+					if (distanceToTarget <= 6f)
 					{
 						currentMovementType = EApproachMovementType.None;
 					}
 				}
-				else if (currentMovementType == EApproachMovementType.Farther && magnitude >= 5f)
+				else if (currentMovementType == EApproachMovementType.Farther && distanceToTarget >= 5f)
 				{
 					currentMovementType = EApproachMovementType.None;
 				}
@@ -94,24 +94,24 @@ public class UnitAI_GolemBall : UnitAI_NewBasic
 				Avatar.Stop();
 				break;
 			case EApproachMovementType.Farther:
-				Avatar.Move(-vector);
+				Avatar.Move(-toTarget);
 				break;
 			case EApproachMovementType.Closer:
 				if (IsPathAvailable)
 				{
-					Vector2 vector2 = CurrentPathNode - transform.position;
-					if (vector2.magnitude < 0.5f)
+					Vector2 toPathNode = CurrentPathNode - transform.position;
+					if (toPathNode.magnitude < 0.5f)
 					{
 						MoveNextPathNode();
 					}
 					else
 					{
-						Avatar.Move(vector2);
+						Avatar.Move(toPathNode);
 					}
 				}
 				else
 				{
-					Avatar.Move(vector);
+					Avatar.Move(toTarget);
 				}
 				break;
 			}

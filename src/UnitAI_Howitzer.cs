@@ -28,30 +28,30 @@ public class UnitAI_Howitzer : UnitAI_NewBasic
 		{
 			return;
 		}
-		float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
-		tryAttackTimer.AddTimer(Time.deltaTime * num);
-		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
-		float magnitude = vector.magnitude;
+		float attackSpeedScale = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * attackSpeedScale);
+		Vector2 toTarget = CurrentTarget.transform.position - base.transform.position;
+		float distanceToTarget = toTarget.magnitude;
 		if (currentMovementType == EApproachMovementType.None)
 		{
 			// While the timer fills it keeps 3 to 8 units away; when full it only backs off if
 			// almost on top of the target.
 			if (!tryAttackTimer.Check())
 			{
-				if (magnitude < 3f)
+				if (distanceToTarget < 3f)
 				{
 					currentMovementType = EApproachMovementType.Farther;
 				}
-				else if (magnitude >= 8f)
+				else if (distanceToTarget >= 8f)
 				{
 					currentMovementType = EApproachMovementType.Closer;
 				}
 			}
-			else if (magnitude < 0.1f)
+			else if (distanceToTarget < 0.1f)
 			{
 				currentMovementType = EApproachMovementType.Farther;
 			}
-			else if (magnitude > tryAttackRange)
+			else if (distanceToTarget > tryAttackRange)
 			{
 				currentMovementType = EApproachMovementType.Closer;
 			}
@@ -61,12 +61,12 @@ public class UnitAI_Howitzer : UnitAI_NewBasic
 		{
 			if (!tryAttackTimer.Check())
 			{
-				if (magnitude <= 4f)
+				if (distanceToTarget <= 4f)
 				{
 					currentMovementType = EApproachMovementType.None;
 				}
 			}
-			else if (magnitude <= tryAttackRange)
+			else if (distanceToTarget <= tryAttackRange)
 			{
 				currentMovementType = EApproachMovementType.None;
 			}
@@ -76,12 +76,12 @@ public class UnitAI_Howitzer : UnitAI_NewBasic
 		{
 			if (!tryAttackTimer.Check())
 			{
-				if (magnitude >= 6f)
+				if (distanceToTarget >= 6f)
 				{
 					currentMovementType = EApproachMovementType.None;
 				}
 			}
-			else if (magnitude >= 2f)
+			else if (distanceToTarget >= 2f)
 			{
 				currentMovementType = EApproachMovementType.None;
 			}
@@ -92,35 +92,35 @@ public class UnitAI_Howitzer : UnitAI_NewBasic
 			Avatar.Stop();
 			break;
 		case EApproachMovementType.Farther:
-			Avatar.Move(-vector);
+			Avatar.Move(-toTarget);
 			if (!tryAttackTimer.Check())
 			{
 				// While reloading and backing away it aims away from the target, five units behind
 				// itself.
-				Avatar.Aim((Vector2)base.transform.position - vector.normalized * 5f);
+				Avatar.Aim((Vector2)base.transform.position - toTarget.normalized * 5f);
 			}
 			break;
 		case EApproachMovementType.Closer:
 			if (IsPathAvailable)
 			{
-				Vector2 vector2 = CurrentPathNode - transform.position;
-				if (vector2.magnitude < 0.5f)
+				Vector2 toPathNode = CurrentPathNode - transform.position;
+				if (toPathNode.magnitude < 0.5f)
 				{
 					MoveNextPathNode();
 				}
 				else
 				{
-					Avatar.Move(vector2);
+					Avatar.Move(toPathNode);
 				}
 			}
 			else
 			{
-				Avatar.Move(vector);
+				Avatar.Move(toTarget);
 			}
 			break;
 		}
 		// Fires only when strictly inside tryAttackRange, snapping aim to the target first.
-		if (!(magnitude < tryAttackRange) || !tryAttackTimer.Update(0f))
+		if (!(distanceToTarget < tryAttackRange) || !tryAttackTimer.Update(0f))
 		{
 			return;
 		}

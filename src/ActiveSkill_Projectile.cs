@@ -40,8 +40,8 @@ public class ActiveSkill_Projectile : ActiveSkill
 
         if (Cost > 0)
         {
-            float num = (float)base.Cost / 10f;
-            float bonus = damage * (num * (NetworkCaster.GetCustomStatUnsafe("MAGICMP") * 0.01f));
+            float costFactor = (float)base.Cost / 10f;
+            float bonus = damage * (costFactor * (NetworkCaster.GetCustomStatUnsafe("MAGICMP") * 0.01f));
             damage += bonus;
         }
 

@@ -53,10 +53,10 @@ public class Charm_MinHPKill : Charm_Basic
 	{
 		if (!base.NetworkAvatar.IsDead && avatar.monsterType != EMonsterType.Miniboss && avatar.monsterType != EMonsterType.Boss)
 		{
-			float num = avatar.hp - instance.damage;
-			float result = avatar.MaxHp;
+			float hpAfterDamage = avatar.hp - instance.damage;
+			float maxHp = avatar.MaxHp;
 			// For example, at 8% a 100 HP enemy left with 8 or less is executed.
-			if (num / result <= ArrayExtensions.SafeRandomAccess(minHPPercentByLevel, CurrentLevelToIdx()) * 0.01f)
+			if (hpAfterDamage / maxHp <= ArrayExtensions.SafeRandomAccess(minHPPercentByLevel, CurrentLevelToIdx()) * 0.01f)
 			{
 				// Adding full max HP on top of the damage makes sure the hit is lethal whatever
 				// defence follows.

@@ -27,15 +27,15 @@ public class Charm_MiniBossFight : Charm_Basic
 
 	public override KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel,
 		bool ignoreAvatarStatus) {
-		string text;
+		string damageText;
 		if (!showAllLevel) {
-			text = addDamageByLevel
+			damageText = addDamageByLevel
 				.SafeRandomAccess(LevelToIdx(level), ArrayExtensions.ERandomAccessType.Clamp)
 				.ToString();
 		} else {
 			// Preview of the lowest and highest level values; both indices are clamped into the
 			// array.
-			text = addDamageByLevel.SafeRandomAccess(0, ArrayExtensions.ERandomAccessType.Clamp).ToString() + "→" +
+			damageText = addDamageByLevel.SafeRandomAccess(0, ArrayExtensions.ERandomAccessType.Clamp).ToString() + "→" +
 			       addDamageByLevel.SafeRandomAccess(maxLevel, ArrayExtensions.ERandomAccessType.Clamp);
 		}
 
@@ -53,7 +53,7 @@ public class Charm_MiniBossFight : Charm_Basic
 
 		return new KeywordValue[] {
 			new("RECEIVE", receiveMoreDmgFromMiniboss.ToString("+0;-#") + "%", GetNegativeColor()),
-			new("DAMAGE", text + "%", GetPositiveColor(virtualLevelOffset)),
+			new("DAMAGE", damageText + "%", GetPositiveColor(virtualLevelOffset)),
 			new("CURRENT", previewValue.ToString(), Color.yellow)
 		};
 	}

@@ -38,8 +38,8 @@ public class MiracleSelector : MonoBehaviour, IRandomID
         {
             int select = random.Next(0, miracles.Count);
 
-            GameObject obj = Instantiate(miracleOrbPrefab,transform.position + new Vector3((i * 2.5f) - (float)((miracleCount - 1) * 1.25f), miraclePointYOffset), Quaternion.identity, transform.parent);
-            var orb = obj.GetComponent<MiracleOrb>();
+            GameObject orbObject = Instantiate(miracleOrbPrefab,transform.position + new Vector3((i * 2.5f) - (float)((miracleCount - 1) * 1.25f), miraclePointYOffset), Quaternion.identity, transform.parent);
+            var orb = orbObject.GetComponent<MiracleOrb>();
             orb.SetMiracle(miracles[select], random.Next());
             orbs.Add(orb);
             // Removing the chosen entry prevents duplicate miracles; miracleCount must not exceed
@@ -52,9 +52,9 @@ public class MiracleSelector : MonoBehaviour, IRandomID
     {
         bool select = false;
 
-        foreach (var item in orbs)
+        foreach (var orb in orbs)
         {
-            if(item.Connected == null)
+            if(orb.Connected == null)
             {
                 select = true;
                 break;
@@ -64,11 +64,11 @@ public class MiracleSelector : MonoBehaviour, IRandomID
         if(select)
         {
             OnSelectMiracle?.Invoke();
-            foreach (var item in orbs)
+            foreach (var orb in orbs)
             {
                 // The remaining orbs are deactivated and the list cleared so the event fires only
                 // once.
-                item.gameObject.SetActive(false);
+                orb.gameObject.SetActive(false);
             }
             orbs.Clear();
         }

@@ -29,9 +29,9 @@ public class SirenLight : MonoBehaviour, IPower
             activeSoundEvent.Play();
         }
         // A null entry in lights throws and stops the remaining lights from changing.
-        foreach (GameObject obj in lights)
+        foreach (GameObject lightObject in lights)
         {
-            obj.SetActive(value);
+            lightObject.SetActive(value);
         }
     }
 }

@@ -372,10 +372,10 @@ public class BreakableProp : CombatBehaviour, IRandomID
                 }
                 else if (animator is Animator2D_MultipleSpriteRenderer MsR)
                 {
-                    foreach (var item in MsR.spriteRenderers)
+                    foreach (var partRenderer in MsR.spriteRenderers)
                     {
-                        item.sortingLayerName = brokenStateSortingLayer;
-                        item.sortingOrder = brokenStateSortingOrder;
+                        partRenderer.sortingLayerName = brokenStateSortingLayer;
+                        partRenderer.sortingOrder = brokenStateSortingOrder;
                     }
                 }
             }
@@ -388,10 +388,10 @@ public class BreakableProp : CombatBehaviour, IRandomID
                 }
                 else if (animator is Animator2D_MultipleSpriteRenderer MsR)
                 {
-                    foreach (var item in MsR.spriteRenderers)
+                    foreach (var partRenderer in MsR.spriteRenderers)
                     {
-                        item.sortingLayerName = brokenStateSortingLayer;
-                        item.sortingOrder = brokenStateSortingOrder;
+                        partRenderer.sortingLayerName = brokenStateSortingLayer;
+                        partRenderer.sortingOrder = brokenStateSortingOrder;
                     }
                 }
             }
@@ -480,13 +480,13 @@ public class BreakableProp : CombatBehaviour, IRandomID
 
         // One set of orbs is spawned for each connection, so every player gets the full amount.
         // Connections without a UnitAvatar still receive orbs, but with no target and no owner.
-        foreach (KeyValuePair<int, NetworkConnectionToClient> item in NetworkServer.connections)
+        foreach (KeyValuePair<int, NetworkConnectionToClient> connection in NetworkServer.connections)
         {
             int parsedExp = exp;
             UnitAvatar target = null;
-            if (item.Value.identity)
+            if (connection.Value.identity)
             {
-                target = item.Value.identity.GetComponent<UnitAvatar>();
+                target = connection.Value.identity.GetComponent<UnitAvatar>();
             }
 
             if (target)
@@ -507,13 +507,13 @@ public class BreakableProp : CombatBehaviour, IRandomID
                 Vector3 pos = transform.position;
                 pos.z = 0;
                 GameObject inst = Instantiate(prefab, pos, Quaternion.identity);
-                Exp exp2 = inst.GetComponent<Exp>();
-                exp2.target = target;
-                exp2.amount = actualExp;
+                Exp expOrb = inst.GetComponent<Exp>();
+                expOrb.target = target;
+                expOrb.amount = actualExp;
                 // Each orb is owned by its receiving player's object, so that client has authority
                 // over it.
                 NetworkServer.Spawn(inst, target ? target.gameObject : null);
-                exp2.AddPhysicalForce(UnityEngine.Random.insideUnitCircle * 3f, UnityEngine.Random.Range(3f, 5f));
+                expOrb.AddPhysicalForce(UnityEngine.Random.insideUnitCircle * 3f, UnityEngine.Random.Range(3f, 5f));
             }
         }
     }

@@ -92,11 +92,11 @@ public class DeepCaveRootDoor : NetworkBehaviour
 
                     // Only avatars owned on this server instance are asked to move; the other
                     // avatars are expected to request their own moves.
-                    foreach (var item in NetworkServer.connections)
+                    foreach (var connection in NetworkServer.connections)
                     {
-                        if (item.Value.identity)
+                        if (connection.Value.identity)
                         {
-                            PlayerAvatar ava = item.Value.identity.GetComponent<PlayerAvatar>();
+                            PlayerAvatar ava = connection.Value.identity.GetComponent<PlayerAvatar>();
 
                             if (ava && ava.isOwned)
                             {

@@ -255,10 +255,10 @@ public class LocalizationManager
          try
          {
             SteamWorkshopLoader steamWorkshopLoader = null;
-            var obj = SingletonObject.Find("SteamManager");
-            if (obj)
+            var steamManager = SingletonObject.Find("SteamManager");
+            if (steamManager)
             {
-               steamWorkshopLoader = obj.GetComponent<SteamWorkshopLoader>();
+               steamWorkshopLoader = steamManager.GetComponent<SteamWorkshopLoader>();
                if (steamWorkshopLoader)
                {
                   LoadLanguageFromWorkshop(steamWorkshopLoader.loadedModList);
@@ -352,10 +352,10 @@ public class LocalizationManager
    /// </summary>
    public void LoadLanguageFromWorkshop(List<WorkshopItem> loadedModList)
    {
-      foreach (var item in loadedModList)
+      foreach (var workshopItem in loadedModList)
       {
-         if (!item.IsInstalled) continue;
-         var folder = item.FolderPath;
+         if (!workshopItem.IsInstalled) continue;
+         var folder = workshopItem.FolderPath;
          if (!folder.Exists) continue;
          
          var locPath = Path.Combine(folder.FullName, "Localization");

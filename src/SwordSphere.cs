@@ -524,9 +524,9 @@ public class SwordSphere : NetworkBehaviour
 
         if(useCustomWarningSize)
         {
-            if(bladeStormFxWarning.TryGetComponent(out UI_AOEWarning_Circle component))
+            if(bladeStormFxWarning.TryGetComponent(out UI_AOEWarning_Circle warningCircle))
             {
-                component.SetCustomMode(warningSize);
+                warningCircle.SetCustomMode(warningSize);
             }
         }
     }

@@ -897,7 +897,7 @@ public class Unit_DemonBook : UnitAvatar
             smashFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this,
                                         transform.position,
                                         targetPos, 0.0f,
-                                        (idx, obj) => { currentAttack = obj; },
+                                        (idx, createdAttack) => { currentAttack = createdAttack; },
                                         null, 1.0f, null, false, 0.0f, 1.0f, 0);
 
             // Ring of bullets spread evenly around the landing point with a random starting offset

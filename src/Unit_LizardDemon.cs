@@ -1225,11 +1225,11 @@ public class Unit_LizardDemon : UnitAvatar, IHardPatternUnit
             // The sphere starts at the boss and gets its destination from Initialize before it is
             // spawned over the network.
             var go = Instantiate(swordSpherePrefab, transform.position, Quaternion.identity);
-            var component = go.GetComponent<SwordSphere>();
-            component.Initialize(this, targetPosition);
+            var swordSphere = go.GetComponent<SwordSphere>();
+            swordSphere.Initialize(this, targetPosition);
             NetworkServer.Spawn(go);
 
-            spawnedSwordSphereList.Add(component);
+            spawnedSwordSphereList.Add(swordSphere);
         }
     }
     #endregion Twister

@@ -333,10 +333,10 @@ public class PlayerInputController : MonoBehaviour
 				// AllCreatures during the loop don't shift indices still to be visited.
 				for (int i = CombatManager.Instance.AllCreatures.Count - 1; i >= 0; i--)
 				{
-					UnitAvatar unitAvatar = CombatManager.Instance.AllCreatures[i];
-					if ((bool)unitAvatar && !unitAvatar.IsDead && RuntimeFactionManager.Instance.GetRelationBehaviour(unitAvatar.faction, avatar.faction, unitAvatar.attackableTargetSelector) == ERelationBehaviour.Hostile)
+					UnitAvatar creature = CombatManager.Instance.AllCreatures[i];
+					if ((bool)creature && !creature.IsDead && RuntimeFactionManager.Instance.GetRelationBehaviour(creature.faction, avatar.faction, creature.attackableTargetSelector) == ERelationBehaviour.Hostile)
 					{
-						unitAvatar.ApplyDamage(DamageInstance.GetDamage(null, null, unitAvatar.transform.position, 4294967295L, 10000000f, EDamageType.Fall, EDamageFromType.None, Vector2.zero, 5, 1f));
+						creature.ApplyDamage(DamageInstance.GetDamage(null, null, creature.transform.position, 4294967295L, 10000000f, EDamageType.Fall, EDamageFromType.None, Vector2.zero, 5, 1f));
 					}
 				}
 			}
@@ -345,10 +345,10 @@ public class PlayerInputController : MonoBehaviour
 				GameLogWriter.Instance.WriteLog("[Test Mode Cheat] Stun all emeny", Color.white);
 				for (int i = CombatManager.Instance.AllCreatures.Count - 1; i >= 0; i--)
 				{
-					UnitAvatar unitAvatar2 = CombatManager.Instance.AllCreatures[i];
-					if ((bool)unitAvatar2 && !unitAvatar2.IsDead && RuntimeFactionManager.Instance.GetRelationBehaviour(unitAvatar2.faction, avatar.faction, unitAvatar2.attackableTargetSelector) == ERelationBehaviour.Hostile)
+					UnitAvatar creature = CombatManager.Instance.AllCreatures[i];
+					if ((bool)creature && !creature.IsDead && RuntimeFactionManager.Instance.GetRelationBehaviour(creature.faction, avatar.faction, creature.attackableTargetSelector) == ERelationBehaviour.Hostile)
 					{
-						unitAvatar2.StartStun(1f);
+						creature.StartStun(1f);
 					}
 				}
 			}
@@ -540,19 +540,19 @@ public class PlayerInputController : MonoBehaviour
 		raycastResultsCache.Clear();
 		EventSystem.current.RaycastAll(eventData, raycastResultsCache);
 		bool isClickable = false;
-		foreach (RaycastResult item in raycastResultsCache)
+		foreach (RaycastResult raycastResult in raycastResultsCache)
 		{
-			GameObject gameObject = item.gameObject;
-			Selectable component = gameObject.GetComponent<Selectable>();
-			if (component != null && component.IsInteractable())
+			GameObject hitObject = raycastResult.gameObject;
+			Selectable selectable = hitObject.GetComponent<Selectable>();
+			if (selectable != null && selectable.IsInteractable())
 			{
 				isClickable = true;
 				break;
 			}
-			if (gameObject.GetComponent<IPointerClickHandler>() != null)
+			if (hitObject.GetComponent<IPointerClickHandler>() != null)
 			{
-				Selectable componentInParent = gameObject.GetComponentInParent<Selectable>();
-				if (componentInParent == null || componentInParent.IsInteractable())
+				Selectable parentSelectable = hitObject.GetComponentInParent<Selectable>();
+				if (parentSelectable == null || parentSelectable.IsInteractable())
 				{
 					isClickable = true;
 					break;
@@ -670,16 +670,16 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				UI_ConversationPanel element = UIManager.Instance.GetElement<UI_ConversationPanel>();
-				if (element.IsOpened)
+				UI_ConversationPanel conversationPanel = UIManager.Instance.GetElement<UI_ConversationPanel>();
+				if (conversationPanel.IsOpened)
 				{
-					element.SkipRequest();
+					conversationPanel.SkipRequest();
 				}
-				UI_CutSceneConversationEventPanel element2 = UIManager.Instance.GetElement<UI_CutSceneConversationEventPanel>();
-				if (element2.IsOpened)
+				UI_CutSceneConversationEventPanel cutSceneConversationPanel = UIManager.Instance.GetElement<UI_CutSceneConversationEventPanel>();
+				if (cutSceneConversationPanel.IsOpened)
 				{
 					Debug.Log("Skip Button");
-					element2.SkipRequest();
+					cutSceneConversationPanel.SkipRequest();
 				}
 				if ((bool)NetworkCutScenePlayer.CurrentPlayingServerside)
 				{
@@ -699,9 +699,9 @@ public class PlayerInputController : MonoBehaviour
 				// onQuickSlot is true only when the binding came from the left or right mouse
 				// button.
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(100, onQuickSlot);
 						break;
@@ -774,9 +774,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(101, onQuickSlot);
 						break;
@@ -996,9 +996,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(0, onQuickSlot);
 						break;
@@ -1040,9 +1040,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(1, onQuickSlot);
 						break;
@@ -1084,9 +1084,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(2, onQuickSlot);
 						break;
@@ -1128,9 +1128,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(3, onQuickSlot);
 						break;
@@ -1172,9 +1172,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(4, onQuickSlot);
 						break;
@@ -1216,9 +1216,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(5, onQuickSlot);
 						break;
@@ -1260,9 +1260,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(6, onQuickSlot);
 						break;
@@ -1304,9 +1304,9 @@ public class PlayerInputController : MonoBehaviour
 			if (wasReleased)
 			{
 				bool onQuickSlot = input.control != null && (input.control.path.Contains("Mouse/left") || input.control.path.Contains("Mouse/right"));
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(7, onQuickSlot);
 						break;
@@ -1351,9 +1351,9 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(0, isMouseClick: false);
 						break;
@@ -1390,9 +1390,9 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(1, isMouseClick: false);
 						break;
@@ -1429,9 +1429,9 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(2, isMouseClick: false);
 						break;
@@ -1468,9 +1468,9 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(3, isMouseClick: false);
 						break;
@@ -1507,9 +1507,9 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(4, isMouseClick: false);
 						break;
@@ -1546,9 +1546,9 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(5, isMouseClick: false);
 						break;
@@ -1585,9 +1585,9 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(6, isMouseClick: false);
 						break;
@@ -1624,9 +1624,9 @@ public class PlayerInputController : MonoBehaviour
 		{
 			if (isPressed)
 			{
-				foreach (UIBase item in UIManager.Instance.CurrentControlStack)
+				foreach (UIBase controlUI in UIManager.Instance.CurrentControlStack)
 				{
-					if (item is UI_CharacterStatusPanel statusPanel)
+					if (controlUI is UI_CharacterStatusPanel statusPanel)
 					{
 						statusPanel.BindQuickSkill(7, isMouseClick: false);
 						break;

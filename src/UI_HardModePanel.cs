@@ -141,24 +141,24 @@ public class UI_HardModePanel : UIBase, IUIPlayerSettable
         // Temple shards are counted so the temple column is hidden when no active temple shard
         // exists.
         int templeShardCount = 0;
-        foreach (var item in HardModeDatebase.GetAll())
+        foreach (var shard in HardModeDatebase.GetAll())
         {
-            if (item.isActive)
+            if (shard.isActive)
             {
                 UI_HardModeShardIcon iconClone = null;
-                if (item.shardType == EHardModeShardType.Demon)
+                if (shard.shardType == EHardModeShardType.Demon)
                 {
                     iconClone = Instantiate(shardIconPrefab, demonShardContent);
                 }
-                else if (item.shardType == EHardModeShardType.World)
+                else if (shard.shardType == EHardModeShardType.World)
                 {
                     iconClone = Instantiate(shardIconPrefab, worldShardContent);
                 }
-                else if (item.shardType == EHardModeShardType.Plan)
+                else if (shard.shardType == EHardModeShardType.Plan)
                 {
                     iconClone = Instantiate(shardIconPrefab, planShardContent);
                 }
-                else if (item.shardType == EHardModeShardType.Temple)
+                else if (shard.shardType == EHardModeShardType.Temple)
                 {
                     iconClone = Instantiate(shardIconPrefab, templeShardContent);
                     templeShardCount++;
@@ -166,8 +166,8 @@ public class UI_HardModePanel : UIBase, IUIPlayerSettable
 
                 // Any shard type outside the four handled above leaves iconClone null, and this
                 // line would then throw.
-                iconClone.GetComponent<UI_HardModeShardIcon>().Set(item, OnShardClick, this);
-                shardIcons.Add(item, iconClone);
+                iconClone.GetComponent<UI_HardModeShardIcon>().Set(shard, OnShardClick, this);
+                shardIcons.Add(shard, iconClone);
             }
         }
         if (templeScrollRect != null)
@@ -175,11 +175,11 @@ public class UI_HardModePanel : UIBase, IUIPlayerSettable
             templeScrollRect.gameObject.SetActive(templeShardCount > 0);
         }
 
-        foreach (var item in HardModeDatebase.FindAllReward())
+        foreach (var reward in HardModeDatebase.FindAllReward())
         {
             var iconClone = Instantiate(rewardListIconPrefab, rewardListContent);
-            iconClone.SetRewardEntity(item);
-            rewardListIcons.Add(item.guid, iconClone);
+            iconClone.SetRewardEntity(reward);
+            rewardListIcons.Add(reward.guid, iconClone);
         }
     }
 
@@ -310,13 +310,13 @@ public class UI_HardModePanel : UIBase, IUIPlayerSettable
         GameObject firstSelectObject = null;
         // Only unlocked shards are shown, and the first unlocked one in dictionary order becomes
         // the default selection. It must be set before base.OnOpened.
-        foreach (var item in shardIcons)
+        foreach (var entry in shardIcons)
         {
-            var unlocked = item.Key.IsUnlocked();
-            item.Value.gameObject.SetActive(unlocked);
+            var unlocked = entry.Key.IsUnlocked();
+            entry.Value.gameObject.SetActive(unlocked);
             if (unlocked && firstSelectObject == null)
             {
-                firstSelectObject = item.Value.gameObject;
+                firstSelectObject = entry.Value.gameObject;
             }
         }
         defaultSelectable = firstSelectObject;
@@ -396,19 +396,19 @@ public class UI_HardModePanel : UIBase, IUIPlayerSettable
             var statusInstances = new Dictionary<string, StatusInstance>();
 
 
-            foreach (var item in allRewards)
+            foreach (var reward in allRewards)
             {
-                if (receivedRewardIDList.Contains(item.guid))
+                if (receivedRewardIDList.Contains(reward.guid))
                 {
-                    switch (item.rewardType)
+                    switch (reward.rewardType)
                     {
                         case EHardModeRewardType.PassivePoint:
-                            totalPassivePoint += item.rewardPassivePoint;
+                            totalPassivePoint += reward.rewardPassivePoint;
                             break;
                         case EHardModeRewardType.StatueInstance:
                             // A status reward is stored as "name/value". Without a '/' here,
                             // indexing parseResult[1] throws.
-                            var parseResult = item.status.Split('/');
+                            var parseResult = reward.status.Split('/');
                             // A malformed status string returns from OnOpened early, which skips
                             // the shard level refresh, tooltip, stage and temple image updates
                             // below.
@@ -438,9 +438,9 @@ public class UI_HardModePanel : UIBase, IUIPlayerSettable
                 str.AppendLine(Loc.Convert(passivePointText.ToString(), "POINT", totalPassivePoint.ToString()));
             }
 
-            foreach (var item in statusInstances.Values)
+            foreach (var statusInstance in statusInstances.Values)
             {
-                str.AppendLine(item.ToString(true, false, false));
+                str.AppendLine(statusInstance.ToString(true, false, false));
             }
             clearRewardText.text = KeywordDatabase.Convert(str.ToString().Trim(), true, true, true);
         }

@@ -3568,25 +3568,25 @@ public class UI_PresetPanel : UIBase, IUIPlayerSettable
             fruitSelectCountText.text = string.Format("{0}/{1}", currentSelectedSlot, resultMaxCount);
         }
 
-        foreach (KeyValuePair<string, UI_FruitSkewerEffectInfo> item in effectInfoList)
+        foreach (KeyValuePair<string, UI_FruitSkewerEffectInfo> effectEntry in effectInfoList)
         {
             bool isError = true;
             //비정상 시너지 체크
             int finalValue = 0;
-            if (categoryPlusItemCount.ContainsKey(item.Key))
+            if (categoryPlusItemCount.ContainsKey(effectEntry.Key))
             {
                 isError = false;
-                finalValue = categoryPlusItemCount[item.Key];
+                finalValue = categoryPlusItemCount[effectEntry.Key];
             }
-            else if (item.Key.EndsWith("_ERROR") && categoryMinusItemCount.ContainsKey(item.Key.Replace("_ERROR", "")))
+            else if (effectEntry.Key.EndsWith("_ERROR") && categoryMinusItemCount.ContainsKey(effectEntry.Key.Replace("_ERROR", "")))
             {
                 isError = false;
-                finalValue = categoryMinusItemCount[item.Key.Replace("_ERROR", "")];
+                finalValue = categoryMinusItemCount[effectEntry.Key.Replace("_ERROR", "")];
             }
 
             if (isError)
             {
-                item.Value.SetEffectText("ERROR!!");
+                effectEntry.Value.SetEffectText("ERROR!!");
             }
             else
             {
@@ -3601,16 +3601,16 @@ public class UI_PresetPanel : UIBase, IUIPlayerSettable
 
                     if (calculateFinalValue <= -100)
                     {
-                        item.Value.SetEffectText("<color=" + colorTag + ">BANNED</color>");
+                        effectEntry.Value.SetEffectText("<color=" + colorTag + ">BANNED</color>");
                     }
                     else
                     {
-                        item.Value.SetEffectText(string.Format("<color={0}>{1}%</color>", colorTag, calculateFinalValue));
+                        effectEntry.Value.SetEffectText(string.Format("<color={0}>{1}%</color>", colorTag, calculateFinalValue));
                     }
                 }
                 else
                 {
-                    item.Value.SetEffectText("-%");
+                    effectEntry.Value.SetEffectText("-%");
                 }
             }
         }

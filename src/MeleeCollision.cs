@@ -93,9 +93,9 @@ public abstract class MeleeCollision : ProjectileBase
     {
         if (sharedTarget != null)
         {
-            foreach (var item in attackedInSwing)
+            foreach (var attackedTarget in attackedInSwing)
             {
-                sharedTarget.Remove(item);
+                sharedTarget.Remove(attackedTarget);
             }
         }
 
@@ -384,14 +384,14 @@ public abstract class MeleeCollision : ProjectileBase
 
                 // Finds whether the owner, or its network leader, is a listed player; index 1 if
                 // this client owns it, else 0.
-                foreach (var item in PlayerSpawner.MultiplayerList)
+                foreach (var player in PlayerSpawner.MultiplayerList)
                 {
-                    if (item)
+                    if (player)
                     {
-                        if (owner.gameObject == item.gameObject || (owner.NetworkLeader && owner.NetworkLeader.gameObject == item.gameObject))
+                        if (owner.gameObject == player.gameObject || (owner.NetworkLeader && owner.NetworkLeader.gameObject == player.gameObject))
                         {
                             isLocal = true;
-                            localVisibilityIndex = item.isOwned ? 1 : 0;
+                            localVisibilityIndex = player.isOwned ? 1 : 0;
                             break;
                         }
                     }

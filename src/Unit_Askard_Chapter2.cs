@@ -549,8 +549,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// position until the laser target is locked.
 		if (laserWarningInstance && !laserTargetLocked)
 		{
-			Vector3 vector = (Vector3)base.CurrentLookingPosition - laserReadyFxPoint.position;
-			laserWarningInstance.SetAngle(BratavexUtility.GetAngleFromVector(vector.normalized));
+			Vector3 toLookingPosition = (Vector3)base.CurrentLookingPosition - laserReadyFxPoint.position;
+			laserWarningInstance.SetAngle(BratavexUtility.GetAngleFromVector(toLookingPosition.normalized));
 		}
 		if (!isServer)
 		{
@@ -602,19 +602,19 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// delay completes. ChangeFastMoveInfo with ignoreDelay skips the wait.
 		if (movingDelayTimer.Check())
 		{
-			Vector3 vector2 = curMovePoint - base.transform.position;
-			if (vector2.magnitude > 0.5f && movingFxTimer.Update(Time.deltaTime))
+			Vector3 toMovePoint = curMovePoint - base.transform.position;
+			if (toMovePoint.magnitude > 0.5f && movingFxTimer.Update(Time.deltaTime))
 			{
 				RpcCreateSilFx();
 			}
 			// The step is taken toward a point 10% of the way to the target, which slows the dash
 			// as it closes in. fastMoveMinimumSpeed sets a floor so the last stretch still
 			// finishes.
-			Vector3 vector3 = Vector3.Lerp(base.transform.position, curMovePoint, 0.1f) - base.transform.position;
-			TopdownRigidbody.RequestMove(vector3.normalized * Mathf.Clamp(vector3.magnitude * curFastMoveSpeed, fastMoveMinimumSpeed, float.MaxValue) * Time.deltaTime);
+			Vector3 moveStep = Vector3.Lerp(base.transform.position, curMovePoint, 0.1f) - base.transform.position;
+			TopdownRigidbody.RequestMove(moveStep.normalized * Mathf.Clamp(moveStep.magnitude * curFastMoveSpeed, fastMoveMinimumSpeed, float.MaxValue) * Time.deltaTime);
 			// Arrival counts within 0.75 units, while the trail FX stop inside 0.5. The dash ends
 			// before the last FX cutoff is reached.
-			if (vector2.magnitude <= 0.75f)
+			if (toMovePoint.magnitude <= 0.75f)
 			{
 				EndFastMove();
 			}
@@ -1189,22 +1189,22 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				tentacleList.RemoveAt(i);
 				continue;
 			}
-			bool flag = true;
-			Vector2 vector = tentaclePointData.point - base.transform.position;
+			bool keepPoint = true;
+			Vector2 offsetFromBoss = tentaclePointData.point - base.transform.position;
 			// Points inside noRemainTentacleRadius of the boss, or within 2 units of the glitch
 			// tentacle, are dropped. This stops persistent tentacles from spawning on top of
 			// either one.
-			if (vector.magnitude < noRemainTentacleRadius)
+			if (offsetFromBoss.magnitude < noRemainTentacleRadius)
 			{
 				tentacleList.RemoveAt(i);
-				flag = false;
+				keepPoint = false;
 			}
-			if (flag && HasGlitchTentacle && ((Vector2)(curGlitchTentacle.transform.position - tentaclePointData.point)).magnitude < 2f)
+			if (keepPoint && HasGlitchTentacle && ((Vector2)(curGlitchTentacle.transform.position - tentaclePointData.point)).magnitude < 2f)
 			{
 				tentacleList.RemoveAt(i);
-				flag = false;
+				keepPoint = false;
 			}
-			if (flag)
+			if (keepPoint)
 			{
 				i++;
 			}
@@ -1213,9 +1213,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// the list is empty.
 		for (int j = 0; j < remainCount && tentacleList.Count > 0; j++)
 		{
-			TentaclePointData random = tentacleList.GetRandom();
-			random.SetRemain();
-			tentacleList.Remove(random);
+			TentaclePointData pickedPoint = tentacleList.GetRandom();
+			pickedPoint.SetRemain();
+			tentacleList.Remove(pickedPoint);
 		}
 	}
 
@@ -1334,104 +1334,104 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 
 	public void CreateTentacle_Point(int remainCount)
 	{
-		int num = Random.Range(0, 2);
-		int num2 = currentPhase switch
+		int startAngleIndex = Random.Range(0, 2);
+		int stepCount = currentPhase switch
 		{
 			0 => 8, 
 			1 => 15, 
 			_ => 15, 
 		};
-		List<Vector3> list = new List<Vector3>();
-		List<TentaclePointData> list2 = new List<TentaclePointData>();
-		Dictionary<int, Vector3> dictionary = new Dictionary<int, Vector3>();
-		Dictionary<int, bool> dictionary2 = new Dictionary<int, bool>();
-		list.Add(base.transform.position);
+		List<Vector3> origins = new List<Vector3>();
+		List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
+		Dictionary<int, Vector3> armTips = new Dictionary<int, Vector3>();
+		Dictionary<int, bool> armBlocked = new Dictionary<int, bool>();
+		origins.Add(base.transform.position);
 		// If there is no target, the spread starts at 0 or 45 degrees. With a target, the first
 		// arm points straight at it.
-		float num3 = 45 * num;
+		float baseAngle = 45 * startAngleIndex;
 		if (currentTarget != null)
 		{
-			num3 = BratavexUtility.GetAngle(currentTarget.position - base.transform.position);
+			baseAngle = BratavexUtility.GetAngle(currentTarget.position - base.transform.position);
 		}
 		// Arms are evenly spaced around the circle: 4 at 90 degrees, or 6 at 60 degrees when the
 		// hard pattern is on.
-		int num4 = 4;
-		float num5 = 90f;
+		int armCount = 4;
+		float armAngleStep = 90f;
 		if (HardPatternActivated)
 		{
-			num4 = 6;
-			num5 = 60f;
+			armCount = 6;
+			armAngleStep = 60f;
 		}
-		foreach (Vector3 item in list)
+		foreach (Vector3 origin in origins)
 		{
-			for (int i = 0; i < num4; i++)
+			for (int i = 0; i < armCount; i++)
 			{
-				if (!dictionary2.ContainsKey(i))
+				if (!armBlocked.ContainsKey(i))
 				{
-					dictionary2.Add(i, value: false);
+					armBlocked.Add(i, value: false);
 				}
-				if (!dictionary.ContainsKey(i))
+				if (!armTips.ContainsKey(i))
 				{
-					dictionary.Add(i, item);
+					armTips.Add(i, origin);
 				}
-				float num6 = 0f;
-				float num7 = (float)i * num5;
-				for (int j = 0; j < num2; j++)
+				float wobbleAngle = 0f;
+				float armAngle = (float)i * armAngleStep;
+				for (int j = 0; j < stepCount; j++)
 				{
-					if (dictionary2[i])
+					if (armBlocked[i])
 					{
 						break;
 					}
-					Vector3 vector = BratavexUtility.GetVector3FromAngle(num3 + num7 + Random.Range(0f - num6, num6));
-					Vector3 vector2 = dictionary[i] + vector * tentaclePointDistance;
+					Vector3 stepDirection = BratavexUtility.GetVector3FromAngle(baseAngle + armAngle + Random.Range(0f - wobbleAngle, wobbleAngle));
+					Vector3 tentaclePos = armTips[i] + stepDirection * tentaclePointDistance;
 					// The first step is only half the distance, so the first tentacle starts
 					// tentaclePointDistance * 0.5 from the boss.
 					if (j == 0)
 					{
-						vector2 -= vector * (tentaclePointDistance * 0.5f);
+						tentaclePos -= stepDirection * (tentaclePointDistance * 0.5f);
 					}
-					bool flag = true;
-					int num8 = BratavexPhysics2D.OverlapCircle(vector2, 0.1f, hits, CombatManager.TileLayerMask);
-					for (int k = 0; k < num8; k++)
+					bool isClear = true;
+					int hitCount = BratavexPhysics2D.OverlapCircle(tentaclePos, 0.1f, hits, CombatManager.TileLayerMask);
+					for (int k = 0; k < hitCount; k++)
 					{
 						if (CombatManager.Instance.IsTile(hits[k].transform.gameObject))
 						{
-							flag = false;
+							isClear = false;
 							// An arm stops for good at the first point that lands on a tile. Later
 							// steps of that arm are skipped.
-							dictionary2[i] = true;
+							armBlocked[i] = true;
 							break;
 						}
 					}
 					// The random wobble widens with each step, capped at tentaclePointRandomAngle.
 					// Phase 0 widens half as fast, reaching the cap after 10 steps instead of 5.
-					num6 += currentPhase switch
+					wobbleAngle += currentPhase switch
 					{
 						0 => tentaclePointRandomAngle / 10f, 
 						1 => tentaclePointRandomAngle / 5f, 
 						_ => tentaclePointRandomAngle / 5f, 
 					};
-					if (num6 >= tentaclePointRandomAngle)
+					if (wobbleAngle >= tentaclePointRandomAngle)
 					{
-						num6 = tentaclePointRandomAngle;
+						wobbleAngle = tentaclePointRandomAngle;
 					}
-					if (flag)
+					if (isClear)
 					{
 						// Delay grows 0.05 s per step, so each arm spreads outward from the boss.
 						// At 15 steps, the outermost point appears 0.7 s after the first.
-						TentaclePointData item2 = new TentaclePointData(vector2, (float)j * 0.05f);
-						list2.Add(item2);
-						dictionary[i] = vector2;
+						TentaclePointData pointData = new TentaclePointData(tentaclePos, (float)j * 0.05f);
+						tentaclePoints.Add(pointData);
+						armTips[i] = tentaclePos;
 					}
 				}
 			}
 		}
 		if (remainCount > 0)
 		{
-			List<TentaclePointData> list3 = new List<TentaclePointData>(list2.ToArray());
-			PickRemainTentacle(list3, remainCount);
+			List<TentaclePointData> remainCandidates = new List<TentaclePointData>(tentaclePoints.ToArray());
+			PickRemainTentacle(remainCandidates, remainCount);
 		}
-		tentaclePointDataList.AddRange(list2);
+		tentaclePointDataList.AddRange(tentaclePoints);
 	}
 
 	public void StartTentacle_Line(Transform target)
@@ -2051,21 +2051,21 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			}
 			homingWarningInstances.Clear();
 		}
-		int num = 5;
-		for (int j = 0; j < num; j++)
+		int warningCount = 5;
+		for (int j = 0; j < warningCount; j++)
 		{
-			Vector3 vector = BratavexUtility.GetVector3FromAngle(360f / num * j);
+			Vector3 ringDirection = BratavexUtility.GetVector3FromAngle(360f / warningCount * j);
 			// The ring is squashed by 0.75 in y to match the top-down perspective, the same as the
 			// bullet spawn ring.
-			vector.y *= 0.75f;
-			Vector3 vector2 = base.transform.position + vector * 3f;
+			ringDirection.y *= 0.75f;
+			Vector3 warningPos = base.transform.position + ringDirection * 3f;
 			if (glitch)
 			{
 				// In glitch mode the ring is centered 2.5 units to the facing side and 0.75 down.
 				// This must match the bullet spawn positions in HomingBulletCoroutine.
-				vector2 = base.transform.position + Vector3.right * dir * 2.5f + Vector3.down * 0.75f + vector * 3f;
+				warningPos = base.transform.position + Vector3.right * dir * 2.5f + Vector3.down * 0.75f + ringDirection * 3f;
 			}
-			homingWarningInstances.Add(AOEWarningFactory.CreateAoe_Ellipse(base.transform.position, vector2 + Vector3.down * 0.01f, AOEWarningFactory.HostileWarningColor, 0.5f, homingBulletWarningTime));
+			homingWarningInstances.Add(AOEWarningFactory.CreateAoe_Ellipse(base.transform.position, warningPos + Vector3.down * 0.01f, AOEWarningFactory.HostileWarningColor, 0.5f, homingBulletWarningTime));
 		}
 	}
 
@@ -2074,18 +2074,18 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		CurrentAction = Unit_Askard.EAction.HomingBullet;
 		if (!glitch)
 		{
-			Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-			RpcSetDir(Mathf.Sign(vector.x));
+			Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+			RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		}
 		else
 		{
 			yield return new WaitForSeconds(1f);
 			RpcPlayGlitchEffect(1);
-			float num = Mathf.Sign((centerPos - (Vector2)base.transform.position).x);
-			RpcSetDir(num);
-			AskardGlitchObject_Tentacle askardGlitchObject_Tentacle = Object.Instantiate(tentaclePatternGlitchPrefab, base.transform.position + Vector3.right * num * 5f, Quaternion.identity);
+			float facingDir = Mathf.Sign((centerPos - (Vector2)base.transform.position).x);
+			RpcSetDir(facingDir);
+			AskardGlitchObject_Tentacle askardGlitchObject_Tentacle = Object.Instantiate(tentaclePatternGlitchPrefab, base.transform.position + Vector3.right * facingDir * 5f, Quaternion.identity);
 			NetworkServer.Spawn(askardGlitchObject_Tentacle.gameObject);
-			askardGlitchObject_Tentacle.SetDir(0f - num);
+			askardGlitchObject_Tentacle.SetDir(0f - facingDir);
 			tentacleGlitchs.Add(askardGlitchObject_Tentacle);
 		}
 		yield return new WaitForSeconds(1f);
@@ -2112,11 +2112,11 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			for (int i = 0; i < 3; i++)
 			{
-				Vector3 vector2 = BratavexUtility.GetVector3FromAngle(120 * i);
-				vector2.y *= 0.75f;
-				Vector3 vector3 = base.transform.position + vector2 * 1.2f;
-				RpcOnCreateBulletFx(vector3);
-				Bullet bullet = Bullet.Pool.Spawn(homingBulletPrefab, vector3 + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, vector3, vector3 + vector2 * 3f);
+				Vector3 ringDirection = BratavexUtility.GetVector3FromAngle(120 * i);
+				ringDirection.y *= 0.75f;
+				Vector3 spawnPos = base.transform.position + ringDirection * 1.2f;
+				RpcOnCreateBulletFx(spawnPos);
+				Bullet bullet = Bullet.Pool.Spawn(homingBulletPrefab, spawnPos + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, spawnPos, spawnPos + ringDirection * 3f);
 				bullet.TurnOnHoming(true, null, 0.75f);
 				createdHomingBulletList.Add(bullet);
 			}
@@ -2124,22 +2124,22 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		int bulletCount = 5;
 		for (int j = 0; j < bulletCount; j++)
 		{
-			Vector3 vector4 = BratavexUtility.GetVector3FromAngle(360f / (float)bulletCount * (float)j);
-			vector4.y *= 0.75f;
-			Vector3 vector5 = base.transform.position + vector4 * 3f;
+			Vector3 ringDirection = BratavexUtility.GetVector3FromAngle(360f / (float)bulletCount * (float)j);
+			ringDirection.y *= 0.75f;
+			Vector3 spawnPos = base.transform.position + ringDirection * 3f;
 			if (glitch)
 			{
-				vector5 = base.transform.position + Vector3.right * base.TopdownRigidbody.Direction * 2.5f + Vector3.down * 0.75f + vector4 * 3f;
+				spawnPos = base.transform.position + Vector3.right * base.TopdownRigidbody.Direction * 2.5f + Vector3.down * 0.75f + ringDirection * 3f;
 			}
-			RpcOnCreateBulletFx(vector5);
+			RpcOnCreateBulletFx(spawnPos);
 			GameObject prefab = homingBulletPrefab;
 			if (glitch)
 			{
 				prefab = homingBulletGlitchPrefab;
 			}
-			Bullet bullet2 = Bullet.Pool.Spawn(prefab, vector5 + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage * (glitch ? 1.25f : 1f), 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, vector5, vector5 + vector4 * 3f);
-			bullet2.TurnOnHoming(true, null, Random.Range(1f, 2f));
-			createdHomingBulletList.Add(bullet2);
+			Bullet bullet = Bullet.Pool.Spawn(prefab, spawnPos + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage * (glitch ? 1.25f : 1f), 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, spawnPos, spawnPos + ringDirection * 3f);
+			bullet.TurnOnHoming(true, null, Random.Range(1f, 2f));
+			createdHomingBulletList.Add(bullet);
 			// The five bullets are staggered 0.05 s apart.
 			yield return new WaitForSeconds(0.05f);
 		}
@@ -2152,9 +2152,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		if (glitch)
 		{
 			RpcPlayGlitchEffect(2);
-			foreach (AskardGlitchObject_Tentacle item in tentacleGlitchs)
+			foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 			{
-				item.Destroy();
+				tentacleGlitch.Destroy();
 			}
 			tentacleGlitchs.Clear();
 		}
@@ -2448,37 +2448,37 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// restores gravity and hovering when it is in this state.
 		stompPhase = 0;
 		RpcSetAnimationTrigger(12);
-		Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		stompPhase = 1;
 		RpcOnCreateHoveringFx(base.transform.position, TopdownActor.CenterYPos);
 		isHovering = false;
-		Vector3 vector2 = base.CurrentLookingPosition;
-		vector2.x = Mathf.Clamp(vector2.x, centerPos.x - 10.5f, centerPos.x + 10.5f);
-		vector2.y = Mathf.Clamp(vector2.y, centerPos.y - 5f, centerPos.y + 5f);
+		Vector3 stompPos = base.CurrentLookingPosition;
+		stompPos.x = Mathf.Clamp(stompPos.x, centerPos.x - 10.5f, centerPos.x + 10.5f);
+		stompPos.y = Mathf.Clamp(stompPos.y, centerPos.y - 5f, centerPos.y + 5f);
 		// z carries the height above the ground. The boss is placed stompPosition high above the
 		// clamped target spot.
-		vector2.z = stompPosition;
-		ReqSetPosition(vector2, true);
+		stompPos.z = stompPosition;
+		ReqSetPosition(stompPos, true);
 		if (glitch)
 		{
 			RpcPlayGlitchEffect(1);
-			Vector3 vector3 = centerPos - (Vector3)base.CurrentLookingPosition;
-			int num = 0;
-			int num2 = -1;
-			while (num < 2)
+			Vector3 toCenter = centerPos - (Vector3)base.CurrentLookingPosition;
+			int glitchIndex = 0;
+			int sideSign = -1;
+			while (glitchIndex < 2)
 			{
-				Vector3 vector4 = BratavexUtility.GetVector3FromAngle(BratavexUtility.GetAngleFromVector(vector3) + Random.Range(25f, 50f) * (float)num2);
-				vector4.y *= 0.75f;
-				Vector3 vector5 = (Vector3)base.CurrentLookingPosition + vector4 * stompGlitchDistance + (Vector3)Random.insideUnitCircle;
-				vector5.x = Mathf.Clamp(vector5.x, centerPos.x - 10f, centerPos.x + 10f);
-				vector5.y = Mathf.Clamp(vector5.y, centerPos.y - 6f, centerPos.y + 6f);
-				AskardGlitchObject_Stomp askardGlitchObject_Stomp = Object.Instantiate(stompGlitchPrefab, vector5, Quaternion.identity);
+				Vector3 glitchDirection = BratavexUtility.GetVector3FromAngle(BratavexUtility.GetAngleFromVector(toCenter) + Random.Range(25f, 50f) * (float)sideSign);
+				glitchDirection.y *= 0.75f;
+				Vector3 glitchPos = (Vector3)base.CurrentLookingPosition + glitchDirection * stompGlitchDistance + (Vector3)Random.insideUnitCircle;
+				glitchPos.x = Mathf.Clamp(glitchPos.x, centerPos.x - 10f, centerPos.x + 10f);
+				glitchPos.y = Mathf.Clamp(glitchPos.y, centerPos.y - 6f, centerPos.y + 6f);
+				AskardGlitchObject_Stomp askardGlitchObject_Stomp = Object.Instantiate(stompGlitchPrefab, glitchPos, Quaternion.identity);
 				NetworkServer.Spawn(askardGlitchObject_Stomp.gameObject);
-				askardGlitchObject_Stomp.StartStomp(this, vector5, stompPosition, stompWaitTime + stompGlitchWaitTime * (float)num, num);
+				askardGlitchObject_Stomp.StartStomp(this, glitchPos, stompPosition, stompWaitTime + stompGlitchWaitTime * (float)glitchIndex, glitchIndex);
 				stompGlitchs.Add(askardGlitchObject_Stomp);
-				num++;
-				num2 += 2;
+				glitchIndex++;
+				sideSign += 2;
 			}
 		}
 		TopdownRigidbody.SetGravityVelocityAndScale(0f, 0f);
@@ -2487,12 +2487,12 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			RpcCreateStompReadyFx();
 			RpcCreateImpactAttackFx();
-			RpcCreateStompAttackWarning(vector2, stompWaitTime);
+			RpcCreateStompAttackWarning(stompPos, stompWaitTime);
 			yield return new WaitForSeconds(stompWaitTime);
 		}
 		else
 		{
-			RpcCreateStompAttackWarning(vector2, stompWaitTime + stompGlitchWaitTime * 2f);
+			RpcCreateStompAttackWarning(stompPos, stompWaitTime + stompGlitchWaitTime * 2f);
 			// In glitch mode the boss falls last, after both glitch stomps. Those stomps are set
 			// stompGlitchWaitTime apart beyond stompWaitTime.
 			yield return new WaitForSeconds(stompWaitTime + stompGlitchWaitTime * 2f - 1f);
@@ -2517,14 +2517,14 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		RpcStompShakeCamera();
 		// The bullet ring starts half a slot off from a random angle. This gives 8 bullets evenly
 		// spread every 45 degrees by default.
-		float num3 = 360f / (float)stompBulletCount * 0.5f + Random.Range(0f, 360f);
-		float num4 = 0f;
-		while (num4 < 360f)
+		float ringStartAngle = 360f / (float)stompBulletCount * 0.5f + Random.Range(0f, 360f);
+		float angleOffset = 0f;
+		while (angleOffset < 360f)
 		{
-			Vector3 vector6 = BratavexUtility.GetVector3FromAngle(num3 + num4);
-			vector6.y *= 0.75f;
-			Bullet.Pool.Spawn(stompBulletPrefab, base.transform.position + vector6 * 1f, false, EDamageFromType.None, null, RequestStandardDamage() * stompDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0.3f, base.transform.position, base.transform.position + vector6);
-			num4 += 360f / (float)stompBulletCount;
+			Vector3 bulletDirection = BratavexUtility.GetVector3FromAngle(ringStartAngle + angleOffset);
+			bulletDirection.y *= 0.75f;
+			Bullet.Pool.Spawn(stompBulletPrefab, base.transform.position + bulletDirection * 1f, false, EDamageFromType.None, null, RequestStandardDamage() * stompDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0.3f, base.transform.position, base.transform.position + bulletDirection);
+			angleOffset += 360f / (float)stompBulletCount;
 		}
 		yield return new WaitForSeconds(1f);
 		CurrentAction = Unit_Askard.EAction.None;

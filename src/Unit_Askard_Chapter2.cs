@@ -937,11 +937,11 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			StartFastMove(darknessTeleportPoint);
 			// The dash to the darkness point is cut off after 0.75 s, so a blocked path cannot
 			// stall the pattern.
-			float timer2 = 0f;
+			float dashElapsed = 0f;
 			while (IsMoving)
 			{
-				timer2 += Time.deltaTime;
-				if (timer2 > 0.75f)
+				dashElapsed += Time.deltaTime;
+				if (dashElapsed > 0.75f)
 				{
 					ForceEndFastMove();
 					break;
@@ -952,8 +952,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// canBeTarget is lowered here and raised again near the end. If the coroutine is stopped
 		// before that, the count is not restored by this method.
 		canBeTarget--;
-		Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		// The locked play area is a 20 x 11.25 box, offset downward from darknessTeleportPoint.
 		// The last-line center for the side walls sits 2 below the point, close to the box's
 		// middle height.
@@ -1001,59 +1001,59 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		}
 		for (int patternCount = 0; patternCount < 1; patternCount++)
 		{
-			float timer2 = 0f;
+			float roundElapsed = 0f;
 			int randomDir;
-			while (timer2 < darknessLineBulletTime)
+			while (roundElapsed < darknessLineBulletTime)
 			{
 				// One wall is picked per round, so every player's line in that round comes from
 				// the same side.
 				randomDir = Random.Range(0, 4);
-				foreach (PlayerSpawner multiplayer2 in PlayerSpawner.MultiplayerList)
+				foreach (PlayerSpawner multiplayer in PlayerSpawner.MultiplayerList)
 				{
-					if (!multiplayer2)
+					if (!multiplayer)
 					{
 						continue;
 					}
 					// The line is aimed within one unit of each player and clamped inside the
 					// locked box. Its origin is then moved onto the chosen wall, so it crosses the
 					// player's row or column.
-					Vector3 vector2 = multiplayer2.transform.position + (Vector3)Random.insideUnitCircle * Random.Range(0f, 1f);
-					vector2.x = Mathf.Clamp(vector2.x, left, right);
-					vector2.y = Mathf.Clamp(vector2.y, bottom, top);
-					Vector3 vector3 = vector2;
-					float num = 0f;
+					Vector3 aimPos = multiplayer.transform.position + (Vector3)Random.insideUnitCircle * Random.Range(0f, 1f);
+					aimPos.x = Mathf.Clamp(aimPos.x, left, right);
+					aimPos.y = Mathf.Clamp(aimPos.y, bottom, top);
+					Vector3 lineStartPos = aimPos;
+					float lineAngle = 0f;
 					switch (randomDir)
 					{
 					case 0:
-						vector3.y = bottom;
-						num = 0f;
+						lineStartPos.y = bottom;
+						lineAngle = 0f;
 						break;
 					case 1:
-						vector3.x = left;
-						num = -90f;
+						lineStartPos.x = left;
+						lineAngle = -90f;
 						break;
 					case 2:
-						vector3.y = top;
-						num = 180f;
+						lineStartPos.y = top;
+						lineAngle = 180f;
 						break;
 					case 3:
-						vector3.x = right;
-						num = 90f;
+						lineStartPos.x = right;
+						lineAngle = 90f;
 						break;
 					}
-					AskardDarknessLaser askardDarknessLaser = Object.Instantiate(darknessLaserPrefab, vector3, Quaternion.identity);
-					askardDarknessLaser.Initialize(this, darknessLaserDamage, num, 0.4f);
+					AskardDarknessLaser askardDarknessLaser = Object.Instantiate(darknessLaserPrefab, lineStartPos, Quaternion.identity);
+					askardDarknessLaser.Initialize(this, darknessLaserDamage, lineAngle, 0.4f);
 					// Each line is spawned with that player's connection as owner. This gives
 					// every player their own line.
-					NetworkServer.Spawn(askardDarknessLaser.gameObject, multiplayer2.gameObject);
+					NetworkServer.Spawn(askardDarknessLaser.gameObject, multiplayer.gameObject);
 				}
-				float num2 = timer2 / darknessLineBulletTime;
+				float elapsedRatio = roundElapsed / darknessLineBulletTime;
 				// The gap between rounds shrinks from 1.25 s to 0.45 s over the first 85% of
 				// darknessLineBulletTime and then stays at 0.45 s. With the default 5 s, the gap
 				// reaches 0.45 s once 4.25 s have passed.
-				float num3 = Mathf.Lerp(1.25f, 0.45f, Mathf.Clamp(num2 / 0.85f, 0f, 1f));
-				timer2 += num3;
-				yield return new WaitForSeconds(num3);
+				float roundGap = Mathf.Lerp(1.25f, 0.45f, Mathf.Clamp(elapsedRatio / 0.85f, 0f, 1f));
+				roundElapsed += roundGap;
+				yield return new WaitForSeconds(roundGap);
 			}
 			yield return new WaitForSeconds(1f);
 			int lastDir = Random.Range(0, 4);
@@ -1074,42 +1074,42 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				break;
 			}
 			int i = 4;
-			for (int num4 = i - 1; num4 >= 0; num4--)
+			for (int pairIndex = i - 1; pairIndex >= 0; pairIndex--)
 			{
-				for (int num5 = 1; num5 >= -1; num5 -= 2)
+				for (int sideSign = 1; sideSign >= -1; sideSign -= 2)
 				{
-					Vector3 zero = Vector3.zero;
-					float num6 = 0f;
+					Vector3 edgeAxis = Vector3.zero;
+					float lastLineAngle = 0f;
 					switch (lastDir)
 					{
 					case 0:
-						zero = Vector3.right;
-						num6 = 0f;
+						edgeAxis = Vector3.right;
+						lastLineAngle = 0f;
 						break;
 					case 2:
-						zero = Vector3.right;
-						num6 = 180f;
+						edgeAxis = Vector3.right;
+						lastLineAngle = 180f;
 						break;
 					case 1:
-						zero = Vector3.up;
-						num6 = -90f;
+						edgeAxis = Vector3.up;
+						lastLineAngle = -90f;
 						break;
 					case 3:
-						zero = Vector3.up;
-						num6 = 90f;
+						edgeAxis = Vector3.up;
+						lastLineAngle = 90f;
 						break;
 					}
-					// Each pair of lines sits symmetrically at ±(num4 * lastLineDistance +
+					// Each pair of lines sits symmetrically at ±(pairIndex * lastLineDistance +
 					// lastLineCenterArea) from the center, along the edge, and leaves a gap of 2 *
 					// lastLineCenterArea in the middle. With the defaults 1.5 / 1.5, the offsets
 					// are 1.5, 3, 4.5 and 6.
-					Vector3 vector4 = lineCenterPos + (zero * num4 * lastLineDistance + zero * lastLineCenterArea) * num5;
-					AskardDarknessLaser askardDarknessLaser2 = Object.Instantiate(darknessLaserPrefab_AllPlayer, vector4, Quaternion.identity);
+					Vector3 lastLinePos = lineCenterPos + (edgeAxis * pairIndex * lastLineDistance + edgeAxis * lastLineCenterArea) * sideSign;
+					AskardDarknessLaser askardDarknessLaser = Object.Instantiate(darknessLaserPrefab_AllPlayer, lastLinePos, Quaternion.identity);
 					// Lines are spawned from the outermost pair inward, and each later pair gets a
 					// delay that is lastLineDelay shorter. So all four pairs fire at about the
 					// same moment, roughly 1.6 s after the first spawn.
-					askardDarknessLaser2.Initialize(this, darknessLaserDamage, num6, lastLineDelay * num4 + 1f);
-					NetworkServer.Spawn(askardDarknessLaser2.gameObject);
+					askardDarknessLaser.Initialize(this, darknessLaserDamage, lastLineAngle, lastLineDelay * pairIndex + 1f);
+					NetworkServer.Spawn(askardDarknessLaser.gameObject);
 				}
 				yield return new WaitForSeconds(lastLineDelay);
 			}
@@ -1143,11 +1143,11 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		RpcOnEndDarkness();
 		if (darknessPlayerPrevent)
 		{
-			foreach (PlayerSpawner multiplayer3 in PlayerSpawner.MultiplayerList)
+			foreach (PlayerSpawner multiplayer in PlayerSpawner.MultiplayerList)
 			{
-				if ((bool)multiplayer3 && (bool)multiplayer3.PlayerAvatar.TopdownRigidbody.preventPositionServer)
+				if ((bool)multiplayer && (bool)multiplayer.PlayerAvatar.TopdownRigidbody.preventPositionServer)
 				{
-					multiplayer3.PlayerAvatar.TopdownRigidbody.preventPositionServer.ResetPreventPositionServerAuthority();
+					multiplayer.PlayerAvatar.TopdownRigidbody.preventPositionServer.ResetPreventPositionServerAuthority();
 				}
 			}
 			darknessPlayerPrevent = false;
@@ -1868,77 +1868,77 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// This shares the Tentacle_Point action value with the point pattern.
 		CurrentAction = Unit_Askard.EAction.Tentacle_Point;
 		RpcPlayGlitchEffect(1);
-		int num = 15;
-		List<TentaclePointData> list = new List<TentaclePointData>();
-		Dictionary<int, Vector3> dictionary = new Dictionary<int, Vector3>();
-		Dictionary<int, bool> dictionary2 = new Dictionary<int, bool>();
-		Dictionary<int, List<Vector3>> dictionary3 = new Dictionary<int, List<Vector3>>();
-		float num2 = 45f;
-		int num3 = 0;
+		int stepCount = 15;
+		List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
+		Dictionary<int, Vector3> armTips = new Dictionary<int, Vector3>();
+		Dictionary<int, bool> armBlocked = new Dictionary<int, bool>();
+		Dictionary<int, List<Vector3>> armPoints = new Dictionary<int, List<Vector3>>();
+		float baseAngle = 45f;
+		int maxArmPointCount = 0;
 		for (int i = 0; i < 4; i++)
 		{
-			float num4 = 0f;
-			float num5 = (float)i * 90f;
-			if (!dictionary2.ContainsKey(i))
+			float wobbleAngle = 0f;
+			float armAngle = (float)i * 90f;
+			if (!armBlocked.ContainsKey(i))
 			{
-				dictionary2.Add(i, value: false);
+				armBlocked.Add(i, value: false);
 			}
-			if (!dictionary.ContainsKey(i))
+			if (!armTips.ContainsKey(i))
 			{
 				// The four arms start 1.5 units out on the diagonals (45, 135, 225 and 315
 				// degrees), and each glitch object spawns at the arm's last point.
-				dictionary.Add(i, centerPos + BratavexUtility.GetVector3FromAngle(num2 + num5) * 1.5f);
+				armTips.Add(i, centerPos + BratavexUtility.GetVector3FromAngle(baseAngle + armAngle) * 1.5f);
 			}
-			if (!dictionary3.ContainsKey(i))
+			if (!armPoints.ContainsKey(i))
 			{
-				dictionary3.Add(i, new List<Vector3>());
+				armPoints.Add(i, new List<Vector3>());
 			}
-			for (int j = 0; j < num; j++)
+			for (int j = 0; j < stepCount; j++)
 			{
-				if (dictionary2[i])
+				if (armBlocked[i])
 				{
 					break;
 				}
-				Vector3 vector = BratavexUtility.GetVector3FromAngle(num2 + num5 + Random.Range(0f - num4, num4));
-				Vector3 vector2 = dictionary[i] + vector * tentaclePointDistance;
+				Vector3 stepDirection = BratavexUtility.GetVector3FromAngle(baseAngle + armAngle + Random.Range(0f - wobbleAngle, wobbleAngle));
+				Vector3 tentaclePos = armTips[i] + stepDirection * tentaclePointDistance;
 				if (j == 0)
 				{
-					vector2 -= vector * (tentaclePointDistance * 0.5f);
+					tentaclePos -= stepDirection * (tentaclePointDistance * 0.5f);
 				}
-				bool flag = true;
-				int num6 = BratavexPhysics2D.OverlapCircle(vector2, 0.1f, hits, CombatManager.TileLayerMask);
-				for (int k = 0; k < num6; k++)
+				bool isClear = true;
+				int hitCount = BratavexPhysics2D.OverlapCircle(tentaclePos, 0.1f, hits, CombatManager.TileLayerMask);
+				for (int k = 0; k < hitCount; k++)
 				{
 					if (CombatManager.Instance.IsTile(hits[k].transform.gameObject))
 					{
-						flag = false;
-						dictionary2[i] = true;
+						isClear = false;
+						armBlocked[i] = true;
 						break;
 					}
 				}
-				num4 += currentPhase switch
+				wobbleAngle += currentPhase switch
 				{
 					0 => tentaclePointRandomAngle / 10f, 
 					1 => tentaclePointRandomAngle / 5f, 
 					_ => tentaclePointRandomAngle / 5f, 
 				};
-				if (num4 >= tentaclePointRandomAngle)
+				if (wobbleAngle >= tentaclePointRandomAngle)
 				{
-					num4 = tentaclePointRandomAngle;
+					wobbleAngle = tentaclePointRandomAngle;
 				}
-				if (flag)
+				if (isClear)
 				{
-					dictionary3[i].Add(vector2);
-					dictionary[i] = vector2;
+					armPoints[i].Add(tentaclePos);
+					armTips[i] = tentaclePos;
 				}
 			}
-			num3 = Mathf.Max(num3, dictionary3[i].Count);
+			maxArmPointCount = Mathf.Max(maxArmPointCount, armPoints[i].Count);
 		}
-		foreach (KeyValuePair<int, Vector3> item in dictionary)
+		foreach (KeyValuePair<int, Vector3> armTip in armTips)
 		{
-			AskardGlitchObject_Tentacle askardGlitchObject_Tentacle = Object.Instantiate(tentaclePatternGlitchPrefab, item.Value, Quaternion.identity);
+			AskardGlitchObject_Tentacle askardGlitchObject_Tentacle = Object.Instantiate(tentaclePatternGlitchPrefab, armTip.Value, Quaternion.identity);
 			NetworkServer.Spawn(askardGlitchObject_Tentacle.gameObject);
-			askardGlitchObject_Tentacle.SetDir(Mathf.Sign((centerPos - item.Value).x));
+			askardGlitchObject_Tentacle.SetDir(Mathf.Sign((centerPos - armTip.Value).x));
 			tentacleGlitchs.Add(askardGlitchObject_Tentacle);
 		}
 		StartFastMove(centerPos + Vector3.up * 1.5f);
@@ -1947,8 +1947,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			yield return null;
 		}
-		Vector2 vector3 = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector3.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		RpcSetAnimationTrigger(0);
 		foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 		{
@@ -1967,9 +1967,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		selectedAttackFxPrefab = attackPointFxPrefab;
 		yield return new WaitForSeconds(0.5f);
 		yield return new WaitForSeconds(tentaclePointAttackDelay);
-		foreach (AskardGlitchObject_Tentacle tentacleGlitch2 in tentacleGlitchs)
+		foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 		{
-			tentacleGlitch2.PlayAttackAnimation();
+			tentacleGlitch.PlayAttackAnimation();
 		}
 		RpcSetAnimationTrigger(2);
 		bool isStartAttack = false;
@@ -1988,20 +1988,20 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		}
 		for (int m = 0; m < 4; m++)
 		{
-			for (int n = dictionary3[m].Count - 1; n >= 0; n--)
+			for (int n = armPoints[m].Count - 1; n >= 0; n--)
 			{
 				// The order is reversed: outer points get the shortest delay, so the arms close in
-				// toward the center. The innermost point appears num3 * 0.05 s after the
+				// toward the center. The innermost point appears maxArmPointCount * 0.05 s after the
 				// outermost.
-				TentaclePointData item2 = new TentaclePointData(dictionary3[m][n], (float)num3 * 0.05f - (float)n * 0.05f);
-				list.Add(item2);
+				TentaclePointData pointData = new TentaclePointData(armPoints[m][n], (float)maxArmPointCount * 0.05f - (float)n * 0.05f);
+				tentaclePoints.Add(pointData);
 			}
 		}
-		tentaclePointDataList.AddRange(list);
+		tentaclePointDataList.AddRange(tentaclePoints);
 		RpcPlayPointSoundEvent();
 		// The wait covers the longest arm's sweep plus two steps before the glitch tentacle spawns
 		// in the middle.
-		yield return new WaitForSeconds(((float)num3 + 2f) * 0.05f);
+		yield return new WaitForSeconds(((float)maxArmPointCount + 2f) * 0.05f);
 		AskardTentacle_Glitch glitch = Object.Instantiate(tentacleGlitchPrefab, centerPos, Quaternion.identity, base.transform.parent);
 		NetworkServer.Spawn(glitch.gameObject);
 		glitch.owner = this;
@@ -2018,9 +2018,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		}
 		yield return new WaitForSeconds(1f);
 		RpcPlayGlitchEffect(2);
-		foreach (AskardGlitchObject_Tentacle item3 in tentacleGlitchs)
+		foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 		{
-			item3.Destroy();
+			tentacleGlitch.Destroy();
 		}
 		tentacleGlitchs.Clear();
 		CurrentAction = Unit_Askard.EAction.None;

@@ -672,9 +672,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			}
 		}
 		laserGlitchs.Clear();
-		foreach (AskardGlitchObject_Tentacle item in tentacleGlitchs)
+		foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 		{
-			item.Destroy();
+			tentacleGlitch.Destroy();
 		}
 		tentacleGlitchs.Clear();
 		laserTargetLocked = false;
@@ -1250,8 +1250,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			{
 				yield return new WaitForSeconds(tentaclePointMoveDelay);
 			}
-			Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-			RpcSetDir(Mathf.Sign(vector.x));
+			Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+			RpcSetDir(Mathf.Sign(toLookingPosition.x));
 			RpcSetAnimationTrigger(0);
 			bool isReady = false;
 			// The wait ends when the animation event AttackReadyEndAnimation runs the callback. If
@@ -1275,10 +1275,10 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				selectedAttackFxPrefab = attackPointCycleFxPrefab;
 				yield return new WaitForSeconds(0.25f);
 			}
-			Vector2 vector2 = base.CurrentLookingPosition;
-			vector2.x = Mathf.Clamp(vector2.x, centerPoint.x - 11f, centerPoint.x + 11f);
-			vector2.y = Mathf.Clamp(vector2.y, centerPoint.y - 5.5f, centerPoint.y + 5.5f);
-			StartFastMove(vector2);
+			Vector2 movePoint = base.CurrentLookingPosition;
+			movePoint.x = Mathf.Clamp(movePoint.x, centerPoint.x - 11f, centerPoint.x + 11f);
+			movePoint.y = Mathf.Clamp(movePoint.y, centerPoint.y - 5.5f, centerPoint.y + 5.5f);
+			StartFastMove(movePoint);
 			ChangeFastMoveInfo(150f, ignoreDelay: true);
 			float moveTime = 0f;
 			// The dash toward the target is capped at 1 s, so the attack keeps going even if the
@@ -1322,8 +1322,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcCreateAttackPointDoingFx()
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(attackPointDoingFxPrefab, base.transform.position + Vector3.down * 0.0001f);
-		obj.Direction = base.TopdownRigidbody.Direction;
+		SpriteFx doingFx = SpriteFx.Pool.Spawn(attackPointDoingFxPrefab, base.transform.position + Vector3.down * 0.0001f);
+		doingFx.Direction = base.TopdownRigidbody.Direction;
 	}
 
 	[ClientRpc]
@@ -1459,8 +1459,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			{
 				yield return new WaitForSeconds(tentacleLineDelay);
 			}
-			Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-			RpcSetDir(Mathf.Sign(vector.x));
+			Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+			RpcSetDir(Mathf.Sign(toLookingPosition.x));
 			// Even rounds play the full ready-then-attack animation. Odd rounds use the faster
 			// second attack without waiting for ready.
 			if (count % 2 == 0)
@@ -1493,49 +1493,49 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				yield return null;
 			}
 			Vector3 position = base.transform.position;
-			float num = BratavexUtility.GetAngleFromVector(((Vector2)base.CurrentLookingPosition - (Vector2)position).normalized);
-			List<Vector3> list = new List<Vector3>();
-			float num2 = 0f;
+			float pathAngle = BratavexUtility.GetAngleFromVector(((Vector2)base.CurrentLookingPosition - (Vector2)position).normalized);
+			List<Vector3> pathPoints = new List<Vector3>();
+			float wobbleAngle = 0f;
 			// The path runs up to 20 steps of tentacleLineMoveLength and stops before the first
 			// step that hits a tile.
 			for (int i = 0; i < 20; i++)
 			{
-				bool flag = false;
-				position += BratavexUtility.GetVector3FromAngle(num + Random.Range(0f - num2, num2)) * tentacleLineMoveLength;
-				int num3 = BratavexPhysics2D.OverlapCircle(position, 0.1f, hits, CombatManager.TileLayerMask);
-				for (int j = 0; j < num3; j++)
+				bool hitTile = false;
+				position += BratavexUtility.GetVector3FromAngle(pathAngle + Random.Range(0f - wobbleAngle, wobbleAngle)) * tentacleLineMoveLength;
+				int hitCount = BratavexPhysics2D.OverlapCircle(position, 0.1f, hits, CombatManager.TileLayerMask);
+				for (int j = 0; j < hitCount; j++)
 				{
 					if (CombatManager.Instance.IsTile(hits[j].transform.gameObject))
 					{
-						flag = true;
+						hitTile = true;
 						break;
 					}
 				}
-				num2 += currentPhase switch
+				wobbleAngle += currentPhase switch
 				{
 					0 => tentaclePointRandomAngle / 15f, 
 					1 => tentaclePointRandomAngle / 10f, 
 					_ => tentaclePointRandomAngle / 10f, 
 				};
-				if (num2 >= tentaclePointRandomAngle)
+				if (wobbleAngle >= tentaclePointRandomAngle)
 				{
-					num2 = tentaclePointRandomAngle;
+					wobbleAngle = tentaclePointRandomAngle;
 				}
-				if (flag)
+				if (hitTile)
 				{
 					break;
 				}
-				list.Add(position);
+				pathPoints.Add(position);
 			}
-			List<TentaclePointData> list2 = new List<TentaclePointData>();
-			float num4 = tentacleLineDistance;
-			num4 *= 1.35f;
-			Vector3 position2 = base.transform.position;
-			int num5 = 0;
-			foreach (Vector3 item in list)
+			List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
+			float sideDistance = tentacleLineDistance;
+			sideDistance *= 1.35f;
+			Vector3 prevPathPoint = base.transform.position;
+			int stepNumber = 0;
+			foreach (Vector3 pathPoint in pathPoints)
 			{
-				num5++;
-				num = BratavexUtility.GetAngle(item - position2);
+				stepNumber++;
+				pathAngle = BratavexUtility.GetAngle(pathPoint - prevPathPoint);
 				// Side offsets grow 0.1 per step, so the line gets wider with distance. The center
 				// row (k = 0) is left out in phase 0.
 				for (int k = -90; k <= 90; k += 90)
@@ -1544,35 +1544,35 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 					{
 						continue;
 					}
-					Vector3 vector2 = item + BratavexUtility.GetVector3FromAngle(num + (float)k) * ((k != 0) ? (num4 + 0.1f * (float)num5) : (num4 * 0.5f));
-					bool flag2 = true;
-					int num6 = BratavexPhysics2D.OverlapCircle(vector2, 0.25f, hits, CombatManager.TileLayerMask);
-					for (int l = 0; l < num6; l++)
+					Vector3 tentaclePos = pathPoint + BratavexUtility.GetVector3FromAngle(pathAngle + (float)k) * ((k != 0) ? (sideDistance + 0.1f * (float)stepNumber) : (sideDistance * 0.5f));
+					bool isClear = true;
+					int hitCount = BratavexPhysics2D.OverlapCircle(tentaclePos, 0.25f, hits, CombatManager.TileLayerMask);
+					for (int l = 0; l < hitCount; l++)
 					{
 						if (CombatManager.Instance.IsTile(hits[l].transform.gameObject))
 						{
-							flag2 = false;
+							isClear = false;
 							break;
 						}
 					}
-					if (flag2)
+					if (isClear)
 					{
 						// The delay uses the step's index in the path, so the line spreads outward
 						// from the boss at tentacleLineMoveDelay per step.
-						TentaclePointData tentaclePointData = new TentaclePointData(vector2, tentacleLineMoveDelay * (float)list.IndexOf(item));
-						list2.Add(tentaclePointData);
+						TentaclePointData tentaclePointData = new TentaclePointData(tentaclePos, tentacleLineMoveDelay * (float)pathPoints.IndexOf(pathPoint));
+						tentaclePoints.Add(tentaclePointData);
 					}
 				}
-				position2 = item;
+				prevPathPoint = pathPoint;
 			}
-			if (list2.Count > 0)
+			if (tentaclePoints.Count > 0)
 			{
 				if (count == 1)
 				{
-					List<TentaclePointData> list3 = new List<TentaclePointData>(list2.ToArray());
-					PickRemainTentacle(list3, 1);
+					List<TentaclePointData> remainCandidates = new List<TentaclePointData>(tentaclePoints.ToArray());
+					PickRemainTentacle(remainCandidates, 1);
 				}
-				tentaclePointDataList.AddRange(list2);
+				tentaclePointDataList.AddRange(tentaclePoints);
 			}
 			RpcPlayLineSoundEventOnPatternChap2();
 			count++;
@@ -1595,24 +1595,24 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void SetTentacleLine(Transform[] lines)
 	{
-		List<Transform> list = new List<Transform>();
-		list.AddRange(lines);
-		List<Transform> list2 = new List<Transform>();
-		List<Transform> list3 = new List<Transform>();
+		List<Transform> allLines = new List<Transform>();
+		allLines.AddRange(lines);
+		List<Transform> linesA = new List<Transform>();
+		List<Transform> linesB = new List<Transform>();
 		for (int i = 0; i < lines.Length; i++)
 		{
 			if (i % 2 == 0)
 			{
-				list2.Add(lines[i]);
+				linesA.Add(lines[i]);
 			}
 			else
 			{
-				list3.Add(lines[i]);
+				linesB.Add(lines[i]);
 			}
 		}
-		tentacleWaveLines_A.Add(list2);
-		tentacleWaveLines_B.Add(list3);
-		tentacleFillLines.Add(list);
+		tentacleWaveLines_A.Add(linesA);
+		tentacleWaveLines_B.Add(linesB);
+		tentacleFillLines.Add(allLines);
 	}
 
 	public void StartTentacle_Fill(Transform target)
@@ -1627,8 +1627,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	private IEnumerator TentacleFillCoroutine()
 	{
 		CurrentAction = Unit_Askard.EAction.Tentacle_Fill;
-		Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		RpcSetAnimationTrigger(0);
 		bool isReady = false;
 		onPatternReady = delegate
@@ -1673,29 +1673,29 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				// From phase 1 on, the starting line is the one nearest the target along the fill
 				// axis, and its parity picks which alternate set fills. This puts the target
 				// inside the filled rows.
-				int num = -1;
+				int nearestLineIndex = -1;
 				for (int i = 0; i < tentacleFillLines[dir].Count; i++)
 				{
-					if (num == -1)
+					if (nearestLineIndex == -1)
 					{
-						num = i;
+						nearestLineIndex = i;
 						continue;
 					}
-					Vector3 vector2 = tentacleFillLines[dir][num].position - (Vector3)base.CurrentLookingPosition;
-					Vector3 vector3 = tentacleFillLines[dir][i].position - (Vector3)base.CurrentLookingPosition;
+					Vector3 toNearestLine = tentacleFillLines[dir][nearestLineIndex].position - (Vector3)base.CurrentLookingPosition;
+					Vector3 toLine = tentacleFillLines[dir][i].position - (Vector3)base.CurrentLookingPosition;
 					if (dir == 0)
 					{
-						if (Mathf.Abs(vector2.x) > Mathf.Abs(vector3.x))
+						if (Mathf.Abs(toNearestLine.x) > Mathf.Abs(toLine.x))
 						{
-							num = i;
+							nearestLineIndex = i;
 						}
 					}
-					else if (Mathf.Abs(vector2.y) > Mathf.Abs(vector3.y))
+					else if (Mathf.Abs(toNearestLine.y) > Mathf.Abs(toLine.y))
 					{
-						num = i;
+						nearestLineIndex = i;
 					}
 				}
-				startLineIndex = num % 2;
+				startLineIndex = nearestLineIndex % 2;
 			}
 			// This check stops the pattern if CancelCurrentAction or another action has reset
 			// CurrentAction during the wait.
@@ -1703,29 +1703,29 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			{
 				yield break;
 			}
-			List<TentaclePointData> list = new List<TentaclePointData>();
+			List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
 			for (int j = startLineIndex; j < tentacleFillLines[dir].Count; j += 2)
 			{
-				Vector3 position = ((dir != 0) ? (tentacleFillLines[dir][j].position + Vector3.right * tentacleAreaRight) : (tentacleFillLines[dir][j].position + Vector3.up * tentacleAreaTop));
-				Vector3 position2 = ((dir != 0) ? (tentacleFillLines[dir][j].position + Vector3.left * tentacleAreaLeft) : (tentacleFillLines[dir][j].position + Vector3.down * tentacleAreaBottom));
-				int num2 = ((dir == 0) ? tentacleCountFillLine : tentacleCountFillLine_H);
-				float num3 = 1f / (float)num2;
-				for (int k = 0; k < num2; k++)
+				Vector3 lineStart = ((dir != 0) ? (tentacleFillLines[dir][j].position + Vector3.right * tentacleAreaRight) : (tentacleFillLines[dir][j].position + Vector3.up * tentacleAreaTop));
+				Vector3 lineEnd = ((dir != 0) ? (tentacleFillLines[dir][j].position + Vector3.left * tentacleAreaLeft) : (tentacleFillLines[dir][j].position + Vector3.down * tentacleAreaBottom));
+				int tentacleCount = ((dir == 0) ? tentacleCountFillLine : tentacleCountFillLine_H);
+				float sliceFraction = 1f / (float)tentacleCount;
+				for (int k = 0; k < tentacleCount; k++)
 				{
 					// Tentacles are centered in equal slices of the span. With 7 tentacles the
 					// fractions are 1/14, 3/14, and so on up to 13/14.
-					Vector3 position3 = Vector3.Lerp(position, position2, num3 * 0.5f + num3 * (float)k);
-					Vector3 vector4 = ((dir != 0) ? Vector3.up : Vector3.right);
-					TentaclePointData item = new TentaclePointData(position3 + vector4 * Random.Range(0f - tentacleOffset, tentacleOffset), 0f);
-					list.Add(item);
+					Vector3 slicePos = Vector3.Lerp(lineStart, lineEnd, sliceFraction * 0.5f + sliceFraction * (float)k);
+					Vector3 offsetAxis = ((dir != 0) ? Vector3.up : Vector3.right);
+					TentaclePointData pointData = new TentaclePointData(slicePos + offsetAxis * Random.Range(0f - tentacleOffset, tentacleOffset), 0f);
+					tentaclePoints.Add(pointData);
 				}
 			}
 			if (count == remainChance)
 			{
-				List<TentaclePointData> list2 = new List<TentaclePointData>(list.ToArray());
-				PickRemainTentacle(list2, 1);
+				List<TentaclePointData> remainCandidates = new List<TentaclePointData>(tentaclePoints.ToArray());
+				PickRemainTentacle(remainCandidates, 1);
 			}
-			tentaclePointDataList.AddRange(list);
+			tentaclePointDataList.AddRange(tentaclePoints);
 			RpcPlayFillSoundEvent();
 			// Phase 1 and later switch between horizontal and vertical each round. Phase 0 keeps
 			// one axis and switches between alternate line sets.
@@ -1763,8 +1763,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	private IEnumerator CreateTentacleWave()
 	{
 		CurrentAction = Unit_Askard.EAction.Tentacle_Wave;
-		Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		RpcSetAnimationTrigger(0);
 		bool isReady = false;
 		onPatternReady = delegate
@@ -1815,26 +1815,26 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			int k = ((startWaveDir > 0) ? 0 : (pickedLine.Count - 1));
 			while ((startWaveDir > 0 && k < pickedLine.Count) || (startWaveDir <= 0 && k >= 0))
 			{
-				Vector3 vector2 = ((dir != 0) ? (pickedLine[k].position + Vector3.right * tentacleAreaRight) : (pickedLine[k].position + Vector3.up * tentacleAreaTop));
-				Vector3 vector3 = ((dir != 0) ? (pickedLine[k].position + Vector3.left * tentacleAreaLeft) : (pickedLine[k].position + Vector3.down * tentacleAreaBottom));
-				List<TentaclePointData> list = new List<TentaclePointData>();
-				int num = ((dir == 0) ? tentacleCountWaveLine : tentacleCountWaveLine_H);
-				float num2 = 1f / (float)num;
-				for (int l = 0; l < num; l++)
+				Vector3 lineStart = ((dir != 0) ? (pickedLine[k].position + Vector3.right * tentacleAreaRight) : (pickedLine[k].position + Vector3.up * tentacleAreaTop));
+				Vector3 lineEnd = ((dir != 0) ? (pickedLine[k].position + Vector3.left * tentacleAreaLeft) : (pickedLine[k].position + Vector3.down * tentacleAreaBottom));
+				List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
+				int tentacleCount = ((dir == 0) ? tentacleCountWaveLine : tentacleCountWaveLine_H);
+				float sliceFraction = 1f / (float)tentacleCount;
+				for (int l = 0; l < tentacleCount; l++)
 				{
-					Vector3 position = Vector3.Lerp(vector2, vector3, num2 * 0.5f + num2 * (float)l);
-					Vector3 vector4 = ((dir != 0) ? Vector3.up : Vector3.right);
-					TentaclePointData item = new TentaclePointData(position + vector4 * Random.Range(0f - tentacleOffset, tentacleOffset), 0f);
-					list.Add(item);
+					Vector3 slicePos = Vector3.Lerp(lineStart, lineEnd, sliceFraction * 0.5f + sliceFraction * (float)l);
+					Vector3 offsetAxis = ((dir != 0) ? Vector3.up : Vector3.right);
+					TentaclePointData pointData = new TentaclePointData(slicePos + offsetAxis * Random.Range(0f - tentacleOffset, tentacleOffset), 0f);
+					tentaclePoints.Add(pointData);
 				}
 				// Only one line in the chosen round can leave a tentacle, and that line is picked
 				// at random.
 				if (count == remainChance && k == checkRemainLineIdx)
 				{
-					List<TentaclePointData> list2 = new List<TentaclePointData>(list.ToArray());
-					PickRemainTentacle(list2, 1);
+					List<TentaclePointData> remainCandidates = new List<TentaclePointData>(tentaclePoints.ToArray());
+					PickRemainTentacle(remainCandidates, 1);
 				}
-				tentaclePointDataList.AddRange(list);
+				tentaclePointDataList.AddRange(tentaclePoints);
 				RpcPlayWaveSoundEvent();
 				yield return new WaitForSeconds(tentacleWaveDelay);
 				k += startWaveDir;
@@ -2165,8 +2165,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcOnCreateBulletFx(Vector3 createPos)
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(bulletCreateFxPrefab, createPos);
-		obj.SetBodyYPos(0.6f);
+		SpriteFx bulletCreateFx = SpriteFx.Pool.Spawn(bulletCreateFxPrefab, createPos);
+		bulletCreateFx.SetBodyYPos(0.6f);
 	}
 
 	public void StartLaser(Transform target, bool glitch)
@@ -2226,11 +2226,11 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			return;
 		}
-		foreach (AskardLaserWarning item in laserWarnings[idx])
+		foreach (AskardLaserWarning warning in laserWarnings[idx])
 		{
-			if (item != null)
+			if (warning != null)
 			{
-				item.Fire();
+				warning.Fire();
 			}
 		}
 		laserWarnings[idx].Clear();
@@ -2386,9 +2386,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			return;
 		}
 		Vector3 position = laserReadyFxPoint.position;
-		Vector3 vector = targetPos - position;
+		Vector3 toTarget = targetPos - position;
 		Vector2 lineSize = new Vector2(2f, 10f);
-		laserWarningInstance = AOEWarningFactory.CreateAoe_MeleeAttackLine(position, lineSize, BratavexUtility.GetAngleFromVector(vector.normalized), laserWarningTime - 0.25f, 1f, AOEWarningFactory.HostileWarningColor);
+		laserWarningInstance = AOEWarningFactory.CreateAoe_MeleeAttackLine(position, lineSize, BratavexUtility.GetAngleFromVector(toTarget.normalized), laserWarningTime - 0.25f, 1f, AOEWarningFactory.HostileWarningColor);
 		laserWarningInstance.TurnOffScale();
 	}
 
@@ -2867,17 +2867,17 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcCreateHoveringDust(int index)
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(hoveringDustFxPrefab, base.transform.position + hoveringDustFxPoints_R[index]);
-		obj.Direction = 1f;
-		SpriteFx obj2 = SpriteFx.Pool.Spawn(hoveringDustFxPrefab, base.transform.position + hoveringDustFxPoints_L[index]);
-		obj2.Direction = -1f;
+		SpriteFx dustFxRight = SpriteFx.Pool.Spawn(hoveringDustFxPrefab, base.transform.position + hoveringDustFxPoints_R[index]);
+		dustFxRight.Direction = 1f;
+		SpriteFx dustFxLeft = SpriteFx.Pool.Spawn(hoveringDustFxPrefab, base.transform.position + hoveringDustFxPoints_L[index]);
+		dustFxLeft.Direction = -1f;
 	}
 
 	[ClientRpc]
 	public void RpcCreateSilFx()
 	{
-		SilhouetteFx obj = SilhouetteFx.Pool.Spawn(base.transform.position + Vector3.up * 0.001f);
-		obj.SetSprite(TopdownActor.bodyRenderer.sprite, Color.white, base.transform.localScale, 0.4f);
+		SilhouetteFx silhouetteFx = SilhouetteFx.Pool.Spawn(base.transform.position + Vector3.up * 0.001f);
+		silhouetteFx.SetSprite(TopdownActor.bodyRenderer.sprite, Color.white, base.transform.localScale, 0.4f);
 	}
 
 	public void BeginBattlePhase()
@@ -2907,8 +2907,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcOnCreatePhaseChangeFx()
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(phaseChangeFxPrefab, base.transform.position + Vector3.down * 0.0001f);
-		obj.SetBodyYPos(TopdownActor.CenterYPos);
+		SpriteFx phaseChangeFx = SpriteFx.Pool.Spawn(phaseChangeFxPrefab, base.transform.position + Vector3.down * 0.0001f);
+		phaseChangeFx.SetBodyYPos(TopdownActor.CenterYPos);
 	}
 
 	public void CameraEffect()
@@ -2950,8 +2950,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcOnCreateHoveringFx(Vector3 pos, float yPos)
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(hoveringFxPrefab, pos);
-		obj.SetBodyYPos(yPos);
+		SpriteFx hoveringFx = SpriteFx.Pool.Spawn(hoveringFxPrefab, pos);
+		hoveringFx.SetBodyYPos(yPos);
 	}
 
 	public void CreateImpactAttack()
@@ -2971,8 +2971,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcCreateImpactAttackFx()
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(ImpactFxPrefab, base.transform.position + Vector3.down * 0.0001f);
-		obj.SetBodyYPos(TopdownActor.CenterYPos);
+		SpriteFx impactFx = SpriteFx.Pool.Spawn(ImpactFxPrefab, base.transform.position + Vector3.down * 0.0001f);
+		impactFx.SetBodyYPos(TopdownActor.CenterYPos);
 	}
 
 	public void StartDead()

@@ -984,9 +984,9 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
                         if (damage.damageType != EDamageType.Fall)
                         {
                             if (DungeonManager.Instance &&
-                                DungeonManager.Instance.hardModeEnvironment.TryGetValue("ENHANCEDSUPERARMOR", out var value))
+                                DungeonManager.Instance.hardModeEnvironment.TryGetValue("ENHANCEDSUPERARMOR", out var enhancedSuperArmorLevel))
                             {
-                                if (value > 0)
+                                if (enhancedSuperArmorLevel > 0)
                                 {
                                     finalDamage *= 0.5f;
                                 }

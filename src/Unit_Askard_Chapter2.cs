@@ -549,8 +549,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// position until the laser target is locked.
 		if (laserWarningInstance && !laserTargetLocked)
 		{
-			Vector3 vector = (Vector3)base.CurrentLookingPosition - laserReadyFxPoint.position;
-			laserWarningInstance.SetAngle(BratavexUtility.GetAngleFromVector(vector.normalized));
+			Vector3 toLookingPosition = (Vector3)base.CurrentLookingPosition - laserReadyFxPoint.position;
+			laserWarningInstance.SetAngle(BratavexUtility.GetAngleFromVector(toLookingPosition.normalized));
 		}
 		if (!isServer)
 		{
@@ -602,19 +602,19 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// delay completes. ChangeFastMoveInfo with ignoreDelay skips the wait.
 		if (movingDelayTimer.Check())
 		{
-			Vector3 vector2 = curMovePoint - base.transform.position;
-			if (vector2.magnitude > 0.5f && movingFxTimer.Update(Time.deltaTime))
+			Vector3 toMovePoint = curMovePoint - base.transform.position;
+			if (toMovePoint.magnitude > 0.5f && movingFxTimer.Update(Time.deltaTime))
 			{
 				RpcCreateSilFx();
 			}
 			// The step is taken toward a point 10% of the way to the target, which slows the dash
 			// as it closes in. fastMoveMinimumSpeed sets a floor so the last stretch still
 			// finishes.
-			Vector3 vector3 = Vector3.Lerp(base.transform.position, curMovePoint, 0.1f) - base.transform.position;
-			TopdownRigidbody.RequestMove(vector3.normalized * Mathf.Clamp(vector3.magnitude * curFastMoveSpeed, fastMoveMinimumSpeed, float.MaxValue) * Time.deltaTime);
+			Vector3 moveStep = Vector3.Lerp(base.transform.position, curMovePoint, 0.1f) - base.transform.position;
+			TopdownRigidbody.RequestMove(moveStep.normalized * Mathf.Clamp(moveStep.magnitude * curFastMoveSpeed, fastMoveMinimumSpeed, float.MaxValue) * Time.deltaTime);
 			// Arrival counts within 0.75 units, while the trail FX stop inside 0.5. The dash ends
 			// before the last FX cutoff is reached.
-			if (vector2.magnitude <= 0.75f)
+			if (toMovePoint.magnitude <= 0.75f)
 			{
 				EndFastMove();
 			}
@@ -672,9 +672,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			}
 		}
 		laserGlitchs.Clear();
-		foreach (AskardGlitchObject_Tentacle item in tentacleGlitchs)
+		foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 		{
-			item.Destroy();
+			tentacleGlitch.Destroy();
 		}
 		tentacleGlitchs.Clear();
 		laserTargetLocked = false;
@@ -937,11 +937,11 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			StartFastMove(darknessTeleportPoint);
 			// The dash to the darkness point is cut off after 0.75 s, so a blocked path cannot
 			// stall the pattern.
-			float timer2 = 0f;
+			float dashElapsed = 0f;
 			while (IsMoving)
 			{
-				timer2 += Time.deltaTime;
-				if (timer2 > 0.75f)
+				dashElapsed += Time.deltaTime;
+				if (dashElapsed > 0.75f)
 				{
 					ForceEndFastMove();
 					break;
@@ -952,8 +952,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// canBeTarget is lowered here and raised again near the end. If the coroutine is stopped
 		// before that, the count is not restored by this method.
 		canBeTarget--;
-		Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		// The locked play area is a 20 x 11.25 box, offset downward from darknessTeleportPoint.
 		// The last-line center for the side walls sits 2 below the point, close to the box's
 		// middle height.
@@ -1001,59 +1001,59 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		}
 		for (int patternCount = 0; patternCount < 1; patternCount++)
 		{
-			float timer2 = 0f;
+			float roundElapsed = 0f;
 			int randomDir;
-			while (timer2 < darknessLineBulletTime)
+			while (roundElapsed < darknessLineBulletTime)
 			{
 				// One wall is picked per round, so every player's line in that round comes from
 				// the same side.
 				randomDir = Random.Range(0, 4);
-				foreach (PlayerSpawner multiplayer2 in PlayerSpawner.MultiplayerList)
+				foreach (PlayerSpawner multiplayer in PlayerSpawner.MultiplayerList)
 				{
-					if (!multiplayer2)
+					if (!multiplayer)
 					{
 						continue;
 					}
 					// The line is aimed within one unit of each player and clamped inside the
 					// locked box. Its origin is then moved onto the chosen wall, so it crosses the
 					// player's row or column.
-					Vector3 vector2 = multiplayer2.transform.position + (Vector3)Random.insideUnitCircle * Random.Range(0f, 1f);
-					vector2.x = Mathf.Clamp(vector2.x, left, right);
-					vector2.y = Mathf.Clamp(vector2.y, bottom, top);
-					Vector3 vector3 = vector2;
-					float num = 0f;
+					Vector3 aimPos = multiplayer.transform.position + (Vector3)Random.insideUnitCircle * Random.Range(0f, 1f);
+					aimPos.x = Mathf.Clamp(aimPos.x, left, right);
+					aimPos.y = Mathf.Clamp(aimPos.y, bottom, top);
+					Vector3 lineStartPos = aimPos;
+					float lineAngle = 0f;
 					switch (randomDir)
 					{
 					case 0:
-						vector3.y = bottom;
-						num = 0f;
+						lineStartPos.y = bottom;
+						lineAngle = 0f;
 						break;
 					case 1:
-						vector3.x = left;
-						num = -90f;
+						lineStartPos.x = left;
+						lineAngle = -90f;
 						break;
 					case 2:
-						vector3.y = top;
-						num = 180f;
+						lineStartPos.y = top;
+						lineAngle = 180f;
 						break;
 					case 3:
-						vector3.x = right;
-						num = 90f;
+						lineStartPos.x = right;
+						lineAngle = 90f;
 						break;
 					}
-					AskardDarknessLaser askardDarknessLaser = Object.Instantiate(darknessLaserPrefab, vector3, Quaternion.identity);
-					askardDarknessLaser.Initialize(this, darknessLaserDamage, num, 0.4f);
+					AskardDarknessLaser askardDarknessLaser = Object.Instantiate(darknessLaserPrefab, lineStartPos, Quaternion.identity);
+					askardDarknessLaser.Initialize(this, darknessLaserDamage, lineAngle, 0.4f);
 					// Each line is spawned with that player's connection as owner. This gives
 					// every player their own line.
-					NetworkServer.Spawn(askardDarknessLaser.gameObject, multiplayer2.gameObject);
+					NetworkServer.Spawn(askardDarknessLaser.gameObject, multiplayer.gameObject);
 				}
-				float num2 = timer2 / darknessLineBulletTime;
+				float elapsedRatio = roundElapsed / darknessLineBulletTime;
 				// The gap between rounds shrinks from 1.25 s to 0.45 s over the first 85% of
 				// darknessLineBulletTime and then stays at 0.45 s. With the default 5 s, the gap
 				// reaches 0.45 s once 4.25 s have passed.
-				float num3 = Mathf.Lerp(1.25f, 0.45f, Mathf.Clamp(num2 / 0.85f, 0f, 1f));
-				timer2 += num3;
-				yield return new WaitForSeconds(num3);
+				float roundGap = Mathf.Lerp(1.25f, 0.45f, Mathf.Clamp(elapsedRatio / 0.85f, 0f, 1f));
+				roundElapsed += roundGap;
+				yield return new WaitForSeconds(roundGap);
 			}
 			yield return new WaitForSeconds(1f);
 			int lastDir = Random.Range(0, 4);
@@ -1074,42 +1074,42 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				break;
 			}
 			int i = 4;
-			for (int num4 = i - 1; num4 >= 0; num4--)
+			for (int pairIndex = i - 1; pairIndex >= 0; pairIndex--)
 			{
-				for (int num5 = 1; num5 >= -1; num5 -= 2)
+				for (int sideSign = 1; sideSign >= -1; sideSign -= 2)
 				{
-					Vector3 zero = Vector3.zero;
-					float num6 = 0f;
+					Vector3 edgeAxis = Vector3.zero;
+					float lastLineAngle = 0f;
 					switch (lastDir)
 					{
 					case 0:
-						zero = Vector3.right;
-						num6 = 0f;
+						edgeAxis = Vector3.right;
+						lastLineAngle = 0f;
 						break;
 					case 2:
-						zero = Vector3.right;
-						num6 = 180f;
+						edgeAxis = Vector3.right;
+						lastLineAngle = 180f;
 						break;
 					case 1:
-						zero = Vector3.up;
-						num6 = -90f;
+						edgeAxis = Vector3.up;
+						lastLineAngle = -90f;
 						break;
 					case 3:
-						zero = Vector3.up;
-						num6 = 90f;
+						edgeAxis = Vector3.up;
+						lastLineAngle = 90f;
 						break;
 					}
-					// Each pair of lines sits symmetrically at ±(num4 * lastLineDistance +
+					// Each pair of lines sits symmetrically at ±(pairIndex * lastLineDistance +
 					// lastLineCenterArea) from the center, along the edge, and leaves a gap of 2 *
 					// lastLineCenterArea in the middle. With the defaults 1.5 / 1.5, the offsets
 					// are 1.5, 3, 4.5 and 6.
-					Vector3 vector4 = lineCenterPos + (zero * num4 * lastLineDistance + zero * lastLineCenterArea) * num5;
-					AskardDarknessLaser askardDarknessLaser2 = Object.Instantiate(darknessLaserPrefab_AllPlayer, vector4, Quaternion.identity);
+					Vector3 lastLinePos = lineCenterPos + (edgeAxis * pairIndex * lastLineDistance + edgeAxis * lastLineCenterArea) * sideSign;
+					AskardDarknessLaser askardDarknessLaser = Object.Instantiate(darknessLaserPrefab_AllPlayer, lastLinePos, Quaternion.identity);
 					// Lines are spawned from the outermost pair inward, and each later pair gets a
 					// delay that is lastLineDelay shorter. So all four pairs fire at about the
 					// same moment, roughly 1.6 s after the first spawn.
-					askardDarknessLaser2.Initialize(this, darknessLaserDamage, num6, lastLineDelay * num4 + 1f);
-					NetworkServer.Spawn(askardDarknessLaser2.gameObject);
+					askardDarknessLaser.Initialize(this, darknessLaserDamage, lastLineAngle, lastLineDelay * pairIndex + 1f);
+					NetworkServer.Spawn(askardDarknessLaser.gameObject);
 				}
 				yield return new WaitForSeconds(lastLineDelay);
 			}
@@ -1143,11 +1143,11 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		RpcOnEndDarkness();
 		if (darknessPlayerPrevent)
 		{
-			foreach (PlayerSpawner multiplayer3 in PlayerSpawner.MultiplayerList)
+			foreach (PlayerSpawner multiplayer in PlayerSpawner.MultiplayerList)
 			{
-				if ((bool)multiplayer3 && (bool)multiplayer3.PlayerAvatar.TopdownRigidbody.preventPositionServer)
+				if ((bool)multiplayer && (bool)multiplayer.PlayerAvatar.TopdownRigidbody.preventPositionServer)
 				{
-					multiplayer3.PlayerAvatar.TopdownRigidbody.preventPositionServer.ResetPreventPositionServerAuthority();
+					multiplayer.PlayerAvatar.TopdownRigidbody.preventPositionServer.ResetPreventPositionServerAuthority();
 				}
 			}
 			darknessPlayerPrevent = false;
@@ -1189,22 +1189,22 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				tentacleList.RemoveAt(i);
 				continue;
 			}
-			bool flag = true;
-			Vector2 vector = tentaclePointData.point - base.transform.position;
+			bool keepPoint = true;
+			Vector2 offsetFromBoss = tentaclePointData.point - base.transform.position;
 			// Points inside noRemainTentacleRadius of the boss, or within 2 units of the glitch
 			// tentacle, are dropped. This stops persistent tentacles from spawning on top of
 			// either one.
-			if (vector.magnitude < noRemainTentacleRadius)
+			if (offsetFromBoss.magnitude < noRemainTentacleRadius)
 			{
 				tentacleList.RemoveAt(i);
-				flag = false;
+				keepPoint = false;
 			}
-			if (flag && HasGlitchTentacle && ((Vector2)(curGlitchTentacle.transform.position - tentaclePointData.point)).magnitude < 2f)
+			if (keepPoint && HasGlitchTentacle && ((Vector2)(curGlitchTentacle.transform.position - tentaclePointData.point)).magnitude < 2f)
 			{
 				tentacleList.RemoveAt(i);
-				flag = false;
+				keepPoint = false;
 			}
-			if (flag)
+			if (keepPoint)
 			{
 				i++;
 			}
@@ -1213,9 +1213,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// the list is empty.
 		for (int j = 0; j < remainCount && tentacleList.Count > 0; j++)
 		{
-			TentaclePointData random = tentacleList.GetRandom();
-			random.SetRemain();
-			tentacleList.Remove(random);
+			TentaclePointData pickedPoint = tentacleList.GetRandom();
+			pickedPoint.SetRemain();
+			tentacleList.Remove(pickedPoint);
 		}
 	}
 
@@ -1250,8 +1250,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			{
 				yield return new WaitForSeconds(tentaclePointMoveDelay);
 			}
-			Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-			RpcSetDir(Mathf.Sign(vector.x));
+			Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+			RpcSetDir(Mathf.Sign(toLookingPosition.x));
 			RpcSetAnimationTrigger(0);
 			bool isReady = false;
 			// The wait ends when the animation event AttackReadyEndAnimation runs the callback. If
@@ -1275,10 +1275,10 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				selectedAttackFxPrefab = attackPointCycleFxPrefab;
 				yield return new WaitForSeconds(0.25f);
 			}
-			Vector2 vector2 = base.CurrentLookingPosition;
-			vector2.x = Mathf.Clamp(vector2.x, centerPoint.x - 11f, centerPoint.x + 11f);
-			vector2.y = Mathf.Clamp(vector2.y, centerPoint.y - 5.5f, centerPoint.y + 5.5f);
-			StartFastMove(vector2);
+			Vector2 movePoint = base.CurrentLookingPosition;
+			movePoint.x = Mathf.Clamp(movePoint.x, centerPoint.x - 11f, centerPoint.x + 11f);
+			movePoint.y = Mathf.Clamp(movePoint.y, centerPoint.y - 5.5f, centerPoint.y + 5.5f);
+			StartFastMove(movePoint);
 			ChangeFastMoveInfo(150f, ignoreDelay: true);
 			float moveTime = 0f;
 			// The dash toward the target is capped at 1 s, so the attack keeps going even if the
@@ -1322,8 +1322,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcCreateAttackPointDoingFx()
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(attackPointDoingFxPrefab, base.transform.position + Vector3.down * 0.0001f);
-		obj.Direction = base.TopdownRigidbody.Direction;
+		SpriteFx doingFx = SpriteFx.Pool.Spawn(attackPointDoingFxPrefab, base.transform.position + Vector3.down * 0.0001f);
+		doingFx.Direction = base.TopdownRigidbody.Direction;
 	}
 
 	[ClientRpc]
@@ -1334,104 +1334,104 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 
 	public void CreateTentacle_Point(int remainCount)
 	{
-		int num = Random.Range(0, 2);
-		int num2 = currentPhase switch
+		int startAngleIndex = Random.Range(0, 2);
+		int stepCount = currentPhase switch
 		{
 			0 => 8, 
 			1 => 15, 
 			_ => 15, 
 		};
-		List<Vector3> list = new List<Vector3>();
-		List<TentaclePointData> list2 = new List<TentaclePointData>();
-		Dictionary<int, Vector3> dictionary = new Dictionary<int, Vector3>();
-		Dictionary<int, bool> dictionary2 = new Dictionary<int, bool>();
-		list.Add(base.transform.position);
+		List<Vector3> origins = new List<Vector3>();
+		List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
+		Dictionary<int, Vector3> armTips = new Dictionary<int, Vector3>();
+		Dictionary<int, bool> armBlocked = new Dictionary<int, bool>();
+		origins.Add(base.transform.position);
 		// If there is no target, the spread starts at 0 or 45 degrees. With a target, the first
 		// arm points straight at it.
-		float num3 = 45 * num;
+		float baseAngle = 45 * startAngleIndex;
 		if (currentTarget != null)
 		{
-			num3 = BratavexUtility.GetAngle(currentTarget.position - base.transform.position);
+			baseAngle = BratavexUtility.GetAngle(currentTarget.position - base.transform.position);
 		}
 		// Arms are evenly spaced around the circle: 4 at 90 degrees, or 6 at 60 degrees when the
 		// hard pattern is on.
-		int num4 = 4;
-		float num5 = 90f;
+		int armCount = 4;
+		float armAngleStep = 90f;
 		if (HardPatternActivated)
 		{
-			num4 = 6;
-			num5 = 60f;
+			armCount = 6;
+			armAngleStep = 60f;
 		}
-		foreach (Vector3 item in list)
+		foreach (Vector3 origin in origins)
 		{
-			for (int i = 0; i < num4; i++)
+			for (int i = 0; i < armCount; i++)
 			{
-				if (!dictionary2.ContainsKey(i))
+				if (!armBlocked.ContainsKey(i))
 				{
-					dictionary2.Add(i, value: false);
+					armBlocked.Add(i, value: false);
 				}
-				if (!dictionary.ContainsKey(i))
+				if (!armTips.ContainsKey(i))
 				{
-					dictionary.Add(i, item);
+					armTips.Add(i, origin);
 				}
-				float num6 = 0f;
-				float num7 = (float)i * num5;
-				for (int j = 0; j < num2; j++)
+				float wobbleAngle = 0f;
+				float armAngle = (float)i * armAngleStep;
+				for (int j = 0; j < stepCount; j++)
 				{
-					if (dictionary2[i])
+					if (armBlocked[i])
 					{
 						break;
 					}
-					Vector3 vector = BratavexUtility.GetVector3FromAngle(num3 + num7 + Random.Range(0f - num6, num6));
-					Vector3 vector2 = dictionary[i] + vector * tentaclePointDistance;
+					Vector3 stepDirection = BratavexUtility.GetVector3FromAngle(baseAngle + armAngle + Random.Range(0f - wobbleAngle, wobbleAngle));
+					Vector3 tentaclePos = armTips[i] + stepDirection * tentaclePointDistance;
 					// The first step is only half the distance, so the first tentacle starts
 					// tentaclePointDistance * 0.5 from the boss.
 					if (j == 0)
 					{
-						vector2 -= vector * (tentaclePointDistance * 0.5f);
+						tentaclePos -= stepDirection * (tentaclePointDistance * 0.5f);
 					}
-					bool flag = true;
-					int num8 = BratavexPhysics2D.OverlapCircle(vector2, 0.1f, hits, CombatManager.TileLayerMask);
-					for (int k = 0; k < num8; k++)
+					bool isClear = true;
+					int hitCount = BratavexPhysics2D.OverlapCircle(tentaclePos, 0.1f, hits, CombatManager.TileLayerMask);
+					for (int k = 0; k < hitCount; k++)
 					{
 						if (CombatManager.Instance.IsTile(hits[k].transform.gameObject))
 						{
-							flag = false;
+							isClear = false;
 							// An arm stops for good at the first point that lands on a tile. Later
 							// steps of that arm are skipped.
-							dictionary2[i] = true;
+							armBlocked[i] = true;
 							break;
 						}
 					}
 					// The random wobble widens with each step, capped at tentaclePointRandomAngle.
 					// Phase 0 widens half as fast, reaching the cap after 10 steps instead of 5.
-					num6 += currentPhase switch
+					wobbleAngle += currentPhase switch
 					{
 						0 => tentaclePointRandomAngle / 10f, 
 						1 => tentaclePointRandomAngle / 5f, 
 						_ => tentaclePointRandomAngle / 5f, 
 					};
-					if (num6 >= tentaclePointRandomAngle)
+					if (wobbleAngle >= tentaclePointRandomAngle)
 					{
-						num6 = tentaclePointRandomAngle;
+						wobbleAngle = tentaclePointRandomAngle;
 					}
-					if (flag)
+					if (isClear)
 					{
 						// Delay grows 0.05 s per step, so each arm spreads outward from the boss.
 						// At 15 steps, the outermost point appears 0.7 s after the first.
-						TentaclePointData item2 = new TentaclePointData(vector2, (float)j * 0.05f);
-						list2.Add(item2);
-						dictionary[i] = vector2;
+						TentaclePointData pointData = new TentaclePointData(tentaclePos, (float)j * 0.05f);
+						tentaclePoints.Add(pointData);
+						armTips[i] = tentaclePos;
 					}
 				}
 			}
 		}
 		if (remainCount > 0)
 		{
-			List<TentaclePointData> list3 = new List<TentaclePointData>(list2.ToArray());
-			PickRemainTentacle(list3, remainCount);
+			List<TentaclePointData> remainCandidates = new List<TentaclePointData>(tentaclePoints.ToArray());
+			PickRemainTentacle(remainCandidates, remainCount);
 		}
-		tentaclePointDataList.AddRange(list2);
+		tentaclePointDataList.AddRange(tentaclePoints);
 	}
 
 	public void StartTentacle_Line(Transform target)
@@ -1459,8 +1459,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			{
 				yield return new WaitForSeconds(tentacleLineDelay);
 			}
-			Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-			RpcSetDir(Mathf.Sign(vector.x));
+			Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+			RpcSetDir(Mathf.Sign(toLookingPosition.x));
 			// Even rounds play the full ready-then-attack animation. Odd rounds use the faster
 			// second attack without waiting for ready.
 			if (count % 2 == 0)
@@ -1493,49 +1493,49 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				yield return null;
 			}
 			Vector3 position = base.transform.position;
-			float num = BratavexUtility.GetAngleFromVector(((Vector2)base.CurrentLookingPosition - (Vector2)position).normalized);
-			List<Vector3> list = new List<Vector3>();
-			float num2 = 0f;
+			float pathAngle = BratavexUtility.GetAngleFromVector(((Vector2)base.CurrentLookingPosition - (Vector2)position).normalized);
+			List<Vector3> pathPoints = new List<Vector3>();
+			float wobbleAngle = 0f;
 			// The path runs up to 20 steps of tentacleLineMoveLength and stops before the first
 			// step that hits a tile.
 			for (int i = 0; i < 20; i++)
 			{
-				bool flag = false;
-				position += BratavexUtility.GetVector3FromAngle(num + Random.Range(0f - num2, num2)) * tentacleLineMoveLength;
-				int num3 = BratavexPhysics2D.OverlapCircle(position, 0.1f, hits, CombatManager.TileLayerMask);
-				for (int j = 0; j < num3; j++)
+				bool hitTile = false;
+				position += BratavexUtility.GetVector3FromAngle(pathAngle + Random.Range(0f - wobbleAngle, wobbleAngle)) * tentacleLineMoveLength;
+				int hitCount = BratavexPhysics2D.OverlapCircle(position, 0.1f, hits, CombatManager.TileLayerMask);
+				for (int j = 0; j < hitCount; j++)
 				{
 					if (CombatManager.Instance.IsTile(hits[j].transform.gameObject))
 					{
-						flag = true;
+						hitTile = true;
 						break;
 					}
 				}
-				num2 += currentPhase switch
+				wobbleAngle += currentPhase switch
 				{
 					0 => tentaclePointRandomAngle / 15f, 
 					1 => tentaclePointRandomAngle / 10f, 
 					_ => tentaclePointRandomAngle / 10f, 
 				};
-				if (num2 >= tentaclePointRandomAngle)
+				if (wobbleAngle >= tentaclePointRandomAngle)
 				{
-					num2 = tentaclePointRandomAngle;
+					wobbleAngle = tentaclePointRandomAngle;
 				}
-				if (flag)
+				if (hitTile)
 				{
 					break;
 				}
-				list.Add(position);
+				pathPoints.Add(position);
 			}
-			List<TentaclePointData> list2 = new List<TentaclePointData>();
-			float num4 = tentacleLineDistance;
-			num4 *= 1.35f;
-			Vector3 position2 = base.transform.position;
-			int num5 = 0;
-			foreach (Vector3 item in list)
+			List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
+			float sideDistance = tentacleLineDistance;
+			sideDistance *= 1.35f;
+			Vector3 prevPathPoint = base.transform.position;
+			int stepNumber = 0;
+			foreach (Vector3 pathPoint in pathPoints)
 			{
-				num5++;
-				num = BratavexUtility.GetAngle(item - position2);
+				stepNumber++;
+				pathAngle = BratavexUtility.GetAngle(pathPoint - prevPathPoint);
 				// Side offsets grow 0.1 per step, so the line gets wider with distance. The center
 				// row (k = 0) is left out in phase 0.
 				for (int k = -90; k <= 90; k += 90)
@@ -1544,35 +1544,35 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 					{
 						continue;
 					}
-					Vector3 vector2 = item + BratavexUtility.GetVector3FromAngle(num + (float)k) * ((k != 0) ? (num4 + 0.1f * (float)num5) : (num4 * 0.5f));
-					bool flag2 = true;
-					int num6 = BratavexPhysics2D.OverlapCircle(vector2, 0.25f, hits, CombatManager.TileLayerMask);
-					for (int l = 0; l < num6; l++)
+					Vector3 tentaclePos = pathPoint + BratavexUtility.GetVector3FromAngle(pathAngle + (float)k) * ((k != 0) ? (sideDistance + 0.1f * (float)stepNumber) : (sideDistance * 0.5f));
+					bool isClear = true;
+					int hitCount = BratavexPhysics2D.OverlapCircle(tentaclePos, 0.25f, hits, CombatManager.TileLayerMask);
+					for (int l = 0; l < hitCount; l++)
 					{
 						if (CombatManager.Instance.IsTile(hits[l].transform.gameObject))
 						{
-							flag2 = false;
+							isClear = false;
 							break;
 						}
 					}
-					if (flag2)
+					if (isClear)
 					{
 						// The delay uses the step's index in the path, so the line spreads outward
 						// from the boss at tentacleLineMoveDelay per step.
-						TentaclePointData tentaclePointData = new TentaclePointData(vector2, tentacleLineMoveDelay * (float)list.IndexOf(item));
-						list2.Add(tentaclePointData);
+						TentaclePointData tentaclePointData = new TentaclePointData(tentaclePos, tentacleLineMoveDelay * (float)pathPoints.IndexOf(pathPoint));
+						tentaclePoints.Add(tentaclePointData);
 					}
 				}
-				position2 = item;
+				prevPathPoint = pathPoint;
 			}
-			if (list2.Count > 0)
+			if (tentaclePoints.Count > 0)
 			{
 				if (count == 1)
 				{
-					List<TentaclePointData> list3 = new List<TentaclePointData>(list2.ToArray());
-					PickRemainTentacle(list3, 1);
+					List<TentaclePointData> remainCandidates = new List<TentaclePointData>(tentaclePoints.ToArray());
+					PickRemainTentacle(remainCandidates, 1);
 				}
-				tentaclePointDataList.AddRange(list2);
+				tentaclePointDataList.AddRange(tentaclePoints);
 			}
 			RpcPlayLineSoundEventOnPatternChap2();
 			count++;
@@ -1595,24 +1595,24 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	/// </summary>
 	public void SetTentacleLine(Transform[] lines)
 	{
-		List<Transform> list = new List<Transform>();
-		list.AddRange(lines);
-		List<Transform> list2 = new List<Transform>();
-		List<Transform> list3 = new List<Transform>();
+		List<Transform> allLines = new List<Transform>();
+		allLines.AddRange(lines);
+		List<Transform> linesA = new List<Transform>();
+		List<Transform> linesB = new List<Transform>();
 		for (int i = 0; i < lines.Length; i++)
 		{
 			if (i % 2 == 0)
 			{
-				list2.Add(lines[i]);
+				linesA.Add(lines[i]);
 			}
 			else
 			{
-				list3.Add(lines[i]);
+				linesB.Add(lines[i]);
 			}
 		}
-		tentacleWaveLines_A.Add(list2);
-		tentacleWaveLines_B.Add(list3);
-		tentacleFillLines.Add(list);
+		tentacleWaveLines_A.Add(linesA);
+		tentacleWaveLines_B.Add(linesB);
+		tentacleFillLines.Add(allLines);
 	}
 
 	public void StartTentacle_Fill(Transform target)
@@ -1627,8 +1627,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	private IEnumerator TentacleFillCoroutine()
 	{
 		CurrentAction = Unit_Askard.EAction.Tentacle_Fill;
-		Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		RpcSetAnimationTrigger(0);
 		bool isReady = false;
 		onPatternReady = delegate
@@ -1673,29 +1673,29 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 				// From phase 1 on, the starting line is the one nearest the target along the fill
 				// axis, and its parity picks which alternate set fills. This puts the target
 				// inside the filled rows.
-				int num = -1;
+				int nearestLineIndex = -1;
 				for (int i = 0; i < tentacleFillLines[dir].Count; i++)
 				{
-					if (num == -1)
+					if (nearestLineIndex == -1)
 					{
-						num = i;
+						nearestLineIndex = i;
 						continue;
 					}
-					Vector3 vector2 = tentacleFillLines[dir][num].position - (Vector3)base.CurrentLookingPosition;
-					Vector3 vector3 = tentacleFillLines[dir][i].position - (Vector3)base.CurrentLookingPosition;
+					Vector3 toNearestLine = tentacleFillLines[dir][nearestLineIndex].position - (Vector3)base.CurrentLookingPosition;
+					Vector3 toLine = tentacleFillLines[dir][i].position - (Vector3)base.CurrentLookingPosition;
 					if (dir == 0)
 					{
-						if (Mathf.Abs(vector2.x) > Mathf.Abs(vector3.x))
+						if (Mathf.Abs(toNearestLine.x) > Mathf.Abs(toLine.x))
 						{
-							num = i;
+							nearestLineIndex = i;
 						}
 					}
-					else if (Mathf.Abs(vector2.y) > Mathf.Abs(vector3.y))
+					else if (Mathf.Abs(toNearestLine.y) > Mathf.Abs(toLine.y))
 					{
-						num = i;
+						nearestLineIndex = i;
 					}
 				}
-				startLineIndex = num % 2;
+				startLineIndex = nearestLineIndex % 2;
 			}
 			// This check stops the pattern if CancelCurrentAction or another action has reset
 			// CurrentAction during the wait.
@@ -1703,29 +1703,29 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			{
 				yield break;
 			}
-			List<TentaclePointData> list = new List<TentaclePointData>();
+			List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
 			for (int j = startLineIndex; j < tentacleFillLines[dir].Count; j += 2)
 			{
-				Vector3 position = ((dir != 0) ? (tentacleFillLines[dir][j].position + Vector3.right * tentacleAreaRight) : (tentacleFillLines[dir][j].position + Vector3.up * tentacleAreaTop));
-				Vector3 position2 = ((dir != 0) ? (tentacleFillLines[dir][j].position + Vector3.left * tentacleAreaLeft) : (tentacleFillLines[dir][j].position + Vector3.down * tentacleAreaBottom));
-				int num2 = ((dir == 0) ? tentacleCountFillLine : tentacleCountFillLine_H);
-				float num3 = 1f / (float)num2;
-				for (int k = 0; k < num2; k++)
+				Vector3 lineStart = ((dir != 0) ? (tentacleFillLines[dir][j].position + Vector3.right * tentacleAreaRight) : (tentacleFillLines[dir][j].position + Vector3.up * tentacleAreaTop));
+				Vector3 lineEnd = ((dir != 0) ? (tentacleFillLines[dir][j].position + Vector3.left * tentacleAreaLeft) : (tentacleFillLines[dir][j].position + Vector3.down * tentacleAreaBottom));
+				int tentacleCount = ((dir == 0) ? tentacleCountFillLine : tentacleCountFillLine_H);
+				float sliceFraction = 1f / (float)tentacleCount;
+				for (int k = 0; k < tentacleCount; k++)
 				{
 					// Tentacles are centered in equal slices of the span. With 7 tentacles the
 					// fractions are 1/14, 3/14, and so on up to 13/14.
-					Vector3 position3 = Vector3.Lerp(position, position2, num3 * 0.5f + num3 * (float)k);
-					Vector3 vector4 = ((dir != 0) ? Vector3.up : Vector3.right);
-					TentaclePointData item = new TentaclePointData(position3 + vector4 * Random.Range(0f - tentacleOffset, tentacleOffset), 0f);
-					list.Add(item);
+					Vector3 slicePos = Vector3.Lerp(lineStart, lineEnd, sliceFraction * 0.5f + sliceFraction * (float)k);
+					Vector3 offsetAxis = ((dir != 0) ? Vector3.up : Vector3.right);
+					TentaclePointData pointData = new TentaclePointData(slicePos + offsetAxis * Random.Range(0f - tentacleOffset, tentacleOffset), 0f);
+					tentaclePoints.Add(pointData);
 				}
 			}
 			if (count == remainChance)
 			{
-				List<TentaclePointData> list2 = new List<TentaclePointData>(list.ToArray());
-				PickRemainTentacle(list2, 1);
+				List<TentaclePointData> remainCandidates = new List<TentaclePointData>(tentaclePoints.ToArray());
+				PickRemainTentacle(remainCandidates, 1);
 			}
-			tentaclePointDataList.AddRange(list);
+			tentaclePointDataList.AddRange(tentaclePoints);
 			RpcPlayFillSoundEvent();
 			// Phase 1 and later switch between horizontal and vertical each round. Phase 0 keeps
 			// one axis and switches between alternate line sets.
@@ -1763,8 +1763,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	private IEnumerator CreateTentacleWave()
 	{
 		CurrentAction = Unit_Askard.EAction.Tentacle_Wave;
-		Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		RpcSetAnimationTrigger(0);
 		bool isReady = false;
 		onPatternReady = delegate
@@ -1815,26 +1815,26 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			int k = ((startWaveDir > 0) ? 0 : (pickedLine.Count - 1));
 			while ((startWaveDir > 0 && k < pickedLine.Count) || (startWaveDir <= 0 && k >= 0))
 			{
-				Vector3 vector2 = ((dir != 0) ? (pickedLine[k].position + Vector3.right * tentacleAreaRight) : (pickedLine[k].position + Vector3.up * tentacleAreaTop));
-				Vector3 vector3 = ((dir != 0) ? (pickedLine[k].position + Vector3.left * tentacleAreaLeft) : (pickedLine[k].position + Vector3.down * tentacleAreaBottom));
-				List<TentaclePointData> list = new List<TentaclePointData>();
-				int num = ((dir == 0) ? tentacleCountWaveLine : tentacleCountWaveLine_H);
-				float num2 = 1f / (float)num;
-				for (int l = 0; l < num; l++)
+				Vector3 lineStart = ((dir != 0) ? (pickedLine[k].position + Vector3.right * tentacleAreaRight) : (pickedLine[k].position + Vector3.up * tentacleAreaTop));
+				Vector3 lineEnd = ((dir != 0) ? (pickedLine[k].position + Vector3.left * tentacleAreaLeft) : (pickedLine[k].position + Vector3.down * tentacleAreaBottom));
+				List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
+				int tentacleCount = ((dir == 0) ? tentacleCountWaveLine : tentacleCountWaveLine_H);
+				float sliceFraction = 1f / (float)tentacleCount;
+				for (int l = 0; l < tentacleCount; l++)
 				{
-					Vector3 position = Vector3.Lerp(vector2, vector3, num2 * 0.5f + num2 * (float)l);
-					Vector3 vector4 = ((dir != 0) ? Vector3.up : Vector3.right);
-					TentaclePointData item = new TentaclePointData(position + vector4 * Random.Range(0f - tentacleOffset, tentacleOffset), 0f);
-					list.Add(item);
+					Vector3 slicePos = Vector3.Lerp(lineStart, lineEnd, sliceFraction * 0.5f + sliceFraction * (float)l);
+					Vector3 offsetAxis = ((dir != 0) ? Vector3.up : Vector3.right);
+					TentaclePointData pointData = new TentaclePointData(slicePos + offsetAxis * Random.Range(0f - tentacleOffset, tentacleOffset), 0f);
+					tentaclePoints.Add(pointData);
 				}
 				// Only one line in the chosen round can leave a tentacle, and that line is picked
 				// at random.
 				if (count == remainChance && k == checkRemainLineIdx)
 				{
-					List<TentaclePointData> list2 = new List<TentaclePointData>(list.ToArray());
-					PickRemainTentacle(list2, 1);
+					List<TentaclePointData> remainCandidates = new List<TentaclePointData>(tentaclePoints.ToArray());
+					PickRemainTentacle(remainCandidates, 1);
 				}
-				tentaclePointDataList.AddRange(list);
+				tentaclePointDataList.AddRange(tentaclePoints);
 				RpcPlayWaveSoundEvent();
 				yield return new WaitForSeconds(tentacleWaveDelay);
 				k += startWaveDir;
@@ -1868,77 +1868,77 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// This shares the Tentacle_Point action value with the point pattern.
 		CurrentAction = Unit_Askard.EAction.Tentacle_Point;
 		RpcPlayGlitchEffect(1);
-		int num = 15;
-		List<TentaclePointData> list = new List<TentaclePointData>();
-		Dictionary<int, Vector3> dictionary = new Dictionary<int, Vector3>();
-		Dictionary<int, bool> dictionary2 = new Dictionary<int, bool>();
-		Dictionary<int, List<Vector3>> dictionary3 = new Dictionary<int, List<Vector3>>();
-		float num2 = 45f;
-		int num3 = 0;
+		int stepCount = 15;
+		List<TentaclePointData> tentaclePoints = new List<TentaclePointData>();
+		Dictionary<int, Vector3> armTips = new Dictionary<int, Vector3>();
+		Dictionary<int, bool> armBlocked = new Dictionary<int, bool>();
+		Dictionary<int, List<Vector3>> armPoints = new Dictionary<int, List<Vector3>>();
+		float baseAngle = 45f;
+		int maxArmPointCount = 0;
 		for (int i = 0; i < 4; i++)
 		{
-			float num4 = 0f;
-			float num5 = (float)i * 90f;
-			if (!dictionary2.ContainsKey(i))
+			float wobbleAngle = 0f;
+			float armAngle = (float)i * 90f;
+			if (!armBlocked.ContainsKey(i))
 			{
-				dictionary2.Add(i, value: false);
+				armBlocked.Add(i, value: false);
 			}
-			if (!dictionary.ContainsKey(i))
+			if (!armTips.ContainsKey(i))
 			{
 				// The four arms start 1.5 units out on the diagonals (45, 135, 225 and 315
 				// degrees), and each glitch object spawns at the arm's last point.
-				dictionary.Add(i, centerPos + BratavexUtility.GetVector3FromAngle(num2 + num5) * 1.5f);
+				armTips.Add(i, centerPos + BratavexUtility.GetVector3FromAngle(baseAngle + armAngle) * 1.5f);
 			}
-			if (!dictionary3.ContainsKey(i))
+			if (!armPoints.ContainsKey(i))
 			{
-				dictionary3.Add(i, new List<Vector3>());
+				armPoints.Add(i, new List<Vector3>());
 			}
-			for (int j = 0; j < num; j++)
+			for (int j = 0; j < stepCount; j++)
 			{
-				if (dictionary2[i])
+				if (armBlocked[i])
 				{
 					break;
 				}
-				Vector3 vector = BratavexUtility.GetVector3FromAngle(num2 + num5 + Random.Range(0f - num4, num4));
-				Vector3 vector2 = dictionary[i] + vector * tentaclePointDistance;
+				Vector3 stepDirection = BratavexUtility.GetVector3FromAngle(baseAngle + armAngle + Random.Range(0f - wobbleAngle, wobbleAngle));
+				Vector3 tentaclePos = armTips[i] + stepDirection * tentaclePointDistance;
 				if (j == 0)
 				{
-					vector2 -= vector * (tentaclePointDistance * 0.5f);
+					tentaclePos -= stepDirection * (tentaclePointDistance * 0.5f);
 				}
-				bool flag = true;
-				int num6 = BratavexPhysics2D.OverlapCircle(vector2, 0.1f, hits, CombatManager.TileLayerMask);
-				for (int k = 0; k < num6; k++)
+				bool isClear = true;
+				int hitCount = BratavexPhysics2D.OverlapCircle(tentaclePos, 0.1f, hits, CombatManager.TileLayerMask);
+				for (int k = 0; k < hitCount; k++)
 				{
 					if (CombatManager.Instance.IsTile(hits[k].transform.gameObject))
 					{
-						flag = false;
-						dictionary2[i] = true;
+						isClear = false;
+						armBlocked[i] = true;
 						break;
 					}
 				}
-				num4 += currentPhase switch
+				wobbleAngle += currentPhase switch
 				{
 					0 => tentaclePointRandomAngle / 10f, 
 					1 => tentaclePointRandomAngle / 5f, 
 					_ => tentaclePointRandomAngle / 5f, 
 				};
-				if (num4 >= tentaclePointRandomAngle)
+				if (wobbleAngle >= tentaclePointRandomAngle)
 				{
-					num4 = tentaclePointRandomAngle;
+					wobbleAngle = tentaclePointRandomAngle;
 				}
-				if (flag)
+				if (isClear)
 				{
-					dictionary3[i].Add(vector2);
-					dictionary[i] = vector2;
+					armPoints[i].Add(tentaclePos);
+					armTips[i] = tentaclePos;
 				}
 			}
-			num3 = Mathf.Max(num3, dictionary3[i].Count);
+			maxArmPointCount = Mathf.Max(maxArmPointCount, armPoints[i].Count);
 		}
-		foreach (KeyValuePair<int, Vector3> item in dictionary)
+		foreach (KeyValuePair<int, Vector3> armTip in armTips)
 		{
-			AskardGlitchObject_Tentacle askardGlitchObject_Tentacle = Object.Instantiate(tentaclePatternGlitchPrefab, item.Value, Quaternion.identity);
+			AskardGlitchObject_Tentacle askardGlitchObject_Tentacle = Object.Instantiate(tentaclePatternGlitchPrefab, armTip.Value, Quaternion.identity);
 			NetworkServer.Spawn(askardGlitchObject_Tentacle.gameObject);
-			askardGlitchObject_Tentacle.SetDir(Mathf.Sign((centerPos - item.Value).x));
+			askardGlitchObject_Tentacle.SetDir(Mathf.Sign((centerPos - armTip.Value).x));
 			tentacleGlitchs.Add(askardGlitchObject_Tentacle);
 		}
 		StartFastMove(centerPos + Vector3.up * 1.5f);
@@ -1947,8 +1947,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			yield return null;
 		}
-		Vector2 vector3 = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector3.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		RpcSetAnimationTrigger(0);
 		foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 		{
@@ -1967,9 +1967,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		selectedAttackFxPrefab = attackPointFxPrefab;
 		yield return new WaitForSeconds(0.5f);
 		yield return new WaitForSeconds(tentaclePointAttackDelay);
-		foreach (AskardGlitchObject_Tentacle tentacleGlitch2 in tentacleGlitchs)
+		foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 		{
-			tentacleGlitch2.PlayAttackAnimation();
+			tentacleGlitch.PlayAttackAnimation();
 		}
 		RpcSetAnimationTrigger(2);
 		bool isStartAttack = false;
@@ -1988,20 +1988,20 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		}
 		for (int m = 0; m < 4; m++)
 		{
-			for (int n = dictionary3[m].Count - 1; n >= 0; n--)
+			for (int n = armPoints[m].Count - 1; n >= 0; n--)
 			{
 				// The order is reversed: outer points get the shortest delay, so the arms close in
-				// toward the center. The innermost point appears num3 * 0.05 s after the
+				// toward the center. The innermost point appears maxArmPointCount * 0.05 s after the
 				// outermost.
-				TentaclePointData item2 = new TentaclePointData(dictionary3[m][n], (float)num3 * 0.05f - (float)n * 0.05f);
-				list.Add(item2);
+				TentaclePointData pointData = new TentaclePointData(armPoints[m][n], (float)maxArmPointCount * 0.05f - (float)n * 0.05f);
+				tentaclePoints.Add(pointData);
 			}
 		}
-		tentaclePointDataList.AddRange(list);
+		tentaclePointDataList.AddRange(tentaclePoints);
 		RpcPlayPointSoundEvent();
 		// The wait covers the longest arm's sweep plus two steps before the glitch tentacle spawns
 		// in the middle.
-		yield return new WaitForSeconds(((float)num3 + 2f) * 0.05f);
+		yield return new WaitForSeconds(((float)maxArmPointCount + 2f) * 0.05f);
 		AskardTentacle_Glitch glitch = Object.Instantiate(tentacleGlitchPrefab, centerPos, Quaternion.identity, base.transform.parent);
 		NetworkServer.Spawn(glitch.gameObject);
 		glitch.owner = this;
@@ -2018,9 +2018,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		}
 		yield return new WaitForSeconds(1f);
 		RpcPlayGlitchEffect(2);
-		foreach (AskardGlitchObject_Tentacle item3 in tentacleGlitchs)
+		foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 		{
-			item3.Destroy();
+			tentacleGlitch.Destroy();
 		}
 		tentacleGlitchs.Clear();
 		CurrentAction = Unit_Askard.EAction.None;
@@ -2051,21 +2051,21 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			}
 			homingWarningInstances.Clear();
 		}
-		int num = 5;
-		for (int j = 0; j < num; j++)
+		int warningCount = 5;
+		for (int j = 0; j < warningCount; j++)
 		{
-			Vector3 vector = BratavexUtility.GetVector3FromAngle(360f / num * j);
+			Vector3 ringDirection = BratavexUtility.GetVector3FromAngle(360f / warningCount * j);
 			// The ring is squashed by 0.75 in y to match the top-down perspective, the same as the
 			// bullet spawn ring.
-			vector.y *= 0.75f;
-			Vector3 vector2 = base.transform.position + vector * 3f;
+			ringDirection.y *= 0.75f;
+			Vector3 warningPos = base.transform.position + ringDirection * 3f;
 			if (glitch)
 			{
 				// In glitch mode the ring is centered 2.5 units to the facing side and 0.75 down.
 				// This must match the bullet spawn positions in HomingBulletCoroutine.
-				vector2 = base.transform.position + Vector3.right * dir * 2.5f + Vector3.down * 0.75f + vector * 3f;
+				warningPos = base.transform.position + Vector3.right * dir * 2.5f + Vector3.down * 0.75f + ringDirection * 3f;
 			}
-			homingWarningInstances.Add(AOEWarningFactory.CreateAoe_Ellipse(base.transform.position, vector2 + Vector3.down * 0.01f, AOEWarningFactory.HostileWarningColor, 0.5f, homingBulletWarningTime));
+			homingWarningInstances.Add(AOEWarningFactory.CreateAoe_Ellipse(base.transform.position, warningPos + Vector3.down * 0.01f, AOEWarningFactory.HostileWarningColor, 0.5f, homingBulletWarningTime));
 		}
 	}
 
@@ -2074,18 +2074,18 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		CurrentAction = Unit_Askard.EAction.HomingBullet;
 		if (!glitch)
 		{
-			Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-			RpcSetDir(Mathf.Sign(vector.x));
+			Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+			RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		}
 		else
 		{
 			yield return new WaitForSeconds(1f);
 			RpcPlayGlitchEffect(1);
-			float num = Mathf.Sign((centerPos - (Vector2)base.transform.position).x);
-			RpcSetDir(num);
-			AskardGlitchObject_Tentacle askardGlitchObject_Tentacle = Object.Instantiate(tentaclePatternGlitchPrefab, base.transform.position + Vector3.right * num * 5f, Quaternion.identity);
+			float facingDir = Mathf.Sign((centerPos - (Vector2)base.transform.position).x);
+			RpcSetDir(facingDir);
+			AskardGlitchObject_Tentacle askardGlitchObject_Tentacle = Object.Instantiate(tentaclePatternGlitchPrefab, base.transform.position + Vector3.right * facingDir * 5f, Quaternion.identity);
 			NetworkServer.Spawn(askardGlitchObject_Tentacle.gameObject);
-			askardGlitchObject_Tentacle.SetDir(0f - num);
+			askardGlitchObject_Tentacle.SetDir(0f - facingDir);
 			tentacleGlitchs.Add(askardGlitchObject_Tentacle);
 		}
 		yield return new WaitForSeconds(1f);
@@ -2112,11 +2112,11 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			for (int i = 0; i < 3; i++)
 			{
-				Vector3 vector2 = BratavexUtility.GetVector3FromAngle(120 * i);
-				vector2.y *= 0.75f;
-				Vector3 vector3 = base.transform.position + vector2 * 1.2f;
-				RpcOnCreateBulletFx(vector3);
-				Bullet bullet = Bullet.Pool.Spawn(homingBulletPrefab, vector3 + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, vector3, vector3 + vector2 * 3f);
+				Vector3 ringDirection = BratavexUtility.GetVector3FromAngle(120 * i);
+				ringDirection.y *= 0.75f;
+				Vector3 spawnPos = base.transform.position + ringDirection * 1.2f;
+				RpcOnCreateBulletFx(spawnPos);
+				Bullet bullet = Bullet.Pool.Spawn(homingBulletPrefab, spawnPos + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, spawnPos, spawnPos + ringDirection * 3f);
 				bullet.TurnOnHoming(true, null, 0.75f);
 				createdHomingBulletList.Add(bullet);
 			}
@@ -2124,22 +2124,22 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		int bulletCount = 5;
 		for (int j = 0; j < bulletCount; j++)
 		{
-			Vector3 vector4 = BratavexUtility.GetVector3FromAngle(360f / (float)bulletCount * (float)j);
-			vector4.y *= 0.75f;
-			Vector3 vector5 = base.transform.position + vector4 * 3f;
+			Vector3 ringDirection = BratavexUtility.GetVector3FromAngle(360f / (float)bulletCount * (float)j);
+			ringDirection.y *= 0.75f;
+			Vector3 spawnPos = base.transform.position + ringDirection * 3f;
 			if (glitch)
 			{
-				vector5 = base.transform.position + Vector3.right * base.TopdownRigidbody.Direction * 2.5f + Vector3.down * 0.75f + vector4 * 3f;
+				spawnPos = base.transform.position + Vector3.right * base.TopdownRigidbody.Direction * 2.5f + Vector3.down * 0.75f + ringDirection * 3f;
 			}
-			RpcOnCreateBulletFx(vector5);
+			RpcOnCreateBulletFx(spawnPos);
 			GameObject prefab = homingBulletPrefab;
 			if (glitch)
 			{
 				prefab = homingBulletGlitchPrefab;
 			}
-			Bullet bullet2 = Bullet.Pool.Spawn(prefab, vector5 + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage * (glitch ? 1.25f : 1f), 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, vector5, vector5 + vector4 * 3f);
-			bullet2.TurnOnHoming(true, null, Random.Range(1f, 2f));
-			createdHomingBulletList.Add(bullet2);
+			Bullet bullet = Bullet.Pool.Spawn(prefab, spawnPos + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage * (glitch ? 1.25f : 1f), 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack), 0.6f, spawnPos, spawnPos + ringDirection * 3f);
+			bullet.TurnOnHoming(true, null, Random.Range(1f, 2f));
+			createdHomingBulletList.Add(bullet);
 			// The five bullets are staggered 0.05 s apart.
 			yield return new WaitForSeconds(0.05f);
 		}
@@ -2152,9 +2152,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		if (glitch)
 		{
 			RpcPlayGlitchEffect(2);
-			foreach (AskardGlitchObject_Tentacle item in tentacleGlitchs)
+			foreach (AskardGlitchObject_Tentacle tentacleGlitch in tentacleGlitchs)
 			{
-				item.Destroy();
+				tentacleGlitch.Destroy();
 			}
 			tentacleGlitchs.Clear();
 		}
@@ -2165,8 +2165,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcOnCreateBulletFx(Vector3 createPos)
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(bulletCreateFxPrefab, createPos);
-		obj.SetBodyYPos(0.6f);
+		SpriteFx bulletCreateFx = SpriteFx.Pool.Spawn(bulletCreateFxPrefab, createPos);
+		bulletCreateFx.SetBodyYPos(0.6f);
 	}
 
 	public void StartLaser(Transform target, bool glitch)
@@ -2226,11 +2226,11 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			return;
 		}
-		foreach (AskardLaserWarning item in laserWarnings[idx])
+		foreach (AskardLaserWarning warning in laserWarnings[idx])
 		{
-			if (item != null)
+			if (warning != null)
 			{
-				item.Fire();
+				warning.Fire();
 			}
 		}
 		laserWarnings[idx].Clear();
@@ -2386,9 +2386,9 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 			return;
 		}
 		Vector3 position = laserReadyFxPoint.position;
-		Vector3 vector = targetPos - position;
+		Vector3 toTarget = targetPos - position;
 		Vector2 lineSize = new Vector2(2f, 10f);
-		laserWarningInstance = AOEWarningFactory.CreateAoe_MeleeAttackLine(position, lineSize, BratavexUtility.GetAngleFromVector(vector.normalized), laserWarningTime - 0.25f, 1f, AOEWarningFactory.HostileWarningColor);
+		laserWarningInstance = AOEWarningFactory.CreateAoe_MeleeAttackLine(position, lineSize, BratavexUtility.GetAngleFromVector(toTarget.normalized), laserWarningTime - 0.25f, 1f, AOEWarningFactory.HostileWarningColor);
 		laserWarningInstance.TurnOffScale();
 	}
 
@@ -2448,37 +2448,37 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		// restores gravity and hovering when it is in this state.
 		stompPhase = 0;
 		RpcSetAnimationTrigger(12);
-		Vector2 vector = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
-		RpcSetDir(Mathf.Sign(vector.x));
+		Vector2 toLookingPosition = (Vector2)base.CurrentLookingPosition - (Vector2)base.transform.position;
+		RpcSetDir(Mathf.Sign(toLookingPosition.x));
 		stompPhase = 1;
 		RpcOnCreateHoveringFx(base.transform.position, TopdownActor.CenterYPos);
 		isHovering = false;
-		Vector3 vector2 = base.CurrentLookingPosition;
-		vector2.x = Mathf.Clamp(vector2.x, centerPos.x - 10.5f, centerPos.x + 10.5f);
-		vector2.y = Mathf.Clamp(vector2.y, centerPos.y - 5f, centerPos.y + 5f);
+		Vector3 stompPos = base.CurrentLookingPosition;
+		stompPos.x = Mathf.Clamp(stompPos.x, centerPos.x - 10.5f, centerPos.x + 10.5f);
+		stompPos.y = Mathf.Clamp(stompPos.y, centerPos.y - 5f, centerPos.y + 5f);
 		// z carries the height above the ground. The boss is placed stompPosition high above the
 		// clamped target spot.
-		vector2.z = stompPosition;
-		ReqSetPosition(vector2, true);
+		stompPos.z = stompPosition;
+		ReqSetPosition(stompPos, true);
 		if (glitch)
 		{
 			RpcPlayGlitchEffect(1);
-			Vector3 vector3 = centerPos - (Vector3)base.CurrentLookingPosition;
-			int num = 0;
-			int num2 = -1;
-			while (num < 2)
+			Vector3 toCenter = centerPos - (Vector3)base.CurrentLookingPosition;
+			int glitchIndex = 0;
+			int sideSign = -1;
+			while (glitchIndex < 2)
 			{
-				Vector3 vector4 = BratavexUtility.GetVector3FromAngle(BratavexUtility.GetAngleFromVector(vector3) + Random.Range(25f, 50f) * (float)num2);
-				vector4.y *= 0.75f;
-				Vector3 vector5 = (Vector3)base.CurrentLookingPosition + vector4 * stompGlitchDistance + (Vector3)Random.insideUnitCircle;
-				vector5.x = Mathf.Clamp(vector5.x, centerPos.x - 10f, centerPos.x + 10f);
-				vector5.y = Mathf.Clamp(vector5.y, centerPos.y - 6f, centerPos.y + 6f);
-				AskardGlitchObject_Stomp askardGlitchObject_Stomp = Object.Instantiate(stompGlitchPrefab, vector5, Quaternion.identity);
+				Vector3 glitchDirection = BratavexUtility.GetVector3FromAngle(BratavexUtility.GetAngleFromVector(toCenter) + Random.Range(25f, 50f) * (float)sideSign);
+				glitchDirection.y *= 0.75f;
+				Vector3 glitchPos = (Vector3)base.CurrentLookingPosition + glitchDirection * stompGlitchDistance + (Vector3)Random.insideUnitCircle;
+				glitchPos.x = Mathf.Clamp(glitchPos.x, centerPos.x - 10f, centerPos.x + 10f);
+				glitchPos.y = Mathf.Clamp(glitchPos.y, centerPos.y - 6f, centerPos.y + 6f);
+				AskardGlitchObject_Stomp askardGlitchObject_Stomp = Object.Instantiate(stompGlitchPrefab, glitchPos, Quaternion.identity);
 				NetworkServer.Spawn(askardGlitchObject_Stomp.gameObject);
-				askardGlitchObject_Stomp.StartStomp(this, vector5, stompPosition, stompWaitTime + stompGlitchWaitTime * (float)num, num);
+				askardGlitchObject_Stomp.StartStomp(this, glitchPos, stompPosition, stompWaitTime + stompGlitchWaitTime * (float)glitchIndex, glitchIndex);
 				stompGlitchs.Add(askardGlitchObject_Stomp);
-				num++;
-				num2 += 2;
+				glitchIndex++;
+				sideSign += 2;
 			}
 		}
 		TopdownRigidbody.SetGravityVelocityAndScale(0f, 0f);
@@ -2487,12 +2487,12 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		{
 			RpcCreateStompReadyFx();
 			RpcCreateImpactAttackFx();
-			RpcCreateStompAttackWarning(vector2, stompWaitTime);
+			RpcCreateStompAttackWarning(stompPos, stompWaitTime);
 			yield return new WaitForSeconds(stompWaitTime);
 		}
 		else
 		{
-			RpcCreateStompAttackWarning(vector2, stompWaitTime + stompGlitchWaitTime * 2f);
+			RpcCreateStompAttackWarning(stompPos, stompWaitTime + stompGlitchWaitTime * 2f);
 			// In glitch mode the boss falls last, after both glitch stomps. Those stomps are set
 			// stompGlitchWaitTime apart beyond stompWaitTime.
 			yield return new WaitForSeconds(stompWaitTime + stompGlitchWaitTime * 2f - 1f);
@@ -2517,14 +2517,14 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 		RpcStompShakeCamera();
 		// The bullet ring starts half a slot off from a random angle. This gives 8 bullets evenly
 		// spread every 45 degrees by default.
-		float num3 = 360f / (float)stompBulletCount * 0.5f + Random.Range(0f, 360f);
-		float num4 = 0f;
-		while (num4 < 360f)
+		float ringStartAngle = 360f / (float)stompBulletCount * 0.5f + Random.Range(0f, 360f);
+		float angleOffset = 0f;
+		while (angleOffset < 360f)
 		{
-			Vector3 vector6 = BratavexUtility.GetVector3FromAngle(num3 + num4);
-			vector6.y *= 0.75f;
-			Bullet.Pool.Spawn(stompBulletPrefab, base.transform.position + vector6 * 1f, false, EDamageFromType.None, null, RequestStandardDamage() * stompDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0.3f, base.transform.position, base.transform.position + vector6);
-			num4 += 360f / (float)stompBulletCount;
+			Vector3 bulletDirection = BratavexUtility.GetVector3FromAngle(ringStartAngle + angleOffset);
+			bulletDirection.y *= 0.75f;
+			Bullet.Pool.Spawn(stompBulletPrefab, base.transform.position + bulletDirection * 1f, false, EDamageFromType.None, null, RequestStandardDamage() * stompDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.None), 0.3f, base.transform.position, base.transform.position + bulletDirection);
+			angleOffset += 360f / (float)stompBulletCount;
 		}
 		yield return new WaitForSeconds(1f);
 		CurrentAction = Unit_Askard.EAction.None;
@@ -2867,17 +2867,17 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcCreateHoveringDust(int index)
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(hoveringDustFxPrefab, base.transform.position + hoveringDustFxPoints_R[index]);
-		obj.Direction = 1f;
-		SpriteFx obj2 = SpriteFx.Pool.Spawn(hoveringDustFxPrefab, base.transform.position + hoveringDustFxPoints_L[index]);
-		obj2.Direction = -1f;
+		SpriteFx dustFxRight = SpriteFx.Pool.Spawn(hoveringDustFxPrefab, base.transform.position + hoveringDustFxPoints_R[index]);
+		dustFxRight.Direction = 1f;
+		SpriteFx dustFxLeft = SpriteFx.Pool.Spawn(hoveringDustFxPrefab, base.transform.position + hoveringDustFxPoints_L[index]);
+		dustFxLeft.Direction = -1f;
 	}
 
 	[ClientRpc]
 	public void RpcCreateSilFx()
 	{
-		SilhouetteFx obj = SilhouetteFx.Pool.Spawn(base.transform.position + Vector3.up * 0.001f);
-		obj.SetSprite(TopdownActor.bodyRenderer.sprite, Color.white, base.transform.localScale, 0.4f);
+		SilhouetteFx silhouetteFx = SilhouetteFx.Pool.Spawn(base.transform.position + Vector3.up * 0.001f);
+		silhouetteFx.SetSprite(TopdownActor.bodyRenderer.sprite, Color.white, base.transform.localScale, 0.4f);
 	}
 
 	public void BeginBattlePhase()
@@ -2907,8 +2907,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcOnCreatePhaseChangeFx()
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(phaseChangeFxPrefab, base.transform.position + Vector3.down * 0.0001f);
-		obj.SetBodyYPos(TopdownActor.CenterYPos);
+		SpriteFx phaseChangeFx = SpriteFx.Pool.Spawn(phaseChangeFxPrefab, base.transform.position + Vector3.down * 0.0001f);
+		phaseChangeFx.SetBodyYPos(TopdownActor.CenterYPos);
 	}
 
 	public void CameraEffect()
@@ -2950,8 +2950,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcOnCreateHoveringFx(Vector3 pos, float yPos)
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(hoveringFxPrefab, pos);
-		obj.SetBodyYPos(yPos);
+		SpriteFx hoveringFx = SpriteFx.Pool.Spawn(hoveringFxPrefab, pos);
+		hoveringFx.SetBodyYPos(yPos);
 	}
 
 	public void CreateImpactAttack()
@@ -2971,8 +2971,8 @@ public class Unit_Askard_Chapter2 : UnitAvatar, IHardPatternUnit
 	[ClientRpc]
 	public void RpcCreateImpactAttackFx()
 	{
-		SpriteFx obj = SpriteFx.Pool.Spawn(ImpactFxPrefab, base.transform.position + Vector3.down * 0.0001f);
-		obj.SetBodyYPos(TopdownActor.CenterYPos);
+		SpriteFx impactFx = SpriteFx.Pool.Spawn(ImpactFxPrefab, base.transform.position + Vector3.down * 0.0001f);
+		impactFx.SetBodyYPos(TopdownActor.CenterYPos);
 	}
 
 	public void StartDead()

@@ -54,61 +54,61 @@ public static class KeywordDatabase
 	public static void Initialize()
 	{
 		keywordDictionary = new Dictionary<string, KeywordEntity>();
-		KeywordEntity[] array = Resources.LoadAll<KeywordEntity>("Keyword");
-		foreach (KeywordEntity val in array)
+		KeywordEntity[] keywordEntities = Resources.LoadAll<KeywordEntity>("Keyword");
+		foreach (KeywordEntity keywordEntity in keywordEntities)
 		{
-			if (val.keyword == "")
+			if (keywordEntity.keyword == "")
 			{
-				Debug.LogError((object)$"{val}에 키가 비어있음");
+				Debug.LogError((object)$"{keywordEntity}에 키가 비어있음");
 			}
-			else if (keywordDictionary.ContainsKey(val.keyword))
+			else if (keywordDictionary.ContainsKey(keywordEntity.keyword))
 			{
-				Debug.LogError((object)$"{val}에 설정된 키 '{val.keyword}'는 이미 쓰이고 있음");
+				Debug.LogError((object)$"{keywordEntity}에 설정된 키 '{keywordEntity.keyword}'는 이미 쓰이고 있음");
 			}
 			else
 			{
-				keywordDictionary.Add(val.keyword, val);
+				keywordDictionary.Add(keywordEntity.keyword, keywordEntity);
 			}
 		}
 		damageIdDictionary = new Dictionary<string, DamageIdEntity>();
-		DamageIdEntity[] array2 = Resources.LoadAll<DamageIdEntity>("DamageId");
-		foreach (DamageIdEntity val2 in array2)
+		DamageIdEntity[] damageIdEntities = Resources.LoadAll<DamageIdEntity>("DamageId");
+		foreach (DamageIdEntity damageIdEntity in damageIdEntities)
 		{
-			damageIdDictionary[val2.id] = val2;
+			damageIdDictionary[damageIdEntity.id] = damageIdEntity;
 		}
 		constValueDictionary = new Dictionary<string, int>();
 		constFloatValueDictionary = new Dictionary<string, float>();
-		TextAsset[] array3 = Resources.LoadAll<TextAsset>("Const");
-		foreach (TextAsset obj in array3)
+		TextAsset[] constFiles = Resources.LoadAll<TextAsset>("Const");
+		foreach (TextAsset constFile in constFiles)
 		{
 			try
 			{
-				foreach (JProperty item in JObject.Parse(obj.text).Properties())
+				foreach (JProperty constProperty in JObject.Parse(constFile.text).Properties())
 				{
 					// Const keys are upper-cased here and at every lookup, so lookups ignore case.
-					string text = item.Name.ToUpperInvariant();
-					JToken value = item.Value;
+					string constKey = constProperty.Name.ToUpperInvariant();
+					JToken value = constProperty.Value;
 					// Integers and floats go to separate tables; a later file overwrites an
 					// earlier value with a warning, and any other JSON type is skipped.
 					if (value.Type == JTokenType.Integer)
 					{
-						if (constValueDictionary.ContainsKey(text))
+						if (constValueDictionary.ContainsKey(constKey))
 						{
-							Debug.LogWarning((object)("Const 값 '" + text + "'가 이미 존재합니다. 덮어씁니다."));
+							Debug.LogWarning((object)("Const 값 '" + constKey + "'가 이미 존재합니다. 덮어씁니다."));
 						}
-						constValueDictionary[text] = value.Value<int>();
+						constValueDictionary[constKey] = value.Value<int>();
 					}
 					else if (value.Type == JTokenType.Float)
 					{
-						if (constFloatValueDictionary.ContainsKey(text))
+						if (constFloatValueDictionary.ContainsKey(constKey))
 						{
-							Debug.LogWarning((object)("Const 실수 값 '" + text + "'가 이미 존재합니다. 덮어씁니다."));
+							Debug.LogWarning((object)("Const 실수 값 '" + constKey + "'가 이미 존재합니다. 덮어씁니다."));
 						}
-						constFloatValueDictionary[text] = value.Value<float>();
+						constFloatValueDictionary[constKey] = value.Value<float>();
 					}
 					else
 					{
-						Debug.LogWarning((object)$"Const 값 '{text}'의 타입이 정수 또는 실수가 아닙니다. (타입: {value.Type})");
+						Debug.LogWarning((object)$"Const 값 '{constKey}'의 타입이 정수 또는 실수가 아닙니다. (타입: {value.Type})");
 					}
 				}
 			}
@@ -116,7 +116,7 @@ public static class KeywordDatabase
 			{
 				// A file that fails to parse is logged and skipped, but properties read before the
 				// failure stay in the tables.
-				Debug.LogError((object)("Const 파일 '" + ((UnityEngine.Object)obj).name + "' 로드 중 오류 발생: " + ex.Message));
+				Debug.LogError((object)("Const 파일 '" + ((UnityEngine.Object)constFile).name + "' 로드 중 오류 발생: " + ex.Message));
 			}
 		}
 		BratavexModAPI.LoadModKeywordDatabase();
@@ -142,39 +142,39 @@ public static class KeywordDatabase
 		{
 			return false;
 		}
-		string[] array = rawValue.Split('|');
-		string text = array[0].Trim().ToUpperInvariant();
-		if (string.IsNullOrEmpty(text))
+		string[] tokens = rawValue.Split('|');
+		string key = tokens[0].Trim().ToUpperInvariant();
+		if (string.IsNullOrEmpty(key))
 		{
 			return false;
 		}
-		bool flag = TryGetConstValue(text, out var constValue, useDungeonManager);
+		bool hasIntValue = TryGetConstValue(key, out var constValue, useDungeonManager);
 		float constFloatValue = 0f;
-		bool flag2 = !flag && TryGetConstFloatValue(text, out constFloatValue, useDungeonManager);
-		if (!flag && !flag2)
+		bool hasFloatValue = !hasIntValue && TryGetConstFloatValue(key, out constFloatValue, useDungeonManager);
+		if (!hasIntValue && !hasFloatValue)
 		{
 			return false;
 		}
-		float num = (flag ? ((float)constValue) : constFloatValue);
-		ConstDisplayOptions option = ParseConstDisplayOptions(array);
-		float num2 = num * option.scale + option.offset;
-		num2 = ApplyConstRounding(num2, option.roundingMode);
+		float baseValue = (hasIntValue ? ((float)constValue) : constFloatValue);
+		ConstDisplayOptions option = ParseConstDisplayOptions(tokens);
+		float displayValue = baseValue * option.scale + option.offset;
+		displayValue = ApplyConstRounding(displayValue, option.roundingMode);
 		// With no option at all, integers print as is and floats with two decimals; any option
 		// switches to "0.##", so 1.5 scaled by 1 prints "1.5", not "1.50".
 		if (string.IsNullOrWhiteSpace(option.format))
 		{
 			if (!option.hasDisplayOption)
 			{
-				replacement = (flag ? constValue.ToString(CultureInfo.InvariantCulture) : constFloatValue.ToString("F2", CultureInfo.InvariantCulture));
+				replacement = (hasIntValue ? constValue.ToString(CultureInfo.InvariantCulture) : constFloatValue.ToString("F2", CultureInfo.InvariantCulture));
 			}
 			else
 			{
-				replacement = num2.ToString("0.##", CultureInfo.InvariantCulture);
+				replacement = displayValue.ToString("0.##", CultureInfo.InvariantCulture);
 			}
 		}
 		else
 		{
-			replacement = num2.ToString(option.format, CultureInfo.InvariantCulture);
+			replacement = displayValue.ToString(option.format, CultureInfo.InvariantCulture);
 		}
 		return true;
 	}
@@ -195,27 +195,27 @@ public static class KeywordDatabase
 		};
 		for (int i = 1; i < tokens.Length; i++)
 		{
-			string text = tokens[i].Trim();
-			if (string.IsNullOrEmpty(text))
+			string token = tokens[i].Trim();
+			if (string.IsNullOrEmpty(token))
 			{
 				continue;
 			}
-			string[] array = text.Split(new char[1] { '=' }, 2);
-			if (array.Length != 2)
+			string[] nameAndValue = token.Split(new char[1] { '=' }, 2);
+			if (nameAndValue.Length != 2)
 			{
 				continue;
 			}
-			string text2 = array[0].Trim().ToUpperInvariant();
-			string optionValue = array[1].Trim();
-			switch (text2)
+			string optionName = nameAndValue[0].Trim().ToUpperInvariant();
+			string optionValue = nameAndValue[1].Trim();
+			switch (optionName)
 			{
 			case "SCALE":
 			case "MUL":
 			case "MULTIPLY":
 			{
-				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var result3))
+				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedScale))
 				{
-					result.scale = result3;
+					result.scale = parsedScale;
 					result.hasDisplayOption = true;
 				}
 				break;
@@ -223,12 +223,12 @@ public static class KeywordDatabase
 			case "DIV":
 			case "DIVIDE":
 			{
-				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var result2) && !Mathf.Approximately(result2, 0f))
+				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var divisor) && !Mathf.Approximately(divisor, 0f))
 				{
 					// Divisors multiply into the current scale, so order matters: "mul=3|div=2"
 					// gives 1.5, while "div=2|mul=3" gives 3 because mul replaces the scale. A
 					// zero divisor is ignored.
-					result.scale /= result2;
+					result.scale /= divisor;
 					result.hasDisplayOption = true;
 				}
 				break;
@@ -236,9 +236,9 @@ public static class KeywordDatabase
 			case "OFFSET":
 			case "ADD":
 			{
-				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var result4))
+				if (float.TryParse(optionValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedOffset))
 				{
-					result.offset = result4;
+					result.offset = parsedOffset;
 					result.hasDisplayOption = true;
 				}
 				break;
@@ -307,39 +307,39 @@ public static class KeywordDatabase
 			return str;
 		}
 		string pattern = "<tag=(.*?)>";
-		string text = str;
-		int num = 0;
+		string converted = str;
+		int searchStart = 0;
 		Regex regex = new Regex(pattern);
 		for (int i = 0; i < 100; i++)
 		{
-			if (num >= text.Length)
+			if (searchStart >= converted.Length)
 			{
 				break;
 			}
-			Match match = regex.Match(text, num);
+			Match match = regex.Match(converted, searchStart);
 			if (!match.Success)
 			{
 				break;
 			}
-			string text2 = null;
+			string tagReplacement = null;
 			// The part after ':' on a keyword tag is a comma list of flags; only "nocolor" and
 			// "noicon" are recognised, in any case.
-			string[] array = match.Groups[1].Value.Split(':');
-			KeywordEntity entity = GetEntity(array[0]);
+			string[] keywordParts = match.Groups[1].Value.Split(':');
+			KeywordEntity entity = GetEntity(keywordParts[0]);
 			if ((UnityEngine.Object)entity != (UnityEngine.Object)null)
 			{
 				bool useColor2 = useColor;
 				bool useSprite2 = useSprite;
-				if (array.Length == 2)
+				if (keywordParts.Length == 2)
 				{
-					string[] array2 = array[1].Split(',');
-					foreach (string text3 in array2)
+					string[] keywordFlags = keywordParts[1].Split(',');
+					foreach (string keywordFlag in keywordFlags)
 					{
-						if (text3.ToLowerInvariant() == "nocolor")
+						if (keywordFlag.ToLowerInvariant() == "nocolor")
 						{
 							useColor2 = false;
 						}
-						else if (text3.ToLowerInvariant() == "noicon")
+						else if (keywordFlag.ToLowerInvariant() == "noicon")
 						{
 							useSprite2 = false;
 						}
@@ -349,89 +349,89 @@ public static class KeywordDatabase
 				{
 					// The empty link lets the text component find the keyword for its detail
 					// tooltip; it is added only in play mode.
-					text2 = "<link=" + entity.keyword + "></link>" + entity.Convert(useColor2, useSprite2);
+					tagReplacement = "<link=" + entity.keyword + "></link>" + entity.Convert(useColor2, useSprite2);
 				}
 				else
 				{
-					text2 = entity.Convert(useColor2, useSprite2);
+					tagReplacement = entity.Convert(useColor2, useSprite2);
 				}
 			}
 			else
 			{
 				// Tags that are not keywords must have the form PREFIX:value; the prefix
 				// comparison is case sensitive.
-				string[] array3 = match.Groups[1].Value.Split(':');
-				if (array3.Length == 2)
+				string[] tagParts = match.Groups[1].Value.Split(':');
+				if (tagParts.Length == 2)
 				{
-					string text4 = array3[0];
-					string text5 = array3[1];
-					if (text4 == "ITEM")
+					string tagType = tagParts[0];
+					string tagValue = tagParts[1];
+					if (tagType == "ITEM")
 					{
-						if (int.TryParse(text5, out var result))
+						if (int.TryParse(tagValue, out var result))
 						{
 							ItemEntity itemEntity = ItemDatabase.FindItemById(result);
 							if ((UnityEngine.Object)itemEntity != (UnityEngine.Object)null)
 							{
-								text2 = itemEntity.Name;
+								tagReplacement = itemEntity.Name;
 							}
 						}
 					}
-					else if (text4 == "CATEGORY")
+					else if (tagType == "CATEGORY")
 					{
-						ItemCategoryEntity itemCategoryEntity = ItemDatabase.FindItemCategory(text5);
+						ItemCategoryEntity itemCategoryEntity = ItemDatabase.FindItemCategory(tagValue);
 						if ((UnityEngine.Object)itemCategoryEntity != (UnityEngine.Object)null)
 						{
-							text2 = itemCategoryEntity.categoryName.ToString();
+							tagReplacement = itemCategoryEntity.categoryName.ToString();
 						}
 						else if (Application.isPlaying)
 						{
 							Debug.LogError((object)("KeywordDatabase.Convert: 카테고리를 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + ">"));
 						}
 					}
-					else if (text4 == "NPC")
+					else if (tagType == "NPC")
 					{
-						SocialIDEntity socialIDEntity = SocialIDDatabase.FindByName(text5);
+						SocialIDEntity socialIDEntity = SocialIDDatabase.FindByName(tagValue);
 						if ((UnityEngine.Object)socialIDEntity != (UnityEngine.Object)null)
 						{
-							text2 = socialIDEntity.aName.ToString();
+							tagReplacement = socialIDEntity.aName.ToString();
 						}
 					}
-					else if (text4 == "TEXT")
+					else if (tagType == "TEXT")
 					{
-						text2 = Loc._(text5);
+						tagReplacement = Loc._(tagValue);
 					}
-					else if (text4 == "CONST")
+					else if (tagType == "CONST")
 					{
-						if (TryBuildConstReplacement(text5, useDungeonManager, out var replacement))
+						if (TryBuildConstReplacement(tagValue, useDungeonManager, out var replacement))
 						{
-							text2 = replacement;
+							tagReplacement = replacement;
 						}
 					}
-					else if (text4 == "WEAPON")
+					else if (tagType == "WEAPON")
 					{
-						if (int.TryParse(text5, out var result2))
+						if (int.TryParse(tagValue, out var result2))
 						{
 							WeaponEntity weaponEntity = WeaponDatabase.FindWeaponById(result2);
 							if ((UnityEngine.Object)weaponEntity != (UnityEngine.Object)null)
 							{
-								text2 = weaponEntity.Name;
+								tagReplacement = weaponEntity.Name;
 							}
 						}
 						else
 						{
-							Debug.LogError((object)("KeywordDatabase.Convert: WEAPON 값을 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + "> value: " + text5));
+							Debug.LogError((object)("KeywordDatabase.Convert: WEAPON 값을 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + "> value: " + tagValue));
 						}
 					}
-					else if (text4 == "COSTUME")
+					else if (tagType == "COSTUME")
 					{
-						CostumeEntity costumeEntity = CostumeDatabase.FindCostumeByID(text5);
+						CostumeEntity costumeEntity = CostumeDatabase.FindCostumeByID(tagValue);
 						if ((UnityEngine.Object)costumeEntity != (UnityEngine.Object)null)
 						{
-							text2 = costumeEntity.aName.ToString();
+							tagReplacement = costumeEntity.aName.ToString();
 						}
 						else
 						{
-							Debug.LogError((object)("KeywordDatabase.Convert: COSTUME 값을 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + "> value: " + text5));
+							Debug.LogError((object)("KeywordDatabase.Convert: COSTUME 값을 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + "> value: " + tagValue));
 						}
 					}
 				}
@@ -440,18 +440,18 @@ public static class KeywordDatabase
 					Debug.LogWarning((object)("KeywordDatabase.Convert: 키워드 엔티티를 찾을 수 없습니다. 태그: <tag=" + match.Groups[1].Value + ">"));
 				}
 			}
-			if (text2 != null)
+			if (tagReplacement != null)
 			{
-				text = text.Substring(0, match.Index) + text2 + text.Substring(match.Index + match.Length);
+				converted = converted.Substring(0, match.Index) + tagReplacement + converted.Substring(match.Index + match.Length);
 			}
 			else
 			{
 				// An unresolved tag is left in the text, and the search moves past it so the same
 				// tag is not matched again.
-				num = match.Index + match.Length;
+				searchStart = match.Index + match.Length;
 			}
 		}
-		return text;
+		return converted;
 	}
 
 	/// <summary>
@@ -466,19 +466,19 @@ public static class KeywordDatabase
 		}
 		try
 		{
-			string[] array = tagContent.Split(':');
-			KeywordEntity entity = GetEntity(array[0]);
+			string[] tagParts = tagContent.Split(':');
+			KeywordEntity entity = GetEntity(tagParts[0]);
 			if ((UnityEngine.Object)entity != (UnityEngine.Object)null)
 			{
 				return entity.GetVisualText();
 			}
-			if (array.Length == 2)
+			if (tagParts.Length == 2)
 			{
-				string text = array[0];
-				string text2 = array[1];
-				if (text == "ITEM")
+				string tagType = tagParts[0];
+				string tagValue = tagParts[1];
+				if (tagType == "ITEM")
 				{
-					if (int.TryParse(text2, out var result))
+					if (int.TryParse(tagValue, out var result))
 					{
 						ItemEntity itemEntity = ItemDatabase.FindItemById(result);
 						if ((UnityEngine.Object)itemEntity != (UnityEngine.Object)null)
@@ -487,17 +487,17 @@ public static class KeywordDatabase
 						}
 					}
 				}
-				else if (text == "CATEGORY")
+				else if (tagType == "CATEGORY")
 				{
-					ItemCategoryEntity itemCategoryEntity = ItemDatabase.FindItemCategory(text2);
+					ItemCategoryEntity itemCategoryEntity = ItemDatabase.FindItemCategory(tagValue);
 					if ((UnityEngine.Object)itemCategoryEntity != (UnityEngine.Object)null)
 					{
 						return itemCategoryEntity.categoryName.ToString();
 					}
 				}
-				else if (text == "NPC")
+				else if (tagType == "NPC")
 				{
-					SocialIDEntity socialIDEntity = SocialIDDatabase.FindByName(text2);
+					SocialIDEntity socialIDEntity = SocialIDDatabase.FindByName(tagValue);
 					if ((UnityEngine.Object)socialIDEntity != (UnityEngine.Object)null)
 					{
 						return socialIDEntity.aName.ToString();
@@ -505,21 +505,21 @@ public static class KeywordDatabase
 				}
 				else
 				{
-					if (text == "TEXT")
+					if (tagType == "TEXT")
 					{
-						return Loc._(text2);
+						return Loc._(tagValue);
 					}
-					if (text == "CONST")
+					if (tagType == "CONST")
 					{
 						// Always reads constants from the dungeon's synced tables.
-						if (TryBuildConstReplacement(text2, useDungeonManager: true, out var replacement))
+						if (TryBuildConstReplacement(tagValue, useDungeonManager: true, out var replacement))
 						{
 							return replacement;
 						}
 					}
-					else if (text == "WEAPON")
+					else if (tagType == "WEAPON")
 					{
-						if (int.TryParse(text2, out var result2))
+						if (int.TryParse(tagValue, out var result2))
 						{
 							WeaponEntity weaponEntity = WeaponDatabase.FindWeaponById(result2);
 							if ((UnityEngine.Object)weaponEntity != (UnityEngine.Object)null)
@@ -528,9 +528,9 @@ public static class KeywordDatabase
 							}
 						}
 					}
-					else if (text == "COSTUME")
+					else if (tagType == "COSTUME")
 					{
-						CostumeEntity costumeEntity = CostumeDatabase.FindCostumeByID(text2);
+						CostumeEntity costumeEntity = CostumeDatabase.FindCostumeByID(tagValue);
 						if ((UnityEngine.Object)costumeEntity != (UnityEngine.Object)null)
 						{
 							return costumeEntity.aName.ToString();
@@ -556,16 +556,16 @@ public static class KeywordDatabase
 		key = key.ToUpperInvariant();
 		if (useDungeonManager)
 		{
-			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, int>)DungeonManager.Instance.constValueDictionary).TryGetValue(key, out var value))
+			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, int>)DungeonManager.Instance.constValueDictionary).TryGetValue(key, out var dungeonValue))
 			{
 				result = true;
-				constValue = value;
+				constValue = dungeonValue;
 			}
 		}
-		else if (constValueDictionary != null && constValueDictionary.TryGetValue(key, out var value2))
+		else if (constValueDictionary != null && constValueDictionary.TryGetValue(key, out var tableValue))
 		{
 			result = true;
-			constValue = value2;
+			constValue = tableValue;
 		}
 		return result;
 	}
@@ -577,16 +577,16 @@ public static class KeywordDatabase
 		key = key.ToUpperInvariant();
 		if (useDungeonManager)
 		{
-			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, float>)DungeonManager.Instance.constFloatValueDictionary).TryGetValue(key, out var value))
+			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, float>)DungeonManager.Instance.constFloatValueDictionary).TryGetValue(key, out var dungeonValue))
 			{
 				result = true;
-				constFloatValue = value;
+				constFloatValue = dungeonValue;
 			}
 		}
-		else if (constFloatValueDictionary != null && constFloatValueDictionary.TryGetValue(key, out var value2))
+		else if (constFloatValueDictionary != null && constFloatValueDictionary.TryGetValue(key, out var tableValue))
 		{
 			result = true;
-			constFloatValue = value2;
+			constFloatValue = tableValue;
 		}
 		return result;
 	}
@@ -600,14 +600,14 @@ public static class KeywordDatabase
 		key = key.ToUpperInvariant();
 		if (useDungeonManager)
 		{
-			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, int>)DungeonManager.Instance.constValueDictionary).TryGetValue(key, out var value))
+			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, int>)DungeonManager.Instance.constValueDictionary).TryGetValue(key, out var dungeonValue))
 			{
-				return value;
+				return dungeonValue;
 			}
 		}
-		else if (constValueDictionary != null && constValueDictionary.TryGetValue(key, out var value2))
+		else if (constValueDictionary != null && constValueDictionary.TryGetValue(key, out var tableValue))
 		{
-			return value2;
+			return tableValue;
 		}
 		return 0;
 	}
@@ -617,14 +617,14 @@ public static class KeywordDatabase
 		key = key.ToUpperInvariant();
 		if (useDungeonManager)
 		{
-			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, float>)DungeonManager.Instance.constFloatValueDictionary).TryGetValue(key, out var value))
+			if ((UnityEngine.Object)DungeonManager.Instance != (UnityEngine.Object)null && ((SyncIDictionary<string, float>)DungeonManager.Instance.constFloatValueDictionary).TryGetValue(key, out var dungeonValue))
 			{
-				return value;
+				return dungeonValue;
 			}
 		}
-		else if (constFloatValueDictionary != null && constFloatValueDictionary.TryGetValue(key, out var value2))
+		else if (constFloatValueDictionary != null && constFloatValueDictionary.TryGetValue(key, out var tableValue))
 		{
-			return value2;
+			return tableValue;
 		}
 		return 0f;
 	}
@@ -635,14 +635,14 @@ public static class KeywordDatabase
 	/// </summary>
 	public static KeywordEntity[] GetConnecteDetailEntity(string keyword)
 	{
-		List<KeywordEntity> list = new List<KeywordEntity>();
+		List<KeywordEntity> entities = new List<KeywordEntity>();
 		if (keywordDictionary.ContainsKey(keyword))
 		{
 			KeywordEntity keywordEntity = keywordDictionary[keyword];
-			list.Add(keywordEntity);
-			list.AddRange(keywordEntity.connectedDetailEntities);
+			entities.Add(keywordEntity);
+			entities.AddRange(keywordEntity.connectedDetailEntities);
 		}
-		return list.ToArray();
+		return entities.ToArray();
 	}
 
 	public static bool IsInitialized()
@@ -702,11 +702,11 @@ public static class KeywordDatabase
 	/// </summary>
 	public static void Modify(string keyword, Action<KeywordEntity> modifier)
 	{
-		if (keywordDictionary.TryGetValue(keyword, out var obj))
+		if (keywordDictionary.TryGetValue(keyword, out var entity))
 		{
 			try
 			{
-				modifier(obj);
+				modifier(entity);
 			}
 			catch (Exception ex)
 			{

@@ -87,29 +87,29 @@ public class Charm_FlameGround_Meteor : Charm_Basic, IAttackableCharm
 
 	public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
 	{
-		string value = (showAllLevel ? (damagesByLevel.SafeRandomAccess(0).ToString() + "→" + damagesByLevel.SafeRandomAccess(maxLevel).ToString()) : damagesByLevel.SafeRandomAccess(LevelToIdx(level)).ToString());
-		string value2 = (showAllLevel ? (countByLevel.SafeRandomAccess(0).ToString() + "→" + countByLevel.SafeRandomAccess(maxLevel).ToString()) : countByLevel.SafeRandomAccess(LevelToIdx(level)).ToString());
+		string damageText = (showAllLevel ? (damagesByLevel.SafeRandomAccess(0).ToString() + "→" + damagesByLevel.SafeRandomAccess(maxLevel).ToString()) : damagesByLevel.SafeRandomAccess(LevelToIdx(level)).ToString());
+		string countText = (showAllLevel ? (countByLevel.SafeRandomAccess(0).ToString() + "→" + countByLevel.SafeRandomAccess(maxLevel).ToString()) : countByLevel.SafeRandomAccess(LevelToIdx(level)).ToString());
 		return new Loc.KeywordValue[3]
 		{
 			new Loc.KeywordValue("TIME", cooldownTimer.time.ToString("0.#")),
-			new Loc.KeywordValue("DAMAGE", value, Charm_Basic.GetPositiveColor(virtualLevelOffset)),
-			new Loc.KeywordValue("COUNT", value2, Charm_Basic.GetPositiveColor(virtualLevelOffset))
+			new Loc.KeywordValue("DAMAGE", damageText, Charm_Basic.GetPositiveColor(virtualLevelOffset)),
+			new Loc.KeywordValue("COUNT", countText, Charm_Basic.GetPositiveColor(virtualLevelOffset))
 		};
 	}
 
 	private List<UnitAvatar> SearchTarget(Vector3 aimPosition)
 	{
-		List<UnitAvatar> list = new List<UnitAvatar>();
+		List<UnitAvatar> targets = new List<UnitAvatar>();
 		foreach (UnitAvatar allCreature in CombatManager.Instance.AllCreatures)
 		{
 			// Targets must be alive, not the owner, targetable, no higher than 5 above the ground,
 			// active, hostile, and within 8 units of the aim point.
 			if ((bool)allCreature && !allCreature.IsDead && !(allCreature == NetworkAvatar) && !SByteExtensions.IsFalse(allCreature.canBeTarget) && !(allCreature.TopdownActor.YPos > 5f) && allCreature.gameObject.activeSelf && CombatManager.ContainsAttackableFaction(allCreature.GetHostileFactionLayers(), NetworkAvatar.faction) && !(Vector3.Distance(allCreature.transform.position, aimPosition) > 8f))
 			{
-				list.Add(allCreature);
+				targets.Add(allCreature);
 			}
 		}
-		return list;
+		return targets;
 	}
 
 	private void Meteor(int fireCount)
@@ -123,24 +123,24 @@ public class Charm_FlameGround_Meteor : Charm_Basic, IAttackableCharm
 		// shot from picking the same unit.
 		for (int i = 0; i < fireCount; i++)
 		{
-			List<UnitAvatar> list = SearchTarget(WeaponController.aimedPositionClientside);
-			Vector2 vector;
-			if (list.Count > 0)
+			List<UnitAvatar> targets = SearchTarget(WeaponController.aimedPositionClientside);
+			Vector2 landingPosition;
+			if (targets.Count > 0)
 			{
-				int index = Random.Range(0, list.Count);
-				vector = list[index].transform.position;
-				list.RemoveAt(index);
+				int index = Random.Range(0, targets.Count);
+				landingPosition = targets[index].transform.position;
+				targets.RemoveAt(index);
 			}
 			else
 			{
 				// With no target in range, the meteor lands at a random point within 4 units of
 				// the owner.
-				vector = (Vector2)NetworkAvatar.transform.position + Random.insideUnitCircle * 4f;
+				landingPosition = (Vector2)NetworkAvatar.transform.position + Random.insideUnitCircle * 4f;
 			}
 			// The meteor starts 2 units to the left or right of where it lands.
-			float num = ((Random.Range(0, 2) != 0) ? (-2) : 2);
+			float startOffsetX = ((Random.Range(0, 2) != 0) ? (-2) : 2);
 			float damage = Charm_Basic.CalculateDamage(this);
-			Bullet.Pool.Spawn(bulletPrefab, vector, true, EDamageFromType.None, damageId, damage, 25, 3f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), 4.5f, vector + new Vector2(num, 0f), vector, null, HandleAttack, 0f, EDamageElementalType.Fire);
+			Bullet.Pool.Spawn(bulletPrefab, landingPosition, true, EDamageFromType.None, damageId, damage, 25, 3f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), 4.5f, landingPosition + new Vector2(startOffsetX, 0f), landingPosition, null, HandleAttack, 0f, EDamageElementalType.Fire);
 			// Meteors are spaced 0.2 s apart.
 			yield return new WaitForSeconds(0.2f);
 		}
@@ -148,11 +148,11 @@ public class Charm_FlameGround_Meteor : Charm_Basic, IAttackableCharm
 
 	public float GetDamage(UnitAvatar avatar)
 	{
-		float customStat = avatar.GetCustomStat(ECustomStat.FireDamage);
+		float fireDamage = avatar.GetCustomStat(ECustomStat.FireDamage);
 		// Fire damage times a level percentage. For example, 50 fire damage at 40 % gives 20; a 25
 		// bonus stat then gives 20 + 20 * 25 / 100 = 25.
-		float num = customStat * ((float)damagesByLevel.SafeRandomAccess(CurrentLevelToIdx()) / 100f);
-		return num + num * avatar.GetCustomStatUnsafe("REDSNAKEEYEDAMAGEBONUS") / 100f;
+		float baseDamage = fireDamage * ((float)damagesByLevel.SafeRandomAccess(CurrentLevelToIdx()) / 100f);
+		return baseDamage + baseDamage * avatar.GetCustomStatUnsafe("REDSNAKEEYEDAMAGEBONUS") / 100f;
 	}
 
 	private void HandleAttack(CombatBehaviour behaviour, DamageInstance instance, ProjectileBase projectile)
@@ -168,10 +168,10 @@ public class Charm_FlameGround_Meteor : Charm_Basic, IAttackableCharm
 	{
 		if ((bool)NetworkAvatar && !NetworkAvatar.IsDead)
 		{
-			int customStatUnsafe = NetworkAvatar.GetCustomStatUnsafe("REDSNAKEEYEATKCOOLDOWNBONUS");
-			if (customStatUnsafe > 0)
+			int cooldownBonus = NetworkAvatar.GetCustomStatUnsafe("REDSNAKEEYEATKCOOLDOWNBONUS");
+			if (cooldownBonus > 0)
 			{
-				addCooldown = customStatUnsafe;
+				addCooldown = cooldownBonus;
 			}
 		}
 	}
@@ -180,10 +180,10 @@ public class Charm_FlameGround_Meteor : Charm_Basic, IAttackableCharm
 	{
 		if ((bool)NetworkAvatar && !NetworkAvatar.IsDead)
 		{
-			int customStatUnsafe = NetworkAvatar.GetCustomStatUnsafe("REDSNAKEEYEATKCOOLDOWNBONUS");
-			if (customStatUnsafe > 0)
+			int cooldownBonus = NetworkAvatar.GetCustomStatUnsafe("REDSNAKEEYEATKCOOLDOWNBONUS");
+			if (cooldownBonus > 0)
 			{
-				addCooldown = customStatUnsafe;
+				addCooldown = cooldownBonus;
 			}
 		}
 	}
@@ -192,10 +192,10 @@ public class Charm_FlameGround_Meteor : Charm_Basic, IAttackableCharm
 	{
 		if ((bool)NetworkAvatar && !NetworkAvatar.IsDead)
 		{
-			int customStatUnsafe = NetworkAvatar.GetCustomStatUnsafe("REDSNAKEEYEATKCOOLDOWNBONUS");
-			if (customStatUnsafe > 0)
+			int cooldownBonus = NetworkAvatar.GetCustomStatUnsafe("REDSNAKEEYEATKCOOLDOWNBONUS");
+			if (cooldownBonus > 0)
 			{
-				addCooldown = customStatUnsafe;
+				addCooldown = cooldownBonus;
 			}
 		}
 	}

@@ -27,52 +27,52 @@ public class Charm_Lightning_BasicAttack : Charm_StatusInstance
     }
     public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
     {
-        float num = 1f;
+        float attackWeight = 1f;
         // Tooltip scales the chance by the equipped weapon's attack weight so it matches the
         // in-combat roll; without a weapon the weight is 1.
-        if ((bool)avatar && avatar.TryGetComponent<WeaponControllerSimple>(out var component) && (bool)component.currentWeapon)
+        if ((bool)avatar && avatar.TryGetComponent<WeaponControllerSimple>(out var weaponController) && (bool)weaponController.currentWeapon)
         {
-            num = component.currentWeapon.AttackWeightPerSwing;
+            attackWeight = weaponController.currentWeapon.AttackWeightPerSwing;
         }
-        string item;
+        string percentText;
         if (!showAllLevel)
         {
-            float num2 = lightningPercentByLevel.SafeRandomAccess(LevelToIdx(level)) * num;
+            float percent = lightningPercentByLevel.SafeRandomAccess(LevelToIdx(level)) * attackWeight;
             // Clamped to 100 because the roll is against 0 to 100; e.g. 25 percent at weight 5
             // gives 125, shown as 100.
-            if (num2 > 100f)
+            if (percent > 100f)
             {
-                num2 = 100f;
+                percent = 100f;
             }
-            item = num2.ToString("0.#");
+            percentText = percent.ToString("0.#");
         }
         else
         {
-            float num3 = lightningPercentByLevel.SafeRandomAccess(0) * num;
-            if (num3 > 100f)
+            float minPercent = lightningPercentByLevel.SafeRandomAccess(0) * attackWeight;
+            if (minPercent > 100f)
             {
-                num3 = 100f;
+                minPercent = 100f;
             }
-            float num4 = lightningPercentByLevel.SafeRandomAccess(maxLevel) * num;
-            if (num4 > 100f)
+            float maxPercent = lightningPercentByLevel.SafeRandomAccess(maxLevel) * attackWeight;
+            if (maxPercent > 100f)
             {
-                num4 = 100f;
+                maxPercent = 100f;
             }
-            item = num3.ToString("0.#") + "→" + num4.ToString("0.#");
+            percentText = minPercent.ToString("0.#") + "→" + maxPercent.ToString("0.#");
         }
-        string item2;
+        string cooldownText;
         if (!showAllLevel)
         {
-            item2 = cooldownTimeByLevel.SafeRandomAccess(LevelToIdx(level)).ToString();
+            cooldownText = cooldownTimeByLevel.SafeRandomAccess(LevelToIdx(level)).ToString();
         }
         else
         {
-            item2 = $"{cooldownTimeByLevel.SafeRandomAccess(0)}→{cooldownTimeByLevel.SafeRandomAccess(maxLevel)}";
+            cooldownText = $"{cooldownTimeByLevel.SafeRandomAccess(0)}→{cooldownTimeByLevel.SafeRandomAccess(maxLevel)}";
         }
         return new Loc.KeywordValue[2]
         {
-            new Loc.KeywordValue("COOLDOWN", item2, Charm_Basic.GetPositiveColor(virtualLevelOffset)),
-            new Loc.KeywordValue("PERCENT", item, Charm_Basic.GetPositiveColor(virtualLevelOffset))
+            new Loc.KeywordValue("COOLDOWN", cooldownText, Charm_Basic.GetPositiveColor(virtualLevelOffset)),
+            new Loc.KeywordValue("PERCENT", percentText, Charm_Basic.GetPositiveColor(virtualLevelOffset))
         };
     }
 
@@ -104,14 +104,14 @@ public class Charm_Lightning_BasicAttack : Charm_StatusInstance
         {
             return;
         }
-        float num = lightningPercentByLevel.SafeRandomAccess(CurrentLevelToIdx());
+        float lightningChance = lightningPercentByLevel.SafeRandomAccess(CurrentLevelToIdx());
         if ((bool)WeaponController && (bool)WeaponController.currentWeapon)
         {
-            num *= WeaponController.currentWeapon.AttackWeightPerSwing;
+            lightningChance *= WeaponController.currentWeapon.AttackWeightPerSwing;
         }
         // Random.Range(0f, 100f) is compared with <, so a chance of 0 never fires and anything at
         // or above 100 always does.
-        if (UnityEngine.Random.Range(0f, 100f) < num && (bool)NetworkAvatar && (bool)NetworkAvatar.Inventory)
+        if (UnityEngine.Random.Range(0f, 100f) < lightningChance && (bool)NetworkAvatar && (bool)NetworkAvatar.Inventory)
         {
             var comboEffectBase = NetworkAvatar.Inventory.FindComboEffect("DARKCLOUD");
             if (!(comboEffectBase == null) && comboEffectBase.isEnabled && comboEffectBase is ComboEffect_DarkCloud comboEffect_DarkCloud)

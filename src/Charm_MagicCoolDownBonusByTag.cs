@@ -41,31 +41,30 @@ public class Charm_MagicCoolDownBonusByTag : Charm_Basic
 
 	private void CheckInventory()
 	{
-		int num = CurrentLevelToIdx();
-		for (sbyte b = 0; b < base.NetworkAvatar.Inventory.Width; b++)
+		int levelIdx = CurrentLevelToIdx();
+		for (sbyte x = 0; x < base.NetworkAvatar.Inventory.Width; x++)
 		{
-			for (sbyte b2 = 0; b2 < base.NetworkAvatar.Inventory.Height; b2++)
+			for (sbyte y = 0; y < base.NetworkAvatar.Inventory.Height; y++)
 			{
-				NewItemOwnInstance newItemOwnInstance = base.NetworkAvatar.Inventory.FindItem(new ItemPosition(b, b2));
-				Charm_Magic component;
-				if (newItemOwnInstance != null && (bool)newItemOwnInstance.Charm && ((Component)newItemOwnInstance.Charm).TryGetComponent<Charm_Magic>(out component))
+				NewItemOwnInstance newItemOwnInstance = base.NetworkAvatar.Inventory.FindItem(new ItemPosition(x, y));
+				Charm_Magic charmMagic;
+				if (newItemOwnInstance != null && (bool)newItemOwnInstance.Charm && ((Component)newItemOwnInstance.Charm).TryGetComponent<Charm_Magic>(out charmMagic))
 				{
 					// A charm with two matching tags is added twice, so it gets the bonus twice
 					// and Clear removes it twice.
-					string[] array = component.ContainedMagic.tags.Split('/');
-					if (array.Length == 0)
+					string[] charmTags = charmMagic.ContainedMagic.tags.Split('/');
+					if (charmTags.Length == 0)
 					{
 						// This exits the whole scan, so the slots after this one are not checked.
 						return;
 					}
-					string[] array2 = array;
-					foreach (string a in array2)
+					foreach (string charmTag in charmTags)
 					{
-						IMagicCharm component2;
-						if (a == MagicTag && ((Component)newItemOwnInstance.Charm).TryGetComponent<IMagicCharm>(out component2))
+						IMagicCharm magicCharm;
+						if (charmTag == MagicTag && ((Component)newItemOwnInstance.Charm).TryGetComponent<IMagicCharm>(out magicCharm))
 						{
-							component2.AdditionalCoolTime += coolDownBonusByLevel[num];
-							appliedMagicCharms.Add(component2);
+							magicCharm.AdditionalCoolTime += coolDownBonusByLevel[levelIdx];
+							appliedMagicCharms.Add(magicCharm);
 						}
 					}
 				}
@@ -77,10 +76,10 @@ public class Charm_MagicCoolDownBonusByTag : Charm_Basic
 	{
 		// Clear removes the bonus using the current level, so OnUpdatedLevel must already have
 		// moved each charm onto the new level's value for the totals to cancel.
-		int num = CurrentLevelToIdx();
+		int levelIdx = CurrentLevelToIdx();
 		foreach (IMagicCharm appliedMagicCharm in appliedMagicCharms)
 		{
-			appliedMagicCharm.AdditionalCoolTime -= coolDownBonusByLevel[num];
+			appliedMagicCharm.AdditionalCoolTime -= coolDownBonusByLevel[levelIdx];
 		}
 		appliedMagicCharms.Clear();
 	}
@@ -92,10 +91,10 @@ public class Charm_MagicCoolDownBonusByTag : Charm_Basic
 		// step with the level for Clear.
 		foreach (IMagicCharm appliedMagicCharm in appliedMagicCharms)
 		{
-			int num = LevelToIdx(oldLevel);
-			appliedMagicCharm.AdditionalCoolTime -= coolDownBonusByLevel[num];
-			int num2 = LevelToIdx(newLevel);
-			appliedMagicCharm.AdditionalCoolTime += coolDownBonusByLevel[num2];
+			int oldLevelIdx = LevelToIdx(oldLevel);
+			appliedMagicCharm.AdditionalCoolTime -= coolDownBonusByLevel[oldLevelIdx];
+			int newLevelIdx = LevelToIdx(newLevel);
+			appliedMagicCharm.AdditionalCoolTime += coolDownBonusByLevel[newLevelIdx];
 		}
 	}
 }

@@ -36,8 +36,8 @@ public class Charm_MagicDamageBySpeed : Charm_Basic
 		{
 			// For example, a multiplier of 1.25 gives 25, which is capped at 20 on the second
 			// level.
-			int num = Mathf.RoundToInt((base.NetworkAvatar.moveSpeedMultiplier - 1f) * 100f);
-			if (lastCheckedSpeed != num)
+			int speedPercent = Mathf.RoundToInt((base.NetworkAvatar.moveSpeedMultiplier - 1f) * 100f);
+			if (lastCheckedSpeed != speedPercent)
 			{
 				UpdateDamage();
 			}
@@ -52,16 +52,16 @@ public class Charm_MagicDamageBySpeed : Charm_Basic
 			// Remove the old bonus first so the stat only ever holds the current addedDamage.
 			base.NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, -addedDamage);
 		}
-		int num = Mathf.RoundToInt((base.NetworkAvatar.moveSpeedMultiplier - 1f) * 100f);
-		addedDamage = Mathf.Clamp(num, 0, ArrayExtensions.SafeRandomAccess(magicDamageByLevel, CurrentLevelToIdx()));
+		int speedPercent = Mathf.RoundToInt((base.NetworkAvatar.moveSpeedMultiplier - 1f) * 100f);
+		addedDamage = Mathf.Clamp(speedPercent, 0, ArrayExtensions.SafeRandomAccess(magicDamageByLevel, CurrentLevelToIdx()));
 		// At or below normal speed nothing is added, and addedDamage clamps to 0.
-		if (num > 0)
+		if (speedPercent > 0)
 		{
 			base.NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, addedDamage);
 		}
 		// This stores the raw speed percent, not the capped damage, so a speed change past the cap
 		// still triggers a recompute.
-		lastCheckedSpeed = num;
+		lastCheckedSpeed = speedPercent;
 	}
 
 	protected override void OnEnabledEffect()
@@ -88,15 +88,15 @@ public class Charm_MagicDamageBySpeed : Charm_Basic
 		{
 			base.NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, -addedDamage);
 		}
-		int num = Mathf.RoundToInt((base.NetworkAvatar.moveSpeedMultiplier - 1f) * 100f);
+		int speedPercent = Mathf.RoundToInt((base.NetworkAvatar.moveSpeedMultiplier - 1f) * 100f);
 		// Uses newLevel directly instead of the current level, so the cap is correct while the
 		// level is still changing.
-		addedDamage = Mathf.Clamp(num, 0, ArrayExtensions.SafeRandomAccess(magicDamageByLevel, LevelToIdx(newLevel)));
-		if (num > 0)
+		addedDamage = Mathf.Clamp(speedPercent, 0, ArrayExtensions.SafeRandomAccess(magicDamageByLevel, LevelToIdx(newLevel)));
+		if (speedPercent > 0)
 		{
 			base.NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, addedDamage);
 		}
-		lastCheckedSpeed = num;
+		lastCheckedSpeed = speedPercent;
 	}
 
 	/// <summary>
@@ -106,17 +106,17 @@ public class Charm_MagicDamageBySpeed : Charm_Basic
 	private void HookDamage(int oldValue, int newValue)
 	{
 		string charmHUDID = GetCharmHUDID();
-		string text = charmHUDID + "_Value";
+		string valueHUDName = charmHUDID + "_Value";
 		if (newValue == 0)
 		{
-			base.NetworkAvatar.DestroyEffectHUD(text);
+			base.NetworkAvatar.DestroyEffectHUD(valueHUDName);
 			return;
 		}
 		if (oldValue == 0)
 		{
-			base.NetworkAvatar.CreateEffectHUD(valueHUD_ID, text);
+			base.NetworkAvatar.CreateEffectHUD(valueHUD_ID, valueHUDName);
 		}
-		base.NetworkAvatar.SetEffectHUDValue(text, newValue.ToString());
+		base.NetworkAvatar.SetEffectHUDValue(valueHUDName, newValue.ToString());
 		if (oldValue != newValue)
 		{
 			base.NetworkAvatar.SetEffectHUDFlash(valueHUD_ID);

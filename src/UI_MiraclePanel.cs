@@ -62,15 +62,15 @@ public class UI_MiraclePanel : UIBase, IUIPlayerSettable
         this.miracleSelector = miracleSelector;
         if (miracles != null)
         {
-            foreach (var item in miracles)
+            foreach (var miracle in miracles)
             {
                 // A choice that fails to build is skipped so the rest still appear.
                 try
                 {
-                    var obj = UnityEngine.Object.Instantiate(prefab, iconZone);
+                    var miracleIcon = UnityEngine.Object.Instantiate(prefab, iconZone);
 
-                    obj.SetMiracle(miracleSelector, miracleController, item, item.instanceID);
-                    icons.Add(obj);
+                    miracleIcon.SetMiracle(miracleSelector, miracleController, miracle, miracle.instanceID);
+                    icons.Add(miracleIcon);
                 }
                 catch
                 {
@@ -91,10 +91,10 @@ public class UI_MiraclePanel : UIBase, IUIPlayerSettable
         rerollButton.SetActive(player.maxRerollDice > 0 || player.rerollDice > 0);
     }
 
-    private void UpdateRerollText(int obj)
+    private void UpdateRerollText(int diceCount)
     {
         // With zero dice the button stays visible but cannot be pressed.
-        if(obj > 0)
+        if(diceCount > 0)
         {
             button.interactable = true;
         }
@@ -102,7 +102,7 @@ public class UI_MiraclePanel : UIBase, IUIPlayerSettable
         {
             button.interactable = false;
         }
-        rerollButtonText.text = Loc.Convert(rerollString.ToString(), "REROLL", obj.ToString()); ;
+        rerollButtonText.text = Loc.Convert(rerollString.ToString(), "REROLL", diceCount.ToString()); ;
     }
 
     public void RequestReroll()

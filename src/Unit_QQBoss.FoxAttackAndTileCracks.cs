@@ -43,13 +43,13 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 	{
 		// Clients get an end-of-warning call for every pending line, even one whose coroutine is
 		// already null, so no warning stays on screen.
-		foreach (KeyValuePair<int, Coroutine> item in lineGroundAreaAttackCoroutines)
+		foreach (KeyValuePair<int, Coroutine> lineAttack in lineGroundAreaAttackCoroutines)
 		{
-			if (item.Value != null)
+			if (lineAttack.Value != null)
 			{
-				StopCoroutine(item.Value);
+				StopCoroutine(lineAttack.Value);
 			}
-			RpcEndLineWarning(item.Key, true);
+			RpcEndLineWarning(lineAttack.Key, true);
 		}
 		lineGroundAreaAttackCoroutines.Clear();
 	}
@@ -233,8 +233,8 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		// The looping effect is visual only, so the server skips it.
 		if (isClient && (bool)foxAttackLoopFxPrefab)
 		{
-			GameObject gameObject = Object.Instantiate(foxAttackLoopFxPrefab, foxAttackPoint.position, Quaternion.identity);
-			foxAttackLoopFxInstance = gameObject.GetComponent<AnimatorLoopLifecycle>();
+			GameObject loopFxObject = Object.Instantiate(foxAttackLoopFxPrefab, foxAttackPoint.position, Quaternion.identity);
+			foxAttackLoopFxInstance = loopFxObject.GetComponent<AnimatorLoopLifecycle>();
 		}
 	}
 
@@ -355,19 +355,19 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		Vector3 cellCenter = bossEnvironmentOnServer.GetDiamondCellCenter(index.x, index.y);
 		// A cell that already holds a live crack is skipped. A destroyed entry in the map is
 		// replaced.
-		if (tileCrackSpawnedList.TryGetValue(index, out var value) && (bool)value)
+		if (tileCrackSpawnedList.TryGetValue(index, out var existingCrack) && (bool)existingCrack)
 		{
 			return;
 		}
-		GameObject gameObject = Object.Instantiate(tileCrackPrefab, cellCenter, Quaternion.identity, base.transform.parent);
-		QQBossAreaCrack component = gameObject.GetComponent<QQBossAreaCrack>();
+		GameObject crackObject = Object.Instantiate(tileCrackPrefab, cellCenter, Quaternion.identity, base.transform.parent);
+		QQBossAreaCrack crack = crackObject.GetComponent<QQBossAreaCrack>();
 		// Each crack deals a quarter of the boss's standard damage.
-		component.Initialize(this, RequestStandardDamage() * 0.25f);
-		tileCrackSpawnedList[index] = component;
-		tileCrackList.Add(component);
+		crack.Initialize(this, RequestStandardDamage() * 0.25f);
+		tileCrackSpawnedList[index] = crack;
+		tileCrackList.Add(crack);
 		// The crack is registered before Spawn, so a second call for the same cell in this frame
 		// finds it and skips.
-		NetworkServer.Spawn(gameObject);
+		NetworkServer.Spawn(crackObject);
 	}
 
 	/// <summary>
@@ -496,11 +496,11 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		}
 
 		QQBossAreaCrack selectedCrack = candidates.GetRandom();
-		GameObject obj = Object.Instantiate(tentaclePrefab.gameObject, selectedCrack.transform.position, Quaternion.identity, base.transform.parent);
-		Unit_QQBossTentacle tentacle = obj.GetComponent<Unit_QQBossTentacle>();
+		GameObject tentacleObject = Object.Instantiate(tentaclePrefab.gameObject, selectedCrack.transform.position, Quaternion.identity, base.transform.parent);
+		Unit_QQBossTentacle tentacle = tentacleObject.GetComponent<Unit_QQBossTentacle>();
 		if (!tentacle)
 		{
-			Object.Destroy(obj);
+			Object.Destroy(tentacleObject);
 			return false;
 		}
 
@@ -524,7 +524,7 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 		summonedTentacleDieHandlers[tentacle] = dieHandler;
 		summonedTentacles.Add(tentacle);
 		summonedTentacleCount++;
-		NetworkServer.Spawn(obj);
+		NetworkServer.Spawn(tentacleObject);
 		tentacle.HealPercent(100f);
 		RpcCreateTentacleSummonFx(tentacle.transform.position);
 		return true;
@@ -859,21 +859,21 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit
 			Debug.LogWarning("[Server] function 'System.Void Unit_QQBoss::SpawnPowerCrystalAtPosition(UnityEngine.Vector3)' called when server was not active");
 			return;
 		}
-		GameObject gameObject = Object.Instantiate(powerCrystalPrefab, position, Quaternion.identity, base.transform.parent);
+		GameObject crystalObject = Object.Instantiate(powerCrystalPrefab, position, Quaternion.identity, base.transform.parent);
 		float maxHpRatio = 0.05f;
 		// Crystals get 5% of the boss's max HP, or 6.25% with the hard pattern.
 		if (HardPatternActivated)
 		{
 			maxHpRatio += 0.0125f;
 		}
-		UnitAvatar component = gameObject.GetComponent<UnitAvatar>();
-		component.NetworkmaxHp = MaxHp * maxHpRatio;
+		UnitAvatar crystalUnit = crystalObject.GetComponent<UnitAvatar>();
+		crystalUnit.NetworkmaxHp = MaxHp * maxHpRatio;
 		// Max HP is set before the heal, so the crystal starts full.
-		component.HealPercent(100f);
-		QQBossPowerCrystal component2 = gameObject.GetComponent<QQBossPowerCrystal>();
-		component2.Initialize(this);
-		NetworkServer.Spawn(gameObject);
-		powerCrystalList.Add(component2);
+		crystalUnit.HealPercent(100f);
+		QQBossPowerCrystal powerCrystal = crystalObject.GetComponent<QQBossPowerCrystal>();
+		powerCrystal.Initialize(this);
+		NetworkServer.Spawn(crystalObject);
+		powerCrystalList.Add(powerCrystal);
 	}
 
 	[AnimatorEvent]

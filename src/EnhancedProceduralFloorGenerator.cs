@@ -1297,57 +1297,57 @@ public class EnhancedProceduralFloorGenerator : TileFloorGenerator
                             idHolders[i].SetRandomID(monsterRand.Next());
                         }
 
-                        var component = g.GetComponent<RandomEnemyPhaseSpawner>();
-                        component.InitializeDetectArea(((Vector2)transform.position) + bottomLeft,
+                        var phaseSpawner = g.GetComponent<RandomEnemyPhaseSpawner>();
+                        phaseSpawner.InitializeDetectArea(((Vector2)transform.position) + bottomLeft,
                             ((Vector2)transform.position) + bottomLeft + spawnAreaSize);
-                        component.assignAggressiveGreeting = assignAggressiveGreeting;
+                        phaseSpawner.assignAggressiveGreeting = assignAggressiveGreeting;
 
                         //프리셋 데이터에서 스폰 영역을 설정했다면 이쪽으로
                         if (area.Metadata.isCustomSpawnAreaEnabled)
                         {
-                            component.InitializeSpawnArea(((Vector2)transform.position) + bottomLeft + area.Metadata.customSpawnArea_LB,
+                            phaseSpawner.InitializeSpawnArea(((Vector2)transform.position) + bottomLeft + area.Metadata.customSpawnArea_LB,
                                 ((Vector2)transform.position) + bottomLeft + area.Metadata.customSpawnArea_RT);
                         }
                         else
                         {
-                            component.InitializeSpawnArea(((Vector2)transform.position) + bottomLeft,
+                            phaseSpawner.InitializeSpawnArea(((Vector2)transform.position) + bottomLeft,
                                 ((Vector2)transform.position) + bottomLeft + spawnAreaSize);
                         }
 
                         if (roomDoors.ContainsKey(area))
-                            component.AddDoors(roomDoors[area]);
+                            phaseSpawner.AddDoors(roomDoors[area]);
                         if (roomTraps.ContainsKey(area))
-                            component.AddTraps(roomTraps[area]);
+                            phaseSpawner.AddTraps(roomTraps[area]);
                         
                         if (stage)
                         {
                             // Stage bonuses and this generator's serialized bonuses add together,
                             // on top of whatever the prefab already holds.
-                            component.expBonus += stage.additionalEXP;
-                            component.additionalHPPercent += stage.additionalHP;
-                            component.additionalAtkPercent += stage.additionalATK;
+                            phaseSpawner.expBonus += stage.additionalEXP;
+                            phaseSpawner.additionalHPPercent += stage.additionalHP;
+                            phaseSpawner.additionalAtkPercent += stage.additionalATK;
                             var bonusDefenseparam = DungeonManager.Instance.GetHardModeDefense(stage.name);
-                            component.additionalDefense += stage.additionalDEF + bonusDefenseparam;
+                            phaseSpawner.additionalDefense += stage.additionalDEF + bonusDefenseparam;
                         }
                         
-                        component.expBonus += expBonus;
-                        component.additionalHPPercent += additionalHPPercent;
-                        component.additionalAtkPercent += additionalAtkPercent;
-                        component.additionalDefense += additionalDefense;
-                        component.hardBattleParameter = currentHardBattleMode;
+                        phaseSpawner.expBonus += expBonus;
+                        phaseSpawner.additionalHPPercent += additionalHPPercent;
+                        phaseSpawner.additionalAtkPercent += additionalAtkPercent;
+                        phaseSpawner.additionalDefense += additionalDefense;
+                        phaseSpawner.hardBattleParameter = currentHardBattleMode;
 
                         if (allWeakMonsterRooms.Contains(area))
                         {
                             // Weak rooms are not ambushes. All other spawn rooms ambush.
-                            component.spawnPhases = weakMonsterSpawnPool.GetRandom(monsterRand)
+                            phaseSpawner.spawnPhases = weakMonsterSpawnPool.GetRandom(monsterRand)
                                 .GeneratePhaseData(PlayerSpawner.MultiplayerList.Count, proliferate);
-                            component.spawnPhases.ambush = false;
+                            phaseSpawner.spawnPhases.ambush = false;
 
                             if (stage)
                             {
                                 // The index is looked up in the stage's normal phases. For
                                 // generated phase data that may not be in that array, it is -1.
-                                var idx = Array.IndexOf(stage.normalMonsterSpawnPhases, component.spawnPhases);
+                                var idx = Array.IndexOf(stage.normalMonsterSpawnPhases, phaseSpawner.spawnPhases);
                                 if (hudMap.TryGetValue(area, out HUDMapData hmd))
                                 {
                                     hmd.difficulty = difficulty;
@@ -1357,13 +1357,13 @@ public class EnhancedProceduralFloorGenerator : TileFloorGenerator
                         }
                         else
                         {
-                            component.spawnPhases = monsterSpawnPool.GetRandom(monsterRand)
+                            phaseSpawner.spawnPhases = monsterSpawnPool.GetRandom(monsterRand)
                                 .GeneratePhaseData(PlayerSpawner.MultiplayerList.Count, proliferate);
-                            component.spawnPhases.ambush = true;
+                            phaseSpawner.spawnPhases.ambush = true;
 
                             if (stage)
                             {
-                                var idx = Array.IndexOf(stage.normalMonsterSpawnPhases, component.spawnPhases);
+                                var idx = Array.IndexOf(stage.normalMonsterSpawnPhases, phaseSpawner.spawnPhases);
                                 if (hudMap.TryGetValue(area, out HUDMapData hmd))
                                 {
                                     hmd.difficulty = difficulty;
@@ -2296,16 +2296,16 @@ public class EnhancedProceduralFloorGenerator : TileFloorGenerator
             // 실행 후 각 이벤트 타입별 스택 변수를 읽어서 프리셋 디렉토리 수집
             foreach (var kvp in stackVarMap)
             {
-                var val = interpreter.GetGlobalValue(kvp.Key) as ValList;
+                var dirValues = interpreter.GetGlobalValue(kvp.Key) as ValList;
                 
-                if (val != null && val.values.Count > 0)
+                if (dirValues != null && dirValues.values.Count > 0)
                 {
                     var dirs = new List<string>();
-                    foreach (var item in val.values)
+                    foreach (var dirValue in dirValues.values)
                     {
                         // Items are turned into strings, and blank entries are dropped. A list
                         // left with no entries does not override.
-                        var dir = item.ToString();
+                        var dir = dirValue.ToString();
                         if (!string.IsNullOrWhiteSpace(dir))
                             dirs.Add(dir);
                     }
@@ -2622,17 +2622,17 @@ public class EnhancedProceduralFloorGenerator : TileFloorGenerator
     /// </summary>
     private void LoadRoomPresetData(TestRoomMetadata metadata, ERoomPurpose roomPurpose)
     {
-        int num = 1;
+        int passageBit = 1;
         int binaryNumber = 0;
 
         for (int i = 0; i < 8; i++)
         {
             if (metadata.hasPassage[i])
             {
-                binaryNumber += num;
+                binaryNumber += passageBit;
             }
 
-            num *= 2;
+            passageBit *= 2;
         }
 
         // A preset with no passages can never connect, so it is rejected before registration.

@@ -969,11 +969,11 @@ public class PlayerLocalDataStorage : NetworkBehaviour
 
     #endregion
 
-    private void ChangeCursorColor(int obj)
+    private void ChangeCursorColor(int playerIdx)
     {
         if (myCursorObject)
         {
-            myCursorObject.SetPlayerIdx(obj);
+            myCursorObject.SetPlayerIdx(playerIdx);
         }
     }
 

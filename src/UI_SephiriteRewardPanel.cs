@@ -1181,9 +1181,9 @@ public partial class UI_SephiriteRewardPanel : UIBase, IUIPlayerSettable
         var needUniqueEffectCombinedPair = openedAvatar.Inventory.uniquePairCount > 0;
         var getUniqueEffect = true;
         // OVERLAPITEMCOMBO above zero turns off the unique-effect exception below.
-        if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("OVERLAPITEMCOMBO", out var value))
+        if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("OVERLAPITEMCOMBO", out var overlapItemCombo))
         {
-            getUniqueEffect = value <= 0;
+            getUniqueEffect = overlapItemCombo <= 0;
         }
 
         // Reads playerAvatar, set by Connect, not openedAvatar.
@@ -1286,16 +1286,16 @@ public partial class UI_SephiriteRewardPanel : UIBase, IUIPlayerSettable
         rewardElements.Clear();
     }
 
-    private void HandleFreeRerollCountChanged(int obj)
+    private void HandleFreeRerollCountChanged(int freeRerolledCount)
     {
         int freeDice = openedAvatar.GetCustomStatUnsafe("FREEITEMREROLL");
-        SetRerollCount(openedAvatar.rerollDice, freeDice - obj);
+        SetRerollCount(openedAvatar.rerollDice, freeDice - freeRerolledCount);
     }
 
-    private void HandleDiceValueChanged(int obj)
+    private void HandleDiceValueChanged(int diceCount)
     {
         int freeDice = openedAvatar.GetCustomStatUnsafe("FREEITEMREROLL");
-        SetRerollCount(obj, freeDice - sephirite.freeRerolledCounter);
+        SetRerollCount(diceCount, freeDice - sephirite.freeRerolledCounter);
     }
 
     private void SetRerollCount(int dice, int freeDice)

@@ -421,12 +421,12 @@ public class Unit_LibraryGhost_Melee : UnitAvatar
 		// The chair spawns 0.2 units ahead of the ghost, but only when the target is more than 0.3
 		// units away; a closer target spawns it at the ghost's position so it is not placed beyond
 		// its destination.
-		GameObject obj = Instantiate(chairPrefab, ( dir.magnitude > 0.3f ? ((Vector2) transform.position + dir.normalized * 0.2f ) : ((Vector2) transform.position) ),
+		GameObject chairObject = Instantiate(chairPrefab, ( dir.magnitude > 0.3f ? ((Vector2) transform.position + dir.normalized * 0.2f ) : ((Vector2) transform.position) ),
             Quaternion.identity, transform.parent);
-        if(obj)
+        if(chairObject)
         {
-            NetworkServer.Spawn(obj);
-            curChair = obj.GetComponent<LibraryGhostChair>();
+            NetworkServer.Spawn(chairObject);
+            curChair = chairObject.GetComponent<LibraryGhostChair>();
             curChair.SetMove(chairTargetPos, TopdownActor.CenterYPos,chairThrowSpeed, this);
 		
         }

@@ -1529,25 +1529,25 @@ public class WeaponSimple_SwordAndShield : WeaponSimple
             // Matches are collected first and ended afterwards, so that RequestEnd cannot change
             // the Debuffs collection while it is being enumerated.
             List<CharacterDebuff> foundDebuffs = new List<CharacterDebuff>();
-            foreach (var item in tUnitAvatar.Debuffs)
+            foreach (var debuff in tUnitAvatar.Debuffs)
             {
-                if (item)
+                if (debuff)
                 {
-                    if (item.CompareID(targetDebuffPrefab.ID))
+                    if (debuff.CompareID(targetDebuffPrefab.ID))
                     {
-                        foundDebuffs.Add(item);
+                        foundDebuffs.Add(debuff);
                     }
                 }
             }
 
-            foreach (var item in foundDebuffs)
+            foreach (var debuff in foundDebuffs)
             {
                 // Only burns applied by this owner are consumed. Burns from other attackers stay
                 // on the victim.
-                if (item.NetworkAttacker == Networkowner.unitAvatar)
+                if (debuff.NetworkAttacker == Networkowner.unitAvatar)
                 {
-                    stacks += item.CurrentStack;
-                    item.RequestEnd();
+                    stacks += debuff.CurrentStack;
+                    debuff.RequestEnd();
                 }
             }
 

@@ -109,9 +109,9 @@ public class Charm_FlameSwordFall : Charm_Active, IAttackableCharm
 				ComboEffectBase comboEffectBase = NetworkAvatar.Inventory.FindComboEffect("FLAMESWORD");
 				if (!(comboEffectBase == null) && comboEffectBase.isEnabled && comboEffectBase is ComboEffect_FlameSword comboEffect_FlameSword)
 				{
-					float num = Charm_Basic.CalculateDamage(this);
+					float damage = Charm_Basic.CalculateDamage(this);
 					// The damage is passed as a whole number in hundredths, so 1.25 becomes 125.
-					comboEffect_FlameSword.ReturnAllSwordClientside((int)(num * 100f));
+					comboEffect_FlameSword.ReturnAllSwordClientside((int)(damage * 100f));
 				}
 			}
 		}

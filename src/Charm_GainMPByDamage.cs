@@ -13,32 +13,32 @@ public class Charm_GainMPByDamage : Charm_Basic
 
 	public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
 	{
-		string value;
+		string damageCutText;
 		if (!showAllLevel)
 		{
-			value = damageCutByLevel.SafeRandomAccess(LevelToIdx(level)).ToString();
+			damageCutText = damageCutByLevel.SafeRandomAccess(LevelToIdx(level)).ToString();
 		}
 		else
 		{
-			value = damageCutByLevel.SafeRandomAccess(0).ToString() + "→" + damageCutByLevel.SafeRandomAccess(maxLevel).ToString();
+			damageCutText = damageCutByLevel.SafeRandomAccess(0).ToString() + "→" + damageCutByLevel.SafeRandomAccess(maxLevel).ToString();
 		}
 		return new Loc.KeywordValue[1]
 		{
-			new Loc.KeywordValue("GAIN", value, GetPositiveColor(virtualLevelOffset))
+			new Loc.KeywordValue("GAIN", damageCutText, GetPositiveColor(virtualLevelOffset))
 		};
 	}
 
 	protected override void OnUpdate()
 	{
 		base.OnUpdate();
-		int num = CurrentLevelToIdx();
+		int levelIdx = CurrentLevelToIdx();
 		// Strictly greater, so with a cut of 200 a counter of exactly 200 waits for more damage.
 		// At most one point is granted per frame; a large hit, such as 650 damage, drains over
 		// four frames.
-		if (mpGainByDamageCounter > (float)damageCutByLevel.SafeRandomAccess(num))
+		if (mpGainByDamageCounter > (float)damageCutByLevel.SafeRandomAccess(levelIdx))
 		{
 			NetworkAvatar.HealMp(1);
-			mpGainByDamageCounter -= (float)damageCutByLevel.SafeRandomAccess(num);
+			mpGainByDamageCounter -= (float)damageCutByLevel.SafeRandomAccess(levelIdx);
 			NetworkAvatar.SetEffectHUDValue(GetCharmHUDID(), $"{(int)mpGainByDamageCounter}/{damageCutByLevel.SafeRandomAccess(CurrentLevelToIdx())}");
 			NetworkAvatar.SetEffectHUDFlash(GetCharmHUDID());
 		}

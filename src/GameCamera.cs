@@ -88,15 +88,15 @@ public class GameCamera : MonoBehaviour
         // fade-out takes 1 s.
         if (ScreenFader.Instance)
         {
-            float value = ScreenFader.Instance.loadingScreenImage.alpha;
+            float loadingAlpha = ScreenFader.Instance.loadingScreenImage.alpha;
 
             if (SteamInvitation.waitForExternalConnect)
             {
-                value += Time.unscaledDeltaTime * 5;
+                loadingAlpha += Time.unscaledDeltaTime * 5;
 
-                if (value > 1)
+                if (loadingAlpha > 1)
                 {
-                    value = 1;
+                    loadingAlpha = 1;
                 }
             }
             else
@@ -107,36 +107,36 @@ public class GameCamera : MonoBehaviour
                     // image in.
                     if (Observer.loadingScreenType != -1)
                     {
-                        value += Time.unscaledDeltaTime * 5;
+                        loadingAlpha += Time.unscaledDeltaTime * 5;
 
-                        if (value > 1)
+                        if (loadingAlpha > 1)
                         {
-                            value = 1;
+                            loadingAlpha = 1;
                         }
                     }
                     else
                     {
-                        value -= Time.unscaledDeltaTime;
+                        loadingAlpha -= Time.unscaledDeltaTime;
 
-                        if (value < 0)
+                        if (loadingAlpha < 0)
                         {
-                            value = 0;
+                            loadingAlpha = 0;
                         }
                     }
                 }
                 else
                 {
-                    value -= Time.unscaledDeltaTime;
+                    loadingAlpha -= Time.unscaledDeltaTime;
 
-                    if (value < 0)
+                    if (loadingAlpha < 0)
                     {
-                        value = 0;
+                        loadingAlpha = 0;
                     }
                 }
             }
             
 
-            ScreenFader.Instance.loadingScreenImage.alpha = value;
+            ScreenFader.Instance.loadingScreenImage.alpha = loadingAlpha;
         }
     }
 
@@ -165,12 +165,12 @@ public class GameCamera : MonoBehaviour
         }
     }
 
-    private void ChangeLoadingScreen(int obj)
+    private void ChangeLoadingScreen(int loadingScreenIdx)
     {
-        ScreenFader.Instance.SetLoadingScreen(obj);
+        ScreenFader.Instance.SetLoadingScreen(loadingScreenIdx);
     }
 
-    private void UpdateFloor(string obj)
+    private void UpdateFloor(string floorGuid)
     {
         // Cleared so that UpdateWeather does nothing until the new floor is found. Stopping the
         // old coroutine lets only the latest floor apply.
@@ -181,7 +181,7 @@ public class GameCamera : MonoBehaviour
             StopCoroutine(seekingFloorCoroutine);
         }
 
-        seekingFloorCoroutine = StartCoroutine(UpdateFloorDataCoroutine(obj));
+        seekingFloorCoroutine = StartCoroutine(UpdateFloorDataCoroutine(floorGuid));
     }
 
     private IEnumerator UpdateFloorDataCoroutine(string guid)

@@ -133,7 +133,7 @@ public class Miracle_GrandAlignment : Miracle
     /// </summary>
     private void HandleCharmEffectRefreshed()
     {
-        int num = 0;
+        int planetLevelSum = 0;
 
         // sbyte counters assume Width and Height stay below 128; a larger value would overflow the
         // counter.
@@ -144,7 +144,7 @@ public class Miracle_GrandAlignment : Miracle
                 var item = Owner.Inventory.FindItem(w, h);
                 if (item != null && item.Charm && item.Entity.categories.Contains("PLANET"))
                 {
-                    num += item.Charm.DisplayedLevel;
+                    planetLevelSum += item.Charm.DisplayedLevel;
                 }
             }
         }
@@ -152,7 +152,7 @@ public class Miracle_GrandAlignment : Miracle
         var targetAbilities = new System.Collections.Generic.List<string>();
         foreach (var ability in abilities)
         {
-            if (num >= ability.targetLevel)
+            if (planetLevelSum >= ability.targetLevel)
             {
                 targetAbilities.Add(ability.id);
             }

@@ -67,9 +67,9 @@ public class TMPGlitchEffect : MonoBehaviour
         RestoreAll();
     }
 
-    void OnTextChanged(UnityEngine.Object obj)
+    void OnTextChanged(UnityEngine.Object changedText)
     {
-        if (obj == _text && !_isUpdating)
+        if (changedText == _text && !_isUpdating)
             InitializeMeshData();
     }
 

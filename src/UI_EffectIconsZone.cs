@@ -40,10 +40,10 @@ public class UI_EffectIconsZone : UIBase, IUIPlayerSettable
     
     private void HandleAddKey(KeyStorage.Key key)
     {
-        UI_EffectIcon_Key obj = Instantiate(keyIconPrefab, contentsZone);
-        obj.Initialize(key);
+        UI_EffectIcon_Key keyIcon = Instantiate(keyIconPrefab, contentsZone);
+        keyIcon.Initialize(key);
         // Add throws if the same key is added twice without being used in between.
-        keyIcons.Add(key, obj);
+        keyIcons.Add(key, keyIcon);
     }
     private void HandleUseKey(KeyStorage.Key key)
     {

@@ -306,10 +306,10 @@ public class Unit_DuckSmith : UnitAvatar
                             attackPos,
                             attackPos + attackDir,
                             0,
-                            (idx,obj)=>{
+                            (idx,swing)=>{
                                 // The callback stores the spawned swing so EndFireAnimation can
                                 // remove it early.
-                                currentSwing = obj;
+                                currentSwing = swing;
                             });
                     }
                 }
@@ -327,8 +327,8 @@ public class Unit_DuckSmith : UnitAvatar
                             transform.position,
                             transform.position + attackDir,
                             0,
-                            (idx,obj)=>{
-                                currentSwing = obj;
+                            (idx,swing)=>{
+                                currentSwing = swing;
                             });
                     }
                 }

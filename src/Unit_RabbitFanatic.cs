@@ -159,9 +159,9 @@ public class Unit_RabbitFanatic : UnitAvatar
             {
                 // Each shot travels along one pre-rolled angle, and the callback records the
                 // spawned projectile for cleanup on death.
-                fireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, firePoint.position, firePoint.position + BratavexUtility.GetVector3FromAngle(bulletAngles[lnI]) * lvMagnitude, TopdownActor.size.y * 0.5f, (int idx, ProjectileBase obj) =>
+                fireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, firePoint.position, firePoint.position + BratavexUtility.GetVector3FromAngle(bulletAngles[lnI]) * lvMagnitude, TopdownActor.size.y * 0.5f, (int idx, ProjectileBase projectile) =>
                 {
-                    projectileList.Add(obj);
+                    projectileList.Add(projectile);
                 });
             }
         }

@@ -32,21 +32,21 @@ public class Charm_IncreaseAllDamageByHP : Charm_Basic
 
 	public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
 	{
-		string text;
+		string damagePercentText;
 		// "+0;-#" prints a sign on positives, e.g. "+10". In the all-levels form the entry at
 		// maxLevel follows the arrow without formatting, as in "+10→30".
 		if (!showAllLevel)
 		{
-			text = damagePercentByLevel.SafeRandomAccess(LevelToIdx(level)).ToString("+0;-#");
+			damagePercentText = damagePercentByLevel.SafeRandomAccess(LevelToIdx(level)).ToString("+0;-#");
 		}
 		else
 		{
-			text = damagePercentByLevel.SafeRandomAccess(0).ToString("+0;-#") + "→" + damagePercentByLevel.SafeRandomAccess(maxLevel);
+			damagePercentText = damagePercentByLevel.SafeRandomAccess(0).ToString("+0;-#") + "→" + damagePercentByLevel.SafeRandomAccess(maxLevel);
 		}
 		return new Loc.KeywordValue[2]
 		{
 			new Loc.KeywordValue("HP", overHpPercent.ToString()),
-			new Loc.KeywordValue("DAMAGE", text, Charm_Basic.GetPositiveColor(virtualLevelOffset))
+			new Loc.KeywordValue("DAMAGE", damagePercentText, Charm_Basic.GetPositiveColor(virtualLevelOffset))
 		};
 	}
 

@@ -61,15 +61,15 @@ public class KeywordEntity : ScriptableObject, ITooltip
 	/// </summary>
 	private List<Loc.KeywordValue> ExtractKeywords(Object target)
 	{
-		List<Loc.KeywordValue> list = new List<Loc.KeywordValue>();
+		List<Loc.KeywordValue> keywordValues = new List<Loc.KeywordValue>();
 		IEnumerable<IKeywordValueConvertible> enumerable = null;
-		if (target is GameObject gameObject)
+		if (target is GameObject targetObject)
 		{
-			enumerable = gameObject.GetComponents<IKeywordValueConvertible>();
+			enumerable = targetObject.GetComponents<IKeywordValueConvertible>();
 		}
-		else if (target is Component component)
+		else if (target is Component targetComponent)
 		{
-			enumerable = component.GetComponents<IKeywordValueConvertible>();
+			enumerable = targetComponent.GetComponents<IKeywordValueConvertible>();
 		}
 		else if (target is IKeywordValueConvertible convertible)
 		{
@@ -77,32 +77,31 @@ public class KeywordEntity : ScriptableObject, ITooltip
 		}
 		if (enumerable != null)
 		{
-			foreach (IKeywordValueConvertible item in enumerable)
+			foreach (IKeywordValueConvertible valueSource in enumerable)
 			{
-				foreach (var (key, value) in item.ConvertValue())
+				foreach (var (key, value) in valueSource.ConvertValue())
 				{
-					list.Add(new Loc.KeywordValue(key, value));
+					keywordValues.Add(new Loc.KeywordValue(key, value));
 				}
 			}
 		}
-		return list;
+		return keywordValues;
 	}
 
 	private List<Loc.KeywordValue> ExtractAllKeywords()
 	{
-		List<Loc.KeywordValue> list = new List<Loc.KeywordValue>();
+		List<Loc.KeywordValue> keywordValues = new List<Loc.KeywordValue>();
 		if (valueConvertObjects != null)
 		{
-			Object[] array = valueConvertObjects;
-			foreach (Object target in array)
+			foreach (Object target in valueConvertObjects)
 			{
 				if (target != null)
 				{
-					list.AddRange(ExtractKeywords(target));
+					keywordValues.AddRange(ExtractKeywords(target));
 				}
 			}
 		}
-		return list;
+		return keywordValues;
 	}
 
 	/// <summary>
@@ -110,30 +109,30 @@ public class KeywordEntity : ScriptableObject, ITooltip
 	/// </summary>
 	public string GetRawDescription()
 	{
-		List<Loc.KeywordValue> list = ExtractAllKeywords();
-		if (list.Count > 0)
+		List<Loc.KeywordValue> keywordValues = ExtractAllKeywords();
+		if (keywordValues.Count > 0)
 		{
-			return Loc.Convert(description.ToString(), list, josa: false);
+			return Loc.Convert(description.ToString(), keywordValues, josa: false);
 		}
 		return description.ToString();
 	}
 
 	private string GetDiscription()
 	{
-		List<Loc.KeywordValue> list = ExtractAllKeywords();
-		if (list.Count > 0)
+		List<Loc.KeywordValue> keywordValues = ExtractAllKeywords();
+		if (keywordValues.Count > 0)
 		{
-			return Loc.Convert(description.ToString(), list, josa: true);
+			return Loc.Convert(description.ToString(), keywordValues, josa: true);
 		}
 		return description.ToString();
 	}
 
 	public string GetVisualText()
 	{
-		List<Loc.KeywordValue> list = ExtractAllKeywords();
-		if (list.Count > 0)
+		List<Loc.KeywordValue> keywordValues = ExtractAllKeywords();
+		if (keywordValues.Count > 0)
 		{
-			return Loc.Convert(visualText.ToString(), list, josa: true);
+			return Loc.Convert(visualText.ToString(), keywordValues, josa: true);
 		}
 		return visualText.ToString();
 	}
@@ -164,16 +163,16 @@ public class KeywordEntity : ScriptableObject, ITooltip
 		StringBuilder stringBuilder = new StringBuilder();
 		// The override name is used only for detail views and only when enabled; otherwise the
 		// visual text is shown.
-		string text = ((isDetails && useDetailsOverrideName) ? detailsOverrideName.ToString() : GetVisualText());
+		string displayName = ((isDetails && useDetailsOverrideName) ? detailsOverrideName.ToString() : GetVisualText());
 		if (useColor)
 		{
 			stringBuilder.Append(_color);
 			stringBuilder.Replace(_hash, ColorUtility.ToHtmlStringRGB(textColor));
-			stringBuilder.Replace(_string, text);
+			stringBuilder.Replace(_string, displayName);
 		}
 		else
 		{
-			stringBuilder.Append(text);
+			stringBuilder.Append(displayName);
 		}
 		if (useSprite)
 		{

@@ -24,24 +24,24 @@ public class UnitAI_Hedgehog_Mercenary : UnitAI_NewBasic
 			return;
 		}
 
-		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
-		float magnitude = vector.magnitude;
+		Vector2 toTarget = CurrentTarget.transform.position - base.transform.position;
+		float targetDistance = toTarget.magnitude;
 		if (currentMovementType == EApproachMovementType.None)
 		{
 			// Approaches from 6.5 onward and stops inside 6.5, the same distance that allows an attack.
-			if (magnitude >= 6.5f)
+			if (targetDistance >= 6.5f)
 			{
 				currentMovementType = EApproachMovementType.Closer;
 			}
 		}
-		else if (currentMovementType == EApproachMovementType.Closer && magnitude <= 6.5f)
+		else if (currentMovementType == EApproachMovementType.Closer && targetDistance <= 6.5f)
 		{
 			currentMovementType = EApproachMovementType.None;
 		}
-		float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
-		tryAttackTimer.AddTimer(Time.deltaTime * num);
+		float attackSpeedMultiplier = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * attackSpeedMultiplier);
 		// Attack needs only distance and timer; there is no line-of-sight check.
-		if ((double)magnitude < 6.5 && tryAttackTimer.Update(0f))
+		if ((double)targetDistance < 6.5 && tryAttackTimer.Update(0f))
 		{
 			avatar.Attack();
 		}
@@ -54,23 +54,23 @@ public class UnitAI_Hedgehog_Mercenary : UnitAI_NewBasic
 			Avatar.Stop();
 			return;
 		case EApproachMovementType.Farther:
-			Avatar.Move(-vector);
+			Avatar.Move(-toTarget);
 			return;
 		case EApproachMovementType.Closer:
 			if (IsPathAvailable)
 			{
-				Vector2 vector2 = CurrentPathNode - transform.position;
-				if (vector2.magnitude < 0.5f)
+				Vector2 toPathNode = CurrentPathNode - transform.position;
+				if (toPathNode.magnitude < 0.5f)
 				{
 					MoveNextPathNode();
 					return;
 				}
 
-				Avatar.Move(vector2);
+				Avatar.Move(toPathNode);
 				return;
 
 			}
-			Avatar.Move(vector);
+			Avatar.Move(toTarget);
 			return;
 
 		}

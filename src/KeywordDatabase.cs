@@ -328,8 +328,8 @@ public static class KeywordDatabase
 			KeywordEntity entity = GetEntity(keywordParts[0]);
 			if ((UnityEngine.Object)entity != (UnityEngine.Object)null)
 			{
-				bool useColor2 = useColor;
-				bool useSprite2 = useSprite;
+				bool keywordUseColor = useColor;
+				bool keywordUseSprite = useSprite;
 				if (keywordParts.Length == 2)
 				{
 					string[] keywordFlags = keywordParts[1].Split(',');
@@ -337,11 +337,11 @@ public static class KeywordDatabase
 					{
 						if (keywordFlag.ToLowerInvariant() == "nocolor")
 						{
-							useColor2 = false;
+							keywordUseColor = false;
 						}
 						else if (keywordFlag.ToLowerInvariant() == "noicon")
 						{
-							useSprite2 = false;
+							keywordUseSprite = false;
 						}
 					}
 				}
@@ -349,11 +349,11 @@ public static class KeywordDatabase
 				{
 					// The empty link lets the text component find the keyword for its detail
 					// tooltip; it is added only in play mode.
-					tagReplacement = "<link=" + entity.keyword + "></link>" + entity.Convert(useColor2, useSprite2);
+					tagReplacement = "<link=" + entity.keyword + "></link>" + entity.Convert(keywordUseColor, keywordUseSprite);
 				}
 				else
 				{
-					tagReplacement = entity.Convert(useColor2, useSprite2);
+					tagReplacement = entity.Convert(keywordUseColor, keywordUseSprite);
 				}
 			}
 			else
@@ -367,9 +367,9 @@ public static class KeywordDatabase
 					string tagValue = tagParts[1];
 					if (tagType == "ITEM")
 					{
-						if (int.TryParse(tagValue, out var result))
+						if (int.TryParse(tagValue, out var itemId))
 						{
-							ItemEntity itemEntity = ItemDatabase.FindItemById(result);
+							ItemEntity itemEntity = ItemDatabase.FindItemById(itemId);
 							if ((UnityEngine.Object)itemEntity != (UnityEngine.Object)null)
 							{
 								tagReplacement = itemEntity.Name;
@@ -409,9 +409,9 @@ public static class KeywordDatabase
 					}
 					else if (tagType == "WEAPON")
 					{
-						if (int.TryParse(tagValue, out var result2))
+						if (int.TryParse(tagValue, out var weaponId))
 						{
-							WeaponEntity weaponEntity = WeaponDatabase.FindWeaponById(result2);
+							WeaponEntity weaponEntity = WeaponDatabase.FindWeaponById(weaponId);
 							if ((UnityEngine.Object)weaponEntity != (UnityEngine.Object)null)
 							{
 								tagReplacement = weaponEntity.Name;
@@ -478,9 +478,9 @@ public static class KeywordDatabase
 				string tagValue = tagParts[1];
 				if (tagType == "ITEM")
 				{
-					if (int.TryParse(tagValue, out var result))
+					if (int.TryParse(tagValue, out var itemId))
 					{
-						ItemEntity itemEntity = ItemDatabase.FindItemById(result);
+						ItemEntity itemEntity = ItemDatabase.FindItemById(itemId);
 						if ((UnityEngine.Object)itemEntity != (UnityEngine.Object)null)
 						{
 							return itemEntity.Name;
@@ -519,9 +519,9 @@ public static class KeywordDatabase
 					}
 					else if (tagType == "WEAPON")
 					{
-						if (int.TryParse(tagValue, out var result2))
+						if (int.TryParse(tagValue, out var weaponId))
 						{
-							WeaponEntity weaponEntity = WeaponDatabase.FindWeaponById(result2);
+							WeaponEntity weaponEntity = WeaponDatabase.FindWeaponById(weaponId);
 							if ((UnityEngine.Object)weaponEntity != (UnityEngine.Object)null)
 							{
 								return weaponEntity.Name;

@@ -192,8 +192,8 @@ public class ActiveSkill_Summon : ActiveSkill
 
 		if (Cost > 0)
 		{
-			float num = (float)base.Cost / 10f;
-			float bonus = damage * (num * (NetworkCaster.GetCustomStatUnsafe("MAGICMP") * 0.01f));
+			float costRatio = (float)base.Cost / 10f;
+			float bonus = damage * (costRatio * (NetworkCaster.GetCustomStatUnsafe("MAGICMP") * 0.01f));
 			damage += bonus;
 		}
 

@@ -619,15 +619,15 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 		int playerNumber = NetworkServer.connections.Count - 1;
 		int adder = playerNumber * KeywordDatabase.GetConstValue("bossBonusHpByPlayerNumber");
 		this.hpBonusPercent += this.hpBonusPercent * (adder / 100f);
-		if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("TENACIOUSBODY", out int value))
+		if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("TENACIOUSBODY", out int tenaciousBodyPercent))
 		{
-			this.hpBonusPercent += this.hpBonusPercent * (value / 100f);
+			this.hpBonusPercent += this.hpBonusPercent * (tenaciousBodyPercent / 100f);
 		}
 		// 보스의 공격이 보너스를 받는 경우 보스의 능력치 상승
 		this.damageBonusPercent += playerNumber * KeywordDatabase.GetConstValue("bossBonusDamageByPlayerNumber");
-		if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("FEROCIOUSCLAWS", out int value2))
+		if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("FEROCIOUSCLAWS", out int ferociousClawsBonus))
 		{
-			this.damageBonusPercent += value2;
+			this.damageBonusPercent += ferociousClawsBonus;
 		}
 		unitAvatar.NetworkmaxHp = unitAvatar.maxHp * (this.hpBonusPercent / 100f);
 		// HP starts at 0 and is filled by HealPercent after the hard-mode statuses are applied, so
@@ -782,14 +782,14 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 				try
 				{
 					int hasItemCount = 0;
-					foreach (var item in PlayerSpawner.MultiplayerList)
+					foreach (var playerSpawner in PlayerSpawner.MultiplayerList)
 					{
-						if (item && item.PlayerAvatar.Inventory)
+						if (playerSpawner && playerSpawner.PlayerAvatar.Inventory)
 						{
 							foreach (var id in checkPlayerItemId)
 							{
 								ItemEntity findItem = ItemDatabase.FindItemById(id);
-								if (findItem && item.PlayerAvatar.Inventory.HasItem(findItem, out sbyte a, out sbyte b, out sbyte c))
+								if (findItem && playerSpawner.PlayerAvatar.Inventory.HasItem(findItem, out sbyte itemX, out sbyte itemY, out sbyte quantity))
 								{
 									hasItemCount++;
 									break;
@@ -1030,13 +1030,13 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 				}
 			}
 
-			foreach (var item in NetworkServer.connections)
+			foreach (var connectionEntry in NetworkServer.connections)
 			{
 				GameObject owner = null;
 
-				if (item.Value != null && item.Value.identity != null)
+				if (connectionEntry.Value != null && connectionEntry.Value.identity != null)
 				{
-					owner = item.Value.identity.gameObject;
+					owner = connectionEntry.Value.identity.gameObject;
 				}
 
 				int randomIDOffset = 0;
@@ -1088,13 +1088,13 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 		// same amount is added to that player's in-run total.
 		if (sapphireRewardAmount > 0)
 		{
-			foreach (var item in NetworkServer.connections)
+			foreach (var connectionEntry in NetworkServer.connections)
 			{
 				GameObject owner = null;
 
-				if (item.Value != null && item.Value.identity != null)
+				if (connectionEntry.Value != null && connectionEntry.Value.identity != null)
 				{
-					owner = item.Value.identity.gameObject;
+					owner = connectionEntry.Value.identity.gameObject;
 				}
 
 				PlayerAvatar av = null;
@@ -1156,13 +1156,13 @@ public class BossSpawner : NetworkAreaProp, IXml, IRandomID
 		{
 			List<PlayerAvatar> deadPlayers = new List<PlayerAvatar>();
 			bool isAllDeath = true;
-			foreach (KeyValuePair<int, NetworkConnectionToClient> item in NetworkServer.connections)
+			foreach (KeyValuePair<int, NetworkConnectionToClient> connectionEntry in NetworkServer.connections)
 			{
 				GameObject owner = null;
 
-				if (item.Value != null && item.Value.identity != null)
+				if (connectionEntry.Value != null && connectionEntry.Value.identity != null)
 				{
-					owner = item.Value.identity.gameObject;
+					owner = connectionEntry.Value.identity.gameObject;
 				}
 
 				if (owner)

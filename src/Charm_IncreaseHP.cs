@@ -9,18 +9,18 @@ public class Charm_IncreaseHP : Charm_Basic
 
 	public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
 	{
-		string value;
+		string addHPText;
 		if (!showAllLevel)
 		{
-			value = addHPByLevel.SafeRandomAccess(LevelToIdx(level)).ToString("+0;-#");
+			addHPText = addHPByLevel.SafeRandomAccess(LevelToIdx(level)).ToString("+0;-#");
 		}
 		else
 		{
-			value = addHPByLevel.SafeRandomAccess(0).ToString("+0;-#") + "→" + addHPByLevel.SafeRandomAccess(maxLevel);
+			addHPText = addHPByLevel.SafeRandomAccess(0).ToString("+0;-#") + "→" + addHPByLevel.SafeRandomAccess(maxLevel);
 		}
 		return new Loc.KeywordValue[1]
 		{
-			new Loc.KeywordValue("HP", value, Charm_Basic.GetPositiveColor(virtualLevelOffset))
+			new Loc.KeywordValue("HP", addHPText, Charm_Basic.GetPositiveColor(virtualLevelOffset))
 		};
 	}
 

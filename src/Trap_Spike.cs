@@ -195,9 +195,9 @@ public class Trap_Spike : NetworkBehaviour, ITrap
                                     
                                     if(DungeonManager.Instance)
                                     {
-                                        if(DungeonManager.Instance.hardModeEnvironment.TryGetValue("TRAPDAMAGE", out var value))
+                                        if(DungeonManager.Instance.hardModeEnvironment.TryGetValue("TRAPDAMAGE", out var trapDamageBonus))
                                         {
-                                            calculatedDamage += calculatedDamage * ((value) / 100.0f);
+                                            calculatedDamage += calculatedDamage * ((trapDamageBonus) / 100.0f);
                                         }
                                     }
 

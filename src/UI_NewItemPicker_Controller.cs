@@ -224,9 +224,9 @@ public class UI_NewItemPicker_Controller : UIBase
 
         // The sub bag's slot is looked up by its X key. When no metadata is found, only an error
         // is logged and the previous sprite and material stay as they were.
-        if (CurrentSubBag.Inventory.subBagMatrix.TryGetValue(CurrentSubBag.X, out ItemMetadata	value))
+        if (CurrentSubBag.Inventory.subBagMatrix.TryGetValue(CurrentSubBag.X, out ItemMetadata	subBagItem))
         {
-            var entity = ItemDatabase.FindItemById(value.entityID);
+            var entity = ItemDatabase.FindItemById(subBagItem.entityID);
             if (entity)
             {
                 iconImage.sprite = entity.Icon;

@@ -174,9 +174,9 @@ public class BulletMoveModule_AccelerationVector3 : BulletMoveModule
             var start = BeginPosition + new Vector3(0, Bullet.TopdownActor.YPos);
             // Visual angle points from the start, with its height, toward where the shot would be
             // after destroyTimer.time at start speed and target height.
-            var end2 = BeginPosition + moveVelocity * destroyTimer.time
+            var visualEnd = BeginPosition + moveVelocity * destroyTimer.time
                 + new Vector3(0, targetHeight);
-            NetworkvisualAngle = BratavexUtility.GetAngle(end2, start);
+            NetworkvisualAngle = BratavexUtility.GetAngle(visualEnd, start);
         }
         else
         {

@@ -150,10 +150,10 @@ public class DestinyQuestMarker : MonoBehaviour
                 {
                     // Catch-up 단계: 일반 Lerp에 관찰자 속력을 더한 MoveTowards로 추격
                     // (관찰자 속력이 추가되므로 멀어지지 않고 곧 따라잡음)
-                    float dist2 = Vector3.Distance(transform.position, target);
+                    float distToTarget = Vector3.Distance(transform.position, target);
                     // Chase speed is at least observer speed plus RingCatchUpSpeed, so a moving
                     // observer can never outrun the marker before it attaches.
-                    float speed = Mathf.Max(LerpSpeed * dist2, observerSpeed + RingCatchUpSpeed);
+                    float speed = Mathf.Max(LerpSpeed * distToTarget, observerSpeed + RingCatchUpSpeed);
                     transform.position = Vector3.MoveTowards(transform.position, target, speed * dt);
                     // Attaches when within 0.05 units, compared squared to skip a square root.
                     if ((transform.position - target).sqrMagnitude <= RingAttachThreshold * RingAttachThreshold)

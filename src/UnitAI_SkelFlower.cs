@@ -227,12 +227,12 @@ public class UnitAI_SkelFlower : UnitAI_NewBasic
 
                 while (tryCount > 0)
                 {
-                    Vector3 dir3 = UnityEngine.Random.insideUnitCircle.normalized;
+                    Vector3 randomDir = UnityEngine.Random.insideUnitCircle.normalized;
                     float range = UnityEngine.Random.Range(4, tryAttackRange * 0.75f);
-                    var raycast = Physics2D.Raycast(targetPosition, dir3, range, CombatManager.TileLayerMask | CombatManager.PitLayerMask);
+                    var raycast = Physics2D.Raycast(targetPosition, randomDir, range, CombatManager.TileLayerMask | CombatManager.PitLayerMask);
                     if (raycast == false || raycast.distance >= 3f)
                     {
-                        movePosition = targetPosition + dir3 * range;
+                        movePosition = targetPosition + randomDir * range;
                         break;
                     }
 

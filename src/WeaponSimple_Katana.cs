@@ -1843,12 +1843,12 @@ public class WeaponSimple_Katana : WeaponSimple
             // Spawns behind the unit along the aim, nudged sideways and randomly, then aims at the
             // looking position.
             var pos = Networkowner.transform.position + -dir * 1.5F + BratavexUtility.GetVector3FromAngle(BratavexUtility.GetAngle(dir) + 90F * Mathf.Sign(Networkowner.attackDirection.x)) * 0.3f + (Vector3)Random.insideUnitCircle * 0.5F;
-            var dir2 = (Vector3)unitAvatar.CurrentLookingPosition - pos;
+            var toLookingPosition = (Vector3)unitAvatar.CurrentLookingPosition - pos;
             var projectile = Bullet.Pool.Spawn(magicBladePrefab, pos, true,
                 EDamageFromType.Magic, magicBladeDamageId, damage, 1, 1F, Networkowner.unitAvatar,
                 Networkowner.unitAvatar.GetHostileFactionLayers(EDamageFromType.None),
 
-                Networkowner.unitAvatar.TopdownActor.CenterYPos, pos, pos + dir2.normalized * 10F, null, null, 0F, EDamageElementalType.Physical, true);
+                Networkowner.unitAvatar.TopdownActor.CenterYPos, pos, pos + toLookingPosition.normalized * 10F, null, null, 0F, EDamageElementalType.Physical, true);
 
             projectile.SetDamage(damage);
 

@@ -27,21 +27,21 @@ public class Charm_ChangeATKDMGToAPDMG : Charm_Basic
     protected override void OnEnabledEffect()
     {
         base.OnEnabledEffect();
-        int num = CurrentLevelToIdx();
+        int levelIdx = CurrentLevelToIdx();
         // Moves the same amount from weapon to magic bonus. A value of 20 gives -20 weapon and +20
         // magic.
-        NetworkAvatar.AddCustomStat(ECustomStat.WeaponDamageBonus, -bonusByLevel[num]);
-        NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, bonusByLevel[num]);
+        NetworkAvatar.AddCustomStat(ECustomStat.WeaponDamageBonus, -bonusByLevel[levelIdx]);
+        NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, bonusByLevel[levelIdx]);
     }
 
     protected override void OnDisabledEffect()
     {
         base.OnDisabledEffect();
-        int num = CurrentLevelToIdx();
+        int levelIdx = CurrentLevelToIdx();
         // Mirrors the enable step with the current level, so totals return to their state before
         // the charm.
-        NetworkAvatar.AddCustomStat(ECustomStat.WeaponDamageBonus, bonusByLevel[num]);
-        NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, -bonusByLevel[num]);
+        NetworkAvatar.AddCustomStat(ECustomStat.WeaponDamageBonus, bonusByLevel[levelIdx]);
+        NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, -bonusByLevel[levelIdx]);
     }
 
     protected override void OnUpdatedLevel(int oldLevel, int newLevel)
@@ -49,11 +49,11 @@ public class Charm_ChangeATKDMGToAPDMG : Charm_Basic
         base.OnUpdatedLevel(oldLevel, newLevel);
         // Undo the old level's transfer, then apply the new one, so only one level's transfer is
         // ever active.
-        int num = LevelToIdx(oldLevel);
-        NetworkAvatar.AddCustomStat(ECustomStat.WeaponDamageBonus, bonusByLevel[num]);
-        NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, -bonusByLevel[num]);
-        int num2 = LevelToIdx(newLevel);
-        NetworkAvatar.AddCustomStat(ECustomStat.WeaponDamageBonus, -bonusByLevel[num2]);
-        NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, bonusByLevel[num2]);
+        int oldLevelIdx = LevelToIdx(oldLevel);
+        NetworkAvatar.AddCustomStat(ECustomStat.WeaponDamageBonus, bonusByLevel[oldLevelIdx]);
+        NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, -bonusByLevel[oldLevelIdx]);
+        int newLevelIdx = LevelToIdx(newLevel);
+        NetworkAvatar.AddCustomStat(ECustomStat.WeaponDamageBonus, -bonusByLevel[newLevelIdx]);
+        NetworkAvatar.AddCustomStat(ECustomStat.MagicDamageBonus, bonusByLevel[newLevelIdx]);
     }
 }

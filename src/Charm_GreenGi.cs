@@ -22,19 +22,19 @@ public class Charm_GreenGi : Charm_StatusInstance, IAttackableCharm
 
 	public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
 	{
-		string text;
+		string percentText;
 		float value;
 		if (!showAllLevel)
 		{
 			value = damagePercentByLevel.SafeRandomAccess(LevelToIdx(level));
-			text = value.ToString("#.#");
+			percentText = value.ToString("#.#");
 		}
 		else
 		{
 			value = damagePercentByLevel.SafeRandomAccess(0);
-			text = value.ToString("#.#") + "→";
+			percentText = value.ToString("#.#") + "→";
 			value = damagePercentByLevel.SafeRandomAccess(maxLevel);
-			text += value.ToString();
+			percentText += value.ToString();
 		}
 		if ((bool)(UnityEngine.Object)avatar && !ignoreAvatarStatus)
 		{
@@ -42,14 +42,14 @@ public class Charm_GreenGi : Charm_StatusInstance, IAttackableCharm
 			return new Loc.KeywordValue[3]
 			{
 				new Loc.KeywordValue("DEF_DMG", defaultDamage.ToString("#.#")),
-				new Loc.KeywordValue("DMG", text, GetPositiveColor(virtualLevelOffset)),
+				new Loc.KeywordValue("DMG", percentText, GetPositiveColor(virtualLevelOffset)),
 				new Loc.KeywordValue("DAMAGE", value.ToString("#"), GetPositiveColor(virtualLevelOffset))
 			};
 		}
 		return new Loc.KeywordValue[3]
 		{
 			new Loc.KeywordValue("DEF_DMG", defaultDamage.ToString("#.#")),
-			new Loc.KeywordValue("DMG", text, GetPositiveColor(virtualLevelOffset)),
+			new Loc.KeywordValue("DMG", percentText, GetPositiveColor(virtualLevelOffset)),
 			new Loc.KeywordValue("DAMAGE", defaultDamage.ToString("#"), GetPositiveColor(virtualLevelOffset))
 		};
 	}
@@ -73,58 +73,58 @@ public class Charm_GreenGi : Charm_StatusInstance, IAttackableCharm
 			return;
 		}
 		// A random direction is used when the damage has neither an origin nor a damage object.
-		Vector2 normalized = UnityEngine.Random.insideUnitCircle.normalized;
+		Vector2 sourceDirection = UnityEngine.Random.insideUnitCircle.normalized;
 		if ((bool)damage.origin)
 		{
-			Vector3 vector = damage.origin.transform.position - NetworkAvatar.transform.position;
-			normalized = vector.normalized;
+			Vector3 toOrigin = damage.origin.transform.position - NetworkAvatar.transform.position;
+			sourceDirection = toOrigin.normalized;
 		}
 		else if ((bool)damage.damageObject)
 		{
-			normalized = (damage.damageObject.transform.position - NetworkAvatar.transform.position).normalized;
+			sourceDirection = (damage.damageObject.transform.position - NetworkAvatar.transform.position).normalized;
 		}
 		int dataIdx = 0;
 		// The angle is wrapped to 0–360 so the sector checks below cover every direction.
-		float num = BratavexUtility.GetAngle(normalized);
-		if (num < 0f)
+		float angle = BratavexUtility.GetAngle(sourceDirection);
+		if (angle < 0f)
 		{
-			num += 360f;
+			angle += 360f;
 		}
 		// Sectors are 45 degrees centred on multiples of 45; angles above 337.5 or up to 22.5 keep
 		// index 0, and indexes run clockwise from 7 to 1 as the angle grows, so fireData needs
 		// eight entries.
-		if (num > 22.5f && num <= 67.5f)
+		if (angle > 22.5f && angle <= 67.5f)
 		{
 			dataIdx = 7;
 		}
-		if (num > 67.5f && num <= 112.5f)
+		if (angle > 67.5f && angle <= 112.5f)
 		{
 			dataIdx = 6;
 		}
-		if (num > 112.5f && num <= 157.5f)
+		if (angle > 112.5f && angle <= 157.5f)
 		{
 			dataIdx = 5;
 		}
-		if (num > 157.5f && num <= 202.5f)
+		if (angle > 157.5f && angle <= 202.5f)
 		{
 			dataIdx = 4;
 		}
-		if (num > 202.5f && num <= 247.5f)
+		if (angle > 202.5f && angle <= 247.5f)
 		{
 			dataIdx = 3;
 		}
-		if (num > 247.5f && num <= 292.5f)
+		if (angle > 247.5f && angle <= 292.5f)
 		{
 			dataIdx = 2;
 		}
-		if (num > 292.5f && num <= 337.5f)
+		if (angle > 292.5f && angle <= 337.5f)
 		{
 			dataIdx = 1;
 		}
 		// The attack spawns attackCreateRadius units out from the avatar toward the source.
-		Vector2 vector2 = (Vector2)NetworkAvatar.transform.position + normalized.normalized * attackCreateRadius;
+		Vector2 attackPosition = (Vector2)NetworkAvatar.transform.position + sourceDirection.normalized * attackCreateRadius;
 		float attackDamage = Charm_Basic.CalculateDamage(this);
-		fireData[dataIdx].CreateAttack(EDamageFromType.None, attackDamage, damageId, true, NetworkAvatar, vector2, vector2 + Vector2.up * 0.1f);
+		fireData[dataIdx].CreateAttack(EDamageFromType.None, attackDamage, damageId, true, NetworkAvatar, attackPosition, attackPosition + Vector2.up * 0.1f);
 	}
 
 	public float GetDamage(UnitAvatar avatar)

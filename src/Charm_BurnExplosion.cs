@@ -64,38 +64,38 @@ public class Charm_BurnExplosion: Charm_Basic, IAttackableCharm
             return;
         }
 
-        bool flag = false;
+        bool hasOwnBurn = false;
         foreach (CharacterDebuff debuff in avatar.Debuffs)
         {
             if (debuff && debuff.CompareID("BURN") && debuff.NetworkAttacker == NetworkAvatar)
             {
-                flag = true;
+                hasOwnBurn = true;
                 break;
             }
         }
 
-        if (!flag)
+        if (!hasOwnBurn)
         {
             return;
         }
 
-        Vector2 vector = avatar.transform.position;
-        // Only the first num entries are from this query; later slots may hold colliders from
+        Vector2 center = avatar.transform.position;
+        // Only the first hitCount entries are from this query; later slots may hold colliders from
         // earlier calls and must not be read.
-        int num = BratavexPhysics2D.OverlapCircle(vector, explodeRadius, allocatedHits, CombatManager.Topdown1FLayerMask);
-        for (int i = 0; i < num; i++)
+        int hitCount = BratavexPhysics2D.OverlapCircle(center, explodeRadius, allocatedHits, CombatManager.Topdown1FLayerMask);
+        for (int i = 0; i < hitCount; i++)
         {
             if (allocatedHits[i])
             {
-                Hitbox component = allocatedHits[i].GetComponent<Hitbox>();
-                if (component)
+                Hitbox hitbox = allocatedHits[i].GetComponent<Hitbox>();
+                if (hitbox)
                 {
-                    CombatBehaviour combatBehaviour = component.GetCombatBehaviour(0);
+                    CombatBehaviour combatBehaviour = hitbox.GetCombatBehaviour(0);
                     if (combatBehaviour)
                     {
                         // Damage is computed again for each hitbox hit.
                         float amount = CalculateDamage(this);
-                        DamageInstance damage = DamageInstance.GetDamage(NetworkAvatar, damageId, vector, NetworkAvatar.GetHostileFactionLayers(), amount, EDamageType.Projectile, EDamageFromType.None, Vector2.zero, 0, 0f);
+                        DamageInstance damage = DamageInstance.GetDamage(NetworkAvatar, damageId, center, NetworkAvatar.GetHostileFactionLayers(), amount, EDamageType.Projectile, EDamageFromType.None, Vector2.zero, 0, 0f);
                         damage.elementalType = EDamageElementalType.Fire;
                         combatBehaviour.ApplyDamage(damage);
                     }
@@ -105,9 +105,9 @@ public class Charm_BurnExplosion: Charm_Basic, IAttackableCharm
 
         // The FX call gets -1 as the player index when the owner is missing or has no
         // PlayerSpawner.
-        if (NetworkAvatar && NetworkAvatar.TryGetComponent<PlayerSpawner>(out var component2))
+        if (NetworkAvatar && NetworkAvatar.TryGetComponent<PlayerSpawner>(out var spawner))
         {
-            CreateBurnExplosionFx(avatar.transform.position, component2.currentPlayerIdx);
+            CreateBurnExplosionFx(avatar.transform.position, spawner.currentPlayerIdx);
         }
         else
         {

@@ -43,19 +43,19 @@ public class Charm_MPMultipleCast : Charm_StatusInstance
 
     public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
     {
-        string text;
+        string thresholdText;
         if (!showAllLevel)
         {
-            text = multipleCastMPThresholdByLevel.SafeRandomAccess(LevelToIdx(level)).ToString();
+            thresholdText = multipleCastMPThresholdByLevel.SafeRandomAccess(LevelToIdx(level)).ToString();
         }
         else
         {
-            text = multipleCastMPThresholdByLevel.SafeRandomAccess(0).ToString() + "→" + multipleCastMPThresholdByLevel.SafeRandomAccess(maxLevel);
+            thresholdText = multipleCastMPThresholdByLevel.SafeRandomAccess(0).ToString() + "→" + multipleCastMPThresholdByLevel.SafeRandomAccess(maxLevel);
         }
-        Loc.KeywordValue[] array = new Loc.KeywordValue[2];
-        array[0] = new Loc.KeywordValue("THRESHOLD", text, Charm_Basic.GetPositiveColor(virtualLevelOffset));
-        array[1] = new Loc.KeywordValue("MULTIPLECAST", multicast.ToString());
-        return array;
+        Loc.KeywordValue[] keywords = new Loc.KeywordValue[2];
+        keywords[0] = new Loc.KeywordValue("THRESHOLD", thresholdText, Charm_Basic.GetPositiveColor(virtualLevelOffset));
+        keywords[1] = new Loc.KeywordValue("MULTIPLECAST", multicast.ToString());
+        return keywords;
     }
 
     protected override void OnEnabledEffect()
@@ -101,8 +101,8 @@ public class Charm_MPMultipleCast : Charm_StatusInstance
         {
             // Moves a fraction of the gap each frame, so the charm eases toward the avatar and
             // slows as it closes in.
-            Vector3 vector = NetworkAvatar.transform.position - base.transform.position;
-            base.transform.position += vector * moveSpeed * Time.deltaTime;
+            Vector3 toAvatar = NetworkAvatar.transform.position - base.transform.position;
+            base.transform.position += toAvatar * moveSpeed * Time.deltaTime;
         }
     }
 

@@ -211,10 +211,10 @@ public class Charm_MiniBallista : Charm_Basic, ICompanionCharm, IAttackableCharm
 		ComboEffectBase comboEffectBase = base.NetworkAvatar.Inventory.FindComboEffect("DARKCLOUD");
 		if (!(comboEffectBase == null) && comboEffectBase.isEnabled)
 		{
-			ComboEffect_DarkCloud obj = comboEffectBase as ComboEffect_DarkCloud;
-			if (obj != null)
+			ComboEffect_DarkCloud darkCloudEffect = comboEffectBase as ComboEffect_DarkCloud;
+			if (darkCloudEffect != null)
 			{
-				obj.AddCloud();
+				darkCloudEffect.AddCloud();
 			}
 		}
 	}
@@ -226,10 +226,10 @@ public class Charm_MiniBallista : Charm_Basic, ICompanionCharm, IAttackableCharm
 
 	public Sprite GetCompanionIcon(int level)
 	{
-		UnitAvatar component = unitPrefab.GetComponent<UnitAvatar>();
-		if ((bool)component)
+		UnitAvatar unitAvatar = unitPrefab.GetComponent<UnitAvatar>();
+		if ((bool)unitAvatar)
 		{
-			return component.MiniFaceChipSprite;
+			return unitAvatar.MiniFaceChipSprite;
 		}
 		return null;
 	}
@@ -247,16 +247,16 @@ public class Charm_MiniBallista : Charm_Basic, ICompanionCharm, IAttackableCharm
 
 	public string GetCompanionParamValue(int level)
 	{
-		UnitAvatar component = unitPrefab.GetComponent<UnitAvatar>();
-		if ((bool)component)
+		UnitAvatar unitAvatar = unitPrefab.GetComponent<UnitAvatar>();
+		if ((bool)unitAvatar)
 		{
-			int num = (int)component.MaxHp;
-			int num2 = component.attack;
-			int num3 = ArrayExtensions.SafeRandomAccess(bulletCountByLevel, LevelToIdx(level));
+			int maxHp = (int)unitAvatar.MaxHp;
+			int attack = unitAvatar.attack;
+			int bulletCount = ArrayExtensions.SafeRandomAccess(bulletCountByLevel, LevelToIdx(level));
 			float time = defaultReviveTimer.time;
 			// Reads the values from the prefab, so the shown HP and attack are base values, not
 			// those of a live unit.
-			return $"{num}\n{num2}\n{num3}\n{time:0.#}";
+			return $"{maxHp}\n{attack}\n{bulletCount}\n{time:0.#}";
 		}
 		return "ERROR";
 	}

@@ -30,10 +30,10 @@ public class Charm_FlameGroundKillCrit : Charm_Basic
 	{
 		// The "+0;-#" format puts a sign on the value, so 5 becomes "+5". The upper end of the
 		// range is shown without a sign.
-		string text = (showAllLevel ? (critLimitByLevel.SafeRandomAccess(0).ToString("+0;-#") + "→" + critLimitByLevel.SafeRandomAccess(maxLevel).ToString()) : critLimitByLevel.SafeRandomAccess(LevelToIdx(level)).ToString("+0;-#"));
+		string limitText = (showAllLevel ? (critLimitByLevel.SafeRandomAccess(0).ToString("+0;-#") + "→" + critLimitByLevel.SafeRandomAccess(maxLevel).ToString()) : critLimitByLevel.SafeRandomAccess(LevelToIdx(level)).ToString("+0;-#"));
 		return new Loc.KeywordValue[1]
 		{
-			new Loc.KeywordValue("LIMIT", text + "%", Charm_Basic.GetPositiveColor(virtualLevelOffset))
+			new Loc.KeywordValue("LIMIT", limitText + "%", Charm_Basic.GetPositiveColor(virtualLevelOffset))
 		};
 	}
 
@@ -82,10 +82,10 @@ public class Charm_FlameGroundKillCrit : Charm_Basic
 			NetworkAvatar.AddCustomStat(ECustomStat.Critical, addedCritical);
 			if (addedCritical > 0)
 			{
-				string text = GetCharmHUDID() + "_Crit";
-				NetworkAvatar.CreateEffectHUD(critHUD_ID, text);
-				NetworkAvatar.SetEffectHUDValue(text, critLimitByLevel.SafeRandomAccess(CurrentLevelToIdx()).ToString());
-				NetworkAvatar.SetEffectHUDFlash(text);
+				string effectHudKey = GetCharmHUDID() + "_Crit";
+				NetworkAvatar.CreateEffectHUD(critHUD_ID, effectHudKey);
+				NetworkAvatar.SetEffectHUDValue(effectHudKey, critLimitByLevel.SafeRandomAccess(CurrentLevelToIdx()).ToString());
+				NetworkAvatar.SetEffectHUDFlash(effectHudKey);
 			}
 		}
 	}

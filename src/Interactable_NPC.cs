@@ -48,13 +48,13 @@ public class Interactable_NPC : Interactable
 	/// </summary>
 	public override bool IsInteractable(GameObject actor)
 	{
-		UnitAvatar component = actor.GetComponent<UnitAvatar>();
-		if (!component)
+		UnitAvatar actorAvatar = actor.GetComponent<UnitAvatar>();
+		if (!actorAvatar)
 		{
 			return false;
 		}
 		// Avatar and AI are read without null checks here, unlike InteractionHighlighted.
-		return !Avatar.IsDead && !string.IsNullOrEmpty(AI.roleName) && !Avatar.IsInBattle && !component.IsInBattle && AI.CanTalk;
+		return !Avatar.IsDead && !string.IsNullOrEmpty(AI.roleName) && !Avatar.IsInBattle && !actorAvatar.IsInBattle && AI.CanTalk;
 	}
 
 	public override void Interactive(GameObject actor)
@@ -64,15 +64,15 @@ public class Interactable_NPC : Interactable
 		// nothing here.
 		if (GameCamera.Instance.Observer.gameObject == actor)
 		{
-			UnitAvatar component = actor.GetComponent<UnitAvatar>();
+			UnitAvatar actorAvatar = actor.GetComponent<UnitAvatar>();
 			if (!Avatar.IsDead)
 			{
-				if (AI.GetRelation(component) != ERelationBehaviour.Friendly)
+				if (AI.GetRelation(actorAvatar) != ERelationBehaviour.Friendly)
 				{
-					// Range with int bounds excludes the max, so num is 0 or 1, one of two refusal
+					// Range with int bounds excludes the max, so refusalIdx is 0 or 1, one of two refusal
 					// lines.
-					int num = Random.Range(0, 2);
-					if (num == 0)
+					int refusalIdx = Random.Range(0, 2);
+					if (refusalIdx == 0)
 					{
 						UIManager.Instance.GetElement<UI_SystemMessage>().Open(Loc._("SystemMessage_Npc_NonFriendly_0"), 3f, false);
 					}
@@ -83,7 +83,7 @@ public class Interactable_NPC : Interactable
 				}
 				else
 				{
-					AI.Talk(component);
+					AI.Talk(actorAvatar);
 				}
 			}
 		}

@@ -61,9 +61,9 @@ public class IronMaiden : NetworkBehaviour, IRandomID
         {
             if (searchOwnerTimer.Update(Time.deltaTime))
             {
-                foreach(var obj in CombatManager.Instance.AllCreatures)
+                foreach(var creature in CombatManager.Instance.AllCreatures)
                 {
-                    if(obj is Unit_VampireBat bat)
+                    if(creature is Unit_VampireBat bat)
                     {
                         if(Vector3.Distance(transform.position, bat.transform.position) < 8f)
                         {
@@ -153,9 +153,9 @@ public class IronMaiden : NetworkBehaviour, IRandomID
         var prefab = Resources.Load<GameObject>("Sephirite/" + sephiritePrefabName);
         if (prefab)
         {
-            var obj = GameObject.Instantiate(prefab, this.transform.position + rewardPosition, Quaternion.identity);
-            obj.GetComponent<Sephirite>().Initialize(this.RandomID + rid);
-            NetworkServer.Spawn(obj, owner.gameObject);
+            var sephirite = GameObject.Instantiate(prefab, this.transform.position + rewardPosition, Quaternion.identity);
+            sephirite.GetComponent<Sephirite>().Initialize(this.RandomID + rid);
+            NetworkServer.Spawn(sephirite, owner.gameObject);
         }
         if (createRewardSoundEvent != null)
         {

@@ -36,12 +36,12 @@ public class WeaponAddon_Reflect : WeaponAddon
 		parent.Networkowner.unitAvatar.OnGuardSucceeded -= HandleGuard;
 	}
 
-	private void HandleGuard(DamageInstance obj, bool isPerfectGuard)
+	private void HandleGuard(DamageInstance guardedDamage, bool isPerfectGuard)
 	{
 		// Only damage whose origin is a UnitAvatar is reflected; other origins are ignored.
-		if (obj.origin)
+		if (guardedDamage.origin)
 		{
-			UnitAvatar player = obj.origin as UnitAvatar;
+			UnitAvatar player = guardedDamage.origin as UnitAvatar;
 			if (player != null)
 			{
 				// With reflectAmpPer at 200, 40 guarded damage reflects 80, or 120 on a perfect
@@ -50,7 +50,7 @@ public class WeaponAddon_Reflect : WeaponAddon
 				if (isPerfectGuard)
 					amp += 1.0f;
 				// The guarding avatar is the source of the reflected hit.
-				player.ApplyDamage(DamageInstance.GetDamage(parent.Networkowner.unitAvatar, "Weapon_Reflect", obj.damagePoint, 0xFFFFFFFF, obj.damage * amp, EDamageType.Slice, EDamageFromType.None, Vector2.zero));
+				player.ApplyDamage(DamageInstance.GetDamage(parent.Networkowner.unitAvatar, "Weapon_Reflect", guardedDamage.damagePoint, 0xFFFFFFFF, guardedDamage.damage * amp, EDamageType.Slice, EDamageFromType.None, Vector2.zero));
 			}
 		}
 	}

@@ -138,10 +138,10 @@ public class TrainingSchoolDoor : MonoBehaviour
 						// more than one spawned player counts as multi.
 						if (floors[listIdx] == trainingSchool.name)
 						{
-							GameObject obj = SingletonObject.Find("SteamManager");
-							if (obj &&
+							GameObject steamManager = SingletonObject.Find("SteamManager");
+							if (steamManager &&
 								HeathenEngineering.SteamworksIntegration.API.App.Initialized &&
-								obj.TryGetComponent<HeathenEngineering.SteamworksIntegration.LobbyManager>(out var lobbyManager) &&
+								steamManager.TryGetComponent<HeathenEngineering.SteamworksIntegration.LobbyManager>(out var lobbyManager) &&
 								lobbyManager.HasLobby)
 							{
 								multi = true;

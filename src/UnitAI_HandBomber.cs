@@ -20,10 +20,10 @@ public class UnitAI_HandBomber : UnitAI_NewBasic
 	protected override void OnAIUpdate_FoundEnemy()
 	{
 		base.OnAIUpdate_FoundEnemy();
-		float num = (float)(100 + Avatar.GetBonusAttackSpeed())/100f;
-		tryAttackTimer.AddTimer(Time.deltaTime * num);
-		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
-		float magnitude = vector.magnitude;
+		float attackSpeedRate = (float)(100 + Avatar.GetBonusAttackSpeed())/100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * attackSpeedRate);
+		Vector2 toTarget = CurrentTarget.transform.position - base.transform.position;
+		float magnitude = toTarget.magnitude;
 		// Backs off under 1 until 5.5, closes in over 6 until 4, so it settles between 4 and 6.
 		if (currentMovementType == EApproachMovementType.None)
 		{
@@ -62,24 +62,24 @@ public class UnitAI_HandBomber : UnitAI_NewBasic
 			Avatar.Stop();
 			return;
 		case EApproachMovementType.Farther:
-			Avatar.Move(-vector);
+			Avatar.Move(-toTarget);
 			return;
 		case EApproachMovementType.Closer:
 			if (IsPathAvailable)
 			{
-				Vector2 vector2 = CurrentPathNode - transform.position;
-				if (vector2.magnitude < 0.5f)
+				Vector2 toPathNode = CurrentPathNode - transform.position;
+				if (toPathNode.magnitude < 0.5f)
 				{
 					MoveNextPathNode();
 					return;
 				}
 
-				Avatar.Move(vector2);
+				Avatar.Move(toPathNode);
 				return;
 
 			}
 
-			Avatar.Move(vector);
+			Avatar.Move(toTarget);
 			return;
 		}
 	}

@@ -48,18 +48,18 @@ public class WeaponAddonCrossbow_FinalComboDecreaseCooldown : WeaponAddon
             return;
         }
 
-        foreach (var obj in parent.Networkowner.unitAvatar.Inventory.charms.Values)
+        foreach (var charm in parent.Networkowner.unitAvatar.Inventory.charms.Values)
         {
             // Magic charms are checked first, so a charm matching both types takes only the magic
             // path.
-            if (obj is Charm_Magic magicCharm)
+            if (charm is Charm_Magic magicCharm)
             {
                 float targetDecrease = magicCharm.CooldownRatio;
 
                 // With the default 0.25, a charm whose ratio is 0.8 gets a 0.2 bonus.
                 magicCharm.AddCooldownBonus(targetDecrease * lastAttackDecreaseCooldownRatio);
             }
-            else if (obj is IActiveCasting activeCast)
+            else if (charm is IActiveCasting activeCast)
             {
                 float targetDecrease = activeCast.GetCooldownRatio();
                 

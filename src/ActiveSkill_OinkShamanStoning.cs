@@ -81,8 +81,8 @@ public class ActiveSkill_OinkShamanStoning : ActiveSkill
 		{
 			// Every 10 mana of cost adds one MAGICMP percent; e.g. cost 30 and MAGICMP 5 adds 15%
 			// of the damage.
-			float num = (float)base.Cost / 10f;
-			float bonus = damage * (num * (NetworkCaster.GetCustomStatUnsafe("MAGICMP") * 0.01f));
+			float costInTens = (float)base.Cost / 10f;
+			float bonus = damage * (costInTens * (NetworkCaster.GetCustomStatUnsafe("MAGICMP") * 0.01f));
 			damage += bonus;
 		}
 

@@ -181,10 +181,10 @@ public class Charm_IceSword : Charm_StatusInstance, IAttackableCharm
     {
         // Slot spacing is 360 / slot count; with 6 slots each sword sits 60 degrees apart, offset
         // from the synced angle.
-        var angle = this.angleClientSide * 360f / 65535; float angle1 = 360f / iceSwords.Count;
+        var angle = this.angleClientSide * 360f / 65535; float angleStep = 360f / iceSwords.Count;
         if (isServer) this.angle = angle;
 
-        var swordAngle = angle + (angle1 * index);
+        var swordAngle = angle + (angleStep * index);
         var sword = Instantiate(iceSwordPrefab);
         sword.transform.position = NetworkAvatar.transform.position + (BratavexUtility.GetVector3FromAngle(swordAngle) * swordPositionRadius);
         var frostRelicFlame = this.NetworkAvatar.GetCustomStatUnsafe("FROSTRELICFLAME") > 0;
@@ -251,7 +251,7 @@ public class Charm_IceSword : Charm_StatusInstance, IAttackableCharm
 
             if (isServer) this.angle = angle;
 
-            float angle1 = 360f / swordCount;
+            float angleStep = 360f / swordCount;
 
             // Positions are rebuilt each frame from the synced angle, not stored per sword.
             foreach (var pair in iceSwords)
@@ -260,7 +260,7 @@ public class Charm_IceSword : Charm_StatusInstance, IAttackableCharm
 
                 var sword = pair.Value;
                 var swordIndex = pair.Key;
-                var swordAngle = angle + (angle1 * swordIndex);
+                var swordAngle = angle + (angleStep * swordIndex);
                 sword.transform.position = NetworkAvatar.transform.position + new Vector3(0, iceSwordOffset) + (BratavexUtility.GetVector3FromAngle(swordAngle) * swordPositionRadius);
                 sword.SetFireSword(this.NetworkAvatar.GetCustomStatUnsafe("FROSTRELICFLAME") > 0);
             }

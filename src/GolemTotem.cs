@@ -87,12 +87,12 @@ public class GolemTotem : BreakableProp
                 {
                     // Ring spacing: with 8 bullets each is 45 degrees apart, and each later ring
                     // is turned by half a step, so ring 1 starts at 22.5 degrees.
-                    var num = 360f / bulletCount;
+                    var angleStep = 360f / bulletCount;
                     for (var i = 0; i < bulletCount; i++)
                     {
-                        var vector3FromAngle = BratavexUtility.GetVector3FromAngle(num * i + num * 0.5f * bulletFireCounter);
+                        var fireDirection = BratavexUtility.GetVector3FromAngle(angleStep * i + angleStep * 0.5f * bulletFireCounter);
                         var projectile = Bullet.Pool.Spawn(bulletPrefab, transform.position, false, EDamageFromType.DirectAttack, null, damage, 0, 0f, owner,
-                            owner.GetHostileFactionLayers(EDamageFromType.DirectAttack), fireHeight, transform.position, transform.position + vector3FromAngle, null, null, 0f);
+                            owner.GetHostileFactionLayers(EDamageFromType.DirectAttack), fireHeight, transform.position, transform.position + fireDirection, null, null, 0f);
                         // Keeps the totem's own bullets from hitting the totem they spawn on.
                         projectile.ignored.Add(this);
                     }

@@ -216,7 +216,7 @@ public class Unit_LizardAxeman : UnitAvatar
             {
                 // The spawned swing is kept so EndFireAnimation can remove it if the animation
                 // ends early.
-                attackFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, originPos, originPos + attackDir, 0f, (_, obj) => { currentSwing = obj; }, null, 1f, OnAttack);
+                attackFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, originPos, originPos + attackDir, 0f, (_, swing) => { currentSwing = swing; }, null, 1f, OnAttack);
             }
         }
     }

@@ -171,8 +171,8 @@ public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
 		}
 		// The shared static buffer holds 10 results, so any overlaps beyond that in one check are
 		// not returned.
-		int num = attackingCollider.Overlap(contactFilter, cachedColliders);
-		for (int i = 0; i < num; i++)
+		int overlapCount = attackingCollider.Overlap(contactFilter, cachedColliders);
+		for (int i = 0; i < overlapCount; i++)
 		{
 			// The owner's own collider is skipped so the projectile never hits the unit that cast
 			// it.
@@ -190,11 +190,11 @@ public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
 			return false;
 		}
 		bool result = false;
-		Vector2 normalized = moveDirection.normalized;
-		Hitbox component = hit.GetComponent<Hitbox>();
-		if ((bool)component)
+		Vector2 hitDirection = moveDirection.normalized;
+		Hitbox hitbox = hit.GetComponent<Hitbox>();
+		if ((bool)hitbox)
 		{
-			CombatBehaviour combatBehaviour = component.GetCombatBehaviour();
+			CombatBehaviour combatBehaviour = hitbox.GetCombatBehaviour();
 			// With a shared list a target is hit once across every projectile that shares it, and
 			// it is added even when the damage then misses. With no list the same target can be
 			// hit on every check.
@@ -202,10 +202,10 @@ public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
 			{
 				sharedTarget?.Add(combatBehaviour);
 				EDamageType dType = EDamageType.Projectile;
-				float num = damage;
+				float damageAmount = damage;
 				int staggeringLevel = this.staggeringLevel;
-				float num2 = externalForcePower;
-				DamageInstance damageInstance = DamageInstance.GetDamage(owner, damageId, combatBehaviour.transform.position, targetTeam, num, dType, fromType, normalized, staggeringLevel, num2);
+				float forcePower = externalForcePower;
+				DamageInstance damageInstance = DamageInstance.GetDamage(owner, damageId, combatBehaviour.transform.position, targetTeam, damageAmount, dType, fromType, hitDirection, staggeringLevel, forcePower);
 				// Adds to whatever ignoreDefense GetDamage already set instead of overwriting it.
 				damageInstance.ignoreDefense += ignoreDefense;
 				damageInstance.elementalType = elementalType;
@@ -288,9 +288,9 @@ public class SpecialProjectile_SamuraiDemonStinger : ProjectileBase
 		this.rangeBonus = rangeBonus;
 		this.elementalType = elementalType;
 		base.transform.position = motionDataBegin;
-		Vector2 vector = motionDataEnd - motionDataBegin;
-		moveDirection = BratavexUtility.GetVector2FromAngle(BratavexUtility.GetAngle(vector) + startMoveAngle);
-		targetMoveDirection = BratavexUtility.GetVector2FromAngle(BratavexUtility.GetAngle(vector) + endMoveAngle);
+		Vector2 motionDelta = motionDataEnd - motionDataBegin;
+		moveDirection = BratavexUtility.GetVector2FromAngle(BratavexUtility.GetAngle(motionDelta) + startMoveAngle);
+		targetMoveDirection = BratavexUtility.GetVector2FromAngle(BratavexUtility.GetAngle(motionDelta) + endMoveAngle);
 	}
 
 	public override void OnSpawn()

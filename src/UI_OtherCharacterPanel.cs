@@ -148,46 +148,43 @@ public class UI_OtherCharacterPanel : UIBase, IUIPlayerSettable
 			potionIcons[b].OnSelected += OnItemSelected;
 		}
 		UpdateInventorySize(otherCharacter.Inventory.Width, otherCharacter.Inventory.Height, otherCharacter.Inventory.numberOfPotionStorage);
-		WeaponControllerSimple component = ((Component)otherCharacter).GetComponent<WeaponControllerSimple>();
-		if ((bool)(UnityEngine.Object)component)
+		WeaponControllerSimple weaponController = ((Component)otherCharacter).GetComponent<WeaponControllerSimple>();
+		if ((bool)(UnityEngine.Object)weaponController)
 		{
-			weaponIcon.SetWeapon(component.currentWeapon);
+			weaponIcon.SetWeapon(weaponController.currentWeapon);
 		}
-		AvatarStatsHooker component2 = ((Component)otherCharacter).GetComponent<AvatarStatsHooker>();
-		LevelController component3 = ((Component)otherCharacter).GetComponent<LevelController>();
-		UI_StatusTooltipOpener[] array = statElements;
-		foreach (UI_StatusTooltipOpener uI_StatusTooltipOpener in array)
+		AvatarStatsHooker statsHooker = ((Component)otherCharacter).GetComponent<AvatarStatsHooker>();
+		LevelController levelController = ((Component)otherCharacter).GetComponent<LevelController>();
+		foreach (UI_StatusTooltipOpener statElement in statElements)
 		{
-			uI_StatusTooltipOpener.SetAvatar(component2);
+			statElement.SetAvatar(statsHooker);
 		}
-		((TMP_Text)levelText).text = $"LV {component3.currentLevel}";
+		((TMP_Text)levelText).text = $"LV {levelController.currentLevel}";
 		((TMP_Text)characterNameText).text = otherCharacter.Name;
-		UI_StatsCategory[] array2 = categories;
-		foreach (UI_StatsCategory uI_StatsCategory in array2)
+		foreach (UI_StatsCategory category in categories)
 		{
 			// Categories the stats component does not have are hidden.
-			if (component2.HasCategory(uI_StatsCategory.categoryName))
+			if (statsHooker.HasCategory(category.categoryName))
 			{
-				((Component)uI_StatsCategory).gameObject.SetActive(true);
-				uI_StatsCategory.UpdateStats(component2);
+				((Component)category).gameObject.SetActive(true);
+				category.UpdateStats(statsHooker);
 			}
 			else
 			{
-				((Component)uI_StatsCategory).gameObject.SetActive(false);
+				((Component)category).gameObject.SetActive(false);
 			}
 		}
-		UI_StatsWeaponCategory[] array3 = weaponCategories;
-		foreach (UI_StatsWeaponCategory uI_StatsWeaponCategory in array3)
+		foreach (UI_StatsWeaponCategory weaponCategory in weaponCategories)
 		{
 			// Only the category for the current weapon type is shown.
-			if ((bool)(UnityEngine.Object)component && (bool)(UnityEngine.Object)component.currentWeapon && component.currentWeapon.weaponType == uI_StatsWeaponCategory.relatedWeapon)
+			if ((bool)(UnityEngine.Object)weaponController && (bool)(UnityEngine.Object)weaponController.currentWeapon && weaponController.currentWeapon.weaponType == weaponCategory.relatedWeapon)
 			{
-				((Component)uI_StatsWeaponCategory).gameObject.SetActive(true);
-				uI_StatsWeaponCategory.UpdateStats(component2, component);
+				((Component)weaponCategory).gameObject.SetActive(true);
+				weaponCategory.UpdateStats(statsHooker, weaponController);
 			}
 			else
 			{
-				((Component)uI_StatsWeaponCategory).gameObject.SetActive(false);
+				((Component)weaponCategory).gameObject.SetActive(false);
 			}
 		}
 		statTab.SelectTab(0, out var tabObject);
@@ -197,23 +194,23 @@ public class UI_OtherCharacterPanel : UIBase, IUIPlayerSettable
 			UnityEngine.Object.Destroy(((Component)generatedMiracleButton).gameObject);
 		}
 		generatedMiracleButtons.Clear();
-		MiracleController component4 = ((Component)otherCharacter).GetComponent<MiracleController>();
-		if ((bool)(UnityEngine.Object)component4)
+		MiracleController miracleController = ((Component)otherCharacter).GetComponent<MiracleController>();
+		if ((bool)(UnityEngine.Object)miracleController)
 		{
-			foreach (Miracle miracle in component4.miracles)
+			foreach (Miracle miracle in miracleController.miracles)
 			{
 				if ((bool)(UnityEngine.Object)miracle)
 				{
-					UI_MiracleButton uI_MiracleButton = UnityEngine.Object.Instantiate(miracleButtonPrefab, miracleContentsZone);
-					uI_MiracleButton.Initialize(miracle);
-					generatedMiracleButtons.Add(uI_MiracleButton);
+					UI_MiracleButton miracleButton = UnityEngine.Object.Instantiate(miracleButtonPrefab, miracleContentsZone);
+					miracleButton.Initialize(miracle);
+					generatedMiracleButtons.Add(miracleButton);
 				}
 			}
 		}
 		if ((bool)(UnityEngine.Object)eaButton)
 		{
-			PlayerSpawner component5 = ((Component)otherCharacter).GetComponent<PlayerSpawner>();
-			eaButton.SetActive((bool)(UnityEngine.Object)component5 && component5.isEAPlayer);
+			PlayerSpawner spawner = ((Component)otherCharacter).GetComponent<PlayerSpawner>();
+			eaButton.SetActive((bool)(UnityEngine.Object)spawner && spawner.isEAPlayer);
 		}
 		if ((bool)(UnityEngine.Object)gameObject)
 		{
@@ -246,12 +243,12 @@ public class UI_OtherCharacterPanel : UIBase, IUIPlayerSettable
 
 	private void ClearInventoryIcons()
 	{
-		foreach (UI_NewInventoryIcon value in inventoryIcons.Values)
+		foreach (UI_NewInventoryIcon icon in inventoryIcons.Values)
 		{
-			if ((bool)(UnityEngine.Object)value)
+			if ((bool)(UnityEngine.Object)icon)
 			{
-				value.OnSelected -= OnItemSelected;
-				UnityEngine.Object.Destroy(((Component)value).gameObject);
+				icon.OnSelected -= OnItemSelected;
+				UnityEngine.Object.Destroy(((Component)icon).gameObject);
 			}
 		}
 		inventoryIcons.Clear();
@@ -263,8 +260,8 @@ public class UI_OtherCharacterPanel : UIBase, IUIPlayerSettable
 	/// </summary>
 	private void UpdateInventorySize(int inventoryWidth, int inventoryHeight, int potionStorage)
 	{
-		float num;
-		float num2;
+		float zoneWidth;
+		float zoneHeight;
 		for (int i = 0; i < potionIcons.Length; i++)
 		{
 			((Component)potionIcons[i]).gameObject.SetActive(false);
@@ -275,9 +272,9 @@ public class UI_OtherCharacterPanel : UIBase, IUIPlayerSettable
 		}
 		((Component)potionZone).gameObject.SetActive(potionStorage > 0);
 		// With width 5 the zone is 21+21+5*38+2*4 = 240 wide.
-		num = paddingBottomLeft.x + paddingTopRight.x + (float)inventoryWidth * cellSize.x + spacing.x * (float)(inventoryWidth - 1);
-		num2 = paddingBottomLeft.y + paddingTopRight.y + (float)inventoryHeight * cellSize.y + spacing.y * (float)(inventoryHeight - 1);
-		inventoryZone.sizeDelta = new Vector2(num, num2);
+		zoneWidth = paddingBottomLeft.x + paddingTopRight.x + (float)inventoryWidth * cellSize.x + spacing.x * (float)(inventoryWidth - 1);
+		zoneHeight = paddingBottomLeft.y + paddingTopRight.y + (float)inventoryHeight * cellSize.y + spacing.y * (float)(inventoryHeight - 1);
+		inventoryZone.sizeDelta = new Vector2(zoneWidth, zoneHeight);
 		if (potionStorage > 0)
 		{
 			// Moves the grid down to make room for the potion row.
@@ -294,9 +291,9 @@ public class UI_OtherCharacterPanel : UIBase, IUIPlayerSettable
 		// Rows below 100 are grid cells and the rest are potion slots indexed by x.
 		if (pos.y < 100)
 		{
-			if (inventoryIcons.TryGetValue(pos, out var value))
+			if (inventoryIcons.TryGetValue(pos, out var icon))
 			{
-				value.UpdateIcon();
+				icon.UpdateIcon();
 			}
 		}
 		else
@@ -309,14 +306,14 @@ public class UI_OtherCharacterPanel : UIBase, IUIPlayerSettable
 	{
 		// The current value is read from the dictionary rather than the event argument. Missing
 		// keys mean level 0.
-		int num = 0;
-		if (otherCharacter.Inventory.levelMatrix.TryGetValue(key, out var value))
+		int level = 0;
+		if (otherCharacter.Inventory.levelMatrix.TryGetValue(key, out var storedLevel))
 		{
-			num = value;
+			level = storedLevel;
 		}
-		if (inventoryIcons.TryGetValue(key, out var value2))
+		if (inventoryIcons.TryGetValue(key, out var icon))
 		{
-			value2.SetLevel(num);
+			icon.SetLevel(level);
 		}
 	}
 

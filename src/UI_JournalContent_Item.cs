@@ -201,14 +201,14 @@ public class UI_JournalContent_Item : MonoBehaviour
 		this.playerSpawner = playerSpawner;
 		currentCategory = EItemCategory.Charm;
 		// One button per EItemRarity value; any rarity outside the switch is drawn in white.
-		foreach (EItemRarity value5 in Enum.GetValues(typeof(EItemRarity)))
+		foreach (EItemRarity rarity in Enum.GetValues(typeof(EItemRarity)))
 		{
-			UI_JournalPanel_SearchOptionButton uI_JournalPanel_SearchOptionButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
-			string showText = ItemDatabase.GetItemRarityName(value5).ToString();
-			string data = value5.ToString();
+			UI_JournalPanel_SearchOptionButton rarityButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
+			string showText = ItemDatabase.GetItemRarityName(rarity).ToString();
+			string data = rarity.ToString();
 			Action<UI_JournalPanel_SearchOptionButton> action = SelectRarity;
 			Color color;
-			switch (value5)
+			switch (rarity)
 			{
 			case EItemRarity.Common:
 				color = commonRarityColor;
@@ -229,11 +229,11 @@ public class UI_JournalContent_Item : MonoBehaviour
 				color = Color.white;
 				break;
 			}
-			uI_JournalPanel_SearchOptionButton.Initialize(showText, data, action, color);
-			rarityOptionButtons.Add(uI_JournalPanel_SearchOptionButton);
-			if (value5 == EItemRarity.Eternal)
+			rarityButton.Initialize(showText, data, action, color);
+			rarityOptionButtons.Add(rarityButton);
+			if (rarity == EItemRarity.Eternal)
 			{
-				eternalRarityButton = uI_JournalPanel_SearchOptionButton;
+				eternalRarityButton = rarityButton;
 			}
 		}
 		// Moves the sector line after the rarity buttons, so the dual and favorite buttons and the
@@ -254,9 +254,9 @@ public class UI_JournalContent_Item : MonoBehaviour
 		// Runs before the tag buttons exist, so the first tag visibility pass only covers buttons
 		// made so far; later tab changes cover them all.
 		SetActiveInnerTab(EItemCategory.Charm);
-		UI_JournalPanel_SearchOptionButton uI_JournalPanel_SearchOptionButton2 = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
-		uI_JournalPanel_SearchOptionButton2.Initialize(noneTagText.ToString(), "NONE", SelectTag, tagButtonDefaultColor);
-		tagOptionButtons.Add(uI_JournalPanel_SearchOptionButton2);
+		UI_JournalPanel_SearchOptionButton noneTagButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
+		noneTagButton.Initialize(noneTagText.ToString(), "NONE", SelectTag, tagButtonDefaultColor);
+		tagOptionButtons.Add(noneTagButton);
 		foreach (int item in ItemDatabase.GetAllItemID())
 		{
 			ItemEntity itemEntity = ItemDatabase.FindItemById(item);
@@ -272,35 +272,35 @@ public class UI_JournalContent_Item : MonoBehaviour
 				{
 					availableCategories.Add(category);
 					ItemCategoryEntity itemCategory = ItemDatabase.FindItemCategory(category);
-					UI_JournalPanel_SearchOptionButton uI_JournalPanel_SearchOptionButton3 = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
-					uI_JournalPanel_SearchOptionButton3.Initialize(itemCategory.categoryName.ToString(), category, SelectTag, tagButtonDefaultColor, itemCategory.categoryIcon);
-					tagOptionButtons.Add(uI_JournalPanel_SearchOptionButton3);
+					UI_JournalPanel_SearchOptionButton categoryTagButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
+					categoryTagButton.Initialize(itemCategory.categoryName.ToString(), category, SelectTag, tagButtonDefaultColor, itemCategory.categoryIcon);
+					tagOptionButtons.Add(categoryTagButton);
 				}
 			}
 		}
 		foreach (UI_JournalPanel_SearchOptionButton rarityOptionButton in rarityOptionButtons)
 		{
-			if (rarityOptionButton.TryGetComponent<UI_BratavexButton>(out var component))
+			if (rarityOptionButton.TryGetComponent<UI_BratavexButton>(out var rarityBratavexButton))
 			{
-				component.SetForceNavUp(charmTab, true);
+				rarityBratavexButton.SetForceNavUp(charmTab, true);
 			}
 		}
 		// Set effect entries are built once per tag that was found and are shown only on the Combo
 		// tab.
 		foreach (string availableCategory in availableCategories)
 		{
-			UI_JournalSetEffectIcon uI_JournalSetEffectIcon = UnityEngine.Object.Instantiate(setEffectElementPrefab, contentsContainer_Combo);
-			uI_JournalSetEffectIcon.Initialize(availableCategory);
-			uI_JournalSetEffectIcon.tooltipPosition = tooltipAnchor;
-			setEffectElements.Add(uI_JournalSetEffectIcon);
+			UI_JournalSetEffectIcon setEffectIcon = UnityEngine.Object.Instantiate(setEffectElementPrefab, contentsContainer_Combo);
+			setEffectIcon.Initialize(availableCategory);
+			setEffectIcon.tooltipPosition = tooltipAnchor;
+			setEffectElements.Add(setEffectIcon);
 		}
-		if ((bool)dualCharmButton && dualCharmButton.TryGetComponent<UI_BratavexButton>(out var component2))
+		if ((bool)dualCharmButton && dualCharmButton.TryGetComponent<UI_BratavexButton>(out var dualCharmBratavexButton))
 		{
-			component2.SetForceNavUp(charmTab, true);
+			dualCharmBratavexButton.SetForceNavUp(charmTab, true);
 		}
-		if ((bool)favoriteButton && favoriteButton.TryGetComponent<UI_BratavexButton>(out var component3))
+		if ((bool)favoriteButton && favoriteButton.TryGetComponent<UI_BratavexButton>(out var favoriteBratavexButton))
 		{
-			component3.SetForceNavUp(charmTab, true);
+			favoriteBratavexButton.SetForceNavUp(charmTab, true);
 		}
 	}
 
@@ -383,20 +383,20 @@ public class UI_JournalContent_Item : MonoBehaviour
 			{
 				continue;
 			}
-			bool flag = false;
+			bool matchesTab = false;
 			switch (category)
 			{
 			case EItemCategory.Charm:
-				flag = itemEntity.type == EItemType.Charm;
+				matchesTab = itemEntity.type == EItemType.Charm;
 				break;
 			case EItemCategory.StoneTablet:
-				flag = itemEntity.type == EItemType.StoneTablet;
+				matchesTab = itemEntity.type == EItemType.StoneTablet;
 				break;
 			case EItemCategory.Misc:
-				flag = itemEntity.type == EItemType.Potion;
+				matchesTab = itemEntity.type == EItemType.Potion;
 				break;
 			}
-			if (!flag || itemEntity.activeType == EItemActiveType.Hidden || (itemEntity.activeType == EItemActiveType.TestOnly && (!ScreenFader.Instance || !ScreenFader.Instance.IsTestMode)))
+			if (!matchesTab || itemEntity.activeType == EItemActiveType.Hidden || (itemEntity.activeType == EItemActiveType.TestOnly && (!ScreenFader.Instance || !ScreenFader.Instance.IsTestMode)))
 			{
 				continue;
 			}
@@ -436,55 +436,55 @@ public class UI_JournalContent_Item : MonoBehaviour
 			{
 				original = iconPrefab_Ect;
 			}
-			UI_ItemIcon uI_ItemIcon = UnityEngine.Object.Instantiate(original, contentsContainer);
-			uI_ItemIcon.showCategory = false;
+			UI_ItemIcon itemIcon = UnityEngine.Object.Instantiate(original, contentsContainer);
+			itemIcon.showCategory = false;
 			// Favorites can be toggled only for charms and only when the journal was not opened in
 			// a dungeon; other icons get no click callback.
 			if (parentPanel.openedInDungeon || itemEntity.type != EItemType.Charm)
 			{
-				uI_ItemIcon.showFavorGuide = false;
+				itemIcon.showFavorGuide = false;
 			}
 			// A display-only item entry; the -1 and 1 arguments belong to ItemMetadata and are not
 			// explained here.
 			ItemMetadata data = new ItemMetadata(-1, allItemID, 1);
 			if (!parentPanel.openedInDungeon && itemEntity.type == EItemType.Charm)
 			{
-				uI_ItemIcon.SetItem(data, SetFavorite);
+				itemIcon.SetItem(data, SetFavorite);
 			}
 			else
 			{
-				uI_ItemIcon.SetItem(data, null);
+				itemIcon.SetItem(data, null);
 			}
 			// Undiscovered items show the unknown sprite and skip the favorite mark.
 			if (!IsItemDiscovered(allItemID))
 			{
-				uI_ItemIcon.SetItemToUnkown(unknownItemSprite);
+				itemIcon.SetItemToUnkown(unknownItemSprite);
 			}
 			else
 			{
-				uI_ItemIcon.SetFavorite(IsItemFavorite(allItemID));
+				itemIcon.SetFavorite(IsItemFavorite(allItemID));
 			}
-			uI_ItemIcon.tooltipPosition = tooltipAnchor;
-			iconBratavexButtonPairs.Add(uI_ItemIcon, uI_ItemIcon.GetComponent<UI_BratavexButton>());
-			icons.Add(uI_ItemIcon);
+			itemIcon.tooltipPosition = tooltipAnchor;
+			iconBratavexButtonPairs.Add(itemIcon, itemIcon.GetComponent<UI_BratavexButton>());
+			icons.Add(itemIcon);
 		}
 		// Icons form a 10-column grid in list order. Example with 23 icons: rows 0..2, the last
 		// row holds indices 20..22; index 5 goes down to 15, index 15 goes down to min(25, 22) =
 		// 22, so a short last row still receives down navigation.
 		for (int i = 0; i < icons.Count; i++)
 		{
-			int num = i / 10;
-			int num2 = i % 10;
+			int row = i / 10;
+			int column = i % 10;
 			// The final false argument differs from the true passed when linking the search
 			// buttons to charmTab; its meaning lives in UI_BratavexButton.
-			iconBratavexButtonPairs[icons[i]].SetForceNavUp((num > 0) ? iconBratavexButtonPairs[icons[i - 10]] : null, false);
+			iconBratavexButtonPairs[icons[i]].SetForceNavUp((row > 0) ? iconBratavexButtonPairs[icons[i - 10]] : null, false);
 			// Down is linked only while the icon is above the last row, (Count - 1) / 10; with 23
 			// icons that is row 2, so rows 0 and 1 link down and row 2 does not.
-			iconBratavexButtonPairs[icons[i]].SetForceNavDown((num < (icons.Count - 1) / 10) ? iconBratavexButtonPairs[icons[Mathf.Min(i + 10, icons.Count - 1)]] : null, false);
-			iconBratavexButtonPairs[icons[i]].SetForceNavLeft((num2 > 0) ? iconBratavexButtonPairs[icons[i - 1]] : null, false);
+			iconBratavexButtonPairs[icons[i]].SetForceNavDown((row < (icons.Count - 1) / 10) ? iconBratavexButtonPairs[icons[Mathf.Min(i + 10, icons.Count - 1)]] : null, false);
+			iconBratavexButtonPairs[icons[i]].SetForceNavLeft((column > 0) ? iconBratavexButtonPairs[icons[i - 1]] : null, false);
 			// Right stops at column 9 and at the final icon, so navigation never wraps onto the
 			// next row or past the end.
-			iconBratavexButtonPairs[icons[i]].SetForceNavRight((num2 < 9 && i + 1 < icons.Count) ? iconBratavexButtonPairs[icons[i + 1]] : null, false);
+			iconBratavexButtonPairs[icons[i]].SetForceNavRight((column < 9 && i + 1 < icons.Count) ? iconBratavexButtonPairs[icons[i + 1]] : null, false);
 		}
 		if (icons.Count > 0)
 		{
@@ -521,11 +521,11 @@ public class UI_JournalContent_Item : MonoBehaviour
 		ItemEntity itemEntity = ItemDatabase.FindItemById(entityID);
 		if ((bool)itemEntity && itemEntity.type == EItemType.Charm)
 		{
-			bool flag = IsItemFavorite(entityID);
+			bool wasFavorite = IsItemFavorite(entityID);
 			// The favorite flag is stored in the save under Item_Favorite_{id}, and isChanged
 			// marks the panel as needing a save.
-			SaveManager.Current.SetBool($"Item_Favorite_{entityID}", !flag);
-			icon.SetFavorite(!flag, fromClick: true);
+			SaveManager.Current.SetBool($"Item_Favorite_{entityID}", !wasFavorite);
+			icon.SetFavorite(!wasFavorite, fromClick: true);
 			parentPanel.isChanged = true;
 		}
 	}
@@ -634,10 +634,10 @@ public class UI_JournalContent_Item : MonoBehaviour
 			comboTabActiveImage.SetActive(value: true);
 			break;
 		}
-		bool flag = category == EItemCategory.StoneTablet;
+		bool isStoneTablet = category == EItemCategory.StoneTablet;
 		foreach (UI_JournalPanel_SearchOptionButton rarityOptionButton in rarityOptionButtons)
 		{
-			rarityOptionButton.gameObject.SetActive(isRarityOption && (rarityOptionButton != eternalRarityButton || flag));
+			rarityOptionButton.gameObject.SetActive(isRarityOption && (rarityOptionButton != eternalRarityButton || isStoneTablet));
 		}
 		foreach (UI_JournalPanel_SearchOptionButton tagOptionButton in tagOptionButtons)
 		{
@@ -645,7 +645,7 @@ public class UI_JournalContent_Item : MonoBehaviour
 		}
 		// Leaving the stone tablet tab while Eternal is selected would filter on a rarity that no
 		// other tab lists, so the selection is dropped before RefreshItems runs below.
-		if (!flag && selectedRarityButton == eternalRarityButton && (bool)selectedRarityButton)
+		if (!isStoneTablet && selectedRarityButton == eternalRarityButton && (bool)selectedRarityButton)
 		{
 			selectedRarityButton.SetSelected(value: false);
 			selectedRarityButton = null;

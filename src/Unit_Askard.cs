@@ -2167,16 +2167,16 @@ public class Unit_Askard : UnitAvatar
     [ClientRpc]
     public void RpcCreateLaserWarning(int idx)
     {
-        var obj = Instantiate(laserWarningPrefab, GameCamera.Instance.Observer.transform.position, Quaternion.identity);
-        obj.Initialize(GameCamera.Instance.Observer.transform, idx);
+        var laserWarning = Instantiate(laserWarningPrefab, GameCamera.Instance.Observer.transform.position, Quaternion.identity);
+        laserWarning.Initialize(GameCamera.Instance.Observer.transform, idx);
 
         if(laserWarnings.ContainsKey(idx))
         {
-            laserWarnings[idx].Add(obj);
+            laserWarnings[idx].Add(laserWarning);
         }
         else
         {
-            laserWarnings.Add(idx, new List<AskardLaserWarning>() { obj });
+            laserWarnings.Add(idx, new List<AskardLaserWarning>() { laserWarning });
         }
     }
 

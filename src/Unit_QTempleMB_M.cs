@@ -336,7 +336,7 @@ public class Unit_QTempleMB_M : UnitAvatar
 
     public override List<FSMTransitionMetadata> SetAnimationTransition()
     {
-        var list = new List<FSMTransitionMetadata>()
+        var transitions = new List<FSMTransitionMetadata>()
         {
             new FSMTransitionMetadata("IDLE", "MOVE", new FSMTransitionCriteria(() => IsAvailableMoveByInput), false),
             new FSMTransitionMetadata("MOVE", "IDLE", new FSMTransitionCriteria(() => !IsAvailableMoveByInput), false),
@@ -360,7 +360,7 @@ public class Unit_QTempleMB_M : UnitAvatar
             new FSMTransitionMetadata("TORNADO_END", "IDLE", new FSMTransitionCriteria(() => true), true),
         };
 
-        return list;
+        return transitions;
     }
 
     /// <summary>

@@ -232,12 +232,12 @@ public class WeaponSimple_Crossbow : WeaponSimple
             }
             // The cost reduction stat is a percentage of the cost; the result is floored at 0 and
             // may be fractional.
-            float cost2 = cost - cost * Networkowner.unitAvatar.GetCustomStatUnsafe("SPECIALATTACKCOSTREDUCTION") / 100f;
-            if (cost2 < 0f)
+            float reducedCost = cost - cost * Networkowner.unitAvatar.GetCustomStatUnsafe("SPECIALATTACKCOSTREDUCTION") / 100f;
+            if (reducedCost < 0f)
             {
-                cost2 = 0f;
+                reducedCost = 0f;
             }
-            return cost2;
+            return reducedCost;
         }
     }
 
@@ -301,7 +301,7 @@ public class WeaponSimple_Crossbow : WeaponSimple
     {
         if ((bool)crossbowAnimator)
         {
-            List<FSMTransitionMetadata> list = new List<FSMTransitionMetadata>
+            List<FSMTransitionMetadata> crossbowTransitions = new List<FSMTransitionMetadata>
             {
                 new FSMTransitionMetadata("IDLE", "FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)),
                 new FSMTransitionMetadata("FIRE", "FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)),
@@ -309,41 +309,41 @@ public class WeaponSimple_Crossbow : WeaponSimple
             };
             if (hasReloadingAnimation)
             {
-                list.Add(new FSMTransitionMetadata("IDLE", "EMPTY", new FSMTransitionCriteria(() => isReloading)));
-                list.Add(new FSMTransitionMetadata("EMPTY", "RELOAD", new FSMTransitionCriteria(() => !isReloading)));
-                list.Add(new FSMTransitionMetadata("RELOAD", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true));
+                crossbowTransitions.Add(new FSMTransitionMetadata("IDLE", "EMPTY", new FSMTransitionCriteria(() => isReloading)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("EMPTY", "RELOAD", new FSMTransitionCriteria(() => !isReloading)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("RELOAD", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true));
             }
             if (hasIceBuffTransformAnimation)
             {
-                list.Add(new FSMTransitionMetadata("IDLE", "TRANSFORMED_IDLE", new FSMTransitionCriteria(() => isIceBuffTransformed)));
-                list.Add(new FSMTransitionMetadata("TRANSFORMED_IDLE", "IDLE", new FSMTransitionCriteria(() => !isIceBuffTransformed)));
-                list.Add(new FSMTransitionMetadata("TRANSFORMED_IDLE", "TRANSFORMED_FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)));
-                list.Add(new FSMTransitionMetadata("TRANSFORMED_FIRE", "TRANSFORMED_FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)));
-                list.Add(new FSMTransitionMetadata("TRANSFORMED_FIRE", "TRANSFORMED_IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true));
+                crossbowTransitions.Add(new FSMTransitionMetadata("IDLE", "TRANSFORMED_IDLE", new FSMTransitionCriteria(() => isIceBuffTransformed)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("TRANSFORMED_IDLE", "IDLE", new FSMTransitionCriteria(() => !isIceBuffTransformed)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("TRANSFORMED_IDLE", "TRANSFORMED_FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("TRANSFORMED_FIRE", "TRANSFORMED_FIRE", new FSMTransitionCriteria(attackAnimationTrigger.IsTriggered)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("TRANSFORMED_FIRE", "TRANSFORMED_IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true));
             }
             if (specialAttackType == ESpecialAttackType.Minigun)
             {
-                list.Add(new FSMTransitionMetadata("IDLE", "WARMUP", new FSMTransitionCriteria(() => isMinigunFiring)));
-                list.Add(new FSMTransitionMetadata("WARMUP", "WARMUP2", new FSMTransitionCriteria(() => true), activateOnEnd: true));
-                list.Add(new FSMTransitionMetadata("WARMUP2", "LOOP", new FSMTransitionCriteria(() => !isMinigunWarmup)));
-                list.Add(new FSMTransitionMetadata("LOOP", "LOOP2", new FSMTransitionCriteria(() => minigunFireTimer >= 0.5f)));
-                list.Add(new FSMTransitionMetadata("WARMUP", "IDLE", new FSMTransitionCriteria(() => !isMinigunFiring)));
-                list.Add(new FSMTransitionMetadata("WARMUP2", "END", new FSMTransitionCriteria(() => !isMinigunFiring)));
-                list.Add(new FSMTransitionMetadata("LOOP", "END", new FSMTransitionCriteria(() => !isMinigunFiring)));
-                list.Add(new FSMTransitionMetadata("LOOP2", "END", new FSMTransitionCriteria(() => !isMinigunFiring)));
-                list.Add(new FSMTransitionMetadata("END", "IDLE", new FSMTransitionCriteria(() => !isMinigunFiring)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("IDLE", "WARMUP", new FSMTransitionCriteria(() => isMinigunFiring)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("WARMUP", "WARMUP2", new FSMTransitionCriteria(() => true), activateOnEnd: true));
+                crossbowTransitions.Add(new FSMTransitionMetadata("WARMUP2", "LOOP", new FSMTransitionCriteria(() => !isMinigunWarmup)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("LOOP", "LOOP2", new FSMTransitionCriteria(() => minigunFireTimer >= 0.5f)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("WARMUP", "IDLE", new FSMTransitionCriteria(() => !isMinigunFiring)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("WARMUP2", "END", new FSMTransitionCriteria(() => !isMinigunFiring)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("LOOP", "END", new FSMTransitionCriteria(() => !isMinigunFiring)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("LOOP2", "END", new FSMTransitionCriteria(() => !isMinigunFiring)));
+                crossbowTransitions.Add(new FSMTransitionMetadata("END", "IDLE", new FSMTransitionCriteria(() => !isMinigunFiring)));
             }
-            crossbowAnimator.SetTransition(list);
+            crossbowAnimator.SetTransition(crossbowTransitions);
         }
         if ((bool)ammoCompressionFxAnimator)
         {
-            List<FSMTransitionMetadata> list2 = new List<FSMTransitionMetadata>
+            List<FSMTransitionMetadata> compressionFxTransitions = new List<FSMTransitionMetadata>
             {
                 new FSMTransitionMetadata("IDLE", "BEGIN", new FSMTransitionCriteria(() => hasCompressedAmmo)),
                 new FSMTransitionMetadata("BEGIN", "CYCLE", new FSMTransitionCriteria(() => true), activateOnEnd: true),
                 new FSMTransitionMetadata("CYCLE", "IDLE", new FSMTransitionCriteria(() => !hasCompressedAmmo))
             };
-            ammoCompressionFxAnimator.SetTransition(list2);
+            ammoCompressionFxAnimator.SetTransition(compressionFxTransitions);
         }
     }
 
@@ -373,16 +373,16 @@ public class WeaponSimple_Crossbow : WeaponSimple
             // The server clamps spare magazines and resizes the magazine every frame so stat
             // changes take effect at once; the ammo is cut only when the capacity shrinks below
             // the current ammo.
-            int customStatUnsafe = Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWADDITIONALMAGAZINE");
-            int num = defaultMagazineCount + customStatUnsafe;
-            if (remainingMagazineCount > num)
+            int additionalMagazines = Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWADDITIONALMAGAZINE");
+            int maxSpareMagazines = defaultMagazineCount + additionalMagazines;
+            if (remainingMagazineCount > maxSpareMagazines)
             {
-                NetworkremainingMagazineCount = num;
+                NetworkremainingMagazineCount = maxSpareMagazines;
             }
-            int num2 = defaultMagazineCapacity + Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWAMMO");
-            if (num2 != currentMagazineCapacity)
+            int magazineCapacity = defaultMagazineCapacity + Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWAMMO");
+            if (magazineCapacity != currentMagazineCapacity)
             {
-                NetworkcurrentMagazineCapacity = num2;
+                NetworkcurrentMagazineCapacity = magazineCapacity;
                 if (ammoInCurrentMagazine > currentMagazineCapacity)
                 {
                     NetworkammoInCurrentMagazine = currentMagazineCapacity;
@@ -390,14 +390,14 @@ public class WeaponSimple_Crossbow : WeaponSimple
             }
             // The base rate is 0 while the avatar cannot move or is dead, which freezes the fire
             // timer; GRENADEATTACK and FIXEDATTACKSPEED below override that and still let it run.
-            float num3;
+            float fireRate;
             if (Networkowner.unitAvatar.CanMove && !Networkowner.unitAvatar.IsDead)
             {
-                num3 = 1f;
+                fireRate = 1f;
             }
             else
             {
-                num3 = 0f;
+                fireRate = 0f;
             }
             if ((bool)Networkowner)
             {
@@ -441,29 +441,29 @@ public class WeaponSimple_Crossbow : WeaponSimple
                 // base. Example: ATTACKSPEED 20 with a full MG bonus gives 1 + 0.2 + 0.6 = 1.8.
                 if (Networkowner.unitAvatar.GetCustomStatUnsafe("GRENADEATTACK") > 0)
                 {
-                    num3 = 1f;
+                    fireRate = 1f;
                 }
                 else if (Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDATTACKSPEED") > 0)
                 {
-                    num3 = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDATTACKSPEED") / 100f;
+                    fireRate = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDATTACKSPEED") / 100f;
                 }
                 else
                 {
-                    num3 += Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED") / 100f + crossbowMGBonus;
+                    fireRate += Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED") / 100f + crossbowMGBonus;
                     if (Networkowner.unitAvatar.GetCustomStatUnsafe("MOVESPEEDTOATTACKSPEED") > 0)
                     {
                         // Only movement speed above normal (a multiplier greater than 1) adds
                         // attack speed; slowdowns never subtract from it here.
-                        float num4 = Networkowner.unitAvatar.moveSpeedMultiplier - 1f;
-                        if (num4 > 0f)
+                        float extraMoveSpeed = Networkowner.unitAvatar.moveSpeedMultiplier - 1f;
+                        if (extraMoveSpeed > 0f)
                         {
-                            num3 += num4;
+                            fireRate += extraMoveSpeed;
                         }
                     }
-                    int customStatUnsafe2 = Networkowner.unitAvatar.GetCustomStatUnsafe("ICEBUFF_DECREASEATTACKSPEED");
-                    if (customStatUnsafe2 > 0)
+                    int iceBuffAttackSpeedDecrease = Networkowner.unitAvatar.GetCustomStatUnsafe("ICEBUFF_DECREASEATTACKSPEED");
+                    if (iceBuffAttackSpeedDecrease > 0)
                     {
-                        num3 -= customStatUnsafe2 / 100f;
+                        fireRate -= iceBuffAttackSpeedDecrease / 100f;
                     }
                 }
                 if (isMinigunFiring && !Networkowner.unitAvatar.IsDead)
@@ -482,7 +482,7 @@ public class WeaponSimple_Crossbow : WeaponSimple
             }
             // Attack speed scales only the basic fire timer; the minigun interval below always
             // advances at real time, so attack speed stats never change minigun cadence.
-            fireIntervalTimer.AddTimer(Time.deltaTime * num3);
+            fireIntervalTimer.AddTimer(Time.deltaTime * fireRate);
             minigunFireIntervalTimer.AddTimer(Time.deltaTime);
             // Minigun shots fire only once the warmup timer has elapsed and no other swing is
             // active; the warmup flag is cleared on the first tick after warmup.
@@ -492,7 +492,7 @@ public class WeaponSimple_Crossbow : WeaponSimple
                 if (minigunFireIntervalTimer.Update())
                 {
                     Networkowner.SetAttackDirection(Networkowner.aimedPositionClientside);
-                    bool flag = true;
+                    bool canFire = true;
                     // Running out of MP stops the minigun, but the sub button flag stays set, so
                     // LateUpdate can restart it with a new warmup if MP has recovered.
                     if (Networkowner.unitAvatar.MP < SpecialAttackCost)
@@ -508,14 +508,14 @@ public class WeaponSimple_Crossbow : WeaponSimple
                             TargetMpWarning(base.connectionToClient);
                         }
                         NetworkisMinigunFiring = false;
-                        flag = false;
+                        canFire = false;
                     }
-                    if (flag)
+                    if (canFire)
                     {
                         Vector3 attackDirection = Networkowner.attackDirection;
                         Networkowner.BeginSpecialAttackAnimationFullyManual(0);
-                        int customStatUnsafe3 = Networkowner.unitAvatar.GetCustomStatUnsafe("LIGHTNINGCROSSBOW");
-                        if (UnityEngine.Random.Range(0, 100) < customStatUnsafe3)
+                        int lightningChance = Networkowner.unitAvatar.GetCustomStatUnsafe("LIGHTNINGCROSSBOW");
+                        if (UnityEngine.Random.Range(0, 100) < lightningChance)
                         {
                             // The MP amount passed here is the raw specialAttackCost field, not
                             // the reduced SpecialAttackCost property that is actually deducted
@@ -533,9 +533,9 @@ public class WeaponSimple_Crossbow : WeaponSimple
                         accumulatedSpecialAttackCost += SpecialAttackCost;
                         if (accumulatedSpecialAttackCost >= 1f)
                         {
-                            int num5 = (int)accumulatedSpecialAttackCost;
-                            accumulatedSpecialAttackCost -= num5;
-                            Networkowner.unitAvatar.UseMp(num5);
+                            int wholeMpCost = (int)accumulatedSpecialAttackCost;
+                            accumulatedSpecialAttackCost -= wholeMpCost;
+                            Networkowner.unitAvatar.UseMp(wholeMpCost);
                         }
                         RpcCreateBasicAttackFx_NoTrigger(Networkowner.shoulder.swingPoint.position, attackDirection);
                         autoReloatTimer = 0f;
@@ -544,27 +544,27 @@ public class WeaponSimple_Crossbow : WeaponSimple
             }
             if (isReloading)
             {
-                float num6;
+                float reloadSpeed;
                 if (isFastReloading)
                 {
-                    num6 = fastReloadSpeed;
+                    reloadSpeed = fastReloadSpeed;
                 }
                 else
                 {
-                    num6 = 1f;
+                    reloadSpeed = 1f;
                 }
-                num6 += Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWRELOADSPEED") * 0.01f;
+                reloadSpeed += Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWRELOADSPEED") * 0.01f;
                 // Reload progress per second is the base rate (1, or fastReloadSpeed during a fast
                 // reload) plus CROSSBOWRELOADSPEED percent. Example: with reloadTime 2 and a stat
                 // of 50, the reload takes 2 / 1.5 ≈ 1.33 seconds.
-                NetworkreloadTimer = reloadTimer + Time.deltaTime * num6;
+                NetworkreloadTimer = reloadTimer + Time.deltaTime * reloadSpeed;
                 if (reloadTimer >= reloadTime)
                 {
                     NetworkreloadTimer = 0f;
                     // FIXEDAMMO replaces the magazine system: the magazine is set to that stat and
                     // no spare magazines remain.
-                    int customStatUnsafe4 = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO");
-                    if (customStatUnsafe4 > 0)
+                    int fixedAmmo = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO");
+                    if (fixedAmmo > 0)
                     {
                         NetworkammoInCurrentMagazine = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO");
                         NetworkremainingMagazineCount = 0;
@@ -572,9 +572,9 @@ public class WeaponSimple_Crossbow : WeaponSimple
                     else
                     {
                         NetworkammoInCurrentMagazine = currentMagazineCapacity;
-                        // customStatUnsafe is the CROSSBOWADDITIONALMAGAZINE value read at the top
+                        // additionalMagazines is the CROSSBOWADDITIONALMAGAZINE value read at the top
                         // of this server block.
-                        NetworkremainingMagazineCount = defaultMagazineCount + customStatUnsafe;
+                        NetworkremainingMagazineCount = defaultMagazineCount + additionalMagazines;
                     }
                     NetworkisReloading = false;
                     isFastReloading = false;
@@ -588,35 +588,35 @@ public class WeaponSimple_Crossbow : WeaponSimple
                     Networkowner.SetAttackDirection(Networkowner.aimedPositionClientside);
                     if (ammoInCurrentMagazine > 0)
                     {
-                        bool flag2 = true;
-                        Vector3 attackDirection2 = Networkowner.attackDirection;
+                        bool consumesAmmo = true;
+                        Vector3 shotDirection = Networkowner.attackDirection;
                         if (Networkowner.unitAvatar.GetCustomStatUnsafe("ICECROSSBOWBUFF") > 0)
                         {
-                            int num7 = 0;
+                            int swingIdx = 0;
                             if (infiniteAmmoDuringBuff)
                             {
                                 // With infinite ammo during the buff, ice shots do not consume
                                 // ammo and always use attack index 0.
-                                flag2 = false;
+                                consumesAmmo = false;
                             }
                             else if (ammoInCurrentMagazine % currentMagazineCapacity == 1)
                             {
-                                num7 = 1;
+                                swingIdx = 1;
                             }
-                            Networkowner.BeginAttackAnimationFullyManual(num7);
-                            Networkowner.CreateBasicAttackSwingFullyManual(iceArrow, num7, attackDirection2, 1);
+                            Networkowner.BeginAttackAnimationFullyManual(swingIdx);
+                            Networkowner.CreateBasicAttackSwingFullyManual(iceArrow, swingIdx, shotDirection, 1);
                             Networkowner.EndAttackAnimationFullyManual();
                             RpcCreateBasicAttackFx_Ice();
-                            RpcCreateBasicAttackFx(Networkowner.shoulder.swingPoint.position, attackDirection2);
+                            RpcCreateBasicAttackFx(Networkowner.shoulder.swingPoint.position, shotDirection);
                         }
                         else
                         {
-                            int num8 = ((ammoInCurrentMagazine % currentMagazineCapacity == 1) ? 1 : 0);
-                            int customStatUnsafe5 = Networkowner.unitAvatar.GetCustomStatUnsafe("LIGHTNINGCROSSBOW");
-                            Networkowner.BeginAttackAnimationFullyManual(num8);
-                            if (UnityEngine.Random.Range(0, 100) < customStatUnsafe5)
+                            int swingIdx = ((ammoInCurrentMagazine % currentMagazineCapacity == 1) ? 1 : 0);
+                            int lightningChance = Networkowner.unitAvatar.GetCustomStatUnsafe("LIGHTNINGCROSSBOW");
+                            Networkowner.BeginAttackAnimationFullyManual(swingIdx);
+                            if (UnityEngine.Random.Range(0, 100) < lightningChance)
                             {
-                                Networkowner.CreateBasicAttackSwingFullyManual(lightningArrow, num8, attackDirection2, 0);
+                                Networkowner.CreateBasicAttackSwingFullyManual(lightningArrow, swingIdx, shotDirection, 0);
                                 RpcCreateBasicAttackFx_Lightning();
                             }
                             else
@@ -624,20 +624,20 @@ public class WeaponSimple_Crossbow : WeaponSimple
                                 // A shot fired while compressed ammo is loaded uses the compressed
                                 // attack table; OnBasicAttackCreated then clears the compressed
                                 // state.
-                                string text = (hasCompressedAmmo ? "COMPRESSEDAMMO" : "");
-                                Networkowner.CreateBasicAttackSwing_ManualDirection(num8, attackDirection2, text);
-                                RpcCreateBasicAttackFx(num8, text);
+                                string swingParameter = (hasCompressedAmmo ? "COMPRESSEDAMMO" : "");
+                                Networkowner.CreateBasicAttackSwing_ManualDirection(swingIdx, shotDirection, swingParameter);
+                                RpcCreateBasicAttackFx(swingIdx, swingParameter);
                             }
                             Networkowner.EndAttackAnimationFullyManual();
                         }
-                        if (flag2)
+                        if (consumesAmmo)
                         {
                             NetworkammoInCurrentMagazine = ammoInCurrentMagazine - 1;
                         }
                         // Any basic shot resets the special attack chain bonus that
                         // OnSpecialAttackCreated builds up.
                         continueBonusCount = 0;
-                        RpcCreateBasicAttackFx(Networkowner.shoulder.swingPoint.position, attackDirection2);
+                        RpcCreateBasicAttackFx(Networkowner.shoulder.swingPoint.position, shotDirection);
                         autoReloatTimer = 0f;
                     }
                     // This also runs when the magazine was already empty before the shot. With
@@ -659,20 +659,20 @@ public class WeaponSimple_Crossbow : WeaponSimple
             }
             else
             {
-                int num9 = currentMagazineCapacity;
+                int fullMagazineAmmo = currentMagazineCapacity;
                 if (Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO") > 0)
                 {
-                    num9 = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO");
+                    fullMagazineAmmo = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO");
                 }
-                int num10 = defaultMagazineCount + customStatUnsafe;
+                int fullSpareMagazines = defaultMagazineCount + additionalMagazines;
                 if (Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO") > 0)
                 {
-                    num10 = 0;
+                    fullSpareMagazines = 0;
                 }
                 // Auto reload waits for 1.5 seconds out of battle while not firing, when ammo or
                 // spare magazines fall below full and no compressed ammo is loaded; any change in
                 // those conditions restarts the wait.
-                if ((ammoInCurrentMagazine < num9 || remainingMagazineCount < num10) && !hasCompressedAmmo && (bool)Networkowner && (bool)Networkowner.unitAvatar && !Networkowner.unitAvatar.IsInBattle)
+                if ((ammoInCurrentMagazine < fullMagazineAmmo || remainingMagazineCount < fullSpareMagazines) && !hasCompressedAmmo && (bool)Networkowner && (bool)Networkowner.unitAvatar && !Networkowner.unitAvatar.IsInBattle)
                 {
                     autoReloatTimer += Time.deltaTime;
                 }
@@ -717,12 +717,12 @@ public class WeaponSimple_Crossbow : WeaponSimple
             {
                 if (iceLoopFxTimer.Update(Time.deltaTime) && (bool)Networkowner && (bool)Networkowner.unitAvatar)
                 {
-                    int customStatUnsafe6 = Networkowner.unitAvatar.GetCustomStatUnsafe("ICECROSSBOWBUFF");
+                    int iceCrossbowBuff = Networkowner.unitAvatar.GetCustomStatUnsafe("ICECROSSBOWBUFF");
                     if ((bool)iceLoopFxObject)
                     {
-                        iceLoopFxObject.SetActive(customStatUnsafe6 > 0);
+                        iceLoopFxObject.SetActive(iceCrossbowBuff > 0);
                     }
-                    isIceBuffTransformed = customStatUnsafe6 > 0;
+                    isIceBuffTransformed = iceCrossbowBuff > 0;
                 }
             }
             else if (specialAttackType == ESpecialAttackType.Minigun && isMinigunFiring && !isMinigunWarmup)
@@ -771,8 +771,8 @@ public class WeaponSimple_Crossbow : WeaponSimple
         // change.
         if (ammoInCurrentMagazine >= currentMagazineCapacity)
         {
-            int customStatUnsafe = Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWADDITIONALMAGAZINE");
-            if (remainingMagazineCount < defaultMagazineCount + customStatUnsafe)
+            int additionalMagazines = Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWADDITIONALMAGAZINE");
+            if (remainingMagazineCount < defaultMagazineCount + additionalMagazines)
             {
                 NetworkremainingMagazineCount = remainingMagazineCount + 1;
                 NetworkammoInCurrentMagazine = amount;
@@ -792,19 +792,19 @@ public class WeaponSimple_Crossbow : WeaponSimple
 
     public override int GetAdditionalBasicAttackDamagePercent(int idx)
     {
-        int num = 0;
+        int bonusPercent = 0;
         if (hasCompressedAmmo)
         {
             // Damage bonus grows with the number of rounds packed into the compressed shot.
             // Example: 5 compressed rounds with a constant of 20 gives +100%.
-            num += compressedAmmoCount * KeywordDatabase.GetConstValue("ammoCompressionDamageBonus", true);
+            bonusPercent += compressedAmmoCount * KeywordDatabase.GetConstValue("ammoCompressionDamageBonus", true);
         }
-        int customStatUnsafe = Networkowner.unitAvatar.GetCustomStatUnsafe("DASHCOUNTDAMAGE");
-        if (customStatUnsafe > 0)
+        int dashCountDamage = Networkowner.unitAvatar.GetCustomStatUnsafe("DASHCOUNTDAMAGE");
+        if (dashCountDamage > 0)
         {
-            num += customStatUnsafe * Networkowner.unitAvatar.GetCustomStatUnsafe("DASHCOUNT");
+            bonusPercent += dashCountDamage * Networkowner.unitAvatar.GetCustomStatUnsafe("DASHCOUNT");
         }
-        return num;
+        return bonusPercent;
     }
 
     protected override void OnAttack_Basic(CombatBehaviour victim, DamageInstance damage, ProjectileBase projectile)
@@ -816,10 +816,10 @@ public class WeaponSimple_Crossbow : WeaponSimple
         }
         if (damage.IsCriticalOrExecutionAttack && addAmmoWhenCritiaclTimer <= 0f)
         {
-            int customStatUnsafe = Networkowner.unitAvatar.GetCustomStatUnsafe("ADDAMMOWHENCRITICAL");
-            if (customStatUnsafe > 0)
+            int refundAmmo = Networkowner.unitAvatar.GetCustomStatUnsafe("ADDAMMOWHENCRITICAL");
+            if (refundAmmo > 0)
             {
-                AddAmmo(customStatUnsafe);
+                AddAmmo(refundAmmo);
                 // The short lockout limits ammo refunds from several critical hits landing at the
                 // same moment; basic hits use a 0.05 second lockout and dash or special hits use
                 // 0.2 seconds.
@@ -829,13 +829,13 @@ public class WeaponSimple_Crossbow : WeaponSimple
         // projectile is dereferenced without a null check here, unlike victim.
         if (projectile.swingId == "ELECTRICARROW" && victim is UnitAvatar unitAvatar)
         {
-            int customStatUnsafe2 = Networkowner.unitAvatar.GetCustomStatUnsafe("LIGHTNINGCROSSBOW_CLOUD");
-            if (customStatUnsafe2 > 0 && (bool)Networkowner.unitAvatar.Inventory)
+            int cloudCount = Networkowner.unitAvatar.GetCustomStatUnsafe("LIGHTNINGCROSSBOW_CLOUD");
+            if (cloudCount > 0 && (bool)Networkowner.unitAvatar.Inventory)
             {
                 ComboEffectBase x = Networkowner.unitAvatar.Inventory.FindComboEffect("DARKCLOUD");
                 if (x != null && x.isEnabled && x is ComboEffect_DarkCloud comboEffect_DarkCloud)
                 {
-                    comboEffect_DarkCloud.AddCloud(customStatUnsafe2);
+                    comboEffect_DarkCloud.AddCloud(cloudCount);
                 }
             }
             if (electricDebuffPrefab != null)
@@ -849,10 +849,10 @@ public class WeaponSimple_Crossbow : WeaponSimple
         {
             return;
         }
-        UnitAvatar unitAvatar2 = victim as UnitAvatar;
-        if (unitAvatar2 != null)
+        UnitAvatar victimAvatar = victim as UnitAvatar;
+        if (victimAvatar != null)
         {
-            unitAvatar2.ApplyDebuff(frostbiteDebuffPrefab, Networkowner.unitAvatar);
+            victimAvatar.ApplyDebuff(frostbiteDebuffPrefab, Networkowner.unitAvatar);
         }
     }
 
@@ -861,10 +861,10 @@ public class WeaponSimple_Crossbow : WeaponSimple
         base.OnAttack_Dash(victim, damage, projectile);
         if ((bool)Networkowner && damage.IsCriticalOrExecutionAttack && addAmmoWhenCritiaclTimer <= 0f)
         {
-            int customStatUnsafe = Networkowner.unitAvatar.GetCustomStatUnsafe("ADDAMMOWHENCRITICAL");
-            if (customStatUnsafe > 0)
+            int refundAmmo = Networkowner.unitAvatar.GetCustomStatUnsafe("ADDAMMOWHENCRITICAL");
+            if (refundAmmo > 0)
             {
-                AddAmmo(customStatUnsafe);
+                AddAmmo(refundAmmo);
                 addAmmoWhenCritiaclTimer = 0.2f;
             }
         }
@@ -875,10 +875,10 @@ public class WeaponSimple_Crossbow : WeaponSimple
         base.OnAttack_Special(victim, damage, projectile);
         if ((bool)Networkowner && damage.IsCriticalOrExecutionAttack && addAmmoWhenCritiaclTimer <= 0f)
         {
-            int customStatUnsafe = Networkowner.unitAvatar.GetCustomStatUnsafe("ADDAMMOWHENCRITICAL");
-            if (customStatUnsafe > 0)
+            int refundAmmo = Networkowner.unitAvatar.GetCustomStatUnsafe("ADDAMMOWHENCRITICAL");
+            if (refundAmmo > 0)
             {
-                AddAmmo(customStatUnsafe);
+                AddAmmo(refundAmmo);
                 addAmmoWhenCritiaclTimer = 0.2f;
             }
         }
@@ -949,8 +949,8 @@ public class WeaponSimple_Crossbow : WeaponSimple
             NetworkreloadTimer = 0f;
             NetworkisReloading = false;
             isFastReloading = false;
-            int customStatUnsafe = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO");
-            if (customStatUnsafe > 0)
+            int fixedAmmo = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO");
+            if (fixedAmmo > 0)
             {
                 NetworkammoInCurrentMagazine = Networkowner.unitAvatar.GetCustomStatUnsafe("FIXEDAMMO");
                 NetworkremainingMagazineCount = 0;
@@ -958,8 +958,8 @@ public class WeaponSimple_Crossbow : WeaponSimple
             else
             {
                 NetworkammoInCurrentMagazine = currentMagazineCapacity;
-                int customStatUnsafe2 = Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWADDITIONALMAGAZINE");
-                NetworkremainingMagazineCount = defaultMagazineCount + customStatUnsafe2;
+                int additionalMagazines = Networkowner.unitAvatar.GetCustomStatUnsafe("CROSSBOWADDITIONALMAGAZINE");
+                NetworkremainingMagazineCount = defaultMagazineCount + additionalMagazines;
             }
             RpcReloadComplete();
         }
@@ -1071,9 +1071,9 @@ public class WeaponSimple_Crossbow : WeaponSimple
         {
             case ESpecialAttackType.FireBullet:
                 {
-                    int num = (int)SpecialAttackCost;
-                    Networkowner.unitAvatar.UseMp(num);
-                    Networkowner.SetMpConsumedAttackTriggerFromAnimationValue(num);
+                    int mpCost = (int)SpecialAttackCost;
+                    Networkowner.unitAvatar.UseMp(mpCost);
+                    Networkowner.SetMpConsumedAttackTriggerFromAnimationValue(mpCost);
                     Networkowner.SetAnimationTrigger(AnimHashContainer.Instance.SweepHash);
                     if (useMiniDrone)
                     {
@@ -1262,8 +1262,8 @@ public class WeaponSimple_Crossbow : WeaponSimple
             // +200%.
             int mpIsUsed = 50;
             int maxMp = Networkowner.unitAvatar.MaxMp;
-            float num = Mathf.Max(0, maxMp - mpIsUsed) * miniDroneAddDamagePercentPerMP;
-            projectile.additionalDamagePercent += num;
+            float droneBonusPercent = Mathf.Max(0, maxMp - mpIsUsed) * miniDroneAddDamagePercentPerMP;
+            projectile.additionalDamagePercent += droneBonusPercent;
         }
     }
 
@@ -1345,9 +1345,9 @@ public class WeaponSimple_Crossbow : WeaponSimple
         if ((bool)projectile && (bool)Networkowner && Networkowner.unitAvatar.GetCustomStatUnsafe("GRENADEATTACK") > 0)
         {
             projectile.additionalDamagePercent += Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED");
-            if (projectile.TryGetComponent<BulletDestroyModule_Explode>(out var component))
+            if (projectile.TryGetComponent<BulletDestroyModule_Explode>(out var explodeModule))
             {
-                component.explodeRadiusBonusPercent += Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED");
+                explodeModule.explodeRadiusBonusPercent += Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED");
             }
         }
     }
@@ -1358,15 +1358,15 @@ public class WeaponSimple_Crossbow : WeaponSimple
         if ((bool)ammoCompressionShootFx && (bool)ammoCompressionFxAnimator)
         {
             SpriteFx spriteFx = SpriteFx.Pool.Spawn(ammoCompressionShootFx, ammoCompressionFxAnimator.transform.position);
-            float num = 1f;
+            float facing = 1f;
             if ((bool)Networkowner && (bool)Networkowner.unitAvatar && (bool)Networkowner.unitAvatar.TopdownRigidbody)
             {
-                num = Networkowner.unitAvatar.TopdownRigidbody.Direction;
+                facing = Networkowner.unitAvatar.TopdownRigidbody.Direction;
             }
             // Rotation and direction are mirrored by the facing sign of the body so the fx matches
             // the side the player faces.
-            spriteFx.SetRotation(new Vector3(0f, 0f, ammoCompressionFxAnimator.transform.eulerAngles.z * num));
-            spriteFx.Direction = num;
+            spriteFx.SetRotation(new Vector3(0f, 0f, ammoCompressionFxAnimator.transform.eulerAngles.z * facing));
+            spriteFx.Direction = facing;
         }
     }
 

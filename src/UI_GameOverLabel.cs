@@ -554,24 +554,24 @@ public class UI_GameOverLabel: UIBase, IUIPlayerSettable
                 PlayerSpawner player1 = PlayerSpawner.MultiplayerList.Count >= 1 ? PlayerSpawner.MultiplayerList[0] : null;
                 if(player1)
                 {
-                   var pa = player1.GetComponent<LevelController>();
-                    var pb = player1.GetComponent<WeaponControllerSimple>();
-                    var pc = player1.GetComponent<MiracleController>();
-                    var pd = player1.GetComponent<PlayerLocalDataStorage>();
+                   var slotLevelController = player1.GetComponent<LevelController>();
+                    var slotWeaponController = player1.GetComponent<WeaponControllerSimple>();
+                    var slotMiracleController = player1.GetComponent<MiracleController>();
+                    var slotDataStorage = player1.GetComponent<PlayerLocalDataStorage>();
 
                     StringBuilder miracleIds = new StringBuilder();
-                    foreach (var item in pc.miracles)
+                    foreach (var miracle in slotMiracleController.miracles)
                     {
                         if (miracleIds.Length > 0)
                             miracleIds.Append(',');
 
-                        miracleIds.Append(item.id);
+                        miracleIds.Append(miracle.id);
                     }
 
-                    analyticsEventData.player1_level = (short)pa.currentLevel;
+                    analyticsEventData.player1_level = (short)slotLevelController.currentLevel;
                     // A player without a current weapon is reported with weapon id -1.
-                    analyticsEventData.player1_weapon_id = pb.currentWeapon ? pb.currentWeapon.entityId : -1 ;
-                    analyticsEventData.player1_costume = pd.defaultCostume;
+                    analyticsEventData.player1_weapon_id = slotWeaponController.currentWeapon ? slotWeaponController.currentWeapon.entityId : -1 ;
+                    analyticsEventData.player1_costume = slotDataStorage.defaultCostume;
                     analyticsEventData.player1_miracle = miracleIds.ToString();
                     analyticsEventData.player1_death_count = playerLocalDataStorage.deathCount;
                     analyticsEventData.player1_deal_stats = GetDealStatsSerialize(player1.PlayerAvatar);
@@ -582,23 +582,23 @@ public class UI_GameOverLabel: UIBase, IUIPlayerSettable
                 PlayerSpawner player2 = PlayerSpawner.MultiplayerList.Count >= 2 ? PlayerSpawner.MultiplayerList[1] : null;
                 if(player2)
                 {
-                    var pa = player2.GetComponent<LevelController>();
-                    var pb = player2.GetComponent<WeaponControllerSimple>();
-                    var pc = player2.GetComponent<MiracleController>();
-                    var pd = player2.GetComponent<PlayerLocalDataStorage>();
+                    var slotLevelController = player2.GetComponent<LevelController>();
+                    var slotWeaponController = player2.GetComponent<WeaponControllerSimple>();
+                    var slotMiracleController = player2.GetComponent<MiracleController>();
+                    var slotDataStorage = player2.GetComponent<PlayerLocalDataStorage>();
 
                     StringBuilder miracleIds = new StringBuilder();
-                    foreach (var item in pc.miracles)
+                    foreach (var miracle in slotMiracleController.miracles)
                     {
                         if (miracleIds.Length > 0)
                             miracleIds.Append(',');
 
-                        miracleIds.Append(item.id);
+                        miracleIds.Append(miracle.id);
                     }
 
-                    analyticsEventData.player2_level = (short)pa.currentLevel;
-                    analyticsEventData.player2_weapon_id = pb.currentWeapon ? pb.currentWeapon.entityId : -1 ;
-                    analyticsEventData.player2_costume = pd.defaultCostume;
+                    analyticsEventData.player2_level = (short)slotLevelController.currentLevel;
+                    analyticsEventData.player2_weapon_id = slotWeaponController.currentWeapon ? slotWeaponController.currentWeapon.entityId : -1 ;
+                    analyticsEventData.player2_costume = slotDataStorage.defaultCostume;
                     analyticsEventData.player2_miracle = miracleIds.ToString();
                     analyticsEventData.player2_death_count = playerLocalDataStorage.deathCount;
                     analyticsEventData.player2_inventory_snapshot = GetInventorySnapshotSerialize(player2.PlayerAvatar);
@@ -610,23 +610,23 @@ public class UI_GameOverLabel: UIBase, IUIPlayerSettable
                 PlayerSpawner player3 = PlayerSpawner.MultiplayerList.Count >= 3 ? PlayerSpawner.MultiplayerList[2] : null;
                 if(player3)
                 {
-                    var pa = player3.GetComponent<LevelController>();
-                    var pb = player3.GetComponent<WeaponControllerSimple>();
-                    var pc = player3.GetComponent<MiracleController>();
-                    var pd = player3.GetComponent<PlayerLocalDataStorage>();
+                    var slotLevelController = player3.GetComponent<LevelController>();
+                    var slotWeaponController = player3.GetComponent<WeaponControllerSimple>();
+                    var slotMiracleController = player3.GetComponent<MiracleController>();
+                    var slotDataStorage = player3.GetComponent<PlayerLocalDataStorage>();
 
                     StringBuilder miracleIds = new StringBuilder();
-                    foreach (var item in pc.miracles)
+                    foreach (var miracle in slotMiracleController.miracles)
                     {
                         if (miracleIds.Length > 0)
                             miracleIds.Append(',');
 
-                        miracleIds.Append(item.id);
+                        miracleIds.Append(miracle.id);
                     }
 
-                    analyticsEventData.player3_level = (short)pa.currentLevel;
-                    analyticsEventData.player3_weapon_id = pb.currentWeapon ? pb.currentWeapon.entityId : -1 ;
-                    analyticsEventData.player3_costume = pd.defaultCostume;
+                    analyticsEventData.player3_level = (short)slotLevelController.currentLevel;
+                    analyticsEventData.player3_weapon_id = slotWeaponController.currentWeapon ? slotWeaponController.currentWeapon.entityId : -1 ;
+                    analyticsEventData.player3_costume = slotDataStorage.defaultCostume;
                     analyticsEventData.player3_miracle = miracleIds.ToString();
                     analyticsEventData.player3_death_count = playerLocalDataStorage.deathCount;
                     analyticsEventData.player3_inventory_snapshot = GetInventorySnapshotSerialize(player3.PlayerAvatar);
@@ -637,23 +637,23 @@ public class UI_GameOverLabel: UIBase, IUIPlayerSettable
                 PlayerSpawner player4 = PlayerSpawner.MultiplayerList.Count >= 4 ? PlayerSpawner.MultiplayerList[3] : null;
                 if(player4)
                 {
-                    var pa = player4.GetComponent<LevelController>();
-                    var pb = player4.GetComponent<WeaponControllerSimple>();
-                    var pc = player4.GetComponent<MiracleController>();
-                    var pd = player4.GetComponent<PlayerLocalDataStorage>();
+                    var slotLevelController = player4.GetComponent<LevelController>();
+                    var slotWeaponController = player4.GetComponent<WeaponControllerSimple>();
+                    var slotMiracleController = player4.GetComponent<MiracleController>();
+                    var slotDataStorage = player4.GetComponent<PlayerLocalDataStorage>();
 
                     StringBuilder miracleIds = new StringBuilder();
-                    foreach (var item in pc.miracles)
+                    foreach (var miracle in slotMiracleController.miracles)
                     {
                         if (miracleIds.Length > 0)
                             miracleIds.Append(',');
 
-                        miracleIds.Append(item.id);
+                        miracleIds.Append(miracle.id);
                     }
 
-                    analyticsEventData.player4_level = (short)pa.currentLevel;
-                    analyticsEventData.player4_weapon_id = pb.currentWeapon ? pb.currentWeapon.entityId : -1 ;
-                    analyticsEventData.player4_costume = pd.defaultCostume;
+                    analyticsEventData.player4_level = (short)slotLevelController.currentLevel;
+                    analyticsEventData.player4_weapon_id = slotWeaponController.currentWeapon ? slotWeaponController.currentWeapon.entityId : -1 ;
+                    analyticsEventData.player4_costume = slotDataStorage.defaultCostume;
                     analyticsEventData.player4_miracle = miracleIds.ToString();
                     analyticsEventData.player4_death_count = playerLocalDataStorage.deathCount;
                     analyticsEventData.player4_inventory_snapshot = GetInventorySnapshotSerialize(player4.PlayerAvatar);

@@ -202,42 +202,42 @@ public class Unit_SamuraiDemon : UnitAvatar
     public int manyLightningAttackGizmosIndex;
     public override List<FSMTransitionMetadata> SetAnimationTransition()
     {
-        var list = base.SetAnimationTransition();
+        var transitions = base.SetAnimationTransition();
 
-        list.Add(new FSMTransitionMetadata("IDLE", "MOVE", new FSMTransitionCriteria(() => { return IsAvailableMoveByInput; }), false));
-        list.Add(new FSMTransitionMetadata("MOVE", "IDLE", new FSMTransitionCriteria(() => { return !IsAvailableMoveByInput; }), false));
+        transitions.Add(new FSMTransitionMetadata("IDLE", "MOVE", new FSMTransitionCriteria(() => { return IsAvailableMoveByInput; }), false));
+        transitions.Add(new FSMTransitionMetadata("MOVE", "IDLE", new FSMTransitionCriteria(() => { return !IsAvailableMoveByInput; }), false));
 
-        list.Add(new FSMTransitionMetadata("MOVE", "COMBOATTACK", new FSMTransitionCriteria(() => { return comboAttackTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("IDLE", "COMBOATTACK", new FSMTransitionCriteria(() => { return comboAttackTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("MOVE", "COMBOATTACK", new FSMTransitionCriteria(() => { return comboAttackTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("IDLE", "COMBOATTACK", new FSMTransitionCriteria(() => { return comboAttackTrigger.IsTriggered(); }), false));
         // Transitions flagged true advance when the current clip finishes.
-        list.Add(new FSMTransitionMetadata("COMBOATTACK", "COMBOATTACK2", new FSMTransitionCriteria(() => { return true; }), true));
-        list.Add(new FSMTransitionMetadata("COMBOATTACK2", "COMBOATTACKLAST", new FSMTransitionCriteria(() => { return comboAttackLastTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("COMBOATTACKLAST", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("COMBOATTACK", "COMBOATTACK2", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("COMBOATTACK2", "COMBOATTACKLAST", new FSMTransitionCriteria(() => { return comboAttackLastTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("COMBOATTACKLAST", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
 
-        list.Add(new FSMTransitionMetadata("IDLE", "CALLBIGLIGHTNING_BEGIN", new FSMTransitionCriteria(() => { return callBigLightningTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("MOVE", "CALLBIGLIGHTNING_BEGIN", new FSMTransitionCriteria(() => { return callBigLightningTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("CALLBIGLIGHTNING_BEGIN", "CALLBIGLIGHTNING_CYCLE", new FSMTransitionCriteria(() => { return true; }), true));
-        list.Add(new FSMTransitionMetadata("CALLBIGLIGHTNING_CYCLE", "CALLBIGLIGHTNING_END", new FSMTransitionCriteria(() => { return callBigLightningEndTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("CALLBIGLIGHTNING_END", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("IDLE", "CALLBIGLIGHTNING_BEGIN", new FSMTransitionCriteria(() => { return callBigLightningTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("MOVE", "CALLBIGLIGHTNING_BEGIN", new FSMTransitionCriteria(() => { return callBigLightningTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("CALLBIGLIGHTNING_BEGIN", "CALLBIGLIGHTNING_CYCLE", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("CALLBIGLIGHTNING_CYCLE", "CALLBIGLIGHTNING_END", new FSMTransitionCriteria(() => { return callBigLightningEndTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("CALLBIGLIGHTNING_END", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
 
-        list.Add(new FSMTransitionMetadata("IDLE", "CALLMANYLIGHTNING_BEGIN", new FSMTransitionCriteria(() => { return callManyLightningTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("MOVE", "CALLMANYLIGHTNING_BEGIN", new FSMTransitionCriteria(() => { return callManyLightningTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("CALLMANYLIGHTNING_BEGIN", "CALLMANYLIGHTNING_CYCLE", new FSMTransitionCriteria(() => { return true; }), true));
-        list.Add(new FSMTransitionMetadata("CALLMANYLIGHTNING_CYCLE", "CALLMANYLIGHTNING_END", new FSMTransitionCriteria(() => { return callManyLightningEndTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("CALLMANYLIGHTNING_END", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("IDLE", "CALLMANYLIGHTNING_BEGIN", new FSMTransitionCriteria(() => { return callManyLightningTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("MOVE", "CALLMANYLIGHTNING_BEGIN", new FSMTransitionCriteria(() => { return callManyLightningTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("CALLMANYLIGHTNING_BEGIN", "CALLMANYLIGHTNING_CYCLE", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("CALLMANYLIGHTNING_CYCLE", "CALLMANYLIGHTNING_END", new FSMTransitionCriteria(() => { return callManyLightningEndTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("CALLMANYLIGHTNING_END", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
 
-        list.Add(new FSMTransitionMetadata("IDLE", "STINGER_BEGIN", new FSMTransitionCriteria(() => { return stingerTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("MOVE", "STINGER_BEGIN", new FSMTransitionCriteria(() => { return stingerTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("STINGER_BEGIN", "STINGER_CYCLE", new FSMTransitionCriteria(() => { return true; }), true));
-        list.Add(new FSMTransitionMetadata("STINGER_CYCLE", "STINGER_END", new FSMTransitionCriteria(() => { return stingerEndTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("STINGER_END", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("IDLE", "STINGER_BEGIN", new FSMTransitionCriteria(() => { return stingerTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("MOVE", "STINGER_BEGIN", new FSMTransitionCriteria(() => { return stingerTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("STINGER_BEGIN", "STINGER_CYCLE", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("STINGER_CYCLE", "STINGER_END", new FSMTransitionCriteria(() => { return stingerEndTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("STINGER_END", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
 
-        list.Add(new FSMTransitionMetadata("IDLE", "JUMP_BEGIN", new FSMTransitionCriteria(() => { return jumpSwingTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("MOVE", "JUMP_BEGIN", new FSMTransitionCriteria(() => { return jumpSwingTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("JUMP_BEGIN", "JUMP_SWING", new FSMTransitionCriteria(() => { return jumpSwingSwingTrigger.IsTriggered(); }), false));
-        list.Add(new FSMTransitionMetadata("JUMP_SWING", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
+        transitions.Add(new FSMTransitionMetadata("IDLE", "JUMP_BEGIN", new FSMTransitionCriteria(() => { return jumpSwingTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("MOVE", "JUMP_BEGIN", new FSMTransitionCriteria(() => { return jumpSwingTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("JUMP_BEGIN", "JUMP_SWING", new FSMTransitionCriteria(() => { return jumpSwingSwingTrigger.IsTriggered(); }), false));
+        transitions.Add(new FSMTransitionMetadata("JUMP_SWING", "IDLE", new FSMTransitionCriteria(() => { return true; }), true));
 
-        return list;
+        return transitions;
     }
 
     [ClientRpc]
@@ -394,7 +394,7 @@ public class Unit_SamuraiDemon : UnitAvatar
 
         if (dropMiniLightningWarningObjects.Count > 0)
         {
-            dropMiniLightningWarningObjects.RemoveAll((obj) => { return obj == null || !obj.IsSpawned; });
+            dropMiniLightningWarningObjects.RemoveAll((warningObject) => { return warningObject == null || !warningObject.IsSpawned; });
         }
 
         if (stingerWarning)
@@ -1483,11 +1483,11 @@ public class Unit_SamuraiDemon : UnitAvatar
         for (int i = 0; i < waveCount; i++)
         {
             var data = lightningAreaAttackDataList[groupIndex];
-            var list = boxDir == 0 ? data.boxs : data.boxsReverse;
+            var boxes = boxDir == 0 ? data.boxs : data.boxsReverse;
 
             // Each wave runs in its own coroutine so its warning and explosion can overlap the
             // interval wait.
-            StartCoroutine(CreateOrderedExplosion(list, lightningAreaAttackWarningTime));
+            StartCoroutine(CreateOrderedExplosion(boxes, lightningAreaAttackWarningTime));
             boxDir = (boxDir + 1) % 2;
 
             // The interval also runs after the last wave, before the end time.

@@ -367,7 +367,7 @@ public class UI_ShopPanel : UIBase
     /// Any custom message first removes the previous money effect, so at most one is alive at a
     /// time.
     /// </summary>
-    private void HandleCustomMessageReceived(string obj)
+    private void HandleCustomMessageReceived(string message)
     {
         if (tradeMoneyFx)
         {
@@ -377,7 +377,7 @@ public class UI_ShopPanel : UIBase
 
         // The message format is "TradeMoneyAdded/<amount>". The sound plays even when the panel is
         // closed, at the buyer if known, otherwise at the camera.
-        if (obj.StartsWith("TradeMoneyAdded/"))
+        if (message.StartsWith("TradeMoneyAdded/"))
         {
             if (!tradeMoneyFxEvent.IsNull)
             {
@@ -393,7 +393,7 @@ public class UI_ShopPanel : UIBase
 
             if (IsOpened && tradeMoneyFxPrefab)
             {
-                string[] strs = obj.Split('/');
+                string[] strs = message.Split('/');
 
                 // A missing or non-numeric amount skips the visual effect but not the sound.
                 if (strs.Length >= 2 && int.TryParse(strs[1], out int value))

@@ -151,19 +151,19 @@ public class UI_DimensionPocketPanel : UIBase
 	{
 		base.Awake();
 		LocalizationManager.Instance.OnLanguageChanged += HandleLanguageChanged;
-		foreach (EItemRarity value in Enum.GetValues(typeof(EItemRarity)))
+		foreach (EItemRarity rarity in Enum.GetValues(typeof(EItemRarity)))
 		{
 			// Eternal gets no button, matching OnOpened, which never lists Eternal items.
-			if (value != EItemRarity.Eternal)
+			if (rarity != EItemRarity.Eternal)
 			{
-				UI_JournalPanel_SearchOptionButton uI_JournalPanel_SearchOptionButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
-				string showText = ItemDatabase.GetItemRarityName(value).ToString();
+				UI_JournalPanel_SearchOptionButton rarityButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
+				string showText = ItemDatabase.GetItemRarityName(rarity).ToString();
 				// The data keeps the enum name. ApplySearchOption compares rarity.ToString()
 				// against it, and HandleLanguageChanged parses it back, so it must stay the exact
 				// name.
-				string data = value.ToString();
+				string data = rarity.ToString();
 				Color color;
-				switch (value)
+				switch (rarity)
 				{
 				case EItemRarity.Common:
 					color = commonRarityColor;
@@ -181,22 +181,22 @@ public class UI_DimensionPocketPanel : UIBase
 					color = Color.white;
 					break;
 				}
-				uI_JournalPanel_SearchOptionButton.Initialize(showText, data, SelectRarity, color);
-				rarityOptionButtons.Add(uI_JournalPanel_SearchOptionButton);
+				rarityButton.Initialize(showText, data, SelectRarity, color);
+				rarityOptionButtons.Add(rarityButton);
 			}
 		}
 		favoriteButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
 		favoriteButton.Initialize($"{favoriteText}", "FAVORITE", SelectFavorite, favoriteColor);
 		// An empty RectTransform placed in sibling order between the rarity/favourite buttons and
 		// the tag buttons.
-		GameObject obj = new GameObject("<lb>");
-		obj.AddComponent<RectTransform>();
-		obj.transform.SetParent(searchOptionButtonContainer);
-		UI_JournalPanel_SearchOptionButton uI_JournalPanel_SearchOptionButton2 = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
+		GameObject lineBreak = new GameObject("<lb>");
+		lineBreak.AddComponent<RectTransform>();
+		lineBreak.transform.SetParent(searchOptionButtonContainer);
+		UI_JournalPanel_SearchOptionButton noneTagButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
 		// "NONE" matches only items with no categories. ApplySearchOption and
 		// HandleLanguageChanged test this literal.
-		uI_JournalPanel_SearchOptionButton2.Initialize(noneTagText.ToString(), "NONE", SelectTag, tagButtonDefaultColor);
-		tagOptionButtons.Add(uI_JournalPanel_SearchOptionButton2);
+		noneTagButton.Initialize(noneTagText.ToString(), "NONE", SelectTag, tagButtonDefaultColor);
+		tagOptionButtons.Add(noneTagButton);
 		foreach (int allItemID in ItemDatabase.GetAllItemID())
 		{
 			ItemEntity itemEntity = ItemDatabase.FindItemById(allItemID);
@@ -212,9 +212,9 @@ public class UI_DimensionPocketPanel : UIBase
 				{
 					availableCategories.Add(category);
 					ItemCategoryEntity itemCategoryEntity = ItemDatabase.FindItemCategory(category);
-					UI_JournalPanel_SearchOptionButton uI_JournalPanel_SearchOptionButton3 = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
-					uI_JournalPanel_SearchOptionButton3.Initialize(itemCategoryEntity.categoryName.ToString(), category, SelectTag, tagButtonDefaultColor, itemCategoryEntity.categoryIcon);
-					tagOptionButtons.Add(uI_JournalPanel_SearchOptionButton3);
+					UI_JournalPanel_SearchOptionButton categoryButton = UnityEngine.Object.Instantiate(searchOptionButtonPrefab, searchOptionButtonContainer);
+					categoryButton.Initialize(itemCategoryEntity.categoryName.ToString(), category, SelectTag, tagButtonDefaultColor, itemCategoryEntity.categoryIcon);
+					tagOptionButtons.Add(categoryButton);
 				}
 			}
 		}
@@ -330,8 +330,8 @@ public class UI_DimensionPocketPanel : UIBase
 		icons.Clear();
 		iconCharmWeaponCheckList.Clear();
 		selectedVaultIcons.Clear();
-		bool flag = false;
-		int num = 0;
+		bool anyAboveCommon = false;
+		int restoredCapacity = 0;
 		foreach (ItemMetadata item in cachedDimensionPocketItem)
 		{
 			ItemEntity itemEntity = ItemDatabase.FindItemById(item.entityID);
@@ -342,52 +342,52 @@ public class UI_DimensionPocketPanel : UIBase
 				// on the enum order of EItemRarity.
 				if (itemEntity.rarity > EItemRarity.Common)
 				{
-					flag = true;
+					anyAboveCommon = true;
 				}
-				UI_DimensionVaultItemIcon uI_DimensionVaultItemIcon = UnityEngine.Object.Instantiate(iconPrefab, contentsZone);
-				uI_DimensionVaultItemIcon.SetCost(itemEntity.rarity);
-				uI_DimensionVaultItemIcon.itemIcon.SetItem(new ItemMetadata(item.instanceID, item.entityID, item.quantity), HandleItemClick);
-				uI_DimensionVaultItemIcon.itemIcon.tooltipPosition = tooltipPosition;
-				uI_DimensionVaultItemIcon.itemIcon.SetFavorite(IsItemFavorite(item.entityID));
+				UI_DimensionVaultItemIcon vaultIcon = UnityEngine.Object.Instantiate(iconPrefab, contentsZone);
+				vaultIcon.SetCost(itemEntity.rarity);
+				vaultIcon.itemIcon.SetItem(new ItemMetadata(item.instanceID, item.entityID, item.quantity), HandleItemClick);
+				vaultIcon.itemIcon.tooltipPosition = tooltipPosition;
+				vaultIcon.itemIcon.SetFavorite(IsItemFavorite(item.entityID));
 				// Restores earlier picks by entityID while respecting the budget. Entries that no
 				// longer fit are removed from currentSelectedItem, which is the caller's list. For
 				// example, with storage 10, a Common (3) and a Rare (5) give 8; a further Uncommon
 				// (4) would make 12, so it is dropped.
-				for (int num2 = 0; num2 < currentSelectedItem.Count; num2++)
+				for (int selectedIndex = 0; selectedIndex < currentSelectedItem.Count; selectedIndex++)
 				{
-					if (currentSelectedItem[num2].entityID != item.entityID)
+					if (currentSelectedItem[selectedIndex].entityID != item.entityID)
 					{
 						continue;
 					}
 					int capacity = GetCapacity(itemEntity.rarity);
-					if (num + capacity > cachedDimensionPocketStorage)
+					if (restoredCapacity + capacity > cachedDimensionPocketStorage)
 					{
-						currentSelectedItem.RemoveAt(num2);
-						// Steps back so the element shifted into num2 by RemoveAt is not skipped.
-						num2--;
+						currentSelectedItem.RemoveAt(selectedIndex);
+						// Steps back so the element shifted into selectedIndex by RemoveAt is not skipped.
+						selectedIndex--;
 						continue;
 					}
-					num += capacity;
-					selectedVaultIcons.Add(uI_DimensionVaultItemIcon);
+					restoredCapacity += capacity;
+					selectedVaultIcons.Add(vaultIcon);
 					break;
 				}
-				if (itemEntity.resourcePrefab.TryGetComponent<Charm_Basic>(out var component))
+				if (itemEntity.resourcePrefab.TryGetComponent<Charm_Basic>(out var charm))
 				{
 					// A weapon-related charm is usable only when the current weapon type matches.
 					// A prefab without Charm_Basic is never usable. Every icon gets an entry,
 					// because SortingIcons and the click handler index this dictionary directly.
-					bool value = !component.isWeaponRelatedCharm || ((bool)WeaponController && (bool)WeaponController.currentWeapon && WeaponController.currentWeapon.weaponType == component.relatedWeapon);
-					iconCharmWeaponCheckList.Add(uI_DimensionVaultItemIcon, value);
+					bool usableWithWeapon = !charm.isWeaponRelatedCharm || ((bool)WeaponController && (bool)WeaponController.currentWeapon && WeaponController.currentWeapon.weaponType == charm.relatedWeapon);
+					iconCharmWeaponCheckList.Add(vaultIcon, usableWithWeapon);
 				}
 				else
 				{
-					iconCharmWeaponCheckList.Add(uI_DimensionVaultItemIcon, value: false);
+					iconCharmWeaponCheckList.Add(vaultIcon, value: false);
 				}
 				selectableItemCount++;
-				icons.Add(uI_DimensionVaultItemIcon);
+				icons.Add(vaultIcon);
 			}
 		}
-		searchOptionButtonContainer.gameObject.SetActive(flag);
+		searchOptionButtonContainer.gameObject.SetActive(anyAboveCommon);
 		SortingIcons();
 		if (icons.Count > 0)
 		{
@@ -447,22 +447,22 @@ public class UI_DimensionPocketPanel : UIBase
 			{
 				return 1;
 			}
-			bool flag = UI_DimensionPocketPanel.IsItemFavorite(entityID);
-			bool flag2 = UI_DimensionPocketPanel.IsItemFavorite(entityID2);
-			if (flag && !flag2)
+			bool aIsFavorite = UI_DimensionPocketPanel.IsItemFavorite(entityID);
+			bool bIsFavorite = UI_DimensionPocketPanel.IsItemFavorite(entityID2);
+			if (aIsFavorite && !bIsFavorite)
 			{
 				return -1;
 			}
-			if (!flag && flag2)
+			if (!aIsFavorite && bIsFavorite)
 			{
 				return 1;
 			}
 			if (itemEntity != null && itemEntity2 != null)
 			{
-				int num = itemEntity.rarity.CompareTo(itemEntity2.rarity);
-				if (num != 0)
+				int rarityOrder = itemEntity.rarity.CompareTo(itemEntity2.rarity);
+				if (rarityOrder != 0)
 				{
-					return num;
+					return rarityOrder;
 				}
 			}
 			return entityID.CompareTo(entityID2);
@@ -473,12 +473,12 @@ public class UI_DimensionPocketPanel : UIBase
 		for (int i = 0; i < icons.Count; i++)
 		{
 			icons[i].transform.SetSiblingIndex(i);
-			int num = i / 10;
-			int num2 = i % 10;
-			icons[i].bratavexButton.SetForceNavUp((num > 0) ? icons[i - 10].bratavexButton : null);
-			icons[i].bratavexButton.SetForceNavDown((num < (icons.Count - 1) / 10) ? icons[Mathf.Min(i + 10, icons.Count - 1)].bratavexButton : null);
-			icons[i].bratavexButton.SetForceNavLeft((num2 > 0) ? icons[i - 1].bratavexButton : null);
-			icons[i].bratavexButton.SetForceNavRight((num2 < 9 && i + 1 < icons.Count) ? icons[i + 1].bratavexButton : null);
+			int row = i / 10;
+			int column = i % 10;
+			icons[i].bratavexButton.SetForceNavUp((row > 0) ? icons[i - 10].bratavexButton : null);
+			icons[i].bratavexButton.SetForceNavDown((row < (icons.Count - 1) / 10) ? icons[Mathf.Min(i + 10, icons.Count - 1)].bratavexButton : null);
+			icons[i].bratavexButton.SetForceNavLeft((column > 0) ? icons[i - 1].bratavexButton : null);
+			icons[i].bratavexButton.SetForceNavRight((column < 9 && i + 1 < icons.Count) ? icons[i + 1].bratavexButton : null);
 		}
 	}
 
@@ -524,12 +524,12 @@ public class UI_DimensionPocketPanel : UIBase
 		base.OnClosed();
 		// The callback fires with the picks and is then cleared, so it runs at most once per Open.
 		// All filters are reset for the next opening.
-		List<ItemMetadata> list = new List<ItemMetadata>();
+		List<ItemMetadata> selectedItems = new List<ItemMetadata>();
 		foreach (UI_DimensionVaultItemIcon selectedVaultIcon in selectedVaultIcons)
 		{
-			list.Add(selectedVaultIcon.itemIcon.Item);
+			selectedItems.Add(selectedVaultIcon.itemIcon.Item);
 		}
-		this.OnSelectItem?.Invoke(playerAvatar, list);
+		this.OnSelectItem?.Invoke(playerAvatar, selectedItems);
 		this.OnSelectItem = null;
 		closeRequested = false;
 		playerAvatar = null;
@@ -568,8 +568,8 @@ public class UI_DimensionPocketPanel : UIBase
 		{
 			return;
 		}
-		UI_DimensionVaultItemIcon component = icon.GetComponent<UI_DimensionVaultItemIcon>();
-		if (component == null)
+		UI_DimensionVaultItemIcon vaultIcon = icon.GetComponent<UI_DimensionVaultItemIcon>();
+		if (vaultIcon == null)
 		{
 			return;
 		}
@@ -582,30 +582,30 @@ public class UI_DimensionPocketPanel : UIBase
 		}
 		// The weapon check applies only to unselected icons, so an already selected mismatched
 		// icon can still be deselected.
-		if (!selectedVaultIcons.Contains(component) && !iconCharmWeaponCheckList[component])
+		if (!selectedVaultIcons.Contains(vaultIcon) && !iconCharmWeaponCheckList[vaultIcon])
 		{
 			UIManager.Instance.GetElement<UI_SystemMessage>().Open(dimensionPocketCannotString_WeaponNotMatch.ToString(), 3f);
 			return;
 		}
 		if (selectedVaultIcons.Count > 0)
 		{
-			bool flag = false;
+			bool deselected = false;
 			// Clicking a selected icon deselects it and returns without any of the adding checks.
-			for (int num = selectedVaultIcons.Count - 1; num >= 0; num--)
+			for (int selectedIndex = selectedVaultIcons.Count - 1; selectedIndex >= 0; selectedIndex--)
 			{
-				if (!(selectedVaultIcons[num] != component))
+				if (!(selectedVaultIcons[selectedIndex] != vaultIcon))
 				{
-					if (icon.TryGetComponent<UI_DimensionVaultItemIcon>(out var component2))
+					if (icon.TryGetComponent<UI_DimensionVaultItemIcon>(out var deselectedIcon))
 					{
-						component2.selectionFrame.gameObject.SetActive(value: false);
-						component2.selectionFrame.ResetAnimation();
+						deselectedIcon.selectionFrame.gameObject.SetActive(value: false);
+						deselectedIcon.selectionFrame.ResetAnimation();
 					}
-					selectedVaultIcons.RemoveAt(num);
-					flag = true;
+					selectedVaultIcons.RemoveAt(selectedIndex);
+					deselected = true;
 					break;
 				}
 			}
-			if (flag)
+			if (deselected)
 			{
 				if (!selectionSound.IsNull)
 				{
@@ -622,20 +622,20 @@ public class UI_DimensionPocketPanel : UIBase
 			return;
 		}
 		int capacity = GetCapacity(itemEntity.rarity);
-		int num2 = 0;
+		int selectedCapacity = 0;
 		foreach (UI_DimensionVaultItemIcon selectedVaultIcon in selectedVaultIcons)
 		{
 			ItemEntity itemEntity2 = ItemDatabase.FindItemById(selectedVaultIcon.itemIcon.Item.entityID);
-			num2 += GetCapacity(itemEntity2.rarity);
+			selectedCapacity += GetCapacity(itemEntity2.rarity);
 		}
 		// For example, storage 12 with a Rare (5) and an Uncommon (4) selected totals 9. A Common
 		// (3) reaches exactly 12 and is accepted; a Rare would make 14 and is rejected.
-		if (num2 + capacity > cachedDimensionPocketStorage)
+		if (selectedCapacity + capacity > cachedDimensionPocketStorage)
 		{
 			UIManager.Instance.GetElement<UI_SystemMessage>().Open(dimensionPocketCannotString_CapacityError.ToString(), 3f);
 			return;
 		}
-		selectedVaultIcons.Add(component);
+		selectedVaultIcons.Add(vaultIcon);
 		if (!selectionSound.IsNull)
 		{
 			RuntimeManager.PlayOneShot(selectionSound, base.transform.position);
@@ -654,18 +654,18 @@ public class UI_DimensionPocketPanel : UIBase
 		}
 		currentCapacityImages.Clear();
 		capacityImage.preferredWidth = (float)maxCapacity * capacityIconSize.x + borderSize;
-		float num = borderSize * 0.5f;
-		int num2 = 0;
-		foreach (UI_DimensionVaultItemIcon item in selected)
+		float segmentX = borderSize * 0.5f;
+		int usedCapacity = 0;
+		foreach (UI_DimensionVaultItemIcon selectedIcon in selected)
 		{
-			ItemEntity itemEntity = ItemDatabase.FindItemById(item.itemIcon.Item.entityID);
+			ItemEntity itemEntity = ItemDatabase.FindItemById(selectedIcon.itemIcon.Item.entityID);
 			Image image = UnityEngine.Object.Instantiate(currentCapacityImagePrefabs, capacityImage.transform);
 			((Component)image).gameObject.SetActive(true);
-			image.rectTransform.anchoredPosition = new Vector2(num, 0f);
+			image.rectTransform.anchoredPosition = new Vector2(segmentX, 0f);
 			image.rectTransform.sizeDelta = new Vector2((float)GetCapacity(itemEntity.rarity) * currentCapacityIconSize.x, currentCapacityIconSize.y);
 			((Graphic)image).color = ItemDatabase.GetColorViaItemRarity(itemEntity.rarity);
-			num += image.rectTransform.sizeDelta.x;
-			num2 += GetCapacity(itemEntity.rarity);
+			segmentX += image.rectTransform.sizeDelta.x;
+			usedCapacity += GetCapacity(itemEntity.rarity);
 			currentCapacityImages.Add(image);
 		}
 		// No picks shows the cancel label. An exactly full pocket gets fullItemColor, and a partly
@@ -675,7 +675,7 @@ public class UI_DimensionPocketPanel : UIBase
 			((Graphic)capacityText).color = noItemColor;
 			((TMP_Text)capacityText).text = dimensionPocketEndString_Cancel.ToString();
 		}
-		else if (num2 == maxCapacity)
+		else if (usedCapacity == maxCapacity)
 		{
 			((Graphic)capacityText).color = fullItemColor;
 			((TMP_Text)capacityText).text = dimensionPocketEndString_Complete.ToString();
@@ -714,14 +714,14 @@ public class UI_DimensionPocketPanel : UIBase
 		{
 			icon.selectionFrame.gameObject.SetActive(value: false);
 		}
-		int num = 0;
-		foreach (UI_DimensionVaultItemIcon item in selected)
+		int usedCapacity = 0;
+		foreach (UI_DimensionVaultItemIcon selectedIcon in selected)
 		{
-			item.selectionFrame.gameObject.SetActive(value: true);
-			ItemEntity itemEntity = ItemDatabase.FindItemById(item.itemIcon.Item.entityID);
-			num += GetCapacity(itemEntity.rarity);
+			selectedIcon.selectionFrame.gameObject.SetActive(value: true);
+			ItemEntity itemEntity = ItemDatabase.FindItemById(selectedIcon.itemIcon.Item.entityID);
+			usedCapacity += GetCapacity(itemEntity.rarity);
 		}
-		int num2 = maxCapacity - num;
+		int remainingCapacity = maxCapacity - usedCapacity;
 		foreach (UI_DimensionVaultItemIcon icon2 in icons)
 		{
 			bool activeMaterial = true;
@@ -731,7 +731,7 @@ public class UI_DimensionPocketPanel : UIBase
 				{
 					activeMaterial = false;
 				}
-				if (activeMaterial && GetCapacity(ItemDatabase.FindItemById(icon2.itemIcon.Item.entityID).rarity) > num2)
+				if (activeMaterial && GetCapacity(ItemDatabase.FindItemById(icon2.itemIcon.Item.entityID).rarity) > remainingCapacity)
 				{
 					activeMaterial = false;
 				}

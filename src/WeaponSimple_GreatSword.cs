@@ -126,19 +126,19 @@ public class WeaponSimple_GreatSword : WeaponSimple
 			// Percentage bonus first, then the custom stat reduction on what remains, each clamped
 			// at zero. Example: cost 40, bonus 25 gives 30; a 10 reduction gives 27; the int cast
 			// truncates toward zero.
-			float num = (float)sweepCost - (float)sweepCost * ((float)sweepCostBonus / 100f);
-			if (num < 0f)
+			float cost = (float)sweepCost - (float)sweepCost * ((float)sweepCostBonus / 100f);
+			if (cost < 0f)
 			{
-				num = 0f;
+				cost = 0f;
 			}
 			// The stat is read with GetCustomStatUnsafe by string key, unlike the ECustomStat
 			// lookups elsewhere in this class.
-			num -= num * (Networkowner.unitAvatar.GetCustomStatUnsafe("SPECIALATTACKCOSTREDUCTION") / 100f);
-			if (num < 0f)
+			cost -= cost * (Networkowner.unitAvatar.GetCustomStatUnsafe("SPECIALATTACKCOSTREDUCTION") / 100f);
+			if (cost < 0f)
 			{
-				num = 0f;
+				cost = 0f;
 			}
-			return (int)num;
+			return (int)cost;
 		}
 	}
 
@@ -160,8 +160,8 @@ public class WeaponSimple_GreatSword : WeaponSimple
 		// least two entries when isAlwaysTransformed is used.
 		if ((idx == 3 || idx == 4) && isAlwaysTransformed && isTransformed)
 		{
-			int num = idx - 3;
-			return overrideTransformAttack[num];
+			int overrideIndex = idx - 3;
+			return overrideTransformAttack[overrideIndex];
 		}
 		return base.GetBasicAttack(idx, parameter);
 	}
@@ -172,13 +172,13 @@ public class WeaponSimple_GreatSword : WeaponSimple
 		{
 			// TRANSFORM_TO_IDLE always falls through to IDLE on the next check, so the
 			// un-transform animation plays once and returns to idle.
-			System.Collections.Generic.List<FSMTransitionMetadata> list = new System.Collections.Generic.List<FSMTransitionMetadata>
+			System.Collections.Generic.List<FSMTransitionMetadata> transitions = new System.Collections.Generic.List<FSMTransitionMetadata>
 			{
 				new FSMTransitionMetadata("IDLE", "TRANSFORMED", new FSMTransitionCriteria(() => isTransformed)),
 				new FSMTransitionMetadata("TRANSFORMED", "TRANSFORM_TO_IDLE", new FSMTransitionCriteria(() => !isTransformed)),
 				new FSMTransitionMetadata("TRANSFORM_TO_IDLE", "IDLE", new FSMTransitionCriteria(() => true), activateOnEnd: true)
 			};
-			transformAnimator.SetTransition(list);
+			transformAnimator.SetTransition(transitions);
 		}
 	}
 
@@ -197,23 +197,23 @@ public class WeaponSimple_GreatSword : WeaponSimple
 		// superQuickSweep, which wins over quickSweep.
 		if (sweepSwing)
 		{
-			float num = Time.deltaTime;
+			float chargeDelta = Time.deltaTime;
 			if (longCharge)
 			{
-				num *= 0.6f;
+				chargeDelta *= 0.6f;
 			}
 			else if (superQuickSweep)
 			{
-				num *= 100f;
+				chargeDelta *= 100f;
 			}
 			else if (quickSweep)
 			{
-				num *= 1.5f;
+				chargeDelta *= 1.5f;
 			}
 			// sweepRequest latches once the timer completes with enough MP, so the complete-charge
 			// effect fires once per charge. The MP check here uses SweepCost even when
 			// moneyWhirlwind is set.
-			if (!sweepRequest && sweepTimer.Update(num) && Networkowner.unitAvatar.MP >= SweepCost)
+			if (!sweepRequest && sweepTimer.Update(chargeDelta) && Networkowner.unitAvatar.MP >= SweepCost)
 			{
 				RpcCreateCompleteChargeFx();
 				sweepRequest = true;
@@ -233,11 +233,11 @@ public class WeaponSimple_GreatSword : WeaponSimple
 			return;
 		}
 		Networkowner.unitAvatar.SetEffectHUDFillAmount("GreatswordTransformed", transformResetTimer.Ratio);
-		float num2 = Time.deltaTime;
+		float elapsed = Time.deltaTime;
 		// BuffDuration stretches the transform. Example: a 50 stat gives divisor 1.5, so the 10 s
 		// timer lasts 15 s of real time.
-		float num3 = 1f + Networkowner.unitAvatar.GetCustomStat(ECustomStat.BuffDuration) / 100f;
-		if (transformResetTimer.Update(num2 / num3))
+		float durationScale = 1f + Networkowner.unitAvatar.GetCustomStat(ECustomStat.BuffDuration) / 100f;
+		if (transformResetTimer.Update(elapsed / durationScale))
 		{
 			OnTransformChangedServerside?.Invoke(obj: false);
 			NetworkisTransformed = false;
@@ -491,7 +491,7 @@ public class WeaponSimple_GreatSword : WeaponSimple
 			// Release pays only if the charge completed; an early release just stops the charge.
 			if (sweepRequest)
 			{
-				bool flag = false;
+				bool paid = false;
 				if (moneyWhirlwind)
 				{
 					// Money is re-checked at release since it may have changed while charging;
@@ -505,12 +505,12 @@ public class WeaponSimple_GreatSword : WeaponSimple
 							// connectionToClient may be null for a host-local owner, as the
 							// warning paths above handle.
 							TargetMoneyUsed(base.connectionToClient, constValue);
-							flag = true;
+							paid = true;
 						}
 					}
 					else
 					{
-						flag = true;
+						paid = true;
 					}
 				}
 				else if (Networkowner.unitAvatar.MP >= SweepCost)
@@ -520,9 +520,9 @@ public class WeaponSimple_GreatSword : WeaponSimple
 					int sweepCost = SweepCost;
 					Networkowner.unitAvatar.UseMp(sweepCost);
 					Networkowner.SetMpConsumedAttackTriggerFromAnimationValue(sweepCost);
-					flag = true;
+					paid = true;
 				}
-				if (flag)
+				if (paid)
 				{
 					if (specialAttackToTransform)
 					{
@@ -696,10 +696,10 @@ public class WeaponSimple_GreatSword : WeaponSimple
 		}
 		if (newValue && (bool)Networkowner)
 		{
-			float num = Networkowner.unitAvatar.GetCustomStat(ECustomStat.SpecialAttackRange) / 100f;
+			float specialRangeBonus = Networkowner.unitAvatar.GetCustomStat(ECustomStat.SpecialAttackRange) / 100f;
 			// Scale adds both range stats as fractions. Example: weapon range 20 and special range
 			// 10 give 1.3.
-			float scale = 1f + Networkowner.unitAvatar.GetCustomStat(ECustomStat.WeaponRange) / 100f + num;
+			float scale = 1f + Networkowner.unitAvatar.GetCustomStat(ECustomStat.WeaponRange) / 100f + specialRangeBonus;
 			outsideBonusFX = SpriteFx.Pool.Spawn(outsideBonusFXPrefab, Networkowner.transform.position);
 			outsideBonusFX.SetParent(Networkowner.transform);
 			outsideBonusFX.SetScale(new Vector3(scale, scale, 1f));

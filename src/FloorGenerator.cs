@@ -206,14 +206,14 @@ public abstract class FloorGenerator : NetworkBehaviour
                 {
                     if (data != null && data.questBoardEventId != "")
                     {
-                        var f = DungeonManager.Instance.FindStage(data.stageName);
-                        if (f is StageEntity_GrasslandTown grasslandTownStage)
+                        var stage = DungeonManager.Instance.FindStage(data.stageName);
+                        if (stage is StageEntity_GrasslandTown grasslandTownStage)
                         {
-                            var e = grasslandTownStage.nodeEvents.FirstOrDefault(e => e && (e.id == data.questBoardEventId));
+                            var questEvent = grasslandTownStage.nodeEvents.FirstOrDefault(e => e && (e.id == data.questBoardEventId));
 
-                            if (e)
+                            if (questEvent)
                             {
-                                if (currentObjectiveCount >= e.targetObjectiveCount)
+                                if (currentObjectiveCount >= questEvent.targetObjectiveCount)
                                 {
                                     isQuestObjectiveCompleted = true;
                                     Debug.Log("QuestObjectiveCompleted : " + data.questBoardEventId);
@@ -270,14 +270,14 @@ public abstract class FloorGenerator : NetworkBehaviour
         {
             if (data != null && data.questBoardEventId != "")
             {
-                var f = DungeonManager.Instance.FindStage(data.stageName);
-                if (f is StageEntity_GrasslandTown grasslandTownStage)
+                var stage = DungeonManager.Instance.FindStage(data.stageName);
+                if (stage is StageEntity_GrasslandTown grasslandTownStage)
                 {
-                    var e = grasslandTownStage.nodeEvents.FirstOrDefault(e => e && (e.id == data.questBoardEventId));
+                    var questEvent = grasslandTownStage.nodeEvents.FirstOrDefault(e => e && (e.id == data.questBoardEventId));
 
-                    if (e)
+                    if (questEvent)
                     {
-                        if (e.eventObjectiveType == GrasslandTownEventEntity.EEventObjectiveType.BattleZoneClear)
+                        if (questEvent.eventObjectiveType == GrasslandTownEventEntity.EEventObjectiveType.BattleZoneClear)
                         {
                             currentObjectiveCount += 1;
                             Debug.Log("AddQuestObjectiveProgress_BattleZoneClear : " + currentObjectiveCount);
@@ -295,15 +295,15 @@ public abstract class FloorGenerator : NetworkBehaviour
         {
             if (data != null && data.questBoardEventId != "")
             {
-                var f = DungeonManager.Instance.FindStage(data.stageName);
+                var stage = DungeonManager.Instance.FindStage(data.stageName);
 
-                if (f is StageEntity_GrasslandTown grasslandTownStage)
+                if (stage is StageEntity_GrasslandTown grasslandTownStage)
                 {
-                    var e = grasslandTownStage.nodeEvents.FirstOrDefault(e => e && (e.id == data.questBoardEventId));
+                    var questEvent = grasslandTownStage.nodeEvents.FirstOrDefault(e => e && (e.id == data.questBoardEventId));
 
-                    if (e)
+                    if (questEvent)
                     {
-                        if (e.eventObjectiveType == GrasslandTownEventEntity.EEventObjectiveType.GatherQuestProp)
+                        if (questEvent.eventObjectiveType == GrasslandTownEventEntity.EEventObjectiveType.GatherQuestProp)
                         {
                             currentObjectiveCount += 1;
                         }
@@ -559,27 +559,27 @@ public abstract class FloorGenerator : NetworkBehaviour
                 if (!NetworkServer.active)
                     return null;
             }
-            var obj = prefabNetworked
+            var spawnedProp = prefabNetworked
                 ? Instantiate(prop.propPrefab, position, Quaternion.identity)
                 : Instantiate(prop.propPrefab, position, Quaternion.identity, transform); // 포지션 값을 적용하기위해, 부모의 스케일에 영향이 줄 수 있으나, 다음 코드에서 다시 재설정하므로 무관함.
 
-            if (obj.TryGetComponent<BreakableProp>(out var bp))
+            if (spawnedProp.TryGetComponent<BreakableProp>(out var bp))
             {
                 bp.propType = prop.type;
             }
 
             // Scale is applied after instantiation, so a local prop ends up with the given
             // localScale relative to the floor transform.
-            obj.transform.localScale = localScale;
+            spawnedProp.transform.localScale = localScale;
 
-            foreach (var irid in obj.GetComponents<IRandomID>())
+            foreach (var irid in spawnedProp.GetComponents<IRandomID>())
             {
                 irid.SetRandomID(randomID);
             }
 
             // Options are imported after the random ID is set. A component that reads both can
             // rely on the ID being present during Import.
-            var iXmls = obj.GetComponents<IXml>();
+            var iXmls = spawnedProp.GetComponents<IXml>();
                 
             if (options != null)
             {
@@ -589,39 +589,39 @@ public abstract class FloorGenerator : NetworkBehaviour
                 }
             }
 
-            allProps.Add(obj);
-            if (obj.TryGetComponent<PropIdentification>(out var propId))
+            allProps.Add(spawnedProp);
+            if (spawnedProp.TryGetComponent<PropIdentification>(out var propId))
             {
                 // A later prop with the same id replaces the earlier one in the lookup.
                 searchableProps[propId.id] = propId.gameObject;
             }
 
-            if (obj.TryGetComponent<AreaSpawnPointProp>(out var areaSpawnPoint))
+            if (spawnedProp.TryGetComponent<AreaSpawnPointProp>(out var areaSpawnPoint))
             {
                 spawnPoints.Add(areaSpawnPoint);
             }
             
-            if (obj.TryGetComponent<CommonEnemySpawner>(out var rs))
+            if (spawnedProp.TryGetComponent<CommonEnemySpawner>(out var rs))
             {
                 allEnemySpawners.Add(rs);
             }
 
-            if (obj.TryGetComponent<BossSpawner>(out var bossSpawner))
+            if (spawnedProp.TryGetComponent<BossSpawner>(out var bossSpawner))
             {
                 bossSpawner.parent = this;
             }
             
-            if (obj.TryGetComponent<EnemySpawner>(out var es))
+            if (spawnedProp.TryGetComponent<EnemySpawner>(out var es))
             {
                 es.parent = this;
             }
 
-            if (obj.TryGetComponent<IFloorProp>(out var floorEvent))
+            if (spawnedProp.TryGetComponent<IFloorProp>(out var floorEvent))
             {
                 floorEvent.SetFloorGeneratorServer(this);
             }
 
-            if (obj.TryGetComponent<BattleZone>(out var battleZone))
+            if (spawnedProp.TryGetComponent<BattleZone>(out var battleZone))
             {
                 allBattleZones.Add(battleZone);
             }
@@ -632,16 +632,16 @@ public abstract class FloorGenerator : NetworkBehaviour
             {
                 if (owner != null)
                 {
-                    NetworkServer.Spawn(obj, owner);
+                    NetworkServer.Spawn(spawnedProp, owner);
                 }
                 else
                 {
-                    NetworkServer.Spawn(obj);
+                    NetworkServer.Spawn(spawnedProp);
                 }
 
-                floorRelatedNetworkObjects.Add(obj);
+                floorRelatedNetworkObjects.Add(spawnedProp);
             }
-            return obj;
+            return spawnedProp;
         }
         catch (Exception e)
         {

@@ -61,24 +61,24 @@ public class MagicFountain : NetworkBehaviour {
 	}
 
 	private void Start() {
-		List<FSMTransitionMetadata> list = new List<FSMTransitionMetadata>();
-		list.Add(new FSMTransitionMetadata("IDLE", "GOLD", new FSMTransitionCriteria(() => this.rewardType == 1), false));
-		list.Add(new FSMTransitionMetadata("IDLE", "EXP", new FSMTransitionCriteria(() => this.rewardType == 2), false));
-		list.Add(new FSMTransitionMetadata("IDLE", "DICE", new FSMTransitionCriteria(() => this.rewardType == 3), false));
-		list.Add(new FSMTransitionMetadata("IDLE", "DEMON", new FSMTransitionCriteria(() => this.rewardType == 4), false));
-		this.animatorGroundWater.SetTransition(list);
+		List<FSMTransitionMetadata> groundWaterTransitions = new List<FSMTransitionMetadata>();
+		groundWaterTransitions.Add(new FSMTransitionMetadata("IDLE", "GOLD", new FSMTransitionCriteria(() => this.rewardType == 1), false));
+		groundWaterTransitions.Add(new FSMTransitionMetadata("IDLE", "EXP", new FSMTransitionCriteria(() => this.rewardType == 2), false));
+		groundWaterTransitions.Add(new FSMTransitionMetadata("IDLE", "DICE", new FSMTransitionCriteria(() => this.rewardType == 3), false));
+		groundWaterTransitions.Add(new FSMTransitionMetadata("IDLE", "DEMON", new FSMTransitionCriteria(() => this.rewardType == 4), false));
+		this.animatorGroundWater.SetTransition(groundWaterTransitions);
 
-		List<FSMTransitionMetadata> list2 = new List<FSMTransitionMetadata>();
-		list2.Add(new FSMTransitionMetadata("IDLE", "GOLD", new FSMTransitionCriteria(() => this.rewardType == 1), false));
-		list2.Add(new FSMTransitionMetadata("IDLE", "EXP", new FSMTransitionCriteria(() => this.rewardType == 2), false));
-		list2.Add(new FSMTransitionMetadata("IDLE", "DICE", new FSMTransitionCriteria(() => this.rewardType == 3), false));
-		list2.Add(new FSMTransitionMetadata("IDLE", "DEMON", new FSMTransitionCriteria(() => this.rewardType == 4), false));
-		list2.Add(new FSMTransitionMetadata("IDLE", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
-		list2.Add(new FSMTransitionMetadata("GOLD", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
-		list2.Add(new FSMTransitionMetadata("EXP", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
-		list2.Add(new FSMTransitionMetadata("DICE", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
-		list2.Add(new FSMTransitionMetadata("DEMON", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
-		this.animatorWater.SetTransition(list2);
+		List<FSMTransitionMetadata> waterTransitions = new List<FSMTransitionMetadata>();
+		waterTransitions.Add(new FSMTransitionMetadata("IDLE", "GOLD", new FSMTransitionCriteria(() => this.rewardType == 1), false));
+		waterTransitions.Add(new FSMTransitionMetadata("IDLE", "EXP", new FSMTransitionCriteria(() => this.rewardType == 2), false));
+		waterTransitions.Add(new FSMTransitionMetadata("IDLE", "DICE", new FSMTransitionCriteria(() => this.rewardType == 3), false));
+		waterTransitions.Add(new FSMTransitionMetadata("IDLE", "DEMON", new FSMTransitionCriteria(() => this.rewardType == 4), false));
+		waterTransitions.Add(new FSMTransitionMetadata("IDLE", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
+		waterTransitions.Add(new FSMTransitionMetadata("GOLD", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
+		waterTransitions.Add(new FSMTransitionMetadata("EXP", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
+		waterTransitions.Add(new FSMTransitionMetadata("DICE", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
+		waterTransitions.Add(new FSMTransitionMetadata("DEMON", "BROKEN", new FSMTransitionCriteria(() => this.rewardWaitPhase == 3), false));
+		this.animatorWater.SetTransition(waterTransitions);
 	}
 
 	private void OnDestroy() {
@@ -191,23 +191,23 @@ public class MagicFountain : NetworkBehaviour {
 
 	private void OnBreak(BreakableProp prop) {
 		if (this.rewardWaitPhase == 0) {
-			int num = 1;
-			Debug.Log("OnBreak: " + num.ToString());
-			if (num >= 1 && num <= 3) {
+			int dropRoll = 1;
+			Debug.Log("OnBreak: " + dropRoll.ToString());
+			if (dropRoll >= 1 && dropRoll <= 3) {
 				foreach (PlayerSpawner playerSpawner in PlayerSpawner.MultiplayerList) {
-					GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(Resources.Load<GameObject>("HPOrb"), base.transform.position + new Vector3(0f, -1f) + (Vector3)UnityEngine.Random.insideUnitCircle, Quaternion.identity);
-					HPOrb component = gameObject.GetComponent<HPOrb>();
-					component.target = playerSpawner.PlayerAvatar;
-					component.amount = 15;
-					component.AddPhysicalForce(UnityEngine.Random.insideUnitCircle * 5.4f, UnityEngine.Random.Range(6f, 11f));
-					NetworkServer.Spawn(gameObject, playerSpawner.gameObject);
+					GameObject orbObject = UnityEngine.Object.Instantiate<GameObject>(Resources.Load<GameObject>("HPOrb"), base.transform.position + new Vector3(0f, -1f) + (Vector3)UnityEngine.Random.insideUnitCircle, Quaternion.identity);
+					HPOrb hpOrb = orbObject.GetComponent<HPOrb>();
+					hpOrb.target = playerSpawner.PlayerAvatar;
+					hpOrb.amount = 15;
+					hpOrb.AddPhysicalForce(UnityEngine.Random.insideUnitCircle * 5.4f, UnityEngine.Random.Range(6f, 11f));
+					NetworkServer.Spawn(orbObject, playerSpawner.gameObject);
 				}
 			}
 			else {
 				for (int i = 0; i < 5; i++) {
-					GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(Resources.Load<GameObject>("Money"), base.transform.position + new Vector3(0f, -1f) + (Vector3)UnityEngine.Random.insideUnitCircle, Quaternion.identity);
-					gameObject2.GetComponent<Money>().AddPhysicalForce(UnityEngine.Random.insideUnitCircle * 7f, UnityEngine.Random.Range(6f, 10f));
-					NetworkServer.Spawn(gameObject2, (NetworkConnectionToClient)null);
+					GameObject moneyObject = UnityEngine.Object.Instantiate<GameObject>(Resources.Load<GameObject>("Money"), base.transform.position + new Vector3(0f, -1f) + (Vector3)UnityEngine.Random.insideUnitCircle, Quaternion.identity);
+					moneyObject.GetComponent<Money>().AddPhysicalForce(UnityEngine.Random.insideUnitCircle * 7f, UnityEngine.Random.Range(6f, 10f));
+					NetworkServer.Spawn(moneyObject, (NetworkConnectionToClient)null);
 				}
 			}
 		}

@@ -608,13 +608,13 @@ public class UI_MultiplayerPanel : UIBase, IUIPlayerSettable
         var chapterDetail = -1;
         if (chapterSplited.Length == 1)
         {
-            if (int.TryParse(chapterSplited[0], out var ch1)) { chapterNum = ch1; }
+            if (int.TryParse(chapterSplited[0], out var parsedChapter)) { chapterNum = parsedChapter; }
             chapterDetail = 0;
         }
         else
         {
-            if (int.TryParse(chapterSplited[0], out var ch1)) { chapterNum = ch1; }
-            if (int.TryParse(chapterSplited[1], out var ch2)) { chapterDetail = ch2; }
+            if (int.TryParse(chapterSplited[0], out var parsedChapter)) { chapterNum = parsedChapter; }
+            if (int.TryParse(chapterSplited[1], out var parsedDetail)) { chapterDetail = parsedDetail; }
         }
 
         if (chapterNum >= 0 && chapterDetail >= 0)
@@ -903,9 +903,9 @@ public class UI_MultiplayerPanel : UIBase, IUIPlayerSettable
                 Debug.LogWarning($"{lobby} : DIFF VERSION LOBBY {otherVersion} != {Application.version}");
                 continue;
             }
-            var obj = Instantiate(lobbyElementPrefab, lobbyListZone);
-            obj.SetLobby(lobby, this);
-            lobbyElements.Add(obj);
+            var lobbyElement = Instantiate(lobbyElementPrefab, lobbyListZone);
+            lobbyElement.SetLobby(lobby, this);
+            lobbyElements.Add(lobbyElement);
         }
     }
 
@@ -960,15 +960,15 @@ public class UI_MultiplayerPanel : UIBase, IUIPlayerSettable
             }
             else
             {
-                if (QuestDatabase.TryGetCurrentMainQuestChapter(playerAvatar.GetComponent<PlayerLocalDataStorage>().GetCurrentMainQuestNode(), out var num, out var detail))
+                if (QuestDatabase.TryGetCurrentMainQuestChapter(playerAvatar.GetComponent<PlayerLocalDataStorage>().GetCurrentMainQuestNode(), out var chapter, out var detail))
                 {
                     if (detail > 0)
                     {
-                        data["Chapter"] = num + "-" + detail;
+                        data["Chapter"] = chapter + "-" + detail;
                     }
                     else
                     {
-                        data["Chapter"] = num.ToString();
+                        data["Chapter"] = chapter.ToString();
                     }
                 }
                 else

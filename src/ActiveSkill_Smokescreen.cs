@@ -95,20 +95,20 @@ public class ActiveSkill_Smokescreen : ActiveSkill
 		unitInSmokeList.AddRange(tempUnitList);
 	}
 
-	private void TargetUnit_OnEvade(DamageInstance obj)
+	private void TargetUnit_OnEvade(DamageInstance evadedDamage)
 	{
-		if (obj.victim == null)
+		if (evadedDamage.victim == null)
 			return;
 		
 		// server logic
 
-		if (evadeCheckList.ContainsKey(obj.victim) && evadeCheckList[obj.victim] > 0)
+		if (evadeCheckList.ContainsKey(evadedDamage.victim) && evadeCheckList[evadedDamage.victim] > 0)
 		{
-			evadeCheckList[obj.victim] -= 1; // remove 1 time (dodge count)
+			evadeCheckList[evadedDamage.victim] -= 1; // remove 1 time (dodge count)
 
-			if (evadeCheckList[obj.victim] == 0)
+			if (evadeCheckList[evadedDamage.victim] == 0)
 			{
-				UnitAvatar unit = obj.victim as UnitAvatar;
+				UnitAvatar unit = evadedDamage.victim as UnitAvatar;
 				if (unit != null)
 					unit.ForcedEndBuff(smokeBuffPrefab);
 			}

@@ -132,24 +132,24 @@ public class UI_EnemyViewer : UIBase, IUIPlayerSettable
         eachEnemyIcons.Clear();
     }
     
-    private void HandleCreatureAdded(UnitAvatar obj)
+    private void HandleCreatureAdded(UnitAvatar creature)
     {
         // Players never get a cursor; only NORMAL monsters do, so other monster types are ignored.
-        if (obj is PlayerAvatar) return;
-        if (obj.monsterType == EMonsterType.NORMAL)
+        if (creature is PlayerAvatar) return;
+        if (creature.monsterType == EMonsterType.NORMAL)
         {
             UI_EnemyViewerElement instance = Instantiate(enemyCursorPrefab, contentParent);
             // Indexer assignment replaces any earlier entry for the same unit, leaving the old
             // cursor object alive.
-            eachEnemyIcons[obj] = instance;
+            eachEnemyIcons[creature] = instance;
         }
     }
-    private void HandleCreatureRemoved(UnitAvatar obj)
+    private void HandleCreatureRemoved(UnitAvatar creature)
     {
-        if (eachEnemyIcons.ContainsKey(obj))
+        if (eachEnemyIcons.ContainsKey(creature))
         {
-            if (eachEnemyIcons[obj]) Destroy(eachEnemyIcons[obj].gameObject);
-            eachEnemyIcons.Remove(obj);
+            if (eachEnemyIcons[creature]) Destroy(eachEnemyIcons[creature].gameObject);
+            eachEnemyIcons.Remove(creature);
         }
     }
 }

@@ -65,17 +65,17 @@ public class WeaponAddonKatana_Nastrond : WeaponAddonCommon_StatusUnsafe
         parent.Networkowner.OnBeginAttackAnimation -= OnBeginAttackAnimation;
     }
 
-    private void OnBeginSpecialAttackAnimation(int obj)
+    private void OnBeginSpecialAttackAnimation(int swingId)
     {
         // Special attack 9999 opens a 0.8-second window. A basic attack started inside it
         // activates the charm.
-        if(obj == 9999)
+        if(swingId == 9999)
         {
             bufferTimer = 0.8f;
         }
     }
 
-    private void OnBeginAttackAnimation(int obj)
+    private void OnBeginAttackAnimation(int swingId)
     {
         if(bufferTimer > 0)
         {

@@ -204,13 +204,13 @@ public class BreakableProp_ElementalBarrier : BreakableProp, IXml
             {
                 // A coin flip picks either the odd or the even prefab indices, so at most three
                 // effects spawn per segment and arrays shorter than six just use fewer.
-                bool flag = UnityEngine.Random.Range(0, 2) > 0;
-                List<int> list = flag ? new List<int> { 1, 3, 5 } : new List<int> { 0, 2, 4 };
+                bool useOddIndices = UnityEngine.Random.Range(0, 2) > 0;
+                List<int> fxIndices = useOddIndices ? new List<int> { 1, 3, 5 } : new List<int> { 0, 2, 4 };
                 // The loop stops at the first index outside the prefab array; the lists ascend, so
                 // no later index could be in range either.
-                for (int j = 0; j < list.Count && list[j] < prefabs.Length; j++)
+                for (int j = 0; j < fxIndices.Count && fxIndices[j] < prefabs.Length; j++)
                 {
-                    SpriteFx spriteFx = SpriteFx.Pool.Spawn(prefabs[list[j]], barriers[i].transform.position + new Vector3(0f, 1.5f, 0f));
+                    SpriteFx spriteFx = SpriteFx.Pool.Spawn(prefabs[fxIndices[j]], barriers[i].transform.position + new Vector3(0f, 1.5f, 0f));
                     spriteFx.animationSpeed = UnityEngine.Random.Range(0.75f, 1.5f);
                 }
             }

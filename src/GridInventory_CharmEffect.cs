@@ -29,21 +29,21 @@ public partial class GridInventory : NetworkBehaviour
             {
                 ItemPosition pos = new ItemPosition(charm.xIdx, charm.yIdx);
                 string enchantValue = DungeonManager.Instance.GetGlobalItemStatValue(charm.Item.InstanceID, "Enchant");
-                int val = 0;
+                int enchantedLevel = 0;
                 // The level already stored at this position is kept and the enchant is added on
                 // top. An enchant string that does not parse as an integer adds nothing.
                 if (levelMatrix.ContainsKey(pos))
                 {
-                    val = levelMatrix[pos];
+                    enchantedLevel = levelMatrix[pos];
                 }
                 if (int.TryParse(enchantValue, out var enchant))
                 {
-                    val += enchant;
+                    enchantedLevel += enchant;
                 }
 
                 // Every charm gets an entry here, even when its level stays 0, so later passes can
                 // assume the key exists for each charm position.
-                levelMatrix[pos] = val;
+                levelMatrix[pos] = enchantedLevel;
                 maxLevelMatrix[pos] = charm.maxLevel;
             }
 
@@ -109,8 +109,8 @@ public partial class GridInventory : NetworkBehaviour
 
                 foreach (var kvp in fixedEngraving.fixedMultiplyLevel)
                 {
-                    if (multiplyLevelMatrix.TryGetValue(kvp.Key, out var val2))
-                        multiplyLevelMatrix[kvp.Key] = val2 + kvp.Value;
+                    if (multiplyLevelMatrix.TryGetValue(kvp.Key, out var multiplier))
+                        multiplyLevelMatrix[kvp.Key] = multiplier + kvp.Value;
                     else
                         multiplyLevelMatrix[kvp.Key] = kvp.Value;
                 }
@@ -135,12 +135,12 @@ public partial class GridInventory : NetworkBehaviour
             {
                 // A multiplier only acts on a position that already has a level. A value of 0 is
                 // treated as no multiplier, not as zeroing the level.
-                if (!levelMatrix.TryGetValue(kvp.Key, out var val)) continue;
+                if (!levelMatrix.TryGetValue(kvp.Key, out var baseLevel)) continue;
                 if (kvp.Value == 0) continue;
                 multipliedLevel[kvp.Key] = kvp.Value;
                 // Multiplication comes after every additive source. Example: base 2, enchant 1,
                 // fixed +1, multiplier 3 gives (2+1+1)*3 = 12.
-                levelMatrix[kvp.Key] = val * kvp.Value;
+                levelMatrix[kvp.Key] = baseLevel * kvp.Value;
             }
             #endregion
 
@@ -653,8 +653,8 @@ public partial class GridInventory : NetworkBehaviour
             return;
         }
 
-        var obj = Instantiate(ItemDatabase.FindItemById(entityID).resourcePrefab);
-        var tablet = obj.GetComponent<StoneTablet>();
+        var tabletObject = Instantiate(ItemDatabase.FindItemById(entityID).resourcePrefab);
+        var tablet = tabletObject.GetComponent<StoneTablet>();
         tablet.Connect(this);
         tablet.NetworkinstanceID = instanceID;
         tablet.NetworkentityID = entityID;
@@ -665,11 +665,11 @@ public partial class GridInventory : NetworkBehaviour
         // inventory's owner.
         if (connectionToClient == null)
         {
-            NetworkServer.Spawn(obj);
+            NetworkServer.Spawn(tabletObject);
         }
         else
         {
-            NetworkServer.Spawn(obj, gameObject);
+            NetworkServer.Spawn(tabletObject, gameObject);
         }
 
         engravings.Add(tablet);

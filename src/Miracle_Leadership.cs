@@ -44,7 +44,7 @@ public class Miracle_Leadership : Miracle
         // Removes the previous bonus first so repeated refreshes replace the value instead of
         // stacking it.
         this.statusInstance.RemoveStatus();
-        int num = 0;
+        int companionCount = 0;
 
         for (sbyte w = 0; w < this.Owner.Inventory.Width; w = (sbyte)(w + 1))
         {
@@ -60,13 +60,13 @@ public class Miracle_Leadership : Miracle
                 var itemInstance = this.Owner.Inventory.FindItem(w, h);
                 if (itemInstance != null && itemInstance.Entity != null)
                 {
-                    foreach (string text in itemInstance.Entity.categories)
+                    foreach (string category in itemInstance.Entity.categories)
                     {
                         // Counts each matching tag, so an item listing COMPANION twice counts
                         // twice.
-                        if (text == "COMPANION")
+                        if (category == "COMPANION")
                         {
-                            num++;
+                            companionCount++;
                         }
                     }
                 }
@@ -74,11 +74,11 @@ public class Miracle_Leadership : Miracle
         }
 
         // With no companions, or with additionValue at zero or below, the status stays removed.
-        if (num * additionValue > 0)
+        if (companionCount * additionValue > 0)
         {
-            statusInstance.SetValue(num * additionValue);
+            statusInstance.SetValue(companionCount * additionValue);
             statusInstance.ApplyStatus(true);
-            Debug.Log($"리더십 AP 증가 : {num * additionValue}");
+            Debug.Log($"리더십 AP 증가 : {companionCount * additionValue}");
         }
 	}
 }

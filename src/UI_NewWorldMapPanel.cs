@@ -110,11 +110,11 @@ public class UI_NewWorldMapPanel : UIBase, IUIPlayerSettable
         // 우조이스틱 Up/Down 이벤트로 스크롤 지원
         if (UIInputModule.current)
         {
-            var val = UIInputModule.current.rightStickScrollAction.action.ReadValue<Vector2>();
+            var stickInput = UIInputModule.current.rightStickScrollAction.action.ReadValue<Vector2>();
 
             // Scroll speed eases toward the stick value at rightStickScrollAcceleration per
             // second, so a stick that is let go slows the scroll instead of stopping it at once.
-            rightStickScrollSpeed = Mathf.MoveTowards(rightStickScrollSpeed, val.y, (Time.deltaTime * rightStickScrollAcceleration));
+            rightStickScrollSpeed = Mathf.MoveTowards(rightStickScrollSpeed, stickInput.y, (Time.deltaTime * rightStickScrollAcceleration));
         
             // The content is only scrolled vertically; x is forced to zero every frame.
             bgContent.anchoredPosition = new Vector2(0 , bgContent.anchoredPosition.y - (rightStickScrollSpeed * rightStickScrollMultiplier) * Time.deltaTime);
@@ -929,18 +929,18 @@ public class UI_NewWorldMapPanel : UIBase, IUIPlayerSettable
 
     public void RemovePlayerCursor(uint netId)
     {
-        if (playerMouseCursors.TryGetValue(netId, out var obj))
+        if (playerMouseCursors.TryGetValue(netId, out var cursor))
         {
-            Destroy(obj.gameObject);
+            Destroy(cursor.gameObject);
             playerMouseCursors.Remove(netId);
         }
     }
 
     public MultiplayerMouseCursor GetPlayerCursor(uint netId)
     {
-        if (playerMouseCursors.TryGetValue(netId, out var obj))
+        if (playerMouseCursors.TryGetValue(netId, out var cursor))
         {
-            return obj;
+            return cursor;
         }
 
         return null;

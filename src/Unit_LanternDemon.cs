@@ -79,54 +79,54 @@ public class Unit_LanternDemon : UnitAvatar
 			healFxTimer.AddTimer(Time.deltaTime);
 			if (healIntervalTimer.Update(Time.deltaTime))
 			{
-				bool flag = false;
-				foreach (UnitAvatar allCreature in CombatManager.Instance.AllCreatures)
+				bool healedAny = false;
+				foreach (UnitAvatar creature in CombatManager.Instance.AllCreatures)
 				{
 					// Other lantern demons are excluded so demons never heal each other. The range
 					// test is circular even though the drawn area is squashed.
-					if (!allCreature || allCreature == this || allCreature.IsDead || allCreature is Unit_LanternDemon || RuntimeFactionManager.Instance.GetRelationBehaviour(allCreature.faction, faction, allCreature.attackableTargetSelector) != ERelationBehaviour.Friendly || (allCreature.transform.position - base.transform.position).sqrMagnitude > healAreaRange * healAreaRange)
+					if (!creature || creature == this || creature.IsDead || creature is Unit_LanternDemon || RuntimeFactionManager.Instance.GetRelationBehaviour(creature.faction, faction, creature.attackableTargetSelector) != ERelationBehaviour.Friendly || (creature.transform.position - base.transform.position).sqrMagnitude > healAreaRange * healAreaRange)
 					{
 						continue;
 					}
 					if (isServer)
 					{
-						flag = true;
-						allCreature.HealPercent(healPercent);
+						healedAny = true;
+						creature.HealPercent(healPercent);
 					}
 					// Heal effects spawn on each target only while the effect timer is full, which
 					// limits how often they repeat.
 					if (healFxTimer.Check() && (bool)healFxPrefab)
 					{
-						SpriteFx.Pool.Spawn(healFxPrefab, allCreature.transform.position + new Vector3(0f, -0.001f), null).SetParent(allCreature.transform);
+						SpriteFx.Pool.Spawn(healFxPrefab, creature.transform.position + new Vector3(0f, -0.001f), null).SetParent(creature.transform);
 					}
 				}
 				// The effect timer resets only when the server actually healed someone, so on
 				// clients it stays full and effects show on every pulse.
-				if (flag && healFxTimer.Check())
+				if (healedAny && healFxTimer.Check())
 				{
 					healFxTimer.Ratio = 0f;
 				}
 			}
-			Color color2 = healAreaSpriteRenderer.color;
-			if (color2.a < healAreaAlpha)
+			Color areaColor = healAreaSpriteRenderer.color;
+			if (areaColor.a < healAreaAlpha)
 			{
-				color2.a += Time.deltaTime;
-				if (color2.a > healAreaAlpha)
+				areaColor.a += Time.deltaTime;
+				if (areaColor.a > healAreaAlpha)
 				{
-					color2.a = healAreaAlpha;
+					areaColor.a = healAreaAlpha;
 				}
-				healAreaSpriteRenderer.color = color2;
+				healAreaSpriteRenderer.color = areaColor;
 			}
 			if ((bool)healAreaParticlePrefab && healAreaParticleTimer.Update(Time.deltaTime))
 			{
-				int num = Random.Range(1, 3);
-				for (int i = 0; i < num; i++)
+				int particleCount = Random.Range(1, 3);
+				for (int i = 0; i < particleCount; i++)
 				{
 					// Particles stay 2 units inside the range, so with the default 6 they land
 					// within a radius of 4, then get squashed on y.
-					Vector2 vector = Random.insideUnitCircle * (healAreaRange - 2f);
-					vector.y *= healAreaYScale;
-					Vector3 position = base.transform.position + (Vector3)vector;
+					Vector2 particleOffset = Random.insideUnitCircle * (healAreaRange - 2f);
+					particleOffset.y *= healAreaYScale;
+					Vector3 position = base.transform.position + (Vector3)particleOffset;
 					SpriteFx.Pool.Spawn(healAreaParticlePrefab, position, null);
 				}
 				// A random head start shortens the next wait, so particle bursts come at irregular

@@ -41,11 +41,11 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         // Buffs are gathered into a separate list first, so enumeration of the dictionary is
         // finished before any buff is destroyed; destroyed (falsy) entries are skipped.
         List<CharacterBuff> removingBuff = new List<CharacterBuff>();
-        foreach (var item in buffs.Values)
+        foreach (var buff in buffs.Values)
         {
-            if(item)
+            if(buff)
             {
-                removingBuff.Add(item);
+                removingBuff.Add(buff);
             }
         }
 
@@ -567,8 +567,8 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
             }
 
             var go = Instantiate(CombatManager.Instance.elementalPrefabFlameGround);
-            var component = go.GetComponent<UnitElemental_FlameGround>();
-            component.NetworkunitAvatar = this;
+            var flameGroundEffect = go.GetComponent<UnitElemental_FlameGround>();
+            flameGroundEffect.NetworkunitAvatar = this;
 
             // A unit owned by a client gives that client ownership of the effect; otherwise the
             // effect is spawned without an owner.
@@ -581,7 +581,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
                 NetworkServer.Spawn(go);
             }
 
-            NetworkflameGround = component;
+            NetworkflameGround = flameGroundEffect;
         }
     }
 

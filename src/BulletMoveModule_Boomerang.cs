@@ -33,7 +33,7 @@ public class BulletMoveModule_Boomerang : BulletMoveModule
 
     public override int OnMove(RaycastHit2D[] hits)
     {
-        int num = 0;
+        int hitCount = 0;
         if (CanMove)
         {
             if(movePhase == 0)
@@ -104,10 +104,10 @@ public class BulletMoveModule_Boomerang : BulletMoveModule
             filter2D.useLayerMask = true;
             filter2D.layerMask = CombatManager.TileLayerMask;
             filter2D.useTriggers = true;
-            num = Physics2D.CircleCast(Bullet.transform.position, 0.33f, direction, filter2D, hits, distance);
+            hitCount = Physics2D.CircleCast(Bullet.transform.position, 0.33f, direction, filter2D, hits, distance);
             transform.position += moveScalar;
         }
-        return num;
+        return hitCount;
     }
     public override void ClientMove()
     {

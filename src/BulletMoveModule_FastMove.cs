@@ -20,12 +20,12 @@ public class BulletMoveModule_FastMove : BulletMoveModule
         filter2D.useLayerMask = true;
         filter2D.layerMask = CombatManager.TileLayerMask;
         filter2D.useTriggers = true;
-        int num = Physics2D.CircleCast(Bullet.transform.position, 0.33f, dist.normalized, filter2D, hits, speed);
+        int hitCount = Physics2D.CircleCast(Bullet.transform.position, 0.33f, dist.normalized, filter2D, hits, speed);
 
         // MoveTowards never overshoots, so the bullet stops exactly on EndPosition.
         transform.position = Vector3.MoveTowards(transform.position, EndPosition, speed);
 
-        return num;
+        return hitCount;
     }
 
     [Header("Speed")]

@@ -136,19 +136,19 @@ public class GreenBat : NetworkBehaviour
                 // When a tile lies between the owner and the orbit point, the bat stops 0.25 short
                 // of the hit point so it stays out of walls.
                 var raycastHit = Physics2D.Raycast(charm.NetworkAvatar.transform.position, vector3FromAngle, orbitRadius, CombatManager.TileLayerMask);
-                Vector3 vector;
+                Vector3 orbitTarget;
                 if (!raycastHit)
                 {
-                    vector = charm.NetworkAvatar.transform.position + vector3FromAngle * orbitRadius;
+                    orbitTarget = charm.NetworkAvatar.transform.position + vector3FromAngle * orbitRadius;
                 }
                 else
                 {
-                    vector = raycastHit.point - (Vector2)vector3FromAngle * 0.25f;
+                    orbitTarget = raycastHit.point - (Vector2)vector3FromAngle * 0.25f;
                 }
 
                 // Moves a share of the remaining gap each frame. At speed 5 and 60 fps it covers
                 // about 8% of the distance, which gives smooth easing.
-                transform.position += speed * Time.deltaTime * (vector - transform.position);
+                transform.position += speed * Time.deltaTime * (orbitTarget - transform.position);
                 if (!CombatManager.Instance.PeaceMode && (bool)charm.NetworkAvatar && !charm.NetworkAvatar.IsDead && charm.NetworkAvatar.IsInBattle && !isFiring && automaticFiring)
                 {
                     // The attack-speed stat is a percentage. A value of 50 runs the interval timer
@@ -337,8 +337,8 @@ public class GreenBat : NetworkBehaviour
                 {
                     // Keeps the closest creature to the bat, not to the owner; on equal distances
                     // the earlier one in the list wins.
-                    var num = Vector3.Distance(result.transform.position, transform.position);
-                    if (Vector3.Distance(allCreature.transform.position, transform.position) < num)
+                    var resultDistance = Vector3.Distance(result.transform.position, transform.position);
+                    if (Vector3.Distance(allCreature.transform.position, transform.position) < resultDistance)
                     {
                         result = allCreature;
                     }

@@ -152,11 +152,11 @@ public class PropActivator_MiniScriptGroup : NetworkBehaviour
 	private static void SetActive(MiniScriptEntry entry, bool value)
 	{
 		if (entry.targetObjects != null)
-			foreach (var obj in entry.targetObjects)
-				if (obj) obj.SetActive(value);
+			foreach (var targetObject in entry.targetObjects)
+				if (targetObject) targetObject.SetActive(value);
 
 		if (entry.oppositeObjects != null)
-			foreach (var obj in entry.oppositeObjects)
-				if (obj) obj.SetActive(!value);
+			foreach (var oppositeObject in entry.oppositeObjects)
+				if (oppositeObject) oppositeObject.SetActive(!value);
 	}
 }

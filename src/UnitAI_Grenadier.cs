@@ -41,12 +41,12 @@ public class UnitAI_Grenadier : UnitAI_NewBasic
 		{
 			return;
 		}
-		float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
-		tryAttackTimer.AddTimer(Time.deltaTime * num);
-		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
+		float attackSpeed = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * attackSpeed);
+		Vector2 toTarget = CurrentTarget.transform.position - base.transform.position;
 		if (raycastTimer.Update(Time.deltaTime))
 		{
-			if ((bool)Physics2D.Raycast(transform.position, vector.normalized, vector.magnitude, CombatManager.TileLayerMask))
+			if ((bool)Physics2D.Raycast(transform.position, toTarget.normalized, toTarget.magnitude, CombatManager.TileLayerMask))
 				canAttack = false;
 			else
 				canAttack = true;
@@ -56,23 +56,23 @@ public class UnitAI_Grenadier : UnitAI_NewBasic
 		{
 			// Without random patrol, it approaches when blocked or out of range, else stops and
 			// throws.
-			if (!canAttack || vector.magnitude > tryAttackRange)
+			if (!canAttack || toTarget.magnitude > tryAttackRange)
 			{
 				if (IsPathAvailable)
 				{
-					Vector2 vector2 = CurrentPathNode - transform.position;
-					if (vector2.magnitude < 0.5f)
+					Vector2 toPathNode = CurrentPathNode - transform.position;
+					if (toPathNode.magnitude < 0.5f)
 					{
 						MoveNextPathNode();
 						return;
 					}
 
-					Avatar.Move(vector2);
+					Avatar.Move(toPathNode);
 					return;
 
 				}
 
-				Avatar.Move(vector);
+				Avatar.Move(toTarget);
 				return;
 
 			}
@@ -93,7 +93,7 @@ public class UnitAI_Grenadier : UnitAI_NewBasic
 			{
 				// Out of range only matters when canMoveWhileAttack is set; otherwise it throws
 				// from any distance once it has line of sight.
-				if (!canAttack || (canMoveWhileAttack && vector.magnitude > tryAttackRange))
+				if (!canAttack || (canMoveWhileAttack && toTarget.magnitude > tryAttackRange))
 				{
 					if (randomPatrol)
 					{
@@ -102,19 +102,19 @@ public class UnitAI_Grenadier : UnitAI_NewBasic
 
 					if (IsPathAvailable)
 					{
-						Vector2 vector3 = CurrentPathNode - transform.position;
-						if (vector3.magnitude < 0.5f)
+						Vector2 toPathNode = CurrentPathNode - transform.position;
+						if (toPathNode.magnitude < 0.5f)
 						{
 							MoveNextPathNode();
 						}
 						else
 						{
-							Avatar.Move(vector3);
+							Avatar.Move(toPathNode);
 						}
 					}
 					else
 					{
-						Avatar.Move(vector);
+						Avatar.Move(toTarget);
 					}
 				}
 				else if (tryAttackTimer.Update(0f))

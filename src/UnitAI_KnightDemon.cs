@@ -80,8 +80,8 @@ public class UnitAI_KnightDemon : UnitAI_NewBasic
 		{
 			return;
 		}
-		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
-		float magnitude = vector.magnitude;
+		Vector2 toTarget = CurrentTarget.transform.position - base.transform.position;
+		float distance = toTarget.magnitude;
 		// During the post-attack pause the unit stands still and the attack timer does not fill.
 		if (isWatingAfterAttack)
 		{
@@ -93,22 +93,22 @@ public class UnitAI_KnightDemon : UnitAI_NewBasic
 		}
 		else
 		{
-			float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
-			tryAttackTimer.AddTimer(Time.deltaTime * num);
+			float attackSpeed = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+			tryAttackTimer.AddTimer(Time.deltaTime * attackSpeed);
 			if (currentMovementType == EApproachMovementType.None)
 			{
 				if (!tryAttackTimer.Check())
 				{
-					if (magnitude < distanceNoneToFartherForIdle)
+					if (distance < distanceNoneToFartherForIdle)
 					{
 						currentMovementType = EApproachMovementType.Farther;
 					}
-					else if (magnitude > distanceNoneToCloserForIdle)
+					else if (distance > distanceNoneToCloserForIdle)
 					{
 						currentMovementType = EApproachMovementType.Closer;
 					}
 				}
-				else if (magnitude < distanceNoneToFartherForAttack)
+				else if (distance < distanceNoneToFartherForAttack)
 				{
 					currentMovementType = EApproachMovementType.Farther;
 				}
@@ -121,12 +121,12 @@ public class UnitAI_KnightDemon : UnitAI_NewBasic
 			{
 				if (!tryAttackTimer.Check())
 				{
-					if (magnitude <= distanceCloserToNoneForIdle)
+					if (distance <= distanceCloserToNoneForIdle)
 					{
 						currentMovementType = EApproachMovementType.None;
 					}
 				}
-				else if (magnitude <= distanceCloserToNoneForAttack)
+				else if (distance <= distanceCloserToNoneForAttack)
 				{
 					currentMovementType = EApproachMovementType.None;
 				}
@@ -135,12 +135,12 @@ public class UnitAI_KnightDemon : UnitAI_NewBasic
 			{
 				if (!tryAttackTimer.Check())
 				{
-					if (magnitude >= distanceFartherToNoneForIdle)
+					if (distance >= distanceFartherToNoneForIdle)
 					{
 						currentMovementType = EApproachMovementType.None;
 					}
 				}
-				else if (magnitude >= distanceFartherToNoneForAttack)
+				else if (distance >= distanceFartherToNoneForAttack)
 				{
 					currentMovementType = EApproachMovementType.None;
 				}
@@ -148,7 +148,7 @@ public class UnitAI_KnightDemon : UnitAI_NewBasic
 		}
 		// Checked even during the pause, but the timer cannot fill there, so no second attack
 		// starts.
-		if ((double)magnitude < distanceCloserToNoneForAttack && tryAttackTimer.Update(0f))
+		if ((double)distance < distanceCloserToNoneForAttack && tryAttackTimer.Update(0f))
 		{
 			isWatingAfterAttack = true;
 			waitingTimer.time = Random.Range(0.25f, 0.4f);
@@ -164,23 +164,23 @@ public class UnitAI_KnightDemon : UnitAI_NewBasic
 			Avatar.Stop();
 			return;
 		case EApproachMovementType.Farther:
-			Avatar.Move(-vector);
+			Avatar.Move(-toTarget);
 			return;
 		case EApproachMovementType.Closer:
 			if (IsPathAvailable)
 			{
-				Vector2 vector2 = CurrentPathNode - transform.position;
-				if (vector2.magnitude < 0.5f)
+				Vector2 toPathNode = CurrentPathNode - transform.position;
+				if (toPathNode.magnitude < 0.5f)
 				{
 					MoveNextPathNode();
 					return;
 				}
 
-				Avatar.Move(vector2);
+				Avatar.Move(toPathNode);
 				return;
 
 			}
-			Avatar.Move(vector);
+			Avatar.Move(toTarget);
 			return;
 
 		}

@@ -83,7 +83,7 @@ public class Charm_BurnWeaponDamage : Charm_Basic
 			return;
 		}
 
-		int num = 0;
+		int burnStacks = 0;
 		var allCreatures = CombatManager.Instance.AllCreatures;
 		foreach (UnitAvatar unitAvatar in allCreatures)
 		{
@@ -96,7 +96,7 @@ public class Charm_BurnWeaponDamage : Charm_Basic
 			{
 				if (debuff.NetworkAttacker == NetworkAvatar)
 				{
-					num += debuff.CurrentStack;
+					burnStacks += debuff.CurrentStack;
 				}
 			}
 		}
@@ -104,7 +104,7 @@ public class Charm_BurnWeaponDamage : Charm_Basic
 		// Remove the old bonus before adding the new one, so added always equals what is applied.
 		// Example: per-stack value 6 with 3 stacks gives 18.
 		NetworkAvatar.AddCustomStat(ECustomStat.FinalWeaponDamage, -added);
-		added = addDamageByStackedBurn.SafeRandomAccess(CurrentLevelToIdx()) * num;
+		added = addDamageByStackedBurn.SafeRandomAccess(CurrentLevelToIdx()) * burnStacks;
 		NetworkAvatar.AddCustomStat(ECustomStat.FinalWeaponDamage, added);
 	}
 }

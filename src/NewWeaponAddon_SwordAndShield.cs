@@ -138,7 +138,7 @@ public class WeaponAddon_OppositeAttackGuard : WeaponAddon
 		StopOppositeGuard();
 	}
 
-	private void StartOppositeGuard(int obj)
+	private void StartOppositeGuard(int swingId)
 	{
 		// guardStart pairs begin and end events. Repeated begins raise the guard once, and an end
 		// without a begin does nothing.

@@ -371,10 +371,10 @@ public class Unit_GolemCow : UnitAvatar
 
         chargedFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, 
         transform.position, CurrentLookingPosition,
-            onCreated: (idx, obj) => { 
+            onCreated: (idx, projectile) => { 
                 // The projectile is kept so it can be despawned when the charge ends or is
                 // cancelled.
-                currentChargedAttack = obj;
+                currentChargedAttack = projectile;
         });
     }
     

@@ -151,9 +151,9 @@ public partial class UI_PassivePanel : UIBase, IUIPlayerSettable
         }
        
         int usedPoint = 0;
-        foreach (var item in playerAvatar.passiveStats)
+        foreach (var passiveStat in playerAvatar.passiveStats)
         {
-            usedPoint += item.Value;
+            usedPoint += passiveStat.Value;
         }
         
         // Remaining points equal max minus the sum of all spent stats, e.g. 30 max and 12 spent
@@ -164,9 +164,9 @@ public partial class UI_PassivePanel : UIBase, IUIPlayerSettable
 
     private void ClearUI()
     {
-        foreach (var item in icons)
+        foreach (var iconEntry in icons)
         {
-            Destroy(item.Value.gameObject);
+            Destroy(iconEntry.Value.gameObject);
         }
         icons.Clear();
     }
@@ -174,9 +174,9 @@ public partial class UI_PassivePanel : UIBase, IUIPlayerSettable
     // 지금 사용 안 함
     private void ClearAllPoints()
     {
-        foreach (var item in icons)
+        foreach (var iconEntry in icons)
         {
-            item.Value.UpdatePointUI(0);
+            iconEntry.Value.UpdatePointUI(0);
         }
         
         Debug.Log($"ClearAllPoints: {this.playerAvatar.maxPassivePoint}");

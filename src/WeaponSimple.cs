@@ -763,19 +763,19 @@ public class WeaponSimple : NetworkBehaviour, ITooltip
             // Unknown names are skipped. For example, "AVERAGE/FIREDAMAGE,ICEDAMAGE" with stats
             // 120 and 80 gives 100.
             var divTargets = formula[1].Split(',');
-            var list = new List<float>();
+            var statValues = new List<float>();
 
             foreach (var target in divTargets)
             {
                 if (target == "FIREDAMAGE" || target == "ICEDAMAGE" || target == "LIGHTNINGDAMAGE" || target == "PHYSICALDAMAGE")
                 {
-                    list.Add(owner.GetCustomStatUnsafe(target));
+                    statValues.Add(owner.GetCustomStatUnsafe(target));
                 }
             }
 
             // Averaging keeps the weapon's declared element, as AVERAGEALL does.
             result = elementalType;
-            return list.Average();
+            return statValues.Average();
         }
         else if (formula[0] == "AVERAGEALL")
         {

@@ -883,8 +883,8 @@ public class DungeonManager : NetworkBehaviour
                     var entity = WeaponDatabase.FindWeaponById(wc.currentWeapon.entityId);
                     if (entity)
                     {
-                        var list = WeaponDatabase.GetWeaponEnhancements(entity.id);
-                        if (list == null || list.Count == 0)
+                        var enhancements = WeaponDatabase.GetWeaponEnhancements(entity.id);
+                        if (enhancements == null || enhancements.Count == 0)
                         {
                             count += 1;
                         }
@@ -1523,9 +1523,9 @@ public class DungeonManager : NetworkBehaviour
                     mgr.DestroyPreservedObjectsOnFloor(seedOfData.guid);
                 }
 
-                foreach (var obj in seedOfData.floorRelatedNetworkObjects)
+                foreach (var floorObject in seedOfData.floorRelatedNetworkObjects)
                 {
-                    NetworkServer.Destroy(obj);
+                    NetworkServer.Destroy(floorObject);
                 }
                 
                 NetworkServer.Destroy(seedOfData.gameObject);
@@ -1774,45 +1774,45 @@ public class DungeonManager : NetworkBehaviour
     
         SaveManager.CurrentRun.SetInt("CustomTabletConditionQueryCount", customTabletConditionQuery.Count);
         {
-            var curIdx1 = 0;
+            var entryIndex = 0;
             foreach (var kv in customTabletConditionQuery)
             {
-                SaveManager.CurrentRun.SetInt($"CustomTabletConditionQuery{curIdx1}_InstanceID", kv.Key);
-                SaveManager.CurrentRun.SetString($"CustomTabletConditionQuery{curIdx1}_Query", kv.Value);
-                curIdx1++;
+                SaveManager.CurrentRun.SetInt($"CustomTabletConditionQuery{entryIndex}_InstanceID", kv.Key);
+                SaveManager.CurrentRun.SetString($"CustomTabletConditionQuery{entryIndex}_Query", kv.Value);
+                entryIndex++;
             }
         }
         
         SaveManager.CurrentRun.SetInt("OverrideTabletRotatableCount", overrideTabletRotatable.Count);
         {
-            var curIdx1 = 0;
+            var entryIndex = 0;
             foreach (var kv in overrideTabletRotatable)
             {
-                SaveManager.CurrentRun.SetInt($"OverrideTabletRotatable{curIdx1}_InstanceID", kv.Key);
-                SaveManager.CurrentRun.SetBool($"OverrideTabletRotatable{curIdx1}_Rotatable", kv.Value);
-                curIdx1++;
+                SaveManager.CurrentRun.SetInt($"OverrideTabletRotatable{entryIndex}_InstanceID", kv.Key);
+                SaveManager.CurrentRun.SetBool($"OverrideTabletRotatable{entryIndex}_Rotatable", kv.Value);
+                entryIndex++;
             }
         }
         
         SaveManager.CurrentRun.SetInt("OverrideItemNameCount", overrideItemName.Count);
         {
-            var curIdx1 = 0;
+            var entryIndex = 0;
             foreach (var kv in overrideItemName)
             {
-                SaveManager.CurrentRun.SetInt($"OverrideItemName{curIdx1}_InstanceID", kv.Key);
-                SaveManager.CurrentRun.SetString($"OverrideItemName{curIdx1}_Name", kv.Value);
-                curIdx1++;
+                SaveManager.CurrentRun.SetInt($"OverrideItemName{entryIndex}_InstanceID", kv.Key);
+                SaveManager.CurrentRun.SetString($"OverrideItemName{entryIndex}_Name", kv.Value);
+                entryIndex++;
             }
         }
 
         SaveManager.CurrentRun.SetInt("CustomTabletQueryCount", customTabletQuery.Count);
         {
-            var curIdx1 = 0;
+            var entryIndex = 0;
             foreach (var kv in customTabletQuery)
             {
-                SaveManager.CurrentRun.SetInt($"CustomTabletQuery{curIdx1}_InstanceID", kv.Key);
-                SaveManager.CurrentRun.SetString($"CustomTabletQuery{curIdx1}_Query", kv.Value);
-                curIdx1++;
+                SaveManager.CurrentRun.SetInt($"CustomTabletQuery{entryIndex}_InstanceID", kv.Key);
+                SaveManager.CurrentRun.SetString($"CustomTabletQuery{entryIndex}_Query", kv.Value);
+                entryIndex++;
             }
         }
     }
@@ -1992,8 +1992,8 @@ public class DungeonManager : NetworkBehaviour
         }
 
         {
-            var count1 = SaveManager.CurrentRun.GetInt("CustomTabletConditionQueryCount", 0);
-            for (var i = 0; i < count1; i++)
+            var entryCount = SaveManager.CurrentRun.GetInt("CustomTabletConditionQueryCount", 0);
+            for (var i = 0; i < entryCount; i++)
             {
                 var instID = SaveManager.CurrentRun.GetInt($"CustomTabletConditionQuery{i}_InstanceID", -1);
                 var query = SaveManager.CurrentRun.GetString($"CustomTabletConditionQuery{i}_Query", "");
@@ -2002,8 +2002,8 @@ public class DungeonManager : NetworkBehaviour
         }
             
         {
-            var count1 = SaveManager.CurrentRun.GetInt("CustomTabletQueryCount", 0);
-            for (var i = 0; i < count1; i++)
+            var entryCount = SaveManager.CurrentRun.GetInt("CustomTabletQueryCount", 0);
+            for (var i = 0; i < entryCount; i++)
             {
                 var instID = SaveManager.CurrentRun.GetInt($"CustomTabletQuery{i}_InstanceID", -1);
                 var query = SaveManager.CurrentRun.GetString($"CustomTabletQuery{i}_Query", "");
@@ -2012,8 +2012,8 @@ public class DungeonManager : NetworkBehaviour
         }
 
         {
-            var count1 = SaveManager.CurrentRun.GetInt("OverrideTabletRotatableCount", 0);
-            for (var i = 0; i < count1; i++)
+            var entryCount = SaveManager.CurrentRun.GetInt("OverrideTabletRotatableCount", 0);
+            for (var i = 0; i < entryCount; i++)
             {
                 var instID = SaveManager.CurrentRun.GetInt($"OverrideTabletRotatable{i}_InstanceID", -1);
                 var rotatable = SaveManager.CurrentRun.GetBool($"OverrideTabletRotatable{i}_Rotatable", false);
@@ -2022,8 +2022,8 @@ public class DungeonManager : NetworkBehaviour
         }
         
         {
-            var count1 = SaveManager.CurrentRun.GetInt("OverrideItemNameCount", 0);
-            for (var i = 0; i < count1; i++)
+            var entryCount = SaveManager.CurrentRun.GetInt("OverrideItemNameCount", 0);
+            for (var i = 0; i < entryCount; i++)
             {
                 var instID = SaveManager.CurrentRun.GetInt($"OverrideItemName{i}_InstanceID", -1);
                 var nameValue = SaveManager.CurrentRun.GetString($"OverrideItemName{i}_Name", "");
@@ -2035,14 +2035,14 @@ public class DungeonManager : NetworkBehaviour
             var itemDropWeightValue = "defaultItemDropWeight".ToUpperInvariant();
             var defaultItemDropWeight = constValueDictionary.GetValueOrDefault(itemDropWeightValue, 0);
             var percent = "adaptiveItemDropUnitPercent".ToUpperInvariant();
-            var a1 = (int) (100f / defaultItemDropWeight);
-            constValueDictionary[percent] = a1;
+            var adaptiveUnitPercent = (int) (100f / defaultItemDropWeight);
+            constValueDictionary[percent] = adaptiveUnitPercent;
             
             var maxSameComboItemDropWeightValue = "maxSameComboItemDropWeight".ToUpperInvariant();
             var maxSameComboItemDropWeight = constValueDictionary.GetValueOrDefault(maxSameComboItemDropWeightValue, 0);
             var maxAdaptiveDropPercent = "adaptiveItemDropUnitPercent_Max".ToUpperInvariant();
-            var a2 = a1 * maxSameComboItemDropWeight;
-            constValueDictionary[maxAdaptiveDropPercent] = a2;
+            var adaptiveMaxPercent = adaptiveUnitPercent * maxSameComboItemDropWeight;
+            constValueDictionary[maxAdaptiveDropPercent] = adaptiveMaxPercent;
         }
 
         if (race != null && !string.IsNullOrWhiteSpace(race.onLoadCompletedMiniscript))

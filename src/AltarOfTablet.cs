@@ -60,9 +60,9 @@ public class AltarOfTablet : NetworkBehaviour, IRandomID
         // (추가 호출/딜레이 최소화)
         if (selections != null)
         {
-            foreach (var s in selections)
+            foreach (var selectionInteractable in selections)
             {
-                if (s) s.Disable(); // 이미 “선택됨” 상태 연출
+                if (selectionInteractable) selectionInteractable.Disable(); // 이미 “선택됨” 상태 연출
             }
         }
 

@@ -96,18 +96,18 @@ public class BulletDestroyModule : NetworkBehaviour
             {
                 // Each fragment keeps its local offset from the source, applied relative to the
                 // destroy position.
-                var f = Instantiate(source.gameObject, position + source.transform.localPosition, Quaternion.identity);
+                var fragment = Instantiate(source.gameObject, position + source.transform.localPosition, Quaternion.identity);
                 
                 if (useCurrentHeight)
                 {
-                    var floating = f.GetComponent<Unit_LibraryLivingStatue_Fragment>();
+                    var floating = fragment.GetComponent<Unit_LibraryLivingStatue_Fragment>();
                     if (floating)
                     {
                         floating.SetYPos(height);
                     }
                 }
 
-                f.SetActive(true);
+                fragment.SetActive(true);
             }
         }
     }

@@ -32,7 +32,7 @@ public class Grasstown_KenneyRewardTalker : NetworkBehaviour
 			// Once the rebuild key in the dungeon environment reaches 1 or more, the rebuild-clear
 			// switch replaces the default one.
 			string checkDestinySwitch = destinySwitchCriteria;
-			if(DungeonManager.Instance && DungeonManager.Instance.dungeonEnvironment.TryGetValue(dungeonEnvironmentKey, out var v) && v >= 1)
+			if(DungeonManager.Instance && DungeonManager.Instance.dungeonEnvironment.TryGetValue(dungeonEnvironmentKey, out var rebuildValue) && rebuildValue >= 1)
 			{					
 				checkDestinySwitch = destinySwitchCriteriaOnRebuildClear;
 			}
@@ -79,9 +79,9 @@ public class Grasstown_KenneyRewardTalker : NetworkBehaviour
 			// The ID, faction and social data are set after the spawn, so they follow the spawned
 			// object.
 			NetworkServer.Spawn(newUnit);
-			UnitAvatar a = newUnit.GetComponent<UnitAvatar>();
-			a.SetRandomID(UnityEngine.Random.Range(int.MinValue, int.MaxValue));
-			a.ChangeFaction(rabbitNPC.startingFaction.name);
+			UnitAvatar spawnedAvatar = newUnit.GetComponent<UnitAvatar>();
+			spawnedAvatar.SetRandomID(UnityEngine.Random.Range(int.MinValue, int.MaxValue));
+			spawnedAvatar.ChangeFaction(rabbitNPC.startingFaction.name);
 
 			var specialAI = newUnit.GetComponent<UnitAI_NewBasic>();
 

@@ -33,11 +33,11 @@ public class MonsterSpawnPhase
             newPhase.spawnDatas.Add(forSpawnData);
         }
 
-        foreach (var d in newPhase.spawnDatas)
+        foreach (var spawnData in newPhase.spawnDatas)
         {
             // The money drop is divided by the multiplier, so more enemies drop about the same
             // total. For 100 at 1.74 it is about 57.5.
-            d.moneyDropPercent /= multiplier;
+            spawnData.moneyDropPercent /= multiplier;
         }
         return newPhase;
     }
@@ -59,9 +59,9 @@ public class MonsterSpawnPhases
         newPhases.difficulty = this.difficulty;
         newPhases.ambush = this.ambush;
         newPhases.phases = new List<MonsterSpawnPhase>();
-        foreach (var p in this.phases)
+        foreach (var phase in this.phases)
         {
-            newPhases.phases.Add(p.GenerateSpawnData(multiplayerCount, proliferate));
+            newPhases.phases.Add(phase.GenerateSpawnData(multiplayerCount, proliferate));
         }
         return newPhases;
     }

@@ -319,9 +319,9 @@ public class UIManager : MonoBehaviour
             // The group below takes control back.
             if (wasTop && CurrentControlStack != null)
             {
-                foreach (UIBase control2 in CurrentControlStack)
+                foreach (UIBase belowControl in CurrentControlStack)
                 {
-                    if (control2) control2.Enable();
+                    if (belowControl) belowControl.Enable();
                 }
             }
         }

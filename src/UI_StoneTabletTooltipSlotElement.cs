@@ -151,19 +151,19 @@ public class UI_StoneTabletTooltipSlotElement : UIBase
         // clearing.
         if (!top && !right && !bottom && !left)
         {
-            foreach (Image v in borderImages)
+            foreach (Image borderImage in borderImages)
             {
-                v.gameObject.SetActive(false);
+                borderImage.gameObject.SetActive(false);
             }
             return;
         }
 
         if(top && right && bottom && left)
         {
-            foreach (Image v in borderImages)
+            foreach (Image borderImage in borderImages)
             {
-                if (v != null)
-                    v.gameObject.SetActive(true);
+                if (borderImage != null)
+                    borderImage.gameObject.SetActive(true);
             }
             return;
         }

@@ -196,17 +196,17 @@ public class SteamInvitation : MonoBehaviour
             if (backgroundInvited.IsValid)
             {
                 // Result codes: 0 join, 1 not playable yet, 2 behind the host's chapter, 3 host
-                // chapter unknown, 100 version mismatch, 555 blocked by the current race. ret
+                // chapter unknown, 100 version mismatch, 555 blocked by the current race. joinResult
                 // starts at 1, so with no current save, or the portal switch off, the player only
                 // sees the not-playable-yet message.
-                int ret = 1;
+                int joinResult = 1;
 
                 string lobbyVersion = backgroundInvited.GameVersion;
 
                 // Versions must match exactly as strings, so "1.0" and "1.0.0" count as different.
                 if (Application.version != lobbyVersion)
                 {
-                    ret = 100;
+                    joinResult = 100;
                 }
                 else
                 {
@@ -219,21 +219,21 @@ public class SteamInvitation : MonoBehaviour
 
                     if (race != null && race.isMultiplayerBlocked)
                     {
-                        ret = 555;
+                        joinResult = 555;
                     }
                     else
                     {
                         string chapter = backgroundInvited["Chapter"];
 
                         // Split runs before the empty check, but an empty or null chapter is
-                        // caught next, so str is only read when chapter has text.
-                        string[] str = chapter.Split('-');
+                        // caught next, so chapterParts is only read when chapter has text.
+                        string[] chapterParts = chapter.Split('-');
 
                         int hostChapter = -1;
                         int hostStep = -1;
 
                         // A missing or empty "Chapter" value is treated as chapter 1000 step 0.
-                        // With the towntree portal enabled that gives ret 3, which falls through
+                        // With the towntree portal enabled that gives joinResult 3, which falls through
                         // to the unknown-error message.
                         if (string.IsNullOrEmpty(chapter))
                         {
@@ -245,11 +245,11 @@ public class SteamInvitation : MonoBehaviour
                             // "7" parses to chapter 7 step 0 and "7-2" to chapter 7 step 2. A part
                             // that does not parse becomes chapter 1000 or step 0, and any parts
                             // after the second are ignored.
-                            if (str.Length == 1)
+                            if (chapterParts.Length == 1)
                             {
-                                if (int.TryParse(str[0], out int result))
+                                if (int.TryParse(chapterParts[0], out int parsedChapter))
                                 {
-                                    hostChapter = result;
+                                    hostChapter = parsedChapter;
                                 }
                                 else
                                 {
@@ -259,17 +259,17 @@ public class SteamInvitation : MonoBehaviour
                             }
                             else
                             {
-                                if (int.TryParse(str[0], out int result))
+                                if (int.TryParse(chapterParts[0], out int parsedChapter))
                                 {
-                                    hostChapter = result;
+                                    hostChapter = parsedChapter;
                                 }
                                 else
                                 {
                                     hostChapter = 1000;
                                 }
-                                if (int.TryParse(str[1], out int result2))
+                                if (int.TryParse(chapterParts[1], out int parsedStep))
                                 {
-                                    hostStep = result2;
+                                    hostStep = parsedStep;
                                 }
                                 else
                                 {
@@ -322,7 +322,7 @@ public class SteamInvitation : MonoBehaviour
                             {
                                 if (hostChapter == 1000)
                                 {
-                                    ret = 3;
+                                    joinResult = 3;
                                 }
                                 else if (hostChapter >= 4)
                                 {
@@ -330,27 +330,27 @@ public class SteamInvitation : MonoBehaviour
                                     {
                                         if (playerChapter > hostChapter)
                                         {
-                                            ret = 0;
+                                            joinResult = 0;
                                         }
                                         else if (playerChapter == hostChapter)
                                         {
                                             if (playerStep >= hostStep)
                                             {
-                                                ret = 0;
+                                                joinResult = 0;
                                             }
                                             else
                                             {
-                                                ret = 2;
+                                                joinResult = 2;
                                             }
                                         }
                                         else
                                         {
-                                            ret = 2;
+                                            joinResult = 2;
                                         }
                                     }
                                     else
                                     {
-                                        ret = 2;
+                                        joinResult = 2;
                                     }
                                 }
                                 else
@@ -362,11 +362,11 @@ public class SteamInvitation : MonoBehaviour
 
                                     if (progress >= hostChapter)
                                     {
-                                        ret = 0;
+                                        joinResult = 0;
                                     }
                                     else
                                     {
-                                        ret = 2;
+                                        joinResult = 2;
                                     }
                                 }
                             }
@@ -374,7 +374,7 @@ public class SteamInvitation : MonoBehaviour
                     }
                 }
 
-                if (ret == 0)
+                if (joinResult == 0)
                 {
                     lobbyManager.Join(backgroundInvited);
                 }
@@ -384,21 +384,21 @@ public class SteamInvitation : MonoBehaviour
 
                     if (systemMessage != null)
                     {
-                        if (ret == 1)
+                        if (joinResult == 1)
                         {
                             systemMessage.Open(notPlayableYetMessage.ToString(), 3.5f);
                         }
-                        else if (ret == 2)
+                        else if (joinResult == 2)
                         {
                             systemMessage.Open(notPlayableDiffChapterMessage.ToString(), 3f);
                         }
-                        else if (ret == 100)
+                        else if (joinResult == 100)
                         {
                             Loc.KeywordValue version = new Loc.KeywordValue("MY_VERSION", Application.version);
                             Loc.KeywordValue lobby = new Loc.KeywordValue("LOBBY_VERSION", lobbyVersion);
                             systemMessage.Open(Loc.Convert(differentVersionErrorMessage.ToString(), version, lobby), 3f);
                         }
-                        else if (ret == 555)
+                        else if (joinResult == 555)
                         {
                             // The race is read again here so the message comes from the race that
                             // caused the block.

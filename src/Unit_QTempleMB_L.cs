@@ -261,14 +261,14 @@ public class Unit_QTempleMB_L : UnitAvatar {
 		const float rangeY = 3.125f;
 		// The buffer holds 20 colliders, so beyond that count the extra overlaps are not checked
 		// on that tick.
-		int cnt = BratavexPhysics2D.OverlapCircle(position, rangeX, colliders, CombatManager.Topdown1FLayerMask);
-	    for (int i = 0; i < cnt; i++) {
+		int hitCount = BratavexPhysics2D.OverlapCircle(position, rangeX, colliders, CombatManager.Topdown1FLayerMask);
+	    for (int i = 0; i < hitCount; i++) {
 	        Vector2 delta = (Vector2)colliders[i].transform.position - (Vector2)position;
-	        float xx = rangeX;
-	        float yy = rangeY * jumpAndFallAttackAreaEllipseYScale;
+	        float radiusX = rangeX;
+	        float radiusY = rangeY * jumpAndFallAttackAreaEllipseYScale;
 	        // A point is inside the ellipse when (dx/a)² + (dy/b)² ≤ 1. For example, dx = 0, dy =
 	        // 1 gives 1/1.19 ≈ 0.84, which is a hit.
-	        if (delta.x * delta.x / (xx * xx) + delta.y * delta.y / (yy * yy) > 1.0f ) {
+	        if (delta.x * delta.x / (radiusX * radiusX) + delta.y * delta.y / (radiusY * radiusY) > 1.0f ) {
 	            continue;
 	        }
 

@@ -38,19 +38,19 @@ public class Charm_AttackSummon : Charm_Basic, IAttackableCharm
 
 	public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
 	{
-		string s;
+		string damageCutText;
 		if (!showAllLevel)
 		{
 			int idx = LevelToIdx(level);
-			s = damageCutByLevel.SafeRandomAccess(idx).ToString();
+			damageCutText = damageCutByLevel.SafeRandomAccess(idx).ToString();
 		}
 		else
 		{
-			s = damageCutByLevel.SafeRandomAccess(0).ToString() + "→" + damageCutByLevel.SafeRandomAccess(maxLevel);
+			damageCutText = damageCutByLevel.SafeRandomAccess(0).ToString() + "→" + damageCutByLevel.SafeRandomAccess(maxLevel);
 		}
 		return new Loc.KeywordValue[1]
 		{
-			new Loc.KeywordValue("DAMAGE", s, GetPositiveColor(virtualLevelOffset))
+			new Loc.KeywordValue("DAMAGE", damageCutText, GetPositiveColor(virtualLevelOffset))
 		};
 	}
 

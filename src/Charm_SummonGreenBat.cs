@@ -58,16 +58,16 @@ public class Charm_SummonGreenBat : Charm_Basic, IAttackableCharm
 	// DAMAGE : 피해량
 	public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
 	{
-		string max;
+		string damageText;
 		if (showAllLevel == false)
 		{
-			max = damageByLevel.SafeRandomAccess(LevelToIdx(level)).ToString();
+			damageText = damageByLevel.SafeRandomAccess(LevelToIdx(level)).ToString();
 		}
 		else
 		{
-			max = damageByLevel.SafeRandomAccess(0).ToString() + "→" + damageByLevel.SafeRandomAccess(maxLevel);
+			damageText = damageByLevel.SafeRandomAccess(0).ToString() + "→" + damageByLevel.SafeRandomAccess(maxLevel);
 		}
-		string possibleCoin = max;
+		string possibleCoin = damageText;
 
 		return new Loc.KeywordValue[]
 		{
@@ -124,15 +124,15 @@ public class Charm_SummonGreenBat : Charm_Basic, IAttackableCharm
 		if (avatar && avatar.GetCustomStatUnsafe("PLANETIGNITEDAMAGE") > 0)
 		{
 			float burnDmg;
-			EDamageElementalType et;
+			EDamageElementalType tickElement;
 
 			if (avatar.GetCustomStatUnsafe("PLASMAACTIVE") > 0)
 			{
-				burnDmg = CharacterDebuff_Plasma.CalculateTickDamage(avatar, out et);
+				burnDmg = CharacterDebuff_Plasma.CalculateTickDamage(avatar, out tickElement);
 			}
 			else
 			{
-				burnDmg = CharacterDebuff_Burn.CalculateTickDamage(avatar, out et);
+				burnDmg = CharacterDebuff_Burn.CalculateTickDamage(avatar, out tickElement);
 			}
 
 			burnDmg *= GetBurnTickCountByRarity();

@@ -117,15 +117,15 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 
 	protected override int OnEnableEffect(int comboCount, int oldComboCount)
 	{
-		int num = base.OnEnableEffect(comboCount, oldComboCount);
+		int returnedCount = base.OnEnableEffect(comboCount, oldComboCount);
 		// The cloud turns on at darkCloudComboCount and stays on until the effect is disabled. The
 		// returned count is raised to at least that threshold.
 		if (comboCount >= darkCloudComboCount)
 		{
 			NetworkisDarkCloudActive = true;
-			if (num < darkCloudComboCount)
+			if (returnedCount < darkCloudComboCount)
 			{
-				num = darkCloudComboCount;
+				returnedCount = darkCloudComboCount;
 			}
 		}
 		// bigCloud follows the current count in both directions, so dropping below
@@ -138,7 +138,7 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		{
 			NetworkbigCloud = false;
 		}
-		return num;
+		return returnedCount;
 	}
 
 	protected override void OnDisableEffect()
@@ -314,12 +314,12 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 	public void UseCloud(bool needCloudValue)
 	{
 		// A multishot stat of zero or below still means one shot per strike.
-		int num = Networkavatar.GetCustomStatUnsafe("DARKCLOUDMULTISHOT");
-		if (num <= 0)
+		int multishot = Networkavatar.GetCustomStatUnsafe("DARKCLOUDMULTISHOT");
+		if (multishot <= 0)
 		{
-			num = 1;
+			multishot = 1;
 		}
-		StartCoroutine(UseCloudCoroutine(needCloudValue, num));
+		StartCoroutine(UseCloudCoroutine(needCloudValue, multishot));
 	}
 
 	public void UseCloud(bool needCloudValue, int multishot)
@@ -333,8 +333,8 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		if (!CombatManager.Instance.PeaceMode)
 		{
 			List<UnitAvatar> targets = new List<UnitAvatar>();
-			int num = BratavexPhysics2D.OverlapCircle((Vector2)Networkavatar.transform.position, cloudRadius, cachedHits, CombatManager.Topdown1FLayerMask);
-			for (int i = 0; i < num; i++)
+			int hitCount = BratavexPhysics2D.OverlapCircle((Vector2)Networkavatar.transform.position, cloudRadius, cachedHits, CombatManager.Topdown1FLayerMask);
+			for (int i = 0; i < hitCount; i++)
 			{
 				Hitbox component = cachedHits[i].GetComponent<Hitbox>();
 				if (!component)
@@ -401,14 +401,14 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 	{
 		if (isPlayerCombo)
 		{
-			Vector3 vector = (target ? target.transform.position : (base.transform.position + (Vector3)UnityEngine.Random.insideUnitCircle));
-			Vector3 vector2 = vector - darkCloudObject.cloudRenderer.transform.position;
+			Vector3 strikePos = (target ? target.transform.position : (base.transform.position + (Vector3)UnityEngine.Random.insideUnitCircle));
+			Vector3 strikeDir = strikePos - darkCloudObject.cloudRenderer.transform.position;
 			int constValue = KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true);
 			int customStatUnsafe = Networkavatar.GetCustomStatUnsafe("DARKCLOUDLUCK");
 			// DARKCLOUDLUCK is the percent chance of an EX strike, which doubles the elemental
 			// part of the damage.
-			bool flag = UnityEngine.Random.Range(0, 100) < customStatUnsafe;
-			float num = 0f;
+			bool ex = UnityEngine.Random.Range(0, 100) < customStatUnsafe;
+			float damage = 0f;
 			bool isIce = false;
 			EDamageElementalType eDamageElementalType;
 			if (Networkavatar.GetCustomStatUnsafe("DARKCLOUDICE") > 0)
@@ -421,24 +421,24 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 				// When upgraded, the higher of lightning and ice damage uses the normal percent
 				// and the lower uses the ice percent. For example, with 100 and 60 and percents of
 				// 50 and 30, the damage is 50 + 18 = 68, or 136 on an EX strike.
-				num += (float)Mathf.Max(customStat, customStat2) * ((float)constValue / 100f) * (float)(flag ? 2 : 1);
-				num += (float)Mathf.Min(customStat, customStat2) * ((float)constValue2 / 100f) * (float)(flag ? 2 : 1);
+				damage += (float)Mathf.Max(customStat, customStat2) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
+				damage += (float)Mathf.Min(customStat, customStat2) * ((float)constValue2 / 100f) * (float)(ex ? 2 : 1);
 			}
 			else
 			{
 				eDamageElementalType = EDamageElementalType.Lightning;
-				num += (float)Networkavatar.GetCustomStat(ECustomStat.LightningDamage) * ((float)constValue / 100f) * (float)(flag ? 2 : 1);
+				damage += (float)Networkavatar.GetCustomStat(ECustomStat.LightningDamage) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
 			}
 			// DARKCLOUDDAMAGE scales the total by that percent. For example, 20 turns 68 into
 			// 81.6. After that, baseDamagePercent scales it again, so 50 gives 40.8.
-			num += num * (Networkavatar.GetCustomStatUnsafe("DARKCLOUDDAMAGE") / 100f);
-			num *= (float)baseDamagePercent / 100f;
-			DamageInstance damageInstance = DamageInstance.GetDamage(Networkavatar, "Ability_DarkCloud", vector, uint.MaxValue, num, EDamageType.Projectile, EDamageFromType.None, vector2.normalized);
+			damage += damage * (Networkavatar.GetCustomStatUnsafe("DARKCLOUDDAMAGE") / 100f);
+			damage *= (float)baseDamagePercent / 100f;
+			DamageInstance damageInstance = DamageInstance.GetDamage(Networkavatar, "Ability_DarkCloud", strikePos, uint.MaxValue, damage, EDamageType.Projectile, EDamageFromType.None, strikeDir.normalized);
 			damageInstance.elementalType = eDamageElementalType;
 			target.ApplyDamage(damageInstance);
 			this.OnAttackUnit?.Invoke(target);
 			// Hit visuals go only to the owning client's connection.
-			TargetCreateFx(base.connectionToClient, vector, flag, isIce);
+			TargetCreateFx(base.connectionToClient, strikePos, ex, isIce);
 		}
 		else if ((bool)target)
 		{
@@ -483,8 +483,8 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		yield return new WaitForSeconds(0.5f);
 		int customStatUnsafe = Networkavatar.GetCustomStatUnsafe("DARKCLOUDLUCK");
 		bool ex = UnityEngine.Random.Range(0, 100) < customStatUnsafe;
-		int num = BratavexPhysics2D.OverlapCircle(targetPos, 0.66f, cachedColliders, CombatManager.Topdown1FLayerMask);
-		for (int i = 0; i < num; i++)
+		int hitCount = BratavexPhysics2D.OverlapCircle(targetPos, 0.66f, cachedColliders, CombatManager.Topdown1FLayerMask);
+		for (int i = 0; i < hitCount; i++)
 		{
 			if (!cachedColliders[i].TryGetComponent<Hitbox>(out var component))
 			{
@@ -493,9 +493,9 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 			CombatBehaviour combatBehaviour = component.GetCombatBehaviour(0);
 			if ((bool)combatBehaviour)
 			{
-				Vector3 vector = combatBehaviour.transform.position - targetPos;
+				Vector3 hitDir = combatBehaviour.transform.position - targetPos;
 				int constValue = KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true);
-				float num2 = 0f;
+				float damage = 0f;
 				EDamageElementalType eDamageElementalType;
 				if (Networkavatar.GetCustomStatUnsafe("DARKCLOUDICE") > 0)
 				{
@@ -503,16 +503,16 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 					eDamageElementalType = EDamageElementalType.IceAndLightning;
 					int customStat = Networkavatar.GetCustomStat(ECustomStat.LightningDamage);
 					int customStat2 = Networkavatar.GetCustomStat(ECustomStat.IceDamage);
-					num2 += (float)Mathf.Max(customStat, customStat2) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
-					num2 += (float)Mathf.Min(customStat, customStat2) * ((float)constValue2 / 100f) * (float)(ex ? 2 : 1);
+					damage += (float)Mathf.Max(customStat, customStat2) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
+					damage += (float)Mathf.Min(customStat, customStat2) * ((float)constValue2 / 100f) * (float)(ex ? 2 : 1);
 				}
 				else
 				{
 					eDamageElementalType = EDamageElementalType.Lightning;
-					num2 += (float)Networkavatar.GetCustomStat(ECustomStat.LightningDamage) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
+					damage += (float)Networkavatar.GetCustomStat(ECustomStat.LightningDamage) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
 				}
-				num2 += num2 * (Networkavatar.GetCustomStatUnsafe("DARKCLOUDDAMAGE") / 100f);
-				DamageInstance damageInstance = DamageInstance.GetDamage(Networkavatar, "Ability_DarkCloud", targetPos, Networkavatar.GetHostileFactionLayers(EDamageFromType.None), num2, EDamageType.Projectile, EDamageFromType.None, vector.normalized);
+				damage += damage * (Networkavatar.GetCustomStatUnsafe("DARKCLOUDDAMAGE") / 100f);
+				DamageInstance damageInstance = DamageInstance.GetDamage(Networkavatar, "Ability_DarkCloud", targetPos, Networkavatar.GetHostileFactionLayers(EDamageFromType.None), damage, EDamageType.Projectile, EDamageFromType.None, hitDir.normalized);
 				damageInstance.elementalType = eDamageElementalType;
 				combatBehaviour.ApplyDamage(damageInstance);
 				// Stops after the first damaged unit, so a strike never hits more than one unit.

@@ -27,18 +27,18 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 		{
 				get
 				{
-						int num = 5;
+						int baseCost = 5;
 						// Cost starts at 5 and drops by the SPECIALATTACKCOSTREDUCTION percentage;
 						// e.g. 40 gives 5 - 2 = 3. At 100 or more the cost is clamped to 0, so it
 						// never goes negative.
-						float num2 = (float)num - (float)num * (this.Networkowner.unitAvatar.GetCustomStatUnsafe("SPECIALATTACKCOSTREDUCTION") / 100f);
-						if (num2 < 0f)
+						float cost = (float)baseCost - (float)baseCost * (this.Networkowner.unitAvatar.GetCustomStatUnsafe("SPECIALATTACKCOSTREDUCTION") / 100f);
+						if (cost < 0f)
 						{
-								num2 = 0f;
+								cost = 0f;
 						}
 						// The cast truncates rather than rounds: a reduction of 10 gives 4.5,
 						// which becomes 4.
-						return (int)num2;
+						return (int)cost;
 				}
 		}
 
@@ -95,12 +95,11 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 		public EventReference dashAttackEnhancedLimitSoundEvent;
 		private void OnLastDashCountChanged(sbyte oldValue, sbyte newValue)
 		{
-				GameObject[] array = this.dashAttackEnhancedObjects;
-				foreach (GameObject gameObject in array)
+				foreach (GameObject enhancedObject in this.dashAttackEnhancedObjects)
 				{
-					if (gameObject)
+					if (enhancedObject)
 					{
-						gameObject.SetActive(false);
+						enhancedObject.SetActive(false);
 					}
 				}
 				if (this.dashAttackEnhancedObjects.Length != 0 && newValue > 0)
@@ -216,13 +215,13 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						// THROW_START holds while throwAnimationState is nonzero and moves to
 						// THROW once a "THROW" message sets it back to 0. THROW then returns to
 						// IDLE unconditionally.
-						List<FSMTransitionMetadata> list = new List<FSMTransitionMetadata>
+						List<FSMTransitionMetadata> transitions = new List<FSMTransitionMetadata>
 						{
 								new FSMTransitionMetadata("IDLE", "THROW_START", new FSMTransitionCriteria(() => this.throwAnimationState != 0), false),
 								new FSMTransitionMetadata("THROW_START", "THROW", new FSMTransitionCriteria(() => this.throwAnimationState == 0), false),
 								new FSMTransitionMetadata("THROW", "IDLE", new FSMTransitionCriteria(() => true), true)
 						};
-						this.throwingSpearAnimator.SetTransition(list);
+						this.throwingSpearAnimator.SetTransition(transitions);
 				}
 		}
 		public override Vector3 FirePosition(int idx)
@@ -350,9 +349,9 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						// The roll progresses by one unit per attackWeightPerSwing seconds, and
 						// ATTACKSPEED adds to that rate. With a weight of 0.5s and 20% speed, each
 						// second consumes 2.4, so a hit fires about every 0.42s.
-						float num = Time.deltaTime / this.attackWeightPerSwing;
-						num += num * this.Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED") / 100f;
-						this.normalAttackRollingTimeServerside -= num;
+						float rollStep = Time.deltaTime / this.attackWeightPerSwing;
+						rollStep += rollStep * this.Networkowner.unitAvatar.GetCustomStatUnsafe("ATTACKSPEED") / 100f;
+						this.normalAttackRollingTimeServerside -= rollStep;
 						if (this.normalAttackRollingTimeServerside <= 0f)
 						{
 								// The timer is reset to 1 instead of having the overshoot carried
@@ -360,19 +359,19 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 								this.normalAttackRollingTimeServerside = 1f;
 								if (base.isServer)
 								{
-									Vector3 vector;
+									Vector3 fireDirection;
 									if (this.rollingAttackRotationDirection)
 									{
 										this.Networkowner.SetAttackDirection(this.Networkowner.aimedPositionClientside);
-										vector = this.Networkowner.attackDirection;
+										fireDirection = this.Networkowner.attackDirection;
 									}
 									else
 									{
-										vector = Vector3.up;
+										fireDirection = Vector3.up;
 									}
 									this.Networkowner.BeginAttackAnimationFullyManual(0);
 									this.Networkowner.OnBaisAttackSwing?.Invoke(0);
-									this.CreateBasicAttackProjectileFullyManual(this.rollingFireData, 0, this.Networkowner.shoulder.swingPoint.position, vector, null, 0f, 0,1f);
+									this.CreateBasicAttackProjectileFullyManual(this.rollingFireData, 0, this.Networkowner.shoulder.swingPoint.position, fireDirection, null, 0f, 0,1f);
 									this.Networkowner.EndAttackAnimationFullyManual();
 								}
 								if (base.isClient)
@@ -396,11 +395,11 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						else
 						{
 								this.currentRollingRotationSpeedEachClient = 0f;
-								float num2 = this.mainWeaponRenderer.transform.localEulerAngles.z;
+								float weaponAngle = this.mainWeaponRenderer.transform.localEulerAngles.z;
 								// When the roll stops, the sprite unwinds back to 0 degrees at 720
 								// deg/s instead of snapping back.
-								num2 = Mathf.MoveTowards(num2, 0f, Time.deltaTime * 720f);
-								this.mainWeaponRenderer.transform.localEulerAngles = new Vector3(0f, 0f, num2);
+								weaponAngle = Mathf.MoveTowards(weaponAngle, 0f, Time.deltaTime * 720f);
+								this.mainWeaponRenderer.transform.localEulerAngles = new Vector3(0f, 0f, weaponAngle);
 						}
 						if (this.mainWeaponBody && this.mainWeaponBody.weaponStencilRenderer)
 						{
@@ -411,8 +410,8 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 								// The visual length is STAFFEXTEND x extendPixelPerUnit. For
 								// example, 8 x 0.1875 = 1.5 units, eased in at 10 units/s on every
 								// renderer.
-								float num3 = this.Networkowner.unitAvatar.GetCustomStatUnsafe("STAFFEXTEND") * this.extendPixelPerUnit;
-								this.currentStaffExtend = Mathf.MoveTowards(this.currentStaffExtend, num3, Time.deltaTime * 10f);
+								float targetExtend = this.Networkowner.unitAvatar.GetCustomStatUnsafe("STAFFEXTEND") * this.extendPixelPerUnit;
+								this.currentStaffExtend = Mathf.MoveTowards(this.currentStaffExtend, targetExtend, Time.deltaTime * 10f);
 								Vector2 size = this.mainWeaponBody.bladeArea.size;
 								if (this.mainWeaponBody.weaponSpriteRenderer)
 								{
@@ -526,19 +525,19 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 				{
 						if (dashAttack > 0)
 						{
-								bool flag = false;
+								bool canDashAttack = false;
 								if (this.canDashAttackCanceling)
 								{
 										// With canDashAttackCanceling, a dash attack may cut into
 										// basic swings. Swing numbers 10 and above are special
 										// swings and cannot be cut.
-										flag = (this.Networkowner.currentWeaponSwing >= -1 && this.Networkowner.currentWeaponSwing < 10);
+										canDashAttack = (this.Networkowner.currentWeaponSwing >= -1 && this.Networkowner.currentWeaponSwing < 10);
 								}
 								else
 								{
-										flag = (this.Networkowner.currentWeaponSwing == -1);
+										canDashAttack = (this.Networkowner.currentWeaponSwing == -1);
 								}
-								if (flag || this.Networkowner.allowedInputBufferName.Equals("DASHATTACK", StringComparison.OrdinalIgnoreCase))
+								if (canDashAttack || this.Networkowner.allowedInputBufferName.Equals("DASHATTACK", StringComparison.OrdinalIgnoreCase))
 								{
 										this.Networkowner.SetAnimationTrigger(AnimHashContainer.Instance.DashAttackHash);
 										return;
@@ -613,7 +612,7 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 				}
 				if (this.changedSpecialAttackParameter == "FLAMESPEAR")
 				{
-						bool flag = false;
+						bool hasEnoughFlameSwords = false;
 						if (this.Networkowner.unitAvatar.Inventory)
 						{
 								ComboEffectBase comboEffectBase = this.Networkowner.unitAvatar.Inventory.FindComboEffect("FLAMESWORD");
@@ -624,11 +623,11 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 										// later, in StartSpecialAttackAnimation.
 										if (comboEffect_FlameSword != null && comboEffect_FlameSword.currentSword >= KeywordDatabase.GetConstValue("staffFlameSpearCost", true))
 										{
-												flag = true;
+												hasEnoughFlameSwords = true;
 										}
 								}
 						}
-						if (!flag)
+						if (!hasEnoughFlameSwords)
 						{
 								// With no client connection (a host or local owner), the warning
 								// is spawned directly. Otherwise, it goes to the owning client by
@@ -752,9 +751,9 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						// Each stored dash adds the stat's percentage of damage. With 3 dashes at
 						// 15, the damage ratio is multiplied by 1.45. The stored count is then
 						// consumed.
-						int num = (int)this.lastDashCount * this.Networkowner.unitAvatar.GetCustomStatUnsafe("SPEARDASHATTACKBONUSBYLASTDASH");
-						float num2 = 1f + (float)num / 100f;
-						projectile.defaultDamageRatio *= num2;
+						int bonusPercent = (int)this.lastDashCount * this.Networkowner.unitAvatar.GetCustomStatUnsafe("SPEARDASHATTACKBONUSBYLASTDASH");
+						float damageRatioScale = 1f + (float)bonusPercent / 100f;
+						projectile.defaultDamageRatio *= damageRatioScale;
 						this.NetworklastDashCount = 0;
 				}
 		}
@@ -818,8 +817,8 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 				{
 						// The chance in percent is the stat times Evasion/100. For example, 50 x
 						// 40% gives a 20% chance of "DOUBLE".
-						float num = (float)this.Networkowner.unitAvatar.GetCustomStatUnsafe("STAFFMULTITHROWINGSPEARDOUBLE") * (this.Networkowner.unitAvatar.GetCustomStat(ECustomStat.Evasion, false) / 100f);
-						if (UnityEngine.Random.Range(0f, 100f) < num)
+						float doubleChance = (float)this.Networkowner.unitAvatar.GetCustomStatUnsafe("STAFFMULTITHROWINGSPEARDOUBLE") * (this.Networkowner.unitAvatar.GetCustomStat(ECustomStat.Evasion, false) / 100f);
+						if (UnityEngine.Random.Range(0f, 100f) < doubleChance)
 						{
 								return "DOUBLE";
 						}
@@ -878,10 +877,10 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						this.NetworkcurrentBigThrowingSpearStack = this.currentBigThrowingSpearStack + 1;
 						// Stacks are capped at twice the batch cost, which allows at most two big
 						// throws in a row.
-						int num = KeywordDatabase.GetConstValue("staffThrowingSpearBigRequiredStack", true) * 2;
-						if (this.currentBigThrowingSpearStack >= num)
+						int maxStack = KeywordDatabase.GetConstValue("staffThrowingSpearBigRequiredStack", true) * 2;
+						if (this.currentBigThrowingSpearStack >= maxStack)
 						{
-								this.NetworkcurrentBigThrowingSpearStack = num;
+								this.NetworkcurrentBigThrowingSpearStack = maxStack;
 								return;
 						}
 				}

@@ -1408,7 +1408,7 @@ public partial class UI_CharacterStatusPanel : UIBase, IUIPlayerSettable
         }
     }
 
-    private void SetPotionStorageCount(int obj)
+    private void SetPotionStorageCount(int count)
     {
         foreach (var potionIcon in potionIcons)
         {
@@ -1416,32 +1416,32 @@ public partial class UI_CharacterStatusPanel : UIBase, IUIPlayerSettable
         }
 
         // The count must not exceed potionIcons.Length, or this indexing throws.
-        for (int i = 0; i < obj; i++)
+        for (int i = 0; i < count; i++)
         {
             potionIcons[i].gameObject.SetActive(true);
         }
 
-        potionZone.gameObject.SetActive(obj > 0);
+        potionZone.gameObject.SetActive(count > 0);
 
-        UpdateInventorySize(playerAvatar.Inventory.Width, playerAvatar.Inventory.Height, obj, playerAvatar.Inventory.numberOfSubBagStorage);
+        UpdateInventorySize(playerAvatar.Inventory.Width, playerAvatar.Inventory.Height, count, playerAvatar.Inventory.numberOfSubBagStorage);
     }
 
-    private void SetSubBagStorageCount(int obj)
+    private void SetSubBagStorageCount(int count)
     {
-        foreach (var potionIcon in subBagIcons)
+        foreach (var subBagIcon in subBagIcons)
         {
-            potionIcon.gameObject.SetActive(false);
+            subBagIcon.gameObject.SetActive(false);
         }
 
         // The count must not exceed the 18 icons made in Connect.
-        for (int i = 0; i < obj; i++)
+        for (int i = 0; i < count; i++)
         {
             subBagIcons[i].gameObject.SetActive(true);
         }
 
-        subBagZone.gameObject.SetActive(obj > 0);
+        subBagZone.gameObject.SetActive(count > 0);
 
-        UpdateInventorySize(playerAvatar.Inventory.Width, playerAvatar.Inventory.Height, playerAvatar.Inventory.numberOfPotionStorage, obj);
+        UpdateInventorySize(playerAvatar.Inventory.Width, playerAvatar.Inventory.Height, playerAvatar.Inventory.numberOfPotionStorage, count);
     }
 
 

@@ -245,8 +245,8 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
         // rigidbodies it has authority over, so a body is never pushed twice. The boss's own
         // rigidbody is skipped.
         if (windmillBulletHellActivatedServer && hardPatternActivatedClientside) {
-            int num = TopdownSpatialHash.CircleCastNonAlloc(transform.position, windmillBulletHellPushRadius, rigidbodies);
-            for (int i = 0; i < num; i++) {
+            int bodyCount = TopdownSpatialHash.CircleCastNonAlloc(transform.position, windmillBulletHellPushRadius, rigidbodies);
+            for (int i = 0; i < bodyCount; i++) {
                 if (rigidbodies[i] != TopdownRigidbody && rigidbodies[i].authority) {
                     Vector3 dir = rigidbodies[i].transform.position - transform.position;
                     // The push points straight away from the boss center. Its strength does not
@@ -290,8 +290,8 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
             if (createFoxAttack) {
                 if (foxAttackFxTimer.Update(Time.deltaTime)) {
                     if (bossEnvironmentOnServer && bossEnvironmentOnServer.foxAttackCollider) {
-                        int num = BratavexPhysics2D.Overlap(bossEnvironmentOnServer.foxAttackCollider, cachedColliders, CombatManager.Topdown1FLayerMask);
-                        for (int i = 0; i < num; i++) {
+                        int hitCount = BratavexPhysics2D.Overlap(bossEnvironmentOnServer.foxAttackCollider, cachedColliders, CombatManager.Topdown1FLayerMask);
+                        for (int i = 0; i < hitCount; i++) {
                             if (cachedColliders[i] && cachedColliders[i].TryGetComponent(out Hitbox hitbox)) {
                                 var _behaviour = hitbox.GetCombatBehaviour(0);
                                 if (_behaviour) {
@@ -327,16 +327,16 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
             if (currentAction == EAnimation.PowerCrystal) {
                 if (powerCrystalState == 1) {
                     // 크리스탈이 다 파괴되었는지?
-                    int num = 0;
+                    int aliveCrystalCount = 0;
                     foreach (var it in powerCrystalList) {
                         if (it && it.IsDead == false) {
-                            num += 1;
+                            aliveCrystalCount += 1;
                         }
                     }
                     
                     // Null or dead entries count as destroyed, so an empty powerCrystalList
                     // succeeds on the first frame of state 1.
-                    if (num == 0) {
+                    if (aliveCrystalCount == 0) {
                         DisableCrystalLionDamageReduction();
                         powerCrystalState = 3;
                     } else {
@@ -417,11 +417,11 @@ public partial class Unit_QQBoss : UnitAvatar, IHardPatternUnit {
                     float _crystalExplosionTime = powerCrystalExplosionTime + powerCrystalExplosionTime * (HpRatio > 0.5f ? 0.25f : 0f);
                     // Maps the synced timer's progress to a count of spears. For example, timer 5
                     // out of 10 with 8 spears gives 4.
-                    int num = (int)((powerCrystalExplosionTimer / _crystalExplosionTime) * powerCrystalSpearProgressList.Count);
+                    int spearsToLight = (int)((powerCrystalExplosionTimer / _crystalExplosionTime) * powerCrystalSpearProgressList.Count);
                     
                     // Lights at most one spear per frame, so after a jump in the timer the lights
                     // catch up over several frames instead of skipping.
-                    if (num > lastActivatedSpearProgressIndex) {
+                    if (spearsToLight > lastActivatedSpearProgressIndex) {
                         lastActivatedSpearProgressIndex += 1;
                         if (lastActivatedSpearProgressIndex < powerCrystalSpearProgressList.Count) {
                             powerCrystalSpearProgressList[lastActivatedSpearProgressIndex].LightUp();

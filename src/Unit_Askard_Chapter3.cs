@@ -1955,10 +1955,10 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
 
                 RpcOnCreateBulletFx(spawnPos);
 
-                Bullet obj = Bullet.Pool.Spawn(homingBulletPrefab, spawnPos + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack),
+                Bullet homingBullet = Bullet.Pool.Spawn(homingBulletPrefab, spawnPos + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack),
                 0.6f, spawnPos, spawnPos + delta2 * 3);
-                obj.TurnOnHoming(true, null, 3.0f * 0.25f);
-                createdHomingBulletList.Add(obj);
+                homingBullet.TurnOnHoming(true, null, 3.0f * 0.25f);
+                createdHomingBulletList.Add(homingBullet);
             }
         }
 
@@ -1976,10 +1976,10 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
             RpcOnCreateBulletFx(spawnPos);
             GameObject prefab = homingBulletPrefab;
 
-            Bullet obj = Bullet.Pool.Spawn(prefab, spawnPos + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack),
+            Bullet homingBullet = Bullet.Pool.Spawn(prefab, spawnPos + Vector3.down * 0.01f, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * homingBulletDamage, 25, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack),
                 0.6f, spawnPos, spawnPos + delta2 * 3);
-            obj.TurnOnHoming(true, null, Random.Range(1f, 2f));
-            createdHomingBulletList.Add(obj);
+            homingBullet.TurnOnHoming(true, null, Random.Range(1f, 2f));
+            createdHomingBulletList.Add(homingBullet);
             yield return new WaitForSeconds(0.05f);
         }
 
@@ -2177,9 +2177,9 @@ public class Unit_Askard_Chapter3 : UnitAvatar, IHardPatternUnit
 
         float turnAngleSpeed = 0f;
 
-        Bullet obj = Bullet.Pool.Spawn(laserBulletPrefab, laserReadyFxPoint.position, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * laserBulletDamage, 5, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack),
+        Bullet laserBullet = Bullet.Pool.Spawn(laserBulletPrefab, laserReadyFxPoint.position, false, EDamageFromType.DirectAttack, "BasicAttack", RequestStandardDamage() * laserBulletDamage, 5, 5f, this, GetHostileFactionLayers(EDamageFromType.DirectAttack),
             0, laserReadyFxPoint.position, laserReadyFxPoint.position + BratavexUtility.GetVector3FromAngle(curAngle));
-        curLaser = obj.GetComponent<BulletMoveModule_Laser>();
+        curLaser = laserBullet.GetComponent<BulletMoveModule_Laser>();
 
         FireLaserWarning(laserPointIndex);
 

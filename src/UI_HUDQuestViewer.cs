@@ -237,11 +237,11 @@ public partial class UI_HUDQuestViewer : UIBase, IUIPlayerSettable
         {
             // All tiers are switched off first so at most one tier object is active after the
             // update.
-            foreach(var obj in crackedQuestUIByTier)
+            foreach(var tierUI in crackedQuestUIByTier)
             {
-                if(obj)
+                if(tierUI)
                 {
-                    obj.SetActive(false);
+                    tierUI.SetActive(false);
                 }
             }
 
@@ -282,11 +282,11 @@ public partial class UI_HUDQuestViewer : UIBase, IUIPlayerSettable
                     {
                         // Tier index is count minus one, clamped: with four tier objects and five
                         // active switches, the fourth tier is shown.
-                        GameObject obj = crackedQuestUIByTier.SafeRandomAccess(count - 1, ArrayExtensions.ERandomAccessType.Clamp);
+                        GameObject tierUI = crackedQuestUIByTier.SafeRandomAccess(count - 1, ArrayExtensions.ERandomAccessType.Clamp);
 
-                        if (obj)
+                        if (tierUI)
                         {
-                            obj.SetActive(true);
+                            tierUI.SetActive(true);
                         }
                     }
                 }

@@ -60,9 +60,9 @@ public class C5_QBossAdvClearEvent : MonoBehaviour
             if(SwitchManager.GetSwitch(switchKey_Inactive))
             {
                 SwitchManager.SetSwitch(switchKey_Inactive, false);
-                foreach (TopdownActorRenderingMetadata obj in cocoonObjects)
+                foreach (TopdownActorRenderingMetadata cocoon in cocoonObjects)
                 {
-                    obj.gameObject.SetActive(false);
+                    cocoon.gameObject.SetActive(false);
                 }
 
                 gameObject.SetActive(false);
@@ -140,13 +140,13 @@ public class C5_QBossAdvClearEvent : MonoBehaviour
                     {
                         animator.enabled = true;
                     }
-                    foreach (TopdownActorRenderingMetadata obj in cocoonObjects)
+                    foreach (TopdownActorRenderingMetadata cocoon in cocoonObjects)
                     {
-                        CreateRescueHeroesFx(obj.Position_Center);
+                        CreateRescueHeroesFx(cocoon.Position_Center);
                     }
-                    foreach (TopdownActorRenderingMetadata obj in heroObjects)
+                    foreach (TopdownActorRenderingMetadata hero in heroObjects)
                     {
-                        obj.gameObject.SetActive(false);
+                        hero.gameObject.SetActive(false);
                     }
                     isLightDisappearing = true;
 

@@ -14,10 +14,10 @@ public class Interactable_Victory : Interactable
 	{
 		get
 		{
-			int num = 0;
-			bool flag = PlayerSpawner.MultiplayerList.Count == 1;
+			int maxSubChapter = 0;
+			bool isSinglePlayer = PlayerSpawner.MultiplayerList.Count == 1;
 			PlayerAvatar playerAvatar = GameCamera.Instance.Observer;
-			bool flag2 = false;
+			bool hasEscapeNode = false;
 			if ((bool)playerAvatar)
 			{
 				List<MainQuestNodeEntity> currentMainQuestNode = playerAvatar.localDataStorage.GetCurrentMainQuestNode();
@@ -27,21 +27,21 @@ public class Interactable_Victory : Interactable
 					{
 						// The loop breaks at the first escape node, so later nodes' sub-chapter
 						// numbers are not counted.
-						num = Mathf.Max(num, item.subChapterNum);
+						maxSubChapter = Mathf.Max(maxSubChapter, item.subChapterNum);
 						if (item.goToEachOtherSessionOnClear && item.leaveLobbyOnClear)
 						{
-							flag2 = true;
+							hasEscapeNode = true;
 							break;
 						}
 					}
 				}
 			}
-			if (num > 0)
+			if (maxSubChapter > 0)
 			{
 				return goToEachSessionReturnDescription;
 			}
 			// The escape-together prompt needs more or fewer than exactly one player in the list.
-			if (!flag && flag2)
+			if (!isSinglePlayer && hasEscapeNode)
 			{
 				return goToEachSessionDescription;
 			}

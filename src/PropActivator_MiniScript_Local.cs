@@ -66,9 +66,9 @@ public class PropActivator_MiniScript_Local : MonoBehaviour
 
 		// prevValue starts as whether any target is active, so the first Update only toggles when
 		// the script value differs from the scene state.
-		foreach (var obj in targetObjects)
+		foreach (var targetObject in targetObjects)
 		{
-			if (obj.activeSelf)
+			if (targetObject.activeSelf)
 			{
 				activeCheck = true;
 				break;
@@ -137,12 +137,12 @@ public class PropActivator_MiniScript_Local : MonoBehaviour
 	private void SetActive(bool newValue)
 	{
 		if (targetObjects != null && targetObjects.Count > 0)
-			foreach (var obj in targetObjects)
-				obj.SetActive(newValue);
+			foreach (var targetObject in targetObjects)
+				targetObject.SetActive(newValue);
 
 		if (oppositeObjects != null && oppositeObjects.Count > 0)
-			foreach (var obj in oppositeObjects)
-				obj.SetActive(!newValue);
+			foreach (var oppositeObject in oppositeObjects)
+				oppositeObject.SetActive(!newValue);
 	}
 
     /// <summary>

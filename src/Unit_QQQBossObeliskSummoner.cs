@@ -291,18 +291,18 @@ public class Unit_QQQBossObeliskSummoner : UnitAvatar
 
     private void AttackInstallArea(Vector2 attackPosition)
     {
-        int num = BratavexPhysics2D.OverlapCircle(attackPosition, obeliskPrefab.attackRadius,
+        int hitCount = BratavexPhysics2D.OverlapCircle(attackPosition, obeliskPrefab.attackRadius,
             colliders, CombatManager.Topdown1FLayerMask);
 
         // A unit with several hitboxes in the circle is damaged once.
-        HashSet<CombatBehaviour> hashSet = new HashSet<CombatBehaviour>();
-        for (int i = 0; i < num; i++)
+        HashSet<CombatBehaviour> damagedUnits = new HashSet<CombatBehaviour>();
+        for (int i = 0; i < hitCount; i++)
         {
             if (!colliders[i] || !colliders[i].TryGetComponent<Hitbox>(out Hitbox hitbox))
                 continue;
 
             CombatBehaviour combatBehaviour = hitbox.GetCombatBehaviour();
-            if (!combatBehaviour || !hashSet.Add(combatBehaviour))
+            if (!combatBehaviour || !damagedUnits.Add(combatBehaviour))
                 continue;
 
             // Skips dead units and the summoner itself. Other units are filtered by hostile
@@ -331,18 +331,18 @@ public class Unit_QQQBossObeliskSummoner : UnitAvatar
 
         // Parented to the summoner's parent, not to the summoner, so the obelisk does not move
         // with the summoner or depend on its life.
-        GameObject obj = Instantiate(obeliskPrefab.gameObject, position, Quaternion.identity, transform.parent);
-        QQQBossObelisk component = obj.GetComponent<QQQBossObelisk>();
-        if (!component)
+        GameObject obeliskObject = Instantiate(obeliskPrefab.gameObject, position, Quaternion.identity, transform.parent);
+        QQQBossObelisk obelisk = obeliskObject.GetComponent<QQQBossObelisk>();
+        if (!obelisk)
         {
-            Destroy(obj);
+            Destroy(obeliskObject);
             return;
         }
 
-        component.Initialize(bossEnvironmentOnServer, this);
-        NetworkServer.Spawn(obj);
+        obelisk.Initialize(bossEnvironmentOnServer, this);
+        NetworkServer.Spawn(obeliskObject);
         // Added only after spawning, so a failed instantiate never counts toward the cap.
-        obelisks.Add(component);
+        obelisks.Add(obelisk);
     }
 
     private void KillObelisks()

@@ -295,12 +295,12 @@ public class QQBossSatellite : NetworkBehaviour
     public void CreateSatelliteLaser()
     {
         // Placed at the parent's position; FollowTarget, when present, keeps it there afterwards.
-        var obj = Instantiate(satelliteLaserPrefab, satelliteLaserParent.position, Quaternion.identity);
-        obj.transform.position = satelliteLaserParent.position;
-        Debug.Log("CreateSatelliteLaser", obj);
+        var laserObject = Instantiate(satelliteLaserPrefab, satelliteLaserParent.position, Quaternion.identity);
+        laserObject.transform.position = satelliteLaserParent.position;
+        Debug.Log("CreateSatelliteLaser", laserObject);
 
-        satelliteLaserInstance = obj.GetComponent<AnimatorLoopLifecycle>();
-        FollowTarget followTarget = obj.GetComponent<FollowTarget>();
+        satelliteLaserInstance = laserObject.GetComponent<AnimatorLoopLifecycle>();
+        FollowTarget followTarget = laserObject.GetComponent<FollowTarget>();
         if (followTarget != null)
         {
             followTarget.target = satelliteLaserParent;

@@ -924,9 +924,9 @@ public class UnitAI_NewBasic : NetworkBehaviour, IAvatarStuckModule
 
         if (merchant != EProceduralMerchantType.None)
         {
-            if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("HARDMERCHANT", out var obj))
+            if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("HARDMERCHANT", out var negotiationBonus))
             {
-                Avatar.AddCustomStat(ECustomStat.Negotiation, obj);
+                Avatar.AddCustomStat(ECustomStat.Negotiation, negotiationBonus);
             }
 
             UIMinimapElementImageDatabase.FindByName("Shop");

@@ -565,7 +565,7 @@ public class Unit_PantherRogue : UnitAvatar
                 jumpAttackFirePosition,
                 jumpAttackFirePosition + direction.normalized * 2f,
                 2f,
-                (idx, obj) => { currentAttack = obj; },
+                (idx, createdAttack) => { currentAttack = createdAttack; },
                 null);
         }
     }
@@ -586,7 +586,7 @@ public class Unit_PantherRogue : UnitAvatar
                 transform.position,
                 CurrentLookingPosition,
                 TopdownActor.CenterYPos,
-                (idx, obj) => { currentAttack = obj; },
+                (idx, createdAttack) => { currentAttack = createdAttack; },
                 null);
         }
     }
@@ -650,7 +650,7 @@ public class Unit_PantherRogue : UnitAvatar
                         transform.position,
                         CurrentLookingPosition,
                         TopdownActor.CenterYPos,
-                        (idx, obj) => { currentAttack = obj; },
+                        (idx, createdAttack) => { currentAttack = createdAttack; },
                         null);
                     break;
                 case 1: // range attack
@@ -1124,7 +1124,7 @@ public class Unit_PantherRogue : UnitAvatar
                 transform.position + Vector3.down * 0.0001f,
                 CurrentLookingPosition,
                 TopdownActor.CenterYPos,
-                (idx, obj) => { currentAttack = obj; },
+                (idx, createdAttack) => { currentAttack = createdAttack; },
                 null);
         }
     }

@@ -400,7 +400,7 @@ public class BratavexNetworkManager : NetworkManager
                 // Counts living players other than the one just dropped. A zero count ends the run
                 // for everyone, for example when the last living client leaves while the host is
                 // dead.
-                int flag = 0;
+                int livingPlayerCount = 0;
                 foreach (var item in NetworkServer.connections)
                 {
                     if (item.Value == null) continue;
@@ -408,10 +408,10 @@ public class BratavexNetworkManager : NetworkManager
                     if (item.Value.identity == null) continue;
                     if (item.Value.identity.TryGetComponent(out UnitAvatar unit) == false) continue;
                     if (unit.IsDead) continue;
-                    flag += 1;
+                    livingPlayerCount += 1;
                 }
 
-                if (flag == 0)
+                if (livingPlayerCount == 0)
                 {
                     s1.RpcGameOver();
                 }

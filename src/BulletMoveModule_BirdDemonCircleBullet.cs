@@ -34,7 +34,7 @@ public class BulletMoveModule_BirdDemonCircleBullet : BulletMoveModule
 
     public override int OnMove(RaycastHit2D[] hits)
     {
-        int num = 0;
+        int hitCount = 0;
         if(CanMove)
         {
             if(circleBulletMoving == false)
@@ -93,10 +93,10 @@ public class BulletMoveModule_BirdDemonCircleBullet : BulletMoveModule
             filter2D.useTriggers = true;
             // The 0.33 radius is the bullet's collision size against tiles only; the count of hits
             // goes into the caller's array.
-            num = Physics2D.CircleCast(Bullet.transform.position, 0.33f, direction, filter2D, hits, distance);
+            hitCount = Physics2D.CircleCast(Bullet.transform.position, 0.33f, direction, filter2D, hits, distance);
             transform.position += speed;
         }
-        return num;
+        return hitCount;
     }
     public override void ClientMove()
     {

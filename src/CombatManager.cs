@@ -275,8 +275,8 @@ public class CombatManager : MonoBehaviour
                   if (ScreenFader.Instance && ScreenFader.Instance.FadingState == ScreenFader.EFadeState.Clear && ScreenFader.Instance.currentLoadingScreenType == -1){
                     if (UIManager.Instance && UIManager.Instance.CurrentControlStack == null && SteamInvitation.SteamInitializationErrorQueue.Count > 0)
                     {
-                      string text = SteamInvitation.SteamInitializationErrorQueue.Dequeue();
-                      UIManager.Instance.GetElement<UI_MessageBoxHolder>().OpenYes(text);
+                      string errorMessage = SteamInvitation.SteamInitializationErrorQueue.Dequeue();
+                      UIManager.Instance.GetElement<UI_MessageBoxHolder>().OpenYes(errorMessage);
                     }
                   }
                 }

@@ -125,11 +125,11 @@ public class PropActivator_MiniScript : NetworkBehaviour
 	private void SetActive(bool newValue)
 	{
 		if (targetObjects != null && targetObjects.Count > 0)
-			foreach (var obj in targetObjects)
-				obj.SetActive(newValue);
+			foreach (var targetObject in targetObjects)
+				targetObject.SetActive(newValue);
 
 		if (oppositeObjects != null && oppositeObjects.Count > 0)
-			foreach (var obj in oppositeObjects)
-				obj.SetActive(!newValue);
+			foreach (var oppositeObject in oppositeObjects)
+				oppositeObject.SetActive(!newValue);
 	}
 }

@@ -191,9 +191,9 @@ public class AskardTentacle_Glitch : BreakableProp
 	{
 		// The hit buffer is static with five slots, so at most five bodies are checked per search
 		// and all instances share it; it is only read within this call.
-		int num = TopdownSpatialHash.CircleCastNonAlloc(base.transform.position, targetSearchRadius, cachedSearchHits);
+		int hitCount = TopdownSpatialHash.CircleCastNonAlloc(base.transform.position, targetSearchRadius, cachedSearchHits);
 		targetList.Clear();
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < hitCount; i++)
 		{
 			if (!(cachedSearchHits[i].transform == Networkowner.transform))
 			{
@@ -302,16 +302,16 @@ public class AskardTentacle_Glitch : BreakableProp
 			// Each axis gets a random sign and a magnitude lerped from 2 to its range, so shells
 			// never land within 2 units of the tentacle on either axis; with bulletRange_x 11.5 an
 			// x offset lies in [-11.5,-2] or [2,11.5].
-			Vector3 vector = base.transform.position + new Vector3(((UnityEngine.Random.Range(0, 2) == 0) ? 1 : (-1)) * Mathf.Lerp(2f, bulletRange_x, UnityEngine.Random.Range(0f, 1f)), ((UnityEngine.Random.Range(0, 2) == 0) ? 1 : (-1)) * Mathf.Lerp(2f, bulletRange_y, UnityEngine.Random.Range(0f, 1f)), 0f);
+			Vector3 shellTarget = base.transform.position + new Vector3(((UnityEngine.Random.Range(0, 2) == 0) ? 1 : (-1)) * Mathf.Lerp(2f, bulletRange_x, UnityEngine.Random.Range(0f, 1f)), ((UnityEngine.Random.Range(0, 2) == 0) ? 1 : (-1)) * Mathf.Lerp(2f, bulletRange_y, UnityEngine.Random.Range(0f, 1f)), 0f);
 			// At most one shell per volley is aimed at a target, because the first aimed shot
 			// resets targetingFireTimer and Check then fails for the rest of the loop.
 			if (targetList.Count > 0 && targetingFireTimer.Check())
 			{
 				targetingFireTimer.Ratio = 0f;
-				vector = targetList.GetRandom().position;
+				shellTarget = targetList.GetRandom().position;
 			}
-			RpcCreateAttackWarning(vector);
-			Bullet.Pool.Spawn(bulletPrefab, base.transform.position, false, EDamageFromType.DirectAttack, null, rangeDamage, 5, 5f, Networkowner, Networkowner.GetHostileFactionLayers(), 1f, base.transform.position, vector);
+			RpcCreateAttackWarning(shellTarget);
+			Bullet.Pool.Spawn(bulletPrefab, base.transform.position, false, EDamageFromType.DirectAttack, null, rangeDamage, 5, 5f, Networkowner, Networkowner.GetHostileFactionLayers(), 1f, base.transform.position, shellTarget);
 		}
 	}
 

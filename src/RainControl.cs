@@ -36,11 +36,11 @@ public class RainControl : MonoBehaviour
         }
         isActive = value;
 
-        foreach (GameObject obj in activeObjects)
+        foreach (GameObject activeObject in activeObjects)
         {
-            if (obj)
+            if (activeObject)
             {
-                obj.SetActive(value);
+                activeObject.SetActive(value);
             }
         }
     }

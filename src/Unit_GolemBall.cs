@@ -83,8 +83,8 @@ public class Unit_GolemBall : UnitAvatar
                 {
                     // Spawns one melee hitbox that travels with the roll; the callback stores it
                     // so this branch does not spawn another one every frame while it exists.
-                    chargedFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, transform.position, CurrentLookingPosition, 0f, (idx, obj) => {
-                        currentChargedAttack = obj as MeleeCollision;
+                    chargedFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "BasicAttack", false, this, transform.position, CurrentLookingPosition, 0f, (idx, createdAttack) => {
+                        currentChargedAttack = createdAttack as MeleeCollision;
                     });
                 }
 

@@ -257,7 +257,7 @@ public class UI_StatsPanel : UIBase, IUIPlayerSettable {
         Refresh();
     }
 
-    private void Refresh_MoveSpeed(float obj) {
+    private void Refresh_MoveSpeed(float moveSpeed) {
         Refresh();
     }
 

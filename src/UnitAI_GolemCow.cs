@@ -20,12 +20,12 @@ public class UnitAI_GolemCow : UnitAI_NewBasic
 		{
 			return;
 		}
-		float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
-		tryAttackTimer.AddTimer(Time.deltaTime * num);
-		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
+		float attackSpeedScale = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * attackSpeedScale);
+		Vector2 toTarget = CurrentTarget.transform.position - base.transform.position;
 		if (raycastTimer.Update(Time.deltaTime))
 		{
-			if ((bool)Physics2D.Raycast(transform.position, vector.normalized, vector.magnitude, CombatManager.TileLayerMask))
+			if ((bool)Physics2D.Raycast(transform.position, toTarget.normalized, toTarget.magnitude, CombatManager.TileLayerMask))
 				canAttack = false;
 			else
 				canAttack = true;
@@ -36,18 +36,18 @@ public class UnitAI_GolemCow : UnitAI_NewBasic
 		{
 			if (IsPathAvailable)
 			{
-				Vector2 vector2 = CurrentPathNode - transform.position;
-				if (vector2.magnitude < 0.5f)
+				Vector2 toPathNode = CurrentPathNode - transform.position;
+				if (toPathNode.magnitude < 0.5f)
 				{
 					MoveNextPathNode();
 					return;
 				}
 
-				Avatar.Move(vector2);
+				Avatar.Move(toPathNode);
 				return;
 			}
 
-			Avatar.Move(vector);
+			Avatar.Move(toTarget);
 			return;
 
 		}

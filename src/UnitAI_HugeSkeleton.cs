@@ -34,20 +34,20 @@ public class UnitAI_HugeSkeleton : UnitAI_NewBasic
 		{
 			return;
 		}
-		float num = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
-		tryAttackTimer.AddTimer(Time.deltaTime * num);
-		Vector2 vector = CurrentTarget.transform.position - base.transform.position;
-		float magnitude = vector.magnitude;
+		float attackSpeedScale = (float)(100 + Avatar.GetBonusAttackSpeed()) / 100f;
+		tryAttackTimer.AddTimer(Time.deltaTime * attackSpeedScale);
+		Vector2 toTarget = CurrentTarget.transform.position - base.transform.position;
+		float targetDistance = toTarget.magnitude;
 		if (raycastTimer.Update(Time.deltaTime))
 		{
-			if ((bool)Physics2D.Raycast(transform.position, vector.normalized, vector.magnitude, CombatManager.TileLayerMask))
+			if ((bool)Physics2D.Raycast(transform.position, toTarget.normalized, toTarget.magnitude, CombatManager.TileLayerMask))
 				canAttack = false;
 			else
 				canAttack = true;
 		}
 		// Beyond attackLimitDistance the stomp is blocked even with line of sight, until the next
 		// raycast refresh recomputes it.
-		if (magnitude > attackLimitDistance)
+		if (targetDistance > attackLimitDistance)
 		{
 			canAttack = false;
 		}
@@ -58,7 +58,7 @@ public class UnitAI_HugeSkeleton : UnitAI_NewBasic
 
 		// Melee has no line-of-sight requirement; the timer stays full while neither attack is
 		// possible.
-		if (magnitude < attackTryDistance)
+		if (targetDistance < attackTryDistance)
 		{
 			hugeSkeleton.MeleeAttack();
 			tryAttackTimer.Ratio = 0f;

@@ -28,9 +28,9 @@ public class ClientTreeShopOpenObject : MonoBehaviour
         return (onlyClient ? !NetworkServer.active : true) && !ScreenFader.Instance.IsFading;
     }
 
-    void HandleInteraction(GameObject obj)
+    void HandleInteraction(GameObject interactor)
     {
-        if (obj.TryGetComponent<UnitAvatar>(out var user))
+        if (interactor.TryGetComponent<UnitAvatar>(out var user))
         {
             ScreenFader.Instance.FadeOut(ScreenFader.ScreenType.None, () =>
             {

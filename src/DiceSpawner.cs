@@ -78,14 +78,14 @@ public partial class DiceSpawner : NetworkAreaProp
     }
 
     // 클라이언트에서 실행 — 로컬 상태를 곧바로 확정하고 커맨드를 전송.
-    private void HandleIneraction(GameObject obj)
+    private void HandleIneraction(GameObject interactor)
     {
         if (LocalServed)
         {
             return;
         }
 
-        if (obj.TryGetComponent(out PlayerAvatar avatar))
+        if (interactor.TryGetComponent(out PlayerAvatar avatar))
         {
             optimisticServed = true;
             ApplyServedVisual();

@@ -39,9 +39,9 @@ public partial class GridInventory
 					// A positive OVERLAPITEMCOMBO value means each entity ID counts toward combos
 					// once. For example, two copies of the same charm give 2 per category without
 					// it, and 1 with it.
-					if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("OVERLAPITEMCOMBO", out int num))
+					if (DungeonManager.Instance && DungeonManager.Instance.hardModeEnvironment.TryGetValue("OVERLAPITEMCOMBO", out int overlapItemCombo))
 					{
-						allowDuplicateCharm = num <= 0;
+						allowDuplicateCharm = overlapItemCombo <= 0;
 					}
 					if (!allowDuplicateCharm)
 					{

@@ -82,9 +82,9 @@ public class Unit_LibraryDrone : UnitAvatar
 		{
 			// Keeps the warning line aimed at the current look target, with a fixed length of 4
 			// units, while it exists.
-			Vector2 vector = CurrentLookingPosition - (Vector2)base.transform.position;
-			vector = vector.normalized * 4f;
-			rangedAttackWarningObject.SetFromTo(base.transform.position, (Vector2)base.transform.position + vector);
+			Vector2 warningOffset = CurrentLookingPosition - (Vector2)base.transform.position;
+			warningOffset = warningOffset.normalized * 4f;
+			rangedAttackWarningObject.SetFromTo(base.transform.position, (Vector2)base.transform.position + warningOffset);
 		}
 	}
 
@@ -147,9 +147,9 @@ public class Unit_LibraryDrone : UnitAvatar
 			// whether it is visible.
 			if (!CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(this))
 			{
-				Vector2 vector = CurrentLookingPosition - (Vector2)base.transform.position;
-				vector = vector.normalized * 4f;
-				rangedAttackWarningObject = AOEWarningFactory.CreateAoe_RangeAttackLine(base.transform.position, (Vector2)base.transform.position + vector, AOEWarningFactory.HostileWarningColor, rangedAttackWarningTime);
+				Vector2 warningOffset = CurrentLookingPosition - (Vector2)base.transform.position;
+				warningOffset = warningOffset.normalized * 4f;
+				rangedAttackWarningObject = AOEWarningFactory.CreateAoe_RangeAttackLine(base.transform.position, (Vector2)base.transform.position + warningOffset, AOEWarningFactory.HostileWarningColor, rangedAttackWarningTime);
 			}
 		}
 	}

@@ -58,10 +58,10 @@ public class DungeonStair_Chapter3End : NetworkBehaviour, IXml
                     //방여부 확인
                     if (playerAvatar)
                     {
-                        var list = playerAvatar.localDataStorage.GetCurrentMainQuestNode();
-                        if (list.Count > 0)
+                        var questNodes = playerAvatar.localDataStorage.GetCurrentMainQuestNode();
+                        if (questNodes.Count > 0)
                         {
-                            foreach (MainQuestNodeEntity node in list)
+                            foreach (MainQuestNodeEntity node in questNodes)
                             {
                                 // A leave-lobby node overrides the flag for everyone to 2, even
                                 // those just set to 1.

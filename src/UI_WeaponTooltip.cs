@@ -396,15 +396,15 @@ public class UI_WeaponTooltip : UI_BaseTooltip, IUIPlayerSettable {
 		yield return wff;
 		yield return wfs;
 
-		foreach (var text in upgradeTextBoxes) {
-			if (!text.gameObject.activeSelf) continue;
+		foreach (var textBox in upgradeTextBoxes) {
+			if (!textBox.gameObject.activeSelf) continue;
 
 			// A set so a keyword linked more than once, or reached both directly and through
 			// another description, is listed once.
 			HashSet<string> linkInfos = new HashSet<string>();
 
-			for (int i = 0; i < text.text.textInfo.linkCount; i++) {
-				var linkInfo = text.text.textInfo.linkInfo[i];
+			for (int i = 0; i < textBox.text.textInfo.linkCount; i++) {
+				var linkInfo = textBox.text.textInfo.linkInfo[i];
 				linkInfos.Add(linkInfo.GetLinkID());
 
 

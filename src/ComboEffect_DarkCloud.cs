@@ -368,8 +368,8 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 						// value of 25 means Range(0,100) is at least 25 about 75% of the time, so
 						// three shots in four cost one charge. A value of 100 or more means no
 						// shot ever costs charge.
-						int customStatUnsafe = Networkavatar.GetCustomStatUnsafe("DARKCLOUDKEEP");
-						if (UnityEngine.Random.Range(0, 100) >= customStatUnsafe)
+						int keepChance = Networkavatar.GetCustomStatUnsafe("DARKCLOUDKEEP");
+						if (UnityEngine.Random.Range(0, 100) >= keepChance)
 						{
 							NetworkdarkCloud = darkCloud - 1;
 						}
@@ -388,8 +388,8 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		// charge roll comes before FireLightning.
 		if ((bool)target && darkCloud > 0)
 		{
-			int customStatUnsafe = Networkavatar.GetCustomStatUnsafe("DARKCLOUDKEEP");
-			if (UnityEngine.Random.Range(0, 100) >= customStatUnsafe)
+			int keepChance = Networkavatar.GetCustomStatUnsafe("DARKCLOUDKEEP");
+			if (UnityEngine.Random.Range(0, 100) >= keepChance)
 			{
 				NetworkdarkCloud = darkCloud - 1;
 			}
@@ -403,38 +403,38 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		{
 			Vector3 strikePos = (target ? target.transform.position : (base.transform.position + (Vector3)UnityEngine.Random.insideUnitCircle));
 			Vector3 strikeDir = strikePos - darkCloudObject.cloudRenderer.transform.position;
-			int constValue = KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true);
-			int customStatUnsafe = Networkavatar.GetCustomStatUnsafe("DARKCLOUDLUCK");
+			int damagePercent = KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true);
+			int exChance = Networkavatar.GetCustomStatUnsafe("DARKCLOUDLUCK");
 			// DARKCLOUDLUCK is the percent chance of an EX strike, which doubles the elemental
 			// part of the damage.
-			bool ex = UnityEngine.Random.Range(0, 100) < customStatUnsafe;
+			bool ex = UnityEngine.Random.Range(0, 100) < exChance;
 			float damage = 0f;
 			bool isIce = false;
-			EDamageElementalType eDamageElementalType;
+			EDamageElementalType elementalType;
 			if (Networkavatar.GetCustomStatUnsafe("DARKCLOUDICE") > 0)
 			{
-				int constValue2 = KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", useDungeonManager: true);
+				int iceDamagePercent = KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", useDungeonManager: true);
 				isIce = true;
-				eDamageElementalType = EDamageElementalType.IceAndLightning;
-				int customStat = Networkavatar.GetCustomStat(ECustomStat.LightningDamage);
-				int customStat2 = Networkavatar.GetCustomStat(ECustomStat.IceDamage);
+				elementalType = EDamageElementalType.IceAndLightning;
+				int lightningDamage = Networkavatar.GetCustomStat(ECustomStat.LightningDamage);
+				int iceDamage = Networkavatar.GetCustomStat(ECustomStat.IceDamage);
 				// When upgraded, the higher of lightning and ice damage uses the normal percent
 				// and the lower uses the ice percent. For example, with 100 and 60 and percents of
 				// 50 and 30, the damage is 50 + 18 = 68, or 136 on an EX strike.
-				damage += (float)Mathf.Max(customStat, customStat2) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
-				damage += (float)Mathf.Min(customStat, customStat2) * ((float)constValue2 / 100f) * (float)(ex ? 2 : 1);
+				damage += (float)Mathf.Max(lightningDamage, iceDamage) * ((float)damagePercent / 100f) * (float)(ex ? 2 : 1);
+				damage += (float)Mathf.Min(lightningDamage, iceDamage) * ((float)iceDamagePercent / 100f) * (float)(ex ? 2 : 1);
 			}
 			else
 			{
-				eDamageElementalType = EDamageElementalType.Lightning;
-				damage += (float)Networkavatar.GetCustomStat(ECustomStat.LightningDamage) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
+				elementalType = EDamageElementalType.Lightning;
+				damage += (float)Networkavatar.GetCustomStat(ECustomStat.LightningDamage) * ((float)damagePercent / 100f) * (float)(ex ? 2 : 1);
 			}
 			// DARKCLOUDDAMAGE scales the total by that percent. For example, 20 turns 68 into
 			// 81.6. After that, baseDamagePercent scales it again, so 50 gives 40.8.
 			damage += damage * (Networkavatar.GetCustomStatUnsafe("DARKCLOUDDAMAGE") / 100f);
 			damage *= (float)baseDamagePercent / 100f;
 			DamageInstance damageInstance = DamageInstance.GetDamage(Networkavatar, "Ability_DarkCloud", strikePos, uint.MaxValue, damage, EDamageType.Projectile, EDamageFromType.None, strikeDir.normalized);
-			damageInstance.elementalType = eDamageElementalType;
+			damageInstance.elementalType = elementalType;
 			target.ApplyDamage(damageInstance);
 			this.OnAttackUnit?.Invoke(target);
 			// Hit visuals go only to the owning client's connection.
@@ -481,8 +481,8 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		// Non-player clouds show a warning first and strike 0.5 s later at the saved position.
 		// Only the first unit found within 0.66 of that point is damaged.
 		yield return new WaitForSeconds(0.5f);
-		int customStatUnsafe = Networkavatar.GetCustomStatUnsafe("DARKCLOUDLUCK");
-		bool ex = UnityEngine.Random.Range(0, 100) < customStatUnsafe;
+		int exChance = Networkavatar.GetCustomStatUnsafe("DARKCLOUDLUCK");
+		bool ex = UnityEngine.Random.Range(0, 100) < exChance;
 		int hitCount = BratavexPhysics2D.OverlapCircle(targetPos, 0.66f, cachedColliders, CombatManager.Topdown1FLayerMask);
 		for (int i = 0; i < hitCount; i++)
 		{
@@ -494,26 +494,26 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 			if ((bool)combatBehaviour)
 			{
 				Vector3 hitDir = combatBehaviour.transform.position - targetPos;
-				int constValue = KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true);
+				int damagePercent = KeywordDatabase.GetConstValue("darkCloudDamagePercent", useDungeonManager: true);
 				float damage = 0f;
-				EDamageElementalType eDamageElementalType;
+				EDamageElementalType elementalType;
 				if (Networkavatar.GetCustomStatUnsafe("DARKCLOUDICE") > 0)
 				{
-					int constValue2 = KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", useDungeonManager: true);
-					eDamageElementalType = EDamageElementalType.IceAndLightning;
-					int customStat = Networkavatar.GetCustomStat(ECustomStat.LightningDamage);
-					int customStat2 = Networkavatar.GetCustomStat(ECustomStat.IceDamage);
-					damage += (float)Mathf.Max(customStat, customStat2) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
-					damage += (float)Mathf.Min(customStat, customStat2) * ((float)constValue2 / 100f) * (float)(ex ? 2 : 1);
+					int iceDamagePercent = KeywordDatabase.GetConstValue("darkCloudDamagePercentIce", useDungeonManager: true);
+					elementalType = EDamageElementalType.IceAndLightning;
+					int lightningDamage = Networkavatar.GetCustomStat(ECustomStat.LightningDamage);
+					int iceDamage = Networkavatar.GetCustomStat(ECustomStat.IceDamage);
+					damage += (float)Mathf.Max(lightningDamage, iceDamage) * ((float)damagePercent / 100f) * (float)(ex ? 2 : 1);
+					damage += (float)Mathf.Min(lightningDamage, iceDamage) * ((float)iceDamagePercent / 100f) * (float)(ex ? 2 : 1);
 				}
 				else
 				{
-					eDamageElementalType = EDamageElementalType.Lightning;
-					damage += (float)Networkavatar.GetCustomStat(ECustomStat.LightningDamage) * ((float)constValue / 100f) * (float)(ex ? 2 : 1);
+					elementalType = EDamageElementalType.Lightning;
+					damage += (float)Networkavatar.GetCustomStat(ECustomStat.LightningDamage) * ((float)damagePercent / 100f) * (float)(ex ? 2 : 1);
 				}
 				damage += damage * (Networkavatar.GetCustomStatUnsafe("DARKCLOUDDAMAGE") / 100f);
 				DamageInstance damageInstance = DamageInstance.GetDamage(Networkavatar, "Ability_DarkCloud", targetPos, Networkavatar.GetHostileFactionLayers(EDamageFromType.None), damage, EDamageType.Projectile, EDamageFromType.None, hitDir.normalized);
-				damageInstance.elementalType = eDamageElementalType;
+				damageInstance.elementalType = elementalType;
 				combatBehaviour.ApplyDamage(damageInstance);
 				// Stops after the first damaged unit, so a strike never hits more than one unit.
 				break;

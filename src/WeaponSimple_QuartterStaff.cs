@@ -112,14 +112,14 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 					{
 						item.SetActive(true);
 					}
-					sbyte constValue = (sbyte)KeywordDatabase.GetConstValue("staffSpearT3DashLimit", true);
+					sbyte dashLimit = (sbyte)KeywordDatabase.GetConstValue("staffSpearT3DashLimit", true);
 					// Sounds play only on an increase up to the limit. A reset to 0 in
 					// OnDashAttackCreated, or a repeat at the cap, stays silent.
-					if (this.Networkowner && this.Networkowner.unitAvatar && oldValue < newValue && newValue <= constValue)
+					if (this.Networkowner && this.Networkowner.unitAvatar && oldValue < newValue && newValue <= dashLimit)
 					{
 						// Reaching the limit plays the limit sound instead of the normal one,
 						// never both.
-						if (newValue == constValue)
+						if (newValue == dashLimit)
 						{
 							if (!this.dashAttackEnhancedLimitSoundEvent.IsNull)
 							{
@@ -276,8 +276,8 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						// picking the combo. The same order is used in AttackButtonDown.
 						if (this.Networkowner.unitAvatar.GetCustomStatUnsafe("STAFFGUARDEXTEND") > 0)
 						{
-								int constValue = KeywordDatabase.GetConstValue("staffGuardExtendCombo", true);
-								this.Networkowner.SetAnimationInt(AnimHashContainer.Instance.FuryNumHash, constValue);
+								int guardExtendCombo = KeywordDatabase.GetConstValue("staffGuardExtendCombo", true);
+								this.Networkowner.SetAnimationInt(AnimHashContainer.Instance.FuryNumHash, guardExtendCombo);
 						}
 						else
 						{
@@ -485,10 +485,10 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						// A paid dash raises the count by 1, clamped to staffSpearT3DashLimit. The
 						// hook then updates the visuals and sounds.
 						this.NetworklastDashCount = (sbyte)(this.lastDashCount + 1);
-						sbyte constValue = (sbyte)KeywordDatabase.GetConstValue("staffSpearT3DashLimit", true);
-						if (this.lastDashCount > constValue)
+						sbyte dashLimit = (sbyte)KeywordDatabase.GetConstValue("staffSpearT3DashLimit", true);
+						if (this.lastDashCount > dashLimit)
 						{
-								this.NetworklastDashCount = constValue;
+								this.NetworklastDashCount = dashLimit;
 						}
 				}
 		}
@@ -549,8 +549,8 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						{
 								if (this.Networkowner.unitAvatar.GetCustomStatUnsafe("STAFFGUARDEXTEND") > 0)
 								{
-										int constValue = KeywordDatabase.GetConstValue("staffGuardExtendCombo", true);
-										this.Networkowner.SetAnimationInt(AnimHashContainer.Instance.FuryNumHash, constValue);
+										int guardExtendCombo = KeywordDatabase.GetConstValue("staffGuardExtendCombo", true);
+										this.Networkowner.SetAnimationInt(AnimHashContainer.Instance.FuryNumHash, guardExtendCombo);
 								}
 								else
 								{
@@ -600,12 +600,12 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 				}
 				if (this.enableBigThrowingSpear)
 				{
-						int constValue = KeywordDatabase.GetConstValue("staffThrowingSpearBigRequiredStack", true);
+						int requiredStack = KeywordDatabase.GetConstValue("staffThrowingSpearBigRequiredStack", true);
 						// Once enough stacks are stored, a special press throws the big spear. It
 						// spends one batch of stacks and skips the normal special and its cost.
-						if (this.currentBigThrowingSpearStack >= constValue)
+						if (this.currentBigThrowingSpearStack >= requiredStack)
 						{
-							this.NetworkcurrentBigThrowingSpearStack = this.currentBigThrowingSpearStack - constValue;
+							this.NetworkcurrentBigThrowingSpearStack = this.currentBigThrowingSpearStack - requiredStack;
 							this.CreateSpecialAttackProjectileFullyManual(this.bigThrowingSpearFireData, base.transform.position + (Vector3)UnityEngine.Random.insideUnitCircle, Vector2.zero, null, 0f, 0, 0, 0);
 							return;
 						}
@@ -706,7 +706,7 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 				{
 						if (this.changedSpecialAttackParameter == "FLAMESPEAR")
 						{
-								int constValue = KeywordDatabase.GetConstValue("staffFlameSpearCost", true);
+								int flameSpearCost = KeywordDatabase.GetConstValue("staffFlameSpearCost", true);
 								if (this.Networkowner.unitAvatar.Inventory)
 								{
 										ComboEffectBase comboEffectBase = this.Networkowner.unitAvatar.Inventory.FindComboEffect("FLAMESWORD");
@@ -715,7 +715,7 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 												ComboEffect_FlameSword comboEffect_FlameSword = comboEffectBase as ComboEffect_FlameSword;
 												if (comboEffect_FlameSword != null)
 												{
-														comboEffect_FlameSword.UseSword(constValue);
+														comboEffect_FlameSword.UseSword(flameSpearCost);
 														this.specialAttackCostPaid = true;
 												}
 										}

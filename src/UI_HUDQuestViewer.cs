@@ -379,14 +379,14 @@ public partial class UI_HUDQuestViewer : UIBase, IUIPlayerSettable
             {
                 foreach(LocalizedString objectiveName in mainQuestNode.objectiveNames)
                 {
-                    string str = KeywordDatabase.Convert(objectiveName.ToString());
+                    string objectiveText = KeywordDatabase.Convert(objectiveName.ToString());
 
-                    if (string.IsNullOrWhiteSpace(str))
+                    if (string.IsNullOrWhiteSpace(objectiveText))
                     {
                         continue;
                     }
 
-                    sb.AppendLine(str);
+                    sb.AppendLine(objectiveText);
                 }
 
                 if(mainQuestNode.isQuestFromQ)
@@ -452,14 +452,14 @@ public partial class UI_HUDQuestViewer : UIBase, IUIPlayerSettable
                 {
                     foreach (LocalizedString objectiveName in mainQuestNode.objectiveNames)
                     {
-                        string str = KeywordDatabase.Convert(objectiveName.ToString());
+                        string objectiveText = KeywordDatabase.Convert(objectiveName.ToString());
 
-                        if (string.IsNullOrWhiteSpace(str))
+                        if (string.IsNullOrWhiteSpace(objectiveText))
                         {
                             continue;
                         }
 
-                        sb.AppendLine(str);
+                        sb.AppendLine(objectiveText);
                     }
                 }
 

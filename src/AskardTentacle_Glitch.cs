@@ -140,12 +140,12 @@ public class AskardTentacle_Glitch : BreakableProp
 		ownerAi = Networkowner.GetComponent<UnitAI_BossBasic>();
 		groundAnimator.SetTransition(GetTransition());
 		redAnimator.SetTransition(GetTransition());
-		BulletMoveModule_Howitzer component = bulletPrefab.GetComponent<BulletMoveModule_Howitzer>();
-		BulletDestroyModule_Explode component2 = bulletPrefab.GetComponent<BulletDestroyModule_Explode>();
+		BulletMoveModule_Howitzer howitzerMove = bulletPrefab.GetComponent<BulletMoveModule_Howitzer>();
+		BulletDestroyModule_Explode shellExplode = bulletPrefab.GetComponent<BulletDestroyModule_Explode>();
 		// The warning ends one second before the shell's flight time; it is recomputed with a
 		// half-second margin in RpcCreateAttackWarning, so clients show the later value.
-		warningTime = component.moveTime - 1f;
-		warningSize = component2.explodeRadius;
+		warningTime = howitzerMove.moveTime - 1f;
+		warningSize = shellExplode.explodeRadius;
 		if (base.isServer)
 		{
 			TurnOnHPBar();
@@ -197,11 +197,11 @@ public class AskardTentacle_Glitch : BreakableProp
 		{
 			if (!(cachedSearchHits[i].transform == Networkowner.transform))
 			{
-				CombatBehaviour component = cachedSearchHits[i].transform.GetComponent<CombatBehaviour>();
-				UnitAvatar unitAvatar = component as UnitAvatar;
+				CombatBehaviour hitBehaviour = cachedSearchHits[i].transform.GetComponent<CombatBehaviour>();
+				UnitAvatar unitAvatar = hitBehaviour as UnitAvatar;
 				// Leaders, the dead, the invulnerable, untargetable and non-hostile units are
 				// skipped so shells only home on valid enemy players.
-				if ((bool)component && unitAvatar != null && !unitAvatar.IsDead && !unitAvatar.canBeTarget.IsFalse() && GetRelation(unitAvatar) == ERelationBehaviour.Hostile && !unitAvatar.IsInvulnerable && !unitAvatar.NetworkLeader)
+				if ((bool)hitBehaviour && unitAvatar != null && !unitAvatar.IsDead && !unitAvatar.canBeTarget.IsFalse() && GetRelation(unitAvatar) == ERelationBehaviour.Hostile && !unitAvatar.IsInvulnerable && !unitAvatar.NetworkLeader)
 				{
 					targetList.Add(unitAvatar.transform);
 				}
@@ -262,12 +262,12 @@ public class AskardTentacle_Glitch : BreakableProp
 		if (!UIManager.Instance.IsHidden)
 		{
 			UI_DamageParticle uI_DamageParticle = UIManager.Pool.Spawn<UI_DamageParticle>(base.transform.position);
-			Color color2 = ((!isCritical) ? Color.white : Color.yellow);
+			Color particleColor = ((!isCritical) ? Color.white : Color.yellow);
 			if (useCustomColor)
 			{
-				color2 = color;
+				particleColor = color;
 			}
-			uI_DamageParticle.SetDamage(Mathf.RoundToInt(damageResult).ToString(), color2);
+			uI_DamageParticle.SetDamage(Mathf.RoundToInt(damageResult).ToString(), particleColor);
 		}
 	}
 
@@ -321,8 +321,8 @@ public class AskardTentacle_Glitch : BreakableProp
 		// With no CombatManager, warnings are always shown.
 		if (!CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(Networkowner))
 		{
-			BulletMoveModule_Howitzer component = bulletPrefab.GetComponent<BulletMoveModule_Howitzer>();
-			warningTime = component.moveTime - 0.5f;
+			BulletMoveModule_Howitzer howitzerMove = bulletPrefab.GetComponent<BulletMoveModule_Howitzer>();
+			warningTime = howitzerMove.moveTime - 0.5f;
 			AOEWarningFactory.CreateAoe_Ellipse(base.transform.position, pos, AOEWarningFactory.HostileWarningColor, warningSize, warningTime);
 		}
 	}

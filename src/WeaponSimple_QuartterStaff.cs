@@ -283,8 +283,8 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 						{
 								if (this.canCrystalExplosion)
 								{
-										int constValue2 = KeywordDatabase.GetConstValue("staffCrystalExplosionFuryNum", true);
-										this.Networkowner.SetAnimationInt(AnimHashContainer.Instance.FuryNumHash, constValue2);
+										int crystalExplosionFuryNum = KeywordDatabase.GetConstValue("staffCrystalExplosionFuryNum", true);
+										this.Networkowner.SetAnimationInt(AnimHashContainer.Instance.FuryNumHash, crystalExplosionFuryNum);
 								}
 								else
 								{
@@ -556,8 +556,8 @@ public class WeaponSimple_QuartterStaff : WeaponSimple
 								{
 										if (this.canCrystalExplosion)
 										{
-												int constValue2 = KeywordDatabase.GetConstValue("staffCrystalExplosionFuryNum", true);
-												this.Networkowner.SetAnimationInt(AnimHashContainer.Instance.FuryNumHash, constValue2);
+												int crystalExplosionFuryNum = KeywordDatabase.GetConstValue("staffCrystalExplosionFuryNum", true);
+												this.Networkowner.SetAnimationInt(AnimHashContainer.Instance.FuryNumHash, crystalExplosionFuryNum);
 										}
 										else
 										{

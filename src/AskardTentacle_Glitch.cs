@@ -140,12 +140,12 @@ public class AskardTentacle_Glitch : BreakableProp
 		ownerAi = Networkowner.GetComponent<UnitAI_BossBasic>();
 		groundAnimator.SetTransition(GetTransition());
 		redAnimator.SetTransition(GetTransition());
-		BulletMoveModule_Howitzer component = bulletPrefab.GetComponent<BulletMoveModule_Howitzer>();
-		BulletDestroyModule_Explode component2 = bulletPrefab.GetComponent<BulletDestroyModule_Explode>();
+		BulletMoveModule_Howitzer howitzerMove = bulletPrefab.GetComponent<BulletMoveModule_Howitzer>();
+		BulletDestroyModule_Explode shellExplode = bulletPrefab.GetComponent<BulletDestroyModule_Explode>();
 		// The warning ends one second before the shell's flight time; it is recomputed with a
 		// half-second margin in RpcCreateAttackWarning, so clients show the later value.
-		warningTime = component.moveTime - 1f;
-		warningSize = component2.explodeRadius;
+		warningTime = howitzerMove.moveTime - 1f;
+		warningSize = shellExplode.explodeRadius;
 		if (base.isServer)
 		{
 			TurnOnHPBar();
@@ -191,17 +191,17 @@ public class AskardTentacle_Glitch : BreakableProp
 	{
 		// The hit buffer is static with five slots, so at most five bodies are checked per search
 		// and all instances share it; it is only read within this call.
-		int num = TopdownSpatialHash.CircleCastNonAlloc(base.transform.position, targetSearchRadius, cachedSearchHits);
+		int hitCount = TopdownSpatialHash.CircleCastNonAlloc(base.transform.position, targetSearchRadius, cachedSearchHits);
 		targetList.Clear();
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < hitCount; i++)
 		{
 			if (!(cachedSearchHits[i].transform == Networkowner.transform))
 			{
-				CombatBehaviour component = cachedSearchHits[i].transform.GetComponent<CombatBehaviour>();
-				UnitAvatar unitAvatar = component as UnitAvatar;
+				CombatBehaviour hitBehaviour = cachedSearchHits[i].transform.GetComponent<CombatBehaviour>();
+				UnitAvatar unitAvatar = hitBehaviour as UnitAvatar;
 				// Leaders, the dead, the invulnerable, untargetable and non-hostile units are
 				// skipped so shells only home on valid enemy players.
-				if ((bool)component && unitAvatar != null && !unitAvatar.IsDead && !unitAvatar.canBeTarget.IsFalse() && GetRelation(unitAvatar) == ERelationBehaviour.Hostile && !unitAvatar.IsInvulnerable && !unitAvatar.NetworkLeader)
+				if ((bool)hitBehaviour && unitAvatar != null && !unitAvatar.IsDead && !unitAvatar.canBeTarget.IsFalse() && GetRelation(unitAvatar) == ERelationBehaviour.Hostile && !unitAvatar.IsInvulnerable && !unitAvatar.NetworkLeader)
 				{
 					targetList.Add(unitAvatar.transform);
 				}
@@ -262,12 +262,12 @@ public class AskardTentacle_Glitch : BreakableProp
 		if (!UIManager.Instance.IsHidden)
 		{
 			UI_DamageParticle uI_DamageParticle = UIManager.Pool.Spawn<UI_DamageParticle>(base.transform.position);
-			Color color2 = ((!isCritical) ? Color.white : Color.yellow);
+			Color particleColor = ((!isCritical) ? Color.white : Color.yellow);
 			if (useCustomColor)
 			{
-				color2 = color;
+				particleColor = color;
 			}
-			uI_DamageParticle.SetDamage(Mathf.RoundToInt(damageResult).ToString(), color2);
+			uI_DamageParticle.SetDamage(Mathf.RoundToInt(damageResult).ToString(), particleColor);
 		}
 	}
 
@@ -302,16 +302,16 @@ public class AskardTentacle_Glitch : BreakableProp
 			// Each axis gets a random sign and a magnitude lerped from 2 to its range, so shells
 			// never land within 2 units of the tentacle on either axis; with bulletRange_x 11.5 an
 			// x offset lies in [-11.5,-2] or [2,11.5].
-			Vector3 vector = base.transform.position + new Vector3(((UnityEngine.Random.Range(0, 2) == 0) ? 1 : (-1)) * Mathf.Lerp(2f, bulletRange_x, UnityEngine.Random.Range(0f, 1f)), ((UnityEngine.Random.Range(0, 2) == 0) ? 1 : (-1)) * Mathf.Lerp(2f, bulletRange_y, UnityEngine.Random.Range(0f, 1f)), 0f);
+			Vector3 shellTarget = base.transform.position + new Vector3(((UnityEngine.Random.Range(0, 2) == 0) ? 1 : (-1)) * Mathf.Lerp(2f, bulletRange_x, UnityEngine.Random.Range(0f, 1f)), ((UnityEngine.Random.Range(0, 2) == 0) ? 1 : (-1)) * Mathf.Lerp(2f, bulletRange_y, UnityEngine.Random.Range(0f, 1f)), 0f);
 			// At most one shell per volley is aimed at a target, because the first aimed shot
 			// resets targetingFireTimer and Check then fails for the rest of the loop.
 			if (targetList.Count > 0 && targetingFireTimer.Check())
 			{
 				targetingFireTimer.Ratio = 0f;
-				vector = targetList.GetRandom().position;
+				shellTarget = targetList.GetRandom().position;
 			}
-			RpcCreateAttackWarning(vector);
-			Bullet.Pool.Spawn(bulletPrefab, base.transform.position, false, EDamageFromType.DirectAttack, null, rangeDamage, 5, 5f, Networkowner, Networkowner.GetHostileFactionLayers(), 1f, base.transform.position, vector);
+			RpcCreateAttackWarning(shellTarget);
+			Bullet.Pool.Spawn(bulletPrefab, base.transform.position, false, EDamageFromType.DirectAttack, null, rangeDamage, 5, 5f, Networkowner, Networkowner.GetHostileFactionLayers(), 1f, base.transform.position, shellTarget);
 		}
 	}
 
@@ -321,8 +321,8 @@ public class AskardTentacle_Glitch : BreakableProp
 		// With no CombatManager, warnings are always shown.
 		if (!CombatManager.Instance || CombatManager.Instance.CheckAttackWarningVisible(Networkowner))
 		{
-			BulletMoveModule_Howitzer component = bulletPrefab.GetComponent<BulletMoveModule_Howitzer>();
-			warningTime = component.moveTime - 0.5f;
+			BulletMoveModule_Howitzer howitzerMove = bulletPrefab.GetComponent<BulletMoveModule_Howitzer>();
+			warningTime = howitzerMove.moveTime - 0.5f;
 			AOEWarningFactory.CreateAoe_Ellipse(base.transform.position, pos, AOEWarningFactory.HostileWarningColor, warningSize, warningTime);
 		}
 	}

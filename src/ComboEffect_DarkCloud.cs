@@ -565,29 +565,29 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		}
 		// The bolt is drawn from the target to the cloud sprite. Its length is stretched to the
 		// distance and its angle follows the direction.
-		Vector3 vector = darkCloudObject.cloudRenderer.transform.position - targetPos;
+		Vector3 targetToCloud = darkCloudObject.cloudRenderer.transform.position - targetPos;
 		string effectId = (isIce ? "IceLightningFx" : "LightningFx");
 		string effectId2 = (isIce ? "IceLightningHeadFx" : "LightningHeadFx");
 		string effectId3 = (isIce ? "IceLightningTailFx" : "LightningTailFx");
 		if (ex)
 		{
 			SpriteFx spriteFx = SpriteFx.Pool.Spawn(effectId + "_EX", targetPos, null);
-			spriteFx.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(vector)));
-			spriteFx.animator2D.SetSizeY(vector.magnitude);
+			spriteFx.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(targetToCloud)));
+			spriteFx.animator2D.SetSizeY(targetToCloud.magnitude);
 			SpriteFx.Pool.Spawn(effectId2 + "_EX", targetPos, null).SetRotation(new Vector3(0f, 0f, UnityEngine.Random.Range(0f, 360f)));
 			SpriteFx.Pool.Spawn(effectId3 + "_EX", darkCloudObject.cloudRenderer.transform.position, null);
 		}
 		else
 		{
 			SpriteFx spriteFx2 = SpriteFx.Pool.Spawn(effectId, targetPos, null);
-			spriteFx2.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(vector)));
-			spriteFx2.animator2D.SetSizeY(vector.magnitude);
+			spriteFx2.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(targetToCloud)));
+			spriteFx2.animator2D.SetSizeY(targetToCloud.magnitude);
 			SpriteFx.Pool.Spawn(effectId2, targetPos, null).SetRotation(new Vector3(0f, 0f, UnityEngine.Random.Range(0f, 360f)));
 			SpriteFx.Pool.Spawn(effectId3, darkCloudObject.cloudRenderer.transform.position, null);
 		}
 		if (isIce)
 		{
-			SpriteFx.Pool.Spawn("IceLightningHeadFx_Plus", targetPos, null).SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(vector)));
+			SpriteFx.Pool.Spawn("IceLightningHeadFx_Plus", targetPos, null).SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(targetToCloud)));
 		}
 		darkCloudObject.Attack();
 	}
@@ -610,20 +610,20 @@ public class ComboEffect_DarkCloud : ComboEffectBase
 		{
 			return;
 		}
-		Vector3 vector = darkCloudObject.cloudRenderer.transform.position - targetPos;
+		Vector3 targetToCloud = darkCloudObject.cloudRenderer.transform.position - targetPos;
 		if (ex)
 		{
 			SpriteFx spriteFx = SpriteFx.Pool.Spawn("LightningFx_EX", targetPos, null);
-			spriteFx.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(vector)));
-			spriteFx.animator2D.SetSizeY(vector.magnitude);
+			spriteFx.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(targetToCloud)));
+			spriteFx.animator2D.SetSizeY(targetToCloud.magnitude);
 			SpriteFx.Pool.Spawn("LightningHeadFx_EX", targetPos, null);
 			SpriteFx.Pool.Spawn("LightningTailFx_EX", darkCloudObject.cloudRenderer.transform.position, null);
 		}
 		else
 		{
 			SpriteFx spriteFx2 = SpriteFx.Pool.Spawn("LightningFx", targetPos, null);
-			spriteFx2.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(vector)));
-			spriteFx2.animator2D.SetSizeY(vector.magnitude);
+			spriteFx2.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(targetToCloud)));
+			spriteFx2.animator2D.SetSizeY(targetToCloud.magnitude);
 			SpriteFx.Pool.Spawn("LightningHeadFx", targetPos, null);
 			SpriteFx.Pool.Spawn("LightningTailFx", darkCloudObject.cloudRenderer.transform.position, null);
 		}

@@ -82,9 +82,9 @@ public class SearchablePositionProp : MonoBehaviour, IXml
 
 	public XElement Export()
 	{
-		XElement val = new XElement("searchablePosition");
-		val.Add(new XElement("searchID", searchID));
-		return val;
+		XElement positionElement = new XElement("searchablePosition");
+		positionElement.Add(new XElement("searchID", searchID));
+		return positionElement;
 	}
 
 	public void Import(XElement element)
@@ -94,13 +94,13 @@ public class SearchablePositionProp : MonoBehaviour, IXml
 		{
 			return;
 		}
-		XElement val = element.Element("searchablePosition");
-		if (val != null)
+		XElement positionElement = element.Element("searchablePosition");
+		if (positionElement != null)
 		{
-			XElement val2 = val.Element("searchID");
-			if (val2 != null)
+			XElement searchIdElement = positionElement.Element("searchID");
+			if (searchIdElement != null)
 			{
-				searchID = val2.Value;
+				searchID = searchIdElement.Value;
 			}
 		}
 	}

@@ -2965,9 +2965,9 @@ public partial class UI_CharacterStatusPanel : UIBase, IUIPlayerSettable
                         {
                             if (mqueries != null)
                             {
-                                foreach (var query0 in mqueries)
+                                foreach (var criteria in mqueries)
                                 {
-                                    var cond = new StoneTablet.AdditionCriteriaData(query0);
+                                    var cond = new StoneTablet.AdditionCriteriaData(criteria);
                                     if (cond.effectType == StoneTablet.CriteriaType.Placed)
                                     {
                                         // Condition positions are not bounds-checked here. This
@@ -2992,30 +2992,28 @@ public partial class UI_CharacterStatusPanel : UIBase, IUIPlayerSettable
                             {
                                 foreach (StoneTablet.AdditionMetadata addition in queries)
                                 {
-                                    StoneTablet.AdditionMetadata query0 = addition;
-
-                                    if (query0.position.x < 0 || query0.position.y < 0 ||
-                                        query0.position.x >= cachedStoneTabletFrames.Length ||
-                                        query0.position.y >= cachedStoneTabletFrames[0].Length)
+                                    if (addition.position.x < 0 || addition.position.y < 0 ||
+                                        addition.position.x >= cachedStoneTabletFrames.Length ||
+                                        addition.position.y >= cachedStoneTabletFrames[0].Length)
                                     {
                                         continue;
                                     }
 
-                                    if (cachedStoneTabletFrames[query0.position.x][query0.position.y] == null)
+                                    if (cachedStoneTabletFrames[addition.position.x][addition.position.y] == null)
                                     {
                                         continue;
                                     }
                                     
-                                    if (int.TryParse(query0.value, out var value))
+                                    if (int.TryParse(addition.value, out var value))
                                     {
                                         if (value > 0)
                                         {
-                                            cachedStoneTabletFrames[query0.position.x][query0.position.y]
+                                            cachedStoneTabletFrames[addition.position.x][addition.position.y]
                                                 .LVUpSetActive(true);
                                         }
                                         else if(value < 0)
                                         {
-                                            cachedStoneTabletFrames[query0.position.x][query0.position.y]
+                                            cachedStoneTabletFrames[addition.position.x][addition.position.y]
                                                 .LVDownSetActive(true);
                                         }
                                     }

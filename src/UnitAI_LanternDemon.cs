@@ -69,11 +69,11 @@ public class UnitAI_LanternDemon : UnitAI_NewBasic
 			}
 		}
 
-		Vector3 vector;
+		Vector3 toAllyOrTarget;
 		if ((bool)currentFollowAlly)
 		{
-			vector = (Vector2)(currentFollowAlly.transform.position - base.transform.position);
-			float magnitude = vector.magnitude;
+			toAllyOrTarget = (Vector2)(currentFollowAlly.transform.position - base.transform.position);
+			float magnitude = toAllyOrTarget.magnitude;
 			if (currentMovementType == EApproachMovementType.None)
 			{
 				// Backs off under followAllyDistance minus 1.5 until followAllyDistance;
@@ -103,7 +103,7 @@ public class UnitAI_LanternDemon : UnitAI_NewBasic
 		{
 			// Without an ally it stands still; the enemy vector is kept only for aiming.
 			currentMovementType = EApproachMovementType.None;
-			vector = (Vector2)(CurrentTarget.transform.position - base.transform.position);
+			toAllyOrTarget = (Vector2)(CurrentTarget.transform.position - base.transform.position);
 		}
 		switch (currentMovementType)
 		{
@@ -113,28 +113,28 @@ public class UnitAI_LanternDemon : UnitAI_NewBasic
 			Avatar.Stop();
 			return;
 		case EApproachMovementType.Farther:
-			Avatar.Move(-vector);
+			Avatar.Move(-toAllyOrTarget);
 			if (currentFollowAlly == null)
 			{
-				Avatar.Aim(base.transform.position - vector.normalized * 5f);
+				Avatar.Aim(base.transform.position - toAllyOrTarget.normalized * 5f);
 				return;
 			}
 			break;
 		case EApproachMovementType.Closer:
 			if (IsPathAvailable)
 			{
-				Vector2 vector2 = CurrentPathNode - transform.position;
-				if (vector2.magnitude < 0.5f)
+				Vector2 toPathNode = CurrentPathNode - transform.position;
+				if (toPathNode.magnitude < 0.5f)
 				{
 					MoveNextPathNode();
 					return;
 				}
 
-				Avatar.Move(vector2);
+				Avatar.Move(toPathNode);
 				return;
 			}
 
-			Avatar.Move(vector);
+			Avatar.Move(toAllyOrTarget);
 			break;
 		}
 	}

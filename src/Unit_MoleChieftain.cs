@@ -547,9 +547,9 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
                         transform.position,
                         CurrentLookingPosition,
                         TopdownActor.size.y * 0.5f,
-                        (int idx, ProjectileBase obj) =>
+                        (int idx, ProjectileBase projectile) =>
                         {
-                            drillAttackSwing = obj;
+                            drillAttackSwing = projectile;
                         },
                         drillSharedTarget,
                         0f);
@@ -719,15 +719,15 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
     public override List<FSMTransitionMetadata> SetAnimationTransition()
     {
-        List<FSMTransitionMetadata> list = base.SetAnimationTransition();
+        List<FSMTransitionMetadata> transitions = base.SetAnimationTransition();
 
-        list.Add(new FSMTransitionMetadata("IDLE", "MOVE", new FSMTransitionCriteria(() =>
+        transitions.Add(new FSMTransitionMetadata("IDLE", "MOVE", new FSMTransitionCriteria(() =>
         {
             return IsAvailableMoveByInput;
         }),
         false));
 
-        list.Add(new FSMTransitionMetadata("MOVE", "IDLE", new FSMTransitionCriteria(() =>
+        transitions.Add(new FSMTransitionMetadata("MOVE", "IDLE", new FSMTransitionCriteria(() =>
         {
             return !IsAvailableMoveByInput;
         }),
@@ -736,13 +736,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
         #region Attack Animation
         if (HasBasicAttackAnimation)
         {
-            list.Add(new FSMTransitionMetadata("MOVE", "BASICATTACK", new FSMTransitionCriteria(basicAttackAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("MOVE", "BASICATTACK", new FSMTransitionCriteria(basicAttackAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("IDLE", "BASICATTACK", new FSMTransitionCriteria(basicAttackAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("IDLE", "BASICATTACK", new FSMTransitionCriteria(basicAttackAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("BASICATTACK", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("BASICATTACK", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -751,13 +751,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
         if (HasDoubleAttackAnimation)
         {
-            list.Add(new FSMTransitionMetadata("MOVE", "BASICDOUBLEATTACK", new FSMTransitionCriteria(basicDoubleAttackAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("MOVE", "BASICDOUBLEATTACK", new FSMTransitionCriteria(basicDoubleAttackAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("IDLE", "BASICDOUBLEATTACK", new FSMTransitionCriteria(basicDoubleAttackAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("IDLE", "BASICDOUBLEATTACK", new FSMTransitionCriteria(basicDoubleAttackAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("BASICDOUBLEATTACK", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("BASICDOUBLEATTACK", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -766,10 +766,10 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
         if (HasDashType1AttackAnimation || HasDashType2AttackAnimation ||  HasDashType3AttackAnimation)
         {
-            list.Add(new FSMTransitionMetadata("MOVE", "DASHATTACK", new FSMTransitionCriteria(dashAttackAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("MOVE", "DASHATTACK", new FSMTransitionCriteria(dashAttackAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("IDLE", "DASHATTACK", new FSMTransitionCriteria(dashAttackAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("IDLE", "DASHATTACK", new FSMTransitionCriteria(dashAttackAnimationTrigger.IsTriggered),
                 false));
         }       
 
@@ -777,13 +777,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
         {
             // dashAttackType 0, 1 and 2 select DASHATTACK_END, END2 and END3. It is set on every
             // peer by RpcSetDashAttackAnimationTriggerByType.
-            list.Add(new FSMTransitionMetadata("DASHATTACK", "DASHATTACK_END3", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DASHATTACK", "DASHATTACK_END3", new FSMTransitionCriteria(() =>
             {
                 return dashAttackType == 2 && TopdownRigidbody.IsGrounded;
             }),
             true));
 
-            list.Add(new FSMTransitionMetadata("DASHATTACK_END3", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DASHATTACK_END3", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -792,13 +792,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
         if(HasDashType2AttackAnimation)
         {
-            list.Add(new FSMTransitionMetadata("DASHATTACK", "DASHATTACK_END2", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DASHATTACK", "DASHATTACK_END2", new FSMTransitionCriteria(() =>
             {
                 return dashAttackType == 1 && TopdownRigidbody.IsGrounded;
             }),
             true));
 
-            list.Add(new FSMTransitionMetadata("DASHATTACK_END2", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DASHATTACK_END2", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -807,13 +807,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
         if(HasDashType1AttackAnimation)
         {
-            list.Add(new FSMTransitionMetadata("DASHATTACK", "DASHATTACK_END", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DASHATTACK", "DASHATTACK_END", new FSMTransitionCriteria(() =>
             {
                 return dashAttackType == 0 && TopdownRigidbody.IsGrounded;
             }),
             true));
 
-            list.Add(new FSMTransitionMetadata("DASHATTACK_END", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DASHATTACK_END", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -822,13 +822,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
         if (HasThrowDynamiteAnimation)
         {
-            list.Add(new FSMTransitionMetadata("MOVE", "THROWDYNAMITE", new FSMTransitionCriteria(throwDynamiteAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("MOVE", "THROWDYNAMITE", new FSMTransitionCriteria(throwDynamiteAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("IDLE", "THROWDYNAMITE", new FSMTransitionCriteria(throwDynamiteAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("IDLE", "THROWDYNAMITE", new FSMTransitionCriteria(throwDynamiteAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("THROWDYNAMITE", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("THROWDYNAMITE", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -837,13 +837,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
         if (HasWindmillAnimation)
         {
-            list.Add(new FSMTransitionMetadata("MOVE", "WINDMILL", new FSMTransitionCriteria(windmillAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("MOVE", "WINDMILL", new FSMTransitionCriteria(windmillAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("IDLE", "WINDMILL", new FSMTransitionCriteria(windmillAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("IDLE", "WINDMILL", new FSMTransitionCriteria(windmillAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("WINDMILL", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("WINDMILL", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -852,13 +852,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
         if (HasHandStompAnimation)
         {
-            list.Add(new FSMTransitionMetadata("MOVE", "HANDSTOMP", new FSMTransitionCriteria(handStompAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("MOVE", "HANDSTOMP", new FSMTransitionCriteria(handStompAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("IDLE", "HANDSTOMP", new FSMTransitionCriteria(handStompAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("IDLE", "HANDSTOMP", new FSMTransitionCriteria(handStompAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("HANDSTOMP", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("HANDSTOMP", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -869,13 +869,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
         #region Super Jump
         if(HasStagePatternAnimations)
         {
-            list.Add(new FSMTransitionMetadata("MOVE", "JUMPBEGIN", new FSMTransitionCriteria(jumpAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("MOVE", "JUMPBEGIN", new FSMTransitionCriteria(jumpAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("IDLE", "JUMPBEGIN", new FSMTransitionCriteria(jumpAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("IDLE", "JUMPBEGIN", new FSMTransitionCriteria(jumpAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("JUMPBEGIN", "JUMPINGUP", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("JUMPBEGIN", "JUMPINGUP", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -883,40 +883,40 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
             // JUMPINGUP and DRILL swap on DrillAnimation. After the drill ends the state returns
             // to JUMPINGUP, then moves to JUMPINGDOWN once isSuperJumping is false.
-            list.Add(new FSMTransitionMetadata("JUMPINGUP", "DRILL", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("JUMPINGUP", "DRILL", new FSMTransitionCriteria(() =>
             {
                 return DrillAnimation;
             }),
             false));
 
-            list.Add(new FSMTransitionMetadata("DRILL", "JUMPINGUP", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DRILL", "JUMPINGUP", new FSMTransitionCriteria(() =>
             {
                 return !DrillAnimation;
             }),
             false));
 
-            list.Add(new FSMTransitionMetadata("JUMPINGUP", "JUMPINGDOWN", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("JUMPINGUP", "JUMPINGDOWN", new FSMTransitionCriteria(() =>
             {
                 return !isSuperJumping;
             }),
                 false));
 
-            list.Add(new FSMTransitionMetadata("JUMPINGDOWN", "LANDING_DIE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("JUMPINGDOWN", "LANDING_DIE", new FSMTransitionCriteria(() =>
             {
                 return TopdownRigidbody.IsGrounded && DieAnimation;
             }),
             false));
 
-            list.Add(new FSMTransitionMetadata("LANDING_DIE", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("LANDING_DIE", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
                 true));
 
-            list.Add(new FSMTransitionMetadata("IDLE", "DANCING_DIE", new FSMTransitionCriteria(dieDancingAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("IDLE", "DANCING_DIE", new FSMTransitionCriteria(dieDancingAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("DANCING_DIE", "LAUGHING_DIE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DANCING_DIE", "LAUGHING_DIE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -924,16 +924,16 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
             // Held until RpcDieStoneHit, which is sent after the stone fall started in
             // EndDieDancingAnimation completes.
-            list.Add(new FSMTransitionMetadata("LAUGHING_DIE", "DIE", new FSMTransitionCriteria(dieStoneHitAnimationTrigger.IsTriggered),
+            transitions.Add(new FSMTransitionMetadata("LAUGHING_DIE", "DIE", new FSMTransitionCriteria(dieStoneHitAnimationTrigger.IsTriggered),
                 false));
 
-            list.Add(new FSMTransitionMetadata("JUMPINGDOWN", "LANDING_DRUM", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("JUMPINGDOWN", "LANDING_DRUM", new FSMTransitionCriteria(() =>
             {
                 return TopdownRigidbody.IsGrounded && DrumStageAnimation;
             }),
             false));
 
-            list.Add(new FSMTransitionMetadata("LANDING_DRUM", "LAUGHING_DRUM", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("LANDING_DRUM", "LAUGHING_DRUM", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -941,13 +941,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
             // Waits for RpcRockPatternEnd, which the server sends when the LaughingDrum sweep
             // finishes.
-            list.Add(new FSMTransitionMetadata("LAUGHING_DRUM", "DANCING", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("LAUGHING_DRUM", "DANCING", new FSMTransitionCriteria(() =>
             {
                 return !laughingRockPattern;
             }),
                 false));
 
-            list.Add(new FSMTransitionMetadata("DANCING", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("DANCING", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return !DrumStageAnimation;
             }),
@@ -955,13 +955,13 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
 
             // Grounded alone is also true in the die and drum landings above; those two entries
             // are registered before this one.
-            list.Add(new FSMTransitionMetadata("JUMPINGDOWN", "LANDING", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("JUMPINGDOWN", "LANDING", new FSMTransitionCriteria(() =>
             {
                 return TopdownRigidbody.IsGrounded;
             }),
             false));
 
-            list.Add(new FSMTransitionMetadata("LANDING", "IDLE", new FSMTransitionCriteria(() =>
+            transitions.Add(new FSMTransitionMetadata("LANDING", "IDLE", new FSMTransitionCriteria(() =>
             {
                 return true;
             }),
@@ -969,7 +969,7 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
         }
         #endregion
 
-        return list;
+        return transitions;
     }
 
     protected override void OnRpcCancelCurrentAction()
@@ -1998,9 +1998,9 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
             if (isServer)
             {
                 basicAttackFireData.CreateAttack(EDamageFromType.DirectAttack, this.RequestStandardDamage(), "BasicAttack", false, this,
-                    swingPoint.position, swingPoint.position + swingDirection, 0, (int idx, ProjectileBase obj) =>
+                    swingPoint.position, swingPoint.position + swingDirection, 0, (int idx, ProjectileBase projectile) =>
                     {
-                        basicAttackSwing = obj;
+                        basicAttackSwing = projectile;
                     },
                     sharedHit);
             }
@@ -2068,9 +2068,9 @@ public class Unit_MoleChieftain : UnitAvatar, IHardPatternUnit
                 float attackDamageMod = isCompanionBased ? 1 : 0.6f;
 
                 secondBasicAttackFireData.CreateAttack(EDamageFromType.DirectAttack, this.RequestStandardDamage() * attackDamageMod, "BasicAttack", false, this,
-                    secondSwingPoint.position, secondSwingPoint.position + swingDirection, 0, (int idx, ProjectileBase obj) =>
+                    secondSwingPoint.position, secondSwingPoint.position + swingDirection, 0, (int idx, ProjectileBase projectile) =>
                     {
-                        secondBasicAttackSwing = obj;
+                        secondBasicAttackSwing = projectile;
                     },
                     sharedHit);
             }

@@ -36,19 +36,19 @@ public class Charm_Golem_Gun : Charm_GolemPart, IAttackableCharm
 			// times faster.
 			int customStatUnsafe = NetworkAvatar.GetCustomStatUnsafe("ATTACKSPEED") + 100;
 			defaultAttackIntervalTimer.AddTimer(Time.deltaTime * (float)customStatUnsafe / 100f);
-			Vector2 vector = WeaponController.aimedPositionClientside;
-			Vector2 vector2 = base.transform.position;
-			Vector2 vector3 = vector - vector2;
-			float angleFromVector = BratavexUtility.GetAngleFromVector(vector3);
+			Vector2 aimPoint = WeaponController.aimedPositionClientside;
+			Vector2 golemPosition = base.transform.position;
+			Vector2 toAim = aimPoint - golemPosition;
+			float angleFromVector = BratavexUtility.GetAngleFromVector(toAim);
 			gunRotator.SetRotation(new Vector3(0f, 0f, angleFromVector));
 			if (IsAttackingOnServer && defaultAttackIntervalTimer.Update())
 			{
-				Vector2 vector4 = gunRotator.GetFirePosition().position;
+				Vector2 firePosition = gunRotator.GetFirePosition().position;
 				float damage = Charm_Basic.CalculateDamage(this);
 				// The bullet starts at the golem position and aims 20 units along the aim
-				// direction; vector4 is used only for the muzzle effect.
-				Bullet.Pool.Spawn(bulletPrefab, vector2, true, EDamageFromType.None, damageId, damage, 25, 2f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), body.transform.localPosition.y, vector2, vector2 + vector3.normalized * 20f, null, null, 0f, damageElementalType, true);
-				RpcCreateBulletFx(vector4, vector3.normalized);
+				// direction; firePosition is used only for the muzzle effect.
+				Bullet.Pool.Spawn(bulletPrefab, golemPosition, true, EDamageFromType.None, damageId, damage, 25, 2f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), body.transform.localPosition.y, golemPosition, golemPosition + toAim.normalized * 20f, null, null, 0f, damageElementalType, true);
+				RpcCreateBulletFx(firePosition, toAim.normalized);
 			}
 		}
 	}

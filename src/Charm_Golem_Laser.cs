@@ -55,18 +55,18 @@ public class Charm_Golem_Laser : Charm_Golem, IAttackableCharm
 			{
 				return;
 			}
-			Vector2 vector = gunRotator.GetFirePosition().position;
+			Vector2 firePosition = gunRotator.GetFirePosition().position;
 			// One laser is reused while held; later frames only move and re-aim it.
 			if (!currentLaser)
 			{
 				UnityEngine.Debug.Log("Spawn Laser");
 				float damage = Charm_Basic.CalculateDamage(this);
-				currentLaser = Bullet.Pool.Spawn(laserPrefab, vector, true, EDamageFromType.None, damageId, damage, 25, 2f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), 0f, vector, vector + BratavexUtility.GetVector2FromAngle(currentRotation) * 20f, null, null, 0f, damageElementalType, true);
+				currentLaser = Bullet.Pool.Spawn(laserPrefab, firePosition, true, EDamageFromType.None, damageId, damage, 25, 2f, NetworkAvatar, NetworkAvatar.GetHostileFactionLayers(), 0f, firePosition, firePosition + BratavexUtility.GetVector2FromAngle(currentRotation) * 20f, null, null, 0f, damageElementalType, true);
 				currentLaserMove = currentLaser.MoveModule as BulletMoveModule_Laser;
 			}
 			else
 			{
-				currentLaser.transform.position = vector;
+				currentLaser.transform.position = firePosition;
 				// currentRotation is written in LateUpdate on the client side, so the server aims
 				// with the last rotation it computed.
 				currentLaserMove.SetLaserAngle(currentRotation, reliable: false);
@@ -103,13 +103,13 @@ public class Charm_Golem_Laser : Charm_Golem, IAttackableCharm
 					base.transform.position = NetworkAvatar.transform.position;
 					return;
 				}
-				Vector2 vector = base.transform.position;
+				Vector2 golemPosition = base.transform.position;
 				Vector2 position = NetworkAvatar.transform.position;
-				Vector2 vector2 = position - vector;
+				Vector2 toOwner = position - golemPosition;
 				// Eases toward a point one unit short of the owner, closing about twice the gap
 				// per second.
-				Vector2 vector3 = (position - vector2.normalized - vector) * Time.deltaTime * 2f;
-				base.transform.position = (Vector2)base.transform.position + vector3;
+				Vector2 step = (position - toOwner.normalized - golemPosition) * Time.deltaTime * 2f;
+				base.transform.position = (Vector2)base.transform.position + step;
 				// Keeps the previous aim point when there is no weapon controller.
 				if (WeaponController != null)
 				{

@@ -27,12 +27,12 @@ public class CutSceneSetDirectionMultipleActorsNode : CutSceneNode
     {
         // Gathers the actors from every connection; an empty result ends the step at once, with no
         // wait.
-        var val = GetInputValues<TopdownActorRenderingMetadata>("cutSceneActors");
+        var targetCutSceneActors = GetInputValues<TopdownActorRenderingMetadata>("cutSceneActors");
 
-        if (val.Length == 0)
+        if (targetCutSceneActors.Length == 0)
             yield break;
 
-        foreach (var v in val)
+        foreach (var v in targetCutSceneActors)
         {
             // Destroyed or missing actors are skipped, so one bad link does not stop the rest.
             if (v)

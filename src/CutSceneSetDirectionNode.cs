@@ -26,34 +26,34 @@ public class CutSceneSetDirectionNode : CutSceneNode
     public override IEnumerator DoMicroEvent()
     {
         // Only one value is read even though the port accepts several connections.
-        var val = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
+        var targetCutSceneActor = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
 
-        if (!val)
+        if (!targetCutSceneActor)
             yield break;
 
-        if(val.TryGetComponent(out UnitAvatar u))
+        if(targetCutSceneActor.TryGetComponent(out UnitAvatar u))
         {
             if (u is PlayerAvatar p)
             {
                 // Moves the player's aim object one unit to the chosen side, a little lower, so
                 // the player faces that way.
-                p.NetworkaimObject.transform.position = val.transform.position + new Vector3((int)direction, -0.02f, 0);
+                p.NetworkaimObject.transform.position = targetCutSceneActor.transform.position + new Vector3((int)direction, -0.02f, 0);
             }
             else
             {
                 // Non-player avatars are aimed only when this instance runs the server.
                 if (Mirror.NetworkServer.active)
                 {
-                    u.ForceAimToPosition(val.transform.position + new Vector3((int)direction, 0, 0));
+                    u.ForceAimToPosition(targetCutSceneActor.transform.position + new Vector3((int)direction, 0, 0));
                 }
             }
         }
         else
         {
-            Vector3 localScale = val.transform.localScale;
+            Vector3 localScale = targetCutSceneActor.transform.localScale;
             // Keeps the magnitude of the x scale and sets only its sign from the direction.
             localScale.x = Mathf.Abs(localScale.x) * Mathf.Sign((int)direction);
-            val.transform.localScale = localScale;
+            targetCutSceneActor.transform.localScale = localScale;
         }
 
         yield return new WaitForSeconds(0.1f);

@@ -24,11 +24,11 @@ public class CutSceneStartSnareNode : CutSceneNode
     /// </summary>
     public override IEnumerator DoMicroEvent()
     {
-        var val = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
+        var targetCutSceneActor = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
 
         // The actor must be present, because a null value throws here; an actor without an avatar
         // is passed over.
-        if (val.gameObject.TryGetComponent(out UnitAvatar u))
+        if (targetCutSceneActor.gameObject.TryGetComponent(out UnitAvatar u))
         {
             if (NetworkServer.active)
             {

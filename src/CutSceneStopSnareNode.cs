@@ -21,10 +21,10 @@ public class CutSceneStopSnareNode : CutSceneNode
     /// </summary>
     public override IEnumerator DoMicroEvent()
     {
-        var val = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
+        var targetCutSceneActor = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
 
         // A missing actor throws here; an actor without an avatar is passed over.
-        if (val.gameObject.TryGetComponent(out UnitAvatar u))
+        if (targetCutSceneActor.gameObject.TryGetComponent(out UnitAvatar u))
         {
             if (NetworkServer.active)
             {

@@ -63,14 +63,14 @@ public class CutSceneTreeSayNode : CutSceneNode
 
         waitingState = 0;
 
-        var val = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
+        var targetCutSceneActor = GetInputValue<TopdownActorRenderingMetadata>("cutSceneActor");
         var keyword = GetInputValues<Loc.KeywordValue>("keywords", keywords);
 
         despawnSkip = false;
 
-        if (val)
+        if (targetCutSceneActor)
         {
-            var spawned = UIManager.Pool.Spawn<UI_SpeechBubble_Tree>(val.transform.position);
+            var spawned = UIManager.Pool.Spawn<UI_SpeechBubble_Tree>(targetCutSceneActor.transform.position);
 
             var convertedName = aName.ToString();
             var convertedSay = Loc.Convert(say.ToString(), keyword);
@@ -80,9 +80,9 @@ public class CutSceneTreeSayNode : CutSceneNode
             // the main path keeps 0.
             var hasSayTime = !isMain && (sayTime == 0) ? 2 : sayTime;
 
-            spawned.Initialize(val.size.y, convertedName, convertedSay, hasSayTime, true, false);
+            spawned.Initialize(targetCutSceneActor.size.y, convertedName, convertedSay, hasSayTime, true, false);
 
-            spawned.speaker = val.transform;
+            spawned.speaker = targetCutSceneActor.transform;
 
             currentFocusedBubble = spawned;
 

@@ -16,15 +16,15 @@ public class Charm_FlameSwordAuto : Charm_StatusInstance
 		{
 			if ((bool)NetworkAvatar)
 			{
-				Vector3 vector = NetworkAvatar.transform.position + new Vector3(0f, 0.125f);
-				Vector3 vector2 = vector - base.transform.position;
-				if (vector2.sqrMagnitude > 100f)
+				Vector3 followPoint = NetworkAvatar.transform.position + new Vector3(0f, 0.125f);
+				Vector3 toFollowPoint = followPoint - base.transform.position;
+				if (toFollowPoint.sqrMagnitude > 100f)
 				{
-					base.transform.position = vector;
+					base.transform.position = followPoint;
 				}
 				else
 				{
-					base.transform.position += vector2 * 20f * Time.deltaTime;
+					base.transform.position += toFollowPoint * 20f * Time.deltaTime;
 				}
 			}
 			else

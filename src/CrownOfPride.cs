@@ -31,14 +31,14 @@ public class CrownOfPride : NetworkBehaviour
         }
         if(owner)
         {
-            Vector3 vector = owner.transform.position - transform.position + offset;
+            Vector3 toFollowPoint = owner.transform.position - transform.position + offset;
 
             this.TopdownActor.body.localPosition = new Vector3(0f, owner.TopdownActor.YPos + owner.TopdownActor.size.y + 0.0625f, 0f);
-            transform.position += vector * 20f * Time.deltaTime;
-            if (Mathf.Abs(vector.x) > float.Epsilon)
+            transform.position += toFollowPoint * 20f * Time.deltaTime;
+            if (Mathf.Abs(toFollowPoint.x) > float.Epsilon)
             {
                 Vector3 localScale = transform.localScale;
-                localScale.x = Mathf.Sign(vector.x) * Mathf.Abs(localScale.x);
+                localScale.x = Mathf.Sign(toFollowPoint.x) * Mathf.Abs(localScale.x);
                 transform.localScale = localScale;
             }
         }

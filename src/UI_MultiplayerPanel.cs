@@ -1025,15 +1025,15 @@ public class UI_MultiplayerPanel : UIBase, IUIPlayerSettable
                 }
                 else
                 {
-                    if (QuestDatabase.TryGetCurrentMainQuestChapter(playerAvatar.GetComponent<PlayerLocalDataStorage>().GetCurrentMainQuestNode(), out var num, out var detail))
+                    if (QuestDatabase.TryGetCurrentMainQuestChapter(playerAvatar.GetComponent<PlayerLocalDataStorage>().GetCurrentMainQuestNode(), out var chapter, out var detail))
                     {
                         if (detail > 0)
                         {
-                            lobby["Chapter"] = num + "-" + detail;
+                            lobby["Chapter"] = chapter + "-" + detail;
                         }
                         else
                         {
-                            lobby["Chapter"] = num.ToString();
+                            lobby["Chapter"] = chapter.ToString();
                         }
                     }
                     else

@@ -942,7 +942,7 @@ public class WeaponSimple_Crossbow : WeaponSimple
         }
     }
 
-    private void OnBeginDashServerside(Vector2 vector, bool arg2)
+    private void OnBeginDashServerside(Vector2 direction, bool isDashCostPaid)
     {
         if ((bool)Networkowner && (bool)Networkowner.unitAvatar && Networkowner.unitAvatar.GetCustomStatUnsafe("DASHRELOAD") > 0)
         {

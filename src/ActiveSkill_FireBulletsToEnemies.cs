@@ -58,8 +58,8 @@ public class ActiveSkill_FireBulletsToEnemies : ActiveSkill
     {
         // The tooltip shows only ap times the multiplier, leaving out the bonuses used in real
         // damage.
-        var val = (ap * GetDamageMultiplier()).ToString();
-        return Loc.Convert(base.GetEffectString(level, calculateWithAP, ap), new Loc.KeywordValue("DAMAGE", val));
+        var damageText = (ap * GetDamageMultiplier()).ToString();
+        return Loc.Convert(base.GetEffectString(level, calculateWithAP, ap), new Loc.KeywordValue("DAMAGE", damageText));
     }
 
     GameObject GetBulletPrefab()

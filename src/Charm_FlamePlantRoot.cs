@@ -66,8 +66,8 @@ public class Charm_FlamePlantRoot : Charm_StatusInstance, IAttackableCharm
 	public float GetDamage(UnitAvatar avatar)
 	{
 		// Ratio in percent: 160 means 1.6 times fire damage.
-		float num = (float)fireDamageRatioByLevel.SafeRandomAccess(CurrentLevelToIdx()) / 100f;
-		return avatar.GetCustomStat(ECustomStat.FireDamage) * num;
+		float fireDamageMultiplier = (float)fireDamageRatioByLevel.SafeRandomAccess(CurrentLevelToIdx()) / 100f;
+		return avatar.GetCustomStat(ECustomStat.FireDamage) * fireDamageMultiplier;
 	}
 
     #region Mirror Weaved

@@ -162,8 +162,8 @@ public class ElementalBarrierChallengeSpawner : NetworkBehaviour, IXml, IRandomI
         var lengthProp = prop.Element("length");
         if (lengthProp != null)
         {
-            var val = int.Parse(lengthProp.Value);
-            barrierLength = Mathf.Clamp(val, 1, 10);
+            var length = int.Parse(lengthProp.Value);
+            barrierLength = Mathf.Clamp(length, 1, 10);
         }
 
         var directionProp = prop.Element("direction");

@@ -84,9 +84,9 @@ public class MiniscriptChildObjectActivator : MonoBehaviour
 		{
 			if (!string.IsNullOrWhiteSpace(props[i].variableName))
 			{
-				Value val = interpreter.GetGlobalValue(props[i].variableName);
+				Value variableValue = interpreter.GetGlobalValue(props[i].variableName);
 				// A missing value counts as false, same as the seeded default.
-				bool active = val != null && val.BoolValue();
+				bool active = variableValue != null && variableValue.BoolValue();
 				ApplyActive(i, active);
 			}
 		}

@@ -2669,8 +2669,8 @@ public class PlayerSpawner : NetworkBehaviour
 
     private void OnKillUnitClientside(UnitKillData data)
     {
-        int num = SaveManager.Current.GetInt("Killed_EnemyFaction_" + data.factionName, 0);
-        SaveManager.Current.SetInt("Killed_EnemyFaction_" + data.factionName, num + 1);
+        int killCount = SaveManager.Current.GetInt("Killed_EnemyFaction_" + data.factionName, 0);
+        SaveManager.Current.SetInt("Killed_EnemyFaction_" + data.factionName, killCount + 1);
     }
 
     private void HookSapphireInRun(int oldValue, int newValue)

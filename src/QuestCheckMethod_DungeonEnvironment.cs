@@ -29,14 +29,14 @@ public class QuestCheckMethod_DungeonEnvironment : QuestCheckMethod
         {
             bool isTrue = false;
 
-            int val = DungeonManager.Instance.dungeonEnvironment.GetValueOrDefault(targetSwitch, targetSwitchFallbackValue);
+            int switchValue = DungeonManager.Instance.dungeonEnvironment.GetValueOrDefault(targetSwitch, targetSwitchFallbackValue);
             if (compareOperation == ECompareOperation.Equal)
             {
-                isTrue = val == compareValue;
+                isTrue = switchValue == compareValue;
             }
             else if (compareOperation == ECompareOperation.NotEqual)
             {
-                isTrue = val != compareValue;
+                isTrue = switchValue != compareValue;
             }
 
             if (isTrue)

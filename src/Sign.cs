@@ -79,9 +79,9 @@ public class Sign : Interactable, IXml
             var signType = sign.Element("type");
             // A type that fails to parse leaves Normal. Any parsed integer is cast to the enum
             // without a range check.
-            if (signType != null && int.TryParse(signType.Value, out var val))
+            if (signType != null && int.TryParse(signType.Value, out var typeIndex))
             {
-                this.signType = (ESignDisplayType)val;
+                this.signType = (ESignDisplayType)typeIndex;
             }
 
             this.message.key = "";

@@ -238,10 +238,10 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
 		{
 			// Points from the spawn point back to the boss; the link fx is rotated to this
 			// direction and stretched to its length so it joins the two.
-			Vector3 vector = base.transform.position - (Vector3)spawnPosition;
+			Vector3 toBoss = base.transform.position - (Vector3)spawnPosition;
 			SpriteFx spriteFx2 = SpriteFx.Pool.Spawn(obeliskSummonerLinkFxPrefab, spawnPosition);
-			spriteFx2.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(vector)));
-			spriteFx2.animator2D.SetSizeY(vector.magnitude);
+			spriteFx2.SetRotation(new Vector3(0f, 0f, BratavexUtility.GetAngleFromVector(toBoss)));
+			spriteFx2.animator2D.SetSizeY(toBoss.magnitude);
 		}
 	}
 

@@ -166,7 +166,7 @@ public class Unit_QTempleMB_L : UnitAvatar {
 						// On the last jump of the enhanced pattern the finisher attack replaces
 						// the fall warning, so no warning ellipse is sent for that landing.
 						if (useEnhancedPatternOnServer && jumpAndFallJumpsLeftOnServer <= 1 && jumpFinisherAOEFireData) {
-							jumpFinisherAOEFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "JumpAndFall", false, this, jumpAndFallTargetPosition, jumpAndFallTargetPosition + Vector3.right, 0f, (int idx, ProjectileBase obj) => { jumpFinisherProjectile = obj; });
+							jumpFinisherAOEFireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "JumpAndFall", false, this, jumpAndFallTargetPosition, jumpAndFallTargetPosition + Vector3.right, 0f, (int idx, ProjectileBase projectile) => { jumpFinisherProjectile = projectile; });
 						}
 						else {
 							RpcFall(jumpAndFallTargetPosition);
@@ -425,7 +425,7 @@ public class Unit_QTempleMB_L : UnitAvatar {
 			
 			Vector2 smashDir = CurrentLookingPosition - (Vector2)transform.transform.position;
 			NewWeaponFireData fireData = (useEnhancedPatternOnServer && smashEnhancedFireData) ? smashEnhancedFireData : smashFireData;
-			fireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "Smash", false, this, transform.position, transform.position + (Vector3)smashDir.normalized * 2f, 0.0f, (int idx, ProjectileBase obj) => { smashProjectile = obj; });
+			fireData.CreateAttack(EDamageFromType.DirectAttack, RequestStandardDamage(), "Smash", false, this, transform.position, transform.position + (Vector3)smashDir.normalized * 2f, 0.0f, (int idx, ProjectileBase projectile) => { smashProjectile = projectile; });
 		}
 	}
 	

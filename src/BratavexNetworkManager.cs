@@ -388,11 +388,11 @@ public class BratavexNetworkManager : NetworkManager
             {
                 // Game over is sent through the PlayerSpawner on connection 0, the host's local
                 // connection. If the host has no player yet, no check is made.
-                if (NetworkServer.connections.TryGetValue(0, out var conn2) == false || conn2 == null || conn2.identity == null)
+                if (NetworkServer.connections.TryGetValue(0, out var hostConnection) == false || hostConnection == null || hostConnection.identity == null)
                 {
                     return;
                 }
-                if (conn2.identity.TryGetComponent(out PlayerSpawner s1) == false)
+                if (hostConnection.identity.TryGetComponent(out PlayerSpawner hostSpawner) == false)
                 {
                     return;
                 }
@@ -413,7 +413,7 @@ public class BratavexNetworkManager : NetworkManager
 
                 if (livingPlayerCount == 0)
                 {
-                    s1.RpcGameOver();
+                    hostSpawner.RpcGameOver();
                 }
             }
 
@@ -1035,26 +1035,26 @@ public class BratavexNetworkManager : NetworkManager
                     mcRestart.ClearMiracle();
                 }
 
-                if (kvp.Value.identity.TryGetComponent(out PlayerAvatar p2))
+                if (kvp.Value.identity.TryGetComponent(out PlayerAvatar player))
                 {
-                    p2.Inventory.ForceRemoveAll();
-                    p2.Inventory.ClearDungeonTempLevels();
-                    p2.Inventory.ClearItemDropBonus();
-                    p2.Inventory.NetworkadaptiveItemDropBonus = 0;
+                    player.Inventory.ForceRemoveAll();
+                    player.Inventory.ClearDungeonTempLevels();
+                    player.Inventory.ClearItemDropBonus();
+                    player.Inventory.NetworkadaptiveItemDropBonus = 0;
 
-                    p2.spawner.consumeFruitSkewerBonus.Clear();
-                    p2.spawner.NetworkadditionalAdaptiveItemDropBonus = 0;
+                    player.spawner.consumeFruitSkewerBonus.Clear();
+                    player.spawner.NetworkadditionalAdaptiveItemDropBonus = 0;
 
-                    p2.savableParameters.Clear();
-                    p2.ClearBuffs();
-                    p2.SetMoney(0);
+                    player.savableParameters.Clear();
+                    player.ClearBuffs();
+                    player.SetMoney(0);
 
 
 
-                    p2.NetworkreservedMp = 0;
-                    p2.NetworkreceivedDamage = 0;
+                    player.NetworkreservedMp = 0;
+                    player.NetworkreceivedDamage = 0;
 
-                    p2.ClearOrphanedStatusInstance();
+                    player.ClearOrphanedStatusInstance();
                 }
             }
             catch (Exception ex)
@@ -1103,10 +1103,10 @@ public class BratavexNetworkManager : NetworkManager
                     continue;
                 }
 
-                if (kvp.Value.identity.TryGetComponent(out PlayerSpawner p1))
+                if (kvp.Value.identity.TryGetComponent(out PlayerSpawner spawner))
                 {
                     // A first death passes 999 to RestartNewGame and a normal restart passes 0.
-                    p1.RestartNewGame(firstDeath ? 999 : 0);
+                    spawner.RestartNewGame(firstDeath ? 999 : 0);
                 }
             }
             catch (Exception ex)

@@ -456,11 +456,11 @@ public partial class GridInventory
 		using Permission permission = new Permission(this);
 		ItemMetadata? first = null;
 		ItemMetadata? second = null;
-		if (subBagMatrix.TryGetValue(x1, out var item1)) {
-			first = item1;
+		if (subBagMatrix.TryGetValue(x1, out var itemAtX1)) {
+			first = itemAtX1;
 		}
-		if (subBagMatrix.TryGetValue(x2, out var item2)) {
-			second = item2;
+		if (subBagMatrix.TryGetValue(x2, out var itemAtX2)) {
+			second = itemAtX2;
 		}
 		if(second != null) {
 			subBagMatrix[x1] = second.Value;
@@ -625,8 +625,8 @@ public partial class GridInventory
 	{
 		foreach (var pair in subBagMatrix)
 		{
-			var metadata1 = pair.Value;
-			if (metadata1.entityID == entityID)
+			var storedMetadata = pair.Value;
+			if (storedMetadata.entityID == entityID)
 			{
 				subBagX = pair.Key;
 				metadata = pair.Value;
@@ -642,8 +642,8 @@ public partial class GridInventory
 	{
 		foreach (var pair in subBagMatrix)
 		{
-			var metadata1 = pair.Value;
-			if (metadata1.instanceID == instanceID)
+			var storedMetadata = pair.Value;
+			if (storedMetadata.instanceID == instanceID)
 			{
 				subBagX = pair.Key;
 				metadata = pair.Value;

@@ -2187,8 +2187,8 @@ public class LibraryFloorGenerator : TileFloorGenerator
 
             if (floor.hiddenRoomCount > 0 && presetDirectory_Hidden.Length > 0)
             {
-                int rand2 = rand.Next(0, presetDirectory_Hidden.Length);
-                List<LibraryFloorMetadataBaker.RoomMetadata> hiddenDatas = LibraryFloorMetadataBaker.Instance.GetPreset(presetDirectory_Hidden[rand2]);
+                int hiddenPresetIndex = rand.Next(0, presetDirectory_Hidden.Length);
+                List<LibraryFloorMetadataBaker.RoomMetadata> hiddenDatas = LibraryFloorMetadataBaker.Instance.GetPreset(presetDirectory_Hidden[hiddenPresetIndex]);
                 foreach (LibraryFloorMetadataBaker.RoomMetadata data in hiddenDatas)
                 {
                     registeredRooms[ERoomPurpose.Hidden].Add(data);
@@ -2305,10 +2305,10 @@ public class LibraryFloorGenerator : TileFloorGenerator
             var data = LibraryFloorMetadataBaker.Instance.GetPreset(presetDirectory_Lucky);
             if (data.Count > 0)
             {
-                var data2 = data.GetRandom(rand);
+                var luckyRoomData = data.GetRandom(rand);
                 essentialRoomCount++;
-                registeredRooms[ERoomPurpose.Essential].Add(data2);
-                essentialPresetList.Add(new PresetData(ERoomPurpose.Essential, data2));
+                registeredRooms[ERoomPurpose.Essential].Add(luckyRoomData);
+                essentialPresetList.Add(new PresetData(ERoomPurpose.Essential, luckyRoomData));
             }
         }
         #endregion

@@ -140,9 +140,9 @@ public class Scenario_Escape : MonoBehaviour
             {
                 countdownTimer += Time.deltaTime;
 
-                float p1 = countdownTimer / countdownTime;
+                float countdownProgress = countdownTimer / countdownTime;
 
-                countdownCanvas.alpha = alphaCurve.Evaluate(p1);
+                countdownCanvas.alpha = alphaCurve.Evaluate(countdownProgress);
 
                 // Clamped so the curve ratio stays at 1 once time runs out; isCountdownFinished is
                 // never set in this class.
@@ -155,12 +155,12 @@ public class Scenario_Escape : MonoBehaviour
             {
                 countdownFinishTimer += Time.deltaTime;
                 // One-second fade of the finish canvas to 0.75 alpha.
-                float p2 = countdownFinishTimer / 1f;
-                if(p2 >= 1f)
+                float finishProgress = countdownFinishTimer / 1f;
+                if(finishProgress >= 1f)
                 {
-                    p2 = 1f;
+                    finishProgress = 1f;
                 }
-                countdownFinishCanvas.alpha = Mathf.Lerp(0f, 0.75f, p2);
+                countdownFinishCanvas.alpha = Mathf.Lerp(0f, 0.75f, finishProgress);
             }
             
             // Reaching the goal ends the countdown whatever time is left.

@@ -40,21 +40,7 @@ public class SwitchRelatedProp_Host : NetworkBehaviour
 
     public override void OnStartServer()
     {
-        // 遍历服务器的所有连接，检查是否有客户端既是拥有者又是服务器
-        foreach (var conn in NetworkServer.connections.Values)
-        {
-            // Connections without a spawned identity are skipped; an identity without a
-            // PlayerAvatar would throw here.
-            if (conn.identity)
-            {
-                PlayerAvatar player = conn.identity.GetComponent<PlayerAvatar>();
-                if (player.isOwned && player.isServer)
-                {
-                    isHost = true;
-                    break;
-                }
-            }
-        }
+        isHost = HasHostPlayer();
 
         // isHost is set only on the server (here or later in Update), so pure clients never poll
         // and rely on the SyncVar hook alone.
@@ -102,8 +88,11 @@ public class SwitchRelatedProp_Host : NetworkBehaviour
 
     private bool HasHostPlayer()
     {
+        // 遍历服务器的所有连接，检查是否有客户端既是拥有者又是服务器
         foreach (var conn in NetworkServer.connections.Values)
         {
+            // Connections without a spawned identity are skipped; an identity without a
+            // PlayerAvatar would throw here.
             if (conn.identity)
             {
                 PlayerAvatar player = conn.identity.GetComponent<PlayerAvatar>();

@@ -125,21 +125,16 @@ public class DeepCaveRootDoor : NetworkBehaviour
         if (actor.TryGetComponent(out p))
         {
             int totalClosePlayer = 0;
-            int totalPlayer = isServer ? NetworkServer.connections.Count : 0;
-            IEnumerable<NetworkIdentity> identities = isServer
-                ? NetworkServer.connections.Values.Select(c => c.identity)
-                : (IEnumerable<NetworkIdentity>)NetworkClient.spawned.Values;
             // 檢查周圍玩家數量是否太少
-            foreach (var identity in identities)
+            // MultiplayerList holds every player's spawner, on the server and on a client alike.
+            foreach (var spawner in PlayerSpawner.MultiplayerList)
             {
-                if (identity)
+                if (spawner)
                 {
-                    PlayerAvatar ava = identity.GetComponent<PlayerAvatar>();
+                    PlayerAvatar ava = spawner.PlayerAvatar;
 
                     if (ava)
                     {
-                        if (!isServer)
-                            totalPlayer++;
                         // The distance is measured in 3D from the door, so a Z difference also
                         // counts.
                         if ((transform.position - ava.transform.position).magnitude <= moveTogetherDistance)
@@ -151,7 +146,7 @@ public class DeepCaveRootDoor : NetworkBehaviour
             }
 
             // 如果週遭玩家小於總玩家數則直接各自開啟
-            if(totalClosePlayer < totalPlayer)
+            if(totalClosePlayer < PlayerSpawner.MultiplayerList.Count)
             {
                 p.RequestMoveStage(targetStageName);
             }

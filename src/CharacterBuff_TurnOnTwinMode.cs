@@ -25,19 +25,9 @@ public class CharacterBuff_TurnOnTwinMode : CharacterBuff
     public override void OnStartClient()
     {
         base.OnStartClient();
-        if (!twinModeActive || NetworkTarget == null)
-            return;
-
-        weaponController = NetworkTarget.GetComponent<WeaponController>();
-        if (weaponController != null)
-        {
-            Weapon_GreatSword_Switching sword = weaponController.GetWeapon() as Weapon_GreatSword_Switching;
-            if (sword != null)
-            {
-                this.greatSword = sword;
-                this.greatSword.ActivateTwinWeapon();
-            }
-        }
+        // A client that spawns the buff after it was applied missed the RPC.
+        if (twinModeActive && NetworkTarget != null)
+            ActivateTwinWeapon();
     }
 
     protected override void RemoveStatusInner()
@@ -54,7 +44,11 @@ public class CharacterBuff_TurnOnTwinMode : CharacterBuff
     private void RpcActivateTwinWeapon()
     {
         Debug.Log("Twin Mode Start");
+        ActivateTwinWeapon();
+    }
 
+    private void ActivateTwinWeapon()
+    {
         weaponController = NetworkTarget.GetComponent<WeaponController>();
 
         if (weaponController != null)

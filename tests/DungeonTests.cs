@@ -365,9 +365,7 @@ public class DungeonTests : GameTest
     public void SpikeTrapHitsThePlayerStandingOnItOnce()
     {
         StartHost();
-        FloorGenerator start = FloorOf("Prologue_Start");
-        Vector3 at = start.transform.position + new Vector3(5f, 0f);
-        Trap_Spike trap = start.CreateProp(5, PropDatabase.FindPropById("Trap_Spike"), at, Vector3.one).GetComponent<Trap_Spike>();
+        Trap_Spike trap = TrapTests.Place<Trap_Spike>("Trap_Spike", new Vector3(5f, 0f), out Vector3 at);
         float hp = Player.hp;
 
         // Not yet set off: stepping on it does nothing.
@@ -415,9 +413,7 @@ public class DungeonTests : GameTest
     public void SpikeTrapSteppedOnAgainWaitsItsWholeDelayBeforeRising()
     {
         StartHost();
-        FloorGenerator start = FloorOf("Prologue_Start");
-        Vector3 at = start.transform.position + new Vector3(5f, 0f);
-        Trap_Spike trap = start.CreateProp(5, PropDatabase.FindPropById("Trap_Spike"), at, Vector3.one).GetComponent<Trap_Spike>();
+        Trap_Spike trap = TrapTests.Place<Trap_Spike>("Trap_Spike", new Vector3(5f, 0f), out Vector3 at);
         Player.ReqSetPosition(at, true);
         float hp = Player.hp;
         trap.SetAvailable(true);

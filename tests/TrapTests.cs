@@ -7,7 +7,7 @@ using Xunit;
 /// </summary>
 public class TrapTests : GameTest
 {
-    static T Place<T>(string propId, Vector3 offset, out Vector3 at) where T : Component
+    internal static T Place<T>(string propId, Vector3 offset, out Vector3 at) where T : Component
     {
         FloorGenerator start = DungeonTests.FloorOf("Prologue_Start");
         at = start.transform.position + offset;
@@ -151,7 +151,7 @@ public class TrapTests : GameTest
     public void DragoHeadTurnedToANegativeAngleShowsTheSpriteOfThatAngle()
     {
         StartHost();
-        Trap_Drago drago = Place<Trap_Drago>("Trap_Drago", new Vector3(5f, 0f), out Vector3 at);
+        Trap_Drago drago = Place<Trap_Drago>("Trap_Drago", new Vector3(5f, 0f), out _);
         // -90 is 270 degrees round: with 5 sprites, the one for 288.
         drago.fireAngle = -90f;
         Tick(5);

@@ -86,8 +86,12 @@ public class BossRewardSpawner : NetworkBehaviour, IRandomID
     }
 
     [Command(requiresAuthority = false)]
-    public void CmdSelectRewards(PlayerSpawner player, Vector3 rewardPosition, string rewardId)
+    public void CmdSelectRewards(PlayerSpawner player, Vector3 rewardPosition, string rewardId, NetworkConnectionToClient sender = null)
     {
+        // A client may only claim for the player bound to its own connection
+        if (player && player.connectionToClient != sender)
+            return;
+
         ServerSelectRewards(player, rewardPosition, rewardId);
     }
 

@@ -2591,10 +2591,11 @@ public class DungeonManager : NetworkBehaviour
     #region Give
 
     [Command(requiresAuthority = false)]
-    public void GiveItem(UnitAvatar give, UnitAvatar receive, int entityID, sbyte quantity)
+    public void GiveItem(UnitAvatar give, UnitAvatar receive, int entityID, sbyte quantity, NetworkConnectionToClient sender = null)
     {
         var itemEntity = ItemDatabase.FindItemById(entityID);
-        if (!give || !receive || !itemEntity || quantity <= 0)
+        // Only the giver's own connection may give from its inventory
+        if (!give || !receive || !itemEntity || quantity <= 0 || give.connectionToClient != sender)
         {
             return;
         }

@@ -57,6 +57,10 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSellToShopInTempStorage(UnitAvatar shop, GridInventory safe,int instanceId)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         for (var i = 0; i < Inventory.temporaryInventory.Count; i++)
         {
             var itemId = Inventory.temporaryInventory[i].instanceID;
@@ -82,12 +86,20 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSellToShop(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         ServerSellToShop(shop, safe, x,y);
     }
 
     [Command]
     public void CmdSellSubBagItemToShop(UnitAvatar shop, GridInventory safe, sbyte subBagX)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         ServerSellSubBagItemToShop(shop, safe, subBagX);
     }
     

@@ -106,12 +106,20 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdBuyFromShop(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y, sbyte myInventoryX, sbyte myInventoryY)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         ServerBuyFromShop(shop, safe, x, y, myInventoryX, myInventoryY);
     }
 
     [Command]
     public void CmdBuyFromShopToSubBag(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y, sbyte subBagX)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         ServerBuyFromShopToSubBag(shop, safe, x, y, subBagX);
     }
     

@@ -183,6 +183,10 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSetDungeonEnvironment(string id, int value)
     {
+        // The dungeon's state is shared by every player: only the host's own player sets it
+        if (connectionToClient != NetworkServer.localConnection)
+            return;
+
         DungeonManager.Instance.dungeonEnvironment[id] = value;
     }
 

@@ -57,6 +57,10 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSellToShopInTempStorage(UnitAvatar shop, GridInventory safe,int instanceId)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         for (var i = 0; i < Inventory.temporaryInventory.Count; i++)
         {
             var itemId = Inventory.temporaryInventory[i].instanceID;
@@ -82,24 +86,40 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSellToShop(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         ServerSellToShop(shop, safe, x,y);
     }
 
     [Command]
     public void CmdSellSubBagItemToShop(UnitAvatar shop, GridInventory safe, sbyte subBagX)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         ServerSellSubBagItemToShop(shop, safe, subBagX);
     }
     
     [Command]
     public void CmdBuyFromShop(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y, sbyte myInventoryX, sbyte myInventoryY)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         ServerBuyFromShop(shop, safe, x, y, myInventoryX, myInventoryY);
     }
 
     [Command]
     public void CmdBuyFromShopToSubBag(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y, sbyte subBagX)
     {
+        // The storage must be the safe of the merchant trading as the shop
+        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+            return;
+
         ServerBuyFromShopToSubBag(shop, safe, x, y, subBagX);
     }
     
@@ -163,6 +183,10 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSetDungeonEnvironment(string id, int value)
     {
+        // The dungeon's state is shared by every player: only the host's own player sets it
+        if (connectionToClient != NetworkServer.localConnection)
+            return;
+
         DungeonManager.Instance.dungeonEnvironment[id] = value;
     }
 

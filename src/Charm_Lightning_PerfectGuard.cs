@@ -82,12 +82,18 @@ public class Charm_Lightning_PerfectGuard : Charm_Basic
                 targetPos = startPos + (Vector3)UnityEngine.Random.insideUnitCircle * 0.25f;
             }
 
-            // Only the effect is sent to clients; this loop adds no clouds itself.
+            // Only the effect is sent to clients; the clouds are added once every stone has shown.
             RpcCreateStoneFx(targetPos);
             yield return new WaitForSeconds(UnityEngine.Random.Range(0f, 0.2f));
         }
 
         yield return new WaitForSeconds(0.6f);
+
+        var darkCloud = avatar.Inventory ? avatar.Inventory.FindComboEffect("DARKCLOUD") : null;
+        if (!(darkCloud == null) && darkCloud.isEnabled && darkCloud is ComboEffect_DarkCloud darkCloudEffect)
+        {
+            darkCloudEffect.AddCloud(value);
+        }
     }
 
     [ClientRpc]

@@ -145,11 +145,11 @@ public class SpecialProjectile_WoundExplosion : ProjectileBase
 
         int debuffCount = 0;
 
-        // Only debuffs applied by this owner count. All of their stacks are summed and each such
-        // debuff is asked to end, so the wounds are consumed even if the damage later fails.
+        // Only wounds applied by this owner count. All of their stacks are summed and each such
+        // wound is asked to end, so the wounds are consumed even if the damage later fails.
         foreach (var debuff in unit.Debuffs)
         {
-            if(debuff.NetworkAttacker != owner) { continue; }
+            if(debuff.NetworkAttacker != owner || !(debuff is CharacterDebuff_Wound)) { continue; }
 
             debuffCount += debuff.CurrentStack;
             debuff.RequestEnd();

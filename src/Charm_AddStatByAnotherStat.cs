@@ -44,9 +44,7 @@ public class Charm_AddStatByAnotherStat : Charm_StatusInstance
     public override Loc.KeywordValue[] BuildKeywords(UnitAvatar avatar, int level, int virtualLevelOffset, bool showAllLevel, bool ignoreAvatarStatus)
     {
         var list = new List<Loc.KeywordValue>();
-        // This indexes by the raw level, while AddStat uses CurrentLevelToIdx, so the tooltip and
-        // the applied value can use different indices.
-        var baseStats = StatusDatabase.CreateStatusEntity(baseStatID, perBaseStatByLevel.SafeRandomAccess(level));
+        var baseStats = StatusDatabase.CreateStatusEntity(baseStatID, perBaseStatByLevel.SafeRandomAccess(LevelToIdx(level)));
         if (baseStats != null)
         {
             list.Add(new Loc.KeywordValue(Loc.Key.BASE_STAT, baseStats.ToNameString()));
@@ -55,7 +53,7 @@ public class Charm_AddStatByAnotherStat : Charm_StatusInstance
 
         for (var i = 0; i < targetStats.Length; i++)
         {
-            var statusInstance = StatusDatabase.CreateStatusEntity(targetStats[i].statID, targetStats[i].addByLevel.SafeRandomAccess(level));
+            var statusInstance = StatusDatabase.CreateStatusEntity(targetStats[i].statID, targetStats[i].addByLevel.SafeRandomAccess(LevelToIdx(level)));
             if (statusInstance == null)
                 continue;
                 

@@ -91,8 +91,8 @@ public class DungeonStair : AreaSpawnPointProp, IXml
     }
 
     /// <summary>
-    /// Every stair sends the player to the world map at this stair's position; non-player actors
-    /// are ignored.
+    /// An unlocked stair sends the player to the world map at this stair's position; a locked one
+    /// shows its locked message. Non-player actors are ignored.
     /// </summary>
     public void MoveTo(GameObject actor)
     {
@@ -100,6 +100,12 @@ public class DungeonStair : AreaSpawnPointProp, IXml
 
         if (!avatar)
         {
+            return;
+        }
+
+        if (isLocked)
+        {
+            UIManager.Instance.GetElement<UI_SystemMessage>().Open(lockedMessage.ToString());
             return;
         }
 

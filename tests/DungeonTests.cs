@@ -289,6 +289,22 @@ public class DungeonTests : GameTest
         Assert.Empty(errors);
     }
 
+    // A stair whose room sets its lock tells the player it is locked and opens no world map.
+    [Fact]
+    public void LockedStairSaysItIsLockedAndOpensNoWorldMap()
+    {
+        StartHost();
+        TileFloorGenerator floor = DungeonRoomTests.EnterFloorOfStage("Prologue_Depths", f => f.nodeProgress == 1);
+        DungeonStair stair = floor.GetComponentInChildren<DungeonStair>();
+        stair.isLocked = true;
+
+        PropTests.InteractWith(stair);
+
+        Assert.False(UIManager.Instance.GetElement<UI_NewWorldMapPanel>().IsOpened);
+        Assert.Equal(Loc._("SystemMessage_Locked"), UIManager.Instance.GetElement<UI_SystemMessage>().messageText.text);
+        Assert.Empty(errors);
+    }
+
     // Where a stage ends, its stair makes the race's next stage and the world map offers that stage's first floor:
     // the depths, which the prologue and the chapters share, lead a chapter's run into its own lair; the host's pick
     // takes the joined player along.

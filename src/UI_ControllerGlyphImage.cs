@@ -25,15 +25,18 @@ public class UI_ControllerGlyphImage : MonoBehaviour
     /// </summary>
     void Awake()
     {
-        ControlsChangeHandler.Current.OnControlsChanged += HandleChangedControl;
         if (ControlsChangeHandler.Current)
         {
+            ControlsChangeHandler.Current.OnControlsChanged += HandleChangedControl;
             UpdateGlyph();
         }
     }
     private void OnDestroy()
     {
-        ControlsChangeHandler.Current.OnControlsChanged -= HandleChangedControl;
+        if (ControlsChangeHandler.Current)
+        {
+            ControlsChangeHandler.Current.OnControlsChanged -= HandleChangedControl;
+        }
     }
     void HandleChangedControl(PlayerInput playerInput)
     {

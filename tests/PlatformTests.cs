@@ -285,6 +285,16 @@ public class PlatformTests : GameTest
         Assert.Empty(errors);
     }
 
+    // A glyph that wakes before any controls-change handler exists (no scene made yet) starts without one.
+    [Fact]
+    public void ButtonGlyphWakingBeforeTheControlsHandlerStartsWithoutIt()
+    {
+        GameObject glyph = new GameObject("Glyph", typeof(UI_ControllerGlyphImage));
+        UnityEngine.Object.Destroy(glyph);
+        Tick();
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void OnADeckFocusingAFieldShowsSteamsKeyboardAndItsDismissalEndsTheEdit()
     {

@@ -494,6 +494,15 @@ public class NetworkTests : GameTest
         Assert.True(NetworkServer.connections.ContainsKey(client));
     }
 
+    // A network error's record for sending, written by JsonUtility as its comment intends, keeps the time it was made.
+    [Fact]
+    public void NetworkErrorRecordKeepsItsTimeWhenJsonUtilityWritesIt()
+    {
+        var error = new PelvaRex.AnalyticsEvent_NetworkError { created_at = new DateTime(2024, 5, 1, 12, 30, 0, DateTimeKind.Utc) };
+        string json = JsonUtility.ToJson(new PelvaRex.AnalyticsEvent_NetworkError_ForWebRequest(error));
+        Assert.Contains("\"created_at\":\"2024-05-01T12:30:00.0000000Z\"", json);
+    }
+
     // A joined client's attack reaches the server as its weapon controller's command (its input runs on the client):
     // there its golem gun starts attacking and fires at the client's aim, hitting the enemy, until the button is let go.
     [Fact]

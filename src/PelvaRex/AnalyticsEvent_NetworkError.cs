@@ -11,7 +11,10 @@ namespace PelvaRex
     public class AnalyticsEvent_NetworkError_ForWebRequest
     {
         public int id;
-        public DateTime created_at;
+        /// <summary>
+        /// ISO 8601 text, since JsonUtility writes no DateTime.
+        /// </summary>
+        public string created_at;
         public string from;
         public TransportError error_type;
         public string message;
@@ -23,7 +26,7 @@ namespace PelvaRex
         public AnalyticsEvent_NetworkError_ForWebRequest(AnalyticsEvent_NetworkError networkError)
         {
             id = networkError.id;
-            created_at = networkError.created_at;
+            created_at = networkError.created_at.ToString("o");
             message = networkError.message;
             from = networkError.from;
             error_type = networkError.error_type;

@@ -43,8 +43,11 @@ public class Unit_LibraryDrone : UnitAvatar
 		{
 			fireData.DrawGizmos(attackPoint.position);
 		}
-		// This runs from the gizmo callback, so the effect animator's transitions are set up in
-		// the editor as well.
+	}
+
+	protected override void Start()
+	{
+		base.Start();
 		attackFxAnimator.SetTransition(new List<FSMTransitionMetadata>
 		{
 			new FSMTransitionMetadata("IDLE", "ATTACK", new FSMTransitionCriteria(() => TopdownActor.animator.CurrentStateName == "ATTACK"), false),

@@ -414,4 +414,36 @@ public class EnemyKindTests3 : GameTest
         Assert.InRange(Vector2.Distance(hedgehog.transform.position, player.transform.position), 0f, 6.5f);
         Assert.Empty(errors);
     }
+
+    // The library drone has no spawn entity: it is put together here, body and attack effect animated by the ranged
+    // units' sets. As its attack plays, its effect plays along.
+    [Fact]
+    public void LibraryDroneAttackPlaysItsAttackEffect()
+    {
+        StartHost();
+        GameObject go = new GameObject("LibraryDrone");
+        go.SetActive(false);
+        go.AddComponent<Mirror.NetworkIdentity>();
+        go.AddComponent<TopdownRigidbody>();
+        Animator2D_Basic Animated(string name, string set)
+        {
+            GameObject child = new GameObject(name);
+            child.transform.SetParent(go.transform);
+            child.AddComponent<SpriteRenderer>();
+            Animator2D_SpriteRenderer animator = child.AddComponent<Animator2D_SpriteRenderer>();
+            animator.currentSet = Resources.Load<AnimationSet>("AnimationSet/" + set);
+            return animator;
+        }
+        go.AddComponent<TopdownActorRenderingMetadata>().animator = Animated("Body", "Howitzer");
+        var drone = go.AddComponent<Unit_LibraryDrone>();
+        drone.attackFxAnimator = Animated("AttackFx", "Howitzer");
+        go.SetActive(true);
+        Mirror.NetworkServer.Spawn(go);
+        Tick();
+
+        drone.StartAttack();
+        TickUntil(() => drone.attackFxAnimator.CurrentStateName == "ATTACK", 30);
+        Assert.Equal("ATTACK", drone.attackFxAnimator.CurrentStateName);
+        Assert.Empty(errors);
+    }
 }

@@ -514,8 +514,8 @@ public partial class Unit_QQQBoss : UnitAvatar, IHardPatternUnit
             yield return new WaitForSeconds(this.darknessHandFxToAttackDelay);
         }
         this.SpawnDarknessAttack(position);
-        // The hand hides at darknessHandShowDelay after the slam started, whatever the fx delay
-        // was. If the fx delay is longer, it hides straight away after spawning.
+        // The hand shows again at darknessHandShowDelay after the slam started, whatever the fx
+        // delay was. If the fx delay is longer, it shows straight away after spawning.
         float waitHandDelay = this.darknessHandShowDelay - this.darknessHandFxToAttackDelay;
         if (waitHandDelay > 0f)
         {

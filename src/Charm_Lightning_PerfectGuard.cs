@@ -89,7 +89,7 @@ public class Charm_Lightning_PerfectGuard : Charm_Basic
 
         yield return new WaitForSeconds(0.6f);
 
-        var darkCloud = avatar.Inventory ? avatar.Inventory.FindComboEffect("DARKCLOUD") : null;
+        var darkCloud = avatar.Inventory.FindComboEffect("DARKCLOUD");
         if (!(darkCloud == null) && darkCloud.isEnabled && darkCloud is ComboEffect_DarkCloud darkCloudEffect)
         {
             darkCloudEffect.AddCloud(value);

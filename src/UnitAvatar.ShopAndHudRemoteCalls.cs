@@ -54,11 +54,16 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
         LocalSetHP(amount);
     }
     
+    // The storage must be the safe of the merchant trading as the shop
+    bool IsSafeOfShop(UnitAvatar shop, GridInventory safe)
+    {
+        return safe && safe.TryGetComponent(out Safe stall) && stall.connectedMerchant && stall.connectedMerchant.Avatar == shop;
+    }
+
     [Command]
     public void CmdSellToShopInTempStorage(UnitAvatar shop, GridInventory safe,int instanceId)
     {
-        // The storage must be the safe of the merchant trading as the shop
-        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+        if (!IsSafeOfShop(shop, safe))
             return;
 
         for (var i = 0; i < Inventory.temporaryInventory.Count; i++)
@@ -86,8 +91,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSellToShop(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y)
     {
-        // The storage must be the safe of the merchant trading as the shop
-        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+        if (!IsSafeOfShop(shop, safe))
             return;
 
         ServerSellToShop(shop, safe, x,y);
@@ -96,8 +100,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdSellSubBagItemToShop(UnitAvatar shop, GridInventory safe, sbyte subBagX)
     {
-        // The storage must be the safe of the merchant trading as the shop
-        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+        if (!IsSafeOfShop(shop, safe))
             return;
 
         ServerSellSubBagItemToShop(shop, safe, subBagX);
@@ -106,8 +109,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdBuyFromShop(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y, sbyte myInventoryX, sbyte myInventoryY)
     {
-        // The storage must be the safe of the merchant trading as the shop
-        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+        if (!IsSafeOfShop(shop, safe))
             return;
 
         ServerBuyFromShop(shop, safe, x, y, myInventoryX, myInventoryY);
@@ -116,8 +118,7 @@ public partial class UnitAvatar : CombatBehaviour, IRandomID
     [Command]
     public void CmdBuyFromShopToSubBag(UnitAvatar shop, GridInventory safe,sbyte x,sbyte y, sbyte subBagX)
     {
-        // The storage must be the safe of the merchant trading as the shop
-        if (!safe || !safe.TryGetComponent(out Safe stall) || !stall.connectedMerchant || stall.connectedMerchant.Avatar != shop)
+        if (!IsSafeOfShop(shop, safe))
             return;
 
         ServerBuyFromShopToSubBag(shop, safe, x, y, subBagX);

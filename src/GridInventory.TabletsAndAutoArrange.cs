@@ -375,7 +375,8 @@ public partial class GridInventory : NetworkBehaviour
         if (identifiable.Quantity > 1 && !HasEmptySlot(out emptySlot)) return EItemIdentificationResult.InventoryFull;
 
         int cost = ItemDatabase.GetIdentifyCost(identifiable.Entity);
-        int resultInstanceID = identifiable.InstanceID;
+        // One taken from a stack gets its own instance ID, as the rest of the stack keeps the old one.
+        int resultInstanceID = identifiable.Quantity > 1 ? ItemDatabase.GenerateInstanceID(new System.Random()) : identifiable.InstanceID;
 
         sbyte decreaseItemXIdx = identifiable.XIdx;
         sbyte decreaseItemYIdx = identifiable.YIdx;
